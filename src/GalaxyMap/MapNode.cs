@@ -1,0 +1,368 @@
+using Garvetix;
+using Garvetix.Data;
+using Garvetix.Factions;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Gui;
+using Garvetix.Modes.Career;
+using Garvetix.Modes.Career.Missions;
+using Garvetix.Simulation.Cameras;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.Text;
+using Halfling.Gui.Components.Text;
+using Halfling.Platform;
+using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.Generic;
+using Halfling.Timing;
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Garvetix.GalaxyMap;
+
+[ReflectiveSerialization(Explicit = true)]
+[TrackMultipleReferences(ExcludeSerializers = new Type[] { typeof(BinarySerializer) })]
+internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeManager.IMapNodeMembers, IComparable<MapNode>, IGameObjectToolTip
+{
+	[Serialize(ReadContentOnly = true, Optional = true, Alias = "FactionStrengths")]
+	private Dictionary<ID<FactionRules>, float> _factionStrengths = new Dictionary<ID<FactionRules>, float>();
+
+	private readonly TextRenderer _tr;
+
+	// Random, and never serialized or hashed, so it must stay a display-only value.
+	private readonly float _rotOffset = (float)App.Rand.Direction();
+
+	private float _mouseOverT;
+
+	private Halfling.Geometry.RotRect _worldRect;
+
+	private SimpleTextProvider _tooltipTextProvider;
+
+	private Vector2 p_location;
+
+	[Serialize(Optional = true)]
+	public string Name { get; set; } = "";
+
+
+	// Only written by reflection; ReadContentFrom reads it by hand after the rest of the node, so
+	// a missing entry is allowed.
+	[Serialize(Alias = "Connections", Read = false)]
+	private readonly SortedSet<MapNode> _connections = new SortedSet<MapNode>();
+
+	public GameRoot Game { get; private set; }
+
+	public MapRoot Map => Game.Map;
+
+	public MapRules Rules => Map.Rules;
+
+	[Serialize]
+	public Vector2 Location
+	{
+		get
+		{
+			return p_location;
+		}
+		set
+		{
+			if (!value.Equals(ref p_location))
+			{
+				p_location = value;
+				this.Moved?.Invoke(this, EventArgs.Empty);
+			}
+		}
+	}
+
+	[Serialize]
+	public ObjectID UniqueID { get; private set; }
+
+	ObjectID MapNodeManager.IMapNodeMembers.UniqueID
+	{
+		get
+		{
+			return UniqueID;
+		}
+		set
+		{
+			UniqueID = value;
+		}
+	}
+
+	Vector2 MapNodeManager.IMapNodeMembers.Location
+	{
+		get
+		{
+			return Location;
+		}
+		set
+		{
+			Location = value;
+		}
+	}
+
+	public IReadOnlyCollection<MapNode> Connections => _connections;
+
+	[Serialize]
+	public ulong SimSeed { get; private set; }
+
+	// Worked out on every read. Factions are walked in rules order and a later faction wins only
+	// with a strictly greater strength, so on a tie the earlier faction wins. With no strengths
+	// stored the result is null.
+	public ID<FactionRules>? ControllingFaction
+	{
+		get
+		{
+			float str = float.NegativeInfinity;
+			FactionRules best = null;
+			using IEnumerator<FactionRules> enumerator = GameApp.Rules.Factions.GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				FactionRules frules = enumerator.Current;
+				if (_factionStrengths.TryGetValue(frules.ID, out float val) && val > str)
+				{
+					str = val;
+					best = frules;
+				}
+			}
+			if (best != null)
+			{
+				return best.ID;
+			}
+			return null;
+		}
+	}
+
+	public IReadOnlyDictionary<ID<FactionRules>, float> FactionStrengths => _factionStrengths;
+
+	public event EventHandler<EventArgs> Moved;
+
+	public event EventHandler<EventArgs> ControllingFactionChanged;
+
+	public MapNode(GameRoot game, Vector2 loc, string name, ulong simSeed)
+		: this()
+	{
+		if (game == null)
+		{
+			throw new ArgumentNullException("game");
+		}
+		Game = game;
+		Location = loc;
+		Name = name ?? "";
+		SimSeed = simSeed;
+	}
+
+	protected MapNode()
+	{
+		_tr = new TextRenderer("", IntVector2.Zero, PerformanceMode.Static);
+		_tr.Font = WidgetRules.Instance.ShadowFont;
+		_tr.Color = WidgetRules.Instance.Label.TextRenderer.Color;
+		_tr.FontSize = GameApp.Rules.GalaxyMap.NodeNameFontSize;
+		_tr.XmlFormatting = true;
+		_tr.InternalLineAlignment = VAlignment.Center;
+	}
+
+	void IGenericContentDeserializable.ReadContentFrom(GenericSerialReader reader, ProgressTracker progressTracker, MemberInfo member)
+	{
+		// Game has to be set before the reflective read, because members that are read may reach
+		// the map through Game.
+		Game = SerialState.CurrentOperation.GetCustomObject<GameRoot>();
+		reader.ReflectiveRead(this, false, null, null);
+		if (reader.HasValueAt("Connections"))
+		{
+			reader.ReadContentFromPath("Connections", _connections, ReadFlags.None, null, null);
+		}
+	}
+
+	// Hashes the connected nodes only by their locations and count. The set is sorted by UniqueID,
+	// so the order is the same on every peer.
+	public void GetIntegrityHash(IntegrityHash iHash)
+	{
+		UniqueID.GetIntegrityHash(iHash);
+		Location.GetIntegrityHash(iHash);
+		SimSeed.GetIntegrityHash(iHash);
+		_connections.Count.GetIntegrityHash(iHash);
+		foreach (MapNode conn in _connections)
+		{
+			conn.Location.GetIntegrityHash(iHash);
+		}
+	}
+
+	public void DrawConnections(float scale)
+	{
+		foreach (MapNode connection in Connections)
+		{
+			// The shared rules line is changed for each draw and then put back, so no other user
+			// of it sees the scaled value.
+			float prevLPL = Rules.ConnectionLine.LineUPerLength;
+			Rules.ConnectionLine.LineUPerLength *= scale;
+			Rules.ConnectionLine.Draw(Location, connection.Location, Halfling.Graphics.Color.White, 0f, scale, (float)App.Clock.Time * Rules.ConnectionLinePulseSpeed, true, true, true);
+			Rules.ConnectionLine.LineUPerLength = prevLPL;
+		}
+	}
+
+	// A null other sorts before every node. Equal IDs compare as equal, so a SortedSet holds only
+	// one node for each ID.
+	public int CompareTo(MapNode other)
+	{
+		if (other == null)
+		{
+			return 1;
+		}
+		return UniqueID.CompareTo(other.UniqueID);
+	}
+
+	public bool IsConnectedTo(MapNode node)
+	{
+		if (node == null)
+		{
+			throw new ArgumentNullException("node");
+		}
+		return _connections.Contains(node);
+	}
+
+	void MapNodeManager.IMapNodeMembers.AddConnection(MapNode other)
+	{
+		_connections.Add(other);
+	}
+
+	void MapNodeManager.IMapNodeMembers.RemoveConnection(MapNode other)
+	{
+		_connections.Remove(other);
+	}
+
+	void MapNodeManager.IMapNodeMembers.ClearConnections()
+	{
+		_connections.Clear();
+	}
+
+	public float GetFactionStrength(ID<FactionRules> faction)
+	{
+		_factionStrengths.TryGetValue(faction, out var val);
+		return val;
+	}
+
+	// A strength of zero removes the entry instead of storing it, so stored strengths are always
+	// positive. The change event fires only when the winning faction actually changes.
+	public void SetFactionStrength(ID<FactionRules> faction, float strength, bool clearOthers = false)
+	{
+		if (strength < 0f)
+		{
+			throw new ArgumentOutOfRangeException("strength", "Strength must be non-negative.");
+		}
+		ID<FactionRules>? prevFaction = ControllingFaction;
+		if (clearOthers)
+		{
+			_factionStrengths.Clear();
+		}
+		if (strength > 0f)
+		{
+			_factionStrengths[faction] = strength;
+		}
+		else
+		{
+			_factionStrengths.Remove(faction);
+		}
+		ID<FactionRules>? nowFac = ControllingFaction;
+		if (nowFac != prevFaction)
+		{
+			this.ControllingFactionChanged?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	public void ClearAllFactionStrengths()
+	{
+		ID<FactionRules>? prevFaction = ControllingFaction;
+		_factionStrengths.Clear();
+		ID<FactionRules>? nowFac = ControllingFaction;
+		if (nowFac != prevFaction)
+		{
+			this.ControllingFactionChanged?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	// Async void: waits a frame for each input tick until the map has fully faded in, and only
+	// then focuses, so the camera does not move while the map is still animating.
+	public async void FocusCamera()
+	{
+		if (!Game.ShowMap)
+		{
+			Game.ShowMap = true;
+			while (Game.MapDisplayFactor < 1f)
+			{
+				await Game.UntilInput(1);
+			}
+		}
+		Game.Map.ViewController.FocusOn(this, false, true, false, false, false, false, true, true);
+	}
+
+	public MissionAssociation GetMissionAssociation(out Mission mission)
+	{
+		CareerGameModeManager careerRoot = Game.Mode as CareerGameModeManager;
+		if (careerRoot != null)
+		{
+			return careerRoot.Missions.GetMissionAssociation(this, out mission);
+		}
+		mission = null;
+		return MissionAssociation.None;
+	}
+
+	Vector2 IFocusTarget.WorldCenter
+	{
+		get
+		{
+			return Location;
+		}
+	}
+
+	Vector2 IFocusTarget.WorldVelocity
+	{
+		get
+		{
+			return Vector2.Zero;
+		}
+	}
+
+	bool IFocusTarget.ExistsInScene(SceneRoot scene)
+	{
+		return Map == scene;
+	}
+
+	bool IFocusTarget.IsSignificant => true;
+
+	ITextProvider IGameObjectToolTip.ToolTipText
+	{
+		get
+		{
+			string gmTip = Game.Mode.GetMapNodeToolTip(this);
+			if (gmTip != null)
+			{
+				if (_tooltipTextProvider != null)
+				{
+					_tooltipTextProvider.Text = gmTip;
+				}
+				else
+				{
+					_tooltipTextProvider = new SimpleTextProvider(gmTip, this);
+				}
+				return _tooltipTextProvider;
+			}
+			return null;
+		}
+	}
+
+	Halfling.Geometry.RotRect IGameObjectToolTip.WorldRect
+	{
+		get
+		{
+			Vector2 corner2 = _worldRect.Corner2;
+			// Gives a zero-sized rectangle at the stored rect's second corner.
+			return new Halfling.Geometry.RotRect(ref corner2, ref Vector2.Zero, Direction.Zero);
+		}
+	}
+
+	bool IGameObjectToolTip.IsValid => true;
+}

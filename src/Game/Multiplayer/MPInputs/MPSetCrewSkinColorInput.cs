@@ -1,0 +1,44 @@
+using System;
+using Halfling.Network;
+using Halfling.Serialization;
+using Garvetix.Crew;
+
+namespace Garvetix.Game.Multiplayer.MPInputs
+{
+	/// <summary>
+	/// Sets a crew member's skin colour index. The index is not range-checked here.
+	/// </summary>
+	[ReflectiveSerialization(Explicit = true)]
+	[SerialDerivedType(TypeName = "SetCrewSkinColor")]
+	class MPSetCrewSkinColorInput : MPInput
+	{
+		[Serialize] public CrewSoul Crew { get; private set; }
+		[Serialize] public uint SkinColorIndex { get; private set; }
+
+		public MPSetCrewSkinColorInput(CrewSoul crew, uint skinColorIndex)
+		{
+			if (crew == null)
+				throw new ArgumentNullException(nameof(crew));
+
+			Crew = crew;
+			SkinColorIndex = skinColorIndex;
+		}
+
+		public override void ExecuteLocalImmediate(GameRoot game)
+		{
+			Crew.SkinColorIndex = SkinColorIndex;
+		}
+		/// <summary>
+		/// The crew must have a home ship that exists and that the player can command.
+		/// </summary>
+		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
+		{
+			if (Crew?.HomeShip == null ||
+				!Crew.HomeShip.ExistsInSim(game.Sim) ||
+				!Crew.HomeShip.Commands.IsCommandableBy(playerIndex))
+				return;
+
+			Crew.SkinColorIndex = SkinColorIndex;
+		}
+	}
+}

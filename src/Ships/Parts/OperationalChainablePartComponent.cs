@@ -1,0 +1,148 @@
+using Halfling.Gui.Quick;
+using Halfling.Serialization;
+using System;
+using System.Linq;
+using static Garvetix.Ships.Construction.ConstructionManager;
+
+namespace Garvetix.Ships.Parts
+{
+    using Logic;
+
+    /// <summary>
+    /// A chainable component that is operational only while its part is active, its optional toggle
+    /// allows it, and, if the rule is set, no deconstruction is queued.
+    /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
+    internal abstract class OperationalChainablePartComponent : ChainablePartComponent, IDeconstructionNotify
+    {
+        private IPartComponentToggle _operationalToggle;
+
+        private bool p_isOperational;
+
+        public OperationalChainablePartComponentRules Rules { get; }
+
+        public bool IsOperational
+        {
+            get { return p_isOperational; }
+            private set
+            {
+                // Hooks run only on real transitions, so repeated updates with the same value do
+                // nothing.
+                if (value != p_isOperational)
+                {
+                    p_isOperational = value;
+                    if (value)
+                        OnOperational();
+                    else
+                        OnNonOperational();
+                }
+            }
+        }
+
+        /// <summary>
+        /// With no toggle this is always true. InvertOperationalToggle flips the meaning of the
+        /// toggle.
+        /// </summary>
+        public bool ToggleOperational { get { return _operationalToggle == null || _operationalToggle.IsToggleOn != Rules.InvertOperationalToggle; } }
+
+        protected OperationalChainablePartComponent(OperationalChainablePartComponentRules rules) : base(rules)
+        {
+            Rules = rules;
+        }
+
+        public override void DoExpandedDebugGui(QuickGui gui)
+        {
+            base.DoExpandedDebugGui(gui);
+
+            PartDebugger.DoExpandableComponentGui(gui, (PartComponent)_operationalToggle, "OperationalToggle");
+        }
+
+        protected sealed override void OnAddedToPart2(Part part)
+        {
+            // Locate toggle if we have one
+            if (Rules.OperationalToggle.HasValue)
+            {
+                // If the configured toggle is not found, the next line throws.
+                _operationalToggle = part.GetComponent<IPartComponentToggle>(Rules.OperationalToggle.Value);
+                _operationalToggle.ToggleChanged += OnOperationalToggleChanged;
+            }
+
+            // Subscribe to events
+            part.Activated += OnPartActivated;
+            part.Deactivated += OnPartDeactivated;
+
+            // The subclass hook runs before the first state update, so OnOperational sees its
+            // setup already done.
+            OnAddedToPart3(part);
+
+            // Update state
+            IsOperational = ShouldBeOperational(part);
+        }
+        protected virtual void OnAddedToPart3(Part part) { }
+        protected sealed override void OnRemovedFromPart2(Part part)
+        {
+            // Unsubscribe from events
+            if (_operationalToggle != null)
+            {
+                _operationalToggle.ToggleChanged -= OnOperationalToggleChanged;
+                _operationalToggle = null;
+            }
+            part.Activated -= OnPartActivated;
+            part.Deactivated -= OnPartDeactivated;
+
+            // Update state
+            IsOperational = false;
+
+            OnRemovedFromPart3(part);
+        }
+        protected virtual void OnRemovedFromPart3(Part part) { }
+
+
+
+        #region Events
+
+        private void OnOperationalToggleChanged(object sender, EventArgs e)
+        {
+            IsOperational = ShouldBeOperational(Part);
+        }
+        private void OnPartActivated(CommonBasePart part)
+        {
+            IsOperational = ShouldBeOperational(Part);
+        }
+        private void OnPartDeactivated(CommonBasePart part)
+        {
+            // Deactivation forces the component off without re-checking the other conditions.
+            IsOperational = false;
+        }
+        void IDeconstructionNotify.OnDeconstructing()
+        {
+            if (Rules.DisableWhenDeconstructing)
+                IsOperational = false;
+        }
+        void IDeconstructionNotify.OnNotDeconstructing()
+        {
+            if (Rules.DisableWhenDeconstructing)
+                IsOperational = ShouldBeOperational(Part);
+        }
+
+        #endregion
+
+        private bool ShouldBeOperational(Part part)
+        {
+            return
+                part != null
+                && part.IsActive
+                && ToggleOperational
+                && (!Rules.DisableWhenDeconstructing || part.Ship?.OptionalConstructionManager?.IsDeconstructionQueued(part, false) != true);
+        }
+
+        /// <summary>
+        /// Called when IsOperational transitions from being false to being true. This will only be called after OnAddedToPart. If the part is removed while being "operational", OnNonOperational will be called before OnRemovedFromPart.
+        /// </summary>
+        protected virtual void OnOperational() { }
+        /// <summary>
+        /// Called when IsOperational transitions from being true to being false.
+        /// </summary>
+        protected virtual void OnNonOperational() { }
+    }
+}

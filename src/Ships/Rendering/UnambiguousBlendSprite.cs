@@ -1,0 +1,37 @@
+using Halfling;
+
+namespace Garvetix.Ships.Rendering;
+
+/// <summary>
+/// Damage above MaxDamageFraction, or an empty sprite table or variant, gives null.
+/// </summary>
+internal class UnambiguousBlendSprite
+{
+	public static readonly UnambiguousBlendSprite Empty = new UnambiguousBlendSprite();
+
+	public AtlasSprite[][] RandomDamageLevelSprites;
+
+	public float MinDamageFraction;
+
+	public float MaxDamageFraction;
+
+	public AtlasSprite GetAtlasSpriteForDamage(int randomIndex, float damageFraction)
+	{
+		if (RandomDamageLevelSprites == null || RandomDamageLevelSprites.Length == 0 || damageFraction > MaxDamageFraction)
+		{
+			return null;
+		}
+		AtlasSprite[] array = RandomDamageLevelSprites[randomIndex];
+		if (array.Length == 0)
+		{
+			return null;
+		}
+		// Remaps damage to 0..1 and buckets it: Min 0.2, Max 1.0, damage 0.6 gives 0.5, which is
+		// index 2 of 4.
+		damageFraction = Mathx.InverseLerp(MinDamageFraction, MaxDamageFraction, damageFraction);
+		int num = (int)(damageFraction * (float)array.Length);
+		// Damage exactly at Max would give index Length, so it is clamped to the last sprite.
+		num = Mathx.Min(array.Length - 1, num);
+		return array[num];
+	}
+}

@@ -1,0 +1,425 @@
+using Garvetix.Data;
+using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Localization;
+using Garvetix.Resources;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Paint;
+using Garvetix.Ships.Parts;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Cameras;
+using Halfling;
+using Halfling.Collections;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.ObjectBits;
+using Halfling.Serialization.Generic;
+using System;
+using System.Collections.Generic;
+
+namespace Garvetix.Ships
+{
+	internal partial class Ship : SimObject, IGenericSerializable, ITarget, IFocusTarget, IFrameOfReference, IFrameOfRotation, IDeletableSimObject, ITransformableSimObject, ISelectableSimObject
+	{
+		/// <summary>
+		/// Builds a Ship from a saved node. Every section except the node itself is optional; a
+		/// missing child keeps whatever the Ship constructor set, so older or partial saves still
+		/// load.
+		/// </summary>
+		public static Ship Load(OBNode node, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool spawnWithCrew = true, bool initializeToMax = false, bool builtByPlayer = false, ulong? randSeed = null, ObjectID id = default)
+		{
+			if (node is null)
+				throw new ArgumentNullException(nameof(node));
+			// A name passed by the caller takes priority. Otherwise the saved name is sanitized
+			// before use, and the localized default name is the last fallback.
+			if (string.IsNullOrEmpty(shipName))
+			{
+				if (node.ContainsChild("Name"))
+					shipName = TextUtils.SanitizeShipName(GameApp.ObjectBitsSerializer.ReadFromPath<string>(node, "Name"));
+				else
+					shipName = Strings.GetText("Misc/DefaultShipName");
+			}
+			ShipRules shipRules;
+			// Saves with no rules ID use the first entry in the rules list.
+			if (!node.ContainsChild("ShipRulesID"))
+				shipRules = GameApp.Rules.Ships[0];
+			else
+			{
+				ID<ShipRules> shipRulesID = GameApp.ObjectBitsSerializer.Read<ID<ShipRules>>(node["ShipRulesID"]);
+				shipRules = GameApp.Rules.GetShipRules(shipRulesID);
+			}
+			Ship ship = new Ship(shipRules, shipName, playerIndex, randSeed, false, id);
+			ship.Metadata.Author = GameApp.ObjectBitsSerializer.ReadOptionalFromPath(node, "Author", "");
+			ship.Metadata.Description = GameApp.ObjectBitsSerializer.ReadOptionalFromPath(node, "Description", "");
+			if (node.ContainsChild("Roles"))
+				ship.Roles.ReadFrom(GameApp.ObjectBitsSerializer.CreateGenericSerialReader(node["Roles"]));
+			// A ship always ends up with at least one role, even when the saved Roles section is
+			// missing or empty.
+			if (ship.Roles.Count == 0)
+				ship.Roles.AddDefaultExistingShipRole();
+			if (node.ContainsChild("RoofBaseColor"))
+				ship.Metadata.RoofBaseColor = GameApp.ObjectBitsSerializer.Read<Color>(node["RoofBaseColor"]);
+			// Read from the root node, not from a child, because ReadRoofTexture looks up the
+			// named key itself.
+			ship.Metadata.RoofBaseTexture = shipRules.Roofs.ReadRoofTexture(GameApp.ObjectBitsSerializer.CreateGenericSerialReader(node), "RoofBaseTexture");
+			// Keys are 1-based: index 0 reads RoofDecalColor1. A missing key falls back to the
+			// rules' default colour for that slot, so every slot is always assigned.
+			for (int index = 0; index < ship.Metadata.RoofDecalColors.Length; ++index)
+			{
+				string key = "RoofDecalColor" + (index + 1);
+				if (node.ContainsChild(key))
+					ship.Metadata.RoofDecalColors[index] = GameApp.ObjectBitsSerializer.Read<Color>(node[key]);
+				else
+					ship.Metadata.RoofDecalColors[index] = ship.Rules.Roofs.DefaultDecalsColors[index];
+			}
+			if (node.ContainsChild("FlightDirection"))
+				ship.Metadata.FlightDirection = new MPValue<ShipFlightDirection>(GameApp.ObjectBitsSerializer.Read<ShipFlightDirection>(node["FlightDirection"]));
+			if (node.ContainsChild("BuildMirrorEnabled"))
+				ship.Metadata.BuildMirrorEnabled = GameApp.ObjectBitsSerializer.Read<bool>(node["BuildMirrorEnabled"]);
+			if (node.ContainsChild("BuildMirrorAxis"))
+				ship.Metadata.BuildMirrorAxis = GameApp.ObjectBitsSerializer.Read<MirrorAxis>(node["BuildMirrorAxis"]);
+			if (node.ContainsChild("BuildCenterlineX"))
+				ship.Metadata.BuildCenterlineX = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["BuildCenterlineX"]);
+			if (node.ContainsChild("BuildCenterlineY"))
+				ship.Metadata.BuildCenterlineY = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["BuildCenterlineY"]);
+			if (node.ContainsChild("BuildCenterlineNESW"))
+				ship.Metadata.BuildCenterlineNESW = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["BuildCenterlineNESW"]);
+			if (node.ContainsChild("BuildCenterlineNWSE"))
+				ship.Metadata.BuildCenterlineNWSE = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["BuildCenterlineNWSE"]);
+			if (node.ContainsChild("PaintMirrorEnabled"))
+				ship.Metadata.PaintMirrorEnabled = GameApp.ObjectBitsSerializer.Read<bool>(node["PaintMirrorEnabled"]);
+			if (node.ContainsChild("PaintMirrorAxis"))
+				ship.Metadata.PaintMirrorAxis = GameApp.ObjectBitsSerializer.Read<MirrorAxis>(node["PaintMirrorAxis"]);
+			if (node.ContainsChild("PaintCenterlineX"))
+				ship.Metadata.PaintCenterlineX = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["PaintCenterlineX"]);
+			if (node.ContainsChild("PaintCenterlineY"))
+				ship.Metadata.PaintCenterlineY = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["PaintCenterlineY"]);
+			if (node.ContainsChild("PaintCenterlineNESW"))
+				ship.Metadata.PaintCenterlineNESW = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["PaintCenterlineNESW"]);
+			if (node.ContainsChild("PaintCenterlineNWSE"))
+				ship.Metadata.PaintCenterlineNWSE = GameApp.ObjectBitsSerializer.Read<Range<int>?>(node["PaintCenterlineNWSE"]);
+			if (node.ContainsChild("DefaultAttackRadius"))
+				ship.Metadata.DefaultAttackRadius = new MPValue<float?>(GameApp.ObjectBitsSerializer.Read<float?>(node["DefaultAttackRadius"]));
+			if (node.ContainsChild("DefaultAttackRotation"))
+				ship.Metadata.DefaultAttackRotation = new MPValue<Direction?>(GameApp.ObjectBitsSerializer.Read<Direction?>(node["DefaultAttackRotation"]));
+			if (node.ContainsChild("DefaultAttackFollowAngle"))
+				ship.Metadata.DefaultAttackFollowAngle = new MPValue<Direction?>(GameApp.ObjectBitsSerializer.Read<Direction?>(node["DefaultAttackFollowAngle"]));
+			if (node.ContainsChild("FormationOrder"))
+				ship.Metadata.FormationOrder = GameApp.ObjectBitsSerializer.Read<int>(node["FormationOrder"]);
+			if (node.ContainsChild("PartUIToggleStates"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int>>(node["PartUIToggleStates"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartToggleGuiRules>> tuple;
+					int num;
+					keyValuePair.Deconstruct(out tuple, out num);
+					ValueTuple<PartSaveData, ID<PartToggleGuiRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartToggleGuiRules> item2 = valueTuple1.Item2;
+					int val = num;
+					// Each saved part key may refer to an outdated part type.
+					// TryUpgradePartSaveData rewrites it in place and returns false when the entry
+					// should be dropped. The whole key set is passed in, so the upgrade can take
+					// the other entries into account.
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartToggleGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartToggleGuiRules>)>) dictionary.Keys))
+						ship.Metadata.PartUIToggleStates.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("PartUIColorValues"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color>>(node["PartUIColorValues"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartColorGuiRules>> tuple;
+					Color color;
+					keyValuePair.Deconstruct(out tuple, out color);
+					ValueTuple<PartSaveData, ID<PartColorGuiRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartColorGuiRules> item2 = valueTuple1.Item2;
+					Color val = color;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartColorGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartColorGuiRules>)>) dictionary.Keys))
+						ship.Metadata.PartUIColorValues.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("CrewSourceRoles"))
+			{
+				Dictionary<PartSaveData, int> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, int>>(node["CrewSourceRoles"]);
+				foreach (KeyValuePair<PartSaveData, int> keyValuePair in dictionary)
+				{
+					PartSaveData key;
+					int num;
+					keyValuePair.Deconstruct(out key, out num);
+					PartSaveData item = key;
+					int val = num;
+					// Entries whose role ID is not among the ship's loaded roles are dropped
+					// before any upgrade is tried. This is why Roles must be read first.
+					if (ship.Roles.GetRoleByID(val) != null)
+					{
+						if (ship.Rules.TryUpgradePartSaveData(ref item, (ICollection<PartSaveData>) dictionary.Keys))
+							ship.Metadata.CrewSourceRoles.Add(item, val);
+					}
+				}
+			}
+			if (node.ContainsChild("CrewSourceTargets"))
+			{
+				Dictionary<PartSaveData, List<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["CrewSourceTargets"]);
+				foreach (KeyValuePair<PartSaveData, List<PartSaveData>> keyValuePair in dictionary)
+				{
+					PartSaveData key;
+					List<PartSaveData> list;
+					keyValuePair.Deconstruct(out key, out list);
+					PartSaveData item1 = key;
+					List<PartSaveData> partSaveDataList = list;
+					// The source and each of its targets are upgraded separately. If the source
+					// fails, its whole list is skipped. If only a target fails, just that one pair
+					// is dropped. Each target is checked against its own list.
+					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					{
+						foreach (PartSaveData item2 in partSaveDataList)
+						{
+							PartSaveData partSaveData2 = item2;
+							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
+								ship.Metadata.CrewSourceTargets.Add(item1, partSaveData2);
+						}
+					}
+				}
+			}
+			if (node.ContainsChild("ResourceSupplierTargets"))
+			{
+				Dictionary<PartSaveData, List<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["ResourceSupplierTargets"]);
+				foreach (KeyValuePair<PartSaveData, List<PartSaveData>> keyValuePair in dictionary)
+				{
+					PartSaveData key;
+					List<PartSaveData> list;
+					keyValuePair.Deconstruct(out key, out list);
+					PartSaveData item1 = key;
+					List<PartSaveData> partSaveDataList = list;
+					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					{
+						foreach (PartSaveData item2 in partSaveDataList)
+						{
+							PartSaveData partSaveData2 = item2;
+							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
+								ship.Metadata.ResourceSupplierTargets.Add(item1, partSaveData2);
+						}
+					}
+				}
+			}
+			// The newer layout wins. It is a flat map from grid cell to resource. The older layout
+			// is read only when the newer key is absent.
+			if (node.ContainsChild("NewFlexResourceGridTypes"))
+			{
+				Dictionary<IntVector2, ID<ResourceRules>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<IntVector2, ID<ResourceRules>>>(node["NewFlexResourceGridTypes"]);
+				foreach (KeyValuePair<IntVector2, ID<ResourceRules>> keyValuePair in dictionary)
+				{
+					IntVector2 key;
+					ID<ResourceRules> id1;
+					keyValuePair.Deconstruct(out key, out id1);
+					ResourceRules resourceRules;
+					// Only resources that exist in the current rules and are stackable are kept.
+					if (GameApp.Rules.TryGetResourceRules(id1, out resourceRules) && resourceRules.IsStackable)
+						ship.Metadata.FlexResourceGridTypes.Add(key, id1);
+				}
+			}
+			else if (node.ContainsChild("FlexResourceGridTypes"))
+			{
+				// In the older layout the cells are grouped by part. They are merged into one flat
+				// map. If a cell repeats, the last value wins because of the indexer, and the part
+				// key is used only to decide whether its group is kept.
+				Dictionary<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>>>(node["FlexResourceGridTypes"]);
+				foreach (KeyValuePair<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>> keyValuePair1 in dictionary)
+				{
+					PartSaveData key1;
+					Dictionary<IntVector2, ID<ResourceRules>> dictionary1;
+					keyValuePair1.Deconstruct(out key1, out dictionary1);
+					PartSaveData item1 = key1;
+					Dictionary<IntVector2, ID<ResourceRules>> dictionary2 = dictionary1;
+					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					{
+						foreach (KeyValuePair<IntVector2, ID<ResourceRules>> keyValuePair2 in dictionary2)
+						{
+							IntVector2 key2;
+							ID<ResourceRules> id2;
+							keyValuePair2.Deconstruct(out key2, out id2);
+							ResourceRules resourceRules;
+							if (GameApp.Rules.TryGetResourceRules(id2, out resourceRules) && resourceRules.IsStackable)
+								ship.Metadata.FlexResourceGridTypes[key2] = id2;
+						}
+					}
+				}
+			}
+			if (node.ContainsChild("ResourceConsumptionToggles"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool>>(node["ResourceConsumptionToggles"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
+					bool flag;
+					keyValuePair.Deconstruct(out tuple, out flag);
+					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartComponentRules> item2 = valueTuple1.Item2;
+					bool val = flag;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
+						ship.Metadata.ResourceConsumptionToggles.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("ResourceSupplyToggles"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool>>(node["ResourceSupplyToggles"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
+					bool flag;
+					keyValuePair.Deconstruct(out tuple, out flag);
+					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartComponentRules> item2 = valueTuple1.Item2;
+					bool val = flag;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
+						ship.Metadata.ResourceSupplyToggles.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("WeaponSelfTargets"))
+			{
+				ReversibleDictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData> reversibleDictionary = GameApp.ObjectBitsSerializer.Read<ReversibleDictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData>>(node["WeaponSelfTargets"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData> keyValuePair in reversibleDictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
+					PartSaveData partSaveData1;
+					keyValuePair.Deconstruct(out tuple, out partSaveData1);
+					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartComponentRules> item2 = valueTuple1.Item2;
+					PartSaveData partSaveData2 = partSaveData1;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) reversibleDictionary.Keys))
+					{
+						PartSaveData item3 = partSaveData2;
+						// The target part is upgraded without a key set, since it is not a key of
+						// this dictionary.
+						if (ship.Rules.TryUpgradePartSaveData(ref item3, (ICollection<PartSaveData>) null))
+							ship.Metadata.WeaponSelfTargets.Add((item1, item2), item3);
+					}
+				}
+			}
+			if (node.ContainsChild("WeaponShipRelativeTargets"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2>>(node["WeaponShipRelativeTargets"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
+					Vector2 vector2;
+					keyValuePair.Deconstruct(out tuple, out vector2);
+					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartComponentRules> item2 = valueTuple1.Item2;
+					Vector2 val = vector2;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
+						ship.Metadata.WeaponShipRelativeTargets.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("WeaponDirectControlBindings"))
+			{
+				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?>>(node["WeaponDirectControlBindings"]);
+				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?> keyValuePair in dictionary)
+				{
+					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
+					int? nullable;
+					keyValuePair.Deconstruct(out tuple, out nullable);
+					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
+					PartSaveData item1 = valueTuple1.Item1;
+					ID<PartComponentRules> item2 = valueTuple1.Item2;
+					int? val = nullable;
+					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
+						ship.Metadata.WeaponDirectControlBindings.Add((item1, item2), val);
+				}
+			}
+			if (node.ContainsChild("PartControlGroups"))
+			{
+				Dictionary<int, HashSet<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<int, HashSet<PartSaveData>>>(node["PartControlGroups"]);
+				foreach (KeyValuePair<int, HashSet<PartSaveData>> keyValuePair in dictionary)
+				{
+					int key;
+					HashSet<PartSaveData> partSaveDataSet;
+					keyValuePair.Deconstruct(out key, out partSaveDataSet);
+					int num = key;
+					HashSet<PartSaveData> partSaveDataSet1 = partSaveDataSet;
+					foreach (PartSaveData item in partSaveDataSet1)
+					{
+						PartSaveData partSaveData = item;
+						if (ship.Rules.TryUpgradePartSaveData(ref partSaveData, (ICollection<PartSaveData>) partSaveDataSet1))
+						{
+							HashSet<PartSaveData> partSaveDataSet2;
+							// Groups are created lazily, so a saved group whose parts all fail to
+							// upgrade does not appear at all.
+							if (!ship.Metadata.PartControlGroups.TryGetValue(num, out partSaveDataSet2))
+								ship.Metadata.PartControlGroups.Add(num, partSaveDataSet2 = new HashSet<PartSaveData>());
+							partSaveDataSet2.Add(partSaveData);
+						}
+					}
+				}
+			}
+			if (node.ContainsChild("BannedResourceTypes"))
+				ship.Metadata.BannedResourceTypes = GameApp.ObjectBitsSerializer.ReadFromPath<HashSet<ID<ResourceRules>>>(node, "BannedResourceTypes");
+			if (node.ContainsChild("ResourceLimits"))
+				ship.Metadata.ResourceLimits = GameApp.ObjectBitsSerializer.ReadFromPath<Dictionary<ID<ResourceRules>, MPValue<int>>>(node, "ResourceLimits");
+			// The offset stays zero unless centerOnZero is set and parts exist. Doors and decals
+			// reuse it, so they line up with parts that were moved. For example, a saved center of
+			// (5,-3) gives an offset of (-5,3).
+			IntVector2 partMoveOffset = IntVector2.Zero;
+			if (node.ContainsChild("Parts"))
+			{
+				PartSaveData[] partSaveDataArray = GameApp.ObjectBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
+				if (centerOnZero)
+				{
+					IntVector2 center = PartSaveData.GetCenter(shipRules, partSaveDataArray);
+					// GetCenter runs before the sort, but the center does not depend on order. The
+					// offset is applied to every part, door and decal that loads after this.
+					partMoveOffset = -center;
+				}
+				// Parts are sorted by part type path before loading, so the load order does not
+				// depend on the order they were saved in. Keep this sort if load order matters for
+				// repeatable results, for example across multiplayer peers.
+				Array.Sort<PartSaveData>(partSaveDataArray, (a, b) => a.PartType.Path.CompareTo(b.PartType.Path));
+				ship.BlueprintParts.LoadSaveData(partSaveDataArray, partMoveOffset);
+				// Runs after parts are placed, so metadata can be culled against the parts that
+				// actually loaded.
+				ship.Metadata.CullPartMetadata();
+			}
+			DoorSaveData[] array;
+			if (node.ContainsChild("Doors"))
+			{
+				array = GameApp.ObjectBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				Array.Sort<DoorSaveData>(array, (a, b) => a.PartType.Path.CompareTo(b.PartType.Path));
+				ship.BlueprintDoors.LoadSaveData(array, partMoveOffset);
+			}
+			// Doors must be loaded before this call, because the physical ship is built from both
+			// blueprint parts and blueprint doors.
+			if (!blueprintsOnly)
+				ship.MatchPhysicalToBlueprints(spawnWithCrew, builtByPlayer);
+			// Decal keys are 1-based, like the roof colours. Layers with no saved key keep their
+			// initial state. Decals are sorted by type path for the same order independence as
+			// parts.
+			for (int index = 0; index < ship.DecalLayers.Length; ++index)
+			{
+				string key = "Decals" + (index + 1);
+				Decal[] decalArray;
+				if (node.ContainsChild(key))
+				{
+					decalArray = GameApp.ObjectBitsSerializer.Read<Decal[]>(node[key]);
+					Array.Sort<Decal>(decalArray, (a, b) => a.BaseDecalType.Path.CompareTo(b.BaseDecalType.Path));
+					ship.DecalLayers[index].LoadSaveData(decalArray, partMoveOffset);
+				}
+			}
+			// Runs after the physical build and the decals. It fills the ship to capacity only
+			// after its parts exist.
+			if (initializeToMax)
+				ship.InitializeToMax(true, true);
+			// Weapons snap straight to their targets, so a freshly loaded ship does not start by
+			// turning its turrets.
+			ship.Weapons.InstantAimAtTargets();
+			return ship;
+		}
+	}
+}

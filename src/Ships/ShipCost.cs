@@ -1,0 +1,636 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Garvetix.Data;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Localization;
+using Garvetix.Modes;
+using Garvetix.Resources;
+using Garvetix.Simulation;
+using Halfling;
+using Halfling.Collections;
+using Halfling.Pooling;
+
+namespace Garvetix.Ships
+{
+	/// <summary>
+	/// Pooled cost value. Get instances from Alloc and return them with Dispose; the private
+	/// constructor keeps creation inside the pool. Positive amounts are expenses, negative amounts
+	/// are refunds.
+	/// </summary>
+	internal class ShipCost : IDisposable, IComparable<ShipCost>, IEquatable<ShipCost>
+	{
+		/// <summary>
+		/// Both maps share one comparer, so they iterate in the same key order, which the display
+		/// text depends on.
+		/// </summary>
+		public readonly SortedDictionary<ID<ResourceRules>, int> Resources = new SortedDictionary<ID<ResourceRules>, int>(ResourceIDComparer.Instance);
+		/// <summary>
+		/// Resources obtained with credits rather than from stock. Their price is already counted
+		/// in Credits.
+		/// </summary>
+		public readonly SortedDictionary<ID<ResourceRules>, int> BoughtResources = new SortedDictionary<ID<ResourceRules>, int>(ResourceIDComparer.Instance);
+
+		public int Credits;
+
+		public bool IsEmpty => Credits == 0 && Resources.Count == 0 && BoughtResources.Count == 0;
+
+		/// <summary>
+		/// Values only Resources at the rule's BuyPrice. BoughtResources are left out, since their
+		/// price is already in Credits.
+		/// </summary>
+		public int TotalValue
+		{
+			get
+			{
+				int credits = Credits;
+				foreach ((ID<ResourceRules> type, int num) in Resources)
+				{
+					credits += type.GetResourceRules().BuyPrice * num;
+				}
+				return credits;
+			}
+		}
+
+		static ShipCost()
+		{
+			ObjectPool<ShipCost>.Allocator = () => new ShipCost();
+			// The pool clears an object before reuse, so every Alloc starts from an empty cost.
+			ObjectPool<ShipCost>.Deinitializer = obj => obj.Clear();
+		}
+
+		private ShipCost()
+		{
+		}
+
+		public static ShipCost Alloc(int credits = 0)
+		{
+			ShipCost obj = ObjectPool<ShipCost>.Alloc();
+			obj.Credits = credits;
+			return obj;
+		}
+
+		/// <summary>
+		/// Deep copy. A fresh pooled object is filled through AddCosts, so the copy shares no maps
+		/// with the source.
+		/// </summary>
+		public static ShipCost Alloc(ShipCost copyFrom)
+		{
+			if (copyFrom == null)
+			{
+				throw new ArgumentNullException("copyFrom");
+			}
+			ShipCost shipCost = Alloc();
+			shipCost.AddCosts(copyFrom);
+			return shipCost;
+		}
+
+		/// <summary>
+		/// After Dispose the instance goes back to the pool and must not be used again.
+		/// </summary>
+		public void Dispose()
+		{
+			ObjectPool<ShipCost>.Recycle(this);
+		}
+
+		public void Clear()
+		{
+			Credits = 0;
+			Resources.Clear();
+			BoughtResources.Clear();
+		}
+
+		/// <summary>
+		/// A factor of -1 subtracts the other cost; a factor of 0 can leave zero entries in the
+		/// maps.
+		/// </summary>
+		public void AddCosts(ShipCost other, int factor = 1)
+		{
+			if (other == null)
+			{
+				throw new ArgumentNullException("other");
+			}
+			Credits += other.Credits * factor;
+			foreach (var (id, num2) in other.Resources)
+			{
+				Resources.AddCount(id, num2 * factor);
+			}
+			foreach (var (id2, num3) in other.BoughtResources)
+			{
+				BoughtResources.AddCount(id2, num3 * factor);
+			}
+		}
+
+		/// <summary>
+		/// Only positive parts are taken, so refunds in other are dropped.
+		/// </summary>
+		public void AddOnlyExpenses(ShipCost other)
+		{
+			if (other == null)
+			{
+				throw new ArgumentNullException("other");
+			}
+			if (other.Credits > 0)
+			{
+				Credits += other.Credits;
+			}
+			foreach (var (id, num2) in other.Resources)
+			{
+				if (num2 > 0)
+				{
+					Resources.AddCount(id, num2);
+				}
+			}
+			foreach (var (id2, num3) in other.BoughtResources)
+			{
+				if (num3 > 0)
+				{
+					BoughtResources.AddCount(id2, num3);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Mirror of AddOnlyExpenses: only negative parts are taken.
+		/// </summary>
+		public void AddOnlyRefunds(ShipCost other)
+		{
+			if (other == null)
+			{
+				throw new ArgumentNullException("other");
+			}
+			if (other.Credits < 0)
+			{
+				Credits += other.Credits;
+			}
+			foreach (var (id, num2) in other.Resources)
+			{
+				if (num2 < 0)
+				{
+					Resources.AddCount(id, num2);
+				}
+			}
+			foreach (var (id2, num3) in other.BoughtResources)
+			{
+				if (num3 < 0)
+				{
+					BoughtResources.AddCount(id2, num3);
+				}
+			}
+		}
+
+		public bool Equals(ShipCost other)
+		{
+			if (other == null)
+			{
+				return false;
+			}
+			if (this == other)
+			{
+				return true;
+			}
+			if (Credits != other.Credits)
+			{
+				return false;
+			}
+			// Checks in both directions, since a missing key and a zero count compare equal
+			// through GetCount.
+			foreach (var (id, num2) in Resources)
+			{
+				if (other.Resources.GetCount(id) != num2)
+				{
+					return false;
+				}
+			}
+			foreach (var (id2, num3) in other.Resources)
+			{
+				if (Resources.GetCount(id2) != num3)
+				{
+					return false;
+				}
+			}
+			foreach (var (id3, num4) in BoughtResources)
+			{
+				if (other.BoughtResources.GetCount(id3) != num4)
+				{
+					return false;
+				}
+			}
+			foreach (var (id4, num5) in other.BoughtResources)
+			{
+				if (BoughtResources.GetCount(id4) != num5)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (obj is ShipCost other)
+			{
+				return Equals(other);
+			}
+			return false;
+		}
+
+		public override int GetHashCode()
+		{
+			HashCode hashCode = default(HashCode);
+			hashCode.Add(Credits);
+			// Zero entries are skipped so the hash agrees with Equals, which treats a zero entry
+			// like a missing key.
+			foreach (var (id, num2) in Resources)
+			{
+				if (num2 != 0)
+				{
+					hashCode.Add(id);
+					hashCode.Add(num2);
+				}
+			}
+			foreach (var (id2, num3) in BoughtResources)
+			{
+				if (num3 != 0)
+				{
+					hashCode.Add(id2);
+					hashCode.Add(num3);
+				}
+			}
+			return hashCode.ToHashCode();
+		}
+
+		/// <summary>
+		/// Orders by TotalValue alone, so two costs can compare as 0 while Equals is false.
+		/// </summary>
+		public int CompareTo(ShipCost other)
+		{
+			if (other == null)
+			{
+				return 1;
+			}
+			return TotalValue.CompareTo(other.TotalValue);
+		}
+
+		public override string ToString()
+		{
+			using TempStringBuilder tempStringBuilder = TempStringBuilder.Alloc(out StringBuilder sb);
+			// Credits are always shown when there are no resources, so an empty cost prints
+			// "Credits:0" instead of an empty string.
+			if (Credits != 0 || Resources.Count == 0)
+			{
+				sb.Append($"{"Credits"}:{Credits}");
+			}
+			using (TempList<ID<ResourceRules>> tempList = TempList<ID<ResourceRules>>.Alloc())
+			{
+				GetAllResourceTypes(tempList);
+				foreach (ID<ResourceRules> item in tempList)
+				{
+					if (sb.Length > 0)
+					{
+						sb.Append(", ");
+					}
+					int count = Resources.GetCount(item);
+					int count2 = BoughtResources.GetCount(item);
+					if (count2 != 0)
+					{
+						// Shown as "held+bought" when part of the amount is bought.
+						sb.Append($"{item}:{count}+{count2}");
+					}
+					else
+					{
+						sb.Append($"{item}:{count}");
+					}
+				}
+				return sb.ToString();
+			}
+		}
+
+		public string GetXmlCostText(Ship contextShip, bool showInsufficientCredits = true, bool showInsufficientResources = true, bool resourcesOnOwnLine = false, int factor = 1)
+		{
+			if (contextShip == null)
+			{
+				throw new ArgumentNullException("contextShip");
+			}
+			using TempStringBuilder tempStringBuilder = TempStringBuilder.Alloc(out StringBuilder sb);
+			// In InstantCredits mode the credit figure appears even when it is zero.
+			if (Credits != 0 || contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.InstantCredits)
+			{
+				sb.Append(showInsufficientCredits ? (Credits * factor).ToXmlCostString(contextShip.Game) : (Credits * factor).ToXmlCostString());
+				if (resourcesOnOwnLine)
+				{
+					sb.AppendLine();
+				}
+			}
+			foreach (var (type2, num2) in Resources)
+			{
+				// No separator right after a line break, so resourcesOnOwnLine starts the resource
+				// list cleanly.
+				if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
+				{
+					sb.Append(", ");
+				}
+				ResourceRules resourceRules = type2.GetResourceRules();
+				sb.Append(showInsufficientResources ? resourceRules.GetXmlResourceCostString(num2 * factor, contextShip.Resources.GetUsableConstructionResourceTotal(type2, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, MPValueType.Displayed)) : resourceRules.GetXmlResourceCostString(num2 * factor));
+			}
+			return sb.ToString().Trim();
+		}
+
+		public string GetXmlCostText(bool resourcesOnOwnLine = false, int factor = 1)
+		{
+			using TempStringBuilder tempStringBuilder = TempStringBuilder.Alloc(out StringBuilder sb);
+			if (Credits != 0)
+			{
+				sb.Append((Credits * factor).ToXmlCostString());
+				if (resourcesOnOwnLine)
+				{
+					sb.AppendLine();
+				}
+			}
+			foreach (var (type2, num2) in Resources)
+			{
+				if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
+				{
+					sb.Append(", ");
+				}
+				ResourceRules resourceRules = type2.GetResourceRules();
+				sb.Append(resourceRules.GetXmlResourceCostString(num2 * factor));
+			}
+			return sb.ToString().Trim();
+		}
+
+		public bool CanPlayerAfford(int playerIndex, Ship contextShip, out bool insufficientCredits, List<ID<ResourceRules>> insufficientResources, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)
+		{
+			if (contextShip == null)
+			{
+				throw new ArgumentNullException("contextShip");
+			}
+			if (insufficientResources == null)
+			{
+				throw new ArgumentNullException("insufficientResources");
+			}
+			// Only a positive credit cost can fail. allowCreditDebt turns the check off entirely.
+			insufficientCredits = !allowCreditDebt && Credits * factor > 0 && Credits * factor > contextShip.Game.Mode.GetSpendableMoney(playerIndex);
+			foreach (var (type2, num2) in Resources)
+			{
+				// Zero or refunded resource amounts never make a cost unaffordable.
+				if (num2 * factor <= 0)
+				{
+					continue;
+				}
+				int usableConstructionResourceTotal = contextShip.Resources.GetUsableConstructionResourceTotal(type2, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, valueType);
+				if (num2 * factor > usableConstructionResourceTotal)
+				{
+					insufficientResources.Add(type2);
+				}
+			}
+			// insufficientResources is only appended to, so the caller must pass it empty or the
+			// result counts stale entries.
+			return !insufficientCredits && insufficientResources.Count == 0;
+		}
+
+		public bool CanPlayerAfford(int playerIndex, Ship contextShip, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)
+		{
+			using TempList<ID<ResourceRules>> tempList = TempList<ID<ResourceRules>>.Alloc();
+			return CanPlayerAfford(playerIndex, contextShip, out var _, tempList, valueType, factor, allowCreditDebt);
+		}
+
+		public bool CanLocalPlayerAfford(Ship contextShip, out bool insufficientCredits, List<ID<ResourceRules>> insufficientResources, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)
+		{
+			if (contextShip == null)
+			{
+				throw new ArgumentNullException("contextShip");
+			}
+			return CanPlayerAfford(contextShip.Game.LocalPlayerIndex, contextShip, out insufficientCredits, insufficientResources, valueType, factor, allowCreditDebt);
+		}
+
+		public bool CanLocalPlayerAfford(Ship contextShip, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)
+		{
+			if (contextShip == null)
+			{
+				throw new ArgumentNullException("contextShip");
+			}
+			return CanPlayerAfford(contextShip.Game.LocalPlayerIndex, contextShip, valueType, factor, allowCreditDebt);
+		}
+
+		public static string GetInsufficientText(bool insufficientCredits, List<ID<ResourceRules>> insufficientResources)
+		{
+			if (insufficientResources == null)
+			{
+				throw new ArgumentNullException("insufficientResources");
+			}
+			// Credits take priority. A single missing resource is named; two or more get the
+			// generic message.
+			if (insufficientCredits)
+			{
+				return Strings.GetText("BuildBox/InsufficientFunds");
+			}
+			if (insufficientResources.Count == 1)
+			{
+				return Strings.FormatText("BuildBox/InsufficientResourcesFmt", insufficientResources[0].GetResourceRules().GetPluralName().ToUpper());
+			}
+			return Strings.GetText("BuildBox/InsufficientResources");
+		}
+
+		public static ShipCost GetItemFinalCost(SimRoot sim, ShipCost baseCost, Dictionary<ID<ResourceRules>, int> availableResources, Dictionary<ID<ResourceRules>, TempList<(int count, int costPerResource)>> buyableResources, Dictionary<ID<ResourceRules>, TempList<(int count, int refund)>> refundableResources, BillOfSale billOfSale = null, bool addNeededResourceCosts = false)
+		{
+			if (sim == null)
+			{
+				throw new ArgumentNullException("sim");
+			}
+			if (availableResources == null)
+			{
+				throw new ArgumentNullException("availableResources");
+			}
+			if (buyableResources == null)
+			{
+				throw new ArgumentNullException("buyableResources");
+			}
+			ShipCost shipCost = Alloc();
+			shipCost.Credits += baseCost.Credits;
+			foreach (var (type2, num2) in baseCost.Resources)
+			{
+				if (num2 > 0)
+				{
+					// Only the shortfall beyond what is on hand is bought, capped by what sellers
+					// offer. Example: need 10, have 4, 3 buyable gives val=6, num4=3, so Resources
+					// gets 7 and BoughtResources gets 3.
+					buyableResources.TryGetValue(type2, out var value);
+					int num3 = Mathx.Max(availableResources.GetCount(type2), 0);
+					int totalBuyableCount = GetTotalBuyableCount(value);
+					int val = Mathx.Max(num2 - num3, 0);
+					int num4 = Mathx.Min(val, totalBuyableCount);
+					shipCost.Resources.AddCount(type2, num2 - num4);
+					shipCost.BoughtResources.AddCount(type2, num4);
+					// With addNeededResourceCosts the whole shortfall is priced, not just the
+					// buyable part; GetTotalBuyCost prices any excess at the mode's base buy cost.
+					int totalBuyCost = GetTotalBuyCost(sim, value, type2, addNeededResourceCosts ? val : num4, billOfSale);
+					shipCost.Credits += totalBuyCost;
+				}
+				else if (num2 < 0)
+				{
+					// A negative entry is a refund. refundableResources is not null-checked, so a
+					// null map throws here on the first negative resource.
+					refundableResources.TryGetValue(type2, out var value2);
+					int totalRefundableCount = GetTotalRefundableCount(value2);
+					// Refunded units move from Resources to BoughtResources as a negative count,
+					// and their credit value is subtracted from Credits.
+					int num5 = Mathx.Min(-num2, totalRefundableCount);
+					shipCost.Resources.AddCount(type2, num2 + num5);
+					shipCost.BoughtResources.AddCount(type2, -num5);
+					shipCost.Credits -= GetTotalRefund(sim, refundableResources, type2, num5);
+				}
+			}
+			return shipCost;
+		}
+
+		public static int GetTotalBuyableCount(List<(int count, int costPerResource)> list)
+		{
+			if (list == null)
+			{
+				return 0;
+			}
+			int num = 0;
+			for (int i = 0; i < list.Count; i++)
+			{
+				num += list[i].count;
+			}
+			return num;
+		}
+
+		public static int GetTotalBuyableCount(Dictionary<ID<ResourceRules>, TempList<(int count, int costPerResource)>> buyableResources, ID<ResourceRules> resourceType)
+		{
+			buyableResources.TryGetValue(resourceType, out var buyableResourcesForType);
+			return GetTotalBuyableCount(buyableResourcesForType);
+		}
+
+		public static int GetTotalBuyCost(SimRoot sim, List<(int count, int costPerResource)> list, ID<ResourceRules> resourceType, int amount, BillOfSale billOfSale = null)
+		{
+			int num = 0;
+			if (list != null)
+			{
+				// Consumes offers in list order, so the caller's ordering decides which prices are
+				// used first. Example: offers (2 at 5), (10 at 8) and amount 5 give 2*5 + 3*8 =
+				// 34.
+				for (int i = 0; amount > 0 && i < list.Count; i++)
+				{
+					var (val, num2) = list[i];
+					int num3 = Mathx.Min(amount, val);
+					num += num3 * num2;
+					amount -= num3;
+					// Each offer used is recorded as its own purchase line, at that offer's unit
+					// price and count.
+					if (billOfSale != null)
+					{
+						using ShipCost shipCost = Alloc();
+						shipCost.Credits = num2;
+						billOfSale.AddResourcePurchase(resourceType, shipCost, num3);
+					}
+				}
+			}
+			// Whatever the offers cannot cover is priced at the mode's buy cost and is not added
+			// to billOfSale.
+			if (amount > 0)
+			{
+				num += amount * sim.Mode.GetResourceBuyCost(resourceType);
+			}
+			return num;
+		}
+
+		public static int GetTotalBuyCost(SimRoot sim, Dictionary<ID<ResourceRules>, TempList<(int count, int costPerResource)>> buyableResources, ID<ResourceRules> resourceType, int amount, BillOfSale billOfSale = null)
+		{
+			buyableResources.TryGetValue(resourceType, out var buyableResourcesForType);
+			return GetTotalBuyCost(sim, buyableResourcesForType, resourceType, amount, billOfSale);
+		}
+
+		public static int GetTotalRefundableCount(List<(int count, int refund)> list)
+		{
+			if (list == null)
+			{
+				return 0;
+			}
+			int num = 0;
+			for (int i = 0; i < list.Count; i++)
+			{
+				num += list[i].count;
+			}
+			return num;
+		}
+
+		public static int GetTotalRefundableCount(Dictionary<ID<ResourceRules>, TempList<(int count, int refund)>> refundableResources, ID<ResourceRules> resourceType)
+		{
+			refundableResources.TryGetValue(resourceType, out var refundableResourcesForType);
+			return GetTotalRefundableCount(refundableResourcesForType);
+		}
+
+		public static int GetTotalRefund(SimRoot sim, List<(int count, int refund)> list, int amount)
+		{
+			int num = 0;
+			if (list != null)
+			{
+				// Walks the list from the end, so the entries added last are refunded first.
+				for (int num2 = list.Count - 1; amount > 0 && num2 >= 0; num2--)
+				{
+					var (val, num3) = list[num2];
+					int num4 = Mathx.Min(amount, val);
+					num += num4 * num3;
+					amount -= num4;
+				}
+			}
+			// Unlike buying, a refund has no fallback price, so asking for more than the list
+			// holds throws.
+			if (amount > 0)
+			{
+				throw new InvalidOperationException("Amount refunded exceeded total amount available for refund.");
+			}
+			return num;
+		}
+
+		public static int GetTotalRefund(SimRoot sim, Dictionary<ID<ResourceRules>, TempList<(int count, int refund)>> refundableResources, ID<ResourceRules> resourceType, int amount)
+		{
+			refundableResources.TryGetValue(resourceType, out var refundableResourcesForType);
+			return GetTotalRefund(sim, refundableResourcesForType, amount);
+		}
+
+		public static string GetCostEquation((ID<ResourceRules> type, int count)[] resources, int cost)
+		{
+			using TempStringBuilder tempStringBuilder = TempStringBuilder.Alloc(out StringBuilder sb);
+			for (int num = 0; num < resources.Length; num++)
+			{
+				var (type, num2) = resources[num];
+				if (num > 0)
+				{
+					sb.Append(" + ");
+				}
+				sb.Append($"<good>{type.GetResourceRules().GetXmlResourceString(num2)}</good>");
+			}
+			sb.Append($" = {cost.ToXmlCostString()}");
+			return sb.ToString();
+		}
+
+		private void GetAllResourceTypes(List<ID<ResourceRules>> resourceTypes)
+		{
+			foreach (var (id, num2) in Resources)
+			{
+				if (num2 != 0)
+				{
+					resourceTypes.Add(id);
+				}
+			}
+			foreach (var (id2, num3) in BoughtResources)
+			{
+				if (num3 != 0 && !resourceTypes.Contains(id2))
+				{
+					resourceTypes.Add(id2);
+				}
+			}
+			// Sorts by the position of each resource in the game rules, not by ID order.
+			resourceTypes.Sort(delegate(ID<ResourceRules> type1, ID<ResourceRules> type2)
+			{
+				int num = Algorithms.IndexOf((IList<ResourceRules>)GameApp.Rules.Resources, type1.GetResourceRules());
+				int value = Algorithms.IndexOf((IList<ResourceRules>)GameApp.Rules.Resources, type2.GetResourceRules());
+				return num.CompareTo(value);
+			});
+		}
+	}
+}
