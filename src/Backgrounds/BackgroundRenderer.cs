@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Garvetix.Ships.Views;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -4,15 +4,12 @@ using Garvetix.Data;
 using Garvetix.Ships.Rendering;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Halfling.Content;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Developer.Editing;
 using Garvetix.Generators.Textures;
 using Halfling.PortableHashing;
-using Garvetix.Composition.Rips;
 using Halfling;
-using Garvetix.Performance;
 using Halfling.Performance;
 
 namespace Garvetix.Backgrounds

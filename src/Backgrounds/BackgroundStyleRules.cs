@@ -1,7 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Generators.Textures;
 using Garvetix.Ships.Rendering;
-using Garvetix.Ships.Views;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Developer.Editing;

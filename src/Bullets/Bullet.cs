@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Garvetix.Bullets.Blasts;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Simulation;

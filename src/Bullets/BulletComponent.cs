@@ -1,18 +1,15 @@
 using System;
 using Garvetix.Game;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Ships.Particles.ParticleEmitters;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using OBJECTTEXT = Halfling.ObjectText;
 using Garvetix.Ships;
-using Halfling.Messaging;
 using Garvetix.Ships.Buffs;
 using Halfling.Geometry;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Physics2D.Collision;
-using Garvetix.Simulation.ShipIntegrity;
 using Garvetix.Game.Multiplayer;
 
 namespace Garvetix.Bullets

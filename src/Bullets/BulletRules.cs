@@ -1,7 +1,6 @@
 using Garvetix.Ships.Buffs;
 using Garvetix.Data;
 using System.Collections.Generic;
-using Garvetix.Ships.Weapons;
 using Halfling.Serialization.ObjectText;
 using OBJECTTEXT = Halfling.ObjectText;
 using Halfling.PortableHashing;

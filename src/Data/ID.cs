@@ -6,7 +6,6 @@ using Halfling.Performance;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Loading;
 
 namespace Garvetix.Data;
 

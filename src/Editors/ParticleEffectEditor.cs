@@ -7,7 +7,6 @@ using Garvetix.Ships;
 using Halfling;
 using Halfling.Application;
 using Halfling.Developer.Editing;
-using Halfling.DisplayAndGraphics;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;

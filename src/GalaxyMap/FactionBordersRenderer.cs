@@ -5,7 +5,6 @@ using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.Geometry.Containers2D;
 using Halfling.Graphics;
-using Halfling.Platform;
 using Halfling.Scene2D;
 using Halfling.Timing;
 using System;

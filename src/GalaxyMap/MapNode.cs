@@ -13,7 +13,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Gui.Components.Text;
-using Halfling.Platform;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;

@@ -21,9 +21,7 @@ using Halfling.Gui.Components.Text;
 using Garvetix.Backgrounds;
 using Garvetix.Localization;
 using Garvetix.Input;
-using Garvetix.Ships.Crew.Actions;
 using Garvetix.Simulation;
-using PicoGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +33,6 @@ using ISpriteBucket = Halfling.Graphics.ISpriteBucket;
 using Shader = Halfling.Graphics.Shader;
 using TopLeftBitmap = Halfling.Graphics.TopLeftBitmap;
 using Vector2 = Halfling.Geometry.Vector2;
-using Garvetix.Ships.Player;
 using Garvetix.Ships;
 
 namespace Garvetix.Game

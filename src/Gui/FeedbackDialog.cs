@@ -4,7 +4,6 @@ using System.Text;
 using Garvetix.Localization;
 using Garvetix.Game;
 using Halfling.Application;
-using Halfling.Gui.Components.Children.Layouts;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Graphics;
@@ -18,14 +17,9 @@ using Halfling.IO;
 using System.Net;
 using Halfling.Logging;
 using Garvetix.Mods;
-using Halfling.Objects.Loading;
 using Halfling.ObjectBits;
-using Garvetix.Objects;
 using static Halfling.Gui.WidgetController;
 using static Halfling.Gui.Dialogs.TwoButtonDialog;
-using Halfling.Gui.Components.Widgets;
-using Halfling.Gui.Components.Tweening;
-using Halfling.Animation.Tweening.Modes;
 
 namespace Garvetix.Gui
 {

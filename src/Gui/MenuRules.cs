@@ -7,7 +7,6 @@ using Halfling.Serialization;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Timing;
-using Garvetix.Debug;
 using Halfling.Audio;
 using Garvetix.Generators.Names;
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Garvetix.Localization;
 using Garvetix.Steamworks;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;

@@ -1,8 +1,6 @@
 using Halfling.Gui;
-using Halfling.Gui.Buttons;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Graphics;
-using Halfling.Mathematics;
 
 namespace Garvetix.Gui {
 	internal partial class Spinner : Widget {

@@ -1,28 +1,15 @@
 using Garvetix.Localization;
-using Garvetix.Net;
 using Halfling.Graphics;
 using Halfling.Gui;
-using Halfling.Gui.Background;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Components.Text.Renderers;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
-using Halfling.Mathematics;
-using Halfling.Utils;
 using Steamworks;
 using System;
 using Garvetix.Gui;
-using Halfling.Gui.Components.Layout;
-using Halfling.Net;
 using Garvetix.Gui.Multiplayer;
-using Halfling.Coroutines;
 using static Halfling.Gui.Dialogs.OptionsDialog;
-using Halfling.Gui.Components.Graphics.Culling;
 using Garvetix.Ships;
-using Garvetix.Rooms;
-using Garvetix.Block;
-using Garvetix.Ships.Systems;
-using Halfling.Gui.Components.Renderers;
 
 namespace Garvetix.Gui {
 	internal class TextSearchField : TextEditField {

@@ -1,11 +1,8 @@
 using Garvetix.Input;
-using Garvetix.Net;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Input;
-using Halfling.Mathematics;
-using Halfling.Utils;
 using System;
 
 namespace Garvetix.Gui {

@@ -1,11 +1,9 @@
 using System;
 using Garvetix.Game.Gui;
-using Garvetix.Game.Media;
 using Garvetix.Localization;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Graphics;
-using Halfling.Graphics.Renderers;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Animation;

@@ -1,7 +1,6 @@
 using Garvetix.Localization;
 using Halfling;
 using Halfling.Input;
-using Halfling.Input.States;
 
 namespace Garvetix.Input
 {

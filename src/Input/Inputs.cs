@@ -7,7 +7,6 @@ using Garvetix.Localization;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Input;
-using Halfling.Mathematics;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -1,12 +1,10 @@
 using Garvetix.Steamworks;
 using Halfling;
-using Halfling.Display;
 using Halfling.Input;
 using Halfling.IO;
 using Halfling.Logging;
 using Halfling.ObjectText;
 using Halfling.Serialization.ObjectText;
-using Halfling.Threading;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;

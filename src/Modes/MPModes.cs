@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Garvetix.Gui.Controls;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
 using Halfling;

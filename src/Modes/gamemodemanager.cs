@@ -18,7 +18,7 @@ using Halfling.Gui.Quick;
 using Halfling.Input;
 using Halfling.Logging;
 using Halfling.Network;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Application;
 using Halfling.Random;
 using Halfling.Serialization;
@@ -156,7 +156,7 @@ namespace Garvetix.Modes
 		/// <summary>
 		/// Gets the info that was passed in to the constructor.
 		/// </summary>
-		[Serialize(Optional = true, OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(Optional = true, OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public GameInit Init { get; private set; }
 
 		#endregion

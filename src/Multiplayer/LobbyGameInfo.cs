@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Garvetix.Gameplay;
 using Garvetix.Mods;
-using Garvetix.UI.Screens.Multiplayer;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;
 using Halfling.Serialization.Generic;

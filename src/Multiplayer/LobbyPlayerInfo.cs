@@ -1,6 +1,4 @@
 using System.Net;
-using Garvetix.Gameplay;
-using Garvetix.Gameplay.Objects;
 using Garvetix.Localization;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Garvetix.Gameplay;
 using Garvetix.Localization;
 using Garvetix.Mods;
 using Halfling.Serialization;

@@ -1,6 +1,6 @@
 using System;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Gui.Quick;

@@ -1,9 +1,8 @@
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Application;
 using Halfling.Audio;
 using Halfling.Gui;
-using Halfling.Gui.Graphics;
 using Halfling.Gui.Quick;
 using Halfling.Pooling;
 using Halfling.ObjectText;

@@ -3,14 +3,12 @@ using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Garvetix.Ships.Roles;
-using Garvetix.Ships.Rules;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Collections;
-using Halfling.Content;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
@@ -29,13 +27,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Parts.Thrusters;
 using Garvetix.Ships.Parts.Weapons;
-using Garvetix.Ships.Parts.Crewables;
 using static Garvetix.Settings;
-using Garvetix.Ships.Rules.Icons;
-using Garvetix.Lighting;
-using Halfling.Gui.Input;
-using Garvetix.Missions.Waves.Predicates;
-using Garvetix.Modding.CVM;
 
 namespace Garvetix.Ships
 {

@@ -3,8 +3,6 @@ using Garvetix.Simulation;
 using Halfling.Graphics;
 using Halfling.Geometry;
 using System.Collections.Generic;
-using Halfling.Graphics.Animation;
-using Halfling.Lingo;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Ships.Rendering;

@@ -8,12 +8,11 @@ using Garvetix.Simulation.Cameras;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Special;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Input;
-using Halfling.Mathematics;
 using Halfling.Scene2D;
 
 namespace Garvetix.Ships

@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using Garvetix.Localization;
-using Halfling.Gui.Components.Presenter.ContextMenus.ImplicitImpls;
-using Halfling.Gui.Components.Presenter.LocationSources;
 
 namespace Garvetix.Ships;
 
@@ -10,12 +8,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Halfling;
-using Halfling.Analysis;
 using Halfling.Gui;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.DataBinding;
-using Halfling.Gui.Components.Presenter;
-using Halfling.Gui.Components.Presenter.Bindings.Gui2.Infra;
 using Halfling.Gui.Components.Text;
 using Halfling.IO;
 

@@ -5,7 +5,6 @@ namespace Garvetix.Ships
     using Halfling.Logging;
     using Halfling.ObjectBits;
     using Halfling.Serialization;
-    using Halfling.Serialization.ObjectBits;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;

@@ -6,7 +6,6 @@ using Garvetix.Ships.Parts.Colliders;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.Conversion;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers2D;

@@ -2,8 +2,6 @@ using Garvetix.Ships.Rendering;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Animation;
-using Halfling.Lingo;
 using Halfling.Serialization;
 using Halfling.Timing;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Garvetix.Ships.Rendering;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Lingo;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

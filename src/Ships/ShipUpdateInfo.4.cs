@@ -4,19 +4,15 @@ using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes;
-using Garvetix.Objects;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Construction;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
-using Garvetix.UI;
 using Halfling;
 using Halfling.Collections;
-using Halfling.Core;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization;
-using Halfling.Utility;
 
 namespace Garvetix.Ships; 
 

@@ -7,28 +7,13 @@ using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization;
-using Garvetix.Armor;
-using Garvetix.Armor.Voids;
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Rendering;
 using Garvetix.Resources;
-using Garvetix.Ships.Damage;
-using Garvetix.Ships.Damage.Objects;
-using Garvetix.Ships.Damage.Piercing;
-using Garvetix.Ships.Damage.Projectiles;
-using Garvetix.Ships.Damage.Projectiles.Objects;
 using Garvetix.Ships.Doors;
-using Garvetix.Ships.Effects;
-using Garvetix.Ships.Effects.Objects;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Resources;
-using Garvetix.Ships.Stocks;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Score;
-using Garvetix.SimulationRules;
-using Garvetix.Steam;
-using Garvetix.Ships.EasyPick;
 
 namespace Garvetix.Ships;
 

@@ -3,17 +3,13 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Crew;
 using Garvetix.Data;
-using Garvetix.Map;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Defenses;
 using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
-using Halfling.Developer.Debugging;
-using Halfling.Diagnostics.Reporting;
 using Halfling.PortableHashing;
-using Halfling.PortableHashing.Writers;
 using Halfling.Serialization;
 using Garvetix.Bullets.Targeting;
 

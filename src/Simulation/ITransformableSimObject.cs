@@ -1,9 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Ships;
-using Garvetix.Ships.Systems;
 using Garvetix.Simulation;
 using Halfling.Scene2D;
-using Halfling.UI;
 
 namespace Garvetix.Simulation
 {

@@ -825,7 +825,7 @@ namespace Garvetix.Simulation
         }
 
         /// <summary>Returns a context object corresponding to what the command would apply to if the command button is pressed and released.
-        /// This is not based on  <see cref="Gui.GuiRoot.UICommandContext"/>, but could be the same for single selections.</summary>
+        /// This is not based on  <see cref="Halfling.Gui.GuiRoot.UICommandContext"/>, but could be the same for single selections.</summary>
         public CommandContext GetCommandContext(bool allowShip = true, bool allowPart = true, bool allowNugget = true, bool allowSelf = false)
         {
             if (allowShip)

@@ -9,7 +9,6 @@ using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Overlays;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation.Overlays;
 using Halfling;

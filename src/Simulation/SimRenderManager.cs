@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime;
 using Garvetix.Backgrounds;
 using Garvetix.GalaxyMap;
-using Garvetix.Items;
 using Garvetix.Simulation.Doodads;
 using Garvetix.Ships;
 using Halfling;

@@ -1,4 +1,3 @@
-using Garvetix.Events;
 using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;

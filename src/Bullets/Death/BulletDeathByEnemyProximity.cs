@@ -6,7 +6,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.Pooling;
-using Halfling.Rendering;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;

@@ -6,7 +6,6 @@ using Halfling;
 using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Damage;
 using Garvetix.Ships.Buffs;
 
 namespace Garvetix.Bullets.Death

@@ -3,7 +3,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene2D;
-using Halfling.Scene2D.Sprites;
 
 namespace Garvetix.Bullets.Graphics;
 

@@ -1,36 +1,24 @@
 #region Using Directives
 
-using Garvetix.Bullets.Events;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Crew;
-using Garvetix.Crew.Environments;
-using Garvetix.Crew.Hazards;
-using Garvetix.Crew.Particles;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Events;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Colliders;
 using Garvetix.Ships.Parts.Defenses;
-using Garvetix.Ships.Particles.Parts;
-using Garvetix.Ships.Thrusters;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Geometry.Rigid;
-using Halfling.Io;
 using Halfling.Physics2D.Collision;
 using Halfling.Physics2D.Dynamics;
-using Halfling.PreciseFloats;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using System.Collections.Immutable;
-using Garvetix.Bullets.Pathing;
-using Garvetix.Ships.Parts.Hardpoints;
 
 #endregion
 

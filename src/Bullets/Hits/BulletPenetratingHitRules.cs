@@ -1,4 +1,3 @@
-using Garvetix.Bullets.Collide;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
@@ -10,7 +9,6 @@ using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;
 using System.Collections.Immutable;
-using Garvetix.Bullets.Pathing;
 
 #nullable enable
 namespace Garvetix.Bullets.Hits;

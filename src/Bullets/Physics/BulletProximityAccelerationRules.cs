@@ -1,4 +1,3 @@
-using Garvetix.Bullets.Collide;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;

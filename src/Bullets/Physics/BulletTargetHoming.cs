@@ -1,12 +1,9 @@
 #region Using Directives
 
-using Garvetix.Bullets.Collide;
-using Garvetix.Bullets.Pathing;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Buffs;
 using Halfling.Geometry;
-using Halfling.Geometry.Rigid;
 using Halfling.Physics2D;
 using Halfling.Physics2D.Collision;
 using Halfling.Physics2D.Dynamics;

@@ -1,5 +1,3 @@
-using Garvetix.Bullets.Collide;
-using Garvetix.Bullets.Pathing;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;

@@ -1,7 +1,6 @@
 using System;
 
 using Garvetix.Bullets.Physics;
-using Garvetix.Simulation.Weapons.Targetables;
 
 using Halfling;
 using Halfling.Scene2D;

@@ -3,7 +3,6 @@ using Garvetix.Input;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Components.Backgrounds;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Rects;

@@ -1,7 +1,6 @@
 #nullable enable
 
 using System;
-using Garvetix.Game.Gui.Documents;
 using Garvetix.Ships.Parts.UI;
 using Garvetix.Simulation;
 using Halfling;
@@ -11,10 +10,8 @@ using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Layout;
 using Halfling.Gui.Components.Text;
 using Halfling.Pooling;
-using Garvetix.Utils;
 
 namespace Garvetix.Game.Gui
 {

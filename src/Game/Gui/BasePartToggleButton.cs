@@ -6,20 +6,13 @@ using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.UI;
-using Garvetix.Utils;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Gui;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Layout;
-using Halfling.Gui.Components.Palette;
 using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Components.Text;
-using Halfling.Isometry;
-using Halfling.Messaging;
-using Halfling.Net;
 using Halfling.Pooling;
-using Halfling.SimComponents;
 
 namespace Garvetix.Game.Gui
 {

@@ -1,4 +1,3 @@
-using Garvetix.Gui.Screens;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Simulation;
@@ -6,7 +5,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
-using Halfling.Gui.Widgets;
 using Halfling.Input;
 using System;
 using System.Diagnostics.CodeAnalysis;

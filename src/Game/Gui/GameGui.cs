@@ -32,7 +32,6 @@ using Halfling.Gui.Components.Toggles;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
 using Halfling.Graphics;
-using Halfling.Graphics.RenderTrees;
 using Halfling.Graphics.Text;
 using Halfling.Pooling;
 using Halfling.Scene2D;

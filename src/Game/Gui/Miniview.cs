@@ -22,7 +22,6 @@ using Halfling.Timing;
 using System;
 using System.Linq;
 using Garvetix;
-using Garvetix.Simulation.Sensors;
 
 namespace Garvetix.Game.Gui
 {

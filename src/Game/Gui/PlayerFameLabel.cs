@@ -1,8 +1,6 @@
 using System;
-using Garvetix.Audio;
 using Garvetix.Localization;
 using Garvetix.Modes.Career;
-using Garvetix.Utils;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Graphics;

@@ -1,8 +1,6 @@
 using System;
-using Garvetix.Audio;
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.Utils;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Graphics;

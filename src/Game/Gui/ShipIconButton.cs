@@ -1,14 +1,10 @@
 using Garvetix.Ships;
 using Halfling.Gui;
 using System;
-using Garvetix.Ships.Visuals;
 using Halfling.Gui.Components;
-using Halfling.Graphics.Display;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Math;
 using Halfling.Graphics;
 using System.Numerics;
-using Halfling.Graphics.Drawables;
 
 namespace Garvetix.Game.Gui;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Garvetix.Gui;
 using Garvetix.Resources;
-using Garvetix.Serialization;
 using Garvetix.Simulation;
 using Halfling.Application;
 using Halfling.IO;

@@ -7,7 +7,6 @@ using Halfling.ObjectBits;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
-using Halfling.Serialization.ObjectBits;
 
 namespace Garvetix.Game.Multiplayer
 {

@@ -7,7 +7,6 @@ using Garvetix.Simulation.Overlays;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Rendering;
 using Halfling.Pooling;
 using Halfling.Windows;
 

@@ -4,25 +4,20 @@ using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
-using Garvetix.Screens.IGM;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Crew;
-using Garvetix.Ships.Enums;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Enums;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Utils;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.Scene2D;
-using Halfling.Test;
 using static Halfling.Access;
 
 namespace Garvetix.Game.SelectionStates {

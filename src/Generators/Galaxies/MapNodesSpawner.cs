@@ -3,11 +3,10 @@ using Garvetix.GalaxyMap;
 using Garvetix.Generators.Names;
 using Halfling;
 using Halfling.Serialization;
-using Halfling.Mathx;
+using static Halfling.Mathx;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Random;
-using Halfling.Game;
 using Halfling.Generation;
 using Halfling.Developer.Editing;
 

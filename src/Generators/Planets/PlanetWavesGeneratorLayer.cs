@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Halfling.Developer.Editing;
 using static Halfling.Mathx;
-using Halfling.Graphics.B2D;
 
 namespace Garvetix.Generators.Planets;
 

@@ -10,7 +10,6 @@ using Halfling.Developer.Editing;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
-using Halfling.Utility;
 using Ship = Garvetix.Ships.Ship;
 using Halfling.Geometry;
 using Garvetix.Factions;

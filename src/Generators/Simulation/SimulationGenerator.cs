@@ -19,8 +19,6 @@ using Game = Garvetix.Game.Game;
 using Halfling.Geometry;
 using System.IO.Compression;
 using Garvetix.Modes.Career;
-using Garvetix.Hangars;
-using Garvetix.Modes.Custom;
 using Garvetix.Modes;
 using Garvetix.Factions;
 using System.Collections;

@@ -15,32 +15,32 @@ namespace Garvetix.Generators.Textures {
 	/// docked on the right. A single instance is shared, so the seed, size and loaded rules carry
 	/// over between openings.
 	/// </summary>
-	internal class TextureGeneratorEditor : Gui.GuiRoot<Gui.LayoutBox> {
+	internal class TextureGeneratorEditor : Halfling.Gui.GuiRoot<Halfling.Gui.LayoutBox> {
 
-		private static readonly IO.FilePath DEFAULT_PATH = Paths.DataFolder / "backgrounds";
+		private static readonly Halfling.IO.FilePath DEFAULT_PATH = Paths.DataFolder / "backgrounds";
 		private static readonly Lazy<TextureGeneratorEditor> s_instance = new(() => new TextureGeneratorEditor());
 		public static TextureGeneratorEditor Instance => s_instance.Value;
 
 		private readonly EditorFactory _ef;
 
-		private readonly Gui.Quick.QuickWindowBox _editorWindow;
+		private readonly Halfling.Gui.Quick.QuickWindowBox _editorWindow;
 
 		private TextureGenerator _gen;
 
-		private Geometry.IntVector2 _size = new(512, 512);
+		private Halfling.Geometry.IntVector2 _size = new(512, 512);
 		private uint _seed;
-		private Graphics.Texture? _tex;
-		private readonly Gui.Image _img;
-		private Geometry.Vector2 _scroll;
+		private Halfling.Graphics.Texture? _tex;
+		private readonly Halfling.Gui.Image _img;
+		private Halfling.Geometry.Vector2 _scroll;
 		private string? _defaultSavePath;
 		private bool _stopLoop;
 
 		private TextureGeneratorEditor() : base() {
-			RootWidget = new() { AnchorRect = Gui.AnchorPresets.Fill, NineSlice = { SelfActive = false, Flags = Gui.NineSliceFlags.None, Borders = new(0f) }, InputBlockMode = Gui.InputBlockMode.PassThru };
-			_img = new Gui.Image() { AnchorRect = Gui.AnchorPresets.Fill, Sprite = { ScaleMode = Gui.SpriteScaleMode.Full } };
+			RootWidget = new() { AnchorRect = Halfling.Gui.AnchorPresets.Fill, NineSlice = { SelfActive = false, Flags = Halfling.Gui.NineSliceFlags.None, Borders = new(0f) }, InputBlockMode = Halfling.Gui.InputBlockMode.PassThru };
+			_img = new Halfling.Gui.Image() { AnchorRect = Halfling.Gui.AnchorPresets.Fill, Sprite = { ScaleMode = Halfling.Gui.SpriteScaleMode.Full } };
 			RootWidget.AddChild(_img);
 
-			_editorWindow = new(OnQuickGui) { NineSlice = { Flags = Gui.NineSliceFlags.All - (Gui.NineSliceFlags.Top | Gui.NineSliceFlags.Bottom) }, DockMode = Gui.DockMode.Right, Width = 500, TitleText = "Texture Generator Editor" };
+			_editorWindow = new(OnQuickGui) { NineSlice = { Flags = Halfling.Gui.NineSliceFlags.All - (Halfling.Gui.NineSliceFlags.Top | Halfling.Gui.NineSliceFlags.Bottom) }, DockMode = Halfling.Gui.DockMode.Right, Width = 500, TitleText = "Texture Generator Editor" };
 			RootWidget.DockedChildren.Add(_editorWindow);
 
 			_ef = new();
@@ -134,7 +134,7 @@ namespace Garvetix.Generators.Textures {
 						dialog.RestoreDirectory = true;
 						if (dialog.ShowDialog() == DialogResult.OK)
 							using (var td = _tex.ToData()) {
-								td.SaveTo(dialog.FileName, Graphics.ImageFileFormat.Png);
+								td.SaveTo(dialog.FileName, Halfling.Graphics.ImageFileFormat.Png);
 							}
 					}
 					gui.MenuSeparator();
@@ -144,7 +144,7 @@ namespace Garvetix.Generators.Textures {
 				}
 			}
 
-			using (gui.LayoutRegion(null, QuickWidgetModifiers.Dock(Gui.DockMode.Top), QuickWidgetModifiers.Height(28), QuickWidgetModifiers.DisableAutoHeight)) {
+			using (gui.LayoutRegion(null, QuickWidgetModifiers.Dock(Halfling.Gui.DockMode.Top), QuickWidgetModifiers.Height(28), QuickWidgetModifiers.DisableAutoHeight)) {
 				gui.Label("Seed", QuickWidgetModifiers.PercentileRect(0, 0, 20, 100));
 				gui.UInt32EditField(ref _seed, QuickWidgetModifiers.PercentileRect(20, 0, 40, 100));
 				if (gui.Button("Seed++", QuickWidgetModifiers.PercentileRect(60, 0, 20, 100)))
@@ -155,9 +155,9 @@ namespace Garvetix.Generators.Textures {
 
 			gui.EmptySpace(24);
 
-			using (gui.ScrollRegion(Gui.LayoutAlgorithms.StretchTopToBottom, ref _scroll, QuickWidgetModifiers.PercentileRect(0, 0, 100, 100), QuickWidgetModifiers.DisableAutoWidth, QuickWidgetModifiers.DisableAutoHeight)) {
+			using (gui.ScrollRegion(Halfling.Gui.LayoutAlgorithms.StretchTopToBottom, ref _scroll, QuickWidgetModifiers.PercentileRect(0, 0, 100, 100), QuickWidgetModifiers.DisableAutoWidth, QuickWidgetModifiers.DisableAutoHeight)) {
 				using (gui.InlineLabelLayout("Texture Size")) {
-					_size = (Geometry.IntVector2)((IEditable)_size).OnEditorGui(gui, _ef);
+					_size = (Halfling.Geometry.IntVector2)((IEditable)_size).OnEditorGui(gui, _ef);
 				}
 
 				_ef.OnEditorGui(gui, null, _gen, "ROOT");
@@ -167,7 +167,7 @@ namespace Garvetix.Generators.Textures {
 		private void OnLoadFromFile() {
 			OpenFileDialog dialog = new();
 			// The folder is made absolute because the dialog needs a full path.
-			dialog.InitialDirectory = (string)(IO.FilePath)new IO.AbsolutePath(DEFAULT_PATH);
+			dialog.InitialDirectory = (string)(Halfling.IO.FilePath)new Halfling.IO.AbsolutePath(DEFAULT_PATH);
 			dialog.Filter = "Rules files (*.rules)|*.rules";
 			dialog.RestoreDirectory = true;
 			if (dialog.ShowDialog() != DialogResult.OK)
@@ -178,7 +178,7 @@ namespace Garvetix.Generators.Textures {
 				_gen = App.ObjectTextSerializer.Read<TextureGenerator>(f);
 				_defaultSavePath = dialog.FileName;
 			} catch (Exception ex) {
-				Gui.Dialogs.OneButtonDialog dialog2 = new(ex.Message);
+				Halfling.Gui.Dialogs.OneButtonDialog dialog2 = new(ex.Message);
 				// XML formatting is turned off so that markup-like characters in parser messages
 				// show literally.
 				dialog2.MessageLabel.TextRenderer.XmlFormatting = false;
@@ -199,14 +199,14 @@ namespace Garvetix.Generators.Textures {
 				_gen = App.ObjectTextSerializer.Read<TextureGenerator>(f);
 				_defaultSavePath = null;
 			} catch (Exception ex) {
-				Gui.Dialogs.OneButtonDialog dialog2 = new(ex.Message);
+				Halfling.Gui.Dialogs.OneButtonDialog dialog2 = new(ex.Message);
 				dialog2.MessageLabel.TextRenderer.XmlFormatting = false;
 				App.Director.PushState(dialog2);
 			}
 		}
 		private void OnSaveAs() {
 			SaveFileDialog dialog = new();
-			dialog.InitialDirectory = (string)(IO.FilePath)new IO.AbsolutePath(DEFAULT_PATH);
+			dialog.InitialDirectory = (string)(Halfling.IO.FilePath)new Halfling.IO.AbsolutePath(DEFAULT_PATH);
 			dialog.Filter = "Rules files (*.rules)|*.rules";
 			dialog.RestoreDirectory = true;
 			if (dialog.ShowDialog() != DialogResult.OK)

@@ -5,29 +5,20 @@ using System.Threading.Tasks;
 
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Gui.Windows;
 using Garvetix.Localization;
 using Garvetix.Modes;
-using Garvetix.Modes.Victory;
 using Garvetix.Multiplayer;
-using Garvetix.Multiplayer.SteamMatchmaking;
-using Garvetix.Multiplayer.SteamProvider;
-using Garvetix.Rules;
 using Halfling;
 using Halfling.Events;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.LayoutMethods;
 using Halfling.Timing;
 using Halfling.Network;
 using Halfling.Network.Rpc;
-using Halfling.Utils;
 using Halfling.Application;
 using Steamworks;
 using KeyCombo = Halfling.Input.KeyCombo;
-using Garvetix.Combat;
 using Garvetix.Ships;
-using Halfling.Datum;
 
 namespace Garvetix.Gui.Multiplayer
 {

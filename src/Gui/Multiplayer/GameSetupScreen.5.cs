@@ -3,7 +3,6 @@ using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
-using Garvetix.Modes.MPModeConfigGui;
 using Garvetix.Modes.Pvp;
 using Garvetix.Multiplayer;
 using Garvetix.Ships;

@@ -4,9 +4,7 @@ using Garvetix.Localization;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Gui;
-using Halfling.Gui.Layouts;
 using Halfling.Input;
-using Halfling.Settings;
 
 namespace Garvetix.Gui.SettingsConfig;
 

@@ -4,7 +4,6 @@ using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;
 using System.Collections.Generic;
 using System;
-using Halfling.Core;
 using Halfling.Geometry;
 using Halfling.Events;
 

@@ -7,7 +7,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Generic;
 using Halfling.Performance;
 using Halfling.Scene2D;
 using Halfling.Serialization;

@@ -4,7 +4,6 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Ships;
 using Halfling.Network;
 using Halfling.Serialization;
-using Halfling.Threading;
 
 namespace Garvetix.Modes.Career
 {

@@ -2,7 +2,6 @@ using Garvetix.Data;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Resources;
 using Halfling;
-using Halfling.Lib;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

@@ -1,19 +1,13 @@
 using Garvetix.Data;
-using Garvetix.Events;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Modes.Career.Missions.Rewards;
-using Garvetix.Ships.Parts.Rooms;
 using Garvetix.Ships;
-using Garvetix.Ships.Buildings;
 using Garvetix.Resources;
-using Garvetix.Ships.Buildings.StationBits;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;
 using Halfling.Timing;
 using System.Collections.Generic;
 using Halfling.PortableHashing;
-using Garvetix.Players;
-using Halfling.Lib;
 
 namespace Garvetix.Modes.Career;
 

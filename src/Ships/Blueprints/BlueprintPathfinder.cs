@@ -8,7 +8,6 @@ using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Parts.Resources;
 using Halfling.Geometry;
 using Halfling.Pathfinding;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 

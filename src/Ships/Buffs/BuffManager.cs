@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Buffs;
 using Halfling;
-using Halfling.CodeGen;
 using System;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;

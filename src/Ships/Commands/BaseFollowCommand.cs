@@ -2,17 +2,12 @@ using System.Diagnostics.CodeAnalysis;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation;
-using Garvetix.Simulation.BroadPhase;
-using Garvetix.Simulation.Services;
-using Garvetix.Simulation.Widgets;
 using Halfling;
-using Halfling.Collision;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Threading.Tasks;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Commands;

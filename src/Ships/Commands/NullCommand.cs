@@ -1,4 +1,3 @@
-using Garvetix.Eventing;
 using Halfling.Collections;
 using Halfling.Geometry;
 using System;

@@ -1,6 +1,5 @@
 using Garvetix.Localization;
 using Halfling.Graphics;
-using Halfling.Ids;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

@@ -1,7 +1,5 @@
-using Garvetix.Game.Campaigns;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Dems;
 
 namespace Garvetix.Ships.Paint;
 

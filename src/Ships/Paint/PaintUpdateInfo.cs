@@ -5,9 +5,7 @@ using Halfling.Collections;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Dems;
 using Halfling.Pooling;
-using Garvetix.Ships.Parts.Dems.Displays;
 using Garvetix.Ships.Blueprints;
 
 namespace Garvetix.Ships.Paint;

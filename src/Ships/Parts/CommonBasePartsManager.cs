@@ -1,12 +1,10 @@
 using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Utilities;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.Geometry.Containers2D;
 using Halfling.IO;
-using Halfling.Mathematics;
 using Halfling.Pooling;
 using System;
 using System.Collections;

@@ -2,7 +2,6 @@ using Garvetix.Ships.Construction;
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
-using Halfling.Profiling;
 using System.Collections.Generic;
 using System.Linq;
 

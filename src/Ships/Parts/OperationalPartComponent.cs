@@ -1,6 +1,5 @@
 using Halfling.Gui.Quick;
 using Halfling.Serialization;
-using Halfling.StringBuilding;
 using System;
 using System.Linq;
 using static Garvetix.Ships.Construction.ConstructionManager;

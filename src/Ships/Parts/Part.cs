@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Game.Maps;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Buffs;

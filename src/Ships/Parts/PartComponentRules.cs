@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Loading;
 using Garvetix.Resources;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew;
@@ -11,9 +10,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;
-using Halfling.Serialization.MagicCoercion;
-using Halfling.Serialization.Reflective;
-using Halfling.Support;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,14 +19,14 @@ namespace Garvetix.Ships.Parts
 {
 	[ReflectiveSerialization(Explicit = true)]
 	[SerialBaseType(Explicit = true, TypeFieldName = "Type", ValueFieldName = "")]
-	[PortableHashing.ReflectivePortableHashing(Explicit = true)]
+	[Halfling.PortableHashing.ReflectivePortableHashing(Explicit = true)]
 	internal abstract class PartComponentRules
 	{
 		/// <summary>
 		/// ID and PartRules are taken from the serial operation in progress, so rules can only be
 		/// built during deserialization; CurrentOperation is dereferenced without a null check.
 		/// </summary>
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public ID<PartComponentRules> ID = SerialState.CurrentOperation.GetCustomObject<ID<PartComponentRules>>();
 
 		private string p_serialID;

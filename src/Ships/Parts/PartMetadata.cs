@@ -21,29 +21,29 @@ namespace Garvetix.Ships.Parts
 	[ReflectiveSerialization(Explicit = true)]
 	internal partial class PartMetadata : ICloneable<PartMetadata>, ICloneable
 	{
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public HashSet<int> ControlGroups;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartToggleGuiRules>, int> UIToggles;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartColorGuiRules>, Color> UIColors;
 		[Serialize]
 		public (int RoleID, string RoleName)? CrewSourceRole;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public HashSet<PartSaveData> CrewSourceTargets;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public HashSet<PartSaveData> ResourceSupplierTargets;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<IntVector2, ID<ResourceRules>> FlexResourceGridTypes;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartComponentRules>, bool> ResourceConsumptionToggles;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartComponentRules>, bool> ResourceSupplyToggles;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartComponentRules>, PartSaveData> WeaponSelfTargets;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartComponentRules>, Vector2> WeaponShipRelativeTargets;
-		[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public Dictionary<ID<PartComponentRules>, int?> WeaponDirectControlBindings;
 
 		/// <summary>

@@ -3,7 +3,6 @@ using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using HC = Halfling.Context;
 
 namespace Garvetix.Ships.Parts;
 

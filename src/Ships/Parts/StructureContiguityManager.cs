@@ -9,11 +9,8 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Pooling;
 using Halfling.Random;
-using Halfling.Aesthetics.Decals;
 using Halfling.Scene2D;
 using Halfling.Timing;
-using HG = Halfling.Gameplay;
-using HC = Halfling.Context;
 
 namespace Garvetix.Ships.Parts;
 

@@ -12,12 +12,10 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.DebugDrawing;
 using Halfling.Gui;
 using Halfling.Logging;
 using Halfling.Scene2D;
 using Halfling.Timing;
-using Halfling.Utilities;
 using JetBrains.Annotations;
 
 namespace Garvetix.Ships.Rendering

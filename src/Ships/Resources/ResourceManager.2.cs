@@ -5,7 +5,6 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Construction;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.MapContent;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Resources;
 using Halfling;

@@ -7,7 +7,6 @@ using Garvetix.Game.Multiplayer;
 using Halfling;
 using Halfling.Pooling;
 using Garvetix.Resources;
-using Garvetix.Sim;
 using Garvetix.Ships.Construction;
 using Garvetix.Ships.Crew.Jobs;
 

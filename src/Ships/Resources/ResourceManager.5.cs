@@ -2,17 +2,13 @@ using Garvetix.Crew;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Ships.Crew.Goals;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Crew.Pathing;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
-using Garvetix.Ships.Scripting;
 using Garvetix.Resources;
-using Halfling.Assets;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.IO.Json;
 using Halfling.Performance;
 using Halfling.Pooling;
 using Halfling.Timing;
@@ -22,9 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Halfling.Scene2D;
-using Garvetix.Ships.Crew.Jobs.Goals;
-using Garvetix.Ships.Resources.Sources;
-using Garvetix.Ships.Scripting.Parts;
 
 namespace Garvetix.Ships.Resources;
 

@@ -2,26 +2,20 @@ using Garvetix.Ships.Commands;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Resources;
 using Halfling;
-using Halfling.Audio.v2;
-using Halfling.Game;
 using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Pooling;
-using Halfling.Scripting;
 using Halfling.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Crew;
-using Garvetix.Database;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Microsoft.Scripting.Utils;
 using Garvetix.Data;
 using Garvetix.Ships.Crew.Pathing;
-using Garvetix.UI.Iterating;
-using HalflingDebug;
 using System.Runtime.CompilerServices;
 
 namespace Garvetix.Ships.Resources

@@ -3,7 +3,6 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Crew.Pathing;
-using Garvetix.Ships.Tiles;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Pooling;

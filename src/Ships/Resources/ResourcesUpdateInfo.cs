@@ -1,9 +1,7 @@
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Game.Multiplayer.Packets;
 using Garvetix.Resources;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Metadatas;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Resources;
 using Halfling;

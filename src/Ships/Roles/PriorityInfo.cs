@@ -1,14 +1,8 @@
-using Garvetix.Game.CareerModeHelpers;
 using Garvetix.Game;
-using Garvetix.Health.Buffs;
 using Garvetix.Localization;
 using Garvetix.Simulation;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Data;
 using Halfling.Gui;
-using Halfling.Serialization.Bindings;
-using Halfling.Serialization.KnowledgeConverters;
-using Halfling.Serialization.Manipulators;
 using System;
 
 namespace Garvetix.Ships.Roles;

@@ -2,7 +2,6 @@ using Halfling;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Utilities;
 using System.Runtime.CompilerServices;
 
 namespace Garvetix.Ships.Roles;

@@ -1,7 +1,5 @@
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.TypeOps;
-using Halfling.Utilities;
 using System.Runtime.CompilerServices;
 
 namespace Garvetix.Ships.Roles;

@@ -1,13 +1,11 @@
 using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.Simulation;
-using Garvetix.Simulation.CustomObjects;
 using Garvetix.Simulation.Doodads;
 using Garvetix.Simulation.Stasis;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene2D;
-using Halfling.Scene2D.Params;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
@@ -17,8 +15,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Halfling;
-using Halfling.Geometry.PrimitiveConversions;
-using Halfling.Graphics.Primitives;
 
 namespace Garvetix.Ships.Special;
 

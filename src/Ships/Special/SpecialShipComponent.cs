@@ -1,17 +1,12 @@
 using Garvetix.Data;
-using Garvetix.Rules;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Scene2D;
-using Halfling.Scene2D.Components;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Garvetix.Simulation;
-using Halfling.Geometry.PrimitiveConversions;
-using Halfling.Scene2D.Params;
-using Halfling.Scene2D.Saving;
 using Garvetix.Simulation.Stasis;
 
 namespace Garvetix.Ships.Special;

@@ -6,7 +6,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;
 using System;
-using Halfling.Geometry.PrimitiveConversions;
 using Garvetix.GalaxyMap;
 
 namespace Garvetix.Ships.Special;

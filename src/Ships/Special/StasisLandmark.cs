@@ -12,17 +12,12 @@ using Halfling.Graphics;
 using Halfling.Gui.Components.Text;
 using Halfling.Input;
 using Halfling.Scene2D;
-using Halfling.Scene2D.Params;
 using Halfling.Serialization;
-using Halfling.Serialization.Converters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
-using Halfling.Geometry.PrimitiveConversions;
-using Halfling.Serialization.KnowledgeConverters;
-using Halfling.Serialization.Manipulators;
 
 namespace Garvetix.Ships.Special;
 

@@ -1,10 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;
-using Halfling.Geometry.PrimitiveConversions;
-using Halfling.Serialization.ElementModifyRules;
-using Halfling.Serialization.KnowledgeConverters;
-using Halfling.Serialization.Manipulators;
 
 namespace Garvetix.Ships.Special;
 

@@ -11,7 +11,6 @@ using Halfling.Gui.Components.Text;
 using Halfling.Serialization;
 using System;
 using System.Collections.Generic;
-using Halfling.Geometry.PrimitiveConversions;
 
 namespace Garvetix.Ships.Special;
 

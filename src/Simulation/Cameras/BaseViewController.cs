@@ -1,16 +1,10 @@
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
-using Garvetix.Simulation.Logic;
-using Garvetix.Simulation.Tasks;
-using Garvetix.Simulation.Tasks.Extras;
-using Garvetix.Simulation.Tasks.Parts;
 using Halfling;
 using Halfling.Audio;
-using Halfling.Components;
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Logging;
-using Halfling.Resources;
 using Halfling.Scene2D;
 using Halfling.Timing;
 using System;

@@ -6,13 +6,9 @@ using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.PhysicsEngine;
-using Halfling.PhysicsEngine.CollisionDetection;
-using Halfling.PhysicsEngine.CollisionDetection.AABBTree;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;
-using Halfling.Serialization.ExpressionEvaluation;
 using Halfling.Serialization.Generic;
 
 namespace Garvetix.Simulation.Doodads {

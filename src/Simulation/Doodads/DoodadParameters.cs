@@ -1,13 +1,9 @@
 using Halfling;
 using Halfling.Geometry;
-using Halfling.PhysicsEngine;
-using Halfling.PhysicsEngine.CollisionDetection;
-using Halfling.PhysicsEngine.CollisionDetection.AABBTree;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;
-using Halfling.Serialization.ExpressionEvaluation;
 using Halfling.Serialization.Generic;
 
 namespace Garvetix.Simulation.Doodads {

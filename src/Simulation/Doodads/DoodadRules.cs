@@ -11,8 +11,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
-using Halfling.PhysicsEngine;
-using Halfling.PhysicsEngine.CollisionDetection;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Scene2D;

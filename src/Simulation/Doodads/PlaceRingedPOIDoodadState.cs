@@ -3,7 +3,6 @@ using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Input;
 using Halfling.Gui;
-using Halfling.Input.Mouse;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -9,7 +9,7 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Defenses;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Performance;

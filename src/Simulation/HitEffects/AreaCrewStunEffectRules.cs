@@ -15,38 +15,38 @@ namespace Garvetix.Simulation.HitEffects
 {
 	[ReflectiveSerialization(Explicit = true)]
 	[SerialDerivedType("AreaCrewStun")]
-	[PortableHashing.ReflectivePortableHashing(Explicit = true)]
+	[Halfling.PortableHashing.ReflectivePortableHashing(Explicit = true)]
 	class AreaCrewStunEffectRules : HitEffectRules
 	{
 		[Serialize]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public Range<BuffableTime> Duration;
 		[Serialize]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public BuffableFloat Radius;
 
 		[Serialize(Optional = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public BuffableFloat Falloff = 1;
 
 		[Serialize(Optional = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public BuffableTime Delay;
 
 		[Serialize(Optional = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public float RadiusEffectScaleExponent;
 
 		[Serialize(Optional = true, ReadContentOnly = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public readonly EffectFilter Filter = new EffectFilter(EffectFilter.Defaults.Enemy);
 
 		[Serialize(Optional = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public Boolean Cumulative;
 
 		[Serialize(Optional = true)]
-		[PortableHashing.PortableHash]
+		[Halfling.PortableHashing.PortableHash]
 		public Boolean HitShipOnly;
 
 

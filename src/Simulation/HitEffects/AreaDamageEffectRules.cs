@@ -231,7 +231,7 @@ namespace Garvetix.Simulation.HitEffects
 				// shield is recorded with the squared distance to its nearest point on the blast.
 				if (fixture.HitOptionsOrNull is ArcShield { Enabled: true, Ship.IsBlockingShipToShipCollisions: true  } shield)
 				{
-					var (_, col) = Geometry.Collision.FindClosestIntersection(worldCircle, shield.DetWorldArc);
+					var (_, col) = Halfling.Geometry.Collision.FindClosestIntersection(worldCircle, shield.DetWorldArc);
 					var shieldDistance = worldCircle.Center.DistanceSquaredTo(col.Pos);
 					shieldsToDamage.Add((shield, shieldDistance));
 				}

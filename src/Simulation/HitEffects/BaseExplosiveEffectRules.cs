@@ -9,7 +9,6 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships;
-using Garvetix.Game.GameRoot;
 
 namespace Garvetix.Simulation.HitEffects
 {

@@ -6,14 +6,9 @@ using Garvetix.Ships.Construction;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Resources;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Ships.Blocks.Components.Single;
 using Garvetix.Ships;
-using Garvetix.Ships.Crew.Teams;
-using Garvetix.Ships.Damages;
 using System.Linq;
-using Garvetix.Ships.Blocks;
 using Garvetix.Ships.Commands;
-using Garvetix.Ships.Prefabs;
 
 namespace Garvetix.Simulation.HitEffects
 {

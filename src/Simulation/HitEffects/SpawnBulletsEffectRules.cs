@@ -1,8 +1,6 @@
 using System;
 using Garvetix.Bullets;
-using Garvetix.Bullets.Spawning;
 using Garvetix.Simulation.Doodads;
-using Garvetix.Weapons.Ammo;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

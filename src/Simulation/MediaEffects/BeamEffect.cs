@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Garvetix.Data;
 using Garvetix.Ships;
-using Garvetix.Simulation.Effects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Geometry;

@@ -1,7 +1,6 @@
 using System.Reflection;
 using Halfling.ObjectText;
 using Halfling.Particles;
-using Halfling.Reflection;
 using Halfling.Serialization;
 using Halfling.Serialization.ObjectText;
 

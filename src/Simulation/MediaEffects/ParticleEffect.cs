@@ -2,7 +2,7 @@ using Garvetix.Data;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling;
-using Halfling.DataStack;
+using static Halfling.DataStack;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Particles;

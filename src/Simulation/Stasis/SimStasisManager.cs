@@ -15,7 +15,6 @@ using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.ObjectBits;
 using Halfling.Timing;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.Career;

@@ -10,7 +10,7 @@ using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Crew;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Gui;

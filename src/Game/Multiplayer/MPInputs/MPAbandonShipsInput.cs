@@ -5,7 +5,6 @@ using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Parts;
 using Halfling.Network;
 using Halfling.Pooling;
-using Halfling.Pooling.Vectors;
 using Halfling.Serialization;
 
 namespace Garvetix.Game.Multiplayer.MPInputs

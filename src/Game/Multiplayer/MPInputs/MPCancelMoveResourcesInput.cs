@@ -4,7 +4,6 @@ using Garvetix.Ships.Commands;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Simulation;
 using Halfling.Network;
-using Halfling.Pooling.Vectors;
 using Halfling.Serialization;
 
 namespace Garvetix.Game.Multiplayer.MPInputs

@@ -1,5 +1,4 @@
 using System;
-using Garvetix.ObjectBits;
 using Garvetix.Ships;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Parts;
@@ -7,7 +6,6 @@ using Garvetix.Simulation;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
-using Halfling.Serialization.ObjectBits;
 
 namespace Garvetix.Game.Multiplayer.MPInputs
 {

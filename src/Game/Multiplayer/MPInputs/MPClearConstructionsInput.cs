@@ -1,12 +1,10 @@
 using System;
-using Garvetix.ObjectBits;
 using Garvetix.Ships;
 using Garvetix.Ships.Construction;
 using Garvetix.Simulation;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
-using Halfling.Serialization.ObjectBits;
 
 namespace Garvetix.Game.Multiplayer.MPInputs
 {

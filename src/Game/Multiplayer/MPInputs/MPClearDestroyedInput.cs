@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Garvetix.ObjectBits;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
@@ -7,7 +6,6 @@ using Halfling.Network;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
-using Halfling.Serialization.ObjectBits;
 
 namespace Garvetix.Game.Multiplayer.MPInputs
 {

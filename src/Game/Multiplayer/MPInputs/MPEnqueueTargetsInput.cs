@@ -4,7 +4,6 @@ using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
 using Halfling;
-using Halfling.Data;
 using Halfling.Network;
 using Halfling.Serialization;
 

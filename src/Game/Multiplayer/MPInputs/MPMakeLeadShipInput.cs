@@ -3,7 +3,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
-using Halfling.Data;
 using Halfling.Network;
 using Halfling.Serialization;
 

@@ -9,7 +9,6 @@ using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Halfling;
-using Halfling.Data;
 using Halfling.Network;
 using Halfling.Serialization;
 

@@ -5,7 +5,6 @@ using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Roles;
 using Halfling.Geometry;
-using Halfling.Gui.Stock;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;

@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
-using Halfling.Data;
 using Halfling.Network;
 using Halfling.Serialization;
 

@@ -6,7 +6,6 @@ using Halfling.Geometry;
 using Halfling.Network;
 using Halfling.Serialization;
 using Garvetix.Crew;
-using Garvetix.Game.Players;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;

@@ -7,11 +7,8 @@ using Garvetix.Data;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling.Developer.Editing;
-using Halfling.Developer.Editing.CustomEditors;
-using Halfling.Developer.Editing.Impl;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
-using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Serialization;
 
 [DefaultEditor]

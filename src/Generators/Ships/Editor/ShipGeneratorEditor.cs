@@ -11,7 +11,6 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.Components;
-using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Random;
 using Halfling.Serialization;
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Garvetix.Data;
-using Garvetix.Developer.Editing;
-using Garvetix.PortableHashing;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;

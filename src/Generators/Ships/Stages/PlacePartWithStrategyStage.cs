@@ -1,7 +1,4 @@
-using Garvetix.Developer.Editing;
-using Garvetix.PortableHashing;
 using Garvetix.Ships;
-using Garvetix.Ships.Parts.DefaultPartProperties;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.PortableHashing;

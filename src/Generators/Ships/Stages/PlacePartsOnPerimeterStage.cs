@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
-using Garvetix.Developer.Editing;
-using Garvetix.PortableHashing;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling;

@@ -1,9 +1,6 @@
 using System.Linq;
-using Garvetix.Developer.Editing;
-using Garvetix.PortableHashing;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.DefaultPartProperties;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;

@@ -13,7 +13,7 @@ using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.ToolTips;
 using JetBrains.Annotations;
 using Garvetix.Localization;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.Text;
 

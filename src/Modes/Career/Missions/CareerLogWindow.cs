@@ -13,7 +13,7 @@ using Garvetix.Ships.Crew;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Hierarchy;
-using Halfling.App;
+using static Halfling.App;
 
 namespace Garvetix.Modes.Career.Missions
 {

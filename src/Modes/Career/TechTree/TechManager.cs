@@ -1,9 +1,6 @@
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Gui;
-using Halfling.Gui.Components.Animation.Tweens;
-using Halfling.Gui.Components.Scripting;
 using Garvetix.Data;
-using Garvetix.Events;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
@@ -16,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Halfling.Serialization.Generic;
-using Garvetix.Save;
 using System.Runtime.ExceptionServices;
 using Halfling.Collections;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.Shipyard.Blueprints;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.Selection;

@@ -8,8 +8,6 @@ using Garvetix.Ships.Special;
 using Garvetix.Ships;
 using Garvetix.Simulation.Doodads;
 using Garvetix.Resources;
-using Halfling.Data;
-using Halfling.Framework;
 using Halfling.Geometry;
 using Halfling.Input;
 using Halfling.Network;

@@ -1,4 +1,3 @@
-using Garvetix.Text;
 using Halfling.Gui.Components.Text;
 using Garvetix.Game;
 using Garvetix.Ships;

@@ -6,7 +6,6 @@ using Garvetix.Localization;
 using Garvetix.Ships.Special;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using Garvetix.Text;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.Geometry;

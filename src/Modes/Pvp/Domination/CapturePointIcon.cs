@@ -1,9 +1,6 @@
 using System;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Components.Gestures;
-using Halfling.Gui.Widgets;
-using Halfling.Resources;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Localization;

@@ -1,6 +1,5 @@
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Hosting;
 using Halfling.Serialization;
 using Halfling.Timing;
 

@@ -1,13 +1,10 @@
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
-using Garvetix.Gui.Components;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
-using Garvetix.Maps.DefaultMaps.PVP;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,7 +90,7 @@ namespace Garvetix.Modes.Pvp.Domination
                 teams = 0;
 
             return new DominationInit(
-                players, randSeed, teams, _gameSpeed.Value.Speed, _gameSpeedControl.Value, (Timing.Time)_timeLimit.Value.Seconds,
+                players, randSeed, teams, _gameSpeed.Value.Speed, _gameSpeedControl.Value, (Halfling.Timing.Time)_timeLimit.Value.Seconds,
                 Rules.PerimeterDistance, _fogOfWar.Value, _friendlyFire.Value, _shipConstruction.Value,
                 _resourceDrops.Value, _mapStyleIndex.Value,
                 _maxFleetValue.Value, _minShipValue.Value,

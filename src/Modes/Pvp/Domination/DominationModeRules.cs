@@ -1,7 +1,5 @@
 using Garvetix.Data;
-using Garvetix.Graphics;
 using Garvetix.Localization;
-using Garvetix.Objects;
 using Garvetix.Simulation.Doodads;
 using Halfling;
 using Halfling.Audio;

@@ -2,16 +2,10 @@ using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Generators.Simulation;
-using Garvetix.Gui.Components;
-using Garvetix.Gui.Views;
 using Garvetix.Localization;
 using Garvetix.Ships;
-using Garvetix.Ships.Damage;
-using Garvetix.Ships.Hulls;
-using Garvetix.Ships.Structure;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Doodads;
-using Garvetix.Simulation.Objects;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -20,7 +14,6 @@ using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +36,7 @@ namespace Garvetix.Modes.Pvp.Domination
         private readonly Dictionary<(int player, int shipIndex), Task<Ship>> _shipRespawnCache = new Dictionary<(int, int), Task<Ship>>();
 
         [Serialize]
-        private Timing.Time _timeToNextIncome;
+        private Halfling.Timing.Time _timeToNextIncome;
 
         public DominationSimModeManager(SimRoot sim)
             : base(sim)
@@ -105,7 +98,7 @@ namespace Garvetix.Modes.Pvp.Domination
             }
         }
 
-        public override void OnInputTick(Timing.Time dt)
+        public override void OnInputTick(Halfling.Timing.Time dt)
         {
             base.OnInputTick(dt);
 
@@ -134,7 +127,7 @@ namespace Garvetix.Modes.Pvp.Domination
 
                 if (TimeRemaining != null)
                 {
-                    if (TimeRemaining.Value <= (Timing.Time)0f)
+                    if (TimeRemaining.Value <= (Halfling.Timing.Time)0f)
                     {
                         GetWinningTeam(out winningTeam, out capturePoints, false);
                         // When time is up with a tie, the battle keeps running until one team
@@ -187,7 +180,7 @@ namespace Garvetix.Modes.Pvp.Domination
                 _timeToNextIncome -= Sim.FixedUpdater.Interval;
                 // Income is paid per interval, and the interval is added back rather than reset so
                 // any overshoot carries into the next period.
-                if (_timeToNextIncome <= Timing.Time.Zero)
+                if (_timeToNextIncome <= Halfling.Timing.Time.Zero)
                 {
                     foreach (var team in GameMode.Teams)
                         GameMode.AddTeamIncome(team, GetTeamIncome(team));

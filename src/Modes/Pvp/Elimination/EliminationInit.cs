@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Halfling.Graphics;
-using Halfling.ModelSystem.Generic;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

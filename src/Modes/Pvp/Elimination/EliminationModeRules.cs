@@ -1,7 +1,5 @@
 using Halfling.Graphics;
-using Halfling.ModelSystem.Generic;
 using Halfling.PortableHashing;
-using Halfling.Resources;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 

@@ -2,14 +2,11 @@ using System.Collections.Generic;
 using Halfling.Collections;
 using Halfling.Graphics;
 using Halfling.Input;
-using Halfling.ModelSystem.Generic;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Garvetix.Bindables;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using Garvetix.Simulation.PhysicsEngineObjects;
 
 namespace Garvetix.Modes.Pvp.Elimination
 {

@@ -3,7 +3,6 @@ using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;
-using Halfling.Collisions;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Timing;

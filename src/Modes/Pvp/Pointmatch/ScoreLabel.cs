@@ -1,7 +1,6 @@
 using Garvetix.Localization;
 using Halfling;
 using Halfling.Audio;
-using Halfling.Collisions;
 using Halfling.Gui;
 using Halfling.Timing;
 using System;

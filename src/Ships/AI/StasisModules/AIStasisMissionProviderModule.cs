@@ -1,5 +1,4 @@
 using Garvetix.Modes.Career.Missions;
-using Garvetix.Ships.AI.CommsModules;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;
 using Halfling.Pooling;

@@ -1,6 +1,5 @@
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
-using Halfling.Ecs;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization;
@@ -14,7 +13,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
 using Halfling;
 using Halfling.Performance;
-using Garvetix.Ships.Weapons;
 using Halfling.Collections;
 
 namespace Garvetix.Ships.AI.StrategyModules

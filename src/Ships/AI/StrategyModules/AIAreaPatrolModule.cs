@@ -2,7 +2,6 @@ using Garvetix.Data;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Doodads;
-using Halfling.Ecs;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.PortableHashing;

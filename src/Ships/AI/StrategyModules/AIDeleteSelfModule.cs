@@ -1,4 +1,3 @@
-using Halfling.Ecs;
 using Halfling.Serialization;
 using Halfling.PortableHashing;
 

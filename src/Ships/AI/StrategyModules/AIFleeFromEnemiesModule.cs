@@ -1,6 +1,5 @@
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
-using Halfling.Ecs;
 using Halfling.Geometry;
 using Halfling;
 using Halfling.Pooling;

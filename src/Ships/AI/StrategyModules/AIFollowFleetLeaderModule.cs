@@ -1,6 +1,5 @@
 using Garvetix.Game;
 using Garvetix.Ships.Commands;
-using Halfling.Ecs;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.PortableHashing;

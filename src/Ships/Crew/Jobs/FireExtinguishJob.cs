@@ -8,7 +8,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Resources;
 using Garvetix.Simulation;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Simulation.Tiles;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization;

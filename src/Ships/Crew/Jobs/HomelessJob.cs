@@ -8,7 +8,6 @@ using Halfling.Pooling;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Updating;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -10,7 +10,6 @@ using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
 using Halfling.Pooling;
 using Halfling.Serialization.Generic;
-using Halfling.Updating;
 
 namespace Garvetix.Ships.Crew.Jobs;
 /// <summary>

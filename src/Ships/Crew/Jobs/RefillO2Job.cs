@@ -5,12 +5,10 @@ using Garvetix.Simulation;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
-using Garvetix.Ships.UI;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.MsgPack;
 using Halfling.Timing;
 using static Garvetix.Localization.Strings;
 

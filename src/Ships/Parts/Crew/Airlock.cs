@@ -2,16 +2,11 @@ using Garvetix.Data;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Resources;
 using Garvetix.Ships.Roles;
-using Garvetix.Ships.Damaging.Events;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Crew;
 using Garvetix.Resources;
-using Garvetix.Ships.Parts.Engines;
-using Garvetix.Ships.Parts.Misc;
 using Garvetix.Simulation;
 using Garvetix.Ships.Buffs;
-using Garvetix.Sound;
-using Garvetix.Ships.Crew.Members;
 using Garvetix.Ships.Crew.Pathing;
 using Halfling.Geometry;
 using Halfling;
@@ -24,7 +19,6 @@ using System.Runtime.CompilerServices;
 using System;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Simulation.Music;
 
 
 namespace Garvetix.Ships.Parts.Crew {

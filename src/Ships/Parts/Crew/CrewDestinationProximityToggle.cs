@@ -6,7 +6,6 @@ using Halfling.Timing;
 using System.Collections.Generic;
 using System;
 using System.Runtime.CompilerServices;
-using Garvetix.Simulation.Music;
 
 
 namespace Garvetix.Ships.Parts.Crew {

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using Garvetix.Crew;
-using Garvetix.Crewing;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Ships.Roles;
@@ -9,7 +8,6 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Logic;
 using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

@@ -1,6 +1,5 @@
 using Garvetix.Crew;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.Logic;
 using Garvetix.Ships.Parts.Logic;
 using Halfling;
 using Halfling.Geometry;
@@ -370,7 +369,7 @@ internal class PartCrewRules : OperationalPartComponentRules
     /// </summary>
     [Serialize(Optional = true)]
     [PortableHash]
-    public Timing.Time PrerequisitesUnmetAbandonDelay = (Timing.Time)1.5;
+    public Halfling.Timing.Time PrerequisitesUnmetAbandonDelay = (Halfling.Timing.Time)1.5;
 
 
 
@@ -385,7 +384,7 @@ internal class PartCrewRules : OperationalPartComponentRules
     
     [Serialize(Optional = true)]
     [PortableHash]
-    public Range<Timing.Time>? SwitchLocationInterval;
+    public Range<Halfling.Timing.Time>? SwitchLocationInterval;
 
 
     [Serialize(Optional = true)]

@@ -1,8 +1,6 @@
 using Garvetix.Data;
-using Garvetix.Damaging;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Damaging.Events;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Blueprints.Graphics;
 using Halfling;

@@ -1,5 +1,5 @@
 using Halfling.Collections;
-using Halfling.Extensions;
+using static Halfling.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

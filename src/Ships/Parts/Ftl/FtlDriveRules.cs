@@ -3,7 +3,6 @@ using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Rendering;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using System;

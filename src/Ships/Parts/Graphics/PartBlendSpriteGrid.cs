@@ -1,13 +1,11 @@
 using Garvetix.Ships.Parts.Construction;
 using Garvetix.Ships.Rendering;
 using Halfling;
-using Halfling.Bitmaps;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Performance;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Microsoft.Xna.Framework.Graphics;
 using System;
 
 

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Halfling.Bitmaps;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Microsoft.Xna.Framework.Graphics;
 
 using Rendering = Garvetix.Ships.Rendering;
 using Garvetix.Data;

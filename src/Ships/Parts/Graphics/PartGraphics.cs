@@ -1,5 +1,4 @@
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Components;
 using Garvetix.Ships.Parts.Construction;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Rendering;

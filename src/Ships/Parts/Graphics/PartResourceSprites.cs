@@ -5,7 +5,7 @@ using Garvetix.Ships.Rendering;
 using Halfling.Gui.Quick;
 using Halfling.Graphics;
 using Halfling;
-using Halfling.Extensions;
+using static Halfling.Extensions;
 using Halfling.Serialization;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

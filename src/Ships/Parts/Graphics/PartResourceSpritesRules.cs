@@ -1,7 +1,7 @@
 using Garvetix.Data;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Rendering;
-using Halfling.Extensions;
+using static Halfling.Extensions;
 using Halfling.Serialization;
 using Halfling.Geometry;
 using Halfling;

@@ -1,5 +1,5 @@
 using Garvetix.Ships.Parts.Logic;
-using Halfling.Extensions;
+using static Halfling.Extensions;
 using Halfling.Serialization;
 using Halfling;
 using Halfling.PortableHashing;

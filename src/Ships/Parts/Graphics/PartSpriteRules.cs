@@ -1,6 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Ships.Rendering;
-using Halfling.Extensions;
+using static Halfling.Extensions;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

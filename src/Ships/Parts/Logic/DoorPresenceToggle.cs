@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Ships.Doors;
-using Garvetix.Ships.Parts.Systems;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Serialization;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;

@@ -3,7 +3,6 @@ using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Developer.Editing;
 using Halfling.Gui.Quick;
-using Halfling.Gui.Quick.WidgetModifiers;
 using System;
 using Halfling.Gui;
 

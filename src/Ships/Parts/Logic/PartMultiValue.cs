@@ -5,7 +5,6 @@ using Halfling;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
 
 namespace Garvetix.Ships.Parts.Logic;
 

@@ -3,8 +3,6 @@ using Garvetix.Ships.Parts.Buffs;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
-using Halfling.StatusReporting;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Parts.Logic;

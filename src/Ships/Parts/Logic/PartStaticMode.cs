@@ -2,7 +2,6 @@ using System;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
 
 namespace Garvetix.Ships.Parts.Logic;
 

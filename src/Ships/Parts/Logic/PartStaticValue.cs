@@ -2,8 +2,6 @@ using System;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
-using Halfling.Serialization.Serial.Converters;
 
 namespace Garvetix.Ships.Parts.Logic;
 

@@ -5,7 +5,6 @@ using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Scene2D;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Parts.Logic;

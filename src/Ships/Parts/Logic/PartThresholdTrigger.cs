@@ -3,7 +3,6 @@ using Garvetix.Data;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Serial;
 
 namespace Garvetix.Ships.Parts.Logic;
 

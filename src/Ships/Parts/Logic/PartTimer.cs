@@ -1,4 +1,3 @@
-using Garvetix.Game.Debugging;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;

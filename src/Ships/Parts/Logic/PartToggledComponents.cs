@@ -1,9 +1,7 @@
 using Garvetix.Data;
-using Garvetix.Debugging;
 using Garvetix.Game;
 using Garvetix.Resources;
 using Garvetix.Ships.Rendering;
-using Garvetix.Utilities;
 using Halfling;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
@@ -15,7 +13,6 @@ using System.Linq;
 using Halfling.Geometry;
 using System;
 using Halfling.Graphics;
-using Halfling.Physics;
 using Halfling.Scene2D;
 using Halfling.ObjectText;
 

@@ -1,4 +1,3 @@
-using Garvetix.Ships.Buttons;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -1,18 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Designing.PartLists.Instantiation;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Simulation.Ticking;
 using Halfling;
-using Halfling.Diagnostics;
 using Halfling.Gui.Quick;
-using Halfling.Math;
-using Halfling.Objects;
 using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Simulation;
 
 namespace Garvetix.Ships.Parts.Resources;
 

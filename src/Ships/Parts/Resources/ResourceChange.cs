@@ -1,13 +1,9 @@
 using System;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Designing.PartLists.Instantiation;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Simulation.Ticking;
-using Halfling.Objects;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Simulation;
 
 namespace Garvetix.Ships.Parts.Resources;
 

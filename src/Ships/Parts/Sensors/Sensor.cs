@@ -1,8 +1,6 @@
-using Garvetix.GUI.Localization;
 using Garvetix.Ships.Buffs;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Model;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 

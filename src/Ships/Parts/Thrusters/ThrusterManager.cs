@@ -9,17 +9,13 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
-using Garvetix.GUI.Drawing;
 using Garvetix.Ships.Buffs;
 using Halfling;
-using Halfling.Algorithms;
 using Halfling.Collections;
-using Halfling.Debugging;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Serialization.Generic;
-using Halfling.Simulation;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Parts.Thrusters;

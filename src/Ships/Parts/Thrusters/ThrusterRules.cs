@@ -4,20 +4,11 @@ using System.Diagnostics.CodeAnalysis;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.GUI.Drawing;
-using Garvetix.GUI.Graphs;
-using Garvetix.GUI.Gui;
-using Garvetix.GUI.Localization;
-using Garvetix.GUI.RenderCanvas;
 using Garvetix.Ships.Buffs;
-using Garvetix.Storing;
-using Halfling.Algorithms;
 using Halfling.Geometry;
-using Halfling.Model;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Utilities;
 
 namespace Garvetix.Ships.Parts.Thrusters
 {

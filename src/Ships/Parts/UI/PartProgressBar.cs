@@ -1,6 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Loading.Serialization.Rendering;
-using Garvetix.Loading.Serialization;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

@@ -4,8 +4,6 @@ using Garvetix.Simulation;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Garvetix.Loading.Serialization.Rendering;
-using Garvetix.Loading.Serialization;
 using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;

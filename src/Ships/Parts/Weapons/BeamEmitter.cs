@@ -10,8 +10,6 @@ using Halfling.Physics2D.Dynamics;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Timing;
-using HG = Halfling.Gameplay;
-using HC = Halfling.Context;
 
 namespace Garvetix.Ships.Parts.Weapons;
 

@@ -3,7 +3,6 @@ using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Data;
 using Halfling;
-using Halfling.Generic;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Halfling.Generic;
 using System.Runtime.CompilerServices;
 using Garvetix.Data;
 using Garvetix.Ships.Commands;

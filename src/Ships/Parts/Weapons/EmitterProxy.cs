@@ -5,15 +5,11 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Simulation;
-using Garvetix.Tweaks;
-using Halfling.Assets;
-using Halfling.Core;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.SimpleECS;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Parts.Weapons;

@@ -1,17 +1,11 @@
 using System;
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Graphics;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.Events;
-using Garvetix.Ships.Movement;
-using Garvetix.Ships.Parts.Control.Components;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation;
-using Garvetix.Tweaks;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.Physics2D.Dynamics;

@@ -5,7 +5,6 @@ using System.Linq;
 using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Commands;
-using Garvetix.Ships.Overlays;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
 using Halfling.Geometry;

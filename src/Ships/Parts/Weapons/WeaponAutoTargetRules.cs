@@ -4,9 +4,7 @@ using Halfling.PortableHashing;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Data;
 using Garvetix.Simulation;
-using Garvetix.Ships.Parts.Bullets;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Pathfinding;
 
 using System;
 

@@ -1,7 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Loading;
-using Garvetix.Loading.Serialization;
-using Garvetix.Loading.Serialization.Rendering;
 using Halfling.PortableHashing;
 using Garvetix.Ships.Buffs;
 using Garvetix.Simulation;

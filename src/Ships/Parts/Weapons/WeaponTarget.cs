@@ -1,7 +1,6 @@
 using Garvetix.Ships.Commands;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Loading.Serialization;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Serialization;

@@ -1,9 +1,6 @@
 using System;
 using Halfling;
-using Halfling.Assets;
-using Halfling.AssetTypes;
 using Halfling.Geometry;
-using Halfling.Debugging;
 using Halfling.Developer;
 using Halfling.Developer.Editing;
 using Halfling.Generation;

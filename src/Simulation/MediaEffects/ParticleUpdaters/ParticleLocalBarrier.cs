@@ -1,4 +1,3 @@
-using Garvetix.Simulation.SceneNodes;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
@@ -6,7 +5,6 @@ using Halfling.Particles;
 using Halfling.Particles.Updaters;
 using Halfling.Random;
 using Halfling.Serialization;
-using Halfling.Transforms;
 namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters;
 
 /// <summary>

@@ -6,7 +6,6 @@ using Halfling.Particles.Updaters;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;
-using Halfling.Transforms;
 namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters;
 
 [ReflectiveSerialization(Explicit = true)]

@@ -16,7 +16,6 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Logic.Values;
 
 namespace Garvetix.Modes.Career.Missions.Objectives
 {

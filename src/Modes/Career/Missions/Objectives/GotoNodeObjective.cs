@@ -12,7 +12,6 @@ using Halfling.Gui.Components.Text;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Logic.Values;
 
 namespace Garvetix.Modes.Career.Missions.Objectives
 {

@@ -13,7 +13,6 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Logic.Values;
 using System.Collections.Generic;
 
 namespace Garvetix.Modes.Career.Missions.Objectives

@@ -6,17 +6,14 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Drawing.Builders;
 using Halfling.Network;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Garvetix.Drawing;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Garvetix.Victories;
 
 namespace Garvetix.Modes.Pvp.Pointmatch.Arena;
 

@@ -1,15 +1,11 @@
 using System.Collections.Generic;
-using Halfling.Gui.Drawing.Builders;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.InputControls;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Timing;
-using Garvetix.Controls;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
-using Garvetix.Players;
 
 namespace Garvetix.Modes.Pvp.Pointmatch.Arena;
 

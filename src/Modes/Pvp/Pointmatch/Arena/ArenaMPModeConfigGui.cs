@@ -2,20 +2,14 @@ using System.Collections.Generic;
 using Halfling.Graphics;
 using Halfling.Collections;
 using Halfling.Gui;
-using Halfling.Gui.Drawing.Builders;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.InputControls;
 using Halfling.Network;
 using Halfling.Timing;
-using Garvetix.Controls;
-using Garvetix.Drawing;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.HUD;
 using Garvetix.Localization;
 using Garvetix.Modes.Pvp.Pointmatch;
 using Garvetix.Multiplayer;
-using Garvetix.Victories;
 
 namespace Garvetix.Modes.Pvp.Pointmatch.Arena;
 

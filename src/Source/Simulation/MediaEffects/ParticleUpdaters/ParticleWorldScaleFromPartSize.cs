@@ -3,12 +3,10 @@ using Garvetix.Data;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
-using Halfling.Developer.Debugging;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Particles;
 using Halfling.Particles.Updaters;
-using Halfling.Reflection;
 using Halfling.Serialization;
 using Direction = Halfling.Geometry.Direction;
 
