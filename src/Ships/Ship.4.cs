@@ -97,16 +97,37 @@ namespace Garvetix.Ships
             }
         }
         /// <summary>
-        /// This is a counter, not a flag, so overlapping calls stack. The ship stays invulnerable
-        /// until the last pending duration has elapsed in sim time.
+        /// Makes the ship, and every piece that splits off it meanwhile, invulnerable for a logical
+        /// duration; a zero or negative duration does nothing.
         /// </summary>
         public async void SetTemporaryInvulnerability(Time duration)
         {
-            ++m_temporaryInvulnerability;
+            if (duration <= Time.Zero)
+                return;
+            // Saving stays blocked for the whole window, so no save records the temporary
+            // invulnerability.
+            using var savingBlocker = Game?.BlockGameSaving();
+            using var ships = TempList<Ship>.Alloc();
+            MakeInvulnerable(this);
             // Waits on simulation time, not wall time, so pausing or changing sim speed stretches
             // the real duration to match.
-            await Sim.UntilTime(Sim.TotalTime + duration);
-            --m_temporaryInvulnerability;
+            await Sim.UntilLogicalTimeElapsed(duration);
+            foreach (var ship in ships)
+            {
+                ship.SelfInvulnerable = false;
+                ship.StructureContiguity.ShipSplit -= OnShipSplit;
+            }
+
+            // Each split-off piece is also made invulnerable and hooked, so pieces of pieces are
+            // covered too.
+            void MakeInvulnerable(Ship ship)
+            {
+                ship.SelfInvulnerable = true;
+                ships.Add(ship);
+                ship.StructureContiguity.ShipSplit += OnShipSplit;
+            }
+
+            void OnShipSplit(Ship oldShip, Ship newShip) => MakeInvulnerable(newShip);
         }
 
         public override string ToString()

@@ -179,6 +179,20 @@ namespace Garvetix.Ships
 
             Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> partUIToggleStates = App.ObjectBitsSerializer.ReadOptionalFromPath(node, "PartUIToggleStates", new Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>());
             using var techsRequired = TempHashSet<TechRules>.Alloc();
+            // A tech brings its prerequisites, recursively; a tech already in the set stops the
+            // recursion, so shared or cyclic prerequisites are visited once. Prerequisite IDs not
+            // found in the career rules are skipped.
+            void AddTechWithPrerequisites(TechRules tech)
+            {
+                if (techsRequired.Add(tech) && tech.Prerequisites != null)
+                {
+                    foreach (var prerequisite in tech.Prerequisites)
+                    {
+                        if (GameApp.Rules.CareerMode.TechsByID.TryGetValue(prerequisite, out var prerequisiteRules))
+                            AddTechWithPrerequisites(prerequisiteRules);
+                    }
+                }
+            }
             if (node.ExistsAtPath("Parts"))
             {
                 PartSaveData[] parts = App.ObjectBitsSerializer.ReadFromPath<PartSaveData[]>(node, "Parts");
@@ -199,7 +213,7 @@ namespace Garvetix.Ships
                         {
                             foreach (TechRules techRules3 in techRules2)
                             {
-                                techsRequired.Add(techRules3);
+                                AddTechWithPrerequisites(techRules3);
                             }
                         }
                     }
@@ -222,7 +236,7 @@ namespace Garvetix.Ships
                         {
                             foreach (TechRules techRules5 in techRules6)
                             {
-                                techsRequired.Add(techRules5);
+                                AddTechWithPrerequisites(techRules5);
                             }
                         }
                     }

@@ -1,6 +1,7 @@
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Modes;
+using static Garvetix.Modes.MPModeConfigGui;
 using Garvetix.Multiplayer;
 using Halfling;
 using static Halfling.App;

@@ -3,6 +3,7 @@ using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
+using static Garvetix.Modes.MPModeConfigGui;
 using Garvetix.Modes.Pvp;
 using Garvetix.Multiplayer;
 using Garvetix.Ships;

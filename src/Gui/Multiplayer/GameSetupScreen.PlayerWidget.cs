@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Garvetix.Data;
 using Garvetix.Localization;
+using static Garvetix.Modes.MPModeConfigGui;
 using Garvetix.Multiplayer;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;

@@ -134,7 +134,7 @@ class POIDoodadRules : DoodadRules
         }
     }
 
-    public override Game.Gui.ISelectionState CreateSpawnerSelectionState(Game.GameRoot game) => new Modes.Creative.SelectionStates.PlacePOIDoodadState(game, this);
+    public override Game.Gui.ISelectionState CreateSpawnerSelectionState(Game.GameRoot game) => new PlacePOIDoodadState(game, this);
 
     /// <summary>
     /// Subclasses override this to build a different doodad, for example one with a ring, while

@@ -57,7 +57,7 @@ class RingedPOIDoodadRules : POIDoodadRules
     {
     }
 
-    public override ISelectionState CreateSpawnerSelectionState(Game.GameRoot game) => new Modes.Creative.SelectionStates.PlaceRingedPOIDoodadState(game, this);
+    public override ISelectionState CreateSpawnerSelectionState(Game.GameRoot game) => new PlaceRingedPOIDoodadState(game, this);
 
     protected override POIDoodad CreateDoodad(Vector2 loc, float scale, Parameters parameters, ObjectID id, ObjectID? autoRemoveWhenLandmarkDiscovered, List<ObjectiveTargetShip>? autoRemoveWhenShipsDestroyed) =>
         new RingedPOIDoodad(this, loc, scale, parameters, id, autoRemoveWhenLandmarkDiscovered, autoRemoveWhenShipsDestroyed);

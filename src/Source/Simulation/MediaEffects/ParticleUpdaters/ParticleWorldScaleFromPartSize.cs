@@ -10,7 +10,7 @@ using Halfling.Particles.Updaters;
 using Halfling.Serialization;
 using Direction = Halfling.Geometry.Direction;
 
-namespace Garvetix.Source.Simulation.MediaEffects.ParticleUpdaters
+namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 {
 	[ReflectiveSerialization(Explicit = true), ReflectiveEditing(Explicit = true)]
 	[SerialDerivedType(TypeName = "WorldScaleFromPartSize")]
