@@ -1,0 +1,154 @@
+// Stand-in for the missing Halfling engine: Extensions, the engine's extension methods on .NET types (numbers, strings,
+// collections, readers, types).
+using System.Collections.ObjectModel;
+using Halfling.Geometry;
+
+namespace Halfling;
+
+public static class Extensions
+{
+	// ---- numbers ----
+
+	public static float Squared(this float x) => x * x;
+	public static double Squared(this double x) => x * x;
+	public static int Squared(this int x) => x * x;
+	/// <summary>Wraps into [0, count).</summary>
+	public static int Wrap(this int value, int count) => Mathx.Wrap(value, count);
+	/// <summary>Wraps into [range.Min, range.Max).</summary>
+	public static float Wrap(this float value, Range<float> range) => Mathx.Wrap(value, range.Min, range.Max);
+	public static float Wrap(this float value, float length) => Mathx.Wrap(value, length);
+	public static float EaseIn(this float t) => Mathx.EaseIn(t);
+	public static float EaseOut(this float t) => Mathx.EaseOut(t);
+	public static float EaseInOut(this float t) => Mathx.EaseInOut(t);
+
+	// ---- strings ----
+
+	public static string EscapeForXml(this string text) => StringTools.EscapeForXml(text);
+	public static string Truncate(this string text, int maxLength) => StringTools.Truncate(text, maxLength);
+
+	// ---- counting dictionaries (a key missing counts as 0; a count of 0 is removed) ----
+
+	public static void AddCount<TKey>(this IDictionary<TKey, int> counts, TKey key, int amount)
+	{
+		counts.TryGetValue(key, out int n);
+		SetCount(counts, key, n + amount);
+	}
+
+	public static void AddCount<TKey>(this IDictionary<TKey, long> counts, TKey key, long amount)
+	{
+		counts.TryGetValue(key, out long n);
+		SetCount(counts, key, n + amount);
+	}
+
+	public static void AddCount<TKey>(this IDictionary<TKey, float> counts, TKey key, float amount)
+	{
+		counts.TryGetValue(key, out float n);
+		SetCount(counts, key, n + amount);
+	}
+
+	public static void SetCount<TKey>(this IDictionary<TKey, int> counts, TKey key, int count)
+	{
+		if (count == 0) counts.Remove(key);
+		else counts[key] = count;
+	}
+
+	public static void SetCount<TKey>(this IDictionary<TKey, long> counts, TKey key, long count)
+	{
+		if (count == 0) counts.Remove(key);
+		else counts[key] = count;
+	}
+
+	public static void SetCount<TKey>(this IDictionary<TKey, float> counts, TKey key, float count)
+	{
+		if (count == 0f) counts.Remove(key);
+		else counts[key] = count;
+	}
+
+	// ---- collections ----
+
+	public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+	{
+		foreach (var item in items)
+			collection.Add(item);
+	}
+
+	public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+	{
+		foreach (var item in items)
+			collection.Remove(item);
+	}
+
+	/// <summary>Removes every entry the predicate matches; returns how many.</summary>
+	public static int RemoveAll<TKey, TValue>(this IDictionary<TKey, TValue> dict, Func<KeyValuePair<TKey, TValue>, bool> predicate)
+	{
+		var doomed = dict.Where(predicate).Select(kv => kv.Key).ToList();
+		foreach (var key in doomed)
+			dict.Remove(key);
+		return doomed.Count;
+	}
+
+	/// <summary>Some item of the collection (the first it enumerates); throws if it is empty.</summary>
+	public static T GetAnyItem<T>(this IEnumerable<T> items)
+	{
+		using var e = items.GetEnumerator();
+		if (!e.MoveNext())
+			throw new InvalidOperationException("The collection is empty.");
+		return e.Current;
+	}
+
+	/// <summary>The only item, or default if there are none or several.</summary>
+	public static T? SoloOrDefault<T>(this IEnumerable<T> items)
+	{
+		using var e = items.GetEnumerator();
+		if (!e.MoveNext())
+			return default;
+		T first = e.Current;
+		return e.MoveNext() ? default : first;
+	}
+
+	/// <summary>Any over a list without an enumerator.</summary>
+	public static bool AnyF<T>(this List<T> list, Predicate<T> predicate)
+	{
+		for (int i = 0; i < list.Count; i++)
+			if (predicate(list[i]))
+				return true;
+		return false;
+	}
+
+	public static int CountWhere<T>(this IReadOnlyList<T> list, Func<T, bool> predicate)
+	{
+		int n = 0;
+		for (int i = 0; i < list.Count; i++)
+			if (predicate(list[i]))
+				n++;
+		return n;
+	}
+
+	public static int CountWhere<T>(this List<T> list, Func<T, bool> predicate) => CountWhere((IReadOnlyList<T>)list, predicate);
+
+	/// <summary>True if both hold the same items, in any order.</summary>
+	public static bool UnorderedEqual<T>(this IEnumerable<T> a, IEnumerable<T> b)
+	{
+		var set = new HashSet<T>(a);
+		var other = new HashSet<T>(b);
+		return set.SetEquals(other);
+	}
+
+	public static int FindIndex<T>(this ReadOnlyCollection<T> list, Predicate<T> match)
+	{
+		for (int i = 0; i < list.Count; i++)
+			if (match(list[i]))
+				return i;
+		return -1;
+	}
+
+	// ---- binary ----
+
+	public static IntVector2 ReadIntVector2(this BinaryReader reader) => new IntVector2(reader.ReadInt32(), reader.ReadInt32());
+
+	// ---- types ----
+
+	/// <summary>The concrete types deriving from this type that carry the attribute, with it.</summary>
+	public static IEnumerable<(Type Type, TAttribute Attribute)> GetTypesWithAttribute<TAttribute>(this Type baseType) where TAttribute : Attribute
+		=> Util.GetTypesWithAttribute<TAttribute>(baseType);
+}

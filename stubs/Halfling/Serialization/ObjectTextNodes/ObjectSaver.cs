@@ -1,0 +1,43 @@
+// Stands in for the missing Halfling engine: [ObjectSaver] and IObjectSaver, which write an object back to the ObjectText it was read from.
+using Halfling.Serialization.ObjectText;
+
+namespace Halfling.ObjectText;
+
+/// <summary>A field that the ObjectText reader fills with an <see cref="IObjectSaver"/> for the node the object came from.</summary>
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class ObjectSaverAttribute : Attribute
+{
+}
+
+/// <summary>Writes an object back to the node it was read from, and saves that file.</summary>
+public interface IObjectSaver
+{
+	void Write(object obj, Type type, OTFormatter formatter);
+	void SaveFiles();
+}
+
+internal sealed class ObjectTextSaver : IObjectSaver
+{
+	readonly ObjectTextSerializer _serializer;
+	OTNode _node;
+
+	public ObjectTextSaver(ObjectTextSerializer serializer, OTNode node)
+	{
+		_serializer = serializer;
+		_node = node;
+	}
+
+	public void Write(object obj, Type type, OTFormatter formatter)
+	{
+		var parent = _node.ParentNode;
+		int index = parent?.LocalChildren.IndexOf(_node) ?? -1;
+		if (_node is OTGroupNode group)
+			group.LocalChildren.Clear();
+		_serializer.Write(_node, obj, type);
+		if (parent != null && index >= 0)
+			_node = parent.LocalChildren.Nodes[index];
+		_node.File?.Format(formatter);
+	}
+
+	public void SaveFiles() => (_node.File ?? throw new InvalidOperationException("The object was not read from a file.")).Save();
+}
