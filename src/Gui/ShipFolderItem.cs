@@ -432,7 +432,7 @@ namespace Garvetix.Gui
 						Steam.OpenURL("steam://url/CommunityFilePage/" + LibraryParams.WorkshopID, out _);
 					});
 				}
-				if(LibraryParams.AllowWorkshopUpload == AllowWSUpload.Yes)
+				if(LibraryParams.AllowWorkshopUpload == ShipLibrary.WorkshopUpload.Allow)
                 {
 					menu.AddSeparator();
 					menu.AddItem(Strings.KeyString("ShipLibrary/WorkshopUpload"), null, (a, b) =>

@@ -74,15 +74,15 @@ internal class ShipLibrary : IDisposable, IDataSource<ShipFile>
 
     public static readonly Params SavedShips
     = new(Strings.KeyString("ShipLibraries/Saved"), Strings.KeyString("ShipLibraries/SavedTip"),
-		Paths.SavedShipsFolder.AbsolutePath, true, true, WorkshopUpload.SubfoldersOnly, true);
+		Paths.SavedShipsFolder, true, true, WorkshopUpload.SubfoldersOnly, true);
 
 	public static readonly Params ClassicShips
         = new(Strings.KeyString("ShipLibraries/Classic"), Strings.KeyString("ShipLibraries/ClassicTip"),
-		Paths.ClassicShipsFolder.AbsolutePath, true, false, WorkshopUpload.Disallow, false);
+		Paths.ClassicShipsFolder, true, false, WorkshopUpload.Disallow, false);
 
 	public static readonly Params LostShips
 		= new(Strings.KeyString("ShipLibraries/Lost"), Strings.KeyString("ShipLibraries/LostTip"),
-			Paths.LostShipsFolder.AbsolutePath, true, true, WorkshopUpload.Disallow, false);
+			Paths.LostShipsFolder, true, true, WorkshopUpload.Disallow, false);
 
 	public static readonly Params BuiltIn
         = new(Strings.KeyString("ShipLibraries/BuiltIn"), Strings.KeyString("ShipLibraries/BuiltInTip"),

@@ -19,6 +19,7 @@ using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Input;
 using Steamworks;
+using Halfling.Random;
 
 #nullable enable
 

@@ -10,6 +10,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Components.Input;
 using Halfling.Scene2D;
+using Halfling.Input;
 
 namespace Garvetix.Simulation
 {

@@ -1,3 +1,4 @@
+using Garvetix.Data;
 namespace Garvetix.Bullets.Physics;
 
 using Garvetix.Ships.Buffs;

@@ -1,3 +1,4 @@
+using Garvetix.Data;
 namespace Garvetix.Bullets.Targeting;
 
 using Garvetix.Bullets.Death;

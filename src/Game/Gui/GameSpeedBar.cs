@@ -2,6 +2,7 @@ using Garvetix.Localization;
 using Garvetix.Gui;
 using Garvetix.Simulation;
 using Garvetix.Game.Multiplayer;
+using Halfling.Gui;
 
 namespace Garvetix.Game.Gui
 {

@@ -2,6 +2,8 @@ using Garvetix.Input;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using System.Threading.Tasks;
+using Halfling.Geometry;
+using Halfling.Gui;
 
 namespace Garvetix.Game.Gui
 {

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Halfling.Gui;
+using Halfling.Input;
 
 namespace Garvetix.Game.Gui
 {

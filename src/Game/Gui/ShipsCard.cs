@@ -1024,7 +1024,7 @@ namespace Garvetix.Game.Gui
             ScreenshotMenu.SelfActive = shipCount == 1 && commandableShipCount > 0;
             TransferCrewOrResourcesButton.SelfActive = shipCount >= 1 && commandableShipCount > 0;
             TransferCrewOrResourcesButton.SelfInputActive = TransferCrewOrResourcesButton.SelfActive &&
-                CrewAndResourceTransferWindow.HasValidShips(Sim);
+                ResourceTransferWindow.HasValidShips(Sim);
             DestructButton.SelfActive = commandableShipCount > 0;
             // In modes with unlimited self-destruct, any commandable ship counts. Otherwise the
             // ship must also be able to execute commands, the same set OnDestructClicked sends.
@@ -1230,8 +1230,8 @@ namespace Garvetix.Game.Gui
             {
                 if (ships.Count >= 1)
                 {
-                    CrewAndResourceTransferWindow.OpenWindow(Game,
-                        ships[0], ships.Count >= 2 ? ships[1] : null, null);
+                    ResourceTransferWindow.OpenWindow(Game,
+                        ships[0], ships.Count >= 2 ? ships[1] : null);
                 }
             }
         }

@@ -37,7 +37,7 @@ namespace Garvetix.Game.Multiplayer
     /// <summary>
     /// NetManager implementation using a simple input sync model.
     /// </summary>
-    internal abstract class BaseMPManager : NetManager
+    internal abstract partial class BaseMPManager : NetManager
     {
         private readonly bool _isHost;
         protected readonly GameSetupScreen _gameSetupScreen;

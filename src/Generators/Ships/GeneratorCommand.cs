@@ -3,6 +3,7 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Halfling.Geometry;
+using Garvetix.Data;
 
 namespace Garvetix.Generators.Ships;
 

@@ -10,6 +10,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
+using Garvetix.Data;
 
 namespace Garvetix.Generators.Ships;
 

@@ -1,3 +1,6 @@
+using Garvetix.Data;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 namespace Garvetix.Generators.Simulation;
 
 /// <summary>

@@ -3,6 +3,15 @@ using Garvetix.Ships.Parts;
 using Garvetix.Simulation.Stasis;
 using Garvetix.Modes.Career;
 using Garvetix.Ships.Special;
+using Garvetix.Data;
+using Garvetix.Game;
+using Garvetix.Ships;
+using Garvetix.Simulation;
+using Halfling.Geometry;
+using Halfling.Pooling;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization;
 
 namespace Garvetix.Generators.Simulation;
 

@@ -36,5 +36,19 @@ namespace Garvetix.Generators.Textures
 		public HeightMapToNormalsTextureLayer()
 		{
 		}
+
+		/// <summary>
+		/// The height at the pixel, raised to HeightExponent with its sign kept; a missing height
+		/// map reads as flat. Height maps are made at the texture's size.
+		/// </summary>
+		protected override float GetHeight(int x, int y, Halfling.Geometry.IntVector2 textureSize, uint seed, Fast2DArray<float>? customData)
+		{
+			if (customData == null)
+			{
+				return 0;
+			}
+			float h = customData[x, y];
+			return h < 0 ? -Halfling.Mathx.Pow(-h, HeightExponent) : Halfling.Mathx.Pow(h, HeightExponent);
+		}
 	}
 }

@@ -40,5 +40,25 @@ namespace Garvetix.Generators.Textures
             base.ApplyDecal(rand, heightmap, loc);
             s_copiedHeightmap = null;
         }
+
+        protected override Rect CreateDecal(Rand rand, Vector2 loc, float radius)
+            => new Rect(loc.X - radius, loc.Y - radius, radius * 2, radius * 2);
+
+        /// <summary>
+        /// Turns the heights around the decal's centre, by SwirlAmount radians at the centre and
+        /// less towards the rim, where it is 0; SwirlExponent shapes the falloff.
+        /// </summary>
+        protected override void ApplyDecalPixel(in Rect decal, Fast2DArray<float> heightmap, int x, int y)
+        {
+            var center = decal.Center;
+            float radius = decal.Width / 2;
+            var offset = new Vector2(x + 0.5f, y + 0.5f) - center;
+            float t = 1 - Mathx.Clamp01(offset.Length / radius);
+            float angle = SwirlAmount * Mathx.Pow(t, SwirlExponent);
+            var source = center + offset.RotateAroundOrigin(-angle);
+            int sx = Mathx.Clamp((int)Mathx.Floor(source.X), 0, s_copiedHeightmap!.Width - 1);
+            int sy = Mathx.Clamp((int)Mathx.Floor(source.Y), 0, s_copiedHeightmap.Height - 1);
+            ApplyValue(s_copiedHeightmap[sx, sy], heightmap, x, y);
+        }
     }
 }

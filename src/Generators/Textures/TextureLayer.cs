@@ -14,7 +14,7 @@ namespace Garvetix.Generators.Textures {
 	[SerialBaseType(Explicit = true)]
 	[ReflectiveEditing(Explicit = true)]
 	[EditorInstantiateSubclasses]
-	internal abstract class TextureLayer {
+	internal abstract partial class TextureLayer {
 
 		/// <summary>
 		/// Every property is optional, so a rules file only needs to list the values it changes

@@ -29,6 +29,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using Garvetix.Scripting;
 
 namespace Garvetix.Ships.Parts;
 

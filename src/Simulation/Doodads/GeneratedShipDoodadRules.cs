@@ -18,6 +18,7 @@ using Halfling.Random;
 using Halfling.Performance;
 using System.IO;
 using System.Threading.Tasks;
+using Garvetix.Generators.Simulation;
 
 namespace Garvetix.Simulation.Doodads
 {

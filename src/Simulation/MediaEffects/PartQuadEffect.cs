@@ -9,6 +9,7 @@ using Halfling.Timing;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Garvetix.Data;
 
 namespace Garvetix.Simulation.MediaEffects
 {

@@ -21,6 +21,7 @@ using Garvetix.Modes.Career;
 using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;
+using Halfling.Geometry.Containers2D;
 
 namespace Garvetix.Simulation.Stasis;
 

@@ -51,11 +51,11 @@ public sealed class ScriptManager : ICustomHasher
 	/// <summary>The source a script was compiled from by this manager, or null.</summary>
 	public string? GetSource(CompiledCode script) => _sources.TryGetValue(script, out var source) ? source : null;
 
-	bool ICustomHasher.CanHash(Type type) => typeof(CompiledCode).IsAssignableFrom(type) || type == typeof(Script);
+	bool ICustomHasher.CanHash(Type type) => typeof(CompiledCode).IsAssignableFrom(type);
 
 	int ICustomHasher.GetPortableHash(PortableHasher? hasher, object obj, Type? type, MemberInfo? member)
 	{
-		string? source = obj is Script script ? script.Code : GetSource((CompiledCode)obj);
+		string? source = GetSource((CompiledCode)obj);
 		return (hasher ?? new PortableHasher()).GetPortableHash(source);
 	}
 }
@@ -80,22 +80,4 @@ public sealed class CompiledCodeSerializer : IGenericSerializer, IGenericDeseria
 			?? throw new InvalidOperationException("The script was not compiled by App.Scripts, so its source is unknown.");
 		writer.Write(source, typeof(string));
 	}
-}
-
-/// <summary>A compiled Python script with its source (the script objects that PortableHasher knows by name).</summary>
-public sealed class Script
-{
-	public Script(string code)
-	{
-		Code = code ?? throw new ArgumentNullException(nameof(code));
-		Compiled = App.Scripts.Compile(code);
-	}
-
-	public string Code { get; }
-	public CompiledCode Compiled { get; }
-
-	public object? Execute(ScriptScope scope) => Compiled.Execute(scope);
-	public T Execute<T>(ScriptScope scope) => Compiled.Execute<T>(scope);
-
-	public override string ToString() => Code;
 }

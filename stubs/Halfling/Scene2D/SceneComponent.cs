@@ -32,7 +32,8 @@ public abstract class SceneComponent : IUpdateableSceneObject, IFixedUpdateableS
 	private bool _renderingEnabled = true;
 	private bool _inputEnabled = true;
 
-	// Order keys in the scene's bucket lists (0 while not listed).
+	// The scene this component is listed in, and its order keys in the scene's bucket lists (0 while not listed).
+	internal SceneRoot? RegisteredRoot;
 	internal long UpdateKey, FixedUpdateKey, RenderKey, InputKey;
 	// The key of this component in the scene's bounds tree, when it has bounds there.
 	internal int? BoundsKey;
@@ -170,7 +171,7 @@ public abstract class SceneComponent : IUpdateableSceneObject, IFixedUpdateableS
 	{
 		if (bucket == value)
 			return;
-		SceneRoot? root = RootNode;
+		SceneRoot? root = RegisteredRoot;
 		root?.Unlist(this, kind);
 		bucket = value;
 		root?.List(this, kind);

@@ -198,6 +198,9 @@ public class SceneRoot : SceneNode
 
 	internal void Register(SceneComponent c)
 	{
+		if (c.RegisteredRoot == this)
+			return;
+		c.RegisteredRoot = this;
 		List(c, ListKind.Update);
 		List(c, ListKind.FixedUpdate);
 		List(c, ListKind.Render);
@@ -208,6 +211,9 @@ public class SceneRoot : SceneNode
 
 	internal void Unregister(SceneComponent c)
 	{
+		if (c.RegisteredRoot != this)
+			return;
+		c.RegisteredRoot = null;
 		Unlist(c, ListKind.Update);
 		Unlist(c, ListKind.FixedUpdate);
 		Unlist(c, ListKind.Render);

@@ -1,3 +1,12 @@
+using Garvetix.Data;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships;
+using Halfling.Developer.Editing;
+using Halfling.Geometry;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization.Generic;
+using Halfling.Serialization;
 namespace Garvetix.Generators.Ships.Stages
 {
 	/// <summary>

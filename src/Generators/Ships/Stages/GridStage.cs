@@ -1,5 +1,12 @@
 using Halfling.Serialization;
 using System.Diagnostics.CodeAnalysis;
+using Garvetix.Data;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships;
+using Halfling.Developer.Editing;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization.Generic;
 
 namespace Garvetix.Generators.Ships.Stages
 {

@@ -1,4 +1,10 @@
 using Garvetix.Generators.Ships.Stages.Structural;
+using Garvetix.Ships;
+using Halfling.Developer.Editing;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization.Generic;
+using Halfling.Serialization;
 
 namespace Garvetix.Generators.Ships.Stages
 {

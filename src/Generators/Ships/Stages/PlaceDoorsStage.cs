@@ -3,6 +3,12 @@ using Garvetix.Ships.Crew.Pathing;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using System.Diagnostics.CodeAnalysis;
+using Garvetix.Data;
+using Halfling.Developer.Editing;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization.Generic;
+using Halfling.Serialization;
 
 namespace Garvetix.Generators.Ships.Stages
 {

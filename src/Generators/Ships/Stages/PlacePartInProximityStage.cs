@@ -1,6 +1,14 @@
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using System.Collections.Immutable;
+using Garvetix.Data;
+using Garvetix.Ships;
+using Halfling.Developer.Editing;
+using Halfling.Geometry;
+using Halfling.PortableHashing;
+using Halfling.Random;
+using Halfling.Serialization.Generic;
+using Halfling.Serialization;
 
 namespace Garvetix.Generators.Ships.Stages
 {

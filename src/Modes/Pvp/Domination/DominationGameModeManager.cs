@@ -32,6 +32,7 @@ using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using static Garvetix.Gui.Multiplayer.GameSetupScreen;
 
 namespace Garvetix.Modes.Pvp.Domination
 {

@@ -8,6 +8,7 @@ using Halfling.Gui.Components.Text;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static Garvetix.Modes.MPModeConfigGui;
 
 namespace Garvetix.Modes.Pvp.Domination
 {

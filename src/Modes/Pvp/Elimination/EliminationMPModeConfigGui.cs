@@ -14,6 +14,7 @@ using Garvetix.Gui;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
 using Garvetix.GalaxyMap;
+using static Garvetix.Modes.MPModeConfigGui;
 
 namespace Garvetix.Modes.Pvp.Elimination
 {

@@ -1,6 +1,7 @@
 using Garvetix.Localization;
 using Garvetix.Game;
 using Halfling;
+using static Garvetix.Modes.MPModeConfigGui;
 
 namespace Garvetix.Modes.Pvp.Pointmatch
 {

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Ships.Commands;
 using System.Linq;
+using Halfling.PortableHashing;
 
 
 namespace Garvetix.Ships.AI.StrategyModules {

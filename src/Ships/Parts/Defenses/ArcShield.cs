@@ -12,6 +12,7 @@ using Halfling.Scene2D;
 using Halfling.Timing;
 using System.Runtime.CompilerServices;
 using CollisionCategories = Halfling.Physics2D.Dynamics.Category;
+using Garvetix.Data;
 namespace Garvetix.Ships.Parts.Defenses;
 
 internal partial class ArcShield : OperationalChainablePartComponent

@@ -4,6 +4,10 @@ using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.Timing;
+using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 namespace Garvetix.Ships.Parts.Effects;
 
 [ReflectiveSerialization(Explicit = true)]

@@ -2,6 +2,9 @@ using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
+using Garvetix.Data;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 namespace Garvetix.Ships.Parts.Effects;
 
 [ReflectiveSerialization(Explicit = true)]

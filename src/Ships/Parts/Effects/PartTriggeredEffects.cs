@@ -3,6 +3,10 @@ using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
+using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 namespace Garvetix.Ships.Parts.Effects;
 
 

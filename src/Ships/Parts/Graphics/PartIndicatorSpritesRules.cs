@@ -1,3 +1,4 @@
+using Halfling.Timing;
 namespace Garvetix.Ships.Parts.Graphics
 {
     using Garvetix.Data;

@@ -19,6 +19,7 @@ using Halfling.Random;
 using Halfling.Timing;
 using Garvetix.Ships.Parts.Weapons;
 using Halfling.Performance;
+using Garvetix.Simulation.Overlays;
 
 namespace Garvetix.Ships.Parts.Weapons;
 

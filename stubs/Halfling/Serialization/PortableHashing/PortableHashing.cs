@@ -60,12 +60,6 @@ public class PortableHasher
 		_customHashers.Add(hasher ?? throw new ArgumentNullException(nameof(hasher)));
 	}
 
-	/// <summary>Registers hashing of the app's compiled scripts by their source code.</summary>
-	public void RegisterCustomHasher(ScriptManager scripts)
-	{
-		RegisterCustomHasher(new ScriptHasher());
-	}
-
 	public int GetPortableHash(string? text) => text == null ? NullHash : StringHasher.Hash(text);
 
 	public int GetPortableHash(object? obj, MemberInfo? member = null)
@@ -189,12 +183,4 @@ public class PortableHasher
 	static int HashLong(long value) => Combine(Combine(Seed, unchecked((int)value)), unchecked((int)(value >> 32)));
 
 	static int Combine(int hash, int value) => unchecked((hash ^ value) * Prime);
-
-	/// <summary>Hashes the app's compiled scripts by their source code.</summary>
-	sealed class ScriptHasher : ICustomHasher
-	{
-		public bool CanHash(Type type) => type == typeof(Script);
-
-		public int GetPortableHash(PortableHasher? hasher, object obj, Type? type, MemberInfo? member) => StringHasher.Hash(((Script)obj).Code);
-	}
 }

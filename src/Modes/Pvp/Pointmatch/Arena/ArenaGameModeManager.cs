@@ -14,6 +14,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Localization;
+using Halfling.Serialization;
 
 namespace Garvetix.Modes.Pvp.Pointmatch.Arena;
 
