@@ -58,3 +58,9 @@ public enum EFloatingGamepadTextInputMode
 	k_EFloatingGamepadTextInputModeModeSingleLine = 0,
 	k_EFloatingGamepadTextInputModeModeMultipleLines = 1,
 }
+
+public static class SteamUser
+{
+	/// <summary>No one is signed in without the client: the Nil id.</summary>
+	public static CSteamID GetSteamID() => CSteamID.Nil;
+}

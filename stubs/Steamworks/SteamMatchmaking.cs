@@ -29,6 +29,17 @@ public static class SteamMatchmaking
 	/// <summary>Only a lobby's owner may set its data, and no lobby is owned here.</summary>
 	public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue) => false;
 
+	/// <summary>Only a lobby's members may send to its chat, and this machine is in no lobby.</summary>
+	public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody) => false;
+
+	/// <summary>No chat message was ever received here, so every entry is empty: 0 bytes, from Nil.</summary>
+	public static int GetLobbyChatEntry(CSteamID steamIDLobby, int iChatID, out CSteamID pSteamIDUser, byte[] pvData, int cubData, out EChatEntryType peChatEntryType)
+	{
+		pSteamIDUser = CSteamID.Nil;
+		peChatEntryType = EChatEntryType.k_EChatEntryTypeInvalid;
+		return 0;
+	}
+
 	public static void LeaveLobby(CSteamID steamIDLobby)
 	{
 		// No Steam client: this machine is in no lobby, so there is nothing to leave.
@@ -68,6 +79,21 @@ public enum ELobbyDistanceFilter
 public enum EChatRoomEnterResponse
 {
 	k_EChatRoomEnterResponseSuccess = 1,
+}
+
+public enum EChatEntryType
+{
+	k_EChatEntryTypeInvalid = 0,
+	k_EChatEntryTypeChatMsg = 1,
+}
+
+/// <summary>A message in a lobby's chat (never raised without the client).</summary>
+public struct LobbyChatMsg_t
+{
+	public ulong m_ulSteamIDLobby;
+	public ulong m_ulSteamIDUser;
+	public byte m_eChatEntryType;
+	public uint m_iChatID;
 }
 
 /// <summary>The answer to JoinLobby.</summary>

@@ -1,4 +1,6 @@
 using Garvetix.Data;
+using Garvetix.Resources;
+using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 namespace Garvetix.Generators.Simulation;

@@ -25,7 +25,7 @@ namespace Garvetix.Ships.Blueprints
 			if( _unambiguousSprites is null )
 			{
 				_unambiguousSprites = new Dictionary<byte, UnambiguousBlendSprite>();
-				AmbiguousBlendSprite.CreateUnambiguousSprites( AmbiguousSprites, _unambiguousSprites, useDestroyedSprites: false );
+				AmbiguousBlendSprite.CreateUnambiguousSprites( AmbiguousSprites, _unambiguousSprites, allowUndefinedBlendSprites: false );
 			}
 
 			return _unambiguousSprites[ sitCode ];

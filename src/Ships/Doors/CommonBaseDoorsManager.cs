@@ -1,3 +1,4 @@
+using System.Collections;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;

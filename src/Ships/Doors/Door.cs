@@ -177,8 +177,8 @@ internal class Door : CommonBaseDoor, ShipCrew.IDoorMembers, IGenericSerializabl
 			float uniformScale = Ship.WorldUniformScale;
 			// The door quad starts on the closed sprite. The stencil quad uses the stencil layer's
 			// sprite and inflate.
-			_quad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.Layer), Rules.GetAtlasSprite(Location.Orientation, open: false), 0, flippedX: false, Location.Center, Vector2.Zero, Direction.Zero, uniformScale, Color.White, Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, Ship.Root?.Clock);
-			_stencilQuad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.StencilLayer), Rules.GetStencilAtlasSprite(Location.Orientation), 0, flippedX: false, Location.Center, Vector2.Zero, Direction.Zero, uniformScale, Color.White, Ship.Rules.RenderLayers[Rules.StencilLayer].Inflate, 1f, Ship.Root?.Clock);
+			_quad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.Layer), Rules.GetAtlasSprite(Location.Orientation, open: false), 0, flipX: false, Location.Center, Vector2.Zero, Direction.Zero, uniformScale, Color.White, Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, Ship.Root?.Clock);
+			_stencilQuad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.StencilLayer), Rules.GetStencilAtlasSprite(Location.Orientation), 0, flipX: false, Location.Center, Vector2.Zero, Direction.Zero, uniformScale, Color.White, Ship.Rules.RenderLayers[Rules.StencilLayer].Inflate, 1f, Ship.Root?.Clock);
 		}
 	}
 

@@ -31,6 +31,11 @@ internal record struct DoorLocation(IntVector2 Cell, DoorOrientation Orientation
 	public readonly Direction Direction => ((Orientation != DoorOrientation.Horizontal) ? Direction.Down : Direction.Right);
 
 	/// <summary>
+	/// The middle of the door's edge in ship cells: a horizontal door at (3,5) is centred on (3.5,5).
+	/// </summary>
+	public readonly Vector2 Center => Orientation == DoorOrientation.Horizontal ? new Vector2(Cell.X + 0.5f, Cell.Y) : new Vector2(Cell.X, Cell.Y + 0.5f);
+
+	/// <summary>
 	/// Only Cell is tested against partRect. If Cell is outside, OppositeCell is taken as inside
 	/// without a check, so the door should lie on partRect's border.
 	/// </summary>

@@ -40,15 +40,15 @@ internal class DestroyedDoor : CommonBaseDoor, IGeometryRefreshable {
 			this._quad = new(
 				quads: rr.DoorQuads,
 				sprite: this.Rules.GetBlueprintAtlasSprite(this.Location.Orientation),
-				z: 0,
+				uvRotation: 0,
 				flipX: false,
-				center: this.Location.Center,
+				location: this.Location.Center,
 				offset: Vector2.Zero,
-				swayStretch: Direction.Zero,
-				scaleMultiplier: this.Ship.WorldUniformScale,
+				rotation: Direction.Zero,
+				scale: this.Ship.WorldUniformScale,
 				color: Halfling.Graphics.Color.White,
-				spin: 0f,
-				normalsStrength: 1f,
+				inflate: 0f,
+				animationSpeedFactor: 1f,
 				this.Ship.Root?.Clock
 			);
 		}

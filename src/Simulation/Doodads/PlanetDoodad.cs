@@ -10,6 +10,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Defenses;
 using Halfling;
 using static Halfling.App;
+using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Performance;
@@ -204,7 +205,7 @@ namespace Garvetix.Simulation.Doodads
                             * (propogateMaterialTextureScale ? 1f : 2f))));
                 }
 
-                _style = (PlanetStyleRules)rules.Layers[0].Material;
+                _style = rules.Style;
 
                 // Null layers count as scale 0.
                 _maxLayerScale = rules.Layers.Max(delegate (PlanetLayerRules? l) { return l?.Scale ?? 0; });

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Buffs;
+using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Physics2D.Common;
 using Halfling.Physics2D.Dynamics;

@@ -413,8 +413,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
                     {
                         if (!item.wantsShieldEffects ||
                             item.tickLastOver != tick || // Not still over this proxy.
-                            fixture.Body is not SimBody body || // Not a simulated body.
-                            body.UserData is not ISimGameObject gameObject ||
+                            fixture.Body.UserData is not ISimGameObject gameObject || // Not a simulated body.
                             Rules.ShieldMediaEffects == null)
                         {
                             continue;

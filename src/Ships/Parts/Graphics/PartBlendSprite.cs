@@ -127,7 +127,7 @@ namespace Garvetix.Ships.Parts.Graphics
 
     private void CreateQuad()
     {
-      _quad = new ManagedShipQuad(this.Ship.Renderer.GetLayerQuads(Rules.Layer), sprite: null, renderOrder: 0, cullBackFace: false, this.ShipLocation, Vector2.Zero, (Direction)this.ShipAngle, this.Ship.WorldUniformScale, _getColorFrom?.Color ?? Color.White, this.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1, this.Part.Sim?.Clock);
+      _quad = new ManagedShipQuad(this.Ship.Renderer.GetLayerQuads(Rules.Layer), sprite: null, uvRotation: 0, flipX: false, this.ShipLocation, Vector2.Zero, (Direction)this.ShipAngle, this.Ship.WorldUniformScale, _getColorFrom?.Color ?? Color.White, this.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1, this.Part.Sim?.Clock);
     }
 
     private void ClearQuad()

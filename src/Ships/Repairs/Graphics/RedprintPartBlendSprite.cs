@@ -74,15 +74,15 @@ internal partial class RedprintPartBlendSprite : DestroyedPartComponent, IGeomet
 		this._quad = new ManagedShipQuad(
 			quads: this.Ship.RedprintRenderer.PartQuads,
 			sprite: null,
-			z: 0,
+			uvRotation: 0,
 			flipX: false,
-			center: this.Part.TransformPointFromRules(this.Rules.Location),
+			location: this.Part.TransformPointFromRules(this.Rules.Location),
 			offset: Vector2.Zero,
-			swayStretch: Direction.Zero,
-			scaleMultiplier: this.Ship.WorldUniformScale,
+			rotation: Direction.Zero,
+			scale: this.Ship.WorldUniformScale,
 			color: Halfling.Graphics.Color.White,
-			spin: 0f,
-			normalsStrength: 1f,
+			inflate: 0f,
+			animationSpeedFactor: 1f,
 			clock: this.Part.Sim?.Clock
 		);
 	}

@@ -12,6 +12,9 @@ public static class Extensions
 	public static float Squared(this float x) => x * x;
 	public static double Squared(this double x) => x * x;
 	public static int Squared(this int x) => x * x;
+	public static int Max(this int a, int b) => Math.Max(a, b);
+	public static long Max(this long a, long b) => Math.Max(a, b);
+	public static float Log2(this float x) => (float)Math.Log(x, 2);
 	/// <summary>Wraps into [0, count).</summary>
 	public static int Wrap(this int value, int count) => Mathx.Wrap(value, count);
 	/// <summary>Wraps into [range.Min, range.Max).</summary>

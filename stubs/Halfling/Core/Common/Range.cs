@@ -27,7 +27,7 @@ public struct Range<T> : IEquatable<Range<T>>
 	}
 	public readonly T Size => RangeMath.FromDouble<T>(RangeMath.ToDouble(Max) - RangeMath.ToDouble(Min));
 
-	public static explicit operator Range<T>(T value) => new Range<T>(value, value);
+	public static implicit operator Range<T>(T value) => new Range<T>(value, value);
 
 	public static bool operator ==(Range<T> a, Range<T> b) => a.Equals(b);
 	public static bool operator !=(Range<T> a, Range<T> b) => !a.Equals(b);

@@ -46,7 +46,7 @@ public readonly struct Angle : IEquatable<Angle>, IComparable<Angle>
 	public static implicit operator float(Angle a) => a.Radians;
 	public static explicit operator Angle(float radians) => new Angle(radians);
 	public static explicit operator Angle(double radians) => new Angle((float)radians);
-	public static explicit operator Direction(Angle a) => new Direction(a.Radians);
+	public static implicit operator Direction(Angle a) => new Direction(a.Radians);
 
 	public bool Equals(Angle other) => Radians == other.Radians;
 	public override bool Equals(object? obj) => obj is Angle a && Equals(a);

@@ -77,6 +77,8 @@ public sealed class FilePath : IEquatable<FilePath>, IComparable<FilePath>
 {
 	public FilePath(string path) { Path = path ?? throw new ArgumentNullException(nameof(path)); }
 
+	public AbsolutePath AbsolutePath => new AbsolutePath(Path);
+
 	public string Path { get; }
 	public string Filename => IOPath.GetFileName(Path);
 	public string FilenameWithoutExtension => IOPath.GetFileNameWithoutExtension(Path);

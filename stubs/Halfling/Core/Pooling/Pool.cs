@@ -57,7 +57,7 @@ public static class ObjectPool<T> where T : class
 /// the last release calls <see cref="Destroy"/> (which pooled subclasses use to go back to their pool).
 /// Subclasses set <see cref="_refCount"/> to 1 when they hand a fresh object out.
 /// </summary>
-public abstract class ReferenceCounted
+public abstract class ReferenceCounted : IDisposable
 {
 	protected int _refCount = 1;
 
@@ -77,6 +77,9 @@ public abstract class ReferenceCounted
 		else if (count < 0)
 			throw new InvalidOperationException(GetType().Name + " was released more times than it was retained.");
 	}
+
+	/// <summary>Releases one ownership, as <see cref="Release"/> does, so that an owner can hold it in a using.</summary>
+	public void Dispose() => Release();
 
 	/// <summary>Called when the last owner releases the object.</summary>
 	protected abstract void Destroy();
