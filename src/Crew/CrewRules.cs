@@ -1,3 +1,4 @@
+using Garvetix.Simulation.MediaEffects;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
@@ -171,6 +172,12 @@ namespace Garvetix.Crew
 		/// </summary>
 		[Serialize(Optional = true)]
 		public bool AlwaysDrawMediaEffect;
+
+		/// <summary>
+		/// Played from a crew member in space to the part it builds.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public MediaEffectRules? ConstructionBeamEffect;
 
 		[Serialize]
 		public ISprite ToolIcon;

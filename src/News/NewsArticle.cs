@@ -14,5 +14,20 @@ internal class NewsArticle
 	[Serialize]
 	public string ID = "";
 
+	[Serialize]
+	public string Title = "";
+
+	/// <summary>
+	/// The body, with the text renderer's XML formatting.
+	/// </summary>
+	[Serialize]
+	public string Text = "";
+
+	/// <summary>
+	/// A page to read more, opened from the news dialog; none when left out.
+	/// </summary>
+	[Serialize(Optional = true)]
+	public string? URL;
+
 	public bool IsUnread => !Settings.ReadNewsArticles.Contains(ID);
 }

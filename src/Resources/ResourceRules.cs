@@ -142,5 +142,8 @@ internal class ResourceRules
 		/// <summary>Null: the storage chances apply to what killed crew carried.</summary>
 		[Serialize(Optional = true), PortableHash] public float? CrewKilled;
 		[Serialize(Optional = true), PortableHash] public float? PlayerCrewKilled;
+		/// <summary>The share of the cost of a damaged part that repairing it before salvage costs.</summary>
+		[Serialize(Optional = true), PortableHash] public float PartRepairCost;
+		[Serialize(Optional = true), PortableHash] public float? PlayerPartRepairCost;
 	}
 }

@@ -7,6 +7,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
+using Halfling.Gui.Components.Text;
 using Halfling.Timing;
 
 namespace Garvetix.Game.Gui;

@@ -103,7 +103,7 @@ internal class PlayerResourcesDisplay : LayoutBox
             if (!_labels.TryGetValue(resource.ID, out Label label))
             {
                 label = new Label();
-                label.InputBlockMode = InputBlockMode.BlocksInput;
+                label.InputBlockMode = InputBlockMode.Normal;
                 label.TextRenderer.Font = WidgetRules.Instance.ShadowGlowFont;
                 label.TextRenderer.FontSize = 20;
                 label.TextRenderer.XmlFormatting = true;

@@ -92,13 +92,13 @@ internal class ShipSelector : DropList
         }
 
         foreach (var (ship, item) in _items)
-            item.Text = ship.Metadata.ShipName;
+            item.Text = ship.Metadata.PlainShipName;
         RefreshText();
     }
 
     private ListItem AddShip(Ship ship)
     {
-        var item = new ListItem { Text = ship.Metadata.ShipName };
+        var item = new ListItem { Text = ship.Metadata.PlainShipName };
         _items.Add(ship, item);
         _ships.Add(ship);
         AddChild(item);
@@ -107,6 +107,6 @@ internal class ShipSelector : DropList
 
     private void RefreshText()
     {
-        Text = SelectedShip?.Metadata.ShipName ?? "";
+        Text = SelectedShip?.Metadata.PlainShipName ?? "";
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Ships.Commands;

@@ -100,7 +100,7 @@ internal partial class WantedManager : CareerSimComponent
 		// the player's ships that the faction's radar can see.
 		if (hitShip.Metadata.PlayerIndex == -1)
 		{
-			foreach (FactionRules faction in base.GameApp.Rules.Factions)
+			foreach (FactionRules faction in GameApp.Rules.Factions)
 			{
 				if (Sim.MapNode.GetFactionStrength(faction.ID) > 0f && !_wantedShips.ContainsKey(faction.ID))
 				{
@@ -115,7 +115,7 @@ internal partial class WantedManager : CareerSimComponent
 			// only the owner.
 			if (hitShip.Metadata.PlayerIndex == faction2.CivilianPlayerIndex)
 			{
-				foreach (FactionRules faction3 in base.GameApp.Rules.Factions)
+				foreach (FactionRules faction3 in GameApp.Rules.Factions)
 				{
 					if (hitShip.IsWithinSightOfFaction(faction3) && !_wantedShips.ContainsKey(faction3.ID))
 					{
@@ -175,7 +175,7 @@ internal partial class WantedManager : CareerSimComponent
 
 	public Time GetWantedDuration(ID<FactionRules> wantedBy)
 	{
-		ReputationTitleRules currentReputationTitle = GameMode.GetCurrentReputationTitle(base.GameApp.Rules.GetFactionRules(wantedBy).ID);
+		ReputationTitleRules currentReputationTitle = GameMode.GetCurrentReputationTitle(GameApp.Rules.GetFactionRules(wantedBy).ID);
 		// Example: a SearchingExpireTime of 120 and a title factor of 0.5 give a 60 wanted
 		// duration.
 		return (Time)((float)Rules.Wanted.SearchingExpireTime * currentReputationTitle.WantedDurationFactor);
@@ -192,7 +192,7 @@ internal partial class WantedManager : CareerSimComponent
 
 	public Circle? GetClosestWantedSearchArea(ID<FactionRules> wantedBy, Vector2 loc)
 	{
-		FactionRules factionRules = base.GameApp.Rules.GetFactionRules(wantedBy);
+		FactionRules factionRules = GameApp.Rules.GetFactionRules(wantedBy);
 		ReputationTitleRules rep = GameMode.GetCurrentReputationTitle(factionRules.ID);
 		WantedInfo wantedInfo = null;
 		if (_wantedShips.TryGetValue(wantedBy, out var value))
@@ -312,8 +312,8 @@ internal partial class WantedManager : CareerSimComponent
 
 	private ObjectID SpawnPoliceShipNear(ID<FactionRules> faction, Vector2 nearLoc)
 	{
-		BuiltinShipRules builtinShipRules = base.GameApp.Rules.BuiltinShips.GetRandomMatchingShip(Rand, new[] { faction }, GameMode.GetCurrentFameTitle().WantedPoliceTier, null, Rules.Wanted.PoliceShipTags) ?? throw new InvalidOperationException("No police ships matching spawn criteria found.");
-		FactionRules factionRules = base.GameApp.Rules.GetFactionRules(faction);
+		BuiltinShipRules builtinShipRules = GameApp.Rules.BuiltinShips.GetRandomMatchingShip(Rand, new[] { faction }, GameMode.GetCurrentFameTitle().WantedPoliceTier, null, Rules.Wanted.PoliceShipTags) ?? throw new InvalidOperationException("No police ships matching spawn criteria found.");
+		FactionRules factionRules = GameApp.Rules.GetFactionRules(faction);
 		Vector2 vector = GetPoliceSpawnLoc(nearLoc);
 		Direction direction = vector.DirectionTo(nearLoc);
 		StasisShipSpawner sss = new StasisShipSpawner(base.Sim, builtinShipRules.ID, vector, SpawnedShipFeatures.None, Rand.UInt64())
@@ -369,7 +369,7 @@ internal partial class WantedManager : CareerSimComponent
 				}
 			}
 		}
-		FactionRules factionRules = base.GameApp.Rules.GetFactionRules(wantedBy);
+		FactionRules factionRules = GameApp.Rules.GetFactionRules(wantedBy);
 		// Radar of the faction's military, its civilians or unowned ships (-1) all count as seeing
 		// the ship.
 		if (ship.IsWithinRadarOfTeam(factionRules.MilitaryPlayerIndex) || ship.IsWithinRadarOfTeam(factionRules.CivilianPlayerIndex) || ship.IsWithinRadarOfTeam(-1))

@@ -21,9 +21,9 @@ internal class BlueprintDoorsManager : CommonBaseDoorsManager<BlueprintDoor, Blu
 	/// </summary>
 	public bool IsValid => _invalidDoors.Count == 0;
 	
-	public IReadOnlySet<BlueprintDoor> InvalidDoors => _invalidDoors;
+	public IReadOnlyCollection<BlueprintDoor> InvalidDoors => _invalidDoors;
 	
-	public IReadOnlySet<BlueprintDoor> UnmatchedDoors => _unmatchedDoors;
+	public IReadOnlyCollection<BlueprintDoor> UnmatchedDoors => _unmatchedDoors;
 	
 	public bool MatchesPhysical => (_unmatchedDoors.Count == 0 && Ship.Doors.UnmatchedDoors.Count == 0);
 

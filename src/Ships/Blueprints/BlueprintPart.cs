@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Data;
+using Garvetix.Game;
 using Garvetix.Ships.Blueprints.Buffs;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.UI;
 using Garvetix.Ships.Repairs;
 using Halfling.Geometry;
 using Halfling.Pooling;
@@ -134,7 +134,8 @@ internal class BlueprintPart : CommonBasePart, BlueprintPartsManager.IBlueprintP
 	{
 		if (Ship is null)
 			return null;
-		return Ship.Metadata.PartUIToggleStates.TryGetValue((new PartSaveData(this), toggleID), out int mode) ? mode : null;
+		var psd = new PartSaveData(Rules.ID, Location, Rotation, FlipX);
+		return Ship.Metadata.PartUIToggleStates.TryGetValue((psd, toggleID), out int mode) ? mode : null;
 	}
 
 	/// <summary>

@@ -42,13 +42,13 @@ internal class BlueprintPartsManager : CommonBasePartsManager<BlueprintPart>
 		}
 	}
 
-	public IReadOnlySet<BlueprintPart> InvalidParts => _invalidParts;
+	public IReadOnlyCollection<BlueprintPart> InvalidParts => _invalidParts;
 
 	/// <summary>
 	/// Blueprint parts that no physical part matches and whose construction is not queued, and
 	/// those whose physical part is queued for deconstruction.
 	/// </summary>
-	public IReadOnlySet<BlueprintPart> UnmatchedParts => _unmatchedParts;
+	public IReadOnlyCollection<BlueprintPart> UnmatchedParts => _unmatchedParts;
 
 	public bool MatchesPhysical => _unmatchedParts.Count == 0 && Ship.Parts.UnmatchedParts.Count == 0;
 
@@ -161,7 +161,7 @@ internal class BlueprintPartsManager : CommonBasePartsManager<BlueprintPart>
 		var toggleStates = Ship.Metadata.PartUIToggleStates;
 		foreach (var part in this)
 		{
-			var psd = new PartSaveData(part);
+			var psd = new PartSaveData(part.Rules.ID, part.Location, part.Rotation, part.FlipX);
 			total += part.Rules.GetStoredResourcesCost(toggleID => toggleStates.TryGetValue((psd, toggleID), out int mode) ? mode : null);
 		}
 		return total;

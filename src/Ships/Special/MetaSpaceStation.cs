@@ -17,6 +17,11 @@ internal readonly struct MetaSpaceStation : IEquatable<MetaSpaceStation>
 
     public StasisSpaceStation? StasisStation => _stasisStation;
 
+    /// <summary>
+    /// The live station's ship; null while the station is in stasis.
+    /// </summary>
+    public Ship? PhysicalShip => _station?.Ship;
+
     public bool IsOperating => _station != null ? _station.IsOperating : _stasisStation.IsOperating;
 
     public MetaSpaceStation(SpaceStation station)

@@ -36,7 +36,7 @@ namespace Garvetix.Simulation.Doodads
 
 		#region Overrides
 
-		public override Parameters ReadParameters(GenericSerialReader reader) =>
+		public override DoodadParameters ReadParameters(GenericSerialReader reader) =>
 			reader.Read<Parameters>();
 
 		public override IEnumerable<SceneComponent> 

@@ -93,7 +93,7 @@ class POIDoodadRules : DoodadRules
     /// </summary>
     public override bool CanSpawnIntoStasis(DoodadParameters parameters) => false;
 
-    public override Parameters? ReadParameters(GenericSerialReader reader) => reader.Read<Parameters>();
+    public override DoodadParameters? ReadParameters(GenericSerialReader reader) => reader.Read<Parameters>();
 
     public override SimObject SpawnAt(SimRoot sim, Vector2 loc, Direction rot, Rand rand, DoodadParameters parameters, SpawnedObjectCollection spawnedObjects, byte[]? savedData, bool loadInstantly, ObjectID id = default, float scaleFactor = 1)
     {

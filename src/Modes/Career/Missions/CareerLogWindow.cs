@@ -17,7 +17,7 @@ using static Halfling.App;
 
 namespace Garvetix.Modes.Career.Missions
 {
-    public partial class CareerLogWindow : WindowBox
+    partial class CareerLogWindow : WindowBox
     {
         /// <summary>
         /// Career log window with mission and reputation tabs whose content is built only when each

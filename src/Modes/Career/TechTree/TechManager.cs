@@ -22,7 +22,7 @@ namespace Garvetix.Modes.Career.TechTree
     /// Tracks what the career player has unlocked. Everything named by any tech starts locked and
     /// is removed from the locked sets as techs unlock, so content no tech names is never locked.
     /// </summary>
-    public class TechManager
+    class TechManager
     {
         public event EventHandler<ID<TechRules>> TechUnlocked;
 

@@ -20,7 +20,7 @@ namespace Garvetix.Modes.Career.TechTree
     /// </summary>
     [ReflectiveSerialization(Explicit = true)]
     [ReflectivePortableHashing(Explicit = true)]
-    public class TechRules
+    class TechRules
     {
         [Serialize, PortableHash] public ID<TechRules> ID;
         [Serialize] public KeyString NameKey;

@@ -38,7 +38,7 @@ internal class AutoBuilder : QuickWindowBox
         TitleTextProvider = Strings.KeyString("CreativeMode/AutoBuilder/Title");
         QuickWidgetManager.Callback += OnEditorGui;
         // Building goes on while the window is closed, so it runs with the game's GUI.
-        _game.Gui.AfterFrameInput += OnAfterFrameInput;
+        _game.Gui.RootWidget.AfterFrameInput += OnAfterFrameInput;
     }
 
     private void OnEditorGui(QuickGui gui)

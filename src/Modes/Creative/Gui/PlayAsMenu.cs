@@ -37,7 +37,7 @@ internal class PlayAsMenu : MenuSubCategory
             AddPlayerItem(Strings.KeyStringFmt("CreativeMode/PlayAsFmt", i + 1), i);
 
         // The hotkeys work while the menu is closed, so they are read with the game's GUI.
-        _game.Gui.AfterFrameInput += OnHandlingHotkeys;
+        _game.Gui.RootWidget.AfterFrameInput += OnHandlingHotkeys;
     }
 
     private void AddPlayerItem(Halfling.Gui.Components.Text.ITextProvider text, int playerIndex)

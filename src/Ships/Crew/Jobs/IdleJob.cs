@@ -28,6 +28,16 @@ class IdleJob : Job {
 		return base.IsValidFor(crew);
 	}
 
+	/// <summary>
+	/// Idle crew go back to their crew source and wait at a spot in it; crew without a source stay
+	/// where they stand.
+	/// </summary>
+	public override Destination GetDestination(CrewSoul crew) {
+		if (crew.CrewSource is { Part: { } part } source && part.Ship == Ship) return new Destination(part, source.GetIdleLocation());
+		if (crew.ShipCrew is { CurrentPart: { } current } sc && sc.Ship == Ship) return new Destination(current, sc.Location);
+		return default;
+	}
+
 	public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips) {
 		throw new NotSupportedException();
 	}

@@ -64,6 +64,35 @@ internal class CrewPath : PathManager.ICrewPathMembers, IEnumerator<Vector2>
     }
 
     /// <summary>
+    /// Steps to the next point: the centre of each cell of the grid path in turn, then the final
+    /// point, if any. RemainingLength drops by the distance stepped.
+    /// </summary>
+    public bool MoveNext()
+    {
+        Vector2 next;
+        if (_nextIndex < _gridPath.Count)
+        {
+            var cell = _gridPath[_nextIndex];
+            next = new Vector2(cell.X + 0.5f, cell.Y + 0.5f);
+        }
+        else if (_nextIndex == _gridPath.Count && _finalPoint is { } finalPoint)
+        {
+            next = finalPoint;
+        }
+        else
+        {
+            return false;
+        }
+        if (_nextIndex > 0)
+        {
+            RemainingLength = Math.Max(RemainingLength - Current.DistanceTo(next), 0f);
+        }
+        _nextIndex++;
+        Current = next;
+        return true;
+    }
+
+    /// <summary>
     /// Reset keeps the path and its length so the same route can be walked again from the start.
     /// </summary>
     public void Reset()

@@ -1,0 +1,17 @@
+namespace Garvetix.Ships.Resources;
+
+partial class ResourceManager
+{
+	/// <summary>
+	/// What <see cref="GetValidSource"/> checks a source against: the sink looking for it.
+	/// </summary>
+	private struct SourceCheckArgs
+	{
+		public SinkInfo sink;
+
+		public SourceCheckArgs(SinkInfo sink)
+		{
+			this.sink = sink;
+		}
+	}
+}
