@@ -415,7 +415,7 @@ namespace Garvetix
 		/// presence check.
 		/// </summary>
 		public static TValue GetCount<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key)
-			where TValue : struct, System.Numerics.INumber<TValue>
+			where TValue : struct
 		{
 			if (dict == null)
 				throw new ArgumentNullException(nameof(dict));

@@ -36,6 +36,7 @@ using Halfling.Serialization;
 using Halfling.Windows;
 using Steamworks;
 using Window = Halfling.Windows.Window;
+using Halfling;
 
 namespace Garvetix;
 
@@ -345,7 +346,7 @@ internal partial class GameApp : GenericAppWithSettings
 		{
 			if (Steam.IsInitialized)
 			{
-				socket = new SteamMessagesSocket(socket, addGuidManager: true);
+				socket = new SteamMessagesSocket(socket, ownsIPSocket: true);
 			}
 			return socket;
 		}
@@ -889,7 +890,7 @@ internal partial class GameApp : GenericAppWithSettings
 			var state = Director.PeekState();
 			// Feedback is not opened over itself, over loading, over a ZeroButtonDialog, or while
 			// inputs are being rebound.
-			if (state is not FeedbackDialog && state is not Assets && state is not Halfling.Gui.Dialogs.ZeroButtonDialog &&
+			if (state is not FeedbackDialog && state is not Data.Assets && state is not Halfling.Gui.Dialogs.ZeroButtonDialog &&
 			    state is not Gui.SettingsConfig.CustomizeInputDialog)
 			{
 				Director.PushState(new FeedbackDialog());
@@ -905,7 +906,7 @@ internal partial class GameApp : GenericAppWithSettings
 	{
 		// The cursor is never trapped while the Assets loading state is on top, or when no state
 		// exists.
-		if (Settings.LockCursor && Director.StateCount > 0 && Director.PeekState() is not Assets)
+		if (Settings.LockCursor && Director.StateCount > 0 && Director.PeekState() is not Data.Assets)
 		{
 			App.Input.Mouse.Trap();
 		}
@@ -1357,6 +1358,30 @@ internal partial class GameApp : GenericAppWithSettings
 		return director;
 	}
 
+	private RenderTarget? _postShaderSource;
+
+	/// <summary>
+	/// Runs the post shader chosen in the settings over the finished frame: the frame is copied
+	/// aside and drawn back over the whole screen through the shader's material. A choice with no
+	/// material, or no rules yet while loading, leaves the frame as it is.
+	/// </summary>
+	private void OnDrawPostShader(object? sender, EventArgs args)
+	{
+		var postShaders = s_assets?.Rules?.PostShaders;
+		if (postShaders is null || Settings.PostShaderIndex < 0 || Settings.PostShaderIndex >= postShaders.Length)
+			return;
+		var material = postShaders[Settings.PostShaderIndex].Material;
+		if (material is null)
+			return;
+
+		var gfx = App.Graphics;
+		gfx.UpdateOrCreateFullViewportRenderTarget(ref _postShaderSource);
+		gfx.CopyBackBufferTo(_postShaderSource!, new IntRect(IntVector2.Zero, gfx.CurrentViewportSize), IntVector2.Zero);
+		gfx.SetToMaterial(material);
+		gfx.Texture = _postShaderSource;
+		gfx.Draw(new Quad(new Rect(Vector2.Zero, gfx.CurrentViewportSize)));
+	}
+
 	protected override GameLoopOrder GetDirectorGameLoopOrder() => GameLoopOrder.GuiModeThenGameMode;
 
 	protected override void SetupLogging()
@@ -1451,7 +1476,7 @@ internal partial class GameApp : GenericAppWithSettings
 				{
 					foreach (Ship ship in root.Sim.Ships)
 					{
-						LostShipSaver.OnShipPotentiallyLost(ship, isExiting: false, isCrashed: false);
+						LostShipSaver.OnShipPotentiallyLost(ship, disposeWhenDone: false, asynchronous: false);
 					}
 				}
 			}

@@ -5,6 +5,9 @@ using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
+using Garvetix.Ships.Resources;
+using Garvetix.Resources;
+using Garvetix.Data;
 using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
 using Garvetix.Simulation.MediaEffects;
@@ -30,7 +33,7 @@ namespace Garvetix.Crew
 	/// </remarks>
 	[ReflectiveSerialization(Explicit = true)]
 	[TrackMultipleReferences(ExcludeSerializers = new[] { typeof(BinarySerializer) })]
-	internal class CrewSoul : Job.ICrewSoulMembers, CrewSource.ICrewSoulMembers, ShipCrewManager.ICrewSoulMembers, IMediaSoulEffectApplier
+	internal class CrewSoul : Job.ICrewSoulMembers, CrewSource.ICrewSoulMembers, ShipCrewManager.ICrewSoulMembers, IMediaSoulEffectApplier, IResourceSource
 	{
 		/// <summary>
 		/// Crew without a home ship share one homeless job per simulation.
@@ -163,7 +166,9 @@ namespace Garvetix.Crew
 				{
 					return false;
 				}
-				return p_form.DetWorldLocation.DistanceTo(ship.DetWorldBoundingCircle) > Rules.LoseHomeShipWarningDistance;
+				Circle homeCircle = ship.DetWorldBoundingCircle;
+				Vector2 location = p_form.DetWorldLocation;
+				return homeCircle.DistanceTo(ref location) > Rules.LoseHomeShipWarningDistance;
 			}
 		}
 
@@ -400,6 +405,80 @@ namespace Garvetix.Crew
 				}
 			}
 		}
+
+		#region IResourceSource
+
+		// A crew member is the source of what it carries, for a transfer that takes its load
+		// somewhere (ResourceManager.CarriedResourceTransfer).
+
+		ID<ResourceRules> IResourceSource.ResourceType => CarriedResource.Type;
+
+		int IResourceSource.Resources => CarriedResource.Quantity;
+
+		int IResourceSource.SortPriority => ResourceManager.SORT_PRIORITY_WRONG_TYPE;
+
+		SimRoot IResourceSource.Sim => Sim!;
+
+		Ship? IResourceSource.Ship => CurrentShip;
+
+		Part? IResourceSource.Part => ShipCrew?.CurrentPart;
+
+		Vector2 IResourceSource.Center => ShipCrew?.Location ?? throw new NotSupportedException("The crew member is not on a ship.");
+
+		Vector2 IResourceSource.WorldCenter => p_form?.DetWorldLocation ?? throw new NotSupportedException("The crew member has no body.");
+
+		bool IResourceSource.AllowExternalPickup => SpaceCrew != null;
+
+		Destination IResourceSource.GetPickUpDestination()
+		{
+			return p_form switch
+			{
+				ShipCrew { CurrentPart: { } part } shipCrew => new Destination(part, shipCrew.Location),
+				SpaceCrew spaceCrew => new Destination(spaceCrew.DetWorldLocation),
+				_ => default,
+			};
+		}
+
+		Destination IResourceSource.GetCrewSearchOrigin() => ((IResourceSource)this).GetPickUpDestination();
+
+		/// <summary>
+		/// To itself a crew member gives what it already holds; another crew member takes part of
+		/// its load.
+		/// </summary>
+		int IResourceSource.GiveResources(CrewSoul crew, float dt, int maxToGive)
+		{
+			if (crew == null)
+			{
+				throw new ArgumentNullException(nameof(crew));
+			}
+			int amount = Math.Min(maxToGive, CarriedResource.Quantity);
+			if (amount <= 0 || crew == this)
+			{
+				return Math.Max(amount, 0);
+			}
+			var type = CarriedResource.Type;
+			crew.CarriedResource = new CarriedResource(crew.CarriedResource.QuantityOfType(type) + amount, type);
+			return ((IResourceSource)this).SubtractResources(amount);
+		}
+
+		int IResourceSource.SubtractResources(int amount)
+		{
+			int taken = Math.Min(Math.Max(amount, 0), CarriedResource.Quantity);
+			CarriedResource = CarriedResource.SubtractQuantity(taken);
+			return taken;
+		}
+
+		bool IResourceSource.IsWithinSightOfTeam(int team)
+		{
+			return p_form switch
+			{
+				ShipCrew { Ship: { } ship } => ship.IsWithinSightOfTeam(team),
+				SpaceCrew spaceCrew => spaceCrew.IsWithinSightOfTeam(team),
+				_ => false,
+			};
+		}
+
+		#endregion
 
 		float? IEffectAnchor.RoofOpacity => ShipCrew?.Ship?.Renderer.RoofOpacity;
 

@@ -1,4 +1,5 @@
 using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Ships;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
@@ -242,7 +243,7 @@ namespace Garvetix.Crew
 			}
 
 			var offset = target - DetWorldLocation;
-			float distance = offset.Length();
+			float distance = offset.Length;
 			if (distance <= arriveDistance)
 			{
 				Physics.LinearVelocity = targetVelocity;

@@ -160,7 +160,7 @@ class Assets : GuiRoot
 		// key was not pressed during loading.
 		var initState = GameApp.IsDeveloperMode && !_skipInitState
 			? Settings.InitState
-			: GameApp.InitialState.Default;
+			: GameApp.InitialState.MainMenu;
 
 		switch (initState)
 		{

@@ -83,7 +83,7 @@ internal class BuiltinShipRules
                 normal      : new Sprite(indicatorRules.NeutralShipDotNormalSprite)     { Texture = icon },
                 highlighted : new Sprite(indicatorRules.NeutralShipDotHighlightedSprite){ Texture = icon },
                 pressed     : new Sprite(indicatorRules.NeutralShipDotPressedSprite)    { Texture = icon },
-                direction   : iconFlightDir.ToDirection()
+                flightDirection: iconFlightDir.ToDirection()
             );
         }
     }

@@ -20,6 +20,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Halfling.Physics2D.Common;
 
 namespace Garvetix.GalaxyMap {
     /// <summary>

@@ -426,7 +426,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 
 	private void FinishInit(bool loaded)
 	{
-		NetManager.OnGameCreated();
+		NetManager.OnGameCreated(Mode.Init);
 		Mode.OnGameStarting(loaded);
 	}
 
@@ -585,6 +585,79 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		stats.NumFtlJumps = numFtlJumps + 1;
 	}
 
+	/// <summary>
+	/// Moves the game to another map node. The given ships leave the current sim (after their FTL
+	/// jump-out animation when doFtlAnimation is set) and wait in jump limbo, the current sim goes
+	/// to the archive, and the destination's archived sim is loaded, or a new one is created. The
+	/// ships then jump in there. Jumping to the current node only returns from the map.
+	/// </summary>
+	public async Task JumpToNode(MapNode destination, bool doFtlAnimation, List<Ship>? ships = null)
+	{
+		if (destination == null)
+		{
+			throw new ArgumentNullException("destination");
+		}
+		ShowMap = false;
+		if (destination == CurrentMapNode)
+		{
+			return;
+		}
+		IsDoingNodeJump = true;
+		try
+		{
+			using (BlockGameSaving())
+			using (BlockMapInteraction())
+			{
+				MapNode fromNode = CurrentMapNode;
+				Direction jumpDir = fromNode.Location.DirectionTo(destination.Location);
+				if (ships != null && ships.Count > 0)
+				{
+					foreach (Ship ship in ships)
+					{
+						ship.OnBeforeFtlJump();
+					}
+					if (doFtlAnimation)
+					{
+						await Task.WhenAll(ships.Select((Ship s) => s.Renderer.AnimateFtlJumpOut(jumpDir)));
+					}
+					foreach (Ship ship in ships)
+					{
+						// Ships lost during the animation stay behind.
+						if (ship.Root == Sim)
+						{
+							// Commands, targets and jobs refer to the sim being left.
+							ship.DoPreStasisActions();
+							Sim.Ships.Remove(ship, dispose: false, handleLostShip: false);
+							_shipsInJumpLimbo.Add(ship);
+						}
+					}
+				}
+				SimArchive.SaveSim(fromNode, Sim);
+				SimRoot newSim = SimArchive.ContainsSim(destination) ? SimArchive.LoadSim(destination, deleteSaved: true) : Mode.CreateSimRootForNode(destination);
+				SwitchSimulation(newSim, disposeCurrent: true);
+				if (_shipsInJumpLimbo.Count > 0)
+				{
+					Dictionary<Ship, Vector2> shipCenters = new Dictionary<Ship, Vector2>();
+					Sim.GetFtlJumpInLocations(_shipsInJumpLimbo, null, jumpDir, shipCenters);
+					foreach (Ship ship in _shipsInJumpLimbo)
+					{
+						ship.WorldCenter = shipCenters[ship];
+						Sim.Ships.Add(ship, giveDefaultCommand: true);
+						if (doFtlAnimation)
+						{
+							_ = ship.Renderer.AnimateFtlJumpIn(jumpDir);
+						}
+					}
+					_shipsInJumpLimbo.Clear();
+				}
+			}
+		}
+		finally
+		{
+			IsDoingNodeJump = false;
+		}
+	}
+
 	public void SetObserverPlayerIndex(MessengerID playerID, int playerIndex)
 	{
 		if (playerID == NetManager.LocalPlayerID)
@@ -657,7 +730,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		return true;
 	}
 
-	public PlayerState GetPlayerState(int playerIndex, bool deterministic)
+	public PlayerState GetPlayerState(int playerIndex, bool deterministic = false)
 	{
 		if (!_playerStates.TryGetValue(playerIndex, out var value))
 		{
@@ -671,12 +744,12 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		return value;
 	}
 
-	public PlayerState GetPlayerState(MessengerID playerID, bool deterministic)
+	public PlayerState GetPlayerState(MessengerID playerID, bool deterministic = false)
 	{
 		return GetPlayerState(GetHumanPlayerIndex(playerID), deterministic);
 	}
 
-	public bool TryGetPlayerState(MessengerID playerID, [MaybeNullWhen(false)] out PlayerState playerState, bool deterministic)
+	public bool TryGetPlayerState(MessengerID playerID, [MaybeNullWhen(false)] out PlayerState playerState, bool deterministic = false)
 	{
 		if (TryGetHumanPlayerIndex(playerID, out var index))
 		{
@@ -905,7 +978,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 
 	public void PromptNewGame()
 	{
-		NewGameDialog newGameDialog = new NewGameDialog(inGame: true);
+		NewGameDialog newGameDialog = new NewGameDialog(showFakeBackground: true);
 		newGameDialog.StartingNewGame += delegate
 		{
 			App.Director.PopState(this);
@@ -1177,7 +1250,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		}
 	}
 
-	public static GameRoot? TryLoad(string filepath, NetManagerFactory netManager, bool showErrorDialog, bool paused = false)
+	public static GameRoot? TryLoad(string filepath, NetManagerFactory netManager, bool showErrorDialog = true, bool paused = false)
 	{
 		GameRoot gameRoot = null;
 		try
@@ -1195,7 +1268,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		return gameRoot;
 	}
 
-	public static async Task<GameRoot?> TryLoadAsync(string filepath, NetManagerFactory netManager, bool showLoadingDialog, bool showErrorDialog, bool paused = false)
+	public static async Task<GameRoot?> TryLoadAsync(string filepath, NetManagerFactory netManager, bool showLoadingDialog = true, bool showErrorDialog = true, bool paused = false)
 	{
 		ZeroButtonDialog zbd = null;
 		Task zbdTask = null;

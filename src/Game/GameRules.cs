@@ -459,7 +459,7 @@ namespace Garvetix.Game
 				{
 					// The pooled builder goes back to the pool when the block ends, so the string
 					// must be taken before returning.
-					using (Pooling.TempStringBuilder.Alloc(out var sb))
+					using (Halfling.Pooling.TempStringBuilder.Alloc(out var sb))
 					{
 						// The name is escaped because the tooltip is markup wrapped in bold tags;
 						// the tip text is appended unescaped and may carry its own markup.

@@ -20,6 +20,7 @@ using Garvetix.Mods;
 using Halfling.ObjectBits;
 using static Halfling.Gui.WidgetController;
 using static Halfling.Gui.Dialogs.TwoButtonDialog;
+using Halfling;
 
 namespace Garvetix.Gui
 {

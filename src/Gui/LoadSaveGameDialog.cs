@@ -94,7 +94,7 @@ internal partial class LoadSaveGameDialog : DialogBase, IDisposable
         return (lsgd.Response == DialogResponse.Confirmed) ? lsgd.Filename : null;
     }
 
-    public static async Task<bool> PromptForModsSync(string filepath, bool allowModSync)
+    public static async Task<bool> PromptForModsSync(string filepath, bool allowModSync = false)
     {
         if (filepath == null)
         {

@@ -1,3 +1,4 @@
+using Garvetix.Backgrounds;
 using Garvetix.Crew;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
@@ -9,6 +10,8 @@ using Garvetix.Ships;
 using Garvetix.Steamworks;
 using Halfling;
 using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Toggles;
@@ -37,6 +40,80 @@ namespace Garvetix.Gui {
 
 		public MenuRules Rules => GameApp.Rules.Menus;
 		public MenuBackground Background { get; }
+
+		/// <summary>
+		/// Builds the menu over the background chosen in the settings (MainMenuBackgroundIndex, wrapped
+		/// into the rules' list) with the logo ship: a column of the menu's buttons on the left, the
+		/// news button and the news alerts at the top right. The UI toggle shows or hides both.
+		/// </summary>
+		public TitleScreen() : base(null, true) {
+			AutoClear = false;
+			MenuBackgroundRules bgRules = Rules.MainMenuBackgrounds[Mathx.Wrap(Settings.MainMenuBackgroundIndex, Rules.MainMenuBackgrounds.Length)];
+			Background = new MenuBackground(new BackgroundKey(bgRules.BackgroundStyle, App.Rand.UInt64()),
+				bgRules.LightSource, bgRules.Planet, Rules.LogoShip);
+			AddChild(Background);
+
+			var toolTipLayer = new ToolTipLabel();
+			AddDropTarget(toolTipLayer);
+			ToolTipDisplay = toolTipLayer;
+
+			var menuBox = new LayoutBox {
+				NineSlice = { Flags = NineSliceFlags.None }, AnchorRect = AnchorPresets.LeftStretch, Left = 40, Width = 320,
+				AutoSize = { AutoHeightMode = AutoSizeMode.FitWidget, Anchor = new Vector2(0, 0.5f) },
+				Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom, WidgetPadding = new Vector2(7) }
+			};
+			AddChild(menuBox);
+
+			ImageButton AddMenuButton(ISprite icon, string key, EventHandler<EventArgs> onClicked) {
+				var button = new ImageButton(icon, WidgetRules.Instance.MainMenuIconButton) {
+					AutoSize = { AutoWidthMode = AutoSizeMode.Captions },
+					TextProvider = Strings.KeyString(key)
+				};
+				button.Clicked += onClicked;
+				menuBox.AddChild(button);
+				return button;
+			}
+
+			_continueGameBtn = AddMenuButton(Rules.ContinueGameIcon, "TitleScreen/Continue", LoadLastSavedGame);
+			AddMenuButton(Rules.NewGameIcon, "TitleScreen/NewGame", OnNewGameClicked);
+			AddMenuButton(Rules.LoadGameIcon, "TitleScreen/LoadGame", OnLoadGameClicked);
+			AddMenuButton(Rules.MultiplayerIcon, "TitleScreen/Multiplayer", OnMultiplayerClicked);
+			AddMenuButton(Rules.ShipLibraryIcon, "TitleScreen/ShipLibrary", OnShipLibraryClicked);
+			AddMenuButton(Rules.ModsIcon, "TitleScreen/Mods", OnModsClicked);
+			AddMenuButton(Rules.SettingsIcon, "TitleScreen/Settings", OnSettingsClicked);
+			AddMenuButton(Rules.CodexIcon, "TitleScreen/Codex", OnCodexClicked);
+			AddMenuButton(Rules.FeedbackIcon, "TitleScreen/Feedback", OnFeedbackClicked);
+			AddMenuButton(Rules.CreditsIcon, "TitleScreen/Credits", OnCreditsClicked);
+			AddMenuButton(Rules.ExitIcon, "TitleScreen/Exit", OnExitClicked);
+
+			var newsBox = new LayoutBox {
+				NineSlice = { Flags = NineSliceFlags.None }, AnchorRect = AnchorPresets.TopRight, Location = new Vector2(-420, 20), Width = 400,
+				AutoSize = { AutoHeightMode = AutoSizeMode.FitWidget },
+				Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom, WidgetPadding = new Vector2(7) }
+			};
+			AddChild(newsBox);
+
+			// Hidden until news has been downloaded; OnNewsUpdated shows it and counts the unread
+			// articles.
+			_newsBtn = new ImageButton(Rules.NewsIcon, WidgetRules.Instance.MainMenuIconButton) {
+				AutoSize = { AutoWidthMode = AutoSizeMode.Captions },
+				TextProvider = Strings.KeyString("TitleScreen/News"),
+				SelfActive = false
+			};
+			_newsBtn.Clicked += OnNewsClicked;
+			newsBox.AddChild(_newsBtn);
+
+			_alertsBox = new LayoutBox {
+				NineSlice = { Flags = NineSliceFlags.None },
+				AutoSize = { AutoHeightMode = AutoSizeMode.FitWidget },
+				Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom, WidgetPadding = new Vector2(7) }
+			};
+			newsBox.AddChild(_alertsBox);
+
+			_uiToggle = new SimpleToggle(true);
+			RootWidget.ComponentToggles[menuBox] = _uiToggle;
+			RootWidget.ComponentToggles[newsBox] = _uiToggle;
+		}
 
 		#region StateMachine
 		protected override void Pushed() {
@@ -76,7 +153,7 @@ namespace Garvetix.Gui {
 
 		#region Button Handlers
 		private static void OnNewGameClicked(object sender, EventArgs e) {
-			App.Director.PushState(new NewGameDialog());
+			App.Director.PushState(new NewGameDialog(false));
 		}
 		private static async void OnLoadGameClicked(object sender, EventArgs e) {
 			if (await LoadSaveGameDialog.Show(LoadSaveGameDialogMode.Load) is string filename) {

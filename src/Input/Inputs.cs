@@ -199,7 +199,7 @@ namespace Garvetix.Input
                 // they are checked against for conflicts.
                 CustomInput ci = new CustomInput(
                     context: trigger.ShowWithShipCommands ? InputContexts.COMMAND : InputContexts.PARTS_CONTROL,
-                    defaultHotkey: trigger.DefaultHotkey);
+                    keys: trigger.DefaultHotkey);
                 // Trigger IDs must be unique in the rules, or Add throws.
                 s_partTriggerHotkeys.Add(trigger.TriggerID, ci);
 
@@ -222,7 +222,7 @@ namespace Garvetix.Input
                 // Targeters use the same COMMAND or PARTS_CONTROL rule as triggers.
                 CustomInput ci = new CustomInput(
                     context: targeter.ShowWithShipCommands ? InputContexts.COMMAND : InputContexts.PARTS_CONTROL,
-                    defaultHotkey: targeter.DefaultHotkey);
+                    keys: targeter.DefaultHotkey);
                 s_partTargeterHotkeys.Add(targeter.TargeterID, ci);
 
                 string primaryPath = "PartTargeters/" + targeter.TargeterID + "/Primary";
@@ -247,7 +247,7 @@ namespace Garvetix.Input
                     // does not affect it.
                     ci = new CustomInput(
                         context: targeter.ShowWithShipCommands ? InputContexts.COMMAND : InputContexts.PARTS_CONTROL,
-                        defaultHotkey: targeter.DefaultCancelHotkey);
+                        keys: targeter.DefaultCancelHotkey);
                     s_partTargeterCancelHotkeys.Add(targeter.TargeterID, ci);
 
                     // Cancel bindings use their own "PartTargeterCancels" root, separate from
@@ -276,7 +276,7 @@ namespace Garvetix.Input
                 {
                     CustomInput ci = new CustomInput(
                         context: toggle.ShowWithShipCommands ? InputContexts.COMMAND : InputContexts.PARTS_CONTROL,
-                        defaultHotkey: toggleChoice.DefaultHotkey);
+                        keys: toggleChoice.DefaultHotkey);
                     // Choice IDs must be unique across all toggles, because all choices share one
                     // dictionary.
                     s_partToggleHotkeys.Add(toggleChoice.ChoiceID, ci);
@@ -597,14 +597,14 @@ namespace Garvetix.Input
         public static class General
         {
             /// <summary>
-            /// canDiscard is false, so this binding cannot be left empty. Without it no UI could be
-            /// clicked.
+            /// exclusiveModifiers is false, so the click still registers while a modifier key is
+            /// held.
             /// </summary>
             [CustomInput("Inputs/General/UIClick")]
             public static readonly CustomInput UIClick = new CustomInput(
                 context: InputContexts.GLOBAL,
-                defaultHotkey: MouseButton.Left,
-                canDiscard: false)
+                mouseButton: MouseButton.Left,
+                exclusiveModifiers: false)
             {
                 UICursorContext = true,
             };
@@ -612,8 +612,8 @@ namespace Garvetix.Input
             [CustomInput("Inputs/General/UIAltClick")]
             public static readonly CustomInput UIAltClick = new CustomInput(
                 context: InputContexts.GLOBAL,
-                defaultHotkey: MouseButton.Right,
-                canDiscard: false)
+                mouseButton: MouseButton.Right,
+                exclusiveModifiers: false)
             {
                 UICursorContext = true,
             };
@@ -621,8 +621,8 @@ namespace Garvetix.Input
             [CustomInput("Inputs/General/UIFocusClick")]
             public static readonly CustomInput UIFocusClick = new CustomInput(
                 context: InputContexts.GLOBAL,
-                defaultHotkey: MouseButton.Middle,
-                canDiscard: false)
+                mouseButton: MouseButton.Middle,
+                exclusiveModifiers: false)
             {
                 UICursorContext = true,
             };
@@ -668,8 +668,8 @@ namespace Garvetix.Input
             [CustomInput("Inputs/General/SuppressConfirmation")]
             public static readonly CustomInput SuppressConfirmation = new CustomInput(
                 context: InputContexts.GLOBAL,
-                defaultHotkey: ViKey.Shift,
-                canDiscard: false)
+                key: ViKey.Shift,
+                exclusiveModifiers: false)
             {
                 IgnoreNonExclusiveConflicts = true,
             };
@@ -702,8 +702,8 @@ namespace Garvetix.Input
         public static class Game
         {
             /// <summary>
-            /// The trailing bool is canDiscard, which says whether the player may clear the
-            /// binding.
+            /// The trailing bool is exclusiveModifiers, which says whether the binding stops firing
+            /// while another modifier key is held.
             /// </summary>
             [CustomInput("Inputs/Game/Move")]
             public static readonly CustomInput Move = new CustomInput(InputContexts.SHIP_CONTROL, ViKey.M, true);

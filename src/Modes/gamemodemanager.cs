@@ -45,6 +45,7 @@ using Garvetix.Simulation;
 using Garvetix.Ships;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
+using static Garvetix.Modes.Pvp.Domination.DominationGameModeManager;
 
 namespace Garvetix.Modes
 {

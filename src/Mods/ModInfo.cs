@@ -98,7 +98,7 @@ namespace Garvetix.Mods
             {
                 if (StringsFolder is not null)
                 {
-                    Strings.AddStringsFolder(StringsFolder);
+                    Strings.AddStringsFolder(StringsFolder.Value);
                 }
                 if (Actions is not null)
                 {
@@ -292,7 +292,7 @@ namespace Garvetix.Mods
                             var modFolder = new AbsolutePath(folder);
                             if (GetModInfoPath(modFolder) is not null)
                             {
-                                yield return (folder, ModInstallSource.Workshop, fileID.ToString());
+                                yield return (modFolder, ModInstallSource.Workshop, fileID.ToString());
                             }
                         }
                     }

@@ -30,7 +30,7 @@ namespace Garvetix.Ships
 
 		//- CALLBACKS
 
-		public static void OnShipPotentiallyLost(Ship ship, bool disposeWhenDone, bool asynchronous)
+		public static void OnShipPotentiallyLost(Ship ship, bool disposeWhenDone, bool asynchronous = true)
 		{
 			if (ship is null)
 				throw new ArgumentNullException(nameof(ship));

@@ -6,6 +6,7 @@ using Garvetix.Ships.Parts;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.ObjectBits;
+using Halfling;
 
 namespace Garvetix.Ships
 {

@@ -1,3 +1,4 @@
+using Halfling.PortableHashing;
 namespace Garvetix.Ships
 {
     using Halfling;

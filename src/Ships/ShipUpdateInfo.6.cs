@@ -13,6 +13,7 @@ using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Random;
 
 namespace Garvetix.Ships
 {
@@ -39,31 +40,24 @@ namespace Garvetix.Ships
 		{
 			var queued = Ship.OptionalConstructionManager;
 			foreach (Part? part in Ship.Parts.GetIntersectingFor(rect))
-				if ((!checkRemoving || !PartsToRemove.Contains(part)) && (queued?.IsDeconstructionQueued(part, includeRemoving: true) != true))
+				if ((!checkRemoving || !PartsToRemove.Contains(part)) && (queued?.IsDeconstructionQueued(part, includeUnderlying: true) != true))
 					yield return part;
 			if (queued != null)
-				foreach (ConstructionTicket queuedItem in queued.QueuedPartConstructions)
+				foreach (QueuedPartConstruction queuedItem in queued.QueuedPartConstructions)
 				{
-					// Tickets that report an intersection point are matched by that single cell,
-					// not by their final rect, and they skip the checkRemoving test below.
-					if (((IPartConstructionTicket)queuedItem).IntersectsAt is { } intersectionPos)
-					{
-						// Offsets from the rect's top-left are tested against its size, so a cell
-						// at TopLeft + Size lies outside.
-						if ((intersectionPos - rect.TopLeft).ContainedIn(rect.Size))
-							yield return new(queuedItem.CreatorData, intersectionPos, ((IPartConstructionTicket)queuedItem).Rotation);
-					}
-					else if (queuedItem.GetRectFor(ConstructionPhase.Final).Intersects(rect)
-						&& (!checkRemoving || !queued.IsDeconstructionQueued(queuedItem))
+					// A queued part already placed under construction is skipped when it is being
+					// taken down again.
+					if (queuedItem.Part.Rect.IntersectsWith(rect)
+						&& (!checkRemoving || !(queuedItem.GetTracker(out var placed) != null && queued.IsDeconstructionQueued(placed!, true)))
 					)
-						yield return new(queuedItem.CreatorData, ((IPartConstructionTicket)queuedItem).Position, ((IPartConstructionTicket)queuedItem).Rotation);
+						yield return queuedItem.Part;
 				}
 		}
 
 		public bool HasExistingOrQueuedPart (PartInfo pi, bool checkRemoving = false)
 		{
 			Part part = Ship.Parts.GetExactPart(pi, PartRectType.Normal);
-			if (part != null && (!checkRemoving || !PartsToRemove.Contains(part)) && (Ship.OptionalConstructionManager?.IsDeconstructionQueued(part, includeRemoving: true) != true))
+			if (part != null && (!checkRemoving || !PartsToRemove.Contains(part)) && (Ship.OptionalConstructionManager?.IsDeconstructionQueued(part, includeUnderlying: true) != true))
 				return true;
 			if (Ship.OptionalConstructionManager?.IsConstructionQueued(pi) == true)
 				return true;
@@ -73,7 +67,7 @@ namespace Garvetix.Ships
 		public bool HasExistingOrQueuedPartAt (IntVector2 cell, bool checkRemoving = false)
 		{
 			Part part = Ship.Parts[cell, PartRectType.Normal];
-			if (part != null && (!checkRemoving || !PartsToRemove.Contains(part)) && (Ship.OptionalConstructionManager?.IsDeconstructionQueued(part, includeRemoving: true) != true))
+			if (part != null && (!checkRemoving || !PartsToRemove.Contains(part)) && (Ship.OptionalConstructionManager?.IsDeconstructionQueued(part, includeUnderlying: true) != true))
 				return true;
 			if (Ship.OptionalConstructionManager?.IsConstructionQueued(cell) == true)
 				return true;

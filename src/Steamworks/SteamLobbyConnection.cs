@@ -187,7 +187,7 @@ namespace Garvetix.Steamworks
                 Mp.LobbyType.PvP => Localization.Strings.KeyString("LobbyScreen/LobbyTypes/PvP").Text,
                 _ => Localization.Strings.KeyString("Misc/Unknown").Text,
             };
-            return $"{typeName} - {GameApp.Rules.Menus.LobbyNameGenerator.GenerateName(rand)}";
+            return $"{typeName} - {GameApp.Rules.Menus.LobbyNameGenerator.GenerateName(rand, 30)}";
         }
 
 

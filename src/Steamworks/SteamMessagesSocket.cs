@@ -34,7 +34,7 @@ internal class SteamMessagesSocket : IVirtualSocket
 			unsafe
 			{
 				SteamNetworkingUtils.SetConfigValue(param, ESteamNetworkingConfigScope.k_ESteamNetworkingConfig_Global, 0,
-					ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Int32, new nint(&value));
+					ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Int32, (nint)(&value));
 			}
 		}
 
@@ -43,7 +43,7 @@ internal class SteamMessagesSocket : IVirtualSocket
 			unsafe
 			{
 				SteamNetworkingUtils.SetConfigValue(param, ESteamNetworkingConfigScope.k_ESteamNetworkingConfig_Global, 0,
-					ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Float, new nint(&value));
+					ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Float, (nint)(&value));
 			}
 		}
 
@@ -109,7 +109,7 @@ internal class SteamMessagesSocket : IVirtualSocket
 
 	#region Receiving
 
-	private unsafe void OnReceiveMessages(object? sender, EventArgs? e)
+	private unsafe void OnReceiveMessages(object? o, EventArgs? e)
 	{
 		var now = App.Clock.Time;
 		// Reads only channel 0, the channel SendPacket uses. At most 100 messages per frame; the

@@ -29,6 +29,7 @@ using Halfling.Gui.Dialogs;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Network;
 using Halfling.Pooling;
+using Halfling.Gui.Triggers;
 
 namespace Garvetix.Game.Gui;
 

@@ -3,6 +3,8 @@ using Garvetix.Gui;
 using Garvetix.Simulation;
 using Garvetix.Game.Multiplayer;
 using Halfling.Gui;
+using Halfling.Geometry;
+using Halfling.Graphics;
 
 namespace Garvetix.Game.Gui
 {

@@ -2,6 +2,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Halfling.Gui;
 using Halfling.Input;
+using Garvetix.Gui;
+using Halfling.Gui.Components.Children;
+using Halfling.Gui.Components.Graphics;
+using Halfling;
 
 namespace Garvetix.Game.Gui
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Halfling.Gui;
+using Halfling.Gui.Components.Rects;
 
 namespace Garvetix.Game.Gui
 {

@@ -15,6 +15,7 @@ using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Input;
 using Halfling.Pooling;
+using Garvetix.Simulation.Overlays;
 
 namespace Garvetix.Game.Gui;
 
@@ -165,7 +166,7 @@ internal class PartTargeterButton : ToggledImageButton
             if (target is Part part)
             {
                 Rect rect = Rect.CenteredOn(part.WorldCenter, part.WorldSize);
-                NineSlice nineSlice = Rules.OverrideTentativeTargetNineSlice ?? GameApp.Rules.Commands.WeaponTarget.TentativeTargetNineSlice;
+                var nineSlice = Rules.OverrideTentativeTargetNineSlice ?? GameApp.Rules.Commands.WeaponTarget.TentativeTargetNineSlice;
                 nineSlice.Draw(rect, part.Ship.Rotation, color, 0, part.Ship.UniformScale);
                 if (Settings.PartToolTips)
                     Game.Gui.SetGameObjectForToolTip(part);
@@ -210,7 +211,7 @@ internal class PartTargeterButton : ToggledImageButton
                 {
                     Ship? ship = Game.Gui.UICommandContext is Ships.Commands.CommandContext.ShipContext context
                         ? context.Ship
-                        : Sim.PlayerInput.GetShipUnderCursor();
+                        : Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc);
                     if (ship != null && targeters.Any(t => CanUse(t) && CanTarget(t, ship)))
                         return ship;
                 }

@@ -30,6 +30,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Halfling.Graphics.Text;
 
 namespace Garvetix.Game.Gui
 {

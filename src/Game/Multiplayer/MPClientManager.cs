@@ -131,7 +131,7 @@ namespace Garvetix.Game.Multiplayer
 		protected override void OnConnectionClosed(GameEndReason reason, MessengerID connectionID)
 		{
 			if (IsEnded) return;
-			EndGame(reason, showResults: true);
+			EndGame(reason, showMessage: true);
 		}
 
 
@@ -151,7 +151,7 @@ namespace Garvetix.Game.Multiplayer
 
 			// The old game is ended only when a new one was produced; a failed resync leaves it
 			// running.
-			EndGame(GameEndReason.Resyncing, showResults: false);
+			EndGame(GameEndReason.Resyncing, showMessage: false);
 			App.Director.PushState(newGame);
 		}
 
@@ -167,7 +167,7 @@ namespace Garvetix.Game.Multiplayer
 			}
 			if (newGame == null) return;
 
-			EndGame(GameEndReason.Resyncing, showResults: false);
+			EndGame(GameEndReason.Resyncing, showMessage: false);
 			App.Director.PushState(newGame);
 		}
 		#endregion

@@ -157,7 +157,7 @@ class MPHostManager : BaseMPManager
 		}
 		// Remaining sim time is divided by the confirmed clock scale to get wall time; for
 		// example, 60 s at scale 2 shows as 30 s.
-		_lobbyGameInfo.TimeRemaining = Sim.Mode.TimeRemaining is { } timeRemaining ? (TimeSpan)(timeRemaining / (Time)Sim.ClockScale.Confirmed) : null;
+		_lobbyGameInfo.TimeRemaining = Sim.Mode.TimeRemaining is { } timeRemaining ? (TimeSpan)(timeRemaining / Sim.ClockScale.Confirmed) : null;
 
 		_lobbyProvider.Enable(LobbySubscriptions.None, null, _lobbyGameInfo);
 		LobbyInfoRefreshLoop();
@@ -194,7 +194,7 @@ class MPHostManager : BaseMPManager
 			}
 			else
 			{
-				TimeSpan? iVal = Sim.Mode.TimeRemaining is { } timeRemaining ? (TimeSpan)(timeRemaining / (Time)Sim.ClockScale.Confirmed) : null;
+				TimeSpan? iVal = Sim.Mode.TimeRemaining is { } timeRemaining ? (TimeSpan)(timeRemaining / Sim.ClockScale.Confirmed) : null;
 				if (iVal != _lobbyGameInfo.TimeRemaining)
 				{
 					_lobbyGameInfo.TimeRemaining = iVal;
@@ -278,7 +278,7 @@ class MPHostManager : BaseMPManager
 		var finalLatency = combinedLatency * Rules.InputTickDelayLatencyFactor;
 		// Rounded up so the delay never falls short; for example, 0.11 s at 30 ticks per second
 		// gives 3.3, which becomes 4 ticks.
-		var delay = (int)Mathx.Ceiling(finalLatency * Rules.InputTicksPerSecond);
+		var delay = (int)Mathx.Ceiling((float)finalLatency * Rules.InputTicksPerSecond);
 		return Mathx.Clamp(delay, Rules.MinInputTickDelay, Rules.MaxInputTickDelay);
 	}
 

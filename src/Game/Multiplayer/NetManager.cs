@@ -8,6 +8,9 @@ using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;
 using Halfling.Timing;
+using Garvetix.Data;
+using Halfling.Input;
+using Halfling;
 
 namespace Garvetix.Game.Multiplayer;
 
@@ -77,7 +80,7 @@ abstract class NetManager
 		App.Director.PushState(bg);
 		// Waits two draws so the loading background is on screen before the load starts.
 		await bg.UntilDraw(2);
-		var sim = await GameRoot.TryLoadAsync(filename, SPManager.Create, hideLoadingBar: true);
+		var sim = await GameRoot.TryLoadAsync(filename, SPManager.Create, showLoadingDialog: false);
 		App.Director.PopState(bg);
 		if (sim != null)
 		{

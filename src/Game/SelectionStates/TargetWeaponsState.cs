@@ -5,6 +5,7 @@ using Garvetix.Input;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Windows;
+using Garvetix.Data;
 
 namespace Garvetix.Game.SelectionStates
 {

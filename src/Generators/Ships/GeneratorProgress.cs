@@ -3,6 +3,7 @@ using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Doors;
 using Halfling.Random;
+using Garvetix.Ships.Parts;
 
 namespace Garvetix.Generators.Ships;
 

@@ -12,6 +12,7 @@ using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
+using Halfling;
 
 namespace Garvetix.Generators.Simulation;
 

@@ -6,6 +6,7 @@ using Halfling.Performance;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.ObjectText;
 using System.Windows.Forms;
+using Halfling;
 
 // DO NOT FORMAT THIS FILE
 

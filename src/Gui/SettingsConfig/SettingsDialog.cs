@@ -28,7 +28,7 @@ namespace Garvetix.Gui.SettingsConfig {
         readonly Button _applyBtn;
         SettingsTab? _activeTab;
         
-        public SettingsDialog(GameRoot? game) {
+        public SettingsDialog(GameRoot? game = null) {
             _settingsGroups = new List<SettingsTab>();
             _game = game;
             var toolTip = new ToolTipLabel();

@@ -13,6 +13,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using IntColor = Halfling.Graphics.IntColor;
+using Halfling.Gui;
 
 namespace Garvetix.Modes.Career
 {

@@ -25,6 +25,37 @@ class BuffManager<TBuffProvider, TBuffReceiver>
 		BuffType = buffType ?? throw new ArgumentNullException(nameof(buffType));
 	}
 
+	public void AddBuffProvider(TBuffProvider provider)
+	{
+		if (provider is null) {
+			throw new ArgumentNullException(nameof(provider));
+		}
+
+		var info = new ProviderInfo(provider);
+		_providers.Add(provider, info);
+
+		Rect rect = provider.ApproximateArea;
+		info.TreeKey = _providerTree.AddGetKey(info, rect);
+
+		using var nearby = TempList<Geo<ReceiverInfo, Rect>>.Alloc();
+		// As in AddBuffReceiver, the tree search is approximate and ShouldBuff decides.
+		_receiverTree.FindIntersectsWithApproximate(rect, nearby);
+		for (int i = 0; i < nearby.Count; i++) {
+			ReceiverInfo receiverInfo = nearby[i].Object;
+			if (provider.ShouldBuff(receiverInfo.Receiver.PartInfo)) {
+				info.Receivers.Add(receiverInfo);
+				provider.OnBuffReceiverAdded(receiverInfo.Receiver);
+
+				receiverInfo.Providers.Add(info);
+				receiverInfo.Receiver.OnBuffProviderAdded(BuffType, provider);
+				UpdateReceiverValue(receiverInfo);
+			}
+		}
+
+		// Subscribed last, the mirror of RemoveBuffProvider, which unsubscribes first.
+		provider.BuffValueChanged += OnProviderValueChanged;
+	}
+
 	public void RemoveBuffProvider(TBuffProvider provider)
 	{
 		if (provider is null) {

@@ -20,6 +20,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Halfling.Random;
 
 namespace Garvetix.Ships.Commands
 {

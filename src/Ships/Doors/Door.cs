@@ -145,6 +145,21 @@ internal class Door : CommonBaseDoor, ShipCrew.IDoorMembers, IGenericSerializabl
 		}
 	}
 
+	/// <summary>
+	/// Plays the effects once at the door, following it while they last. Nothing plays without
+	/// effects or off a simulation.
+	/// </summary>
+	public void PlayOneShotMediaEffects(MultiMediaEffectRules rules)
+	{
+		if (rules == null || Sim is not { } sim)
+		{
+			return;
+		}
+		MultiMediaEffectNode node = MultiMediaEffectNode.Alloc(rules, sim, Ship.TransformPointToWorld(LocalCenter), Ship.TransformRotationToWorld(Location.Direction));
+		node.SetAnchor(this);
+		node.PlayOneShot();
+	}
+
 	float? IEffectAnchor.RoofOpacity => Ship.Renderer.RoofOpacity;
 
 	float IEffectAnchor.IntensityDampenFactor => Ship.Renderer.IntensityDampenFactor;

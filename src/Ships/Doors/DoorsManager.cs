@@ -111,7 +111,7 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
 		}
 	}
 
-	public void RemoveDoor(Door door, bool destroyed)
+	public void RemoveDoor(Door door, bool destroyed = false)
 	{
 		if (door == null)
 		{

@@ -1,7 +1,9 @@
 using System;
+using Garvetix.Crew;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Resources;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
@@ -84,6 +86,14 @@ namespace Garvetix.Ships.Fires
 		}
 		bool IResourceSink.AllowExternalDelivery => true;
 
+		/// <summary>
+		/// Crew bring the extinguisher to the middle of the burning cell.
+		/// </summary>
+		Destination IResourceSink.GetDeliveryDestination(CrewSoul? crew, Destination? pickupDest)
+		{
+			return Part is { } part ? new Destination(part, new Vector2(Location.X + 0.5f, Location.Y + 0.5f)) : default;
+		}
+
 		int IResourceSink.GetRemainingCapacity(ID<ResourceRules> resourceType, bool allowPreferredTypeMismatch)
 		{
 			var rRules = Rules.FireExtinguishResource.GetResourceRules();
@@ -139,6 +149,29 @@ namespace Garvetix.Ships.Fires
 		}
 
 		#endregion
+
+		/// <summary>
+		/// The sprite's quad on the middle of the fire's cell, animated from now.
+		/// </summary>
+		private AtlasQuad MakeQuad(AtlasSprite sprite, IntVector2 cell, bool flipX)
+		{
+			return AtlasQuad.Create(sprite, new Vector2(cell.X + 0.5f, cell.Y + 0.5f), Vector2.Zero, Direction.Zero, Ship.WorldUniformScale, flipX, 0, Halfling.Graphics.Color.White, 0f, Ship.Root?.Clock.Time ?? Halfling.Timing.Time.Zero, 0f, 1f);
+		}
+
+		/// <summary>
+		/// Lets go the crew of every job bringing extinguisher to this fire, so they take other work.
+		/// </summary>
+		private void ReassignCrew()
+		{
+			using var jobs = TempList<ResourceTransferJob>.Alloc(ResourceTransferJob.GetTransferJobsFor(this, MPValueType.Confirmed));
+			foreach (var job in jobs)
+			{
+				while (job.AssignedCrew.Count > 0)
+				{
+					job.UnassignCrew(job.AssignedCrew[job.AssignedCrew.Count - 1]);
+				}
+			}
+		}
 
 		void FireManager.IFireMembers.OnAdded(Ship ship)
 		{

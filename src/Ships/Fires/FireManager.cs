@@ -9,6 +9,7 @@ using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Timing;
 
 namespace Garvetix.Ships.Fires
 {

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts
 {
@@ -345,6 +346,30 @@ namespace Garvetix.Ships.Parts
 
 		public TPart GetMatchingPart( CommonBasePart part )
 			=> GetExactPart( part.Rules, part.Location, part.Rotation, part.FlipX );
+
+		/// <summary>
+		/// Returns the part placed exactly so (same rules, location, rotation and flip), or null.
+		/// </summary>
+		public TPart GetExactPart( PartRules rules, IntVector2 loc, int rot, bool flipX, PartRectType rectToCheck = PartRectType.Normal )
+		{
+			var part = this[rules.GetRect( rectToCheck, loc, rot, flipX ).Location, rectToCheck];
+			return part != null && part.Location == loc && part.Rotation == rot && part.FlipX == flipX && part.Rules.MatchesID( rules.ID )
+				? part : null;
+		}
+
+		/// <summary>
+		/// Returns the part of these rules that covers exactly the rect, whatever its rotation and
+		/// flip, or null.
+		/// </summary>
+		public TPart GetExactPart( PartRules rules, IntRect rect, PartRectType rectToCheck = PartRectType.Normal )
+		{
+			var part = this[rect.Location, PartRectType.Normal];
+			return part != null && part.Rect == rect && part.Rules.MatchesID( rules.ID ) && ( rectToCheck != PartRectType.Physical || part.PhysicalRect.Contains( rect.Location ) )
+				? part : null;
+		}
+
+		public TPart GetExactPart( PartInfo part, PartRectType rectToCheck = PartRectType.Normal )
+			=> GetExactPart( part.Rules, part.Location, part.Rotation, part.FlipX, rectToCheck );
 
 		/// <summary>
 		/// Returns true if the specified cell has at least one part's ProhibitRect over it.

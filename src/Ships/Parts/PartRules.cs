@@ -486,6 +486,37 @@ internal partial class PartRules {
 		}
 	}
 	
+	/// <summary>
+	/// Maps a rect of the part's rules space (the unrotated part, top left at the origin) to ship
+	/// space: flipped and turned about the part's center, then placed at loc.
+	/// </summary>
+	public Rect GetShipRelativeRect(Rect rulesRect, IntVector2 loc, int rot, bool flipX) {
+		var rulesCenter = (Vector2)GetSize(0) / 2f;
+		var shipCenter = (Vector2)loc + (Vector2)GetSize(rot) / 2f;
+		var a = shipCenter + GetShipRelativeOffset(new Vector2(rulesRect.Left, rulesRect.Top) - rulesCenter, rot, flipX);
+		var b = shipCenter + GetShipRelativeOffset(new Vector2(rulesRect.Right, rulesRect.Bottom) - rulesCenter, rot, flipX);
+		return Rect.FromEdges(Mathx.Min(a.X, b.X), Mathx.Min(a.Y, b.Y), Mathx.Max(a.X, b.X), Mathx.Max(a.Y, b.Y));
+	}
+	
+	public IntRect GetShipRelativeRect(IntRect rulesRect, IntVector2 loc, int rot, bool flipX) {
+		var r = GetShipRelativeRect((Rect)rulesRect, loc, rot, flipX);
+		return IntRect.FromEdges((int)Mathx.Round(r.Left), (int)Mathx.Round(r.Top), (int)Mathx.Round(r.Right), (int)Mathx.Round(r.Bottom));
+	}
+	
+	public IntVector2 GetShipRelativeCell(IntVector2 rulesCell, IntVector2 loc, int rot, bool flipX)
+		=> GetShipRelativeRect(new IntRect(rulesCell, IntVector2.One), loc, rot, flipX).Location;
+	
+	/// <summary>
+	/// The inverse of GetShipRelativeCell: the cell of the part's rules space that lies on the ship
+	/// cell.
+	/// </summary>
+	public IntVector2 GetRulesRelativeCell(IntVector2 shipCell, IntVector2 loc, int rot, bool flipX) {
+		var rulesCenter = (Vector2)GetSize(0) / 2f;
+		var shipCenter = (Vector2)loc + (Vector2)GetSize(rot) / 2f;
+		var p = rulesCenter + GetRulesRelativeOffset((Vector2)shipCell + new Vector2(0.5f, 0.5f) - shipCenter, rot, flipX);
+		return new IntVector2((int)Mathx.Floor(p.X), (int)Mathx.Floor(p.Y));
+	}
+	
 	public IEnumerable<(ID<ProhibitCategory> cat, IntVector2 loc)> GetProhibitedCells(IntVector2 loc, int rot, bool flipX) {
 		foreach (var pr in ProhibitRects) {
 			var (cat, rect) = pr;

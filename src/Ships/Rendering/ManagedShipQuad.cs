@@ -163,6 +163,10 @@ namespace Garvetix.Ships.Rendering
                 return;
             }
 
+            // A quad whose layer was disposed is made again.
+            if (_quad is { IsDisposed: true })
+                _quad = null;
+
             var data = AtlasQuad.Create(_sprite, _location, _offset, _rotation, _scale, _flipX, _uvRotation, _color, _inflate, _animStartTime, _animTimeAtStart, _animSpeedFactor);
             // A sprite on another atlas page needs a slot in that page's list.
             if (_quad is not null && _quad.SubLayerIndex != _sprite.SubLayerIndex)

@@ -451,6 +451,29 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		ApplyOptimistic();
 	}
 
+	/// <summary>
+	/// The name and colour changes still apply when every role they change exists and still has
+	/// the name or colour they change from.
+	/// </summary>
+	public bool CanApplyOptimistic()
+	{
+		foreach (RoleNameChange nameChange in NameChanges)
+		{
+			if (Ship.Roles.GetRoleByID(nameChange.RoleID) is not { } role || role.Name != nameChange.FromName)
+			{
+				return false;
+			}
+		}
+		foreach (RoleColorChange colorChange in ColorChanges)
+		{
+			if (Ship.Roles.GetRoleByID(colorChange.RoleID) is not { } role || !role.Color.Displayed.Equals(colorChange.FromColor))
+			{
+				return false;
+			}
+		}
+		return true;
+	}
+
 	public void ApplyOptimistic()
 	{
 		foreach (RoleNameChange nameChange in NameChanges)
@@ -607,6 +630,18 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		if (newName != role.Name)
 		{
 			NameChanges.Add(new RoleNameChange(role.ID, role.Name, newName));
+		}
+	}
+
+	public void SetRoleColor(Role role, Color newColor)
+	{
+		if (role == null)
+		{
+			throw new ArgumentNullException("role");
+		}
+		if (!newColor.Equals(role.Color.Displayed))
+		{
+			ColorChanges.Add(new RoleColorChange(role.ID, role.Color.Displayed, newColor));
 		}
 	}
 

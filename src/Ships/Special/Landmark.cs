@@ -145,8 +145,8 @@ internal class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialS
     /// </summary>
     protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
     {
-        base.FixedUpdate(fixedUpdater, root);
-        if (!IsDiscovered && Game is GameRoot game && game.HumanPlayersIndexes.Any(Ship.IsWithinSightOfPlayer))
+        // The base would switch fixed updating off, which SpaceStation still needs.
+        if (!IsDiscovered && Game is GameRoot game && game.HumanPlayersIndexes.Any(p => Ship.IsWithinSightOfTeam(game.GetPlayerState(p, true).Team)))
         {
             IsDiscovered = true;
             game.EventHub.OnLandmarkDiscovered(this);

@@ -20,6 +20,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using Halfling.Graphics;
 
 namespace Garvetix.Simulation.Doodads
 {

@@ -58,7 +58,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 				if (command.HasShip && command.Ship.ExistsInSim(game.Sim))
 				{
 					command.PlayerTimeGiven = App.Clock.Time;
-					command.Ship.Commands.EnqueueCommand(command, Append);
+					command.Ship.Commands.EnqueueCommand(command, Append, false);
 					if (!Append)
 						command.Ship.Resources.AutoCancelJobs(false);
 				}

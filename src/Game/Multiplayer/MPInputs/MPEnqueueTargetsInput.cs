@@ -101,7 +101,7 @@ class MPEnqueueTargetsInput : MPInput
                 {
                     if (force || (existingTarget.IsValid(weapon) && target.IsValid(weapon)))
                     {
-                        weapon.ExplicitTargets.SetConfirmed(existingTarget);
+                        weapon.ExplicitTargets.SetConfirmed(existingTarget, true);
                     }
                     else
                     {

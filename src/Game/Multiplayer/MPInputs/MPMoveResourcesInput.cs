@@ -70,7 +70,7 @@ class MPMoveResourcesInput : MPInput
         // source ship. Execute uses the same rule via GetJobOwner with the sender's index.
         var jobOwner = Sink.Ship.Commands.IsCommandableByLocalPlayer ? Sink.Ship : Source.Ship;
         
-        _localJob = jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, manualID: ManualID);
+        _localJob = jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, autoCancel: false, confirmed: false, manualID: ManualID);
         _localJob.PlayerTimeIssued = App.Clock.Time;
     }
 
@@ -142,7 +142,7 @@ class MPMoveResourcesInput : MPInput
         var sinkResourceType = Sink.GetManualReceivableResourceType(MPValueType.Confirmed);
         
         // A Null type means the sink accepts any type. Otherwise the types must match.
-        if (sinkResourceType != ID<ResourceRules>.Null && sinkResourceType != Source.ResourceType)
+        if (sinkResourceType != null && sinkResourceType != Source.ResourceType)
         {
             return;
         }
@@ -156,8 +156,8 @@ class MPMoveResourcesInput : MPInput
         // The amount is clamped by what the source still holds after pickups already promised, and
         // by the sink's room after deliveries already promised. For example, Amount 50, source 30
         // with 10 promised, and sink room 40 with 5 promised gives min(50, 20, 35) = 20.
-        amount = Mathx.Min(amount, Source.Resources - Sink.Ship.Resources.GetAnticipatedPickUp(Source));
-        amount = Mathx.Min(amount, Sink.GetRemainingCapacity(Source.ResourceType) - Sink.Ship.Resources.GetAnticipatedDelivery(Sink));
+        amount = Mathx.Min(amount, Source.Resources - Sink.Ship.Resources.GetAnticipatedPickUp(Source, MPValueType.Confirmed));
+        amount = Mathx.Min(amount, Sink.GetRemainingCapacity(Source.ResourceType, false) - Sink.Ship.Resources.GetAnticipatedDelivery(Sink, MPValueType.Confirmed));
 
         if (amount <= 0)
         {
@@ -212,7 +212,7 @@ class MPMoveResourcesInput : MPInput
 
         var jobOwner = GetJobOwner(Source, Sink, playerIndex);
         
-        jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, addCommand: true, manualID: ManualID);
+        jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, autoCancel: false, confirmed: true, manualID: ManualID);
         
         return;
 
@@ -222,7 +222,7 @@ class MPMoveResourcesInput : MPInput
             => tile switch
                {
                    TypedResourceGrid.ResourceTile or FlexResourceGrid.ResourceTile => true,
-                   BaseResourceStorage { UITileRect.HasValue: true } => true,
+                   BaseResourceStorage { Rules.UITileRect.HasValue: true } => true,
                    Airlock when sink => true,
                    Nugget when !sink => true,
                    _ => false

@@ -13,7 +13,7 @@ class MPPlayerLeftInput : MPInput
     /// </summary>
     public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
     {
-        game.RemoveHumanPlayerIndex(playerID);
+        game.RemoveHumanPlayerIndex(playerID, disconnected: true);
         
         game.Sim.Mode.OnPlayerLeft(playerIndex, playerID);
         

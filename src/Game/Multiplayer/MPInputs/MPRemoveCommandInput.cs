@@ -83,7 +83,7 @@ class MPRemoveCommandInput : MPInput
             
             if (AutoCancelSalvageJobs)
             {
-                Ship.Resources.AutoCancelJobs();
+                Ship.Resources.AutoCancelJobs(false);
             }
         }
     }

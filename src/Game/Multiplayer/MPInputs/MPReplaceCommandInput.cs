@@ -66,7 +66,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 						replacementCrewWaitable.WaitForCrew = crewWaitable.WaitForCrew;
 					}
 					ship.Commands.SetDisplayed(replaceCommand, false);
-					ship.Commands.InsertCommandAfter(ReplaceWithCommand, replaceCommand);
+					ship.Commands.InsertCommandAfter(ReplaceWithCommand, replaceCommand, false);
 
 					if (PlayLocalSound)
 					{

@@ -44,7 +44,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 
 		public override void ExecuteLocalImmediate(GameRoot game)
 		{
-			var job = Ship.Resources.SalvagePart(SalvagePart, AutoCollectResourceTypes, AutoCancel);
+			var job = Ship.Resources.SalvagePart(SalvagePart, AutoCollectResourceTypes, AutoCancel, false);
 			// Time.MinValue marks a job with no issue time yet, so an existing job keeps its first
 			// issue time.
 			if (job.PlayerTimeIssued == Time.MinValue)

@@ -63,7 +63,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 						continue;
 				}
 
-				s.SelfDestruct(Duration);
+				s.SelfDestruct(Duration, false);
 			}
 		}
 	}

@@ -28,7 +28,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			// Updates only the displayed part of the value right away, so the sender sees it
 			// before the synced value arrives.
-			if(Ship.ExistsInSim(game.Sim, dyingIsFine: true))
+			if(Ship.ExistsInSim(game.Sim, falseIfNoParts: false))
 			{
 				var val = Ship.Metadata.DefaultAttackRadius;
 				val.Displayed = DefaultAttackRadius;
@@ -42,7 +42,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			// Force bypasses the command and existence checks; otherwise only a player who may
 			// command the ship can change it.
 			if(force
-				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, dyingIsFine: true)))
+				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false)))
 			{
 				Ship.Metadata.DefaultAttackRadius = new MPValue<float?>(DefaultAttackRadius);
 			}

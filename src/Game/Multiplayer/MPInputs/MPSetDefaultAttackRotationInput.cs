@@ -29,7 +29,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			// Shows the new facing locally at once by updating only the displayed part; the synced
 			// value waits for Execute.
-			if(Ship.ExistsInSim(game.Sim, dyingIsFine: true))
+			if(Ship.ExistsInSim(game.Sim, falseIfNoParts: false))
 			{
 				var val = Ship.Metadata.DefaultAttackRotation;
 				val.Displayed = DefaultAttackRotation;
@@ -43,7 +43,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			// Unless forced, the sender must be able to command the ship and it must still exist,
 			// possibly dying.
 			if(force
-				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, dyingIsFine: true)))
+				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false)))
 			{
 				Ship.Metadata.DefaultAttackRotation = new MPValue<Direction?>(DefaultAttackRotation);
 			}

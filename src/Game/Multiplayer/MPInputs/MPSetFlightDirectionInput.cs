@@ -44,7 +44,7 @@ internal class MPSetFlightDirectionInput : MPInput
 	/// </summary>
 	public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 	{
-		if (Ship != null && ((Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, allowInSpace: false)) || force))
+		if (Ship != null && ((Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim)) || force))
 		{
 			Ship.Metadata.FlightDirection = new MPValue<ShipFlightDirection>(FlightDirection);
 		}

@@ -50,7 +50,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			RoleUpdateInfo update = UpdateInfo;
 			// Destroyed ships are excluded, so their queued changes stay until the ship is gone.
-			if (update.HasShip && update.Ship.ExistsInSim(game.Sim, includeDestroyed: false) && update.Ship.Commands.IsCommandableBy(playerIndex))
+			if (update.HasShip && update.Ship.ExistsInSim(game.Sim) && update.Ship.Commands.IsCommandableBy(playerIndex))
 			{
 				bool isLocalPlayer = playerID == game.NetManager.LocalPlayerID;
 				List<RoleUpdateInfo> pendingUpdates = s_localOptimisticUpdates.GetOrCreateValue(update.Ship);

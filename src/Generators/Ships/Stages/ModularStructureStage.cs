@@ -5,6 +5,8 @@ using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization.Generic;
 using Halfling.Serialization;
+using Halfling.Collections;
+using Halfling.Geometry;
 
 namespace Garvetix.Generators.Ships.Stages
 {

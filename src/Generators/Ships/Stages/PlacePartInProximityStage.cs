@@ -9,6 +9,7 @@ using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization.Generic;
 using Halfling.Serialization;
+using Halfling;
 
 namespace Garvetix.Generators.Ships.Stages
 {

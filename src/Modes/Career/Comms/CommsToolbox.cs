@@ -26,6 +26,7 @@ using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Input;
 using static System.Math;
+using Halfling.Gui.Components.Input;
 
 namespace Garvetix.Modes.Career.Comms
 {

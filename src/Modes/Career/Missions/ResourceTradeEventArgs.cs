@@ -10,7 +10,7 @@ namespace Garvetix.Modes.Career.Missions
 	/// <summary>
 	/// Details of one resource trade, all fixed at construction.
 	/// </summary>
-	public class ResourceTradeEventArgs : EventArgs
+	internal class ResourceTradeEventArgs : EventArgs
 	{
 		public TradeType TradeType { get; }
 		public ID<ResourceRules> ResourceType { get; }

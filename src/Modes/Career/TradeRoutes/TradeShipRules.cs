@@ -25,7 +25,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
     /// </summary>
     [ReflectiveSerialization(Explicit = true)]
     [ReflectivePortableHashing(Explicit = true)]
-    public class TradeShipRules
+    internal class TradeShipRules
     {
         [Serialize, PortableHash] public ID<BuiltinShipRules> ShipID;
         [Serialize, PortableHash] public ID<FactionRules> Faction;

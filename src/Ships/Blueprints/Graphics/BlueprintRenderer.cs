@@ -100,11 +100,26 @@ internal class BlueprintRenderer : IDisposable
 	}
 
 	/// <summary>
-	/// Draws the blueprint over the ship, faded by opacity. When the mode differs from the last
-	/// one drawn (or on the first draw), every blueprint part, door and wall first shows or hides
-	/// its graphics for the new mode.
+	/// Draws the blueprint over the ship, faded by opacity, after its graphics are shown or hidden
+	/// for the mode.
 	/// </summary>
 	public void DrawBlueprints(BlueprintGraphicsMode mode, float opacity)
+	{
+		RefreshVisibility(mode);
+		RefreshGeometry();
+
+		using (App.Graphics.PushTransformMultiply(Ship.WorldTransform))
+		{
+			DrawLayers(opacity);
+			DrawFlashes(opacity);
+		}
+	}
+
+	/// <summary>
+	/// Shows or hides the graphics of every blueprint part, door and wall for the mode, when it
+	/// differs from the last one (or nothing was shown yet).
+	/// </summary>
+	private void RefreshVisibility(BlueprintGraphicsMode mode)
 	{
 		if (mode != _mode)
 		{
@@ -120,14 +135,6 @@ internal class BlueprintRenderer : IDisposable
 			foreach (var door in Ship.BlueprintDoors)
 				door.RefreshVisibility(mode);
 			_externalWalls.RefreshVisibility(mode);
-		}
-
-		RefreshGeometry();
-
-		using (App.Graphics.PushTransformMultiply(Ship.WorldTransform))
-		{
-			DrawLayers(opacity);
-			DrawFlashes(opacity);
 		}
 	}
 
@@ -156,8 +163,7 @@ internal class BlueprintRenderer : IDisposable
 	/// </summary>
 	public Texture CaptureFullSizeScreenShot()
 	{
-		if (_mode is null)
-			DrawBlueprints(BlueprintGraphicsMode.Full, 0f);
+		RefreshVisibility(_mode ?? BlueprintGraphicsMode.Full);
 		RefreshGeometry();
 
 		IntRect bounds = Ship.BlueprintParts.BoundingRect ?? new IntRect(0, 0, 1, 1);

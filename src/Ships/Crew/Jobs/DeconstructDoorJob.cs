@@ -114,7 +114,7 @@ namespace Garvetix.Ships.Crew.Jobs
 				ship.Doors.RemoveDoor(Door);
 				// Door now points at the replacement, so later trips use the new door and its
 				// tracker.
-				Door = ship.Doors.CreateDoor(Door.Rules, Door.Location, (Door.Flags & DoorFlags.BuiltByPlayer) != 0, constructTrackerIfNeeded: true);
+				Door = ship.Doors.CreateDoor(Door.Rules, Door.Location, (Door.Flags & DoorFlags.BuiltByPlayer) != 0, underConstruction: true);
 				flag = true;
 			}
 			DoorConstructionTracker constructionTracker = DoorConstructionTracker.GetConstructionTracker(Door);
@@ -124,11 +124,19 @@ namespace Garvetix.Ships.Crew.Jobs
 				// visits.
 				constructionTracker.InitForDeconstruction();
 			}
-			constructionTracker.TakeResources(crew);
+			constructionTracker.TakeResources(crew, true);
 			this.ResourcesRemoved?.Invoke(crew.CarriedResource.Type, crew.CarriedResource.Quantity);
 			// Each crew member leaves after one pickup to carry it away.
 			UnassignCrew(crew);
 			newDest = default(Destination);
+		}
+
+		public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
+		{
+			origin = new Destination(Door.Ship, Door.LocalCenter);
+			distanceToOrigin = 0f;
+			GetNearbyConstructionHelperShips(Door.Ship, additionalSearchShips);
+			return true;
 		}
 
 		public override int? GetBaseRolePriority(Role? role)

@@ -99,11 +99,11 @@ internal class SalvageJob : Job, ITarget, IGenericSerializable {
 
 	/// <summary>
 	/// Finished once the part has left its ship or been taken apart. The expensive check also
-	/// counts a part that crew can't salvage and that no weapon of the ship is salvaging as done.
+	/// counts a part whose ship has left this job's simulation as done.
 	/// </summary>
 	public bool GetFinished(bool isExpensiveCheck) {
 		if (SalvagePart.Ship == null || SalvagePart.IsDestroyed) return true;
-		if (isExpensiveCheck && !SalvagePart.Rules.IsCrewSalvageable && Ship != null && !Ship.Weapons.Any()) return true;
+		if (isExpensiveCheck && Sim != null && !SalvagePart.ExistsInSim(Sim)) return true;
 		return false;
 	}
 
@@ -167,7 +167,7 @@ internal class SalvageJob : Job, ITarget, IGenericSerializable {
 		return priority > 0 ? priority : null;
 	}
 
-	public override string GetJobName(CrewSoul c) => Strings.GetText("Jobs/Salvage");
+	public override string GetJobName(CrewSoul c) => Strings.FormatText("Jobs/SalvageFmt", SalvagePart.Rules.NameKey.Text.EscapeForXml());
 
 	protected override int GetTypeIntegrityHash() => 559321;
 

@@ -13,6 +13,8 @@ using Halfling.Timing;
 using System.Runtime.CompilerServices;
 using CollisionCategories = Halfling.Physics2D.Dynamics.Category;
 using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Halfling;
 namespace Garvetix.Ships.Parts.Defenses;
 
 internal partial class ArcShield : OperationalChainablePartComponent

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System;
 using System.Runtime.CompilerServices;
 using Halfling.Gui.Quick;
+using Halfling;
 
 namespace Garvetix.Ships.Parts.UI
 {

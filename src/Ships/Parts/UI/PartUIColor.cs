@@ -9,6 +9,7 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Game;
+using Halfling;
 
 namespace Garvetix.Ships.Parts.UI
 {

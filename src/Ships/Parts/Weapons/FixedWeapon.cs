@@ -12,6 +12,7 @@ using Halfling.Physics2D.Dynamics;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Steamworks;
+using Halfling;
 
 namespace Garvetix.Ships.Parts.Weapons;
 

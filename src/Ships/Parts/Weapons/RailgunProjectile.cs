@@ -122,4 +122,7 @@ partial class RailgunProjectile(RailgunProjectileRules rules) : OperationalChain
 	}
 
 	public event EventHandler<EventArgs>? TimeChanged;
+
+	/// <summary>The time the projectile still needs to arrive, at the mean of its start and end speeds.</summary>
+	public Time Time => _cachedTime ??= (Time)(_curLoc.DistanceTo(_destLoc) / Mathx.Max((this.Rules.SpeedStart.GetValue(this.Part) + this.Rules.SpeedEnd.GetValue(this.Part)) / 2f, float.Epsilon));
 }

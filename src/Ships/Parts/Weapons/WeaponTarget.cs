@@ -5,6 +5,7 @@ using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Timing;
+using Halfling;
 
 namespace Garvetix.Ships.Parts.Weapons
 {

@@ -42,7 +42,9 @@ internal class RedprintRenderer : IDisposable {
 		this.PartQuads = new AtlasQuadManager(ship, PerformanceMode.Static);
 		this.DoorQuads = new AtlasQuadManager(ship, PerformanceMode.Static);
 		this.IndicatorQuads = new AtlasQuadManager(ship, PerformanceMode.Static);
-		new ExternalRedprintWallsManager(ship);
+		// The walls manager queues the parts already destroyed, but cannot register for their
+		// refresh while the ship's renderer is still being made, so it is registered here.
+		this.RegisterGeometryRefresh(new ExternalRedprintWallsManager(ship));
 
 		// Destroyed graphics attached before the renderer existed made no quads; a refresh makes
 		// them.

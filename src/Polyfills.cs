@@ -1,0 +1,51 @@
+namespace Garvetix
+{
+	/// <summary>
+	/// Members of the BCL newer than netstandard2.1 that the game calls, for Mono's class library.
+	/// </summary>
+	internal static class Polyfills
+	{
+		extension(int)
+		{
+			public static int Min(int x, int y) => x <= y ? x : y;
+		}
+
+		extension(ArgumentNullException)
+		{
+			public static void ThrowIfNull([System.Diagnostics.CodeAnalysis.NotNull] object? argument, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string? paramName = null)
+			{
+				if (argument is null)
+					throw new ArgumentNullException(paramName);
+			}
+		}
+	}
+}
+
+namespace System.Runtime.Intrinsics.X86
+{
+	/// <summary>
+	/// SSE2 support, as the newer BCL reports it. Every x86-64 processor has it; other processors
+	/// are not asked here, so they count as without it.
+	/// </summary>
+	internal static class Sse2
+	{
+		public static bool IsSupported =>
+			System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X64;
+	}
+}
+
+namespace System.Threading.Tasks
+{
+	/// <summary>
+	/// The non-generic TaskCompletionSource of the newer BCL: a completion source whose task has no
+	/// result.
+	/// </summary>
+	internal class TaskCompletionSource
+	{
+		private readonly TaskCompletionSource<bool> _source = new TaskCompletionSource<bool>();
+
+		public Task Task => _source.Task;
+
+		public void SetResult() => _source.SetResult(true);
+	}
+}
