@@ -10,6 +10,20 @@ namespace Garvetix
 			public static int Min(int x, int y) => x <= y ? x : y;
 		}
 
+		extension(Array)
+		{
+			/// <summary>The largest number of elements an array may hold.</summary>
+			public static int MaxLength => 0x7FFFFFC7;
+
+			/// <summary>Sets every element of the array to its type's default value.</summary>
+			public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+		}
+
+		extension(float)
+		{
+			public static float Pi => MathF.PI;
+		}
+
 		extension(ArgumentNullException)
 		{
 			public static void ThrowIfNull([System.Diagnostics.CodeAnalysis.NotNull] object? argument, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string? paramName = null)

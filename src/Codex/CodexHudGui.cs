@@ -17,6 +17,7 @@ namespace Garvetix.Codex
 	/// </summary>
 	internal class CodexHudGui : LayoutBox, IDisposable
 	{
+		private readonly GameGui _gameGui;
 		private readonly Label _titleLbl;
 		private CodexPageRules? _page;
 		private CodexDialog? _openDialog;
@@ -26,8 +27,7 @@ namespace Garvetix.Codex
 		public CodexHudGui(GameRoot game, GameGui gameGui)
 		{
 			Game = game ?? throw new ArgumentNullException(nameof(game));
-			if (gameGui == null)
-				throw new ArgumentNullException(nameof(gameGui));
+			_gameGui = gameGui ?? throw new ArgumentNullException(nameof(gameGui));
 
 			CopySettingsFrom(WidgetRules.Instance.HollowWidget);
 			Width = 300f;
@@ -51,12 +51,13 @@ namespace Garvetix.Codex
 			hideBtn.Clicked += OnHideClicked;
 			AddChild(hideBtn);
 
-			BeforeFrameInput += OnUpdatingUIState;
+			// Watched from the GUI's root, since this box takes no input while it is hidden.
+			gameGui.RootWidget.BeforeFrameInput += OnUpdatingUIState;
 		}
 
 		public void Dispose()
 		{
-			BeforeFrameInput -= OnUpdatingUIState;
+			_gameGui.RootWidget.BeforeFrameInput -= OnUpdatingUIState;
 			_openDialog?.Close();
 			_openDialog = null;
 		}

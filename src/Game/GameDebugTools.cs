@@ -42,7 +42,14 @@ internal class GameDebugTools
 	public GameDebugTools(GameRoot game)
 	{
 		_game = game ?? throw new ArgumentNullException(nameof(game));
-		App.Dev?.AddDebugMenus(OnDebugMenus);
+		// The overlay keeps its menu callbacks for good, so it holds these tools only weakly and a
+		// finished game can be collected.
+		var weakThis = new WeakReference<GameDebugTools>(this);
+		App.Dev?.AddDebugMenus(gui =>
+		{
+			if (weakThis.TryGetTarget(out GameDebugTools tools))
+				tools.OnDebugMenus(gui);
+		});
 	}
 
 	public void OpenPartDebugger()

@@ -641,7 +641,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 					Sim.GetFtlJumpInLocations(_shipsInJumpLimbo, null, jumpDir, shipCenters);
 					foreach (Ship ship in _shipsInJumpLimbo)
 					{
-						ship.WorldCenter = shipCenters[ship];
+						ship.WorldLocation += shipCenters[ship] - ship.WorldCenter;
 						Sim.Ships.Add(ship, giveDefaultCommand: true);
 						if (doFtlAnimation)
 						{

@@ -54,6 +54,131 @@ internal partial class LoadSaveGameDialog : DialogBase, IDisposable
     public DialogResponse Response { get; private set; }
 
     /// <summary>
+    /// A window listing the saved games of one folder, with the name field under it and the
+    /// buttons at the bottom. Loading can pick from the saved, auto and quick save folders, or a
+    /// file from disk; saving goes to the saved games folder under the typed name.
+    /// </summary>
+    private LoadSaveGameDialog(LoadSaveGameDialogMode mode, bool allowModSync, string defaultGameName, Predicate<string> gameModeFilter)
+    {
+        _mode = mode;
+        _allowModSync = allowModSync;
+        _gameModeFilter = gameModeFilter;
+
+        var toolTip = new ToolTipLabel();
+        AddDropTarget(toolTip);
+        ToolTipDisplay = toolTip;
+
+        _window = new WindowBox
+        {
+            Size = new IntVector2(DEFAULT_WIDTH, DEFAULT_HEIGHT),
+            BoundsProvider = RootWidget,
+            TitleTextProvider = GetTitleText(mode),
+            AutoClose = false
+        };
+        _window.ResizeController.MinSize = _window.Size;
+        _window.CloseButton.Clicked += OnCanceled;
+        AddChild(_window);
+
+        SimpleBox buttonBox = new();
+        buttonBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+        buttonBox.DockMode = DockMode.Bottom;
+        buttonBox.Height = 60;
+        buttonBox.NineSlice.Flags = NineSliceFlags.Top;
+        buttonBox.Children.BorderPadding = new Borders(10);
+        _window.DockedChildren.Add(buttonBox);
+
+        Button okayBtn = new(WidgetRules.Instance.OkayButton)
+        {
+            PercentileRect = new Rect(0, 0, 25, 100),
+            Right = -5,
+            TextProvider = GetOkayBtnText(mode),
+            Hotkey = Inputs.General.Confirm
+        };
+        okayBtn.Clicked += OnConfirmed;
+        buttonBox.AddChild(okayBtn);
+
+        Button cancelBtn = new()
+        {
+            PercentileRect = new Rect(25, 0, 25, 100),
+            Left = 5,
+            TextProvider = Strings.KeyString("Misc/Cancel"),
+            Hotkey = Inputs.General.Cancel
+        };
+        cancelBtn.Clicked += OnCanceled;
+        buttonBox.AddChild(cancelBtn);
+
+        Button openFolderBtn = new()
+        {
+            PercentileRect = new Rect(75, 0, 25, 100),
+            Left = 5,
+            TextProvider = Strings.KeyString("LoadSaveGame/OpenFolder")
+        };
+        openFolderBtn.Clicked += OnOpenFolderClicked;
+        buttonBox.AddChild(openFolderBtn);
+
+        if (mode == LoadSaveGameDialogMode.Load)
+        {
+            Button loadFromFileBtn = new()
+            {
+                PercentileRect = new Rect(50, 0, 25, 100),
+                Left = 5,
+                TextProvider = Strings.KeyString("LoadSaveGame/LoadFromFile")
+            };
+            loadFromFileBtn.Clicked += OnLoadFromFileClicked;
+            buttonBox.AddChild(loadFromFileBtn);
+
+            // Loading picks the folder: the saved games, or those the game saved by itself.
+            var folderBox = new LayoutBox
+            {
+                NineSlice = { Flags = NineSliceFlags.Bottom },
+                DockMode = DockMode.Top,
+                Height = 50,
+                Children = { BorderPadding = new Borders(10, 10, 10, 5), WidgetPadding = new Vector2(5), LayoutAlgorithm = LayoutAlgorithms.StretchLeftToRight }
+            };
+            _window.DockedChildren.Add(folderBox);
+            foreach (var (folder, key) in new[]
+            {
+                (Paths.SavedGamesFolder, "LoadSaveGame/SavedGames"),
+                (Paths.AutoSavesFolder, "LoadSaveGame/AutoSaves"),
+                (Paths.QuickSavesFolder, "LoadSaveGame/QuickSaves")
+            })
+            {
+                var folderBtn = new Button { TextProvider = Strings.KeyString(key) };
+                folderBtn.Clicked += (_, _) => OnFolderSelected(folder);
+                folderBox.AddChild(folderBtn);
+            }
+        }
+
+        _savedGameName = new TextEditField
+        {
+            DockMode = DockMode.Bottom,
+            Height = 40,
+            Text = defaultGameName ?? "",
+            SelfInputActive = mode == LoadSaveGameDialogMode.Save
+        };
+        // Typing a name selects the game of that name, if the folder has one.
+        _savedGameName.TextChanged += (_, _) => SelectGameWithName(_savedGameName.Text);
+        _window.DockedChildren.Add(_savedGameName);
+
+        _savedGameList = new ListBox<ImageListItem>
+        {
+            AnchorRect = AnchorPresets.Fill
+        };
+        _savedGameList.SelectionManager.WidgetSelected += (_, _) => _savedGameName.Text = (string)_savedGameList.SelectedWidget.UserData;
+        _window.AddChild(_savedGameList);
+
+        WidgetRules.AddDialogTweens(this, _window);
+        WidgetRules.AddBlur(_window);
+
+        Directory.CreateDirectory(Paths.SavedGamesFolder);
+        OnFolderSelected(Paths.SavedGamesFolder);
+        if (defaultGameName != null)
+        {
+            SelectGameWithName(defaultGameName);
+        }
+    }
+
+    /// <summary>
     /// In Load mode the name field is cleared on folder change, so the path is built from the typed
     /// or selected name unless a file was picked from disk, which always wins.
     /// </summary>

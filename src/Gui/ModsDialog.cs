@@ -164,6 +164,124 @@ namespace Garvetix.Gui
 		private readonly HashSet<string> _autoEnableWorkshopMods;
 		private bool _skipCompatibilityCheck;
 
+		// -----------------
+		// - Construction -
+		// -----------------
+		/// <summary>
+		/// A window with the list of installed mods on the left and the selected mod's description on
+		/// the right; under the list, the buttons that switch the selected mod on or off, install a mod
+		/// from a zip and open the mod folders; at the bottom, Okay and Cancel.
+		/// </summary>
+		public ModsDialog()
+		{
+			_autoEnableWorkshopMods = new HashSet<string>();
+
+			var toolTip = new ToolTipLabel();
+			AddDropTarget(toolTip);
+			ToolTipDisplay = toolTip;
+
+			_window = new WindowBox
+			{
+				Size = new IntVector2(DEFAULT_WIDTH, DEFAULT_HEIGHT),
+				BoundsProvider = RootWidget,
+				TitleTextProvider = Strings.KeyString("Mods/Title"),
+				AutoClose = false
+			};
+			_window.ResizeController.MinSize = _window.Size;
+			// Closing the window counts as Cancel.
+			_window.CloseButton.Clicked += OnCanceled;
+			AddChild(_window);
+
+			SimpleBox buttonBox = new();
+			buttonBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+			buttonBox.DockMode = DockMode.Bottom;
+			buttonBox.Height = 60;
+			buttonBox.NineSlice.Flags = NineSliceFlags.Top;
+			buttonBox.Children.BorderPadding = new Borders(10);
+			_window.DockedChildren.Add(buttonBox);
+
+			Button okayBtn = new(WidgetRules.Instance.OkayButton)
+			{
+				PercentileRect = new Rect(0, 0, 25, 100),
+				Right = -5,
+				TextProvider = Strings.KeyString("Misc/Okay"),
+				Hotkey = Inputs.General.Confirm
+			};
+			okayBtn.Clicked += OnOkayClicked;
+			buttonBox.AddChild(okayBtn);
+
+			Button cancelBtn = new()
+			{
+				PercentileRect = new Rect(25, 0, 25, 100),
+				Left = 5,
+				TextProvider = Strings.KeyString("Misc/Cancel"),
+				Hotkey = Inputs.General.Cancel
+			};
+			cancelBtn.Clicked += OnCanceled;
+			buttonBox.AddChild(cancelBtn);
+
+			_downloadLbl = new Label
+			{
+				PercentileRect = new Rect(50, 0, 50, 100),
+				Left = 5,
+				SelfActive = false
+			};
+			buttonBox.AddChild(_downloadLbl);
+
+			var listBox = new LayoutBox
+			{
+				NineSlice = { Flags = NineSliceFlags.Right },
+				DockMode = DockMode.Left,
+				Width = DEFAULT_WIDTH / 2,
+				Children = { BorderPadding = new Borders(10), WidgetPadding = new Vector2(5), LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom }
+			};
+			_window.DockedChildren.Add(listBox);
+
+			_mods = new ListBox<ModItem>
+			{
+				Height = DEFAULT_HEIGHT - 260
+			};
+			_mods.SelectionManager.WidgetSelected += OnModSelected;
+			_mods.SelectionManager.WidgetDeselected += OnModDeselected;
+			listBox.AddChild(_mods);
+
+			Button AddButton(string key, EventHandler<EventArgs> onClicked)
+			{
+				var button = new Button { Height = 30, TextProvider = Strings.KeyString(key) };
+				button.Clicked += onClicked;
+				listBox.AddChild(button);
+				return button;
+			}
+
+			_activateBtn = AddButton("Mods/Activate", OnActivateClicked);
+			_deactivateBtn = AddButton("Mods/Deactivate", OnDeactivateClicked);
+			AddButton("Mods/InstallMod", OnInstallModClicked);
+			AddButton("Mods/ShowBuiltInFolder", OnShowBuiltInFolderClicked);
+			AddButton("Mods/ShowUserFolder", OnShowUserFolderClicked);
+
+			_descBox = new ScrollBox
+			{
+				NineSlice = { Flags = NineSliceFlags.None },
+				AnchorRect = AnchorPresets.Fill,
+				Children = { BorderPadding = new Borders(10), WidgetPadding = new Vector2(5), LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom }
+			};
+			_window.AddChild(_descBox);
+
+			WidgetRules.AddDialogTweens(this, _window);
+			WidgetRules.AddBlur(_window);
+
+			// Popped unregisters these; the list is rebuilt as Workshop items come and go.
+			if (Steam.IsInitialized)
+			{
+				Steam.RegisterCallback<RemoteStoragePublishedFileSubscribed_t>(OnWorkshopItemSubscribed);
+				Steam.RegisterCallback<RemoteStoragePublishedFileUnsubscribed_t>(OnWorkshopItemUnsubscribed);
+				Steam.RegisterCallback<ItemInstalled_t>(OnWorkshopItemInstalled);
+			}
+
+			PopulateModsList();
+			RefreshToggleButtons();
+		}
+
 		// -----------
 		// - Methods -
 		// -----------

@@ -141,7 +141,175 @@ namespace Garvetix.Gui
 		}
 
 		// CONSTRUCTORS, DESTRUCTORS & INIT:
-		
+
+		/// <summary>
+		/// A window with the ship libraries as a folder tree on the left and the ships of the selected
+		/// folder as icons on the right, under a bar with the sort order, the filter and the icon size
+		/// menu; at the bottom the ship name and the buttons of this mode. The folder, sort order,
+		/// filter and scroll of the last opening are restored.
+		/// </summary>
+		private ShipLibraryDialog(ShipDialogMode mode, string defaultShipName, int minCost, int maxCost, bool includeTechsCost)
+		{
+			_mode = mode;
+			_minCost = minCost;
+			_maxCost = maxCost;
+			_includeTechsCost = includeTechsCost;
+			_shipWidgets = new Dictionary<ShipFile, ImageListItem>();
+			_shipStats = new Dictionary<ShipFile, (int Cost, int Crew)>();
+
+			var toolTip = new ToolTipLabel();
+			AddDropTarget(toolTip);
+			ToolTipDisplay = toolTip;
+
+			_window = new WindowBox
+			{
+				Size = new IntVector2(DEFAULT_WIDTH, DEFAULT_HEIGHT),
+				BoundsProvider = RootWidget,
+				TitleTextProvider = GetTitleText(mode),
+				AutoClose = false
+			};
+			_window.ResizeController.MinSize = _window.Size;
+			_window.CloseButton.Clicked += OnCanceled;
+			AddChild(_window);
+
+			// The lower box holds the name and the buttons; it takes input only while a folder is
+			// selected.
+			_lowerBox = new LayoutBox
+			{
+				NineSlice = { Flags = NineSliceFlags.Top },
+				DockMode = DockMode.Bottom,
+				Height = 100,
+				SelfInputActive = false,
+				DockedChildren = { BorderPadding = new Borders(10), WidgetPadding = new Vector2(5) }
+			};
+			_window.DockedChildren.Add(_lowerBox);
+
+			_shipName = new TextEditField
+			{
+				DockMode = DockMode.Top,
+				Height = 35,
+				MaxTextLength = 32,
+				// Only a save names a new ship; the other modes pick one from the list.
+				SelfInputActive = mode == ShipDialogMode.Save
+			};
+			_shipName.TextChanged += OnShipNameChanged;
+			_lowerBox.DockedChildren.Add(_shipName);
+
+			Button AddLowerButton(ITextProvider text, EventHandler<EventArgs> onClicked, Button template = null)
+			{
+				var button = new Button(template ?? Button.Default)
+				{
+					DockMode = DockMode.Left,
+					Width = 150,
+					TextProvider = text
+				};
+				button.Clicked += onClicked;
+				_lowerBox.DockedChildren.Add(button);
+				return button;
+			}
+
+			_okayBtn = AddLowerButton(GetOkayBtnText(mode), OnConfirmed, WidgetRules.Instance.OkayButton);
+			_okayBtn.Hotkey = Inputs.General.Confirm;
+			_okayBtn.SelfInputActive = false;
+			// Organizing has nothing to confirm.
+			_okayBtn.SelfActive = mode != ShipDialogMode.Organize;
+			var cancelBtn = AddLowerButton(Strings.KeyString(mode == ShipDialogMode.Organize ? "Misc/Close" : "Misc/Cancel"), OnCanceled);
+			cancelBtn.Hotkey = Inputs.General.Cancel;
+			AddLowerButton(Strings.KeyString("ShipLibrary/OpenFolder"), OnOpenFolderClicked);
+			if (mode == ShipDialogMode.Save)
+				AddLowerButton(Strings.KeyString("ShipLibrary/SaveFile"), OnSaveFileClicked);
+			else if (mode != ShipDialogMode.Organize)
+				AddLowerButton(Strings.KeyString("ShipLibrary/OpenFile"), OnOpenFileClicked);
+
+			var topBox = new LayoutBox
+			{
+				NineSlice = { Flags = NineSliceFlags.Bottom },
+				DockMode = DockMode.Top,
+				Height = 50,
+				DockedChildren = { BorderPadding = new Borders(10, 10, 10, 5), WidgetPadding = new Vector2(5) }
+			};
+			_window.DockedChildren.Add(topBox);
+
+			var viewMenu = new MenuCategory
+			{
+				DockMode = DockMode.Left,
+				Width = 120,
+				TextProvider = Strings.KeyString("ShipLibrary/View")
+			};
+			_smallIcons = viewMenu.AddToggleItem(MenuToggleItem.Style.Radio, Strings.KeyString("ShipLibrary/SmallIcons"), !Settings.ShipLibraryLargeIcons);
+			_smallIcons.Clicked += OnSmallIconsClicked;
+			_largeIcons = viewMenu.AddToggleItem(MenuToggleItem.Style.Radio, Strings.KeyString("ShipLibrary/LargeIcons"), Settings.ShipLibraryLargeIcons);
+			_largeIcons.Clicked += OnLargeIconsClicked;
+			topBox.DockedChildren.Add(viewMenu);
+
+			_sortMode = new DropList
+			{
+				DockMode = DockMode.Left,
+				Width = 200,
+				ToolTips = { TextProvider = Strings.KeyString("ShipLibrary/SortModeTip") }
+			};
+			_sortModeBinder = _sortMode.ListBox.Children.BindToData((ShipSortMode[])Enum.GetValues(typeof(ShipSortMode)), sortMode => new ListItem
+			{
+				TextProvider = Strings.KeyString("ShipLibrary/SortMode/" + sortMode),
+				ToolTips = { TextProvider = Strings.KeyString("ShipLibrary/SortMode/" + sortMode + "Tip") }
+			});
+			_sortMode.SelectedWidget = _sortModeBinder.GetWidgetForData(s_defaultSortMode);
+			_sortMode.ListBox.SelectionManager.WidgetSelected += OnSortModeChanged;
+			topBox.DockedChildren.Add(_sortMode);
+
+			_filter = new TextEditField
+			{
+				DockMode = DockMode.Fill,
+				Text = s_defaultFilter,
+				ToolTips = { TextProvider = Strings.KeyString("ShipLibrary/FilterTip") }
+			};
+			_filter.TextChanged += OnFilterTextChanged;
+			topBox.DockedChildren.Add(_filter);
+
+			_folders = new ListBox<ShipFolderItem>
+			{
+				DockMode = DockMode.Left,
+				Width = 220,
+				NineSlice = { Flags = NineSliceFlags.Right }
+			};
+			foreach (var library in ShipLibrary.Libraries)
+			{
+				if (library.ShowInLibrary)
+					_folders.AddChild(new ShipFolderItem(library, true));
+			}
+			_folders.SelectionManager.WidgetSelected += OnFolderSelected;
+			_folders.SelectionManager.WidgetDeselected += OnFolderDeselected;
+			_window.DockedChildren.Add(_folders);
+
+			_shipsBox = new ListBox<ImageListItem>
+			{
+				AnchorRect = AnchorPresets.Fill,
+				Children = { LayoutAlgorithm = LayoutAlgorithms.TileTopLeftHorizontalWrap, WidgetPadding = new Vector2(5) }
+			};
+			_shipsBox.SelectionManager.WidgetSelected += OnSelectedShipChanged;
+			_shipsBox.SelectionManager.WidgetDeselected += OnSelectedShipChanged;
+			_shipsBox.VerticalScrollBar.ValueChanged += OnScrollChanged;
+			_window.AddChild(_shipsBox);
+
+			_emptyLbl = new Label
+			{
+				AnchorRect = AnchorPresets.Fill,
+				SelfActive = false,
+				TextRenderer = { HAlignment = HAlignment.Center, VAlignment = VAlignment.Center }
+			};
+			_window.AddChild(_emptyLbl);
+
+			WidgetRules.AddDialogTweens(this, _window);
+			WidgetRules.AddBlur(_window);
+
+			// The last folder opened, else the first library.
+			_folders.SelectedWidget = (s_defaultFolder != null ? GetFolderMatchingPath(s_defaultFolder, true) : null)
+				?? _folders.Children.FirstOrDefault(f => f.LibraryParams.Folder != null);
+			if (defaultShipName != null)
+				_shipName.Text = defaultShipName;
+			AddOneTimePreDrawCallback(RestoreScroll);
+		}
+
 		public void Dispose()
 		{
 			// The selection is cleared before the textures are disposed, so the selected item

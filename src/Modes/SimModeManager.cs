@@ -870,6 +870,16 @@ internal class SimModeManager
         => Vector2.Zero;
 
     /// <summary>
+    /// The text shown while the mouse is over a ship's indicator: the ship's name, in its indicator
+    /// color unless another color is given.
+    /// </summary>
+    public virtual string GetShipMouseOverText(Ship ship, Halfling.Graphics.Color? overrideColor = null)
+    {
+        var color = overrideColor ?? Game?.Mode.GetShipIndicatorColor(ship, brightenNeutral: true) ?? Halfling.Graphics.Color.White;
+        return color.FormatWithXml(ship.Metadata.XmlShipName);
+    }
+
+    /// <summary>
     /// Gets whether a team has unlimited sight.
     /// </summary>
     public virtual bool TeamHasUnlimitedSight(int team)

@@ -45,7 +45,6 @@ using Garvetix.Simulation;
 using Garvetix.Ships;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
-using static Garvetix.Modes.Pvp.Domination.DominationGameModeManager;
 
 namespace Garvetix.Modes
 {
@@ -398,7 +397,7 @@ namespace Garvetix.Modes
 				Logger.Log($"Galaxy seed: {seedNumber}");
 			FastRand galaxyRand = new FastRand(seedNumber);
 
-			MapRoot mapRoot = new MapRoot(Game);
+			MapRoot mapRoot = new MapRoot(Game, null);
 
 			// The base mode has one node at the origin, seeded from the galaxy random, so the same
 			// RandSeed gives the same node seed.

@@ -98,7 +98,7 @@ namespace Garvetix.Mods
             {
                 if (StringsFolder is not null)
                 {
-                    Strings.AddStringsFolder(StringsFolder.Value);
+                    Strings.AddStringsFolder(StringsFolder);
                 }
                 if (Actions is not null)
                 {

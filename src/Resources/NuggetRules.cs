@@ -24,6 +24,9 @@ internal class NuggetRules
 	/// <summary>The share of its spin a nugget loses each second.</summary>
 	[Serialize(Optional = true), PortableHash]
 	public float AngularDamping = 0.5f;
+	/// <summary>The most speed a boost adds to a nugget dropped by a destroyed part, in a random direction.</summary>
+	[Serialize(Optional = true), PortableHash]
+	public float DropBoostSpeed = 2f;
 	/// <summary>Below this speed (and spin, in radians a second) a nugget comes to rest and stops being simulated.</summary>
 	[Serialize(Optional = true), PortableHash]
 	public float RestSpeed = 0.05f;

@@ -591,6 +591,27 @@ internal partial class SimNuggetManager :
 		// Returns the number of units actually dropped after chance and repair cost were applied.
 		return quantity;
 	}
+
+	/// <summary>
+	/// Drops the whole quantity as nuggets of at most MaxPerNugget each, at random points inside
+	/// the world rect, moving with the given velocity. A boost scatters them outwards, as from a
+	/// destroyed part. A player's nuggets are marked salvageable, as refunds of construction are.
+	/// </summary>
+	public void DropNuggets(ID<ResourceRules> resourceType, int quantity, RotRect worldRect,
+		Vector2 inheritVelocity, bool addBoost, bool isPlayer)
+	{
+		var maxPerNugget = resourceType.GetResourceRules().MaxPerNugget;
+		var flags = isPlayer ? NuggetFlags.Salvageable : NuggetFlags.None;
+		while (quantity > 0)
+		{
+			var amount = Mathx.Min(maxPerNugget, quantity);
+			var velocity = inheritVelocity;
+			if (addBoost)
+				velocity += Sim.Rand.Direction().Vector * (Sim.Rand.Single() * Rules.DropBoostSpeed);
+			AddNugget(new Nugget(resourceType, amount, Sim.Rand.PointInside(worldRect), Sim.Rand.Direction(), flags, velocity));
+			quantity -= amount;
+		}
+	}
 	#endregion
 
 	#region Exploitation Checks
@@ -630,7 +651,7 @@ internal partial class SimNuggetManager :
 					part.DestroyedPartHealthFraction, 1f, salvageFraction);
 				var underlyingPerTile = GetExpectedResourceDrop(resourceType, underlying, 
 					underlyingFraction, builtByPlayer, includeUnderlying, sourceShip, implicitRepair: false);
-				var size = part.GetPhysicalSize();
+				var size = part.GetPhysicalSize(0);
 				// A per-tile underlying part is counted once per tile of the part's physical size:
 				// a 2x3 part multiplies it by 6.
 				var underlyingTotal = underlyingPerTile * (size.X * size.Y);
@@ -702,7 +723,7 @@ internal partial class SimNuggetManager :
 					rules.DestroyedPartHealthFraction, 1f, salvageFraction);
 				var underlyingPerTile = GetExpectedResourceDrop(resourceType, underlying, 
 					underlyingFraction, builtByPlayer, includeUnderlying, part.Ship, implicitRepair: false);
-				var size = rules.GetPhysicalSize();
+				var size = rules.GetPhysicalSize(part.Rotation);
 				var underlyingTotal = underlyingPerTile * (size.X * size.Y);
 				r += underlyingTotal;
 			}
@@ -736,7 +757,7 @@ internal partial class SimNuggetManager :
 		}
 		
 		// First throws when the door rules list no entry for this resource type.
-		var partResource = rules.Resources.First(r => r.Type == resourceType).Count;
+		var partResource = rules.Resources.First(r => r.ID == resourceType).Amount;
 		// Doors always use the full-salvage drop chance, with no partial salvage and no repair
 		// option.
 		var dropChance = Sim.Mode.GetNuggetDropChance(

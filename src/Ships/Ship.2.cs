@@ -1,5 +1,6 @@
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
+using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Serialization.Generic;
 
@@ -7,6 +8,13 @@ namespace Garvetix.Ships
 {
 	internal partial class Ship : SimObject, IGenericSerializable, ITarget, IFocusTarget, IFrameOfReference, IFrameOfRotation, IDeletableSimObject, ITransformableSimObject, ISelectableSimObject
 	{
+		private MediaEffectManager _mediaEffects;
+
+		/// <summary>
+		/// Plays continuous effects on the ship (e.g. those of crew jobs); made on first use.
+		/// </summary>
+		public MediaEffectManager MediaEffects => _mediaEffects ??= new MediaEffectManager(this);
+
 		/// <summary>
 		/// Returns true only when this ship belongs to the given sim. By default a ship with no
 		/// parts also counts as not existing.
@@ -42,6 +50,28 @@ namespace Garvetix.Ships
 		public Direction ConvertWorldRotationFromDeterministic(Direction rot)
 		{
 			return TransformRotationToWorld(DetTransformRotationFromWorld(rot));
+		}
+
+		// The deterministic transforms go through the physics body's location and rotation
+		// (DetLocation, DetRotation) rather than the scene node's, which may be smoothed for drawing.
+		public Vector2 DetTransformPointToWorld(Vector2 point)
+		{
+			return Physics.PhysicsWrapper.TransformPointToWorld(point);
+		}
+
+		public Vector2 DetTransformPointFromWorld(Vector2 point)
+		{
+			return Physics.PhysicsWrapper.TransformPointFromWorld(point);
+		}
+
+		public T DetTransformShapeToWorld<T>(T shape) where T : IShape
+		{
+			return Physics.PhysicsWrapper.TransformShapeToWorld(shape);
+		}
+
+		public T DetTransformShapeFromWorld<T>(T shape) where T : IShape
+		{
+			return Physics.PhysicsWrapper.TransformShapeFromWorld(shape);
 		}
 
 		public Direction DetTransformRotationToWorld(Direction rotation)

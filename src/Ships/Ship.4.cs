@@ -317,7 +317,7 @@ namespace Garvetix.Ships
                 Sim.Ships.RefreshShipPosition(this);
                 // The move is also queued as a command with a fresh global ID so other simulation
                 // peers apply the same position.
-                var command = new MoveCommand(this, Commands.AllocGlobalCommandID(), DetWorldCenter, DetRotation);
+                var command = new MoveCommand(this, Commands.AllocGlobalCommandID(), DetWorldCenter, DetRotation, collisionAvoidance: false, isTentative: false);
                 Commands.EnqueueCommand(command);
 
                 // In the case that this ship is the focus of the camera,

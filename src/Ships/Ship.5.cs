@@ -381,7 +381,7 @@ namespace Garvetix.Ships
 				// Parts are sorted by part type path before loading, so the load order does not
 				// depend on the order they were saved in. Keep this sort if load order matters for
 				// repeatable results, for example across multiplayer peers.
-				Array.Sort<PartSaveData>(partSaveDataArray, (a, b) => a.PartType.Path.CompareTo(b.PartType.Path));
+				Array.Sort<PartSaveData>(partSaveDataArray, (a, b) => a.ID.CompareTo(b.ID));
 				ship.BlueprintParts.LoadSaveData(partSaveDataArray, partMoveOffset);
 				// Runs after parts are placed, so metadata can be culled against the parts that
 				// actually loaded.
@@ -391,7 +391,7 @@ namespace Garvetix.Ships
 			if (node.ContainsChild("Doors"))
 			{
 				array = GameApp.ObjectBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
-				Array.Sort<DoorSaveData>(array, (a, b) => a.PartType.Path.CompareTo(b.PartType.Path));
+				Array.Sort<DoorSaveData>(array, (a, b) => Nullable.Compare(a.ID, b.ID));
 				ship.BlueprintDoors.LoadSaveData(array, partMoveOffset);
 			}
 			// Doors must be loaded before this call, because the physical ship is built from both
@@ -408,7 +408,7 @@ namespace Garvetix.Ships
 				if (node.ContainsChild(key))
 				{
 					decalArray = GameApp.ObjectBitsSerializer.Read<Decal[]>(node[key]);
-					Array.Sort<Decal>(decalArray, (a, b) => a.BaseDecalType.Path.CompareTo(b.BaseDecalType.Path));
+					Array.Sort<Decal>(decalArray, (a, b) => string.CompareOrdinal(a.ID, b.ID));
 					ship.DecalLayers[index].LoadSaveData(decalArray, partMoveOffset);
 				}
 			}

@@ -7,11 +7,54 @@ using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.ObjectBits;
 using Halfling;
+using Halfling.Graphics;
+using System.IO;
 
 namespace Garvetix.Ships
 {
 	internal partial class Ship // Saving
 	{
+		/// <summary>
+		/// The smallest side of the square picture a design is saved in; a design too large for
+		/// it gets a larger picture.
+		/// </summary>
+		private const int DESIGN_IMAGE_MIN_SIDE = 256;
+
+		/// <summary>
+		/// The design as a picture: the ship as it looks (its blueprint, while the built ship
+		/// differs from it or non-repair construction is queued), with the saved design
+		/// (SaveDesign) held in the low bits of its pixels, where LoadStream reads it back.
+		/// </summary>
+		public TextureData SaveDesignToTextureData()
+		{
+			byte[] bytes;
+			using (var ms = new MemoryStream())
+			{
+				SaveDesign(ms);
+				bytes = ms.ToArray();
+			}
+
+			int side = Mathx.Max(DESIGN_IMAGE_MIN_SIDE, TextureDataStream.GetRequiredSide(bytes.Length));
+			TextureData data;
+			using (RenderTarget target = App.Graphics.CreateRenderTarget(new IntVector2(side, side)))
+			{
+				if (PhysicalMatchesBlueprints && OptionalConstructionManager?.HasAnyNonRepairsQueued != true)
+				{
+					Renderer.CaptureScreenShot(target, true);
+				}
+				else
+				{
+					using (var blueprint = (RenderTarget)BlueprintRenderer.CaptureFullSizeScreenShot())
+						blueprint.CopyTo(target);
+				}
+				data = target.ToData();
+			}
+
+			using (var stream = new TextureDataStream(data))
+				stream.Write(bytes, 0, bytes.Length);
+			return data;
+		}
+
 		/// <summary>
 		/// Writes the whole design into node, one child per setting. Per-part settings are filtered
 		/// first so nothing refers to a part that is no longer in BlueprintParts; a part counts
@@ -27,11 +70,11 @@ namespace Garvetix.Ships
 			}
 			// Format version of this layout, written first with the rules ID so a reader can tell
 			// how to read the rest.
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Version"), (object)3);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ShipRulesID"), (object)Rules.ID);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Name"), (object)Metadata.PlainShipName);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Author"), (object)Metadata.Author);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Description"), (object)Metadata.Description);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Version"), 3);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ShipRulesID"), Rules.ID);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Name"), Metadata.PlainShipName);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Author"), Metadata.Author);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Description"), Metadata.Description);
 			Roles.WriteTo(App.ObjectBitsSerializer.CreateGenericSerialWriter(node.GetOrMakeChild(foldername: "Roles")));
 			//make sure the custom lists have valid parts
 			{
@@ -50,7 +93,7 @@ namespace Garvetix.Ships
 						}
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartControlGroups"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartControlGroups"), saveDatas);
 			}
 			{
 				// Keys name a part plus a toggle rule; only the part is checked, the rule ID is
@@ -64,7 +107,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), state);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartUIToggleStates"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartUIToggleStates"), saveDatas);
 			}
 			{
 				Dictionary<(PartSaveData, ID<PartColorGuiRules>), Halfling.Graphics.Color> saveDatas = new();
@@ -76,7 +119,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), color);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartUIColorValues"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PartUIColorValues"), saveDatas);
 			}
 			{
 				// A crew source is also dropped when its role is no longer in Roles, not only when
@@ -89,7 +132,7 @@ namespace Garvetix.Ships
 						saveDatas.Add(data, role);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "CrewSourceRoles"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "CrewSourceRoles"), saveDatas);
 			}
 			{
 				// Source-to-target pairs are regrouped into one list per source, and a pair is
@@ -105,7 +148,7 @@ namespace Garvetix.Ships
 						part.Add(target);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "CrewSourceTargets"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "CrewSourceTargets"), saveDatas);
 			}
 			{
 				Dictionary<PartSaveData, List<PartSaveData>> saveDatas = new();
@@ -118,7 +161,7 @@ namespace Garvetix.Ships
 						part.Add(target);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceSupplierTargets"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceSupplierTargets"), saveDatas);
 			}
 			{
 				Dictionary<IntVector2, ID<ResourceRules>> saveDatas = new();
@@ -143,7 +186,7 @@ namespace Garvetix.Ships
 				}
 				// Saved under the "NewFlexResourceGridTypes" folder, not under the name of the
 				// metadata property.
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "NewFlexResourceGridTypes"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "NewFlexResourceGridTypes"), saveDatas);
 			}
 			{
 				Dictionary<(PartSaveData, ID<PartComponentRules>), bool> saveDatas = new();
@@ -155,7 +198,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), state);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceConsumptionToggles"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceConsumptionToggles"), saveDatas);
 			}
 			{
 				Dictionary<(PartSaveData, ID<PartComponentRules>), bool> saveDatas = new();
@@ -167,7 +210,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), state);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceSupplyToggles"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceSupplyToggles"), saveDatas);
 			}
 			{
 				// A reversible dictionary, so Add should throw if two weapons point at the same
@@ -182,7 +225,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), target);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponSelfTargets"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponSelfTargets"), saveDatas);
 			}
 			{
 				Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> saveDatas = new();
@@ -194,7 +237,7 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), target);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponShipRelativeTargets"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponShipRelativeTargets"), saveDatas);
 			}
 			{
 				// A null direction is kept and written, so "no binding" is saved apart from a
@@ -208,58 +251,58 @@ namespace Garvetix.Ships
 						saveDatas.Add((data, part), direction);
 					}
 				}
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponDirectControlBindings"), (object)saveDatas);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "WeaponDirectControlBindings"), saveDatas);
 			}
 
 			// Parts and doors are written whole and unfiltered; the filtered settings above refer
 			// to these parts through PartSaveData or cell location.
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Parts"), (object)BlueprintParts.GetSaveData());
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Doors"), (object)BlueprintDoors.GetSaveData());
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Parts"), BlueprintParts.GetSaveData());
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "Doors"), BlueprintDoors.GetSaveData());
 
 			// The displayed value is saved, not any pending one.
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "FlightDirection"), (object)Metadata.FlightDirection.Displayed);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildMirrorEnabled"), (object)Metadata.BuildMirrorEnabled);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildMirrorAxis"), (object)Metadata.BuildMirrorAxis);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "FlightDirection"), Metadata.FlightDirection.Displayed);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildMirrorEnabled"), Metadata.BuildMirrorEnabled);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildMirrorAxis"), Metadata.BuildMirrorAxis);
 			// The declared type is passed because the centreline may be null and a boxed null
 			// carries no type of its own; the same holds for the other nullable values below.
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineX"), (object)Metadata.BuildCenterlineX, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineY"), (object)Metadata.BuildCenterlineY, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineNESW"), (object)Metadata.BuildCenterlineNESW, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineNWSE"), (object)Metadata.BuildCenterlineNWSE, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "FormationOrder"), (object)Metadata.FormationOrder);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "RoofBaseColor"), (object)Metadata.RoofBaseColor);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineX"), Metadata.BuildCenterlineX, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineY"), Metadata.BuildCenterlineY, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineNESW"), Metadata.BuildCenterlineNESW, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BuildCenterlineNWSE"), Metadata.BuildCenterlineNWSE, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "FormationOrder"), Metadata.FormationOrder);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "RoofBaseColor"), Metadata.RoofBaseColor);
 			// Only the texture's file name without extension is stored, or null when no base
 			// texture is set.
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "RoofBaseTexture"), (object)Metadata.RoofBaseTexture?.CreateParams.FilePath.FilenameWithoutExtension, typeof(string));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "RoofBaseTexture"), Metadata.RoofBaseTexture?.CreateParams.FilePath.FilenameWithoutExtension, typeof(string));
 			// Folder names count from 1, so colour 0 goes to RoofDecalColor1, colour 1 to
 			// RoofDecalColor2, and so on.
 			for (int i = 0; i < Metadata.RoofDecalColors.Length; i++)
 			{
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: $"RoofDecalColor{i + 1}"), (object)Metadata.RoofDecalColors[i]);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: $"RoofDecalColor{i + 1}"), Metadata.RoofDecalColors[i]);
 			}
 			// Same 1-based naming: DecalLayers[0] goes to Decals1.
 			for (int i = 0; i < DecalLayers.Length; i++)
 			{
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: $"Decals{i + 1}"), (object)DecalLayers[i].GetSaveData());
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: $"Decals{i + 1}"), DecalLayers[i].GetSaveData());
 			}
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintMirrorEnabled"), (object)Metadata.PaintMirrorEnabled);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintMirrorAxis"), (object)Metadata.PaintMirrorAxis);
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineX"), (object)Metadata.PaintCenterlineX, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineY"), (object)Metadata.PaintCenterlineY, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineNESW"), (object)Metadata.PaintCenterlineNESW, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineNWSE"), (object)Metadata.PaintCenterlineNWSE, typeof(Halfling.Range<int>?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackRadius"), (object)Metadata.DefaultAttackRadius.Displayed, typeof(float?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackRotation"), (object)Metadata.DefaultAttackRotation.Displayed, typeof(Direction?));
-			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackFollowAngle"), (object)Metadata.DefaultAttackFollowAngle.Displayed, typeof(Direction?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintMirrorEnabled"), Metadata.PaintMirrorEnabled);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintMirrorAxis"), Metadata.PaintMirrorAxis);
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineX"), Metadata.PaintCenterlineX, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineY"), Metadata.PaintCenterlineY, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineNESW"), Metadata.PaintCenterlineNESW, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "PaintCenterlineNWSE"), Metadata.PaintCenterlineNWSE, typeof(Halfling.Range<int>?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackRadius"), Metadata.DefaultAttackRadius.Displayed, typeof(float?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackRotation"), Metadata.DefaultAttackRotation.Displayed, typeof(Direction?));
+			App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "DefaultAttackFollowAngle"), Metadata.DefaultAttackFollowAngle.Displayed, typeof(Direction?));
 			// When null, this child is not created at all rather than written as null.
 			// ResourceLimits below is handled the same way.
 			if (Metadata.BannedResourceTypes != null)
 			{
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BannedResourceTypes"), (object)Metadata.BannedResourceTypes);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "BannedResourceTypes"), Metadata.BannedResourceTypes);
 			}
 			if (Metadata.ResourceLimits != null)
 			{
-				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceLimits"), (object)Metadata.ResourceLimits);
+				App.ObjectBitsSerializer.Write(node.GetOrMakeChild(foldername: "ResourceLimits"), Metadata.ResourceLimits);
 			}
 		}
 	}

@@ -303,7 +303,7 @@ namespace Garvetix.Ships
 
     // The sight result is cached in _inSightOfLocalPlayer after the first read and is computed
     // again only when that field is cleared to null.
-    public bool IsWithinSightOfLocalPlayer => (_inSightOfLocalPlayer ??= IsWithinSightOfTeam(Game.LocalPlayerState.Team)).Value;
+    public bool IsWithinSightOfLocalPlayer => _inSightOfLocalPlayer ??= IsWithinSightOfTeam(Game.LocalPlayerState.Team);
 
     public bool IsWithinRadarOfLocalPlayer => IsWithinRadarOfTeam(Game.LocalPlayerState.Team);
 
@@ -358,7 +358,14 @@ namespace Garvetix.Ships
     /// </summary>
     public Angle DetRotationOffset => (Angle)(DetRotation - Rotation);
 
-    public Vector2 WorldCenter => Parts.WorldCenter;
+    /// <summary>
+    /// Setting it moves the ship so that the center of its parts lands on the value.
+    /// </summary>
+    public Vector2 WorldCenter
+    {
+      get => Parts.WorldCenter;
+      set => WorldLocation = value - TransformOffsetToWorld(LocalCenter);
+    }
     public Vector2 LocalCenter => Parts.LocalCenter;
     public Vector2 DetWorldCenter => Parts.DetWorldCenter;
     public Circle WorldBoundingCircle => Parts.WorldBoundingCircle;
@@ -464,7 +471,7 @@ namespace Garvetix.Ships
 
       IndicatorSource = new ShipIndicatorSource(this);
 
-      BuildHistory = new ShipHistoryManager(this, MPInputs.UpdateShipFlags.Build | MPInputs.UpdateShipFlags.DestroyBlocking);
+      BuildHistory = new ShipHistoryManager(this, Garvetix.Game.Multiplayer.MPInputs.UpdateShipFlags.Build | Garvetix.Game.Multiplayer.MPInputs.UpdateShipFlags.DestroyBlocking);
       PaintHistory = new PaintHistoryManager(this);
       RoleHistory = new RoleHistoryManager(this);
       ResourcesHistory = new ResourcesHistoryManager(this);

@@ -44,6 +44,8 @@ namespace Garvetix.Ships
 			FilePath = filePath;
 		}
 
+		public static implicit operator ShipFile(AbsolutePath filePath) => new ShipFile(filePath);
+
 		/// <summary>
 		/// Loads only the blueprint layer for player 0 with the ship left at its file coordinates,
 		/// then refreshes blueprint validity before returning.

@@ -110,6 +110,7 @@ namespace Garvetix.Ships
     public Color RoofBaseColor
     {
       get => p_roofBaseColor;
+      set => p_roofBaseColor = value;
     }
     public Texture RoofBaseTexture { get; set; }
 
@@ -394,7 +395,7 @@ namespace Garvetix.Ships
           PartSaveData targetPsd = _targetPsd;
           // The target part is upgraded with no sibling set or component ID, unlike the weapon key
           // on the line above.
-          if (!Ship.Rules.TryUpgradePartSaveData(ref targetPsd))
+          if (!Ship.Rules.TryUpgradePartSaveData(ref targetPsd, out _))
             continue;
           WeaponSelfTargets.Add((psd, componentID), targetPsd);
         }

@@ -341,7 +341,7 @@ namespace Garvetix.Ships {
 
 			// Enumerable.Max and Min throw InvalidOperationException when Parts is empty.
 			FastestCrewSpeedFactor = Parts.Max(p => p.GetMaxCrewSpeedFactor());
-			SlowestCrewSpeedFactor = Parts.Min(p => p.GetMinCrewSpeedFactor());
+			SlowestCrewSpeedFactor = Parts.Min(p => p.GetMinCrewSpeedFactor(includeZero: false));
 
 			// XRefs
 			foreach(var part in Parts) {

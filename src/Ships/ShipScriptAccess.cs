@@ -63,8 +63,8 @@ namespace Garvetix.Ships
 		/// <summary>
 		/// With no command, the destination is the ship's own location, never null.
 		/// </summary>
-		public Vector2 Destination => _ship.Commands.CurConfirmedCommand?.GetDestination().Destination ?? Location;
-		public Direction? DestinationRotation => _ship.Commands.CurConfirmedCommand?.GetDestination().DestinationRot;
+		public Vector2 Destination => _ship.Commands.CurConfirmedCommand?.GetDestination().loc ?? Location;
+		public Direction? DestinationRotation => _ship.Commands.CurConfirmedCommand?.GetDestination().rot;
 		public int RemainingCommandPoints => _ship.Commands.CommandPointsRemaining;
 
 		/// <summary>

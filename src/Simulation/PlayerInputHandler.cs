@@ -178,7 +178,7 @@ namespace Garvetix.Simulation
                                 // Pressing a group that is already selected exactly, with no
                                 // parts, moves the camera to it instead of selecting it again.
                                 if (SelectedParts.Count == 0 && SelectedShips.UnorderedEqual(ships))
-                                    Sim.Camera.ViewController.FocusOn(ships, false, selectRelatedShips: true);
+                                    Sim.Camera.ViewController.FocusOn(ships, false, playSound: true);
                                 else
                                 {
                                     if (!Inputs.Game.AppendSelection)
@@ -324,7 +324,7 @@ namespace Garvetix.Simulation
             {
                 if (Inputs.View.RotationFocusSelected.WasPressed)
                 {
-                    Sim.Camera.ViewController.FocusOn(SelectedParts, Inputs.Game.AppendSelection, selectRelatedShips: true, false, false);
+                    Sim.Camera.ViewController.FocusOn(SelectedParts, Inputs.Game.AppendSelection, playSound: true, false, false);
                     var anyPart = SelectedParts.GetAnyItem();
                     // Is the part selection from the same ship?
                     bool singleShip = SelectedParts.All(p => p.Ship == anyPart.Ship);
@@ -336,7 +336,7 @@ namespace Garvetix.Simulation
                 }
                 else if (Inputs.View.FocusSelected.WasPressed)
                 {
-                    Sim.Camera.ViewController.FocusOn(SelectedParts, Inputs.Game.AppendSelection, selectRelatedShips: true, false, false);
+                    Sim.Camera.ViewController.FocusOn(SelectedParts, Inputs.Game.AppendSelection, playSound: true, false, false);
                     var anyPart = SelectedParts.GetAnyItem();
                     // Is the part selection from the same ship?
                     bool singleShip = SelectedParts.All(p => p.Ship == anyPart.Ship);
@@ -369,7 +369,7 @@ namespace Garvetix.Simulation
                     // would leave only one entry.
                     if (ships.Count > 1)
                     {
-                        Sim.Camera.ViewController.FocusOn(ships, Inputs.Game.AppendSelection, selectRelatedShips: true);
+                        Sim.Camera.ViewController.FocusOn(ships, Inputs.Game.AppendSelection, playSound: true);
                     }
                 }
                 else if (Inputs.View.RotationFocusTargets.WasPressed && !recon)
@@ -384,11 +384,11 @@ namespace Garvetix.Simulation
                     {
                         var target = targets.GetAnyItem();
                         Sim.Camera.ViewController.FocusOn(target, Inputs.Game.AppendSelection, 
-                            selectRelatedShips: true, focusCameraOnly: recon, focusFrameOfReference: !recon, focusRotation: !recon, true);
+                            playSound: true, cancelOnArrival: recon, setFrameOfReference: !recon, setFrameOfRotation: !recon, true);
                     }
                     else if (targets.Count > 1)
                     {
-                        Sim.Camera.ViewController.FocusOn(targets, Inputs.Game.AppendSelection, selectRelatedShips: true);
+                        Sim.Camera.ViewController.FocusOn(targets, Inputs.Game.AppendSelection, playSound: true);
                     }
                 }
                 else if (Inputs.View.FocusTargets.WasPressed && !recon)
@@ -403,11 +403,11 @@ namespace Garvetix.Simulation
                     {
                         var target = targets.GetAnyItem();
                         Sim.Camera.ViewController.FocusOn(target, Inputs.Game.AppendSelection, 
-                            selectRelatedShips: true, focusRotationDeferred: Sim.Camera.ViewController.FrameOfRotation != target);
+                            playSound: true, clearFrameOfRotation: Sim.Camera.ViewController.FrameOfRotation != target);
                     }
                     else if (targets.Count > 1)
                     {
-                        Sim.Camera.ViewController.FocusOn(targets, Inputs.Game.AppendSelection, selectRelatedShips: true);
+                        Sim.Camera.ViewController.FocusOn(targets, Inputs.Game.AppendSelection, playSound: true);
                     }
                 }
                 else
@@ -417,8 +417,8 @@ namespace Garvetix.Simulation
                         if (SelectedShips.Count == 1)
                         {
                             var ship = SelectedShips.GetAnyItem();
-                            Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, selectRelatedShips: true,
-                                focusCameraOnly: recon, focusFrameOfReference: !recon, focusRotation: !recon);
+                            Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, playSound: true,
+                                cancelOnArrival: recon, setFrameOfReference: !recon, setFrameOfRotation: !recon);
                             if (recon)
                                 Sim.Camera.ViewController.SetFrameOfRotation(ship);
                             // The ninety-degree offset points the ship's flight direction up on
@@ -426,18 +426,18 @@ namespace Garvetix.Simulation
                             Sim.Camera.ViewController.FRTargetRotation = ship.FlightDirection + (float)Angle.Ninety;
                         }
                         else
-                            Sim.Camera.ViewController.FocusOn(SelectedShips, Inputs.Game.AppendSelection, selectRelatedShips: true);
+                            Sim.Camera.ViewController.FocusOn(SelectedShips, Inputs.Game.AppendSelection, playSound: true);
                     }
                     else if (Inputs.View.FocusSelected.WasPressed)
                     {
                         if (SelectedShips.Count == 1)
                         {
                             var ship = SelectedShips.GetAnyItem();
-                            Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, selectRelatedShips: true,
-                                focusCameraOnly: recon, focusFrameOfReference: !recon, focusRotationDeferred: !recon && Sim.Camera.ViewController.FrameOfRotation != ship);
+                            Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, playSound: true,
+                                cancelOnArrival: recon, setFrameOfReference: !recon, clearFrameOfRotation: !recon && Sim.Camera.ViewController.FrameOfRotation != ship);
                         }
                         else
-                            Sim.Camera.ViewController.FocusOn(SelectedShips, Inputs.Game.AppendSelection, selectRelatedShips: true);
+                            Sim.Camera.ViewController.FocusOn(SelectedShips, Inputs.Game.AppendSelection, playSound: true);
                     }
                 }
             }
@@ -779,11 +779,11 @@ namespace Garvetix.Simulation
                 foreach (var ship in SelectedCrewCommandableShips)
                 {
                     int curCount = ship.Resources.GetResourceTotal(contextNugget.ResourceType,
-                        storageOnly: true, includeBackbuffers: true, includeSalvage: false, includeOutgoing: true, valueType: MPValueType.Displayed);
+                        includeStored: true, includeCarried: true, includeOffShipCarried: false, includeAnticipatedDeliveries: true, valueType: MPValueType.Displayed);
                     int curCapacity = ship.Resources.GetCapacityTotal(contextNugget.ResourceType,
-                        unsafeOnly: true, includeBackbufferCapacity: false, includeIncomingResources: true, valueType: MPValueType.Confirmed);
+                        includeImplicit: true, includeUntyped: false, applyResourceLimit: true, valueType: MPValueType.Confirmed);
                     int curMaxCapacity = ship.Resources.GetCapacityTotal(contextNugget.ResourceType,
-                        unsafeOnly: true, includeBackbufferCapacity: true, includeIncomingResources: true, valueType: MPValueType.Confirmed);
+                        includeImplicit: true, includeUntyped: true, applyResourceLimit: true, valueType: MPValueType.Confirmed);
                     // Negative room is clamped so that an overfull ship does not cancel another
                     // ship's free room.
                     capacity += Mathx.Max(curCapacity - curCount, 0);
@@ -845,7 +845,7 @@ namespace Garvetix.Simulation
                 {
                     // A salvageable part needs crew-commandable ships. Any other part needs ships
                     // that can execute commands.
-                    if (part.CanBeSalvagedByLocalPlayer() && SelectedCrewCommandableShips.Any())
+                    if (part.CanBeSalvagedByLocalPlayer(Inputs.Game.AllowSalvageOwnShip) && SelectedCrewCommandableShips.Any())
                         return new CommandContext.PartContext(part);
                     if (SelectedCommandExecutableShips.Any())
                         return new CommandContext.PartContext(part);
@@ -987,7 +987,7 @@ namespace Garvetix.Simulation
             {
                 // Single click
                 foreach (var ship in SelectedCrewCommandableShips)
-                    if (ship.Resources.IsSalvaging(salvagePart))
+                    if (ship.Resources.IsSalvaging(salvagePart, MPValueType.Displayed))
                     {
                         Game.NetManager.EnqueueInput(new MPCancelSalvagePartInput(ship, salvagePart));
                         anyCancel = true;
@@ -1017,8 +1017,8 @@ namespace Garvetix.Simulation
                 // crew-salvageable rules unless some selected ship has working salvage weapons.
                 return part.Ship.CanBeAttackedByLocalPlayer &&
                     (part.Rules.IsCrewSalvageable || hasSalvageWeapons) &&
-                    !ship.Resources.IsSalvaging(part) &&
-                    part.DetWorldCenter.DistanceTo(ship.DetWorldBoundingCircle) < GameApp.Rules.Crew.LoseHomeShipWarningDistance;
+                    !ship.Resources.IsSalvaging(part, MPValueType.Displayed) &&
+                    ship.DetWorldBoundingCircle.DistanceTo(part.DetWorldCenter) < GameApp.Rules.Crew.LoseHomeShipWarningDistance;
             }
 
             bool IsFollowingSalvageTarget(Ship ship)
@@ -1084,7 +1084,7 @@ namespace Garvetix.Simulation
                             Game.Gui.CreateFloatingText(Strings.GetText("Hud/NuggetCollectAlreadyClaimed"), Sim.WorldMouseLoc, WidgetRules.Instance.BadTextColor);
                         else if (Sim.PlayerInput.SelectedCrewCommandableShips.All(s => s.WorldBoundingCircle.DistanceTo(nugget.WorldLocation) >= GameApp.Rules.Crew.LoseHomeShipWarningDistance))
                             Game.Gui.CreateFloatingText(Strings.GetText("Hud/NuggetCollectTooFar"), Sim.WorldMouseLoc, WidgetRules.Instance.BadTextColor);
-                        else if (Sim.PlayerInput.SelectedCrewCommandableShips.Any(s => s.Resources.HasCapacityFor(nugget)))
+                        else if (Sim.PlayerInput.SelectedCrewCommandableShips.Any(s => s.Resources.HasCapacityFor(nugget, MPValueType.Displayed, allowPartial: true)))
                             Game.Gui.CreateFloatingText(Strings.GetText("Hud/NuggetCollectNoPath"), Sim.WorldMouseLoc, WidgetRules.Instance.BadTextColor);
                         else
                             Game.Gui.CreateFloatingText(Strings.GetText("Hud/NuggetCollectFull"), Sim.WorldMouseLoc, WidgetRules.Instance.BadTextColor);
@@ -1222,7 +1222,7 @@ namespace Garvetix.Simulation
                     // is attacking, becomes a weapon target rather than a salvage order.
                     if (partContext.Part.Ship.DefaultToAttack || Sim.PlayerInput.SelectedShips.Any(s => s.Commands.CurDisplayedCommand is AttackCommand attackCmd && attackCmd.Target == partContext.Part.Ship))
                         HandleWeaponTargetContextClicked(partContext.Part, appendMode);
-                    else if (!hasSelectedParts && partContext.Part.CanBeSalvagedByLocalPlayer())
+                    else if (!hasSelectedParts && partContext.Part.CanBeSalvagedByLocalPlayer(Inputs.Game.AllowSalvageOwnShip))
                         HandleSalvageContextClicked(partContext.Part, GetMultiClickCount(), true);
                     else if (partMode == PartInputMode.On)
                         HandleWeaponTargetContextClicked(partContext.Part, appendMode);

@@ -184,7 +184,7 @@ namespace Garvetix.Simulation
 			if(Sim.PlayerInput.HasSelectedWeapons() ?
 				Sim.PlayerInput.HasSelectedWeapons(w => w.Ship != null && w.Rules.CanBeGivenExplicitTarget && targetPart.Ship.DefaultToAttackFrom(w.Ship)) :
 				Sim.PlayerInput.SelectedShips.Any(s =>
-					s.Weapons.GetShipWideTargetableWeapons().Any() &&
+					s.Weapons.GetShipWideTargetableWeapons(false).Any() &&
 					(targetPart.Ship.DefaultToAttackFrom(s) || s.Commands.CurDisplayedCommand is AttackCommand ac && ac.Target == targetPart.Ship)))
 			{
 				var targetRect = Rect.CenteredOn(targetPart.WorldCenter, targetPart.WorldSize);
@@ -226,7 +226,7 @@ namespace Garvetix.Simulation
 			if(canSalvage)
 			{
 				var salvageRect = Rect.CenteredOn(salvagePart.WorldCenter, salvagePart.WorldSize);
-				Rules.TentativeSalvageNineSlice.Draw(salvageRect, salvagePart.Ship.Rotation);
+				Rules.TentativeSalvageNineSlice.Draw(salvageRect, salvagePart.Ship.Rotation, Color.White);
 			}
 
 			if(setCursor)
@@ -259,7 +259,7 @@ namespace Garvetix.Simulation
 			}
 
 			var salvageRect = Rect.CenteredOn(salvagePart.WorldCenter, salvagePart.WorldSize);
-			Rules.CancelSalvageNineSlice.Draw(salvageRect, salvagePart.Ship.Rotation);
+			Rules.CancelSalvageNineSlice.Draw(salvageRect, salvagePart.Ship.Rotation, Color.White);
 			if(setCursor)
 			{
 				Game.Cursor = Rules.CancelSalvageCollectCursor;
@@ -331,11 +331,11 @@ namespace Garvetix.Simulation
 				}
 
 				Sim.PlayerInput.GetPlayerInputState(out var currentSelection, out var appendMode, out var widgetMode, out var focusMode, out var partsMode);
-				// Cleared before refilling so ships from the previous frame never linger. Focus
-				// mode skips junk, and outside focus mode incapacitated and pirated ships are
-				// included.
+				// Cleared before refilling so ships from the previous frame never linger. Outside
+				// focus mode only selectable ships count, the player's own first; focus mode
+				// prefers significant ships over junk.
 				_shipsUnderCursor.Clear();
-				Sim.PlayerInput.GetShipsInSelectionRect(_shipsUnderCursor, incapacitated: !focusMode, pirated: !focusMode, ignoreJunk: focusMode);
+				Sim.PlayerInput.GetShipsInSelectionRect(_shipsUnderCursor, onlySelectable: !focusMode, preferLocalPlayerShips: !focusMode, preferSignificantShips: focusMode);
 				// Control indications
 				if(Sim.PlayerInput.IsPlayerControlEnabled || Settings.ShowAllCommands && !Game.Gui.ShipGui.HasOpenToolbox)
 				{
@@ -369,7 +369,7 @@ namespace Garvetix.Simulation
 				}
 				if(ProhibitedZoneOpacity > 0)
 				{
-					var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(containingDescendantUnderCursor: true);
+					var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(allowSelectedParts: true);
 					selectedShip?.BlueprintRenderer.DrawProhibitedZones(ProhibitedZoneOpacity);
 				}
 			}
@@ -570,7 +570,7 @@ namespace Garvetix.Simulation
 							foreach(var p in parts)
 							{
 								Rect rangeRect = Rect.CenteredOn(p.WorldCenter, p.WorldSize);
-								Rules.FocusPartNineSlice.Draw(rangeRect, p.Ship.Rotation);
+								Rules.FocusPartNineSlice.Draw(rangeRect, p.Ship.Rotation, Color.White);
 							}
 
 							if(!Inputs.Game.Selection.Pressed && parts.Count == 1)
@@ -803,7 +803,7 @@ namespace Garvetix.Simulation
 				}
 				if(ProhibitedZoneOpacity > 0)
 				{
-					var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(containingDescendantUnderCursor: true);
+					var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(allowSelectedParts: true);
 					selectedShip?.BlueprintRenderer.DrawProhibitedZones(ProhibitedZoneOpacity);
 				}
 			}
@@ -818,7 +818,7 @@ namespace Garvetix.Simulation
 			}
 			if(BlueprintOpacity > 0)
 			{
-				var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(containingDescendantUnderCursor: true);
+				var selectedShip = Sim.PlayerInput.GetSingleSelectedShip(allowSelectedParts: true);
 				selectedShip?.BlueprintRenderer.DrawBlueprints(BlueprintGraphicsMode, BlueprintOpacity);
 			}
 

@@ -223,7 +223,7 @@ namespace Garvetix.Simulation
 
 		public void DrawSightCircles(RotRect worldViewRect, float sightMaskEdgeSize)
 		{
-			var circlesUnInterpolated = Sim.Ships.GetSightCirclesForLocalPlayer(allyOnly: false);
+			var circlesUnInterpolated = Sim.Ships.GetSightCirclesForLocalPlayer(deterministic: false);
 			using (var circles = TempList<(Circle Circle, float Alpha)>.Alloc())
 			{
 				for (int i = 0; i < circlesUnInterpolated.Count; i++)

@@ -239,8 +239,8 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		if (giveDefaultCommand)
 		{
 			// The default command moves the ship to its current center and rotation.
-			MoveCommand command = new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), ship.DetWorldCenter, ship.DetRotation);
-			ship.Commands.EnqueueCommand(command, immediate: false, bypassCooldown: true);
+			MoveCommand command = new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), ship.DetWorldCenter, ship.DetRotation, collisionAvoidance: false, isTentative: false);
+			ship.Commands.EnqueueCommand(command, append: false, confirmed: true);
 		}
 		ship.Physics.ForceUpdateFixtures();
 		InvalidateAllSightAndRadarCircles();
@@ -261,7 +261,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 	/// The ship must belong to this sim. Removed is raised before the ship is disposed or passed to
 	/// LostShipSaver.
 	/// </summary>
-	public void Remove(Ship ship, bool dispose, bool handleLostShip, bool doingLocalJump = false)
+	public void Remove(Ship ship, bool dispose = true, bool handleLostShip = false, bool doingLocalJump = false)
 	{
 		if (ship == null)
 		{
@@ -273,7 +273,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		}
 		this.Removing?.Invoke(this, ship);
 		Sim.PlayerInput.DeselectShip(ship);
-		Sim.PlayerInput.DeselectParts((Part p) => p.Ship == ship, includePartsInShipyard: false);
+		Sim.PlayerInput.DeselectParts((Part p) => p.Ship == ship, playSound: false);
 		// Unsubscribing happens before the owner's list is looked up, so no owner change can move
 		// the ship between the lookup and the removal.
 		ship.Metadata.PlayerIndexChanged -= OnShipPlayerIndexChanged;
@@ -639,7 +639,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		return TeamSightCirclesContains(Game.GetPlayerState(faction.MilitaryPlayerIndex, deterministic).Team, c, deterministic) || TeamSightCirclesContains(Game.GetPlayerState(faction.CivilianPlayerIndex, deterministic).Team, c, deterministic);
 	}
 
-	public bool LocalPlayerSightCirclesIntersectWith<TShape>(TShape s, bool deterministic) where TShape : IShapeMethods<Circle>
+	public bool LocalPlayerSightCirclesIntersectWith<TShape>(TShape s, bool deterministic = false) where TShape : IShapeMethods<Circle>
 	{
 		return TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s, deterministic);
 	}
@@ -659,7 +659,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		return false;
 	}
 
-	public bool LocalPlayerSightCirclesIntersectWith(ICustomEffectShape s, bool deterministic)
+	public bool LocalPlayerSightCirclesIntersectWith(ICustomEffectShape s, bool deterministic = false)
 	{
 		return TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s, deterministic);
 	}
@@ -828,6 +828,47 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 			Ship ship = _ships[i];
 			RefreshShipPosition(ship);
 		}
+	}
+
+	/// <summary>
+	/// Moves the ship's entry in the ships tree to where the ship is now, after it moved, turned,
+	/// changed shape or became junk. Ships that this manager does not hold are ignored.
+	/// </summary>
+	public void RefreshShipPosition(Ship ship)
+	{
+		if (ship == null)
+		{
+			throw new ArgumentNullException("ship");
+		}
+		if (!_geoInfos.TryGetValue(ship, out var geoInfo))
+		{
+			return;
+		}
+		Vector2 detLocation = ship.DetLocation;
+		Direction detRotation = ship.DetRotation;
+		Vector2 localCenter = ship.LocalCenter;
+		int shipsTreeLayer = GetShipsTreeLayer(ship);
+		float radius = ship.WorldBoundingRadius;
+		if (geoInfo.Item2 == detLocation && geoInfo.Item3 == detRotation && geoInfo.Item4 == localCenter
+			&& geoInfo.Item5 == shipsTreeLayer && _shipsTree.GetShape(geoInfo.Item1).Radius == radius)
+		{
+			return;
+		}
+		Vector2 center = ship.DetTransformPointToWorld(localCenter);
+		Circle circle = new Circle(ref center, radius);
+		int key = geoInfo.Item1;
+		if (geoInfo.Item5 == shipsTreeLayer)
+		{
+			_shipsTree.Move(key, circle);
+		}
+		else
+		{
+			// The tree keeps an entry's layer for its whole life, so a ship that became junk (or
+			// stopped being junk) gets a new entry.
+			_shipsTree.Remove(key);
+			key = _shipsTree.AddGetKey(ship, circle, shipsTreeLayer);
+		}
+		_geoInfos[ship] = (key, detLocation, detRotation, localCenter, shipsTreeLayer);
 	}
 
 	/// <summary>

@@ -258,7 +258,7 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
         this.ToggleMapButton.Components.Add((WidgetComponent) widgetSprite);
         this.ToggleMapButton.ComponentToggles[(IActiveStateToggled) widgetSprite] =
             (IToggle) new AndToggle(
-                new SelectionStateToggle((ISelectionStateProvider) this.ToggleMapButton
+                new SelectionStateToggle(this.ToggleMapButton
                     .SelectionController, true),
                 new SelfInputActiveStateToggle((Widget) this.ToggleMapButton, true));
         this.ToggleMapButton.Clicked += new EventHandler<EventArgs>(this.OnToggleMapClicked);

@@ -13,6 +13,8 @@ internal interface ISelectionState
 
     bool DisableMiniviewClickToFocus { get; }
 
+    bool DisablePanUsingKeys { get; }
+
     bool DisablePanUsingMouse { get; }
 
     bool DisableRotateUsingKeys { get; }

@@ -26,7 +26,7 @@ internal class ShipSelector : DropList
     {
         get
         {
-            ListItem? selected = SelectedWidget;
+            SelectableButton? selected = SelectedWidget;
             if (selected == null)
                 return null;
             foreach (var (ship, item) in _items)

@@ -177,7 +177,7 @@ namespace Garvetix.Game.Multiplayer
 
 					//Now we can set Net Manager.
 					_newGame.NetManager = new MPHostManager(gameSetupScreen, _lobbyProvider, _newGame, _connections, setupInfo, true, false);
-					_newGame.NetManager.OnGameCreated();
+					_newGame.NetManager.OnGameCreated(_newGame.Mode.Init);
 					FinishedResync = true;
 					App.Director.TryPopState(this);
 				}
@@ -262,7 +262,7 @@ namespace Garvetix.Game.Multiplayer
 				MessageLabel.Text = Strings.GetText("GameResyncFlow/ClientResuming");
 
 				_newGame.NetManager = new MPClientManager(_gameSetupScreen, _newGame, _connections, setupInfo, true, false);
-				_newGame.NetManager.OnGameCreated();
+				_newGame.NetManager.OnGameCreated(_newGame.Mode.Init);
 				FinishedResync = true;
 				App.Director.TryPopState(this);
 			}

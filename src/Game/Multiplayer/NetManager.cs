@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Garvetix.Gui;
 using Garvetix.Resources;
 using Garvetix.Simulation;

@@ -78,7 +78,7 @@ namespace Garvetix.Game.Multiplayer
 					mpInput.Execute(Game, Game.LocalPlayerIndex, Game.NetManager.LocalPlayerID);
 			}
 
-			Sim.ExecuteQueued(alwaysSort: true, showMismatchDialogs: true);
+			Sim.ExecuteQueued(true, true);
 			_afterTickTasks.Value += 1;
 			// Re-arms AdvanceNetworkTime so it reports exactly one input tick per Update.
 			_doneTick = false;

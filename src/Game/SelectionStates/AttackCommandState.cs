@@ -70,7 +70,7 @@ namespace Garvetix.Game.SelectionStates
                 {
                     // Leaving adjust mode forces a fresh command so a clone of the old one is not
                     // reused for a new target.
-                    command = new AttackCommand(ship, ship.Commands.AllocLocalCommandID(), targetShip, strict: false);
+                    command = new AttackCommand(ship, ship.Commands.AllocLocalCommandID(), targetShip, false, false, false);
                     _adjustingCurrentCommand = false;
                 }
                 command.CollisionAvoidance = invertCollisionAvoidance;

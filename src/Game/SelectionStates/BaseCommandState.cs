@@ -192,18 +192,18 @@ namespace Garvetix.Game.SelectionStates
                     // drawn from the chain's end; otherwise it is drawn from the ship.
                     if (Inputs.Game.AppendSelection && !UseUpdateMode(ship))
                     {
-                        ship.Commands.DrawCommandUnderlays(worldMouseLoc, uniformScale, pixelToWorldScale);
-                        pendingCmd.DrawUnderlay(ship.Commands.NextDisplayedCommandOrigin, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, renderSelectionStuff: true);
+                        ship.Commands.DrawCommandUnderlays(worldMouseLoc, uniformScale, pixelToWorldScale, false);
+                        pendingCmd.DrawUnderlay(ship.Commands.NextDisplayedCommandOrigin, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                     }
                     else
                     {
-                        pendingCmd.DrawUnderlay(ship.WorldCenter, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, renderSelectionStuff: true);
+                        pendingCmd.DrawUnderlay(ship.WorldCenter, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                     }
 
                 }
                 else
                 {
-                    ship.Commands.DrawCommandUnderlays(worldMouseLoc, uniformScale, pixelToWorldScale);
+                    ship.Commands.DrawCommandUnderlays(worldMouseLoc, uniformScale, pixelToWorldScale, false);
                 }
             }
         }
@@ -220,17 +220,17 @@ namespace Garvetix.Game.SelectionStates
                 {
                     if (Inputs.Game.AppendSelection && !UseUpdateMode(ship))
                     {
-                        ship.Commands.DrawCommandOverlays(worldMouseLoc, uniformScale, pixelToWorldScale);
-                        pendingCmd.DrawOverlay(ship.Commands.NextDisplayedCommandOrigin, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, renderSelectionStuff: true);
+                        ship.Commands.DrawCommandOverlays(worldMouseLoc, uniformScale, pixelToWorldScale, false);
+                        pendingCmd.DrawOverlay(ship.Commands.NextDisplayedCommandOrigin, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                     }
                     else
                     {
-                        pendingCmd.DrawOverlay(ship.WorldCenter, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, renderSelectionStuff: true);
+                        pendingCmd.DrawOverlay(ship.WorldCenter, worldMouseLoc, Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                     }
                 }
                 else
                 {
-                    ship.Commands.DrawCommandOverlays(worldMouseLoc, uniformScale, pixelToWorldScale);
+                    ship.Commands.DrawCommandOverlays(worldMouseLoc, uniformScale, pixelToWorldScale, false);
                 }
             }
         }

@@ -282,7 +282,7 @@ internal abstract partial class BaseSelectionState : ISelectionState
 			// Trim removes the trailing newline left by AppendLine. No floating text is made when
 			// nothing was appended, for example with zero credits and no resources.
 			string text = builder.ToString().Trim();
-			Game.Gui.CreateFloatingText(text, pos);
+			Game.Gui.CreateFloatingText(text, pos, Color.White, xmlFormatting: true);
 		}
 	}
 

@@ -193,7 +193,7 @@ namespace Garvetix.Game.SelectionStates {
             private readonly DirectControlState _dcs;
             public Ship Ship { get; }
             Vector2 IFocusTarget.WorldCenter => base.WorldLocation;
-            Vector2 IFocusTarget.WorldVelocity => (Ship.Physics.Body?.LinearVelocity ?? Vector2.Zero).ToHalfling();
+            Vector2 IFocusTarget.WorldVelocity => (Ship.Physics.Body?.LinearVelocity ?? Vector2.Zero);
             bool IFocusTarget.IsSignificant => _dcs.IsSelected;
             bool IFrameOfReference.IsSignificant => _dcs.IsSelected;
             bool IFrameOfReference.AllowZoomAtCursor => false;
@@ -216,7 +216,7 @@ namespace Garvetix.Game.SelectionStates {
             bool IFrameOfReference.ExistsInScene(SceneRoot scene) => _dcs.IsSelected;
             bool IFrameOfReference.ShouldCancel(BaseViewController viewController) => !_dcs.IsSelected;
             Vector2 IFrameOfReference.GetVelocityAtWorldPoint(Vector2 point) {
-                return (Ship.Physics.Body?.LinearVelocity ?? Vector2.Zero).ToHalfling();
+                return (Ship.Physics.Body?.LinearVelocity ?? Vector2.Zero);
             }
             event EventHandler<EventArgs>? IFrameOfReference.WorldTransformChanged {
                 add {
@@ -347,7 +347,7 @@ namespace Garvetix.Game.SelectionStates {
             // skip reissuing an unchanged command.
             if (ship.Commands.CurDisplayedCommand is DirectControlCommand curDisplayedCommand && curDisplayedCommand.FireOnlyWeapons != null && tempHashSet.SetEquals(curDisplayedCommand.FireOnlyWeapons)) {
                 tempHashSet.Dispose();
-                return curDisplayedCommand.FireOnlyWeapons;
+                return (HashSet<IntVector2>)curDisplayedCommand.FireOnlyWeapons;
             }
             return tempHashSet;
         }

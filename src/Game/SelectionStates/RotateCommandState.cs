@@ -3,6 +3,7 @@ using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Windows;
@@ -41,7 +42,7 @@ internal class RotateCommandState : BaseCommandState<Command>
             else if (!curCommand.IsValid())
                 curCommand = null;
             command = curCommand?.Clone(ship.Commands.AllocLocalCommandID()) ??
-                      new MoveCommand(ship, ship.Commands.AllocLocalCommandID());
+                      new MoveCommand(ship, ship.Commands.AllocLocalCommandID(), null, null, false, false);
             // Keyed weakly on the pending command so the record disappears with it and never keeps
             // old commands alive.
             _correspondingCommands.AddOrUpdate(command, ship.Commands.CurDisplayedCommand);

@@ -17,7 +17,7 @@ namespace Garvetix.Game.SelectionStates
 			// The command is created once per drag and then updated in place, so its ID is
 			// allocated only on the first update.
 			if (command == null)
-				command = new MoveCommand(ship, ship.Commands.AllocLocalCommandID());
+				command = new MoveCommand(ship, ship.Commands.AllocLocalCommandID(), null, null, false, false);
 
 			Vector2 loc = Game.Gui.Minimap.WorldMouseLoc ?? Sim.WorldMouseLoc;
 			command.Location = loc;

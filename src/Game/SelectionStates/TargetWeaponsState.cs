@@ -43,7 +43,7 @@ namespace Garvetix.Game.SelectionStates
 			if(target != null)
 			{
 				Rect rect = Rect.CenteredOn(target.WorldCenter, target.WorldSize);
-				Rules.Commands.WeaponTarget.TentativeTargetNineSlice.Draw(
+				GameApp.Rules.Commands.WeaponTarget.TentativeTargetNineSlice.Draw(
 					rect, target.Ship.Rotation, Settings.GetCurrentEnemyColor(), 0, target.Ship.UniformScale);
 				target.Sim.Overlays.DrawStatusBarsFor(target, false, true, null);
 				if(Settings.PartToolTips)

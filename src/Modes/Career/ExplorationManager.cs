@@ -25,6 +25,12 @@ namespace Garvetix.Modes.Career
 	[ReflectiveSerialization(Explicit = true)]
 	class ExplorationManager : CareerSimComponent, IGenericContentDeserializable
 	{
+		/// <summary>
+		/// The fixed-update bucket: after the ships, the stasis and the wanted manager, so the sight
+		/// circles read are those of this tick.
+		/// </summary>
+		const int UpdateFreqHz = FixedUpdateBuckets.Wanted + 1;
+
 		readonly float _sectorSize;
 		readonly int _minSector;
 		readonly int _maxSector;
@@ -102,6 +108,24 @@ namespace Garvetix.Modes.Career
 			for (int i = 0; i < _exploredSectors.Width; i++)
 				for (int j = 0; j < _exploredSectors.Height; j++)
 					_exploredSectors[i, j].GetIntegrityHash(iHash);
+		}
+
+		/// <summary>
+		/// Whether any sector under the view is still dark, or still fading from dark; only then is
+		/// the unexplored overlay drawn.
+		/// </summary>
+		public bool IsUnexplored(RotRect viewRect)
+		{
+			Rect bounds = viewRect.BoundingRect;
+			int minI = Mathx.Clamp((int)Mathx.Floor(bounds.Left / _sectorSize), _minSector, _maxSector) - _minSector;
+			int maxI = Mathx.Clamp((int)Mathx.Floor(bounds.Right / _sectorSize), _minSector, _maxSector) - _minSector;
+			int minJ = Mathx.Clamp((int)Mathx.Floor(bounds.Top / _sectorSize), _minSector, _maxSector) - _minSector;
+			int maxJ = Mathx.Clamp((int)Mathx.Floor(bounds.Bottom / _sectorSize), _minSector, _maxSector) - _minSector;
+			for (int i = minI; i <= maxI; i++)
+				for (int j = minJ; j <= maxJ; j++)
+					if (_unexploredTex[i, j, 0].A > 0)
+						return true;
+			return false;
 		}
 
 		public bool IsExplored(Vector2 worldPoint)

@@ -166,7 +166,7 @@ namespace Garvetix.Modes.Creative
         /// </summary>
         public override MapRoot InitGalaxyMap(out MapNode initNode)
         {
-            var map = new MapRoot(Game);
+            var map = new MapRoot(Game, null);
             var seed = Init.RandSeed;
             if (GameApp.IsDeveloperMode)
                 Logger.Log($"Galaxy seed: {seed}");
@@ -643,7 +643,7 @@ namespace Garvetix.Modes.Creative
             // loading.
             _loadStateItem = new();
             _loadStateItem.SelectionController.SelectionManager = Game.Gui.StateSelectionManager;
-            Game.Gui.SelectionStates[_loadStateItem] = new PlaceShipState(Game);
+            Game.Gui.SelectionStates[_loadStateItem] = new PlaceShipState(Game, null);
 
             Game.Gui.PlayerMoneyLabel.Unparent();
 
@@ -821,7 +821,7 @@ namespace Garvetix.Modes.Creative
 
             _loadStateItem.IsSelected = true;
             var state = (PlaceShipState)Game.Gui.SelectionStates[_loadStateItem];
-            state.SetShipPrototype(null);
+            state.SetShipPrototype(null, true);
 
             e.Accept = true;
             try
@@ -839,7 +839,7 @@ namespace Garvetix.Modes.Creative
                 });
                 if (!Game.Gui.ShipGui.BuildToolbox.SelfActive)
                 {
-                    state.SetShipPrototype(ship);
+                    state.SetShipPrototype(ship, true);
                 }
                 else
                 {

@@ -126,7 +126,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
 
         // The map is generated from the shared seed, so all peers build the same map; the start
         // node is the one nearest the origin.
-        initNode = mapRoot.Nodes.GetNodeClosestTo(Vector2.Zero, exact: null) ?? throw new Exception("Map had no nodes.");
+        initNode = mapRoot.Nodes.GetNodeClosestTo(Vector2.Zero) ?? throw new Exception("Map had no nodes.");
 
         return mapRoot;
     }
@@ -417,7 +417,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
             // Padding leaves 20 pixels above and 52 below the scoreboard inside the dialog.
             _scoreboard.AutoSize.Bounds = new PaddedRectProvider(
                 Game.Gui.ScaledBoundsProvider, new Borders(0, 20, 0, 52));
-            _scoreboard.AutoSize.Anchor = new Vector2(0.5, 0);
+            _scoreboard.AutoSize.Anchor = new Vector2(0.5f, 0);
             
             matchResults.Box.AddChild(_scoreboard);
 
@@ -543,7 +543,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
                 int team = GetTeamIndex(playerIndex);
             
                 // Remote player states are written too, so every peer agrees on team assignments.
-                Game.GetPlayerState(playerIndex, allowRemote: true).Team = team;
+                Game.GetPlayerState(playerIndex, deterministic: true).Team = team;
 
                 if (team != OBSERVER_TEAM)
                 {
@@ -575,14 +575,14 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
             }
             // Ship updates without a ship are always rejected; others are allowed only when ship
             // construction is enabled.
-            case MPInputs.MPUpdateShipInput mpUpdateShipInput:
+            case Garvetix.Game.Multiplayer.MPInputs.MPUpdateShipInput mpUpdateShipInput:
             {
                 if (!mpUpdateShipInput.UpdateInfo.HasShip)
                     return false;
                 
                 return Init.ShipConstruction;
             }
-            case MPInputs.MPUpdatePaintInput _:
+            case Garvetix.Game.Multiplayer.MPInputs.MPUpdatePaintInput _:
             {
                 return Init.ShipConstruction;
             }
@@ -603,7 +603,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
     {
         base.OnPlayerLeft(playerIndex, playerID);
 
-        var playerState = Game.GetPlayerState(playerIndex, allowRemote: true);
+        var playerState = Game.GetPlayerState(playerIndex, deterministic: true);
 
         // Leaving counts as forfeiting for players, but not for observers.
         if (playerState.Team != OBSERVER_TEAM)
@@ -646,7 +646,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
                 {
                     AutoWidthMode = AutoSizeMode.Auto,
                     AutoHeightMode = AutoSizeMode.Auto,
-                    Anchor = new Vector2(0.5, 0),
+                    Anchor = new Vector2(0.5f, 0),
                 },
                 ToolTipDisplay = Game.Gui.ToolTipLabelBelow,
                 Children = { LayoutAlgorithm = LayoutAlgorithms.TileTopLeftHorizontal },
@@ -726,7 +726,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
                 {
                     AutoWidthMode = AutoSizeMode.Auto,
                     AutoHeightMode = AutoSizeMode.Auto,
-                    Anchor = new Vector2(0.5, 0.5),
+                    Anchor = new Vector2(0.5f, 0.5f),
                     Bounds = Game.Gui.ScaledBoundsProvider,
                 },
                 InputBlockMode = InputBlockMode.None,
@@ -786,7 +786,7 @@ internal abstract class PvpGameModeManager : GameModeManager, Scoreboard.IScoreb
                 AutoSize =
                 {
                     Bounds = Game.Gui.ScaledBoundsProvider,
-                    Anchor = new Vector2(0.5, 0),
+                    Anchor = new Vector2(0.5f, 0),
                 },
                 AnchorRect = AnchorPresets.TopLeft,
             };

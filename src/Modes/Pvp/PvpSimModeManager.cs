@@ -86,7 +86,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         PositionStartingShips(ships);
         foreach (Ship item in ships)
         {
-            Sim.Ships.Add(item, wake: true, resumeMotion: true);
+            Sim.Ships.Add(item, giveDefaultCommand: true);
         }
         if (Init.PerimeterDistance > 0f)
         {
@@ -113,7 +113,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
             list.Add(item2.DetWorldBoundingCircle);
         }
         GetExtraTagLocs(dictionary);
-        Rules.AsteroidDensities[Init.AsteroidDensityIndex].Generator.Generate(Sim, Sim.Rand, generateBgResources: true, default(Vector2), InitialPerimeter?.Radius ?? 0f, dictionary);
+        Rules.AsteroidDensities[Init.AsteroidDensityIndex].Generator.Generate(Sim, Sim.Rand, loadInstantly: true, default(Vector2), InitialPerimeter?.Radius ?? 0f, dictionary);
     }
 
     public override void OnSimStarting(bool loaded)
@@ -372,7 +372,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         {
             if (!flag)
             {
-                Sim.PlayerInput.SelectShip(item, addToSelection: false);
+                Sim.PlayerInput.SelectShip(item);
             }
             Rect rect2 = item.WorldBoundingCircle.BoundingRect;
             rect = ((!rect.HasValue) ? rect2 : Rect.BoundRects(rect.Value, rect2));
@@ -413,7 +413,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         {
             ship.Metadata.AddControlGroupForCommandablePlayers(shipIndex, Init.MPPlayers, GameMode);
         }
-        ship.InitializeToMax(zeroVelocity: true, initCrew: true);
+        ship.InitializeToMax(fillResources: true, teleportCrew: true);
         MPPlayerInit mPPlayerInit = Init.MPPlayers[playerIndex];
         if (mPPlayerInit.IsAIPlayer)
         {
@@ -421,7 +421,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         }
         if (addToSim)
         {
-            Sim.Ships.Add(ship, wake: true, resumeMotion: true);
+            Sim.Ships.Add(ship, giveDefaultCommand: true);
         }
         Sim.AddOneTimePreDrawCallback(delegate
         {

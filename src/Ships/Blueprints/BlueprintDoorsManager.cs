@@ -103,6 +103,25 @@ internal class BlueprintDoorsManager : CommonBaseDoorsManager<BlueprintDoor, Blu
 	}
 	
 	
+	/// <summary>
+	/// Adds a blueprint door for each saved one, moved by offset. A door saved without an ID is
+	/// the ship's default door; one whose rules are not found is skipped. The doors are forced in
+	/// and judged by the next validity update.
+	/// </summary>
+	public void LoadSaveData(DoorSaveData[] saveData, IntVector2 offset)
+	{
+		if (saveData is null)
+			throw new ArgumentNullException(nameof(saveData));
+
+		foreach (var data in saveData)
+		{
+			var rules = data.ID is { } id ? Ship.Rules.DoorsByID.GetValueOrDefault(id) : Ship.Rules.DefaultDoor;
+			if (rules is null)
+				continue;
+			CreateBlueprintDoor(rules, data.Location with { Cell = data.Location.Cell + offset }, force: true);
+		}
+	}
+
 	public BlueprintDoor CreateBlueprintDoor(DoorRules rules, DoorLocation loc, bool force = false)
 	{
 		var door = new BlueprintDoor(rules, loc);
@@ -198,7 +217,7 @@ internal class BlueprintDoorsManager : CommonBaseDoorsManager<BlueprintDoor, Blu
 	/// </summary>
 	public void FlagAllForValidityUpdate()
 	{
-		_doorsNeedingValidityUpdate.AddRange(this);
+		_doorsNeedingValidityUpdate.UnionWith(this);
 	}
 	
 	

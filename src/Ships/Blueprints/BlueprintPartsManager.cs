@@ -91,6 +91,24 @@ internal class BlueprintPartsManager : CommonBasePartsManager<BlueprintPart>
 		LoadSaveData(saveData, IntVector2.Zero);
 	}
 
+	/// <summary>
+	/// Adds a blueprint part for each saved one, moved by offset. Saved IDs are first brought up
+	/// to the ship's rules; one that names no part there is skipped.
+	/// </summary>
+	public void LoadSaveData(PartSaveData[] saveData, IntVector2 offset)
+	{
+		if (saveData is null)
+			throw new ArgumentNullException(nameof(saveData));
+
+		foreach (var data in saveData)
+		{
+			var psd = data;
+			if (!Ship.Rules.TryUpgradePartSaveData(ref psd, out _))
+				continue;
+			CreateBlueprintPart(Ship.Rules.PartsByID[psd.ID], psd.Location + offset, psd.Rotation, psd.FlipX);
+		}
+	}
+
 	public BlueprintPart CreateBlueprintPart(PartRules rules, IntVector2 loc, int rot, bool flipX)
 	{
 		var part = new BlueprintPart(rules, loc, rot, flipX, IsDoingTempValidityCheckUpdate);

@@ -40,7 +40,7 @@ struct BuffableTime
 	public readonly bool IsBuffable => BuffType is not null;
 	public readonly bool IsDefault => BaseValue == default && BuffType is null;
 
-	public BuffableTime(float value)
+	public BuffableTime(Time value)
 	{
 		BaseValue = value;
 		BuffTypeID = null;

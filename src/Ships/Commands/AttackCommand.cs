@@ -180,7 +180,7 @@ namespace Garvetix.Ships.Commands
 		/// (Position, ship rotation angle, player give time, debug color).
 		/// </param>
 		/// <param name="origin">Origin ship position.</param>
-		public override void GetWorldDestinations(List<(Vector2 Position, Direction Rotation, Time PlayerTimeGiven, Color DebugColor)> dests, Vector2 origin)
+		public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time arrivalTime, Color color)> dests, Vector2 origin)
 		{
 			// While an adjustment is in progress its destinations are shown instead of this
 			// command's.

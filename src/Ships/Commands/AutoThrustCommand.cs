@@ -78,7 +78,7 @@ namespace Garvetix.Ships.Commands
 		/// Gets destination for ship command.
 		/// </summary>
 		/// <returns>Tuple of position relative to ship (First) and relative rotation (Second).</returns>
-		public override (Vector2 Position, Direction? Rotation) GetDestination()
+		public override (Vector2 loc, Direction? rot) GetDestination()
 		{
 			return (Ship.DetWorldCenter, null);
 		}
@@ -101,7 +101,7 @@ namespace Garvetix.Ships.Commands
 		/// (Position, ship rotation angle, player give time, debug color).
 		/// </param>
 		/// <param name="origin">Ship command origin world position.</param>
-		public override void GetWorldDestinations(List<(Vector2 Position, Direction Rotation, Time PlayerTimeGiven, Color DebugColor)> dests, Vector2 origin)
+		public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time arrivalTime, Color color)> dests, Vector2 origin)
 		{
 			dests.Add((Ship.WorldCenter, Ship.Rotation, PlayerTimeGiven, Settings.GetCurrentPlayerColor()));
 		}

@@ -84,7 +84,7 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 				// The stored gap is capped at the larger radius times MaxFollowRadiusFactor.
 				// Example: radii 10 and 30 with factor 5 cap the gap at 150, so setting 300 stores
 				// min(300-40, 150) = 150.
-				float num = Mathx.Max(base.Ship.WorldBoundingRadius, TargetRadius) * base.Rules.MaxFollowRadiusFactor;
+				float num = Mathx.Max(base.Ship.WorldBoundingRadius, TargetRadius) * Rules.MaxFollowRadiusFactor;
 				// No lower bound is applied, so a radius smaller than both ships combined stores a
 				// negative gap.
 				valueOrDefault -= base.Ship.WorldBoundingRadius + TargetRadius;
@@ -214,7 +214,7 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 		return false;
 	}
 
-	public override (Vector2 dest, Direction? rot) GetDestination()
+	public override (Vector2 loc, Direction? rot) GetDestination()
 	{
 		GetDestination(out var dest, out var rot);
 		return (dest, rot);

@@ -30,7 +30,7 @@ namespace Garvetix.Ships.Commands
 	/// </summary>
 	[ReflectiveSerialization(Explicit = true)]
 	[SerialBaseType(Explicit = true, TypeFieldName = "Type", ValueFieldName = "")]
-	internal abstract class Command : CommandManager.ICommandMembers, IGenericSerializable
+	internal abstract partial class Command : CommandManager.ICommandMembers, IGenericSerializable
 	{
 		private float _totalForwardThrustRatio;
 
@@ -430,7 +430,7 @@ namespace Garvetix.Ships.Commands
 			// Subtracting a share of the current spin damps the approach and limits overshoot.
 			float angVelDiff = desiredAngVel - (curAngVel * Ship.Rules.RetroAngularVelocityCalculateFactor);
 
-			angVelDiff = Mathx.Clamp(angVelDiff, -Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(0, 0, -1).maxAcceleration, Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(0, 0, 1).maxAcceleration);
+			angVelDiff = Mathx.Clamp(angVelDiff, -Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(0, 0, -1).MaxAcceleration, Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(0, 0, 1).MaxAcceleration);
 			return angVelDiff;
 		}
 

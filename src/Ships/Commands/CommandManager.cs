@@ -84,7 +84,7 @@ partial class CommandManager : PermanentShipComponent,
         // A pending command replaces the shown queue, unless append selection is held, in which
         // case it is shown after the queue.
         if (Sim.PlayerInput.PendingCommands.TryGetValue(Ship, out Command pending)) {
-          if (Input.Inputs.Game.AppendSelection) {
+          if (Garvetix.Input.Inputs.Game.AppendSelection) {
             foreach (var command in _commands) {
               if (command.IsDisplayed) yield return command;
             }
@@ -192,7 +192,7 @@ partial class CommandManager : PermanentShipComponent,
     return (command != null && command.IsDisplayed) ? command : null;
   }
 
-  public void EnqueueCommand(Command command, bool append, bool confirmed) {
+  public void EnqueueCommand(Command command, bool append = false, bool confirmed = true) {
     if (confirmed) {
       if (!append) ClearConfirmed();
       // Confirmed commands are inserted after the last confirmed one and before any display-only
@@ -351,7 +351,7 @@ partial class CommandManager : PermanentShipComponent,
   /// </summary>
   public bool InputCommands(Vector2 worldMouseLoc, Vector2 screenMouseLoc, Vector2? originScreenMouseLoc,
     float cameraScale, float pixelToWorldScale, bool widgetMode, bool appendMode, bool reacted) {
-    using (var origins = Pooling.TempList<Vector2>.Alloc()) {
+    using (var origins = Halfling.Pooling.TempList<Vector2>.Alloc()) {
       origins.Add(Ship.WorldCenter);
       // Origins chain from the ship centre through every command, hidden or invalid ones included,
       // so origins[i] lines up with _commands[i]; drawing and NextDisplayedCommandOrigin skip
@@ -392,7 +392,7 @@ partial class CommandManager : PermanentShipComponent,
 
     // The invert input flips the setting: with the setting true and the input held, collision
     // avoidance is off.
-    var collisionAvoidance = Input.Inputs.Game.InvertCollisionAvoidance != Settings.EnableCollisionAvoidance;
+    var collisionAvoidance = Garvetix.Input.Inputs.Game.InvertCollisionAvoidance != Settings.EnableCollisionAvoidance;
     switch (context) {
       case CommandContext.PointContext pointContext:
         return new MoveCommand(Ship, AllocLocalCommandID(), pointContext.Location, null, collisionAvoidance, isTentative, false, false);
@@ -517,6 +517,21 @@ partial class CommandManager : PermanentShipComponent,
     // The first parts change records the local centre; while that value is held, fixed updating
     // stays enabled.
     var prevLocalCenter = _prevShipLocalCenter ?? (_prevShipLocalCenter = Ship.LocalCenter).Value;
+    RefreshFixedUpdatingEnabled();
+  }
+
+  /// <summary>
+  /// After the ship's parts changed, tells every command how far (in the world) the ship's centre
+  /// moved with them, then stops holding the recorded centre.
+  /// </summary>
+  void HandleShipCenterChanges() {
+    if (_prevShipLocalCenter is not Vector2 prevLocalCenter) return;
+    _prevShipLocalCenter = null;
+
+    var centerAdjust = Ship.DetTransformPointToWorld(Ship.LocalCenter) - Ship.DetTransformPointToWorld(prevLocalCenter);
+    if (centerAdjust != Vector2.Zero) {
+      foreach (var command in _commands) command.OnShipPartsChanged(centerAdjust);
+    }
     RefreshFixedUpdatingEnabled();
   }
 

@@ -77,7 +77,11 @@ internal abstract partial class CommandWidget
         return Rules.StateNoneSprite;
     }
 
-    protected abstract Vector2 GetWorldLocation(Vector2 origin);
+    /// <summary>
+    /// By default a widget stands where its command leads the ship (the origin of the next
+    /// command); Rules.PixelOffset moves it from there on screen.
+    /// </summary>
+    protected virtual Vector2 GetWorldLocation(Vector2 origin) => Command.GetNextCommandOrigin(origin);
     protected abstract Direction GetWorldRotation(Vector2 origin);
 }
 

@@ -95,7 +95,7 @@ internal partial class DirectControlCommand : Command, IAttackCommand
         return this.Ship.WorldCenter;
     }
 
-    public override (Vector2 Loc, Direction? Rot) GetDestination()
+    public override (Vector2 loc, Direction? rot) GetDestination()
     {
         return (this.Ship.DetWorldCenter, null);
     }
@@ -103,7 +103,7 @@ internal partial class DirectControlCommand : Command, IAttackCommand
     /// <summary>
     /// Intentionally empty, so no destination markers are produced.
     /// </summary>
-    public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time appearTime, Color colorFactor)> dests, Vector2 origin)
+    public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time arrivalTime, Color color)> dests, Vector2 origin)
     {
     }
 

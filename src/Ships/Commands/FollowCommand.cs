@@ -308,11 +308,11 @@ namespace Garvetix.Ships.Commands
 					{
 						var attackFormationCommand = new AttackCommand(Ship, Ship.Commands.AllocLocalCommandID(),
 							attackCommand.Target, CollisionAvoidance,
-							waitForCrew: WaitForCrew, isTentative: false)
+							isTentative: false, isConfirmed: false, waitForCrew: WaitForCrew)
 						{
 							RevertToCommand = Clone(Ship.Commands.AllocLocalCommandID())
 						};
-						Game.NetManager.EnqueueInput(new MPReplaceCommandInput(this, attackFormationCommand));
+						Game.NetManager.EnqueueInput(new MPReplaceCommandInput(this, attackFormationCommand, playLocalSound: false));
 					}
 				}
 			}

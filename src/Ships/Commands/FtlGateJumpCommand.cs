@@ -62,7 +62,7 @@ namespace Garvetix.Ships.Commands
 				{
 					return false;
 				}
-				if (Game.Map.Nodes.GetFirstNodeInPathTo(Game.DestinationMapNode.Confirmed) != DestinationNode)
+				if (Game.Map.Nodes.GetFirstNodeInPathTo(Game.DestinationMapNode.Confirmed, true) != DestinationNode)
 				{
 					return false;
 				}
@@ -105,7 +105,7 @@ namespace Garvetix.Ships.Commands
 				bool _IsDestinationSet()
 				{
 					return Game.DestinationMapNode.Confirmed != null &&
-						Game.Map.Nodes.GetFirstNodeInPathTo(Game.DestinationMapNode.Confirmed) == dest;
+						Game.Map.Nodes.GetFirstNodeInPathTo(Game.DestinationMapNode.Confirmed, true) == dest;
 				}
 				if (dest != null && !_IsDestinationSet())
 				{

@@ -95,7 +95,7 @@ namespace Garvetix.Ships.Commands
             return Ship.DetWorldCenter;
         }
 
-        public override (Vector2 point, Direction? direction) GetDestination()
+        public override (Vector2 loc, Direction? rot) GetDestination()
         {
             Vector2 loc = Ship.DetWorldCenter;
             Direction rot;
@@ -111,7 +111,7 @@ namespace Garvetix.Ships.Commands
             return (loc, rot);
         }
 
-        public override void GetWorldDestinations(List<(Vector2 loc, Direction rotation, Time delay, Color color)> dests, Vector2 origin)
+        public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time arrivalTime, Color color)> dests, Vector2 origin)
         {
             Vector2 loc = Ship.WorldCenter;
             Direction rot;

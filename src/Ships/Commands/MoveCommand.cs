@@ -77,7 +77,7 @@ namespace Garvetix.Ships.Commands
 
 			// Distance from the ship to its destination; a null Location counts as zero, so an
 			// order with no destination starts out adjusting position in place.
-			var dist = Location == null ? 0f : ship.DetWorldCenter.DistanceTo(Location);
+			var dist = Location == null ? 0f : ship.DetWorldCenter.DistanceTo(Location.Value);
 			// Adjusting starts once the ship is within twice its bounding radius times
 			// TargetReachedDistanceSizeRatio, e.g. radius 50 and ratio 0.5 gives 50 world units.
 			_adjustingPosition = ForceDestinationRotation ||
@@ -128,7 +128,7 @@ namespace Garvetix.Ships.Commands
 			// means within 10 units.
 			var maxDist = Rules.SatisfiedDistanceAsRadiusFraction * Ship.WorldBoundingRadius;
 
-			return Ship.DetWorldCenter.DistanceSquaredTo(Location) <= maxDist.Squared();
+			return Ship.DetWorldCenter.DistanceSquaredTo(Location.Value) <= maxDist.Squared();
 		}
 
 		[Pure]
@@ -179,7 +179,7 @@ namespace Garvetix.Ships.Commands
 			return Location ?? Ship.WorldCenter;
 		}
 
-		public override (Vector2 Location, Direction? Rotation) GetDestination()
+		public override (Vector2 loc, Direction? rot) GetDestination()
 		{
 			return (Location ?? Ship.DetWorldCenter, GetWorldRotation());
 		}
@@ -262,7 +262,7 @@ namespace Garvetix.Ships.Commands
 		public override bool TryGetIconInfo(out ISprite icon, out float value, out IconValueMode mode)
 		{
 			icon = ForceDestinationRotation ? Rules.StrafeDistIcon : Rules.MoveDistIcon;
-			value = Location == null ? 0f : Ship.WorldCenter.DistanceTo(Location);
+			value = Location == null ? 0f : Ship.WorldCenter.DistanceTo(Location.Value);
 			mode = IconValueMode.Distance;
 			return true;
 		}
@@ -335,7 +335,7 @@ namespace Garvetix.Ships.Commands
 							{
 								return Game.DestinationMapNode.Confirmed != null
 									&& Game.Map.Nodes.GetFirstNodeInPathTo(
-										Game.DestinationMapNode.Confirmed, ignoreFtl: true) == dest;
+										Game.DestinationMapNode.Confirmed, requireJumpable: true) == dest;
 							}
 							// The map destination is set only if its first step, ignoring FTL, is
 							// not already this gate's node, so a longer route through the gate is
@@ -385,9 +385,9 @@ namespace Garvetix.Ships.Commands
 						replacementCommand = targetShip.DefaultToAttackFrom(Ship) &&
 							targetShip.CanBeAttackedBy(Ship)
 							? new AttackCommand(Ship, Ship.Commands.AllocGlobalCommandID(), targetShip,
-								CollisionAvoidance, WaitForCrew: WaitForCrew)
+								CollisionAvoidance, false, true, waitForCrew: WaitForCrew)
 							: new FollowCommand(Ship, Ship.Commands.AllocGlobalCommandID(), targetShip,
-								CollisionAvoidance, WaitForCrew: WaitForCrew);
+								CollisionAvoidance, false, waitForCrew: WaitForCrew);
 						// Returning skips the base update and the flag copy below, because this
 						// command is being replaced.
 						return;

@@ -20,8 +20,8 @@ namespace Garvetix.Ships.Construction;
 
 /// <summary>
 /// A damaged part the ship's crew are to repair. While it is ready, the part's repair tracker takes
-/// the repair's resources through the sinks (one for each resource of the part's cost) and lets
-/// repair work raise the part's health as far as they pay for. The repair ends when the part is
+/// the repair's resources through the sinks (one for each resource of the part's cost) and a repair
+/// job has crew raise the part's health as far as they pay for. The repair ends when the part is
 /// back to full health.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
@@ -30,6 +30,7 @@ internal class QueuedPartRepair : ConstructionManager.IQueuedConstructionMembers
 {
 	private readonly Dictionary<ID<ResourceRules>, PartRepairSink> _sinks = new Dictionary<ID<ResourceRules>, PartRepairSink>();
 	private readonly Dictionary<ID<ResourceRules>, int> _anticipatedResourceDeltas = new Dictionary<ID<ResourceRules>, int>();
+	private RepairPartJob? _job;
 	private bool _isRemoved;
 	private bool _isCancelPending;
 
@@ -118,6 +119,7 @@ internal class QueuedPartRepair : ConstructionManager.IQueuedConstructionMembers
 		IsReady = forceReady ?? (Part.Ship == Ship && !Part.IsUnderConstruction && !Part.IsDestroyed);
 		if (IsReady && PartRepairTracker.GetRepairTracker(Part) is null)
 			PartRepairTracker.StartRepair(Part);
+		SetJob(IsReady);
 	}
 
 	void ConstructionManager.IQueuedConstructionMembers.OnRemoved()
@@ -125,7 +127,24 @@ internal class QueuedPartRepair : ConstructionManager.IQueuedConstructionMembers
 		_isRemoved = true;
 		IsReady = false;
 		Part.HealthChanged -= OnHealthChanged;
+		SetJob(false);
 		PartRepairTracker.EndRepair(Part);
+	}
+
+	private void SetJob(bool hasJob)
+	{
+		if (hasJob == (_job != null))
+			return;
+		if (hasJob)
+		{
+			_job = new RepairPartJob(Part);
+			Ship.Jobs.AddJob(_job);
+		}
+		else
+		{
+			Ship.Jobs.RemoveJob(_job!, true);
+			_job = null;
+		}
 	}
 
 	/// <summary>

@@ -17,7 +17,7 @@ namespace Garvetix.Ships.Doors;
 /// </summary>
 internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
 {
-	public IReadOnlySet<Door> UnmatchedDoors => _unmatchedDoors;
+	public IReadOnlyCollection<Door> UnmatchedDoors => _unmatchedDoors;
 
 	/// <summary>
 	/// True only when neither side has a mismatch: no physical door lacks a blueprint door, and no

@@ -3,6 +3,7 @@ using Garvetix.Data;
 using Garvetix.Resources;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
+using Garvetix.Simulation.MediaEffects;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 
@@ -59,6 +60,18 @@ namespace Garvetix.Ships.Fires
 		[Serialize(Optional = true)]
 		[PortableHash]
 		public ID<PartRules>? AssociateFireExtinguishJobWithPart;
+
+		/// <summary>
+		/// Played on a crew member while it puts a fire out.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public MediaEffectRules? ExtinguishSoulEffect;
+
+		/// <summary>
+		/// Played from a crew member to the fire it puts out.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public MediaEffectRules? ExtinguishCrewEffect;
 
 		[Serialize(Optional = true)]
 		public AtlasSprite? FireSprite;

@@ -327,7 +327,7 @@ namespace Garvetix.Ships.Paint
 			// With vertical and horizontal enabled, that gives the vertical image, then the
 			// horizontal image of both the original and that vertical image.
 			using var nodes = TempHashSet<(Decal, MirrorAxis) >.Alloc();
-			nodes.Add((decal, MirrorAxis.None));
+			nodes.Add((decal, (MirrorAxis)0));
 
 			// In exact mode, a variant only counts when a decal with the same top-left and equal
 			// value is stored there. Otherwise it counts when the decal covering the variant's

@@ -372,6 +372,12 @@ namespace Garvetix.Ships.Parts
 			=> GetExactPart( part.Rules, part.Location, part.Rotation, part.FlipX, rectToCheck );
 
 		/// <summary>
+		/// The part that saved data names, or null; also null when its ID is no part of the ship's rules.
+		/// </summary>
+		public TPart GetExactPart( PartSaveData part, PartRectType rectToCheck = PartRectType.Normal )
+			=> Ship.Rules.PartsByID.TryGetValue( part.ID, out var rules ) ? GetExactPart( rules, part.Location, part.Rotation, part.FlipX, rectToCheck ) : null;
+
+		/// <summary>
 		/// Returns true if the specified cell has at least one part's ProhibitRect over it.
 		/// </summary>
 		public bool IsProhibitedAt( ID<ProhibitCategory> category, IntVector2 cell )

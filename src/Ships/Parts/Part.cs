@@ -913,8 +913,7 @@ partial class Part : CommonBasePart, Ships.Crew.Pathing.PathContiguityManager.IP
                 Rules.SalvageProgressMediaEffects,
                 sim,
                 loc,
-                WorldDirection,
-                isMirroredX: false
+                WorldDirection
             );
             effects.Parameters.FrameOfReference = Ship!.Physics.Body.GetLinearVelocityFromWorldPoint(loc);
             effects.Parameters.WorldVelocity = effects.Parameters.FrameOfReference;

@@ -288,6 +288,47 @@ namespace Garvetix.Ships.Rendering
         }
         #endregion
 
+        #region IObjectTextSerializable
+        /// <summary>
+        /// Writes the keys that ReadContentFrom reads: one frame as "File", more as
+        /// "AnimationFiles", and the normals the same way.
+        /// </summary>
+        void IBaseSerializable<ObjectTextSerializer, IOTNode>.WriteTo(ObjectTextSerializer s, IOTNode dest, ProgressTracker progressTracker, System.Reflection.MemberInfo member)
+        {
+            var destSection = dest as OTGroupNode ?? OTGroupNode.Replace(dest);
+
+            if(FrameCount == 1)
+            {
+                s.WriteToPath(destSection, "File", Files[0]);
+            }
+            else if(Files != null)
+            {
+                s.WriteToPath(destSection, "AnimationFiles", Files);
+            }
+
+            if(NormalsFiles != null && NormalsFiles.Length == 1)
+            {
+                s.WriteToPath(destSection, "NormalsFile", NormalsFiles[0]);
+            }
+            else if(NormalsFiles != null)
+            {
+                s.WriteToPath(destSection, "NormalsAnimationFiles", NormalsFiles);
+            }
+
+            s.WriteToPath(destSection, nameof(Size), Size);
+            s.WriteToPath(destSection, nameof(Offset), Offset);
+            s.WriteToPath(destSection, nameof(Z), Z);
+            s.WriteToPath(destSection, nameof(VertexColor), VertexColor);
+            s.WriteToPath(destSection, nameof(UVRotation), UVRotation);
+            s.WriteToPath(destSection, nameof(MirrorU), MirrorU);
+            s.WriteToPath(destSection, nameof(MirrorV), MirrorV);
+            s.WriteToPath(destSection, nameof(AnimationInterval), AnimationInterval);
+            s.WriteToPath(destSection, nameof(AnimationStartTime), AnimationStartTime);
+            s.WriteToPath(destSection, nameof(ClampAnimation), ClampAnimation);
+            s.WriteToPath(destSection, nameof(RotSpeed), RotSpeed);
+        }
+        #endregion
+
         public enum AnimStartTimeMode
         {
             Zero, MinValue, WhenSpawned,

@@ -396,6 +396,7 @@ namespace Garvetix.Ships.Rendering
 
         void OnPartsChanged(Part part)
         {
+            _changeCount++;
             SetNeedsReBound();
         }
 
@@ -419,7 +420,7 @@ namespace Garvetix.Ships.Rendering
         {
             // The light direction is rotated into camera space. While drawing the miniview, the
             // miniview camera is used instead of the main camera.
-            var lightNormal = Sim?.Rendering.GetLightNormal(Ship.WorldCenter) ?? SimRoot.DefaultLightNormal;
+            var lightNormal = Sim?.Rendering.GetLightNormal(new Vector3(Ship.WorldCenter, 0f)) ?? SimRoot.DefaultLightNormal;
             if (Sim is not null)
             {
                 var lightXY = lightNormal.XY;

@@ -34,6 +34,24 @@ internal class DestroyedPartsManager : CommonBasePartsManager<DestroyedPart> {
 		this.LoadSaveData(parts, default(IntVector2));
 	}
 
+	/// <summary>
+	/// Adds a destroyed part for each saved one, moved by offset. Saved IDs are first brought up
+	/// to the ship's rules; one that names no part there is skipped.
+	/// </summary>
+	public void LoadSaveData(PartSaveData[] saveData, IntVector2 offset) {
+		if (saveData is null) {
+			throw new ArgumentNullException(nameof(saveData));
+		}
+
+		foreach (var data in saveData) {
+			var psd = data;
+			if (!this.Ship.Rules.TryUpgradePartSaveData(ref psd, out _)) {
+				continue;
+			}
+			this.CreateDestroyedPart(this.Ship.Rules.PartsByID[psd.ID], psd.Location + offset, psd.Rotation, psd.FlipX);
+		}
+	}
+
 	public DestroyedPart CreateDestroyedPart(PartRules rules, IntVector2 loc, int rot, bool flipX) {
 		DestroyedPart part = new(rules, loc, rot, flipX);
 		this.AddDestroyedPart(part);

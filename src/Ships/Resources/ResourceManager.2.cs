@@ -282,7 +282,7 @@ namespace Garvetix.Ships.Resources
             _storedResourceTotals.AddCount(resourceType, delta);
         }
 
-        public void UpdateCarriedResourceTotal(ID<ResourceRules> resourceType, int delta, Job crewJob)
+        public void UpdateCarriedResourceTotal(ID<ResourceRules> resourceType, int delta, Job crewJob = null)
         {
             // Resources carried for a transfer job of the same type on a ship count as in transit;
             // everything else a crew member carries counts as held.
@@ -690,6 +690,9 @@ namespace Garvetix.Ships.Resources
             if (sinkShip == null)
                 throw new ArgumentNullException(nameof(sinkShip));
 
+            var args = new ManualSourceSearchArgs(resourceType, valueType, sinkShip, perspectiveShip, sources);
+            void _TryAddSourceWithDistance(IResourceSource source) => AddManualSourceCandidate(source, ref args);
+
             foreach (BaseResourceStorage storage in BaseResourceStorage.GetAllSuppliersOnShip(Ship))
             {
                 if (storage is TypedResourceGrid)
@@ -720,6 +723,9 @@ namespace Garvetix.Ships.Resources
         {
             if (sourceShip == null)
                 throw new ArgumentNullException(nameof(sourceShip));
+
+            var args = new ManualSinkSearchArgs(resourceType, valueType, sourceShip, perspectiveShip, sinks);
+            void _TryAddSinkWithDistance(IResourceSink sink) => AddManualSinkCandidate(sink, ref args);
 
             foreach (BaseResourceStorage storage in BaseResourceStorage.GetAllSuppliersOnShip(Ship))
             {

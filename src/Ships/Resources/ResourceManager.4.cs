@@ -44,7 +44,7 @@ namespace Garvetix.Ships.Resources
             foreach (var ship in buildFromShips)
             {
                 using var sources = TempList<(IResourceSource, int)>.Alloc();
-                ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, sources);
+                ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, sources, false);
                 sources.Sort(CompareSourcesForTaking);
 
                 for (int i = 0; i < sources.Count; i++)
@@ -84,7 +84,7 @@ namespace Garvetix.Ships.Resources
                 {
                     using var sources = TempList<(IResourceSource, int)>.Alloc();
                     ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, sources,
-                        assumeUnknownCanBePickedUp: true);
+                        false);
                     sources.Sort(CompareSourcesForTaking);
                     var totalPurchased = GetTotalResourceListAmount(list);
                     // totalPurchased caps what may be taken from this ship to what this ship has
@@ -119,7 +119,7 @@ namespace Garvetix.Ships.Resources
             void _CancelNonConstructionTransfers(Nugget source, int mw)
             {
                 if (mw <= 0) return;
-                foreach (var resourceTransferJob in ResourceTransferJob.GetTransferJobsFor(source)
+                foreach (var resourceTransferJob in ResourceTransferJob.GetTransferJobsFor(source, MPValueType.Confirmed)
                              .OrderBy(rtj => rtj.ManualID))
                 {
                     if (resourceTransferJob.Sink.IsConstructionSink) continue;
@@ -343,7 +343,7 @@ namespace Garvetix.Ships.Resources
             foreach (var ship in done)
             {
                 ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, sources,
-                    assumeUnknownCanBePickedUp: true);
+                    false);
                 sources.Sort(CompareSourcesForTaking);
                 for (int i = 0; i < sources.Count && amount > 0; i++)
                 {
@@ -372,13 +372,13 @@ namespace Garvetix.Ships.Resources
             if (amount == 0) return;
             using var availableSinks = TempList<(IResourceSink, int)>.Alloc();
             GetAllAvailableResourceSinks(resourceType, MPValueType.Confirmed, availableSinks, true, false,
-                ignoreMPValueForNow: true);
+                ignoreAllowManualReceiveToggles: true);
             availableSinks.Sort((s1, s2) => ComparesSinksForReceiving(s1, s2, 0, false));
             for (int i = 0; i < availableSinks.Count && amount > 0; i++)
             {
                 var (sink, quantityAvailable) = availableSinks[i];
                 amount -= sink.ReceiveResources(resourceType, Mathx.Min(amount, quantityAvailable),
-                    isConstructionResource: false);
+                    false);
             }
         }
 
@@ -393,7 +393,7 @@ namespace Garvetix.Ships.Resources
             {
                 if (rtj.TradeType == TradeType.NpcTrade && rtj.ResourcesRequested.Confirmed > 0)
                 {
-                    rtj.Sink.ReceiveResources(rtj.ResourceType, rtj.ResourcesRequested.Confirmed);
+                    rtj.Sink.ReceiveResources(rtj.ResourceType, rtj.ResourcesRequested.Confirmed, rtj.IsSticky);
                     // Only the part not already in crew hands comes from the source. Worked
                     // example: 10 confirmed with 4 in hand delivers 10 to the sink and subtracts 6
                     // from the source.

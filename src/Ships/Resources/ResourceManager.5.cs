@@ -145,7 +145,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 	
 	private void SearchForSources(SinkInfo sink)
 	{
-		var io = new io() { sink = sink };
+		var io = new SourceCheckArgs(sink);
 		io.sink.Sources.Clear();
 		io.sink.SourceType = io.sink.GetDesiredResourceType();
 		int consignedAmount = io.sink.AnticipatedDelivery.Confirmed;
@@ -158,7 +158,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 		if(requestedAmount <= 0)
 			return;
 
-		var dest = io.sink.Sink.GetDeliveryDestination();
+		var dest = io.sink.Sink.GetDeliveryDestination(null, null);
 		var part = dest.Part;
 		IntRect cellsToCheck;
 		if(dest.SpecificPoint.HasValue)
@@ -178,7 +178,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 		if(_tileSources.TryGetValue(io.sink.SourceType, out Dictionary<IntVector2, TempList<SourceInfo>> tileToSourceDict))
 		{
 			foreach((IntVector2 cell, float dist) in
-				    Ship.Paths.SearchCellsFrom(cellsToCheck, breathFirst:true,
+				    Ship.Paths.SearchCellsFrom(cellsToCheck, true,
 					    Ship.Rules.MaxPartSearchIterations))
 			{
 				float time = dist / fastestCrewSpeed;
@@ -408,7 +408,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 							this.Ship.Jobs.AddJob(job);
 							break;
 						case JobUpdateMode.Remove:
-							this.Ship.Jobs.RemoveJob(job);
+							this.Ship.Jobs.RemoveJob(job, true);
 							break;
 						case JobUpdateMode.Update:
 							job.ResourcesRequested = new MPValue<int>(newInt);
@@ -481,7 +481,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 					float sinkTime = sink.Sources[i].Item3;
 					
 					if(!info.Source.IsValidResourceSource ||
-					   !sink.Sink.CheckPriority(info.Source, consignOnly: false, MPValueType.Confirmed) ||
+					   !sink.Sink.CheckPriority(info.Source, false, MPValueType.Confirmed) ||
 					   info.Source.ResourceType != resType ||
 					   !info.Source.IsSinkReachable(sink.Sink, false, true))
 					{

@@ -13,6 +13,7 @@ using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Crew.Pathing;
 using Halfling;
+using Halfling.Diagnostics;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Timing;
@@ -54,7 +55,7 @@ namespace Garvetix.Ships.Resources
                 // whole part is spent this tick and the remainder carries over, so across ticks
                 // each normal job gets an expensive check at roughly the configured rate. With 4
                 // jobs, dt 0.1 and rate 5, 2 checks are added per tick.
-                _accumulatedManualJobExpensiveChecks += normalJobs.Count * dt * GameApp.Rules.Crew.ManualTransferJobExpensiveCheckInterval;
+                _accumulatedManualJobExpensiveChecks += normalJobs.Count * (float)dt * GameApp.Rules.Crew.ManualTransferJobExpensiveCheckInterval;
                 int numExpensiveChecks = (int)_accumulatedManualJobExpensiveChecks;
                 _accumulatedManualJobExpensiveChecks -= numExpensiveChecks;
                 int endExpensiveCheckIndex = _nextManualJobExpensiveCheckIndex + numExpensiveChecks;
@@ -114,6 +115,19 @@ namespace Garvetix.Ships.Resources
             pendingJobs?.Dispose();
             if (toRemove != null)
                 RemoveManualJobsMarkedForRemoval(toRemove);
+
+            void RemoveManualJobsMarkedForRemoval(TempList<ResourceTransferJob> jobs)
+            {
+                // As with salvage jobs, removal is deferred through the deterministic queue keyed
+                // by ship ID, so the manual list is not changed mid-iteration and the order
+                // matches across peers. The list goes back to the pool once its jobs are removed.
+                Sim.EnqueueDeterministic(Ship.UniqueID, () =>
+                {
+                    for (int i = 0; i < jobs.Count; i++)
+                        RemoveManualTransferJob(jobs[i]);
+                    jobs.Dispose();
+                });
+            }
         }
 
         private void ExpireSalvageJobs(Time dt)
@@ -140,7 +154,7 @@ namespace Garvetix.Ships.Resources
             {
                 // This uses the same fractional-accumulator throttling as the manual transfer
                 // jobs.
-                _accumulatedSalvageJobExpensiveChecks += normalJobs.Count * dt * GameApp.Rules.Crew.SalvageJobExpensiveCheckInterval;
+                _accumulatedSalvageJobExpensiveChecks += normalJobs.Count * (float)dt * GameApp.Rules.Crew.SalvageJobExpensiveCheckInterval;
                 int numExpensiveChecks = (int)_accumulatedSalvageJobExpensiveChecks;
                 _accumulatedSalvageJobExpensiveChecks -= numExpensiveChecks;
                 int endExpensiveCheckIndex = _nextSalvageJobExpensiveCheckIndex + numExpensiveChecks;
@@ -229,7 +243,7 @@ namespace Garvetix.Ships.Resources
                     // The job is detached without expiring so it stays alive for the new ship.
                     // Both the list and the ID index must be updated together so they stay in
                     // step.
-                    oldShip.Jobs.RemoveJob(job, expire: false);
+                    oldShip.Jobs.RemoveJob(job, false);
                     bool removed = _manualTransferJobs.Remove(job);
                     Debug.Assert(removed);
                     removed = _manualTransferJobsByID.Remove(job.ManualID.Value);
@@ -249,7 +263,7 @@ namespace Garvetix.Ships.Resources
         private void GetUsableConstructionResourceShips(List<Ship> ships)
         {
             Circle detectionArea = Ship.DetWorldBoundingCircle.Inflate(GameApp.Rules.Crew.LoseHomeShipWarningDistance);
-            Sim.Ships.DetFindIntersectingWith(detectionArea, ships, requireFullOverlap: false, requireIsJunk: Ship.IsJunk, s => s.IsSamePlayerAs(Ship));
+            Sim.Ships.DetFindIntersectingWith(detectionArea, ships, false, Ship.IsJunk, s => s.IsSamePlayerAs(Ship));
             // A ship with no parts is included itself even if the search did not return it. This
             // includes ships that fail the junk filter.
             if (Ship.Parts.Count == 0 && !ships.Contains(Ship))
@@ -372,7 +386,7 @@ namespace Garvetix.Ships.Resources
         private void GetBuyableConstructionResourceShips(List<Ship> ships)
         {
             Circle detectionArea = Ship.DetWorldBoundingCircle.Inflate(GameApp.Rules.Crew.LoseHomeShipWarningDistance);
-            Sim.Ships.DetFindIntersectingWith(detectionArea, ships, requireFullOverlap: false, requireIsJunk: false, s => !s.IsSamePlayerAs(Ship) && Sim.Mode.AllowResourceTrade(Ship, s));
+            Sim.Ships.DetFindIntersectingWith(detectionArea, ships, false, false, s => !s.IsSamePlayerAs(Ship) && Sim.Mode.AllowResourceTrade(Ship, s));
         }
 
         private void GetBuyableConstructionResourceShips(List<Ship> ships, ID<ResourceRules> resourceType)
@@ -420,7 +434,7 @@ namespace Garvetix.Ships.Resources
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static bool GetValidSource(SourceInfo source, ref SourceCheckArgs a) =>
+        private static bool CheckSource(SourceInfo source, ref SourceCheckArgs a) =>
             source.Source.IsValidResourceSource && a.sink.Sink.CheckPriority(source.Source, false, MPValueType.Confirmed);
 
         private static int CompareSourcesForTaking((IResourceSource source, int quantity) s1, (IResourceSource source, int quantity) s2)

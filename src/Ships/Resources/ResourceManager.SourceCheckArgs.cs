@@ -3,7 +3,7 @@ namespace Garvetix.Ships.Resources;
 partial class ResourceManager
 {
 	/// <summary>
-	/// What <see cref="GetValidSource"/> checks a source against: the sink looking for it.
+	/// What <see cref="CheckSource"/> checks a source against: the sink looking for it.
 	/// </summary>
 	private struct SourceCheckArgs
 	{

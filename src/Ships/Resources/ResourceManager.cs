@@ -75,11 +75,11 @@ namespace Garvetix.Ships.Resources
 			{
 				var total = 0;
 				foreach (var (resType, count) in _storedResourceTotals)
-					total += Sim.Mode.GetResourceSellRefund(resType) * count;
+					total += Sim.Mode.GetResourceSellRefund(resType, Ship.Metadata.PlayerIndex) * count;
 				foreach (var (resType, count) in _heldResourceTotals)
-					total += Sim.Mode.GetResourceSellRefund(resType) * count;
+					total += Sim.Mode.GetResourceSellRefund(resType, Ship.Metadata.PlayerIndex) * count;
 				foreach (var (resType, count) in _inTransitResourceTotals)
-					total += Sim.Mode.GetResourceSellRefund(resType) * count;
+					total += Sim.Mode.GetResourceSellRefund(resType, Ship.Metadata.PlayerIndex) * count;
 				return total;
 			}
 		}
@@ -243,7 +243,7 @@ namespace Garvetix.Ships.Resources
 				var receiver = GetBestReceivingSink(resourceType, amount, MPValueType.Confirmed, out var payScore, false, false, false, ignoreAllowManualReceiveToggles);
 				if (receiver == null)
 					break;
-				var added = receiver.ReceiveResources(resourceType, amount);
+				var added = receiver.ReceiveResources(resourceType, amount, false);
 				amount -= added;
 			}
 			return amountReq - amount;
@@ -301,7 +301,7 @@ namespace Garvetix.Ships.Resources
 				if (rr.IsStackable)
 					AddToTileSources(ResourceRules.Stackable);
 			}
-			if (source.ContiguousPathSets is ContiguousPathSetSegmentDict dict)
+			if (source.ContiguousPathSets is IEnumerable<ContiguousPathSet> sets)
 			{
 				AddToPathSources(resType);
 				if (rr.IsStackable)
@@ -315,6 +315,55 @@ namespace Garvetix.Ships.Resources
 			// This count feeds the integrity hash, so every register must be matched by an
 			// unregister.
 			_sourceCount += 1;
+
+			// Files the source under each tile it covers, so a sink's path search meets it cell by
+			// cell.
+			void AddToTileSources(ID<ResourceRules> type)
+			{
+				if (!_tileSources.TryGetValue(type, out var tiles))
+					_tileSources.Add(type, tiles = new Dictionary<IntVector2, TempList<SourceInfo>>());
+				for (int y = rect.Top; y < rect.Bottom; y++)
+				{
+					for (int x = rect.Left; x < rect.Right; x++)
+					{
+						var tile = new IntVector2(x, y);
+						if (!tiles.TryGetValue(tile, out var tileSources))
+							tiles.Add(tile, tileSources = TempList<SourceInfo>.Alloc());
+						tileSources.Add(info);
+					}
+				}
+			}
+
+			// Files the source under each path set it lies in, once for each of its segments there,
+			// as RemoveSourceFromPathSets takes it out once for each.
+			void AddToPathSources(ID<ResourceRules> type)
+			{
+				foreach (var set in sets)
+					AddToPathSet(type, set);
+			}
+
+			void AddToPathSet(ID<ResourceRules> type, ContiguousPathSet set)
+			{
+				var setSources = s_pathSetSources.GetOrAdd(type, _ => new ConditionalWeakTable<ContiguousPathSet, TempList<SourceInfo>>());
+				setSources.GetValue(set, _ => TempList<SourceInfo>.Alloc()).Add(info);
+			}
+
+			// The source's part joins or leaves path sets as the ship's paths change; the index
+			// follows it.
+			void OnSourceAddedToContiguousPathSet(ContiguousPathSet set, IntRect segment)
+			{
+				AddToPathSet(resType, set);
+				if (rr.IsStackable)
+					AddToPathSet(ResourceRules.Stackable, set);
+			}
+
+			void OnSourceRemovedFromContiguousPathSet(ContiguousPathSet set, IntRect segment)
+			{
+				var a = new SourceRemovalArgs(info, segment, new[] { set });
+				RemoveSourceFromPathSets(resType, ref a);
+				if (rr.IsStackable)
+					RemoveSourceFromPathSets(ResourceRules.Stackable, ref a);
+			}
 		}
 
 		/// <summary>
@@ -339,7 +388,7 @@ namespace Garvetix.Ships.Resources
 				if (rr.IsStackable)
 					RemoveFromTileSources(ResourceRules.Stackable);
 			}
-			if (source.ContiguousPathSets is ContiguousPathSetSegmentDict dict)
+			if (source.ContiguousPathSets is IEnumerable<ContiguousPathSet> sets)
 			{
 				RemoveFromPathSources(resType);
 				if (rr.IsStackable)
@@ -350,6 +399,18 @@ namespace Garvetix.Ships.Resources
 			}
 
 			_sourceCount -= 1;
+
+			void RemoveFromTileSources(ID<ResourceRules> type)
+			{
+				var a = new SourceRemovalArgs(info, rect, null);
+				RemoveSourceFromTiles(type, ref a);
+			}
+
+			void RemoveFromPathSources(ID<ResourceRules> type)
+			{
+				var a = new SourceRemovalArgs(info, default, sets);
+				RemoveSourceFromPathSets(type, ref a);
+			}
 		}
 
 		/// <summary>

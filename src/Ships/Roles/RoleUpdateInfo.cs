@@ -7,6 +7,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
+using Halfling;
 using Halfling.Collections;
 using Halfling.Graphics;
 using Halfling.Pooling;
@@ -381,7 +382,7 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		foreach (SourceRoleChange sourceRoleChange in SourceRoleChanges)
 		{
 			PartInfo sourcePart = sourceRoleChange.SourcePart;
-			Part sourcePartInstance = sourcePart.GetPart(Ship, returnNullForLooseArchetypes: false);
+			Part sourcePartInstance = sourcePart.GetPart(Ship);
 			CrewSource crewSource = sourcePartInstance != null ? CrewSource.GetOnPart(sourcePartInstance) : null;
 			if (crewSource != null)
 			{
@@ -394,10 +395,10 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		foreach (SourceTargetChange sourceTargetAdd in SourceTargetAdds)
 		{
 			PartInfo sourcePart = sourceTargetAdd.SourcePart;
-			Part sourcePartInstance = sourcePart.GetPart(Ship, returnNullForLooseArchetypes: false);
+			Part sourcePartInstance = sourcePart.GetPart(Ship);
 			CrewSource crewSource = sourcePartInstance != null ? CrewSource.GetOnPart(sourcePartInstance) : null;
 			PartInfo targetPart = sourceTargetAdd.TargetPart;
-			Part part = targetPart.GetPart(Ship, returnNullForLooseArchetypes: false);
+			Part part = targetPart.GetPart(Ship);
 			// Skips the live link if either part is missing or cannot be targeted, but the
 			// metadata below is still updated, keeping it in step with CanApply's checks.
 			if (crewSource != null && part != null && part.Rules.CanBeCrewSourceTarget && !crewSource.IsTargetingPart(part))
@@ -409,10 +410,10 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		foreach (SourceTargetChange sourceTargetRemove in SourceTargetRemoves)
 		{
 			PartInfo sourcePart = sourceTargetRemove.SourcePart;
-			Part sourcePartInstance = sourcePart.GetPart(Ship, returnNullForLooseArchetypes: false);
+			Part sourcePartInstance = sourcePart.GetPart(Ship);
 			CrewSource crewSource = sourcePartInstance != null ? CrewSource.GetOnPart(sourcePartInstance) : null;
 			PartInfo targetPart = sourceTargetRemove.TargetPart;
-			Part part = targetPart.GetPart(Ship, returnNullForLooseArchetypes: false);
+			Part part = targetPart.GetPart(Ship);
 			if (crewSource != null && part != null && part.Rules.CanBeCrewSourceTarget && crewSource.IsTargetingPart(part))
 			{
 				crewSource.RemovePartTarget(part);

@@ -66,7 +66,7 @@ namespace Garvetix.Simulation.Cameras
 				if (FRTargetRotation != Direction.Zero || (!hasOpenToolbox && FrameOfRotation != null))
 				{
 					if (!hasOpenToolbox)
-						SetFrameOfRotation(null, setTarget: true, instant: false);
+						SetFrameOfRotation(null, keepWorldRotation: true, resetTargetRotation: false);
 					FRTargetRotation = Direction.Zero;
 				}
 			}
@@ -100,7 +100,7 @@ namespace Garvetix.Simulation.Cameras
 				totalRot += (float)App.Clock.DeltaTime;
 			if (Inputs.View.RotateLeft)
 				totalRot -= (float)App.Clock.DeltaTime;
-			return totalRot * Settings.KeyboardRotSpeed;
+			return (float)totalRot * Settings.KeyboardRotSpeed;
 		}
 
 		private float GetTotalZoom()
@@ -221,18 +221,18 @@ namespace Garvetix.Simulation.Cameras
 
 					if (part != null)
 					{
-						FocusOn(part, Inputs.Game.AppendSelection, shouldSetFRTargetZoomScale: true, overwriteOffset: false, overwriteZoom: false, overwriteZoomAtCursor: false, overwriteRotation: false, disableZoomAtCursor: false, unselectIfAlreadySelected: false);
+						FocusOn(part, Inputs.Game.AppendSelection, playSound: true, cancelOnArrival: false, setFrameOfReference: false, setFrameOfRotation: false, zeroFRRotation: false, clearFrameOfReference: false, clearFrameOfRotation: false);
 
 						// Assume the user wants to follow the whole
 						// ship rather than the individual part.
 						SetFrameOfReference(ship, true);
 
 						if (Inputs.View.FocusCursorMode)
-							SetFrameOfRotation(ship, setTarget: true, instant: true);
+							SetFrameOfRotation(ship, keepWorldRotation: true, resetTargetRotation: true);
 					}
 					else
 					{
-						FocusOn(ship, Inputs.Game.AppendSelection, shouldSetFRTargetZoomScale: true, overwriteOffset: false, overwriteZoom: true, overwriteZoomAtCursor: Inputs.View.FocusCursorMode, overwriteRotation: true, disableZoomAtCursor: false, unselectIfAlreadySelected: true);
+						FocusOn(ship, Inputs.Game.AppendSelection, playSound: true, cancelOnArrival: false, setFrameOfReference: true, setFrameOfRotation: Inputs.View.FocusCursorMode, zeroFRRotation: true, clearFrameOfReference: false, clearFrameOfRotation: true);
 					}
 				}
 				else
@@ -240,7 +240,7 @@ namespace Garvetix.Simulation.Cameras
 					// We've released the middle mouse button over empty
 					// space, so track on that position.
 					var fp = new FixedPointFocusTarget(FRMouseLoc, FrameOfReference, this);
-					FocusOn(fp, false, shouldSetFRTargetZoomScale: true, overwriteOffset: true, overwriteZoom: false, overwriteZoomAtCursor: false, overwriteRotation: false, disableZoomAtCursor: false, false);
+					FocusOn(fp, false, playSound: true, cancelOnArrival: true, setFrameOfReference: false, setFrameOfRotation: false, zeroFRRotation: false, clearFrameOfReference: false, false);
 				}
 
 				// Clearing also happens when the button is no longer held, so a release missed

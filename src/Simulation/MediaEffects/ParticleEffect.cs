@@ -231,7 +231,7 @@ namespace Garvetix.Simulation.MediaEffects
 					// each grown by the inflate margin.
 					if (!cshape.IntersectsWith(offSimRect) && (offMvRect == null || !cshape.IntersectsWith(offMvRect.Value))) // Check it's on screen
 						return false;
-					if (!Sim.Ships.LocalPlayerSightCirclesIntersectWith(cshape, wallHacking: false)) // Check it's not out of sight
+					if (!Sim.Ships.LocalPlayerSightCirclesIntersectWith(cshape, deterministic: false)) // Check it's not out of sight
 						return false;
 				}
 				else
@@ -239,7 +239,7 @@ namespace Garvetix.Simulation.MediaEffects
 					if (!offSimRect.Contains(Node.WorldLocation) && (offMvRect == null || !offMvRect.Value.Contains(Node.WorldLocation))) // Check it's on screen
 						return false;
 					// The inflate value is reused as the sight-check radius around the node.
-					if (!Sim.Ships.LocalPlayerSightCirclesIntersectWith(new Circle(Node.WorldLocation, Rules.DontEmitWhenOffScreenSizeInflate), wallHacking: false)) // Check it's not out of sight
+					if (!Sim.Ships.LocalPlayerSightCirclesIntersectWith(new Circle(Node.WorldLocation, Rules.DontEmitWhenOffScreenSizeInflate), deterministic: false)) // Check it's not out of sight
 						return false;
 				}
 			}

@@ -366,6 +366,31 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 		SpawnerAdded?.Invoke(this, spawner);
 	}
 
+	/// <summary>
+	/// Keeps a moving spawner in the lists of the cell it is now in.
+	/// </summary>
+	private void OnStasisSpawnerLocationChanged(StasisSpawner spawner, Vector2 oldLoc, Vector2 newLoc) {
+		var oldCell = GetCell(oldLoc);
+		var newCell = GetCell(newLoc);
+		if (oldCell == newCell)
+			return;
+		if (MoveBetweenCells(_stasisSpawners) && spawner.SupportsPreloading && !_preloadedStasisSpawners.Contains(spawner))
+			MoveBetweenCells(_preLoadableStasisSpawners);
+
+		bool MoveBetweenCells(Dictionary<IntVector2, TempList<StasisSpawner>> lists) {
+			if (!lists.TryGetValue(oldCell, out var oldList) || !oldList.Remove(spawner))
+				return false;
+			if (oldList.Count == 0) {
+				lists.Remove(oldCell);
+				oldList.Dispose();
+			}
+			if (!lists.TryGetValue(newCell, out var newList))
+				lists.Add(newCell, newList = TempList<StasisSpawner>.Alloc());
+			newList.Add(spawner);
+			return true;
+		}
+	}
+
 	public void RemoveStasisSpawner(StasisSpawner spawner) {
 		if (spawner is null)
 			throw new ArgumentNullException(nameof(spawner));
@@ -532,7 +557,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 				foreach (var ship in list) {
 					// A ship can refuse stasis by returning false; it then stays in the sim.
 					if (ship.OnEnteringStasis()) {
-						_ = Sim.Ships.Remove(ship);
+						Sim.Ships.Remove(ship, dispose: false, handleLostShip: false);
 						AddStasisSpawner(new SerializedStasisShip(ship, Sim));
 					}
 				}

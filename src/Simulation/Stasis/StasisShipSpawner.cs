@@ -425,13 +425,13 @@ internal class StasisShipSpawner : StasisSpawner, IDisposable, ITextProvider
         {
             // Crew is created only when no remembered crew will be restored afterwards.
             ship = ShipFile.LoadFullShip(PlayerIndex,
-                                         initToShipyardLoadout: false,
-                                         randomizeInventories: false,
-                                         createRuntimeCrew: SpawnCrew && ResourcesMemory == null,
-                                         applyBlueprintDamage: false,
-                                         applyHullerDefaults: false,
+                                         blueprintsOnly: false,
+                                         centerOnZero: false,
+                                         spawnWithCrew: SpawnCrew && ResourcesMemory == null,
+                                         initializeToMax: false,
+                                         builtByPlayer: false,
                                          randSeed: RandSeed,
-                                         idToUse: ReservedObjectID);
+                                         id: ReservedObjectID);
 
             if (OverrideName != null)
                 ship.Metadata.PlainShipName = OverrideName;
@@ -442,7 +442,7 @@ internal class StasisShipSpawner : StasisSpawner, IDisposable, ITextProvider
             // Blueprints are filled first; resources are topped up only after the remembered or
             // loadout resources are applied.
             if (InitToMax)
-                ship.InitializeToMax(blueprints: true, resources: false);
+                ship.InitializeToMax(fillResources: false, teleportCrew: true);
 
             if (ResourcesMemory != null)
                 ResourcesMemory.RestoreResources(ship);
@@ -450,7 +450,7 @@ internal class StasisShipSpawner : StasisSpawner, IDisposable, ITextProvider
                 ShipSpawner.AddResourceLoadout(ship, ResourceLoadout, RandSeed);
 
             if (InitToMax || ResourceLoadout != null)
-                ship.InitializeToMax(blueprints: false, resources: true);
+                ship.InitializeToMax(fillResources: true, teleportCrew: false);
 
             if (AI is { } id)
                 ship.AI = new ShipAI(GameApp.Rules.ShipAIs[id], AIParameters!);
@@ -568,7 +568,7 @@ internal class StasisShipSpawner : StasisSpawner, IDisposable, ITextProvider
             ship.DoPreStasisActions();
             // The handler detaches before removal; Spawn adds a new one when the ship has none.
             ship.RemoveSpecialComponent(this);
-            sim.Ships.Remove(ship, false, detachChildren: false, removeFromGridLater: false);
+            sim.Ships.Remove(ship, false, handleLostShip: false, doingLocalJump: false);
             if (wasAltered && OriginalSpawner.RememberPhysicalState)
             {
                 // Serialization and compression run off the sim thread; the ship lock orders this

@@ -3,6 +3,8 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Ships;
+using Garvetix.Data;
+using Garvetix.Simulation.Doodads;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Scene2D;
@@ -123,6 +125,66 @@ internal abstract class StasisSpawner : IGenericSerializable
     public virtual void WriteTo(GenericSerialWriter writer)
     {
         writer.ReflectiveWrite(this);
+    }
+
+    /// <summary>
+    /// Moves the spawner toward a destination at the given speed (world units per second) for
+    /// one fixed update, steering around the avoidable doodads that match the tags. The doodads
+    /// to avoid are looked up again once a second and kept in the state.
+    /// </summary>
+    /// <returns>Whether the destination was reached.</returns>
+    public bool MoveTowards(Vector2 dest, float speed, SimRoot sim, HashSet<ID<IAvoidableDoodad>>? avoidTags, ref DestAvoidanceState avoidState, float avoidBuffer = 0)
+    {
+        if (sim == null)
+            throw new ArgumentNullException(nameof(sim));
+
+        float stepLength = speed * (float)sim.FixedUpdater.Interval;
+        Vector2 loc = Location;
+        if (loc.DistanceSquaredTo(dest) <= stepLength * stepLength)
+        {
+            Location = dest;
+            return true;
+        }
+
+        if (avoidTags != null && sim.LogicalTime >= avoidState.NextUpdate)
+        {
+            avoidState.NextUpdate = sim.LogicalTime + Time.FromSeconds(1);
+            avoidState.AvoidCircles ??= new List<Circle>();
+            avoidState.AvoidCircles.Clear();
+            foreach (var doodad in sim.Doodads.AvoidableDoodads)
+            {
+                if (doodad.MatchesTags(avoidTags))
+                    avoidState.AvoidCircles.Add(doodad.WorldCircle.Inflate(avoidBuffer));
+            }
+        }
+
+        Vector2 dir = (dest - loc).Normalize();
+        if (avoidState.AvoidCircles != null)
+        {
+            foreach (var circle in avoidState.AvoidCircles)
+            {
+                // A circle that holds the destination is not steered around, or the spawner could
+                // never arrive.
+                if (circle.Contains(dest))
+                    continue;
+                Vector2 next = loc + dir * stepLength;
+                if (circle.Contains(next))
+                {
+                    // Slides along the circle's edge, turning the way that keeps closer to the
+                    // destination's side.
+                    Vector2 outward = (next - circle.Center).Normalize();
+                    Vector2 tangent = outward.Rotate90();
+                    if (tangent.Dot(dest - loc) < 0)
+                        tangent = -tangent;
+                    dir = tangent;
+                    if (circle.Contains(loc))
+                        dir = (dir + outward).Normalize();
+                }
+            }
+        }
+
+        Location = loc + dir * stepLength;
+        return false;
     }
 
     public struct DestAvoidanceState

@@ -568,6 +568,8 @@ public class WindowBox<T> : ScrollBox<T> where T : Widget
 		TitleBox.Components.Add(DragController);
 		ResizeController = new WidgetResizeController(this) { ResizeTarget = this };
 		Components.Add(ResizeController);
+		RaiseController = new RaiseController();
+		Components.Add(RaiseController);
 		if (template != null)
 			CopySettingsFrom(template);
 	}
@@ -577,6 +579,8 @@ public class WindowBox<T> : ScrollBox<T> where T : Widget
 	public ImageButton CloseButton { get; }
 	public WidgetDragController DragController { get; }
 	public WidgetResizeController ResizeController { get; }
+	/// <summary>Raises the window over its siblings when clicked.</summary>
+	public RaiseController RaiseController { get; }
 
 	/// <summary>Whether clicking the close button makes the window inactive.</summary>
 	public bool AutoClose { get; set; } = true;

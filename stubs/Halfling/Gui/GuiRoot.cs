@@ -159,6 +159,12 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 
 	public void AddOneTimePreInputCallback(Action<IGuiRoot> callback) => _preInput.Add(callback);
 	public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback) => _preDraw.Add(callback);
+
+	readonly List<(int Order, Action<IGuiRoot> Callback)> _orderedPreDraw = new();
+
+	/// <summary>A pre-draw callback run after the unordered ones, lowest order first (equal orders in the order added).</summary>
+	public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int order)
+		=> _orderedPreDraw.Insert(_orderedPreDraw.FindLastIndex(c => c.Order <= order) + 1, (order, callback));
 	public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback) => _preInputOrDraw.Add(callback);
 
 	/// <summary>Completes right before this root's draw step, count steps from now.</summary>
@@ -215,6 +221,10 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		Draw();
 	}
 
+	/// <summary>Raised each frame before and after the tree's input.</summary>
+	public event EventHandler<EventArgs>? BeforeFrameInput;
+	public event EventHandler<EventArgs>? AfterFrameInput;
+
 	/// <summary>One frame of input: callbacks, layout, then every active widget's input.</summary>
 	public virtual void Input()
 	{
@@ -222,9 +232,11 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		RunCallbacks(_preInputOrDraw);
 		Widget.s_frame++;
 		PerformLayout();
+		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
 		_rootWidget?.ProcessInput();
 		_overlay.ProcessInput();
 		Reacted = false;
+		AfterFrameInput?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>One frame of drawing: callbacks, layout, then every active widget's draw (nothing shows).</summary>
@@ -248,6 +260,13 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 				tcs.TrySetResult(true);
 		}
 		RunCallbacks(_preDraw);
+		if (_orderedPreDraw.Count > 0)
+		{
+			var due = _orderedPreDraw.ToArray();
+			_orderedPreDraw.Clear();
+			foreach (var (_, callback) in due)
+				callback(this);
+		}
 		RunCallbacks(_preInputOrDraw);
 		Widget.s_frame++;
 		PerformLayout();

@@ -466,14 +466,14 @@ public class DropList<T> : DropButton where T : Widget
 }
 
 [ReflectiveSerialization(Explicit = true)]
-public class DropList : DropList<ListItem>
+public class DropList : DropList<SelectableButton>
 {
 	static DropList? s_default;
 	public static new DropList Default => s_default ??= new DropList((DropList?)null);
 
 	public DropList() : this(Default) { }
 
-	public DropList(DropList? template) : base((DropList<ListItem>?)null)
+	public DropList(DropList? template) : base((DropList<SelectableButton>?)null)
 	{
 		if (template != null)
 			CopySettingsFrom(template);

@@ -26,6 +26,9 @@ public abstract class InputButton : IInputButton
 	/// <summary>The same as IsDown.</summary>
 	public bool Value => IsDown;
 
+	/// <summary>The same as IsDown.</summary>
+	public bool Active => IsDown;
+
 	public InputManager InputManager => GetInputManager();
 
 	protected abstract InputManager GetInputManager();

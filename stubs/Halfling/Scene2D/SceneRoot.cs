@@ -45,6 +45,7 @@ public class SceneRoot : SceneNode
 	private readonly List<(int Remaining, TaskCompletionSource<bool> Done)> _untilUpdate = new();
 	private readonly List<(int Remaining, TaskCompletionSource<bool> Done)> _untilAfterUpdate = new();
 	private readonly List<(int Remaining, TaskCompletionSource<bool> Done)> _untilAfterFixedUpdate = new();
+	private readonly List<(int Remaining, TaskCompletionSource<bool> Done)> _untilDraw = new();
 
 	public SceneRoot()
 		: this("Scene Root")
@@ -158,6 +159,8 @@ public class SceneRoot : SceneNode
 	public Task UntilAfterUpdate(int count = 1) => Until(_untilAfterUpdate, count);
 	/// <summary>Completes at the end of the <paramref name="count"/>th next fixed step.</summary>
 	public Task UntilAfterFixedUpdate(int count = 1) => Until(_untilAfterFixedUpdate, count);
+	/// <summary>Completes at the start of the <paramref name="count"/>th next draw.</summary>
+	public Task UntilDraw(int count = 1) => Until(_untilDraw, count);
 
 	private static Task Until(List<(int Remaining, TaskCompletionSource<bool> Done)> waits, int count)
 	{
@@ -457,6 +460,7 @@ public class SceneRoot : SceneNode
 	/// <summary>Draws the scene as seen through <paramref name="viewport"/> (called by the viewport).</summary>
 	internal void DrawViewport(SceneViewport viewport, SceneCamera camera)
 	{
+		Tick(_untilDraw);
 		RunOnce(_preDraw);
 		RefreshBounds();
 		RotRect viewRect = viewport.GetWorldViewRect();

@@ -222,7 +222,7 @@ class MPMoveResourcesInput : MPInput
             => tile switch
                {
                    TypedResourceGrid.ResourceTile or FlexResourceGrid.ResourceTile => true,
-                   BaseResourceStorage { Rules.UITileRect.HasValue: true } => true,
+                   BaseResourceStorage { Rules.UITileRect: not null } => true,
                    Airlock when sink => true,
                    Nugget when !sink => true,
                    _ => false

@@ -1,3 +1,4 @@
+using Halfling;
 using System;
 using System.Collections.Generic;
 using Garvetix.Ships;

@@ -136,7 +136,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			for (int i = pendingUpdates.Count - 1; i >= 0; i--)
 			{
 				using ShipUpdateInfo reversed = pendingUpdates[i].Reverse();
-				reversed.ApplyBlueprints(worldPartSpawnQueue, worldDoorSpawnQueue, refund: false);
+				reversed.ApplyBlueprints(worldPartSpawnQueue, worldDoorSpawnQueue);
 			}
 			// The local player's oldest pending entry is this command's optimistic copy.
 			if (isLocalPlayer && pendingUpdates.Count > 0 && pendingUpdates[0].MatchesUpdates(sui))
@@ -223,7 +223,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 							}
 						}
 					}
-					sui.QueuePhysical(instant: true, isRepair, allowPartials);
+					sui.QueuePhysical((Flags & UpdateShipFlags.UpdateDestroyed) != 0, isRepair, allowPartials);
 					break;
 				}
 				default:
@@ -275,7 +275,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 						using TempList<ID<ResourceRules>> insufficientResources = TempList<ID<ResourceRules>>.Alloc();
 						// An unaffordable repair still passes if the mode allows repair debt and
 						// no resource is short.
-						if (!shipCost.CanPlayerAfford(playerIndex, sui.Ship, out _, insufficientResources) && (insufficientResources.Count > 0 || !isRepair || !game.Sim.Mode.AllowRepairDebt(playerIndex)))
+						if (!shipCost.CanPlayerAfford(playerIndex, sui.Ship, out _, insufficientResources, MPValueType.Confirmed) && (insufficientResources.Count > 0 || !isRepair || !game.Sim.Mode.AllowRepairDebt(playerIndex)))
 						{
 							return false;
 						}
@@ -323,7 +323,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 				if (sui.HasPhysicalModifications)
 				{
 					InvalidReasons invalidReasons;
-					if (isBuild && !sui.TestValidity(includeBlocking: true, out invalidReasons))
+					if (isBuild && !sui.TestValidity(true, out invalidReasons))
 					{
 						return false;
 					}

@@ -5,6 +5,7 @@ using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Simulation;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Input;
@@ -78,6 +79,24 @@ namespace Garvetix.Modes.Career.Comms
 
 			// Cleared after drawing so a stale override cannot outlive the hover that set it.
 			OverrideTargetShip = null;
+		}
+
+		/// <summary>
+		/// Draws the radio link as one quad from the calling ship toward the target: as wide as the
+		/// caller where it starts and as the target circle where it ends, which is targetRadius
+		/// short of the target's center, at its edge. The material runs across the link in U and
+		/// along it in V.
+		/// </summary>
+		private static void DrawRadioUnderlay(Circle from, Circle to, float targetRadius, IMaterial material)
+		{
+			Vector2 dir = (to.Center - from.Center).Normalize();
+			if (dir == Vector2.Zero)
+				return;
+			Vector2 side = new Vector2(-dir.Y, dir.X);
+			Vector2 end = to.Center - dir * targetRadius;
+			App.Graphics.SetToMaterial(material);
+			App.Graphics.Draw(new Quad(from.Center - side * from.Radius, from.Center + side * from.Radius,
+			                           end - side * to.Radius, end + side * to.Radius, Color.White));
 		}
 
 		private Ship GetTargetShip(Ship selectedShip)

@@ -369,7 +369,7 @@ namespace Garvetix.Modes.Career.Comms
 
 			private void OnLogoClicked(object sender, EventArgs e)
 			{
-				Ship.Sim.Camera.ViewController.FocusOn(Ship, appendToSelection: Inputs.Game.AppendSelection);
+				Ship.Sim.Camera.ViewController.FocusOn(Ship, append: Inputs.Game.AppendSelection);
 			}
 
 			private void OnMouseOver(object sender, EventArgs e) => _toolbox._commsState.OverrideTargetShip = Ship;

@@ -102,7 +102,7 @@ namespace Garvetix.Modes.Career.Missions
             this.Parented += this.OnParented;
             this.Unparenting += OnUnparenting;
             Garvetix.Gui.WidgetRules.AddDialogTweens(this);
-            this.AddBlur();
+            Garvetix.Gui.WidgetRules.AddBlur(this);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using Halfling;
 using static Halfling.App;
 using Halfling.Gui;
 using Garvetix.Data;

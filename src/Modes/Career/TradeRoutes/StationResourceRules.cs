@@ -21,7 +21,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
     /// Desired trade delta of one resource at a station; carries no reflective class attributes,
     /// unlike the other rules classes here.
     /// </summary>
-    public class StationResourceRules
+    internal class StationResourceRules
     {
         [Serialize, PortableHash] public ID<ResourceRules> ResourceType;
         /// <summary>

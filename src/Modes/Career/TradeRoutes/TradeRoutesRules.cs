@@ -25,7 +25,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
 	/// </summary>
 	[ReflectiveSerialization(Explicit = true)]
 	[ReflectivePortableHashing(Explicit = true)]
-	public class TradeRoutesRules
+	internal class TradeRoutesRules
 	{
 		[Serialize, PortableHash] public float MaxTradeShipsPerEndpoint;
 		[Serialize, PortableHash] public int MaxSimultaneousTradeShipsPerStation;

@@ -23,7 +23,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
 	/// </summary>
 	[ReflectiveSerialization(Explicit = true)]
 	[ReflectivePortableHashing(Explicit = true)]
-	public class TradeShipResourceRules
+	internal class TradeShipResourceRules
 	{
 		[Serialize, PortableHash] public ID<ResourceRules> ResourceType;
 		[Serialize, PortableHash] public float RandomWeight;

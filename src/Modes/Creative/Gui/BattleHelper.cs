@@ -13,6 +13,7 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Gui.Quick;
+using Halfling.Gui.Quick.Components;
 using Halfling.Pooling;
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,32 @@ namespace Garvetix.Modes.Creative.Gui
         private bool _autoCamera;
         private float _playerDist;
         private float _shipDist;
+
+        public BattleHelper(GameRoot game)
+            : base((QuickGuiCallback)null)
+        {
+            _game = game ?? throw new ArgumentNullException(nameof(game));
+            _player1Ships = new List<(string, string, Ship)>();
+            _player2Ships = new List<(string, string, Ship)>();
+            _playerDist = 1000f;
+            _shipDist = 50f;
+
+            TitleTextProvider = Strings.KeyString("CreativeMode/BattleHelper/Title");
+            BoundsProvider = game.Gui.RootWidget;
+
+            // The AI, auto camera and distance settings sit in a menu on the title bar.
+            var settingsMenu = new MenuCategory(WidgetRules.Instance.HamburgerMenuDown)
+            {
+                DockMode = DockMode.Right,
+            };
+            TitleBox.DockedChildren.Add(settingsMenu);
+            settingsMenu.MenuBox.Components.Add(new QuickWidgetManager(OnSettingsMenuGui, settingsMenu.MenuBox));
+
+            QuickWidgetManager.Callback += OnEditorGui;
+            // Runs with the game's GUI, so the auto camera hotkey and framing work while the
+            // window is closed too.
+            game.Gui.RootWidget.AfterFrameInput += OnAutomateCamera;
+        }
 
         private void OnEditorGui(QuickGui gui)
         {

@@ -84,7 +84,7 @@ internal class PlaceGeneratedShipState : PlaceShipState
   /// </summary>
   private void Randomize()
   {
-    Ship ship1 = new Ship(this._generator.ShipRules);
+    Ship ship1 = new Ship(this._generator.ShipRules, Strings.GetText("Misc/DefaultShipName"), 0);
     try
     {
       this._generator.GenerateShipInstantly(ship1, App.Rand, false, false, false);

@@ -295,7 +295,7 @@ namespace Garvetix.Modes.Pvp.Domination
 
         // sim hooks
         public override bool TeamHasUnlimitedRadar(int team) => TeamHasUnlimitedSight(team);
-        public override void GetCustomSightCircles(int team, ICollection<(Circle circle, object stealthOverrider)> sightCircles)
+        public override void GetCustomSightCircles(int team, ICollection<(Circle, object)> sightCircles)
         {
             foreach (var sp in _spawnPoints)
             {
@@ -306,9 +306,9 @@ namespace Garvetix.Modes.Pvp.Domination
         public override IEnumerable<RotRect> GetMinimapViewRects(Halfling.Geometry.Direction minimapRot)
         {
             foreach (var cp in _capturePoints)
-                yield return cp.Circle.BoundingRect.RotateAroundCenter((float)minimapRot);
+                yield return cp.Circle.BoundingRect.RotateAroundCenter(minimapRot);
             foreach (var sp in _spawnPoints)
-                yield return sp.Circle.BoundingRect.RotateAroundCenter((float)minimapRot);
+                yield return sp.Circle.BoundingRect.RotateAroundCenter(minimapRot);
         }
         public override void DrawMinimapObjects(float pixelScale)
         {
@@ -462,7 +462,7 @@ namespace Garvetix.Modes.Pvp.Domination
             {
                 foreach (var (rules, center, rot, seed) in map.Doodads)
                     using (var r = TempFastRand.Alloc(seed))
-                        rules.SpawnAt(Sim, center, rot, r);
+                        rules.SpawnAt(Sim, center, rot, r, null, null, null, false);
             }
         }
         private void ClearDominationMap()

@@ -19,7 +19,7 @@ using static Garvetix.Modes.MPModeConfigGui;
 namespace Garvetix.Modes.Pvp.Elimination
 {
 	[MPGameModeConfig(
-		pvpGameModeName: "Elimination",
+		id: "Elimination",
 		nameKey: "EliminationModeConfig/Name",
 		descriptionKey: "EliminationModeConfig/Description",
 		lobbyType: LobbyType.PvP,

@@ -97,7 +97,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
                 // Players who cannot change ships, and AI players, respawn automatically; others
                 // must confirm.
                 _playerInfos.Add(playerIndex, new(autoRespawn: !Init.AllowChangeShips || mpPlayerInit.IsAIPlayer));
-                var teamIndex = Game.GetPlayerState(playerIndex, mustBeActive: true).Team;
+                var teamIndex = Game.GetPlayerState(playerIndex, deterministic: true).Team;
                 if (!_teamInfos.ContainsKey(teamIndex))
                 {
                     _teamInfos.Add(teamIndex, new());
@@ -208,7 +208,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
             var playerInfo = _playerInfos[playerIndex];
             playerInfo.Score += points;
 
-            var teamIndex = Game.GetPlayerState(playerIndex, mustBeActive: true).Team;
+            var teamIndex = Game.GetPlayerState(playerIndex, deterministic: true).Team;
             var teamInfo = _teamInfos[teamIndex];
             teamInfo.Score += points;
         }
@@ -247,10 +247,10 @@ namespace Garvetix.Modes.Pvp.Pointmatch
             int rank = 0;
             var playerScore = GetPlayerScore(playerIndex);
             // Forfeited players still count, hence mustBeActive is false.
-            var playerTeamIndex = Game.GetPlayerState(playerIndex, mustBeActive: false).Team;
+            var playerTeamIndex = Game.GetPlayerState(playerIndex, deterministic: false).Team;
             foreach (var (otherPlayerIndex, otherPlayerInfo) in _playerInfos)
             {
-                var otherPlayerState = Game.GetPlayerState(otherPlayerIndex, mustBeActive: false);
+                var otherPlayerState = Game.GetPlayerState(otherPlayerIndex, deterministic: false);
                 var otherPlayerTeamIndex = otherPlayerState.Team;
                 if (playerIndex == otherPlayerIndex || otherPlayerTeamIndex != playerTeamIndex)
                 {
@@ -388,13 +388,13 @@ namespace Garvetix.Modes.Pvp.Pointmatch
         protected virtual void RespawnPlayer(int playerIndex)
         {
             using var _ = TempList<Ship>.Alloc(out var spawnedShips);
-            SpawnPlayer(playerIndex, spawnInvulnerable: true, setRemoteActive: false, spawnedShips);
+            SpawnPlayer(playerIndex, true, false, spawnedShips);
             PositionRespawnedShips(playerIndex, spawnedShips);
             foreach (var spawnedShip in spawnedShips)
             {
                 // Collisions are off on add, and each ship gets spawn invulnerability for the
                 // duration from the rules.
-                Sim.Ships.Add(spawnedShip, allowAddCluster: true, transferOwnership: true, doesCollisions: false);
+                Sim.Ships.Add(spawnedShip, giveDefaultCommand: true);
                 spawnedShip.SetTemporaryInvulnerability(Rules.ShipSpawnInvulnerabilityDuration);
             }
             
@@ -422,16 +422,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
 
                 // Value assumes at least one ship was spawned; an empty list leaves fleetBounds
                 // null.
-                Sim.Camera.ViewController.FocusOn(
-                    target: new FixedPointFocusTarget(worldPoint: fleetBounds.Value.Center),
-                    focusInstantly: false,
-                    focusZoom: false,
-                    focusCameraRotation: true,
-                    clampPerspectiveZoom: false,
-                    disableKeepFocus: false,
-                    disableFollowHeading: false,
-                    disableFollowHeadingToFirstSelection: false,
-                    respectPreferences: true);
+                Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(fleetBounds.Value.Center), false);
 
                 Sim.Camera.ViewController.ZoomOutToFit(fleetBounds.Value.Size);
             }

@@ -46,7 +46,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
             // Fraction of the current animation elapsed; drives the value shown between the old
             // and new score.
             var t = Mathx.InverseLerp(_prevPointsTime, _prevPointsTime + _lerpDuration, curTime);
-            var shownPoints = Mathx.Lerp(_prevPoints ?? _newPoints, _newPoints, t);
+            var shownPoints = (int)Mathx.Lerp(_prevPoints ?? _newPoints, _newPoints, t);
             if (_mode.SimMode.LocalTeamScore != _newPoints)
             {
                 var pointsChange = _mode.SimMode.LocalTeamScore - _newPoints;

@@ -80,10 +80,27 @@ namespace Garvetix.Ships.AI.StasisModules {
 			) {
 				ship.Commands.EnqueueCommand(new MoveCommand(
 					ship, ship.Commands.AllocGlobalCommandID(),
-					dest, default, blink: true, stop: false, deleteSegments: false, networkSkipAllSegments: false));
+					dest, default, true, false, false, false));
 				return true;
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// Patrols the area while in stasis: picks a destination inside it (around the origin kept
+		/// on entering stasis, else the area's center), moves there at the stasis speed, and picks
+		/// another on arrival. Returns false while no destination could be found.
+		/// </summary>
+		public override bool Update(SimRoot sim, StasisSpawner spawner, AIParameters parameters) {
+			_dest ??= _GetNewDest(sim, _origin ?? _GetAreaCenter(sim, spawner, parameters), parameters);
+			if (_dest is not Vector2 dest) {
+				return false;
+			}
+			float stasisSpeed = parameters?.StasisSpeed ?? Rules.DefaultStasisSpeed;
+			if (spawner.MoveTowards(dest, stasisSpeed, sim, Rules.AvoidableDoodadTags, ref _avoidState, Rules.AvoidableDoodadBuffer)) {
+				_dest = null;
+			}
+			return true;
 		}
 
 		private Vector2 _GetAreaCenter(SimRoot sim, StasisSpawner spawner, AIParameters parameters) =>

@@ -88,11 +88,11 @@ namespace Garvetix.Ships.AI.StrategyModules
                     ship,
                     ship.Commands.AllocGlobalCommandID(),
                     _target,
-                    autoTurnToAttack: !Rules.RotateOnly,
-                    autoMatchTargetMovement: false,
-                    inhibitTargetLeading: true,
-                    checkTargetLosSameFrame: Rules.RotateOnly,
-                    noAutoClearLos: false ) );
+                    collisionAvoidance: !Rules.RotateOnly,
+                    isTentative: false,
+                    isConfirmed: true,
+                    rotationOnly: Rules.RotateOnly,
+                    waitForCrew: false ) );
             }
 
             return true;

@@ -59,8 +59,7 @@ namespace Garvetix.Ships.AI.StrategyModules
                 return
                     !sim.Doodads.ShouldAvoidLocation( dest, Rules.AvoidableDoodadTags, Rules.AvoidableDoodadBuffer ) &&
                     !sim.Ships.DetHasIntersectingWith(
-                        new Circle( in dest, ship.WorldBoundingRadius ),
-                        ignoreActiveState: true
+                        new Circle( in dest, ship.WorldBoundingRadius )
                     );
             }
 
@@ -87,10 +86,10 @@ namespace Garvetix.Ships.AI.StrategyModules
                             ship.Commands.AllocGlobalCommandID(),
                             location: location,
                             rotation: null,
-                            useSmartFlightLogic: true,
-                            targetShipRotationUsingAngleToOrigin: false,
-                            destinationAsCenter: false,
-                            attackCommandBehavior: false ) );
+                            collisionAvoidance: true,
+                            isTentative: false,
+                            forceDestinationRotation: false,
+                            waitForCrew: false ) );
                     }
                 }
             }

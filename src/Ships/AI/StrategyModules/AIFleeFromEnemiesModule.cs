@@ -44,6 +44,87 @@ namespace Garvetix.Ships.AI.StrategyModules
             (_ftlAt ?? Time.Zero).GetIntegrityHash( iHash );
         }
 
+        /// <summary>
+        /// Flees while an enemy in sight is within FleeStartRange, and keeps fleeing until none
+        /// is within FleeStopRange: moves FleeDistance straight away from the nearest one and,
+        /// once the FtlAfter delay has run out, jumps to a reachable FTL point. On starting to
+        /// flee, RecallCrew cancels the crew's jobs off the ship and has the moves wait for crew.
+        /// Returns false while there is nothing to flee from.
+        /// </summary>
+        public override bool Update( Ship ship, ShipAI ai )
+        {
+            SimRoot sim = ship.Sim;
+            float range = _isFleeing ? Rules.FleeStopRange : Rules.FleeStartRange;
+            Vector2 center = ship.DetWorldCenter;
+
+            using TempList< Ship > nearbyShips = TempList< Ship >.Alloc();
+            sim.Ships.DetFindIntersectingWith( new Circle( ref center, range ), nearbyShips );
+
+            Ship nearestEnemy = null;
+            float nearestDist = float.MaxValue;
+            foreach (Ship other in nearbyShips)
+            {
+                if (other == ship || !ship.IsEnemiesWith( other ) || !other.IsWithinSightOfTeam( ship.Metadata.Team ))
+                {
+                    continue;
+                }
+                float dist = ship.DetWorldBoundingCircle.DistanceTo( other.DetWorldBoundingCircle );
+                if (dist < nearestDist)
+                {
+                    nearestDist = dist;
+                    nearestEnemy = other;
+                }
+            }
+
+            if (nearestEnemy == null)
+            {
+                _isFleeing = false;
+                _ftlAt = null;
+                return false;
+            }
+
+            if (!_isFleeing)
+            {
+                _isFleeing = true;
+                _ftlAt = Rules.FtlAfter is { } ftlAfter ? sim.LogicalTime + ship.Rand.Time( ftlAfter ) : null;
+                if (Rules.RecallCrew)
+                {
+                    ship.Resources.AutoCancelJobs( true );
+                }
+            }
+
+            if (_ftlAt is { } ftlAt && sim.LogicalTime >= ftlAt)
+            {
+                _ftlAt = null;
+                if (GetFtlDestination( ship ) is ObjectID ftlDest)
+                {
+                    ship.Commands.EnqueueCommand( new FtlLocalJumpCommand( ship, ship.Commands.AllocGlobalCommandID(), ftlDest, Rules.RecallCrew ) );
+                    return true;
+                }
+            }
+
+            if (ship.Commands.CurConfirmedCommand is FtlLocalJumpCommand)
+            {
+                return true;
+            }
+
+            Vector2 away = center - nearestEnemy.DetWorldCenter;
+            Vector2 dest = center + (away.IsZero ? Vector2.FromAngle( ship.DetRotation ) : away.Normalize()) * Rules.FleeDistance;
+            sim.Mode.ClampAIDestination( ship, ref dest );
+
+            if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand)
+            {
+                moveCommand.Location = dest;
+            }
+            else
+            {
+                ship.Commands.EnqueueCommand( new MoveCommand(
+                    ship, ship.Commands.AllocGlobalCommandID(),
+                    dest, null, true, false, false, Rules.RecallCrew ) );
+            }
+            return true;
+        }
+
         public override AIStrategyModule Clone( AIParameters parameters )
         {
             return new AIFleeFromEnemiesModule( Rules )

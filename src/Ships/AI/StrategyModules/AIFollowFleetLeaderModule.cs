@@ -73,7 +73,7 @@ namespace Garvetix.Ships.AI.StrategyModules
             {
                 // Compares the raw location, so a move command whose raw location equals the
                 // stasis location is not re-enqueued every update.
-                return (ship.Commands.CurConfirmedCommand as MoveCommand)?.RawLocation == leaderSS.Location;
+                return (ship.Commands.CurConfirmedCommand as MoveCommand)?.OriginalLocation == leaderSS.Location;
             }
         }
 

@@ -50,7 +50,7 @@ namespace Garvetix.Ships.AI.StrategyModules {
 				ship.Commands.EnqueueCommand(new MoveCommand(
 					ship, ship.Commands.AllocGlobalCommandID(),
 					_location, _rotation,
-					blink: false, stop: false, deleteSegments: false, networkSkipAllSegments: false));
+					false, false, false, false));
 			}
 			return true;
 		}

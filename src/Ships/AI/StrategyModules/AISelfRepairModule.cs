@@ -67,7 +67,7 @@ namespace Garvetix.Ships.AI.StrategyModules {
 			bool allowPartialRepair;
 			switch (obj) {
 			case DestroyedPart destroyedPart:
-				if (!update.TryRebuildPart(destroyedPart, addDamage: false, addRepairStress: false, out _)) return;
+				if (!update.TryRebuildPart(destroyedPart, rebuildDoors: false, hireCrew: false, out _)) return;
 				allowPartialRepair = Rules.AllowPartialRebuild;
 				break;
 			case DestroyedDoor destroyedDoor:
@@ -83,14 +83,14 @@ namespace Garvetix.Ships.AI.StrategyModules {
 			}
 			using ShipCost cost = update.GetTotalPhysicalCost(MPValueType.Confirmed);
 			var constructionMode = ship.Sim.Mode.GetConstructionMode(ship);
-			if (!cost.CanPlayerAfford(ship.Metadata.PlayerIndex, ship)) {
+			if (!cost.CanPlayerAfford(ship.Metadata.PlayerIndex, ship, MPValueType.Confirmed)) {
 				// Unaffordable work goes ahead only when partial repair is allowed and crew carry
 				// the resources; it then needs at least one needed resource that is available.
 				if (!allowPartialRepair || constructionMode != ConstructionMode.CrewResources) return;
 				bool anyValidResources = false;
 				foreach (var (resourceID, count) in cost.Resources) {
 					if (count <= 0) continue;
-					if (ship.Resources.GetUsableConstructionResourceTotal(resourceID) <= 0) continue;
+					if (ship.Resources.GetUsableConstructionResourceTotal(resourceID, true) <= 0) continue;
 					anyValidResources = true;
 					break;
 				}
@@ -101,7 +101,8 @@ namespace Garvetix.Ships.AI.StrategyModules {
 			if (constructionMode == ConstructionMode.CrewResources) {
 				if (!update.CanQueuePhysical()) return;
 				update.QueuePhysical(
-					playerForced: true,
+					updateDestroyed: true,
+					isRepair: true,
 					allowPartialConstruction: allowPartialRepair);
 			}
 			else {
@@ -114,9 +115,9 @@ namespace Garvetix.Ships.AI.StrategyModules {
 					update.Ship.Resources.SpendConstructionResources(resourceID, count);
 				}
 				update.ApplyPhysical(
-					allowFabrication: false,
-					applyMPForcedConstructionCost: ship.IsHumanPlayerShip,
-					allowPartialConstruction: true);
+					destroyBlocking: false,
+					builtByPlayer: ship.IsHumanPlayerShip,
+					updateDestroyed: true);
 			}
 		}
 	}

@@ -50,7 +50,7 @@ namespace Garvetix.Ships.AI.StrategyModules {
 				) {
 					ship.Commands.EnqueueCommand(new MoveCommand(
 						ship, ship.Commands.AllocGlobalCommandID(),
-						dest, default, blink: true, stop: false, deleteSegments: false, networkSkipAllSegments: false));
+						dest, default, true, false, false, false));
 				}
 				// If the destination is within sight, switch to searching mode.
 				if (ship.Sensors.DetWorldSightCircle.Contains(ref dest)) {

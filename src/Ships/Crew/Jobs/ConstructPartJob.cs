@@ -147,6 +147,16 @@ namespace Garvetix.Ships.Crew.Jobs
 		}
 
 		/// <summary>
+		/// The middle of a cell of the scaled construction grid, in ship coordinates; e.g. factor 2
+		/// puts cell (7,8) at (3.75,4.25).
+		/// </summary>
+		private Vector2 GetLocalConstructionDest(IntVector2 gridCell)
+		{
+			float constructionGridFactor = GetConstructionGridFactor();
+			return new Vector2((gridCell.X + 0.5f) / constructionGridFactor, (gridCell.Y + 0.5f) / constructionGridFactor);
+		}
+
+		/// <summary>
 		/// Part's physical rect scaled by the grid factor; e.g. factor 2 turns a 1x1 rect at (3,4)
 		/// into a 2x2 rect at (6,8).
 		/// </summary>
@@ -172,7 +182,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			if (part == null)
 			{
 				PartInfo partInfo = PartToConstruct;
-				if (ShipUpdateInfo.TestBlockage(ship, partInfo.Rect))
+				if (ShipUpdateInfo.TestBlockage(ship, partInfo.Rect, true))
 				{
 					return null;
 				}
@@ -201,7 +211,7 @@ namespace Garvetix.Ships.Crew.Jobs
 							flag = true;
 							foreach ((ID<ResourceRules> item, int _) in part2.Rules.Resources)
 							{
-								int expectedResourceDrop = ship.Sim.Nuggets.GetExpectedResourceDrop(item, part2, allowExcessDrop: true);
+								int expectedResourceDrop = ship.Sim.Nuggets.GetExpectedResourceDrop(item, part2, true);
 								tempDictionary.AddCount(item, expectedResourceDrop);
 							}
 						}
@@ -212,10 +222,10 @@ namespace Garvetix.Ships.Crew.Jobs
 							num += part2.DamageFraction * (float)part2.Rules.Cost;
 							num2 += part2.Rules.Cost;
 						}
-						ship.Parts.RemovePart(part2, PartsManager.CrewAction.Eject, destroyed: false);
+						ship.Parts.RemovePart(part2, PartsManager.CrewAction.Eject, destroyed: false, removeDoors: false);
 					}
 				}
-				part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, underConstruction: false, ship.IsHumanPlayerShip, ephemeral: true);
+				part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, false, ship.IsHumanPlayerShip, underConstruction: true);
 				if (num2 > 0)
 				{
 					// Fraction of replaced cost left undamaged, scaled by the share of cost that

@@ -95,7 +95,7 @@ namespace Garvetix.Ships.Crew.Jobs
 				{
 					// Checked again inside the queued action, since several deliveries can queue
 					// before the first one runs.
-					if (!_effectNodes.ContainsKey(crew) && Fire.GetMediaEffects(crew, this, Exp, out MediaEffectRules soulEffect, out MediaEffectRules mediaEffectRules))
+					if (!_effectNodes.ContainsKey(crew) && Fire.GetMediaEffects(crew, this, out MediaEffectRules soulEffect, out MediaEffectRules mediaEffectRules))
 					{
 						if (soulEffect != null)
 						{

@@ -69,8 +69,8 @@ internal class RefillO2Job : Job
 			// Only ships the game mode allows for refilling count; a home ship's own airlock
 			// always counts.
 			crew.Sim.Ships.DetFindIntersectingWith(new Circle(ref spaceCrewLoc, crew.Rules.LoseHomeShipWarningDistance), nearbyShips,
-				allowPartial: true, filterByEffectiveCenter: false,
-				filter: s => s.Sim.Mode.AllowO2Refill(s, crew));
+				true, false,
+				s => s.Sim.Mode.AllowO2Refill(s, crew));
 			foreach (var ship in nearbyShips)
 			{
 				if (ship != crew.HomeShip && Airlock.HasOnShip(ship))
@@ -123,9 +123,9 @@ internal class RefillO2Job : Job
 			crew.Sim.Ships.DetFindIntersectingWith(
 				new Circle(ref crewLoc, crew.Rules.LoseHomeShipWarningDistance),
 				nearbyShips,
-				allowPartial: true,
-				filterByEffectiveCenter: false,
-				filter: s => !s.IsEnemiesWith(crew.PlayerIndex));
+				true,
+				false,
+				s => !s.IsEnemiesWith(crew.PlayerIndex));
 			
 			var nearestSoFar = float.PositiveInfinity;
 			Airlock? closest = null;

@@ -1165,7 +1165,7 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		
 		public bool GetFinished(MPValueType valueType,
-		                                          bool checkSourceValid)
+		                                          bool checkSourceValid = false)
 		{
 			MPValue<int> newRequest = ResourcesRequested;
 			if (newRequest.GetValue(valueType) <= 0)

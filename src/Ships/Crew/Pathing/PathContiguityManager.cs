@@ -2,6 +2,7 @@ using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
+using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Pooling;

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Buffs;
 using Garvetix.Simulation;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Physics2D.Common;
 using Halfling.Physics2D.Dynamics;

@@ -1,5 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
+using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

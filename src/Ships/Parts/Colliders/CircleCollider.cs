@@ -1,3 +1,4 @@
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Physics2D;
 using Halfling.Physics2D.Common;

@@ -1,5 +1,6 @@
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
+using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

@@ -103,6 +103,19 @@ internal partial class ThrusterManager : PermanentShipComponent, IEnumerable<Thr
         var wrf = CalculateDesiredWRF(desiredWRF, useUnrampedActivationRanges);
         return new Vector3(wrf.X / mass, wrf.Y / mass, wrf.Z / inertia);
     }
+    /// <summary>
+    /// Asks for the acceleration that brings the ship's ship-relative velocity (X and Y, and the
+    /// turn rate in Z) to desiredSRV, scaled by the ship's velocity calculate factors; a zero
+    /// desiredSRV brakes the ship to a standstill.
+    /// </summary>
+    public Vector3 CalculateDesiredSRV(Vector3 desiredSRV, bool useUnrampedActivationRanges = false)
+    {
+        var srv = GetCurrentSRV();
+        var desiredSRA = new Vector3((desiredSRV.X - srv.X) * Ship.Rules.VelocityCalculateFactor,
+            (desiredSRV.Y - srv.Y) * Ship.Rules.VelocityCalculateFactor,
+            (desiredSRV.Z - srv.Z) * Ship.Rules.AngularVelocityCalculateFactor);
+        return CalculateDesiredSRA(desiredSRA, useUnrampedActivationRanges);
+    }
     public Vector3 GetCurrentSRV()
     {
         var wsv = new Vector3(Ship.Physics.Body.LinearVelocity, Ship.Physics.Body.AngularVelocity);

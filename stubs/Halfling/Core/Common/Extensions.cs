@@ -13,7 +13,18 @@ public static class Extensions
 	public static double Squared(this double x) => x * x;
 	public static int Squared(this int x) => x * x;
 	public static int Max(this int a, int b) => Math.Max(a, b);
+	public static int Min(this int a, int b) => Math.Min(a, b);
 	public static long Max(this long a, long b) => Math.Max(a, b);
+	public static float Max(this float a, float b) => Math.Max(a, b);
+	public static float ClampMin(this float value, float min) => value < min ? min : value;
+	public static float Clamp01(this float value) => Mathx.Clamp01(value);
+	public static float Pow(this float x, float power) => MathF.Pow(x, power);
+	public static float Floor(this float x) => MathF.Floor(x);
+	public static double Floor(this double x) => Math.Floor(x);
+	public static float Ceiling(this float x) => MathF.Ceiling(x);
+	public static double Ceiling(this double x) => Math.Ceiling(x);
+	public static float Round(this float x) => MathF.Round(x);
+	public static double Round(this double x) => Math.Round(x);
 	public static float Log2(this float x) => (float)Math.Log(x, 2);
 	/// <summary>Wraps into [0, count).</summary>
 	public static int Wrap(this int value, int count) => Mathx.Wrap(value, count);
@@ -23,6 +34,11 @@ public static class Extensions
 	public static float EaseIn(this float t) => Mathx.EaseIn(t);
 	public static float EaseOut(this float t) => Mathx.EaseOut(t);
 	public static float EaseInOut(this float t) => Mathx.EaseInOut(t);
+	/// <summary>From this value to b by t (clamped to [0, 1]), straight or eased.</summary>
+	public static float Lerp(this float a, float b, float t) => Mathx.Lerp(a, b, t);
+	public static float EaseIn(this float a, float b, float t) => Mathx.UnclampedLerp(a, b, Mathx.EaseIn(Mathx.Clamp01(t)));
+	public static float EaseOut(this float a, float b, float t) => Mathx.UnclampedLerp(a, b, Mathx.EaseOut(Mathx.Clamp01(t)));
+	public static float EaseInOut(this float a, float b, float t) => Mathx.UnclampedLerp(a, b, Mathx.EaseInOut(Mathx.Clamp01(t)));
 
 	// ---- strings ----
 
@@ -148,6 +164,11 @@ public static class Extensions
 	// ---- binary ----
 
 	public static IntVector2 ReadIntVector2(this BinaryReader reader) => new IntVector2(reader.ReadInt32(), reader.ReadInt32());
+	public static void Write(this BinaryWriter writer, IntVector2 value)
+	{
+		writer.Write(value.X);
+		writer.Write(value.Y);
+	}
 
 	// ---- types ----
 

@@ -79,6 +79,7 @@ public static class Mathx
 
 	public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 	public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
+	public static ulong Clamp(ulong value, ulong min, ulong max) => value < min ? min : value > max ? max : value;
 	public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 	public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 	public static Time Clamp(Time value, Time min, Time max) => value < min ? min : value > max ? max : value;
@@ -107,6 +108,7 @@ public static class Mathx
 
 	public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 	public static double Lerp(double a, double b, double t) => a + (b - a) * Clamp01(t);
+	public static Time Lerp(Time a, Time b, float t) => Time.Lerp(a, b, t);
 	public static float Lerp(Range<float> range, float t) => Lerp(range.Min, range.Max, t);
 	public static float UnclampedLerp(float a, float b, float t) => a + (b - a) * t;
 	public static double UnclampedLerp(double a, double b, double t) => a + (b - a) * t;

@@ -16,7 +16,7 @@ public struct Range<T> : IEquatable<Range<T>>
 	/// <summary>True if Min and Max differ.</summary>
 	public readonly bool IsRanged => !EqualityComparer<T>.Default.Equals(Min, Max);
 
-	public readonly T Lerp(float t) => RangeMath.FromDouble<T>(Mathx.Lerp(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max), t));
+	public readonly T Lerp(float t) => RangeMath.FromDouble<T>(Mathx.Lerp(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max), (double)t));
 	public readonly T UnclampedLerp(float t) => RangeMath.FromDouble<T>(Mathx.UnclampedLerp(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max), t));
 	public readonly float InverseLerp(T value) => (float)Mathx.InverseLerp(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max), RangeMath.ToDouble(value));
 	public readonly T Clamp(T value) => RangeMath.FromDouble<T>(Mathx.Clamp(RangeMath.ToDouble(value), Math.Min(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max)), Math.Max(RangeMath.ToDouble(Min), RangeMath.ToDouble(Max))));

@@ -64,7 +64,7 @@ public struct Interpolated<T>
 
 	/// <summary>The value between the previous (t = 0) and the current (t = 1).</summary>
 	public readonly T Lerp(float t)
-		=> RangeMath.FromDouble<T>(Mathx.Lerp(RangeMath.ToDouble(Previous), RangeMath.ToDouble(Current), t));
+		=> RangeMath.FromDouble<T>(Mathx.Lerp(RangeMath.ToDouble(Previous), RangeMath.ToDouble(Current), (double)t));
 
 	public static implicit operator T(Interpolated<T> value) => value.Current;
 

@@ -132,6 +132,7 @@ public readonly struct Direction : IEquatable<Direction>, IComparable<Direction>
 	public static Direction operator +(Direction a, float b) => new Direction(a.Radians + b);
 	public static Direction operator -(Direction a, float b) => new Direction(a.Radians - b);
 	public static Direction operator +(float a, Direction b) => new Direction(a + b.Radians);
+	public static Direction operator -(float a, Direction b) => new Direction(a - b.Radians);
 	public static Direction operator -(Direction a) => new Direction(-a.Radians);
 	public static Direction operator *(Direction a, float s) => new Direction(a.Radians * s);
 	public static bool operator ==(Direction a, Direction b) => a.Radians == b.Radians;

@@ -22,6 +22,8 @@ public struct IntVector2 : IEquatable<IntVector2>, IComparable<IntVector2>
 	public readonly Vector2 Center => new Vector2(X + 0.5f, Y + 0.5f);
 
 	public readonly int ManhattanDistanceTo(in IntVector2 other) => Math.Abs(other.X - X) + Math.Abs(other.Y - Y);
+	/// <summary>The fewest orthogonal steps from this cell to any cell of the rect.</summary>
+	public readonly int ManhattanDistanceTo(in IntRect rect) => rect.ManhattanDistanceTo(this);
 	public readonly float DistanceTo(in IntVector2 other) => MathF.Sqrt(DistanceSquaredTo(other));
 	public readonly int DistanceSquaredTo(in IntVector2 other)
 	{

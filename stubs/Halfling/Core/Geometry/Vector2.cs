@@ -16,6 +16,7 @@ public partial struct Vector2 : IEquatable<Vector2>, IComparable<Vector2>
 
 	public Vector2(float x, float y) { X = x; Y = y; }
 	public Vector2(float value) { X = value; Y = value; }
+	public Vector2(System.Numerics.Vector2 v) { X = v.X; Y = v.Y; }
 
 	public readonly float Length => MathF.Sqrt(X * X + Y * Y);
 	public readonly float LengthSquared => X * X + Y * Y;
@@ -48,6 +49,8 @@ public partial struct Vector2 : IEquatable<Vector2>, IComparable<Vector2>
 	public static float Cross(Vector2 a, Vector2 b) => a.X * b.Y - a.Y * b.X;
 
 	public readonly float DistanceTo(in Vector2 other) => MathF.Sqrt(DistanceSquaredTo(other));
+	/// <summary>The distance to the circle's edge; zero inside it.</summary>
+	public readonly float DistanceTo(in Circle circle) => circle.DistanceTo(this);
 	public readonly float DistanceSquaredTo(in Vector2 other)
 	{
 		float dx = other.X - X, dy = other.Y - Y;

@@ -67,7 +67,11 @@ public struct Vector4 : IEquatable<Vector4>
 	public Vector4(in Vector2 xy, in Vector2 zw) { X = xy.X; Y = xy.Y; Z = zw.X; W = zw.Y; }
 	public Vector4(in Vector3 xyz, float w) { X = xyz.X; Y = xyz.Y; Z = xyz.Z; W = w; }
 
-	public readonly Vector2 XY => new Vector2(X, Y);
+	public Vector2 XY
+	{
+		readonly get => new Vector2(X, Y);
+		set { X = value.X; Y = value.Y; }
+	}
 	public readonly Vector2 ZW => new Vector2(Z, W);
 	public readonly Vector3 XYZ => new Vector3(X, Y, Z);
 

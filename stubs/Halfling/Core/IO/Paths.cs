@@ -4,9 +4,9 @@ using IOPath = System.IO.Path;
 namespace Halfling.IO;
 
 /// <summary>A full, normalized path to a file or folder. Converts to a string implicitly; <c>folder / "name"</c> goes into it.</summary>
-public readonly struct AbsolutePath : IEquatable<AbsolutePath>, IComparable<AbsolutePath>
+public sealed class AbsolutePath : IEquatable<AbsolutePath>, IComparable<AbsolutePath>
 {
-	readonly string? _path;
+	readonly string _path;
 
 	public AbsolutePath(string path) { _path = Normalize(IOPath.GetFullPath(path)); }
 	public AbsolutePath(AbsolutePath path) { _path = path._path; }
@@ -22,7 +22,7 @@ public readonly struct AbsolutePath : IEquatable<AbsolutePath>, IComparable<Abso
 		return full.Length > root.Length ? full.TrimEnd(IOPath.DirectorySeparatorChar, IOPath.AltDirectorySeparatorChar) : full;
 	}
 
-	public string Path => _path ?? "";
+	public string Path => _path;
 	/// <summary>The last part of the path (file or folder name).</summary>
 	public string Filename => IOPath.GetFileName(Path);
 	public string FilenameWithoutExtension => IOPath.GetFileNameWithoutExtension(Path);
@@ -41,9 +41,9 @@ public readonly struct AbsolutePath : IEquatable<AbsolutePath>, IComparable<Abso
 	/// <summary>True if this path lies inside <paramref name="folder"/> (or is it).</summary>
 	public bool IsSubPathOf(AbsolutePath? folder)
 	{
-		if (folder == null || _path == null)
+		if (folder is null)
 			return false;
-		string parent = folder.Value.Path;
+		string parent = folder.Path;
 		if (Path == parent)
 			return true;
 		string withSep = parent.EndsWith(IOPath.DirectorySeparatorChar.ToString()) ? parent : parent + IOPath.DirectorySeparatorChar;
@@ -57,18 +57,18 @@ public readonly struct AbsolutePath : IEquatable<AbsolutePath>, IComparable<Abso
 
 	public static AbsolutePath operator /(AbsolutePath folder, string relative) => new AbsolutePath(IOPath.Combine(folder.Path, relative));
 	public static AbsolutePath operator /(AbsolutePath folder, FilePath relative) => new AbsolutePath(IOPath.Combine(folder.Path, relative.Path));
-	public static bool operator ==(AbsolutePath a, AbsolutePath b) => a.Equals(b);
-	public static bool operator !=(AbsolutePath a, AbsolutePath b) => !a.Equals(b);
+	public static bool operator ==(AbsolutePath? a, AbsolutePath? b) => ReferenceEquals(a, b) || (a is not null && a.Equals(b));
+	public static bool operator !=(AbsolutePath? a, AbsolutePath? b) => !(a == b);
 
-	public static implicit operator string(AbsolutePath p) => p.Path;
-	public static implicit operator FilePath(AbsolutePath p) => new FilePath(p.Path);
-	public static explicit operator AbsolutePath(string path) => new AbsolutePath(path);
+	public static implicit operator string(AbsolutePath? p) => p?.Path!;
+	public static implicit operator FilePath(AbsolutePath? p) => p is null ? null! : new FilePath(p.Path);
+	public static implicit operator AbsolutePath(string path) => new AbsolutePath(path);
 	public static explicit operator AbsolutePath(FilePath path) => new AbsolutePath(path.Path);
 
-	public bool Equals(AbsolutePath other) => string.Equals(Path, other.Path, StringComparison.Ordinal);
+	public bool Equals(AbsolutePath? other) => other is not null && string.Equals(Path, other.Path, StringComparison.Ordinal);
 	public override bool Equals(object? obj) => obj is AbsolutePath p && Equals(p);
 	public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(Path);
-	public int CompareTo(AbsolutePath other) => string.CompareOrdinal(Path, other.Path);
+	public int CompareTo(AbsolutePath? other) => string.CompareOrdinal(Path, other?.Path);
 	public override string ToString() => Path;
 }
 

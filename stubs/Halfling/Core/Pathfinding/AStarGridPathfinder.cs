@@ -147,6 +147,12 @@ public class AStarGridPathfinder
 	/// StraightCost × Manhattan distance as the estimate. If <paramref name="path"/> is given it is filled, start to goal.
 	/// </summary>
 	public float FindShortestPath(IntRect origin, IntVector2 goal, ICollection<IntVector2>? path = null, int maxSearchIterations = int.MaxValue)
+		=> FindShortestPath(origin, new IntRect(goal, IntVector2.One), path, maxSearchIterations);
+
+	/// <summary>
+	/// The same to the nearest cell of any in the <paramref name="goal"/> rect; the path ends at that cell.
+	/// </summary>
+	public float FindShortestPath(IntRect origin, IntRect goal, ICollection<IntVector2>? path = null, int maxSearchIterations = int.MaxValue)
 	{
 		path?.Clear();
 		DidReachMaxIterations = false;
@@ -155,9 +161,13 @@ public class AStarGridPathfinder
 		var closed = new HashSet<IntVector2>();
 		var open = new MinQueue<Open>();
 		long order = 0;
-		float Estimate(IntVector2 c) => CrossFactor > 0f
-			? StraightCost * Math.Max(Math.Abs(goal.X - c.X), Math.Abs(goal.Y - c.Y))
-			: StraightCost * c.ManhattanDistanceTo(goal);
+		float Estimate(IntVector2 c)
+		{
+			var nearest = goal.ClampPoint(c);
+			return CrossFactor > 0f
+				? StraightCost * Math.Max(Math.Abs(nearest.X - c.X), Math.Abs(nearest.Y - c.Y))
+				: StraightCost * c.ManhattanDistanceTo(nearest);
+		}
 		foreach (var cell in origin)
 		{
 			cost[cell] = 0f;
@@ -168,12 +178,12 @@ public class AStarGridPathfinder
 		{
 			if (!closed.Add(current.Cell))
 				continue;
-			if (current.Cell == goal)
+			if (goal.Contains(current.Cell))
 			{
 				if (path != null)
 				{
-					var reversed = new List<IntVector2> { goal };
-					var node = goal;
+					var reversed = new List<IntVector2> { current.Cell };
+					var node = current.Cell;
 					while (cameFrom.TryGetValue(node, out var prev))
 					{
 						reversed.Add(prev);
@@ -182,7 +192,7 @@ public class AStarGridPathfinder
 					for (int i = reversed.Count - 1; i >= 0; i--)
 						path.Add(reversed[i]);
 				}
-				return cost[goal];
+				return cost[current.Cell];
 			}
 			if (++iterations > maxSearchIterations)
 			{

@@ -142,8 +142,8 @@ public sealed class ThreadedTaskQueue : IDisposable
 	/// <summary>Stops the threads after their current work; queued work is dropped and its tasks cancelled.</summary>
 	public void Dispose() => Dispose(false);
 
-	/// <summary>As <see cref="Dispose()"/>; with <paramref name="waitForThreads"/>, also waits for the running work to end.</summary>
-	public void Dispose(bool waitForThreads)
+	/// <summary>As <see cref="Dispose()"/>; with <paramref name="disposing"/>, also waits for the running work to end.</summary>
+	public void Dispose(bool disposing)
 	{
 		var cancels = new List<Action>();
 		lock (_lock)
@@ -159,7 +159,7 @@ public sealed class ThreadedTaskQueue : IDisposable
 		}
 		foreach (var cancel in cancels)
 			cancel();
-		if (waitForThreads)
+		if (disposing)
 			foreach (var t in _threads)
 				if (t != Thread.CurrentThread)
 					t.Join();

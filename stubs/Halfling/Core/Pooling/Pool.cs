@@ -63,10 +63,12 @@ public abstract class ReferenceCounted : IDisposable
 
 	public int RefCount => Volatile.Read(ref _refCount);
 
-	public void Retain()
+	/// <summary>Adds an ownership; the object is returned so that the new owner can release it with a using.</summary>
+	public ReferenceCounted Retain()
 	{
 		if (Interlocked.Increment(ref _refCount) <= 1)
 			throw new InvalidOperationException(GetType().Name + " was retained after it was destroyed.");
+		return this;
 	}
 
 	public void Release()

@@ -33,6 +33,8 @@ public class GuiSprite : IRectProvider
 	public Shader? Shader { get; set; }
 	public Rect UVRect { get; set; } = new Rect(0, 0, 1, 1);
 	public Color Color { get; set; } = Color.White;
+	/// <summary>The colour multiplied into the sprite's vertices: the same as Color.</summary>
+	public Color VertexColor { get => Color; set => Color = value; }
 	public ShaderConstantCollection? ShaderConstants { get; set; }
 
 	public void CopySettingsFrom(GuiSprite source)

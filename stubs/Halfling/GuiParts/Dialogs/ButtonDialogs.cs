@@ -201,9 +201,9 @@ public class TwoButtonDialog : MessageDialogBase
 	/// <summary>Runs when a button is pressed, before the dialog pops.</summary>
 	protected virtual void OnResponded(DialogResponse response) { }
 
-	public static Task<DialogResponse> Show(string message, string? option1Text = null, string? option2Text = null)
+	public static Task<DialogResponse> Show(string message, string? action1 = null, string? action2 = null)
 	{
-		var dialog = new TwoButtonDialog(message, option1Text, option2Text);
+		var dialog = new TwoButtonDialog(message, action1, action2);
 		Open(dialog);
 		return dialog.Answered;
 	}

@@ -271,6 +271,12 @@ public class QuickGui
 		return SyncSelected(item, () => item.IsSelected, v => item.IsSelected = v, value);
 	}
 
+	public bool MenuToggleItem(ToggleButton.Style style, string text, ref bool value, params QuickWidgetModifier?[] modifiers)
+	{
+		value = MenuToggleItem(style, text, value, modifiers);
+		return value;
+	}
+
 	public bool ToggleButton(ToggleButton.Style style, string text, bool value, params QuickWidgetModifier?[] modifiers)
 	{
 		var button = Next(() => new ToggleButton(style), modifiers);
@@ -321,6 +327,13 @@ public class QuickGui
 
 	public float SingleEditField(float value, params QuickWidgetModifier?[] modifiers)
 		=> EditField(value, t => (float.TryParse(t, NumberStyles.Float, Inv, out var v), v), v => v.ToString("R", Inv), modifiers);
+
+	public bool SingleEditField(ref float value, params QuickWidgetModifier?[] modifiers)
+	{
+		var old = value;
+		value = SingleEditField(value, modifiers);
+		return value != old;
+	}
 
 	public double DoubleEditField(double value, params QuickWidgetModifier?[] modifiers)
 		=> EditField(value, t => (double.TryParse(t, NumberStyles.Float, Inv, out var v), v), v => v.ToString("R", Inv), modifiers);

@@ -18,7 +18,7 @@ public class OTFile : OTGroupNode
 	public OTFile(string path) : base(null)
 	{
 		_filePath = new AbsolutePath(path);
-		OTParser.ParseFile(System.IO.File.ReadAllText(_filePath.Value.Path), _filePath.Value.Path, this);
+		OTParser.ParseFile(System.IO.File.ReadAllText(_filePath.Path), _filePath.Path, this);
 	}
 
 	public OTFile(AbsolutePath path) : this(path.Path)
@@ -47,7 +47,7 @@ public class OTFile : OTGroupNode
 
 	internal string? FilePathString => _filePath?.Path;
 
-	internal string FileName => _filePath != null ? _filePath.Value.Path : "<text>";
+	internal string FileName => _filePath != null ? _filePath.Path : "<text>";
 
 	/// <summary>The layout used by <see cref="Save"/> and <see cref="GetDefiningText"/>.</summary>
 	public OTFormatter Formatter { get; private set; } = OTFormatters.HumanReadable;
@@ -66,10 +66,10 @@ public class OTFile : OTGroupNode
 	{
 		if (_filePath == null)
 			throw new InvalidOperationException("The file has no path to be saved to.");
-		string? folder = System.IO.Path.GetDirectoryName(_filePath.Value.Path);
+		string? folder = System.IO.Path.GetDirectoryName(_filePath.Path);
 		if (!string.IsNullOrEmpty(folder))
 			Directory.CreateDirectory(folder);
-		System.IO.File.WriteAllText(_filePath.Value.Path, GetDefiningText(), new UTF8Encoding(false));
+		System.IO.File.WriteAllText(_filePath.Path, GetDefiningText(), new UTF8Encoding(false));
 	}
 
 	/// <summary>Writes the file to <paramref name="path"/> (which becomes its path), or to its own path if null.</summary>

@@ -57,7 +57,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                 playerInfo.LastSpawnTime = Sim.LogicalTime;
                 _playerInfos.Add(playerIndex, playerInfo);
 
-                var team = Game.GetPlayerState(playerIndex, checkNetLocalIdAsClient: true).Team;
+                var team = Game.GetPlayerState(playerIndex, deterministic: true).Team;
                 if (!_teamInfos.ContainsKey(team))
                 {
                     _teamInfos.Add(team, new TeamInfo());
@@ -250,7 +250,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
             var playerInfo = _playerInfos[playerIndex];
             playerInfo.DamageReceived += damage;
 
-            var teamInfo = _teamInfos[Game.GetPlayerState(playerIndex, checkNetLocalIdAsClient: true).Team];
+            var teamInfo = _teamInfos[Game.GetPlayerState(playerIndex, deterministic: true).Team];
             teamInfo.DamageReceived += damage;
         }
         public int GetShipPoints(Ship ship)
@@ -342,7 +342,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                     // from this moment.
                     if (info.RemainingPoints <= 0)
                     {
-                        ship.SelfDestruct(Rules.RespawnSelfDestructDuration, flash: true);
+                        ship.SelfDestruct(Rules.RespawnSelfDestructDuration, forceAllParts: true);
                     }
                     else
                     {
@@ -369,7 +369,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                 Sim.Ships.DetFindIntersectingWith(ship.DetWorldBoundingCircle, intersecting);
                 foreach (var intersectingShip in intersecting)
                 {
-                    Sim.Ships.Remove(intersectingShip, makeJunk: true);
+                    Sim.Ships.Remove(intersectingShip, dispose: true, handleLostShip: false);
                 }
             }
         }
@@ -560,7 +560,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                 var rect = Sim.WorldViewRect;
                 // Text only appears for locations inside the view and within the local player's
                 // sight.
-                if (rect.Contains(location.Value) && Sim.Ships.LocalPlayerSightCirclesContains(location.Value))
+                if (rect.Contains(location.Value) && Sim.Ships.LocalPlayerSightCirclesContains(location.Value, false))
                 {
                     const float FLOATING_TEXT_SCALE_EXP = 0.25f,
                                 FLOATING_TEXT_MAX_SCALE = 3.0f;
