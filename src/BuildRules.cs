@@ -8,6 +8,8 @@ namespace Garvetix
 	[Flags]
 	internal enum MirrorAxis
 	{
+		/// <summary>Not mirrored: the part itself.</summary>
+		Original = 0,
 		Vertical = 1,
 		Horizontal = 2,
 		Both = Vertical | Horizontal,

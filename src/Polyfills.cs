@@ -24,6 +24,49 @@ namespace Garvetix
 			public static float Pi => MathF.PI;
 		}
 
+		extension(MathF)
+		{
+			/// <summary>The number of radians in one turn, 2π.</summary>
+			public static float Tau => 2f * MathF.PI;
+		}
+
+		/// <summary>The element whose key is the largest; the first of equal ones.</summary>
+		public static TSource MaxBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
+			=> PickBy(source, keySelector, 1);
+
+		/// <summary>The element whose key is the smallest; the first of equal ones.</summary>
+		public static TSource MinBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
+			=> PickBy(source, keySelector, -1);
+
+		private static TSource PickBy<TSource, TKey>(IEnumerable<TSource> source, Func<TSource, TKey> keySelector, int sign)
+		{
+			if (source is null)
+				throw new ArgumentNullException(nameof(source));
+			if (keySelector is null)
+				throw new ArgumentNullException(nameof(keySelector));
+			var comparer = Comparer<TKey>.Default;
+			using var e = source.GetEnumerator();
+			if (!e.MoveNext())
+			{
+				// As in the newer BCL: an empty sequence of a nullable type gives null.
+				if (default(TSource) is null)
+					return default!;
+				throw new InvalidOperationException("Sequence contains no elements");
+			}
+			TSource best = e.Current;
+			TKey bestKey = keySelector(best);
+			while (e.MoveNext())
+			{
+				TKey key = keySelector(e.Current);
+				if (comparer.Compare(key, bestKey) * sign > 0)
+				{
+					best = e.Current;
+					bestKey = key;
+				}
+			}
+			return best;
+		}
+
 		extension(ArgumentNullException)
 		{
 			public static void ThrowIfNull([System.Diagnostics.CodeAnalysis.NotNull] object? argument, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string? paramName = null)

@@ -211,10 +211,7 @@ namespace Garvetix.Ships
 
                         if (GameApp.Rules.CareerMode.TechsByPart.TryGetValue(partRules.ID, out var techRules2))
                         {
-                            foreach (TechRules techRules3 in techRules2)
-                            {
-                                AddTechWithPrerequisites(techRules3);
-                            }
+                            AddTechWithPrerequisites(techRules2);
                         }
                     }
                 }
@@ -234,10 +231,7 @@ namespace Garvetix.Ships
                         totalCost += doorRules.Cost;
                         if (GameApp.Rules.CareerMode.TechsByDoor.TryGetValue(doorRules.ID, out var techRules6))
                         {
-                            foreach (TechRules techRules5 in techRules6)
-                            {
-                                AddTechWithPrerequisites(techRules5);
-                            }
+                            AddTechWithPrerequisites(techRules6);
                         }
                     }
                 }

@@ -532,7 +532,7 @@ namespace Garvetix.Ships
 			// to billOfSale.
 			if (amount > 0)
 			{
-				num += amount * sim.Mode.GetResourceBuyCost(resourceType);
+				num += amount * sim.Mode.GetResourceBuyCost(resourceType, null);
 			}
 			return num;
 		}

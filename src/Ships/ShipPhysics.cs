@@ -70,7 +70,7 @@ internal partial class ShipPhysics : PermanentShipComponent
 		_customFixtures = new Dictionary<BaseCollider, CustomFixtureInfo>();
 		_partCustomFixtures = new Dictionary<Part, List<Fixture>>();
 		_fixturesToDestroy = [];
-		_fixtureTree = [];
+		_fixtureTree = new GeoTree<FixtureInfo, IBounded2DShape>();
 		_newCells = new Dictionary<IntVector2, (float Density, Category CollisionCategories)>();
 		_newCustomFixtures = [];
 		

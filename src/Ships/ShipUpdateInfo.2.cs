@@ -186,12 +186,12 @@ internal partial class ShipUpdateInfo : ReferenceCounted, Halfling.ICloneable<Sh
                     }
                 }
             }
-            Ship.Parts.RemovePart(part);
+            Ship.Parts.RemovePart(part, PartsManager.CrewAction.None, destroyed: false, removeDoors: false);
         }
         foreach (var info in PartsToAdd)
         {
             var part = Ship.Parts.CreatePart(info.Rules, info.Location, info.Rotation,
-                info.FlipX, doInitialPlacementBuild: false, builtByPlayer: builtByPlayer);
+                info.FlipX, builtByPlayer: builtByPlayer);
             
             if (crewDelta > 0 && info.Rules.CrewCapacity > 0)
             {

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -47,7 +48,7 @@ internal partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateI
 		
 		if(returnFinalCost) {
 			Ship.Resources.GetUsableConstructionResources(
-				availableResources: shipResources,
+				shipResources,
 				constructionMode == ConstructionMode.CrewResources,
 				valueType
 			);
@@ -78,16 +79,28 @@ internal partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateI
 			itemCost.Resources.AddCount(type, count);
 		}
 
+		void AddResourceRefundSpawnLocation(Dictionary<ID<ResourceRules>, TempIntRouletteWheel<RotRect>>? spawnLocations, ID<ResourceRules> type, int amount, Rect localRect) {
+			var tracking = new CostTracking { worldResourceRefundSpawnLocations = spawnLocations };
+			AddRefundSpawnLocation(type, amount, localRect, ref tracking);
+		}
+
 		void EndItemCost(string unlocalizedName) {
 			if(itemCost is null) {
 				return;
 			}
-			// A copy is stored so the scratch itemCost can be cleared and reused for the next
-			// item.
-			billOfSale!.PartEntries.Add((
-				Name: DocumentRichText.Escape(unlocalizedName),
-				Cost: itemCost.CreateCopy()
-			));
+			// The bill adds the amounts into its own costs, so the scratch itemCost can be cleared
+			// and reused for the next item. An item that only gives back (removals) is a refund,
+			// which the bill keeps as positive amounts.
+			bool isRefund = itemCost.Credits <= 0 && itemCost.Resources.Values.All(count => count <= 0)
+				&& (itemCost.Credits < 0 || itemCost.Resources.Values.Any(count => count < 0));
+			if(isRefund) {
+				using var refund = ShipCost.Alloc();
+				refund.AddCosts(itemCost, -1);
+				billOfSale!.AddDeconstructionRefund(unlocalizedName, refund);
+			}
+			else {
+				billOfSale!.AddConstructionCost(unlocalizedName, itemCost);
+			}
 			itemCost.Clear();
 		}
 

@@ -450,8 +450,8 @@ internal partial class ShipUpdateInfo {
 
                 void Add(PartInfo? part) {
                     if (part == null) return;
-                    ref var count = ref partDoorCounts.GetOrCreateValueRef(part.Value);
-                    count += 1;
+                    partDoorCounts.TryGetValue(part.Value, out var count);
+                    partDoorCounts[part.Value] = count + 1;
                 }
             }
 

@@ -163,8 +163,8 @@ partial class ShipUpdateInfo
           {
             // AddBlueprintPart can fail if the part is at a cell where there's already one and Force=false
             // But we know there isn't
-            TryAddBlueprintPart(extraPartRules, cell, 0, allowOverwrite: false, mirrorPhysical,
-                playSound: false, generateLadders: false, generateConduits: false, out _, force: true);
+            TryAddBlueprintPart(extraPartRules, cell, 0, false, mirrorPhysical,
+                allowOverwrite: false, addDoors: false, hireCrew: false, out _, force: true);
           }
           // Currently ExtraPartOnMirror cannot be combined with CreatePartPerTileWhenGrabbed because TryAddBlueprintPart
           // might rotate the part. But also maybe it just wouldn't end up being useful.

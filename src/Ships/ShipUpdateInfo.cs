@@ -53,14 +53,15 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
     }
     static ShipUpdateInfo()
     {
-        // The pool creates empty instances and the initializer resets nothing. Pooled updates rely
-        // on being cleared before they are reused.
+        // The pool creates empty instances and the initializer resets only the reference count.
+        // Pooled updates rely on being cleared before they are reused.
         ObjectPool<ShipUpdateInfo>.Allocator = () =>
         {
             return new ShipUpdateInfo();
         };
-        ObjectPool<ShipUpdateInfo>.Initializer = (obj) =>
+        ObjectPool<ShipUpdateInfo>.Initializer = (ref ShipUpdateInfo obj) =>
         {
+            obj._refCount = 1;
         };
     }
 

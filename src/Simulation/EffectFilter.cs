@@ -298,7 +298,8 @@ namespace Garvetix.Simulation
 			}
 		}
 
-		public bool ValidateHitShield(ArcShield? hitShield, Ship? sourceShip, int? sourcePlayerIndex, Ship? targetShip)
+		public bool ValidateHitShield(ArcShield? hitShield, Ship? sourceShip, int? sourcePlayerIndex, Ship? targetShip,
+			HealthType? healthType = null)
 		{
 			var hitShip = hitShield?.Ship;
 			if (hitShip?.Sim == null) return false;
@@ -317,7 +318,7 @@ namespace Garvetix.Simulation
 			}
 
 			if (sourceShip != null &&
-				!ValidateAllegiance(hitShip, sourceShip, sourcePlayerIndex ?? sourceShip.Metadata.PlayerIndex, targetShip))
+				!ValidateAllegiance(hitShip, sourceShip, sourcePlayerIndex ?? sourceShip.Metadata.PlayerIndex, targetShip, healthType))
 			{
 				return false;
 			}
@@ -495,23 +496,23 @@ namespace Garvetix.Simulation
 			{
 				return Self ??
 				       Friendlies ??
-				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType);
+				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType, false, false);
 			}
 			// else
 			if (hitPlayerIndex == -3)
 			{
 				return Junk ??
-				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType);
+				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType, false, false);
 			}
 			// else
 			if (sim.Mode.AreEnemies(hitPlayerIndex, sourceShip.Metadata.PlayerIndex))
 			{
 				return Enemies ??
-				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType);
+				       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType, false, false);
 			}
 			// else
 			return Friendlies ??
-			       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType);
+			       sim.Mode.CanDamage(sourceShip.Metadata.PlayerIndex, hitPlayerIndex, healthType, false, false);
 		}
 	}
 }

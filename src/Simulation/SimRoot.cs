@@ -7,6 +7,7 @@ using Garvetix.Input;
 using Garvetix.Modes;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Parts.Colliders;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Simulation.Doodads;
@@ -542,6 +543,33 @@ namespace Garvetix.Simulation
 		private readonly Dictionary<MultiMediaEffectRules, Stack<MultiMediaEffectNode>> _cachedMediaEffectsNodes = new Dictionary<MultiMediaEffectRules, Stack<MultiMediaEffectNode>>();
 		private MPValue<float> p_clockScale = new MPValue<float>(1f);
 
+		/// <summary>
+		/// Plays the effects continuously on a body of the simulation, at the place on the body
+		/// the options give (its origin by default); the node is the body's object's child when
+		/// that object is a scene node, so the effect moves with it. The node keeps the target, and
+		/// the caller ends the effect.
+		/// </summary>
+		public MultiMediaEffectNode PlayContinuousMediaEffect(MultiMediaEffectRules rules, (ISimGameObject GameObject, Fixture Fixture) target, PlayMediaEffectOpts opts)
+		{
+			if (rules == null)
+				throw new ArgumentNullException(nameof(rules));
+			var (bodyLoc, bodyRot) = opts.BodyType ?? (Vector2.Zero, 0f);
+			MultiMediaEffectNode node;
+			if (target.GameObject is SceneNode parentNode)
+			{
+				node = MultiMediaEffectNode.Alloc(rules, parentNode, bodyLoc, (Direction)bodyRot);
+			}
+			else
+			{
+				Body body = target.Fixture.Body;
+				node = MultiMediaEffectNode.Alloc(rules, this, body.GetWorldPoint(bodyLoc), (Direction)(body.Rotation + bodyRot));
+			}
+			node.Target = target;
+			node.Parameters.Intensity = opts.Intensity;
+			node.PlayContinuous();
+			return node;
+		}
+
 		MultiMediaEffectNode IMediaEffectCache.Alloc(MultiMediaEffectRules rules)
 		{
 			if (rules == null)
@@ -592,6 +620,50 @@ namespace Garvetix.Simulation
 					GetFtlJumpInLocations(ships, gate, jumpInDir, shipCenters);
 					return shipCenters[0];
 				}
+			}
+		}
+
+		/// <summary>
+		/// Where ships (given by their bounding circles) arrive from an FTL jump: in a row across
+		/// the jump direction, centred on the gate they come through or on the middle of the sim,
+		/// each moved on along the jump direction until it overlaps neither a ship already in the
+		/// sim nor one placed before it. The centers are added in the order of the circles.
+		/// </summary>
+		public void GetFtlJumpInLocations(List<Circle> ships, MetaFtlGate? gate, Direction jumpInDir, List<Vector2> shipCenters)
+		{
+			if (ships == null)
+				throw new ArgumentNullException(nameof(ships));
+			if (shipCenters == null)
+				throw new ArgumentNullException(nameof(shipCenters));
+			Vector2 center = gate?.DetWorldCenter ?? Vector2.Zero;
+			Vector2 along = Vector2.FromAngle(jumpInDir);
+			Vector2 across = along.Rotate90();
+			float rowWidth = 0;
+			foreach (var ship in ships)
+				rowWidth += ship.Radius * 2;
+			float x = -rowWidth / 2;
+			using var placed = TempList<Circle>.Alloc();
+			foreach (var ship in ships)
+			{
+				x += ship.Radius;
+				Vector2 loc = center + across * x;
+				x += ship.Radius;
+				// Each step moves the circle on by its radius; the count keeps a crowded sim from
+				// holding the jump up forever.
+				for (int step = 0; step < 1000 && IsTaken(new Circle(loc, ship.Radius)); step++)
+					loc += along * Mathx.Max(ship.Radius, 1f);
+				placed.Add(new Circle(loc, ship.Radius));
+				shipCenters.Add(loc);
+			}
+
+			bool IsTaken(Circle circle)
+			{
+				foreach (var other in placed)
+				{
+					if (other.IntersectsWith(circle))
+						return true;
+				}
+				return Ships.DetHasIntersectingWith(circle, approximate: true);
 			}
 		}
 

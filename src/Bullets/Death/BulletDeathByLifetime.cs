@@ -43,7 +43,7 @@ class BulletDeathByLifetime : BaseBulletDeath
 	{
 		// Counts down by the fixed interval. The bullet dies on the tick where the remainder
 		// reaches 0 or less.
-		LifetimeRemaining -= fixedUpdater.Interval;
+		LifetimeRemaining -= (float)fixedUpdater.Interval;
 		if (LifetimeRemaining <= 0)
 		{
 			Die(default);

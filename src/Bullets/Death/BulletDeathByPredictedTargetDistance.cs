@@ -1,3 +1,4 @@
+using Halfling;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation;
 using Halfling.Geometry;
@@ -43,7 +44,7 @@ class BulletDeathByPredictedTargetDistance : BaseBulletDeath
 		if (target != null && target.ExistsInSim(Sim, false))
 		{
 			var bulletSpeed = Bullet.Rules.Speed.GetValue(Bullet);
-			if (Algorithms.TryComputeImpactTime(target, Bullet.Location, Bullet.Physics.FrameOfReference, bulletSpeed,
+			if (Algorithms.TryComputeImpactTime(target.DetWorldCenter, target.WorldVelocity, Bullet.Location, Bullet.Physics.FrameOfReference, bulletSpeed,
 					out var t))
 			{
 				// The distance is the current speed times the predicted impact time, plus a random

@@ -3,6 +3,7 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene2D;
+using Garvetix.Simulation;
 
 namespace Garvetix.Bullets.Graphics;
 
@@ -75,7 +76,7 @@ class BulletSpriteRenderer : SceneSpriteRenderer<BulletQuad>
 		if (!_bullet.ShouldRender ||
 			(ShouldRender != null && !ShouldRender())) return;
 
-		var sim = GameApp.GetSimRoot(root);
+		var sim = (SimRoot)root;
 
 		// The back buffer is captured and bound before the base draw, so the sprite's shader can
 		// sample what is already on screen.
@@ -89,7 +90,7 @@ class BulletSpriteRenderer : SceneSpriteRenderer<BulletQuad>
 		{
 			// One light normal is sampled at the node's world location and shared by all four
 			// vertices, so lighting is uniform across the quad.
-			var lightNormal = sim.Rendering.GetLightNormal(Node.WorldLocation);
+			var lightNormal = sim.Rendering.GetLightNormal(new Vector3(Node.WorldLocation, 0f));
 			_quad.V1.LightNormal = lightNormal;
 			_quad.V2.LightNormal = lightNormal;
 			_quad.V3.LightNormal = lightNormal;

@@ -7,6 +7,8 @@ using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Garvetix.Simulation;
+using System.Collections.Generic;
 
 namespace Garvetix.Bullets.Graphics;
 
@@ -48,6 +50,36 @@ class BulletSpriteRules : BulletComponentRules
 			Sprite.ShaderConstants ??= new ShaderConstantCollection();
 			Sprite.ShaderConstants.Add(ShaderConstantIDs.NormalsTexture, ShaderConstantType.Texture, NormalsTexture);
 		}
+	}
+
+	/// <summary>
+	/// The sprite is drawn by a renderer on a node of its own under the bullet, placed at Offset
+	/// and turned by RotOffset, so Spin turns the sprite only. It is lit when it has a normals
+	/// texture, and drawn in the rules' render bucket between StartTime and EndTime of the
+	/// bullet's life.
+	/// </summary>
+	public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp)
+	{
+		var node = new SceneNode
+		{
+			Location = Offset,
+			Rotation = RotOffset,
+			Parent = b,
+		};
+		var bsr = new BulletSpriteRenderer(b, Sprite)
+		{
+			ZHeight = Z,
+			IsLit = NormalsTexture != null,
+			IsLight = IsLight,
+			CaptureBackBuffer = CaptureBackBuffer,
+			DiffuseShader = DiffuseShader,
+			NormalsShader = NormalsShader,
+			RenderBucket = RenderBucket.ToRenderBucket(),
+		};
+		node.Components.Add(bsr);
+		if (Spin != Angle.Zero)
+			InitRenderer(bsr, node, this);
+		InitScaler(b, bsr, this);
 	}
 
 	/// <summary>

@@ -158,7 +158,7 @@ sealed class BulletTargetSearch : BulletComponent
 			if (_rules.BulletTargetCategories != null && !targetable.MatchesCategories(_rules.BulletTargetCategories))
 				continue;
 
-			Vector2 pos = geo.Position;
+			Vector2 pos = geo.Shape;
 			float distSq = pos.DistanceSquaredTo(circle.Center);
 
 			if (distSq < nearestDistSq)

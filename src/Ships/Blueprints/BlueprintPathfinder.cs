@@ -228,7 +228,7 @@ namespace Garvetix.Ships.Blueprints
 				// they are read from the committed blueprint parts.
 				if( _sui != null )
 				{
-					return _sui.GetCurrentBlueprintPartAtCell( cell, PartRectType.Physical, postDelta: false );
+					return _sui.GetCurrentBlueprintPartAtCell( cell, PartRectType.Physical );
 				}
 				else
 				{

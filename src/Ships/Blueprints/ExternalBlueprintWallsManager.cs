@@ -190,7 +190,7 @@ namespace Garvetix.Ships.Blueprints
 				}
 				theirWalls = theirPart?.Rules.GetBlueprintExternalWalls( theirCell, theirPart.Location, theirPart.Rotation, theirPart.FlipX ) ?? AdjacencyFlags.None;
 			}
-			theirWalls &= ourWallToCheck.RotateFlip( 2 );
+			theirWalls &= ourWallToCheck.RotateFlip( 2, false );
 
 			return ourWalls == AdjacencyFlags.None || theirWalls == AdjacencyFlags.None;
 		}

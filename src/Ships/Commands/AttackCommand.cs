@@ -155,7 +155,7 @@ namespace Garvetix.Ships.Commands
 			base.GetIntegrityHash(iHash);
 			// AllowFriendlyTargets changes IsValid, so it is included in the hash so that
 			// multiplayer peers can detect a mismatch in it.
-			Garvetix.Game.Multiplayer.Extensions.GetIntegrityHash(AllowFriendlyTargets, iHash);
+			AllowFriendlyTargets.GetIntegrityHash(iHash);
 		}
 
 		/// <summary>
@@ -361,7 +361,7 @@ namespace Garvetix.Ships.Commands
 			using (TempReversibleDictionary<Weapon, Part> selfTargetMap = TempReversibleDictionary<Weapon, Part>.Alloc())
 			using (TempDictionary<Weapon, float> aiFirepowerRatingCache = TempDictionary<Weapon, float>.Alloc())
 			{
-				Ship.Weapons.GetSelfTargetMap(selfTargetMap);
+				Ship.Weapons.GetSelfTargetMap(selfTargetMap, confirmed: true);
 
 				// In this mode the current radius (clamped into range) is scored first, then the
 				// loop below tests one random radius drawn from the ship's synced random source,
@@ -447,6 +447,18 @@ namespace Garvetix.Ships.Commands
 		}
 
 		/// <summary>
+		/// Estimates the total weapon firepower on the target if it lay in the given direction in
+		/// the ship's frame (which is what Rotation holds in the follow-angle mode), at the follow
+		/// radius (without one, at the present distance between the ships' centers).
+		/// </summary>
+		private float EstimateFirepowerInDirection(Direction direction, bool useIdealRange, bool onlyWithResources, ReversibleDictionary<Weapon, Part> selfTargetMap, Dictionary<Weapon, float> aiFirepowerRatingCache)
+		{
+			var distance = FollowRadius ?? Ship.DetWorldCenter.DistanceTo(Target.DetWorldCenter);
+			var testPoint = Ship.LocalCenter + Vector2.FromAngle(direction, distance);
+			return EstimateFirepowerTowards(testPoint, useIdealRange, onlyWithResources, selfTargetMap, aiFirepowerRatingCache);
+		}
+
+		/// <summary>
 		/// Estimates the total weapon firepower towards a point.
 		/// </summary>
 		/// <param name="testPoint">Target destination to focus.</param>
@@ -503,7 +515,7 @@ namespace Garvetix.Ships.Commands
 			}
 			finally
 			{
-				temp?.Dispose();
+				temp.Dispose();
 			}
 		}
 
@@ -574,7 +586,7 @@ namespace Garvetix.Ships.Commands
 				using (TempReversibleDictionary<Weapon, Part> map = TempReversibleDictionary<Weapon, Part>.Alloc())
 				using (TempDictionary<Weapon, float> cache = TempDictionary<Weapon, float>.Alloc())
 				{ 
-					Ship.Weapons.GetSelfTargetMap(map);
+					Ship.Weapons.GetSelfTargetMap(map, confirmed: false);
 					SetBestAttackRotation(useIdealRange: false, onlyWithResources: false, map, cache);
 				}
 			}
@@ -674,7 +686,7 @@ namespace Garvetix.Ships.Commands
 					targets.Add(_command.Target);
 
 					return
-						!_command.Sim.Camera.ViewController.IsFocusedOn(targets, focusOnShip: true) &&
+						!_command.Sim.Camera.ViewController.IsFocusedOn(targets, only: true) &&
 						(Settings.AlwaysShowCommandWidgets || !widgetMode);
 				}
 			}

@@ -359,7 +359,7 @@ namespace Garvetix.Ships.Commands
 				FollowAngle = Target.DetWorldCenter.DirectionTo(s_locationBeforeSplit);
 				if (!UseWorldRelativeFollowAngle)
 				{
-					FollowAngle -= Target.DetRotation;
+					FollowAngle -= (float)Target.DetRotation;
 				}
 			}
 		}

@@ -176,7 +176,7 @@ namespace Garvetix.Ships.Construction
 		/// Returns true if the specified part is queued for deconstruction.
 		/// </summary>
 		/// <param name="includeUnderlying">True if you want to also return true if an underlying part that is about to be constructed queues this part for deconstruction.</param>
-		public bool IsDeconstructionQueued(Part part, bool includeUnderlying)
+		public bool IsDeconstructionQueued(Part part, bool includeUnderlying = true)
 		{
 			if (_partRemoves.ContainsKey(part)) return true;
 

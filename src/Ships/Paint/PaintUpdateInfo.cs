@@ -121,6 +121,36 @@ internal class PaintUpdateInfo : ReferenceCounted, ICloneable<PaintUpdateInfo>
 			Ship.Metadata.RoofDecalColors[layer] = cc.ToColor;
 	}
 
+	/// <summary>
+	/// Whether the update still fits the ship as it now is, as undo and redo need: each decal to
+	/// remove is on its layer as recorded, and each decal to add is known to the roof rules and
+	/// finds its cells free once those removals are done.
+	/// </summary>
+	public bool CanApply()
+	{
+		foreach (DecalInfo di in DecalsToRemove)
+		{
+			if (!Ship.DecalLayers[di.Layer].HasExactDecal(di.Decal))
+				return false;
+		}
+		foreach (DecalInfo di in DecalsToAdd)
+		{
+			if (!Ship.Rules.Roofs.RoofDecals.ContainsKey(di.Decal.ID))
+				return false;
+			Halfling.Geometry.IntRect rect = di.Decal.GetRect(Ship.Rules);
+			DecalsManager layerManager = Ship.DecalLayers[di.Layer];
+			for (int y = rect.Top; y < rect.Bottom; y++)
+			{
+				for (int x = rect.Left; x < rect.Right; x++)
+				{
+					if (layerManager[x, y] is Decal existing && !DecalsToRemove.Contains(new DecalInfo(di.Layer, existing)))
+						return false;
+				}
+			}
+		}
+		return true;
+	}
+
 	public bool TryAddDecal(int layer, Decal decal, bool allowOverwrite, bool allowUnrendered, bool force = false)
 	{
 		RoofDecalInfo decalInfo = Ship.Rules.Roofs.RoofDecals[decal.ID];

@@ -104,6 +104,10 @@ internal abstract class CommonBasePart : CommonBasePartsManager<CommonBasePart>.
 	public IEnumerable<IntVector2> GetAdjacentCells(PartRectType rectType, AdjacencyFlags adjacency = AdjacencyFlags.Sides)
 		=> GetRect(rectType).GetAdjacentCells(adjacency);
 
+	/// <summary>The same cells as GetAdjacentCells, each with the side or corner it lies on.</summary>
+	public IEnumerable<(IntVector2 Pos, AdjacencyFlags Direction)> GetAdjacentCellsWithAdjacency(PartRectType rectType, AdjacencyFlags adjacency = AdjacencyFlags.Sides)
+		=> GetRect(rectType).GetAdjacentCellsWithAdjacency(adjacency);
+
 	public IEnumerable<(Data.ID<ProhibitCategory> Category, IntVector2 Location)> GetProhibitedCells()
 	{
 		foreach (var (category, cell) in Rules.GetProhibitedCells(Location, Rotation, FlipX))

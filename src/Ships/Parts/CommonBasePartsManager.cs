@@ -958,6 +958,22 @@ namespace Garvetix.Ships.Parts
 				shipProjOntoAxis + localExtents.Max * Ship.WorldUniformScale );
 		}
 
+		/// <summary>
+		/// How far the convex hulls of these parts and the other's reach towards each other along
+		/// the line between their deterministic centers; the distance between the centers less
+		/// this is the gap between the hulls (negative where they overlap).
+		/// </summary>
+		public float GetDetWorldConvexHullSeparation<TOtherPart>( CommonBasePartsManager<TOtherPart> other ) where TOtherPart : CommonBasePart
+		{
+			var center = DetWorldCenter;
+			var otherCenter = other.DetWorldCenter;
+			var axis = otherCenter - center;
+			axis = axis.IsZero ? Vector2.FromAngle( 0f ) : axis.Normalize();
+			var extents = GetDetWorldConvexHullExtents( axis );
+			var otherExtents = other.GetDetWorldConvexHullExtents( axis );
+			return ( extents.Max - center.ScalarProjectOnto( axis ) ) + ( otherCenter.ScalarProjectOnto( axis ) - otherExtents.Min );
+		}
+
 		public Range<float> GetDetWorldConvexHullExtents( Direction worldAxis )
 		{
 			var worldAxisNormal = Vector2.FromAngle( (float) worldAxis );

@@ -1,7 +1,19 @@
+using Halfling.Gui.Quick;
+
 namespace Garvetix.Ships.Parts;
 
 internal static class Extensions
 {
+    /// <summary>Whether every flag of mask is set.</summary>
+    public static bool AllSet<T>(this T flags, T mask) where T : struct, System.Enum => flags.HasFlag(mask);
+
+    /// <summary>
+    /// The part debugger's expandable line for a component that another component links to, null
+    /// or not.
+    /// </summary>
+    public static void DoExpandableComponentGui(this QuickGui gui, object? component, string? prefix = null)
+        => PartDebugger.DoExpandableComponentGui(gui, (PartComponent?)component, prefix);
+
     /// <summary>
     /// Rotates the eight neighbour flags by rot quarter turns, applying the X mirror first. Each
     /// quarter turn moves the flags by two bit positions.

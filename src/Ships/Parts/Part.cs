@@ -16,6 +16,7 @@ using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
+using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Physics2D.Dynamics;
@@ -612,7 +613,7 @@ partial class Part : CommonBasePart, Ships.Crew.Pathing.PathContiguityManager.IP
             // If this ship gives sight to the team and the mode grants the ship sight, the part is
             // visible. Otherwise its world rectangle must fall within the team's sight circles.
             if (!Ship!.GivesSightFor(team) || !Sim.Mode.DoesShipHaveSight(Ship)) {
-                return Sim.Ships.TeamSightCirclesIntersectWith(team, RotRect.CenteredOn(Ship.DetTransformPointToWorld(LocalCenter), WorldSize, Ship.DetRotation));
+                return Sim.Ships.TeamSightCirclesIntersectWith(team, RotRect.CenteredOn(Ship.DetTransformPointToWorld(LocalCenter), WorldSize, Ship.DetRotation), true);
             }
             return true;
         }

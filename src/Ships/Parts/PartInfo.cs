@@ -50,6 +50,13 @@ namespace Garvetix.Ships.Parts
             FlipX = part.FlipX;
         }
         /// <summary>
+        /// The placement that saved data names, with its rules looked up in the ship's rules.
+        /// </summary>
+        public PartInfo(PartSaveData psd, ShipRules shipRules)
+            : this(shipRules.PartsByID[psd.ID], psd.Location, psd.Rotation, psd.FlipX)
+        {
+        }
+        /// <summary>
         /// Orders by grid position only, X first and then Y; Rules, Rotation and FlipX are ignored,
         /// so a result of 0 does not mean Equals is true.
         /// </summary>
@@ -224,6 +231,19 @@ namespace Garvetix.Ships.Parts
         }
 
         /// <summary>
+        /// The same part turned by quarter turns about a cell of the ship: its cells land where the
+        /// turn takes them, and a part that can rotate turns with them.
+        /// </summary>
+        public readonly PartInfo RotateAround(IntVector2 center, int rotations)
+        {
+            var rect = Rect;
+            var a = rect.TopLeft.Rotate90Around(center, rotations);
+            var b = new IntVector2(rect.Right - 1, rect.Bottom - 1).Rotate90Around(center, rotations);
+            var rot = Rules.IsRotateable ? Halfling.Mathx.Wrap(Rotation + rotations, 4) : Rotation;
+            return new PartInfo(Rules, IntVector2.Min(a, b), rot, FlipX);
+        }
+
+        /// <summary>
         /// The single UnderlyingPart takes precedence over UnderlyingPartPerTile. If neither is
         /// set, nothing is yielded. The sequence is lazy, so the lookups only run when it is
         /// enumerated.
@@ -264,6 +284,25 @@ namespace Garvetix.Ships.Parts
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(part))]
         public static implicit operator PartInfo?(CommonBasePart? part) => part is null ? null : new PartInfo(part.Rules, part.Location, part.Rotation, part.FlipX);
+
+        readonly void Halfling.Serialization.Generic.IGenericSerializable.WriteTo(Halfling.Serialization.Generic.GenericSerialWriter writer, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+        {
+            // Stores IDs rather than the rules object, under the keys Part writes.
+            writer.WriteToPath("ShipRulesID", Rules.ShipRules.ID);
+            writer.WriteToPath("RulesID", Rules.ID);
+            writer.WriteToPath("Location", Location);
+            writer.WriteToPath("Rotation", Rotation);
+            writer.WriteToPath("FlipX", FlipX);
+        }
+
+        void Halfling.Serialization.Generic.IGenericContentDeserializable.ReadContentFrom(Halfling.Serialization.Generic.GenericSerialReader reader, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+        {
+            ShipRules shipRules = GameApp.Rules.GetShipRules(reader.ReadFromPath<Garvetix.Data.ID<ShipRules>>("ShipRulesID"));
+            Rules = shipRules.PartsByID[reader.ReadFromPath<Garvetix.Data.ID<PartRules>>("RulesID")];
+            Location = reader.ReadFromPath<IntVector2>("Location");
+            Rotation = reader.ReadOptionalFromPath("Rotation", 0);
+            FlipX = reader.ReadOptionalFromPath("FlipX", false);
+        }
 
         public override readonly string ToString()
         {

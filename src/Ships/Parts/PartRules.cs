@@ -639,6 +639,20 @@ internal partial class PartRules {
 		return AllowsDoorAt(cell, partLoc, partRot, partFlipX);
 	}
 	
+	/// <summary>
+	/// Whether a door may stand at doorLoc between the two parts placed so: there must be a part on
+	/// each side, and each must allow a door there.
+	/// </summary>
+	public static bool AllowsDoorBetween(DoorLocation doorLoc,
+		PartRules? partA, IntVector2 partALoc, int partARot, bool partAFlipX,
+		PartRules? partB, IntVector2 partBLoc, int partBRot, bool partBFlipX) {
+		if (partA == null || partB == null) {
+			return false;
+		}
+		return partA.AllowsDoorAt(doorLoc, partALoc, partARot, partAFlipX)
+			&& partB.AllowsDoorAt(doorLoc, partBLoc, partBRot, partBFlipX);
+	}
+	
 	public IEnumerable<DoorLocation> GetAllowedDoorLocations(IntVector2 partLoc, int partRot, bool partFlipX) {
 		var r = GetRect(partLoc, partRot);
 		foreach (var dl in DoorsManager.GetAllDoorLocationsFor(r)) {

@@ -55,8 +55,8 @@ namespace Garvetix.Ships.Parts
 		public event Action<Part>? DamagedPartAdded;
 		public event Action<Part>? DamagedPartRemoved;
 
-		public IReadOnlySet<Part> DamagedRepairableParts => _damagedRepairableParts;
-		public IReadOnlySet<Part> UnmatchedParts => _unmatchedParts;
+		public IReadOnlyCollection<Part> DamagedRepairableParts => _damagedRepairableParts;
+		public IReadOnlyCollection<Part> UnmatchedParts => _unmatchedParts;
 		public bool MatchesBlueprints
 			=> _unmatchedParts.Count == 0 && Ship.BlueprintParts.UnmatchedParts.Count == 0;
 		public int OperationalCount {get; private set;}
@@ -83,10 +83,10 @@ namespace Garvetix.Ships.Parts
 
 		public void GetIntegrityHash(IntegrityHash iHash)
 		{
-			Extensions.GetIntegrityHash(Count, iHash);
-			if (BoundingCircle is Circle centerCircle) Extensions.GetIntegrityHash(centerCircle.Center, iHash);
-			if (BoundingCircle is Circle radiusCircle) Extensions.GetIntegrityHash(radiusCircle.Radius, iHash);
-			Extensions.GetIntegrityHash(Mass, iHash);
+			Garvetix.Extensions.GetIntegrityHash(Count, iHash);
+			if (BoundingCircle is Circle centerCircle) Garvetix.Extensions.GetIntegrityHash(centerCircle.Center, iHash);
+			if (BoundingCircle is Circle radiusCircle) Garvetix.Extensions.GetIntegrityHash(radiusCircle.Radius, iHash);
+			Garvetix.Extensions.GetIntegrityHash(Mass, iHash);
 		}
 
 		public void WriteTo(GenericSerialWriter writer)
@@ -197,8 +197,8 @@ namespace Garvetix.Ships.Parts
 								(weapon.ExplicitTargets.CurConfirmedTarget?.Target?.ExistsInSim(Sim) != true) &&
 								weapon.Rules.ShouldSaveSelfTargetPartCategories(part))
 							{
-								var weaponTarget = new WeaponTarget(weapon, part, new CommandID(ship: int.MaxValue),
-									canTrackTarget: true);
+								var weaponTarget = new WeaponTarget(weapon, part, new CommandID(null, int.MaxValue),
+									true);
 								weapon.ExplicitTargets.EnqueueTarget(weaponTarget, false, true);
 							}
 						}
@@ -338,7 +338,7 @@ namespace Garvetix.Ships.Parts
 
 							var spaceCrew = crew[i].ConvertToSpaceCrew();
 							var body = spaceCrew.Physics.Body;
-							body.LinearVelocity += (Vector2)Vector2.FromAngle((float)Rand.Direction()) * part.Rules.CrewThrowSpeedWhenDestroyed;
+							body.LinearVelocity += (System.Numerics.Vector2)Vector2.FromAngle((float)Rand.Direction()) * part.Rules.CrewThrowSpeedWhenDestroyed;
 						}
 					}
 					break;

@@ -90,7 +90,7 @@ class StructureContiguityManager : CommonBaseContiguityManager<Part>
 
                 // The part must leave this ship immediately and lose its in-list flag before
                 // AddPart, or the new ship would see it as still owned here.
-                Ship.Parts.RemovePart(part, immediately: true);
+                Ship.Parts.RemovePart(part, PartsManager.CrewAction.None, destroyed: false, removeDoors: false);
                 part.Flags &= ~PartFlags.InShipPartsList;
                 
                 shipToMove.Parts.AddPart(part);
@@ -152,7 +152,7 @@ class StructureContiguityManager : CommonBaseContiguityManager<Part>
                     job.UnassignCrew(crew);
             }
 
-            ship.MatchBlueprintsToPhysical();
+            ship.MatchBlueprintsToPhysical(true);
             for (var i = 0; i < ship.DecalLayers.Length; i++)
             {
                 ship.DecalLayers[i].CopyDecalsFrom(Ship.DecalLayers[i]);

@@ -66,7 +66,7 @@ internal class DestroyedPart : CommonBasePart {
 		// A duplicate component ID throws here.
 		_componentsByID.Add(component.Rules.ID, component);
 
-		DestroyedPartComponent.IDestroyedPartComponentMethods methods = component;
+		IDestroyedPartComponentMethods methods = component;
 		methods.OnAddedToPart(this);
 		// Attach callbacks run here only if the part is already on a ship. Otherwise the part's
 		// own OnAttaching and OnAttached deliver them later.
@@ -90,7 +90,7 @@ internal class DestroyedPart : CommonBasePart {
 		}
 
 		for (int i = 0; i < components.Count; i++) {
-			DestroyedPartComponent.IDestroyedPartComponentMethods methods = components[i];
+			IDestroyedPartComponentMethods methods = components[i];
 			methods.OnAddedToPart(this);
 			if (this.Ship is not null) {
 				methods.OnPartAttaching(this.Ship);
@@ -109,7 +109,7 @@ internal class DestroyedPart : CommonBasePart {
 
 		// Removal mirrors adding in reverse order: first the detach callbacks, then
 		// OnRemovedFromPart, which clears the component's Part.
-		DestroyedPartComponent.IDestroyedPartComponentMethods methods = component;
+		IDestroyedPartComponentMethods methods = component;
 		if (this.Ship is not null) {
 			methods.OnPartDetaching();
 			methods.OnPartDetached(this.Ship);
@@ -142,25 +142,25 @@ internal class DestroyedPart : CommonBasePart {
 	
 	protected sealed override void OnAttaching(Ship ship) {
 		foreach (DestroyedPartComponent component in _components) {
-			((DestroyedPartComponent.IDestroyedPartComponentMethods)component).OnPartAttaching(ship);
+			((IDestroyedPartComponentMethods)component).OnPartAttaching(ship);
 		}
 	}
 
 	protected sealed override void OnAttached() {
 		foreach (DestroyedPartComponent component in _components) {
-			((DestroyedPartComponent.IDestroyedPartComponentMethods)component).OnPartAttached();
+			((IDestroyedPartComponentMethods)component).OnPartAttached();
 		}
 	}
 
 	protected sealed override void OnDetaching() {
 		foreach (DestroyedPartComponent component in _components) {
-			((DestroyedPartComponent.IDestroyedPartComponentMethods)component).OnPartDetaching();
+			((IDestroyedPartComponentMethods)component).OnPartDetaching();
 		}
 	}
 
 	protected sealed override void OnDetached(Ship ship) {
 		foreach (DestroyedPartComponent component in _components) {
-			((DestroyedPartComponent.IDestroyedPartComponentMethods)component).OnPartDetached(ship);
+			((IDestroyedPartComponentMethods)component).OnPartDetached(ship);
 		}
 	}
 

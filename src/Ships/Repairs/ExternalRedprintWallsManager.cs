@@ -86,7 +86,7 @@ internal partial class ExternalRedprintWallsManager : SimpleShipComponent, IGeom
 				theirPart.FlipX)
 				?? AdjacencyFlags.None;
 		}
-		theirWalls &= ourWallToCheck.RotateFlip(2);
+		theirWalls &= ourWallToCheck.RotateFlip(2, false);
 		bool result =
 			ourWalls == AdjacencyFlags.None ||
 			theirWalls == AdjacencyFlags.None;

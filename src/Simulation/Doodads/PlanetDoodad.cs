@@ -52,6 +52,11 @@ namespace Garvetix.Simulation.Doodads
 
             private Planet _planet;
 
+            // Where and how large the planet is seen by the camera being drawn, set before each
+            // camera's pass.
+            private Vector2 _visualLoc;
+            private float _visualScale;
+
             /// <summary>
             /// Cancelling first stops pending LOD generation before the current planet is released.
             /// </summary>
@@ -79,7 +84,7 @@ namespace Garvetix.Simulation.Doodads
                 {
                     // World units per texture pixel. For example, radius 100 with a 2048 texture
                     // gives 100 / 1024.
-                    float pixelSize = Circle.Radius / (_textureSize.Value / 2);
+                    float pixelSize = Circle.Radius / (_textureSize.X / 2);
                     return Circle.BoundingRect
                         .Offset(_rules.MinimapGraphic!.UVRect.TopLeft * pixelSize)
                         .ScaleUV(_rules.MinimapGraphic!.UVRect.Size * pixelSize / Circle.Radius, Vector2.Zero);
@@ -88,7 +93,7 @@ namespace Garvetix.Simulation.Doodads
 
             public void Draw()
             {
-                DrawGhost(Node.WorldLocation, Node.WorldRotation, Node.WorldUniformScale, Color.White);
+                DrawGhost(_visualLoc, Node.WorldRotation, _visualScale, Color.White);
             }
 
             /// <summary>
@@ -147,15 +152,10 @@ namespace Garvetix.Simulation.Doodads
                 if (_rules.CenterForUI)
                     loc = Mathx.Round(loc + new Vector2(0, (float)Math.Sin(App.Director.DurationSeconds) * 50f));
 
-                for (int i = 0; i < _planet.Layers.Count; ++i)
-                {
-                    var layer = _planet.Layers[i];
-                    var node = _planet.LayerNodes[i];
-                    node.Location = loc;
-                    node.UniformScale = uniScale * layer.Scale;
-                    // Each layer spins at its own rate from the shared start rotation.
-                    node.Rotation = new Direction(_rules.StartRotation + App.Director.DurationSeconds * layer.RotationSlowness);
-                }
+                // The planet draws and spins its layers itself (the spin runs in the layers'
+                // shaders), so what the camera changes is only where and how large it is drawn.
+                _visualLoc = loc;
+                _visualScale = uniScale;
             }
 
             protected override void Draw(
@@ -649,7 +649,7 @@ namespace Garvetix.Simulation.Doodads
         }
 
         RotRect ISelectableSimObject.SelectionRect => _renderer.Circle.BoundingRect.RotateAroundCenter(
-            (float)WorldRotation);
+            WorldRotation);
 
         /// <summary>
         /// isForMenu creates only the renderer, with no light or proximity damage.
@@ -802,6 +802,31 @@ namespace Garvetix.Simulation.Doodads
                 throw new ArgumentNullException(nameof(cam));
 
             return originScale * GetScaleFactor(cam, distance);
+        }
+
+        /// <summary>
+        /// Where the planet is seen from the camera: its origin moved toward the camera by the
+        /// parallax of its distance, so a far planet drifts less than the world as the camera pans.
+        /// </summary>
+        public Vector2 GetVisualLocation(SceneCamera cam, float distance)
+        {
+            if (cam == null)
+                throw new ArgumentNullException(nameof(cam));
+
+            return Vector2.UnclampedLerp(_originLoc, cam.Node.WorldLocation, GetParallax(cam, distance));
+        }
+
+        /// <summary>
+        /// Inverse of GetVisualLocation for the same camera and distance: the origin at which a
+        /// planet is seen at the visual location.
+        /// </summary>
+        public static Vector2 GetOriginLocationFromVisual(SceneCamera cam, Vector2 visualLoc, float distance)
+        {
+            if (cam == null)
+                throw new ArgumentNullException(nameof(cam));
+
+            Vector2 camLoc = cam.Node.WorldLocation;
+            return camLoc + (visualLoc - camLoc) / GetScaleFactor(cam, distance);
         }
 
         private Vector3 GetLightNormal()

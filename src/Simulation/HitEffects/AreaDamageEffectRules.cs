@@ -229,10 +229,16 @@ namespace Garvetix.Simulation.HitEffects
 			{
 				// Only enabled shields whose ship blocks ship-to-ship collisions are counted; each
 				// shield is recorded with the squared distance to its nearest point on the blast.
-				if (fixture.HitOptionsOrNull is ArcShield { Enabled: true, Ship.IsBlockingShipToShipCollisions: true  } shield)
+				if (fixture.UserData is ArcShield { Enabled: true, Ship.IsBlockingShipToShipCollisions: true  } shield)
 				{
-					var (_, col) = Halfling.Geometry.Collision.FindClosestIntersection(worldCircle, shield.DetWorldArc);
-					var shieldDistance = worldCircle.Center.DistanceSquaredTo(col.Pos);
+					// The nearest point of the arc: straight toward the blast when that direction is
+					// inside the arc, else the nearer of its two ends.
+					var sector = shield.DetWorldSector;
+					var toBlast = sector.Circle.Center.DirectionTo(worldCircle.Center);
+					var nearEnd = sector.Circle.FindPointAtDirection(sector.Arc.NearEdge);
+					var farEnd = sector.Circle.FindPointAtDirection(sector.Arc.FarEdge);
+					var nearest = sector.Arc.Contains(toBlast) ? sector.Circle.FindPointAtDirection(toBlast) : worldCircle.Center.FindClosest(ref nearEnd, ref farEnd);
+					var shieldDistance = worldCircle.Center.DistanceSquaredTo(nearest);
 					shieldsToDamage.Add((shield, shieldDistance));
 				}
 				return true;

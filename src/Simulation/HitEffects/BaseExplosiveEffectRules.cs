@@ -256,6 +256,16 @@ namespace Garvetix.Simulation.HitEffects
             return new(0, effectInfo.NumSlices - 1);
         }
 
+        protected Range<int> GetSliceRange(Vector2 worldPoint, EffectInfo effectInfo)
+        {
+            if (effectInfo.NumSlices == 1)
+                return new(0, 0);
+            // A point at the centre has no direction and covers every slice.
+            if (worldPoint == effectInfo.WorldLoc)
+                return new(0, effectInfo.NumSlices - 1);
+            return GetSliceRange(new Arc(effectInfo.WorldLoc.DirectionTo(worldPoint), 0), effectInfo);
+        }
+
         protected Range<int> GetSliceRange(RotRect worldRect, EffectInfo effectInfo)
         {
             if (effectInfo.NumSlices == 1)

@@ -1,4 +1,6 @@
 using Halfling;
+using Halfling.Geometry;
+using Garvetix.Ships.Parts;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Garvetix.Resources;
@@ -33,6 +35,41 @@ namespace Garvetix.Simulation.HitEffects
         public float DoorOpenDistance;
 
         /// <summary>
+        /// A collecting beam's hit on the nugget it targets pulls the nugget toward the target's
+        /// sink: the acceleration and the damping run across AccelerationOverDistance and
+        /// DampingOverDistance as the distance runs across OverDistance. Within DeliveryDistance the
+        /// sink takes what its jobs asked for, and the rest of the nugget splits off and stays.
+        /// </summary>
+        public override void DoEffect(HitEffectParams effectParams)
+        {
+            if (effectParams == null)
+                throw new System.ArgumentNullException(nameof(effectParams));
+            if (effectParams.Target is not CollectNuggetTarget target || !target.ExistsInSim(effectParams.Sim))
+                return;
+
+            Nugget n = target.Nugget;
+            IResourceSink sink = target.Sink;
+            Vector2 sinkLoc = sink.Ship?.DetTransformPointToWorld(sink.Center) ?? sink.WorldCenter;
+            Vector2 toSink = sinkLoc - n.DetWorldLocation;
+            float distance = toSink.Length;
+            if (distance <= DeliveryDistance)
+            {
+                int requested = GetRequestedTransfer(n, sink, out _, out _);
+                if (requested > 0 && requested < n.Quantity)
+                    SplitUnrequestedResources(n, sink, requested);
+                TransferToSink(n, sink);
+                return;
+            }
+
+            float t = Mathx.InverseLerp(OverDistance, distance);
+            float acceleration = Mathx.Lerp(AccelerationOverDistance, t) * effectParams.EffectScale;
+            float damping = Mathx.Lerp(DampingOverDistance, t);
+            float dt = (float)effectParams.Sim.FixedUpdater.Interval;
+            Vector2 velocity = n.LinearVelocity * Mathx.Max(1f - damping * dt, 0f) + toSink / distance * (acceleration * dt);
+            n.FixedDet(n.DetWorldLocation, velocity);
+        }
+
+        /// <summary>
         /// Hands the nugget's resources to one sink, bounded by what its jobs requested and what
         /// the nugget holds.
         /// </summary>
@@ -48,7 +85,7 @@ namespace Garvetix.Simulation.HitEffects
             if (amount <= 0)
                 return;
 
-            int numReceived = sink.ReceiveResources(n.ResourceType, amount, sticky, isResourceTransfer: true);
+            int numReceived = sink.ReceiveResources(n.ResourceType, amount, sticky, playSound: true);
             int numRemaining = n.SubtractResources(numReceived);
             // Takes off the full requested amount, not just what was received; the shortfall is
             // queued again below.
@@ -113,8 +150,8 @@ namespace Garvetix.Simulation.HitEffects
             {
                 IResourceSink nextBestSink = sinkShip.Resources.GetBestReceivingSink(
                     n, amount, MPValueType.Confirmed, out int nextAmount,
-                    canIncludeAutoSources: true, canIncludeRandomSources: true,
-                    requireConsistentResourceType: false);
+                    allowDifferentShips: true, allowAirlockTraversal: true,
+                    excludeDeconstructionQueued: false);
                 if (nextBestSink == null)
                     break;
 
@@ -123,7 +160,7 @@ namespace Garvetix.Simulation.HitEffects
                     n, nextBestSink, xfer,
                     sticky,
                     TradeType.None, 0, autoCancel,
-                    isUserManual: true, sinkShip.Jobs.AllocGlobalJobID());
+                    confirmed: true, sinkShip.Jobs.AllocGlobalJobID());
 
                 amount -= xfer;
             }
@@ -162,7 +199,7 @@ namespace Garvetix.Simulation.HitEffects
                             toSink, job.Sink, amount,
                             job.IsSticky,
                             job.TradeType, job.PricePerResource, job.AutoCancel.Confirmed,
-                            isUserManual: true, jobShip.Jobs.AllocGlobalJobID());
+                            confirmed: true, jobShip.Jobs.AllocGlobalJobID());
                     }
                 }
             }

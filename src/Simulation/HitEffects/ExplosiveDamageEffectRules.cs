@@ -119,7 +119,7 @@ internal partial class ExplosiveDamageEffectRules : BaseExplosiveEffectRules<Exp
 			}
 			if (_obj is Part part)
 			{
-				return part.GetDamageResistance(hitInfo.DamageType);
+				return part.GetDamageResistance(hitInfo.DamageType, null);
 			}
 			if (_obj is ArcShield arcShield)
 			{

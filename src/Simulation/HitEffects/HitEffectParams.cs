@@ -3,6 +3,7 @@ using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Colliders;
 using Garvetix.Ships.Parts.Defenses;
+using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Bullets;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Crew;
@@ -43,6 +44,7 @@ namespace Garvetix.Simulation.HitEffects
 				obj.Sim = null;
 				obj.SourceShip = null;
 				obj.SourcePart = null;
+				obj.SourceWeapon = null;
 				obj.SourceBullet = null;
 				obj.Target = null;
 				obj.TargetShip = null;
@@ -91,6 +93,7 @@ namespace Garvetix.Simulation.HitEffects
 		public Ship? SourceShip { get; set; }
 		public int? SourcePlayerIndex { get; set; }
 		public Part? SourcePart { get; set; }
+		public Weapon? SourceWeapon { get; set; }
 		public Vector2 SourceShipRelativePoint { get; set; }
 		public Bullet? SourceBullet { get; set; }
 		public int? CurrentActionSourcePlayer { get; set; }

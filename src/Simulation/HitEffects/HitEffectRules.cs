@@ -25,13 +25,13 @@ namespace Garvetix.Simulation.HitEffects
 			// A zero or negative delay returns at once without awaiting.
 			if (delay <= 0) {
 				return worldPoint;
-			} else if (hitShip is not null && hitShip.ExistsInSim(sim, requireSpawn: true)) {
+			} else if (hitShip is not null && hitShip.ExistsInSim(sim, falseIfNoParts: true)) {
 				var shipPoint = hitShip.DetTransformPointFromWorld(worldPoint);
 				// Game saving is blocked while the delay is pending.
 				using (sim.Game?.BlockGameSaving()) {
 					await sim.UntilLogicalTimeElapsed(delay);
 				}
-				if (hitShip.ExistsInSim(sim, requireSpawn: true)) {
+				if (hitShip.ExistsInSim(sim, falseIfNoParts: true)) {
 					return hitShip.DetTransformPointToWorld(shipPoint);
 				} else {
 					return worldPoint;

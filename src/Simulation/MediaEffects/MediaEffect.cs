@@ -57,6 +57,29 @@ internal abstract class MediaEffect(MediaEffectParams parameters) : SceneCompone
     protected virtual void OnFinished() => Finished?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
+    /// With checkSight, an effect outside the local player's sight gives 0. Otherwise, with no
+    /// table the factor is 1, and with one the distance from the effect (or from the point of its
+    /// custom shape nearest the view) to the centre of the view is mapped through the table,
+    /// divided by the camera's zoom scale so that it is measured as seen on screen.
+    /// </summary>
+    protected float GetViewScaledDistanceFactor(FloatLookupTable? distToFactor, bool useCustomShape = false, bool checkSight = false)
+    {
+        Vector2 viewCenter = Sim.Camera.WorldLocation;
+        Vector2 effectLoc = useCustomShape && Parameters.CustomShape is { } shape
+            ? shape.FindClosestPoint(viewCenter)
+            : Node.WorldLocation;
+        if (checkSight && !Sim.Ships.LocalPlayerSightCirclesContains(effectLoc, false))
+        {
+            return 0f;
+        }
+        if (distToFactor is null)
+        {
+            return 1f;
+        }
+        return distToFactor.Lookup(effectLoc.DistanceTo(viewCenter) / Sim.Camera.UniformScale);
+    }
+
+    /// <summary>
     /// With no table the factor is 1. Otherwise the camera's zoom scale is mapped through the
     /// table.
     /// </summary>

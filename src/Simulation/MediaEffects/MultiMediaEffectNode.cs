@@ -46,6 +46,12 @@ internal partial class MultiMediaEffectNode : SceneNode
     public bool IsPlayingContinuously { get; private set; }
 
     /// <summary>
+    /// What the effect was played on, as given to <see cref="SimRoot.PlayContinuousMediaEffect"/>;
+    /// null when it was played otherwise, and again once the node is recycled.
+    /// </summary>
+    public object? Target { get; set; }
+
+    /// <summary>
     /// Takes the node from the parent's cache when the parent has one. Otherwise it creates a node
     /// and attaches it to parent.
     /// </summary>
@@ -187,6 +193,7 @@ internal partial class MultiMediaEffectNode : SceneNode
 
         Parameters.ResetToDefault();
         IsPlayingContinuously = false;
+        Target = null;
         // Finished handlers are cleared so the next user of a recycled node does not get the
         // previous user's callbacks.
         Finished = null;

@@ -108,6 +108,9 @@ public struct Color : IEquatable<Color>
 	/// <summary>Reads "RRGGBB" or "RRGGBBAA", with or without a leading '#'.</summary>
 	public static Color FromHex(string hex) => (Color)IntColor.FromHex(hex);
 
+	/// <summary>The red, green and blue channels, without alpha.</summary>
+	public readonly Geometry.Vector3 RGB => new Geometry.Vector3(R, G, B);
+
 	public IntColor ToIntColor() => (IntColor)this;
 
 	public string ToHex() => ((IntColor)this).ToHex();
@@ -141,6 +144,7 @@ public struct Color : IEquatable<Color>
 	}
 
 	public bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
+	public bool Equals(ref Color other) => Equals(other);
 	public override bool Equals(object? obj) => obj is Color c && Equals(c);
 	public override int GetHashCode() => HashCode.Combine(R, G, B, A);
 

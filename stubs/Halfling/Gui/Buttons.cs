@@ -52,8 +52,12 @@ public class Button : DynamicWidget
 	public WidgetClickController ClickController { get; }
 	public WidgetClickAudio ClickAudio { get; } = new();
 
-	/// <summary>A key that clicks the button when pressed.</summary>
-	public InputButton? Hotkey { get; set; }
+	/// <summary>A key that clicks the button when pressed (held by its input state controller).</summary>
+	public IInputButton? Hotkey
+	{
+		get => InputStateController.Hotkey;
+		set => InputStateController.Hotkey = value;
+	}
 
 	public event EventHandler<EventArgs>? Clicked;
 

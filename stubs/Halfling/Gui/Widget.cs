@@ -22,6 +22,7 @@ using Halfling.Graphics;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.AutoSizing;
 using Halfling.Gui.Components.Hierarchy;
+using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.ToolTips;
 using Halfling.Gui.Components.Toggles;
@@ -652,6 +653,7 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
 		ComponentToggles.Apply();
 		RunAltClicks();
+		RunMouseButtonPresses();
 		OnInput();
 		foreach (var c in Components.ToArray())
 			if (c.SelfActive && ReferenceEquals(c.Widget, this))
@@ -722,6 +724,27 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 		foreach (var (b, handler, _) in _altClicks.ToArray())
 			if (b.WasPressed)
 				handler(this, EventArgs.Empty);
+	}
+
+	readonly List<(IInputButton Button, EventHandler<InputButtonEventArgs> Handler)> _mouseButtonPressed = new();
+
+	/// <summary>Runs the handler when the button is pressed while the mouse is over the widget and it takes input.</summary>
+	public void RegisterMouseButtonPressed(IInputButton button, EventHandler<InputButtonEventArgs> handler)
+	{
+		if (button == null)
+			throw new ArgumentNullException(nameof(button));
+		if (handler == null)
+			throw new ArgumentNullException(nameof(handler));
+		_mouseButtonPressed.Add((button, handler));
+	}
+
+	void RunMouseButtonPresses()
+	{
+		if (_mouseButtonPressed.Count == 0 || !IsMouseOver || !IsInputActive)
+			return;
+		foreach (var (b, handler) in _mouseButtonPressed.ToArray())
+			if (b.WasPressed)
+				handler(this, new InputButtonEventArgs(b));
 	}
 
 	#endregion

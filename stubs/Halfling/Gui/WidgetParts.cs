@@ -21,7 +21,7 @@ public partial class Widget
 
 		public Vector2 ScaleFactor { get; set; } = new Vector2(1f, 1f);
 		public float Rotation { get; set; }
-		public PerformanceMode PerformanceMode { get; set; }
+		public RenderPerformanceMode PerformanceMode { get; set; }
 
 		public void CopySettingsFrom(WidgetRenderSettings source)
 		{

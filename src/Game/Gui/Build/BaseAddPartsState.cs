@@ -112,8 +112,8 @@ internal abstract partial class BaseAddPartsState : BaseBuildState
 				// about 4.712 radians.
 				float angle = pi.Rotation * 1.5707964f;
 				pi.Rules.DrawBlueprint(pi.Location, angle, pi.Rotation, pi.FlipX, _valid, true,
-					getPartNoMirror: (cell, rectType) => GetCurrentPartAtCell(ship, cell, rectType),
-					toggleMode: toggleID => GetToggleMode(ship, pi, toggleID));
+					getPartAt: (cell, rectType) => GetCurrentPartAtCell(ship, cell, rectType),
+					getToggleMode: toggleID => GetToggleMode(ship, pi, toggleID));
 			}
 			// Then, the parts and doors that will be removed
 			if(Settings.ShowAutoRemovedParts) {
@@ -132,8 +132,8 @@ internal abstract partial class BaseAddPartsState : BaseBuildState
 			foreach(PartInfo pi in _parts.Keys) {
 				float angle = pi.Rotation * 1.5707964f;
 				pi.Rules.DrawBlueprint(pi.Location, angle, pi.Rotation, pi.FlipX, _valid, true,
-					getPartNoMirror: (cell, rectType) => GetCurrentPartAtCell(ship, cell, rectType),
-					toggleMode: toggleID => GetToggleMode(ship, pi, toggleID));
+					getPartAt: (cell, rectType) => GetCurrentPartAtCell(ship, cell, rectType),
+					getToggleMode: toggleID => GetToggleMode(ship, pi, toggleID));
 			}
 			// Then, the doors we're currently holding
 			foreach(var di in _doors)

@@ -217,7 +217,7 @@ namespace Garvetix.Game.Gui.Crew
 		{
 			using (var shipsPooled = TempList<Ship>.Alloc())
 			{
-				var ships = shipsPooled.List;
+				var ships = shipsPooled;
 				GetEligibleSendShips(ships);
 				// Senders are sorted by name with the current culture, so the list order follows
 				// the player's locale.

@@ -5,10 +5,10 @@ namespace Garvetix.Modes.Career.Missions
 	/// </summary>
 	internal enum CompletionState
 	{
-		/// <summary>Not finished; the objective is still waiting for its condition.</summary>
-		Inactive,
-		/// <summary>Being worked on.</summary>
+		/// <summary>Not finished; the objective is still waiting for its condition. Objectives start here.</summary>
 		InProgress,
+		/// <summary>The same unfinished state, by the name some objectives check it with.</summary>
+		Inactive = InProgress,
 		Completed,
 		Failed,
 	}

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using Garvetix.Game;
 using Garvetix.Gui;
 using Garvetix.Localization;
 using Halfling.Geometry;
@@ -10,6 +12,37 @@ namespace Garvetix.Modes.Creative.Gui;
 
 internal class DoodadsToolbox : WindowBox
 {
+    /// <summary>
+    /// One tool button per doodad type that creative mode shows, grouped by category; selecting a
+    /// button selects the doodad type's placement state.
+    /// </summary>
+    public DoodadsToolbox(GameRoot game)
+    {
+        if (game == null)
+            throw new ArgumentNullException(nameof(game));
+
+        TitleTextProvider = Strings.KeyString("CreativeMode/Doodads/Title");
+        Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+        Children.BorderPadding = new Borders(10);
+        Children.WidgetPadding = new Vector2(10);
+
+        var categories = new Dictionary<KeyString, LayoutBox>();
+        foreach (var rules in GameApp.Rules.Doodads)
+        {
+            if (rules.HideInCreativeMode)
+                continue;
+
+            var item = new ImageListItem(rules.Icon, WidgetRules.Instance.ToolButton);
+            item.Size = new Vector2(66, 66);
+            item.ToolTips.TextProvider = rules.DescriptionKey;
+            item.SelectionController.SelectionManager = game.Gui.StateSelectionManager;
+            item.SelectionController.DeselectWhenDeactivated = true;
+            item.SelectionController.EnableDeselect = true;
+            game.Gui.SelectionStates.Add(item, rules.CreateSpawnerSelectionState(game));
+            GetCategory(rules.CategoryKey, categories).AddChild(item);
+        }
+    }
+
     /// <summary>
     /// Returns the item panel for a category, creating a collapsible header and panel once per key
     /// and caching the panel in the caller's dictionary.

@@ -42,6 +42,87 @@ internal class ShipsToolbox : WindowBox, IDisposable
 	private ShipMetricsCache? _curCache;
 	private ThreadedTaskQueue? _taskQueue;
 
+	/// <summary>
+	/// The saved ships of one library folder, picked from a drop list, as tool buttons that place
+	/// the ship; the list can be sorted and filtered by name or author. The first folder is
+	/// selected when the toolbox is first shown.
+	/// </summary>
+	public ShipsToolbox(GameRoot game)
+	{
+		_game = game ?? throw new ArgumentNullException(nameof(game));
+		_shipWidgets = new Dictionary<ShipFile, ImageListItem>();
+		_shipStats = new Dictionary<ShipFile, (int Cost, int Crew)>();
+
+		TitleTextProvider = Strings.KeyString("ShipLibrary/TitleLibrary");
+		Children.LayoutAlgorithm = LayoutAlgorithms.TileTopLeftHorizontalWrap;
+		Children.BorderPadding = new Borders(10);
+		Children.WidgetPadding = new Vector2(5);
+
+		var menu = new MenuCategory(WidgetRules.Instance.HamburgerMenuDown)
+		{
+			DockMode = DockMode.Right,
+		};
+		menu.AddItem(Strings.KeyString("ShipLibrary/OpenFolder"), null, OnOpenFolderClicked);
+		menu.AddItem(Strings.KeyString("ShipLibrary/TitleLibrary"), null, OnOrganizeClicked);
+		TitleBox.DockedChildren.Add(menu);
+
+		var topBox = new LayoutBox
+		{
+			NineSlice = { Flags = NineSliceFlags.Bottom },
+			DockMode = DockMode.Top,
+			Height = 80,
+			Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom, BorderPadding = new Borders(5), WidgetPadding = new Vector2(5) }
+		};
+		DockedChildren.Add(topBox);
+
+		_folders = new DropList<ShipFolderItem>();
+		foreach (var library in ShipLibrary.Libraries)
+		{
+			if (library.ShowInLibrary)
+				_folders.AddChild(new ShipFolderItem(library, true));
+		}
+		_folders.ListBox.SelectionManager.WidgetSelected += OnFolderSelected;
+		_folders.ListBox.SelectionManager.WidgetDeselected += OnFolderDeselected;
+		topBox.AddChild(_folders);
+
+		var sortAndFilter = new LayoutBox
+		{
+			NineSlice = { Flags = NineSliceFlags.None },
+			Height = 30,
+			DockedChildren = { WidgetPadding = new Vector2(5) }
+		};
+		topBox.AddChild(sortAndFilter);
+
+		_sortMode = new DropList
+		{
+			DockMode = DockMode.Left,
+			Width = 120,
+			ToolTips = { TextProvider = Strings.KeyString("ShipLibrary/SortModeTip") }
+		};
+		_sortModeBinder = _sortMode.ListBox.Children.BindToData((ShipSortMode[])Enum.GetValues(typeof(ShipSortMode)), CreateSortModeWidget);
+		_sortMode.SelectedWidget = _sortModeBinder.GetWidgetForData(ShipSortMode.Name);
+		_sortMode.ListBox.SelectionManager.WidgetSelected += OnSortModeSelected;
+		sortAndFilter.DockedChildren.Add(_sortMode);
+
+		_filter = new TextEditField
+		{
+			DockMode = DockMode.Fill,
+			ToolTips = { TextProvider = Strings.KeyString("ShipLibrary/FilterTip") }
+		};
+		_filter.TextChanged += OnFilterTextChanged;
+		sortAndFilter.DockedChildren.Add(_filter);
+
+		_emptyLbl = new Label
+		{
+			DockMode = DockMode.Top,
+			SelfActive = false,
+			TextRenderer = { HAlignment = Halfling.Graphics.Text.HAlignment.Center }
+		};
+		DockedChildren.Add(_emptyLbl);
+
+		Activated += OnActivated;
+	}
+
 	public void Dispose()
 	{
 		foreach (var folder in _folders.ListBox.Children)

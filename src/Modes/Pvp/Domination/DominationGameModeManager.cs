@@ -580,9 +580,9 @@ namespace Garvetix.Modes.Pvp.Domination
 				// Players see the mode's own ship buttons, so the battle timer, time limit and
 				// speed indicator are left out. The ship construction feature is also removed when
 				// Init.ShipConstruction is set.
-				var guiFeatures = GuiFeatures.All & ~GuiFeatures.BattleTimer & ~GuiFeatures.TimeLimit & ~GuiFeatures.GameSpeedIndicator;
+				var guiFeatures = GuiFeatures.All & ~GuiFeatures.TimeRemaining;
 				if (Init.ShipConstruction)
-					guiFeatures &= ~GuiFeatures.ShipConstruction;
+					guiFeatures &= ~(GuiFeatures.DisableBuild | GuiFeatures.DisablePaint);
 				CreateModeSpecificGui(guiFeatures);
 				_shipButtons = new LayoutBox<ShipButton, Widget>();
 				_shipButtons.NineSlice.Flags = NineSliceFlags.None;

@@ -1,4 +1,3 @@
-using Halfling;
 using Halfling.Geometry;
 using Halfling.Physics2D;
 using Halfling.Physics2D.Common;

@@ -88,10 +88,10 @@ namespace Garvetix.Ships.Parts.Crew {
 					Nugget nugget = Ship.Resources.MakeNugget(resourceType, amount);
 					// Ejects from the cell edge: half the part's height back from the centre along
 					// the part's direction.
-					Vector2 cellPos = DetWorldCenter - Part.Direction*Part.Size.Y*0.5;
+					Vector2 cellPos = Ship.DetTransformPointToWorld(Part.LocalCenter - Part.Direction.Vector * (Part.Size.Y * 0.5f));
 					nugget.FixedDet(
 						worldPos: cellPos,
-						velocity: Ship.DetRotationToWorld(Deterministic.NextAngle(Rules.NuggetEjectDirection) + Angle.HalfTurn) * Deterministic.NextFloat(Rules.NuggetEjectVelocity)
+						velocity: Vector2.FromAngle(Ship.DetTransformRotationToWorld(Part.Direction + Rand.Angle(Rules.NuggetEjectDirection) + Angle.HalfTurn)) * Rand.Single(Rules.NuggetEjectVelocity)
 					);
 					onEjected?.Invoke(nugget);
 				});
@@ -143,7 +143,7 @@ namespace Garvetix.Ships.Parts.Crew {
 			
 			// First searches parts reachable by physical path, bounded by the ship's search
 			// iteration limit; the first airlock part found wins.
-			foreach ((Part otherPart, _, _) in ship.Paths.SearchPartsFrom(part.Rect, withPhysicsPath: true, maxIterations: ship.Rules.MaxPartSearchIterations)) {
+			foreach ((Part otherPart, _, _) in ship.Paths.SearchPartsFrom(part.Rect, useTraffic: false, maxSearchIterations: ship.Rules.MaxPartSearchIterations)) {
 				Airlock airlock = GetOnPart(otherPart);
 				if (airlock != null) {
 					return airlock;
@@ -168,7 +168,7 @@ namespace Garvetix.Ships.Parts.Crew {
 				throw new ArgumentNullException("ship");
 			}
 			
-			foreach ((Part partOnShip, _, _) in ship.Paths.SearchPartsFrom(cell, withPhysicsPath: true, maxIterations: ship.Rules.MaxPartSearchIterations)) {
+			foreach ((Part partOnShip, _, _) in ship.Paths.SearchPartsFrom(cell, useTraffic: false, maxSearchIterations: ship.Rules.MaxPartSearchIterations)) {
 				Airlock airlock = GetOnPart(partOnShip);
 				if (airlock != null) {
 					return airlock;

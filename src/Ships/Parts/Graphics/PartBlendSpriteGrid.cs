@@ -16,7 +16,15 @@ namespace Garvetix.Ships.Parts.Graphics
 	[ReflectivePortableHashing(Explicit = true)]
 	class PartBlendSpriteGridRules : PartBlendSpriteRules
 	{
+		/// <summary>
+		/// Not read from the data: one sprite for each cell of the part.
+		/// </summary>
 		public IntVector2 GridSize;
+
+		public PartBlendSpriteGridRules()
+		{
+			GridSize = PartRules.Size;
+		}
 
 		[Serialize(Optional = true)]
 		public Vector2 GridSpacing;

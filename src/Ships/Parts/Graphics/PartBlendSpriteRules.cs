@@ -56,6 +56,37 @@ namespace Garvetix.Ships.Parts.Graphics
 			return _unambiguousSprites[sitCode];
 		}
 
+		static readonly (IntVector2 Offset, AdjacencyFlags Flag)[] s_neighbors =
+		{
+			(new IntVector2(-1, -1), AdjacencyFlags.TopLeft),
+			(new IntVector2(0, -1), AdjacencyFlags.Top),
+			(new IntVector2(1, -1), AdjacencyFlags.TopRight),
+			(new IntVector2(1, 0), AdjacencyFlags.Right),
+			(new IntVector2(1, 1), AdjacencyFlags.BottomRight),
+			(new IntVector2(0, 1), AdjacencyFlags.Bottom),
+			(new IntVector2(-1, 1), AdjacencyFlags.BottomLeft),
+			(new IntVector2(-1, 0), AdjacencyFlags.Left),
+		};
+
+		/// <summary>
+		/// The situation code of the part's cell at rulesCell (in the part's rules space): one bit
+		/// for each neighbouring cell of the ship the sprite blends with, where the neighbour's
+		/// wall facing this cell must be external if the rules require it.
+		/// </summary>
+		public byte CalculateSitCode(Part self, IntVector2 rulesCell)
+		{
+			Ship ship = self.Ship;
+			IntVector2 cell = self.Rules.GetShipRelativeCell(rulesCell, self.Location, self.Rotation, self.FlipX);
+			byte sitCode = 0;
+			foreach (var (offset, flag) in s_neighbors)
+			{
+				// The neighbour's wall that faces this cell is the opposite side of the flag.
+				if (CanBlendWith(ship, self, cell + offset, flag.RotateFlip(2, false)))
+					sitCode |= (byte)flag;
+			}
+			return sitCode;
+		}
+
 		public override PartComponent CreateComponent() => new PartBlendSprite(this);
 
 		public override IEnumerable<AtlasSprite> GetAtlasSprites(ID<ShipRenderLayerRules> layerID)

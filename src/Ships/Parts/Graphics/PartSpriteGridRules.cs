@@ -12,16 +12,22 @@ namespace Garvetix.Ships.Parts.Graphics;
 internal class PartSpriteGridRules : PartSpriteRules
 {
 	/// <summary>
-	/// GridSize is not marked Serialize, yet the constructor of PartSpriteGrid sizes its array from
-	/// it.
+	/// Not read from the data: one sprite for each cell of the part.
 	/// </summary>
 	public IntVector2 GridSize;
 
 	/// <summary>
-	/// GridSpacing is optional; when omitted it defaults to zero.
+	/// The gap between neighbouring sprites, on top of one cell; when omitted it is zero.
 	/// </summary>
 	[Serialize(Optional = true)]
 	public Vector2 GridSpacing;
+
+	[GenericConstructor]
+	public PartSpriteGridRules(GenericSerialReader reader, ProgressTracker pt)
+		: base(reader, pt)
+	{
+		GridSize = PartRules.Size;
+	}
 
 	public override PartComponent CreateComponent()
 	{

@@ -67,11 +67,11 @@ namespace Garvetix.Ships.Parts.Logic
       IntRect newShipRect = this.Part.Rules.GetShipRelativeRect(newRect, this.Part.Location, this.Part.Rotation, this.Part.FlipX);
 
       // Remove prior part
-      currentShip.Parts.RemovePart(this.Part, Rules.CrewAction, useFadeAnim: false, broken: false);
+      currentShip.Parts.RemovePart(this.Part, Rules.CrewAction, destroyed: false, removeDoors: false);
 
       // Create new part
       bool builtByPlayer = (Part.Flags & PartFlags.BuiltByPlayer) != 0;
-      Part newPart = currentShip.Parts.CreatePart(newPartRules, newShipRect.Location, this.Part.Rotation + Rules.NewPartRotation, this.Part.FlipX != Rules.NewPartFlip, reinitialize: false, builtByPlayer: builtByPlayer, noRectCheck: false, addMyselfToStack: false);
+      Part newPart = currentShip.Parts.CreatePart(newPartRules, newShipRect.Location, (this.Part.Rotation + Rules.NewPartRotation) % 4, this.Part.FlipX != Rules.NewPartFlip, builtByPlayer: builtByPlayer);
       // healthF is applied to the new part's starting health and truncated, e.g. 100 times 0.55
       // gives 55.
       newPart.Health = (int)(newPart.Health * healthF);
@@ -106,8 +106,8 @@ namespace Garvetix.Ships.Parts.Logic
       }
 
       // Update Player selection
-      if (currentShip.Sim.PlayerInput.DeselectPart(this.Part, isLocal: false))
-        currentShip.Sim.PlayerInput.SelectPart(newPart, isLocal: false);
+      if (currentShip.Sim.PlayerInput.DeselectPart(this.Part))
+        currentShip.Sim.PlayerInput.SelectPart(newPart);
     }
   }
 }

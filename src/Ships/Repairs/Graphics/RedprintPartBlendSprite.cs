@@ -92,7 +92,7 @@ internal partial class RedprintPartBlendSprite : DestroyedPartComponent, IGeomet
 		var rand = Halfling.App.Rand;
 		// Without random damage sprites, the upper bound falls back to 0.
 		int randDamageLevel = rand.Int32(0, (usprite.RandomDamageLevelSprites?.Length - 1) ?? 0);
-		this._quad?.SetSprite(usprite.GetAtlasSpriteForDamage(randDamageLevel), this.Part.Sim?.Clock);
+		this._quad?.SetSprite(usprite.GetAtlasSpriteForDamage(randDamageLevel, 0f), this.Part.Sim?.Clock);
 	}
 
 	/// <summary>

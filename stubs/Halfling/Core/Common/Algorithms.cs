@@ -6,6 +6,48 @@ namespace Halfling;
 
 public static class Algorithms
 {
+	/// <summary>The index of the first item equal to <paramref name="item"/>, or -1.</summary>
+	public static int IndexOf<T>(IList<T> list, T item) => list.IndexOf(item);
+
+	/// <summary>
+	/// When a shot from <paramref name="shotLoc"/>, flying at <paramref name="shotSpeed"/> relative to
+	/// <paramref name="frameOfReference"/> (the velocity it is fired from), can meet a target at
+	/// <paramref name="targetLoc"/> moving at <paramref name="targetVelocity"/>: the earliest such time.
+	/// False when the shot can never catch the target.
+	/// </summary>
+	public static bool TryComputeImpactTime(Vector2 targetLoc, Vector2 targetVelocity, Vector2 shotLoc, Vector2 frameOfReference, float shotSpeed, out float time)
+	{
+		Vector2 r = targetLoc - shotLoc;
+		Vector2 v = targetVelocity - frameOfReference;
+		// |r + v t| = shotSpeed t, a quadratic in t.
+		float a = v.Dot(v) - shotSpeed * shotSpeed;
+		float b = 2f * r.Dot(v);
+		float c = r.Dot(r);
+		time = float.NaN;
+		if (MathF.Abs(a) < 1e-6f)
+		{
+			if (MathF.Abs(b) < 1e-6f)
+				return false;
+			float t = -c / b;
+			if (t < 0f)
+				return false;
+			time = t;
+			return true;
+		}
+		float disc = b * b - 4f * a * c;
+		if (disc < 0f)
+			return false;
+		float sqrt = MathF.Sqrt(disc);
+		float t1 = (-b - sqrt) / (2f * a);
+		float t2 = (-b + sqrt) / (2f * a);
+		float tMin = MathF.Min(t1, t2), tMax = MathF.Max(t1, t2);
+		float best = tMin >= 0f ? tMin : tMax;
+		if (best < 0f)
+			return false;
+		time = best;
+		return true;
+	}
+
 	/// <summary>
 	/// Pushes circles apart until none overlaps another, or a step limit is reached. Circles
 	/// 0 to numMovable - 1 may move; the following numFixed circles stay where they are. Each step

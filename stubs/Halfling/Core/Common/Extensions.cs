@@ -16,6 +16,9 @@ public static class Extensions
 	public static int Min(this int a, int b) => Math.Min(a, b);
 	public static long Max(this long a, long b) => Math.Max(a, b);
 	public static float Max(this float a, float b) => Math.Max(a, b);
+	public static float Min(this float a, float b) => Math.Min(a, b);
+	public static int Clamp(this int value, int min, int max) => value < min ? min : value > max ? max : value;
+	public static float Clamp(this float value, float min, float max) => value < min ? min : value > max ? max : value;
 	public static float ClampMin(this float value, float min) => value < min ? min : value;
 	public static float Clamp01(this float value) => Mathx.Clamp01(value);
 	public static float Pow(this float x, float power) => MathF.Pow(x, power);

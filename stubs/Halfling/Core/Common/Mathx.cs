@@ -15,6 +15,7 @@ public static class Mathx
 	public static float Min(float a, float b) => MathF.Min(a, b);
 	public static double Min(double a, double b) => Math.Min(a, b);
 	public static Time Min(Time a, Time b) => a <= b ? a : b;
+	public static Angle Min(Angle a, Angle b) => a.Radians <= b.Radians ? a : b;
 	public static int Min(int a, int b, int c) => Min(Min(a, b), c);
 	public static float Min(float a, float b, float c) => MathF.Min(MathF.Min(a, b), c);
 	public static int Max(int a, int b) => a > b ? a : b;

@@ -105,6 +105,8 @@ public readonly struct Direction : IEquatable<Direction>, IComparable<Direction>
 		float d = Wrap(other.Radians - Radians);
 		return new Angle(d < 0f ? d + TwoPi : d);
 	}
+	/// <summary>The way of the shortest turn to <paramref name="other"/>: 1 positive, -1 negative, 0 for the same heading.</summary>
+	public float AngularSignTo(Direction other) => MathF.Sign(Wrap(other.Radians - Radians));
 	/// <summary>The unsigned shortest turn between the two headings, in [0, π].</summary>
 	public Angle AngularDistanceTo(Direction other) => new Angle(MathF.Abs(Wrap(other.Radians - Radians)));
 	/// <summary>Turns toward <paramref name="target"/> by at most <paramref name="maxTurn"/> radians, without overshooting.</summary>
@@ -116,6 +118,13 @@ public readonly struct Direction : IEquatable<Direction>, IComparable<Direction>
 		return new Direction(Radians + MathF.Sign(d) * maxTurn);
 	}
 	public Direction RotateToward(Direction target, Angle maxTurn) => RotateToward(target, maxTurn.Radians);
+	/// <summary>This heading if the arc holds it, else the arc's edge nearer to it.</summary>
+	public Direction Clamp(in Arc arc)
+	{
+		if (arc.Contains(this))
+			return this;
+		return AngularDistanceTo(arc.NearEdge).Radians <= AngularDistanceTo(arc.FarEdge).Radians ? arc.NearEdge : arc.FarEdge;
+	}
 
 	/// <summary>Turns from a to b along the shorter way round.</summary>
 	public static Direction Lerp(Direction a, Direction b, float t) => UnclampedLerp(a, b, Mathx.Clamp01(t));

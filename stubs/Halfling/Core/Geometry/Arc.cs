@@ -27,6 +27,9 @@ public struct Arc : IEquatable<Arc>
 	public readonly bool Contains(in Arc other)
 		=> IsFull || (Contains(other.NearEdge) && NearEdge.PositiveAngleTo(other.NearEdge).Radians + other.Width.Radians <= Width.Radians);
 
+	/// <summary>Whether the two arcs share a heading.</summary>
+	public readonly bool IntersectsWith(ref Arc other) => Contains(other.NearEdge) || other.Contains(NearEdge);
+
 	/// <summary>The narrowest arc that covers both arcs.</summary>
 	public static Arc BoundArcs(in Arc a, in Arc b)
 	{
@@ -78,6 +81,8 @@ public struct Sector : IEquatable<Sector>, IBounded2DShape
 	public Arc Arc;
 
 	public Sector(in Circle circle, in Arc arc) { Circle = circle; Arc = arc; }
+	public Sector(in Vector2 center, float radius, in Arc arc) { Circle = new Circle(center, radius); Arc = arc; }
+	public Sector(in Vector2 center, float radius, Direction nearEdge, Angle width) { Circle = new Circle(center, radius); Arc = new Arc(nearEdge, width); }
 
 	/// <summary>The length of the curved edge.</summary>
 	public readonly float ArcLength => Circle.Radius * Mathx.Min(Arc.Width.Radians, MathF.PI * 2f);

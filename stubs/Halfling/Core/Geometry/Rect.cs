@@ -16,6 +16,8 @@ public struct Rect : IEquatable<Rect>, IBounded2DShape
 
 	public Rect(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
 	public Rect(in Vector2 location, in Vector2 size) { X = location.X; Y = location.Y; Width = size.X; Height = size.Y; }
+	/// <summary>A rectangle of no size at a point.</summary>
+	public Rect(in Vector2 location) { X = location.X; Y = location.Y; Width = 0f; Height = 0f; }
 
 	public float Left { readonly get => X; set { Width += X - value; X = value; } }
 	public float Top { readonly get => Y; set { Height += Y - value; Y = value; } }
@@ -66,12 +68,20 @@ public struct Rect : IEquatable<Rect>, IBounded2DShape
 		=> new Rect(Mathx.Lerp(a.X, b.X, t), Mathx.Lerp(a.Y, b.Y, t), Mathx.Lerp(a.Width, b.Width, t), Mathx.Lerp(a.Height, b.Height, t));
 
 	public readonly Rect Inflate(float amount) => new Rect(X - amount, Y - amount, Width + amount * 2f, Height + amount * 2f);
+	/// <summary>Scales the size by <paramref name="scale"/> about the point at <paramref name="uvOrigin"/> (0 to 1 across the rectangle), which stays in place.</summary>
+	public readonly Rect ScaleUV(in Vector2 scale, in Vector2 uvOrigin)
+	{
+		Vector2 size = Size;
+		Vector2 newSize = size * scale;
+		return new Rect(Location + size * uvOrigin - newSize * uvOrigin, newSize);
+	}
 	public readonly Rect Inflate(float x, float y) => new Rect(X - x, Y - y, Width + x * 2f, Height + y * 2f);
 	public readonly Rect Inflate(in Vector2 amount) => Inflate(amount.X, amount.Y);
 	public readonly Rect Offset(in Vector2 offset) => new Rect(X + offset.X, Y + offset.Y, Width, Height);
 	public readonly Rect Scale(float scale) => new Rect(X * scale, Y * scale, Width * scale, Height * scale);
 	public readonly RotRect RotateAroundCenter(Direction rotation) => new RotRect(Location, Size, rotation);
 	public readonly RotRect RotateAroundOrigin(Direction rotation) => ((RotRect)this).RotateAroundOrigin(rotation);
+	public readonly RotRect RotateAroundOrigin(float radians) => RotateAroundOrigin(new Direction(radians));
 
 	public readonly Vector2 ClampPoint(in Vector2 p) => new Vector2(Mathx.Clamp(p.X, Left, Right), Mathx.Clamp(p.Y, Top, Bottom));
 	public readonly float DistanceTo(in Vector2 p) => ClampPoint(p).DistanceTo(p);

@@ -49,6 +49,9 @@ public class WidgetClickController : WidgetComponent
 		return true;
 	}
 
+	/// <summary>Raises Clicked, whatever the controller's state (a hotkey the game reads itself).</summary>
+	public void InvokeClicked() => Clicked?.Invoke(Widget ?? (object)this, EventArgs.Empty);
+
 	public override void CopySettingsFrom(WidgetComponent source)
 	{
 		base.CopySettingsFrom(source);
@@ -66,6 +69,9 @@ public class WidgetInputStateController : WidgetComponent
 	InputState _state = InputState.Normal;
 
 	public IInputButton? MouseButton { get; set; }
+
+	/// <summary>A key that clicks the widget when pressed (a button reads it each input frame).</summary>
+	public IInputButton? Hotkey { get; set; }
 
 	public InputState State => _state;
 

@@ -398,6 +398,13 @@ public class QuickGui
 		return true;
 	}
 
+	/// <summary>The same drop list, giving back the value chosen (the value passed while none is).</summary>
+	public T EnumDropList<T>(T value, Func<T, string>? getName = null, params QuickWidgetModifier?[] modifiers) where T : struct, Enum
+	{
+		EnumDropList(ref value, getName, modifiers);
+		return value;
+	}
+
 	// --- Boxes ---
 	/// <summary>A box the calls inside the using block add to.</summary>
 	public IDisposable LayoutRegion(ILayoutAlgorithm? layoutAlgorithm = null, params QuickWidgetModifier?[] modifiers)
@@ -429,6 +436,9 @@ public class QuickGui
 
 	/// <summary>A row: a label on the left, and the calls inside the using block beside it.</summary>
 	public IDisposable InlineLabelLayout(string text, params QuickWidgetModifier?[] modifiers) => InlineLayout(text, 40, modifiers);
+
+	/// <summary>The same row with the label taking labelPercent of its width.</summary>
+	public IDisposable InlineLabelLayout(string text, float labelPercent, params QuickWidgetModifier?[] modifiers) => InlineLayout(text, labelPercent, modifiers);
 
 	public IDisposable InlineSmallLabelLayout(string text, params QuickWidgetModifier?[] modifiers) => InlineLayout(text, 25, modifiers);
 

@@ -165,6 +165,61 @@ class ArenaGameModeManager : PointmatchGameModeManager
 	Label? _enemyDefeatedLbl, _enemyDefeatedPointsLbl;
 	Button? _respawnBtn;
 
+	/// <summary>
+	/// Adds the notice of a defeated enemy and its points, shown only while AnimateEnemyDefeated
+	/// plays them; players (not observers) also get the gap to first place under the score and the
+	/// manual respawn button.
+	/// </summary>
+	protected override void CreateModeSpecificGui()
+	{
+		base.CreateModeSpecificGui();
+
+		_enemyDefeatedLbl = new Label
+		{
+			AnchorRect = AnchorPresets.TopCenter,
+			Y = 150,
+			Size = new Vector2(400, 40),
+			SelfActive = false,
+			InputBlockMode = InputBlockMode.None,
+			TextProvider = Strings.KeyString($"{GetKeyStringGroup()}/EnemyDefeated"),
+			TextRenderer = { FontSize = 32 },
+		};
+		Game.Gui.RootWidget.AddChild(_enemyDefeatedLbl);
+
+		_enemyDefeatedPointsLbl = new Label
+		{
+			AnchorRect = AnchorPresets.TopCenter,
+			Y = 190,
+			Size = new Vector2(400, 36),
+			SelfActive = false,
+			InputBlockMode = InputBlockMode.None,
+			TextRenderer = { FontSize = 24 },
+		};
+		Game.Gui.RootWidget.AddChild(_enemyDefeatedPointsLbl);
+
+		if (Init.MPPlayers[Game.LocalPlayerIndex].IsObserver)
+			return;
+
+		_aheadBehindLbl = new Label
+		{
+			AnchorRect = AnchorPresets.TopCenter,
+			Y = 56,
+			Size = new Vector2(400, 28),
+			InputBlockMode = InputBlockMode.None,
+		};
+		Game.Gui.RootWidget.AddChild(_aheadBehindLbl);
+
+		_respawnBtn = new Button
+		{
+			AnchorRect = AnchorPresets.BottomCenter,
+			Y = -190,
+			Size = new Vector2(240, 40),
+		};
+		_respawnBtn.Clicked += OnRespawnClicked;
+		Game.Gui.RootWidget.AddChild(_respawnBtn);
+		Game.Gui.IndicatorBlockers.Add(_respawnBtn);
+	}
+
 	protected override void GetScoreboardColumns(List<Scoreboard.ColumnInfo> columns)
 	{
 		base.GetScoreboardColumns(columns);
