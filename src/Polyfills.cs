@@ -19,6 +19,12 @@ namespace Garvetix
 			public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
 		}
 
+		extension(Enum)
+		{
+			/// <summary>Whether the value is one of the enum's named constants.</summary>
+			public static bool IsDefined<TEnum>(TEnum value) where TEnum : struct, Enum => Enum.IsDefined(typeof(TEnum), value);
+		}
+
 		extension(float)
 		{
 			public static float Pi => MathF.PI;

@@ -1,5 +1,6 @@
 using Halfling.Developer.Editing;
 using Halfling.Serialization;
+using Garvetix.Ships.Rendering;
 
 namespace Garvetix.Backgrounds
 {
@@ -11,5 +12,10 @@ namespace Garvetix.Backgrounds
 	[ReflectiveEditing(Explicit = true)]
 	class BackgroundObjectRules
 	{
+		/// <summary>
+		/// The object's images, packed with the objects of every style into the background atlas.
+		/// </summary>
+		[Serialize(Optional = true), Editable]
+		public AtlasSprite? Sprite;
 	}
 }

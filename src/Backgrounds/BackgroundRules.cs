@@ -34,6 +34,12 @@ namespace Garvetix.Backgrounds
 		[Serialize] 
 		public IntVector2 StaticBackgroundTextureSize;
 
+		/// <summary>
+		/// The atlas pages the background objects' sprites are packed into, built after reading;
+		/// empty when no object has a sprite.
+		/// </summary>
+		public Texture[] AtlasTextures = System.Array.Empty<Texture>();
+
 		public BackgroundStyleRules[] InGameStyles;
 		public BackgroundStyleRules[] DefaultInGameStyles;
 
@@ -49,6 +55,27 @@ namespace Garvetix.Backgrounds
 			InGameStyles = Styles.Where(s => s.InGameBackground).ToArray();
 			DefaultInGameStyles = InGameStyles.Where(s => s.IsDefault).ToArray();
 			BuildAtlas();
+		}
+
+		//--------------------------------------------------------------------------------
+
+		/// <summary>
+		/// Packs the sprites of every style's objects into atlas pages, as the ships' render layers
+		/// are packed.
+		/// </summary>
+		void BuildAtlas()
+		{
+			var sprites = Styles.Where(s => s.Objects != null)
+				.SelectMany(s => s.Objects)
+				.Where(o => o?.Sprite != null)
+				.Select(o => o.Sprite!);
+			AtlasTools.BuildAtlases(sprites, AtlasTextureParams, hasNormals: false, out Texture[] atlasTextures, out _, out _);
+			if (atlasTextures != null)
+			{
+				AtlasTextures = atlasTextures;
+				for (int i = 0; i < atlasTextures.Length; i++)
+					atlasTextures[i].DebugName = $"backgrounds#{i}";
+			}
 		}
 
 		//--------------------------------------------------------------------------------

@@ -282,7 +282,7 @@ internal class ParticleEffectEditor : GuiRoot<LayoutBox>
     // once. An exception thrown after the await is not caught here.
     async void EmitDelayed(Layer layer)
     {
-      await App.Clock.UntilElapsed(layer.Rules.Delay.GetValue(null));
+      await App.Clock.UntilElapsed(layer.Rules.Delay.GetValue((Garvetix.Ships.Parts.Part?)null));
       // The frame is pushed again after the await because the emission runs later, outside
       // Update's own frame.
       using (DataStack.PushStackFrame(_ep))

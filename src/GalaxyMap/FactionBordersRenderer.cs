@@ -116,7 +116,7 @@ internal partial class FactionBordersRenderer : SceneComponent, IDisposable
 		}
 		foreach (Geo<object, Vector2> geo in imaginaryNodes.FindWithin(perim, uint.MaxValue, null))
 		{
-			adjacent.Add((geo.Position, true));
+			adjacent.Add((geo.Shape, true));
 		}
 		// Sorting by direction from this node puts the neighbours in angular order around it.
 		adjacent.Sort(delegate((Vector2 Item1, bool Item2) a, (Vector2 Item1, bool Item2) b)

@@ -12,6 +12,7 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
+using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -117,7 +118,7 @@ internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeMan
 		{
 			float str = float.NegativeInfinity;
 			FactionRules best = null;
-			using IEnumerator<FactionRules> enumerator = GameApp.Rules.Factions.GetEnumerator();
+			using IEnumerator<FactionRules> enumerator = ((IEnumerable<FactionRules>)GameApp.Rules.Factions).GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				FactionRules frules = enumerator.Current;
@@ -201,6 +202,94 @@ internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeMan
 			Rules.ConnectionLine.Draw(Location, connection.Location, Halfling.Graphics.Color.White, 0f, scale, (float)App.Clock.Time * Rules.ConnectionLinePulseSpeed, true, true, true);
 			Rules.ConnectionLine.LineUPerLength = prevLPL;
 		}
+	}
+
+	/// <summary>
+	/// Draws the node's sprite (the unvisited one for a node with no saved simulation that is not
+	/// the current one), turning slowly from its random start, at a size that stays the same on
+	/// screen. While an FTL jump is being chosen, the nodes that can be jumped to pulse.
+	/// </summary>
+	public void Draw(float scale, Direction camRot, Time? timeSinceJumpActivity)
+	{
+		bool visited = Game.CurrentMapNode == this || Game.SimArchive.ContainsSim(this);
+		ISprite sprite = visited || Rules.NodeUnvisitedSprite == null ? Rules.NodeSprite : Rules.NodeUnvisitedSprite;
+		Direction rot = new Direction(_rotOffset + (float)Rules.NodeSpriteRotSpeed * (float)App.Clock.Time);
+		DrawSprite(sprite, sprite.Size * scale, rot, Color.White);
+
+		if (timeSinceJumpActivity is Time t && Rules.NodeFtlPulseSprite != null && Rules.NodeFtlPulseInterval > 0 && Map.Nodes.CanJumpTo(this))
+		{
+			// One pulse per interval, growing and fading as it goes.
+			float pulseT = Mathx.Wrap((float)t, Rules.NodeFtlPulseInterval) / Rules.NodeFtlPulseInterval;
+			float pulseScale = Mathx.Lerp(Rules.NodeFtlPulseScaleRange, pulseT);
+			var color = new Color(1f, 1f, 1f, Mathx.Lerp(Rules.NodeFtlPulseAlphaRange, pulseT));
+			DrawSprite(Rules.NodeFtlPulseSprite, Rules.NodeFtlPulseSprite.Size * scale * pulseScale, camRot, color);
+		}
+	}
+
+	/// <summary>
+	/// Draws the node's name beside it, under the orthographic projection the caller pushed: the
+	/// name sits at the node plus the world offset, moved by the pixel offset. It fades out across
+	/// NodeNameFadeRange as the view zooms out, unless the mouse is over the node or a jump is
+	/// being chosen, and shows fully while the mouse is over it.
+	/// </summary>
+	public void DrawName(float scale, Direction camRot, bool mouseOver, bool jumpActive)
+	{
+		float lerpTime = (float)Rules.NodeNameMouseOverLerpTime;
+		_mouseOverT = lerpTime > 0
+			? Mathx.MoveToward(_mouseOverT, mouseOver ? 1f : 0f, App.Clock.DeltaTime / lerpTime)
+			: (mouseOver ? 1f : 0f);
+		float alpha = jumpActive ? 1f : Mathx.Max(1f - Mathx.InverseLerp(Rules.NodeNameFadeRange, scale), _mouseOverT);
+		if (alpha <= 0f || string.IsNullOrEmpty(Name))
+			return;
+
+		Vector2 worldLoc = Location + Rules.NodeNameWorldOffset.RotateAroundOrigin(camRot) * scale;
+		Vector2 screenLoc = Map.Viewport.TransformScreenPointFromWorld(worldLoc) + Rules.NodeNamePixelOffset * GuiRoot.GlobalUIScale;
+		_tr.Text = Name.EscapeForXml();
+		Color color = WidgetRules.Instance.Label.TextRenderer.Color;
+		color.A *= alpha;
+		_tr.Color = color;
+		Vector2 textSize = _tr.TextSize;
+		_tr.Rect = new IntRect((int)(screenLoc.X - textSize.X / 2), (int)screenLoc.Y, (int)Mathx.Ceiling(textSize.X), (int)Mathx.Ceiling(textSize.Y));
+		_tr.Draw();
+
+		// The tooltip is placed beside the name, so its rectangle is kept in world coordinates.
+		_worldRect = Map.Viewport.TransformScreenShapeToWorld(new Halfling.Geometry.RotRect((Rect)_tr.Rect, Direction.Zero));
+	}
+
+	/// <summary>
+	/// The marker of the current node: a pulse that grows and changes color once per
+	/// CurNodePulseInterval.
+	/// </summary>
+	public void DrawSelection(float scale, Direction camRot)
+	{
+		float t = Rules.CurNodePulseInterval > Time.Zero
+			? Mathx.Wrap((float)App.Clock.Time, (float)Rules.CurNodePulseInterval) / (float)Rules.CurNodePulseInterval
+			: 1f;
+		float pulseScale = Mathx.Lerp(Rules.CurNodeBeginScale, Rules.CurNodeEndScale, t);
+		Color color = Color.Lerp(Rules.CurNodeBeginColor, Rules.CurNodeEndColor, t);
+		DrawSprite(Rules.CurNodeSprite, Rules.UnscaledCurNodeWorldSize * scale * pulseScale, camRot, color);
+	}
+
+	/// <summary>
+	/// The marker of the destination node, pulsing like the current node's, times the color given.
+	/// </summary>
+	public void DrawDestination(float scale, Direction rot, Color colorFactor)
+	{
+		float t = Rules.DestNodePulseInterval > Time.Zero
+			? Mathx.Wrap((float)App.Clock.Time, (float)Rules.DestNodePulseInterval) / (float)Rules.DestNodePulseInterval
+			: 1f;
+		float pulseScale = Mathx.Lerp(Rules.DestNodeBeginScale, Rules.DestNodeEndScale, t);
+		Color color = Color.Lerp(Rules.DestNodeBeginColor, Rules.DestNodeEndColor, t) * colorFactor;
+		DrawSprite(Rules.DestNodeSprite, Rules.UnscaledDestNodeWorldSize * scale * pulseScale, rot, color);
+	}
+
+	void DrawSprite(ISprite sprite, Vector2 size, Direction rot, Color color)
+	{
+		if (sprite == null)
+			return;
+		var vertex = new Vector2P2C4(Location - size / 2, Location + size / 2, color);
+		vertex.Rotate(rot, Location);
+		sprite.Draw(App.Graphics, (LayeredDepth)0f, vertex);
 	}
 
 	// A null other sorts before every node. Equal IDs compare as equal, so a SortedSet holds only

@@ -453,7 +453,7 @@ namespace Garvetix.GalaxyMap {
         /// Finds the shortest path between <see cref="MapGame.CurrentMapNode"/> and the specified node.
         /// </summary>
         /// <inheritdoc cref="FindPathBetween(MapNode, MapNode, ICollection{MapNode}, bool)"/>
-        public float FindPathTo(MapNode to, ICollection<MapNode> path, bool requireJumpable) {
+        public float FindPathTo(MapNode to, ICollection<MapNode> path, bool requireJumpable = true) {
             float dist = FindPathBetween(Game.CurrentMapNode, to, path, requireJumpable);
             return dist;
         }
@@ -681,7 +681,7 @@ namespace Garvetix.GalaxyMap {
                 Game.Gui.SetGameObjectForToolTip(mouseNode, Map.Viewport);
             }
 
-            Transform mapTrfm = ((SceneComponent)this).Node.WorldTransform;
+            Matrix mapTrfm = ((SceneComponent)this).Node.WorldTransform;
             // Nodes are drawn in map space under the map node's world transform.
             using (App.Graphics.PushTransformMultiply(mapTrfm)) {
 

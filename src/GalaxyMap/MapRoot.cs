@@ -59,7 +59,7 @@ namespace Garvetix.GalaxyMap
 
 		float IViewControllerScene.ZoomSoundVolume => Game.MapDisplayFactor;
 
-		public MapRoot(GameRoot game, ulong? bgSeed) : base("MapRoot")
+		public MapRoot(GameRoot game, ulong? bgSeed = null) : base("MapRoot")
 		{
 			if (game == null)
 				throw new ArgumentNullException(nameof(game));
@@ -91,7 +91,7 @@ namespace Garvetix.GalaxyMap
 				var bgStyle = GameApp.Rules.Game.Backgrounds.GetStyleByID(Rules.BackgroundStyleID);
 				// A null seed picks a random background; the seed used is written back on save so
 				// a reload gives the same background.
-				Background = new BackgroundRenderer(_this, bgStyle, bgSeed ?? App.Rand.UInt64());
+				Background = new BackgroundRenderer(_this, bgStyle, bgSeed ?? App.Rand.UInt64(), -1070);
 				Components.Add(Background);
 				Nodes = new MapNodeManager(this);
 				Components.Add(new FactionBordersRenderer(Nodes));
@@ -142,7 +142,7 @@ namespace Garvetix.GalaxyMap
 
 			// Focusing is ignored during a node jump.
 			if (!Game.IsDoingNodeJump && Inputs.View.FocusSelected.WasPressed)
-				ViewController.FocusOn(Game.CurrentMapNode, blurMotion: true);
+				ViewController.FocusOn(Game.CurrentMapNode);
 		}
 
 		public override void Update()

@@ -219,7 +219,7 @@ namespace Garvetix.Gui
                     await using MemoryStream ms = new();
                     // The save is written to memory only, with makeBackup off so no backup file is
                     // produced on disk.
-                    gameRoot.SaveTo(ms, out _, makeBackup: false);
+                    gameRoot.SaveTo(ms, out _);
                     saveFileBytes = ms.ToArray();
                 }
                 catch (Exception ex)

@@ -68,7 +68,7 @@ internal partial class MenuBackground : SceneViewportWidget, IDisposable
             uint seed = planet.Seed;
             Vector2 position = planetCenter;
             float scale = planet.Scale;
-            PlanetDoodad item = new PlanetDoodad(planetDoodadRules, seed, position, scale)
+            PlanetDoodad item = new PlanetDoodad(planetDoodadRules, seed, position, scale, planetDoodadRules.DistanceRange.Min, instant: true, isForMenu: true)
             {
                 Rotation = planet.Rotation
             };

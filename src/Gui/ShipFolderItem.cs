@@ -173,7 +173,7 @@ namespace Garvetix.Gui
 			if (!Directory.Exists(e.FullPath)) return;
 
 			// GUI items must only be accessed from the main thread.
-			Director.ExecuteOnMainThread(()=> {
+			App.Director.ExecuteOnMainThread(()=> {
 				ShowToggle.SelfInputActive = (LibraryParams.Folder != null && Directory.GetDirectories(LibraryParams.Folder).Length > 0) ||
 					LibraryParams.VirtualSubFolders?.Count > 0;
 				SelfActive = LibraryParams.Folder != null ||
@@ -207,7 +207,7 @@ namespace Garvetix.Gui
 			if (Directory.Exists(e.FullPath)) return;
 
 			// GUI items must only be accessed from the main thread.
-			Director.ExecuteOnMainThread(() => { 
+			App.Director.ExecuteOnMainThread(() => { 
 
 			ShowToggle.SelfInputActive = (Directory.Exists(LibraryParams.Folder) && Directory.GetDirectories(LibraryParams.Folder!).Length > 0) ||
 					LibraryParams.VirtualSubFolders?.Count > 0;
@@ -242,7 +242,7 @@ namespace Garvetix.Gui
 				// changed by the time the main thread runs the lambda.
 				ShipLibrary.VirtualSubFolder vsf = LibraryParams.VirtualSubFolders![i];
 				// GUI items must only be accessed from the main thread.
-				Director.ExecuteOnMainThread(()=> {
+				App.Director.ExecuteOnMainThread(()=> {
 					ShowToggle.SelfInputActive = (LibraryParams.Folder != null && Directory.GetDirectories(LibraryParams.Folder).Length > 0) ||
 						LibraryParams.VirtualSubFolders?.Count > 0;
 					SelfActive = LibraryParams.Folder != null ||
@@ -274,7 +274,7 @@ namespace Garvetix.Gui
 				// Their paths are needed to find the matching children.
 				ShipLibrary.VirtualSubFolder vsf = LibraryParams.VirtualSubFolders![i];
 				// GUI items must only be accessed from the main thread.
-				Director.ExecuteOnMainThread(()=> { 
+				App.Director.ExecuteOnMainThread(()=> { 
 					ShowToggle.SelfInputActive = (Directory.Exists(LibraryParams.Folder) && Directory.GetDirectories(LibraryParams.Folder!).Length > 0) ||
 						LibraryParams.VirtualSubFolders?.Count > 0;
 					SelfActive = LibraryParams.Folder != null ||
@@ -300,7 +300,7 @@ namespace Garvetix.Gui
 		void OnVirtualSubFoldersDeleted(object? sender, DataRangeEventArgs e)
 		{
 			// GUI items must only be accessed from the main thread.
-			Director.ExecuteOnMainThread(()=> { 
+			App.Director.ExecuteOnMainThread(()=> { 
 				ShowToggle.SelfInputActive = (Directory.Exists(LibraryParams.Folder) && Directory.GetDirectories(LibraryParams.Folder!).Length > 0) ||
 					LibraryParams.VirtualSubFolders?.Count > 0;
 				SelfActive = LibraryParams.Folder != null ||
@@ -329,7 +329,7 @@ namespace Garvetix.Gui
 					);
 					// Folder names entered here are capped at 32 characters.
 					dialog.TextEditField.MaxTextLength = 32;
-					await Director.PushState(dialog);
+					await App.Director.PushState(dialog);
 					string? dir = dialog.Text;
 					if (dir != null)
 					{
@@ -360,7 +360,7 @@ namespace Garvetix.Gui
 							(str) => LibraryParams.Folder.IsNewFileValid(str)
 						);
 						dialog.TextEditField.MaxTextLength = 32;
-						await Director.PushState(dialog);
+						await App.Director.PushState(dialog);
 						string? dir = dialog.Text;
 						// Cancelling, or leaving the name unchanged, skips the move entirely.
 						if (dir == null || dir == LibraryParams.Folder.Filename)
@@ -437,7 +437,7 @@ namespace Garvetix.Gui
 					menu.AddSeparator();
 					menu.AddItem(Strings.KeyString("ShipLibrary/WorkshopUpload"), null, (a, b) =>
 					{
-						Director.PushState(new WorkshopUploaderDialog(LibraryParams), PopTaskMode.KeepDependent);
+						App.Director.PushState(new WorkshopUploaderDialog(LibraryParams), PopTaskMode.KeepDependent);
 					});
 				}
 			}
@@ -517,7 +517,7 @@ namespace Garvetix.Gui
 			var waitDialog = new ZeroButtonDialog("Processing unnamed ships...");
 			// The wait dialog's task is not awaited, so the work below starts at once. The dialog
 			// is popped once the background work finishes.
-			_ = Director.PushState(waitDialog, PopTaskMode.KeepDependent);
+			_ = App.Director.PushState(waitDialog, PopTaskMode.KeepDependent);
 			await Task.Run(() =>
 			{
 				foreach (var shipFileName in Directory.GetFiles(LibraryParams.Folder, "*.png"))
@@ -546,7 +546,7 @@ namespace Garvetix.Gui
 					}
 				}
 			});
-			Director.PopState(waitDialog);
+			App.Director.PopState(waitDialog);
 		}
 
         private string GetUniqueShipPath(string shipName)

@@ -14,6 +14,12 @@ namespace Garvetix.Simulation
 		/// <summary>Structural parts, the hull that bullets and line of sight meet.</summary>
 		public const Category Outer = Category.Cat3;
 
+		/// <summary>Operational parts.</summary>
+		public const Category OperationalPart = Category.Cat2;
+
+		/// <summary>Structural parts (the same as <see cref="Outer"/>).</summary>
+		public const Category StructuralPart = Outer;
+
 		/// <summary>Low fixtures, which block the line of sight of low weapons.</summary>
 		public const Category LOSBlocker = Category.Cat4;
 

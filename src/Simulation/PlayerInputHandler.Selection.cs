@@ -191,11 +191,12 @@ namespace Garvetix.Simulation
         }
 
         /// <summary>
-        /// The ship in the local player's sight under the cursor, or null.
+        /// The ship in the local player's sight under the cursor (and meeting the condition, when
+        /// one is given), or null.
         /// </summary>
-        public Ship GetShipUnderCursor()
+        public Ship GetShipUnderCursor(Predicate<Ship> condition = null)
         {
-            return Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc, ship => ship.IsWithinSightOfLocalPlayer);
+            return Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc, ship => ship.IsWithinSightOfLocalPlayer && (condition == null || condition(ship)));
         }
     }
 }

@@ -550,7 +550,7 @@ namespace Garvetix.Simulation
 		}
 		void DrawPartSelectionBoxes(bool showSelected, bool appendMode, bool focusMode, PartInputMode partsMode)
 		{
-			if(showSelected && ShipGridOpacity < 1 && (!Inputs.Game.Selection.Pressed || appendMode))
+			if(showSelected && ShipGridOpacity < 1 && (!Inputs.Game.Selection.IsDown || appendMode))
 			{
 				DrawSelectedPartBoxes();
 				DrawSelectedPartStatusBars();
@@ -573,7 +573,7 @@ namespace Garvetix.Simulation
 								Rules.FocusPartNineSlice.Draw(rangeRect, p.Ship.Rotation, Color.White);
 							}
 
-							if(!Inputs.Game.Selection.Pressed && parts.Count == 1)
+							if(!Inputs.Game.Selection.IsDown && parts.Count == 1)
 							{
 								DrawStatusBarsFor(parts[0]);
 								if(Settings.PartToolTips && Game != null)
@@ -583,7 +583,7 @@ namespace Garvetix.Simulation
 							}
 						}
 					}
-					else if(!Inputs.Game.Selection.Pressed && _shipsUnderCursor[0].IsSelected)
+					else if(!Inputs.Game.Selection.IsDown && _shipsUnderCursor[0].IsSelected)
 					{
 						var part = Sim.PlayerInput.GetPartUnderCursor(_shipsUnderCursor[0]);
 						if(part != null && Settings.PartToolTips && Game != null)
@@ -638,7 +638,7 @@ namespace Garvetix.Simulation
 					}
 
 					// Single tooltip when hovering
-					if(!Inputs.Game.Selection.Pressed && parts.Count == 1)
+					if(!Inputs.Game.Selection.IsDown && parts.Count == 1)
 					{
 						DrawStatusBarsFor(parts[0], showNuggetCounts: true);
 						

@@ -393,6 +393,12 @@ namespace Garvetix.Simulation
 				_queuedDeterministic.Enqueue(new QueuedAction(objectID, _queuedDeterministic.Count, callback, data));
 		}
 
+		/// <summary>The same, with the data handed to the callback as its own type.</summary>
+		public void EnqueueDeterministic<T>(ObjectID objectID, T data, Action<T> callback)
+		{
+			EnqueueDeterministic(objectID, (object)data, (Action<object>)(d => callback((T)d)));
+		}
+
 		public void EnqueueDeterministic(ObjectID objectID, Action callback)
 		{
 			EnqueueDeterministic(objectID, callback, data => ((Action)data)());

@@ -48,6 +48,65 @@ public static class SteamUGC
 
 	/// <summary>Without the client the call is refused (Invalid) and never answers.</summary>
 	public static SteamAPICall_t UnsubscribeItem(PublishedFileId_t nPublishedFileID) => SteamAPICall_t.Invalid;
+
+	/// <summary>Without the client no item can be created: the call is refused (Invalid) and never answers.</summary>
+	public static SteamAPICall_t CreateItem(AppId_t nConsumerAppId, EWorkshopFileType eFileType) => SteamAPICall_t.Invalid;
+
+	/// <summary>Without the client there is no update to start: the handle is invalid.</summary>
+	public static UGCUpdateHandle_t StartItemUpdate(AppId_t nConsumerAppId, PublishedFileId_t nPublishedFileID) => UGCUpdateHandle_t.Invalid;
+
+	/// <summary>An invalid update handle takes nothing: false.</summary>
+	public static bool SetItemTitle(UGCUpdateHandle_t handle, string pchTitle) => false;
+
+	/// <summary>An invalid update handle takes nothing: false.</summary>
+	public static bool SetItemDescription(UGCUpdateHandle_t handle, string pchDescription) => false;
+
+	/// <summary>An invalid update handle takes nothing: false.</summary>
+	public static bool SetItemContent(UGCUpdateHandle_t handle, string pszContentFolder) => false;
+
+	/// <summary>An invalid update handle takes nothing: false.</summary>
+	public static bool SetItemPreview(UGCUpdateHandle_t handle, string pszPreviewFile) => false;
+
+	/// <summary>Without the client nothing is submitted: the call is refused (Invalid) and never answers.</summary>
+	public static SteamAPICall_t SubmitItemUpdate(UGCUpdateHandle_t handle, string pchChangeNote) => SteamAPICall_t.Invalid;
+}
+
+/// <summary>The kind of a Workshop item (only those the game creates).</summary>
+public enum EWorkshopFileType
+{
+	k_EWorkshopFileTypeCommunity = 0,
+}
+
+/// <summary>The handle of one update of a Workshop item.</summary>
+public readonly struct UGCUpdateHandle_t : IEquatable<UGCUpdateHandle_t>
+{
+	public static readonly UGCUpdateHandle_t Invalid = new UGCUpdateHandle_t(0xffffffffffffffff);
+
+	public readonly ulong m_UGCUpdateHandle;
+
+	public UGCUpdateHandle_t(ulong value) => m_UGCUpdateHandle = value;
+
+	public bool Equals(UGCUpdateHandle_t other) => m_UGCUpdateHandle == other.m_UGCUpdateHandle;
+	public override bool Equals(object? obj) => obj is UGCUpdateHandle_t other && Equals(other);
+	public override int GetHashCode() => m_UGCUpdateHandle.GetHashCode();
+	public static bool operator ==(UGCUpdateHandle_t a, UGCUpdateHandle_t b) => a.Equals(b);
+	public static bool operator !=(UGCUpdateHandle_t a, UGCUpdateHandle_t b) => !a.Equals(b);
+}
+
+/// <summary>The answer to CreateItem.</summary>
+public struct CreateItemResult_t
+{
+	public EResult m_eResult;
+	public PublishedFileId_t m_nPublishedFileId;
+	public bool m_bUserNeedsToAcceptWorkshopLegalAgreement;
+}
+
+/// <summary>The answer to SubmitItemUpdate.</summary>
+public struct SubmitItemUpdateResult_t
+{
+	public EResult m_eResult;
+	public bool m_bUserNeedsToAcceptWorkshopLegalAgreement;
+	public PublishedFileId_t m_nPublishedFileId;
 }
 
 public static class SteamRemoteStorage

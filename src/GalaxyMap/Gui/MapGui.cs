@@ -54,7 +54,7 @@ class MapGui : LayoutBox
 		_ftlJumpBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("GalaxyMap/CantPlotCourseTip");
 		_ftlJumpBtn.Hotkey = Inputs.Game.MapFtlJump;
 		
-		_ftlJumpBtn.ImageRectController.InnerRectMode = Rects.InnerRectMode.Fixed;
+		_ftlJumpBtn.ImageRectController.InnerRectMode = Halfling.Gui.Components.Rects.InnerRectMode.Fixed;
 		_ftlJumpBtn.ImageRectController.InnerRectSize = new Vector2(48, 48);
 		
 		_ftlJumpBtn.SelectionController.EnableDeselect = true;
@@ -106,6 +106,6 @@ class MapGui : LayoutBox
 	{
 		// Cancelling goes through the network input queue with a null destination so every peer
 		// applies it, rather than clearing the destination locally.
-		Game.NetManager.EnqueueInput(new MPSetDestinationMapNodeInput(null));
+		Game.NetManager.EnqueueInput(new MPSetDestinationMapNodeInput(null, false));
 	}
 }

@@ -42,7 +42,7 @@ namespace Garvetix.Game.Gui
         //
 
         protected void CreatePartCommandButtons(GameGui gameGui, LayoutBox commandsBox,
-            bool requireShowWithShipCommands)
+            bool requireShowWithShipCommands = false)
         {
             foreach (PartTriggerGuiRules trigger in Rules.PartTriggers)
             {

@@ -76,7 +76,7 @@ internal partial class CenterlineAdjuster : Widget {
 		(Direction.UpRight, WindowBox.Default.ResizeController.ResizeTopRightCursor),
 	};
 	
-	private class HandleDragController : BaseWidgetDragController
+	private partial class HandleDragController : BaseWidgetDragController
 	{
 		private readonly CenterlineAdjuster _ca;
 		private Vector2 _shipOffset;

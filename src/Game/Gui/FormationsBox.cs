@@ -36,7 +36,7 @@ namespace Garvetix.Game.Gui
 
 			AutoSize.AutoWidthMode = AutoSizeMode.IncludeWithBounds;
 			AutoSize.AutoHeightMode = AutoSizeMode.IncludeWithBounds;
-			AutoSize.Bounds = App.Window;
+			AutoSize.Bounds = gameGui.ScaledBoundsProvider;
 			Children.LayoutAlgorithm = LayoutAlgorithms.TileBottomLeftHorizontal;
 			Children.BorderPadding = new Borders(10);
 			Children.WidgetPadding = new Vector2(10, 10);
@@ -243,10 +243,9 @@ namespace Garvetix.Game.Gui
 								ship.Commands.AllocLocalCommandID(),
 								attackCmd.Target,
 								followCmd.CollisionAvoidance,
-								addToBack: false,
-								isKillMyself: false,
-								orderedByPlayer: false,
-								followCmd.WaitForCrew);
+								isTentative: false,
+								isConfirmed: false,
+								waitForCrew: followCmd.WaitForCrew);
 							enqueueInput.Commands.Add(newAttack);
 						}
 						else
@@ -258,7 +257,7 @@ namespace Garvetix.Game.Gui
 								for (int i = 0; i <  movePnts.Count; i++)
 								{
 									var destination = movePnts[i].deployment;
-									var newMove = new MoveCommand(ship, ship.Commands.AllocLocalCommandID(), destination, null, followCmd.CollisionAvoidance, addToBack: false, isKillMyself: false, followCmd.WaitForCrew);
+									var newMove = new MoveCommand(ship, ship.Commands.AllocLocalCommandID(), destination, null, followCmd.CollisionAvoidance, isTentative: false, waitForCrew: followCmd.WaitForCrew);
 									enqueueInput.Commands.Add(newMove);
 								}
 							}

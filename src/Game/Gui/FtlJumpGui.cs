@@ -76,7 +76,7 @@ internal class FtlJumpGui : WindowBox
 			_costLbl.TextRenderer.FontSize = 16;
 			_costLbl.TextRenderer.OversizeMode = OversizeMode.ConstrainedFontSize;
 			((CollectionBase<WidgetComponent>)base.Components).Add((WidgetComponent)new WidgetSingleChild<Label>((IRectProvider)this, _costLbl));
-			ShipIconButton shipIconButton = new ShipIconButton(game, ship, () => ship.GetAllegianceColor(forLabel: false));
+			ShipIconButton shipIconButton = new ShipIconButton(game, ship, () => ship.GetAllegianceColor());
 			shipIconButton.Rect = new Rect(5f, _costLbl.Bottom, 64f, 64f);
 			shipIconButton.StateNormalNineSlice.Flags = NineSliceFlags.None;
 			shipIconButton.StateHighlightedNineSlice.Flags = NineSliceFlags.None;
@@ -99,7 +99,7 @@ internal class FtlJumpGui : WindowBox
 		{
 			// Ships that are no longer on stage keep their last shown text, since this tile is not
 			// removed until the next panel update.
-			if (!_ship.ExistsInSim(_game.Sim, onlyStage: true, includeExpiring: false))
+			if (!_ship.ExistsInSim(_game.Sim))
 			{
 				return;
 			}
@@ -168,7 +168,7 @@ internal class FtlJumpGui : WindowBox
 			else
 			{
 				_game.Sim.PlayerInput.SelectSingleShip(_ship, playSound: true);
-				_game.Sim.Camera.ViewController.FocusOn(_ship, selectAnyOccupant: false, canSetReverseSideView: false, showTransitionHints: false, animated: true, Inputs.View.FocusCursorMode, allowSwitchShipStage: true, showHealthBar: false);
+				_game.Sim.Camera.ViewController.FocusOn(_ship, false, false, false, true, Inputs.View.FocusCursorMode, true, false, true);
 			}
 		}
 	}
@@ -406,7 +406,7 @@ internal class FtlJumpGui : WindowBox
 		{
 			// The cancel input clears the destination, which in turn hides the panel on the next
 			// update.
-			Game.NetManager.EnqueueInput(new MPSetDestinationMapNodeInput(null));
+			Game.NetManager.EnqueueInput(new MPSetDestinationMapNodeInput(null, false));
 		}
 	}
 

@@ -420,6 +420,17 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
         return sceneViewport.TransformScreenShapeToWorld<RotRect>((RotRect)screenViewRect);
     }
 
+    /// <summary>
+    /// The world offset from a focus target to where the camera goes, so that the target shows in
+    /// the middle of the part of the view the interface leaves uncovered.
+    /// </summary>
+    public Vector2 GetFocusTargetWorldOffset(SceneViewport viewport)
+    {
+        Vector2 fullCenter = ((Rect)viewport.GetScreenRect()).Center;
+        Vector2 visibleCenter = this.GetScreenViewRect().Center;
+        return viewport.TransformScreenOffsetToWorld(fullCenter - visibleCenter);
+    }
+
     public async void CreateFloatingText(
         string text,
         Vector2 worldPos,
@@ -509,7 +520,7 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
         using var insufficientResources = TempList<ID<ResourceRules>>.Alloc();
         
         if (cost.CanLocalPlayerAfford(contextShip, out var insufficientCredits, insufficientResources
-            ))
+            , MPValueType.Displayed))
             return true;
         // Going into debt is offered only when the shortfall is credits alone and debt is allowed;
         // any missing resource is a plain refusal.

@@ -2,6 +2,7 @@ using Garvetix.Localization;
 using Garvetix.Gui;
 using Garvetix.Simulation;
 using Garvetix.Game.Multiplayer;
+using Halfling;
 using Halfling.Gui;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -29,8 +30,8 @@ namespace Garvetix.Game.Gui
 
         public GameSpeedBar(GameRoot game, GameGui gameGui)
         {
-            Game =     NotNull(game,    nameof(game));
-            _ =    NotNull(gameGui, nameof(gameGui));
+            Game = game ?? throw new System.ArgumentNullException(nameof(game));
+            _ = gameGui ?? throw new System.ArgumentNullException(nameof(gameGui));
 
             ToolTipDisplay = gameGui.ToolTipLabelBelow;
 
@@ -38,7 +39,7 @@ namespace Garvetix.Game.Gui
             Y = 10;
             Height = 28;
             AutoSize.AutoWidthMode = AutoSizeMode.NormalAndGrow;
-            AutoSize.Anchor = V2(0.5f, 0f);
+            AutoSize.Anchor = new Vector2(0.5f, 0f);
 
             NineSlice.Flags = NineSliceFlags.All;
             // Widens the left padding and bleed by 34 and 33 pixels beyond the nine-slice

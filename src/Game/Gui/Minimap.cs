@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Halfling.Gui;
@@ -6,6 +7,7 @@ using Garvetix.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Graphics;
 using Halfling;
+using static Halfling.Logging.Logger;
 
 namespace Garvetix.Game.Gui
 {
@@ -37,7 +39,7 @@ namespace Garvetix.Game.Gui
         public Minimap(GameRoot game, GameGui gui)
             : base(WidgetRules.Instance.MaskedSimpleBox)
         {
-            Game = NotNull(game, nameof(game));
+            Game = game ?? throw new ArgumentNullException(nameof(game));
 
             AnchorRect = AnchorPresets.BottomRight;
             Rect = new Rect(-184, -184, 174, 174);
@@ -128,7 +130,7 @@ namespace Garvetix.Game.Gui
             uiPoint.X = Mathx.Lerp(minimapWorldRect.Left, minimapWorldRect.Right, uiPoint.X);
             uiPoint.Y = Mathx.Lerp(minimapWorldRect.Top, minimapWorldRect.Bottom, uiPoint.Y);
 
-            var minimapWorldRectCenter = minimapWorldRect.Location;
+            var minimapWorldRectCenter = minimapWorldRect.Center;
             uiPoint = uiPoint.RotateAround(ref minimapWorldRectCenter, minimapWorldRect.Rotation);
 
             if (float.IsNaN(uiPoint.X) || float.IsNaN(uiPoint.Y))
@@ -229,7 +231,7 @@ namespace Garvetix.Game.Gui
             var worldPoint = GetWorldPoint(uiPoint, GetMinimapWorldRect(), Children.RectProvider.ScreenRect);
             if (Input.Inputs.General.UIClick || Input.Inputs.View.DragFocus)
             {
-                Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(worldPoint), setSelection: false);
+                Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(worldPoint));
             }
             else AfterFrameInput -= OnClickingCatcher;
         }
@@ -238,12 +240,12 @@ namespace Garvetix.Game.Gui
         {
             // Clears the rotation frame while keeping the apparent rotation, then animates to
             // north.
-            Sim.Camera.ViewController.SetFrameOfRotation(null, keepRelativeRotation: true);
+            Sim.Camera.ViewController.SetFrameOfRotation(null, keepWorldRotation: true);
             Sim.Camera.ViewController.FRTargetRotation = Direction.Zero;
         }
 
 
-        class MinimapWidget : Image
+        partial class MinimapWidget : Image
         {
             public ObjectIndicatorSource Source { get; }
 
@@ -251,7 +253,7 @@ namespace Garvetix.Game.Gui
 
             public MinimapWidget(ObjectIndicatorSource source)
             {
-                Source = NotNull(source, nameof(source));
+                Source = source ?? throw new ArgumentNullException(nameof(source));
                 NineSlice.Flags = NineSliceFlags.None;
                 // Blocks input so that clicking an object icon does not also reach the click
                 // catcher underneath.

@@ -408,7 +408,7 @@ namespace Garvetix.Game.Gui
 			Part partTarget = GetPartUnderCursor();
 			if (partTarget != null && Sim.PlayerInput.SelectedShips.Any(s =>
 				    s.Commands.CanExecuteCommandsFromLocalPlayer &&
-				    s.Weapons.GetShipWideTargetableWeapons().Any() &&
+				    s.Weapons.GetShipWideTargetableWeapons(false).Any() &&
 				    (s.Commands.IsAttackingDisplayed(partTarget.Ship) || s.IsEnemiesWith(partTarget.Ship))))
 			{
 				Rect rect = Rect.CenteredOn(partTarget.WorldCenter, partTarget.WorldSize);
@@ -451,7 +451,7 @@ namespace Garvetix.Game.Gui
 						else
 						{
 							foreach (Ship ship in Sim.PlayerInput.SelectedShips)
-							foreach (Weapon weapon in ship.Weapons.GetShipWideTargetableWeapons())
+							foreach (Weapon weapon in ship.Weapons.GetShipWideTargetableWeapons(false))
 								if (!weapon.Rules.IsShipWideExplicitTargetingSuppressed(weapon.Ship, partTarget))
 									eligibleWeapons.Add(weapon);
 						}

@@ -437,9 +437,9 @@ namespace Garvetix.Game.Gui {
 							if(Inputs.Game.AppendSelection) {
 								// Append-click removes this type from the selection. A plain click
 								// keeps only this type.
-								Sim.PlayerInput.DeselectParts(p => p.Rules == rules, append: true);
+								Sim.PlayerInput.DeselectParts(p => p.Rules == rules, playSound: true);
 							} else {
-								Sim.PlayerInput.DeselectParts(p => p.Rules != rules, append: false);
+								Sim.PlayerInput.DeselectParts(p => p.Rules != rules, playSound: false);
 								Halfling.App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
 							}
 						}
@@ -517,8 +517,8 @@ namespace Garvetix.Game.Gui {
 					foreach(Part part in parts) { if(oldThrusters.Add(part)) { added = true; } }
 					// Don't enqueue a new autothrust command if the currently displayed one already covers all the selected parts
 					if(added) {
-						var cmd = new AutoThrustCommand(ship, ship.Commands.AllocLocalCommandID(), oldThrusters);
-						Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd));
+						var cmd = new AutoThrustCommand(ship, ship.Commands.AllocLocalCommandID(), oldThrusters, false);
+						Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false, false));
 					}
 				} else {
 					bool removed = false;
@@ -528,8 +528,8 @@ namespace Garvetix.Game.Gui {
 						// When no thrusters remain, the ship's commands are cleared instead of
 						// sending an auto-thrust command with an empty set.
 						if(oldThrusters.Count > 0) {
-							var cmd = new AutoThrustCommand(ship, ship.Commands.AllocLocalCommandID(), oldThrusters);
-							Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd));
+							var cmd = new AutoThrustCommand(ship, ship.Commands.AllocLocalCommandID(), oldThrusters, false);
+							Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false, false));
 						} else {
 							Game.NetManager.EnqueueInput(MPRemoveCommandInput.ClearCommands(ship, true));
 						}

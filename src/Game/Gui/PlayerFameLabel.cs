@@ -46,7 +46,7 @@ internal class PlayerFameLabel : global::Halfling.Gui.Label
         int currentFame = GameMode.PlayerFame + DisplayDelta;
         // On the first frame both endpoints are initialised to the current fame, so no animation
         // plays at start.
-        int fame = Mathx.Lerp(_prevFame ?? (_prevFame = currentFame)!.Value, _newFame ?? (_newFame = currentFame)!.Value, lerp);
+        int fame = (int)Mathx.Lerp(_prevFame ?? (_prevFame = currentFame)!.Value, _newFame ?? (_newFame = currentFame)!.Value, lerp);
         if (currentFame != _newFame)
         {
             // A new target restarts the animation from the value shown right now, so interrupting

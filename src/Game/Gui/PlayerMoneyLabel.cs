@@ -71,7 +71,7 @@ internal class PlayerMoneyLabel : global::Halfling.Gui.Label
         // Unlike fame, money always animates over a fixed 0.5 s, whatever the size of the change.
         double lerp = Mathx.InverseLerp((float)_prevMoneyTime, (float)(_prevMoneyTime + (Time)LERP_DURATION), (float)App.Clock.Time);
         int currentMoney = Game.LocalPlayerMoney + DisplayDelta;
-        int money = Mathx.Lerp(_prevMoney ?? (_prevMoney = currentMoney)!.Value, _newMoney ?? (_newMoney = currentMoney)!.Value, lerp);
+        int money = (int)Mathx.Lerp(_prevMoney ?? (_prevMoney = currentMoney)!.Value, _newMoney ?? (_newMoney = currentMoney)!.Value, lerp);
         if (currentMoney != _newMoney)
         {
             _prevMoney = money;

@@ -334,7 +334,7 @@ namespace Garvetix.Game.Gui
 			BeforeFrameInput += OnUpdatingUIState;
 		}
 
-		public void AddToolbox<TToolbox>(GameGui gui, SelectableButton btn, TToolbox toolbox)
+		public void AddToolbox<TToolbox>(GameGui gui, ToggledImageButton btn, TToolbox toolbox)
 			where TToolbox : Widget, IShipToolbox
 		{
 			if (gui == null) throw new ArgumentNullException(nameof(gui));

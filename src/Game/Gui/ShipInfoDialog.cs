@@ -1,9 +1,13 @@
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.Gui;
+using Garvetix.Input;
+using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Events;
+using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
@@ -29,6 +33,99 @@ internal class ShipInfoDialog : DialogBase
 	private readonly TextEditField _author;
 	private readonly TextEditField _description;
 	private readonly Button _okayBtn;
+
+	#endregion
+
+	#region // Constructors
+
+	/// <summary>
+	/// A window with the ship's name, author and description in fields, a button that keeps the
+	/// author as the default for new ships, and okay and cancel. Okay applies the fields to the ship.
+	/// </summary>
+	/// <param name="ship">The ship whose info is edited.</param>
+	public ShipInfoDialog(Ship ship)
+	{
+		_ship = ship ?? throw new ArgumentNullException(nameof(ship));
+
+		_window = new WindowBox();
+		_window.Size = new Vector2(DEFAULT_WIDTH, DEFAULT_HEIGHT);
+		_window.ResizeController.MinSize = _window.Size;
+		_window.BoundsProvider = RootWidget;
+		_window.TitleTextProvider = Strings.KeyString("ShipInfo/Title");
+		_window.CloseButton.Clicked += OnCancelClicked;
+		_window.AutoClose = false;
+		_window.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+		AddChild(_window);
+
+		var mainContainer = new LayoutBox();
+		mainContainer.NineSlice.Flags = 0;
+		mainContainer.AnchorRect = AnchorPresets.Fill;
+		mainContainer.DockedChildren.BorderPadding = new Borders(10);
+		mainContainer.DockedChildren.RemainderPadding = new Borders(0, 10, 0, 10);
+		mainContainer.DockedChildren.WidgetPadding = new Vector2(0, 10);
+		_window.AddChild(mainContainer);
+
+		_name = new TextEditField();
+		_name.Text = ship.Metadata.PlainShipName;
+		_name.TextChanged += OnNameChanged;
+		var nameBox = UITools.WrapInLabeledBox(_name, Strings.KeyString("ShipInfo/Name"), 25);
+		nameBox.DockMode = DockMode.Top;
+		mainContainer.DockedChildren.Add(nameBox);
+
+		var authorBox = new SimpleBox();
+		authorBox.NineSlice.Flags = 0;
+		authorBox.DockMode = DockMode.Top;
+		authorBox.Height = 32;
+		mainContainer.DockedChildren.Add(authorBox);
+
+		_author = new TextEditField();
+		_author.Text = ship.Metadata.Author;
+		var authorField = UITools.WrapInLabeledBox(_author, Strings.KeyString("ShipInfo/Author"), 33);
+		authorField.PercentileRect = new Rect(0, 0, 75, 100);
+		authorBox.AddChild(authorField);
+
+		var setDefaultAuthorBtn = new Button();
+		setDefaultAuthorBtn.PercentileRect = new Rect(75, 0, 25, 100);
+		setDefaultAuthorBtn.Left += 5;
+		setDefaultAuthorBtn.TextProvider = Strings.KeyString("ShipInfo/SetDefaultAuthor");
+		setDefaultAuthorBtn.Clicked += OnSetDefaultAuthorClicked;
+		authorBox.AddChild(setDefaultAuthorBtn);
+
+		var descriptionLabel = new Label();
+		descriptionLabel.TextProvider = Strings.KeyString("ShipInfo/Description");
+		descriptionLabel.DockMode = DockMode.Top;
+		descriptionLabel.Height = 32;
+		mainContainer.DockedChildren.Add(descriptionLabel);
+
+		var bottomBar = new SimpleBox();
+		bottomBar.NineSlice.Flags = 0;
+		bottomBar.DockMode = DockMode.Bottom;
+		bottomBar.Height = 50;
+		mainContainer.DockedChildren.Add(bottomBar);
+
+		_okayBtn = new Button(WidgetRules.Instance.OkayButton);
+		_okayBtn.PercentileRect = new Rect(0, 0, 50, 100);
+		_okayBtn.Right -= 5;
+		_okayBtn.TextProvider = Strings.KeyString("Misc/Okay");
+		_okayBtn.Clicked += OnOkayClicked;
+		bottomBar.AddChild(_okayBtn);
+
+		var cancelBtn = new Button();
+		cancelBtn.PercentileRect = new Rect(50, 0, 50, 100);
+		cancelBtn.Left += 5;
+		cancelBtn.TextProvider = Strings.KeyString("Misc/Cancel");
+		cancelBtn.Hotkey = Inputs.General.Cancel;
+		cancelBtn.Clicked += OnCancelClicked;
+		bottomBar.AddChild(cancelBtn);
+
+		// The description takes the room left between the fields above and the buttons.
+		_description = new TextEditField(TextEditField.Style.MultiLineWrapped);
+		_description.AnchorRect = AnchorPresets.Fill;
+		_description.Text = ship.Metadata.Description;
+		mainContainer.AddChild(_description);
+
+		RefreshOkayButton();
+	}
 
 	#endregion
 

@@ -79,14 +79,14 @@ namespace Garvetix.Generators.Planets
 						{
 							// Layers built before the cancel would otherwise leak, since they
 							// never reach _layers.
-							layers.ForEach(layer => layer?.Dispose());
+							Array.ForEach(layers, layer => layer?.Dispose());
 							return;
 						}
 					}
 				}
 				if (cancellationToken.IsCancellationRequested)
 				{
-					layers.ForEach(layer => layer?.Dispose());
+					Array.ForEach(layers, layer => layer?.Dispose());
 					return;
 				}
 			}

@@ -29,6 +29,21 @@ namespace Garvetix.Generators.Planets
 		{
 		}
 
+		/// <summary>
+		/// Draws the layer's material over the planet's rectangle, scaled about its centre by the
+		/// layer's Scale and turned with it.
+		/// </summary>
+		public virtual void Draw(RotRect rect, Time time, float planetSpin, Color colorScale)
+		{
+			SetMaterial(time, planetSpin);
+			Vector2 center = rect.Center;
+			Vector2 halfSize = rect.Size * (Rules.Scale / 2);
+			var vertex = new Vector2P2C4(center - halfSize, center + halfSize, colorScale);
+			vertex.Rotate(rect.Rotation, center);
+			App.Graphics.Draw(vertex);
+			UnsetMaterial();
+		}
+
 		public virtual void DrawBack(RotRect rect, Time time, float planetSpin, Color colorScale)
 		{
 		}

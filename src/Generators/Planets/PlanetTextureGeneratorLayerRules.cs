@@ -23,7 +23,7 @@ namespace Garvetix.Generators.Planets
 		{
 			// The Perlin grid is 8x4, repeating 8 cells across, so the texture wraps seamlessly
 			// around the doubled-width band.
-			Generator.Layers.Add(new PerlinTextureLayer { PerlinNoise = { GridSize = new Vector2(8, 4), Repeat = new IntVector2(8, 0) } });
+			Generator.Layers.Add(new PerlinTextureLayer { PerlinNoise = { GridSize = new IntVector2(8, 4), Repeat = new IntVector2(8, 0) } });
 			Generator.SampleMode = TextureSampleMode.Bilinear;
 			// (127,127,255) is a flat normal pointing straight out, so a layer with no normal
 			// layers gets no bumps.

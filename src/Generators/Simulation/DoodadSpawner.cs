@@ -150,7 +150,7 @@ class DoodadSpawner : SimObjectSpawner
     }
     else
     {
-      var spawnedObject = dr.SpawnAt(sim, loc, rand.Direction(), rand, parameters, spawnedObjects, loadInstantly: loadInstantly, scaleFactor: scale).UniqueID;
+      var spawnedObject = dr.SpawnAt(sim, loc, rand.Direction(), rand, parameters, spawnedObjects, savedData: null, loadInstantly: loadInstantly, scaleFactor: scale).UniqueID;
       var ship = sim[spawnedObject] as Ship;
       // Player index is recorded only when the spawned object is a ship.
       spawned.Add((spawnedObject, ship, null, ship?.Metadata.PlayerIndex));

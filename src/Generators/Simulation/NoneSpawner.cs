@@ -20,7 +20,7 @@ namespace Garvetix.Generators.Simulation;
 [ReflectivePortableHashing(Explicit = true)]
 class NoneSpawner : SimObjectSpawner
 {
-  protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection? spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID?, Ships.Ship?, StasisSpawner?, int?)> spawned)
+  protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection? spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID?, Garvetix.Ships.Ship?, StasisSpawner?, int?)> spawned)
   {
     spawned.Add((null, null, null, null));
   }

@@ -118,7 +118,7 @@ abstract class SimSpawner
         /// <summary>
         /// A point becomes a circle of radius zero.
         /// </summary>
-        public SpawnedObject( Vector2 loc ) : this( new( loc, 0 ) ) { }
+        public SpawnedObject( Vector2 loc ) : this( new Circle( loc, 0 ) ) { }
 
         public SpawnedObject( Circle loc, ObjectID? id, StasisSpawner stasisSpawner, uint? batchNum, uint? fleetNum, int? playerIndex )
         {

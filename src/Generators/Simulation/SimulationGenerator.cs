@@ -13,9 +13,7 @@ using Halfling.Serialization.ObjectText;
 using Bullet = Garvetix.Bullets.Bullet;
 using Garvetix.Data;
 using static Garvetix.Generators.Simulation.SimSpawner;
-using Buffers = Garvetix.Simulation.Buffers;
 using Garvetix.Simulation.Stasis;
-using Game = Garvetix.Game.Game;
 using Halfling.Geometry;
 using System.IO.Compression;
 using Garvetix.Modes.Career;
@@ -111,6 +109,55 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Sp
         }
 
         throw new InvalidOperationException( $"No objects exist yet matching search {search}." );
+    }
+
+    /// <summary>
+    /// The first object of the search's tag, in the search's order (oldest, newest, nearest to
+    /// loc, or shuffled with rand), that passes its faction filters. False when none does.
+    /// </summary>
+    public bool TryFindObject( SpawnedObjectSearch search, Vector2 loc, Rand rand, out SpawnedObject found, IReadOnlyCollection<ID<FactionRules>> enemyFactions = null )
+    {
+        if ( search is null ) throw new ArgumentNullException( nameof( search ) );
+        found = null;
+        if ( !TryGetValue( search.Tag, out var objectsList ) || objectsList.Count == 0 )
+            return false;
+
+        IEnumerable<SpawnedObject> candidates;
+        switch ( search.Mode )
+        {
+            case SpawnedObjectSearchMode.First:
+                candidates = objectsList;
+                break;
+            case SpawnedObjectSearchMode.Latest:
+                candidates = Enumerable.Reverse( objectsList );
+                break;
+            case SpawnedObjectSearchMode.Nearest:
+                candidates = objectsList.OrderBy( so => so.Location.Center.DistanceSquaredTo( loc ) );
+                break;
+            case SpawnedObjectSearchMode.Random:
+                var shuffled = new List<SpawnedObject>( objectsList );
+                rand.RandomizeOrder( shuffled );
+                candidates = shuffled;
+                break;
+            default:
+                throw new ArgumentOutOfRangeException();
+        }
+
+        foreach ( var so in candidates )
+        {
+            if ( search.OnlyOpposingFactions )
+            {
+                if ( enemyFactions is null )
+                    throw new InvalidOperationException( "OnlyOpposingFactions was enabled but is unsupported in this context." );
+                if ( !(so.Faction is { } f && enemyFactions.Contains( f )) )
+                    continue;
+            }
+            if ( search.OnlyFactions is not null && !(so.Faction is { } of && search.OnlyFactions.Contains( of )) )
+                continue;
+            found = so;
+            return true;
+        }
+        return false;
     }
 
     /// <summary>
@@ -251,7 +298,7 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Sp
                     {
                         // Orders by distance from loc; ties keep no guaranteed order, since
                         // List.Sort is not stable.
-                        return (a.Location.Center - loc).Length().CompareTo( (b.Location.Center - loc).Length() );
+                        return (a.Location.Center - loc).Length.CompareTo( (b.Location.Center - loc).Length );
                     } );
 
                     int cnt = Mathx.Min( objectsList.Count, search.Max );

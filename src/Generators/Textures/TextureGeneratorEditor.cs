@@ -41,7 +41,7 @@ namespace Garvetix.Generators.Textures {
 			_img = new Halfling.Gui.Image() { AnchorRect = Halfling.Gui.AnchorPresets.Fill, Sprite = { ScaleMode = Halfling.Gui.SpriteScaleMode.Full } };
 			RootWidget.AddChild(_img);
 
-			_editorWindow = new(OnQuickGui) { NineSlice = { Flags = Halfling.Gui.NineSliceFlags.All - (Halfling.Gui.NineSliceFlags.Top | Halfling.Gui.NineSliceFlags.Bottom) }, DockMode = Halfling.Gui.DockMode.Right, Width = 500, TitleText = "Texture Generator Editor" };
+			_editorWindow = new(OnQuickGui) { NineSlice = { Flags = (Halfling.Gui.NineSliceFlags)(Halfling.Gui.NineSliceFlags.All - (Halfling.Gui.NineSliceFlags.Top | Halfling.Gui.NineSliceFlags.Bottom)) }, DockMode = Halfling.Gui.DockMode.Right, Width = 500, TitleText = "Texture Generator Editor" };
 			RootWidget.DockedChildren.Add(_editorWindow);
 
 			_ef = new();

@@ -223,6 +223,32 @@ internal class DoorRules
 		};
 	}
 
+	/// <summary>
+	/// Draws the door's blueprint sprite for its orientation, centered on <paramref name="center"/> in
+	/// ship space and turned by <paramref name="radians"/> about it, tinted by <paramref name="color"/>:
+	/// with the ship's blueprint material when valid, else with its invalid material.
+	/// </summary>
+	public void DrawBlueprint(Vector2 center, float radians, DoorOrientation orientation, Color color, bool valid)
+	{
+		AtlasSprite sprite = GetBlueprintAtlasSprite(orientation);
+		var blueprints = ShipRules.Blueprints;
+		Texture[] textures = blueprints.AtlasTextures;
+		if (sprite == null || textures == null || sprite.SubLayerIndex >= textures.Length)
+			return;
+
+		Rect rect = Rect.CenteredOn(center + sprite.Offset, sprite.Size);
+		var quad = new Quad(rect, sprite.UVRect, color * sprite.VertexColor);
+		quad.V1.Location = quad.V1.Location.RotateAround(center, radians);
+		quad.V2.Location = quad.V2.Location.RotateAround(center, radians);
+		quad.V3.Location = quad.V3.Location.RotateAround(center, radians);
+		quad.V4.Location = quad.V4.Location.RotateAround(center, radians);
+
+		App.Graphics.SetToMaterial(valid ? blueprints.Material : blueprints.InvalidMaterial);
+		App.Graphics.Texture = textures[sprite.SubLayerIndex];
+		App.Graphics.Draw(quad);
+		App.Graphics.Texture = null;
+	}
+
 	public ITextProvider GetTooltipText()
 	{
 		// The provider is created once and cached. Its delegate builds the text each time it runs,

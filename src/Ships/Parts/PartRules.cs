@@ -498,6 +498,39 @@ internal partial class PartRules {
 		return Rect.FromEdges(Mathx.Min(a.X, b.X), Mathx.Min(a.Y, b.Y), Mathx.Max(a.X, b.X), Mathx.Max(a.Y, b.Y));
 	}
 	
+	/// <summary>
+	/// The inverse of GetShipRelativeRect: the rect of the part's rules space that lies on the ship
+	/// rect.
+	/// </summary>
+	public Rect GetRulesRelativeRect(Rect shipRect, IntVector2 loc, int rot, bool flipX) {
+		var a = GetRulesRelativePoint(new Vector2(shipRect.Left, shipRect.Top), loc, rot, flipX);
+		var b = GetRulesRelativePoint(new Vector2(shipRect.Right, shipRect.Bottom), loc, rot, flipX);
+		return Rect.FromEdges(Mathx.Min(a.X, b.X), Mathx.Min(a.Y, b.Y), Mathx.Max(a.X, b.X), Mathx.Max(a.Y, b.Y));
+	}
+	
+	public IntRect GetRulesRelativeRect(IntRect shipRect, IntVector2 loc, int rot, bool flipX) {
+		var r = GetRulesRelativeRect((Rect)shipRect, loc, rot, flipX);
+		return IntRect.FromEdges((int)Mathx.Round(r.Left), (int)Mathx.Round(r.Top), (int)Mathx.Round(r.Right), (int)Mathx.Round(r.Bottom));
+	}
+	
+	/// <summary>
+	/// Maps a point of the part's rules space to ship space, as GetShipRelativeRect maps rects.
+	/// </summary>
+	public Vector2 GetShipRelativePoint(Vector2 rulesPoint, IntVector2 loc, int rot, bool flipX) {
+		var rulesCenter = (Vector2)GetSize(0) / 2f;
+		var shipCenter = (Vector2)loc + (Vector2)GetSize(rot) / 2f;
+		return shipCenter + GetShipRelativeOffset(rulesPoint - rulesCenter, rot, flipX);
+	}
+	
+	/// <summary>
+	/// The inverse of GetShipRelativePoint.
+	/// </summary>
+	public Vector2 GetRulesRelativePoint(Vector2 shipPoint, IntVector2 loc, int rot, bool flipX) {
+		var rulesCenter = (Vector2)GetSize(0) / 2f;
+		var shipCenter = (Vector2)loc + (Vector2)GetSize(rot) / 2f;
+		return rulesCenter + GetRulesRelativeOffset(shipPoint - shipCenter, rot, flipX);
+	}
+	
 	public IntRect GetShipRelativeRect(IntRect rulesRect, IntVector2 loc, int rot, bool flipX) {
 		var r = GetShipRelativeRect((Rect)rulesRect, loc, rot, flipX);
 		return IntRect.FromEdges((int)Mathx.Round(r.Left), (int)Mathx.Round(r.Top), (int)Mathx.Round(r.Right), (int)Mathx.Round(r.Bottom));

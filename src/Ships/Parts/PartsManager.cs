@@ -372,6 +372,19 @@ namespace Garvetix.Ships.Parts
 			}
 		}
 
+		/// <summary>
+		/// Takes the given share of the part's full health from it (at least one point for any
+		/// share above zero), as a hit of the damage type, and plays the effects on it.
+		/// </summary>
+		public void DamagePartByFractionOfMaxHealth(Part part, float fraction, ID<DamageType>? damageType = null, Simulation.MediaEffects.MultiMediaEffectRules? mediaEffects = null)
+		{
+			if (part == null)
+				throw new ArgumentNullException(nameof(part));
+
+			part.OnHit((int)Math.Ceiling(fraction * part.Rules.MaxHealth), damageType);
+			part.PlayOneShotMediaEffects(mediaEffects);
+		}
+
 		public void RepairAllParts()
 		{
 			// Setting full health fires OnPartHealthChanged, which removes the part from the set.

@@ -21,6 +21,8 @@ using Halfling.Serialization.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Halfling.Graphics;
+using Halfling.Pooling;
+using Halfling.Timing;
 
 namespace Garvetix.Simulation.Doodads
 {
@@ -496,6 +498,20 @@ namespace Garvetix.Simulation.Doodads
             private void OnWorldTransformChanged(object? sender, EventArgs e)
             {
                 SetNeedsReBound();
+            }
+
+            /// <summary>
+            /// Ships with parts inside the instant kill radius are destroyed, all their parts at
+            /// once.
+            /// </summary>
+            protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
+            {
+                if (_instantKillAvoider == null)
+                    return;
+                using var ships = TempList<Ship>.Alloc();
+                _doodad.Sim.Ships.DetFindIntersectingWith(_instantKillAvoider.WorldCircle, ships);
+                foreach (var ship in ships)
+                    ship.SelfDestruct(Time.Zero, forceAllParts: true);
             }
         }
 

@@ -229,7 +229,7 @@ namespace Garvetix.Simulation.HitEffects
 			{
 				// Only enabled shields whose ship blocks ship-to-ship collisions are counted; each
 				// shield is recorded with the squared distance to its nearest point on the blast.
-				if (fixture.UserData is ArcShield { Enabled: true, Ship.IsBlockingShipToShipCollisions: true  } shield)
+				if (fixture.UserData is ArcShield { IsOperational: true, Ship.IsBlockingShipToShipCollisions: true  } shield)
 				{
 					// The nearest point of the arc: straight toward the blast when that direction is
 					// inside the arc, else the nearer of its two ends.

@@ -107,30 +107,25 @@ namespace Garvetix.Simulation.HitEffects
 				// the cast throws if one does not.
 				var shield = (ArcShield)fixture.UserData!;
 				if (!Filter.ValidateHitShield(shield, sourceShip, sourcePlayerIndex, targetShip, HealthType.Partial)) return true;
-				// A shield with no storage type of its own counts as holding the drained resource.
-				if ((shield.StorageType?.GetValue(shield) ?? ResourceType) != ResourceType) return true;
+				// A shield drains the storage it is linked to; a shield with no storage, or one of
+				// another resource, holds nothing this drain takes.
+				if (shield.ResourceStorage is not BaseResourceStorage shieldStorage || shieldStorage.ResourceType != ResourceType) return true;
 
-				var shieldStorage = shield.ShieldStorage!;
+				// The shield's arc is cut into pieces about one unit long. Each piece whose middle
+				// lies inside the radius becomes its own proxy, covering the slices the piece spans.
+				var sector = shield.DetWorldSector;
+				int pieces = Math.Max(1, (int)Mathx.Ceiling(sector.ArcLength));
+				float pieceAngle = (float)sector.Arc.Width / pieces;
+				for (var i = 0; i < pieces; ++i) {
+					Direction pieceStart = sector.Arc.NearEdge + i * pieceAngle;
+					var worldPoint = sector.Circle.FindPointAtDirection(pieceStart + pieceAngle / 2);
+					var sqrDist = worldPoint.DistanceSquaredTo(effectInfo.WorldLoc);
+					if (sqrDist > sqrMaxRadius) continue;
+					var dist = MathF.Sqrt(sqrDist);
 
-				foreach (var f in shield.Faces) {
-					var points = f.FindDetectedPoints(in effectInfo.WorldLoc, out _);
-					if (points is not { Count: > 0 }) {
-						continue;
-					}
-
-					// Only the slice window starting at StartShieldDelim is scanned. Each detected
-					// point inside the radius becomes its own proxy covering one slice, [i, i+1).
-					var min = shield.StartShieldDelim;
-					var max = shield.StartShieldDelim + shield.ShieldResolution;
-					for (var i = min; i < max; ++i) {
-						if (points[i].WorldPoint is not { } worldPoint) continue;
-						var sqrDist = worldPoint.DistanceSquared(effectInfo.WorldLoc);
-						if (sqrDist > sqrMaxRadius) continue;
-						var dist = MathF.Sqrt(sqrDist);
-
-						var proxy = new Proxy(shieldStorage, dist, new Range<int>(i, i + 1));
-						objects.Add(proxy);
-					}
+					var pieceSegment = new Segment(sector.Circle.FindPointAtDirection(pieceStart), sector.Circle.FindPointAtDirection(pieceStart + pieceAngle));
+					var proxy = new Proxy(shieldStorage, dist, GetSliceRange(pieceSegment, effectInfo));
+					objects.Add(proxy);
 				}
 
 				return true;

@@ -7,6 +7,7 @@ using Halfling.Geometry;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.ToolTips;
+using Halfling.Windows;
 
 namespace Halfling.Gui;
 
@@ -37,6 +38,9 @@ public interface IGuiRoot
 	void AddOneTimePreInputCallback(Action<IGuiRoot> callback);
 	void AddOneTimePreDrawCallback(Action<IGuiRoot> callback);
 	void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback);
+
+	/// <summary>A pre-input-or-draw callback run after the unordered ones, lowest order first.</summary>
+	void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int order);
 }
 
 /// <summary>The settings shared by every GUI root, whatever its root widget type.</summary>
@@ -64,6 +68,7 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 
 	T? _rootWidget;
 	bool _onStack;
+	bool _activatedByOwner;
 	readonly Widget _overlay;
 	readonly WidgetChildren<Widget> _overlayChildren;
 	readonly List<Action<IGuiRoot>> _preInput = new(), _preDraw = new(), _preInputOrDraw = new();
@@ -116,7 +121,7 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 	public IToolTipDisplay? ToolTipDisplay { get; set; }
 	public AudioGroup? DefaultAudioGroup { get; set; }
 	public IRectProvider ScaledBoundsProvider { get; }
-	public bool IsTreeActive => _onStack;
+	public bool IsTreeActive => _onStack || _activatedByOwner;
 
 	/// <summary>The widgets shown over the tree.</summary>
 	public WidgetChildren<Widget> DropTargets => _overlayChildren;
@@ -167,6 +172,22 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		=> _orderedPreDraw.Insert(_orderedPreDraw.FindLastIndex(c => c.Order <= order) + 1, (order, callback));
 	public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback) => _preInputOrDraw.Add(callback);
 
+	readonly List<(int Order, Action<IGuiRoot> Callback)> _orderedPreInputOrDraw = new();
+
+	/// <summary>A pre-input-or-draw callback run after the unordered ones, lowest order first (equal orders in the order added).</summary>
+	public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int order)
+		=> _orderedPreInputOrDraw.Insert(_orderedPreInputOrDraw.FindLastIndex(c => c.Order <= order) + 1, (order, callback));
+
+	void RunOrderedPreInputOrDrawCallbacks()
+	{
+		if (_orderedPreInputOrDraw.Count == 0)
+			return;
+		var due = _orderedPreInputOrDraw.ToArray();
+		_orderedPreInputOrDraw.Clear();
+		foreach (var (_, callback) in due)
+			callback(this);
+	}
+
 	/// <summary>Completes right before this root's draw step, count steps from now.</summary>
 	public Task UntilDraw(int count = 1)
 	{
@@ -197,6 +218,40 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		_onStack = false;
 		Popped();
 		RefreshTree();
+	}
+
+	/// <summary>
+	/// For a root that another state drives (calling its Input and Draw from its own): the tree becomes
+	/// active, as when a root is pushed. The driving state calls it when it becomes the top state.
+	/// </summary>
+	public void OnActivated()
+	{
+		_activatedByOwner = true;
+		RefreshTree();
+	}
+
+	/// <summary>
+	/// For a root that another state drives, when that state stops being the top state: the mouse leaves the
+	/// tree's widgets. The tree stays active, as a covered root on the stack does.
+	/// </summary>
+	public void OnDeactivated()
+	{
+		foreach (var top in new[] { (Widget?)_rootWidget, _overlay })
+			if (top != null)
+				foreach (var w in top.Descendants)
+					w.SetMouseOver(false);
+	}
+
+	/// <summary>The cursor the widget under the mouse (or the nearest widget above it) asks for; else the root's state cursor.</summary>
+	public Cursor? Cursor
+	{
+		get
+		{
+			for (var w = GetWidgetAt(UIMouseLocation); w != null; w = w.ParentWidget)
+				if (w.AltClickCursor != null)
+					return w.AltClickCursor;
+			return GetStateCursor();
+		}
 	}
 
 	void RefreshTree()
@@ -230,6 +285,7 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 	{
 		RunCallbacks(_preInput);
 		RunCallbacks(_preInputOrDraw);
+		RunOrderedPreInputOrDrawCallbacks();
 		Widget.s_frame++;
 		PerformLayout();
 		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
@@ -268,6 +324,7 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 				callback(this);
 		}
 		RunCallbacks(_preInputOrDraw);
+		RunOrderedPreInputOrDrawCallbacks();
 		Widget.s_frame++;
 		PerformLayout();
 		_rootWidget?.ProcessDraw();

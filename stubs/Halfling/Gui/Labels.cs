@@ -539,7 +539,11 @@ public class ViewportController
 	public bool EnableViewportInput { get; set; } = true;
 }
 
-/// <summary>A widget that shows a scene viewport; its screen rect is the viewport's area.</summary>
+/// <summary>
+/// A widget that shows a scene viewport; its screen rect is the viewport's area. Each frame it gives the
+/// viewport that rect (in pixels) and draws it, from a renderer among its components (so components added
+/// before or after it draw under or over the scene), and passes it the input while EnableViewportInput.
+/// </summary>
 [ReflectiveSerialization(Explicit = true)]
 public class SceneViewportWidget : StaticWidget
 {
@@ -548,8 +552,28 @@ public class SceneViewportWidget : StaticWidget
 	public SceneViewportWidget(SceneViewport? viewport) : base(StaticWidget.Default)
 	{
 		Viewport = viewport;
+		Components.Add(new WidgetDelegatedRenderer(OnDrawViewport, this));
 	}
 
 	public SceneViewport? Viewport { get; set; }
 	public ViewportController ViewportController { get; } = new();
+
+	/// <summary>The widget's screen rect in pixels.</summary>
+	IntRect PixelScreenRect => (IntRect)(Root?.TransformToPixels(ScreenRect) ?? ScreenRect);
+
+	void OnDrawViewport(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+	{
+		if (Viewport == null)
+			return;
+		Viewport.ScreenRect = pixelRect;
+		Viewport.Draw();
+	}
+
+	protected override void OnInput()
+	{
+		if (Viewport == null || !ViewportController.EnableViewportInput)
+			return;
+		Viewport.ScreenRect = PixelScreenRect;
+		Viewport.Input();
+	}
 }

@@ -507,6 +507,9 @@ public class TreeItem<T> : ListItem where T : Widget
 
 	public ToggleButton ShowToggle { get; }
 
+	/// <summary>The clickable row of the item (here the tree item itself, which is the list item).</summary>
+	public ListItem Item => this;
+
 	/// <summary>The box the child items are laid out in.</summary>
 	public LayoutBox<T> ChildBox { get; }
 

@@ -20,8 +20,23 @@ public abstract class InputButton : IInputButton
 	public virtual bool WasPressed => IsDown && !WasDown;
 	public virtual bool WasReleased => !IsDown && WasDown;
 
-	/// <summary>The same as IsDown.</summary>
-	public bool Pressed => IsDown;
+	EventHandler<EventArgs>? _pressed;
+	EventHandler<EventArgs>? _released;
+	Watcher? _watcher;
+
+	/// <summary>Raised at the input step of a frame in which the button went down.</summary>
+	public event EventHandler<EventArgs>? Pressed
+	{
+		add { _pressed += value; Watch(); }
+		remove => _pressed -= value;
+	}
+
+	/// <summary>Raised at the input step of a frame in which the button went up.</summary>
+	public event EventHandler<EventArgs>? Released
+	{
+		add { _released += value; Watch(); }
+		remove => _released -= value;
+	}
 
 	/// <summary>The same as IsDown.</summary>
 	public bool Value => IsDown;
@@ -34,6 +49,30 @@ public abstract class InputButton : IInputButton
 	protected abstract InputManager GetInputManager();
 
 	public static implicit operator bool(InputButton button) => button.IsDown;
+
+	/// <summary>Has the input manager look at the button each frame once something listens to its changes.</summary>
+	void Watch()
+	{
+		if (_watcher != null)
+			return;
+		_watcher = new Watcher(this);
+		InputManager.Register(_watcher);
+	}
+
+	sealed class Watcher : IFrameUpdatedInput
+	{
+		readonly InputButton _button;
+
+		public Watcher(InputButton button) => _button = button;
+
+		public void OnFrameUpdate()
+		{
+			if (_button.WasPressed)
+				_button._pressed?.Invoke(_button, EventArgs.Empty);
+			else if (_button.WasReleased)
+				_button._released?.Invoke(_button, EventArgs.Empty);
+		}
+	}
 }
 
 /// <summary>One keyboard key.</summary>

@@ -356,8 +356,8 @@ partial class ResourceTransferWindow : WindowBox
                 // Otherwise both ships must be chosen and at least one must hold some of the
                 // resource.
                 widget.SelfActive = Settings.ShowAllResourceTypes || ships1And2
-                    && (ship1!.Resources.GetResourceTotal(widget.ResourceType, displayed: true) > 0
-                        || ship2!.Resources.GetResourceTotal(widget.ResourceType, displayed: true) > 0);
+                    && (ship1!.Resources.GetResourceTotal(widget.ResourceType, valueType: MPValueType.Displayed) > 0
+                        || ship2!.Resources.GetResourceTotal(widget.ResourceType, valueType: MPValueType.Displayed) > 0);
                 if (widget.SelfActive)
                 {
                     // Positive deltas are left out of ship2's capacity total and negative deltas
@@ -383,15 +383,15 @@ partial class ResourceTransferWindow : WindowBox
                     // cannot command contributes 0 besides its in-flight share.
                     var t1to2 = ships1And2 ? ship1!.Resources.GetRequestedManualTransferTo(widget.ResourceType, ship2!, MPValueType.Displayed) : 0;
                     widget.Update(
-                        (ship1?.Resources.GetResourceTotal(widget.ResourceType, displayed: true, includeManualTransferRequests: true) ?? 0) + t1to2,
-                        (ship1ControllableFromHere ? ship1!.Resources.GetResourceTotal(widget.ResourceType, displayed: true, allowTransferTo: false) : 0) + Mathx.Max(t1to2, 0),
-                        (ship1ControllableFromHere ? ship1!.Resources.GetResourceTotal(widget.ResourceType, displayed: true) : 0) + t1to2,
-                        ship1?.Resources.GetCapacityTotal(widget.ResourceType, excludedPerTypes: transferredFrom1To2) ?? 0,
+                        (ship1?.Resources.GetResourceTotal(widget.ResourceType, includeAnticipatedDeliveries: true, includeAnticipatedPickups: true, valueType: MPValueType.Displayed) ?? 0) + t1to2,
+                        (ship1ControllableFromHere ? ship1!.Resources.GetResourceTotal(widget.ResourceType, includeCarried: false, valueType: MPValueType.Displayed) : 0) + Mathx.Max(t1to2, 0),
+                        (ship1ControllableFromHere ? ship1!.Resources.GetResourceTotal(widget.ResourceType, valueType: MPValueType.Displayed) : 0) + t1to2,
+                        ship1?.Resources.GetCapacityTotal(widget.ResourceType, plannedDelivery: transferredFrom1To2, valueType: MPValueType.Displayed) ?? 0,
 
-                        (ship2?.Resources.GetResourceTotal(widget.ResourceType, displayed: true, includeManualTransferRequests: true) ?? 0) - t1to2,
-                        (ship2ControllableFromHere ? ship2!.Resources.GetResourceTotal(widget.ResourceType, displayed: true, allowTransferTo: false) : 0) - Mathx.Min(t1to2, 0),
-                        (ship2ControllableFromHere ? ship2!.Resources.GetResourceTotal(widget.ResourceType, displayed: true) : 0) - t1to2,
-                        ship2?.Resources.GetCapacityTotal(widget.ResourceType, excludedPerTypes: transferredFrom2To1) ?? 0,
+                        (ship2?.Resources.GetResourceTotal(widget.ResourceType, includeAnticipatedDeliveries: true, includeAnticipatedPickups: true, valueType: MPValueType.Displayed) ?? 0) - t1to2,
+                        (ship2ControllableFromHere ? ship2!.Resources.GetResourceTotal(widget.ResourceType, includeCarried: false, valueType: MPValueType.Displayed) : 0) - Mathx.Min(t1to2, 0),
+                        (ship2ControllableFromHere ? ship2!.Resources.GetResourceTotal(widget.ResourceType, valueType: MPValueType.Displayed) : 0) - t1to2,
+                        ship2?.Resources.GetCapacityTotal(widget.ResourceType, plannedDelivery: transferredFrom2To1, valueType: MPValueType.Displayed) ?? 0,
 
                         t1to2, int.MaxValue);
 
@@ -527,7 +527,7 @@ partial class ResourceTransferWindow : WindowBox
         toShip.Resources.SearchAllAvailableResourceSinks(fromShip, resourceType, MPValueType.Displayed, sinks, perspectiveShip);
         sinks.Sort(static (s1, s2) =>
         {
-            var sortPrioChange = s2.Item1.SortPriority.CompareTo(s1.Item1.SortPriority);
+            var sortPrioChange = s2.Item1.GetSortPriority(true, MPValueType.Displayed).CompareTo(s1.Item1.GetSortPriority(true, MPValueType.Displayed));
             if (sortPrioChange != 0)
                 return sortPrioChange;
             return s1.Item3.CompareTo(s2.Item3);
@@ -563,7 +563,7 @@ partial class ResourceTransferWindow : WindowBox
                 var jobID = MPMoveResourcesInput.GetJobOwner(source, sink, game.LocalPlayerIndex)
                     .Jobs.AllocLocalJobID();
                 game.NetManager.EnqueueInput(new MPMoveResourcesInput(source, sink, actualAmount, jobID,
-                    automatic: false, tradeType, predictedSinkPricePerItem));
+                    false, tradeType, predictedSinkPricePerItem));
                 amount -= actualAmount;
                 sourceAmount -= actualAmount;
 
@@ -589,7 +589,7 @@ partial class ResourceTransferWindow : WindowBox
 
                 scheduled.TryGetValue(sink, out var schedAmount);
                 sinkAmount -= schedAmount;
-                if (sinkAmount > 0 && source.IsSinkReachable(sink))
+                if (sinkAmount > 0 && source.IsSinkReachable(sink, true, true))
                     return (sink, sinkAmount);
             }
             // A null sink with 0 room means no reachable sink has room left. The caller stops on

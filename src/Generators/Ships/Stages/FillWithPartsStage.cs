@@ -50,8 +50,8 @@ namespace Garvetix.Generators.Ships.Stages
 			// Each pass re-enumerates the cells, so random order is reshuffled per iteration.
 			for (int i = 0; i < Iterations; i++)
 				foreach (var cell in GetCellsInFillOrder(currentShip, rand))
-					if (IsNewPartLocationValid(currentShip, Part, cell))
-						yield return AddPart(Part, cell);
+					if (IsNewPartLocationValid(currentShip, Part, cell, 0, false))
+						yield return AddPart(Part, cell, 0, false);
 		}
 
 		private IEnumerable<IntVector2> GetCellsInFillOrder(Ship ship, Rand rand)

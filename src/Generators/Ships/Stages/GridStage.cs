@@ -123,7 +123,7 @@ namespace Garvetix.Generators.Ships.Stages
 				int y = startY;
 				foreach (int height in rowHeights)
 				{
-					yield return AddHollowRect(x, y, width, height, currentShip.Rules.PartsByID[Part])
+					yield return AddHollowRect(x, y, width, height, currentShip.Rules.PartsByID[Part], 0, false)
 						.ToMultiple();
 					// Advancing by size plus one makes adjacent rectangles share their separating
 					// wall line.

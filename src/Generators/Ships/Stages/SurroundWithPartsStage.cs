@@ -54,8 +54,8 @@ internal class SurroundWithPartsStage : BasePlacePartsStage
 	{
 		// Matching parts are copied into a list first, so parts added while surrounding never
 		// become surround targets in this pass.
-		List<Blueprints.BlueprintPart> toSurround = new(currentShip.BlueprintParts.Where(p => p.Rules.MatchesID(PartToSurround)));
-		foreach (Blueprints.BlueprintPart wallPart in toSurround)
+		List<Garvetix.Ships.Blueprints.BlueprintPart> toSurround = new(currentShip.BlueprintParts.Where(p => p.Rules.MatchesID(PartToSurround)));
+		foreach (Garvetix.Ships.Blueprints.BlueprintPart wallPart in toSurround)
 		{
 			foreach (GeneratorCommand command in SurroundPart(wallPart))
 			{
@@ -64,7 +64,7 @@ internal class SurroundWithPartsStage : BasePlacePartsStage
 		}
 	}
 
-	private IEnumerable<GeneratorCommand> SurroundPart(Blueprints.BlueprintPart partToSurround)
+	private IEnumerable<GeneratorCommand> SurroundPart(Garvetix.Ships.Blueprints.BlueprintPart partToSurround)
 	{
 
 		IntRect area = partToSurround.Rect;
@@ -88,7 +88,7 @@ internal class SurroundWithPartsStage : BasePlacePartsStage
 
 				// A part is added only where the location is valid, but the ring keeps growing
 				// from every cell either way.
-				if (this.IsNewPartLocationValid(partToSurround.Ship, this.PartToAdd, pos))
+				if (this.IsNewPartLocationValid(partToSurround.Ship, this.PartToAdd, pos, 0, false))
 				{
 					yield return this.AddPart(this.PartToAdd, pos, 0, false, true, true);
 				}

@@ -11,7 +11,7 @@ using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Timing;
 using System.Runtime.CompilerServices;
-using CollisionCategories = Halfling.Physics2D.Dynamics.Category;
+using Garvetix.Simulation;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
 using Halfling;
@@ -246,7 +246,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
             {
                 foreach (var eff in _shieldEffects)
                 {
-                    eff.EndContinuous(instant: false);
+                    eff.EndContinuous(immediate: false);
                 }
                 _shieldEffects.Clear();
             }, false);
@@ -398,7 +398,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
                         || !_othersBlockedArcs.TryGetValue(fixture, out var value)
                         || !value.wantsShieldEffects)
                         {
-                            node.EndContinuous(instant: false);
+                            node.EndContinuous(immediate: false);
                             return true;
                         }
 
@@ -438,7 +438,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
             {
                 foreach (var eff in _shieldEffects)
                 {
-                    eff.EndContinuous(instant: false);
+                    eff.EndContinuous(immediate: false);
                 }
                 _shieldEffects.Clear();
             }
@@ -505,7 +505,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
         var antidirection = ShipLocation.DirectionTo(simObject.LocalLocation);
 
         // Include direction to farthest point.
-        var farthestGlobal = Ship!.Physics.Transform.DetermineFarthestPoint(f, -antidirection);
+        var farthestGlobal = DetermineFarthestPoint(f, -antidirection);
         var farthestShip = Ship!.DetTransformPointFromWorld(farthestGlobal);
         var farthestAntiDir = ShipLocation.DirectionTo(farthestShip);
         // Aims between the object's centre and its farthest point from the shield.

@@ -266,7 +266,7 @@ namespace Garvetix.Ships.Parts.Ftl
         {
             // Each tick takes away Interval / SpinDownDuration. For example, a 0.1 s interval with
             // a 2 s duration takes 0.05 per tick, so a full drive takes 20 ticks.
-            _spinDown = _spinDown - (fixedUpdater.Interval / Rules.SpinDownDuration);
+            _spinDown = _spinDown - (float)(fixedUpdater.Interval / Rules.SpinDownDuration);
             // This can go below zero. Clearing it sends IPartComponentValue.Value back to real
             // readiness, which is 0 while toggled off.
             if (_spinDown <= 0)

@@ -1,4 +1,5 @@
 using Garvetix.Ships.Special;
+using Halfling;
 using Halfling.Graphics;
 using System.Collections.Generic;
 using System.Drawing;

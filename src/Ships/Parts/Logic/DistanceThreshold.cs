@@ -22,11 +22,11 @@ namespace Garvetix.Ships.Parts.Logic
     class DistanceThresholdRules : OperationalPartComponentRules
     {
         [Serialize, PortableHash]
-        public BuffableFloat ThresholdDistance = null;
+        public BuffableFloat ThresholdDistance = default;
         [Serialize(Optional = true), PortableHash]
         public bool UseCommandDistance = false;
         [Serialize, PortableHash]
-        public ID<PartComponentRules> GetDistanceFrom = null;
+        public ID<PartComponentRules> GetDistanceFrom = default;
         [Serialize(Optional = true), PortableHash]
         public bool InvertToggle = false;
         /// <summary>

@@ -20,7 +20,7 @@ namespace Garvetix.Ships.Parts.Logic
     class FanArcControllerRules : OperationalChainablePartComponentRules
     {
         [Serialize, PortableHash]
-        public ID<PartComponentRules> GetTargetFrom = null;
+        public ID<PartComponentRules> GetTargetFrom = default;
         [Serialize(Optional = true), PortableHash]
         public BuffableAngle MinArc = Angle.Zero;
         [Serialize(Optional = true), PortableHash]

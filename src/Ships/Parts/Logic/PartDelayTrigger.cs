@@ -13,9 +13,9 @@ namespace Garvetix.Ships.Parts.Logic
     class PartDelayTriggerRules : OperationalPartComponentRules
     {
         [Serialize, PortableHash]
-        public ID<PartComponentRules> Trigger = null;
+        public ID<PartComponentRules> Trigger = default;
         [Serialize, PortableHash]
-        public BuffableTime Delay = null;
+        public BuffableTime Delay = default;
         public override PartComponent CreateComponent()
         {
             return new PartDelayTrigger(this);

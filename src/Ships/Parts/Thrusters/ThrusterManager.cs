@@ -41,7 +41,7 @@ internal partial class ThrusterManager : PermanentShipComponent, IEnumerable<Thr
     public Vector2 WorldLinearAcceleration { get; private set; }
     public Angle AngularAcceleration { get; private set; }
     public float ForwardAcceleration => CalculateMaximumAccelerationAndRampTimeCached(
-                                            Vector2.FromAngle(Ship.FlightDirection))
+                                            new Vector3(Vector2.FromAngle(Ship.FlightDirection), 0))
                                        .MaxAcceleration;
 
     static ThrusterManager()

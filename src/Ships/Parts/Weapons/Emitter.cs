@@ -317,12 +317,12 @@ abstract partial class Emitter : OperationalChainablePartComponent, IEmitter, IP
 
     protected ITarget? GetFireTarget()
     {
-        return _getTargetFrom?.GetFireTarget(explicitOnly: true, false, true);
+        return _getTargetFrom?.GetFireTarget(checkRange: true, false, true);
     }
 
     protected Ship? GetShipTarget()
     {
-        return _getTargetFrom?.GetShipTarget(explicitOnly: true, false);
+        return _getTargetFrom?.GetShipTarget(checkRange: true, false);
     }
 
     protected bool HasPermissionToFire()

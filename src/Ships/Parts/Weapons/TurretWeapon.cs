@@ -319,7 +319,7 @@ internal partial class TurretWeapon :
 			return autoTargetIndex >= 0 ? autoTargetIndex : ~autoTargetIndex;
 		};
 		var targetAttackCommand = (Ship.Commands.CurConfirmedCommand as IAttackCommand)?.Target;
-		if (targetAttackCommand is not null && !targetAttackCommand.ExistsInSim(Sim, includeInDeleteQueue: true))
+		if (targetAttackCommand is not null && !targetAttackCommand.ExistsInSim(Sim))
 		{
 			targetAttackCommand = null;
 		}
@@ -458,7 +458,7 @@ internal partial class TurretWeapon :
 		}
 
 		using var ships = TempList<Ship>.Alloc();
-		Sim.Ships.DetFindIntersectingWith(worldSector, ships, includeInDeleteQueue: true, includeOutsideShipInDeleteQueue: false);
+		Sim.Ships.DetFindIntersectingWith(worldSector, ships);
 		if (ships.Count == 0)
 		{
 			return false;
@@ -613,7 +613,7 @@ internal partial class TurretWeapon :
 		[MaybeNullWhen(false)] out ITarget target)
 	{
 		using var salvages = TempList<SalvageJob>.Alloc();
-		foreach (var salvageJob in Ship.Resources.GetSalvageJobs(MPValueType.Confirmed, skipReservedParts: false))
+		foreach (var salvageJob in Ship.Resources.GetSalvageJobs(MPValueType.Confirmed))
 		{
 			if (!salvageJob.SalvagePart.ExistsInSim(Sim))
 			{
@@ -1010,7 +1010,7 @@ internal partial class TurretWeapon :
 		{
 			return false;
 		}
-		if (!ship.ExistsInSim(Sim, includeInDeleteQueue: true))
+		if (!ship.ExistsInSim(Sim))
 		{
 			return false;
 		}

@@ -1,4 +1,5 @@
 using Garvetix.Data;
+using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Buffs;
@@ -155,5 +156,36 @@ class TurretWeaponRules : WeaponRules
 	public override PartComponent CreateComponent()
 	{
 		return new TurretWeapon(this);
+	}
+
+	/// <summary>
+	/// The quads of the turret's arc (the valid arc when one is set, else the firing arc, unbuffed)
+	/// at BlueprintArcRadius, for the sprite.
+	/// </summary>
+	private GraphicsArray<Quad> CreateArcQuads(ISprite sprite, int segments)
+	{
+		Halfling.Geometry.Angle arc = (ValidArc ?? FiringArc).GetValue((IReadOnlyDictionary<BuffType, float>?)null);
+		return CreateArcQuads(sprite, segments, BlueprintArcRadius, arc);
+	}
+
+	/// <summary>
+	/// Draws the turret's arc over the blueprint of the part, placed at topLeft with the part's
+	/// turn and flip; red where the part may not be placed.
+	/// </summary>
+	public override void DrawBlueprint(PartRules partRules, Vec2 topLeft, float radians, int rot, bool flipX, bool valid, bool isAtCursor,
+		Func<IntVector2, PartRectType, PartInfo?> getPartAt, Func<ID<PartToggleGuiRules>, int?> getToggleMode)
+	{
+		if (_blueprintArcQuads is null)
+			return;
+		var rulesLocation = (Vec2)partRules.GetSize(0) / 2f + Location;
+		var location = topLeft + partRules.GetShipRelativePoint(rulesLocation, IntVector2.Zero, rot, flipX);
+		var direction = PartRules.GetShipRelativeDirection(GetTotalRotation(partRules), rot, flipX);
+		var gfx = App.Graphics;
+		using (gfx.PushTransformMultiply(Matrix.Transform2D(location, direction.Radians, 1f)))
+		{
+			gfx.SetToMaterial(BlueprintArcSprite);
+			gfx.Color = valid ? Color.White : Color.Red;
+			_blueprintArcQuads.Draw(gfx, 0, _blueprintArcQuads.Size);
+		}
 	}
 }

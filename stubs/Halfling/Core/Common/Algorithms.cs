@@ -9,6 +9,15 @@ public static class Algorithms
 	/// <summary>The index of the first item equal to <paramref name="item"/>, or -1.</summary>
 	public static int IndexOf<T>(IList<T> list, T item) => list.IndexOf(item);
 
+	/// <summary>The index of the first item that matches, or -1.</summary>
+	public static int FindIndex<T>(IList<T> list, Predicate<T> match)
+	{
+		for (int i = 0; i < list.Count; i++)
+			if (match(list[i]))
+				return i;
+		return -1;
+	}
+
 	/// <summary>
 	/// When a shot from <paramref name="shotLoc"/>, flying at <paramref name="shotSpeed"/> relative to
 	/// <paramref name="frameOfReference"/> (the velocity it is fired from), can meet a target at

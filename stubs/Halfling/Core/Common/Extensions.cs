@@ -12,6 +12,7 @@ public static class Extensions
 	public static float Squared(this float x) => x * x;
 	public static double Squared(this double x) => x * x;
 	public static int Squared(this int x) => x * x;
+	public static int Sign(this int x) => Math.Sign(x);
 	public static int Max(this int a, int b) => Math.Max(a, b);
 	public static int Min(this int a, int b) => Math.Min(a, b);
 	public static long Max(this long a, long b) => Math.Max(a, b);
@@ -19,6 +20,7 @@ public static class Extensions
 	public static float Min(this float a, float b) => Math.Min(a, b);
 	public static int Clamp(this int value, int min, int max) => value < min ? min : value > max ? max : value;
 	public static float Clamp(this float value, float min, float max) => value < min ? min : value > max ? max : value;
+	public static float Clamp(this float value, Range<float> range) => value < range.Min ? range.Min : value > range.Max ? range.Max : value;
 	public static float ClampMin(this float value, float min) => value < min ? min : value;
 	public static float Clamp01(this float value) => Mathx.Clamp01(value);
 	public static float Pow(this float x, float power) => MathF.Pow(x, power);
@@ -50,22 +52,26 @@ public static class Extensions
 
 	// ---- counting dictionaries (a key missing counts as 0; a count of 0 is removed) ----
 
-	public static void AddCount<TKey>(this IDictionary<TKey, int> counts, TKey key, int amount)
+	/// <summary>Adds to the key's count; returns the new count.</summary>
+	public static int AddCount<TKey>(this IDictionary<TKey, int> counts, TKey key, int amount)
 	{
 		counts.TryGetValue(key, out int n);
 		SetCount(counts, key, n + amount);
+		return n + amount;
 	}
 
-	public static void AddCount<TKey>(this IDictionary<TKey, long> counts, TKey key, long amount)
+	public static long AddCount<TKey>(this IDictionary<TKey, long> counts, TKey key, long amount)
 	{
 		counts.TryGetValue(key, out long n);
 		SetCount(counts, key, n + amount);
+		return n + amount;
 	}
 
-	public static void AddCount<TKey>(this IDictionary<TKey, float> counts, TKey key, float amount)
+	public static float AddCount<TKey>(this IDictionary<TKey, float> counts, TKey key, float amount)
 	{
 		counts.TryGetValue(key, out float n);
 		SetCount(counts, key, n + amount);
+		return n + amount;
 	}
 
 	public static void SetCount<TKey>(this IDictionary<TKey, int> counts, TKey key, int count)
@@ -154,6 +160,21 @@ public static class Extensions
 		var set = new HashSet<T>(a);
 		var other = new HashSet<T>(b);
 		return set.SetEquals(other);
+	}
+
+	/// <summary>The first item that matches, if any.</summary>
+	public static bool TryFind<T>(this IEnumerable<T> items, Func<T, bool> match, out T item)
+	{
+		foreach (var candidate in items)
+		{
+			if (match(candidate))
+			{
+				item = candidate;
+				return true;
+			}
+		}
+		item = default!;
+		return false;
 	}
 
 	public static int FindIndex<T>(this ReadOnlyCollection<T> list, Predicate<T> match)

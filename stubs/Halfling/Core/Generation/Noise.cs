@@ -32,6 +32,8 @@ static class NoiseHash
 public class PerlinNoise2D
 {
 	[Serialize(Optional = true)] public IntVector2 GridSize { get; set; } = new IntVector2(4, 4);
+	/// <summary>Cells after which the noise repeats on each axis (doubling with each octave); 0 repeats at the grid's size.</summary>
+	[Serialize(Optional = true)] public IntVector2 Repeat { get; set; }
 	[Serialize(Optional = true)] public int Octaves { get; set; } = 1;
 	[Serialize(Optional = true)] public float Persistence { get; set; } = 0.5f;
 
@@ -39,13 +41,16 @@ public class PerlinNoise2D
 	{
 		float total = 0f, amplitude = 1f, norm = 0f;
 		int gx = Math.Max(1, GridSize.X), gy = Math.Max(1, GridSize.Y);
+		int px = Repeat.X > 0 ? Repeat.X : gx, py = Repeat.Y > 0 ? Repeat.Y : gy;
 		for (int o = 0; o < Math.Max(1, Octaves); o++)
 		{
-			total += Single(u * gx, v * gy, gx, gy, seed + (uint)o * 1013u) * amplitude;
+			total += Single(u * gx, v * gy, px, py, seed + (uint)o * 1013u) * amplitude;
 			norm += amplitude;
 			amplitude *= Persistence;
 			gx *= 2;
 			gy *= 2;
+			px *= 2;
+			py *= 2;
 		}
 		return total / norm;
 	}

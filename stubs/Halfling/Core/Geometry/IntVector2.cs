@@ -2,7 +2,7 @@
 namespace Halfling.Geometry;
 
 /// <summary>A 2D vector of ints (grid cells, pixel sizes).</summary>
-public struct IntVector2 : IEquatable<IntVector2>, IComparable<IntVector2>
+public struct IntVector2 : IEquatable<IntVector2>, IComparable<IntVector2>, Halfling.Developer.Editing.IEditable
 {
 	public int X;
 	public int Y;
@@ -78,4 +78,18 @@ public struct IntVector2 : IEquatable<IntVector2>, IComparable<IntVector2>
 	}
 	readonly int IComparable<IntVector2>.CompareTo(IntVector2 other) => CompareTo(in other);
 	public override readonly string ToString() => "(" + X + ", " + Y + ")";
+
+	Halfling.Gui.Quick.EditorFormFactor Halfling.Developer.Editing.IEditable.GetEditorFormFactor(Halfling.Gui.Quick.EditorFactory ef, System.Reflection.MemberInfo? member, string curPath, Halfling.Gui.Quick.EditorFlags flags)
+		=> Halfling.Gui.Quick.EditorFormFactor.Inline;
+
+	/// <summary>Edits X and Y as two numbers, side by side, and returns the edited vector.</summary>
+	object Halfling.Developer.Editing.IEditable.OnEditorGui(Halfling.Gui.Quick.QuickGui gui, Halfling.Gui.Quick.EditorFactory ef, System.Reflection.MemberInfo? member, string curPath, Halfling.Gui.Quick.EditorFlags flags)
+	{
+		using (gui.LayoutRegion(Halfling.Gui.LayoutAlgorithms.StretchLeftToRight))
+		{
+			int x = ef.OnEditorGui(gui, null, X, curPath + ".X", flags, true) is int ex ? ex : X;
+			int y = ef.OnEditorGui(gui, null, Y, curPath + ".Y", flags, true) is int ey ? ey : Y;
+			return new IntVector2(x, y);
+		}
+	}
 }

@@ -40,9 +40,12 @@ public class Fast2DArray<T>
 }
 
 /// <summary>A Fast2DArray of unmanaged items (bytes, masks, pixels).</summary>
-public class UnmanagedFast2DArray<T> : Fast2DArray<T> where T : unmanaged
+public class UnmanagedFast2DArray<T> : Fast2DArray<T>, IDisposable where T : unmanaged
 {
 	public UnmanagedFast2DArray(int width, int height) : base(width, height) { }
+
+	/// <summary>The stand-in keeps the cells in a managed array, so there is no native memory to free.</summary>
+	public void Dispose() { }
 
 	public new UnmanagedFast2DArray<T> Clone()
 	{
