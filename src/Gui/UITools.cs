@@ -11,7 +11,7 @@ namespace Garvetix.Gui {
 		/// The label takes labelPercWidth percent and the wrapped widget the rest, e.g. 30 gives
 		/// 30% label and 70% widget.
 		/// </summary>
-		public static SimpleBox WrapInLabeledBox(Widget toWrap, ITextProvider label, float labelPercWidth = 50, float height = 32, bool xmlFormatting = false) {
+		public static SimpleBox WrapInLabeledBox(this Widget toWrap, ITextProvider label, float labelPercWidth = 50, float height = 32, bool xmlFormatting = false) {
 			if (toWrap is null) {
 				throw new ArgumentNullException(nameof(toWrap));
 			}

@@ -15,6 +15,10 @@ internal class MPGameModeConfigAttribute
     public KeyString          DescriptionKey { get; }
     public int                SortOrder     { get; set; }
     public LobbyType          LobbyType     { get; set; }
+    /// <summary>
+    /// A hidden mode is offered to the host only; clients still see it when the host picks it.
+    /// </summary>
+    public bool               HideFromUI    { get; set; }
 
     /// <summary>
     /// SortOrder has no constructor parameter and stays 0 unless set by name. Modes with equal

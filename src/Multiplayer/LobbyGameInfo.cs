@@ -31,7 +31,7 @@ class LobbyGameInfo
 	[Serialize]
 	public int? OfficialRuleset;
 	[Serialize]
-	public List<(string key, int value)> ModeSettings;
+	public List<(string Key, int Value)> ModeSettings;
 	[Serialize]
 	public string GameVersion;
 	[Serialize]

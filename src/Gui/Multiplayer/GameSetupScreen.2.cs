@@ -63,7 +63,7 @@ namespace Garvetix.Gui.Multiplayer
 
 			// A null host connection is what makes this instance the host. On a client, the host
 			// connection is its only entry in _connections.
-			_isHost = hostConnection is null;
+			cip = hostConnection is null;
 			if(!(hostConnection is null))
 				_connections.Add(hostConnection);
 
@@ -473,7 +473,7 @@ namespace Garvetix.Gui.Multiplayer
 			rightColumn.DockedChildren.Add(_closeBtn);
 			// The closed flag is synced under the key "game_closed" and starts false, meaning
 			// open. The host is allowed to change it.
-			SyncToggleButton(_closeBtn, "game_closed", false, allowHostChange: true);
+			SyncToggleButton(_closeBtn, "game_closed", false);
 			_closeBtn.SelectionChanged += OnChangePrivacy;
 
 			_playersBox = new ScrollBox()
@@ -651,8 +651,8 @@ namespace Garvetix.Gui.Multiplayer
 				true,
 				true,
 				null,
-				() => _players.Count,
-				supportGameRules: false,
+				() => ((IGameInfo)this).LocalPlayer?.Team ?? 0,
+				rateLimit: false,
 				true);
 			_gameChatBox.AnchorRect = AnchorPresets.Fill;
 			_gameChatBox.Activated += OnChatActivated;
@@ -669,7 +669,7 @@ namespace Garvetix.Gui.Multiplayer
 					false,
 					lobbyChatMessages,
 					null,
-					supportGameRules: true,
+					rateLimit: true,
 					false);
 				_lobbyChatBox.AnchorRect = AnchorPresets.Fill;
 				_lobbyChatBox.DockedChildren.RemainderPadding += new Borders(0, 0, 4, 0);
@@ -709,8 +709,8 @@ namespace Garvetix.Gui.Multiplayer
 					GameApp.Messenger.UniqueID,
 					_lobbyProvider.LocalUniquePlayerKey ?? "",
 					localPlayerName,
-					team: 0,
-					isReady: false,
+					0,
+					false,
 					default);
 
 				// The host watches for clients dropping. A client watches for the host dropping

@@ -72,21 +72,21 @@ internal partial class GameSetupScreen : GuiRoot, IGameInfo
 		_curModeConfigGui.GetModeSettingsForLobbyGameUpdate(customModeSettings, out var customModePlayerLimit);
 		return new(
 			gameName: TextUtils.SanitizeMPGameName(_gameName.Text),
-			hostPlayerName: GameApp.Instance.GetLocalPlayerName(),
-			numCurrentPlayers: _playersByID.Count,
-			numPlayersLimit: _curModeConfigGui.MaxPlayers,
+			hostName: GameApp.Instance.GetLocalPlayerName(),
+			curPlayers: _playersByID.Count,
+			maxPlayers: _curModeConfigGui.MaxPlayers,
 			mode: _gameMode.Value,
-			customModePlayerLimit: customModePlayerLimit,
-			customModeSettings: customModeSettings,
+			officialRuleset: customModePlayerLimit,
+			modeSettings: customModeSettings,
 			gameVersion: Versions.MPGameVersion,
 			rulesHash: GameApp.Rules.RulesHash,
-			gameplayMods: new HashSet<ModData>(GameApp.Assets.LoadedGameplayMods),
-			closed: _closeBtn.IsSelected,
-			started: _startingGame || _startedGame,
-			launchingIn: null,
-			maxClusterSize: null,
-			maxAutoAzadiumGrants: null,
-			requiresPassword: _password.Text != "");
+			mods: new HashSet<ModData>(GameApp.Assets.LoadedGameplayMods),
+			isClosed: _closeBtn.IsSelected,
+			isInProgress: _startingGame || _startedGame,
+			timeRemaining: null,
+			currentRound: null,
+			maxTotalRounds: null,
+			hasPassword: _password.Text != "");
 	}
 
 	#region IGameInfo implementation

@@ -94,7 +94,7 @@ namespace Garvetix.Gui.Multiplayer
 			}
 			if (joinMsg.Password != _password.Text)
 			{
-				_failedPasswordAttempts.AddCount(uniquePlayerKey);
+				_failedPasswordAttempts.AddCount(uniquePlayerKey, 1);
 				Deny(GameJoinDenyReason.IncorrectPassword);
 				return;
 			}
@@ -475,7 +475,7 @@ namespace Garvetix.Gui.Multiplayer
 						notReadyTeam,
 						isHuman: !playerWidget.IsAIPlayer,
 						isHost: playerWidget.IsHostPlayer,
-						isAI: playerWidget.IsAIPlayer,
+						isAIPlayer: playerWidget.IsAIPlayer,
 						aiType: playerWidget.IsAIPlayer ? playerWidget.AIType! : null);
 
 					// Ships are taken in slot order and cut off at the player's ship limit, so
@@ -528,7 +528,7 @@ namespace Garvetix.Gui.Multiplayer
 					var playerInits = GetMPPlayerInitList(true);
 					GameInit gameInit = _curModeConfigGui.CreateMPGameInit(playerInits, App.Rand.UInt64());
 
-					gameRoot = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this);
+					gameRoot = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, false);
 					// A null root means the launch flow did not produce a game, and this screen
 					// stays as it is.
 					if (gameRoot == null)
@@ -538,7 +538,7 @@ namespace Garvetix.Gui.Multiplayer
 				}
 				else
 				{
-					gameRoot = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this);
+					gameRoot = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, false);
 					if (gameRoot == null)
 					{
 						return;
@@ -554,7 +554,7 @@ namespace Garvetix.Gui.Multiplayer
 			App.Director.PushState(gameRoot);
 
 			// Text the user was typing in lobby chat moves over to the in-game chat box.
-			gameRoot.NetManager.ChatBox.PendingText = _gameChatBox.PendingText;
+			((BaseMPManager)gameRoot.NetManager).ChatBox.PendingText = _gameChatBox.PendingText;
 			_gameChatBox.PendingText = "";
 		}
 

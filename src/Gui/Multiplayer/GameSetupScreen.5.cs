@@ -110,7 +110,7 @@ namespace Garvetix.Gui.Multiplayer
 
             // Every non-human entry from GetMPPlayerInitList is added to the replay on the
             // observer team (-5).
-            foreach (var observer in GetMPPlayerInitList(isHuman: false))
+            foreach (var observer in GetMPPlayerInitList(includeAIPlayers: false))
             {
                 observer.Team = -5;
                 gameInit.MPPlayers.Add(observer);
@@ -124,7 +124,7 @@ namespace Garvetix.Gui.Multiplayer
             {
                 if (_isHost)
                 {
-                    game = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, isReplay: true);
+                    game = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, recordInputs: false);
                     if (game == null)
                     {
                         return;
@@ -132,7 +132,7 @@ namespace Garvetix.Gui.Multiplayer
                 }
                 else
                 {
-                    game = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, isReplay: true);
+                    game = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, recordInputs: false);
                     if (game == null)
                     {
                         return;
@@ -141,7 +141,7 @@ namespace Garvetix.Gui.Multiplayer
 
                 // This runs inside the using block, after the launch flow has consumed its part of
                 // the file, so the reader is positioned at the recorded inputs.
-                game.NetManager.LoadReplayedInputs(reader, stream);
+                ((BaseMPManager)game.NetManager).LoadReplayedInputs(reader, stream);
             }
 
             if(game.DebugTools != null)
@@ -392,7 +392,7 @@ namespace Garvetix.Gui.Multiplayer
             {
                 using (MemoryStream stream = new MemoryStream(shipData))
                 {
-                    return Ship.Load(stream, shipName, loadTechs: true);
+                    return Ship.Load(stream, shipName);
                 }
             });
             --_shipLoadsInProgress;
@@ -647,17 +647,17 @@ namespace Garvetix.Gui.Multiplayer
             _lobbyChatBox?.ScrollToBottom();
         }
 
-        private void OnSetAllPlayersNotReady(object sender2, EventArgs e2)
+        private void OnReadySettingChanged(object sender2, EventArgs e2)
         {
             _setAllPlayersNotReadyRpc.Invoke(false);
         }
 
-        private void OnLobbyGameInfoChanged(object sender2, EventArgs e2)
+        private void OnInfoPanelSettingChanged(object sender2, EventArgs e2)
         {
             SetNeedsUpdateLobbyGameInfo();
         }
 
-        internal static int GetTeamSortOrder(int team)
+        internal static int GetSortedTeam(int team)
         {
             // Observers (-5) sort after every real team.
             if (team == -5)
@@ -718,7 +718,7 @@ namespace Garvetix.Gui.Multiplayer
                 _joinBtn.Clicked += OnJoinClicked;
                 AddChild(_joinBtn);
 
-                this.AddWidgetLocationTweens();
+                WidgetRules.AddWidgetLocationTweens(this);
             }
 
             public void Refresh()

@@ -136,7 +136,7 @@ partial class GameSetupScreen
 			UniquePlayerKey = uniquePlayerKey;
 			IsLocalPlayer = isLocalPlayer;
 			IsHostPlayer = isHostPlayer;
-			jfr = isAIPlayer;
+			IsAIPlayer = isAIPlayer;
 			// The Team setter raises TeamChanged and reads _teamToggles; both are still null here,
 			// so only the field is set.
 			Team = team;
@@ -164,11 +164,12 @@ partial class GameSetupScreen
 			// label.
 			PlayerName = name;
 			// Background Box
-			var playerBar = AddChild(new SimpleBox
+			var playerBar = new SimpleBox
 			{
 				NineSlice = { Flags = NineSliceFlags.NoFill },
 				AutoSize = { AutoHeightMode = AutoSizeMode.WrapContents }
-			});
+			};
+			AddChild(playerBar);
 			// Host or Ready label
 			if (isHostPlayer)
 			{
@@ -346,7 +347,7 @@ partial class GameSetupScreen
 				var copyIdButton = menu.AddItem(Strings.KeyString("LobbyScreen/CopyPlayerID"));
 				copyIdButton.ToolTips.TextProvider = Strings.KeyString("LobbyScreen/CopyPlayerIDTip");
 				copyIdButton.Clicked += (_, _) => {
-					SDL2.SDL.SDL_SetClipboardText(uniquePlayerKey);
+					App.Platform.SetClipboardText(uniquePlayerKey);
 				};
 			}
 
@@ -389,9 +390,7 @@ partial class GameSetupScreen
 						// state.
 						listItem.Selected += (_, _) =>
 						{
-							var newPlayerState = GetPlayerState();
-							newPlayerState.AIID = aiID;
-							gss._updatePlayerStateRpc.Invoke(ref newPlayerState, RpcReceivers.All);
+							gss._setAITypeRpc.Invoke(PlayerID, aiID, RpcReceivers.All);
 						};
 					}
 				}

@@ -218,7 +218,7 @@ internal class PlayerListBox : ScrollBox
 		{
 			_uniquePlayerKey = info.PlayerEP?.GetUniquePlayerKey();
 
-			_nameLbl.Text = info.PlayerName.SanitizePlayerName();
+			_nameLbl.Text = TextUtils.SanitizePlayerName(info.PlayerName);
 			// The 4-unit left padding only applies while the in-game icon is shown.
 			_nameLbl.TextRenderer.Padding = new(info.GameName != null ? 4 : 0, 0f, 0f, 0f);
 

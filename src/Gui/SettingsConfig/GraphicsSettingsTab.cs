@@ -516,7 +516,7 @@ namespace Garvetix.Gui.SettingsConfig
 
 				return item;
 			});
-			performanceBox.AddChild(UITools.WrapInLabeledBox(targetFps, Strings.KeyString("Settings/Graphics/FpsTarget"), edgeSize: 50));
+			performanceBox.AddChild(UITools.WrapInLabeledBox(targetFps, Strings.KeyString("Settings/Graphics/FpsTarget"), labelPercWidth: 50));
 			targetFps.SelectedWidget = targetFpsBinding.HasWidgetForData(_targetFps)
 				? targetFpsBinding.GetWidgetForData(_targetFps)
 				: targetFpsBinding.GetWidgetForData(FpsTargetMode.FpsTarget30);
@@ -553,7 +553,7 @@ namespace Garvetix.Gui.SettingsConfig
 #pragma warning restore CS0618
 				return item;
 			});
-			performanceBox.AddChild(UITools.WrapInLabeledBox(resScale, Strings.KeyString("Settings/Graphics/ResolutionScale"), edgeSize: 50));
+			performanceBox.AddChild(UITools.WrapInLabeledBox(resScale, Strings.KeyString("Settings/Graphics/ResolutionScale"), labelPercWidth: 50));
 			// A saved scale that is not in the list leaves nothing selected, and _resScale keeps
 			// the saved value until the player picks one.
 			resScale.SelectedWidget = resScaleBinding.HasWidgetForData(_resScale)
@@ -572,7 +572,7 @@ namespace Garvetix.Gui.SettingsConfig
 #pragma warning restore CS0618
 				return item;
 			});
-			performanceBox.AddChild(UITools.WrapInLabeledBox(planetResScale, Strings.KeyString("Settings/Graphics/PlanetResolutionScale"), edgeSize: 50));
+			performanceBox.AddChild(UITools.WrapInLabeledBox(planetResScale, Strings.KeyString("Settings/Graphics/PlanetResolutionScale"), labelPercWidth: 50));
 			planetResScale.SelectedWidget = planetResScaleBinding.HasWidgetForData(_planetResScale)
 				? planetResScaleBinding.GetWidgetForData(_planetResScale) : null;
 			planetResScale.ListBox.SelectionManager.WidgetSelected += (a, b) => {

@@ -460,6 +460,61 @@ namespace Garvetix.Ships.Commands
 
 
 
+		/// <summary>
+		/// Follow commands that keep the ships where they are relative to each other: the ships
+		/// are ordered by <see cref="Compare"/> and gathered into groups, each led by its first
+		/// ship, and every other ship of a group follows its leader in formation at its current
+		/// distance, angle and rotation from it. With <paramref name="onlyCloseShips"/>, a ship
+		/// joins a group only if it is close for formation (<see cref="AreCloseForFormation"/>)
+		/// to a ship of that group; otherwise all the ships make one group. No command is made for
+		/// a leader, nor for a ship its leader already follows.
+		/// </summary>
+		public static List<Command> CreateAdHocFormationCommands(IEnumerable<Ship> ships, bool collisionAvoidance, bool isTentative, bool onlyCloseShips)
+		{
+			if (ships == null)
+				throw new ArgumentNullException(nameof(ships));
+
+			using var sorted = TempList<Ship>.Alloc();
+			sorted.AddRange(ships);
+			sorted.Sort(Compare);
+
+			var groups = new List<List<Ship>>();
+			foreach (var ship in sorted)
+			{
+				var group = onlyCloseShips
+					? groups.Find(g => g.Any(member => AreCloseForFormation(member, ship)))
+					: groups.FirstOrDefault();
+				if (group != null)
+					group.Add(ship);
+				else
+					groups.Add(new List<Ship> { ship });
+			}
+
+			var commands = new List<Command>();
+			foreach (var group in groups)
+			{
+				Ship leader = group[0];
+				Vector2 leaderCenter = leader.TransformPointFromWorld(leader.WorldCenter);
+				for (int i = 1; i < group.Count; i++)
+				{
+					Ship ship = group[i];
+					if (leader.Commands.IsFollowingDisplayed(ship))
+						continue;
+					// The place and rotation are taken in the leader's frame, as formation follow
+					// commands keep them.
+					Vector2 offset = leader.TransformPointFromWorld(ship.WorldCenter) - leaderCenter;
+					var followCmd = new FollowCommand(ship, ship.Commands.AllocLocalCommandID(), leader, collisionAvoidance, isTentative);
+					followCmd.FollowRadius = offset.Length;
+					followCmd.FollowAngle = Vector2.Zero.DirectionTo(offset);
+					followCmd.UseWorldRelativeFollowAngle = false;
+					followCmd.Rotation = ship.Rotation - leader.Rotation;
+					followCmd.RotationMode = FollowRotationMode.TargetRotationRelative;
+					commands.Add(followCmd);
+				}
+			}
+			return commands;
+		}
+
 		private static void RegisterShipFollow(Ship ship, FollowCommand fc)
 		{
 			var list = s_followsForShips.GetOrCreateValue(ship);

@@ -512,7 +512,7 @@ public class IntEditField : TextEditField
 		TextChanged += (_, _) =>
 		{
 			if (int.TryParse(Text, out var v))
-				_value = Math.Max(MinValue, Math.Min(MaxValue, v));
+				SetValue(Math.Max(MinValue, Math.Min(MaxValue, v)));
 		};
 		Text = "0";
 	}
@@ -520,14 +520,26 @@ public class IntEditField : TextEditField
 	public int MinValue { get; set; } = int.MinValue;
 	public int MaxValue { get; set; } = int.MaxValue;
 
+	/// <summary>Raised when the value changes, typed or set.</summary>
+	public event EventHandler<ValueChangedEventArgs<int>>? ValueChanged;
+
 	public int Value
 	{
 		get => _value;
 		set
 		{
-			_value = Math.Max(MinValue, Math.Min(MaxValue, value));
+			SetValue(Math.Max(MinValue, Math.Min(MaxValue, value)));
 			Text = _value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
+	}
+
+	void SetValue(int value)
+	{
+		if (_value == value)
+			return;
+		var old = _value;
+		_value = value;
+		ValueChanged?.Invoke(this, new ValueChangedEventArgs<int>(old, value));
 	}
 }
 

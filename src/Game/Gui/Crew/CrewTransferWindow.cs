@@ -221,7 +221,7 @@ namespace Garvetix.Game.Gui.Crew
 				GetEligibleSendShips(ships);
 				// Senders are sorted by name with the current culture, so the list order follows
 				// the player's locale.
-				ships.Sort((s1, s2) => string.Compare(s1.Metadata.ShipName, s2.Metadata.ShipName, System.StringComparison.CurrentCulture));
+				ships.Sort((s1, s2) => string.Compare(s1.Metadata.PlainShipName, s2.Metadata.PlainShipName, System.StringComparison.CurrentCulture));
 				_ship1.Update(ships);
 				if (_ship1.SelectedShip == null)
 				{
@@ -241,7 +241,7 @@ namespace Garvetix.Game.Gui.Crew
 				}
 				else
 				{
-					ships.Sort((s1, s2) => string.Compare(s1.Metadata.ShipName, s2.Metadata.ShipName, System.StringComparison.CurrentCulture));
+					ships.Sort((s1, s2) => string.Compare(s1.Metadata.PlainShipName, s2.Metadata.PlainShipName, System.StringComparison.CurrentCulture));
 				}
 				_ship2.Update(ships);
 				if (_ship2.SelectedShip == null)

@@ -328,7 +328,7 @@ partial class ResourceTransferWindow : WindowBox
         using (var ships = TempList<Ship>.Alloc())
         {
             GetEligibleSendShips(ships);
-            ships.Sort((s1, s2) => string.Compare(s1.Metadata.ShipName, s2.Metadata.ShipName, StringComparison.CurrentCulture));
+            ships.Sort((s1, s2) => string.Compare(s1.Metadata.PlainShipName, s2.Metadata.PlainShipName, StringComparison.CurrentCulture));
             _ship1.Update(ships);
             _ship1.SelectedShip ??= ships.FirstOrDefault();
             _ship1.SelfInputActive = ships.Count > 0;
@@ -341,7 +341,7 @@ partial class ResourceTransferWindow : WindowBox
             if (ship1 != null)
                 ships.Sort((s1, s2) => s1.DetWorldBoundingCircle.DistanceTo(ship1.DetWorldBoundingCircle).CompareTo(s2.DetWorldBoundingCircle.DistanceTo(ship1.DetWorldBoundingCircle)));
             else
-                ships.Sort((s1, s2) => string.Compare(s1.Metadata.ShipName, s2.Metadata.ShipName, StringComparison.CurrentCulture));
+                ships.Sort((s1, s2) => string.Compare(s1.Metadata.PlainShipName, s2.Metadata.PlainShipName, StringComparison.CurrentCulture));
             _ship2.Update(ships);
             _ship2.SelectedShip ??= ships.FirstOrDefault();
             _ship2.SelfInputActive = ships.Count > 0;

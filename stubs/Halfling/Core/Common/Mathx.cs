@@ -48,6 +48,7 @@ public static class Mathx
 	public static float Floor(float a) => MathF.Floor(a);
 	public static double Floor(double a) => Math.Floor(a);
 	public static float Ceiling(float a) => MathF.Ceiling(a);
+	public static float Ceiling(Time a) => MathF.Ceiling((float)a);
 	public static double Ceiling(double a) => Math.Ceiling(a);
 	public static float Round(float a) => MathF.Round(a);
 	public static double Round(double a) => Math.Round(a);

@@ -180,6 +180,13 @@ public class DataBinder<TWidget, TData> : IDisposable where TWidget : Widget
 		return i >= 0 ? _widgets[i] : null!;
 	}
 
+	public bool TryGetWidgetForData(TData data, out TWidget widget)
+	{
+		int i = IndexOfData(data);
+		widget = i >= 0 ? _widgets[i] : null!;
+		return i >= 0;
+	}
+
 	public TData GetDataForWidget(Widget? widget)
 	{
 		int i = widget is TWidget w ? _widgets.IndexOf(w) : -1;
