@@ -7,6 +7,8 @@ using Halfling.PortableHashing;
 using System;
 using Halfling.Serialization;
 using Halfling;
+using Halfling.Geometry;
+using Garvetix.Simulation;
 
 namespace Garvetix.Bullets
 {
@@ -103,6 +105,41 @@ namespace Garvetix.Bullets
 				this.ReceivableBuffs = new HashSet<BuffType>();
 				foreach (var id in this.ReceivableBuffIDs)
 					this.ReceivableBuffs.Add(GameApp.Rules.Buffs[id]);
+			}
+		}
+
+		/// <summary>
+		/// Spawns into the simulation the bullets of these rules that a request (made by a
+		/// SpawnBullets hit effect) asks for: Count of them, scaled by CountScale and rounded, each
+		/// in a random direction within the request's Arc (relative to its direction) at a random
+		/// Distance from its point, turned by a random Spread. They keep the source bullet's (or
+		/// weapon's) ship, part, buffs and target; with RandomizeTarget they get no target and their
+		/// own components find one. They start with the hit's velocity when InheritAccuracyVelocity
+		/// is set, and with ScaleHealth their health is scaled like their count.
+		/// </summary>
+		public void ReceiveBulletSpawnRequest(SimRoot sim, WorldBulletSpawnRequest request)
+		{
+			if (sim is null)
+				throw new ArgumentNullException(nameof(sim));
+
+			var source = request.SourceBullet;
+			var sourcePart = source?.SourcePart ?? request.SourceWeapon?.Part;
+			var sourceShipRelativePoint = source?.SourceShipRelativePoint ?? request.SourceWeapon?.ShipLocation ?? Vector2.Zero;
+			var buffs = source is not null ? source.Buffs : sourcePart?.Buffs;
+			var inheritedVelocity = request.InheritAccuracyVelocity ? request.WorldVelocity : Vector2.Zero;
+			float healthFraction = request.ScaleHealth ? request.CountScale : 1f;
+
+			int count = (int)Mathx.Round(sim.Rand.Int32(request.Count) * request.CountScale);
+			for (int i = 0; i < count; i++)
+			{
+				Direction dir = request.WorldDirection + request.Arc.NearEdge + sim.Rand.Single(0f, request.Arc.Width.Radians);
+				Vector2 loc = request.WorldPoint + Vector2.FromAngle(dir, sim.Rand.Single(request.Distance.Min, request.Distance.Max));
+				Direction rot = dir + sim.Rand.Angle(request.Spread);
+
+				var bp = new BulletParams(sim, request.SourceShip, sourcePart, sourceShipRelativePoint,
+					request.RandomizeTarget ? null : source?.Target, request.RandomizeTarget ? null : source?.TargetShip,
+					loc, rot, inheritedVelocity, request.WorldVelocity, sim.LogicalTime, healthFraction);
+				sim.Bullets.Add(new Bullet(this, bp, buffs));
 			}
 		}
 

@@ -414,6 +414,12 @@ namespace Garvetix.Ships
     /// </summary>
     public bool IsInvulnerable => SelfInvulnerable || Sim.Mode.IsInvulnerable(this);
 
+    /// <summary>
+    /// Whether the ship is in a simulation with its body taking part in collisions, so that other
+    /// ships run into it.
+    /// </summary>
+    public bool IsBlockingShipToShipCollisions => Sim != null && Physics.Body is { Enabled: true };
+
     public bool IsSelfDestructing { get; private set; }
 
     public bool ShowOnMinimap => (SpecialShipIndicator?.IsVisible ?? IsSignificant) && (IsLocalPlayerShip || IsWithinRadarOfLocalPlayer);

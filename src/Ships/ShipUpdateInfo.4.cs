@@ -462,7 +462,7 @@ internal partial class ShipUpdateInfo {
 
                     if (Ship.BlueprintParts.HasPartAdjacentTo(rect, PartRectType.Physical,
                             AdjacencyFlags.DoorNotAllowed)) {
-                        foreach (var loc in GetAutomaticBlueprintDoorLocations(part.Rules, part.Location, part.Rotation,
+                        foreach (var loc in GetHypotheticalBlueprintDoorLocations(part.Rules, part.Location, part.Rotation,
                                      part.FlipX, mirrorPhysical, x => true)) {
                             var old = Ship.BlueprintDoors[loc];
                             // A door that was about to be removed but sits in an automatic
@@ -495,8 +495,7 @@ internal partial class ShipUpdateInfo {
                     // * optional queued ship update IS most likely already accounted for in funds.
                     // * no need to use delayed confirm because this info has no effect for the requestor,
                     //   and resources are spent in TrySimCommand, so if we have enough funds there, we have them here.
-                    using var cost = GetTotalPhysicalCost(mpType: MPValueType.Confirmed, netResourceDiff: null,
-                        simTime: null, ignoreBlueprintAddRemove: true, alwaysChargeForBlueprintAdds: false);
+                    using var cost = GetTotalPhysicalCost(MPValueType.Confirmed, null, null, true, false);
                     // Hiring is capped by the money left after the physical cost. For example, 500
                     // spendable at a CostPerCrew of 100 allows at most 5 crew, and never more than
                     // the added capacity.

@@ -235,7 +235,7 @@ partial class ShipUpdateInfo
     if (!force)
     {
       // Check if this part is contiguous with other parts
-      if (!IsContiguous(destroyedPart))
+      if (!HasContiguousNeighbor(destroyedPart))
       {
         reasons = InvalidReasons.NotContiguous;
         return false;
@@ -293,7 +293,7 @@ partial class ShipUpdateInfo
   public bool TryRebuildDoor(DestroyedDoor destroyedDoor, out InvalidReasons reasons, bool force = false)
   {
     if (destroyedDoor is null) throw new ArgumentNullException(nameof(destroyedDoor));
-    if (!force && !AllowsDoorAt(destroyedDoor.Location, false))
+    if (!force && !CanPlaceDoorAt(destroyedDoor.Location, false))
     {
       reasons = InvalidReasons.NotAllowed;
       return false;
@@ -455,7 +455,7 @@ partial class ShipUpdateInfo
       return exoPart;
     }
     // If no physical part qualifies, a queued construction at the cell is returned next.
-    var queued = Ship.OptionalConstructionManager?.GetQueuedConstruction(cell);
+    var queued = Ship.OptionalConstructionManager?.GetQueuedConstruction(cell, false);
     if (queued is not null)
       return queued.Part;
     return null;
@@ -469,7 +469,7 @@ partial class ShipUpdateInfo
     {
       return exoPart;
     }
-    var queued = Ship.OptionalConstructionManager?.GetQueuedConstruction(cell);
+    var queued = Ship.OptionalConstructionManager?.GetQueuedConstruction(cell, false);
     if (queued is not null)
       return queued.Part;
     // This falls back to parts pending in this update and returns the first one whose rect

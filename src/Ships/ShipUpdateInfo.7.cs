@@ -135,6 +135,19 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
         var shipCenter = new Vector2((centerlineX.Min + centerlineX.Max) / 2f, (centerlineY.Min + centerlineY.Max) / 2f);
         var partRect = part.GetRect(partLoc, partRot);
 
+        // The fills below take no step toward the ship centre as seen from the part, so each one
+        // reaches only cells that are not closer to the centre than where it starts.
+        var fromCenter = partRect.Center - shipCenter;
+        doorLocsCache.IntVector2s.Clear();
+        if (fromCenter.X != 0)
+        {
+            doorLocsCache.IntVector2s.Add(new IntVector2(Math.Sign(fromCenter.X), 0));
+        }
+        if (fromCenter.Y != 0)
+        {
+            doorLocsCache.IntVector2s.Add(new IntVector2(0, Math.Sign(fromCenter.Y)));
+        }
+
         // Candidates are only automatic spots that pass the conflict and capacity checks.
         var autoDoorLocsLeft = new HashSet<DoorLocation>(GetHypotheticalBlueprintDoorLocations(
             part, partLoc, partRot, partFlipX, true, true, considerDestroyed, condition));
@@ -155,9 +168,9 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
             }
         }
 
-        // The whole part rectangle is seeded as well. The fill crosses it and reaches all
-        // surrounding outside cells at distance 1, so every candidate spot is dropped at this
-        // step.
+        // The whole part rectangle is seeded as well. The fill crosses it and reaches the outside
+        // cells on the sides facing away from the centre, so only spots facing the centre are
+        // left.
         MarkCellsNotCloserToCenterThan(partRect, partRect, autoDoorLocsLeft, part.AutoDoorMaxPathLength);
 
         // Doors the part already has count toward MaxDoors. If it already holds MaxDoors or more,
@@ -210,6 +223,7 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
         }
 
         using var partDoorCounts = TempDictionary<PartInfo, int>.Alloc();
+        var placement = new PartDoorPlacement { part = part, partLoc = partLoc, partRot = partRot, partFlipX = partFlipX, partDoorCounts = partDoorCounts };
 
         foreach (var doorLoc in part.GetAllowedDoorLocations(partLoc, partRot, partFlipX))
         {
@@ -228,8 +242,10 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
 
             // A location counts as valid only when both checks pass. The valid argument decides
             // whether valid or invalid locations are yielded.
-            var considerDoors = DoDoLocsConflict(part, partLoc, partRot, partFlipX, doorLoc, false, out _, out _)
-                && HaveCapacityForDoor(doorLoc);
+            var locationCheck = new DoorLocationCheck { doorLoc = doorLoc };
+            var adjacentCheck = new AdjacentPartCheck { adjPart = adjPart };
+            var considerDoors = AllowsDoorToAdjacentPart(ref placement, ref locationCheck, ref adjacentCheck)
+                && AdjacentPartHasDoorCapacity(ref placement, ref adjacentCheck);
             if (considerDoors != valid)
             {
                 continue;

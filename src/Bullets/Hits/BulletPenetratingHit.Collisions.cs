@@ -41,8 +41,7 @@ namespace Garvetix.Bullets.Hits
 			bool bounce;
 			if (other.UserData is ArcShield shield)
 			{
-				if (!shield.IsOperational || shield.Ship is not { } shieldShip || shieldShip == this.Bullet.SourceShip
-					|| (shieldShip == _hitShip && _prevLocOnHitShip is not null))
+				if (!shield.IsOperational || shield.Ship is not { } shieldShip || (shieldShip == _hitShip && _prevLocOnHitShip is not null))
 				{
 					return false;
 				}
@@ -154,8 +153,8 @@ namespace Garvetix.Bullets.Hits
 			IntVector2 cell = Ship.GetCellFromShipLoc(prevLoc);
 			IntVector2 endCell = Ship.GetCellFromShipLoc(shipLoc);
 			Vector2 delta = path.Vector;
-			int stepX = Mathx.Sign(delta.X);
-			int stepY = Mathx.Sign(delta.Y);
+			int stepX = (int)Mathx.Sign(delta.X);
+			int stepY = (int)Mathx.Sign(delta.Y);
 			float tDeltaX = stepX != 0 ? 1f / Mathx.Abs(delta.X) : float.PositiveInfinity;
 			float tDeltaY = stepY != 0 ? 1f / Mathx.Abs(delta.Y) : float.PositiveInfinity;
 			float tMaxX = stepX > 0 ? (cell.X + 1 - prevLoc.X) * tDeltaX : stepX < 0 ? (prevLoc.X - cell.X) * tDeltaX : float.PositiveInfinity;
@@ -336,6 +335,7 @@ namespace Garvetix.Bullets.Hits
 				}
 				_hitShip = ship;
 				_hitShip.Unparenting += this.OnHitShipRemoving;
+				_prevLocOnHitShip = null;
 				_prevHitPart = null;
 				_destroyedPartPenResistance?.Clear();
 			}
@@ -343,7 +343,7 @@ namespace Garvetix.Bullets.Hits
 
 			_destroyedPartPenResistance ??= new Dictionary<IntVector2, float>();
 			float resistance = part.GetContinuingPenetrationResistance() * GetPenetrationFactor(part);
-			foreach (IntVector2 cell in part.GetCells(PartRectType.Normal))
+			foreach (IntVector2 cell in part.GetCells(part.Rules.RectColliderRectType))
 			{
 				_destroyedPartPenResistance[cell] = resistance;
 			}

@@ -384,7 +384,7 @@ namespace Garvetix.Bullets.Hits
 		{
 			if (part.Rules.GenerateRectCollider)
 			{
-				if (part.Rules.RectColliderRectType != RectType.Rect)
+				if (part.Rules.RectColliderRectType != PartRectType.Normal)
 				{
 					var partRect = part.GetRect(part.Rules.RectColliderRectType);
 					if (!partRect.Contains(cell))

@@ -31,14 +31,24 @@ namespace Garvetix.Ships.Parts
             if (part == null || part.IsUnderConstruction)
                 return 0;
 
-            var ourWalls = part.Rules.GetExternalWalls(cell, part.Location, part.Rotation, part.FlipX);
+            return CalculateSitCode(part.Rules.GetExternalWalls(cell, part.Location, part.Rotation, part.FlipX), cell, ShouldNotHaveWall);
+        }
+
+        /// <summary>
+        /// The situation code of a cell with the given external walls, as each wall manager works
+        /// it out with its own parts: one bit for each neighbour across an edge where
+        /// shouldNotHaveWall finds a wall on both sides. No walls give 0.
+        /// </summary>
+        internal static byte CalculateSitCode(AdjacencyFlags ourWalls, IntVector2 cell,
+            Func<AdjacencyFlags, IntVector2, IntVector2, AdjacencyFlags, bool> shouldNotHaveWall)
+        {
             if (ourWalls == AdjacencyFlags.None)
                 return 0;
 
             byte sitCode = 0;
             foreach (var (offset, flag) in s_neighbors)
             {
-                if (!ShouldNotHaveWall(ourWalls, cell, cell + offset, flag))
+                if (!shouldNotHaveWall(ourWalls, cell, cell + offset, flag))
                     sitCode |= (byte)flag;
             }
             return sitCode;
@@ -65,31 +75,38 @@ namespace Garvetix.Ships.Parts
                 SumPartHealth(cell + offset, ref r);
             float damageFraction = 1f - r.totalNormalizedHealth / r.cellCount;
 
-            SetQuad(_walls, Rules, cell, sitCode, damageFraction);
-            SetQuad(_roofWalls, RoofRules, cell, sitCode, damageFraction);
+            SetQuad(Ship, _walls, Ship.Renderer.GetLayerQuads(Rules.Layer), Ship.Rules.RenderLayers[Rules.Layer].Inflate,
+                Rules.GetUnambiguousSprite(sitCode), cell, damageFraction);
+            SetQuad(Ship, _roofWalls, Ship.Renderer.GetLayerQuads(RoofRules.Layer), Ship.Rules.RenderLayers[RoofRules.Layer].Inflate,
+                RoofRules.GetUnambiguousSprite(sitCode), cell, damageFraction);
         }
 
-        private void SetQuad(Dictionary<IntVector2, ManagedShipQuad> quads, ExternalWallRules rules, IntVector2 cell, byte sitCode, float damageFraction)
+        /// <summary>
+        /// Shows the sprite of the cell's wall at the damage, on the cell's quad in quads, which is
+        /// made in layerQuads when the cell has none yet. The cell picks the random variant, so it
+        /// stays the same across refreshes. The wall managers of blueprints and redprints use it
+        /// too.
+        /// </summary>
+        internal static void SetQuad(Ship ship, Dictionary<IntVector2, ManagedShipQuad> quads, AtlasQuadManager layerQuads, float inflate,
+            UnambiguousBlendSprite usprite, IntVector2 cell, float damageFraction)
         {
-            var usprite = rules.GetUnambiguousSprite(sitCode);
-            // The cell picks the random variant, so it stays the same across refreshes.
             int variants = usprite.RandomDamageLevelSprites?.Length ?? 1;
             int variant = Mathx.Abs(cell.GetHashCode() % variants);
             var sprite = usprite.GetAtlasSpriteForDamage(variant, damageFraction);
 
             if (quads.TryGetValue(cell, out var quad))
             {
-                quad.SetSprite(sprite, Ship.Sim?.Clock);
+                quad.SetSprite(sprite, ship.Sim?.Clock);
             }
             else
             {
-                quads.Add(cell, new ManagedShipQuad(Ship.Renderer.GetLayerQuads(rules.Layer), sprite, 0, false,
-                    new Vector2(cell.X + 0.5f, cell.Y + 0.5f), Vector2.Zero, Direction.Zero, Ship.WorldUniformScale,
-                    Color.White, Ship.Rules.RenderLayers[rules.Layer].Inflate, 1f, Ship.Sim?.Clock));
+                quads.Add(cell, new ManagedShipQuad(layerQuads, sprite, 0, false,
+                    new Vector2(cell.X + 0.5f, cell.Y + 0.5f), Vector2.Zero, Direction.Zero, ship.WorldUniformScale,
+                    Color.White, inflate, 1f, ship.Sim?.Clock));
             }
         }
 
-        private static void RemoveQuad(Dictionary<IntVector2, ManagedShipQuad> quads, IntVector2 cell)
+        internal static void RemoveQuad(Dictionary<IntVector2, ManagedShipQuad> quads, IntVector2 cell)
         {
             if (quads.TryGetValue(cell, out var quad))
             {

@@ -54,7 +54,7 @@ namespace Garvetix.Simulation.HitEffects {
             if (effectParams == null) throw new ArgumentNullException ("effectParams");
             // The rules' own bullet type both receives and defines the request. The hit's
             // location, direction, velocity and source bullet become the spawn origin.
-            Bullet.ReceiveBulletSpawnRequest (new WorldBulletSpawnRequest (
+            Bullet.ReceiveBulletSpawnRequest (effectParams.Sim, new WorldBulletSpawnRequest (
                 Bullet,
                 effectParams.SourceWeapon,
                 effectParams.SourceShip,

@@ -124,6 +124,26 @@ public static class Extensions
 		return e.Current;
 	}
 
+	/// <summary>The item whose selected value is the least (the first of equals); throws if the collection is empty.</summary>
+	public static T MinValue<T>(this IEnumerable<T> items, Func<T, float> selector)
+	{
+		using var e = items.GetEnumerator();
+		if (!e.MoveNext())
+			throw new InvalidOperationException("The collection is empty.");
+		T best = e.Current;
+		float bestValue = selector(best);
+		while (e.MoveNext())
+		{
+			float value = selector(e.Current);
+			if (value < bestValue)
+			{
+				best = e.Current;
+				bestValue = value;
+			}
+		}
+		return best;
+	}
+
 	/// <summary>The only item, or default if there are none or several.</summary>
 	public static T? SoloOrDefault<T>(this IEnumerable<T> items)
 	{

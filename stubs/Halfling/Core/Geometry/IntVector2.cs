@@ -20,6 +20,7 @@ public struct IntVector2 : IEquatable<IntVector2>, IComparable<IntVector2>, Half
 	public readonly IntVector2 Abs => new IntVector2(Math.Abs(X), Math.Abs(Y));
 	public readonly IntVector2 Sign => new IntVector2(Math.Sign(X), Math.Sign(Y));
 	public readonly Vector2 Center => new Vector2(X + 0.5f, Y + 0.5f);
+	public readonly Vector2 ToVector2() => new Vector2(X, Y);
 
 	public readonly int ManhattanDistanceTo(in IntVector2 other) => Math.Abs(other.X - X) + Math.Abs(other.Y - Y);
 	/// <summary>The fewest orthogonal steps from this cell to any cell of the rect.</summary>
