@@ -51,7 +51,7 @@ internal static class GlobalBanMuteListManager
 		{
 			System.Uri uri = new System.Uri(url);
 			// A missing local file is silently skipped rather than logged.
-			if (uri.IsFile && !System.IO.File.Exists(url))
+			if (uri.IsFile && !System.IO.File.Exists(uri.LocalPath))
 			{
 				return;
 			}

@@ -21,9 +21,11 @@ public static class App
 {
 	public static GraphicsManager Graphics { get; private set; } = null!;
 	public static Director Director { get; private set; } = null!;
-	public static Clock Clock { get; private set; } = null!;
+	/// <summary>Made with the class, as <see cref="Input"/> is: the game's static input bindings time double clicks by it.</summary>
+	public static Clock Clock { get; private set; } = new Clock();
 	public static AudioManager Audio { get; private set; } = null!;
-	public static InputManager Input { get; private set; } = null!;
+	/// <summary>Made with the class, so that the game's static input bindings can be made before the app starts.</summary>
+	public static InputManager Input { get; private set; } = new InputManager();
 	public static MouseInput Mouse => Input.Mouse;
 	public static KeyboardInput Keyboard => Input.Keyboard;
 	public static Window Window { get; private set; } = null!;

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Halfling.Developer;
+using Halfling.Logging;
 using Halfling.Timing;
 using Halfling.Windows;
 
@@ -123,6 +124,7 @@ public class Director
 			throw new InvalidOperationException($"The state '{state}' is already on the stack.");
 		var entry = new Entry(state, mode, PeekState());
 		_stack.Add(entry);
+		Logger.Log($"State pushed: {state.GetType().FullName}");
 		state.OnPushed();
 		_delayed.Add(state.OnPushedDelayed);
 		return entry.Popped.Task;

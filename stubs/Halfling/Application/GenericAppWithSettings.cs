@@ -34,14 +34,12 @@ public abstract class GenericAppWithSettings
 		SetupDirectories();
 		SetupLogging();
 
-		App.Setters.Clock = new Clock();
 		App.Setters.Rand = new FastRand((ulong)DateTime.UtcNow.Ticks);
 		App.Setters.ObjectTextSerializer = new ObjectTextSerializer();
 		App.Setters.ObjectBitsSerializer = new ObjectBitsSerializer();
 		App.Setters.BinarySerializer = new BinarySerializer();
 		App.Setters.Preferences = new Preferences();
 		App.Setters.UserSettings = new UserSettings();
-		App.Setters.Input = new InputManager();
 
 		_settingsFilePath = GetSettingsFilePath();
 		SettingsFile = GetSettingsFile(new FilePath(_settingsFilePath));

@@ -1,4 +1,5 @@
 // Stand-in for the missing Halfling engine: SceneNode, a node of the scene tree with a 2D transform (location, rotation, uniform scale), children and components.
+using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
 
@@ -431,42 +432,59 @@ public sealed class SceneNodeChildren : IReadOnlyList<SceneNode>
 }
 
 /// <summary>A node's components, in the order they were added.</summary>
-public sealed class SceneComponentCollection : IReadOnlyList<SceneComponent>
+public sealed class SceneComponentCollection : CollectionBase<SceneComponent>
 {
 	private readonly SceneNode _owner;
-	private readonly List<SceneComponent> _components = new();
+	private int? _insertAt;
 
 	internal SceneComponentCollection(SceneNode owner) => _owner = owner;
 
-	public int Count => _components.Count;
-	public SceneComponent this[int index] => _components[index];
-
-	/// <summary>Attaches <paramref name="component"/> to this node (moving it from another node).</summary>
-	public void Add(SceneComponent component) => (component ?? throw new ArgumentNullException(nameof(component))).Node = _owner;
-
-	public bool Remove(SceneComponent component)
+	/// <summary>Attaching goes through the component's node, which moves it from another node.</summary>
+	protected override void InsertItem(int index, SceneComponent item)
 	{
-		if (component?.Node != _owner)
-			return false;
-		component.Node = null;
-		return true;
+		if (item == null)
+			throw new ArgumentNullException(nameof(item));
+		_insertAt = index;
+		try
+		{
+			item.Node = _owner;
+		}
+		finally
+		{
+			_insertAt = null;
+		}
 	}
 
-	public bool Contains(SceneComponent component) => _components.Contains(component);
+	protected override void RemoveItem(int index) => this[index].Node = null;
+
+	protected override void SetItem(int index, SceneComponent item)
+	{
+		RemoveItem(index);
+		InsertItem(index, item);
+	}
+
+	protected override void ClearItems()
+	{
+		foreach (var c in ToArray())
+			c.Node = null;
+	}
 
 	public T? Get<T>() where T : class
 	{
-		foreach (var c in _components)
+		foreach (var c in this)
 			if (c is T t)
 				return t;
 		return null;
 	}
 
-	internal void AddInternal(SceneComponent component) => _components.Add(component);
-	internal void RemoveInternal(SceneComponent component) => _components.Remove(component);
+	internal void AddInternal(SceneComponent component) => base.InsertItem(_insertAt is int i && i <= Count ? i : Count, component);
 
-	public SceneComponent[] ToArray() => _components.ToArray();
-	public List<SceneComponent>.Enumerator GetEnumerator() => _components.GetEnumerator();
-	IEnumerator<SceneComponent> IEnumerable<SceneComponent>.GetEnumerator() => _components.GetEnumerator();
-	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _components.GetEnumerator();
+	internal void RemoveInternal(SceneComponent component)
+	{
+		int i = IndexOf(component);
+		if (i >= 0)
+			base.RemoveItem(i);
+	}
+
+	public SceneComponent[] ToArray() => this.ToArray<SceneComponent>();
 }

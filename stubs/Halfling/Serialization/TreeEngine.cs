@@ -215,6 +215,13 @@ internal static class TreeEngine
 		var kind = f.Kind(resolved);
 		if (kind == NodeKind.Null)
 			return;
+		// A lone member with the empty alias is the node itself: the object is written as that value.
+		if (info.Members.Length == 1 && info.Members[0].Name.Length == 0)
+		{
+			if (info.Members[0].IsRead)
+				ReadMember(f, resolved, obj, info.Members[0], pt);
+			return;
+		}
 		if (kind == NodeKind.List && !info.HasMarkup)
 		{
 			var items = f.Items(resolved);
@@ -374,8 +381,11 @@ internal static class TreeEngine
 	/// <summary>Writes the [Serialize] members of <paramref name="obj"/> as entries of a group.</summary>
 	public static object ReflectiveWrite(TreeFormat f, object node, object obj, ProgressTracker? pt, MemberInfo? member)
 	{
+		var members = TypeModel.Get(obj.GetType()).Members;
+		if (members.Length == 1 && members[0].Name.Length == 0)
+			return Write(f, node, members[0].GetValue(obj), members[0].Type, default, pt, members[0].Info);
 		node = f.MakeGroup(node);
-		foreach (var m in TypeModel.Get(obj.GetType()).Members)
+		foreach (var m in members)
 		{
 			var child = f.GetOrMakeChild(node, m.Name);
 			Write(f, child, m.GetValue(obj), m.Type, default, pt, m.Info);

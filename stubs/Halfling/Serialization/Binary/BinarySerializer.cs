@@ -168,8 +168,10 @@ public class BinarySerializer
 			}
 		}
 
+		// A Nullable<T> has the header of a reference, so that a null one can be written.
+		bool nullable = Nullable.GetUnderlyingType(declared) != null;
 		declared = Nullable.GetUnderlyingType(declared) ?? declared;
-		if ((flags & WriteFlags.SkipHeader) == 0 && HasHeader(declared))
+		if ((flags & WriteFlags.SkipHeader) == 0 && (nullable || HasHeader(declared)))
 		{
 			if (value == null)
 			{
@@ -313,9 +315,10 @@ public class BinarySerializer
 				return ReadTree(r, reader => generic.Read(reader, type, pt, member));
 		}
 
+		bool nullable = Nullable.GetUnderlyingType(type) != null;
 		type = Nullable.GetUnderlyingType(type) ?? type;
 		int slot = -1;
-		if ((flags & ReadFlags.SkipHeader) == 0 && HasHeader(type))
+		if ((flags & ReadFlags.SkipHeader) == 0 && (nullable || HasHeader(type)))
 		{
 			byte marker = r.ReadByte();
 			if (marker == NullMarker)
