@@ -16,6 +16,17 @@ namespace Garvetix.Tests
 	{
 		static readonly object s_lock = new object();
 
+		/// <summary>The project's root, where the game finds its Data folder (xunit runs in the test assembly's folder).</summary>
+		public static string Root { get; } = FindRoot();
+
+		static string FindRoot()
+		{
+			var root = new DirectoryInfo(System.IO.Path.GetDirectoryName(new Uri(typeof(TestApp).Assembly.CodeBase!).LocalPath)!);
+			while (!File.Exists(System.IO.Path.Combine(root.FullName, "Data", "rules.rules")))
+				root = root.Parent ?? throw new DirectoryNotFoundException("The project's Data folder was not found above the tests.");
+			return root.FullName;
+		}
+
 		public static void Init()
 		{
 			lock (s_lock)
@@ -36,13 +47,14 @@ namespace Garvetix.Tests
 	/// </summary>
 	sealed class TempFolder : IDisposable
 	{
-		readonly string _oldCwd = Directory.GetCurrentDirectory();
+		readonly string _oldCwd = TestApp.Root;
 		readonly string? _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
 		public TempFolder()
 		{
 			TestApp.Init();
 			// Strings takes the game's strings folder from the working folder the first time it is used.
+			Directory.SetCurrentDirectory(TestApp.Root);
 			RuntimeHelpers.RunClassConstructor(typeof(Localization.Strings).TypeHandle);
 			Path = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "garvetix-test-" + Guid.NewGuid().ToString("N"))).FullName;
 			Directory.SetCurrentDirectory(Path);

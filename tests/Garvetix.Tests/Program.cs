@@ -1,0 +1,22 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// Runs this assembly's tests with xunit's console runner inside this process, so that the
+	/// program under test sees this process's command line. tests/run gives it --nosteam, as the
+	/// README's start command gives the game: the Steam restart check stays in force.
+	/// Usage: Garvetix.Tests.exe --nosteam &lt;path of xunit.console.exe&gt; [xunit options]
+	/// </summary>
+	static class Program
+	{
+		static int Main(string[] args)
+		{
+			var runner = Assembly.LoadFrom(args[1]);
+			var runnerArgs = new[] { typeof(Program).Assembly.Location }.Concat(args.Skip(2)).ToArray();
+			return (int)runner.EntryPoint!.Invoke(null, new object[] { runnerArgs })!;
+		}
+	}
+}
