@@ -29,6 +29,8 @@ namespace Garvetix.Tests
 			Directory.SetCurrentDirectory(TestApp.Root);
 			_userFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-game-" + Guid.NewGuid().ToString("N"))).FullName;
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _userFolder);
+			// An earlier run of the program in this process leaves its Director behind until this one makes its own.
+			var previousDirector = App.Director;
 			_thread = new Thread(() =>
 			{
 				try
@@ -41,7 +43,10 @@ namespace Garvetix.Tests
 				}
 			}) { IsBackground = true, Name = "Garvetix" };
 			_thread.Start();
-			WaitFor(() => App.Director != null && App.Director.States.Any(s => s is TitleScreen), TimeSpan.FromSeconds(120));
+			var end = DateTime.UtcNow + TimeSpan.FromSeconds(120);
+			while (App.Director == previousDirector && _crash == null && DateTime.UtcNow < end)
+				Thread.Sleep(50);
+			WaitFor(() => App.Director.States.Any(s => s is TitleScreen), TimeSpan.FromSeconds(120));
 		}
 
 		/// <summary>True once Main has returned.</summary>

@@ -145,11 +145,7 @@ public class GraphicsManager
 			return;
 		RenderTarget target = RenderTarget ?? _backBuffer;
 		if (Viewport is IntRect vp)
-		{
-			var data = new TextureData(vp.Size);
-			data.Clear((IntColor)c);
-			target.CopyFrom(data, new IntRect(IntVector2.Zero, vp.Size), vp.Location);
-		}
+			target.Clear(c, vp);
 		else
 		{
 			target.Clear(c);

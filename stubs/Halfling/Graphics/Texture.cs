@@ -128,6 +128,9 @@ public class RenderTarget : Texture
 	/// <summary>Fills the whole target with one color.</summary>
 	public void Clear(Color color) => _data.Clear((IntColor)color);
 
+	/// <summary>Clears the pixels inside the rect only.</summary>
+	public void Clear(Color color, IntRect rect) => _data.FillRect(rect, (IntColor)color);
+
 	/// <summary>Copies this target's pixels into <paramref name="target"/>, stretching when the sizes differ.</summary>
 	public void CopyTo(RenderTarget target)
 	{

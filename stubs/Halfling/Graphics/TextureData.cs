@@ -91,6 +91,17 @@ public sealed class TextureData : IDisposable
 			throw new ArgumentOutOfRangeException($"Pixel ({x}, {y}) is outside a texture of {size.X}x{size.Y}.");
 	}
 
+	/// <summary>Sets the pixels of level 0 inside the rect (clipped to the texture) to the color.</summary>
+	public void FillRect(IntRect rect, IntColor color)
+	{
+		var level = _levels[0];
+		int x0 = Math.Max(0, rect.X), y0 = Math.Max(0, rect.Y);
+		int x1 = Math.Min(PixelSize.X, rect.X + rect.Width), y1 = Math.Min(PixelSize.Y, rect.Y + rect.Height);
+		for (int y = y0; y < y1; y++)
+			for (int i = y * PixelSize.X + x0, end = y * PixelSize.X + x1; i < end; i++)
+				level[i] = color;
+	}
+
 	public void Clear(IntColor color)
 	{
 		foreach (var level in _levels)
