@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Halfling.Graphics;
+using Halfling.Graphics.Text;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
+using Halfling.Serialization.Generic;
 
 namespace Garvetix.Factions
 {
@@ -42,6 +45,24 @@ namespace Garvetix.Factions
 		public string TextIconName => $"faction_{ID}";
 
 		public string TextIconXml => $"<image name='{TextIconName}'/>";
+
+		/// <summary>
+		/// Registers the faction by ID with the rules being read (Rules.Factions is read in
+		/// parallel, hence the lock) and its icon as a text image.
+		/// </summary>
+		[GenericConstructor]
+		FactionRules(GenericSerialReader reader, ProgressTracker pt)
+		{
+			reader.ReflectiveRead(this, false, pt);
+
+			var factionsByID = SerialState.CurrentOperation.GetCustomObject<Dictionary<ID<FactionRules>, FactionRules>>();
+			lock (factionsByID)
+				factionsByID.Add(ID, this);
+
+			// The faction's icon shows in texts through TextIconXml.
+			if (Icon != null)
+				TextAssetLibrary.AddImage(TextIconName, Icon, false);
+		}
 
 		public bool MatchesPlayer(int playerIndex)
 		{

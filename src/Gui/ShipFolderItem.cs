@@ -38,6 +38,10 @@ namespace Garvetix.Gui
 			TextProvider = libraryParams.Name;
 			ToolTips.TextProvider = libraryParams.Tooltip;
 			_isRoot = isRoot;
+			// As a ShipLibrary does, a library's folder is made before it is listed and watched,
+			// so a new user's empty library (no lost ships yet) still shows.
+			if (libraryParams.Folder != null)
+				Directory.CreateDirectory(libraryParams.Folder);
 
 			// Children are not built up front. OnExpanded creates them and OnCollapsed disposes
 			// them, so only expanded branches hold watchers.

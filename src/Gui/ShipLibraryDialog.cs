@@ -935,6 +935,9 @@ namespace Garvetix.Gui
 				case ShipDialogMode.PlayTest:
 				case ShipDialogMode.Organize:
 					return Strings.KeyString("ShipLibrary/TitleLibrary");
+				case ShipDialogMode.Select:
+				case ShipDialogMode.SelectWithBudget:
+					return Strings.KeyString("ShipLibrary/TitleSelect");
 				default:
 					throw new NotSupportedException($"ShipDialogMode '{mode}' is not supported.");
 			}
@@ -955,6 +958,9 @@ namespace Garvetix.Gui
 				case ShipDialogMode.Organize:
 					// Organize mode returns no text here.
 					return null;
+				case ShipDialogMode.Select:
+				case ShipDialogMode.SelectWithBudget:
+					return Strings.KeyString("ShipLibrary/OkaySelect");
 				default:
 					throw new NotSupportedException($"ShipDialogMode '{mode}' is not supported.");
 			}

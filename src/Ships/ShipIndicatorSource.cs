@@ -86,6 +86,18 @@ namespace Garvetix.Ships
 		public override bool HasCustomIcon => true;
 
 		/// <summary>
+		/// The ship's own icon, turned as the ship is turned on screen and tinted by the
+		/// indicator's colour; nothing while the default icon stands for the ship.
+		/// </summary>
+		public override void DrawCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale, InputState inputState)
+		{
+			if (HasDefaultIcon || pixelRect.Width <= 0 || pixelRect.Height <= 0)
+				return;
+			var resolution = new IntVector2(pixelRect.Width, pixelRect.Height);
+			Ship.Renderer.DrawIcon(Rendering.ShipIconType.Normal, resolution, uiScreenRect, Ship.Rotation - Sim.Camera.WorldRotation, Color * colorScale);
+		}
+
+		/// <summary>
 		/// FTL destinations always sort highest and the local player's ship right below. Everything
 		/// else takes the special indicator's sort, or 0.
 		/// </summary>

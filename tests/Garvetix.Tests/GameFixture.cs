@@ -21,21 +21,56 @@ namespace Garvetix.Tests
 	{
 		static readonly MethodInfo s_main = typeof(GameApp).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
 		readonly Thread _thread;
+		static readonly string s_userFolder = Path.Combine(Path.GetTempPath(), "garvetix-game-" + Guid.NewGuid().ToString("N"));
 		readonly string _userFolder;
 		Exception? _crash;
 
-		public GameFixture()
+		public GameFixture() : this(Array.Empty<string>()) { }
+
+		/// <summary>
+		/// Starts the program with these arguments after --nosteam; <paramref name="prepare"/> first fills the
+		/// user's game folder (the one of settings.rules and Mods/), given its path.
+		/// </summary>
+		public GameFixture(string[] args, Action<string>? prepare = null)
 		{
 			Directory.SetCurrentDirectory(TestApp.Root);
-			_userFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-game-" + Guid.NewGuid().ToString("N"))).FullName;
+			// One user folder for the process, emptied for each program: the game keeps some of its folders in
+			// statics (ShipLibrary's libraries: the saved and the lost ships), which a process fills once.
+			if (Directory.Exists(s_userFolder))
+				Directory.Delete(s_userFolder, true);
+			_userFolder = Directory.CreateDirectory(s_userFolder).FullName;
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _userFolder);
+			prepare?.Invoke(Directory.CreateDirectory(Path.Combine(_userFolder, "Garvetix")).FullName);
+			// Inputs.ReadFrom fills its hotkey tables once a process: a program started after another one here starts
+			// with them empty, as in a process of its own.
+			foreach (var table in typeof(Input.Inputs).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Select(f => f.GetValue(null)).OfType<System.Collections.IDictionary>())
+				table.Clear();
+			// Strings keeps the strings folders added before (by tests of the strings, or a mod) for the process: the
+			// program starts with the game's folder alone, and lists its languages anew.
+			var strings = typeof(Localization.Strings);
+			var folders = (System.Collections.IList)strings.GetField("s_stringFolders", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+			while (folders.Count > 1)
+				folders.RemoveAt(folders.Count - 1);
+			strings.GetField("s_availableLanguages", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+			// The settings are static: a program started after another one here starts with their defaults (its
+			// settings file sets the rest), and with no key held, as in a process of its own.
+			foreach (var field in typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Where(f => !f.IsLiteral && !f.IsInitOnly))
+				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+			typeof(Settings).TypeInitializer!.Invoke(null, null);
+			foreach (Halfling.Input.ViKey key in Enum.GetValues(typeof(Halfling.Input.ViKey)))
+				App.Keyboard?.SetKeyDown(key, false);
+			// The network messenger of an earlier program here was shut down when it ended: this one makes its own.
+			typeof(GameApp).GetField("s_messenger", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+			// The texts of an earlier program here (its parts' tooltips) would be asked again when this one
+			// loads its language, before its rules are read: they go with that program.
+			typeof(Localization.Strings).GetField("LanguageLoaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 			// An earlier run of the program in this process leaves its Director behind until this one makes its own.
 			var previousDirector = App.Director;
 			_thread = new Thread(() =>
 			{
 				try
 				{
-					s_main.Invoke(null, new object[] { new[] { "--nosteam" } });
+					s_main.Invoke(null, new object[] { new[] { "--nosteam" }.Concat(args).ToArray() });
 				}
 				catch (Exception ex)
 				{
@@ -60,7 +95,9 @@ namespace Garvetix.Tests
 			{
 				if (_crash != null)
 					throw new Exception("The program ended with an exception.", _crash);
-				if (!HasExited && App.Director != null && Run(condition))
+				if (HasExited)
+					throw new Exception("The program has ended (its log tells why).");
+				if (App.Director != null && Run(condition))
 					return;
 				if (DateTime.UtcNow > end)
 					throw new TimeoutException("The program did not reach the expected state in time.");
@@ -83,8 +120,14 @@ namespace Garvetix.Tests
 					done.SetException(ex);
 				}
 			});
-			if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
-				throw new TimeoutException("The game's thread did not run the work.");
+			var end = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+			while (!done.Task.Wait(50))
+			{
+				if (HasExited)
+					throw new Exception("The program has ended (its log tells why).");
+				if (DateTime.UtcNow > end)
+					throw new TimeoutException("The game's thread did not run the work.");
+			}
 			return done.Task.Result;
 		}
 
@@ -107,6 +150,10 @@ namespace Garvetix.Tests
 				Run(() => App.Director.Exit());
 				_thread.Join(TimeSpan.FromSeconds(60));
 			}
+			// The program's freeze detector would outlive it here, and start the --freezelog helper once no frame
+			// has come for a while; a program of its own stops it with its process.
+			if (GameApp.Instance != null)
+				((FreezeDetector?)typeof(GameApp).GetField("_fd", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(GameApp.Instance))?.Stop();
 			try
 			{
 				Directory.Delete(_userFolder, true);

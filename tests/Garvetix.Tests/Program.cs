@@ -9,11 +9,19 @@ namespace Garvetix.Tests
 	/// program under test sees this process's command line. tests/run gives it --nosteam, as the
 	/// README's start command gives the game: the Steam restart check stays in force.
 	/// Usage: Garvetix.Tests.exe --nosteam &lt;path of xunit.console.exe&gt; [xunit options]
+	/// (or Garvetix.Tests.exe --nosteam --mp-client: see <see cref="MultiplayerClient"/>; or
+	/// Garvetix.Tests.exe --nosteam --report-game [game switches]: see <see cref="CommandLineTests"/>)
 	/// </summary>
 	static class Program
 	{
 		static int Main(string[] args)
 		{
+			// The client of the multiplayer tests runs as a second process of this assembly.
+			if (args.Length > 1 && args[1] == "--mp-client")
+				return MultiplayerClient.Run(int.Parse(args[2]));
+			// A test's own process for the program's command-line switches (see CommandLineTests).
+			if (args.Length > 1 && args[1] == CommandLineTests.ReportSwitch)
+				return CommandLineTests.ReportGame(args);
 			var runner = Assembly.LoadFrom(args[1]);
 			var runnerArgs = new[] { typeof(Program).Assembly.Location }.Concat(args.Skip(2)).ToArray();
 			return (int)runner.EntryPoint!.Invoke(null, new object[] { runnerArgs })!;

@@ -532,10 +532,10 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
             {
                 string text = Strings.FormatText(textFmtKey, cost.Credits,
                     this.Game.LocalPlayerSpendableMoney);
-                // Only the second button, the debt confirmation, accepts the cost; closing or
-                // picking the first refuses it.
+                // Only the debt confirmation, the button given its text, accepts the cost; closing
+                // or picking the other refuses it.
                 return (await TwoButtonDialog.Show(text, Strings.GetText("Hud/DebtOkay"))) ==
-                       TwoButtonDialog.DialogResponse.Second;
+                       TwoButtonDialog.DialogResponse.Action1;
             }
             return true;
         }

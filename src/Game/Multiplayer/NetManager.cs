@@ -249,6 +249,7 @@ abstract class NetManager
 		{
 			// Keeps KeepRecFiles - 1 old files, so adding the new one leaves KeepRecFiles in
 			// total.
+			Directory.CreateDirectory(Paths.MPRecordingsFolder);
 			GameApp.RemoveOldFiles(Paths.MPRecordingsFolder, ".rec", Settings.KeepRecFiles - 1);
 			_recordingPath = Paths.MPRecordingsFolder / $"mp {DateTime.Now:yyyy-MM-dd HH_mm_ss}.rec";
 			_recording = new BinaryWriter(File.Create(_recordingPath));

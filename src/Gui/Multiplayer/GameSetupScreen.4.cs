@@ -528,7 +528,7 @@ namespace Garvetix.Gui.Multiplayer
 					var playerInits = GetMPPlayerInitList(true);
 					GameInit gameInit = _curModeConfigGui.CreateMPGameInit(playerInits, App.Rand.UInt64());
 
-					gameRoot = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, false);
+					gameRoot = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, recordInputs: true);
 					// A null root means the launch flow did not produce a game, and this screen
 					// stays as it is.
 					if (gameRoot == null)
@@ -538,7 +538,7 @@ namespace Garvetix.Gui.Multiplayer
 				}
 				else
 				{
-					gameRoot = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, false);
+					gameRoot = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, recordInputs: true);
 					if (gameRoot == null)
 					{
 						return;
@@ -550,7 +550,7 @@ namespace Garvetix.Gui.Multiplayer
 			// are queued for removal instead of being removed at once.
 			_combiner.Clear(); // we can get rid of this before rpc messenger
 			_startedGame = true;
-			App.Director.PopStatesUntil(this);
+			App.Director.PopStatesUntil(this, includeLast: true);
 			App.Director.PushState(gameRoot);
 
 			// Text the user was typing in lobby chat moves over to the in-game chat box.

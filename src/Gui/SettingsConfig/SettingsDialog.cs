@@ -262,9 +262,9 @@ namespace Garvetix.Gui.SettingsConfig {
                 TwoButtonDialog.DialogResponse rept = await TwoButtonDialog.Show(Strings.GetText("Settings/RestartRequired"),
                     Strings.GetText("Settings/RestartNow"), Strings.GetText("Settings/RestartLater")
                 );
-                // Secondary is the second button passed to the dialog, "RestartNow"; the other
+                // The first action given to the dialog, "RestartNow", restarts; the other
                 // button leaves the restart for later.
-                if(rept == TwoButtonDialog.DialogResponse.Secondary) {
+                if(rept == TwoButtonDialog.DialogResponse.Action1) {
                     GameApp.RestartApp();
                 }
             }

@@ -19,6 +19,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Logging;
+using Halfling.Network;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
@@ -183,7 +184,10 @@ namespace Garvetix.Modes.Career
 			base.CreateModeSpecificGui();
 
 			CommsToolbox = new CommsToolbox(Game) { SelfActive = false };
-			Game.Gui.RootWidget.AddChild(CommsToolbox);
+			var commsButton = new ToggledImageButton(Rules.Gui.Comms.ToolIcon, ShipGui.SHIP_UI_MODE_BUTTON);
+			commsButton.ToolTips.TextProvider = Strings.KeyString("Hud/CommsTip");
+			commsButton.InputStateController.Hotkey = Garvetix.Input.Inputs.Comms.OpenClose;
+			Game.Gui.ShipGui.AddToolbox(Game.Gui, commsButton, CommsToolbox);
 
 			_fameLabel = new PlayerFameLabel(this);
 			_fameLabel.TextRenderer.Font = WidgetRules.Instance.ShadowGlowFont;
@@ -287,6 +291,40 @@ namespace Garvetix.Modes.Career
 
 			mission.Deactivate();
 			Missions.RemoveMission(mission);
+		}
+
+		/// <summary>
+		/// The save list shows the player's money and fame and the tiers of the node the game is
+		/// at.
+		/// </summary>
+		public override void FillSaveHeaderInfo(GameRoot.SaveHeaderInfo saveHeaderInfo)
+		{
+			saveHeaderInfo.Credits = Game.GetPlayerState(0, true).Money;
+			saveHeaderInfo.Fame = PlayerFame;
+			saveHeaderInfo.Tier = GetMapNodeData(Game.CurrentMapNode).TierRange;
+		}
+
+		/// <summary>
+		/// Besides the shared inputs, the career's own (comms, missions, techs, crew hire, trade,
+		/// transfers), ship building and painting, and the galaxy map's jumps.
+		/// </summary>
+		public override bool AllowMPInput(MPInput mpInput, int sourcePlayerIndex, MessengerID sourcePlayerID)
+		{
+			if (base.AllowMPInput(mpInput, sourcePlayerIndex, sourcePlayerID))
+				return true;
+
+			return mpInput is MPOpenCommsInput
+				|| mpInput is MPCloseCommsInput
+				|| mpInput is CommMissionsTab.MPAcceptMissionInput
+				|| mpInput is CommTechsTab.MPBuyTechInput
+				|| mpInput is CommHireTab.MPHireCrewInput
+				|| mpInput is CommTradeTab.MPTradeResourceInput
+				|| mpInput is MPTransferMoneyInput
+				|| mpInput is MPTransferShipControlInput
+				|| mpInput is Game.Multiplayer.MPInputs.MPUpdateShipInput
+				|| mpInput is Game.Multiplayer.MPInputs.MPUpdatePaintInput
+				|| mpInput is Game.Multiplayer.MPInputs.MPReadyFtlJumpInput
+				|| mpInput is Game.Multiplayer.MPInputs.MPSetDestinationMapNodeInput;
 		}
 
 		public override void GetIntegrityHash(IntegrityHash iHash)

@@ -271,12 +271,12 @@ internal abstract class CommonBasePart : CommonBasePartsManager<CommonBasePart>.
 				return;
 			if (Ship is { } oldShip)
 			{
-				bool wasActive = oldShip.IsActive;
+				// Deactivated first, while the part is still on its ship, as Activated comes last on attaching.
+				if (oldShip.IsActive)
+					Deactivated?.Invoke(this);
 				OnDetaching();
 				Ship = null;
 				OnDetached(oldShip);
-				if (wasActive)
-					Deactivated?.Invoke(this);
 			}
 			if (value is not null)
 			{

@@ -16,7 +16,8 @@ namespace Garvetix.Simulation.Doodads
             public void DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Color color)
             {
                 var rect = new RotRect(Rect.CenteredOn(worldCenter, new Vector2(worldScale)), worldRot);
-                _planet.Draw(rect, _doodad.GetLightNormal(), App.Clock.Time, color);
+                // Nothing is drawn until the first level of the planet is made.
+                _planet?.Draw(rect, _doodad.GetLightNormal(), App.Clock.Time, color);
             }
 
             /// <summary>
@@ -33,7 +34,7 @@ namespace Garvetix.Simulation.Doodads
                 }
                 else
                 {
-                    _planet.Draw(new RotRect(Circle.BoundingRect, Node.WorldRotation), _doodad.GetLightNormal(), App.Clock.Time, color);
+                    _planet?.Draw(new RotRect(Circle.BoundingRect, Node.WorldRotation), _doodad.GetLightNormal(), App.Clock.Time, color);
                 }
             }
         }

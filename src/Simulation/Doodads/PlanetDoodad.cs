@@ -65,7 +65,7 @@ namespace Garvetix.Simulation.Doodads
             public void Dispose()
             {
                 _cancelSource.Cancel();
-                _planet.Dispose();
+                _planet?.Dispose();
                 _prerendered?.Dispose();
             }
 
@@ -146,7 +146,7 @@ namespace Garvetix.Simulation.Doodads
             {
                 // Parallax and scale use the displayed distance, which can differ from the
                 // confirmed one used for sorting and editing.
-                float uniScale = GetScaleFactor(camera, _doodad.Distance.Displayed) * Node.WorldUniformScale;
+                float uniScale = GetScaleFactor(camera, _doodad.Distance.Displayed) * _doodad._originScale;
                 var loc = _doodad.GetVisualLocation(camera, _doodad.Distance.Displayed);
 
                 // UI planets bob up and down by up to 50 units over time. The location is rounded
@@ -158,6 +158,13 @@ namespace Garvetix.Simulation.Doodads
                 // shaders), so what the camera changes is only where and how large it is drawn.
                 _visualLoc = loc;
                 _visualScale = uniScale;
+                // The planet's own node is where and how large the sim's camera sees it, so that
+                // its circle, selection and editing handles are where the player sees it.
+                if (camera == _doodad.Sim.Camera.Camera)
+                {
+                    Node.Location = loc;
+                    Node.UniformScale = uniScale;
+                }
             }
 
             protected override void Draw(
@@ -183,6 +190,9 @@ namespace Garvetix.Simulation.Doodads
             {
                 _doodad = doodad ?? throw new ArgumentNullException(nameof(doodad));
                 _rules = rules ?? throw new ArgumentNullException(nameof(rules));
+                // The renderer queues the planet before the doodads manager's lower planet pass
+                // (-1060) draws, so both stages draw what was queued in the same frame.
+                RenderBucket = -1065;
 
                 // Instant planets use one 16384 size and skip progressive generation.
                 if(instant)
@@ -215,12 +225,20 @@ namespace Garvetix.Simulation.Doodads
 
                 // Root draw hooks are attached only for the span of this component's scene draw
                 // and detached afterwards, so each camera pass recomputes the layer transforms.
+                // An instant planet is made at once at its one size; the others are made level by
+                // level from their first draw on, once.
+                if (instant)
+                    _planet = new Planet(_style, _textureSize, doodad._seed.Confirmed, default, false);
+                bool generating = false;
                 base.BeforeSceneDraw += delegate
                 {
                     RootNode.BeforeDraw += OnBeforeSceneDraw;
                     RootNode.AfterDraw += OnAfterSceneDraw;
-                    if (!instant)
+                    if (!instant && !generating)
+                    {
+                        generating = true;
                         GeneratePlanetLODs();
+                    }
                 };
                 base.AfterSceneDraw += delegate
                 {
@@ -292,7 +310,7 @@ namespace Garvetix.Simulation.Doodads
                     var old = _planet;
                     App.Director.ExecuteOnMainThread(delegate ()
                     {
-                        old.Dispose();
+                        old?.Dispose();
                         _prerendered?.Dispose();
                         _prerendered = null;
                     });

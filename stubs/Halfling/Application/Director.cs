@@ -174,6 +174,17 @@ public class Director
 			RemoveAt(index);
 	}
 
+	/// <summary>
+	/// Pops every state, the top one first, and runs their delayed pop work: how the states end
+	/// when the app stops.
+	/// </summary>
+	internal void PopAllStates()
+	{
+		while (_stack.Count > 0)
+			RemoveAt(_stack.Count - 1);
+		RunDelayed();
+	}
+
 	/// <summary>Pops every state and pushes the given one.</summary>
 	public Task SetState(IAppState state)
 	{
@@ -269,6 +280,7 @@ public class Director
 
 			App.Input?.Update();
 			InputStarting?.Invoke(this, EventArgs.Empty);
+			DevState?.UpdateMenus();
 			RunPhase(Phase.Input);
 			InputEnded?.Invoke(this, EventArgs.Empty);
 

@@ -78,7 +78,7 @@ public abstract class GenericAppWithSettings
 
 	/// <summary>
 	/// Pushes the init state and runs frames until the game quits (Director.Exit, or the last
-	/// state popped), then calls OnExiting and saves the settings. An exception that escapes a
+	/// state popped), then pops the states left, calls OnExiting and saves the settings. An exception that escapes a
 	/// frame goes to OnUnhandledException and is thrown on.
 	/// </summary>
 	public void ApplicationMain(string[] args)
@@ -107,6 +107,8 @@ public abstract class GenericAppWithSettings
 					Thread.Sleep(TimeSpan.FromSeconds(target - spent));
 				frameTimer.Restart();
 			}
+			// The states still on the stack end as when they are popped.
+			Director.PopAllStates();
 			OnExiting();
 			SaveSettings();
 			Logger.Log("Application exited.");

@@ -421,7 +421,12 @@ public class TextEditField : LayoutBox
 		};
 		FocusController = new WidgetMouseFocusController();
 		Components.Add(FocusController);
-		ScrollBarController = new WidgetScrollBarController();
+		// The text scrolls in the field when it is longer than the field: the scroll bars hold where.
+		ScrollBarController = new WidgetScrollBarController
+		{
+			VerticalScrollBar = new ScrollBar(ScrollBar.DefaultVertical),
+			HorizontalScrollBar = new ScrollBar(ScrollBar.DefaultHorizontal),
+		};
 		TextSelection = new TextSelection(this);
 		_text.TextChanged += (_, e) => TextChanged?.Invoke(this, e);
 		SelfInputActivated += (_, _) => UpdateRenderers();

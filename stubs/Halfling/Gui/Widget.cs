@@ -234,12 +234,13 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 	/// widget is active while its GUI root's state is on the Director's stack. A widget in no root's tree
 	/// (a template, a widget not yet added) is not active.
 	/// </summary>
-	public bool IsActive
+	public bool IsActive => _selfActive && IsContainerActive;
+
+	/// <summary>Whether the widget would be active if it were on itself.</summary>
+	bool IsContainerActive
 	{
 		get
 		{
-			if (!_selfActive)
-				return false;
 			if (_parent == null)
 				return _rootOf != null && _rootOf.IsTreeActive;
 			if (_parent is WidgetComponent { SelfActive: false })
@@ -249,7 +250,54 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 		}
 	}
 
-	public bool IsRenderingActive => IsActive;
+	/// <summary>
+	/// Drawn: active, or deactivated since the last frame was drawn (a widget that goes, or whose GUI
+	/// root is popped, is drawn once more as it fades out). RenderingDeactivated is raised when the
+	/// next frame is drawn without it.
+	/// </summary>
+	public bool IsRenderingActive => IsActive || _wasRendering;
+
+	bool _wasRendering, _renderingEndQueued;
+	static readonly List<Widget> s_renderingEnds = new();
+	static Application.Director? s_renderingEndsDirector;
+
+	void QueueRenderingEnd()
+	{
+		if (!_wasRendering || _renderingEndQueued)
+			return;
+		var director = App.Director;
+		if (director == null)
+		{
+			_wasRendering = false;
+			RenderingDeactivated?.Invoke(this, EventArgs.Empty);
+			return;
+		}
+		if (!ReferenceEquals(s_renderingEndsDirector, director))
+		{
+			s_renderingEnds.Clear();
+			s_renderingEndsDirector = director;
+			director.DrawStarting += EndRendering;
+		}
+		_renderingEndQueued = true;
+		s_renderingEnds.Add(this);
+	}
+
+	static void EndRendering(object? sender, EventArgs e)
+	{
+		if (!ReferenceEquals(sender, s_renderingEndsDirector))
+			return;
+		var ending = s_renderingEnds.ToArray();
+		s_renderingEnds.Clear();
+		foreach (var w in ending)
+		{
+			w._renderingEndQueued = false;
+			if (!w.IsActive && w._wasRendering)
+			{
+				w._wasRendering = false;
+				w.RenderingDeactivated?.Invoke(w, EventArgs.Empty);
+			}
+		}
+	}
 
 	/// <summary>Active and taking input: self-input-active, and so is every widget above it.</summary>
 	public bool IsInputActive
@@ -295,12 +343,16 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 			if (active)
 			{
 				Activated?.Invoke(this, EventArgs.Empty);
-				RenderingActivated?.Invoke(this, EventArgs.Empty);
+				if (!_wasRendering)
+				{
+					_wasRendering = true;
+					RenderingActivated?.Invoke(this, EventArgs.Empty);
+				}
 			}
 			else
 			{
 				Deactivated?.Invoke(this, EventArgs.Empty);
-				RenderingDeactivated?.Invoke(this, EventArgs.Empty);
+				QueueRenderingEnd();
 			}
 		}
 		if (input != wasInput)
@@ -528,14 +580,37 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 		set => ChangeRect(() => _anchor = new Rect(_anchor.X, _anchor.Y, _anchor.Width, value / 100 - _anchor.Y));
 	}
 
+	/// <summary>
+	/// The screen rects found during the outermost ScreenRect being computed: a rect depends on its
+	/// containers' rects, and those on their docked siblings', which would otherwise be worked out
+	/// again for each one (nothing changes while a rect is read).
+	/// </summary>
+	[ThreadStatic] static Dictionary<Widget, Rect>? t_screenRects;
+
 	/// <summary>The rect on screen, in UI units.</summary>
 	public Rect ScreenRect
 	{
 		get
 		{
-			var c = ContainerScreenRect;
-			var r = Rect;
-			return new Rect(c.X + r.X, c.Y + r.Y, r.Width, r.Height);
+			var found = t_screenRects;
+			if (found != null && found.TryGetValue(this, out var known))
+				return known;
+			bool outermost = found == null;
+			if (outermost)
+				t_screenRects = found = new Dictionary<Widget, Rect>();
+			try
+			{
+				var c = ContainerScreenRect;
+				var r = Rect;
+				var screen = new Rect(c.X + r.X, c.Y + r.Y, r.Width, r.Height);
+				found[this] = screen;
+				return screen;
+			}
+			finally
+			{
+				if (outermost)
+					t_screenRects = null;
+			}
 		}
 		set
 		{
@@ -647,10 +722,25 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 	/// <summary>One frame of input for this widget, its components and children, while active.</summary>
 	public void ProcessInput()
 	{
-		if (_inputFrame == s_frame || !IsActive)
+		if (_inputFrame == s_frame)
 			return;
-		_inputFrame = s_frame;
-		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
+		if (!IsActive)
+		{
+			// A widget that only turned itself off still gets BeforeFrameInput while its container
+			// takes input, so that it can turn itself back on (the game subscribes through
+			// BeforeInputWhileActive where a handler must not run so).
+			if (_selfActive || !IsContainerActive)
+				return;
+			_inputFrame = s_frame;
+			BeforeFrameInput?.Invoke(this, EventArgs.Empty);
+			if (!IsActive)
+				return;
+		}
+		else
+		{
+			_inputFrame = s_frame;
+			BeforeFrameInput?.Invoke(this, EventArgs.Empty);
+		}
 		ComponentToggles.Apply();
 		RunAltClicks();
 		RunMouseButtonPresses();

@@ -133,6 +133,17 @@ internal static class Collections
 		TypeModel.Invoke(shape.CollectionInterface.GetMethod("Clear")!, collection, Array.Empty<object?>());
 	}
 
+	/// <summary>Puts the items of a collection into another of its kind; an array is given back as it is.</summary>
+	public static object CopyContent(object from, object to)
+	{
+		if (to is Array)
+			return from;
+		Clear(to);
+		foreach (var item in (System.Collections.IEnumerable)from)
+			Add(to, item);
+		return to;
+	}
+
 	public static object Read(TreeFormat f, object node, Type type, ProgressTracker? pt, MemberInfo? member)
 	{
 		var shape = GetShape(type);

@@ -107,13 +107,13 @@ internal static class Scalars
 
 /// <summary>
 /// The engine value types kept as one scalar: Time (seconds), Angle and Direction (degrees in text,
-/// radians in binary), AbsolutePath and FilePath (text). Color and IntColor are plain structs but
-/// also read from "#RRGGBB[AA]" text.
+/// radians in binary), AbsolutePath and FilePath (text), DateTime (round-trip text, or its binary
+/// form in binary). Color and IntColor are plain structs but also read from "#RRGGBB[AA]" text.
 /// </summary>
 internal static class ValueCodec
 {
 	public static bool Handles(Type type) => type == typeof(Time) || type == typeof(Angle) || type == typeof(Direction)
-		|| type == typeof(AbsolutePath) || type == typeof(FilePath);
+		|| type == typeof(AbsolutePath) || type == typeof(FilePath) || type == typeof(DateTime);
 
 	public static object ToScalar(object value, bool humanUnits) => value switch
 	{
@@ -122,6 +122,7 @@ internal static class ValueCodec
 		Direction direction => humanUnits ? direction.Degrees : direction.Radians,
 		AbsolutePath path => path.Path,
 		FilePath path => path.Path,
+		DateTime date => humanUnits ? date.ToString("o", CultureInfo.InvariantCulture) : date.ToBinary(),
 		_ => value,
 	};
 
@@ -140,6 +141,9 @@ internal static class ValueCodec
 			float value = (float)Scalars.FromScalar(scalar, typeof(float));
 			return new Direction(humanUnits ? value * (MathF.PI / 180f) : value);
 		}
+		if (type == typeof(DateTime))
+			return scalar is string date ? DateTime.Parse(date, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+				: DateTime.FromBinary((long)Scalars.FromScalar(scalar, typeof(long)));
 		string text = (string)Scalars.FromScalar(scalar, typeof(string));
 		if (type == typeof(AbsolutePath))
 			return new AbsolutePath(resolvePath(text));

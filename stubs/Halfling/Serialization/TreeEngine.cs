@@ -37,7 +37,9 @@ internal static class TreeEngine
 			{
 				if (TypeModel.IsNullable(type))
 					return null;
-				throw DeserializeException.At(f.Describe(resolved), $"null can't be read as {type}.");
+				// A value that is never null itself (DisableNullSerialization) reads its own null content.
+				if (!TypeModel.Get(type).DisableNull)
+					throw DeserializeException.At(f.Describe(resolved), $"null can't be read as {type}.");
 			}
 			return ReadCore(f, resolved, kind, type, flags, pt, member);
 		}
@@ -149,7 +151,17 @@ internal static class TreeEngine
 			if (f.Kind(typeNode) == NodeKind.Scalar)
 			{
 				string name = (string)Scalars.FromScalar(f.Scalar(typeNode)!, typeof(string));
-				var actual = TypeModel.ResolveTypeName(declared, name, poly);
+				Type actual;
+				try
+				{
+					actual = TypeModel.ResolveTypeName(declared, name, poly);
+				}
+				catch (DeserializeException) when (!declared.IsAbstract && !declared.IsInterface)
+				{
+					// A concrete type read from a node whose type entry names another kind of thing
+					// (a spawner's node read again as its doodad's parameters) is read as itself.
+					return (declared, node);
+				}
 				if (poly.ValueFieldName.Length == 0)
 					return (actual, node);
 				var body = f.Child(node, poly.ValueFieldName)
@@ -179,7 +191,12 @@ internal static class TreeEngine
 				return obj;
 			var actual = obj.GetType();
 			if (Collections.Classify(actual) != CollectionKind.None)
+			{
+				// A format that stores whole values at its leaves (binary messages) holds the collection as one value.
+				if (f.TryReadLeaf(node, actual, flags, pt, member, out var whole))
+					return whole == null ? obj : Collections.CopyContent(whole, obj);
 				return Collections.ReadContent(f, resolved, obj, pt, member);
+			}
 			if (f.TryReadContentSpecial(resolved, obj, pt, member))
 				return obj;
 			if (obj is IGenericContentDeserializable content)
@@ -274,6 +291,10 @@ internal static class TreeEngine
 			if (child != null)
 				return child;
 		}
+		// A member with the empty alias beside others is read from its child of no name, as
+		// ReflectiveWrite writes it (ship files), or else from the group itself (rules).
+		if (m.Name.Length == 0)
+			return group;
 		if (!m.InheritMember)
 			return null;
 		for (var counterpart = f.InheritedCounterpart(group); counterpart != null; counterpart = f.InheritedCounterpart(counterpart))

@@ -82,7 +82,7 @@ internal abstract partial class BaseAddPartsState
 		List<PartInfo> partList = _parts.Keys.ToList();
 		if (partList.Count > 0)
 		{
-			_valid = _sui.TryAddBlueprintParts(partList, mirrorPhysical, allowOverwrite, !noAutoDoors, true, out _invalidReasons,
+			_valid = _sui.TryAddBlueprintParts(partList, mirrorPhysical, allowOverwrite, !noAutoDoors, Sim.Mode.AllowAddCrew(ship, true), out _invalidReasons,
 				_doors.Count > 0 ? _doors.ToList() : null);
 		}
 		else

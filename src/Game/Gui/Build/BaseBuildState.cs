@@ -110,7 +110,7 @@ internal abstract class BaseBuildState : BaseSelectionState
 
 	protected void DrawCostTextUnderCursor(ShipCost cost, Ship ship, string? extraText)
 	{
-		DrawCostTextUnderCursor(cost, ship, extraText: extraText);
+		base.DrawCostTextUnderCursor(cost, ship, extraText: extraText);
 	}
 
 	protected void DrawCostTextUnderCursor(ShipUpdateInfo sui, string? extraText)
@@ -142,7 +142,7 @@ internal abstract class BaseBuildState : BaseSelectionState
 				CreateFloatingCostText(cost, worldLoc);
 			}
 		}
-		UpdateShipFlags flags = IsEditingBlueprints ? 0 : UpdateShipFlags.Build;
+		UpdateShipFlags flags = UpdateShipFlags.Build;
 		Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, flags, partMetadata));
 		App.Audio.Play(Rules.PlacePartSound, AudioGroups.Interface);
 		return true;

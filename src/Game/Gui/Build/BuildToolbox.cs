@@ -199,10 +199,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	{
 		var item = new ImageListItem(icon, ShipGui.SHIP_COMMAND_SELECTABLE);
 		item.ToolTips.TextProvider = toolTip;
-		item.SelectionController.SelectionManager = Game.Gui.StateSelectionManager;
+		item.SelectionController.SelectionManager = _gameGui.StateSelectionManager;
 		item.SelectionController.EnableDeselect = true;
 		item.SelectionController.DeselectWhenDeactivated = true;
-		Game.Gui.SelectionStates.Add(item, state);
+		_gameGui.SelectionStates.Add(item, state);
 		return item;
 	}
 
@@ -376,7 +376,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			sui.MatchBlueprintsToPhysical(true);
 			if (!sui.HasModifications)
 				return;
-			Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, 0));
+			Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, UpdateShipFlags.Build));
 		}
 		App.Audio.Play(Rules.RemovePartSound, AudioGroups.Interface);
 	}
@@ -486,7 +486,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			{
 				sui.ClearBlueprints();
 				if (sui.HasModifications)
-					Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, 0));
+					Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, UpdateShipFlags.Build));
 			}
 		}
 

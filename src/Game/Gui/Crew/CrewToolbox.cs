@@ -98,20 +98,20 @@ namespace Garvetix.Game.Gui.Crew
 
 			_assignBtn = new ToggledImageButton(Rules.AssignSquadsIcon, ShipGui.SHIP_COMMAND_SWITCH);
 			_assignBtn.ToolTips.TextProvider = Strings.KeyString("CrewBox/AssignSquadsTip");
-			_assignBtn.SelectionController.SelectionManager = game.Gui.StateSelectionManager;
+			_assignBtn.SelectionController.SelectionManager = gameGui.StateSelectionManager;
 			_assignBtn.SelectionController.EnableDeselect = true;
 			_assignBtn.SelectionController.DeselectWhenDeactivated = true;
 			buttons.AddChild(_assignBtn);
-			game.Gui.SelectionStates.Add(_assignBtn, new CrewAssignState(this));
+			gameGui.SelectionStates.Add(_assignBtn, new CrewAssignState(this));
 
 			_selectCrewBtn = new ToggledImageButton(Rules.TransferCrewIcon, ShipGui.SHIP_COMMAND_SWITCH);
 			_selectCrewBtn.ToolTips.TextProvider = Strings.KeyString("CrewBox/TransferCrewTip");
-			_selectCrewBtn.SelectionController.SelectionManager = game.Gui.StateSelectionManager;
+			_selectCrewBtn.SelectionController.SelectionManager = gameGui.StateSelectionManager;
 			_selectCrewBtn.SelectionController.EnableDeselect = true;
 			_selectCrewBtn.SelectionController.DeselectWhenDeactivated = true;
 			buttons.AddChild(_selectCrewBtn);
 			_selectCrewState = new SelectCrewState(game);
-			game.Gui.SelectionStates.Add(_selectCrewBtn, _selectCrewState);
+			gameGui.SelectionStates.Add(_selectCrewBtn, _selectCrewState);
 			// Picking crew opens the transfer window, which follows the picked crew from then on.
 			_selectCrewBtn.Selected += (_, _) => CrewTransferWindow.OpenWindow(Game, _selectCrewState, _ship);
 

@@ -116,7 +116,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 		{
 			ShipUpdateInfo sui = UpdateInfo;
-			if (!sui.HasShip || !sui.Ship.ExistsInSim(game.Sim) || !sui.Ship.Commands.IsCommandableBy(playerIndex))
+			if (!sui.HasShip || !sui.Ship.ExistsInSim(game.Sim, false) || !sui.Ship.Commands.IsCommandableBy(playerIndex))
 			{
 				return;
 			}
@@ -188,6 +188,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 				switch (constructionMode)
 				{
 				case ConstructionMode.InstantFree:
+				case ConstructionMode.InstantCredits:
 				case ConstructionMode.InstantExpensive:
 				case ConstructionMode.InstantResources:
 				{

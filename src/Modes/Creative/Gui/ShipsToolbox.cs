@@ -286,7 +286,7 @@ internal class ShipsToolbox : WindowBox, IDisposable
 				{
 					if (Inputs.General.SuppressConfirmation
 						|| await TwoButtonDialog.Show(Strings.FormatText("ShipLibrary/ConfirmDeleteShipFmt", StringTools.EscapeForXml(ss.ShipName!)))
-						== TwoButtonDialog.DialogResponse.ButtonTwo)
+						== TwoButtonDialog.DialogResponse.ButtonOne)
 					{
 						// Sends the file to the recycle bin; removing the widget follows from the
 						// library's ShipRemoved event, this line only hides it right away.

@@ -436,7 +436,7 @@ internal partial class ThrusterManager : PermanentShipComponent, IEnumerable<Thr
         FixedUpdatingEnabled = _orderedThrusters.Count > 0 &&
                                (
                                    Ship.Commands.CanExecuteCommands ||
-                                   Sim.LogicalTime < _lastCommandedTime + Ship.Rules.UncommandedThrusterShutdownDelay
+                                   Sim?.LogicalTime < _lastCommandedTime + Ship.Rules.UncommandedThrusterShutdownDelay
                                );
         // Zeroed so stale accelerations are not reported while updates are off.
         if (!FixedUpdatingEnabled)

@@ -115,9 +115,13 @@ public static class Mathx
 	public static float UnclampedLerp(float a, float b, float t) => a + (b - a) * t;
 	public static double UnclampedLerp(double a, double b, double t) => a + (b - a) * t;
 	public static float UnclampedLerp(Range<float> range, float t) => UnclampedLerp(range.Min, range.Max, t);
-	/// <summary>Where <paramref name="value"/> lies from a (0) to b (1), clamped to 0..1.</summary>
-	public static float InverseLerp(float a, float b, float value) => Clamp01(UnclampedInverseLerp(a, b, value));
-	public static double InverseLerp(double a, double b, double value) => Clamp01(UnclampedInverseLerp(a, b, value));
+	/// <summary>
+	/// Where <paramref name="value"/> lies from a (0) to b (1), clamped to 0..1. An empty span (a
+	/// equal to b) is a step: 1 from b on, 0 before it (a transition of no length that started at
+	/// a time long past, even at -Infinity, is over).
+	/// </summary>
+	public static float InverseLerp(float a, float b, float value) => a == b ? (value >= b ? 1f : 0f) : Clamp01(UnclampedInverseLerp(a, b, value));
+	public static double InverseLerp(double a, double b, double value) => a == b ? (value >= b ? 1.0 : 0.0) : Clamp01(UnclampedInverseLerp(a, b, value));
 	public static float InverseLerp(Time a, Time b, Time value) => Clamp01((float)((double)(value - a) / (double)(b - a)));
 	public static float InverseLerp(Range<float> range, float value) => InverseLerp(range.Min, range.Max, value);
 	public static float UnclampedInverseLerp(float a, float b, float value) => a == b ? 0f : (value - a) / (b - a);

@@ -156,7 +156,8 @@ public static class TextBuilder
 /// <summary>Images that text markup can show inline (&lt;img name='...'/&gt;).</summary>
 public static class TextAssetLibrary
 {
-	private static readonly Dictionary<string, (ISprite Sprite, bool ProportionalSize)> s_images = new();
+	// Rules read on several threads (developer mode) add their icons at once.
+	private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (ISprite Sprite, bool ProportionalSize)> s_images = new();
 
 	public static void AddImage(string name, ISprite sprite, bool proportionalSize)
 	{

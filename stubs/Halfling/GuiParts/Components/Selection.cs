@@ -44,8 +44,8 @@ public class WidgetSelectionController : WidgetComponent
 		_owner = owner;
 	}
 
-	/// <summary>The widget selected: the one given when made, else the one attached to.</summary>
-	public Widget? Owner => _owner ?? Widget;
+	/// <summary>The widget selected: the one attached to (a controller can be moved to another widget), else the one given when made.</summary>
+	public Widget? Owner => Widget ?? _owner;
 
 	public bool EnableSelect { get; set; } = true;
 	public bool EnableDeselect { get; set; } = true;
@@ -158,6 +158,11 @@ public class SelectionManager : ISelectionManager
 		{
 			if (_selected.Contains(controller))
 				return;
+			// A widget selected past the maximum (its IsSelected set, a forced change) makes room
+			// as a click does: the oldest selected are deselected first.
+			if (MaxSelected > 0 && MaxSelectedMode == MaxSelectedMode.DeselectPrevious)
+				while (_selected.Count >= MaxSelected)
+					_selected[0].SetSelected(false, true);
 			_selected.Add(controller);
 			if (owner != null)
 				WidgetSelected?.Invoke(this, new WidgetEventArgs(owner));

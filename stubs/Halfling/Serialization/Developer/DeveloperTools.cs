@@ -3,6 +3,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
+using Halfling.Gui.Quick.Components;
 using Halfling.Timing;
 
 namespace Halfling.Developer;
@@ -55,6 +56,14 @@ public class DeveloperTools
 	{
 		_debugMenus.Add(onDebugMenus ?? throw new ArgumentNullException(nameof(onDebugMenus)));
 	}
+
+	QuickWidgetManager? _menuPasses;
+
+	/// <summary>The overlay's menu bar, filled by the debug menu callbacks on each frame's input (<see cref="UpdateMenus"/>).</summary>
+	public MenuBar MenuBar { get; } = new MenuBar();
+
+	/// <summary>Runs one pass of the debug menus over <see cref="MenuBar"/>: clicks made since the last pass are answered.</summary>
+	public void UpdateMenus() => (_menuPasses ??= new QuickWidgetManager(DoDebugMenus, MenuBar)).RunPass();
 
 	/// <summary>Builds the debug menus into <paramref name="gui"/> by calling every callback.</summary>
 	public void DoDebugMenus(QuickGui gui)

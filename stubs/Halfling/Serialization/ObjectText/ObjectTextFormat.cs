@@ -56,7 +56,8 @@ internal sealed class ObjectTextFormat : TreeFormat
 	{
 		if (Path.IsPathRooted(path))
 			return Path.GetFullPath(path);
-		string? file = ((OTNode)node).File?.FilePathString;
+		// Relative to the file the node was written in (an included file's own folder).
+		string? file = ((OTNode)node).SourcePath ?? ((OTNode)node).File?.FilePathString;
 		string folder = file != null ? Path.GetDirectoryName(file) ?? "" : Directory.GetCurrentDirectory();
 		return Path.GetFullPath(Path.Combine(folder, path));
 	}

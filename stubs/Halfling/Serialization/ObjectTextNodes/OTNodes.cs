@@ -31,6 +31,8 @@ public abstract class OTNode : IOTGroupedNode
 {
 	internal string? LocalName;
 	internal OTCollectionNode? ParentNode;
+	/// <summary>The file whose text made this node (an included file's, for its entries); null when not parsed from a file.</summary>
+	internal string? SourcePath;
 
 	protected OTNode(string? name)
 	{

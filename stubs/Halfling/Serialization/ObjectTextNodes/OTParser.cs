@@ -162,6 +162,7 @@ internal sealed class OTParser
 	{
 		if (group.LocalChildren.Contains(entry.LocalName!))
 			throw Error($"the entry '{entry.LocalName}' is there twice", at);
+		entry.SourcePath ??= _path;
 		group.LocalChildren.Add(entry);
 	}
 
@@ -183,7 +184,9 @@ internal sealed class OTParser
 					Next();
 					continue;
 				default:
-					list.LocalChildren.Add(ParseValue(true));
+					var item = ParseValue(true);
+					item.SourcePath = _path;
+					list.LocalChildren.Add(item);
 					continue;
 			}
 		}

@@ -1,0 +1,189 @@
+using System;
+using System.IO;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Modes.Career;
+using Garvetix.Data;
+using Garvetix.Modes.Career.Comms;
+using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.TechTree;
+using Garvetix.Ships.Parts;
+using Halfling;
+using Halfling.Gui;
+using Halfling.Gui.Components.Children;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>A career game, started as a developer starts one: --devmode with the start state NewGameCareerMode.</summary>
+	public sealed class CareerGame : IDisposable
+	{
+		public GameFixture Game { get; }
+
+		public CareerGame()
+		{
+			Game = new GameFixture(new[] { "--devmode" },
+				folder => File.WriteAllText(Path.Combine(folder, "settings.rules"), "GameSettings { InitState = NewGameCareerMode; }"));
+			Game.WaitFor(() => Current != null);
+			Game.Frames(5);
+		}
+
+		/// <summary>The game on top of the program's states.</summary>
+		internal static GameRoot? Current => App.Director.States.OfType<GameRoot>().FirstOrDefault();
+
+		internal static CareerGameModeManager Career => (CareerGameModeManager)Current!.Mode;
+
+		public void Dispose()
+		{
+			Game.Dispose();
+			// The settings live on in the process: later programs start at the title screen again.
+			Settings.InitState = GameApp.InitialState.MainMenu;
+		}
+	}
+
+	public class CareerTests : IClassFixture<CareerGame>
+	{
+		readonly GameFixture _game;
+
+		public CareerTests(CareerGame career) => _game = career.Game;
+
+		[Fact]
+		public void ACareerStartsWithTheStarterShipMoneyAndAGalaxyOfTieredFactionNodes()
+		{
+			_game.Run(() =>
+			{
+				GameRoot game = CareerGame.Current!;
+				CareerGameModeManager career = CareerGame.Career;
+				CareerModeRules rules = GameApp.Rules.CareerMode;
+
+				// The starter ship of the rules is the player's, in the start node's simulation.
+				var ship = game.Sim.Ships.Single();
+				Assert.Equal(rules.StarterShips[0].Ship.ShipName, ship.Metadata.PlainShipName);
+				Assert.True(ship.IsLocalPlayerShip);
+				Assert.Equal(rules.StartingMoney, game.LocalPlayerMoney);
+				Assert.Equal(0, career.PlayerFame);
+				Assert.Contains(game.Gui.CurrenciesBox.Children, w => w is PlayerFameLabel);
+
+				// The nodes' tiers grow from the start node (tier 1) to the farthest (the highest tier), and every node is held by a faction.
+				var start = game.Map.Nodes.Single(n => career.GetMapNodeData(n).IsInitNode);
+				Assert.Same(start, game.CurrentMapNode);
+				var byDistance = game.Map.Nodes.OrderBy(n => n.Location.DistanceTo(start.Location)).Select(n => career.GetMapNodeData(n).TierRange!.Value).ToList();
+				Assert.Equal(1, byDistance.First().Min);
+				Assert.Equal(rules.Gui.TierValueMaximums.Length, byDistance.Last().Min);
+				Assert.All(byDistance.Zip(byDistance.Skip(1), (a, b) => b.Min >= a.Min), Assert.True);
+				Assert.All(game.Map.Nodes, n => Assert.NotNull(n.ControllingFaction));
+
+				// Every faction starts at the starting reputation, under its title.
+				Assert.All(GameApp.Rules.Factions, f =>
+				{
+					Assert.Equal(rules.StartingReputation, career.GetFactionReputation(f.ID));
+					Assert.Equal("ReputationLog/Neutral", career.GetCurrentReputationTitle(f.ID).NameKey.Key);
+				});
+			});
+		}
+
+		[Fact]
+		public void TheCommsToolOfTheSelectedShipListsTheShipsItCanCall()
+		{
+			_game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(CareerGame.Current!.Sim.Ships.Single()));
+			_game.Frames(2);
+			_game.Run(() => ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick());
+			_game.Frames(2);
+			_game.Run(() =>
+			{
+				var toolbox = CareerGame.Career.CommsToolbox;
+				Assert.True(toolbox.IsActive);
+				// The start node holds no other ship.
+				Assert.True(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
+				ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick();
+			});
+			_game.Frames(2);
+			Assert.False(_game.Run(() => CareerGame.Career.CommsToolbox.SelfActive));
+		}
+
+		static T ByTip<T>(Widget root, string key) where T : Widget
+			=> root.Descendants.OfType<T>().Single(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
+
+		[Fact]
+		public void TheCareerLogShowsTheAcceptedMissionsAndTheReputationWithEachFaction()
+		{
+			_game.Run(() => ByTip<ImageButton>(CareerGame.Current!.Gui.MenuBar, "CareerLog/Title").PerformClick());
+			_game.Frames(2);
+			_game.Run(() =>
+			{
+				var window = CareerGame.Current!.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last();
+				Assert.NotNull(TestWidgets.Find<Label>(window, "MissionLog/NoMissions"));
+
+				window.Descendants.OfType<TabBox>().Single().TabsListBox.Children.OfType<ListItem>().Last().PerformClick();
+			});
+			_game.Frames(2);
+			_game.Run(() =>
+			{
+				var window = CareerGame.Current!.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last();
+				var texts = window.Descendants.OfType<Label>().Where(l => l.IsActive).Select(l => l.Text).ToList();
+				Assert.Contains(texts, t => t.EndsWith("Union: 0 (Neutral)"));
+				Assert.Contains(texts, t => t.EndsWith("Syndicate: 0 (Neutral)"));
+				window.CloseButton.PerformClick();
+			});
+		}
+	}
+
+	/// <summary>A career of its own, changed and saved.</summary>
+	public class CareerSaveTests
+	{
+		[Fact]
+		public void BoughtTechsUnlockTheirPartsAndACareerKeepsItsStateThroughSaveAndLoad()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var techs = GameApp.Rules.CareerMode.TechsByID;
+			var armorTech = new ID<TechRules>("garvetix.armor_plating");
+			var cannonTech = new ID<TechRules>("garvetix.cannons");
+			string? Lock(string part) => game.Run(() =>
+			{
+				var rules = CareerGame.Current!.Sim.Ships.Single().Rules.PartsByID[new ID<PartRules>(part)];
+				return CareerGame.Career.IsPartLocked(rules, false, false, out var tip) ? tip.Text : null;
+			});
+
+			// Parts that a tech unlocks are locked until it is bought; the others are free.
+			Assert.Equal("Needs the tech Armor Plating.", Lock("garvetix.armor"));
+			Assert.Equal("Needs the tech Cannons.", Lock("garvetix.cannon"));
+			Assert.Null(Lock("garvetix.structure"));
+
+			// A tech whose prerequisites are locked can't be bought; one that can is paid for and unlocks its parts.
+			game.Run(() =>
+			{
+				var ship = CareerGame.Current!.Sim.Ships.Single();
+				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, cannonTech));
+				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, armorTech));
+			});
+			game.Frames(5);
+			int money = GameApp.Rules.CareerMode.StartingMoney - techs[armorTech].Cost;
+			Assert.Equal(money, game.Run(() => CareerGame.Current!.LocalPlayerMoney));
+			Assert.Null(Lock("garvetix.armor"));
+			Assert.NotNull(Lock("garvetix.cannon"));
+
+			// A quick-save loads back as the same career: money, techs, starter ship, galaxy and reputations.
+			var saved = game.Run(() => CareerGame.Current!);
+			string Galaxy() => game.Run(() => string.Join(";", CareerGame.Current!.Map.Nodes.Select(n =>
+				$"{n.Location} {CareerGame.Career.GetMapNodeData(n).TierRange} {CareerGame.Career.GetMapNodeData(n).IsInitNode} {n.ControllingFaction}")));
+			string galaxy = Galaxy();
+			game.Run(() => saved.QuickSave());
+			game.WaitFor(() => saved.LastSaveFile != null && !saved.IsGameSavingBlocked);
+			// The save list reads the career's money, fame and tiers from the file's header.
+			var header = GameRoot.GetHeaderInfo((string)(Halfling.IO.FilePath)saved.LastSaveFile);
+			Assert.Equal(("CareerMode", money, 0), (header.Mode, header.Credits, header.Fame));
+			Assert.Equal(1, header.Tier!.Value.Min);
+			game.Run(() => saved.QuickLoad());
+			game.WaitFor(() => CareerGame.Current != saved && CareerGame.Current != null);
+			game.Frames(2);
+			Assert.Equal(money, game.Run(() => CareerGame.Current!.LocalPlayerMoney));
+			Assert.Null(Lock("garvetix.armor"));
+			Assert.NotNull(Lock("garvetix.cannon"));
+			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Current!.Sim.Ships.Single().Metadata.PlainShipName));
+			Assert.Equal(galaxy, Galaxy());
+			Assert.All(GameApp.Rules.Factions, f => Assert.Equal(0, game.Run(() => CareerGame.Career.GetFactionReputation(f.ID))));
+		}
+	}
+}
