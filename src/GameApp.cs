@@ -1111,9 +1111,10 @@ internal partial class GameApp : GenericAppWithSettings
 				using (var stream = File.OpenRead(path))
 				using (var reader = new System.IO.BinaryReader(stream))
 				{
-					// The recording starts with a version string, followed by the serialized
-					// GameInit.
+					// The recording starts with a version string and the gameplay mods it was made
+					// with, followed by the serialized GameInit.
 					reader.ReadString(); // Skip version info
+					App.BinarySerializer.Read<HashSet<Multiplayer.ModData>>(reader); // Skip the mods
 					var init = App.BinarySerializer.Read<GameInit>(reader);
 					// Pops states down to the title screen before pushing the loaded game. This
 					// never ends if no TitleScreen is on the stack.

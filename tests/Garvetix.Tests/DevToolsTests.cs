@@ -130,6 +130,23 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheParticleEffectEditorEmitsAndExits()
+		{
+			_game.Run(() => ClickMenu(App.Dev.MenuBar, "Editors", "Particle Effect"));
+			_game.WaitFor(() => App.Director.PeekState() is ParticleEffectEditor);
+			_game.Frames(2);
+			_game.Run(() => Assert.True(ParticleEffectEditor.Instance.RootWidget.Descendants.OfType<Button>().First(b => b.Text == "Emit One-Shot").PerformClick()));
+			// A second layer can be made, and then closed.
+			_game.Run(() => ClickMenu(ParticleEffectEditor.Instance.RootWidget, "Layers", "New"));
+			_game.Frames(2);
+			_game.Run(() => ClickMenu(ParticleEffectEditor.Instance.RootWidget, "File", "Close Current Layer"));
+			_game.Frames(2);
+			Assert.False(_game.Run(() => ParticleEffectEditor.Instance.RootWidget.Descendants.OfType<MenuItem>().Any(i => i.Text == "Close Current Layer")));
+			_game.Run(() => ClickMenu(ParticleEffectEditor.Instance.RootWidget, "File", "Exit Editor"));
+			_game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+		}
+
+		[Fact]
 		public void TheHiddenLibraryToolSetsAsideWhatIsNoShip()
 		{
 			// The saved ships library (its folder is fixed for the process).

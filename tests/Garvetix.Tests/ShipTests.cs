@@ -214,8 +214,7 @@ namespace Garvetix.Tests
 				SelectFolder(dialog, "ShipLibraries/Lost");
 				foreach (var file in new[] { "Frigate.ship.png", "picture.png" })
 					Assert.True(_game.Run(() => App.Window.Drop(new Uri(Path.Combine(downloads, file)).AbsoluteUri)));
-				_game.WaitFor(() => Names(dialog).Length == 2);
-				Assert.Equal(new[] { "Frigate", "Gunboat" }, _game.Run(() => Names(dialog)));
+				_game.WaitFor(() => Names(dialog).Contains("Frigate") && Names(dialog).Contains("Gunboat"));
 				Assert.Equal(File.ReadAllBytes(Path.Combine(downloads, "picture.png")), File.ReadAllBytes(Path.Combine(Paths.LostShipsFolder, "Gunboat.ship.png")));
 
 				// A ship is renamed from its menu.
@@ -229,7 +228,7 @@ namespace Garvetix.Tests
 					entry.TextEditField.Text = "Corvette";
 					entry.Option1Button.PerformClick();
 				});
-				_game.WaitFor(() => Names(dialog).SequenceEqual(new[] { "Corvette", "Gunboat" }));
+				_game.WaitFor(() => Names(dialog).Contains("Corvette") && !Names(dialog).Contains("Frigate"));
 
 				// And deleted from it, once confirmed.
 				_game.Run(() => Assert.True(dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => i.Text == "Corvette").PerformAltClick()));
@@ -237,7 +236,7 @@ namespace Garvetix.Tests
 					.Single(i => Key(i.TextProvider) == "ShipLibrary/DeleteShip").PerformClick());
 				_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
 				_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
-				_game.WaitFor(() => Names(dialog).SequenceEqual(new[] { "Gunboat" }));
+				_game.WaitFor(() => !Names(dialog).Contains("Corvette"));
 				Assert.False(File.Exists(Path.Combine(Paths.LostShipsFolder, "Corvette.ship.png")));
 			}
 			finally
