@@ -875,8 +875,7 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
     private bool CloseOpenWindows()
     {
         bool flag = false;
-        using (TempList<WindowBox> tempList = TempList<WindowBox>.Alloc((IList<WindowBox>) this.
-            FloatingWindows.Children))
+        using (TempList<WindowBox> tempList = TempList<WindowBox>.Alloc(this.FloatingWindows.Children))
         {
             // The loop runs over a copy because clicking close can take windows out of
             // FloatingWindows.

@@ -577,10 +577,10 @@ namespace Garvetix.Modes.Pvp.Domination
 			var mpPlayer = Init.MPPlayers[Game.LocalPlayerIndex];
 			if (!mpPlayer.IsObserver)
 			{
-				// Players see the mode's own ship buttons, so the battle timer, time limit and
-				// speed indicator are left out. The ship construction feature is also removed when
-				// Init.ShipConstruction is set.
-				var guiFeatures = GuiFeatures.All & ~GuiFeatures.TimeRemaining;
+				// Players see the mode's own ship buttons, with the time box moved below them and
+				// the money label showing the income. The ship construction feature is also
+				// removed when Init.ShipConstruction is set.
+				var guiFeatures = GuiFeatures.All & ~GuiFeatures.DisableMoney;
 				if (Init.ShipConstruction)
 					guiFeatures &= ~(GuiFeatures.DisableBuild | GuiFeatures.DisablePaint);
 				CreateModeSpecificGui(guiFeatures);

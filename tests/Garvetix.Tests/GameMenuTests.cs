@@ -1,0 +1,83 @@
+using System;
+using System.Linq;
+using Garvetix.Codex;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Halfling;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>The pause menu of a creative game, in a program of its own (its last step quits to the desktop).</summary>
+	public class GameMenuTests
+	{
+		static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
+
+		static Widget Top => ((GuiRoot)App.Director.PeekState()!).RootWidget;
+
+		static void Press(GameFixture game, ViKey key)
+		{
+			game.Run(() => App.Keyboard.SetKeyDown(key, true));
+			game.Frames(2);
+			game.Run(() => App.Keyboard.SetKeyDown(key, false));
+			game.Frames(2);
+		}
+
+		/// <summary>Clicks the menu's button, waits for the dialog it opens, closes that with its button, and is back on the menu.</summary>
+		static void OpenAndClose<T>(GameFixture game, string button, string close)
+		{
+			Assert.True(game.Run(() => TestWidgets.FindButton(Top, button).PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is T);
+			Assert.True(game.Run(() => TestWidgets.FindButton(Top, close).PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+		}
+
+		[Fact]
+		public void EscapeOpensThePauseMenuWhoseButtonsLeadToTheirScreens()
+		{
+			using var game = new GameFixture();
+			CreativeTests.StartNewGame(game);
+			var first = game.Run(() => Root);
+
+			// Esc opens the menu over the game, and closes it again (Resume's key).
+			Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+
+			OpenAndClose<CodexDialog>(game, "GameMenu/Codex", "Misc/Close");
+			OpenAndClose<SettingsDialog>(game, "GameMenu/Settings", "Misc/Cancel");
+			OpenAndClose<FeedbackDialog>(game, "GameMenu/Feedback", "Misc/Cancel");
+			Assert.True(game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Resume").PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+
+			// New Game asks first; the new game replaces this one.
+			Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			Assert.True(game.Run(() => TestWidgets.FindButton(Top, "GameMenu/NewGame").PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is NewGameDialog);
+			game.Run(() => TestWidgets.FindButton(Top, "CreativeModeConfig/Name").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is NewGameConfigDialog);
+			game.Run(() => TestWidgets.FindButton(Top, "NewGame/Start").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameRoot root && root != first);
+			Assert.Single(game.Run(() => App.Director.States.OfType<GameRoot>().ToList()));
+
+			// Quit, Quit to Desktop ends the program.
+			Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Quit").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is ThreeButtonDialog);
+			game.Run(() => ((ThreeButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
+			Assert.True(game.WaitForExit(TimeSpan.FromSeconds(60)));
+		}
+	}
+}

@@ -1,0 +1,204 @@
+using System;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui.Build;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// A creative game started from the title screen, in which the player has built a ship with the
+	/// build toolbox: a cockpit, crew quarters, a fuel tank, an FTL drive, two thrusters and a cannon.
+	/// </summary>
+	public sealed class ShipGameFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture();
+		internal Ship Ship { get; }
+
+		public ShipGameFixture()
+		{
+			var game = Game;
+			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+			game.Run(() => TestWidgets.FindButton(((TitleScreen)App.Director.PeekState()!).RootWidget, "TitleScreen/NewGame").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is NewGameDialog);
+			game.Run(() => TestWidgets.FindButton(((NewGameDialog)App.Director.PeekState()!).RootWidget, "CreativeModeConfig/Name").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is NewGameConfigDialog);
+			game.Run(() => TestWidgets.FindButton(((NewGameConfigDialog)App.Director.PeekState()!).RootWidget, "NewGame/Start").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			// Zoomed in, so that a cell of a ship is some pixels wide.
+			for (int i = 0; i < 10; i++)
+			{
+				game.Run(() => App.Input.Mouse.Scroll(1));
+				game.Frames(1);
+			}
+			game.Frames(30);
+			Ship = ShipJobs.NewShip(game, new Vector2(800, 450));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/CrewQuarters", new IntVector2(2, 0));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/FuelTank", new IntVector2(0, 2));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/FtlDrive", new IntVector2(2, 2));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(0, 4));
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(3, 4));
+			ShipJobs.Place(game, Ship, "Weapons", "Parts/Cannon", new IntVector2(1, -2));
+			// Thrusters turned round, to brake.
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(0, -2), 2);
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(3, -2), 2);
+			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			game.Frames(5);
+		}
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	/// <summary>What a player does with ships: the mouse on the game's screen and the widgets of its GUI.</summary>
+	static class ShipJobs
+	{
+		public static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
+
+		/// <summary>The widget of the game's GUI whose tooltip has this key.</summary>
+		public static T ByTip<T>(string key) where T : Widget
+			=> Root.Gui.RootWidget.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
+
+		public static Vector2 ToScreen(Vector2 world) => Root.Sim.Viewport.TransformScreenPointFromWorld(world);
+
+		/// <summary>The point of the screen at a point of a ship, in cells.</summary>
+		public static Vector2 AtCell(GameFixture game, Ship ship, Vector2 cell) => game.Run(() => ToScreen(ship.TransformPointToWorld(cell)));
+
+		public static void Click(GameFixture game, Vector2 at, MouseButton button = MouseButton.Left)
+		{
+			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)at));
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.SetButtonDown(button, true));
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.SetButtonDown(button, false));
+			game.Frames(2);
+		}
+
+		/// <summary>The new ship button, then a click in space: the ship started there, with its build toolbox open.</summary>
+		public static Ship NewShip(GameFixture game, Vector2 at)
+		{
+			int before = game.Run(() => Root.Sim.Ships.Count());
+			game.Run(() => ByTip<ImageListItem>("Hud/NewShipTip").IsSelected = true);
+			Click(game, at);
+			game.WaitFor(() => Root.Sim.Ships.Count() == before + 1 && Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			return game.Run(() => Root.Sim.Ships.Last());
+		}
+
+		public static void RightClick(GameFixture game, Vector2 at) => Click(game, at, MouseButton.Right);
+
+		/// <summary>A click on the ship, with no tool in hand, selects it alone.</summary>
+		public static void Select(GameFixture game, Ship ship)
+		{
+			game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			var at = game.Run(() => ToScreen(ship.Location));
+			RightClick(game, at);
+			Click(game, at);
+			game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+		}
+
+		public static string[] Parts(Ship ship) => ship.Parts.Select(p => p.Rules.ID + "@" + p.Location).OrderBy(s => s).ToArray();
+
+		public static string[] Blueprints(Ship ship) => ship.BlueprintParts.Select(p => p.Rules.ID + "@" + p.Location).OrderBy(s => s).ToArray();
+
+		/// <summary>Picks a part of a group of the build toolbox's palette and clicks where its top left cell goes.</summary>
+		public static void Place(GameFixture game, Ship ship, string group, string part, IntVector2 cell, int quarterTurns = 0)
+		{
+			game.Run(() => Root.Gui.ShipGui.BuildToolbox.Descendants.OfType<ListItem>().First(l => (l.TextProvider as Localization.KeyString)?.Key == "EditorGroups/" + group).IsSelected = true);
+			var item = game.Run(() => ByTip<ImageListItem>(part));
+			game.Run(() => item.IsSelected = true);
+			for (int i = 0; i < quarterTurns; i++)
+			{
+				// The rotate key turns the part held.
+				game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.Period, true));
+				game.Frames(2);
+				game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.Period, false));
+				game.Frames(2);
+			}
+			var size = game.Run(() => ((Ships.Parts.PartRules)item.UserData!).Size);
+			if (quarterTurns % 2 == 1)
+				size = new IntVector2(size.Y, size.X);
+			// The part is laid centred on the cursor.
+			Click(game, AtCell(game, ship, (Vector2)cell + (Vector2)size / 2));
+		}
+	}
+
+	public class ShipJobsTests : IClassFixture<ShipGameFixture>
+	{
+		readonly GameFixture _game;
+		readonly Ship _ship;
+
+		public ShipJobsTests(ShipGameFixture fixture)
+		{
+			_game = fixture.Game;
+			_ship = fixture.Ship;
+		}
+
+		[Fact]
+		public void TheBuildToolboxBuildsTheNewShipAtOnceInFreeBuild()
+		{
+			Assert.Equal(new[] { "garvetix.cannon@(1, -2)", "garvetix.cockpit@(0, 0)", "garvetix.crew_quarters@(2, 0)", "garvetix.ftl_drive@(2, 2)",
+				"garvetix.fuel_tank@(0, 2)", "garvetix.thruster@(0, -2)", "garvetix.thruster@(0, 4)", "garvetix.thruster@(3, -2)", "garvetix.thruster@(3, 4)" }, _game.Run(() => ShipJobs.Parts(_ship)));
+			Assert.Equal(ShipJobs.Parts(_ship), _game.Run(() => ShipJobs.Blueprints(_ship)));
+			// Doors were laid by themselves between the walled rooms.
+			Assert.True(_game.Run(() => _ship.Doors.Count()) > 0);
+		}
+
+		[Fact]
+		public void BlueprintsAreBuiltAllAtOnceOrCancelled()
+		{
+			var ship = ShipJobs.NewShip(_game, new Vector2(250, 350));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").PerformClick());
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(-1, 0));
+			Assert.Equal(new[] { "garvetix.cockpit@(0, 0)" }, _game.Run(() => ShipJobs.Parts(ship)));
+			Assert.Equal(new[] { "garvetix.armor@(-1, 0)", "garvetix.cockpit@(0, 0)" }, _game.Run(() => ShipJobs.Blueprints(ship)));
+
+			// Build all: the blueprints become parts.
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip").PerformClick());
+			_game.WaitFor(() => ShipJobs.Parts(ship).Length == 2);
+
+			// Cancel: the blueprints go back to what is built.
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(-1, 1));
+			Assert.Equal(3, _game.Run(() => ship.BlueprintParts.Count()));
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
+			_game.WaitFor(() => ShipJobs.Blueprints(ship).SequenceEqual(ShipJobs.Parts(ship)));
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").PerformClick());
+		}
+
+		[Fact]
+		public void MirrorLaysTheMirroredPartAndTheEraserTakesAPartAway()
+		{
+			var ship = ShipJobs.NewShip(_game, new Vector2(1350, 350));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/MirrorTip").PerformClick());
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(-1, 0));
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/MirrorTip").PerformClick());
+			Assert.Equal(new[] { "garvetix.armor@(-1, 0)", "garvetix.armor@(2, 0)", "garvetix.cockpit@(0, 0)" }, _game.Run(() => ShipJobs.Parts(ship)));
+
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/EraseTip").IsSelected = true);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(2.5f, 0.5f)));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Length == 2);
+			Assert.Equal(new[] { "garvetix.armor@(-1, 0)", "garvetix.cockpit@(0, 0)" }, _game.Run(() => ShipJobs.Parts(ship)));
+		}
+
+		[Fact]
+		public void AShipMovesToThePointClicked()
+		{
+			ShipJobs.Select(_game, _ship);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/MoveTip").IsSelected = true);
+			// A point ahead of the ship.
+			var target = _game.Run(() => _ship.TransformPointToWorld(new Vector2(2, -6)));
+			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(target)));
+			Assert.IsType<Ships.Commands.MoveCommand>(_game.Run(() => _ship.Commands.CurDisplayedCommand));
+			_game.WaitFor(() => _ship.DetWorldCenter.DistanceTo(target) < 2.5f, TimeSpan.FromSeconds(60));
+		}
+	}
+}
