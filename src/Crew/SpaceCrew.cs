@@ -237,9 +237,15 @@ namespace Garvetix.Crew
 				target = ship.DetTransformPointToWorld(dest.SpecificPoint ?? Vector2.Zero);
 				targetVelocity = (Vector2)ship.Physics.Body.GetLinearVelocityFromWorldPoint(target);
 			}
+			else if (dest.SpacePoint is { } spacePoint)
+			{
+				target = spacePoint;
+			}
 			else
 			{
-				target = dest.SpacePoint!.Value;
+				// The destination's part has left its ship (salvaged or destroyed): the job gives
+				// another at the soul's next update.
+				return;
 			}
 
 			var offset = target - DetWorldLocation;

@@ -27,18 +27,7 @@ namespace Garvetix.Tests
 		public HudFixture()
 		{
 			var game = Game;
-			game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
-			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
-			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
-			game.Run(() => TestWidgets.FindButton(((TitleScreen)App.Director.PeekState()!).RootWidget, "TitleScreen/ShipLibrary").PerformClick());
-			game.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
-			var dialog = game.Run(() => (ShipLibraryDialog)App.Director.PeekState()!);
-			game.Run(() => dialog.RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => (f.TextProvider as Localization.KeyString)?.Key == "ShipLibraries/BuiltIn").PerformClick());
-			game.WaitFor(() => dialog.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.Text == "Gunboat"));
-			game.Run(() => dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => i.Text == "Gunboat").PerformClick());
-			game.Run(() => TestWidgets.FindButton(dialog.RootWidget, "ShipLibrary/OkayPlaytest").PerformClick());
-			game.WaitFor(() => App.Director.PeekState() is GameRoot);
-			Ship = game.Run(() => Hud.Root.Sim.PlayerInput.SelectedShips.Single());
+			Ship = Hud.PlayTest(game, "Gunboat");
 			// Zoomed in, so that a cell of the ship is some pixels wide.
 			for (int i = 0; i < 10; i++)
 			{
@@ -51,8 +40,63 @@ namespace Garvetix.Tests
 		public void Dispose() => Game.Dispose();
 	}
 
+	/// <summary>What the player does in the game's HUD.</summary>
 	static class Hud
 	{
+		/// <summary>From the title screen: the ship library's built-in ship of this name, play-tested; returns it (selected).</summary>
+		public static Ship PlayTest(GameFixture game, string name)
+		{
+			game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
+			game.Run(() => (App.Director.PeekState() as OneButtonDialog)?.Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+			game.Run(() => TestWidgets.FindButton(((TitleScreen)App.Director.PeekState()!).RootWidget, "TitleScreen/ShipLibrary").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
+			var dialog = game.Run(() => (ShipLibraryDialog)App.Director.PeekState()!);
+			game.Run(() => dialog.RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => (f.TextProvider as Localization.KeyString)?.Key == "ShipLibraries/BuiltIn").PerformClick());
+			game.WaitFor(() => dialog.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.Text == name));
+			game.Run(() => dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => i.Text == name).PerformClick());
+			game.Run(() => TestWidgets.FindButton(dialog.RootWidget, "ShipLibrary/OkayPlaytest").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			return game.Run(() => Root.Sim.PlayerInput.SelectedShips.Single());
+		}
+
+		/// <summary>Presses the keys together for two frames, then lets them go.</summary>
+		public static void Press(GameFixture game, params ViKey[] keys)
+		{
+			game.Run(() => { foreach (var k in keys) App.Keyboard.SetKeyDown(k, true); });
+			game.Frames(2);
+			game.Run(() => { foreach (var k in keys) App.Keyboard.SetKeyDown(k, false); });
+			game.Frames(2);
+		}
+
+		/// <summary>Picks a colour in the open colour picker by its hex code, as typed in the picker's menu.</summary>
+		public static void PickColor(GameFixture game, string hex)
+		{
+			var picker = game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<ColorPicker>().Single());
+			game.Run(() =>
+			{
+				Assert.True(picker.OptionsMenu.PerformClick());
+				var sub = picker.OptionsMenu.MenuBox.Children.OfType<MenuSubCategory>().Single(m => ((Localization.KeyString)m.TextProvider!).Key == "ColorPicker/Hex");
+				Assert.True(sub.PerformClick());
+				var field = sub.MenuBox.Descendants.OfType<TextEditField>().Single();
+				field.FocusController.Focus();
+				field.Text = "";
+				field.TypeText(hex);
+				field.FocusController.RelinquishFocus();
+			});
+		}
+
+		/// <summary>The selected ship's paint toolbox, its roof's swatch, and the colour picked.</summary>
+		public static void PaintRoof(GameFixture game, Ship ship, string hex)
+		{
+			if (!game.Run(() => Root.Gui.ShipGui.PaintToolbox.SelfActive))
+				game.Run(() => Root.Gui.ShipGui.PaintButton.PerformClick());
+			game.WaitFor(() => Root.Gui.ShipGui.PaintToolbox.SelfActive);
+			game.Run(() => ByTip<Button>("PaintBox/RoofColorTip").PerformClick());
+			PickColor(game, hex);
+			game.WaitFor(() => ship.Metadata.RoofBaseColor == Halfling.Graphics.Color.FromHex(hex + "FF"));
+		}
+
 		public static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
 		public static Vector2 ToScreen(Vector2 world) => Root.Sim.Viewport.TransformScreenPointFromWorld(world);
 
@@ -99,6 +143,33 @@ namespace Garvetix.Tests
 			return _game.Run(() => Hud.Root.Sim.PlayerInput.SelectedParts.Single());
 		}
 
+		/// <summary>Places the saved Scout with the creative ships toolbox where the player clicks.</summary>
+		Ship PlaceScout(Vector2 at)
+		{
+			_game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Hud.Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
+			_game.Run(() => Hud.Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			int before = _game.Run(() => Hud.Root.Sim.Ships.Count());
+			Hud.Click(_game, at);
+			_game.WaitFor(() => Hud.Root.Sim.Ships.Count() == before + 1);
+			_game.Run(() => Hud.Root.Gui.StateSelectionManager.ClearSelected());
+			return _game.Run(() => Hud.Root.Sim.Ships.Last());
+		}
+
+		/// <summary>The entry of the parts card's menu (opened) whose text has this key, with these arguments if formatted.</summary>
+		static Button PartsMenuItem(string key, params object[] args)
+		{
+			var menu = Hud.Root.Gui.ShipGui.PartsCard.Menu;
+			if (!menu.IsMenuOpen)
+				menu.PerformClick();
+			foreach (var sub in menu.MenuBox.Descendants.OfType<MenuSubCategory>())
+				if (!sub.IsMenuOpen)
+					sub.PerformClick();
+			return menu.MenuBox.Descendants.OfType<Button>().Single(b => b.TextProvider is Localization.KeyString k && k.Key == key
+				|| b.TextProvider is Localization.FormattedKeyString f && f.Key == key && f.Args.Take(args.Length).SequenceEqual(args));
+		}
+
 		[Fact]
 		public void ThePartsCardControlsTheSelectedParts()
 		{
@@ -108,14 +179,163 @@ namespace Garvetix.Tests
 			Assert.True(_game.Run(() => weapon.IsOperational));
 
 			// The cannon's power switch: off, the cannon is not operational; on again, it is.
-			var btn = _game.Run(() => Hud.ByTip<Button>("PartCommands/CannonOnTip"));
-			var toggle = _game.Run(() => Ships.Parts.UI.PartUIToggle.GetOnPart(cannon, new Data.ID<PartToggleGuiRules>("garvetix.cannon_power")));
-			string dbg = _game.Run(() => $"active {btn.IsActive} {btn.SelfInputActive} click {btn.PerformClick()} mode {toggle.Mode} op {toggle.IsOperational} type {btn.GetType().Name}");
-			_game.Frames(10);
-			dbg += _game.Run(() => $" after mode {toggle.Mode} weapon {weapon.IsOperational}");
-			Assert.Fail(dbg);
+			_game.Run(() => Hud.ByTip<Button>("PartCommands/CannonOnTip").PerformClick());
+			_game.WaitFor(() => !weapon.IsOperational);
 			_game.Run(() => Hud.ByTip<Button>("PartCommands/CannonOffTip").PerformClick());
 			_game.WaitFor(() => weapon.IsOperational);
+
+			// Its weapon binding, from the card's menu: the first fire key, then none.
+			_game.Run(() => PartsMenuItem("Hud/WeaponBindingFmt", 1).PerformClick());
+			_game.WaitFor(() => weapon.DirectControlBinding == 0);
+			_game.Run(() => PartsMenuItem("Hud/WeaponBindingNone").PerformClick());
+			_game.WaitFor(() => weapon.DirectControlBinding == null);
+
+			// The targeter: a click on another ship makes it the cannon's target; its cancel button clears it.
+			var scout = PlaceScout(_game.Run(() => Hud.ToScreen(_ship.WorldCenter)) + new Vector2(0, -350));
+			cannon = SelectPart(new Vector2(1.5f, -1));
+			_game.Run(() => Hud.ByTip<ToggledImageButton>("PartCommands/CannonTargetTip").PerformClick());
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(scout.WorldCenter)));
+			_game.WaitFor(() => weapon.ExplicitTargets.CurDisplayedTarget?.Target == scout);
+			_game.Run(() => Hud.ByTip<Button>("PartCommands/CancelCannonTargetTip").PerformClick());
+			_game.WaitFor(() => weapon.ExplicitTargets.CurDisplayedTarget == null);
+
+			// The fuel tank's vent: a tenth of a full tank goes.
+			var tank = SelectPart(new Vector2(2.5f, 3.5f));
+			var storage = _game.Run(() => tank.GetComponent<Ships.Parts.Resources.ResourceStorage>(new Data.ID<PartComponentRules>("Storage")));
+			_game.Run(() => storage.AddResources(50));
+			_game.WaitFor(() => storage.ResourcesReadyToUse == 50);
+			_game.Run(() => Hud.ByTip<Button>("PartCommands/VentFuelTip").PerformClick());
+			_game.WaitFor(() => storage.ResourcesReadyToUse == 40);
+
+			// Creative's Destroy, once confirmed, takes the selected part away.
+			cannon = SelectPart(new Vector2(3.5f, -1));
+			_game.Run(() => PartsMenuItem("CreativeMode/PartDestruct").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => !_ship.Parts.Contains(cannon));
+		}
+
+		/// <summary>Selects the ship alone with a click on it, then clicks an entry of the ship card's menu.</summary>
+		void ClickShipMenuItem(Ship ship, string key)
+		{
+			_game.Run(() => { Hud.Root.Sim.PlayerInput.ClearSelectedParts(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == ship && Hud.Root.Gui.ShipGui.ShipsCard.Menu.IsActive);
+			_game.Run(() =>
+			{
+				var menu = Hud.Root.Gui.ShipGui.ShipsCard.Menu;
+				Assert.True(menu.PerformClick());
+				Assert.True(TestWidgets.FindButton(menu.MenuBox, key).PerformClick());
+			});
+		}
+
+		[Fact]
+		public void TheShipCardAbandonsAndSelfDestructsShipsOnceConfirmed()
+		{
+			var center = _game.Run(() => Hud.ToScreen(_ship.WorldCenter));
+			var scout = PlaceScout(center + new Vector2(-500, 0));
+
+			// Abandon, answered No, keeps the ship; Yes leaves it to no one, without its crew.
+			ClickShipMenuItem(scout, "Hud/AbandonShip");
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
+			_game.Frames(5);
+			Assert.Equal(_game.Run(() => _ship.Metadata.PlayerIndex), _game.Run(() => scout.Metadata.PlayerIndex));
+			ClickShipMenuItem(scout, "Hud/AbandonShip");
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => scout.Metadata.PlayerIndex == -3 && scout.Crew.Assigned.Count == 0);
+
+			// The salvage tool of the player's ship, then a click on a part of the abandoned one: the crew are sent to take it.
+			var part = _game.Run(() => scout.Parts.First(p => p.Rules.ID.ToString() == "garvetix.cannon"));
+			Hud.Click(_game, center);
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			_game.Run(() => Hud.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(part.WorldCenter)));
+			_game.WaitFor(() => _ship.Resources.IsSalvaging(part, Game.Multiplayer.MPValueType.Confirmed));
+
+			// Self-destruct, once confirmed, destroys the self-destructible parts of another ship: its command is gone.
+			var other = PlaceScout(center + new Vector2(500, 0));
+			ClickShipMenuItem(other, "Hud/SelfDestruct");
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => other.IsSelfDestructing);
+			_game.WaitFor(() => !other.Parts.Any(p => p.Rules.IsSelfDestructible), TimeSpan.FromSeconds(60));
+			Assert.False(_game.Run(() => other.Commands.CanExecuteCommands));
+		}
+
+		[Fact]
+		public void ThePaintToolboxPaintsTheShipAndKeepsSchemesInTheSettings()
+		{
+			_game.Run(() => { Hud.Root.Sim.PlayerInput.ClearSelectedParts(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+
+			// The roof's swatch opens a picker; the colour picked paints the roof.
+			Hud.PaintRoof(_game, _ship, "FF0000");
+			// The first decal layer's swatch paints that layer.
+			_game.Run(() => Hud.Root.Gui.RootWidget.Descendants.OfType<Button>().First(b => b.ToolTips.TextProvider is Localization.FormattedKeyString f && f.Key == "PaintBox/DecalColorTipFmt").PerformClick());
+			Hud.PickColor(_game, "00FF00");
+			_game.WaitFor(() => _ship.Metadata.GetPaintScheme().RoofDecalColors[0] == Halfling.Graphics.Color.FromHex("00FF00FF"));
+
+			// Save Scheme keeps the ship's paint in the settings file; a scheme's swatch paints it back.
+			int schemes = _game.Run(() => Settings.PaintSchemes.Count);
+			_game.Run(() => TestWidgets.FindButton(Hud.Root.Gui.ShipGui.PaintToolbox, "PaintBox/SaveScheme").PerformClick());
+			Assert.Equal(schemes + 1, _game.Run(() => Settings.PaintSchemes.Count));
+			Assert.Contains("PaintSchemes", File.ReadAllText(Paths.SettingsFile));
+			Hud.PaintRoof(_game, _ship, "0000FF");
+			_game.WaitFor(() => Hud.Root.Gui.RootWidget.Descendants.OfType<Button>().Count(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "PaintBox/ApplySchemeTip") == schemes + 1);
+			_game.Run(() => Hud.Root.Gui.RootWidget.Descendants.OfType<Button>().Last(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "PaintBox/ApplySchemeTip").PerformClick());
+			_game.WaitFor(() => _ship.Metadata.RoofBaseColor == Halfling.Graphics.Color.FromHex("FF0000FF"));
+
+			// Set as Default makes the ship's paint the one of new ships.
+			_game.Run(() => TestWidgets.FindButton(Hud.Root.Gui.ShipGui.PaintToolbox, "PaintBox/SetDefault").PerformClick());
+			Assert.Equal(_game.Run(() => _ship.Metadata.GetPaintScheme()), Settings.DefaultPaintScheme);
+			_game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void AltEnterTogglesFullscreen()
+		{
+			Assert.Equal(Halfling.Windows.WindowMode.Windowed, _game.Run(() => App.Window.WindowMode));
+			Hud.Press(_game, ViKey.Alt, ViKey.Enter);
+			Assert.Equal(Settings.PreferBorderlessWindowToggle ? Halfling.Windows.WindowMode.Borderless : Halfling.Windows.WindowMode.Fullscreen, _game.Run(() => App.Window.WindowMode));
+			Hud.Press(_game, ViKey.Alt, ViKey.Enter);
+			Assert.Equal(Halfling.Windows.WindowMode.Windowed, _game.Run(() => App.Window.WindowMode));
+		}
+	}
+
+	/// <summary>Lost-ship rescue: a ship with unsaved edits that leaves the sim is saved to the user's Lost Ships, in a program of its own.</summary>
+	public class LostShipTests
+	{
+		[Fact]
+		public void AnEditedShipLeftBehindIsSavedToTheLostShips()
+		{
+			using var game = new GameFixture();
+			string folder = game.Run(() => (string)Paths.LostShipsFolder);
+			// Twice: a play-tested ship, painted, then the game quit to the title screen; the second is saved beside the first.
+			foreach (var (color, file) in new[] { ("FF0000", "Scout.ship.png"), ("00FF00", "Scout (2).ship.png") })
+			{
+				var ship = Hud.PlayTest(game, "Scout");
+				Assert.False(game.Run(() => ship.Metadata.HasUnsavedChanges));
+				Hud.PaintRoof(game, ship, color);
+				Assert.True(game.Run(() => ship.Metadata.HasUnsavedChanges));
+				game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
+				Hud.Press(game, ViKey.Escape);
+				game.WaitFor(() => App.Director.PeekState() is GameMenu);
+				game.Run(() => TestWidgets.FindButton(((GameMenu)App.Director.PeekState()!).RootWidget, "GameMenu/Quit").PerformClick());
+				game.WaitFor(() => App.Director.PeekState() is ThreeButtonDialog);
+				game.Run(() => ((ThreeButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+				game.WaitFor(() => App.Director.PeekState() is TitleScreen && File.Exists(Path.Combine(folder, file)), TimeSpan.FromSeconds(60));
+				var saved = game.Run(() => Ship.Load(Path.Combine(folder, file)));
+				Assert.Equal(Halfling.Graphics.Color.FromHex(color + "FF"), saved.Metadata.RoofBaseColor);
+			}
+			// An unedited ship is not saved.
+			Hud.PlayTest(game, "Gunboat");
+			game.Run(() => App.Director.PopState(App.Director.PeekState()!));
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+			game.Frames(10);
+			Assert.Equal(2, Directory.GetFiles(folder).Length);
 		}
 	}
 }

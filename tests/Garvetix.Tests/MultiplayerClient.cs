@@ -11,15 +11,18 @@ namespace Garvetix.Tests
 	/// <summary>
 	/// The client of the multiplayer tests: a second process of the program (the test assembly run
 	/// with --mp-client) that a player drives as a test would. From the title screen it opens the LAN
-	/// lobby, joins the game of the host at the given port when it shows in the list, chats, waits for the host's chat, readies up and plays
-	/// the game the host launches, until "quit" comes on its standard input. Each step it reaches
-	/// is written to its standard output as "CLIENT step"; a fault as "CLIENT failed ...".
+	/// lobby and either joins the game of the host at the given port when it shows in the list,
+	/// chats, readies up, plays the game the host launches and goes back to the setup screen with
+	/// the host; or (direct) waits for the host's lobby chat, joins through Direct Connect with the
+	/// game's password and leaves.
+	/// Then it waits for "quit" on its standard input. Each step it reaches is written to its
+	/// standard output as "CLIENT step"; a fault as "CLIENT failed ...".
 	/// </summary>
 	static class MultiplayerClient
 	{
-		public const string ClientChat = "Hello from the client", HostChat = "Hello from the host";
+		public const string ClientChat = "Hello from the client", HostChat = "Hello from the host", HostLobbyChat = "Hello lobby", Password = "secret";
 
-		public static int Run(int hostPort)
+		public static int Run(int hostPort, bool direct)
 		{
 			try
 			{
@@ -30,35 +33,88 @@ namespace Garvetix.Tests
 				game.WaitFor(() => App.Director.PeekState() is SteamLobbyScreen);
 				game.Run(() => MultiplayerTests.Find("LobbyScreen/LAN").PerformClick());
 				game.WaitFor(() => App.Director.PeekState() is LanLobbyScreen);
-
-				// The host's game shows in the list once its broadcast is heard (other games on this
-				// machine may show too).
-				game.WaitFor(() => HostsGame(hostPort) != null, TimeSpan.FromSeconds(60));
-				game.Run(() => HostsGame(hostPort)!.PerformClick());
-				game.Run(() => MultiplayerTests.Find("LobbyScreen/JoinGame").PerformClick());
-				game.WaitFor(() => App.Director.PeekState() is GameSetupScreen, TimeSpan.FromSeconds(60));
-				var setup = game.Run(() => (GameSetupScreen)App.Director.PeekState()!);
-				Report("joined");
-
-				game.Run(() => MultiplayerTests.SendChat(setup, ClientChat));
-				game.WaitFor(() => MultiplayerTests.HasChat(setup, HostChat), TimeSpan.FromSeconds(60));
-				Report("heard host");
-
-				game.WaitFor(() => MultiplayerTests.Find("GameSetupScreen/Ready").SelfInputActive);
-				game.Run(() => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick());
-				game.WaitFor(() => App.Director.PeekState() is Game.GameRoot, TimeSpan.FromSeconds(120));
-				game.Frames(30);
-				Report("in game " + game.Run(() => ((Game.GameRoot)App.Director.PeekState()!).Mode.GetType().Name));
-
-				while (Console.ReadLine() is string line && line != "quit")
-				{
-				}
-				return 0;
+				var lobby = game.Run(() => (LanLobbyScreen)App.Director.PeekState()!);
+				return direct ? JoinDirectlyAndLeave(game, lobby, hostPort) : JoinFromTheListAndPlay(game, hostPort);
 			}
 			catch (Exception ex)
 			{
 				Report("failed " + ex.ToString().Replace('\n', ' '));
 				return 1;
+			}
+		}
+
+		static int JoinFromTheListAndPlay(GameFixture game, int hostPort)
+		{
+			// The host's game shows in the list once its broadcast is heard (other games on this
+			// machine may show too).
+			game.WaitFor(() => HostsGame(hostPort) != null, TimeSpan.FromSeconds(60));
+			game.Run(() => HostsGame(hostPort)!.PerformClick());
+			game.Run(() => MultiplayerTests.Find("LobbyScreen/JoinGame").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameSetupScreen, TimeSpan.FromSeconds(60));
+			var setup = game.Run(() => (GameSetupScreen)App.Director.PeekState()!);
+			Report("joined");
+
+			game.Run(() => MultiplayerTests.SendChat(setup, ClientChat));
+			game.WaitFor(() => MultiplayerTests.HasChat(setup, HostChat), TimeSpan.FromSeconds(60));
+			Report("heard host");
+
+			game.WaitFor(() => MultiplayerTests.Find("GameSetupScreen/Ready").SelfInputActive);
+			game.Run(() => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is Game.GameRoot, TimeSpan.FromSeconds(120));
+			game.Frames(30);
+			Report("in game " + game.Run(() => ((Game.GameRoot)App.Director.PeekState()!).Mode.GetType().Name));
+
+			// The host goes back to the setup screen: so does the client, which is told so.
+			game.WaitFor(() => App.Director.States.Any(s => s == setup) && !App.Director.States.Any(s => s is Game.GameRoot), TimeSpan.FromSeconds(120));
+			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() == setup);
+			Report("back in setup");
+			WaitForQuit();
+			return 0;
+		}
+
+		static int JoinDirectlyAndLeave(GameFixture game, LanLobbyScreen lobby, int hostPort)
+		{
+			// The lobby's chat reaches every program in the LAN lobby.
+			Report("in lobby");
+			game.WaitFor(() => lobby.RootWidget.Descendants.OfType<ChatBox>().Single().Messages.Any(m => m.Text.Contains(HostLobbyChat)), TimeSpan.FromSeconds(60));
+			Report("heard lobby");
+
+			// Direct Connect takes the host's address and port.
+			game.Run(() => MultiplayerTests.Find("LobbyScreen/DirectConnect").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonTextEntryDialog);
+			game.Run(() =>
+			{
+				var dialog = (TwoButtonTextEntryDialog)App.Director.PeekState()!;
+				dialog.TextEditField.Text = "127.0.0.1:" + hostPort;
+				dialog.Option1Button.PerformClick();
+			});
+			// The host's game has a password: the host refuses the join, and the player is asked for it.
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonTextEntryDialog d && d.TextEditField.FieldStyle == TextEditField.Style.Password, TimeSpan.FromSeconds(60));
+			Report("asked for the password");
+			game.Run(() =>
+			{
+				var dialog = (TwoButtonTextEntryDialog)App.Director.PeekState()!;
+				dialog.TextEditField.Text = Password;
+				dialog.Option1Button.PerformClick();
+			});
+			game.WaitFor(() => App.Director.PeekState() is GameSetupScreen, TimeSpan.FromSeconds(60));
+			Report("joined");
+
+			// Leave Game asks first, then goes back to the lobby.
+			game.Run(() => MultiplayerTests.Find("GameSetupScreen/LeaveGame").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is LanLobbyScreen);
+			Report("left");
+			WaitForQuit();
+			return 0;
+		}
+
+		static void WaitForQuit()
+		{
+			while (Console.ReadLine() is string line && line != "quit")
+			{
 			}
 		}
 

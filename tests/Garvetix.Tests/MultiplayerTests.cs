@@ -6,6 +6,8 @@ using System.Linq;
 using Garvetix.Game;
 using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
+using Garvetix.Modes.Pvp;
+using Garvetix.Modes.Pvp.Domination;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
@@ -13,65 +15,234 @@ using Xunit;
 
 namespace Garvetix.Tests
 {
-	public class MultiplayerTests
+	/// <summary>
+	/// Multiplayer: one program (in developer mode, whose setup screen also loads replays) opens the
+	/// lobby from the title screen's Multiplayer button, goes to the LAN tab and hosts a game; each
+	/// test starts and ends at that game's setup screen. A client is a second process of the program.
+	/// </summary>
+	public class MultiplayerTests : IClassFixture<MultiplayerTests.Host>
 	{
-		[Fact]
-		public void AClientOnThisMachineFindsTheHostsLanGameJoinsChatsReadiesAndBothPlayCoOp()
+		public sealed class Host : IDisposable
 		{
-			using var host = new GameFixture();
-			var setup = HostLanGame(host);
+			public Host()
+			{
+				Game = new GameFixture(new[] { "--devmode" });
+				Setup = HostLanGame(Game);
+			}
 
-			using var client = new ClientProcess(host.Run(() => GameApp.Messenger.LocalPort));
-			host.WaitFor(() => ((Modes.MPModeConfigGui.IGameInfo)setup).Players.Count() == 2, TimeSpan.FromSeconds(90));
+			public GameFixture Game { get; }
+			internal GameSetupScreen Setup { get; }
+
+			public void Dispose() => Game.Dispose();
+		}
+
+		readonly GameFixture _host;
+		readonly GameSetupScreen _setup;
+
+		public MultiplayerTests(Host host)
+		{
+			_host = host.Game;
+			_setup = host.Setup;
+			_host.WaitFor(() => App.Director.PeekState() == _setup);
+		}
+
+		[Fact]
+		public void AClientOnThisMachineFindsTheLanGameJoinsChatsReadiesAndBothPlayCreativeCoOp()
+		{
+			SelectMode("CreativeModeConfig/Name");
+			using var client = new ClientProcess(_host.Run(() => GameApp.Messenger.LocalPort), direct: false);
+			_host.WaitFor(() => Players().Count() == 2, TimeSpan.FromSeconds(90));
 			client.Expect("joined");
-			try { host.WaitFor(() => HasChat(setup, MultiplayerClient.ClientChat), TimeSpan.FromSeconds(70)); }
-			catch { Console.WriteLine("HOSTCHAT: " + host.Run(() => string.Join(" | ", setup.ChatMessages.Select(m => m.Text)))); throw; }
-			host.Run(() => SendChat(setup, MultiplayerClient.HostChat));
+			_host.WaitFor(() => HasChat(_setup, MultiplayerClient.ClientChat));
+			_host.Run(() => SendChat(_setup, MultiplayerClient.HostChat));
 			client.Expect("heard host");
 
 			// Once the client is ready the host can start: both play the creative co-op game.
-			host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
-			host.Run(() => Find("GameSetupScreen/Start").PerformClick());
-			host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
+			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
 			client.Expect("in game CreativeGameModeManager");
-			host.Frames(30);
+
+			// The host's abort takes both back to the setup screen; then the client quits.
+			AbortToSetup();
+			client.Expect("back in setup");
 			client.Quit();
+			_host.WaitFor(() => Players().Count() == 1);
 		}
 
 		[Fact]
-		public void AHostedGameIsRecordedAndTheRecordingReplaysFromTheSetupScreenInDeveloperMode()
+		public void AClientInTheLanLobbyHearsTheHostsLobbyChatThenJoinsByDirectConnectWithThePasswordAndLeaves()
 		{
-			using var host = new GameFixture(new[] { "--devmode" });
-			var setup = HostLanGame(host);
-			host.Run(() => Find("GameSetupScreen/Start").PerformClick());
-			host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
-			// The host speeds the game up: an input of the recording.
-			host.Run(() => HudButton("Hud/IncreaseSpeedTip").PerformClick());
-			host.WaitFor(() => ((GameRoot)App.Director.PeekState()!).Sim.ClockScale.Confirmed == 2);
-			host.Frames(30);
+			var password = _host.Run(() => _setup.RootWidget.Descendants.OfType<TextEditField>().Single(f => f.FieldStyle == TextEditField.Style.Password));
+			_host.Run(() => password.TypeText(MultiplayerClient.Password));
+			try
+			{
+				using var client = new ClientProcess(_host.Run(() => GameApp.Messenger.LocalPort), direct: true);
+				client.Expect("in lobby");
+				var lobbyChat = _host.Run(() => _setup.RootWidget.Descendants.OfType<ChatBox>().Single(c => c.Messages != _setup.ChatMessages));
+				_host.Run(() =>
+				{
+					Assert.True(Find("GameSetupScreen/LobbyChat").PerformClick());
+					lobbyChat.PendingText = MultiplayerClient.HostLobbyChat;
+					Assert.True(TestWidgets.FindButton(lobbyChat, "ChatBox/Send").PerformClick());
+					Assert.True(Find("GameSetupScreen/GameChat").PerformClick());
+				});
+				client.Expect("heard lobby");
+				client.Expect("asked for the password");
+				client.Expect("joined");
+				client.Expect("left");
+				_host.WaitFor(() => Players().Count(p => !p.IsAIPlayer) == 1 && HasChat(_setup, "left the game."));
+				client.Quit();
+			}
+			finally
+			{
+				_host.Run(() => password.Text = "");
+			}
+		}
 
-			// The host aborts through the game menu: everyone goes back to the setup screen.
-			host.Run(() => HudButton("Hud/MenuTip").PerformClick());
-			host.WaitFor(() => App.Director.PeekState() is Game.Gui.GameMenu);
-			host.Run(() => Find("GameMenu/Quit").PerformClick());
-			host.WaitFor(() => App.Director.PeekState() is ThreeButtonDialog);
-			host.Run(() => ((ThreeButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
-			host.WaitFor(() => App.Director.PeekState() == setup, TimeSpan.FromSeconds(60));
+		[Fact]
+		public void AHostedGameIsRecordedAndTheRecordingReplaysFromTheSetupScreen()
+		{
+			SelectMode("CreativeModeConfig/Name");
+			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			// The host speeds the game up: an input of the recording.
+			_host.Run(() => HudButton("Hud/IncreaseSpeedTip").PerformClick());
+			_host.WaitFor(() => ((GameRoot)App.Director.PeekState()!).Sim.ClockScale.Confirmed == 2);
+			_host.Frames(30);
+			AbortToSetup();
 
 			// The recording: the game's version, its gameplay mods and how it began, then what happened.
-			var recording = host.Run(() => new DirectoryInfo(Paths.MPRecordingsFolder).GetFiles("*.rec").Single());
+			var recording = _host.Run(() => new DirectoryInfo(Paths.MPRecordingsFolder).GetFiles("*.rec").OrderBy(f => f.LastWriteTimeUtc).Last());
 			byte[] bytes = File.ReadAllBytes(recording.FullName);
 			Assert.Equal("0.25.2", new BinaryReader(new MemoryStream(bytes)).ReadString());
 
-			// Load Replay hands the file it is given to the replay RPC, which launches it.
+			// Load Replay (a developer's button) hands the file chosen in its file dialog to the replay RPC.
 			var replay = typeof(GameSetupScreen).GetField("_startReplayRpc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-			host.Run(() => ((Halfling.Network.Rpc.RpcActionInvoker<byte[]>)replay.GetValue(setup)!).Invoke(bytes));
-			host.WaitFor(() => App.Director.PeekState() is GameRoot replayed && replayed.NetManager.IsViewingReplay, TimeSpan.FromSeconds(120));
-			host.WaitFor(() => ((GameRoot)App.Director.PeekState()!).Sim.ClockScale.Confirmed == 2);
+			_host.Run(() => ((Halfling.Network.Rpc.RpcActionInvoker<byte[]>)replay.GetValue(_setup)!).Invoke(bytes));
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot replayed && replayed.NetManager.IsViewingReplay, TimeSpan.FromSeconds(120));
+			_host.WaitFor(() => ((GameRoot)App.Director.PeekState()!).Sim.ClockScale.Confirmed == 2);
+			AbortToSetup();
 		}
 
+		[Fact]
+		public void AnEliminationGameWithAnAIPlayerEndsWhenTheHostForfeits()
+		{
+			SelectMode("EliminationModeConfig/Name");
+			SelectOption("EliminationModeConfig/TimeLimit", "PvpModeConfig/TimeLimit/TenMinutes");
+			AddAIPlayer();
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Elimination.EliminationGameModeManager>();
+			// The ten minutes are running out.
+			_host.WaitFor(() => GameLabels().Any(t => t.StartsWith("09:")));
+
+			ForfeitAndReturnToSetup(mode);
+		}
+
+		[Fact]
+		public void AnArenaGameWithAnAIPlayerEndsWhenTheHostForfeits()
+		{
+			SelectMode("ArenaModeConfig/Name");
+			AddAIPlayer();
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Pointmatch.Arena.ArenaGameModeManager>();
+			// Each team's points are shown, none scored yet.
+			Assert.Equal(2, _host.Run(() => mode.Teams.Count));
+
+			ForfeitAndReturnToSetup(mode);
+		}
+
+		[Fact]
+		public void ADominationMapHasSpawnAndCapturePointsAndPaysIncome()
+		{
+			SelectMode("DominationModeConfig/Name");
+			GiveEveryPlayerAShip();
+			var mode = Launch<DominationGameModeManager>();
+			var sim = _host.Run(() => (DominationSimModeManager)mode.Sim.Mode);
+			// The map style's two spawn points and three capture points: one alone, one for each team.
+			Assert.Equal(2, _host.Run(() => sim.SpawnPoints.Count));
+			Assert.Equal(3, _host.Run(() => sim.CapturePoints.Count));
+
+			// The basic income is paid each income interval.
+			int money = _host.Run(() => mode.Game.LocalPlayerState.Money);
+			_host.WaitFor(() => mode.Game.LocalPlayerState.Money >= money + 10000, TimeSpan.FromSeconds(90));
+			AbortToSetup();
+		}
+
+		/// <summary>The players of the setup screen (read on the game's thread).</summary>
+		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
+
+		void SelectMode(string nameKey)
+		{
+			_host.Run(() => SelectItem("GameSetupScreen/GameMode", nameKey));
+			_host.WaitFor(() => App.Director.PeekState() == _setup);
+		}
+
+		void SelectOption(string labelKey, string nameKey) => _host.Run(() => SelectItem(labelKey, nameKey));
+
+		void AddAIPlayer()
+		{
+			if (_host.Run(() => Players().Any(p => p.IsAIPlayer)))
+				return;
+			_host.Run(() => Assert.True(Find("GameSetupScreen/AddAI").PerformClick()));
+		}
+
+		/// <summary>Through each player's Add Ship button, the first ship of the library.</summary>
+		void GiveEveryPlayerAShip()
+		{
+			while (_host.Run(() => Players().Any(p => p.ShipCount == 0)))
+			{
+				int ships = _host.Run(() => Players().Sum(p => p.ShipCount));
+				_host.Run(() => _setup.RootWidget.Descendants.OfType<Button>()
+					.First(b => b.IsActive && b.TextProvider is Localization.KeyString k && k.Key == "GameSetupScreen/AddShip").PerformClick());
+				_host.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
+				_host.WaitFor(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ImageListItem>().Any());
+				_host.Run(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ImageListItem>().First().PerformClick());
+				_host.Run(() => Assert.True(Find("ShipLibrary/OkaySelect").PerformClick()));
+				_host.WaitFor(() => Players().Sum(p => p.ShipCount) == ships + 1);
+			}
+		}
+
+		T Launch<T>() where T : Modes.GameModeManager
+		{
+			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive);
+			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			return _host.Run(() => Assert.IsType<T>(((GameRoot)App.Director.PeekState()!).Mode));
+		}
+
+		/// <summary>The host forfeits: the AI's team wins, and after the countdown everyone is back at the setup screen, with the match's results.</summary>
+		void ForfeitAndReturnToSetup(PvpGameModeManager mode)
+		{
+			_host.Run(() => Assert.True(HudButton(mode.GetType().Name.Replace("GameModeManager", "Mode") + "/ForfeitTip").PerformClick()));
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_host.WaitFor(() => mode.IsBattleEnded);
+			Assert.Contains("AI 1 wins!", _host.Run(GameLabels));
+			_host.WaitFor(() => App.Director.PeekState() is MatchResultsDialog, TimeSpan.FromSeconds(60));
+			_host.Run(() => Find("Misc/Close").PerformClick());
+		}
+
+		void AbortToSetup()
+		{
+			_host.Run(() => HudButton("Hud/MenuTip").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is Game.Gui.GameMenu);
+			_host.Run(() => Find("GameMenu/Quit").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is ThreeButtonDialog);
+			_host.Run(() => ((ThreeButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
+			// A PvP game shows its results over the setup screen.
+			_host.WaitFor(() => App.Director.PeekState() == _setup || App.Director.PeekState() is MatchResultsDialog, TimeSpan.FromSeconds(60));
+			if (_host.Run(() => App.Director.PeekState() is MatchResultsDialog))
+				_host.Run(() => Find("Misc/Close").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() == _setup);
+		}
+
+		static GameRoot CurrentGame => (GameRoot)App.Director.States.First(s => s is GameRoot);
+
+		static string[] GameLabels() => CurrentGame.Gui.RootWidget.Descendants.OfType<Label>().Where(l => l.IsActive).Select(l => l.Text).ToArray();
+
 		/// <summary>A button of the game's HUD, by the key of its tooltip.</summary>
-		static Button HudButton(string tipKey) => ((GameRoot)App.Director.PeekState()!).Gui.RootWidget.Descendants.OfType<Button>()
+		static Button HudButton(string tipKey) => CurrentGame.Gui.RootWidget.Descendants.OfType<Button>()
 			.Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == tipKey);
 
 		/// <summary>From the title screen, through the lobby's LAN tab, hosts a game: its setup screen.</summary>
@@ -96,11 +267,12 @@ namespace Garvetix.Tests
 		{
 			var chat = GameChat(setup);
 			chat.PendingText = text;
-			TestWidgets.FindButton(chat, "ChatBox/Send").PerformClick();
+			Assert.True(TestWidgets.FindButton(chat, "ChatBox/Send").PerformClick());
 		}
 
 		internal static bool HasChat(GameSetupScreen setup, string text) => setup.ChatMessages.Any(m => m.Text.Contains(text));
 
+		/// <summary>Opens the drop list beside the label and clicks the item.</summary>
 		internal static void SelectItem(string label, string item)
 		{
 			var root = ((GuiRoot)App.Director.PeekState()!).RootWidget;
@@ -114,13 +286,13 @@ namespace Garvetix.Tests
 		{
 			readonly Process _process;
 			readonly BlockingCollection<string> _steps = new();
-			readonly StringBuilderLog _log = new();
+			readonly ConcurrentQueue<string> _log = new();
 
-			public ClientProcess(int hostPort)
+			public ClientProcess(int hostPort, bool direct)
 			{
 				_process = new Process
 				{
-					StartInfo = new ProcessStartInfo("mono", $"\"{new Uri(typeof(MultiplayerClient).Assembly.CodeBase!).LocalPath}\" --nosteam --mp-client {hostPort}")
+					StartInfo = new ProcessStartInfo("mono", $"\"{new Uri(typeof(MultiplayerClient).Assembly.CodeBase!).LocalPath}\" --nosteam --mp-client {hostPort}{(direct ? " direct" : "")}")
 					{
 						WorkingDirectory = TestApp.Root,
 						UseShellExecute = false,
@@ -140,25 +312,26 @@ namespace Garvetix.Tests
 			{
 				if (line == null)
 					return;
-				_log.Add(line);
-				Console.WriteLine("[client] " + line);
+				_log.Enqueue(line);
 				if (line.StartsWith("CLIENT "))
 					_steps.Add(line.Substring(7));
 			}
+
+			string Log => string.Join("\n", _log.Skip(Math.Max(0, _log.Count - 80)));
 
 			/// <summary>Waits for the client's next step, which must be the given one.</summary>
 			public void Expect(string step)
 			{
 				if (!_steps.TryTake(out var reached, TimeSpan.FromSeconds(180)))
-					throw new TimeoutException($"The client did not reach '{step}'.\n{_log}");
-				Assert.True(reached == step, $"The client reached '{reached}' instead of '{step}'.\n{_log}");
+					throw new TimeoutException($"The client did not reach '{step}'. Its output:\n{Log}");
+				Assert.True(reached == step, $"The client reached '{reached}' instead of '{step}'. Its output:\n{Log}");
 			}
 
 			public void Quit()
 			{
 				_process.StandardInput.WriteLine("quit");
 				Assert.True(_process.WaitForExit(60000), "The client did not end.");
-				Assert.Equal(0, _process.ExitCode);
+				Assert.True(_process.ExitCode == 0, $"The client ended with {_process.ExitCode}. Its output:\n{Log}");
 			}
 
 			public void Dispose()
@@ -167,13 +340,6 @@ namespace Garvetix.Tests
 					_process.Kill();
 				_process.Dispose();
 			}
-		}
-
-		sealed class StringBuilderLog
-		{
-			readonly ConcurrentQueue<string> _lines = new();
-			public void Add(string line) => _lines.Enqueue(line);
-			public override string ToString() => string.Join("\n", _lines.Skip(Math.Max(0, _lines.Count - 60)));
 		}
 	}
 }

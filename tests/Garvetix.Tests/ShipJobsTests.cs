@@ -48,9 +48,9 @@ namespace Garvetix.Tests
 			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(0, 4));
 			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(3, 4));
 			ShipJobs.Place(game, Ship, "Weapons", "Parts/Cannon", new IntVector2(1, -2));
-			// Thrusters turned round, to brake.
+			// Thrusters turned round, to brake (the part held keeps its turn for the second).
 			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(0, -2), 2);
-			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(3, -2), 2);
+			ShipJobs.Place(game, Ship, "Systems", "Parts/Thruster", new IntVector2(3, -2));
 			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = false);
 			game.Frames(5);
 		}

@@ -160,6 +160,10 @@ internal class ObjectIndicator : Button, IComparable<ObjectIndicator>
 
     private void OnRender(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
     {
+        // A source whose object left the sim since the indicators were updated draws nothing; its
+        // indicator goes at the next update.
+        if (Source.Sim == null)
+            return;
         Time now = App.Clock.Time;
         Color color = Source.Color;
         Vector2 center = uiScreenRect.Center;

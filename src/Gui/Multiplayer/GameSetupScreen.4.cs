@@ -205,7 +205,7 @@ namespace Garvetix.Gui.Multiplayer
 
 			// Unwinds to this screen before swapping in the lobby list. The chat messages are
 			// carried over when the chat box exists.
-			App.Director.PopStatesUntil(this);
+			App.Director.PopStatesUntil(this, includeLast: true);
 			App.Director.PushState(LobbyScreen.CreateDefault(Background, _lobbyChatBox?.Messages));
 			OneButtonDialog.Show(Strings.GetText($"GameSetupScreen/HostDisconnectReason/{disconnectReason.ToString()}"));
 		}

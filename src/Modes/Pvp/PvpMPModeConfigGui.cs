@@ -173,7 +173,10 @@ namespace Garvetix.Modes.Pvp
         /// </summary>
         public override bool CanSeePlayerShips(IPlayerInfo player)
         {
+            // A client that has just joined is not among the players until the host's state comes.
             var localPlayer = _gameInfo.LocalPlayer;
+            if (localPlayer == null)
+                return false;
             return player == localPlayer
                 || (GetTeamCount() > 0 && player.Team == localPlayer.Team)
                 || (player.IsAIPlayer && localPlayer.IsHostPlayer);

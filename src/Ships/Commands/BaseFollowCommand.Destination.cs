@@ -35,6 +35,29 @@ internal abstract partial class BaseFollowCommand
 			?? (origin == dest ? base.Ship.WorldRotation : origin.DirectionTo(dest)) - (float)base.Ship.FlightDirection;
 	}
 
+	/// <summary>
+	/// Flies the ship to its place by the target and keeps it there, matching the target's
+	/// velocity, as a move order does with a fixed point.
+	/// </summary>
+	public override void SetThrusterActivations()
+	{
+		GetDestination(out var origin, out var rotation);
+		var dest = origin;
+		Vector2 targetVelocity = new Vector2(Target.Physics.Body.LinearVelocity);
+		float velocityMagnitude = 0;
+		if (CollisionAvoidance)
+			AdjustDesiredDestForAvoidance(ref dest, ref rotation, ref targetVelocity, out velocityMagnitude, ref _adjustingPosition, _adjustingRotation);
+		// As with a move order, the ship holds its place until no off-ship crew are left.
+		if (WaitForCrew)
+		{
+			if (Ship.Crew.OffShipAssigned.Count == 0)
+				WaitForCrew = false;
+			else
+				dest = Ship.DetWorldCenter;
+		}
+		SetThrusterActivations(origin, dest, rotation, ref _adjustingPosition, ref _adjustingRotation, targetVelocity, velocityMagnitude);
+	}
+
 	protected override float GetPredictedArrivalTime(Command whoIsAsking)
 	{
 		GetDestination(out var dest, out _);

@@ -22,15 +22,22 @@ namespace Garvetix.Ships.Commands
 			float reachedDist = Ship.WorldBoundingRadius * 2 * Ship.Rules.TargetReachedDistanceSizeRatio;
 			if (!adjustingPosition && center.DistanceSquaredTo(origin) <= reachedDist.Squared())
 				adjustingPosition = true;
+			// A ship pushed or drifted far from the spot flies back to it as to a new one.
+			else if (adjustingPosition && center.DistanceSquaredTo(origin) > (Ship.WorldBoundingRadius * 2 * Ship.Rules.TargetResetDistanceSizeRatio).Squared())
+				adjustingPosition = adjustingRotation = false;
 			if (adjustingPosition && !adjustingRotation &&
 				(Ship.Thrusters.GetCurrentSRV().XY - ToShipRelative(targetVelocity)).Length <= Ship.Rules.AdjustRotationVelocity)
 				adjustingRotation = true;
 
 			// While travelling, the ship faces where it goes (its flight direction forward); once
 			// adjusting rotation, it turns to the wanted rotation, or holds its own without one.
+			// In between, braking onto the spot, it holds its heading rather than swing round to
+			// face a spot it has overshot.
 			Direction? desiredRot;
 			if (adjustingRotation || center.DistanceSquaredTo(dest) <= reachedDist.Squared())
 				desiredRot = rotation;
+			else if (adjustingPosition)
+				desiredRot = null;
 			else
 				desiredRot = center.DirectionTo(dest) - (float)Ship.FlightDirection;
 
@@ -59,11 +66,15 @@ namespace Garvetix.Ships.Commands
 			Vector2 worldVelocity = new Vector2(Ship.Physics.Body.LinearVelocity);
 
 			Vector2 shipDir = ToShipRelative(dir);
-			float maxAccel = Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(shipDir.X, shipDir.Y).MaxAcceleration;
+			// (Not the cached forms: the directions here change every tick, and each would stay cached.)
+			float maxAccel = Ship.Thrusters.CalculateMaximumAcceleration(shipDir.X, shipDir.Y);
+			// Braking pushes away from dest, so the speed it can still stop from comes from the
+			// thrust the other way.
+			float maxDecel = Ship.Thrusters.CalculateMaximumAcceleration(-shipDir.X, -shipDir.Y);
 			if (noMomentum && !adjustingPosition)
 				desiredSpeed = float.PositiveInfinity;
 			else
-				desiredSpeed = Mathx.Sqrt(2f * maxAccel * dist);
+				desiredSpeed = Mathx.Sqrt(2f * maxDecel * dist);
 			if (velocityMagnitude > 0)
 				desiredSpeed = Mathx.Min(desiredSpeed, velocityMagnitude);
 			desiredSpeed *= GetArrivalTimeMatchFactor();
@@ -78,7 +89,17 @@ namespace Garvetix.Ships.Commands
 				+ worldExtraAcceleration;
 
 			RecordForwardThrustRatio(worldAccel.Dot(dir), maxAccel);
-			return ToShipRelative(worldAccel);
+			// As with turning, no more is asked than the thrusters can give that way, so a push
+			// they cannot reach does not crowd out the turn.
+			Vector2 shipAccel = ToShipRelative(worldAccel);
+			float accelLength = shipAccel.Length;
+			if (accelLength > 0)
+			{
+				float maxThatWay = Ship.Thrusters.CalculateMaximumAcceleration(shipAccel.X / accelLength, shipAccel.Y / accelLength);
+				if (accelLength > maxThatWay)
+					shipAccel *= maxThatWay / accelLength;
+			}
+			return shipAccel;
 		}
 
 		/// <summary>

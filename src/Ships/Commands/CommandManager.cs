@@ -605,6 +605,9 @@ partial class CommandManager : PermanentShipComponent,
     _setThrusterActivationsProxy.FixedUpdatingEnabled = fixedUpdating;
   }
 
+  // A ship built before it joins a scene (loaded from a file) had its refreshes skipped while inactive.
+  protected override void OnComponentActivated() => RefreshCanExecuteCommands();
+
   void RefreshCanExecuteCommands() {
     // Needs at least one command point provided, no more used than provided, and a ship that is
     // not junk. Example: 3 provided and 4 used loses command execution. Nothing changes while the

@@ -756,10 +756,24 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 	/// <summary>One frame of drawing for this widget, its components and children, while active.</summary>
 	public void ProcessDraw()
 	{
-		if (_drawFrame == s_frame || !IsActive)
+		if (_drawFrame == s_frame)
 			return;
-		_drawFrame = s_frame;
-		BeforeFrameDraw?.Invoke(this, EventArgs.Empty);
+		if (!IsActive)
+		{
+			// As for input: a widget that only turned itself off still gets BeforeFrameDraw while its
+			// container draws, so that it can turn itself back on (the miniview does so).
+			if (_selfActive || !IsContainerActive)
+				return;
+			_drawFrame = s_frame;
+			BeforeFrameDraw?.Invoke(this, EventArgs.Empty);
+			if (!IsActive)
+				return;
+		}
+		else
+		{
+			_drawFrame = s_frame;
+			BeforeFrameDraw?.Invoke(this, EventArgs.Empty);
+		}
 		Animator.Update();
 		foreach (var c in Components.ToArray())
 			if (c.SelfActive && ReferenceEquals(c.Widget, this))

@@ -201,7 +201,11 @@ namespace Garvetix.Game.Gui.Paint
 				change(pui);
 				if (!pui.HasModifications)
 					return;
+				// As the paint history's undo and redo do: the edit can be undone, and the ship has
+				// unsaved changes (a ship that leaves the sim so is saved to the lost ships).
+				_ship.PaintHistory.RegisterUpdate(pui);
 				Game.NetManager.EnqueueInput(new MPUpdatePaintInput(pui));
+				_ship.Metadata.HasUnsavedChanges = true;
 			}
 			App.Audio.Play(Rules.PaintSound, AudioGroups.Interface);
 		}

@@ -127,11 +127,12 @@ internal class SalvageJob : Job, ITarget, IGenericSerializable {
 
 	public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips) {
 		distanceToOrigin = 0;
-		if (SalvagePart.Ship is not { } partShip) {
+		if (SalvagePart.Ship is null) {
 			origin = null;
 			return false;
 		}
-		origin = new Destination(partShip, SalvagePart.LocalPhysicalCenter);
+		// The crew search starts from the part itself (the job manager reads a ship origin's part).
+		origin = new Destination(SalvagePart);
 		return true;
 	}
 

@@ -62,6 +62,8 @@ public sealed class ThreadedTaskQueue : IDisposable
 	readonly SortedDictionary<int, Queue<(Action Work, Action? Cancel)>> _queues = new();
 	readonly Thread[] _threads;
 	int _queued;
+	// Work taken from the queue and not yet done: it still counts as queued (HasQueuedTasks).
+	int _running;
 	volatile bool _aborting;
 
 	public ThreadedTaskQueue(int threadCount, ThreadPriority priority = ThreadPriority.Normal)
@@ -79,7 +81,7 @@ public sealed class ThreadedTaskQueue : IDisposable
 
 	public bool HasQueuedTasks
 	{
-		get { lock (_lock) return _queued > 0; }
+		get { lock (_lock) return _queued > 0 || _running > 0; }
 	}
 
 	/// <summary>Queues work without waiting for it.</summary>
@@ -134,8 +136,17 @@ public sealed class ThreadedTaskQueue : IDisposable
 				if (first.Value.Count == 0)
 					_queues.Remove(first.Key);
 				_queued--;
+				_running++;
 			}
-			work();
+			try
+			{
+				work();
+			}
+			finally
+			{
+				lock (_lock)
+					_running--;
+			}
 		}
 	}
 

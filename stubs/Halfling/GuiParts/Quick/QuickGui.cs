@@ -123,6 +123,8 @@ public class QuickGui
 			children.Insert(f.Index, widget);
 		}
 		f.Index++;
+		// A pass describes the widget anew: it takes input unless a modifier of this pass disables it.
+		widget.SelfInputActive = true;
 		foreach (var m in _pushed)
 			m.Apply(widget);
 		if (modifiers != null)
@@ -226,10 +228,25 @@ public class QuickGui
 		{
 			var i = new MenuItem();
 			i.Clicked += (_, _) => StateOf(i).Clicked = true;
+			PassAfterClosing(i);
 			return i;
 		}, modifiers);
 		item.Text = text ?? "";
 		return TakeClick(item);
+	}
+
+	/// <summary>
+	/// A menu entry closes its menu when clicked, which stops the passes of a box inside it: the pass that reports
+	/// the click runs at the start of the next frame all the same.
+	/// </summary>
+	T PassAfterClosing<T>(T item) where T : MenuItem
+	{
+		item.Clicked += (_, _) =>
+		{
+			if (item.CloseWhenClicked)
+				item.Root?.AddOneTimePreInputCallback(_ => _manager.RunPass());
+		};
+		return item;
 	}
 
 	bool TakeClick(Widget w)
@@ -266,7 +283,7 @@ public class QuickGui
 	public bool MenuToggleItem(ToggleButton.Style style, string text, bool value, params QuickWidgetModifier?[] modifiers)
 	{
 		var menuStyle = MenuItems.ToMenuStyle(style);
-		var item = Next(() => new MenuToggleItem(menuStyle), modifiers);
+		var item = Next(() => PassAfterClosing(new MenuToggleItem(menuStyle)), modifiers);
 		item.Text = text ?? "";
 		return SyncSelected(item, () => item.IsSelected, v => item.IsSelected = v, value);
 	}

@@ -1,0 +1,205 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Garvetix.Gui;
+using Halfling;
+using Halfling.Gui;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// The jobs that leave the program's window: screenshots and GIFs saved through the system's save
+	/// dialog (Windows Forms, shown here under Xvfb), and the restart hotkey (which starts the program
+	/// again and ends this process). Each runs in a process of its own: this test assembly, started
+	/// with <see cref="Switch"/> (see Program.cs).
+	/// </summary>
+	public class MediaTests
+	{
+		internal const string Switch = "--hud-process";
+
+		[Fact]
+		public void ScreenshotsAndGifsAreSavedWhereTheSaveDialogSays()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
+			try
+			{
+				var (code, output) = RunProcess("xvfb-run", "-a", "mono", Self, "--nosteam", Switch, "media", folder);
+				Assert.True(code == 0, output);
+				foreach (var name in new[] { "exterior", "interior", "blueprints", "screen" })
+					Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(folder, name + ".png")).Take(4));
+				Assert.Equal("GIF89a", new string(File.ReadAllBytes(Path.Combine(folder, "capture.gif")).Take(6).Select(b => (char)b).ToArray()));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void TheRestartHotkeyStartsTheProgramAgain()
+		{
+			string marker = Path.Combine(Path.GetTempPath(), "garvetix-restart-" + Guid.NewGuid().ToString("N"));
+			try
+			{
+				var (code, output) = RunProcess("mono", Self, "--nosteam", Switch, "restart", marker);
+				// The first process is ended by the program once it has started the second.
+				Assert.True(code != 0 || output.Contains("restarting"), output);
+				var end = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+				while (!(File.Exists(marker) && File.ReadAllText(marker).Contains("restarted")) && DateTime.UtcNow < end)
+					Thread.Sleep(100);
+				Assert.Equal("restarted with --nosteam --hud-process restart " + marker, File.ReadAllText(marker));
+			}
+			finally
+			{
+				File.Delete(marker);
+			}
+		}
+
+		static string Self => new Uri(typeof(MediaTests).Assembly.CodeBase!).LocalPath;
+
+		static (int Code, string Output) RunProcess(string file, params string[] args)
+		{
+			var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				WorkingDirectory = TestApp.Root,
+			};
+			using var process = Process.Start(info)!;
+			var error = process.StandardError.ReadToEndAsync();
+			string output = process.StandardOutput.ReadToEnd();
+			Assert.True(process.WaitForExit(180_000));
+			return (process.ExitCode, output + error.Result);
+		}
+
+		/// <summary>In the process started with <see cref="Switch"/>: runs the scenario its arguments name.</summary>
+		internal static int Run(string[] args)
+		{
+			try
+			{
+				if (args[2] == "restart")
+					return Restart(args[3]);
+				return Media(args[3]);
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine("failed " + ex);
+				return 1;
+			}
+		}
+
+		/// <summary>
+		/// The first process presses the restart keys in a started program; the second (its restart, with the same
+		/// command line) writes the marker file.
+		/// </summary>
+		static int Restart(string marker)
+		{
+			if (File.Exists(marker))
+			{
+				File.WriteAllText(marker, "restarted with " + string.Join(" ", Environment.GetCommandLineArgs().Skip(1)));
+				return 0;
+			}
+			File.WriteAllText(marker, "");
+			using var game = new GameFixture();
+			Console.WriteLine("restarting");
+			Console.Out.Flush();
+			Press(game, ViKey.Shift, ViKey.Grave, ViKey.Escape);
+			game.WaitForExit(TimeSpan.FromSeconds(60));
+			// Main starts the program again and ends this process; reaching here means it did not.
+			return 2;
+		}
+
+		/// <summary>
+		/// A play-tested ship's exterior, interior and blueprint screenshots from the ship card's menu, the
+		/// screenshot hotkey and the GIF hotkey; each save dialog is answered with a file of the folder.
+		/// </summary>
+		static int Media(string folder)
+		{
+			using var game = new GameFixture();
+			Hud.PlayTest(game, "Gunboat");
+			SaveAs(game, Path.Combine(folder, "exterior.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotExterior"));
+			SaveAs(game, Path.Combine(folder, "interior.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotInterior"));
+			SaveAs(game, Path.Combine(folder, "blueprints.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotBlueprints"));
+			SaveAs(game, Path.Combine(folder, "screen.png"), () => Press(game, ViKey.Control, ViKey.Alt, ViKey.C));
+			// With the recorder on (its setting), the last seconds are kept; the hotkey saves them.
+			game.Run(() => Settings.EnableGifRecorder = true);
+			game.Frames(30);
+			SaveAs(game, Path.Combine(folder, "capture.gif"), () => Press(game, ViKey.Control, ViKey.Alt, ViKey.G));
+			return 0;
+		}
+
+		static void ClickScreenshotItem(GameFixture game, string key) => game.Run(() =>
+		{
+			var card = Hud.Root.Gui.ShipGui.ShipsCard;
+			Assert.True(card.Menu.PerformClick());
+			Assert.True(card.ScreenshotMenu.PerformClick());
+			Assert.True(TestWidgets.FindButton(card.ScreenshotMenu.MenuBox, key).PerformClick());
+		});
+
+		static void Press(GameFixture game, params ViKey[] keys)
+		{
+			game.Run(() => { foreach (var k in keys) App.Keyboard.SetKeyDown(k, true); });
+			game.Frames(2);
+			game.Run(() => { foreach (var k in keys) App.Keyboard.SetKeyDown(k, false); });
+			game.Frames(2);
+		}
+
+		/// <summary>Does the action, which opens the save dialog, and answers the dialog with the path, as a user would.</summary>
+		static void SaveAs(GameFixture game, string path, Action action)
+		{
+			var answerer = new Thread(() => AnswerSaveDialog(path)) { IsBackground = true };
+			answerer.Start();
+			action();
+			Assert.True(answerer.Join(TimeSpan.FromSeconds(60)), "No save dialog came.");
+			game.WaitFor(() => File.Exists(path) && !SaveMediaDialog.IsDisplayed);
+			Console.WriteLine("saved " + Path.GetFileName(path));
+		}
+
+		/// <summary>
+		/// Waits for the save dialog's window, types the path as its file name and clicks Save (through reflection:
+		/// Windows Forms is the game's reference, not the tests').
+		/// </summary>
+		static void AnswerSaveDialog(string path)
+		{
+			var forms = typeof(SaveMediaDialog).Assembly.GetReferencedAssemblies().Where(a => a.Name == "System.Windows.Forms").Select(System.Reflection.Assembly.Load).Single();
+			var openForms = forms.GetType("System.Windows.Forms.Application")!.GetProperty("OpenForms")!;
+			var end = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+			while (DateTime.UtcNow < end)
+			{
+				Thread.Sleep(100);
+				var form = ((System.Collections.IEnumerable)openForms.GetValue(null)!).Cast<object>().FirstOrDefault();
+				// The window is answered once it is shown.
+				if (form == null || !(bool)form.GetType().GetProperty("IsHandleCreated")!.GetValue(form)! || !(bool)form.GetType().GetProperty("Visible")!.GetValue(form)!)
+					continue;
+				Action answer = () =>
+				{
+					var controls = Controls(form).ToList();
+					// The file name box holds the name the game offers (the date and time, with the extension).
+					var name = controls.Single(c => c.GetType().Name == "ComboBox" && Text(c).EndsWith(Path.GetExtension(path)));
+					name.GetType().GetProperty("Text")!.SetValue(name, path);
+					var save = controls.Single(c => c.GetType().Name == "Button" && Text(c) == "Save");
+					save.GetType().GetMethod("PerformClick")!.Invoke(save, null);
+				};
+				form.GetType().GetMethod("Invoke", new[] { typeof(Delegate) })!.Invoke(form, new object[] { answer });
+				return;
+			}
+		}
+
+		static string Text(object control) => (string)control.GetType().GetProperty("Text")!.GetValue(control)!;
+
+		static System.Collections.Generic.IEnumerable<object> Controls(object parent)
+		{
+			foreach (var c in (System.Collections.IEnumerable)parent.GetType().GetProperty("Controls")!.GetValue(parent)!)
+			{
+				yield return c;
+				foreach (var d in Controls(c))
+					yield return d;
+			}
+		}
+	}
+}
