@@ -11,6 +11,8 @@ using Garvetix.Modes.Career.TechTree;
 using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Garvetix.Gui;
 using Halfling.Gui.Components.Children;
 using Xunit;
 
@@ -102,6 +104,22 @@ namespace Garvetix.Tests
 			Assert.False(_game.Run(() => CareerGame.Career.CommsToolbox.SelfActive));
 		}
 
+		[Fact]
+		public void TheSpaceAroundThePlayersShipIsExploredAndTheRestOfTheUnexploredRadiusIsDark()
+		{
+			_game.Frames(2);
+			_game.Run(() =>
+			{
+				var exploration = ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration;
+				var ship = CareerGame.Current.Sim.Ships.Single();
+				float radius = GameApp.Rules.CareerMode.Exploration.UnexploredRadius;
+				// The ship's sight explores where it is; the far side of the unexplored radius stays dark, and space past it is open.
+				Assert.True(exploration.IsExplored(ship.DetWorldCenter));
+				Assert.False(exploration.IsExplored(ship.DetWorldCenter + new Halfling.Geometry.Vector2(radius * 0.7f, 0)));
+				Assert.True(exploration.IsExplored(new Halfling.Geometry.Vector2(radius * 1.5f, 0)));
+			});
+		}
+
 		static T ByTip<T>(Widget root, string key) where T : Widget
 			=> root.Descendants.OfType<T>().Single(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
 
@@ -126,6 +144,67 @@ namespace Garvetix.Tests
 				Assert.Contains(texts, t => t.EndsWith("Syndicate: 0 (Neutral)"));
 				window.CloseButton.PerformClick();
 			});
+		}
+	}
+
+	/// <summary>A career whose player is left without ships.</summary>
+	public class CareerGameOverTests
+	{
+		/// <summary>The player selects the ship, abandons it through the ship card's menu, and confirms.</summary>
+		static void AbandonTheShip(GameFixture game)
+		{
+			var ship = game.Run(() => CareerGame.Current!.Sim.Ships.Single());
+			game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(ship));
+			game.WaitFor(() => CareerGame.Current!.Gui.ShipGui.ShipsCard.Menu.IsActive);
+			game.Run(() =>
+			{
+				var menu = CareerGame.Current!.Gui.ShipGui.ShipsCard.Menu;
+				Assert.True(menu.PerformClick());
+				Assert.True(TestWidgets.FindButton(menu.MenuBox, "Hud/AbandonShip").PerformClick());
+			});
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+		}
+
+		static GameOverGui? Shown => CareerGame.Current?.Gui.RootWidget.Descendants.OfType<GameOverGui>().SingleOrDefault();
+
+		[Fact]
+		public void WithNoShipLeftTheGameOverScreenOffersTheLastSaveANewGameAndTheMenu()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var saved = game.Run(() => CareerGame.Current!);
+			game.Run(() => saved.QuickSave());
+			game.WaitFor(() => saved.LastSaveFile != null && !saved.IsGameSavingBlocked);
+			Assert.Null(game.Run(() => Shown));
+
+			AbandonTheShip(game);
+			game.WaitFor(() => Shown != null);
+			game.Run(() =>
+			{
+				var screen = Shown!;
+				Assert.Equal("You will be remembered as Nobody.", screen.Descendants.OfType<Label>().Select(l => l.Text).Single(t => t.StartsWith("You")));
+				var buttons = screen.Descendants.OfType<Button>().Select(b => ((Localization.KeyString)b.TextProvider!).Key).ToList();
+				// A single player game has no abort.
+				Assert.Equal(new[] { "GameMenu/LoadGame", "CareerMode/LoadLastSave", "GameMenu/NewGame", "GameMenu/QuitToMenu" }, buttons);
+				Assert.True(TestWidgets.FindButton(screen, "CareerMode/LoadLastSave").SelfInputActive);
+				TestWidgets.FindButton(screen, "CareerMode/LoadLastSave").PerformClick();
+			});
+
+			// The last save brings the career back with its ship, and no game over.
+			game.WaitFor(() => CareerGame.Current != saved && CareerGame.Current != null);
+			game.Frames(2);
+			Assert.Single(game.Run(() => CareerGame.Current!.Sim.Ships.HumanPlayerShips.ToList()));
+			Assert.Null(game.Run(() => Shown));
+
+			// Lost again, Quit to Menu leaves for the title screen.
+			AbandonTheShip(game);
+			game.WaitFor(() => Shown != null);
+			game.Run(() => TestWidgets.FindButton(Shown!, "GameMenu/QuitToMenu").PerformClick());
+			// Under the game waits the title screen, with the notice that Steam is not running on top.
+			game.WaitFor(() => CareerGame.Current == null && App.Director.PeekState() is OneButtonDialog);
+			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
 		}
 	}
 

@@ -68,6 +68,7 @@ namespace Garvetix.Modes.Career
 
 		PlayerFameLabel _fameLabel;
 		ImageButton _careerLogButton;
+		GameOverGui _gameOverGui;
 
 		public CareerModeRules Rules => GameApp.Rules.CareerMode;
 
@@ -202,6 +203,20 @@ namespace Garvetix.Modes.Career
 			_careerLogButton.ToolTips.TextProvider = Strings.KeyString("CareerLog/Title");
 			_careerLogButton.Clicked += (s, e) => Game.Gui.FloatingWindows.AddChild(new CareerLogWindow(Game));
 			Game.Gui.MenuBar.AddChild(_careerLogButton);
+		}
+
+		/// <summary>
+		/// The career is over once no human player has a ship left in the simulation (outside an
+		/// FTL jump, when the jumping ships are between simulations).
+		/// </summary>
+		public override void Update()
+		{
+			base.Update();
+			if (_gameOverGui == null && !Game.IsDoingNodeJump && !Sim.Ships.HumanPlayerShips.Any())
+			{
+				_gameOverGui = new GameOverGui(Game);
+				Game.Gui.RootWidget.AddChild(_gameOverGui);
+			}
 		}
 
 		/// <summary>
