@@ -262,6 +262,8 @@ namespace Garvetix.Tests
 			Assert.NotNull(Lock("garvetix.cannon"));
 			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Current!.Sim.Ships.Single().Metadata.PlainShipName));
 			Assert.Equal(galaxy, Galaxy());
+			// The explored sectors load back: the corners of the sector grid, outside the unexplored radius, stay explored.
+			Assert.True(game.Run(() => ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration.IsExplored(new Halfling.Geometry.Vector2(0.95f, 0.95f) * GameApp.Rules.CareerMode.Exploration.UnexploredRadius)));
 			Assert.All(GameApp.Rules.Factions, f => Assert.Equal(0, game.Run(() => CareerGame.Career.GetFactionReputation(f.ID))));
 		}
 	}

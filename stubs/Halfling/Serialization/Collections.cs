@@ -201,7 +201,7 @@ internal static class Collections
 		var parallel = member?.GetCustomAttribute<ParallelDeserializeAttribute>();
 		if (parallel != null && parallel.AppliesToSerializer(f.SerializerType) && nodes.Count > 1)
 		{
-			var parent = SerialState.CurrentOperation;
+			var parent = SerialState.Current;
 			try
 			{
 				Parallel.For(0, nodes.Count, i =>

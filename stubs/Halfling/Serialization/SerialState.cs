@@ -33,8 +33,11 @@ public sealed class SerialState : IDisposable
 		_owner = parent == null || parent._ambient ? this : parent._owner;
 	}
 
-	/// <summary>The innermost operation begun on this thread (an empty one if none was begun).</summary>
-	public static SerialState CurrentOperation => t_current ?? (t_ambient ??= new SerialState(null, null, true));
+	/// <summary>The innermost operation begun on this thread; null while none is open (the game tells loading by it).</summary>
+	public static SerialState? CurrentOperation => t_current;
+
+	/// <summary>The innermost operation begun on this thread (an empty one if none was begun), for the serializers' own use.</summary>
+	internal static SerialState Current => t_current ?? (t_ambient ??= new SerialState(null, null, true));
 
 	/// <summary>True while an operation begun with <see cref="BeginOperation"/> is open on this thread.</summary>
 	internal static bool IsActive => t_current != null;
@@ -45,7 +48,7 @@ public sealed class SerialState : IDisposable
 	/// </summary>
 	public static SerialState BeginOperation(SerialState? parent = null)
 	{
-		var state = new SerialState(parent ?? CurrentOperation, t_current, false);
+		var state = new SerialState(parent ?? Current, t_current, false);
 		t_current = state;
 		return state;
 	}

@@ -30,7 +30,7 @@ internal static class TreeEngine
 					return value;
 			}
 			resolved = f.Resolve(node);
-			if (SerialState.CurrentOperation.TryGetTrackedObject(resolved, out var tracked) && type.IsInstanceOfType(tracked))
+			if (SerialState.Current.TryGetTrackedObject(resolved, out var tracked) && type.IsInstanceOfType(tracked))
 				return tracked;
 			var kind = f.Kind(resolved);
 			if (kind == NodeKind.Null)
@@ -74,7 +74,7 @@ internal static class TreeEngine
 		{
 			var obj = Read(f, body, actual, flags, pt, member, true);
 			if (obj != null && TypeModel.Get(obj.GetType()).IsTracked(f.SerializerType))
-				SerialState.CurrentOperation.TrackObject(node, obj);
+				SerialState.Current.TrackObject(node, obj);
 			return obj;
 		}
 
@@ -106,7 +106,7 @@ internal static class TreeEngine
 	static void Track(TreeFormat f, object node, object? obj, SerialTypeInfo info)
 	{
 		if (obj != null && info.IsTracked(f.SerializerType))
-			SerialState.CurrentOperation.TrackObject(node, obj);
+			SerialState.Current.TrackObject(node, obj);
 	}
 
 	static object ReadScalar(TreeFormat f, object node, NodeKind kind, Type type)
@@ -223,7 +223,7 @@ internal static class TreeEngine
 		var resolved = f.Resolve(node);
 		var info = TypeModel.Get(obj.GetType());
 		if (track && info.IsTracked(f.SerializerType))
-			SerialState.CurrentOperation.TrackObject(resolved, obj);
+			SerialState.Current.TrackObject(resolved, obj);
 		if (info.ObjectSaverFields.Length > 0 && f.CreateObjectSaver(resolved) is { } saver)
 		{
 			foreach (var field in info.ObjectSaverFields)
@@ -359,7 +359,7 @@ internal static class TreeEngine
 		if (TypeModel.IsScalar(runtime) && (poly == null || declared == typeof(object)))
 			return f.WriteScalar(node, ValueCodec.ToScalar(value, f.HumanUnits));
 
-		var state = SerialState.CurrentOperation;
+		var state = SerialState.Current;
 		bool tracked = TypeModel.Get(runtime).IsTracked(f.SerializerType);
 		if (tracked && state.TryGetWrittenNode(f, value, out var target))
 			return f.WriteReference(node, target);

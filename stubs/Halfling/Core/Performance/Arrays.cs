@@ -1,8 +1,12 @@
 // Stand-in for the missing Halfling engine: flat 2D/3D arrays (Fast2DArray, UnmanagedFast2DArray, Fast3DArray) and FloatLookupTable.
+using System.Reflection;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+
 namespace Halfling.Performance;
 
-/// <summary>A width × height grid kept in one flat array, indexed [x, y].</summary>
-public class Fast2DArray<T>
+/// <summary>A width × height grid kept in one flat array, indexed [x, y]; saved as its size and its items row by row.</summary>
+public class Fast2DArray<T> : IGenericSerializable
 {
 	protected readonly T[] _data;
 
@@ -11,6 +15,18 @@ public class Fast2DArray<T>
 		Width = width;
 		Height = height;
 		_data = new T[width * height];
+	}
+
+	[GenericConstructor]
+	protected Fast2DArray(GenericSerialReader reader)
+		: this(reader.ReadFromPath<int>("Width"), reader.ReadFromPath<int>("Height"))
+		=> reader.ReadFromPath<T[]>("Data").CopyTo(_data, 0);
+
+	void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, MemberInfo? member)
+	{
+		writer.WriteToPath("Width", Width, typeof(int));
+		writer.WriteToPath("Height", Height, typeof(int));
+		writer.WriteToPath("Data", _data, typeof(T[]));
 	}
 
 	public int Width { get; }
