@@ -169,7 +169,7 @@ namespace Garvetix.Tests
 		static GameOverGui? Shown => CareerGame.Current?.Gui.RootWidget.Descendants.OfType<GameOverGui>().SingleOrDefault();
 
 		[Fact]
-		public void WithNoShipLeftTheGameOverScreenOffersTheLastSaveANewGameAndTheMenu()
+		public void WhenThePlayerHasNoShipLeftTheGameOverScreenOffersLoadingANewGameAndQuitting()
 		{
 			using var career = new CareerGame();
 			GameFixture game = career.Game;
@@ -188,8 +188,17 @@ namespace Garvetix.Tests
 				// A single player game has no abort.
 				Assert.Equal(new[] { "GameMenu/LoadGame", "CareerMode/LoadLastSave", "GameMenu/NewGame", "GameMenu/QuitToMenu" }, buttons);
 				Assert.True(TestWidgets.FindButton(screen, "CareerMode/LoadLastSave").SelfInputActive);
-				TestWidgets.FindButton(screen, "CareerMode/LoadLastSave").PerformClick();
 			});
+
+			// Load Game and New Game open their dialogs, which cancel back to the game.
+			foreach (var (button, dialog) in new[] { ("GameMenu/LoadGame", typeof(LoadSaveGameDialog)), ("GameMenu/NewGame", typeof(NewGameDialog)) })
+			{
+				game.Run(() => TestWidgets.FindButton(Shown!, button).PerformClick());
+				game.WaitFor(() => dialog.IsInstanceOfType(App.Director.PeekState()));
+				game.Run(() => TestWidgets.FindButton(((GuiRoot)App.Director.PeekState()!).RootWidget, "Misc/Cancel").PerformClick());
+				game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			}
+			game.Run(() => TestWidgets.FindButton(Shown!, "CareerMode/LoadLastSave").PerformClick());
 
 			// The last save brings the career back with its ship, and no game over.
 			game.WaitFor(() => CareerGame.Current != saved && CareerGame.Current != null);

@@ -206,13 +206,12 @@ namespace Garvetix.Modes.Career
 		}
 
 		/// <summary>
-		/// The career is over once no human player has a ship left in the simulation (outside an
-		/// FTL jump, when the jumping ships are between simulations).
+		/// The career is over once no human player has a ship left in the simulation.
 		/// </summary>
 		public override void Update()
 		{
 			base.Update();
-			if (_gameOverGui == null && !Game.IsDoingNodeJump && !Sim.Ships.HumanPlayerShips.Any())
+			if (_gameOverGui == null && !Sim.Ships.HumanPlayerShips.Any())
 			{
 				_gameOverGui = new GameOverGui(Game);
 				Game.Gui.RootWidget.AddChild(_gameOverGui);
