@@ -185,8 +185,15 @@ namespace Garvetix.Tests
 					var save = controls.Single(c => c.GetType().Name == "Button" && Text(c) == "Save");
 					save.GetType().GetMethod("PerformClick")!.Invoke(save, null);
 				};
-				form.GetType().GetMethod("Invoke", new[] { typeof(Delegate) })!.Invoke(form, new object[] { answer });
-				return;
+				try
+				{
+					form.GetType().GetMethod("Invoke", new[] { typeof(Delegate) })!.Invoke(form, new object[] { answer });
+					return;
+				}
+				catch (System.Reflection.TargetInvocationException)
+				{
+					// The window of the last dialog, closing as it was found: the next look finds this one's.
+				}
 			}
 		}
 
