@@ -294,6 +294,55 @@ namespace Garvetix.Tests
 			_game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 
+		/// <summary>
+		/// A click on the minimap's corner: the mouse over its click catcher, the left button pressed there, and released the
+		/// next frame (the camera then goes to the corner's point).
+		/// </summary>
+		void ClickMinimapCorner(GameGui gui)
+		{
+			var catcher = _game.Run(() => gui.Minimap.Children.OfType<DynamicWidget>().First(w => w.AnchorRect == AnchorPresets.Fill));
+			_game.Run(() => { App.Input.Mouse.MoveTo((IntVector2)(gui.Minimap.ScreenRect.TopLeft + new Vector2(4, 4))); catcher.SetMouseOver(true); });
+			_game.Frames(1);
+			_game.Run(() => { App.Input.Mouse.SetButtonDown(MouseButton.Left, true); catcher.InputStateController.SetState(InputState.Depressed); });
+			_game.Frames(1);
+			_game.Run(() => { App.Input.Mouse.SetButtonDown(MouseButton.Left, false); catcher.InputStateController.SetState(InputState.Normal); });
+			_game.Frames(2);
+			_game.Run(() => catcher.SetMouseOver(false));
+		}
+
+		bool ShipInView() => Hud.Root.Sim.WorldViewRect.IntersectsWith(_ship.WorldBoundingCircle);
+
+		[Fact]
+		public void TheMinimapMiniviewAndIndicatorsFollowTheSelectedShip()
+		{
+			_game.Run(() => { Hud.Root.Sim.PlayerInput.ClearSelectedParts(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			var gui = _game.Run(() => Hud.Root.Gui);
+			// The ship in view: no miniview, and a mark on the minimap.
+			_game.Frames(5);
+			Assert.False(_game.Run(() => gui.Miniview.SelfActive || gui.HasIndicatorFor(_ship.IndicatorSource, true)));
+			var mark = _game.Run(() => gui.Minimap.Children.Single(w => w.GetType().Name == "MinimapWidget"
+				&& ((Simulation.ObjectIndicatorSource)w.GetType().GetProperty("Source")!.GetValue(w)!) == _ship.IndicatorSource));
+			var markRect = _game.Run(() => mark.Rect);
+
+			// A click on the minimap's corner takes the camera there, away from the ship: an indicator at the screen's
+			// edge points at it, the miniview shows it, and its mark moved on the minimap.
+			ClickMinimapCorner(gui);
+			_game.WaitFor(() => !ShipInView() && gui.HasIndicatorFor(_ship.IndicatorSource, true) && gui.Miniview.SelfActive && gui.Miniview.TrackedShip == _ship);
+			Assert.NotEqual(markRect, _game.Run(() => mark.Rect));
+
+			// A click on the miniview brings the camera back to the ship; the miniview and the indicator go.
+			_game.Run(() => Assert.True(gui.Miniview.Descendants.OfType<SceneViewportWidget>().Single().PerformAltClick(Input.Inputs.General.UIClick)));
+			_game.WaitFor(() => ShipInView() && !gui.Miniview.SelfActive && !gui.HasIndicatorFor(_ship.IndicatorSource, true), TimeSpan.FromSeconds(30));
+
+			// So does a focus click on the indicator.
+			ClickMinimapCorner(gui);
+			_game.WaitFor(() => !ShipInView() && gui.HasIndicatorFor(_ship.IndicatorSource, true));
+			_game.Run(() => Assert.True(gui.GetIndicatorFor(_ship.IndicatorSource, true).PerformAltClick(Input.Inputs.General.UIFocusClick)));
+			_game.WaitFor(ShipInView, TimeSpan.FromSeconds(30));
+		}
+
 		[Fact]
 		public void AltEnterTogglesFullscreen()
 		{

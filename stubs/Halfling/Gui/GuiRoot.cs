@@ -289,9 +289,10 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		Widget.s_frame++;
 		PerformLayout();
 		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
+		Widget.s_reacted = false;
 		_rootWidget?.ProcessInput();
 		_overlay.ProcessInput();
-		Reacted = false;
+		Reacted = Widget.s_reacted;
 		AfterFrameInput?.Invoke(this, EventArgs.Empty);
 	}
 

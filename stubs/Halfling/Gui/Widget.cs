@@ -41,6 +41,7 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 
 	/// <summary>Counts GUI frames; a widget runs its Input and Draw at most once in each.</summary>
 	internal static long s_frame;
+	internal static bool s_reacted;
 
 	Rect _anchor;
 	float _left, _top, _right, _bottom;
@@ -742,6 +743,9 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 			BeforeFrameInput?.Invoke(this, EventArgs.Empty);
 		}
 		ComponentToggles.Apply();
+		// The mouse over a widget that takes input and blocks it: the root reacted this step.
+		if (IsMouseOver && IsInputActive && InputBlockMode != InputBlockMode.None)
+			s_reacted = true;
 		RunAltClicks();
 		RunMouseButtonPresses();
 		OnInput();
