@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Garvetix.Codex;
 using Garvetix.Game;
@@ -78,6 +79,70 @@ namespace Garvetix.Tests
 			game.WaitFor(() => App.Director.PeekState() is ThreeButtonDialog);
 			game.Run(() => ((ThreeButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
 			Assert.True(game.WaitForExit(TimeSpan.FromSeconds(60)));
+		}
+	}
+
+	/// <summary>
+	/// A creative game that keeps two auto-saves (its settings file says so): it saves and loads by the hotkeys and
+	/// its timer, and pauses when the window loses the focus.
+	/// </summary>
+	public sealed class InGameFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture(Array.Empty<string>(),
+			folder => File.WriteAllText(Path.Combine(folder, "settings.rules"), "GameSettings { AutoSavesToKeep = 2; }"));
+
+		public InGameFixture() => CreativeTests.StartNewGame(Game);
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	public class InGameSavesTests : IClassFixture<InGameFixture>
+	{
+		readonly GameFixture _game;
+
+		public InGameSavesTests(InGameFixture fixture) => _game = fixture.Game;
+
+		[Fact]
+		public void CtrlLLoadsTheLastQuickSave()
+		{
+			var first = _game.Run(() => Hud.Root);
+			Hud.Press(_game, ViKey.Control, ViKey.S);
+			_game.WaitFor(() => ((string)Hud.Root.LastSaveFile ?? "").StartsWith(Paths.QuickSavesFolder) && App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(60));
+			// Faster after the save; the quick load brings back the game saved, at its speed.
+			_game.Run(() => Hud.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 2f);
+			Hud.Press(_game, ViKey.Control, ViKey.L);
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot root && root != first, TimeSpan.FromSeconds(60));
+			Assert.Single(_game.Run(() => App.Director.States.OfType<GameRoot>().ToList()));
+			Assert.Equal(1f, _game.Run(() => Hud.Root.Sim.ClockScale.Confirmed));
+		}
+
+		[Fact]
+		public void OnceTheIntervalHasPassedTheGameAutoSavesAndKeepsTheNewestAutoSaves()
+		{
+			string folder = _game.Run(() => (string)Paths.AutoSavesFolder);
+			Directory.CreateDirectory(folder);
+			// Two older auto-saves, of yesterday and the day before.
+			string[] old = { Path.Combine(folder, "Auto-Save old1.savedgame"), Path.Combine(folder, "Auto-Save old2.savedgame") };
+			for (int i = 0; i < 2; i++)
+			{
+				File.WriteAllText(old[i], "");
+				File.SetLastWriteTime(old[i], DateTime.Now.AddDays(-1 - i));
+			}
+			_game.Run(() => App.Clock.SetTime(App.Clock.Time + Settings.AutoSaveInterval, 0f));
+			_game.WaitFor(() => ((string)Hud.Root.LastSaveFile ?? "").StartsWith(folder) && !File.Exists(old[1]), TimeSpan.FromSeconds(60));
+			Assert.Equal(new[] { old[0], (string)_game.Run(() => (string)Hud.Root.LastSaveFile) }.OrderBy(f => f), Directory.GetFiles(folder).OrderBy(f => f));
+		}
+
+		[Fact]
+		public void TheGamePausesWhenTheWindowLosesTheFocus()
+		{
+			Assert.False(_game.Run(() => Hud.Root.Sim.IsPaused.Confirmed));
+			_game.Run(() => App.Window.SetFocused(false));
+			_game.WaitFor(() => Hud.Root.Sim.IsPaused.Confirmed);
+			_game.Run(() => App.Window.SetFocused(true));
+			_game.Run(() => Hud.ByTip<Button>("Hud/PauseTip").PerformClick());
+			_game.WaitFor(() => !Hud.Root.Sim.IsPaused.Confirmed);
 		}
 	}
 }
