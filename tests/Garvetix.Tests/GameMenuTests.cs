@@ -102,12 +102,24 @@ namespace Garvetix.Tests
 
 		public InGameSavesTests(InGameFixture fixture) => _game = fixture.Game;
 
+		/// <summary>Ctrl+S, and the quick save written; returns its name.</summary>
+		string QuickSave()
+		{
+			// A quick save of the same second overwrites the one before: written anew, it has a later time.
+			string before = _game.Run(() => (string)Hud.Root.LastSaveFile ?? "");
+			var beforeTime = File.Exists(before) ? File.GetLastWriteTimeUtc(before) : DateTime.MinValue;
+			Hud.Press(_game, ViKey.Control, ViKey.S);
+			_game.WaitFor(() => Hud.Root.LastSaveFile is { } f && ((string)f).StartsWith(Paths.QuickSavesFolder) && File.Exists(f)
+				&& ((string)f != before || File.GetLastWriteTimeUtc(f) > beforeTime) && App.Director.PeekState() is GameRoot && !Hud.Root.IsGameSavingBlocked,
+				TimeSpan.FromSeconds(60));
+			return _game.Run(() => GameRoot.GetNameFromFilename(Hud.Root.LastSaveFile));
+		}
+
 		[Fact]
 		public void CtrlLLoadsTheLastQuickSave()
 		{
 			var first = _game.Run(() => Hud.Root);
-			Hud.Press(_game, ViKey.Control, ViKey.S);
-			_game.WaitFor(() => ((string)Hud.Root.LastSaveFile ?? "").StartsWith(Paths.QuickSavesFolder) && App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(60));
+			QuickSave();
 			// Faster after the save; the quick load brings back the game saved, at its speed.
 			_game.Run(() => Hud.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
 			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 2f);
@@ -115,6 +127,29 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => App.Director.PeekState() is GameRoot root && root != first, TimeSpan.FromSeconds(60));
 			Assert.Single(_game.Run(() => App.Director.States.OfType<GameRoot>().ToList()));
 			Assert.Equal(1f, _game.Run(() => Hud.Root.Sim.ClockScale.Confirmed));
+		}
+
+		[Fact]
+		public void ThePauseMenusLoadAsksFirstThenLoadsTheGamePicked()
+		{
+			string name = QuickSave();
+			var first = _game.Run(() => Hud.Root);
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			_game.Run(() => TestWidgets.FindButton(((GameMenu)App.Director.PeekState()!).RootWidget, "GameMenu/LoadGame").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is LoadSaveGameDialog);
+			var dialog = _game.Run(() => ((LoadSaveGameDialog)App.Director.PeekState()!).RootWidget);
+			_game.Run(() => TestWidgets.FindButton(dialog, "LoadSaveGame/QuickSaves").PerformClick());
+			_game.WaitFor(() => dialog.Descendants.OfType<ImageListItem>().Any(i => (string)i.UserData == name));
+			_game.Run(() =>
+			{
+				dialog.Descendants.OfType<ImageListItem>().Single(i => (string)i.UserData == name).IsSelected = true;
+				TestWidgets.FindButton(dialog, "LoadSaveGame/OkayLoad").PerformClick();
+			});
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot root && root != first, TimeSpan.FromSeconds(60));
+			Assert.Single(_game.Run(() => App.Director.States.OfType<GameRoot>().ToList()));
 		}
 
 		[Fact]
