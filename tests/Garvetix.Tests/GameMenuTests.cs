@@ -130,6 +130,27 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void CtrlShiftSSavesUnderTheNameTypedAndCtrlShiftLOffersTheSaves()
+		{
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.S);
+			_game.WaitFor(() => App.Director.PeekState() is LoadSaveGameDialog);
+			_game.Run(() =>
+			{
+				var dialog = ((LoadSaveGameDialog)App.Director.PeekState()!).RootWidget;
+				dialog.Descendants.OfType<TextEditField>().Single().Text = "Hotkey";
+				TestWidgets.FindButton(dialog, "LoadSaveGame/OkaySave").PerformClick();
+			});
+			string file = _game.Run(() => (string)(Paths.SavedGamesFolder / "Hotkey.savedgame"));
+			_game.WaitFor(() => File.Exists(file) && (string)Hud.Root.LastSaveFile == file && App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(60));
+
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.L);
+			_game.WaitFor(() => App.Director.PeekState() is LoadSaveGameDialog dialog
+				&& dialog.RootWidget.Descendants.OfType<ImageListItem>().Any(i => (string)i.UserData == "Hotkey"));
+			_game.Run(() => TestWidgets.FindButton(((LoadSaveGameDialog)App.Director.PeekState()!).RootWidget, "Misc/Cancel").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		[Fact]
 		public void ThePauseMenusLoadAsksFirstThenLoadsTheGamePicked()
 		{
 			string name = QuickSave();

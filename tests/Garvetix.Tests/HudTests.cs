@@ -344,6 +344,25 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheSpeedKeysWorkWithTheHudShownOrHidden()
+		{
+			// Shown, Space pauses through the speed bar.
+			Hud.Press(_game, ViKey.Space);
+			_game.WaitFor(() => Hud.Root.Sim.IsPaused.Confirmed);
+			// Ctrl+Shift+U hides the HUD; the game still takes Space, PageUp and PageDown.
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.U);
+			Assert.False(_game.Run(() => Hud.Root.Gui.RootWidget.SelfActive));
+			Hud.Press(_game, ViKey.Space);
+			_game.WaitFor(() => !Hud.Root.Sim.IsPaused.Confirmed);
+			Hud.Press(_game, ViKey.PageUp);
+			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 2f);
+			Hud.Press(_game, ViKey.PageDown);
+			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 1f);
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.U);
+			Assert.True(_game.Run(() => Hud.Root.Gui.RootWidget.SelfActive));
+		}
+
+		[Fact]
 		public void AltEnterTogglesFullscreen()
 		{
 			Assert.Equal(Halfling.Windows.WindowMode.Windowed, _game.Run(() => App.Window.WindowMode));
