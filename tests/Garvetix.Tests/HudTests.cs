@@ -344,6 +344,38 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void EscapeClosesTheWindowThenTheToolboxThenDropsThePartsBeforeItOpensTheMenu()
+		{
+			// No tool chosen (Escape would first put it down), and no window open.
+			_game.Run(() =>
+			{
+				Hud.Root.Sim.PlayerInput.ClearSelectedParts();
+				Hud.Root.Gui.ShipGui.CloseOpenToolboxes();
+				Hud.Root.Gui.StateSelectionManager.ClearSelected();
+				foreach (var window in Hud.Root.Gui.FloatingWindows.Children.Where(w => w.IsActive).ToList())
+					window.CloseButton.PerformClick();
+			});
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			_game.Run(() => Hud.Root.Gui.ShipGui.CrewButton.PerformClick());
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Hud.Root.Gui.ShipGui.CrewToolbox.SelfActive && Hud.Root.Gui.FloatingWindows.Children.Any(w => w.IsActive));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => !Hud.Root.Gui.FloatingWindows.Children.Any(w => w.IsActive));
+			Assert.True(_game.Run(() => Hud.Root.Gui.ShipGui.CrewToolbox.SelfActive));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => !Hud.Root.Gui.ShipGui.HasOpenToolbox);
+			SelectPart(new Vector2(1.5f, -1));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.SelectedParts.Count == 0);
+			Assert.IsType<GameRoot>(_game.Run(() => App.Director.PeekState()));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		[Fact]
 		public void TheSpeedKeysWorkWithTheHudShownOrHidden()
 		{
 			// Shown, Space pauses through the speed bar.
