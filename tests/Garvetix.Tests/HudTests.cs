@@ -376,6 +376,36 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheShipInfoDialogWantsAFileNameAndKeepsTheDefaultAuthorWithoutChangingTheShip()
+		{
+			var (name, author) = _game.Run(() => (_ship.Metadata.PlainShipName, _ship.Metadata.Author));
+			ClickShipMenuItem(_ship, "Hud/EditShipInfo");
+			_game.WaitFor(() => App.Director.PeekState() is ShipInfoDialog);
+			_game.Run(() =>
+			{
+				var info = ((ShipInfoDialog)App.Director.PeekState()!).RootWidget;
+				var fields = info.Descendants.OfType<TextEditField>().ToList();
+				var (nameField, authorField) = (fields.Single(t => t.Text == name), fields.Single(t => t.Text == author));
+				var okay = TestWidgets.FindButton(info, "Misc/Okay");
+				// A blank name, or one that can't be a file's, can't be taken.
+				foreach (var bad in new[] { " ", "Gun/boat" })
+				{
+					nameField.Text = bad;
+					Assert.False(okay.SelfInputActive);
+				}
+				nameField.Text = "Gunboat II";
+				Assert.True(okay.SelfInputActive);
+				// Set as Default keeps the author for new ships; Cancel leaves the ship as it was.
+				authorField.Text = "Tester";
+				Assert.True(TestWidgets.FindButton(info, "ShipInfo/SetDefaultAuthor").PerformClick());
+				Assert.True(TestWidgets.FindButton(info, "Misc/Cancel").PerformClick());
+			});
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			Assert.Equal("Tester", _game.Run(() => Settings.DefaultAuthorName));
+			Assert.Equal((name, author), _game.Run(() => (_ship.Metadata.PlainShipName, _ship.Metadata.Author)));
+		}
+
+		[Fact]
 		public void TheSpeedKeysWorkWithTheHudShownOrHidden()
 		{
 			// Shown, Space pauses through the speed bar.
