@@ -435,6 +435,25 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>Orders through the minimap, in a program of its own (the ship flies off).</summary>
+	public class MinimapCommandTests
+	{
+		[Fact]
+		public void ARightClickOnTheMinimapSendsTheSelectedShipToThePointThere()
+		{
+			using var game = new GameFixture();
+			var ship = Hud.PlayTest(game, "Scout");
+			var minimap = game.Run(() => Hud.Root.Gui.Minimap);
+			var at = game.Run(() => minimap.ScreenRect.TopLeft + new Vector2(20, 20));
+			game.Run(() => { App.Input.Mouse.MoveTo((IntVector2)at); minimap.SetMouseOver(true); });
+			game.Frames(2);
+			var point = game.Run(() => minimap.WorldMouseLoc!.Value);
+			Hud.Click(game, at, MouseButton.Right);
+			game.Run(() => minimap.SetMouseOver(false));
+			game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand move && move.Location!.Value.DistanceTo(point) < 1f);
+		}
+	}
+
 	/// <summary>Lost-ship rescue: a ship with unsaved edits that leaves the sim is saved to the user's Lost Ships, in a program of its own.</summary>
 	public class LostShipTests
 	{
