@@ -159,6 +159,8 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
 			_game.Run(() => TestWidgets.FindButton(((GameMenu)App.Director.PeekState()!).RootWidget, "GameMenu/LoadGame").PerformClick());
 			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			// The question tells when the game was saved last, and how.
+			Assert.EndsWith("seconds ago (quick-saved).", _game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Message));
 			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
 			_game.WaitFor(() => App.Director.PeekState() is LoadSaveGameDialog);
 			var dialog = _game.Run(() => ((LoadSaveGameDialog)App.Director.PeekState()!).RootWidget);
