@@ -203,4 +203,24 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => !Hud.Root.Sim.IsPaused.Confirmed);
 		}
 	}
+
+	/// <summary>The speed bar of developer mode, in a program of its own.</summary>
+	public class DevModeSpeedTests
+	{
+		[Fact]
+		public void InDeveloperModeTheSlowerKeyAtTheSlowestSpeedSlowsToAHundredth()
+		{
+			using var game = new GameFixture(new[] { "--devmode" },
+				folder => File.WriteAllText(Path.Combine(folder, "settings.rules"), "GameSettings = { InitState = NewGameCreativeMode; };"));
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			game.Run(() => Hud.ByTip<Button>("Hud/DecreaseSpeedTip").PerformClick());
+			game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 0.5f);
+			game.Frames(2);
+			Hud.Press(game, ViKey.PageDown);
+			game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 0.01f);
+			game.Frames(2);
+			// No speed of the list: the bar shows the figure.
+			Assert.Equal(0.01f.ToString(".00"), game.Run(() => Hud.Root.Gui.GameSpeedBar.Descendants.OfType<Label>().Single().Text));
+		}
+	}
 }
