@@ -173,8 +173,11 @@ namespace Garvetix.Tests
 			{
 				Thread.Sleep(100);
 				var form = ((System.Collections.IEnumerable)openForms.GetValue(null)!).Cast<object>().FirstOrDefault();
-				// The window is answered once it is shown.
-				if (form == null || !(bool)form.GetType().GetProperty("IsHandleCreated")!.GetValue(form)! || !(bool)form.GetType().GetProperty("Visible")!.GetValue(form)!)
+				// The window is answered once it is shown and has listed its folder (Mono's dialog lists it on a thread of
+				// its own, which fails if the window is closed before it is done).
+				if (form == null || !(bool)form.GetType().GetProperty("IsHandleCreated")!.GetValue(form)! || !(bool)form.GetType().GetProperty("Visible")!.GetValue(form)!
+					|| !(NonPublic(forms.GetType("System.Windows.Forms.FileDialog")!, "vfs", NonPublic(form.GetType(), "owner", form)) is { } vfs)
+					|| NonPublic(vfs.GetType(), "worker", vfs) is not Thread { IsAlive: false })
 					continue;
 				Action answer = () =>
 				{
@@ -189,6 +192,9 @@ namespace Garvetix.Tests
 				return;
 			}
 		}
+
+		static object? NonPublic(Type type, string field, object? target)
+			=> target == null ? null : type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target);
 
 		static string Text(object control) => (string)control.GetType().GetProperty("Text")!.GetValue(control)!;
 
