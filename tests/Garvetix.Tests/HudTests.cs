@@ -294,6 +294,136 @@ namespace Garvetix.Tests
 			_game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 
+		/// <summary>
+		/// A click on the minimap's corner: the mouse over its click catcher, the left button pressed there, and released the
+		/// next frame (the camera then goes to the corner's point).
+		/// </summary>
+		void ClickMinimapCorner(GameGui gui)
+		{
+			var catcher = _game.Run(() => gui.Minimap.Children.OfType<DynamicWidget>().First(w => w.AnchorRect == AnchorPresets.Fill));
+			_game.Run(() => { App.Input.Mouse.MoveTo((IntVector2)(gui.Minimap.ScreenRect.TopLeft + new Vector2(4, 4))); catcher.SetMouseOver(true); });
+			_game.Frames(1);
+			_game.Run(() => { App.Input.Mouse.SetButtonDown(MouseButton.Left, true); catcher.InputStateController.SetState(InputState.Depressed); });
+			_game.Frames(1);
+			_game.Run(() => { App.Input.Mouse.SetButtonDown(MouseButton.Left, false); catcher.InputStateController.SetState(InputState.Normal); });
+			_game.Frames(2);
+			_game.Run(() => catcher.SetMouseOver(false));
+		}
+
+		bool ShipInView() => Hud.Root.Sim.WorldViewRect.IntersectsWith(_ship.WorldBoundingCircle);
+
+		[Fact]
+		public void TheMinimapMiniviewAndIndicatorsFollowTheSelectedShip()
+		{
+			_game.Run(() => { Hud.Root.Sim.PlayerInput.ClearSelectedParts(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			var gui = _game.Run(() => Hud.Root.Gui);
+			// The ship in view: no miniview, and a mark on the minimap.
+			_game.Frames(5);
+			Assert.False(_game.Run(() => gui.Miniview.SelfActive || gui.HasIndicatorFor(_ship.IndicatorSource, true)));
+			var mark = _game.Run(() => gui.Minimap.Children.Single(w => w.GetType().Name == "MinimapWidget"
+				&& ((Simulation.ObjectIndicatorSource)w.GetType().GetProperty("Source")!.GetValue(w)!) == _ship.IndicatorSource));
+			var markRect = _game.Run(() => mark.Rect);
+
+			// A click on the minimap's corner takes the camera there, away from the ship: an indicator at the screen's
+			// edge points at it, the miniview shows it, and its mark moved on the minimap.
+			ClickMinimapCorner(gui);
+			_game.WaitFor(() => !ShipInView() && gui.HasIndicatorFor(_ship.IndicatorSource, true) && gui.Miniview.SelfActive && gui.Miniview.TrackedShip == _ship);
+			Assert.NotEqual(markRect, _game.Run(() => mark.Rect));
+
+			// A click on the miniview brings the camera back to the ship; the miniview and the indicator go.
+			_game.Run(() => Assert.True(gui.Miniview.Descendants.OfType<SceneViewportWidget>().Single().PerformAltClick(Input.Inputs.General.UIClick)));
+			_game.WaitFor(() => ShipInView() && !gui.Miniview.SelfActive && !gui.HasIndicatorFor(_ship.IndicatorSource, true), TimeSpan.FromSeconds(30));
+
+			// So does a focus click on the indicator.
+			ClickMinimapCorner(gui);
+			_game.WaitFor(() => !ShipInView() && gui.HasIndicatorFor(_ship.IndicatorSource, true));
+			_game.Run(() => Assert.True(gui.GetIndicatorFor(_ship.IndicatorSource, true).PerformAltClick(Input.Inputs.General.UIFocusClick)));
+			_game.WaitFor(ShipInView, TimeSpan.FromSeconds(30));
+		}
+
+		[Fact]
+		public void EscapeClosesTheWindowThenTheToolboxThenDropsThePartsBeforeItOpensTheMenu()
+		{
+			// No tool chosen (Escape would first put it down), and no window open.
+			_game.Run(() =>
+			{
+				Hud.Root.Sim.PlayerInput.ClearSelectedParts();
+				Hud.Root.Gui.ShipGui.CloseOpenToolboxes();
+				Hud.Root.Gui.StateSelectionManager.ClearSelected();
+				foreach (var window in Hud.Root.Gui.FloatingWindows.Children.Where(w => w.IsActive).ToList())
+					window.CloseButton.PerformClick();
+			});
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			_game.Run(() => Hud.Root.Gui.ShipGui.CrewButton.PerformClick());
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Hud.Root.Gui.ShipGui.CrewToolbox.SelfActive && Hud.Root.Gui.FloatingWindows.Children.Any(w => w.IsActive));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => !Hud.Root.Gui.FloatingWindows.Children.Any(w => w.IsActive));
+			Assert.True(_game.Run(() => Hud.Root.Gui.ShipGui.CrewToolbox.SelfActive));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => !Hud.Root.Gui.ShipGui.HasOpenToolbox);
+			SelectPart(new Vector2(1.5f, -1));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.SelectedParts.Count == 0);
+			Assert.IsType<GameRoot>(_game.Run(() => App.Director.PeekState()));
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			Hud.Press(_game, ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		[Fact]
+		public void TheShipInfoDialogWantsAFileNameAndKeepsTheDefaultAuthorWithoutChangingTheShip()
+		{
+			var (name, author) = _game.Run(() => (_ship.Metadata.PlainShipName, _ship.Metadata.Author));
+			ClickShipMenuItem(_ship, "Hud/EditShipInfo");
+			_game.WaitFor(() => App.Director.PeekState() is ShipInfoDialog);
+			_game.Run(() =>
+			{
+				var info = ((ShipInfoDialog)App.Director.PeekState()!).RootWidget;
+				var fields = info.Descendants.OfType<TextEditField>().ToList();
+				var (nameField, authorField) = (fields.Single(t => t.Text == name), fields.Single(t => t.Text == author));
+				var okay = TestWidgets.FindButton(info, "Misc/Okay");
+				// A blank name, or one that can't be a file's, can't be taken.
+				foreach (var bad in new[] { " ", "Gun/boat" })
+				{
+					nameField.Text = bad;
+					Assert.False(okay.SelfInputActive);
+				}
+				nameField.Text = "Gunboat II";
+				Assert.True(okay.SelfInputActive);
+				// Set as Default keeps the author for new ships; Cancel leaves the ship as it was.
+				authorField.Text = "Tester";
+				Assert.True(TestWidgets.FindButton(info, "ShipInfo/SetDefaultAuthor").PerformClick());
+				Assert.True(TestWidgets.FindButton(info, "Misc/Cancel").PerformClick());
+			});
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			Assert.Equal("Tester", _game.Run(() => Settings.DefaultAuthorName));
+			Assert.Equal((name, author), _game.Run(() => (_ship.Metadata.PlainShipName, _ship.Metadata.Author)));
+		}
+
+		[Fact]
+		public void TheSpeedKeysWorkWithTheHudShownOrHidden()
+		{
+			// Shown, Space pauses through the speed bar.
+			Hud.Press(_game, ViKey.Space);
+			_game.WaitFor(() => Hud.Root.Sim.IsPaused.Confirmed);
+			// Ctrl+Shift+U hides the HUD; the game still takes Space, PageUp and PageDown.
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.U);
+			Assert.False(_game.Run(() => Hud.Root.Gui.RootWidget.SelfActive));
+			Hud.Press(_game, ViKey.Space);
+			_game.WaitFor(() => !Hud.Root.Sim.IsPaused.Confirmed);
+			Hud.Press(_game, ViKey.PageUp);
+			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 2f);
+			Hud.Press(_game, ViKey.PageDown);
+			_game.WaitFor(() => Hud.Root.Sim.ClockScale.Confirmed == 1f);
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.U);
+			Assert.True(_game.Run(() => Hud.Root.Gui.RootWidget.SelfActive));
+		}
+
 		[Fact]
 		public void AltEnterTogglesFullscreen()
 		{
@@ -302,6 +432,25 @@ namespace Garvetix.Tests
 			Assert.Equal(Settings.PreferBorderlessWindowToggle ? Halfling.Windows.WindowMode.Borderless : Halfling.Windows.WindowMode.Fullscreen, _game.Run(() => App.Window.WindowMode));
 			Hud.Press(_game, ViKey.Alt, ViKey.Enter);
 			Assert.Equal(Halfling.Windows.WindowMode.Windowed, _game.Run(() => App.Window.WindowMode));
+		}
+	}
+
+	/// <summary>Orders through the minimap, in a program of its own (the ship flies off).</summary>
+	public class MinimapCommandTests
+	{
+		[Fact]
+		public void ARightClickOnTheMinimapSendsTheSelectedShipToThePointThere()
+		{
+			using var game = new GameFixture();
+			var ship = Hud.PlayTest(game, "Scout");
+			var minimap = game.Run(() => Hud.Root.Gui.Minimap);
+			var at = game.Run(() => minimap.ScreenRect.TopLeft + new Vector2(20, 20));
+			game.Run(() => { App.Input.Mouse.MoveTo((IntVector2)at); minimap.SetMouseOver(true); });
+			game.Frames(2);
+			var point = game.Run(() => minimap.WorldMouseLoc!.Value);
+			Hud.Click(game, at, MouseButton.Right);
+			game.Run(() => minimap.SetMouseOver(false));
+			game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand move && move.Location!.Value.DistanceTo(point) < 1f);
 		}
 	}
 
