@@ -27,7 +27,9 @@ namespace Garvetix.Tests
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
 			try
 			{
-				var (code, output) = RunProcess("xvfb-run", "-a", "mono", Self, "--nosteam", Switch, "media", folder);
+				// A home of its own: the save dialog starts in the folder it last saved to, kept in the home's settings.
+				string home = Directory.CreateDirectory(Path.Combine(folder, "home")).FullName;
+				var (code, output) = RunProcess("env", "HOME=" + home, "xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "media", folder);
 				Assert.True(code == 0, output);
 				foreach (var name in new[] { "exterior", "interior", "blueprints", "screen" })
 					Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(folder, name + ".png")).Take(4));
