@@ -144,6 +144,7 @@ internal abstract class BaseBuildState : BaseSelectionState
 		}
 		UpdateShipFlags flags = UpdateShipFlags.Build;
 		Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, flags, partMetadata));
+		sui.Ship.BuildHistory.RegisterUpdate(sui);
 		App.Audio.Play(Rules.PlacePartSound, AudioGroups.Interface);
 		return true;
 	}

@@ -274,6 +274,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_constructBtn.SelfInputActive = !blueprintsForced && _ship.AreBlueprintsValid;
 		_cancelAllBtn.SelfActive = IsEditingBlueprints;
 		UpdateCenterlines();
+		if (Inputs.Design.Undo.WasPressed && _ship.BuildHistory.HasUndo)
+			_ship.BuildHistory.PerformUndo();
+		else if (Inputs.Design.Redo.WasPressed && _ship.BuildHistory.HasRedo)
+			_ship.BuildHistory.PerformRedo();
 
 		foreach (ImageListItem item in _partsBox.Children.OfType<ImageListItem>())
 		{

@@ -1,0 +1,224 @@
+using System;
+using System.IO;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>A creative game started from the title screen.</summary>
+	public sealed class FtlGameFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture();
+
+		public FtlGameFixture() => CreativeTests.StartNewGame(Game);
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	public class FtlAndConstructionTests : IClassFixture<FtlGameFixture>
+	{
+		readonly GameFixture _game;
+
+		/// <summary>
+		/// Each test starts in an empty system (the menu's clear everything), its view zoomed in so that a
+		/// ship is some pixels wide.
+		/// </summary>
+		public FtlAndConstructionTests(FtlGameFixture fixture)
+		{
+			_game = fixture.Game;
+			ShowSim();
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
+			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/ClearEverything").PerformClick(); });
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => !Root.Sim.Ships.Any() && Root.Sim.Nuggets.Count == 0);
+			_game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
+			while (_game.Run(() => ShipJobs.ToScreen(new Vector2(1, 0)).X - ShipJobs.ToScreen(Vector2.Zero).X) < 3)
+			{
+				_game.Run(() => App.Input.Mouse.Scroll(1));
+				_game.Frames(2);
+			}
+			_game.Frames(30);
+		}
+
+		static GameRoot Root => ShipJobs.Root;
+
+		/// <summary>Picks an item of the doodads toolbox by its tooltip and clicks where it goes; the ship it places.</summary>
+		Ship PlaceDoodad(string tip, Vector2 at)
+		{
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+			var item = _game.Run(() => ShipJobs.ByTip<ImageListItem>(tip));
+			_game.Run(() => item.IsSelected = true);
+			_game.WaitFor(() => !(Root.Gui.SelectionStates[item] is Modes.Creative.SelectionStates.PlaceShipState p) || p.ShipPrototype != null);
+			int before = _game.Run(() => Root.Sim.Ships.Count());
+			ShipJobs.Click(_game, at);
+			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return _game.Run(() => Root.Sim.Ships.Last());
+		}
+
+		Ship PlaceScout(Vector2 at)
+		{
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			int before = _game.Run(() => Root.Sim.Ships.Count());
+			ShipJobs.Click(_game, at);
+			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return _game.Run(() => Root.Sim.Ships.Last());
+		}
+
+		/// <summary>A click on the ship's middle, with no tool in hand, selects it alone.</summary>
+		void Select(Ship ship)
+		{
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			var at = _game.Run(() => ShipJobs.ToScreen(ship.WorldCenter));
+			ShipJobs.RightClick(_game, at);
+			ShipJobs.Click(_game, at);
+			_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+		}
+
+		/// <summary>Opens the galaxy map, if it is not up.</summary>
+		void ShowMap()
+		{
+			if (!_game.Run(() => Root.ShowMap))
+				_game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			_game.WaitFor(() => Root.ShowMap && Root.MapDisplayFactor == 1);
+		}
+
+		/// <summary>Closes the galaxy map, if it is up.</summary>
+		void ShowSim()
+		{
+			if (_game.Run(() => Root.ShowMap))
+				_game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			_game.WaitFor(() => !Root.ShowMap && Root.MapDisplayFactor == 0);
+		}
+
+		/// <summary>The Scout from the library and, 10 units ahead of it, an FTL gate.</summary>
+		(Ship scout, Ship gate) PlaceScoutBeforeGate(Vector2 at)
+		{
+			ShowSim();
+			var scout = PlaceScout(at);
+			var gate = PlaceDoodad("Doodads/FtlGate", _game.Run(() => ShipJobs.ToScreen(scout.WorldCenter + new Vector2(0, -10))));
+			return (scout, gate);
+		}
+
+		[Fact]
+		public void ACoursePlottedOnTheMapIsJumpedThroughAGateOnceTheFleetIsReady()
+		{
+			var (scout, gate) = PlaceScoutBeforeGate(new Vector2(800, 650));
+			var from = _game.Run(() => Root.CurrentMapNode);
+			var to = _game.Run(() => gate.TryGetSpecialComponent<Ships.Special.FtlGate>(out var g) ? g.DestinationNode! : null!);
+
+			// Plot course, then a click on the node: it is the destination of every player.
+			ShowMap();
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("GalaxyMap/PlotCourseTip").IsSelected = true);
+			ShipJobs.Click(_game, _game.Run(() => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location)));
+			_game.WaitFor(() => Root.DestinationMapNode.Confirmed == to && Root.ShowMap);
+			ShowSim();
+
+			// The scout sent onto the gate readies its drive there; the jump panel shows the cost.
+			Select(scout);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/MoveTip").IsSelected = true);
+			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(gate.WorldCenter)));
+			Assert.IsType<Ships.Commands.FtlGateJumpCommand>(_game.Run(() => scout.Commands.CurDisplayedCommand));
+			var jump = _game.Run(() => ShipJobs.ByTip<Button>("Hud/FtlDoJumpTip"));
+			_game.WaitFor(() => Root.Gui.FtlJumpGui.SelfActive && jump.SelfInputActive, TimeSpan.FromSeconds(60));
+			int fuel = _game.Run(() => scout.Ftl.GetTotalFuel());
+			int cost = _game.Run(() => scout.Ftl.GetFtlMapJumpFuelCost(from.Location.DistanceTo(to.Location)));
+			Assert.True(cost > 0 && cost <= fuel, $"{cost} of {fuel}");
+
+			// Ready: the game is saved first, then the scout jumps, paying its fuel, and the destination is cleared.
+			_game.Run(() => jump.PerformClick());
+			// The gate (whose body is a ship with a drive) is the players' too in creative, and not ready: the game asks first.
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => Root.CurrentMapNode == to && !Root.IsDoingNodeJump && Root.Sim.Ships.Contains(scout), TimeSpan.FromSeconds(60));
+			Assert.Equal(fuel - cost, _game.Run(() => scout.Ftl.GetTotalFuel()));
+			Assert.Null(_game.Run(() => Root.DestinationMapNode.Confirmed));
+			Assert.Equal(1, _game.Run(() => Root.Stats.NumFtlJumps));
+			Assert.Single(Directory.GetFiles(Paths.AutoSavesFolder, "*.savedgame"));
+		}
+
+		[Fact]
+		public void AShipJumpsToAnFtlPointInTheSystemForFuel()
+		{
+			var scout = PlaceScout(new Vector2(800, 750));
+			var gate = PlaceDoodad("Doodads/FtlGate", _game.Run(() => ShipJobs.ToScreen(scout.WorldCenter + new Vector2(0, -80))));
+			int fuel = _game.Run(() => scout.Ftl.GetTotalFuel());
+			int cost = _game.Run(() => scout.Ftl.GetFtlLocalJumpFuelCost(gate, out _));
+
+			// The FTL jump button of the ship card, then a click on the gate.
+			Select(scout);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/FtlJumpTip").IsSelected = true);
+			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(gate.WorldCenter)));
+			Assert.IsType<Ships.Commands.FtlLocalJumpCommand>(_game.Run(() => scout.Commands.CurDisplayedCommand));
+
+			// The drive spins up, the ship leaves and comes out beside the gate, less the fuel of the jump.
+			_game.WaitFor(() => Root.Sim.Ships.Contains(scout) && scout.WorldCenter.DistanceTo(gate.WorldCenter) < 30, TimeSpan.FromSeconds(60));
+			Assert.Equal(fuel - cost, _game.Run(() => scout.Ftl.GetTotalFuel()));
+		}
+
+		/// <summary>Clicks the creative menu's free-build toggle.</summary>
+		void ToggleFreeBuild()
+		{
+			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
+			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
+			_game.Frames(5);
+		}
+
+		/// <summary>Presses the keys together and lets them go, as a player does for a shortcut.</summary>
+		void PressKeys(params ViKey[] keys)
+		{
+			_game.Run(() => { foreach (var key in keys) App.Input.Keyboard.SetKeyDown(key, true); });
+			_game.Frames(2);
+			_game.Run(() => { foreach (var key in keys) App.Input.Keyboard.SetKeyDown(key, false); });
+			_game.Frames(2);
+		}
+
+		[Fact]
+		public void WithoutFreeBuildAPartIsQueuedForTheCrewAndUndoRedoTakeItBackAndAgain()
+		{
+			ToggleFreeBuild();
+			var scout = PlaceScout(new Vector2(800, 300));
+			// Metal floating beside the ship is what its crew may build with.
+			for (int i = 0; i < 2; i++)
+			{
+				_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+				_game.Run(() => ShipJobs.ByTip<ImageListItem>("Doodads/Metal").IsSelected = true);
+				ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(scout.TransformPointToWorld(new Vector2(-3, 1 + 2 * i)))));
+			}
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			Select(scout);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+
+			// The part placed is not built at once: it stands under construction, queued for the crew.
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(5, 0));
+			Ships.Parts.Part? Armor() => scout.Parts.FirstOrDefault(p => p.Rules.ID.ToString() == "garvetix.armor" && p.Location == new IntVector2(5, 0));
+			_game.WaitFor(() => Armor() != null);
+			Assert.True(_game.Run(() => Armor()!.IsUnderConstruction));
+			Assert.Equal(new IntVector2(5, 0), _game.Run(() => scout.ConstructionManager.QueuedPartConstructions.Single().Part.Location));
+
+			// Undo takes it away, redo queues it again.
+			PressKeys(ViKey.LeftControl, ViKey.Z);
+			_game.WaitFor(() => Armor() == null && scout.ConstructionManager.QueuedPartConstructions.Count == 0 && !ShipJobs.Blueprints(scout).Contains("garvetix.armor@(5, 0)"));
+			PressKeys(ViKey.LeftControl, ViKey.Y);
+			_game.WaitFor(() => Armor() != null && scout.ConstructionManager.QueuedPartConstructions.Count == 1);
+
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			ToggleFreeBuild();
+		}
+	}
+}
