@@ -42,6 +42,7 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
 			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
 			_game.WaitFor(() => !Root.Sim.Ships.Any() && Root.Sim.Nuggets.Count == 0);
+			SetFreeBuild(true);
 			_game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
 			while (_game.Run(() => ShipJobs.ToScreen(new Vector2(1, 0)).X - ShipJobs.ToScreen(Vector2.Zero).X) < 3)
 			{
@@ -170,12 +171,15 @@ namespace Garvetix.Tests
 			Assert.Equal(fuel - cost, _game.Run(() => scout.Ftl.GetTotalFuel()));
 		}
 
-		/// <summary>Clicks the creative menu's free-build toggle.</summary>
-		void ToggleFreeBuild()
+		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
+		void SetFreeBuild(bool on)
 		{
+			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
+			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
+				return;
 			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
 			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
-			_game.Frames(5);
+			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
 		}
 
 		/// <summary>Presses the keys together and lets them go, as a player does for a shortcut.</summary>
@@ -190,16 +194,10 @@ namespace Garvetix.Tests
 		[Fact]
 		public void WithoutFreeBuildAPartIsQueuedForTheCrewAndUndoRedoTakeItBackAndAgain()
 		{
-			ToggleFreeBuild();
+			SetFreeBuild(false);
 			var scout = PlaceScout(new Vector2(800, 300));
 			// Metal floating beside the ship is what its crew may build with.
-			for (int i = 0; i < 2; i++)
-			{
-				_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
-				_game.Run(() => ShipJobs.ByTip<ImageListItem>("Doodads/Metal").IsSelected = true);
-				ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(scout.TransformPointToWorld(new Vector2(-3, 1 + 2 * i)))));
-			}
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			PlaceMetalBeside(scout, new Vector2(-3, 1), new Vector2(-3, 3));
 			Select(scout);
 			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
@@ -217,8 +215,39 @@ namespace Garvetix.Tests
 			PressKeys(ViKey.LeftControl, ViKey.Y);
 			_game.WaitFor(() => Armor() != null && scout.ConstructionManager.QueuedPartConstructions.Count == 1);
 
-			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
-			ToggleFreeBuild();
+		}
+
+		/// <summary>Places metal nuggets with the doodads toolbox at these points of the ship, in cells.</summary>
+		void PlaceMetalBeside(Ship ship, params Vector2[] cells)
+		{
+			foreach (var cell in cells)
+			{
+				_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+				_game.Run(() => ShipJobs.ByTip<ImageListItem>("Doodads/Metal").IsSelected = true);
+				ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, cell));
+			}
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+		}
+
+		[Fact]
+		public void TheNewShipButtonStartsAShipWhoseFirstPartTheCrewModeQueues()
+		{
+			SetFreeBuild(false);
+			var at = new Vector2(600, 500);
+			var ship = ShipJobs.NewShip(_game, at);
+			Assert.True(_game.Run(() => ShipJobs.ToScreen(ship.Location).DistanceTo(at)) < 2);
+			Assert.True(_game.Run(() => ship.IsLocalPlayerShip));
+
+			// Free build off, the cockpit is laid under construction, paid with the metal beside the ship.
+			PlaceMetalBeside(ship, new Vector2(-3, 0), new Vector2(-3, 2), new Vector2(-3, 4), new Vector2(-3, 6));
+			Select(ship);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			_game.WaitFor(() => ShipJobs.Parts(ship).SequenceEqual(new[] { "garvetix.cockpit@(0, 0)" }));
+			Assert.True(_game.Run(() => ship.Parts.Single().IsUnderConstruction));
+			Assert.Single(_game.Run(() => ship.ConstructionManager.QueuedPartConstructions.ToList()));
+
 		}
 	}
 }
