@@ -249,5 +249,30 @@ namespace Garvetix.Tests
 			Assert.Single(_game.Run(() => ship.ConstructionManager.QueuedPartConstructions.ToList()));
 
 		}
+
+		[Fact]
+		public void BlueprintsThatLeaveAPartApartAreInvalidAndCannotBeBuilt()
+		{
+			var scout = PlaceScout(new Vector2(800, 300));
+			Select(scout);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
+			var construct = _game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+
+			// An armor blueprint two cells off the hull joins nothing: the blueprints are invalid and the build button is off.
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(7, 0));
+			_game.WaitFor(() => ShipJobs.Blueprints(scout).Contains("garvetix.armor@(7, 0)"));
+			_game.Frames(2);
+			Assert.False(_game.Run(() => scout.AreBlueprintsValid));
+			Assert.False(_game.Run(() => construct.SelfInputActive));
+
+			// One between joins it: valid again, and built at once in free build.
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(5, 0));
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(6, 0));
+			_game.WaitFor(() => scout.AreBlueprintsValid && construct.SelfInputActive);
+			_game.Run(() => construct.PerformClick());
+			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.armor@(7, 0)"));
+		}
 	}
 }
