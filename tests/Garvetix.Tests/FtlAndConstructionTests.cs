@@ -274,5 +274,23 @@ namespace Garvetix.Tests
 			_game.Run(() => construct.PerformClick());
 			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.armor@(7, 0)"));
 		}
+
+		[Fact]
+		public void WithoutFreeBuildTheEraserQueuesAPartToBeTakenApartByTheCrew()
+		{
+			SetFreeBuild(false);
+			var scout = PlaceScout(new Vector2(800, 300));
+			Select(scout);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/EraseTip").IsSelected = true);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, scout, new Vector2(4.5f, 6.5f)));
+
+			// The armor leaves the blueprints, but stays on the ship until the crew have taken it apart.
+			_game.WaitFor(() => scout.ConstructionManager.QueuedPartDeconstructions.Count == 1);
+			Assert.Equal(new IntVector2(4, 6), _game.Run(() => scout.ConstructionManager.QueuedPartDeconstructions.Single().Part.Location));
+			Assert.DoesNotContain("garvetix.armor@(4, 6)", _game.Run(() => ShipJobs.Blueprints(scout)));
+			Assert.Contains("garvetix.armor@(4, 6)", _game.Run(() => ShipJobs.Parts(scout)));
+		}
 	}
 }
