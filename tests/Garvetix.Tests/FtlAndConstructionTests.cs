@@ -140,6 +140,7 @@ namespace Garvetix.Tests
 			int cost = _game.Run(() => scout.Ftl.GetFtlMapJumpFuelCost(from.Location.DistanceTo(to.Location)));
 			Assert.True(cost > 0 && cost <= fuel, $"{cost} of {fuel}");
 
+			int autoSaves = Directory.Exists(Paths.AutoSavesFolder) ? Directory.GetFiles(Paths.AutoSavesFolder, "*.savedgame").Length : 0;
 			// Ready: the game is saved first, then the scout jumps, paying its fuel, and the destination is cleared.
 			_game.Run(() => jump.PerformClick());
 			// The gate (whose body is a ship with a drive) is the players' too in creative, and not ready: the game asks first.
@@ -149,7 +150,7 @@ namespace Garvetix.Tests
 			Assert.Equal(fuel - cost, _game.Run(() => scout.Ftl.GetTotalFuel()));
 			Assert.Null(_game.Run(() => Root.DestinationMapNode.Confirmed));
 			Assert.Equal(1, _game.Run(() => Root.Stats.NumFtlJumps));
-			Assert.Single(Directory.GetFiles(Paths.AutoSavesFolder, "*.savedgame"));
+			Assert.Equal(autoSaves + 1, Directory.GetFiles(Paths.AutoSavesFolder, "*.savedgame").Length);
 		}
 
 		[Fact]
