@@ -20,6 +20,9 @@ namespace Garvetix.Tests
 	/// </summary>
 	static class MultiplayerClient
 	{
+		/// <summary>Set to 1 in the client's environment: it takes its steps one by one from its standard input (see <see cref="RunScript"/>).</summary>
+		public const string ScriptVariable = "GARVETIX_MP_SCRIPT";
+
 		public const string ClientChat = "Hello from the client", HostChat = "Hello from the host", HostLobbyChat = "Hello lobby", Password = "secret";
 
 		public static int Run(int hostPort, bool direct)
@@ -34,6 +37,8 @@ namespace Garvetix.Tests
 				game.Run(() => MultiplayerTests.Find("LobbyScreen/LAN").PerformClick());
 				game.WaitFor(() => App.Director.PeekState() is LanLobbyScreen);
 				var lobby = game.Run(() => (LanLobbyScreen)App.Director.PeekState()!);
+				if (Environment.GetEnvironmentVariable(ScriptVariable) == "1")
+					return RunScript(game, hostPort);
 				return direct ? JoinDirectlyAndLeave(game, lobby, hostPort) : JoinFromTheListAndPlay(game, hostPort);
 			}
 			catch (Exception ex)
@@ -109,6 +114,119 @@ namespace Garvetix.Tests
 			Report("left");
 			WaitForQuit();
 			return 0;
+		}
+
+		/// <summary>
+		/// From the LAN lobby, does each step read from the standard input and answers each with one line:
+		/// join (from the list) or direct [password] (Direct Connect, typing the password when asked):
+		/// "setup" once in the game's setup screen, or "refused message" with the message shown, closed;
+		/// chat text; heard text (waits for it in the game's chat); ready; ingame (waits for the game: its mode);
+		/// dialog (waits for a one-button dialog over the lobby or the setup screen: "dialog message", closed);
+		/// leave (Leave Game: back in the lobby); vote yes|no; quit.
+		/// </summary>
+		static int RunScript(GameFixture game, int hostPort)
+		{
+			Report("ready for steps");
+			while (Console.ReadLine() is string line && line != "quit")
+			{
+				string step = line.Split(' ')[0], argument = line.Length > step.Length ? line.Substring(step.Length + 1) : "";
+				Report(step switch
+				{
+					"join" => JoinFromTheList(game, hostPort),
+					"direct" => JoinDirectly(game, hostPort, argument),
+					"chat" => Act(game, () => MultiplayerTests.SendChat(Setup, argument)),
+					"heard" => Wait(game, () => MultiplayerTests.HasChat(Setup, argument)),
+					"ready" => Act(game, () => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick()),
+					"ingame" => InGame(game),
+					"dialog" => CloseDialog(game),
+					"leave" => Leave(game),
+					_ => "unknown step " + step,
+				});
+			}
+			return 0;
+		}
+
+		static GameSetupScreen Setup => (GameSetupScreen)App.Director.States.Last(s => s is GameSetupScreen);
+
+		static string Act(GameFixture game, Action action)
+		{
+			game.Run(action);
+			return "done";
+		}
+
+		static string Wait(GameFixture game, Func<bool> condition)
+		{
+			game.WaitFor(condition, TimeSpan.FromSeconds(60));
+			return "done";
+		}
+
+		static string JoinFromTheList(GameFixture game, int hostPort)
+		{
+			game.WaitFor(() => HostsGame(hostPort) != null, TimeSpan.FromSeconds(60));
+			game.Run(() => HostsGame(hostPort)!.PerformClick());
+			game.Run(() => MultiplayerTests.Find("LobbyScreen/JoinGame").PerformClick());
+			return JoinOutcome(game, null);
+		}
+
+		static string JoinDirectly(GameFixture game, int hostPort, string password)
+		{
+			game.Run(() => MultiplayerTests.Find("LobbyScreen/DirectConnect").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonTextEntryDialog);
+			game.Run(() =>
+			{
+				var dialog = (TwoButtonTextEntryDialog)App.Director.PeekState()!;
+				dialog.TextEditField.Text = "127.0.0.1:" + hostPort;
+				dialog.Option1Button.PerformClick();
+			});
+			return JoinOutcome(game, password);
+		}
+
+		/// <summary>Waits for the setup screen or the refusal (typing the password when asked for it).</summary>
+		static string JoinOutcome(GameFixture game, string? password)
+		{
+			while (true)
+			{
+				game.WaitFor(() => App.Director.PeekState() is GameSetupScreen
+					|| App.Director.PeekState() is TwoButtonTextEntryDialog { TextEditField.FieldStyle: TextEditField.Style.Password }
+					|| App.Director.PeekState() is OneButtonDialog d && d.Button.TextProvider is Localization.KeyString { Key: "Misc/Okay" }, TimeSpan.FromSeconds(60));
+				if (game.Run(() => App.Director.PeekState() is GameSetupScreen))
+					return "setup";
+				if (game.Run(() => App.Director.PeekState() is OneButtonDialog))
+					return "refused " + CloseDialog(game).Substring("dialog ".Length);
+				game.Run(() =>
+				{
+					var dialog = (TwoButtonTextEntryDialog)App.Director.PeekState()!;
+					dialog.TextEditField.Text = password ?? "";
+					dialog.Option1Button.PerformClick();
+				});
+			}
+		}
+
+		static string InGame(GameFixture game)
+		{
+			game.WaitFor(() => App.Director.PeekState() is Game.GameRoot, TimeSpan.FromSeconds(120));
+			return "ingame " + game.Run(() => ((Game.GameRoot)App.Director.PeekState()!).Mode.GetType().Name);
+		}
+
+		static string CloseDialog(GameFixture game)
+		{
+			game.WaitFor(() => App.Director.PeekState() is OneButtonDialog, TimeSpan.FromSeconds(60));
+			return game.Run(() =>
+			{
+				var dialog = (OneButtonDialog)App.Director.PeekState()!;
+				string message = dialog.MessageLabel.Text;
+				dialog.Button.PerformClick();
+				return "dialog " + message;
+			});
+		}
+
+		static string Leave(GameFixture game)
+		{
+			game.Run(() => MultiplayerTests.Find("GameSetupScreen/LeaveGame").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is LanLobbyScreen);
+			return "left";
 		}
 
 		static void WaitForQuit()

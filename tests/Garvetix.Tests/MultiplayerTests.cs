@@ -33,14 +33,34 @@ namespace Garvetix.Tests
 			public GameFixture Game { get; }
 			internal GameSetupScreen Setup { get; }
 
-			public void Dispose() => Game.Dispose();
+			ClientProcess? _client;
+
+			/// <summary>A client that takes its steps from the tests (started at the first call), in the LAN lobby between tests.</summary>
+			internal ClientProcess Client()
+			{
+				if (_client == null)
+				{
+					_client = new ClientProcess(Game.Run(() => GameApp.Messenger.LocalPort), direct: false, scripted: true);
+					_client.Expect("ready for steps");
+				}
+				return _client;
+			}
+
+			public void Dispose()
+			{
+				_client?.Quit();
+				_client?.Dispose();
+				Game.Dispose();
+			}
 		}
 
 		readonly GameFixture _host;
 		readonly GameSetupScreen _setup;
+		readonly Host _client;
 
 		public MultiplayerTests(Host host)
 		{
+			_client = host;
 			_host = host.Game;
 			_setup = host.Setup;
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
@@ -169,6 +189,75 @@ namespace Garvetix.Tests
 			AbortToSetup();
 		}
 
+		[Fact]
+		public void TheHostKicksAPlayerThenBansThemAndTheBannedPlayerIsRefused()
+		{
+			var client = _client.Client();
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			_host.Run(() => PlayerMenuItem("GameSetupScreen/KickPlayer").PerformClick());
+			Assert.Equal("dialog The host kicked you from the game.", client.Do("dialog"));
+			_host.WaitFor(() => Players().Count() == 1 && HasChat(_setup, "was kicked."));
+
+			// A ban, once confirmed, kicks too, and the player is refused from then on.
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			_host.Run(() => PlayerMenuItem("GameSetupScreen/BanPlayerHost").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			try
+			{
+				Assert.Equal("dialog The host kicked you from the game.", client.Do("dialog"));
+				Assert.Single(_host.Run(() => Settings.BannedPlayers.ToList()));
+				Assert.Equal("refused You are banned from this game.", client.Do("join"));
+			}
+			finally
+			{
+				_host.Run(() => Settings.BannedPlayers.Clear());
+			}
+		}
+
+		[Fact]
+		public void TheHostMutesAPlayerWhoseChatIsThenNotShown()
+		{
+			var client = _client.Client();
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			var mute = _host.Run(() => (MenuToggleItem)PlayerMenuItem("LobbyScreen/Mute"));
+			_host.Run(() => mute.PerformClick());
+			Assert.Equal("done", client.Do("chat Muted words"));
+			_host.Run(() => { PlayerMenuItem("LobbyScreen/Mute"); mute.PerformClick(); });
+			Assert.Equal("done", client.Do("chat Heard words"));
+			_host.WaitFor(() => HasChat(_setup, "Heard words"));
+			Assert.False(_host.Run(() => HasChat(_setup, "Muted words")));
+			Assert.Empty(_host.Run(() => Settings.MutedPlayers.ToList()));
+			Assert.Equal("left", client.Do("leave"));
+			_host.WaitFor(() => Players().Count() == 1);
+		}
+
+		[Fact]
+		public void TheSeventhWrongPasswordIsRefusedEvenWhenRight()
+		{
+			var client = _client.Client();
+			var password = _host.Run(() => _setup.RootWidget.Descendants.OfType<TextEditField>().Single(f => f.FieldStyle == TextEditField.Style.Password));
+			_host.Run(() => password.TypeText(MultiplayerClient.Password));
+			try
+			{
+				// Each Direct Connect tries twice: without a password, then with the one typed when asked for it.
+				for (int i = 0; i < 3; i++)
+					Assert.Equal("refused Wrong password.", client.Do("direct wrong"));
+				Assert.Equal("refused Too many wrong passwords.", client.Do("direct " + MultiplayerClient.Password));
+			}
+			finally
+			{
+				_host.Run(() =>
+				{
+					password.Text = "";
+					((System.Collections.IDictionary)typeof(GameSetupScreen).GetField("_failedPasswordAttempts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_setup)!).Clear();
+				});
+			}
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 
@@ -237,6 +326,15 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
 		}
 
+		/// <summary>The item of the other player's menu (opened), by the key of its text.</summary>
+		MenuItem PlayerMenuItem(string key)
+		{
+			var menu = _setup.RootWidget.Descendants.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<MenuItem>().Any(i => i.TextProvider is Localization.KeyString k && k.Key == "GameSetupScreen/KickPlayer"));
+			if (!menu.IsMenuOpen)
+				Assert.True(menu.PerformClick());
+			return menu.MenuBox.Children.OfType<MenuItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == key);
+		}
+
 		static GameRoot CurrentGame => (GameRoot)App.Director.States.First(s => s is GameRoot);
 
 		static string[] GameLabels() => CurrentGame.Gui.RootWidget.Descendants.OfType<Label>().Where(l => l.IsActive).Select(l => l.Text).ToArray();
@@ -282,13 +380,13 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>The program as a second process, driven by <see cref="MultiplayerClient"/>.</summary>
-		sealed class ClientProcess : IDisposable
+		internal sealed class ClientProcess : IDisposable
 		{
 			readonly Process _process;
 			readonly BlockingCollection<string> _steps = new();
 			readonly ConcurrentQueue<string> _log = new();
 
-			public ClientProcess(int hostPort, bool direct)
+			public ClientProcess(int hostPort, bool direct, bool scripted = false)
 			{
 				_process = new Process
 				{
@@ -301,6 +399,7 @@ namespace Garvetix.Tests
 						RedirectStandardError = true,
 					},
 				};
+				_process.StartInfo.EnvironmentVariables[MultiplayerClient.ScriptVariable] = scripted ? "1" : "0";
 				_process.OutputDataReceived += (_, e) => OnLine(e.Data);
 				_process.ErrorDataReceived += (_, e) => OnLine(e.Data);
 				_process.Start();
@@ -325,6 +424,16 @@ namespace Garvetix.Tests
 				if (!_steps.TryTake(out var reached, TimeSpan.FromSeconds(180)))
 					throw new TimeoutException($"The client did not reach '{step}'. Its output:\n{Log}");
 				Assert.True(reached == step, $"The client reached '{reached}' instead of '{step}'. Its output:\n{Log}");
+			}
+
+			/// <summary>Has the scripted client take the step; its answer.</summary>
+			public string Do(string step)
+			{
+				_process.StandardInput.WriteLine(step);
+				if (!_steps.TryTake(out var reached, TimeSpan.FromSeconds(180)))
+					throw new TimeoutException($"The client did not answer '{step}'. Its output:\n{Log}");
+				Assert.False(reached.StartsWith("failed"), $"The client failed at '{step}'. Its output:\n{Log}");
+				return reached;
 			}
 
 			public void Quit()
