@@ -122,7 +122,8 @@ namespace Garvetix.Tests
 		/// "setup" once in the game's setup screen, or "refused message" with the message shown, closed;
 		/// chat text; heard text (waits for it in the game's chat); ready; ingame (waits for the game: its mode);
 		/// dialog (waits for a one-button dialog over the lobby or the setup screen: "dialog message", closed);
-		/// leave (Leave Game: back in the lobby); vote yes|no; quit.
+		/// leave (Leave Game: back in the lobby); in a game: gamechat text, vote (yes, then waits for the game
+		/// loaded: "ingame mode"), quitgame (the menu's Quit: back in the lobby); quit.
 		/// </summary>
 		static int RunScript(GameFixture game, int hostPort)
 		{
@@ -140,13 +141,17 @@ namespace Garvetix.Tests
 					"ingame" => InGame(game),
 					"dialog" => CloseDialog(game),
 					"leave" => Leave(game),
+					"gamechat" => SendGameChat(game, argument),
+					"vote" => VoteYesForTheNextGame(game),
+					"quitgame" => QuitGame(game),
 					_ => "unknown step " + step,
 				});
 			}
 			return 0;
 		}
 
-		static GameSetupScreen Setup => (GameSetupScreen)App.Director.States.Last(s => s is GameSetupScreen);
+		/// <summary>The setup screen of the game joined last (off the screens' stack while its game runs).</summary>
+		static GameSetupScreen Setup = null!;
 
 		static string Act(GameFixture game, Action action)
 		{
@@ -190,7 +195,10 @@ namespace Garvetix.Tests
 					|| App.Director.PeekState() is TwoButtonTextEntryDialog { TextEditField.FieldStyle: TextEditField.Style.Password }
 					|| App.Director.PeekState() is OneButtonDialog d && d.Button.TextProvider is Localization.KeyString { Key: "Misc/Okay" }, TimeSpan.FromSeconds(60));
 				if (game.Run(() => App.Director.PeekState() is GameSetupScreen))
+				{
+					Setup = game.Run(() => (GameSetupScreen)App.Director.PeekState()!);
 					return "setup";
+				}
 				if (game.Run(() => App.Director.PeekState() is OneButtonDialog))
 					return "refused " + CloseDialog(game).Substring("dialog ".Length);
 				game.Run(() =>
@@ -218,6 +226,46 @@ namespace Garvetix.Tests
 				dialog.Button.PerformClick();
 				return "dialog " + message;
 			});
+		}
+
+		static Game.GameRoot Root => (Game.GameRoot)App.Director.States.Last(s => s is Game.GameRoot);
+
+		/// <summary>The chat key opens the game's chat box; the text is sent with its button.</summary>
+		internal static string SendGameChat(GameFixture game, string text)
+		{
+			var chat = game.Run(() => ((Game.Multiplayer.BaseMPManager)Root.NetManager).ChatBox);
+			game.Run(() => App.Keyboard.SetKeyDown(Halfling.Input.ViKey.Enter, true));
+			game.Frames(2);
+			game.Run(() => App.Keyboard.SetKeyDown(Halfling.Input.ViKey.Enter, false));
+			game.WaitFor(() => chat.SelfInputActive);
+			game.Run(() =>
+			{
+				chat.PendingText = text;
+				TestWidgets.FindButton(chat, "ChatBox/Send").PerformClick();
+			});
+			return "done";
+		}
+
+		static string VoteYesForTheNextGame(GameFixture game)
+		{
+			var root = game.Run(() => Root);
+			game.WaitFor(() => root.Gui.OngoingVotes.Count == 1, TimeSpan.FromSeconds(60));
+			game.Run(() => TestWidgets.FindButton(root.Gui.OngoingVotes.Values.Single(), "Multiplayer/VoteYes").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is Game.GameRoot next && next != root, TimeSpan.FromSeconds(120));
+			return "ingame " + game.Run(() => Root.Mode.GetType().Name);
+		}
+
+		static string QuitGame(GameFixture game)
+		{
+			game.Run(() => App.Keyboard.SetKeyDown(Halfling.Input.ViKey.Escape, true));
+			game.Frames(2);
+			game.Run(() => App.Keyboard.SetKeyDown(Halfling.Input.ViKey.Escape, false));
+			game.WaitFor(() => App.Director.PeekState() is Game.Gui.GameMenu);
+			game.Run(() => MultiplayerTests.Find("GameMenu/Quit").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is LanLobbyScreen, TimeSpan.FromSeconds(60));
+			return "left";
 		}
 
 		static string Leave(GameFixture game)

@@ -11,6 +11,7 @@ using Garvetix.Modes.Pvp.Domination;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Xunit;
 
 namespace Garvetix.Tests
@@ -226,6 +227,8 @@ namespace Garvetix.Tests
 			var mute = _host.Run(() => (MenuToggleItem)PlayerMenuItem("LobbyScreen/Mute"));
 			_host.Run(() => mute.PerformClick());
 			Assert.Equal("done", client.Do("chat Muted words"));
+			// The host relays a player's chat back to them: it has had it when they hear it.
+			Assert.Equal("done", client.Do("heard Muted words"));
 			_host.Run(() => { PlayerMenuItem("LobbyScreen/Mute"); mute.PerformClick(); });
 			Assert.Equal("done", client.Do("chat Heard words"));
 			_host.WaitFor(() => HasChat(_setup, "Heard words"));
@@ -256,6 +259,49 @@ namespace Garvetix.Tests
 					((System.Collections.IDictionary)typeof(GameSetupScreen).GetField("_failedPasswordAttempts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_setup)!).Clear();
 				});
 			}
+		}
+
+		[Fact]
+		public void InACoOpGameThePlayersChatTheHostLoadsAGameTheyVoteForAndAPlayerLeaves()
+		{
+			var client = _client.Client();
+			SelectMode("CreativeModeConfig/Name");
+			Assert.Equal("setup", client.Do("join"));
+			Assert.Equal("done", client.Do("ready"));
+			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
+			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			Assert.Equal("ingame CreativeGameModeManager", client.Do("ingame"));
+
+			// The game's chat box, opened with the chat key.
+			MultiplayerClient.SendGameChat(_host, "Hello in game");
+			Assert.Equal("done", client.Do("heard Hello in game"));
+			Assert.Equal("done", client.Do("gamechat Hello back"));
+			_host.WaitFor(() => HasChat(_setup, "Hello back"));
+
+			// The host quick-saves, then quick-loads: the players vote, and both go on in the loaded game.
+			var first = _host.Run(() => CurrentGame);
+			PressKeys(ViKey.Control, ViKey.S);
+			_host.WaitFor(() => !string.IsNullOrEmpty((string)first.LastSaveFile) && !first.IsGameSavingBlocked && App.Director.PeekState() == first, TimeSpan.FromSeconds(60));
+			PressKeys(ViKey.Control, ViKey.L);
+			_host.WaitFor(() => first.Gui.OngoingVotes.Count == 1);
+			Assert.Equal("ingame CreativeGameModeManager", client.Do("vote"));
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot loaded && loaded != first, TimeSpan.FromSeconds(120));
+
+			// The player quits the game: the others are told.
+			int lefts = _host.Run(() => _setup.ChatMessages.Count(m => m.Text.Contains("left the game.")));
+			Assert.Equal("left", client.Do("quitgame"));
+			_host.WaitFor(() => _setup.ChatMessages.Count(m => m.Text.Contains("left the game.")) == lefts + 1, TimeSpan.FromSeconds(60));
+			AbortToSetup();
+			_host.WaitFor(() => Players().Count() == 1);
+		}
+
+		void PressKeys(params ViKey[] keys)
+		{
+			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
+			_host.Frames(2);
+			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			_host.Frames(2);
 		}
 
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
