@@ -304,6 +304,38 @@ namespace Garvetix.Tests
 			_host.Frames(2);
 		}
 
+		[Fact]
+		public void InADominationGameTheHostBuysSetsAndRemovesFleetShips()
+		{
+			SelectMode("DominationModeConfig/Name");
+			GiveEveryPlayerAShip();
+			var mode = Launch<DominationGameModeManager>();
+			var buttons = _host.Run(() => CurrentGame.Gui.RootWidget.Descendants.OfType<Modes.Pvp.Domination.ShipButton>().ToArray());
+			// (Read on the game's thread.)
+			int Ships() => mode.Sim.Ships.Count(s => s.Metadata.PlayerIndex == mode.Game.LocalPlayerIndex);
+			int SlotShips() => mode.Init.MPPlayers[mode.Game.LocalPlayerIndex].Ships.Count;
+
+			// A click on the fleet's ship buys one more of it.
+			int ships = _host.Run(Ships);
+			_host.WaitFor(() => buttons[0].Children.OfType<ImageButton>().First().IsInputActive, TimeSpan.FromSeconds(90));
+			_host.Run(() => Assert.True(buttons[0].Children.OfType<ImageButton>().First().PerformClick()));
+			_host.WaitFor(() => Ships() == ships + 1);
+
+			// The next slot takes a ship of the library; its remove button takes it out again.
+			_host.Run(() => Assert.True(TestWidgets.FindButton(buttons[1], "GameSetupScreen/AddShip").PerformClick()));
+			_host.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
+			var library = _host.Run(() => (ShipLibraryDialog)App.Director.PeekState()!);
+			_host.Run(() => library.RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => (f.TextProvider as Localization.KeyString)?.Key == "ShipLibraries/BuiltIn").PerformClick());
+			_host.WaitFor(() => library.RootWidget.Descendants.OfType<ImageListItem>().Any());
+			_host.Run(() => library.RootWidget.Descendants.OfType<ImageListItem>().First().PerformClick());
+			_host.Run(() => Assert.True(Find("ShipLibrary/OkayLoad").PerformClick()));
+			_host.WaitFor(() => SlotShips() == 2 && buttons[1].Mode == Modes.Pvp.Domination.ShipButton.ShipButtonMode.HasShip, TimeSpan.FromSeconds(60));
+			_host.Run(() => Assert.True(buttons[1].Children.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString { Key: "GameSetupScreen/RemoveShipTip" }).PerformClick()));
+			_host.WaitFor(() => SlotShips() == 1 && buttons[1].Mode == Modes.Pvp.Domination.ShipButton.ShipButtonMode.EmptyAddable);
+
+			AbortToSetup();
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 
