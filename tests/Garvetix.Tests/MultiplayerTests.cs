@@ -336,6 +336,43 @@ namespace Garvetix.Tests
 			AbortToSetup();
 		}
 
+		[Fact]
+		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOver()
+		{
+			SelectMode("ArenaModeConfig/Name");
+			// Without ship changes between lives, a player's fleet comes back by itself once the respawn delay is over.
+			ToggleButton Toggle(string key) => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString k && k.Key == key);
+			_host.Run(() =>
+			{
+				if (!Toggle("GameSetupScreen/AdvancedRules").IsSelected)
+					Assert.True(Toggle("GameSetupScreen/AdvancedRules").PerformClick());
+				if (Toggle("ArenaModeConfig/AllowChangeShips").IsSelected)
+					Assert.True(Toggle("ArenaModeConfig/AllowChangeShips").PerformClick());
+			});
+			SelectOption("ArenaModeConfig/GameSpeed", "Hud/SpeedDouble");
+			AddAIPlayer();
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Pointmatch.Arena.ArenaGameModeManager>();
+			var sim = _host.Run(() => mode.SimMode);
+			int local = _host.Run(() => mode.Game.LocalPlayerIndex);
+			// (Read on the game's thread.)
+			Button Respawn() => CurrentGame.Gui.RootWidget.Descendants.OfType<Button>().Single(b => b.Text.StartsWith("Respawn"));
+			_host.WaitFor(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local), TimeSpan.FromSeconds(60));
+			var first = _host.Run(() => mode.Sim.Ships.First(s => s.Metadata.PlayerIndex == local));
+
+			// The button counts the cooldown down, then respawns the player's fleet once confirmed.
+			Assert.False(_host.Run(() => Respawn().IsInputActive));
+			_host.WaitFor(() => Respawn().IsInputActive, TimeSpan.FromSeconds(120));
+			_host.Run(() => Assert.True(Respawn().PerformClick()));
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) != null);
+			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == null && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first), TimeSpan.FromSeconds(60));
+			Assert.False(_host.Run(() => sim.CanLocalPlayerManualRespawn));
+
+			ForfeitAndReturnToSetup(mode);
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 
