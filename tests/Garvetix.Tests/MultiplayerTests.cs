@@ -373,6 +373,34 @@ namespace Garvetix.Tests
 			ForfeitAndReturnToSetup(mode);
 		}
 
+		[Fact]
+		public void ACustomRulesetSavedInTheSettingsGivesItsModeItsStartingOptions()
+		{
+			// (Another mode first: Elimination's options are made anew when it is chosen.)
+			SelectMode("ArenaModeConfig/Name");
+			try
+			{
+				// Saved with the settings, and read back as the program reads them at its start.
+				_host.Run(() =>
+				{
+					Settings.CustomRulesets["Elimination"] = new System.Collections.Generic.List<CustomRuleset> { new CustomRuleset("Friendly") { Options = { ["FriendlyFire"] = 1 } } };
+					GameApp.Instance.SaveSettings();
+					Settings.CustomRulesets = new();
+					var file = (Halfling.ObjectText.OTFile)typeof(GameApp).GetMethod("GetSettingsFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+						.Invoke(GameApp.Instance, new object[] { (Halfling.IO.FilePath)Paths.SettingsFile })!;
+					Settings.ReadFrom(App.ObjectTextSerializer.CreateGenericSerialReader(file.MakeAtPath("GameSettings")));
+				});
+				Assert.Equal("Friendly", _host.Run(() => Settings.CustomRulesets["Elimination"].Single().Name));
+
+				SelectMode("EliminationModeConfig/Name");
+				Assert.True(_host.Run(() => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString { Key: "EliminationModeConfig/FriendlyFire" }).IsSelected));
+			}
+			finally
+			{
+				_host.Run(() => Settings.CustomRulesets.Clear());
+			}
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 
@@ -490,8 +518,11 @@ namespace Garvetix.Tests
 		{
 			var root = ((GuiRoot)App.Director.PeekState()!).RootWidget;
 			var list = TestWidgets.Find<Label>(root, label).ParentWidget!.Descendants.OfType<DropList<ListItem>>().Single();
+			var listItem = list.ListBox.Children.OfType<ListItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == item);
+			if (listItem.IsSelected)
+				return;
 			Assert.True(list.PerformClick());
-			Assert.True(list.ListBox.Children.OfType<ListItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == item).PerformClick());
+			Assert.True(listItem.PerformClick());
 		}
 
 		/// <summary>The program as a second process, driven by <see cref="MultiplayerClient"/>.</summary>
