@@ -308,6 +308,7 @@ namespace Garvetix.Tests
 		public void InADominationGameTheHostBuysSetsAndRemovesFleetShips()
 		{
 			SelectMode("DominationModeConfig/Name");
+			SetRule("DominationModeConfig/AllowChangeShips", true);
 			GiveEveryPlayerAShip();
 			var mode = Launch<DominationGameModeManager>();
 			var buttons = _host.Run(() => CurrentGame.Gui.RootWidget.Descendants.OfType<Modes.Pvp.Domination.ShipButton>().ToArray());
@@ -317,8 +318,8 @@ namespace Garvetix.Tests
 
 			// A click on the fleet's ship buys one more of it.
 			int ships = _host.Run(Ships);
-			_host.WaitFor(() => buttons[0].Children.OfType<ImageButton>().First().IsInputActive, TimeSpan.FromSeconds(90));
-			_host.Run(() => Assert.True(buttons[0].Children.OfType<ImageButton>().First().PerformClick()));
+			// (It takes clicks once the team's starting funds are paid.)
+			_host.WaitFor(() => buttons[0].Children.OfType<ImageButton>().First().PerformClick(), TimeSpan.FromSeconds(90));
 			_host.WaitFor(() => Ships() == ships + 1);
 
 			// The next slot takes a ship of the library; its remove button takes it out again.
@@ -341,14 +342,7 @@ namespace Garvetix.Tests
 		{
 			SelectMode("ArenaModeConfig/Name");
 			// Without ship changes between lives, a player's fleet comes back by itself once the respawn delay is over.
-			ToggleButton Toggle(string key) => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString k && k.Key == key);
-			_host.Run(() =>
-			{
-				if (!Toggle("GameSetupScreen/AdvancedRules").IsSelected)
-					Assert.True(Toggle("GameSetupScreen/AdvancedRules").PerformClick());
-				if (Toggle("ArenaModeConfig/AllowChangeShips").IsSelected)
-					Assert.True(Toggle("ArenaModeConfig/AllowChangeShips").PerformClick());
-			});
+			SetRule("ArenaModeConfig/AllowChangeShips", false);
 			SelectOption("ArenaModeConfig/GameSpeed", "Hud/SpeedDouble");
 			AddAIPlayer();
 			GiveEveryPlayerAShip();
@@ -371,6 +365,7 @@ namespace Garvetix.Tests
 			Assert.False(_host.Run(() => sim.CanLocalPlayerManualRespawn));
 
 			ForfeitAndReturnToSetup(mode);
+			SetRule("ArenaModeConfig/AllowChangeShips", true);
 		}
 
 		[Fact]
@@ -409,6 +404,16 @@ namespace Garvetix.Tests
 			_host.Run(() => SelectItem("GameSetupScreen/GameMode", nameKey));
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
 		}
+
+		/// <summary>Sets an on/off rule of the mode's advanced rules (opened) with a click.</summary>
+		void SetRule(string key, bool on) => _host.Run(() =>
+		{
+			ToggleButton Toggle(string k) => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString ks && ks.Key == k);
+			if (!Toggle("GameSetupScreen/AdvancedRules").IsSelected)
+				Assert.True(Toggle("GameSetupScreen/AdvancedRules").PerformClick());
+			if (Toggle(key).IsSelected != on)
+				Assert.True(Toggle(key).PerformClick());
+		});
 
 		void SelectOption(string labelKey, string nameKey) => _host.Run(() => SelectItem(labelKey, nameKey));
 
