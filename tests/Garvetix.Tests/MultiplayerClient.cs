@@ -16,7 +16,8 @@ namespace Garvetix.Tests
 	/// the host; or (direct) waits for the host's lobby chat, joins through Direct Connect with the
 	/// game's password and leaves.
 	/// Then it waits for "quit" on its standard input. Each step it reaches is written to its
-	/// standard output as "CLIENT step"; a fault as "CLIENT failed ...".
+	/// standard output as "CLIENT step"; a fault as "CLIENT failed ...". With GARVETIX_MP_SCRIPT=1 in
+	/// its environment it takes its steps one by one from its standard input instead (see RunScript).
 	/// </summary>
 	static class MultiplayerClient
 	{

@@ -19,7 +19,8 @@ namespace Garvetix.Tests
 	/// <summary>
 	/// Multiplayer: one program (in developer mode, whose setup screen also loads replays) opens the
 	/// lobby from the title screen's Multiplayer button, goes to the LAN tab and hosts a game; each
-	/// test starts and ends at that game's setup screen. A client is a second process of the program.
+	/// test starts and ends at that game's setup screen. A client is a second process of the program;
+	/// the tests that take their client's steps one by one share one, which waits in the LAN lobby between them.
 	/// </summary>
 	public class MultiplayerTests : IClassFixture<MultiplayerTests.Host>
 	{
