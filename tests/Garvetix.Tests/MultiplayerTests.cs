@@ -11,6 +11,7 @@ using Garvetix.Modes.Pvp.Domination;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Xunit;
 
 namespace Garvetix.Tests
@@ -18,7 +19,8 @@ namespace Garvetix.Tests
 	/// <summary>
 	/// Multiplayer: one program (in developer mode, whose setup screen also loads replays) opens the
 	/// lobby from the title screen's Multiplayer button, goes to the LAN tab and hosts a game; each
-	/// test starts and ends at that game's setup screen. A client is a second process of the program.
+	/// test starts and ends at that game's setup screen. A client is a second process of the program;
+	/// the tests that take their client's steps one by one share one, which waits in the LAN lobby between them.
 	/// </summary>
 	public class MultiplayerTests : IClassFixture<MultiplayerTests.Host>
 	{
@@ -33,14 +35,34 @@ namespace Garvetix.Tests
 			public GameFixture Game { get; }
 			internal GameSetupScreen Setup { get; }
 
-			public void Dispose() => Game.Dispose();
+			ClientProcess? _client;
+
+			/// <summary>A client that takes its steps from the tests (started at the first call), in the LAN lobby between tests.</summary>
+			internal ClientProcess Client()
+			{
+				if (_client == null)
+				{
+					_client = new ClientProcess(Game.Run(() => GameApp.Messenger.LocalPort), direct: false, scripted: true);
+					_client.Expect("ready for steps");
+				}
+				return _client;
+			}
+
+			public void Dispose()
+			{
+				_client?.Quit();
+				_client?.Dispose();
+				Game.Dispose();
+			}
 		}
 
 		readonly GameFixture _host;
 		readonly GameSetupScreen _setup;
+		readonly Host _client;
 
 		public MultiplayerTests(Host host)
 		{
+			_client = host;
 			_host = host.Game;
 			_setup = host.Setup;
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
@@ -169,6 +191,212 @@ namespace Garvetix.Tests
 			AbortToSetup();
 		}
 
+		[Fact]
+		public void TheHostKicksAPlayerThenBansThemAndTheBannedPlayerIsRefused()
+		{
+			var client = _client.Client();
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			_host.Run(() => PlayerMenuItem("GameSetupScreen/KickPlayer").PerformClick());
+			Assert.Equal("dialog The host kicked you from the game.", client.Do("dialog"));
+			_host.WaitFor(() => Players().Count() == 1 && HasChat(_setup, "was kicked."));
+
+			// A ban, once confirmed, kicks too, and the player is refused from then on.
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			_host.Run(() => PlayerMenuItem("GameSetupScreen/BanPlayerHost").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			try
+			{
+				Assert.Equal("dialog The host kicked you from the game.", client.Do("dialog"));
+				Assert.Single(_host.Run(() => Settings.BannedPlayers.ToList()));
+				Assert.Equal("refused You are banned from this game.", client.Do("join"));
+			}
+			finally
+			{
+				_host.Run(() => Settings.BannedPlayers.Clear());
+			}
+		}
+
+		[Fact]
+		public void TheHostMutesAPlayerWhoseChatIsThenNotShown()
+		{
+			var client = _client.Client();
+			Assert.Equal("setup", client.Do("join"));
+			_host.WaitFor(() => Players().Count() == 2);
+			var mute = _host.Run(() => (MenuToggleItem)PlayerMenuItem("LobbyScreen/Mute"));
+			_host.Run(() => mute.PerformClick());
+			Assert.Equal("done", client.Do("chat Muted words"));
+			// The host relays a player's chat back to them: it has had it when they hear it.
+			Assert.Equal("done", client.Do("heard Muted words"));
+			_host.Run(() => { PlayerMenuItem("LobbyScreen/Mute"); mute.PerformClick(); });
+			Assert.Equal("done", client.Do("chat Heard words"));
+			_host.WaitFor(() => HasChat(_setup, "Heard words"));
+			Assert.False(_host.Run(() => HasChat(_setup, "Muted words")));
+			Assert.Empty(_host.Run(() => Settings.MutedPlayers.ToList()));
+			Assert.Equal("left", client.Do("leave"));
+			_host.WaitFor(() => Players().Count() == 1);
+		}
+
+		[Fact]
+		public void TheSeventhWrongPasswordIsRefusedEvenWhenRight()
+		{
+			var client = _client.Client();
+			var password = _host.Run(() => _setup.RootWidget.Descendants.OfType<TextEditField>().Single(f => f.FieldStyle == TextEditField.Style.Password));
+			_host.Run(() => password.TypeText(MultiplayerClient.Password));
+			try
+			{
+				// Each Direct Connect tries twice: without a password, then with the one typed when asked for it.
+				for (int i = 0; i < 3; i++)
+					Assert.Equal("refused Wrong password.", client.Do("direct wrong"));
+				Assert.Equal("refused Too many wrong passwords.", client.Do("direct " + MultiplayerClient.Password));
+			}
+			finally
+			{
+				_host.Run(() =>
+				{
+					password.Text = "";
+					((System.Collections.IDictionary)typeof(GameSetupScreen).GetField("_failedPasswordAttempts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_setup)!).Clear();
+				});
+			}
+		}
+
+		[Fact]
+		public void InACoOpGameThePlayersChatTheHostLoadsAGameTheyVoteForAndAPlayerLeaves()
+		{
+			var client = _client.Client();
+			SelectMode("CreativeModeConfig/Name");
+			Assert.Equal("setup", client.Do("join"));
+			Assert.Equal("done", client.Do("ready"));
+			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
+			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			Assert.Equal("ingame CreativeGameModeManager", client.Do("ingame"));
+
+			// The game's chat box, opened with the chat key.
+			MultiplayerClient.SendGameChat(_host, "Hello in game");
+			Assert.Equal("done", client.Do("heard Hello in game"));
+			Assert.Equal("done", client.Do("gamechat Hello back"));
+			_host.WaitFor(() => HasChat(_setup, "Hello back"));
+
+			// The host quick-saves, then quick-loads: the players vote, and both go on in the loaded game.
+			var first = _host.Run(() => CurrentGame);
+			PressKeys(ViKey.Control, ViKey.S);
+			_host.WaitFor(() => !string.IsNullOrEmpty((string)first.LastSaveFile) && !first.IsGameSavingBlocked && App.Director.PeekState() == first, TimeSpan.FromSeconds(60));
+			PressKeys(ViKey.Control, ViKey.L);
+			_host.WaitFor(() => first.Gui.OngoingVotes.Count == 1);
+			Assert.Equal("ingame CreativeGameModeManager", client.Do("vote"));
+			_host.WaitFor(() => App.Director.PeekState() is GameRoot loaded && loaded != first, TimeSpan.FromSeconds(120));
+
+			// The player quits the game: the others are told.
+			int lefts = _host.Run(() => _setup.ChatMessages.Count(m => m.Text.Contains("left the game.")));
+			Assert.Equal("left", client.Do("quitgame"));
+			_host.WaitFor(() => _setup.ChatMessages.Count(m => m.Text.Contains("left the game.")) == lefts + 1, TimeSpan.FromSeconds(60));
+			AbortToSetup();
+			_host.WaitFor(() => Players().Count() == 1);
+		}
+
+		void PressKeys(params ViKey[] keys)
+		{
+			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
+			_host.Frames(2);
+			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			_host.Frames(2);
+		}
+
+		[Fact]
+		public void InADominationGameTheHostBuysSetsAndRemovesFleetShips()
+		{
+			SelectMode("DominationModeConfig/Name");
+			SetRule("DominationModeConfig/AllowChangeShips", true);
+			GiveEveryPlayerAShip();
+			var mode = Launch<DominationGameModeManager>();
+			var buttons = _host.Run(() => CurrentGame.Gui.RootWidget.Descendants.OfType<Modes.Pvp.Domination.ShipButton>().ToArray());
+			// (Read on the game's thread.)
+			int Ships() => mode.Sim.Ships.Count(s => s.Metadata.PlayerIndex == mode.Game.LocalPlayerIndex);
+			int SlotShips() => mode.Init.MPPlayers[mode.Game.LocalPlayerIndex].Ships.Count;
+
+			// A click on the fleet's ship buys one more of it.
+			int ships = _host.Run(Ships);
+			// (It takes clicks once the team's starting funds are paid.)
+			_host.WaitFor(() => buttons[0].Children.OfType<ImageButton>().First().PerformClick(), TimeSpan.FromSeconds(90));
+			_host.WaitFor(() => Ships() == ships + 1);
+
+			// The next slot takes a ship of the library; its remove button takes it out again.
+			_host.Run(() => Assert.True(TestWidgets.FindButton(buttons[1], "GameSetupScreen/AddShip").PerformClick()));
+			_host.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
+			var library = _host.Run(() => (ShipLibraryDialog)App.Director.PeekState()!);
+			_host.Run(() => library.RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => (f.TextProvider as Localization.KeyString)?.Key == "ShipLibraries/BuiltIn").PerformClick());
+			_host.WaitFor(() => library.RootWidget.Descendants.OfType<ImageListItem>().Any());
+			_host.Run(() => library.RootWidget.Descendants.OfType<ImageListItem>().First().PerformClick());
+			_host.Run(() => Assert.True(Find("ShipLibrary/OkayLoad").PerformClick()));
+			_host.WaitFor(() => SlotShips() == 2 && buttons[1].Mode == Modes.Pvp.Domination.ShipButton.ShipButtonMode.HasShip, TimeSpan.FromSeconds(60));
+			_host.Run(() => Assert.True(buttons[1].Children.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString { Key: "GameSetupScreen/RemoveShipTip" }).PerformClick()));
+			_host.WaitFor(() => SlotShips() == 1 && buttons[1].Mode == Modes.Pvp.Domination.ShipButton.ShipButtonMode.EmptyAddable);
+
+			AbortToSetup();
+		}
+
+		[Fact]
+		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOver()
+		{
+			SelectMode("ArenaModeConfig/Name");
+			// Without ship changes between lives, a player's fleet comes back by itself once the respawn delay is over.
+			SetRule("ArenaModeConfig/AllowChangeShips", false);
+			SelectOption("ArenaModeConfig/GameSpeed", "Hud/SpeedDouble");
+			AddAIPlayer();
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Pointmatch.Arena.ArenaGameModeManager>();
+			var sim = _host.Run(() => mode.SimMode);
+			int local = _host.Run(() => mode.Game.LocalPlayerIndex);
+			// (Read on the game's thread.)
+			Button Respawn() => CurrentGame.Gui.RootWidget.Descendants.OfType<Button>().Single(b => b.Text.StartsWith("Respawn"));
+			_host.WaitFor(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local), TimeSpan.FromSeconds(60));
+			var first = _host.Run(() => mode.Sim.Ships.First(s => s.Metadata.PlayerIndex == local));
+
+			// The button counts the cooldown down, then respawns the player's fleet once confirmed.
+			Assert.False(_host.Run(() => Respawn().IsInputActive));
+			_host.WaitFor(() => Respawn().IsInputActive, TimeSpan.FromSeconds(120));
+			_host.Run(() => Assert.True(Respawn().PerformClick()));
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) != null);
+			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == null && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first), TimeSpan.FromSeconds(60));
+			Assert.False(_host.Run(() => sim.CanLocalPlayerManualRespawn));
+
+			ForfeitAndReturnToSetup(mode);
+			SetRule("ArenaModeConfig/AllowChangeShips", true);
+		}
+
+		[Fact]
+		public void ACustomRulesetSavedInTheSettingsGivesItsModeItsStartingOptions()
+		{
+			// (Another mode first: Elimination's options are made anew when it is chosen.)
+			SelectMode("ArenaModeConfig/Name");
+			try
+			{
+				// Saved with the settings, and read back as the program reads them at its start.
+				_host.Run(() =>
+				{
+					Settings.CustomRulesets["Elimination"] = new System.Collections.Generic.List<CustomRuleset> { new CustomRuleset("Friendly") { Options = { ["FriendlyFire"] = 1 } } };
+					GameApp.Instance.SaveSettings();
+					Settings.CustomRulesets = new();
+					var file = (Halfling.ObjectText.OTFile)typeof(GameApp).GetMethod("GetSettingsFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+						.Invoke(GameApp.Instance, new object[] { (Halfling.IO.FilePath)Paths.SettingsFile })!;
+					Settings.ReadFrom(App.ObjectTextSerializer.CreateGenericSerialReader(file.MakeAtPath("GameSettings")));
+				});
+				Assert.Equal("Friendly", _host.Run(() => Settings.CustomRulesets["Elimination"].Single().Name));
+
+				SelectMode("EliminationModeConfig/Name");
+				Assert.True(_host.Run(() => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString { Key: "EliminationModeConfig/FriendlyFire" }).IsSelected));
+			}
+			finally
+			{
+				_host.Run(() => Settings.CustomRulesets.Clear());
+			}
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 
@@ -177,6 +405,16 @@ namespace Garvetix.Tests
 			_host.Run(() => SelectItem("GameSetupScreen/GameMode", nameKey));
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
 		}
+
+		/// <summary>Sets an on/off rule of the mode's advanced rules (opened) with a click.</summary>
+		void SetRule(string key, bool on) => _host.Run(() =>
+		{
+			ToggleButton Toggle(string k) => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString ks && ks.Key == k);
+			if (!Toggle("GameSetupScreen/AdvancedRules").IsSelected)
+				Assert.True(Toggle("GameSetupScreen/AdvancedRules").PerformClick());
+			if (Toggle(key).IsSelected != on)
+				Assert.True(Toggle(key).PerformClick());
+		});
 
 		void SelectOption(string labelKey, string nameKey) => _host.Run(() => SelectItem(labelKey, nameKey));
 
@@ -237,6 +475,15 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
 		}
 
+		/// <summary>The item of the other player's menu (opened), by the key of its text.</summary>
+		MenuItem PlayerMenuItem(string key)
+		{
+			var menu = _setup.RootWidget.Descendants.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<MenuItem>().Any(i => i.TextProvider is Localization.KeyString k && k.Key == "GameSetupScreen/KickPlayer"));
+			if (!menu.IsMenuOpen)
+				Assert.True(menu.PerformClick());
+			return menu.MenuBox.Children.OfType<MenuItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == key);
+		}
+
 		static GameRoot CurrentGame => (GameRoot)App.Director.States.First(s => s is GameRoot);
 
 		static string[] GameLabels() => CurrentGame.Gui.RootWidget.Descendants.OfType<Label>().Where(l => l.IsActive).Select(l => l.Text).ToArray();
@@ -277,18 +524,21 @@ namespace Garvetix.Tests
 		{
 			var root = ((GuiRoot)App.Director.PeekState()!).RootWidget;
 			var list = TestWidgets.Find<Label>(root, label).ParentWidget!.Descendants.OfType<DropList<ListItem>>().Single();
+			var listItem = list.ListBox.Children.OfType<ListItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == item);
+			if (listItem.IsSelected)
+				return;
 			Assert.True(list.PerformClick());
-			Assert.True(list.ListBox.Children.OfType<ListItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == item).PerformClick());
+			Assert.True(listItem.PerformClick());
 		}
 
 		/// <summary>The program as a second process, driven by <see cref="MultiplayerClient"/>.</summary>
-		sealed class ClientProcess : IDisposable
+		internal sealed class ClientProcess : IDisposable
 		{
 			readonly Process _process;
 			readonly BlockingCollection<string> _steps = new();
 			readonly ConcurrentQueue<string> _log = new();
 
-			public ClientProcess(int hostPort, bool direct)
+			public ClientProcess(int hostPort, bool direct, bool scripted = false)
 			{
 				_process = new Process
 				{
@@ -301,6 +551,7 @@ namespace Garvetix.Tests
 						RedirectStandardError = true,
 					},
 				};
+				_process.StartInfo.EnvironmentVariables[MultiplayerClient.ScriptVariable] = scripted ? "1" : "0";
 				_process.OutputDataReceived += (_, e) => OnLine(e.Data);
 				_process.ErrorDataReceived += (_, e) => OnLine(e.Data);
 				_process.Start();
@@ -325,6 +576,16 @@ namespace Garvetix.Tests
 				if (!_steps.TryTake(out var reached, TimeSpan.FromSeconds(180)))
 					throw new TimeoutException($"The client did not reach '{step}'. Its output:\n{Log}");
 				Assert.True(reached == step, $"The client reached '{reached}' instead of '{step}'. Its output:\n{Log}");
+			}
+
+			/// <summary>Has the scripted client take the step; its answer.</summary>
+			public string Do(string step)
+			{
+				_process.StandardInput.WriteLine(step);
+				if (!_steps.TryTake(out var reached, TimeSpan.FromSeconds(180)))
+					throw new TimeoutException($"The client did not answer '{step}'. Its output:\n{Log}");
+				Assert.False(reached.StartsWith("failed"), $"The client failed at '{step}'. Its output:\n{Log}");
+				return reached;
 			}
 
 			public void Quit()
