@@ -9,8 +9,10 @@ using Garvetix.Generators.Textures;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Xunit;
 
 namespace Garvetix.Tests
@@ -183,6 +185,160 @@ namespace Garvetix.Tests
 			Assert.True(File.Exists(Path.Combine(folder, "Kept.ship.png")));
 			_game.Run(() => App.Director.PopState(App.Director.PeekState()!));
 			_game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+		}
+	}
+
+	/// <summary>
+	/// A creative game in developer mode, in a program that reads its data from a copy of Data (one a process,
+	/// deleted when the process ends): the developer tools save their rules there.
+	/// </summary>
+	public sealed class CreativeDevGameOnDataCopyFixture : IDisposable
+	{
+		static readonly string s_copy = Path.Combine(Path.GetTempPath(), "garvetix-data-" + Guid.NewGuid().ToString("N"));
+
+		public GameFixture Game { get; }
+
+		public CreativeDevGameOnDataCopyFixture()
+		{
+			Game = new GameFixture(new[] { "--devmode" }, _ =>
+			{
+				// The strings folder is taken from the working folder once a process: the project's.
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Localization.Strings).TypeHandle);
+				if (!Directory.Exists(s_copy))
+				{
+					foreach (string file in Directory.GetFiles(Path.Combine(TestApp.Root, "Data"), "*", SearchOption.AllDirectories))
+					{
+						string to = Path.Combine(s_copy, file.Substring(TestApp.Root.Length + 1));
+						Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+						File.Copy(file, to);
+					}
+					AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(s_copy, true);
+				}
+				Directory.SetCurrentDirectory(s_copy);
+			});
+			CreativeTests.StartNewGame(Game);
+		}
+
+		public static string DataFolder => Path.Combine(s_copy, "Data");
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	/// <summary>The developer tools of a game: the ship generator's editor and the debug keys.</summary>
+	public class InGameDevToolsTests : IClassFixture<CreativeDevGameOnDataCopyFixture>
+	{
+		readonly GameFixture _game;
+
+		public InGameDevToolsTests(CreativeDevGameOnDataCopyFixture fixture) => _game = fixture.Game;
+
+		static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
+
+		static T ByTip<T>(Widget root, string key) where T : Widget
+			=> root.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
+
+		void ClickAt(Vector2 point)
+		{
+			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)point));
+			_game.Frames(2);
+			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, true));
+			_game.Frames(2);
+			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, false));
+			_game.Frames(2);
+		}
+
+		static string[] PartIDs(Ship ship) => ship.Parts.Select(p => p.Rules.ID.ToString()).OrderBy(id => id).ToArray();
+
+		[Fact]
+		public void TheShipGeneratorEditorEditsItsStagesGeneratesAndSaves()
+		{
+			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPClearObjectsInput(Modes.Creative.MPInputs.MPClearObjectsInput.ObjectTypes.All)));
+			_game.WaitFor(() => !Root.Sim.Ships.Any());
+			// A generated ship is placed with the doodads toolbox; it comes selected.
+			_game.Run(() => ByTip<Button>(Root.Gui.RootWidget, "CreativeMode/DoodadsTip").PerformClick());
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString k && k.Key == "Doodads/Ships").IsSelected = true);
+			var item = _game.Run(() => ByTip<ImageListItem>(Root.Gui.RootWidget, "Doodads/GeneratedShip"));
+			_game.Run(() => item.IsSelected = true);
+			_game.WaitFor(() => ((Modes.Creative.SelectionStates.PlaceShipState)Root.Gui.SelectionStates[item]).ShipPrototype != null);
+			ClickAt(new Vector2(800, 450));
+			_game.WaitFor(() => Root.Sim.Ships.Count() == 1 && Root.Sim.PlayerInput.SelectedShips.Count == 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+
+			// The doodad alt-clicked opens the editor of its generator.
+			Assert.True(_game.Run(() => item.PerformAltClick(Input.Inputs.General.UIAltClick)));
+			var editor = _game.Run(() => Root.Gui.RootWidget.Descendants.OfType<Generators.Ships.Editor.ShipGeneratorEditor>().Single());
+			_game.Frames(2);
+			Label Row(string name) => editor.Descendants.OfType<Label>().Single(l => l.Text.StartsWith($"<b>{name}</b>"));
+			// A stage's menu (a right click on its row) runs one of its entries.
+			void StageMenu(string name, string entry)
+			{
+				_game.Run(() =>
+				{
+					Assert.True(Row(name).PerformAltClick());
+					Assert.True(Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>().First(i => i.Text == entry).PerformClick());
+				});
+				_game.Frames(2);
+			}
+			string[] Stages() => _game.Run(() => editor.Descendants.OfType<Label>().Where(l => l.Text.StartsWith("<b>")).Select(l => l.Text.Substring(3, l.Text.IndexOf("</b>") - 3)).ToArray());
+			// Generate replaces the selected ship; step by step, the sim is paused and the window takes no input meanwhile.
+			Ship Generate(bool stepByStep = false)
+			{
+				var old = _game.Run(() => Root.Sim.PlayerInput.SelectedShips.Single());
+				_game.Run(() =>
+				{
+					Assert.True(editor.Descendants.OfType<Button>().First(b => b.Text == " GENERATE! ").PerformClick());
+					Assert.Equal(stepByStep, !editor.SelfInputActive && Root.Sim.IsPaused.Displayed);
+				});
+				_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 1 && Root.Sim.PlayerInput.SelectedShips.Single() != old && editor.SelfInputActive);
+				Assert.Equal(1, _game.Run(() => Root.Sim.Ships.Count()));
+				return _game.Run(() => Root.Sim.PlayerInput.SelectedShips.Single());
+			}
+
+			// The cockpit's stage turned off, the selected ship is replaced by the block of structure alone.
+			Assert.Equal(new[] { "ModularStructureStage", "PlacePartStage" }, Stages());
+			StageMenu("PlacePartStage", "Enabled");
+			var structure = Generate();
+			Assert.All(_game.Run(() => PartIDs(structure)), id => Assert.Equal("garvetix.structure", id));
+			// Moved up, and then deleted.
+			StageMenu("PlacePartStage", "Move Up");
+			Assert.Equal(new[] { "PlacePartStage", "ModularStructureStage" }, Stages());
+			StageMenu("PlacePartStage", "Delete");
+			Assert.Equal(new[] { "ModularStructureStage" }, Stages());
+			// A stage's fields are edited in its section, opened with its button.
+			_game.Run(() => Assert.True(editor.Descendants.OfType<Button>().First(b => b.Text == "+").PerformClick()));
+			_game.Frames(2);
+			_game.Run(() => editor.Descendants.OfType<TextEditField>().Single(f => f.Text == "ModularStructureStage").Text = "Hull");
+			_game.Frames(2);
+			Assert.Equal(new[] { "Hull" }, Stages());
+
+			// The seed is set in the options menu; each generation counts it up first.
+			var options = _game.Run(() => editor.TitleBox.DockedChildren.OfType<MenuCategory>().Single());
+			_game.Run(() => options.PerformClick());
+			_game.Frames(2);
+			_game.Run(() => options.MenuBox.Descendants.OfType<TextEditField>().Single().Text = "41");
+			_game.Frames(2);
+			Generate();
+			Assert.Equal("42", _game.Run(() => options.MenuBox.Descendants.OfType<TextEditField>().Single().Text));
+
+			// Step by step, the ship is whole in the end, and the sim as it was.
+			_game.Run(() => Assert.True(options.MenuBox.Descendants.OfType<MenuToggleItem>().Single(i => i.Text == "Show Steps").PerformClick()));
+			_game.Frames(2);
+			bool paused = _game.Run(() => Root.Sim.IsPaused.Displayed);
+			Ship stepped = Generate(true);
+			Assert.NotEmpty(_game.Run(() => PartIDs(stepped)));
+			Assert.Equal(paused, _game.Run(() => Root.Sim.IsPaused.Displayed));
+
+			// Save writes the generator back to its rules file (in the copy of Data).
+			string rules = Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "Rules", "world.rules");
+			string before = File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules"));
+			if (!_game.Run(() => options.MenuBox.SelfActive))
+				_game.Run(() => options.PerformClick());
+			_game.Run(() => Assert.True(options.MenuBox.Descendants.OfType<MenuItem>().First(i => i.Text == "Save").PerformClick()));
+			_game.Frames(2);
+			string saved = File.ReadAllText(rules);
+			Assert.Contains("Name = \"Hull\";", saved);
+			Assert.DoesNotContain("PlacePartStage", saved);
+			Assert.Contains("garvetix.generated_ship", saved);
+			Assert.Equal(before, File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules")));
 		}
 	}
 

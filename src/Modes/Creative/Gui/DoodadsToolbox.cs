@@ -39,6 +39,7 @@ internal class DoodadsToolbox : WindowBox
             item.SelectionController.DeselectWhenDeactivated = true;
             item.SelectionController.EnableDeselect = true;
             game.Gui.SelectionStates.Add(item, rules.CreateSpawnerSelectionState(game));
+            rules.ConfigureAltClick(game, item);
             GetCategory(rules.CategoryKey, categories).AddChild(item);
         }
     }

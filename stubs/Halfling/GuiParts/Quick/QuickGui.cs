@@ -32,7 +32,13 @@ public class ContextMenuRef : QuickWidgetModifier
 	/// <summary>The widget the menu was last tied to.</summary>
 	public Widget? Owner { get; private set; }
 
-	public override void Apply(Widget widget) => Owner = widget;
+	/// <summary>Ties the menu to the widget: an alternate click (the right button) on it shows the menu.</summary>
+	public override void Apply(Widget widget)
+	{
+		if (!ReferenceEquals(Owner, widget))
+			widget.ConfigureAltClick(App.Input.GetButton(Halfling.Input.InputButtonID.MouseClickDrag), (_, _) => Show());
+		Owner = widget;
+	}
 
 	/// <summary>Shows the menu under its widget, as an alternate click on it would.</summary>
 	public void Show()

@@ -27,13 +27,21 @@ internal static class OTWriter
 	public static string Write(OTGroupNode root, OTFormatter formatter)
 	{
 		var sb = new StringBuilder();
-		WriteEntries(sb, root, formatter, 0, root.Root);
+		WriteEntries(sb, root.LocalChildren.Nodes, formatter, 0, root.Root);
 		return sb.ToString();
 	}
 
-	static void WriteEntries(StringBuilder sb, OTGroupNode group, OTFormatter f, int depth, OTNode root)
+	/// <summary>The text of some of the entries of a tree (those an included file gave it).</summary>
+	public static string Write(IEnumerable<OTNode> entries, OTFormatter formatter, OTNode root)
 	{
-		foreach (var child in group.LocalChildren.Nodes)
+		var sb = new StringBuilder();
+		WriteEntries(sb, entries, formatter, 0, root);
+		return sb.ToString();
+	}
+
+	static void WriteEntries(StringBuilder sb, IEnumerable<OTNode> entries, OTFormatter f, int depth, OTNode root)
+	{
+		foreach (var child in entries)
 		{
 			if (f.MultiLine)
 				sb.Append('\t', depth);
@@ -70,7 +78,7 @@ internal static class OTWriter
 					break;
 				}
 				sb.Append('{').Append(f.MultiLine ? "\n" : " ");
-				WriteEntries(sb, group, f, depth + 1, root);
+				WriteEntries(sb, group.LocalChildren.Nodes, f, depth + 1, root);
 				if (f.MultiLine)
 					sb.Append('\t', depth);
 				sb.Append('}');

@@ -39,5 +39,20 @@ internal sealed class ObjectTextSaver : IObjectSaver
 		_node.File?.Format(formatter);
 	}
 
-	public void SaveFiles() => (_node.File ?? throw new InvalidOperationException("The object was not read from a file.")).Save();
+	/// <summary>Saves the file the object's entry came from: an included file gets its own entries back.</summary>
+	public void SaveFiles()
+	{
+		var file = _node.File ?? throw new InvalidOperationException("The object was not read from a file.");
+		OTNode top = _node;
+		while (top.ParentNode != null && top.ParentNode != file)
+			top = top.ParentNode;
+		string? source = top.SourcePath;
+		if (source == null || source == file.FilePathString)
+		{
+			file.Save();
+			return;
+		}
+		var entries = file.LocalChildren.Nodes.Where(n => n.SourcePath == source);
+		System.IO.File.WriteAllText(source, OTWriter.Write(entries, file.Formatter, file), new System.Text.UTF8Encoding(false));
+	}
 }
