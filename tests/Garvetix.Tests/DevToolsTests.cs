@@ -340,6 +340,59 @@ namespace Garvetix.Tests
 			Assert.Contains("garvetix.generated_ship", saved);
 			Assert.Equal(before, File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules")));
 		}
+
+		/// <summary>Places the built-in Scout with the ships toolbox where the player clicks; it comes selected.</summary>
+		Ship PlaceScout(Vector2 screenPoint)
+		{
+			_game.Run(() => ByTip<Button>(Root.Gui.RootWidget, "CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			int before = _game.Run(() => Root.Sim.Ships.Count());
+			ClickAt(screenPoint);
+			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return _game.Run(() => Root.Sim.Ships.Last());
+		}
+
+		/// <summary>Holds the keys down with the mouse over the cell of the ship, and lets them go.</summary>
+		void PressOver(Ship ship, IntVector2 cell, params ViKey[] keys)
+		{
+			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)Root.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f)))));
+			_game.Frames(2);
+			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
+			_game.Frames(2);
+			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			_game.Frames(2);
+		}
+
+		[Fact]
+		public void TheDebugKeysDestroyAPartToggleAFireAndRaiseTheDebugEvent()
+		{
+			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPClearObjectsInput(Modes.Creative.MPInputs.MPClearObjectsInput.ObjectTypes.All)));
+			_game.WaitFor(() => !Root.Sim.Ships.Any());
+			var ship = PlaceScout(new Vector2(800, 450));
+
+			// Shift+`+D destroys the part under the cursor.
+			var armor = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(-1, 0)));
+			PressOver(ship, armor.Location, ViKey.Shift, ViKey.Grave, ViKey.D);
+			Assert.True(_game.Run(() => armor.IsDestroyed));
+
+			// Shift+`+F starts a fire on the crew quarters' cell under the cursor, and puts it out again.
+			var cell = new IntVector2(0, 3);
+			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.True(_game.Run(() => ship.Fires.HasFireAt(cell) && ship.Fires.FireCount == 1));
+			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
+			// Structure does not burn.
+			PressOver(ship, new IntVector2(0, 0), ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
+
+			// Ctrl+Shift+E raises the game's debug event.
+			int events = 0;
+			_game.Run(() => Root.EventHub.DebugEvent += (_, _) => events++);
+			PressOver(ship, cell, ViKey.Control, ViKey.Shift, ViKey.E);
+			Assert.Equal(1, _game.Run(() => events));
+		}
 	}
 
 	/// <summary>The start states of developer mode (Settings.InitState), each in a program of its own.</summary>
