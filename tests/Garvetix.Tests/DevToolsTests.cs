@@ -339,6 +339,8 @@ namespace Garvetix.Tests
 			Assert.DoesNotContain("PlacePartStage", saved);
 			Assert.Contains("garvetix.generated_ship", saved);
 			Assert.Equal(before, File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules")));
+			_game.Run(() => Assert.True(editor.CloseButton.PerformClick()));
+			Assert.False(_game.Run(() => editor.IsActive));
 		}
 
 		/// <summary>Places the built-in Scout with the ships toolbox where the player clicks; it comes selected.</summary>
@@ -385,6 +387,12 @@ namespace Garvetix.Tests
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
 			// Structure does not burn.
 			PressOver(ship, new IntVector2(0, 0), ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
+			// A destroyed part takes its fires with it.
+			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(ship, new IntVector2(1, 4), ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.Equal(2, _game.Run(() => ship.Fires.FireCount));
+			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.D);
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
 
 			// Ctrl+Shift+E raises the game's debug event.
