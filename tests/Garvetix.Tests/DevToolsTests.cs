@@ -309,6 +309,7 @@ namespace Garvetix.Tests
 			_game.Run(() => editor.Descendants.OfType<TextEditField>().Single(f => f.Text == "ModularStructureStage").Text = "Hull");
 			_game.Frames(2);
 			Assert.Equal(new[] { "Hull" }, Stages());
+			_game.Run(() => Assert.True(editor.Descendants.OfType<Button>().First(b => b.Text == "-").PerformClick()));
 
 			// The seed is set in the options menu; each generation counts it up first.
 			var options = _game.Run(() => editor.TitleBox.DockedChildren.OfType<MenuCategory>().Single());
@@ -327,6 +328,13 @@ namespace Garvetix.Tests
 			Assert.NotEmpty(_game.Run(() => PartIDs(stepped)));
 			Assert.Equal(paused, _game.Run(() => Root.Sim.IsPaused.Displayed));
 
+			// New adds a stage of the type chosen in the list beside it.
+			_game.Run(() => editor.Descendants.OfType<DropList>().Single().Select(editor.Descendants.OfType<DropList>().Single().ListBox.Children.OfType<ListItem>().Single(i => i.Text == "PlacePartStage")));
+			_game.Frames(2);
+			_game.Run(() => Assert.True(editor.Descendants.OfType<Button>().First(b => b.Text == " New ").PerformClick()));
+			_game.Frames(2);
+			Assert.Equal(new[] { "Hull", "PlacePartStage" }, Stages());
+
 			// Save writes the generator back to its rules file (in the copy of Data).
 			string rules = Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "Rules", "world.rules");
 			string before = File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules"));
@@ -336,7 +344,8 @@ namespace Garvetix.Tests
 			_game.Frames(2);
 			string saved = File.ReadAllText(rules);
 			Assert.Contains("Name = \"Hull\";", saved);
-			Assert.DoesNotContain("PlacePartStage", saved);
+			Assert.Contains("Stages.PlacePartStage", saved);
+			Assert.DoesNotContain("garvetix.cockpit", saved);
 			Assert.Contains("garvetix.generated_ship", saved);
 			Assert.Equal(before, File.ReadAllText(Path.Combine(CreativeDevGameOnDataCopyFixture.DataFolder, "rules.rules")));
 			_game.Run(() => Assert.True(editor.CloseButton.PerformClick()));
