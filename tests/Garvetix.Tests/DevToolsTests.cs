@@ -231,19 +231,19 @@ namespace Garvetix.Tests
 
 		public InGameDevToolsTests(CreativeDevGameOnDataCopyFixture fixture) => _game = fixture.Game;
 
-		static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
+		internal static GameRoot Root => (GameRoot)App.Director.States.Last(s => s is GameRoot);
 
-		static T ByTip<T>(Widget root, string key) where T : Widget
+		internal static T ByTip<T>(Widget root, string key) where T : Widget
 			=> root.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
 
-		void ClickAt(Vector2 point)
+		static void ClickAt(GameFixture game, Vector2 point)
 		{
-			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)point));
-			_game.Frames(2);
-			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, true));
-			_game.Frames(2);
-			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, false));
-			_game.Frames(2);
+			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)point));
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, true));
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, false));
+			game.Frames(2);
 		}
 
 		static string[] PartIDs(Ship ship) => ship.Parts.Select(p => p.Rules.ID.ToString()).OrderBy(id => id).ToArray();
@@ -253,19 +253,23 @@ namespace Garvetix.Tests
 		{
 			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPClearObjectsInput(Modes.Creative.MPInputs.MPClearObjectsInput.ObjectTypes.All)));
 			_game.WaitFor(() => !Root.Sim.Ships.Any());
-			// A generated ship is placed with the doodads toolbox; it comes selected.
+			// In the doodads toolbox, the generated ship's doodad alt-clicked opens the editor of its generator.
 			_game.Run(() => ByTip<Button>(Root.Gui.RootWidget, "CreativeMode/DoodadsTip").PerformClick());
 			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString k && k.Key == "Doodads/Ships").IsSelected = true);
 			var item = _game.Run(() => ByTip<ImageListItem>(Root.Gui.RootWidget, "Doodads/GeneratedShip"));
-			_game.Run(() => item.IsSelected = true);
-			_game.WaitFor(() => ((Modes.Creative.SelectionStates.PlaceShipState)Root.Gui.SelectionStates[item]).ShipPrototype != null);
-			ClickAt(new Vector2(800, 450));
-			_game.WaitFor(() => Root.Sim.Ships.Count() == 1 && Root.Sim.PlayerInput.SelectedShips.Count == 1);
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
-
-			// The doodad alt-clicked opens the editor of its generator.
+			_game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
+			_game.Frames(2);
 			Assert.True(_game.Run(() => item.PerformAltClick(Input.Inputs.General.UIAltClick)));
 			var editor = _game.Run(() => Root.Gui.RootWidget.Descendants.OfType<Generators.Ships.Editor.ShipGeneratorEditor>().Single());
+			_game.Frames(2);
+			var generate = _game.Run(() => editor.Descendants.OfType<Button>().First(b => b.Text == " GENERATE! "));
+			// With no ship selected, there is nothing to replace.
+			Assert.False(_game.Run(() => generate.PerformClick()));
+			// The doodad is selected too: a click in space places a generated ship, which comes selected.
+			_game.WaitFor(() => ((Modes.Creative.SelectionStates.PlaceShipState)Root.Gui.SelectionStates[item]).ShipPrototype != null);
+			ClickAt(_game, new Vector2(300, 300));
+			_game.WaitFor(() => Root.Sim.Ships.Count() == 1 && Root.Sim.PlayerInput.SelectedShips.Count == 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
 			_game.Frames(2);
 			Label Row(string name) => editor.Descendants.OfType<Label>().Single(l => l.Text.StartsWith($"<b>{name}</b>"));
 			// A stage's menu (a right click on its row) runs one of its entries.
@@ -285,7 +289,7 @@ namespace Garvetix.Tests
 				var old = _game.Run(() => Root.Sim.PlayerInput.SelectedShips.Single());
 				_game.Run(() =>
 				{
-					Assert.True(editor.Descendants.OfType<Button>().First(b => b.Text == " GENERATE! ").PerformClick());
+					Assert.True(generate.PerformClick());
 					Assert.Equal(stepByStep, !editor.SelfInputActive && Root.Sim.IsPaused.Displayed);
 				});
 				_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 1 && Root.Sim.PlayerInput.SelectedShips.Single() != old && editor.SelfInputActive);
@@ -353,27 +357,27 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>Places the built-in Scout with the ships toolbox where the player clicks; it comes selected.</summary>
-		Ship PlaceScout(Vector2 screenPoint)
+		internal static Ship PlaceScout(GameFixture game, Vector2 screenPoint)
 		{
-			_game.Run(() => ByTip<Button>(Root.Gui.RootWidget, "CreativeMode/ShipLibraryTip").PerformClick());
-			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
-			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
-			int before = _game.Run(() => Root.Sim.Ships.Count());
-			ClickAt(screenPoint);
-			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
-			return _game.Run(() => Root.Sim.Ships.Last());
+			game.Run(() => ByTip<Button>(Root.Gui.RootWidget, "CreativeMode/ShipLibraryTip").PerformClick());
+			game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
+			game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			int before = game.Run(() => Root.Sim.Ships.Count());
+			ClickAt(game, screenPoint);
+			game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return game.Run(() => Root.Sim.Ships.Last());
 		}
 
 		/// <summary>Holds the keys down with the mouse over the cell of the ship, and lets them go.</summary>
-		void PressOver(Ship ship, IntVector2 cell, params ViKey[] keys)
+		internal static void PressOver(GameFixture game, Ship ship, IntVector2 cell, params ViKey[] keys)
 		{
-			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)Root.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f)))));
-			_game.Frames(2);
-			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
-			_game.Frames(2);
-			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
-			_game.Frames(2);
+			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)Root.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f)))));
+			game.Frames(2);
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
+			game.Frames(2);
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			game.Frames(2);
 		}
 
 		[Fact]
@@ -381,34 +385,58 @@ namespace Garvetix.Tests
 		{
 			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPClearObjectsInput(Modes.Creative.MPInputs.MPClearObjectsInput.ObjectTypes.All)));
 			_game.WaitFor(() => !Root.Sim.Ships.Any());
-			var ship = PlaceScout(new Vector2(800, 450));
+			var ship = PlaceScout(_game, new Vector2(800, 450));
 
 			// Shift+`+D destroys the part under the cursor.
 			var armor = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(-1, 0)));
-			PressOver(ship, armor.Location, ViKey.Shift, ViKey.Grave, ViKey.D);
+			PressOver(_game, ship, armor.Location, ViKey.Shift, ViKey.Grave, ViKey.D);
 			Assert.True(_game.Run(() => armor.IsDestroyed));
 
 			// Shift+`+F starts a fire on the crew quarters' cell under the cursor, and puts it out again.
 			var cell = new IntVector2(0, 3);
-			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(_game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
 			Assert.True(_game.Run(() => ship.Fires.HasFireAt(cell) && ship.Fires.FireCount == 1));
-			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(_game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
 			// Structure does not burn.
-			PressOver(ship, new IntVector2(0, 0), ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(_game, ship, new IntVector2(0, 0), ViKey.Shift, ViKey.Grave, ViKey.F);
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
 			// A destroyed part takes its fires with it.
-			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
-			PressOver(ship, new IntVector2(1, 4), ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(_game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			PressOver(_game, ship, new IntVector2(1, 4), ViKey.Shift, ViKey.Grave, ViKey.F);
 			Assert.Equal(2, _game.Run(() => ship.Fires.FireCount));
-			PressOver(ship, cell, ViKey.Shift, ViKey.Grave, ViKey.D);
+			PressOver(_game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.D);
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
 
 			// Ctrl+Shift+E raises the game's debug event.
 			int events = 0;
 			_game.Run(() => Root.EventHub.DebugEvent += (_, _) => events++);
-			PressOver(ship, cell, ViKey.Control, ViKey.Shift, ViKey.E);
+			PressOver(_game, ship, cell, ViKey.Control, ViKey.Shift, ViKey.E);
 			Assert.Equal(1, _game.Run(() => events));
+		}
+	}
+
+	/// <summary>A game of a program started without --devmode.</summary>
+	public class NoDevToolsTests
+	{
+		[Fact]
+		public void WithoutDeveloperModeTheGeneratorEditorAndTheDebugKeysAreNotThere()
+		{
+			using var game = new GameFixture();
+			CreativeTests.StartNewGame(game);
+			var root = game.Run(() => InGameDevToolsTests.Root);
+			// The generated ship's doodad takes no alt-click.
+			game.Run(() => InGameDevToolsTests.ByTip<Button>(root.Gui.RootWidget, "CreativeMode/DoodadsTip").PerformClick());
+			game.Run(() => root.Gui.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString k && k.Key == "Doodads/Ships").IsSelected = true);
+			game.Frames(2);
+			Assert.False(game.Run(() => InGameDevToolsTests.ByTip<ImageListItem>(root.Gui.RootWidget, "Doodads/GeneratedShip").PerformAltClick(Input.Inputs.General.UIAltClick)));
+			// Shift+`+D and Shift+`+F leave the part under the cursor as it was.
+			var ship = InGameDevToolsTests.PlaceScout(game, new Vector2(800, 450));
+			var cell = new IntVector2(0, 3);
+			InGameDevToolsTests.PressOver(game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.D);
+			InGameDevToolsTests.PressOver(game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.F);
+			Assert.False(game.Run(() => ship.Parts[cell]!.IsDestroyed));
+			Assert.Equal(0, game.Run(() => ship.Fires.FireCount));
 		}
 	}
 
