@@ -189,8 +189,8 @@ namespace Garvetix.Tests
 	}
 
 	/// <summary>
-	/// A creative game in developer mode, in a program that reads its data from a copy of Data (one a process,
-	/// deleted when the process ends): the developer tools save their rules there.
+	/// A creative game in developer mode, in a program that reads its data from a copy of Data (one a test run,
+	/// deleted at its end): the developer tools save their rules there.
 	/// </summary>
 	public sealed class CreativeDevGameOnDataCopyFixture : IDisposable
 	{
@@ -212,7 +212,20 @@ namespace Garvetix.Tests
 						Directory.CreateDirectory(Path.GetDirectoryName(to)!);
 						File.Copy(file, to);
 					}
-					AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(s_copy, true);
+					EventHandler delete = (_, _) =>
+					{
+						try
+						{
+							Directory.Delete(s_copy, true);
+						}
+						catch (IOException)
+						{
+							// Gone already, or a file still held: the temporary folder goes with the system's cleanup.
+						}
+					};
+					// The runner runs the tests in an application domain of its own, unloaded at their end (else in the process's).
+					AppDomain.CurrentDomain.DomainUnload += delete;
+					AppDomain.CurrentDomain.ProcessExit += delete;
 				}
 				Directory.SetCurrentDirectory(s_copy);
 			});
