@@ -382,14 +382,16 @@ namespace Garvetix.Tests
 			return game.Run(() => Root.Sim.Ships.Last());
 		}
 
-		/// <summary>Holds the keys down with the mouse over the cell of the ship, and lets them go.</summary>
-		internal static void PressOver(GameFixture game, Ship ship, IntVector2 cell, params ViKey[] keys)
+		/// <summary>Holds the keys (and a mouse button) down with the mouse over the cell of the ship, and lets them go.</summary>
+		internal static void PressOver(GameFixture game, Ship ship, IntVector2 cell, params ViKey[] keys) => PressOver(game, ship, cell, null, keys);
+
+		internal static void PressOver(GameFixture game, Ship ship, IntVector2 cell, MouseButton? button, params ViKey[] keys)
 		{
 			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)Root.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f)))));
 			game.Frames(2);
-			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); if (button != null) App.Input.Mouse.SetButtonDown(button.Value, true); });
 			game.Frames(2);
-			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); if (button != null) App.Input.Mouse.SetButtonDown(button.Value, false); });
 			game.Frames(2);
 		}
 
@@ -420,6 +422,11 @@ namespace Garvetix.Tests
 			Assert.Equal(2, _game.Run(() => ship.Fires.FireCount));
 			PressOver(_game, ship, cell, ViKey.Shift, ViKey.Grave, ViKey.D);
 			Assert.Equal(0, _game.Run(() => ship.Fires.FireCount));
+
+			// Shift+` with the middle button opens the part under the cursor in the overlay's editor.
+			var cockpit = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(1, 0)));
+			PressOver(_game, ship, cockpit.Location, MouseButton.Middle, ViKey.Shift, ViKey.Grave);
+			Assert.True(_game.Run(() => App.Dev.EditedObjects.Contains(cockpit)));
 
 			// Ctrl+Shift+E raises the game's debug event.
 			int events = 0;
