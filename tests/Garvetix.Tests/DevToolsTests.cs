@@ -335,9 +335,12 @@ namespace Garvetix.Tests
 			_game.Run(() => options.MenuBox.Descendants.OfType<TextEditField>().Single().Text = "41");
 			_game.Frames(2);
 			Generate();
+			_game.Frames(2);
 			Assert.Equal("42", _game.Run(() => options.MenuBox.Descendants.OfType<TextEditField>().Single().Text));
 
 			// Step by step, the ship is whole in the end, and the sim as it was.
+			if (!_game.Run(() => options.MenuBox.SelfActive))
+				_game.Run(() => options.PerformClick());
 			_game.Run(() => Assert.True(options.MenuBox.Descendants.OfType<MenuToggleItem>().Single(i => i.Text == "Show Steps").PerformClick()));
 			_game.Frames(2);
 			bool paused = _game.Run(() => Root.Sim.IsPaused.Displayed);
