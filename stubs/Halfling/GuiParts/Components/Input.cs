@@ -262,7 +262,12 @@ public class WidgetDropTargetController : WidgetComponent
 			return;
 		IsShowingTarget = true;
 		if (_dropTarget != null)
+		{
+			// A target that belongs to no widget is dropped into the root's drop-target layer.
+			if (_dropTarget.Parent == null)
+				Widget?.Root?.AddDropTarget(_dropTarget);
 			_dropTarget.SelfActive = true;
+		}
 		TargetShown?.Invoke(this, EventArgs.Empty);
 	}
 

@@ -1,0 +1,304 @@
+using System;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// A program in which the player play-tests the built-in Gunboat from the title screen's ship
+	/// library, zoomed in so that its cells are some pixels wide.
+	/// </summary>
+	public sealed class CombatFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture();
+		public CombatFixture()
+		{
+			Hud.PlayTest(Game, "Gunboat");
+			for (int i = 0; i < 10; i++)
+			{
+				Game.Run(() => App.Input.Mouse.Scroll(1));
+				Game.Frames(1);
+			}
+			Game.Frames(30);
+		}
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	/// <summary>
+	/// The ship card's commands and the weapons, given to Scouts placed with the creative ships toolbox: attack,
+	/// weapon targets, rotate, strafe, follow, direct control, halt, formations, control groups, flight direction.
+	/// </summary>
+	public class CombatTests : IClassFixture<CombatFixture>
+	{
+		readonly GameFixture _game;
+		Vector2 _center;
+
+		public CombatTests(CombatFixture fixture) => _game = fixture.Game;
+
+		static GameRoot Root => Hud.Root;
+
+		/// <summary>Removes every ship, puts no tool in hand, and notes the point of space in the middle of the screen.</summary>
+		void Reset()
+		{
+			_game.Run(() =>
+			{
+				Root.Gui.StateSelectionManager.ClearSelected();
+				Root.Gui.ShipGui.CloseOpenToolboxes();
+				Root.Sim.PlayerInput.ClearSelectedParts();
+				Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(Root.Sim.Ships.ToList()));
+			});
+			_game.WaitFor(() => !Root.Sim.Ships.Any());
+			_center = _game.Run(() => Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(800, 450)));
+		}
+
+		/// <summary>Selects the ship alone with a click on it.</summary>
+		void Select(Ship ship)
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Sim.PlayerInput.ClearSelectedParts(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(ship.WorldCenter)));
+			_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+		}
+
+		/// <summary>
+		/// Places a built-in ship with the creative ships toolbox at this offset (in world units) from the middle of the screen; one for another player gets that
+		/// player with the creative ship menu's allegiance.
+		/// </summary>
+		Ship PlaceShip(string name, Vector2 offset, int player = 0)
+		{
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.Frames(2);
+			_game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<ShipFolderItem>().First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true);
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == name));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == name).IsSelected = true);
+			int before = _game.Run(() => Root.Sim.Ships.Count());
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_center + offset)));
+			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			var ship = _game.Run(() => Root.Sim.Ships.Last());
+			Assert.Equal(0, _game.Run(() => ship.Metadata.PlayerIndex));
+			if (player != 0)
+			{
+				Select(ship);
+				_game.Run(() =>
+				{
+					var menu = Root.Gui.ShipGui.ShipsCard.Menu;
+					if (!menu.MenuBox.SelfActive)
+						menu.PerformClick();
+					var sub = menu.MenuBox.Children.OfType<MenuSubCategory>().Single(c => c.TextProvider is Localization.KeyString k && k.Key == "CreativeMode/ShipAllegiance");
+					if (!sub.MenuBox.SelfActive)
+						sub.PerformClick();
+					Assert.True(sub.MenuBox.Children.OfType<MenuItem>().Single(i => i.Text == "Player " + (player + 1)).PerformClick());
+				});
+				_game.WaitFor(() => ship.Metadata.PlayerIndex == player);
+			}
+			return ship;
+		}
+
+		Ship PlaceScout(Vector2 offset, int player = 0) => PlaceShip("Scout", offset, player);
+
+		/// <summary>Picks a command of the ship card by its tooltip.</summary>
+		static void PickCommand(string tip) => Hud.ByTip<ImageListItem>(tip).IsSelected = true;
+
+		/// <summary>Ctrl+click on a part of the ship (in cells) selects that part.</summary>
+		Ships.Parts.Part SelectPart(Ship ship, Vector2 cell)
+		{
+			Select(ship);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, true));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(ship.TransformPointToWorld(cell))));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, false));
+			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedParts.Count == 1);
+			return _game.Run(() => Root.Sim.PlayerInput.SelectedParts.Single());
+		}
+
+		/// <summary>A Scout's cannon (its part at cell (1, -2), two cells long).</summary>
+		static readonly Vector2 CannonCell = new Vector2(1.5f, -1);
+
+		[Fact]
+		public void AnAttackOrderFiresTheWeaponsWhoseShellsDamageAndDestroyTheEnemysParts()
+		{
+			Reset();
+			// A Gunboat (four cannons ahead) below an enemy Scout.
+			var ship = PlaceShip("Gunboat", new Vector2(0, 20));
+			var enemy = PlaceScout(new Vector2(0, -20), 2);
+			int parts = _game.Run(() => enemy.Parts.Count);
+			int health = _game.Run(() => enemy.Parts.Sum(p => p.Health));
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/AttackTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(enemy.WorldCenter)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand a && a.Target == enemy);
+			// The cannons fire; their shells fly and hit the enemy's parts, and the parts whose health runs out go.
+			_game.WaitFor(() => Root.Sim.Bullets.Any(), TimeSpan.FromSeconds(60));
+			_game.WaitFor(() => enemy.Parts.Sum(p => p.Health) < health, TimeSpan.FromSeconds(60));
+			_game.WaitFor(() => enemy.Parts.Count < parts, TimeSpan.FromSeconds(60));
+		}
+
+		[Fact]
+		public void TheTargetToolAimsTheSelectedWeaponsAtAPartAndHaltClearsTheTargets()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			var enemy = PlaceScout(new Vector2(0, -20), 2);
+			var cannon = SelectPart(ship, CannonCell);
+			var weapon = _game.Run(() => Ships.Parts.Weapons.Weapon.GetAllOnPart(cannon).Single());
+			var target = _game.Run(() => enemy.Parts.OrderBy(p => p.WorldCenter.DistanceTo(enemy.WorldCenter)).First());
+			// The parts card's target tool, by its hotkey, then a click on the part.
+			Hud.Press(_game, ViKey.T);
+			Assert.IsType<Game.SelectionStates.TargetWeaponsState>(_game.Run(() => Root.Gui.GetSelectionState(false)));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(target.WorldCenter)));
+			_game.WaitFor(() => weapon.ExplicitTargets.CurDisplayedTarget?.Target == target);
+
+			// Halt (its hotkey) with the ship selected clears the weapons' targets.
+			Select(ship);
+			Hud.Press(_game, ViKey.H);
+			_game.WaitFor(() => weapon.ExplicitTargets.CurDisplayedTarget == null);
+		}
+
+		[Fact]
+		public void RotateTurnsTheShipToFaceThePointClicked()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			Hud.Press(_game, ViKey.R);
+			Assert.IsType<Game.SelectionStates.RotateCommandState>(_game.Run(() => Root.Gui.GetSelectionState(false)));
+			// A point ahead and to the side: it turns its flight direction to it.
+			var point = _game.Run(() => ship.WorldCenter + (ship.WorldFlightDirection + (float)Angle.Ninety / 2).Vector * 20);
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(point)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand);
+			_game.WaitFor(() => Math.Abs(ship.WorldFlightDirection.AngleTo(ship.WorldCenter.DirectionTo(point)).Degrees) < 10, TimeSpan.FromSeconds(90));
+		}
+
+		[Fact]
+		public void StrafeFliesTowardThePointKeepingTheHeading()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			var heading = _game.Run(() => ship.DetRotation);
+			var start = _game.Run(() => ship.WorldCenter);
+			var forward = _game.Run(() => ship.WorldFlightDirection.Vector);
+			_game.Run(() => PickCommand("Hud/StrafeTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(start + forward * 30)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand m && m.Rotation is Direction r && Math.Abs(r.AngleTo(heading).Degrees) < 0.1f);
+			_game.WaitFor(() => Vector2.Dot(ship.WorldCenter - start, forward) > 5, TimeSpan.FromSeconds(60));
+			Assert.True(_game.Run(() => Math.Abs(heading.AngleTo(ship.DetRotation).Degrees)) < 10);
+		}
+
+		[Fact]
+		public void TheMoveToolOnAFriendlyShipFollowsIt()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 30));
+			var friend = PlaceScout(new Vector2(0, -30));
+			float distance = _game.Run(() => ship.WorldCenter.DistanceTo(friend.WorldCenter));
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/MoveTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(friend.WorldCenter)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand f && f.Target == friend);
+			// It flies toward the ship it follows, to its follow distance.
+			float radius = _game.Run(() => ((Ships.Commands.FollowCommand)ship.Commands.CurDisplayedCommand!).FollowRadius!.Value);
+			Assert.True(radius < distance - 10);
+			_game.WaitFor(() => ship.WorldCenter.DistanceTo(friend.WorldCenter) < distance - 5, TimeSpan.FromSeconds(60));
+		}
+
+		[Fact]
+		public void DirectControlFliesTheShipWithTheKeys()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			var start = _game.Run(() => ship.WorldCenter);
+			Hud.Press(_game, ViKey.Control, ViKey.D);
+			_game.WaitFor(() => Root.Gui.GetSelectionState(false) is Game.SelectionStates.DirectControlState);
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.DirectControlCommand);
+			var forward = _game.Run(() => ship.WorldFlightDirection.Vector);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.W, true));
+			_game.WaitFor(() => Vector2.Dot(ship.WorldCenter - start, forward) > 3, TimeSpan.FromSeconds(60));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.W, false));
+			// The button again ends it.
+			_game.Run(() => Root.Gui.ShipGui.ShipsCard.DirectControlBtn.PerformClick());
+			_game.WaitFor(() => !(ship.Commands.CurDisplayedCommand is Ships.Commands.DirectControlCommand));
+		}
+
+		[Fact]
+		public void HaltCancelsTheShipsOrders()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/MoveTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(ship.WorldCenter + new Vector2(0, 30))));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand);
+			_game.Run(() => Hud.ByTip<ImageButton>("Hud/HaltTip").PerformClick());
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand == null);
+		}
+
+		[Fact]
+		public void ControlGroupsAreMadeAndSelectedWithTheirKeys()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			Hud.Press(_game, ViKey.Control, ViKey.F1);
+			_game.Run(() => Root.Sim.PlayerInput.ClearSelectedShips());
+			_game.Frames(2);
+			Hud.Press(_game, ViKey.F1);
+			_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+		}
+
+		[Fact]
+		public void TheFlightDirectionMenuSetsTheShipsForward()
+		{
+			Reset();
+			var ship = PlaceScout(Vector2.Zero);
+			Select(ship);
+			// The chooser's arrows, in the card menu's Flight Direction: the fourth is Right, the second Up.
+			ListItem Arrow(int index)
+			{
+				var card = Root.Gui.ShipGui.ShipsCard;
+				if (!card.Menu.MenuBox.SelfActive)
+					card.Menu.PerformClick();
+				if (!card.ShipDirectionMenu.MenuBox.SelfActive)
+					card.ShipDirectionMenu.PerformClick();
+				return card.ShipDirectionMenu.MenuBox.Descendants.OfType<Game.Gui.ShipDirectionChooser>().Single().Children.OfType<ListItem>().ElementAt(index);
+			}
+			_game.Run(() => Assert.True(Arrow(3).PerformClick()));
+			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
+			_game.Run(() => Assert.True(Arrow(1).PerformClick()));
+			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Up);
+		}
+
+		[Fact]
+		public void AFormationLinesUpTheSelectedShipsBehindTheirLead()
+		{
+			Reset();
+			var first = PlaceScout(new Vector2(-30, 0));
+			var second = PlaceScout(new Vector2(30, 0));
+			// The first selected with a click, the second added with a Shift+click.
+			Select(first);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, true));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(second.WorldCenter)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
+			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
+			// The formation button drops the formations box; its first button makes the line.
+			_game.Run(() => Hud.ByTip<ImageButton>("Hud/FormationTip").PerformClick());
+			_game.Frames(2);
+			var box = _game.Run(() => Root.Gui.DropTargets.OfType<Game.Gui.FormationsBox>().Single());
+			Assert.True(_game.Run(() => box.IsActive));
+			_game.Run(() => box.Children.OfType<ImageButton>().First().PerformClick());
+			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+			// Cancel in the box ends the formation.
+			_game.Run(() => box.Descendants.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CancelTip").PerformClick());
+			_game.WaitFor(() => !new[] { first, second }.Any(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }));
+		}
+	}
+}
