@@ -71,6 +71,9 @@ namespace Garvetix.Ships.Commands
 			// Braking pushes away from dest, so the speed it can still stop from comes from the
 			// thrust the other way.
 			float maxDecel = Ship.Thrusters.CalculateMaximumAcceleration(-shipDir.X, -shipDir.Y);
+			// A ship with no thrust that way brakes by turning round to its forward thrust.
+			if (maxDecel <= 0)
+				maxDecel = Ship.Thrusters.ForwardAcceleration;
 			if (noMomentum && !adjustingPosition)
 				desiredSpeed = float.PositiveInfinity;
 			else
