@@ -105,6 +105,17 @@ namespace Garvetix.Tests
 
 		Ship PlaceScout(Vector2 offset, int player = 0) => PlaceShip("Scout", offset, player);
 
+		/// <summary>The formation button's box of formations, dropped open (once dropped it stays in the GUI root's drop targets).</summary>
+		Game.Gui.FormationsBox OpenFormations()
+		{
+			if (!_game.Run(() => Root.Gui.DropTargets.OfType<Game.Gui.FormationsBox>().Any(b => b.IsActive)))
+				_game.Run(() => Hud.ByTip<ImageButton>("Hud/FormationTip").PerformClick());
+			_game.Frames(2);
+			var box = _game.Run(() => Root.Gui.DropTargets.OfType<Game.Gui.FormationsBox>().Single());
+			Assert.True(_game.Run(() => box.IsActive));
+			return box;
+		}
+
 		/// <summary>Picks a command of the ship card by its tooltip.</summary>
 		static void PickCommand(string tip) => Hud.ByTip<ImageListItem>(tip).IsSelected = true;
 
@@ -253,6 +264,12 @@ namespace Garvetix.Tests
 			_game.Frames(2);
 			Hud.Press(_game, ViKey.F1);
 			_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+			// Alt+F1 takes it out of the group again: F1 then selects nothing.
+			Hud.Press(_game, ViKey.Alt, ViKey.F1);
+			_game.Run(() => Root.Sim.PlayerInput.ClearSelectedShips());
+			_game.Frames(2);
+			Hud.Press(_game, ViKey.F1);
+			Assert.Empty(_game.Run(() => Root.Sim.PlayerInput.SelectedShips.ToArray()));
 		}
 
 		[Fact]
@@ -290,15 +307,64 @@ namespace Garvetix.Tests
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
 			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
 			// The formation button drops the formations box; its first button makes the line.
-			_game.Run(() => Hud.ByTip<ImageButton>("Hud/FormationTip").PerformClick());
-			_game.Frames(2);
-			var box = _game.Run(() => Root.Gui.DropTargets.OfType<Game.Gui.FormationsBox>().Single());
-			Assert.True(_game.Run(() => box.IsActive));
+			var box = OpenFormations();
 			_game.Run(() => box.Children.OfType<ImageButton>().First().PerformClick());
 			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
 			// Cancel in the box ends the formation.
 			_game.Run(() => box.Descendants.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CancelTip").PerformClick());
 			_game.WaitFor(() => !new[] { first, second }.Any(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }));
+		}
+
+		[Fact]
+		public void ACustomFormationIsSavedAndMadeAgain()
+		{
+			Reset();
+			// Side by side: the ships near each other are the ones lined up.
+			var first = PlaceScout(new Vector2(-5, 0));
+			var second = PlaceScout(new Vector2(5, 0));
+			Select(first);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, true));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(second.WorldCenter)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
+			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
+			var box = OpenFormations();
+			// The expander shows the custom slots; Save keeps the ships' places in the slot and lines them up.
+			_game.Run(() => Assert.True(box.Descendants.OfType<ToggleButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CustomFormationsTip").PerformClick()));
+			_game.Frames(2);
+			_game.Run(() => Assert.True(TestWidgets.FindButton(box, "Formations/Save").PerformClick()));
+			Assert.True(_game.Run(() => Root.LocalPlayerMemory.CustomFormations.ContainsKey(0)));
+			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+
+			// Cancelled, the ships leave the formation; the slot's letter makes it again.
+			_game.Run(() => box.Descendants.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CancelTip").PerformClick());
+			_game.WaitFor(() => !new[] { first, second }.Any(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }));
+			OpenFormations();
+			_game.Run(() => Assert.True(TestWidgets.FindButton(box, "Formations/A").PerformClick()));
+			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+		}
+
+		[Fact]
+		public void TheShipMenuSavesAndResetsTheAttackDefaults()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			var enemy = PlaceScout(new Vector2(0, -20), 2);
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/AttackTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(enemy.WorldCenter)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand);
+			void ClickMenu(string key) => _game.Run(() =>
+			{
+				var menu = Root.Gui.ShipGui.ShipsCard.Menu;
+				if (!menu.MenuBox.SelfActive)
+					menu.PerformClick();
+				Assert.True(TestWidgets.FindButton(menu.MenuBox, key).PerformClick());
+			});
+			// Save Defaults keeps the last attack's radius for the ship's next attacks; Reset Defaults forgets it.
+			ClickMenu("Hud/SaveDefaults");
+			_game.WaitFor(() => ship.Metadata.DefaultAttackRadius.Confirmed != null);
+			ClickMenu("Hud/ResetDefaults");
+			_game.WaitFor(() => ship.Metadata.DefaultAttackRadius.Confirmed == null);
 		}
 	}
 }

@@ -728,11 +728,12 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 		{
 			// A widget that only turned itself off still gets BeforeFrameInput while its container
 			// takes input, so that it can turn itself back on (the game subscribes through
-			// BeforeInputWhileActive where a handler must not run so).
+			// BeforeInputWhileActive where a handler must not run so), as its own component toggles can.
 			if (_selfActive || !IsContainerActive)
 				return;
 			_inputFrame = s_frame;
 			BeforeFrameInput?.Invoke(this, EventArgs.Empty);
+			ComponentToggles.Apply();
 			if (!IsActive)
 				return;
 		}
