@@ -222,10 +222,24 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void DirectControlFliesTheShipWithTheKeys()
+		public void DirectControlFliesTheShipWithTheKeysAndFiresTheBoundWeapons()
 		{
 			Reset();
 			var ship = PlaceScout(Vector2.Zero);
+			// The cannon bound to the first fire key (the left mouse button), from the parts card's menu.
+			var cannon = SelectPart(ship, CannonCell);
+			var weapon = _game.Run(() => Ships.Parts.Weapons.Weapon.GetAllOnPart(cannon).Single());
+			_game.Run(() =>
+			{
+				var menu = Root.Gui.ShipGui.PartsCard.Menu;
+				if (!menu.IsMenuOpen)
+					menu.PerformClick();
+				foreach (var sub in menu.MenuBox.Descendants.OfType<MenuSubCategory>())
+					if (!sub.IsMenuOpen)
+						sub.PerformClick();
+				Assert.True(menu.MenuBox.Descendants.OfType<Button>().Single(b => b.TextProvider is Localization.FormattedKeyString f && f.Key == "Hud/WeaponBindingFmt" && f.Args[0].Equals(1)).PerformClick());
+			});
+			_game.WaitFor(() => weapon.DirectControlBinding == 0);
 			Select(ship);
 			var start = _game.Run(() => ship.WorldCenter);
 			Hud.Press(_game, ViKey.Control, ViKey.D);
@@ -235,6 +249,12 @@ namespace Garvetix.Tests
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.W, true));
 			_game.WaitFor(() => Vector2.Dot(ship.WorldCenter - start, forward) > 3, TimeSpan.FromSeconds(60));
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.W, false));
+			// The left button held, over space ahead, fires the cannon.
+			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)Hud.ToScreen(ship.WorldCenter + forward * 20)));
+			_game.Frames(2);
+			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, true));
+			_game.WaitFor(() => Root.Sim.Bullets.Any(b => b.SourceShip == ship));
+			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, false));
 			// The button again ends it.
 			_game.Run(() => Root.Gui.ShipGui.ShipsCard.DirectControlBtn.PerformClick());
 			_game.WaitFor(() => !(ship.Commands.CurDisplayedCommand is Ships.Commands.DirectControlCommand));
