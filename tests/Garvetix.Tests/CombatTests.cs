@@ -18,6 +18,7 @@ namespace Garvetix.Tests
 	public sealed class CombatFixture : IDisposable
 	{
 		public GameFixture Game { get; } = new GameFixture();
+
 		public CombatFixture()
 		{
 			Hud.PlayTest(Game, "Gunboat");
@@ -33,8 +34,9 @@ namespace Garvetix.Tests
 	}
 
 	/// <summary>
-	/// The ship card's commands and the weapons, given to Scouts placed with the creative ships toolbox: attack,
-	/// weapon targets, rotate, strafe, follow, direct control, halt, formations, control groups, flight direction.
+	/// The ship card's commands and the weapons, given to built-in ships placed with the creative ships toolbox: attack,
+	/// weapon targets, rotate, strafe, follow, direct control, halt, formations, control groups, flight direction,
+	/// attack defaults.
 	/// </summary>
 	public class CombatTests : IClassFixture<CombatFixture>
 	{
