@@ -141,8 +141,8 @@ class MPMoveResourcesInput : MPInput
 
         var sinkResourceType = Sink.GetManualReceivableResourceType(MPValueType.Confirmed);
         
-        // A Null type means the sink accepts any type. Otherwise the types must match.
-        if (sinkResourceType != null && sinkResourceType != Source.ResourceType)
+        // The default type means the sink accepts any type. Otherwise the types must match.
+        if (sinkResourceType != default(ID<ResourceRules>) && sinkResourceType != Source.ResourceType)
         {
             return;
         }

@@ -212,12 +212,45 @@ internal abstract class BaseResourceStorage : PartComponent, IResourceStorage, I
 	/// <summary>Raises <see cref="ResourcesChanged"/> and, since the fill changes with it, <see cref="ValueChanged"/>.</summary>
 	protected void OnResourcesChanged()
 	{
+		RefreshTotals();
 		ResourcesChanged?.Invoke(this, EventArgs.Empty);
 		ValueChanged?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>Subclasses raise this along with <see cref="MaxResourcesChanged"/>, since the fill changes with it.</summary>
-	protected void OnValueChanged() => ValueChanged?.Invoke(this, EventArgs.Empty);
+	protected void OnValueChanged()
+	{
+		RefreshTotals();
+		ValueChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	/// <summary>
+	/// Keeps what the storage holds and its room counted in its ship's resource totals while it is
+	/// attached. A storage spread over others counts through them.
+	/// </summary>
+	private void RefreshTotals()
+	{
+		var manager = _isAttached && this is not MultiResourceStorage ? Ship?.Resources : null;
+		if (_countedIn != null && _countedIn != manager)
+		{
+			_countedIn.UpdateStoredResourceTotal(ResourceType, -_countedResources);
+			_countedIn.UpdateExplicitCapacityTotal(ResourceType, -_countedCapacity);
+			_countedIn.UpdateImplicitCapacityTotal(ResourceType, -_countedCapacity);
+			_countedIn = null;
+			_countedResources = _countedCapacity = 0;
+		}
+		if (manager == null)
+			return;
+		manager.UpdateStoredResourceTotal(ResourceType, Resources - _countedResources);
+		manager.UpdateExplicitCapacityTotal(ResourceType, MaxResources - _countedCapacity);
+		manager.UpdateImplicitCapacityTotal(ResourceType, MaxResources - _countedCapacity);
+		_countedIn = manager;
+		_countedResources = Resources;
+		_countedCapacity = MaxResources;
+	}
+
+	private ResourceManager? _countedIn;
+	private int _countedResources, _countedCapacity;
 
 	public override void DoExpandedDebugGui(QuickGui gui)
 	{
@@ -275,6 +308,7 @@ internal abstract class BaseResourceStorage : PartComponent, IResourceStorage, I
 			p_isSupplyEnabled = new MPValue<bool>(enabled);
 		_isAttached = true;
 		RefreshRegistration();
+		RefreshTotals();
 		OnPartAttached2();
 	}
 
@@ -283,6 +317,7 @@ internal abstract class BaseResourceStorage : PartComponent, IResourceStorage, I
 		OnPartDetaching2();
 		_isAttached = false;
 		RefreshRegistration();
+		RefreshTotals();
 	}
 
 	protected virtual void OnAddedToPart2(Part part) { }

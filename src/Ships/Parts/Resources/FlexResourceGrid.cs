@@ -247,6 +247,15 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 		{
 			var manager = Grid._isAttached ? Grid.Ship?.Resources : null;
 
+			// The ship's totals count what the tile holds, and its room: a full stack of its preferred
+			// resource (explicit), else of what it holds (implicit), else one untyped slot.
+			if (_countedIn != null)
+				CountTotals(_countedIn, _countedTotals, -1);
+			_countedIn = manager;
+			_countedTotals = (_resourceType, _resources, PreferredResourceType.Confirmed);
+			if (manager != null)
+				CountTotals(manager, _countedTotals, 1);
+
 			ID<ResourceRules>? sourceType = manager != null && HasResources ? _resourceType : null;
 			if (sourceType != _registeredSourceType)
 			{
@@ -270,6 +279,26 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 					Grid.Ship!.Resources.UnregisterSink(this);
 				_isRegisteredSink = shouldBeSink;
 			}
+		}
+
+		private ResourceManager? _countedIn;
+		private (ID<ResourceRules>? Held, int Amount, ID<ResourceRules>? Preferred) _countedTotals;
+
+		private static void CountTotals(ResourceManager manager, (ID<ResourceRules>? Held, int Amount, ID<ResourceRules>? Preferred) totals, int sign)
+		{
+			if (totals.Held is { } held)
+				manager.UpdateStoredResourceTotal(held, sign * totals.Amount);
+			if (totals.Preferred is { } preferred)
+			{
+				manager.UpdateExplicitCapacityTotal(preferred, sign * preferred.GetResourceRules().MaxStackSize);
+				manager.UpdateImplicitCapacityTotal(preferred, sign * preferred.GetResourceRules().MaxStackSize);
+				return;
+			}
+			manager.UpdateExplicitCapacityTotal(null, sign);
+			if (totals.Held is { } implicitType)
+				manager.UpdateImplicitCapacityTotal(implicitType, sign * implicitType.GetResourceRules().MaxStackSize);
+			else
+				manager.UpdateImplicitCapacityTotal(null, sign);
 		}
 
 		#region IResourceSource
