@@ -8,6 +8,7 @@ using Garvetix.Ships;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Input;
 using Xunit;
 
 namespace Garvetix.Tests
@@ -33,13 +34,16 @@ namespace Garvetix.Tests
 				game.Frames(1);
 			}
 			game.Frames(30);
-			Ship1 = Build(new Vector2(650, 450));
-			Ship2 = Build(new Vector2(800, 450));
+			Ship1 = Build(new Vector2(600, 450));
+			Ship2 = Build(new Vector2(700, 450));
 			ShipJobs.Select(game, Ship2);
 			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			ShipJobs.Place(game, Ship2, "Systems", "Parts/CrewQuarters", new IntVector2(2, 2));
 			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = false);
 			game.WaitFor(() => Ship2.Crew.RemainingCrewCapacity == 2);
+			// The game runs at double speed, for the crew's walks.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.WaitFor(() => ShipJobs.Root.Sim.ClockScale.Confirmed == 2f);
 		}
 
 		Ship Build(Vector2 at)
@@ -83,12 +87,27 @@ namespace Garvetix.Tests
 
 		static Data.ID<Resources.ResourceRules> Metal => GameApp.Rules.Resources.Single(r => r.ID.ToString() == "garvetix.metal").ID;
 
+		static string Describe(Ship ship) => $"nuggets {Root.Sim.Nuggets.Count} metal {ship.Resources.GetResourceTotal(Metal)} transfers {ship.Resources.GetTransferJobs(false, true).Count()} salvages {ship.Resources.GetSalvageJobs(Game.Multiplayer.MPValueType.Displayed).Count()} crew "
+			+ string.Join(", ", ship.Crew.Assigned.Select(c => c.Job?.GetType().Name + "@" + c.Form?.GetType().Name + " carries " + c.CarriedResource.Quantity + " dest " + c.Destination.Part?.Rules.ID + c.Destination.SpacePoint));
+
+		void Wait(string step, Func<bool> condition, int seconds = 30)
+		{
+			try
+			{
+				_game.WaitFor(condition, TimeSpan.FromSeconds(seconds));
+			}
+			catch (TimeoutException)
+			{
+				throw new TimeoutException(step + ": " + _game.Run(() => Describe(_ship1) + " | " + Describe(_ship2)));
+			}
+		}
+
 		/// <summary>Selects the ship alone and opens one of its toolboxes with its button.</summary>
 		void OpenToolbox(Ship ship, Func<ToggledImageButton> button)
 		{
 			ShipJobs.Select(_game, ship);
 			_game.Run(() => button().PerformClick());
-			_game.WaitFor(() => Root.Gui.ShipGui.CurOpenToolbox != null);
+			Wait("w2", () => Root.Gui.ShipGui.CurOpenToolbox != null);
 		}
 
 		/// <summary>Places a metal nugget a few cells off the ship's airlock, and has the ship's crew collect it with the salvage tool.</summary>
@@ -103,7 +122,7 @@ namespace Garvetix.Tests
 			ShipJobs.Select(_game, ship);
 			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
 			ShipJobs.Click(_game, at);
-			_game.WaitFor(() => ship.Resources.GetResourceTotal(Metal) == before + 10, TimeSpan.FromSeconds(90));
+			Wait("w3", () => ship.Resources.GetResourceTotal(Metal) == before + 10, 90);
 		}
 
 		[Fact]
@@ -113,7 +132,7 @@ namespace Garvetix.Tests
 			Assert.True(_game.Run(() => Root.Gui.ShipGui.CrewToolbox.SelfActive));
 			int before = _game.Run(() => _ship1.Roles.Count);
 			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
-			_game.WaitFor(() => _ship1.Roles.Count == before + 1);
+			Wait("w4", () => _ship1.Roles.Count == before + 1);
 			_game.Frames(2);
 			// The new squad's name is typed into its row.
 			_game.Run(() =>
@@ -124,8 +143,116 @@ namespace Garvetix.Tests
 				field.TypeText("Gunners");
 				field.FocusController.RelinquishFocus();
 			});
-			_game.WaitFor(() => _ship1.Roles.Last().Name == "Gunners");
+			Wait("w5", () => _ship1.Roles.Last().Name == "Gunners");
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
+
+		[Fact]
+		public void CrewMoveToAnotherShipThroughTheTransferWindow()
+		{
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.CrewButton);
+			// The transfer button of the crew toolbox opens the crew transfer window, from this ship to the nearest one.
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("CrewBox/TransferCrewTip").PerformClick());
+			var window = _game.Run(() => Root.Gui.FloatingWindows.Children.OfType<CrewTransferWindow>().Single());
+			_game.Frames(2);
+			_game.Run(() => window.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			_game.Run(() => TestWidgets.FindButton(window, "CrewTransfer/InitiateTransfer").PerformClick());
+			Wait("w6", () => _ship2.Crew.Assigned.Count == 3 && _ship1.Crew.Assigned.Count == 1);
+			// The crew member goes out of its airlock and over to its new ship.
+			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2));
+			Wait("w7", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
+			_game.Run(() => window.CloseButton.PerformClick());
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void CrewCollectANuggetIntoTheCargoHold()
+		{
+			CollectNugget(_ship1);
+			Assert.Equal(10, _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)));
+		}
+
+		[Fact]
+		public void TheResourcesToolboxBansAResourceTypeAndTheShipCardsMenuAllowsItAgain()
+		{
+			OpenToolbox(_ship2, () => Root.Gui.ShipGui.ResourcesButton);
+			_game.Frames(2);
+			Assert.False(_game.Run(() => _ship2.Metadata.IsResourceTypeBanned(Metal)));
+			_game.Run(() => ShipJobs.ByTip<ToggleButton>("ResourcesBox/AllowResourceTip").PerformClick());
+			Wait("w8", () => _ship2.Metadata.IsResourceTypeBanned(Metal));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			// The salvage button's menu (its alternate click) lets every stackable resource in again.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").PerformAltClick());
+			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>().Single(m => m.TextProvider is Localization.KeyString k && k.Key == "Hud/EnableAll").PerformClick());
+			Wait("w9", () => !_ship2.Metadata.IsResourceTypeBanned(Metal));
+			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Close());
+		}
+
+		[Fact]
+		public void TheShipCardsTransferMovesResourcesToTheOtherShipOrCancelsTheMove()
+		{
+			CollectNugget(_ship1);
+			int held1 = _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)), held2 = _game.Run(() => _ship2.Resources.GetResourceTotal(Metal));
+			// Both ships selected: the first is the sender, the second the receiver.
+			ShipJobs.Select(_game, _ship1);
+			_game.Run(() => Root.Sim.PlayerInput.SelectShips(new[] { _ship1, _ship2 }));
+			_game.Run(() =>
+			{
+				var menu = Root.Gui.ShipGui.ShipsCard.Menu;
+				menu.PerformClick();
+				Assert.True(Root.Gui.ShipGui.ShipsCard.TransferCrewOrResourcesButton.PerformClick());
+			});
+			var window = _game.Run(() => Root.Gui.FloatingWindows.Children.OfType<ResourceTransferWindow>().Single());
+			_game.Frames(2);
+			var metalRow = _game.Run(() => window.Descendants.OfType<TransferWidget<Data.ID<Resources.ResourceRules>>>().Single(w => w.ResourceType == Metal));
+			_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
+			Wait("w10", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			Wait("w11", () => _ship2.Resources.GetResourceTotal(Metal) == held2 + 1 && _ship1.Resources.GetResourceTotal(Metal) == held1 - 1, 90);
+
+			// A move of five more, cancelled in the window before the crew are done.
+			_game.Frames(2);
+			for (int i = 0; i < 5; i++)
+				_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
+			Wait("w12", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			_game.Frames(2);
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/CancelTransfer").PerformClick()));
+			Wait("w13", () => !_ship1.Resources.GetTransferJobs(false, true).Any() && !_ship2.Resources.GetTransferJobs(false, true).Any());
+			_game.Run(() => window.CloseButton.PerformClick());
+		}
+
+		[Fact]
+		public void CrewSalvageAPartOfTheirShip()
+		{
+			// Creative games drop no resources from what is taken apart until the creative menu says so.
+			_game.Run(() =>
+			{
+				var menu = Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any());
+				menu.PerformClick();
+				Assert.True(menu.MenuBox.Children.OfType<MenuToggleItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == "CreativeMode/DestructionDropsResources").PerformClick());
+				menu.MenuBox.SelfActive = false;
+			});
+			Wait("drops", () => ((Modes.Creative.CreativeGameModeManager)Root.Mode).DestructionDropsResources);
+			// A fuel tank built onto the ship, then salvaged with the salvage tool.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, _ship2, "Systems", "Parts/FuelTank", new IntVector2(4, 0));
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			var tank = _game.Run(() => _ship2.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.fuel_tank"));
+			int before = _game.Run(() => Root.Sim.Nuggets.Count);
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
+			// Salvaging a part of one's own ship takes the key that allows it, held.
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, true));
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, _ship2, new Vector2(5f, 1f)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, false));
+			Wait("w14", () => _ship2.Resources.HasSalvageJobs(Game.Multiplayer.MPValueType.Displayed));
+			Wait("w15", () => !_ship2.Parts.Contains(tank), 90);
+			// The tank's metal, less what salvage loses, drops as nuggets.
+			Assert.True(_game.Run(() => Root.Sim.Nuggets.Count) > before);
+		}
+
 	}
 }

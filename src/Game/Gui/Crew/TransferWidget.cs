@@ -101,6 +101,8 @@ namespace Garvetix.Game.Gui.Crew
 		{
 			_amount1 = amount1;
 			_amount2 = amount2;
+			// Delta counts what is on its way, so it moves with it.
+			_delta += inProgress - InProgress;
 			InProgress = inProgress;
 
 			_maxDelta = Math.Max(Math.Min(Math.Min(sendable1, capacity2 - held2), maxAmount), 0);

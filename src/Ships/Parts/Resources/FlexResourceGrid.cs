@@ -235,6 +235,7 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 			{
 				_resources = amount;
 				_resourceType = type;
+				_lastResourceType = type;
 			}
 			RefreshRegistration();
 		}
@@ -281,6 +282,7 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 			}
 		}
 
+		private ID<ResourceRules> _lastResourceType;
 		private ResourceManager? _countedIn;
 		private (ID<ResourceRules>? Held, int Amount, ID<ResourceRules>? Preferred) _countedTotals;
 
@@ -303,7 +305,8 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 
 		#region IResourceSource
 
-		ID<ResourceRules> IResourceSource.ResourceType => _resourceType ?? default;
+		// A tile emptied by a job stays a source of what it held, for the jobs that took from it.
+		ID<ResourceRules> IResourceSource.ResourceType => _resourceType ?? _lastResourceType;
 
 		/// <summary>A tile that holds its preferred resource keeps it; any other tile gives it up to tiles that prefer it.</summary>
 		public int SortPriority => _resourceType != null && _resourceType == PreferredResourceType.Confirmed
