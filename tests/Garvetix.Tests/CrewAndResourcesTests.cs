@@ -87,7 +87,7 @@ namespace Garvetix.Tests
 
 		static Data.ID<Resources.ResourceRules> Metal => GameApp.Rules.Resources.Single(r => r.ID.ToString() == "garvetix.metal").ID;
 
-		static string Describe(Ship ship) => $"nuggets {Root.Sim.Nuggets.Count} metal {ship.Resources.GetResourceTotal(Metal)} transfers {ship.Resources.GetTransferJobs(false, true).Count()} salvages {ship.Resources.GetSalvageJobs(Game.Multiplayer.MPValueType.Displayed).Count()} crew "
+		static string Describe(Ship ship) => $"paused {Root.Sim.IsPaused.Confirmed} scale {Root.Sim.ClockScale.Confirmed} tick {Root.Sim.Tick} nuggets {Root.Sim.Nuggets.Count} metal {ship.Resources.GetResourceTotal(Metal)} transfers {ship.Resources.GetTransferJobs(false, true).Count()} salvages {ship.Resources.GetSalvageJobs(Game.Multiplayer.MPValueType.Displayed).Count()} crew "
 			+ string.Join(", ", ship.Crew.Assigned.Select(c => c.Job?.GetType().Name + "@" + c.Form?.GetType().Name + " carries " + c.CarriedResource.Quantity + " dest " + c.Destination.Part?.Rules.ID + c.Destination.SpacePoint));
 
 		void Wait(string step, Func<bool> condition, int seconds = 30)

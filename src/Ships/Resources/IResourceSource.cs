@@ -17,7 +17,7 @@ internal interface IResourceSource
 	ID<ResourceRules> ResourceType { get; }
 	int Resources { get; }
 	int SortPriority { get; }
-	ResourceRules? ResourceTypeRules => this.ResourceType.GetResourceRules();
+	ResourceRules? ResourceTypeRules => GameApp.Rules.TryGetResourceRules(this.ResourceType, out var rules) ? rules : null;
 
 	int MinPickUp => 1;
 	/// <summary>
