@@ -107,7 +107,7 @@ namespace Garvetix.Tests
 		{
 			ShipJobs.Select(_game, ship);
 			_game.Run(() => button().PerformClick());
-			Wait("w2", () => Root.Gui.ShipGui.CurOpenToolbox != null);
+			Wait("toolbox open", () => Root.Gui.ShipGui.CurOpenToolbox != null);
 		}
 
 		/// <summary>Places a metal nugget a few cells off the ship's airlock, and has the ship's crew collect it with the salvage tool.</summary>
@@ -122,7 +122,7 @@ namespace Garvetix.Tests
 			ShipJobs.Select(_game, ship);
 			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
 			ShipJobs.Click(_game, at);
-			Wait("w3", () => ship.Resources.GetResourceTotal(Metal) == before + 10, 90);
+			Wait("nugget collected", () => ship.Resources.GetResourceTotal(Metal) == before + 10, 90);
 		}
 
 		[Fact]
@@ -132,7 +132,7 @@ namespace Garvetix.Tests
 			Assert.True(_game.Run(() => Root.Gui.ShipGui.CrewToolbox.SelfActive));
 			int before = _game.Run(() => _ship1.Roles.Count);
 			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
-			Wait("w4", () => _ship1.Roles.Count == before + 1);
+			Wait("squad added", () => _ship1.Roles.Count == before + 1);
 			_game.Frames(2);
 			// The new squad's name is typed into its row.
 			_game.Run(() =>
@@ -143,7 +143,7 @@ namespace Garvetix.Tests
 				field.TypeText("Gunners");
 				field.FocusController.RelinquishFocus();
 			});
-			Wait("w5", () => _ship1.Roles.Last().Name == "Gunners");
+			Wait("squad renamed", () => _ship1.Roles.Last().Name == "Gunners");
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 
@@ -157,10 +157,10 @@ namespace Garvetix.Tests
 			_game.Frames(2);
 			_game.Run(() => window.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
 			_game.Run(() => TestWidgets.FindButton(window, "CrewTransfer/InitiateTransfer").PerformClick());
-			Wait("w6", () => _ship2.Crew.Assigned.Count == 3 && _ship1.Crew.Assigned.Count == 1);
+			Wait("crew member moved", () => _ship2.Crew.Assigned.Count == 3 && _ship1.Crew.Assigned.Count == 1);
 			// The crew member goes out of its airlock and over to its new ship.
 			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2));
-			Wait("w7", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
+			Wait("crew member aboard", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
 			_game.Run(() => window.CloseButton.PerformClick());
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
@@ -179,13 +179,13 @@ namespace Garvetix.Tests
 			_game.Frames(2);
 			Assert.False(_game.Run(() => _ship2.Metadata.IsResourceTypeBanned(Metal)));
 			_game.Run(() => ShipJobs.ByTip<ToggleButton>("ResourcesBox/AllowResourceTip").PerformClick());
-			Wait("w8", () => _ship2.Metadata.IsResourceTypeBanned(Metal));
+			Wait("metal banned", () => _ship2.Metadata.IsResourceTypeBanned(Metal));
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 			// The salvage button's menu (its alternate click) lets every stackable resource in again.
 			ShipJobs.Select(_game, _ship2);
 			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").PerformAltClick());
 			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>().Single(m => m.TextProvider is Localization.KeyString k && k.Key == "Hud/EnableAll").PerformClick());
-			Wait("w9", () => !_ship2.Metadata.IsResourceTypeBanned(Metal));
+			Wait("metal allowed", () => !_ship2.Metadata.IsResourceTypeBanned(Metal));
 			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Close());
 		}
 
@@ -208,18 +208,18 @@ namespace Garvetix.Tests
 			var metalRow = _game.Run(() => window.Descendants.OfType<TransferWidget<Data.ID<Resources.ResourceRules>>>().Single(w => w.ResourceType == Metal));
 			_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
 			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
-			Wait("w10", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
-			Wait("w11", () => _ship2.Resources.GetResourceTotal(Metal) == held2 + 1 && _ship1.Resources.GetResourceTotal(Metal) == held1 - 1, 90);
+			Wait("transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			Wait("transfer done", () => _ship2.Resources.GetResourceTotal(Metal) == held2 + 1 && _ship1.Resources.GetResourceTotal(Metal) == held1 - 1, 90);
 
 			// A move of five more, cancelled in the window before the crew are done.
 			_game.Frames(2);
 			for (int i = 0; i < 5; i++)
 				_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
 			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
-			Wait("w12", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			Wait("second transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
 			_game.Frames(2);
 			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/CancelTransfer").PerformClick()));
-			Wait("w13", () => !_ship1.Resources.GetTransferJobs(false, true).Any() && !_ship2.Resources.GetTransferJobs(false, true).Any());
+			Wait("transfer cancelled", () => !_ship1.Resources.GetTransferJobs(false, true).Any() && !_ship2.Resources.GetTransferJobs(false, true).Any());
 			_game.Run(() => window.CloseButton.PerformClick());
 		}
 
@@ -248,8 +248,8 @@ namespace Garvetix.Tests
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, true));
 			ShipJobs.Click(_game, ShipJobs.AtCell(_game, _ship2, new Vector2(5f, 1f)));
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, false));
-			Wait("w14", () => _ship2.Resources.HasSalvageJobs(Game.Multiplayer.MPValueType.Displayed));
-			Wait("w15", () => !_ship2.Parts.Contains(tank), 90);
+			Wait("salvage ordered", () => _ship2.Resources.HasSalvageJobs(Game.Multiplayer.MPValueType.Displayed));
+			Wait("part salvaged", () => !_ship2.Parts.Contains(tank), 90);
 			// The tank's metal, less what salvage loses, drops as nuggets.
 			Assert.True(_game.Run(() => Root.Sim.Nuggets.Count) > before);
 		}
