@@ -235,6 +235,7 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 			{
 				_resources = amount;
 				_resourceType = type;
+				_lastResourceType = type;
 			}
 			RefreshRegistration();
 		}
@@ -246,6 +247,15 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 		internal void RefreshRegistration()
 		{
 			var manager = Grid._isAttached ? Grid.Ship?.Resources : null;
+
+			// The ship's totals count what the tile holds, and its room: a full stack of its preferred
+			// resource (explicit), else of what it holds (implicit), else one untyped slot.
+			if (_countedIn != null)
+				CountTotals(_countedIn, _countedTotals, -1);
+			_countedIn = manager;
+			_countedTotals = (_resourceType, _resources, PreferredResourceType.Confirmed);
+			if (manager != null)
+				CountTotals(manager, _countedTotals, 1);
 
 			ID<ResourceRules>? sourceType = manager != null && HasResources ? _resourceType : null;
 			if (sourceType != _registeredSourceType)
@@ -272,9 +282,31 @@ internal class FlexResourceGrid : PartComponent, IEnumerable<FlexResourceGrid.Re
 			}
 		}
 
+		private ID<ResourceRules> _lastResourceType;
+		private ResourceManager? _countedIn;
+		private (ID<ResourceRules>? Held, int Amount, ID<ResourceRules>? Preferred) _countedTotals;
+
+		private static void CountTotals(ResourceManager manager, (ID<ResourceRules>? Held, int Amount, ID<ResourceRules>? Preferred) totals, int sign)
+		{
+			if (totals.Held is { } held)
+				manager.UpdateStoredResourceTotal(held, sign * totals.Amount);
+			if (totals.Preferred is { } preferred)
+			{
+				manager.UpdateExplicitCapacityTotal(preferred, sign * preferred.GetResourceRules().MaxStackSize);
+				manager.UpdateImplicitCapacityTotal(preferred, sign * preferred.GetResourceRules().MaxStackSize);
+				return;
+			}
+			manager.UpdateExplicitCapacityTotal(null, sign);
+			if (totals.Held is { } implicitType)
+				manager.UpdateImplicitCapacityTotal(implicitType, sign * implicitType.GetResourceRules().MaxStackSize);
+			else
+				manager.UpdateImplicitCapacityTotal(null, sign);
+		}
+
 		#region IResourceSource
 
-		ID<ResourceRules> IResourceSource.ResourceType => _resourceType ?? default;
+		// A tile emptied by a job stays a source of what it held, for the jobs that took from it.
+		ID<ResourceRules> IResourceSource.ResourceType => _resourceType ?? _lastResourceType;
 
 		/// <summary>A tile that holds its preferred resource keeps it; any other tile gives it up to tiles that prefer it.</summary>
 		public int SortPriority => _resourceType != null && _resourceType == PreferredResourceType.Confirmed

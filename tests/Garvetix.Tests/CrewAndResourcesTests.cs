@@ -1,0 +1,258 @@
+using System;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui.Crew;
+using Garvetix.Game.Gui.Resources;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// A creative game started from the title screen, in which the player has built two ships side by
+	/// side with the build toolbox, each a cockpit, crew quarters, a cargo hold and an airlock, and given
+	/// them their crew with the creative ship menu; the second ship then got more crew quarters.
+	/// </summary>
+	public sealed class CrewGameFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture();
+		internal Ship Ship1 { get; }
+		internal Ship Ship2 { get; }
+
+		public CrewGameFixture()
+		{
+			var game = Game;
+			CreativeTests.StartNewGame(game);
+			for (int i = 0; i < 10; i++)
+			{
+				game.Run(() => App.Input.Mouse.Scroll(1));
+				game.Frames(1);
+			}
+			game.Frames(30);
+			Ship1 = Build(new Vector2(600, 450));
+			Ship2 = Build(new Vector2(700, 450));
+			ShipJobs.Select(game, Ship2);
+			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(game, Ship2, "Systems", "Parts/CrewQuarters", new IntVector2(2, 2));
+			game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			game.WaitFor(() => Ship2.Crew.RemainingCrewCapacity == 2);
+			// The game runs at double speed, for the crew's walks.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.WaitFor(() => ShipJobs.Root.Sim.ClockScale.Confirmed == 2f);
+		}
+
+		Ship Build(Vector2 at)
+		{
+			var ship = ShipJobs.NewShip(Game, at);
+			ShipJobs.Place(Game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			ShipJobs.Place(Game, ship, "Systems", "Parts/CrewQuarters", new IntVector2(2, 0));
+			ShipJobs.Place(Game, ship, "Systems", "Parts/CargoHold", new IntVector2(0, 2));
+			ShipJobs.Place(Game, ship, "Systems", "Parts/Airlock", new IntVector2(0, -1));
+			Game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			Game.Frames(5);
+			// The creative ship menu's reset gives the new ship its full crew.
+			ShipJobs.Select(Game, ship);
+			Game.Run(() =>
+			{
+				var menu = ShipJobs.Root.Gui.ShipGui.ShipsCard.Menu;
+				menu.PerformClick();
+				TestWidgets.FindButton(menu.MenuBox, "CreativeMode/ResetCrew").PerformClick();
+			});
+			Game.WaitFor(() => ship.Crew.Assigned.Count == 2);
+			return ship;
+		}
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	/// <summary>The crew and resources of ships: squads, crew moving between ships, cargo, transfers, salvage.</summary>
+	public class CrewAndResourcesTests : IClassFixture<CrewGameFixture>
+	{
+		readonly GameFixture _game;
+		readonly Ship _ship1, _ship2;
+
+		public CrewAndResourcesTests(CrewGameFixture fixture)
+		{
+			_game = fixture.Game;
+			_ship1 = fixture.Ship1;
+			_ship2 = fixture.Ship2;
+		}
+
+		static GameRoot Root => ShipJobs.Root;
+
+		static Data.ID<Resources.ResourceRules> Metal => GameApp.Rules.Resources.Single(r => r.ID.ToString() == "garvetix.metal").ID;
+
+		static string Describe(Ship ship) => $"paused {Root.Sim.IsPaused.Confirmed} scale {Root.Sim.ClockScale.Confirmed} tick {Root.Sim.Tick} nuggets {Root.Sim.Nuggets.Count} metal {ship.Resources.GetResourceTotal(Metal)} transfers {ship.Resources.GetTransferJobs(false, true).Count()} salvages {ship.Resources.GetSalvageJobs(Game.Multiplayer.MPValueType.Displayed).Count()} crew "
+			+ string.Join(", ", ship.Crew.Assigned.Select(c => c.Job?.GetType().Name + "@" + c.Form?.GetType().Name + " carries " + c.CarriedResource.Quantity + " dest " + c.Destination.Part?.Rules.ID + c.Destination.SpacePoint));
+
+		void Wait(string step, Func<bool> condition, int seconds = 30)
+		{
+			try
+			{
+				_game.WaitFor(condition, TimeSpan.FromSeconds(seconds));
+			}
+			catch (TimeoutException)
+			{
+				throw new TimeoutException(step + ": " + _game.Run(() => Describe(_ship1) + " | " + Describe(_ship2)));
+			}
+		}
+
+		/// <summary>Selects the ship alone and opens one of its toolboxes with its button.</summary>
+		void OpenToolbox(Ship ship, Func<ToggledImageButton> button)
+		{
+			ShipJobs.Select(_game, ship);
+			_game.Run(() => button().PerformClick());
+			Wait("toolbox open", () => Root.Gui.ShipGui.CurOpenToolbox != null);
+		}
+
+		/// <summary>Places a metal nugget a few cells off the ship's airlock, and has the ship's crew collect it with the salvage tool.</summary>
+		void CollectNugget(Ship ship)
+		{
+			int before = _game.Run(() => ship.Resources.GetResourceTotal(Metal));
+			var at = ShipJobs.AtCell(_game, ship, new Vector2(0.5f, -4));
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Doodads/Metal").IsSelected = true);
+			ShipJobs.Click(_game, at);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			ShipJobs.Select(_game, ship);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
+			ShipJobs.Click(_game, at);
+			Wait("nugget collected", () => ship.Resources.GetResourceTotal(Metal) == before + 10, 90);
+		}
+
+		[Fact]
+		public void TheCrewToolboxAddsAndRenamesSquads()
+		{
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.CrewButton);
+			Assert.True(_game.Run(() => Root.Gui.ShipGui.CrewToolbox.SelfActive));
+			int before = _game.Run(() => _ship1.Roles.Count);
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
+			Wait("squad added", () => _ship1.Roles.Count == before + 1);
+			_game.Frames(2);
+			// The new squad's name is typed into its row.
+			_game.Run(() =>
+			{
+				var field = Root.Gui.ShipGui.CrewToolbox.Descendants.OfType<TextEditField>().Last();
+				field.FocusController.Focus();
+				field.Text = "";
+				field.TypeText("Gunners");
+				field.FocusController.RelinquishFocus();
+			});
+			Wait("squad renamed", () => _ship1.Roles.Last().Name == "Gunners");
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void CrewMoveToAnotherShipThroughTheTransferWindow()
+		{
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.CrewButton);
+			// The transfer button of the crew toolbox opens the crew transfer window, from this ship to the nearest one.
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("CrewBox/TransferCrewTip").PerformClick());
+			var window = _game.Run(() => Root.Gui.FloatingWindows.Children.OfType<CrewTransferWindow>().Single());
+			_game.Frames(2);
+			_game.Run(() => window.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			_game.Run(() => TestWidgets.FindButton(window, "CrewTransfer/InitiateTransfer").PerformClick());
+			Wait("crew member moved", () => _ship2.Crew.Assigned.Count == 3 && _ship1.Crew.Assigned.Count == 1);
+			// The crew member goes out of its airlock and over to its new ship.
+			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2));
+			Wait("crew member aboard", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
+			_game.Run(() => window.CloseButton.PerformClick());
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void CrewCollectANuggetIntoTheCargoHold()
+		{
+			CollectNugget(_ship1);
+			Assert.Equal(10, _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)));
+		}
+
+		[Fact]
+		public void TheResourcesToolboxBansAResourceTypeAndTheShipCardsMenuAllowsItAgain()
+		{
+			OpenToolbox(_ship2, () => Root.Gui.ShipGui.ResourcesButton);
+			_game.Frames(2);
+			Assert.False(_game.Run(() => _ship2.Metadata.IsResourceTypeBanned(Metal)));
+			_game.Run(() => ShipJobs.ByTip<ToggleButton>("ResourcesBox/AllowResourceTip").PerformClick());
+			Wait("metal banned", () => _ship2.Metadata.IsResourceTypeBanned(Metal));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			// The salvage button's menu (its alternate click) lets every stackable resource in again.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").PerformAltClick());
+			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>().Single(m => m.TextProvider is Localization.KeyString k && k.Key == "Hud/EnableAll").PerformClick());
+			Wait("metal allowed", () => !_ship2.Metadata.IsResourceTypeBanned(Metal));
+			_game.Run(() => Root.Gui.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Close());
+		}
+
+		[Fact]
+		public void TheShipCardsTransferMovesResourcesToTheOtherShipOrCancelsTheMove()
+		{
+			CollectNugget(_ship1);
+			int held1 = _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)), held2 = _game.Run(() => _ship2.Resources.GetResourceTotal(Metal));
+			// Both ships selected: the first is the sender, the second the receiver.
+			ShipJobs.Select(_game, _ship1);
+			_game.Run(() => Root.Sim.PlayerInput.SelectShips(new[] { _ship1, _ship2 }));
+			_game.Run(() =>
+			{
+				var menu = Root.Gui.ShipGui.ShipsCard.Menu;
+				menu.PerformClick();
+				Assert.True(Root.Gui.ShipGui.ShipsCard.TransferCrewOrResourcesButton.PerformClick());
+			});
+			var window = _game.Run(() => Root.Gui.FloatingWindows.Children.OfType<ResourceTransferWindow>().Single());
+			_game.Frames(2);
+			var metalRow = _game.Run(() => window.Descendants.OfType<TransferWidget<Data.ID<Resources.ResourceRules>>>().Single(w => w.ResourceType == Metal));
+			_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
+			Wait("transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			Wait("transfer done", () => _ship2.Resources.GetResourceTotal(Metal) == held2 + 1 && _ship1.Resources.GetResourceTotal(Metal) == held1 - 1, 90);
+
+			// A move of five more, cancelled in the window before the crew are done.
+			_game.Frames(2);
+			for (int i = 0; i < 5; i++)
+				_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
+			Wait("second transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
+			_game.Frames(2);
+			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/CancelTransfer").PerformClick()));
+			Wait("transfer cancelled", () => !_ship1.Resources.GetTransferJobs(false, true).Any() && !_ship2.Resources.GetTransferJobs(false, true).Any());
+			_game.Run(() => window.CloseButton.PerformClick());
+		}
+
+		[Fact]
+		public void CrewSalvageAPartOfTheirShip()
+		{
+			// Creative games drop no resources from what is taken apart until the creative menu says so.
+			_game.Run(() =>
+			{
+				var menu = Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any());
+				menu.PerformClick();
+				Assert.True(menu.MenuBox.Children.OfType<MenuToggleItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == "CreativeMode/DestructionDropsResources").PerformClick());
+				menu.MenuBox.SelfActive = false;
+			});
+			Wait("drops", () => ((Modes.Creative.CreativeGameModeManager)Root.Mode).DestructionDropsResources);
+			// A fuel tank built onto the ship, then salvaged with the salvage tool.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, _ship2, "Systems", "Parts/FuelTank", new IntVector2(4, 0));
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			var tank = _game.Run(() => _ship2.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.fuel_tank"));
+			int before = _game.Run(() => Root.Sim.Nuggets.Count);
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/SalvageTip").IsSelected = true);
+			// Salvaging a part of one's own ship takes the key that allows it, held.
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, true));
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, _ship2, new Vector2(5f, 1f)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Control, false));
+			Wait("salvage ordered", () => _ship2.Resources.HasSalvageJobs(Game.Multiplayer.MPValueType.Displayed));
+			Wait("part salvaged", () => !_ship2.Parts.Contains(tank), 90);
+			// The tank's metal, less what salvage loses, drops as nuggets.
+			Assert.True(_game.Run(() => Root.Sim.Nuggets.Count) > before);
+		}
+
+	}
+}
