@@ -99,6 +99,8 @@ namespace Garvetix.Crew
 
 		public Destination Destination { get; set; }
 
+		private bool _isDestinationPending;
+
 		/// <summary>
 		/// The crew member's body: a ShipCrew or a SpaceCrew, or null while it has none.
 		/// </summary>
@@ -223,6 +225,11 @@ namespace Garvetix.Crew
 			}
 			if (Job != null)
 			{
+				if (_isDestinationPending)
+				{
+					_isDestinationPending = false;
+					Destination = Job.GetDestination(this);
+				}
 				var dest = Destination;
 				Job.UpdateDestinationOf(this, ref dest);
 				Destination = dest;
@@ -375,8 +382,10 @@ namespace Garvetix.Crew
 
 		void Job.ICrewSoulMembers.OnAssignedToJob(Job job)
 		{
+			// The job sets the crew member up in its OnCrewAssigned hook, which runs after this:
+			// its destination is asked for on the next update.
 			Job = job;
-			Destination = job.GetDestination(this);
+			_isDestinationPending = true;
 		}
 
 		void Job.ICrewSoulMembers.OnUnassignedFromJob()

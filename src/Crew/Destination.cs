@@ -30,9 +30,9 @@ namespace Garvetix.Crew
 		public Vector2? SpecificPoint { get; }
 
 		/// <summary>
-		/// The cell of SpecificPoint, for a destination inside a part.
+		/// The cell of SpecificPoint, for a destination inside a part or a point relative to a ship.
 		/// </summary>
-		public IntVector2? ShipCell => Part != null && SpecificPoint is { } point ? Ships.Ship.GetCellFromShipLoc(point) : null;
+		public IntVector2? ShipCell => Ship != null && SpecificPoint is { } point ? Ships.Ship.GetCellFromShipLoc(point) : null;
 
 		/// <summary>
 		/// A point in world coordinates, for a destination in space.

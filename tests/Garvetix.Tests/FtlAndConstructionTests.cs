@@ -218,6 +218,34 @@ namespace Garvetix.Tests
 
 		}
 
+		/// <summary>The metal floating in the system and carried by crew.</summary>
+		static int LooseMetal() => Root.Sim.Nuggets.Where(n => n.ResourceType.ToString() == "garvetix.metal").Sum(n => n.Quantity)
+			+ Root.Sim.Ships.SelectMany(s => s.Crew.Assigned).Sum(c => c.CarriedResource.Quantity);
+
+		[Fact]
+		public void WithoutFreeBuildTheCrewBuildAQueuedPartWithFloatingMetal()
+		{
+			// An airlock by the cockpit, laid in free build, lets the scout's crew out to the metal.
+			var scout = PlaceScout(new Vector2(800, 300));
+			Select(scout);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, scout, "Systems", "Parts/Airlock", new IntVector2(2, -1));
+			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.airlock@(2, -1)"));
+			SetFreeBuild(false);
+			PlaceMetalBeside(scout, new Vector2(3, -3), new Vector2(4, -3));
+			int metal = _game.Run(() => LooseMetal());
+
+			// The armor queued beside the airlock is built by the crew with the metal they fetch.
+			Select(scout);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(3, -1));
+			Ships.Parts.Part? Armor() => scout.Parts.FirstOrDefault(p => p.Rules.ID.ToString() == "garvetix.armor" && p.Location == new IntVector2(3, -1));
+			_game.WaitFor(() => Armor() is { IsUnderConstruction: false } && scout.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(180));
+			Assert.True(_game.Run(() => LooseMetal()) <= metal - 10);
+		}
+
 		/// <summary>Places metal nuggets with the doodads toolbox at these points of the ship, in cells.</summary>
 		void PlaceMetalBeside(Ship ship, params Vector2[] cells)
 		{
