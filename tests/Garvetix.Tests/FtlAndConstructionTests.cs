@@ -244,6 +244,8 @@ namespace Garvetix.Tests
 			Ships.Parts.Part? Armor() => scout.Parts.FirstOrDefault(p => p.Rules.ID.ToString() == "garvetix.armor" && p.Location == new IntVector2(3, -1));
 			_game.WaitFor(() => Armor() is { IsUnderConstruction: false } && scout.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(180));
 			Assert.True(_game.Run(() => LooseMetal()) <= metal - 10);
+			// Their work done, the crew come back aboard.
+			_game.WaitFor(() => scout.Crew.Assigned.All(c => c.IsOnShip), TimeSpan.FromSeconds(120));
 		}
 
 		/// <summary>Places metal nuggets with the doodads toolbox at these points of the ship, in cells.</summary>
