@@ -221,7 +221,7 @@ namespace Garvetix.Crew
 			Vector2 targetVelocity = Vector2.Zero;
 			float arriveDistance = Mathx.Max(dest.ArriveDistance, Rules.Radius * 0.5f);
 			Airlock? airlock = null;
-			if (dest.Part is { Ship: { } partShip } part)
+			if (dest.Part is { Ship: { Sim: not null } partShip } part)
 			{
 				// Crew go aboard through the airlock nearest them that leads to the part.
 				airlock = Airlock.GetNearestOnShip(partShip, DetWorldLocation, part, dest.ShipCell);
@@ -232,7 +232,7 @@ namespace Garvetix.Crew
 					arriveDistance = Mathx.Max(arriveDistance, Rules.Radius + 0.5f);
 				}
 			}
-			else if (dest.Ship is { } ship)
+			else if (dest.Ship is { Sim: not null } ship)
 			{
 				target = ship.DetTransformPointToWorld(dest.SpecificPoint ?? Vector2.Zero);
 				targetVelocity = (Vector2)ship.Physics.Body.GetLinearVelocityFromWorldPoint(target);
@@ -243,8 +243,8 @@ namespace Garvetix.Crew
 			}
 			else
 			{
-				// The destination's part has left its ship (salvaged or destroyed): the job gives
-				// another at the soul's next update.
+				// The destination's part has left its ship (salvaged or destroyed), or its ship has left
+				// the sim: the job gives another at the soul's next update.
 				return;
 			}
 
