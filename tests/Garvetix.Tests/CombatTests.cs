@@ -316,25 +316,33 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Up);
 		}
 
+		/// <summary>Selects the first ship with a click and adds the second with a Shift+click.</summary>
+		void SelectBoth(Ship first, Ship second)
+		{
+			Select(first);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, true));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(second.WorldCenter)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
+			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
+		}
+
+		/// <summary>How many of the ships follow a formation's lead.</summary>
+		static int InFormation(params Ship[] ships) => ships.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true });
+
 		[Fact]
 		public void AFormationLinesUpTheSelectedShipsBehindTheirLead()
 		{
 			Reset();
 			var first = PlaceScout(new Vector2(-30, 0));
 			var second = PlaceScout(new Vector2(30, 0));
-			// The first selected with a click, the second added with a Shift+click.
-			Select(first);
-			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, true));
-			Hud.Click(_game, _game.Run(() => Hud.ToScreen(second.WorldCenter)));
-			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
-			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
+			SelectBoth(first, second);
 			// The formation button drops the formations box; its first button makes the line.
 			var box = OpenFormations();
 			_game.Run(() => box.Children.OfType<ImageButton>().First().PerformClick());
-			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+			_game.WaitFor(() => InFormation(first, second) == 1);
 			// Cancel in the box ends the formation.
 			_game.Run(() => box.Descendants.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CancelTip").PerformClick());
-			_game.WaitFor(() => !new[] { first, second }.Any(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }));
+			_game.WaitFor(() => InFormation(first, second) == 0);
 		}
 
 		[Fact]
@@ -344,25 +352,21 @@ namespace Garvetix.Tests
 			// Side by side: the ships near each other are the ones lined up.
 			var first = PlaceScout(new Vector2(-5, 0));
 			var second = PlaceScout(new Vector2(5, 0));
-			Select(first);
-			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, true));
-			Hud.Click(_game, _game.Run(() => Hud.ToScreen(second.WorldCenter)));
-			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Shift, false));
-			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedShips.Count == 2);
+			SelectBoth(first, second);
 			var box = OpenFormations();
 			// The expander shows the custom slots; Save keeps the ships' places in the slot and lines them up.
 			_game.Run(() => Assert.True(box.Descendants.OfType<ToggleButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CustomFormationsTip").PerformClick()));
 			_game.Frames(2);
 			_game.Run(() => Assert.True(TestWidgets.FindButton(box, "Formations/Save").PerformClick()));
 			Assert.True(_game.Run(() => Root.LocalPlayerMemory.CustomFormations.ContainsKey(0)));
-			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+			_game.WaitFor(() => InFormation(first, second) == 1);
 
 			// Cancelled, the ships leave the formation; the slot's letter makes it again.
 			_game.Run(() => box.Descendants.OfType<ImageButton>().Single(b => b.ToolTips.TextProvider is Localization.KeyString k && k.Key == "Formations/CancelTip").PerformClick());
-			_game.WaitFor(() => !new[] { first, second }.Any(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }));
+			_game.WaitFor(() => InFormation(first, second) == 0);
 			OpenFormations();
 			_game.Run(() => Assert.True(TestWidgets.FindButton(box, "Formations/A").PerformClick()));
-			_game.WaitFor(() => new[] { first, second }.Count(s => s.Commands.CurDisplayedCommand is Ships.Commands.FollowCommand { IsFormation: true }) == 1);
+			_game.WaitFor(() => InFormation(first, second) == 1);
 		}
 
 		[Fact]
