@@ -5,6 +5,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;
+using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
@@ -123,26 +124,32 @@ internal abstract class BaseBuildState : BaseSelectionState
 
 	/// <summary>
 	/// Sends the update to be applied, as blueprints while editing blueprints and else to be
-	/// built. Building what the local player cannot afford is refused with the error sound. Built
-	/// updates show their cost floating at <paramref name="worldLoc"/>.
+	/// built. Building what the local player cannot afford is refused with the error sound, unless
+	/// the confirm partial build key is held where the mode lets construction start short of
+	/// resources. Built updates show their cost floating at <paramref name="worldLoc"/>.
 	/// </summary>
 	protected virtual bool TryApplyUpdate(ShipUpdateInfo sui, Vector2 worldLoc, Dictionary<PartSaveData, PartMetadata>? partMetadata)
 	{
 		if (!sui.HasModifications)
 			return false;
+		bool partial = false;
 		using (ShipCost cost = GetCost(sui, true))
 		{
 			if (!IsEditingBlueprints)
 			{
 				if (!cost.CanLocalPlayerAfford(sui.Ship, MPValueType.Displayed))
 				{
-					PlayErrorSound();
-					return false;
+					partial = Inputs.Design.ConfirmPartialBuild && Sim.Mode.AllowInsufficientResources(sui.Ship);
+					if (!partial)
+					{
+						PlayErrorSound();
+						return false;
+					}
 				}
 				CreateFloatingCostText(cost, worldLoc);
 			}
 		}
-		UpdateShipFlags flags = UpdateShipFlags.Build;
+		UpdateShipFlags flags = partial ? UpdateShipFlags.Build | UpdateShipFlags.AllowPartialConstruction : UpdateShipFlags.Build;
 		Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, flags, partMetadata));
 		sui.Ship.BuildHistory.RegisterUpdate(sui);
 		App.Audio.Play(Rules.PlacePartSound, AudioGroups.Interface);

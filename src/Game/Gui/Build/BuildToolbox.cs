@@ -68,7 +68,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 
 	public MirrorAxis? Mirror => _ship != null && _ship.Metadata.BuildMirrorEnabled ? _ship.Metadata.BuildMirrorAxis : null;
 
-	public bool NoAutoDoors => Inputs.Design.NoAutoDoors;
+	public bool NoAutoDoors => !Settings.BuildAutoDoors || Inputs.Design.NoAutoDoors;
 
 	/// <summary>
 	/// True while the mouse is over the buttons beside the palette (blueprints, mirror, build,
@@ -241,6 +241,11 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private void OnSelfActivated(object sender, EventArgs e)
 	{
 		_ship = Sim.PlayerInput.GetSingleSelectedShip();
+		// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
+		if (Settings.BuildAutoRotate && _ship != null)
+			Sim.Camera.ViewController.SetFrameOfRotation(_ship);
+		if (Settings.BuildAutoInteriors)
+			_gameGui.ShipGui.OverrideShowShipInteriors = true;
 		_blueprintsBtn.IsSelected = Settings.PreferBlueprintMode;
 		_mirrorBtn.IsSelected = _ship?.Metadata.BuildMirrorEnabled ?? false;
 		if (_ship != null && _ship.Rules != _paletteRules)
@@ -251,6 +256,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private void OnSelfDeactivated(object sender, EventArgs e)
 	{
 		BeforeFrameInput -= OnUpdatingUIState;
+		_gameGui.ShipGui.OverrideShowShipInteriors = null;
 		// Leaving the toolbox leaves its tools.
 		if (Game.Gui.GetSelectionState(true) is BaseBuildState)
 			Game.Gui.StateSelectionManager.ClearSelected();

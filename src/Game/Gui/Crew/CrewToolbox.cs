@@ -125,6 +125,9 @@ namespace Garvetix.Game.Gui.Crew
 		private void OnSelfActivated(object sender, EventArgs e)
 		{
 			_ship = Sim.PlayerInput.GetSingleSelectedShip();
+			// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
+			if (Settings.CrewAutoRotate && _ship != null)
+				Sim.Camera.ViewController.SetFrameOfRotation(_ship);
 			_selectedRoleID = null;
 			BeforeFrameInput += OnUpdatingUIState;
 		}

@@ -140,6 +140,9 @@ namespace Garvetix.Game.Gui.Paint
 		private void OnSelfActivated(object sender, EventArgs e)
 		{
 			_ship = Sim.PlayerInput.GetSingleSelectedShip();
+			// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
+			if (Settings.PaintAutoRotate && _ship != null)
+				Sim.Camera.ViewController.SetFrameOfRotation(_ship);
 			_shownSchemeCount = -1;
 			BeforeFrameInput += OnUpdatingUIState;
 		}

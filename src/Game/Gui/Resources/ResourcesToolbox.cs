@@ -103,6 +103,9 @@ namespace Garvetix.Game.Gui.Resources
 		private void OnSelfActivated(object sender, EventArgs e)
 		{
 			_ship = Sim.PlayerInput.GetSingleSelectedShip();
+			// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
+			if (Settings.ResourcesAutoRotate && _ship != null)
+				Sim.Camera.ViewController.SetFrameOfRotation(_ship);
 			BeforeFrameInput += OnUpdatingUIState;
 		}
 

@@ -1,0 +1,152 @@
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// The settings of the Settings dialog's Designer tab and the design keys, in the creative game of
+	/// <see cref="ShipGameFixture"/>: each changes what it names in the ship's toolboxes.
+	/// </summary>
+	public class DesignerSettingsTests : IClassFixture<ShipGameFixture>
+	{
+		readonly GameFixture _game;
+		readonly Ship _ship;
+
+		public DesignerSettingsTests(ShipGameFixture fixture)
+		{
+			_game = fixture.Game;
+			_ship = fixture.Ship;
+		}
+
+		static GameRoot Root => ShipJobs.Root;
+
+		static Widget Top => ((Halfling.Gui.GuiRoot)App.Director.PeekState()!).RootWidget;
+
+		void Press(params ViKey[] keys)
+		{
+			_game.Run(() => { foreach (var key in keys) App.Input.Keyboard.SetKeyDown(key, true); });
+			_game.Frames(2);
+			_game.Run(() => { foreach (var key in keys) App.Input.Keyboard.SetKeyDown(key, false); });
+			_game.Frames(2);
+		}
+
+		/// <summary>Esc, Settings, the Designer tab: these toggles there are clicked, then Okay and Resume.</summary>
+		void FlipInDesignerTab(params string[] toggles)
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			_game.Frames(2);
+			Press(ViKey.Escape);
+			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			_game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Settings").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is SettingsDialog);
+			_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/TabName").PerformClick());
+			_game.Frames(1);
+			foreach (var toggle in toggles)
+				Assert.True(_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/" + toggle).PerformClick()));
+			_game.Run(() => TestWidgets.FindButton(Top, "Misc/Okay").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			_game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Resume").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		/// <summary>The ship selected alone and its build toolbox opened.</summary>
+		void OpenBuild()
+		{
+			ShipJobs.Select(_game, _ship);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+		}
+
+		/// <summary>Opens each toolbox of the ship with the view over it: the view turns with the ship or not, as asked.</summary>
+		void CheckToolboxes(bool on)
+		{
+			var gui = _game.Run(() => Root.Gui.ShipGui);
+			foreach (var (button, toolbox) in new (ToggledImageButton, Widget)[] { (gui.BuildButton, gui.BuildToolbox),
+				(gui.PaintButton, gui.PaintToolbox), (gui.CrewButton, gui.CrewToolbox), (gui.ResourcesButton, gui.ResourcesToolbox) })
+			{
+				ShipJobs.Select(_game, _ship);
+				// A middle click on the ship brings the view over it.
+				ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(_ship.WorldCenter)), MouseButton.Middle);
+				// The reset rotation key, with no toolbox open, lets the view leave the ship's turning.
+				Press(ViKey.Backslash);
+				_game.WaitFor(() => Root.Sim.Camera.ViewController.IsFocusedOnShipOrParts(_ship, true) && Root.Sim.Camera.ViewController.FrameOfRotation == null);
+				_game.Run(() => button.IsSelected = true);
+				_game.WaitFor(() => toolbox.SelfActive);
+				Assert.Equal(on, _game.Run(() => Root.Sim.Camera.ViewController.FrameOfRotation == _ship));
+				// The build toolbox takes the roof off the ship while it is open.
+				Assert.Equal(on && toolbox == gui.BuildToolbox, _game.Run(() => !Root.Sim.Rendering.ShowRoofs));
+			}
+			_game.Run(() => gui.CloseOpenToolboxes());
+			_game.WaitFor(() => !gui.HasOpenToolbox && Root.Sim.Rendering.ShowRoofs);
+		}
+
+		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
+		void SetFreeBuild(bool on)
+		{
+			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
+			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
+				return;
+			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
+			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
+			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
+		}
+
+		[Fact]
+		public void ToolboxesTurnTheViewSquareToTheShipAndBuildShowsItsInteriorUnlessTheDesignerTabTurnsThatOff()
+		{
+			string[] toggles = { "BuildAutoRotate", "PaintAutoRotate", "CrewAutoRotate", "ResourcesAutoRotate", "BuildAutoInterior" };
+			CheckToolboxes(true);
+			FlipInDesignerTab(toggles);
+			Assert.False(Settings.BuildAutoRotate || Settings.PaintAutoRotate || Settings.CrewAutoRotate || Settings.ResourcesAutoRotate || Settings.BuildAutoInteriors);
+			CheckToolboxes(false);
+			FlipInDesignerTab(toggles);
+		}
+
+		[Fact]
+		public void WithAutomaticDoorsOffAPlacedRoomGetsNoDoor()
+		{
+			FlipInDesignerTab("BuildAutoDoors");
+			OpenBuild();
+			int doors = _game.Run(() => _ship.Doors.Count());
+			ShipJobs.Place(_game, _ship, "Systems", "Parts/Airlock", new IntVector2(4, 0));
+			_game.WaitFor(() => ShipJobs.Parts(_ship).Contains("garvetix.airlock@(4, 0)"));
+			Assert.Equal(doors, _game.Run(() => _ship.Doors.Count()));
+
+			FlipInDesignerTab("BuildAutoDoors");
+			OpenBuild();
+			ShipJobs.Place(_game, _ship, "Systems", "Parts/Airlock", new IntVector2(-1, 0));
+			_game.WaitFor(() => ShipJobs.Parts(_ship).Contains("garvetix.airlock@(-1, 0)"));
+			Assert.True(_game.Run(() => _ship.Doors.Count()) > doors);
+		}
+
+		[Fact]
+		public void HeldCtrlQueuesAPartTheShipHasNoResourcesFor()
+		{
+			SetFreeBuild(false);
+			OpenBuild();
+			// With no metal at hand, the armor is refused; with Ctrl held, it is queued for the crew all the same.
+			ShipJobs.Place(_game, _ship, "Hull", "Parts/Armor", new IntVector2(2, 4));
+			_game.Frames(5);
+			Assert.DoesNotContain("garvetix.armor@(2, 4)", _game.Run(() => ShipJobs.Blueprints(_ship)));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, true));
+			ShipJobs.Place(_game, _ship, "Hull", "Parts/Armor", new IntVector2(2, 4));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, false));
+			_game.WaitFor(() => _ship.ConstructionManager.QueuedPartConstructions.Count == 1);
+			Assert.True(_game.Run(() => _ship.Parts.Single(p => p.Location == new IntVector2(2, 4)).IsUnderConstruction));
+
+			// Undone, for the other tests of the ship.
+			Press(ViKey.LeftControl, ViKey.Z);
+			_game.WaitFor(() => _ship.ConstructionManager.QueuedPartConstructions.Count == 0 && !ShipJobs.Parts(_ship).Contains("garvetix.armor@(2, 4)"));
+			SetFreeBuild(true);
+		}
+	}
+}
