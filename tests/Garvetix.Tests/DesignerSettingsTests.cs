@@ -148,5 +148,37 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => _ship.ConstructionManager.QueuedPartConstructions.Count == 0 && !ShipJobs.Parts(_ship).Contains("garvetix.armor@(2, 4)"));
 			SetFreeBuild(true);
 		}
+
+		[Fact]
+		public void CtrlPeriodTurnsThePartHeldUpsideDown()
+		{
+			OpenBuild();
+			// The parts of a group shown anew are held as they are drawn in the palette.
+			foreach (var group in new[] { "EditorGroups/Hull", "EditorGroups/Systems" })
+				_game.Run(() => Root.Gui.ShipGui.BuildToolbox.Descendants.OfType<ListItem>().First(l => (l.TextProvider as Localization.KeyString)?.Key == group).IsSelected = true);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Parts/Thruster").IsSelected = true);
+			Press(ViKey.LeftControl, ViKey.Period);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, _ship, new Vector2(4.5f, 5)));
+			_game.WaitFor(() => _ship.Parts.Any(p => p.Location == new IntVector2(4, 4)));
+			Assert.Equal(2, _game.Run(() => _ship.Parts.Single(p => p.Location == new IntVector2(4, 4)).Rotation));
+		}
+
+		[Fact]
+		public void CtrlVTakesUpAgainTheDesignLoadedToPaste()
+		{
+			OpenBuild();
+			// A ship picked in the ship library while building is loaded to be pasted.
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Scout"));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			var paste = _game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip"));
+			_game.WaitFor(() => paste.IsSelected);
+			// The eraser's key takes the eraser; the paste key takes the loaded design up again.
+			Press(ViKey.R);
+			_game.WaitFor(() => !paste.IsSelected);
+			Press(ViKey.LeftControl, ViKey.V);
+			_game.WaitFor(() => paste.IsSelected);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+		}
 	}
 }

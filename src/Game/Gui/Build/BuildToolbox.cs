@@ -107,6 +107,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 
 		_pasteState = new PasteState(this);
 		_pasteItem = CreateStateButton(Rules.PasteIcon, Strings.KeyString("BuildBox/PasteTip"), _pasteState);
+		_pasteItem.Hotkey = Inputs.Design.Paste;
 		_pasteItem.SelfActive = false;
 		_contextButtons.AddChild(_pasteItem);
 

@@ -12,7 +12,7 @@ namespace Garvetix.Game.Gui.Build;
 
 /// <summary>
 /// Build tool that lays one kind of part under the cursor, in the shape of the chosen brush (one
-/// part when there is no brush). The rotate keys turn the part and the flip key mirrors it.
+/// part when there is no brush). The rotate keys turn the part and the flip keys mirror it.
 /// Holding the tool and dragging lays parts all along the way.
 /// </summary>
 internal class PartBrushState : BaseAddPartsState
@@ -56,6 +56,14 @@ internal class PartBrushState : BaseAddPartsState
 		if (Inputs.Design.FlipX.WasPressed)
 		{
 			_flipX = !_flipX;
+			turned = true;
+		}
+		if (Inputs.Design.FlipY.WasPressed)
+		{
+			// Turned as a part mirrored across a horizontal line is.
+			PartInfo flipped = new PartInfo(Part, IntVector2.Zero, _rotation, _flipX).MirrorY(default);
+			_rotation = flipped.Rotation;
+			_flipX = flipped.FlipX;
 			turned = true;
 		}
 
