@@ -101,7 +101,7 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void ToolboxesTurnTheViewSquareToTheShipAndBuildShowsItsInteriorUnlessTheDesignerTabTurnsThatOff()
+		public void ToolboxesTurnTheViewWithTheShipAndBuildShowsItsInteriorUnlessTheDesignerTabTurnsThatOff()
 		{
 			string[] toggles = { "BuildAutoRotate", "PaintAutoRotate", "CrewAutoRotate", "ResourcesAutoRotate", "BuildAutoInterior" };
 			CheckToolboxes(true);
