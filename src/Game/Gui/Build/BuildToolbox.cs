@@ -110,6 +110,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_pasteItem.SelfActive = false;
 		_contextButtons.AddChild(_pasteItem);
 
+		ImageListItem repairItem = CreateStateButton(Rules.RepairToolSprite, Strings.KeyString("BuildBox/RepairTip"), new RepairState(game, this));
+		repairItem.Hotkey = Inputs.Design.RepairTool;
+		_contextButtons.AddChild(repairItem);
+
 		_blueprintsBtn = new ToggledImageButton(Rules.BlueprintsToggleIcon, ShipGui.SHIP_COMMAND_SWITCH);
 		_blueprintsBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/BlueprintsTip");
 		_blueprintsBtn.Hotkey = Inputs.Design.ToggleBlueprints;

@@ -158,6 +158,10 @@ namespace Garvetix.Game.Gui.Paint
 				SelfActive = false;
 				return;
 			}
+			if (Inputs.Design.Undo.WasPressed && _ship.PaintHistory.HasUndo)
+				_ship.PaintHistory.PerformUndo();
+			else if (Inputs.Design.Redo.WasPressed && _ship.PaintHistory.HasRedo)
+				_ship.PaintHistory.PerformRedo();
 			PaintScheme scheme = _ship.Metadata.GetPaintScheme();
 			_roofColorBtn.Color = scheme.RoofBaseColor;
 			for (int i = 0; i < DECAL_LAYERS; i++)

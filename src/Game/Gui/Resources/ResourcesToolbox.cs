@@ -122,6 +122,10 @@ namespace Garvetix.Game.Gui.Resources
 				SelfActive = false;
 				return;
 			}
+			if (Inputs.Design.Undo.WasPressed && _ship.ResourcesHistory.HasUndo)
+				_ship.ResourcesHistory.PerformUndo();
+			else if (Inputs.Design.Redo.WasPressed && _ship.ResourcesHistory.HasRedo)
+				_ship.ResourcesHistory.PerformRedo();
 
 			_transferBtn.SelfInputActive = ResourceTransferWindow.HasValidShips(Sim);
 			foreach (ResourceRules resource in GameApp.Rules.Resources)

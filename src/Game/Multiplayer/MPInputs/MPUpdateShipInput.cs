@@ -195,7 +195,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 					using TempDictionary<ID<ResourceRules>, TempIntRouletteWheel<RotRect>> worldResourceRefundSpawnLocations = TempDictionary<ID<ResourceRules>, TempIntRouletteWheel<RotRect>>.Alloc();
 					using ShipCost cost = sui.GetTotalPhysicalCost(MPValueType.Confirmed, null, worldResourceRefundSpawnLocations, true, true);
 					// Physical changes go first, then costs and refunds are settled.
-					sui.ApplyPhysical(destroyBlocking, isHuman);
+					sui.ApplyPhysical(destroyBlocking, isHuman, (Flags & UpdateShipFlags.UpdateDestroyed) != 0);
 					applyRefunds(cost);
 					applyRefundWorldNuggets(cost, worldResourceRefundSpawnLocations);
 					break;

@@ -19,7 +19,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		ManualCrewUpdate = 16,
 		/// <summary>Construction may start before all of its resources are there.</summary>
 		AllowPartialConstruction = 32,
-		/// <summary>When building, the blueprints are applied to destroyed parts too.</summary>
+		/// <summary>When building, the blueprints are applied to destroyed parts too; destroyed parts and doors built again are no longer kept as destroyed.</summary>
 		UpdateDestroyed = 64,
 	}
 }

@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Parts;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Components.Graphics;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>A creative game started from the title screen, zoomed in so that a ship's cells are some pixels wide.</summary>
+	public sealed class RepairsGameFixture : IDisposable
+	{
+		public GameFixture Game { get; } = new GameFixture();
+
+		public RepairsGameFixture()
+		{
+			CreativeTests.StartNewGame(Game);
+			for (int i = 0; i < 10; i++)
+			{
+				Game.Run(() => App.Input.Mouse.Scroll(1));
+				Game.Frames(1);
+			}
+			Game.Frames(30);
+		}
+
+		public void Dispose() => Game.Dispose();
+	}
+
+	/// <summary>The build toolbox's repair tool, and undo and redo in the paint and resources toolboxes.</summary>
+	public class RepairsAndUndoTests : IClassFixture<RepairsGameFixture>
+	{
+		readonly GameFixture _game;
+
+		/// <summary>Each test starts with no ship and no toolbox open.</summary>
+		public RepairsAndUndoTests(RepairsGameFixture fixture)
+		{
+			_game = fixture.Game;
+			_game.Run(() =>
+			{
+				Root.Gui.StateSelectionManager.ClearSelected();
+				Root.Gui.ShipGui.CloseOpenToolboxes();
+				Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(Root.Sim.Ships.ToList()));
+			});
+			_game.WaitFor(() => !Root.Sim.Ships.Any());
+		}
+
+		static GameRoot Root => ShipJobs.Root;
+
+		/// <summary>The saved Scout placed in the middle of the screen with the ships toolbox, then selected.</summary>
+		Ship PlaceScout()
+		{
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == "Scout"));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+			ShipJobs.Click(_game, new Vector2(800, 450));
+			_game.WaitFor(() => Root.Sim.Ships.Count() == 1);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			var ship = _game.Run(() => Root.Sim.Ships.Single());
+			ShipJobs.Select(_game, ship);
+			return ship;
+		}
+
+		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
+		void SetFreeBuild(bool on)
+		{
+			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
+			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
+				return;
+			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
+			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
+			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
+		}
+
+		/// <summary>A hit on the part, as weapons deal it, of this share of its full health.</summary>
+		void Hit(Ship ship, Part part, float share) => _game.Run(() => ship.Parts.DamagePartByFractionOfMaxHealth(part, share));
+
+		/// <summary>Whether the build button shows the repair icon in place of its own.</summary>
+		static bool ShowsRepairIcon()
+		{
+			var button = Root.Gui.ShipGui.BuildButton;
+			return !button.ImageSprite.SelfActive && button.Components.OfType<WidgetSingleSprite>().Single(s => s.Sprite == Root.Rules.GameGui.Build.RepairToolSprite).SelfActive;
+		}
+
+		/// <summary>The build toolbox opened with the build button, and its repair tool taken with its hotkey.</summary>
+		void TakeRepairTool()
+		{
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			Hud.Press(_game, ViKey.Y);
+			Assert.IsType<Game.Gui.Build.RepairState>(_game.Run(() => Root.Gui.GetSelectionState(false)));
+		}
+
+		static Vector2 Middle(Part part) => (Vector2)part.Location + (Vector2)part.Size / 2;
+
+		[Fact]
+		public void WithoutFreeBuildTheRepairToolQueuesADamagedPartAndTheCrewRepairIt()
+		{
+			// The crew work outside the ship, as they build: an airlock laid in free build lets them out.
+			SetFreeBuild(true);
+			var ship = PlaceScout();
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)"));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			SetFreeBuild(false);
+			var parts = _game.Run(() => ship.Parts.Where(p => p.Rules.ID.ToString() == "garvetix.armor").Take(2).ToArray());
+			Assert.False(_game.Run(() => ShowsRepairIcon()));
+			Hit(ship, parts[0], 0.5f);
+			Hit(ship, parts[1], 0.25f);
+			_game.WaitFor(() => ShowsRepairIcon());
+
+			// A click on a damaged part queues its repair alone; a click on a sound part, the rest of the ship's.
+			TakeRepairTool();
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(parts[0])));
+			_game.WaitFor(() => ship.ConstructionManager.IsRepairQueued(parts[0]));
+			Assert.False(_game.Run(() => ship.ConstructionManager.IsRepairQueued(parts[1])));
+			var sound = _game.Run(() => ship.Parts.First(p => p.Health == p.Rules.MaxHealth && p.Size == new IntVector2(1, 1)));
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(sound)));
+			_game.WaitFor(() => ship.ConstructionManager.IsRepairQueued(parts[1]));
+
+			// The crew repair them to full health, and the repair icon goes.
+			_game.WaitFor(() => parts.All(p => p.Health == p.Rules.MaxHealth) && !ship.ConstructionManager.HasAnyQueued, TimeSpan.FromSeconds(120));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			_game.WaitFor(() => !ShowsRepairIcon());
+		}
+
+		[Fact]
+		public void InFreeBuildTheRepairToolRepairsTheWholeShipAtOnceWithItsDestroyedPartAndDoors()
+		{
+			SetFreeBuild(true);
+			var ship = PlaceScout();
+			string[] parts = _game.Run(() => ShipJobs.Parts(ship));
+			int doors = _game.Run(() => ship.Doors.Count());
+			// A part with doors destroyed, another damaged.
+			var destroyed = _game.Run(() => ship.Parts.First(p => p.Rules.ID.ToString() != "garvetix.cockpit" && ship.Doors.Any(d => p.Rect.Contains(d.Location.Cell) || p.Rect.Contains(d.Location.OppositeCell))));
+			var damaged = _game.Run(() => ship.Parts.First(p => p != destroyed && p.Rules.ID.ToString() == "garvetix.armor"));
+			Hit(ship, destroyed, 1f);
+			Hit(ship, damaged, 0.5f);
+			_game.WaitFor(() => ship.DestroyedParts.Count == 1 && ship.Doors.Count() < doors && ShowsRepairIcon());
+
+			TakeRepairTool();
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(_game.Run(() => ship.Parts.First(p => p.Health == p.Rules.MaxHealth)))));
+			_game.WaitFor(() => damaged.Health == damaged.Rules.MaxHealth && ship.DestroyedParts.Count == 0);
+			Assert.Equal(parts, _game.Run(() => ShipJobs.Parts(ship)));
+			Assert.Equal(doors, _game.Run(() => ship.Doors.Count()));
+			Assert.False(_game.Run(() => ship.NeedsRepairs || ship.ConstructionManager.HasAnyQueued));
+		}
+
+		[Fact]
+		public void CtrlZAndCtrlYUndoAndRedoAPaintEdit()
+		{
+			var ship = PlaceScout();
+			Hud.PaintRoof(_game, ship, "FF0000");
+			var red = _game.Run(() => ship.Metadata.RoofBaseColor);
+			Hud.PaintRoof(_game, ship, "0000FF");
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Z);
+			_game.WaitFor(() => ship.Metadata.RoofBaseColor == red);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Y);
+			_game.WaitFor(() => ship.Metadata.RoofBaseColor == Halfling.Graphics.Color.FromHex("0000FFFF"));
+		}
+
+		[Fact]
+		public void CtrlZAndCtrlYInTheResourcesToolboxUndoAndRedoAResourcesEdit()
+		{
+			SetFreeBuild(true);
+			var ship = PlaceScout();
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/CargoHold", new IntVector2(-2, 0));
+			var hold = _game.Run(() => ship.Parts.SingleOrDefault(p => p.Rules.ID.ToString() == "garvetix.cargo_hold"));
+			Assert.NotNull(hold);
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+
+			// The hold's first tile set to metal, as the build tools lay a part with its settings: the edit goes into the
+			// ship's resources history.
+			var metal = new Data.ID<Resources.ResourceRules>("garvetix.metal");
+			var cell = _game.Run(() => hold!.Location);
+			_game.Run(() =>
+			{
+				using var sui = ShipUpdateInfo.Alloc(ship);
+				var settings = new PartMetadata { FlexResourceGridTypes = new Dictionary<IntVector2, Data.ID<Resources.ResourceRules>> { [IntVector2.Zero] = metal } };
+				Root.NetManager.EnqueueInput(new Game.Multiplayer.MPInputs.MPUpdateShipInput(sui, Game.Multiplayer.MPInputs.UpdateShipFlags.Build,
+					new Dictionary<PartSaveData, PartMetadata> { [new PartSaveData(hold!)] = settings }));
+			});
+			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == metal && ship.ResourcesHistory.HasUndo);
+
+			// In the resources toolbox, Ctrl+Z takes the edit back and Ctrl+Y makes it again.
+			_game.Run(() => Root.Gui.ShipGui.ResourcesButton.PerformClick());
+			_game.WaitFor(() => Root.Gui.ShipGui.ResourcesToolbox.SelfActive);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Z);
+			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == null);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Y);
+			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == metal);
+		}
+	}
+}
