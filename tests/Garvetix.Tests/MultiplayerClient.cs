@@ -121,7 +121,8 @@ namespace Garvetix.Tests
 		/// From the LAN lobby, does each step read from the standard input and answers each with one line:
 		/// join (from the list) or direct [password] (Direct Connect, typing the password when asked):
 		/// "setup" once in the game's setup screen, or "refused message" with the message shown, closed;
-		/// chat text; heard text (waits for it in the game's chat); ready; ingame (waits for the game: its mode);
+		/// chat text; heard text (waits for it in the game's chat); addship (the library's first ship in the
+		/// player's first slot); ready; ingame (waits for the game: its mode);
 		/// dialog (waits for a one-button dialog over the lobby or the setup screen: "dialog message", closed);
 		/// leave (Leave Game: back in the lobby); in a game: gamechat text, vote (yes, then waits for the game
 		/// loaded: "ingame mode"), quitgame (the menu's Quit: back in the lobby); quit.
@@ -138,6 +139,7 @@ namespace Garvetix.Tests
 					"direct" => JoinDirectly(game, hostPort, argument),
 					"chat" => Act(game, () => MultiplayerTests.SendChat(Setup, argument)),
 					"heard" => Wait(game, () => MultiplayerTests.HasChat(Setup, argument)),
+					"addship" => AddShip(game),
 					"ready" => Act(game, () => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick()),
 					"ingame" => InGame(game),
 					"dialog" => CloseDialog(game),
@@ -209,6 +211,17 @@ namespace Garvetix.Tests
 					dialog.Option1Button.PerformClick();
 				});
 			}
+		}
+
+		static string AddShip(GameFixture game)
+		{
+			var player = game.Run(() => (Widget)((Modes.MPModeConfigGui.IGameInfo)Setup).LocalPlayer);
+			// (Once the host's choice of mode has come.)
+			game.WaitFor(() => player.Descendants.OfType<Button>().FirstOrDefault(b => b.IsActive && b.TextProvider is Localization.KeyString { Key: "GameSetupScreen/AddShip" })?.PerformClick() == true, TimeSpan.FromSeconds(60));
+			game.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog d && d.RootWidget.Descendants.OfType<ImageListItem>().Any());
+			game.Run(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ImageListItem>().First().PerformClick());
+			game.Run(() => MultiplayerTests.Find("ShipLibrary/OkaySelect").PerformClick());
+			return Wait(game, () => ((Modes.MPModeConfigGui.IGameInfo)Setup).LocalPlayer.ShipCount == 1);
 		}
 
 		static string InGame(GameFixture game)

@@ -297,6 +297,28 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => Players().Count() == 1);
 		}
 
+		[Fact]
+		public void TwoPlayersOnThisMachinePlayAnEliminationGameInSync()
+		{
+			var client = _client.Client();
+			Assert.Equal("setup", client.Do("join"));
+			SelectMode("EliminationModeConfig/Name");
+			Assert.Equal("done", client.Do("addship"));
+			Assert.Equal("done", client.Do("ready"));
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Elimination.EliminationGameModeManager>();
+			Assert.Equal("ingame EliminationGameModeManager", client.Do("ingame"));
+
+			// Both sides compute the same game from its start: it goes on, and is not resynced.
+			var net = _host.Run(() => (Game.Multiplayer.BaseMPManager)mode.Game.NetManager);
+			_host.WaitFor(() => net.NetworkInputTick >= 40 || net.IsEnded, TimeSpan.FromSeconds(60));
+			Assert.False(_host.Run(() => net.IsEnded), "The game went out of sync and was resynced.");
+
+			Assert.Equal("left", client.Do("quitgame"));
+			AbortToSetup();
+			_host.WaitFor(() => Players().Count(p => !p.IsAIPlayer) == 1);
+		}
+
 		void PressKeys(params ViKey[] keys)
 		{
 			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });

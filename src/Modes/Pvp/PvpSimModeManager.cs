@@ -453,7 +453,9 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         using MemoryStream memoryStream = new MemoryStream(shipInit.ShipData);
         try
         {
-            Ship ship = Ship.Load(memoryStream, shipInit.ShipName, playerIndex);
+            // A fixed seed, as the ship's own random source places the crew that SpawnShip teleports
+            // aboard before the sim reseeds it: every peer spawns the same ship.
+            Ship ship = Ship.Load(memoryStream, shipInit.ShipName, playerIndex, randSeed: 0);
             if (!GameMode.IsShipLegal(playerIndex, shipIndex, ship))
             {
                 throw new InvalidOperationException("Player " + GameMode.GetPlayerName(playerIndex) + " tried to spawn an illegal ship.");
