@@ -122,7 +122,7 @@ namespace Garvetix.Tests
 		/// join (from the list) or direct [password] (Direct Connect, typing the password when asked):
 		/// "setup" once in the game's setup screen, or "refused message" with the message shown, closed;
 		/// chat text; heard text (waits for it in the game's chat); addship (the library's first ship in the
-		/// player's first slot); ready; ingame (waits for the game: its mode);
+		/// player's first slot); ready (once the button takes the click); ingame (waits for the game: its mode);
 		/// dialog (waits for a one-button dialog over the lobby or the setup screen: "dialog message", closed);
 		/// leave (Leave Game: back in the lobby); in a game: gamechat text, vote (yes, then waits for the game
 		/// loaded: "ingame mode"), quitgame (the menu's Quit: back in the lobby); quit.
@@ -140,7 +140,7 @@ namespace Garvetix.Tests
 					"chat" => Act(game, () => MultiplayerTests.SendChat(Setup, argument)),
 					"heard" => Wait(game, () => MultiplayerTests.HasChat(Setup, argument)),
 					"addship" => AddShip(game),
-					"ready" => Act(game, () => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick()),
+					"ready" => Wait(game, () => MultiplayerTests.Find("GameSetupScreen/Ready").PerformClick()),
 					"ingame" => InGame(game),
 					"dialog" => CloseDialog(game),
 					"leave" => Leave(game),

@@ -319,6 +319,28 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => Players().Count(p => !p.IsAIPlayer) == 1);
 		}
 
+		[Fact]
+		public void APlayerWhoseProgramEndsMidGameIsAnnounced()
+		{
+			SelectMode("CreativeModeConfig/Name");
+			int announced = _host.Run(() => _setup.ChatMessages.Count(m => m.Text.Contains("disconnected.")));
+			using (var client = new ClientProcess(_host.Run(() => GameApp.Messenger.LocalPort), direct: false, scripted: true))
+			{
+				client.Expect("ready for steps");
+				Assert.Equal("setup", client.Do("join"));
+				Assert.Equal("done", client.Do("ready"));
+				_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
+				_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
+				_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+				Assert.Equal("ingame CreativeGameModeManager", client.Do("ingame"));
+				// The player's program ends without a word (it is killed).
+			}
+			// The host hears nothing from it: the connection times out (20 s) and the others are told.
+			_host.WaitFor(() => _setup.ChatMessages.Count(m => m.Text.Contains("disconnected.")) == announced + 1, TimeSpan.FromSeconds(30));
+			AbortToSetup();
+			_host.WaitFor(() => Players().Count() == 1);
+		}
+
 		void PressKeys(params ViKey[] keys)
 		{
 			_host.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); });
@@ -497,10 +519,10 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => App.Director.PeekState() == _setup);
 		}
 
-		/// <summary>The item of the other player's menu (opened), by the key of its text.</summary>
+		/// <summary>The item of the other player's menu (opened), by the key of its text (players who left mid-game stay hidden).</summary>
 		MenuItem PlayerMenuItem(string key)
 		{
-			var menu = _setup.RootWidget.Descendants.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<MenuItem>().Any(i => i.TextProvider is Localization.KeyString k && k.Key == "GameSetupScreen/KickPlayer"));
+			var menu = _setup.RootWidget.Descendants.OfType<MenuCategory>().Single(m => m.IsActive && m.MenuBox.Children.OfType<MenuItem>().Any(i => i.TextProvider is Localization.KeyString k && k.Key == "GameSetupScreen/KickPlayer"));
 			if (!menu.IsMenuOpen)
 				Assert.True(menu.PerformClick());
 			return menu.MenuBox.Children.OfType<MenuItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == key);
