@@ -148,6 +148,26 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheAssignToolPutsTheClickedCrewQuartersInTheSelectedSquad()
+		{
+			OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
+			int before = _game.Run(() => _ship2.Roles.Count);
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
+			Wait("squad added", () => _ship2.Roles.Count == before + 1);
+			var squad = _game.Run(() => _ship2.Roles.Last());
+			_game.Frames(2);
+			// The new squad's row picked, then the assign tool and a click on the crew quarters at (2, 0).
+			_game.Run(() => Root.Gui.ShipGui.CrewToolbox.Descendants.OfType<ListItem>().Last().PerformClick());
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("CrewBox/AssignSquadsTip").PerformClick());
+			var quarters = _game.Run(() => Ships.Parts.Crew.CrewSource.GetOnPart(_ship2.Parts.Single(p => p.Location == new IntVector2(2, 0)))!);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, _ship2, new Vector2(3, 1)));
+			Wait("quarters assigned", () => quarters.Role.ID == squad.ID);
+			// The picked quarters, which man no part, stay drawn as the tool's source.
+			_game.Frames(5);
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
 		public void CrewMoveToAnotherShipThroughTheTransferWindow()
 		{
 			OpenToolbox(_ship1, () => Root.Gui.ShipGui.CrewButton);

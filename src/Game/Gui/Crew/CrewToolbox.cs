@@ -336,6 +336,9 @@ namespace Garvetix.Game.Gui.Crew
 				Color fill = new Color(color.R, color.G, color.B, color.A * 0.25f);
 				Part sourcePart = _source.Part;
 				DrawRect(Rect.CenteredOn(sourcePart.WorldCenter, sourcePart.WorldSize), color, fill);
+				// A source that targets no part has no targets collection.
+				if (_source.TargetedParts == null)
+					return;
 				App.Graphics.SetToMaterial();
 				foreach (Part target in _source.TargetedParts)
 				{
