@@ -248,6 +248,45 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => scout.Crew.Assigned.All(c => c.IsOnShip), TimeSpan.FromSeconds(120));
 		}
 
+		[Fact]
+		public void WithoutFreeBuildConstructIsOfferedOnlyForBlueprintsTheFloatingMetalPaysFor()
+		{
+			// The scout placed is selected; its build toolbox is opened without a click on it, which would order it to move.
+			var scout = PlaceScout(new Vector2(800, 300));
+			void OpenBuildToolbox(bool blueprints)
+			{
+				_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == scout);
+				_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+				_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+				_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = blueprints);
+			}
+			OpenBuildToolbox(false);
+			ShipJobs.Place(_game, scout, "Systems", "Parts/Airlock", new IntVector2(2, -1));
+			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.airlock@(2, -1)"));
+			SetFreeBuild(false);
+			PlaceMetalBeside(scout, new Vector2(4, -3), new Vector2(5, -3), new Vector2(6, -3));
+
+			// Armor beside the airlock and structure over it as blueprints: with their doors they cost 35 metal, 30 float by.
+			OpenBuildToolbox(true);
+			var construct = _game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			ShipJobs.Place(_game, scout, "Hull", "Parts/Armor", new IntVector2(3, -1));
+			// The structure is clicked near its cell's lower edge: the view moves as the blueprint is laid, and the held click lays on.
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Parts/Structure").IsSelected = true);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, scout, new Vector2(2.5f, -1.1f)));
+			_game.WaitFor(() => ShipJobs.Blueprints(scout).Except(ShipJobs.Parts(scout)).SequenceEqual(new[] { "garvetix.armor@(3, -1)", "garvetix.structure@(2, -2)" }));
+			_game.Frames(2);
+			Assert.True(_game.Run(() => scout.AreBlueprintsValid));
+			Assert.False(_game.Run(() => construct.SelfInputActive));
+			Assert.Equal(_game.Run(() => Localization.Strings.FormatText("BuildBox/InsufficientResourcesFmt", "METAL")), _game.Run(() => construct.ToolTips.CurrentTextProvider?.Text));
+
+			// Ten more metal: Construct is offered, and queues both parts for the crew.
+			PlaceMetalBeside(scout, new Vector2(5, -4));
+			OpenBuildToolbox(true);
+			_game.WaitFor(() => construct.SelfInputActive);
+			_game.Run(() => construct.PerformClick());
+			_game.WaitFor(() => scout.ConstructionManager.QueuedPartConstructions.Select(q => q.Part.Location).OrderBy(l => l.X).SequenceEqual(new[] { new IntVector2(2, -2), new IntVector2(3, -1) }));
+		}
+
 		/// <summary>Places metal nuggets with the doodads toolbox at these points of the ship, in cells.</summary>
 		void PlaceMetalBeside(Ship ship, params Vector2[] cells)
 		{

@@ -271,7 +271,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_blueprintsBtn.SelfInputActive = !blueprintsForced;
 		_mirrorBtn.IsSelected = _ship.Metadata.BuildMirrorEnabled;
 		_constructBtn.SelfActive = IsEditingBlueprints;
-		_constructBtn.SelfInputActive = !blueprintsForced && _ship.AreBlueprintsValid;
+		// Construct is offered for what the player can pay for; otherwise its tip says what is lacking.
+		string? lacking = IsEditingBlueprints && !blueprintsForced && _ship.AreBlueprintsValid ? GetConstructLackingText() : null;
+		_constructBtn.SelfInputActive = !blueprintsForced && _ship.AreBlueprintsValid && lacking == null;
+		_constructBtn.ToolTips.InputDisabledText = lacking;
 		_cancelAllBtn.SelfActive = IsEditingBlueprints;
 		UpdateCenterlines();
 		if (Inputs.Design.Undo.WasPressed && _ship.BuildHistory.HasUndo)
@@ -369,6 +372,22 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		App.Audio.Play(Rules.PlacePartSound, AudioGroups.Interface);
 		if (Settings.ConstructExitsBuild)
 			SelfActive = false;
+	}
+
+	/// <summary>
+	/// What the local player lacks to build the blueprints, counted as the construction's own check
+	/// counts it (with crew construction, the resources aboard and floating by the ship); null when
+	/// nothing is lacking.
+	/// </summary>
+	private string? GetConstructLackingText()
+	{
+		using ShipUpdateInfo sui = ShipUpdateInfo.Alloc(_ship!);
+		sui.MatchPhysicalToBlueprints();
+		using ShipCost cost = sui.GetTotalPhysicalCost(Garvetix.Game.Multiplayer.MPValueType.Displayed);
+		using TempList<ID<Garvetix.Resources.ResourceRules>> insufficientResources = TempList<ID<Garvetix.Resources.ResourceRules>>.Alloc();
+		if (cost.CanLocalPlayerAfford(_ship!, out bool insufficientCredits, insufficientResources, Garvetix.Game.Multiplayer.MPValueType.Displayed))
+			return null;
+		return ShipCost.GetInsufficientText(insufficientCredits, insufficientResources);
 	}
 
 	private void OnCancelAllClicked(object sender, EventArgs e)
