@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Garvetix.Gui;
 using Halfling;
 using Halfling.Gui;
+using Halfling.Gui.Dialogs;
 using Halfling.Input;
 using Xunit;
 
@@ -13,8 +15,8 @@ namespace Garvetix.Tests
 {
 	/// <summary>
 	/// The jobs that leave the program's window: screenshots and GIFs saved through the system's save
-	/// dialog (Windows Forms, shown here under Xvfb), and the restart hotkey (which starts the program
-	/// again and ends this process). Each runs in a process of its own: this test assembly, started
+	/// dialog (Windows Forms, shown here under Xvfb), a mod installed through its open dialog, and the restart
+	/// hotkey (which starts the program again and ends this process). Each runs in a process of its own: this test assembly, started
 	/// with <see cref="Switch"/> (see Program.cs).
 	/// </summary>
 	public class MediaTests
@@ -34,6 +36,21 @@ namespace Garvetix.Tests
 				foreach (var name in new[] { "exterior", "interior", "blueprints", "screen" })
 					Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(folder, name + ".png")).Take(4));
 				Assert.Equal("GIF89a", new string(File.ReadAllBytes(Path.Combine(folder, "capture.gif")).Take(6).Select(b => (char)b).ToArray()));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void AModIsInstalledFromAZipThroughTheOpenDialog()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
+			try
+			{
+				var (code, output) = RunProcess("xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "modzip", folder);
+				Assert.True(code == 0, output);
 			}
 			finally
 			{
@@ -86,6 +103,8 @@ namespace Garvetix.Tests
 			{
 				if (args[2] == "restart")
 					return Restart(args[3]);
+				if (args[2] == "modzip")
+					return ModZip(args[3]);
 				return Media(args[3]);
 			}
 			catch (Exception ex)
@@ -135,6 +154,25 @@ namespace Garvetix.Tests
 			return 0;
 		}
 
+		/// <summary>Title, Mods, Install from Zip: the zip chosen in the open dialog is installed and listed.</summary>
+		static int ModZip(string folder)
+		{
+			string mod = Directory.CreateDirectory(Path.Combine(folder, "Zipped")).FullName;
+			File.WriteAllText(Path.Combine(mod, "mod.rules"), "ID = \"tester.zipped\"; Name = Zipped; Author = Tester; Description = \"A mod.\";");
+			ZipFile.CreateFromDirectory(mod, Path.Combine(folder, "Zipped.zip"));
+			using var game = new GameFixture();
+			game.Run(() => (App.Director.PeekState() as OneButtonDialog)?.Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+			game.Run(() => Assert.True(TestWidgets.FindButton(((TitleScreen)App.Director.PeekState()!).RootWidget, "TitleScreen/Mods").PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is ModsDialog);
+			Choose(Path.Combine(folder, "Zipped.zip"), () => game.Run(() => Assert.True(TestWidgets.FindButton(((ModsDialog)App.Director.PeekState()!).RootWidget, "Mods/InstallMod").PerformClick())));
+			game.WaitFor(() => App.Director.PeekState() is OneButtonDialog d && d.Message == Localization.Strings.GetText("Mods/ModInstalled"));
+			Assert.True(File.Exists(Paths.UserModsFolder / "Zipped" / "mod.rules"));
+			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is ModsDialog m && m.RootWidget.Descendants.OfType<ListItem>().Any(i => i.Text.Contains("Zipped")));
+			return 0;
+		}
+
 		static void ClickScreenshotItem(GameFixture game, string key) => game.Run(() =>
 		{
 			var card = Hud.Root.Gui.ShipGui.ShipsCard;
@@ -154,19 +192,25 @@ namespace Garvetix.Tests
 		/// <summary>Does the action, which opens the save dialog, and answers the dialog with the path, as a user would.</summary>
 		static void SaveAs(GameFixture game, string path, Action action)
 		{
-			var answerer = new Thread(() => AnswerSaveDialog(path)) { IsBackground = true };
-			answerer.Start();
-			action();
-			Assert.True(answerer.Join(TimeSpan.FromSeconds(60)), "No save dialog came.");
+			Choose(path, action);
 			game.WaitFor(() => File.Exists(path) && !SaveMediaDialog.IsDisplayed);
 			Console.WriteLine("saved " + Path.GetFileName(path));
 		}
 
+		/// <summary>Does the action, which opens a save or open dialog, and answers the dialog with the path, as a user would.</summary>
+		static void Choose(string path, Action action)
+		{
+			var answerer = new Thread(() => AnswerFileDialog(path)) { IsBackground = true };
+			answerer.Start();
+			action();
+			Assert.True(answerer.Join(TimeSpan.FromSeconds(60)), "No file dialog came.");
+		}
+
 		/// <summary>
-		/// Waits for the save dialog's window, types the path as its file name and clicks Save (through reflection:
-		/// Windows Forms is the game's reference, not the tests').
+		/// Waits for the save or open dialog's window, types the path as its file name and clicks Save or Open (through
+		/// reflection: Windows Forms is the game's reference, not the tests').
 		/// </summary>
-		static void AnswerSaveDialog(string path)
+		static void AnswerFileDialog(string path)
 		{
 			var forms = typeof(SaveMediaDialog).Assembly.GetReferencedAssemblies().Where(a => a.Name == "System.Windows.Forms").Select(System.Reflection.Assembly.Load).Single();
 			var openForms = forms.GetType("System.Windows.Forms.Application")!.GetProperty("OpenForms")!;
@@ -175,20 +219,20 @@ namespace Garvetix.Tests
 			{
 				Thread.Sleep(100);
 				var form = ((System.Collections.IEnumerable)openForms.GetValue(null)!).Cast<object>().FirstOrDefault();
+				var fileDialog = forms.GetType("System.Windows.Forms.FileDialog")!;
+				var owner = form == null ? null : NonPublic(form.GetType(), "owner", form);
 				// The window is answered once it is shown and has listed its folder (Mono's dialog lists it on a thread of
 				// its own, which fails if the window is closed before it is done).
 				if (form == null || !(bool)form.GetType().GetProperty("IsHandleCreated")!.GetValue(form)! || !(bool)form.GetType().GetProperty("Visible")!.GetValue(form)!
-					|| !(NonPublic(forms.GetType("System.Windows.Forms.FileDialog")!, "vfs", NonPublic(form.GetType(), "owner", form)) is { } vfs)
+					|| !(NonPublic(fileDialog, "vfs", owner) is { } vfs)
 					|| NonPublic(vfs.GetType(), "worker", vfs) is not Thread { IsAlive: false })
 					continue;
 				Action answer = () =>
 				{
-					var controls = Controls(form).ToList();
-					// The file name box holds the name the game offers (the date and time, with the extension).
-					var name = controls.Single(c => c.GetType().Name == "ComboBox" && Text(c).EndsWith(Path.GetExtension(path)));
+					var name = NonPublic(fileDialog, "fileNameComboBox", owner)!;
 					name.GetType().GetProperty("Text")!.SetValue(name, path);
-					var save = controls.Single(c => c.GetType().Name == "Button" && Text(c) == "Save");
-					save.GetType().GetMethod("PerformClick")!.Invoke(save, null);
+					var button = NonPublic(fileDialog, "openSaveButton", owner)!;
+					button.GetType().GetMethod("PerformClick")!.Invoke(button, null);
 				};
 				try
 				{
@@ -204,17 +248,5 @@ namespace Garvetix.Tests
 
 		static object? NonPublic(Type type, string field, object? target)
 			=> target == null ? null : type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target);
-
-		static string Text(object control) => (string)control.GetType().GetProperty("Text")!.GetValue(control)!;
-
-		static System.Collections.Generic.IEnumerable<object> Controls(object parent)
-		{
-			foreach (var c in (System.Collections.IEnumerable)parent.GetType().GetProperty("Controls")!.GetValue(parent)!)
-			{
-				yield return c;
-				foreach (var d in Controls(c))
-					yield return d;
-			}
-		}
 	}
 }

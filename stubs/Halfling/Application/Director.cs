@@ -49,6 +49,16 @@ public class Director
 		LoopOrder = loopOrder;
 		MainThread = Thread.CurrentThread;
 		SynchronizationContext = new DirectorSynchronizationContext(this);
+		// Mono's Windows Forms puts its own context over this one when the game makes a dialog, and runs the work
+		// posted to it only in a dialog's message loop: an await after a dialog would never come back. With no
+		// display, Windows Forms does not start (and no dialog can open).
+		try
+		{
+			System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+		}
+		catch (TypeInitializationException)
+		{
+		}
 	}
 
 	/// <summary>Whether the developer overlay runs before or after the state stack in a frame.</summary>
