@@ -116,7 +116,7 @@ public sealed class FilePath : IEquatable<FilePath>, IComparable<FilePath>
 	public static bool operator ==(FilePath? a, FilePath? b) => ReferenceEquals(a, b) || (a is not null && a.Equals(b));
 	public static bool operator !=(FilePath? a, FilePath? b) => !(a == b);
 
-	public static implicit operator string(FilePath p) => p.Path;
+	public static implicit operator string(FilePath? p) => p?.Path!;
 	public static implicit operator FilePath(string path) => new FilePath(path);
 
 	public bool Equals(FilePath? other) => other is not null && string.Equals(Path, other.Path, StringComparison.Ordinal);
