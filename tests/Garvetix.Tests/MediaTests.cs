@@ -14,7 +14,7 @@ using Xunit;
 namespace Garvetix.Tests
 {
 	/// <summary>
-	/// The jobs that leave the program's window: screenshots and GIFs saved through the system's save
+	/// The jobs that leave the program's window: screenshots, GIFs and mods saved through the system's save
 	/// dialog (Windows Forms, shown here under Xvfb), a mod installed through its open dialog, and the restart
 	/// hotkey (which starts the program again and ends this process). Each runs in a process of its own: this test assembly, started
 	/// with <see cref="Switch"/> (see Program.cs).
@@ -51,6 +51,25 @@ namespace Garvetix.Tests
 			{
 				var (code, output) = RunProcess("xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "modzip", folder);
 				Assert.True(code == 0, output);
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void AModIsSavedAsAZipThroughTheSaveDialogWithNoDesktopFolder()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
+			try
+			{
+				// A home of its own, with no Desktop folder: the dialog starts in the Desktop where there is one.
+				string home = Directory.CreateDirectory(Path.Combine(folder, "home")).FullName;
+				var (code, output) = RunProcess("env", "HOME=" + home, "xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "modpackage", folder);
+				Assert.True(code == 0, output);
+				ZipFile.ExtractToDirectory(Path.Combine(folder, "Packed.zip"), Path.Combine(folder, "unzipped"));
+				Assert.Equal(new[] { "mod.rules" }, Directory.GetFileSystemEntries(Path.Combine(folder, "unzipped")).Select(Path.GetFileName));
 			}
 			finally
 			{
@@ -105,6 +124,8 @@ namespace Garvetix.Tests
 					return Restart(args[3]);
 				if (args[2] == "modzip")
 					return ModZip(args[3]);
+				if (args[2] == "modpackage")
+					return ModPackage(args[3]);
 				return Media(args[3]);
 			}
 			catch (Exception ex)
@@ -170,6 +191,23 @@ namespace Garvetix.Tests
 			Assert.True(File.Exists(Paths.UserModsFolder / "Zipped" / "mod.rules"));
 			game.Run(() => ((OneButtonDialog)App.Director.PeekState()!).Button.PerformClick());
 			game.WaitFor(() => App.Director.PeekState() is ModsDialog m && m.RootWidget.Descendants.OfType<ListItem>().Any(i => i.Text.Contains("Zipped")));
+			return 0;
+		}
+
+		/// <summary>Title, Mods, a user's mod's menu, Save as Zip: the mod's folder is saved as the zip the save dialog names.</summary>
+		static int ModPackage(string folder)
+		{
+			using var game = new GameFixture(Array.Empty<string>(), user =>
+				File.WriteAllText(Directory.CreateDirectory(Path.Combine(user, "Mods", "Packed")).FullName + "/mod.rules", "ID = \"tester.packed\"; Name = Packed; Author = Tester; Description = \"A mod.\";"));
+			game.Run(() => (App.Director.PeekState() as OneButtonDialog)?.Button.PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is TitleScreen);
+			game.Run(() => Assert.True(TestWidgets.FindButton(((TitleScreen)App.Director.PeekState()!).RootWidget, "TitleScreen/Mods").PerformClick()));
+			game.WaitFor(() => App.Director.PeekState() is ModsDialog);
+			var dialog = game.Run(() => (ModsDialog)App.Director.PeekState()!);
+			game.Run(() => Assert.True(dialog.RootWidget.Descendants.OfType<ListItem>().Single(i => i.Text.Contains("Packed")).ParentWidget!.PerformAltClick(Input.Inputs.General.UIAltClick)));
+			Choose(Path.Combine(folder, "Packed.zip"), () => game.Run(() => Assert.True(dialog.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>()
+				.Single(i => i.TextProvider is Localization.KeyString { Key: "Mods/CreatePackage" }).PerformClick())));
+			game.WaitFor(() => App.Director.PeekState() is OneButtonDialog d && d.Message == Localization.Strings.GetText("Mods/CreatePackageSuccessful"));
 			return 0;
 		}
 

@@ -18,12 +18,7 @@ public class Platform
 
 	public virtual bool TryGetSpecialFolder(SpecialFolder folder, out AbsolutePath path)
 	{
-		string dir = Environment.GetFolderPath(folder switch
-		{
-			SpecialFolder.Desktop => Environment.SpecialFolder.DesktopDirectory,
-			SpecialFolder.RoamingAppData => Environment.SpecialFolder.ApplicationData,
-			_ => throw new ArgumentOutOfRangeException(nameof(folder)),
-		});
+		string dir = GetFolderPath(folder);
 		if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
 		{
 			path = default!;
@@ -33,12 +28,15 @@ public class Platform
 		return true;
 	}
 
-	public virtual AbsolutePath GetSpecialFolder(SpecialFolder folder)
+	/// <summary>The place of the folder on this system, whether it is there or not (a user may have no Desktop folder).</summary>
+	public virtual AbsolutePath GetSpecialFolder(SpecialFolder folder) => new AbsolutePath(GetFolderPath(folder));
+
+	static string GetFolderPath(SpecialFolder folder) => Environment.GetFolderPath(folder switch
 	{
-		if (!TryGetSpecialFolder(folder, out var path))
-			throw new DirectoryNotFoundException($"The special folder {folder} does not exist here.");
-		return path;
-	}
+		SpecialFolder.Desktop => Environment.SpecialFolder.DesktopDirectory,
+		SpecialFolder.RoamingAppData => Environment.SpecialFolder.ApplicationData,
+		_ => throw new ArgumentOutOfRangeException(nameof(folder)),
+	}, Environment.SpecialFolderOption.DoNotVerify);
 
 	/// <summary>The audio manager of the platform's audio device (none here: a manager that keeps state and plays nothing).</summary>
 	public virtual AudioManager CreateAudioManager() => new AudioManager();
