@@ -277,9 +277,6 @@ namespace Garvetix.Gui
 				Steam.RegisterCallback<RemoteStoragePublishedFileUnsubscribed_t>(OnWorkshopItemUnsubscribed);
 				Steam.RegisterCallback<ItemInstalled_t>(OnWorkshopItemInstalled);
 			}
-
-			PopulateModsList();
-			RefreshToggleButtons();
 		}
 
 		// -----------
@@ -411,6 +408,15 @@ namespace Garvetix.Gui
 		// -------------------------
 		// - DialogBase Overrides -
 		// -------------------------
+		protected override void Pushed()
+		{
+			base.Pushed();
+
+			// Filled once the dialog is on the stack, so a mod's load error is shown over it.
+			PopulateModsList();
+			RefreshToggleButtons();
+		}
+
 		protected override void Popped()
 		{
 			base.Popped();

@@ -220,6 +220,25 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AModThatFailsToLoadIsReportedOverTheModsDialog()
+		{
+			Directory.CreateDirectory(Paths.UserModsFolder / "Broken");
+			File.WriteAllText(Paths.UserModsFolder / "Broken" / "mod.rules", "ID = \"tester.broken\"; Name = {");
+			try
+			{
+				Open<ExceptionDialog>("TitleScreen/Mods");
+				Assert.StartsWith("The mod 'Broken' can't be loaded", _game.Run(() => ((ExceptionDialog)App.Director.PeekState()!).Message));
+				Answer<ExceptionDialog>(first: true);
+				_game.WaitFor(() => App.Director.PeekState() is ModsDialog);
+				Assert.True(Click("Misc/Cancel"));
+			}
+			finally
+			{
+				Directory.Delete(Paths.UserModsFolder / "Broken", true);
+			}
+		}
+
+		[Fact]
 		public void TheCodexShowsItsPagesAndMarksThemSeen()
 		{
 			Open<CodexDialog>("TitleScreen/Codex");
