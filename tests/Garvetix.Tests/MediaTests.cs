@@ -44,32 +44,34 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void AModIsInstalledFromAZipThroughTheOpenDialog()
-		{
-			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
-			try
-			{
-				var (code, output) = RunProcess("xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "modzip", folder);
-				Assert.True(code == 0, output);
-			}
-			finally
-			{
-				Directory.Delete(folder, true);
-			}
-		}
+		public void AModIsInstalledFromAZipThroughTheOpenDialog() => Scenario("modzip");
 
 		[Fact]
-		public void AModIsSavedAsAZipThroughTheSaveDialogWithNoDesktopFolder()
+		public void AModIsSavedAsAZipThroughTheSaveDialogWithNoDesktopFolder() => Scenario("modpackage", folder =>
+		{
+			ZipFile.ExtractToDirectory(Path.Combine(folder, "Packed.zip"), Path.Combine(folder, "unzipped"));
+			Assert.Equal(new[] { "mod.rules" }, Directory.GetFileSystemEntries(Path.Combine(folder, "unzipped")).Select(Path.GetFileName));
+		});
+
+		// The loaded layer, saved again, is the layer first saved.
+		[Fact]
+		public void AParticleLayerSavedInTheEditorLoadsBackAsItWasSaved() => Scenario("particlelayer", folder =>
+			Assert.Equal(File.ReadAllText(Path.Combine(folder, "layer.rules")), File.ReadAllText(Path.Combine(folder, "again.rules"))));
+
+		/// <summary>
+		/// Runs the scenario in a process of its own under Xvfb with a folder of its own, then the check on the folder. The
+		/// process has a home of its own, with no Desktop folder: the system's dialogs start in the folder they last used,
+		/// kept in the home's settings.
+		/// </summary>
+		static void Scenario(string name, Action<string>? check = null)
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvetix-media-" + Guid.NewGuid().ToString("N"))).FullName;
 			try
 			{
-				// A home of its own, with no Desktop folder: the dialog starts in the Desktop where there is one.
 				string home = Directory.CreateDirectory(Path.Combine(folder, "home")).FullName;
-				var (code, output) = RunProcess("env", "HOME=" + home, "xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "modpackage", folder);
+				var (code, output) = RunProcess("env", "HOME=" + home, "xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, name, folder);
 				Assert.True(code == 0, output);
-				ZipFile.ExtractToDirectory(Path.Combine(folder, "Packed.zip"), Path.Combine(folder, "unzipped"));
-				Assert.Equal(new[] { "mod.rules" }, Directory.GetFileSystemEntries(Path.Combine(folder, "unzipped")).Select(Path.GetFileName));
+				check?.Invoke(folder);
 			}
 			finally
 			{
@@ -126,6 +128,8 @@ namespace Garvetix.Tests
 					return ModZip(args[3]);
 				if (args[2] == "modpackage")
 					return ModPackage(args[3]);
+				if (args[2] == "particlelayer")
+					return ParticleLayer(args[3]);
 				return Media(args[3]);
 			}
 			catch (Exception ex)
@@ -208,6 +212,30 @@ namespace Garvetix.Tests
 			Choose(Path.Combine(folder, "Packed.zip"), () => game.Run(() => Assert.True(dialog.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>()
 				.Single(i => i.TextProvider is Localization.KeyString { Key: "Mods/CreatePackage" }).PerformClick())));
 			game.WaitFor(() => App.Director.PeekState() is OneButtonDialog d && d.Message == Localization.Strings.GetText("Mods/CreatePackageSuccessful"));
+			return 0;
+		}
+
+		/// <summary>
+		/// Developer mode, Editors, Particle Effect: File, Save Current Layer As, then Layers, Load of that file, and the
+		/// loaded layer (chosen in Layers) saved again.
+		/// </summary>
+		static int ParticleLayer(string folder)
+		{
+			using var game = new GameFixture(new[] { "--devmode" });
+			game.Run(() => (App.Director.PeekState() as OneButtonDialog)?.Button.PerformClick());
+			game.Run(() => DevToolsTests.ClickMenu(App.Dev.MenuBar, "Editors", "Particle Effect"));
+			game.WaitFor(() => App.Director.PeekState() is Editors.ParticleEffectEditor);
+			game.Frames(2);
+			var editor = Editors.ParticleEffectEditor.Instance.RootWidget;
+			Choose(Path.Combine(folder, "layer.rules"), () => game.Run(() => DevToolsTests.ClickMenu(editor, "File", "Save Current Layer As")));
+			game.WaitFor(() => File.Exists(Path.Combine(folder, "layer.rules")));
+			Choose(Path.Combine(folder, "layer.rules"), () => game.Run(() => DevToolsTests.ClickMenu(editor, "Layers", "Load")));
+			game.WaitFor(() => editor.Descendants.OfType<MenuToggleItem>().Any(i => i.Text == "layer") || App.Director.PeekState() is OneButtonDialog);
+			Assert.Null(game.Run(() => (App.Director.PeekState() as OneButtonDialog)?.Message));
+			game.Run(() => DevToolsTests.ClickMenu(editor, "Layers", "layer"));
+			game.Frames(2);
+			Choose(Path.Combine(folder, "again.rules"), () => game.Run(() => DevToolsTests.ClickMenu(editor, "File", "Save Current Layer As")));
+			game.WaitFor(() => File.Exists(Path.Combine(folder, "again.rules")));
 			return 0;
 		}
 

@@ -18,7 +18,7 @@ namespace Garvetix.Ships.Buffs;
 [ReflectiveSerialization(Explicit = true)]
 [ReflectivePortableHashing(Explicit = true)]
 struct BuffableTime
-	: IObjectTextContentDeserializable
+	: IObjectTextContentDeserializable, IObjectTextSerializable
 {
 	[Serialize(InheritMember = true)]
 	[PortableHash]
