@@ -301,8 +301,9 @@ namespace Garvetix.Tests
 		public void TwoPlayersOnThisMachinePlayAnEliminationGameInSync()
 		{
 			var client = _client.Client();
-			Assert.Equal("setup", client.Do("join"));
+			// The client joins once the host has picked the mode: its own slot takes its ship.
 			SelectMode("EliminationModeConfig/Name");
+			Assert.Equal("setup", client.Do("join"));
 			Assert.Equal("done", client.Do("addship"));
 			Assert.Equal("done", client.Do("ready"));
 			GiveEveryPlayerAShip();

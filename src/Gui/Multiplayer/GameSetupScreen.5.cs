@@ -191,11 +191,12 @@ namespace Garvetix.Gui.Multiplayer
 
             e_playerAdded?.Invoke(this, new PlayerEventArgs(playerWidget));
 
-            // Team widgets depend on the local player's widget, which is available only from this
-            // point.
+            // Team widgets and whose ships can be seen depend on the local player's widget, which is
+            // available only from this point.
             if (playerID == GameApp.Messenger.UniqueID)
             {
                 RefreshTeamWidgets();
+                OnShipPreviewChanged(null, null);
             }
 
             if(!isAIPlayer)
