@@ -908,7 +908,7 @@ namespace Garvetix.Game.Gui
                 bool isConstructionBlocked = ship.OptionalConstructionManager?.HasAnyBlocked ?? false;
                 _crewEvaBox.ToolTips.TextProvider = isUnderConstruction
                     ? (isConstructionBlocked
-                        ? Strings.KeyString("hud/ConstructionBlockedTip")
+                        ? Strings.KeyString("Hud/ConstructionBlockedTip")
                         : Strings.KeyString("Hud/UnderConstructionTip"))
                     : Strings.KeyString("Hud/CrewEvaTip");
                 _underConstructionIcon.SelfActive = isUnderConstruction && !isConstructionBlocked;

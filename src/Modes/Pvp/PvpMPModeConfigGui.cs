@@ -76,7 +76,7 @@ namespace Garvetix.Modes.Pvp
             if ((features & Features.GameSpeedControl) != 0)
                 _gameSpeedControl = CreateSyncedDropList(Name("GameSpeedControl"), Tip("GameSpeedControl"),
                     (GameSpeedControl[])Enum.GetValues(typeof(GameSpeedControl)), GameSpeedControl.HostOnly,
-                    c => Strings.KeyString(keyStringGroup + "/GameSpeedControl/" + c), "GameSpeedControl", null, null, 210);
+                    c => Strings.KeyString(keyStringGroup + "/GameSpeedControls/" + c), "GameSpeedControl", null, null, 210);
 
             if ((features & Features.TimeLimit) != 0)
                 _timeLimit = CreateSyncedDropList(Name("TimeLimit"), Tip("TimeLimit"), rules.TimeLimits, rules.TimeLimits.First(o => o.IsDefault),
