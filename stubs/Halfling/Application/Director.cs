@@ -281,6 +281,7 @@ public class Director
 			App.Input?.Update();
 			InputStarting?.Invoke(this, EventArgs.Empty);
 			DevState?.UpdateMenus();
+			DevState?.InputChildren();
 			RunPhase(Phase.Input);
 			InputEnded?.Invoke(this, EventArgs.Empty);
 

@@ -118,8 +118,22 @@ public class DeveloperTools
 		if (widget == null)
 			throw new ArgumentNullException(nameof(widget));
 		if (!_children.Contains(widget))
+		{
 			_children.Add(widget);
+			if (_childrenRoot == null)
+			{
+				_childrenRoot = new GuiRoot<Widget>();
+				_childrenRoot.OnActivated();
+			}
+			_childrenRoot.DropTargets.Add(widget);
+		}
 	}
+
+	/// <summary>The tree of the widgets added to the overlay, so that they run their frames.</summary>
+	GuiRoot<Widget>? _childrenRoot;
+
+	/// <summary>One frame of input of the widgets added to the overlay (their Quick GUI passes run).</summary>
+	public void InputChildren() => _childrenRoot?.Input();
 
 	/// <summary>The debug shapes still showing (those past their time are dropped).</summary>
 	public IReadOnlyList<DebugShape> Shapes
