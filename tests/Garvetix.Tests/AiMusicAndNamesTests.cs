@@ -196,7 +196,8 @@ namespace Garvetix.Tests
 				ToggleButton Toggle(string k) => setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString ks && ks.Key == k);
 				if (!Toggle("GameSetupScreen/AdvancedRules").IsSelected)
 					Assert.True(Toggle("GameSetupScreen/AdvancedRules").PerformClick());
-				Assert.True(Toggle("EliminationModeConfig/FogOfWar").PerformClick());
+				if (Toggle("EliminationModeConfig/FogOfWar").IsSelected)
+					Assert.True(Toggle("EliminationModeConfig/FogOfWar").PerformClick());
 			});
 			// Each player's Add Ship button: the first ship of the library.
 			while (game.Run(() => players.Players.Any(p => p.ShipCount == 0)))
