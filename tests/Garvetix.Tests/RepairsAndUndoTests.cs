@@ -103,16 +103,12 @@ namespace Garvetix.Tests
 		[Fact]
 		public void WithoutFreeBuildTheRepairToolQueuesADamagedPartAndTheCrewRepairIt()
 		{
-			// The crew work outside the ship, as they build: an airlock laid in free build lets them out.
-			SetFreeBuild(true);
-			var ship = PlaceScout();
-			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
-			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
-			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
-			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)"));
-			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			// The Scout has no airlock: the crew aboard walk to the parts they repair.
 			SetFreeBuild(false);
-			var parts = _game.Run(() => ship.Parts.Where(p => p.Rules.ID.ToString() == "garvetix.armor").Take(2).ToArray());
+			var ship = PlaceScout();
+			Assert.DoesNotContain(_game.Run(() => ShipJobs.Parts(ship)), p => p.StartsWith("garvetix.airlock"));
+			// The cockpit and the FTL drive, through doors from the crew quarters.
+			var parts = _game.Run(() => new[] { "garvetix.cockpit", "garvetix.ftl_drive" }.Select(id => ship.Parts.Single(p => p.Rules.ID.ToString() == id)).ToArray());
 			Assert.False(_game.Run(() => ShowsRepairIcon()));
 			Hit(ship, parts[0], 0.5f);
 			Hit(ship, parts[1], 0.25f);
@@ -131,6 +127,28 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => parts.All(p => p.Health == p.Rules.MaxHealth) && !ship.ConstructionManager.HasAnyQueued, TimeSpan.FromSeconds(120));
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 			_game.WaitFor(() => !ShowsRepairIcon());
+		}
+
+		[Fact]
+		public void WithoutFreeBuildArmorTheCrewCannotWalkOntoIsRepairedFromOutsideThroughAnAirlock()
+		{
+			// An airlock laid in free build lets the crew out to the armor.
+			SetFreeBuild(true);
+			var ship = PlaceScout();
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)"));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			SetFreeBuild(false);
+			var armor = _game.Run(() => ship.Parts.First(p => p.Rules.ID.ToString() == "garvetix.armor"));
+			Hit(ship, armor, 0.5f);
+			_game.WaitFor(() => ShowsRepairIcon());
+
+			TakeRepairTool();
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(armor)));
+			_game.WaitFor(() => ship.ConstructionManager.IsRepairQueued(armor));
+			_game.WaitFor(() => armor.Health == armor.Rules.MaxHealth && !ship.ConstructionManager.HasAnyQueued, TimeSpan.FromSeconds(120));
 		}
 
 		[Fact]

@@ -71,8 +71,14 @@ namespace Garvetix.Ships.Crew.Jobs
 			return true;
 		}
 
+		/// <summary>
+		/// Crew aboard with a path to the part walk to it; others work on it from outside, as
+		/// deliveries to a part fall back to an external point (ResourceTransferJob).
+		/// </summary>
 		public override Destination GetDestination(CrewSoul crew)
-			=> new Destination(Ship, _part.LocalPhysicalCenter, null, crew.Rules.ConstructDistance);
+			=> crew.ShipCrew is { CurrentPart: { } part } shipCrew && part.HasPathTo(shipCrew.CurrentCell, _part)
+				? new Destination(_part, _part.LocalPhysicalCenter)
+				: new Destination(Ship, _part.LocalPhysicalCenter, null, crew.Rules.ConstructDistance);
 
 		public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
 		{
