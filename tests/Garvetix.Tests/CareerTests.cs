@@ -36,6 +36,9 @@ namespace Garvetix.Tests
 
 		internal static CareerGameModeManager Career => (CareerGameModeManager)Current!.Mode;
 
+		/// <summary>The player's ship.</summary>
+		internal static Ships.Ship Player => Current!.Sim.Ships.HumanPlayerShips.Single();
+
 		public void Dispose()
 		{
 			Game.Dispose();
@@ -59,10 +62,11 @@ namespace Garvetix.Tests
 				CareerGameModeManager career = CareerGame.Career;
 				CareerModeRules rules = GameApp.Rules.CareerMode;
 
-				// The starter ship of the rules is the player's, in the start node's simulation.
-				var ship = game.Sim.Ships.Single();
+				// The starter ship of the rules is the player's, in the start node's simulation, with fuel for its drive.
+				var ship = CareerGame.Player;
 				Assert.Equal(rules.StarterShips[0].Ship.ShipName, ship.Metadata.PlainShipName);
 				Assert.True(ship.IsLocalPlayerShip);
+				Assert.True(ship.Ftl.GetTotalFuel() > 0);
 				Assert.Equal(rules.StartingMoney, game.LocalPlayerMoney);
 				Assert.Equal(0, career.PlayerFame);
 				Assert.Contains(game.Gui.CurrenciesBox.Children, w => w is PlayerFameLabel);
@@ -86,32 +90,13 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void TheCommsToolOfTheSelectedShipListsTheShipsItCanCall()
-		{
-			_game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(CareerGame.Current!.Sim.Ships.Single()));
-			_game.Frames(2);
-			_game.Run(() => ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick());
-			_game.Frames(2);
-			_game.Run(() =>
-			{
-				var toolbox = CareerGame.Career.CommsToolbox;
-				Assert.True(toolbox.IsActive);
-				// The start node holds no other ship.
-				Assert.True(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
-				ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick();
-			});
-			_game.Frames(2);
-			Assert.False(_game.Run(() => CareerGame.Career.CommsToolbox.SelfActive));
-		}
-
-		[Fact]
 		public void TheSpaceAroundThePlayersShipIsExploredAndTheRestOfTheUnexploredRadiusIsDark()
 		{
 			_game.Frames(2);
 			_game.Run(() =>
 			{
 				var exploration = ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration;
-				var ship = CareerGame.Current.Sim.Ships.Single();
+				var ship = CareerGame.Player;
 				float radius = GameApp.Rules.CareerMode.Exploration.UnexploredRadius;
 				// The ship's sight explores where it is; the far side of the unexplored radius stays dark, and space past it is open.
 				Assert.True(exploration.IsExplored(ship.DetWorldCenter));
@@ -120,7 +105,7 @@ namespace Garvetix.Tests
 			});
 		}
 
-		static T ByTip<T>(Widget root, string key) where T : Widget
+		internal static T ByTip<T>(Widget root, string key) where T : Widget
 			=> root.Descendants.OfType<T>().Single(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
 
 		[Fact]
@@ -147,13 +132,127 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>The start node's station, hailed through the comms tool.</summary>
+	public class CareerCommsTests : IClassFixture<CareerGame>
+	{
+		readonly GameFixture _game;
+
+		public CareerCommsTests(CareerGame career) => _game = career.Game;
+
+		static GameRoot Root => CareerGame.Current!;
+
+		static Ships.Ship Station => Root.Sim.Ships.Single(s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+
+		static CommWindow? Window => Root.Gui.FloatingWindows.Descendants.OfType<CommWindow>().SingleOrDefault();
+
+		/// <summary>The button whose text has this key, formatted or not.</summary>
+		static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
+			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
+
+		/// <summary>
+		/// The player selects the ship, opens the comms tool and hails the station; its window opens on the tab of this
+		/// tooltip.
+		/// </summary>
+		CommWindow Hail(string tab)
+		{
+			if (_game.Run(() => Window) is { } open)
+			{
+				_game.Run(() => open.CloseButton.PerformClick());
+				_game.WaitFor(() => Window == null);
+			}
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(CareerGame.Player));
+			_game.Frames(2);
+			_game.Run(() => CareerTests.ByTip<ToggledImageButton>(Root.Gui.ShipGui, "Hud/CommsTip").PerformClick());
+			_game.WaitFor(() => CareerGame.Career.CommsToolbox.Descendants.OfType<Button>().Any(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }));
+			_game.Run(() =>
+			{
+				var toolbox = CareerGame.Career.CommsToolbox;
+				Assert.False(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
+				Btn(toolbox, "CommsBox/Hail").PerformClick();
+			});
+			_game.WaitFor(() => Window != null);
+			var window = _game.Run(() => Window!);
+			_game.Run(() => CareerTests.ByTip<ImageListItem>(window, tab).PerformClick());
+			_game.Frames(2);
+			return window;
+		}
+
+		[Fact]
+		public void TheStationAnswersAHailWithItsHireTradeAndTechs()
+		{
+			var window = Hail("CommWindow/Trade");
+			_game.Run(() =>
+			{
+				// The comms tool closed once the station answered; the window is the station's, with its tabs.
+				Assert.False(CareerGame.Career.CommsToolbox.SelfActive);
+				Assert.Same(Station, window.Callee);
+				Assert.Equal(Station.Metadata.PlainShipName, window.TitleText);
+				var tabs = window.Descendants.OfType<ImageListItem>().Select(i => ((Localization.KeyString)i.ToolTips.TextProvider!).Key);
+				Assert.Equal(new[] { "CommWindow/HireCrew", "CommWindow/Trade", "CommWindow/Techs" }, tabs);
+			});
+		}
+
+		[Fact]
+		public void TheTradeTabSellsAndBuysFuelForItsPrices()
+		{
+			var window = Hail("CommWindow/Trade");
+			var fuel = new ID<Resources.ResourceRules>("garvetix.fuel");
+			int price = GameApp.Rules.GetResourceRules(fuel).BuyPrice;
+			int Fuel() => CareerGame.Player.Resources.GetResourceTotal(fuel);
+			(int money, int fuel) before = _game.Run(() => (Root.LocalPlayerMoney, Fuel()));
+
+			// One unit sold to the station and bought back, each for the price on its button.
+			_game.Run(() => Assert.Equal(price.ToXmlCostString(), ((Localization.FormattedKeyString)Btn(window, "CommWindow/SellFmt").TextProvider!).Args[0]));
+			_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money + price);
+			Assert.Equal(before.fuel - 1, _game.Run(Fuel));
+			_game.WaitFor(() => Btn(window, "CommWindow/BuyFmt").SelfInputActive);
+			_game.Run(() => Btn(window, "CommWindow/BuyFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money);
+			Assert.Equal(before.fuel, _game.Run(Fuel));
+		}
+
+		[Fact]
+		public void TheHireTabHiresACrewMemberForTheHireCost()
+		{
+			// The player's ship has lost one of its crew.
+			_game.Run(() => CareerGame.Player.Crew.Assigned[^1].Delete(false));
+			var window = Hail("CommWindow/HireCrew");
+			(int money, int crew, int stationCrew) before = _game.Run(() => (Root.LocalPlayerMoney, CareerGame.Player.Crew.Assigned.Count, Station.Crew.Assigned.Count));
+
+			_game.Run(() => Btn(window, "CommWindow/HireCrewFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money - GameApp.Rules.CareerMode.CrewHireCost);
+			Assert.Equal(before.crew + 1, _game.Run(() => CareerGame.Player.Crew.Assigned.Count));
+			Assert.Equal(before.stationCrew - 1, _game.Run(() => Station.Crew.Assigned.Count));
+			// The ship is full again: no more hiring.
+			_game.Frames(2);
+			Assert.False(_game.Run(() => Btn(window, "CommWindow/HireCrewFmt").SelfInputActive));
+		}
+
+		[Fact]
+		public void TheTechsTabSellsATechThatUnlocksItsParts()
+		{
+			var window = Hail("CommWindow/Techs");
+			var armor = GameApp.Rules.CareerMode.TechsByID[new ID<TechRules>("garvetix.armor_plating")];
+			int money = _game.Run(() => Root.LocalPlayerMoney);
+
+			// The techs on sale are those whose prerequisites are met: armor plating, not yet cannons.
+			_game.Run(() => Assert.Equal(new[] { armor.NameKey.Key }, window.Descendants.OfType<Label>()
+				.Select(l => l.TextProvider).OfType<Localization.FormattedKeyString>().Where(f => f.Key == "CommWindow/TechFmt").Select(f => ((Localization.KeyString)f.Args[0]).Key)));
+			_game.Run(() => Btn(window, "CommWindow/BuyTech").PerformClick());
+			_game.WaitFor(() => CareerGame.Career.Techs.IsTechUnlocked(armor.ID));
+			Assert.Equal(money - armor.Cost, _game.Run(() => Root.LocalPlayerMoney));
+			Assert.False(_game.Run(() => CareerGame.Career.Techs.IsPartLocked(new ID<PartRules>("garvetix.armor"))));
+		}
+	}
+
 	/// <summary>A career whose player is left without ships.</summary>
 	public class CareerGameOverTests
 	{
 		/// <summary>The player selects the ship, abandons it through the ship card's menu, and confirms.</summary>
 		static void AbandonTheShip(GameFixture game)
 		{
-			var ship = game.Run(() => CareerGame.Current!.Sim.Ships.Single());
+			var ship = game.Run(() => CareerGame.Player);
 			game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(ship));
 			game.WaitFor(() => CareerGame.Current!.Gui.ShipGui.ShipsCard.Menu.IsActive);
 			game.Run(() =>
@@ -230,7 +329,7 @@ namespace Garvetix.Tests
 			var cannonTech = new ID<TechRules>("garvetix.cannons");
 			string? Lock(string part) => game.Run(() =>
 			{
-				var rules = CareerGame.Current!.Sim.Ships.Single().Rules.PartsByID[new ID<PartRules>(part)];
+				var rules = CareerGame.Player.Rules.PartsByID[new ID<PartRules>(part)];
 				return CareerGame.Career.IsPartLocked(rules, false, false, out var tip) ? tip.Text : null;
 			});
 
@@ -242,7 +341,7 @@ namespace Garvetix.Tests
 			// A tech whose prerequisites are locked can't be bought; one that can is paid for and unlocks its parts.
 			game.Run(() =>
 			{
-				var ship = CareerGame.Current!.Sim.Ships.Single();
+				var ship = CareerGame.Player;
 				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, cannonTech));
 				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, armorTech));
 			});
@@ -269,7 +368,7 @@ namespace Garvetix.Tests
 			Assert.Equal(money, game.Run(() => CareerGame.Current!.LocalPlayerMoney));
 			Assert.Null(Lock("garvetix.armor"));
 			Assert.NotNull(Lock("garvetix.cannon"));
-			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Current!.Sim.Ships.Single().Metadata.PlainShipName));
+			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Player.Metadata.PlainShipName));
 			Assert.Equal(galaxy, Galaxy());
 			// The explored sectors load back: the corners of the sector grid, outside the unexplored radius, stay explored.
 			Assert.True(game.Run(() => ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration.IsExplored(new Halfling.Geometry.Vector2(0.95f, 0.95f) * GameApp.Rules.CareerMode.Exploration.UnexploredRadius)));

@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using Garvetix.Data;
+using Garvetix.Factions;
+using Garvetix.Game;
+using Garvetix.Modes.Career;
 using Garvetix.Ships;
+using Garvetix.Ships.AI;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation;
@@ -8,17 +12,110 @@ using Garvetix.Simulation.Doodads;
 using Garvetix.Simulation.Stasis;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Pooling;
+using Halfling.PortableHashing;
 using Halfling.Random;
+using Halfling.Serialization;
 
 namespace Garvetix.Generators.Simulation;
 
 /// <summary>
-/// Steps shared by everything that puts a built-in ship into a simulation: finding room for it and
-/// giving it the features, damage and cargo its spawner asks for. The random steps take the
-/// spawner's seed, so a ship spawned again comes out the same.
+/// Spawns built-in ships: each one picked among those with the spawner's ship tags, of the node's
+/// tiers in career mode, and of the faction the ship flies for, then put into the simulation by a
+/// stasis ship spawner that gives it its AI, features and cargo (into stasis while stasis runs).
+/// Also the steps shared by everything that puts a built-in ship into a simulation: finding room
+/// for it and giving it the features, damage and cargo its spawner asks for. The random steps
+/// take the spawner's seed, so a ship spawned again comes out the same.
 /// </summary>
-static class ShipSpawner
+[ReflectiveSerialization(Explicit = true)]
+[SerialDerivedType(TypeName = "Ships")]
+[TrackMultipleReferences]
+[ReflectivePortableHashing(Explicit = true)]
+class ShipSpawner : SimObjectSpawner
 {
+  /// <summary>
+  /// Whom a ship flies for: the military or the civilian player of a faction.
+  /// </summary>
+  public enum FactionPlayerType
+  {
+    Military,
+    Civilian,
+  }
+
+  [Serialize(Optional = true), PortableHash]
+  public HashSet<ID<BuiltinShipTag>> ShipTags;
+
+  /// <summary>
+  /// With a faction player, each ship is one of a faction of the node, picked by its strength
+  /// there, and flies for that faction's player; without, any ship flies for Allegiance.
+  /// </summary>
+  [Serialize(Optional = true), PortableHash]
+  public FactionPlayerType? FactionPlayer;
+
+  [Serialize(Optional = true), PortableHash]
+  public int Allegiance = -1;
+
+  [Serialize(Optional = true), PortableHash]
+  public ID<ShipAIRules>? AI;
+
+  [Serialize(Optional = true), PortableHash]
+  public SpawnedShipFeatures Features;
+
+  [Serialize(Optional = true), PortableHash]
+  public List<ResourceTypeLoadoutRules> ResourceLoadout;
+
+  /// <summary>
+  /// Whether the ships come filled up; without, they hold only their crew and loadout.
+  /// </summary>
+  [Serialize(Optional = true), PortableHash]
+  public bool InitToMax = true;
+
+  /// <summary>
+  /// The ship and its player index.
+  /// </summary>
+  protected override object GetSpawnData(SimRoot sim, int i, int totalCount, Rand rand)
+  {
+    FactionRules faction = null;
+    if (FactionPlayer != null)
+    {
+      using var wheel = TempFloatRouletteWheel<FactionRules>.Alloc();
+      foreach (FactionRules f in GameApp.Rules.Factions)
+        wheel.Add(f, sim.MapNode.GetFactionStrength(f.ID));
+      faction = wheel.PickRandom(rand).Object;
+    }
+
+    Range<int>? tier = sim.Game.Mode is CareerGameModeManager career ? career.GetMapNodeData(sim.MapNode).TierRange : null;
+    BuiltinShipRules ship = GameApp.Rules.BuiltinShips.GetRandomMatchingShip(rand, faction != null ? new[] { faction.ID } : null, tier, null, ShipTags)
+      ?? throw new InvalidOperationException("No built-in ships match the spawner's tags, faction and tier.");
+    int playerIndex = faction == null ? Allegiance
+      : FactionPlayer == FactionPlayerType.Military ? faction.MilitaryPlayerIndex : faction.CivilianPlayerIndex;
+    return (ship, playerIndex);
+  }
+
+  protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID?, Ship, StasisSpawner, int?)> spawned)
+  {
+    var (shipRules, playerIndex) = ((BuiltinShipRules, int))spawnData;
+    var spawner = new StasisShipSpawner(sim, shipRules.ID, loc, Features, rand.UInt64())
+    {
+      AI = AI,
+      Direction = rand.Direction(),
+      PlayerIndex = playerIndex,
+      ResourceLoadout = ResourceLoadout,
+      InitToMax = InitToMax,
+    };
+    if (sim.Stasis.SelfActive)
+    {
+      sim.Stasis.AddStasisSpawner(spawner);
+      spawned.Add((spawner.ReservedObjectID, null, spawner, playerIndex));
+    }
+    else
+    {
+      spawner.Spawn(sim);
+      Ship ship = sim.Ships[spawner.ReservedObjectID];
+      spawned.Add((ship.UniqueID, ship, null, playerIndex));
+    }
+  }
+
   /// <summary>
   /// Rings searched around the wanted location, each a ship's diameter further out, and the tries
   /// on each ring.

@@ -162,7 +162,7 @@ namespace Garvetix.Modes.Career
 
 		/// <summary>
 		/// A new career gives the player the starting money and reputation and puts the starter
-		/// ship at the start node's spawn point.
+		/// ship, filled up with its fuel and crew, at the start node's spawn point.
 		/// </summary>
 		public override void OnGameStarting(bool loaded)
 		{
@@ -174,7 +174,7 @@ namespace Garvetix.Modes.Career
 				foreach (FactionRules faction in GameApp.Rules.Factions)
 					_factionReputations[faction.ID] = Rules.StartingReputation;
 
-				Ship starter = Ship.Load(Init.StarterShipData, Init.StarterShipName, playerIndex: 0, centerOnZero: true);
+				Ship starter = Ship.Load(Init.StarterShipData, Init.StarterShipName, playerIndex: 0, centerOnZero: true, initializeToMax: true);
 				starter.WorldLocation = GetMapNodeData(Game.CurrentMapNode).SpawnPoint;
 				Sim.Ships.Add(starter, giveDefaultCommand: true);
 			}

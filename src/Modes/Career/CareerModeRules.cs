@@ -69,6 +69,12 @@ namespace Garvetix.Modes.Career
 		[Serialize, PortableHash] public float StationOperationalEnemyCheckDistance;
 
 		/// <summary>
+		/// Fills the simulation of a node when it is first made: its spawn point, gates, stations
+		/// and ships.
+		/// </summary>
+		[Serialize, PortableHash] public Generators.Simulation.SimulationGenerator SimGenerator;
+
+		/// <summary>
 		/// Map size choices of a new career; inits store the index of the choice.
 		/// </summary>
 		[Serialize, PortableHash] public Generators.Simulation.MapSize[] MapSizes;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.Career.Comms;
@@ -78,6 +79,7 @@ namespace Garvetix.Modes.Career
 			base.InitSimRoot();
 			Sim.Components.Add(Wanted);
 			Sim.Components.Add(Exploration);
+			Rules.SimGenerator.Generate(Sim, Sim.Rand, true);
 		}
 
 		public override void Dispose()
@@ -101,6 +103,19 @@ namespace Garvetix.Modes.Career
 		{
 			base.OnPartDamaged(ship, part, damage);
 			Wanted.OnShipHit(ship);
+		}
+
+		/// <summary>
+		/// A faction's players are enemies of a human player only while the faction wants that
+		/// player.
+		/// </summary>
+		public override bool AreEnemies(int player1, int player2)
+		{
+			if (GameMode.IsHumanPlayerIndex(player1) && FactionRules.GetFaction(player2) != null)
+				return Wanted.IsPlayerWantedBy(player1, player2);
+			if (GameMode.IsHumanPlayerIndex(player2) && FactionRules.GetFaction(player1) != null)
+				return Wanted.IsPlayerWantedBy(player2, player1);
+			return base.AreEnemies(player1, player2);
 		}
 
 		public void SetShipFameInfo(Ship ship, int fame, int maxFame)

@@ -14,8 +14,8 @@ namespace Garvetix.Modes.Career.Comms
 {
 	/// <summary>
 	/// The comm window's trade page: one row per resource the callee trades, with how much it
-	/// holds, and buttons to buy one unit at the buy price or sell one at the sell price.
-	/// Resources without a sell price cannot be sold.
+	/// holds, and buttons to buy one unit at the buy price or sell one at the sell price, as the
+	/// simulation's mode prices them.
 	/// </summary>
 	internal class CommTradeTab
 	{
@@ -35,26 +35,24 @@ namespace Garvetix.Modes.Career.Comms
 			pageBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
 
 			((MetaShip)callee).GetTotalTradeResources(_resources, _capacities);
-			foreach (ID<ResourceRules> type in _capacities.Keys)
+			foreach (ID<ResourceRules> type in _resources.Keys)
 			{
 				ResourceRules rules = GameApp.Rules.GetResourceRules(type);
+				int buyPrice = game.Sim.Mode.GetResourceBuyCost(type, callee.Metadata.PlayerIndex);
+				int sellPrice = game.Sim.Mode.GetResourceSellRefund(type, callee.Metadata.PlayerIndex);
 
 				var label = new Label();
 				label.TextRenderer.XmlFormatting = true;
 				label.AutoSize.AutoHeightMode = AutoSizeMode.ContentSize;
 				pageBox.AddChild(label);
 
-				var buyBtn = new Button { TextProvider = Strings.KeyStringFmt("CommWindow/BuyFmt", rules.BuyPrice.ToXmlCostString()), Height = 32 };
+				var buyBtn = new Button { TextProvider = Strings.KeyStringFmt("CommWindow/BuyFmt", buyPrice.ToXmlCostString()), Height = 32 };
 				buyBtn.Clicked += (s, e) => _game.NetManager.EnqueueInput(new MPTradeResourceInput(_caller, _callee, type, 1));
 				pageBox.AddChild(buyBtn);
 
-				Button sellBtn = null;
-				if (rules.SellPrice is int sellPrice)
-				{
-					sellBtn = new Button { TextProvider = Strings.KeyStringFmt("CommWindow/SellFmt", sellPrice.ToXmlCostString()), Height = 32 };
-					sellBtn.Clicked += (s, e) => _game.NetManager.EnqueueInput(new MPTradeResourceInput(_caller, _callee, type, -1));
-					pageBox.AddChild(sellBtn);
-				}
+				var sellBtn = new Button { TextProvider = Strings.KeyStringFmt("CommWindow/SellFmt", sellPrice.ToXmlCostString()), Height = 32 };
+				sellBtn.Clicked += (s, e) => _game.NetManager.EnqueueInput(new MPTradeResourceInput(_caller, _callee, type, -1));
+				pageBox.AddChild(sellBtn);
 
 				label.BeforeFrameInput += (s, e) =>
 				{
@@ -63,7 +61,7 @@ namespace Garvetix.Modes.Career.Comms
 					((MetaShip)_callee).GetTotalTradeResources(_resources, _capacities);
 					_resources.TryGetValue(type, out int held);
 					label.TextProvider = Strings.KeyStringFmt("CommWindow/TradeResourceFmt", rules.NameKey, held);
-					buyBtn.SelfInputActive = held > 0 && _game.LocalPlayerMoney >= rules.BuyPrice;
+					buyBtn.SelfInputActive = held > 0 && _game.LocalPlayerMoney >= buyPrice;
 				};
 			}
 		}
@@ -95,27 +93,27 @@ namespace Garvetix.Modes.Career.Comms
 				if (Caller is null || Callee is null || Amount == 0)
 					return;
 
-				ResourceRules rules = GameApp.Rules.GetResourceRules(ResourceType);
+				int buyPrice = game.Sim.Mode.GetResourceBuyCost(ResourceType, Callee.Metadata.PlayerIndex);
 				PlayerState player = game.GetPlayerState(playerIndex, true);
 				MetaShip caller = Caller;
 				MetaShip callee = Callee;
 
 				if (Amount > 0)
 				{
-					int affordable = rules.BuyPrice > 0 ? Math.Min(Amount, player.Money / rules.BuyPrice) : Amount;
+					int affordable = buyPrice > 0 ? Math.Min(Amount, player.Money / buyPrice) : Amount;
 					int moved = callee.RemoveResources(ResourceType, affordable);
 					int taken = caller.AddResources(ResourceType, moved);
 					if (taken < moved)
 						callee.AddResources(ResourceType, moved - taken);
-					player.Money -= taken * rules.BuyPrice;
+					player.Money -= taken * buyPrice;
 				}
-				else if (rules.SellPrice is int sellPrice)
+				else
 				{
 					int moved = caller.RemoveResources(ResourceType, -Amount);
 					int taken = callee.AddResources(ResourceType, moved);
 					if (taken < moved)
 						caller.AddResources(ResourceType, moved - taken);
-					player.Money += taken * sellPrice;
+					player.Money += taken * game.Sim.Mode.GetResourceSellRefund(ResourceType, Callee.Metadata.PlayerIndex);
 				}
 			}
 		}
