@@ -7,6 +7,7 @@ using Garvetix.Modes.Career;
 using Garvetix.Data;
 using Garvetix.Modes.Career.Comms;
 using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.Missions.Objectives;
 using Garvetix.Modes.Career.TechTree;
 using Garvetix.Ships.Parts;
 using Halfling;
@@ -132,6 +133,48 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>What a career player does with the comms tool: hail the station and use its window.</summary>
+	static class CareerComms
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		public static Ships.Ship Station => Root.Sim.Ships.Single(s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+
+		public static CommWindow? Window => Root.Gui.FloatingWindows.Descendants.OfType<CommWindow>().SingleOrDefault();
+
+		/// <summary>The button whose text has this key, formatted or not.</summary>
+		public static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
+			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
+
+		/// <summary>
+		/// The player selects the ship, opens the comms tool and hails the station; its window opens on the tab of this
+		/// tooltip.
+		/// </summary>
+		public static CommWindow Hail(GameFixture game, string tab)
+		{
+			if (game.Run(() => Window) is { } open)
+			{
+				game.Run(() => open.CloseButton.PerformClick());
+				game.WaitFor(() => Window == null);
+			}
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(CareerGame.Player));
+			game.Frames(2);
+			game.Run(() => CareerTests.ByTip<ToggledImageButton>(Root.Gui.ShipGui, "Hud/CommsTip").PerformClick());
+			game.WaitFor(() => CareerGame.Career.CommsToolbox.Descendants.OfType<Button>().Any(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }));
+			game.Run(() =>
+			{
+				var toolbox = CareerGame.Career.CommsToolbox;
+				Assert.False(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
+				Btn(toolbox, "CommsBox/Hail").PerformClick();
+			});
+			game.WaitFor(() => Window != null);
+			var window = game.Run(() => Window!);
+			game.Run(() => CareerTests.ByTip<ImageListItem>(window, tab).PerformClick());
+			game.Frames(2);
+			return window;
+		}
+	}
+
 	/// <summary>The start node's station, hailed through the comms tool.</summary>
 	public class CareerCommsTests : IClassFixture<CareerGame>
 	{
@@ -141,54 +184,24 @@ namespace Garvetix.Tests
 
 		static GameRoot Root => CareerGame.Current!;
 
-		static Ships.Ship Station => Root.Sim.Ships.Single(s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+		static Ships.Ship Station => CareerComms.Station;
 
-		static CommWindow? Window => Root.Gui.FloatingWindows.Descendants.OfType<CommWindow>().SingleOrDefault();
+		static Button Btn(Widget root, string key) => CareerComms.Btn(root, key);
 
-		/// <summary>The button whose text has this key, formatted or not.</summary>
-		static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
-			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
-
-		/// <summary>
-		/// The player selects the ship, opens the comms tool and hails the station; its window opens on the tab of this
-		/// tooltip.
-		/// </summary>
-		CommWindow Hail(string tab)
-		{
-			if (_game.Run(() => Window) is { } open)
-			{
-				_game.Run(() => open.CloseButton.PerformClick());
-				_game.WaitFor(() => Window == null);
-			}
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(CareerGame.Player));
-			_game.Frames(2);
-			_game.Run(() => CareerTests.ByTip<ToggledImageButton>(Root.Gui.ShipGui, "Hud/CommsTip").PerformClick());
-			_game.WaitFor(() => CareerGame.Career.CommsToolbox.Descendants.OfType<Button>().Any(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }));
-			_game.Run(() =>
-			{
-				var toolbox = CareerGame.Career.CommsToolbox;
-				Assert.False(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
-				Btn(toolbox, "CommsBox/Hail").PerformClick();
-			});
-			_game.WaitFor(() => Window != null);
-			var window = _game.Run(() => Window!);
-			_game.Run(() => CareerTests.ByTip<ImageListItem>(window, tab).PerformClick());
-			_game.Frames(2);
-			return window;
-		}
+		CommWindow Hail(string tab) => CareerComms.Hail(_game, tab);
 
 		[Fact]
-		public void TheStationAnswersAHailWithItsHireTradeAndTechs()
+		public void TheStationAnswersAHailWithItsMissionsHireTradeAndTechs()
 		{
-			var window = Hail("CommWindow/Trade");
+			var window = Hail("CommWindow/Missions");
 			_game.Run(() =>
 			{
-				// The comms tool closed once the station answered; the window is the station's, with its tabs.
+				// The comms tool closed once the station answered; the window is the station's, with its four tabs.
 				Assert.False(CareerGame.Career.CommsToolbox.SelfActive);
 				Assert.Same(Station, window.Callee);
 				Assert.Equal(Station.Metadata.PlainShipName, window.TitleText);
 				var tabs = window.Descendants.OfType<ImageListItem>().Select(i => ((Localization.KeyString)i.ToolTips.TextProvider!).Key);
-				Assert.Equal(new[] { "CommWindow/HireCrew", "CommWindow/Trade", "CommWindow/Techs" }, tabs);
+				Assert.Equal(new[] { "CommWindow/Missions", "CommWindow/HireCrew", "CommWindow/Trade", "CommWindow/Techs" }, tabs);
 			});
 		}
 
@@ -243,6 +256,107 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => CareerGame.Career.Techs.IsTechUnlocked(armor.ID));
 			Assert.Equal(money - armor.Cost, _game.Run(() => Root.LocalPlayerMoney));
 			Assert.False(_game.Run(() => CareerGame.Career.Techs.IsPartLocked(new ID<PartRules>("garvetix.armor"))));
+		}
+	}
+
+	/// <summary>A career of its own, whose player takes a mission to the next node.</summary>
+	public class CareerJourneyTests
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		[Fact]
+		public void AVisitMissionIsPaidOnceTheShipJumpsThroughAGateToANodeTheGeneratorFilledByItsTier()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			void Wait(string step, Func<bool> condition, int seconds = 30)
+			{
+				try
+				{
+					game.WaitFor(condition, TimeSpan.FromSeconds(seconds));
+				}
+				catch (TimeoutException)
+				{
+					throw new TimeoutException(step);
+				}
+			}
+			// The view (the map's or the system's) zoomed out with the mouse wheel until the point is on the screen.
+			void ZoomOutUntilOnScreen(string what, Func<Halfling.Geometry.Vector2> screenPoint)
+			{
+				game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
+				for (int i = 0; game.Run(screenPoint) is var at && (at.X < 50 || at.X > 1550 || at.Y < 50 || at.Y > 850); i++)
+				{
+					if (i == 20)
+						throw new TimeoutException($"{what} at {at}, off the screen");
+					game.Run(() => App.Input.Mouse.Scroll(-1));
+					game.Frames(10);
+				}
+			}
+			var player = game.Run(() => CareerGame.Player);
+			var gate = game.Run(() => Root.Sim.Ships.First(s => s.TryGetSpecialComponent<Ships.Special.FtlGate>(out _)));
+			var to = game.Run(() => gate.TryGetSpecialComponent<Ships.Special.FtlGate>(out var g) ? g.DestinationNode! : null!);
+
+			// The station offers a visit to each node next to the start; the player accepts the one to the gate's node.
+			var window = CareerComms.Hail(game, "CommWindow/Missions");
+			var mission = game.Run(() => window.Callee.AI!.GetProvidedMissions(player).Single(m => m.Objectives.OfType<GotoNodeObjective>().Single().MapNodeID == to.UniqueID));
+			string title = game.Run(() => mission.GetTitle().Text);
+			Assert.Equal($"Visit {game.Run(() => to.Name)}", title);
+			game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
+				.ElementAt(window.Callee.AI!.GetProvidedMissions(player).ToList().IndexOf(mission)).PerformClick());
+			Wait("accepted", () => CareerGame.Career.Missions.Contains(mission));
+			game.Run(() => window.CloseButton.PerformClick());
+
+			// The career log lists it.
+			game.Run(() => CareerTests.ByTip<ImageButton>(Root.Gui.MenuBar, "CareerLog/Title").PerformClick());
+			Wait("log", () => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Any());
+			Assert.Contains(title, game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last().Descendants.OfType<Label>().Select(l => l.Text).ToList()));
+			game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last().CloseButton.PerformClick());
+
+			// The course plotted on the map to the node, the ship sent onto the gate readies its drive there, and jumps.
+			game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			Wait("map", () => Root.ShowMap && Root.MapDisplayFactor == 1);
+			ZoomOutUntilOnScreen("node", () => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location));
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("GalaxyMap/PlotCourseTip").IsSelected = true);
+			ShipJobs.Click(game, game.Run(() => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location)));
+			Wait("course", () => Root.DestinationMapNode.Confirmed == to && Root.ShowMap);
+			game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			Wait("sim", () => !Root.ShowMap && Root.MapDisplayFactor == 0);
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
+			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
+			ZoomOutUntilOnScreen("gate", () => ShipJobs.ToScreen(gate.WorldCenter));
+			// At double speed, the ship is sent onto the gate.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/MoveTip").IsSelected = true);
+			ShipJobs.Click(game, game.Run(() => ShipJobs.ToScreen(gate.WorldCenter)));
+			Assert.IsType<Ships.Commands.FtlGateJumpCommand>(game.Run(() => player.Commands.CurDisplayedCommand));
+			var jump = game.Run(() => ShipJobs.ByTip<Button>("Hud/FtlDoJumpTip"));
+			Wait("ready", () => Root.Gui.FtlJumpGui.SelfActive && jump.SelfInputActive, 120);
+			(int money, int fame) before = game.Run(() => (Root.LocalPlayerMoney, CareerGame.Career.PlayerFame));
+			game.Run(() => jump.PerformClick());
+			Wait("jumped", () => Root.CurrentMapNode == to && !Root.IsDoingNodeJump && Root.Sim.Ships.Contains(player), 60);
+
+			// Arrived: the mission is done and paid, and leaves the list.
+			Wait("paid", () => !CareerGame.Career.Missions.Contains(mission));
+			Assert.Equal((before.money + mission.RewardMoney, before.fame + mission.RewardFame), game.Run(() => (Root.LocalPlayerMoney, CareerGame.Career.PlayerFame)));
+			Assert.True(mission.RewardMoney > 0);
+
+			// The node has its own station and gates, and pirates of its tiers.
+			game.Run(() =>
+			{
+				var tiers = CareerGame.Career.GetMapNodeData(to).TierRange!.Value;
+				var ships = Root.Sim.Ships.ToList();
+				Assert.Single(ships, s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+				Assert.Equal(to.Connections.Count, ships.Count(s => s.TryGetSpecialComponent<Ships.Special.FtlGate>(out _)));
+				var pirates = ships.Where(s => s.Metadata.PlayerIndex == 1).ToList();
+				Assert.NotEmpty(pirates);
+				Assert.All(pirates, p =>
+				{
+					Assert.True(p.IsEnemiesWith(player));
+					var builtin = GameApp.Rules.BuiltinShips[p.SpecialComponents.OfType<Simulation.Stasis.StasisShipSpawner.StasisHandler>().Single().OriginalSpawner.ShipID];
+					Assert.Contains(new ID<BuiltinShipTag>("garvetix.pirate"), builtin.Tags!);
+					Assert.InRange(builtin.Tier!.Value, tiers.Min, tiers.Max);
+				});
+			});
 		}
 	}
 

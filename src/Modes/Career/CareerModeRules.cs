@@ -60,6 +60,11 @@ namespace Garvetix.Modes.Career
 		[Serialize, PortableHash] public MissionCategory[] MissionCategories;
 
 		/// <summary>
+		/// The missions stations offer to visit the nodes next to theirs.
+		/// </summary>
+		[Serialize, PortableHash] public SystemVisitMissionsRules SystemVisitMissions;
+
+		/// <summary>
 		/// Ships with any of these tags keep AI ships at AIStationAvoidanceDistance.
 		/// </summary>
 		[Serialize, PortableHash] public HashSet<ID<IAvoidableDoodad>> AIStationAvoidanceTags;

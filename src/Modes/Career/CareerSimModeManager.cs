@@ -1,13 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Garvetix.Factions;
+using Garvetix.GalaxyMap;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.Career.Comms;
+using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.Missions.Objectives;
+using Garvetix.Modes.Career.Missions.Rewards;
 using Garvetix.Modes.Career.TradeRoutes;
 using Garvetix.Ships;
+using Garvetix.Ships.AI;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Special;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Serialization;
@@ -80,6 +87,34 @@ namespace Garvetix.Modes.Career
 			Sim.Components.Add(Wanted);
 			Sim.Components.Add(Exploration);
 			Rules.SimGenerator.Generate(Sim, Sim.Rand, true);
+			CreateSystemVisitMissions();
+		}
+
+		/// <summary>
+		/// Each operating station that provides missions offers one to visit each node next to
+		/// this one, when the player has the fame the node's lowest tier asks for.
+		/// </summary>
+		void CreateSystemVisitMissions()
+		{
+			SystemVisitMissionsRules rules = Rules.SystemVisitMissions;
+			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			{
+				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is not { } provider)
+					continue;
+
+				foreach (MapNode node in Sim.MapNode.Connections)
+				{
+					rules.FamePrereqPerLowTier.TryGetValue(GameMode.GetMapNodeData(node).TierRange?.Min ?? 0, out int fame);
+					if (GameMode.PlayerFame < fame)
+						continue;
+
+					var mission = new Mission(Game, rules.Metatype, station.PhysicalShip.UniqueID);
+					mission.AddObjective(new GotoNodeObjective(node));
+					foreach (RewardSpawner reward in rules.Rewards)
+						reward.SpawnReward(mission, Sim.Rand);
+					provider.Missions.AddMission(mission);
+				}
+			}
 		}
 
 		public override void Dispose()
