@@ -465,7 +465,21 @@ namespace Garvetix.Tests
 			Assert.Null(Lock("garvetix.armor"));
 			Assert.NotNull(Lock("garvetix.cannon"));
 
-			// A quick-save loads back as the same career: money, techs, starter ship, galaxy and reputations.
+			// A mission of the station's accepted.
+			var (mission, offered) = game.Run(() =>
+			{
+				var station = CareerComms.Station;
+				var missions = station.AI!.GetProvidedMissions(CareerGame.Player);
+				var m = missions[0];
+				CareerGame.Current!.NetManager.EnqueueInput(new CommMissionsTab.MPAcceptMissionInput(CareerGame.Player, station, 0));
+				return (m.GetTitle().Text, missions.Count - 1);
+			});
+			game.WaitFor(() => CareerGame.Career.Missions.Count == 1);
+
+			// A quick-save loads back as the same career: money, techs, starter ship, galaxy, reputations, the system's
+			// station and gates, and the missions, accepted and offered.
+			string System() => game.Run(() => string.Join(";", CareerGame.Current!.Sim.Ships.Select(s => $"{s.Metadata.PlainShipName} {s.Metadata.PlayerIndex} {s.AI?.Rules.ID}").OrderBy(t => t)));
+			string system = System();
 			var saved = game.Run(() => CareerGame.Current!);
 			string Galaxy() => game.Run(() => string.Join(";", CareerGame.Current!.Map.Nodes.Select(n =>
 				$"{n.Location} {CareerGame.Career.GetMapNodeData(n).TierRange} {CareerGame.Career.GetMapNodeData(n).IsInitNode} {n.ControllingFaction}")));
@@ -487,6 +501,12 @@ namespace Garvetix.Tests
 			// The explored sectors load back: the corners of the sector grid, outside the unexplored radius, stay explored.
 			Assert.True(game.Run(() => ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration.IsExplored(new Halfling.Geometry.Vector2(0.95f, 0.95f) * GameApp.Rules.CareerMode.Exploration.UnexploredRadius)));
 			Assert.All(GameApp.Rules.Factions, f => Assert.Equal(0, game.Run(() => CareerGame.Career.GetFactionReputation(f.ID))));
+			Assert.Equal(system, System());
+			Assert.Equal(new[] { mission }, game.Run(() => CareerGame.Career.Missions.Select(m => m.GetTitle().Text).ToArray()));
+			Assert.True(game.Run(() => CareerGame.Career.Missions[0].Objectives.Single().IsActive));
+			// The station answers a hail again, and offers the missions that were left.
+			var window = CareerComms.Hail(game, "CommWindow/Missions");
+			Assert.Equal(offered, game.Run(() => window.Descendants.OfType<Button>().Count(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })));
 		}
 	}
 }
