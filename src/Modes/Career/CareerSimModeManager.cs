@@ -117,6 +117,20 @@ namespace Garvetix.Modes.Career
 			}
 		}
 
+		/// <summary>
+		/// A loaded simulation gets the wanted status and exploration running again, as InitSimRoot
+		/// gives a new one.
+		/// </summary>
+		public override void OnSimStarting(bool loaded)
+		{
+			base.OnSimStarting(loaded);
+			if (loaded)
+			{
+				Sim.Components.Add(Wanted);
+				Sim.Components.Add(Exploration);
+			}
+		}
+
 		public override void Dispose()
 		{
 			base.Dispose();
