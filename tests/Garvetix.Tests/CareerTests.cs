@@ -91,6 +91,23 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AFreighterComesOutOfAGateAndSellsFuelToTheStation()
+		{
+			var fuel = new ID<Resources.ResourceRules>("garvetix.fuel");
+			var trader = new ID<Ships.AI.ShipAIRules>("garvetix.trader");
+			int Sold() => CareerComms.Station.Resources.GetResourceTotal(fuel);
+			_game.WaitFor(() => Sold() > 0, TimeSpan.FromSeconds(180));
+			_game.Run(() =>
+			{
+				// A freighter of a faction of the node, which came in full, sold the station what it wanted of its fuel.
+				int full = GameApp.Rules.CareerMode.TradeRoutes.TradeShips.Values.First().StorageCapacities.ByResource[fuel];
+				Assert.InRange(Sold(), 5, 10);
+				Assert.Contains(CareerGame.Current!.Sim.Ships, s => s.AI?.Rules.ID == trader && s.Resources.GetResourceTotal(fuel) == full - Sold()
+					&& GameApp.Rules.Factions.Any(f => f.CivilianPlayerIndex == s.Metadata.PlayerIndex && CareerGame.Current.CurrentMapNode.GetFactionStrength(f.ID) > 0));
+			});
+		}
+
+		[Fact]
 		public void TheSpaceAroundThePlayersShipIsExploredAndTheRestOfTheUnexploredRadiusIsDark()
 		{
 			_game.Frames(2);
@@ -163,9 +180,11 @@ namespace Garvetix.Tests
 			game.WaitFor(() => CareerGame.Career.CommsToolbox.Descendants.OfType<Button>().Any(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }));
 			game.Run(() =>
 			{
+				// The station's row of the list, by its name.
 				var toolbox = CareerGame.Career.CommsToolbox;
 				Assert.False(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
-				Btn(toolbox, "CommsBox/Hail").PerformClick();
+				toolbox.Descendants.OfType<Button>().Single(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }
+					&& b.ParentWidget!.Descendants.OfType<Label>().Any(l => l.Text == Station.Metadata.PlainShipName)).PerformClick();
 			});
 			game.WaitFor(() => Window != null);
 			var window = game.Run(() => Window!);

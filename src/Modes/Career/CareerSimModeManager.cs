@@ -51,6 +51,7 @@ namespace Garvetix.Modes.Career
 		[Serialize(Optional = true, ReadContentOnly = true)]
 		public ExplorationManager Exploration { get; }
 
+		[Serialize(Optional = true, ReadContentOnly = true)]
 		public TradeRoutesManager TradeRoutes { get; }
 
 		/// <summary>
@@ -86,6 +87,7 @@ namespace Garvetix.Modes.Career
 			base.InitSimRoot();
 			Sim.Components.Add(Wanted);
 			Sim.Components.Add(Exploration);
+			Sim.Components.Add(TradeRoutes);
 			Rules.SimGenerator.Generate(Sim, Sim.Rand, true);
 			CreateSystemVisitMissions();
 		}
@@ -118,8 +120,8 @@ namespace Garvetix.Modes.Career
 		}
 
 		/// <summary>
-		/// A loaded simulation gets the wanted status and exploration running again, as InitSimRoot
-		/// gives a new one.
+		/// A loaded simulation gets the wanted status, exploration and trade routes running again, as
+		/// InitSimRoot gives a new one.
 		/// </summary>
 		public override void OnSimStarting(bool loaded)
 		{
@@ -128,6 +130,7 @@ namespace Garvetix.Modes.Career
 			{
 				Sim.Components.Add(Wanted);
 				Sim.Components.Add(Exploration);
+				Sim.Components.Add(TradeRoutes);
 			}
 		}
 
@@ -136,6 +139,7 @@ namespace Garvetix.Modes.Career
 			base.Dispose();
 			Sim.Components.Remove(Wanted);
 			Sim.Components.Remove(Exploration);
+			Sim.Components.Remove(TradeRoutes);
 		}
 
 		public override void GetIntegrityHash(IntegrityHash iHash)
