@@ -1,7 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using Garvetix.Factions;
+using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Resources;
 using Garvetix.Ships;
@@ -181,7 +180,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
 			}
 
 			// What the receiver has no room for stays with the giver.
-			static void Move(MetaShip from, MetaShip to, Data.ID<ResourceRules> type, int amount)
+			static void Move(MetaShip from, MetaShip to, ID<ResourceRules> type, int amount)
 			{
 				int moved = from.RemoveResources(type, amount);
 				from.AddResources(type, moved - to.AddResources(type, moved));
