@@ -7,6 +7,7 @@ using Garvetix.Modes.Career;
 using Garvetix.Data;
 using Garvetix.Modes.Career.Comms;
 using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.Missions.Objectives;
 using Garvetix.Modes.Career.TechTree;
 using Garvetix.Ships.Parts;
 using Halfling;
@@ -36,6 +37,9 @@ namespace Garvetix.Tests
 
 		internal static CareerGameModeManager Career => (CareerGameModeManager)Current!.Mode;
 
+		/// <summary>The player's ship.</summary>
+		internal static Ships.Ship Player => Current!.Sim.Ships.HumanPlayerShips.Single();
+
 		public void Dispose()
 		{
 			Game.Dispose();
@@ -59,10 +63,11 @@ namespace Garvetix.Tests
 				CareerGameModeManager career = CareerGame.Career;
 				CareerModeRules rules = GameApp.Rules.CareerMode;
 
-				// The starter ship of the rules is the player's, in the start node's simulation.
-				var ship = game.Sim.Ships.Single();
+				// The starter ship of the rules is the player's, in the start node's simulation, with fuel for its drive.
+				var ship = CareerGame.Player;
 				Assert.Equal(rules.StarterShips[0].Ship.ShipName, ship.Metadata.PlainShipName);
 				Assert.True(ship.IsLocalPlayerShip);
+				Assert.True(ship.Ftl.GetTotalFuel() > 0);
 				Assert.Equal(rules.StartingMoney, game.LocalPlayerMoney);
 				Assert.Equal(0, career.PlayerFame);
 				Assert.Contains(game.Gui.CurrenciesBox.Children, w => w is PlayerFameLabel);
@@ -86,22 +91,20 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void TheCommsToolOfTheSelectedShipListsTheShipsItCanCall()
+		public void AFreighterComesOutOfAGateAndSellsFuelToTheStation()
 		{
-			_game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(CareerGame.Current!.Sim.Ships.Single()));
-			_game.Frames(2);
-			_game.Run(() => ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick());
-			_game.Frames(2);
+			var fuel = new ID<Resources.ResourceRules>("garvetix.fuel");
+			var trader = new ID<Ships.AI.ShipAIRules>("garvetix.trader");
+			int Sold() => CareerComms.Station.Resources.GetResourceTotal(fuel);
+			_game.WaitFor(() => Sold() > 0, TimeSpan.FromSeconds(180));
 			_game.Run(() =>
 			{
-				var toolbox = CareerGame.Career.CommsToolbox;
-				Assert.True(toolbox.IsActive);
-				// The start node holds no other ship.
-				Assert.True(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
-				ByTip<ToggledImageButton>(CareerGame.Current!.Gui.ShipGui, "Hud/CommsTip").PerformClick();
+				// A freighter of a faction of the node, which came in full, sold the station what it wanted of its fuel.
+				int full = GameApp.Rules.CareerMode.TradeRoutes.TradeShips.Values.First().StorageCapacities.ByResource[fuel];
+				Assert.InRange(Sold(), 5, 10);
+				Assert.Contains(CareerGame.Current!.Sim.Ships, s => s.AI?.Rules.ID == trader && s.Resources.GetResourceTotal(fuel) == full - Sold()
+					&& GameApp.Rules.Factions.Any(f => f.CivilianPlayerIndex == s.Metadata.PlayerIndex && CareerGame.Current.CurrentMapNode.GetFactionStrength(f.ID) > 0));
 			});
-			_game.Frames(2);
-			Assert.False(_game.Run(() => CareerGame.Career.CommsToolbox.SelfActive));
 		}
 
 		[Fact]
@@ -111,7 +114,7 @@ namespace Garvetix.Tests
 			_game.Run(() =>
 			{
 				var exploration = ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration;
-				var ship = CareerGame.Current.Sim.Ships.Single();
+				var ship = CareerGame.Player;
 				float radius = GameApp.Rules.CareerMode.Exploration.UnexploredRadius;
 				// The ship's sight explores where it is; the far side of the unexplored radius stays dark, and space past it is open.
 				Assert.True(exploration.IsExplored(ship.DetWorldCenter));
@@ -120,7 +123,7 @@ namespace Garvetix.Tests
 			});
 		}
 
-		static T ByTip<T>(Widget root, string key) where T : Widget
+		internal static T ByTip<T>(Widget root, string key) where T : Widget
 			=> root.Descendants.OfType<T>().Single(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
 
 		[Fact]
@@ -147,13 +150,242 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>What a career player does with the comms tool: hail the station and use its window.</summary>
+	static class CareerComms
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		public static Ships.Ship Station => Root.Sim.Ships.Single(s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+
+		public static CommWindow? Window => Root.Gui.FloatingWindows.Descendants.OfType<CommWindow>().SingleOrDefault();
+
+		/// <summary>The button whose text has this key, formatted or not.</summary>
+		public static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
+			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
+
+		/// <summary>
+		/// The player selects the ship, opens the comms tool and hails the station; its window opens on the tab of this
+		/// tooltip.
+		/// </summary>
+		public static CommWindow Hail(GameFixture game, string tab)
+		{
+			if (game.Run(() => Window) is { } open)
+			{
+				game.Run(() => open.CloseButton.PerformClick());
+				game.WaitFor(() => Window == null);
+			}
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(CareerGame.Player));
+			game.Frames(2);
+			game.Run(() => CareerTests.ByTip<ToggledImageButton>(Root.Gui.ShipGui, "Hud/CommsTip").PerformClick());
+			game.WaitFor(() => CareerGame.Career.CommsToolbox.Descendants.OfType<Button>().Any(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }));
+			game.Run(() =>
+			{
+				// The station's row of the list, by its name.
+				var toolbox = CareerGame.Career.CommsToolbox;
+				Assert.False(TestWidgets.Find<Label>(toolbox, "CommsBox/NoShips").SelfActive);
+				toolbox.Descendants.OfType<Button>().Single(b => b.TextProvider is Localization.KeyString { Key: "CommsBox/Hail" }
+					&& b.ParentWidget!.Descendants.OfType<Label>().Any(l => l.Text == Station.Metadata.PlainShipName)).PerformClick();
+			});
+			game.WaitFor(() => Window != null);
+			var window = game.Run(() => Window!);
+			game.Run(() => CareerTests.ByTip<ImageListItem>(window, tab).PerformClick());
+			game.Frames(2);
+			return window;
+		}
+	}
+
+	/// <summary>The start node's station, hailed through the comms tool.</summary>
+	public class CareerCommsTests : IClassFixture<CareerGame>
+	{
+		readonly GameFixture _game;
+
+		public CareerCommsTests(CareerGame career) => _game = career.Game;
+
+		static GameRoot Root => CareerGame.Current!;
+
+		static Ships.Ship Station => CareerComms.Station;
+
+		static Button Btn(Widget root, string key) => CareerComms.Btn(root, key);
+
+		CommWindow Hail(string tab) => CareerComms.Hail(_game, tab);
+
+		[Fact]
+		public void TheStationAnswersAHailWithItsMissionsHireTradeAndTechs()
+		{
+			var window = Hail("CommWindow/Missions");
+			_game.Run(() =>
+			{
+				// The comms tool closed once the station answered; the window is the station's, with its four tabs.
+				Assert.False(CareerGame.Career.CommsToolbox.SelfActive);
+				Assert.Same(Station, window.Callee);
+				Assert.Equal(Station.Metadata.PlainShipName, window.TitleText);
+				var tabs = window.Descendants.OfType<ImageListItem>().Select(i => ((Localization.KeyString)i.ToolTips.TextProvider!).Key);
+				Assert.Equal(new[] { "CommWindow/Missions", "CommWindow/HireCrew", "CommWindow/Trade", "CommWindow/Techs" }, tabs);
+			});
+		}
+
+		[Fact]
+		public void TheTradeTabSellsAndBuysFuelForItsPrices()
+		{
+			var window = Hail("CommWindow/Trade");
+			var fuel = new ID<Resources.ResourceRules>("garvetix.fuel");
+			int price = GameApp.Rules.GetResourceRules(fuel).BuyPrice;
+			int Fuel() => CareerGame.Player.Resources.GetResourceTotal(fuel);
+			(int money, int fuel) before = _game.Run(() => (Root.LocalPlayerMoney, Fuel()));
+
+			// One unit sold to the station and bought back, each for the price on its button.
+			_game.Run(() => Assert.Equal(price.ToXmlCostString(), ((Localization.FormattedKeyString)Btn(window, "CommWindow/SellFmt").TextProvider!).Args[0]));
+			_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money + price);
+			Assert.Equal(before.fuel - 1, _game.Run(Fuel));
+			_game.WaitFor(() => Btn(window, "CommWindow/BuyFmt").SelfInputActive);
+			_game.Run(() => Btn(window, "CommWindow/BuyFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money);
+			Assert.Equal(before.fuel, _game.Run(Fuel));
+		}
+
+		[Fact]
+		public void TheHireTabHiresACrewMemberForTheHireCost()
+		{
+			// The player's ship has lost one of its crew.
+			_game.Run(() => CareerGame.Player.Crew.Assigned[^1].Delete(false));
+			var window = Hail("CommWindow/HireCrew");
+			(int money, int crew, int stationCrew) before = _game.Run(() => (Root.LocalPlayerMoney, CareerGame.Player.Crew.Assigned.Count, Station.Crew.Assigned.Count));
+
+			_game.Run(() => Btn(window, "CommWindow/HireCrewFmt").PerformClick());
+			_game.WaitFor(() => Root.LocalPlayerMoney == before.money - GameApp.Rules.CareerMode.CrewHireCost);
+			Assert.Equal(before.crew + 1, _game.Run(() => CareerGame.Player.Crew.Assigned.Count));
+			Assert.Equal(before.stationCrew - 1, _game.Run(() => Station.Crew.Assigned.Count));
+			// The ship is full again: no more hiring.
+			_game.Frames(2);
+			Assert.False(_game.Run(() => Btn(window, "CommWindow/HireCrewFmt").SelfInputActive));
+		}
+
+		[Fact]
+		public void TheTechsTabSellsATechThatUnlocksItsParts()
+		{
+			var window = Hail("CommWindow/Techs");
+			var armor = GameApp.Rules.CareerMode.TechsByID[new ID<TechRules>("garvetix.armor_plating")];
+			int money = _game.Run(() => Root.LocalPlayerMoney);
+
+			// The techs on sale are those whose prerequisites are met: armor plating, not yet cannons.
+			_game.Run(() => Assert.Equal(new[] { armor.NameKey.Key }, window.Descendants.OfType<Label>()
+				.Select(l => l.TextProvider).OfType<Localization.FormattedKeyString>().Where(f => f.Key == "CommWindow/TechFmt").Select(f => ((Localization.KeyString)f.Args[0]).Key)));
+			_game.Run(() => Btn(window, "CommWindow/BuyTech").PerformClick());
+			_game.WaitFor(() => CareerGame.Career.Techs.IsTechUnlocked(armor.ID));
+			Assert.Equal(money - armor.Cost, _game.Run(() => Root.LocalPlayerMoney));
+			Assert.False(_game.Run(() => CareerGame.Career.Techs.IsPartLocked(new ID<PartRules>("garvetix.armor"))));
+		}
+	}
+
+	/// <summary>A career of its own, whose player takes a mission to the next node.</summary>
+	public class CareerJourneyTests
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		[Fact]
+		public void AVisitMissionIsPaidOnceTheShipJumpsThroughAGateToANodeTheGeneratorFilledByItsTier()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			void Wait(string step, Func<bool> condition, int seconds = 30)
+			{
+				try
+				{
+					game.WaitFor(condition, TimeSpan.FromSeconds(seconds));
+				}
+				catch (TimeoutException)
+				{
+					throw new TimeoutException(step);
+				}
+			}
+			// The view (the map's or the system's) zoomed out with the mouse wheel until the point is on the screen.
+			void ZoomOutUntilOnScreen(string what, Func<Halfling.Geometry.Vector2> screenPoint)
+			{
+				game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
+				for (int i = 0; game.Run(screenPoint) is var at && (at.X < 50 || at.X > 1550 || at.Y < 50 || at.Y > 850); i++)
+				{
+					if (i == 20)
+						throw new TimeoutException($"{what} at {at}, off the screen");
+					game.Run(() => App.Input.Mouse.Scroll(-1));
+					game.Frames(10);
+				}
+			}
+			var player = game.Run(() => CareerGame.Player);
+			var gate = game.Run(() => Root.Sim.Ships.First(s => s.TryGetSpecialComponent<Ships.Special.FtlGate>(out _)));
+			var to = game.Run(() => gate.TryGetSpecialComponent<Ships.Special.FtlGate>(out var g) ? g.DestinationNode! : null!);
+
+			// The station offers a visit to each node next to the start; the player accepts the one to the gate's node.
+			var window = CareerComms.Hail(game, "CommWindow/Missions");
+			var mission = game.Run(() => window.Callee.AI!.GetProvidedMissions(player).Single(m => m.Objectives.OfType<GotoNodeObjective>().Single().MapNodeID == to.UniqueID));
+			string title = game.Run(() => mission.GetTitle().Text);
+			Assert.Equal($"Visit {game.Run(() => to.Name)}", title);
+			game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
+				.ElementAt(window.Callee.AI!.GetProvidedMissions(player).ToList().IndexOf(mission)).PerformClick());
+			Wait("accepted", () => CareerGame.Career.Missions.Contains(mission));
+			game.Run(() => window.CloseButton.PerformClick());
+
+			// The career log lists it.
+			game.Run(() => CareerTests.ByTip<ImageButton>(Root.Gui.MenuBar, "CareerLog/Title").PerformClick());
+			Wait("log", () => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Any());
+			Assert.Contains(title, game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last().Descendants.OfType<Label>().Select(l => l.Text).ToList()));
+			game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last().CloseButton.PerformClick());
+
+			// The course plotted on the map to the node, the ship sent onto the gate readies its drive there, and jumps.
+			game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			Wait("map", () => Root.ShowMap && Root.MapDisplayFactor == 1);
+			ZoomOutUntilOnScreen("node", () => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location));
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("GalaxyMap/PlotCourseTip").IsSelected = true);
+			ShipJobs.Click(game, game.Run(() => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location)));
+			Wait("course", () => Root.DestinationMapNode.Confirmed == to && Root.ShowMap);
+			game.Run(() => Root.Gui.ToggleMapButton.PerformClick());
+			Wait("sim", () => !Root.ShowMap && Root.MapDisplayFactor == 0);
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
+			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
+			ZoomOutUntilOnScreen("gate", () => ShipJobs.ToScreen(gate.WorldCenter));
+			// At double speed, the ship is sent onto the gate.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/MoveTip").IsSelected = true);
+			ShipJobs.Click(game, game.Run(() => ShipJobs.ToScreen(gate.WorldCenter)));
+			Assert.IsType<Ships.Commands.FtlGateJumpCommand>(game.Run(() => player.Commands.CurDisplayedCommand));
+			var jump = game.Run(() => ShipJobs.ByTip<Button>("Hud/FtlDoJumpTip"));
+			Wait("ready", () => Root.Gui.FtlJumpGui.SelfActive && jump.SelfInputActive, 120);
+			(int money, int fame) before = game.Run(() => (Root.LocalPlayerMoney, CareerGame.Career.PlayerFame));
+			game.Run(() => jump.PerformClick());
+			Wait("jumped", () => Root.CurrentMapNode == to && !Root.IsDoingNodeJump && Root.Sim.Ships.Contains(player), 60);
+
+			// Arrived: the mission is done and paid, and leaves the list.
+			Wait("paid", () => !CareerGame.Career.Missions.Contains(mission));
+			Assert.Equal((before.money + mission.RewardMoney, before.fame + mission.RewardFame), game.Run(() => (Root.LocalPlayerMoney, CareerGame.Career.PlayerFame)));
+			Assert.True(mission.RewardMoney > 0);
+
+			// The node has its own station and gates, and pirates of its tiers.
+			game.Run(() =>
+			{
+				var tiers = CareerGame.Career.GetMapNodeData(to).TierRange!.Value;
+				var ships = Root.Sim.Ships.ToList();
+				Assert.Single(ships, s => Ships.Special.SpaceStation.GetStation(s, true) != null);
+				Assert.Equal(to.Connections.Count, ships.Count(s => s.TryGetSpecialComponent<Ships.Special.FtlGate>(out _)));
+				var pirates = ships.Where(s => s.Metadata.PlayerIndex == 1).ToList();
+				Assert.NotEmpty(pirates);
+				Assert.All(pirates, p =>
+				{
+					Assert.True(p.IsEnemiesWith(player));
+					var builtin = GameApp.Rules.BuiltinShips[p.SpecialComponents.OfType<Simulation.Stasis.StasisShipSpawner.StasisHandler>().Single().OriginalSpawner.ShipID];
+					Assert.Contains(new ID<BuiltinShipTag>("garvetix.pirate"), builtin.Tags!);
+					Assert.InRange(builtin.Tier!.Value, tiers.Min, tiers.Max);
+				});
+			});
+		}
+	}
+
 	/// <summary>A career whose player is left without ships.</summary>
 	public class CareerGameOverTests
 	{
 		/// <summary>The player selects the ship, abandons it through the ship card's menu, and confirms.</summary>
 		static void AbandonTheShip(GameFixture game)
 		{
-			var ship = game.Run(() => CareerGame.Current!.Sim.Ships.Single());
+			var ship = game.Run(() => CareerGame.Player);
 			game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(ship));
 			game.WaitFor(() => CareerGame.Current!.Gui.ShipGui.ShipsCard.Menu.IsActive);
 			game.Run(() =>
@@ -230,7 +462,7 @@ namespace Garvetix.Tests
 			var cannonTech = new ID<TechRules>("garvetix.cannons");
 			string? Lock(string part) => game.Run(() =>
 			{
-				var rules = CareerGame.Current!.Sim.Ships.Single().Rules.PartsByID[new ID<PartRules>(part)];
+				var rules = CareerGame.Player.Rules.PartsByID[new ID<PartRules>(part)];
 				return CareerGame.Career.IsPartLocked(rules, false, false, out var tip) ? tip.Text : null;
 			});
 
@@ -242,7 +474,7 @@ namespace Garvetix.Tests
 			// A tech whose prerequisites are locked can't be bought; one that can is paid for and unlocks its parts.
 			game.Run(() =>
 			{
-				var ship = CareerGame.Current!.Sim.Ships.Single();
+				var ship = CareerGame.Player;
 				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, cannonTech));
 				CareerGame.Current.NetManager.EnqueueInput(new CommTechsTab.MPBuyTechInput(ship, armorTech));
 			});
@@ -252,7 +484,21 @@ namespace Garvetix.Tests
 			Assert.Null(Lock("garvetix.armor"));
 			Assert.NotNull(Lock("garvetix.cannon"));
 
-			// A quick-save loads back as the same career: money, techs, starter ship, galaxy and reputations.
+			// A mission of the station's accepted.
+			var (mission, offered) = game.Run(() =>
+			{
+				var station = CareerComms.Station;
+				var missions = station.AI!.GetProvidedMissions(CareerGame.Player);
+				var m = missions[0];
+				CareerGame.Current!.NetManager.EnqueueInput(new CommMissionsTab.MPAcceptMissionInput(CareerGame.Player, station, 0));
+				return (m.GetTitle().Text, missions.Count - 1);
+			});
+			game.WaitFor(() => CareerGame.Career.Missions.Count == 1);
+
+			// A quick-save loads back as the same career: money, techs, starter ship, galaxy, reputations, the system's
+			// station and gates, and the missions, accepted and offered.
+			string System() => game.Run(() => string.Join(";", CareerGame.Current!.Sim.Ships.Select(s => $"{s.Metadata.PlainShipName} {s.Metadata.PlayerIndex} {s.AI?.Rules.ID}").OrderBy(t => t)));
+			string system = System();
 			var saved = game.Run(() => CareerGame.Current!);
 			string Galaxy() => game.Run(() => string.Join(";", CareerGame.Current!.Map.Nodes.Select(n =>
 				$"{n.Location} {CareerGame.Career.GetMapNodeData(n).TierRange} {CareerGame.Career.GetMapNodeData(n).IsInitNode} {n.ControllingFaction}")));
@@ -269,11 +515,17 @@ namespace Garvetix.Tests
 			Assert.Equal(money, game.Run(() => CareerGame.Current!.LocalPlayerMoney));
 			Assert.Null(Lock("garvetix.armor"));
 			Assert.NotNull(Lock("garvetix.cannon"));
-			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Current!.Sim.Ships.Single().Metadata.PlainShipName));
+			Assert.Equal(GameApp.Rules.CareerMode.StarterShips[0].Ship.ShipName, game.Run(() => CareerGame.Player.Metadata.PlainShipName));
 			Assert.Equal(galaxy, Galaxy());
 			// The explored sectors load back: the corners of the sector grid, outside the unexplored radius, stay explored.
 			Assert.True(game.Run(() => ((CareerSimModeManager)CareerGame.Current!.Sim.Mode).Exploration.IsExplored(new Halfling.Geometry.Vector2(0.95f, 0.95f) * GameApp.Rules.CareerMode.Exploration.UnexploredRadius)));
 			Assert.All(GameApp.Rules.Factions, f => Assert.Equal(0, game.Run(() => CareerGame.Career.GetFactionReputation(f.ID))));
+			Assert.Equal(system, System());
+			Assert.Equal(new[] { mission }, game.Run(() => CareerGame.Career.Missions.Select(m => m.GetTitle().Text).ToArray()));
+			Assert.True(game.Run(() => CareerGame.Career.Missions[0].Objectives.Single().IsActive));
+			// The station answers a hail again, and offers the missions that were left.
+			var window = CareerComms.Hail(game, "CommWindow/Missions");
+			Assert.Equal(offered, game.Run(() => window.Descendants.OfType<Button>().Count(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })));
 		}
 	}
 }

@@ -60,6 +60,11 @@ namespace Garvetix.Modes.Career
 		[Serialize, PortableHash] public MissionCategory[] MissionCategories;
 
 		/// <summary>
+		/// The missions stations offer to visit the nodes next to theirs.
+		/// </summary>
+		[Serialize, PortableHash] public SystemVisitMissionsRules SystemVisitMissions;
+
+		/// <summary>
 		/// Ships with any of these tags keep AI ships at AIStationAvoidanceDistance.
 		/// </summary>
 		[Serialize, PortableHash] public HashSet<ID<IAvoidableDoodad>> AIStationAvoidanceTags;
@@ -67,6 +72,12 @@ namespace Garvetix.Modes.Career
 		[Serialize, PortableHash] public float AIStationAvoidanceDistance;
 
 		[Serialize, PortableHash] public float StationOperationalEnemyCheckDistance;
+
+		/// <summary>
+		/// Fills the simulation of a node when it is first made: its spawn point, gates, stations
+		/// and ships.
+		/// </summary>
+		[Serialize, PortableHash] public Generators.Simulation.SimulationGenerator SimGenerator;
 
 		/// <summary>
 		/// Map size choices of a new career; inits store the index of the choice.

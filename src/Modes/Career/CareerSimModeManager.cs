@@ -1,12 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Garvetix.Factions;
+using Garvetix.GalaxyMap;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.Career.Comms;
+using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.Missions.Objectives;
+using Garvetix.Modes.Career.Missions.Rewards;
 using Garvetix.Modes.Career.TradeRoutes;
 using Garvetix.Ships;
+using Garvetix.Ships.AI;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Special;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Serialization;
@@ -43,6 +51,7 @@ namespace Garvetix.Modes.Career
 		[Serialize(Optional = true, ReadContentOnly = true)]
 		public ExplorationManager Exploration { get; }
 
+		[Serialize(Optional = true, ReadContentOnly = true)]
 		public TradeRoutesManager TradeRoutes { get; }
 
 		/// <summary>
@@ -78,6 +87,51 @@ namespace Garvetix.Modes.Career
 			base.InitSimRoot();
 			Sim.Components.Add(Wanted);
 			Sim.Components.Add(Exploration);
+			Sim.Components.Add(TradeRoutes);
+			Rules.SimGenerator.Generate(Sim, Sim.Rand, true);
+			CreateSystemVisitMissions();
+		}
+
+		/// <summary>
+		/// Each operating station that provides missions offers one to visit each node next to
+		/// this one, when the player has the fame the node's lowest tier asks for.
+		/// </summary>
+		void CreateSystemVisitMissions()
+		{
+			SystemVisitMissionsRules rules = Rules.SystemVisitMissions;
+			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			{
+				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is not { } provider)
+					continue;
+
+				foreach (MapNode node in Sim.MapNode.Connections)
+				{
+					rules.FamePrereqPerLowTier.TryGetValue(GameMode.GetMapNodeData(node).TierRange?.Min ?? 0, out int fame);
+					if (GameMode.PlayerFame < fame)
+						continue;
+
+					var mission = new Mission(Game, rules.Metatype, station.PhysicalShip.UniqueID);
+					mission.AddObjective(new GotoNodeObjective(node));
+					foreach (RewardSpawner reward in rules.Rewards)
+						reward.SpawnReward(mission, Sim.Rand);
+					provider.Missions.AddMission(mission);
+				}
+			}
+		}
+
+		/// <summary>
+		/// A loaded simulation gets the wanted status, exploration and trade routes running again, as
+		/// InitSimRoot gives a new one.
+		/// </summary>
+		public override void OnSimStarting(bool loaded)
+		{
+			base.OnSimStarting(loaded);
+			if (loaded)
+			{
+				Sim.Components.Add(Wanted);
+				Sim.Components.Add(Exploration);
+				Sim.Components.Add(TradeRoutes);
+			}
 		}
 
 		public override void Dispose()
@@ -85,6 +139,7 @@ namespace Garvetix.Modes.Career
 			base.Dispose();
 			Sim.Components.Remove(Wanted);
 			Sim.Components.Remove(Exploration);
+			Sim.Components.Remove(TradeRoutes);
 		}
 
 		public override void GetIntegrityHash(IntegrityHash iHash)
@@ -101,6 +156,19 @@ namespace Garvetix.Modes.Career
 		{
 			base.OnPartDamaged(ship, part, damage);
 			Wanted.OnShipHit(ship);
+		}
+
+		/// <summary>
+		/// A faction's players are enemies of a human player only while the faction wants that
+		/// player.
+		/// </summary>
+		public override bool AreEnemies(int player1, int player2)
+		{
+			if (GameMode.IsHumanPlayerIndex(player1) && FactionRules.GetFaction(player2) != null)
+				return Wanted.IsPlayerWantedBy(player1, player2);
+			if (GameMode.IsHumanPlayerIndex(player2) && FactionRules.GetFaction(player1) != null)
+				return Wanted.IsPlayerWantedBy(player2, player1);
+			return base.AreEnemies(player1, player2);
 		}
 
 		public void SetShipFameInfo(Ship ship, int fame, int maxFame)
