@@ -155,6 +155,22 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AnAttackOrderFromBeyondTheCannonsReachHoldsTheShipWithinIt()
+		{
+			Reset();
+			// A Gunboat and an enemy Scout farther apart than the cannons reach.
+			var ship = PlaceShip("Gunboat", new Vector2(-70, 0));
+			var enemy = PlaceScout(new Vector2(70, 0), 2);
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/AttackTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(enemy.WorldCenter)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand a && a.Target == enemy);
+			// The distance it takes from the enemy (from center to center) lets its cannons reach from its hull.
+			float reach = _game.Run(() => ship.Parts.BoundingRadius + ship.Weapons.Max(w => w.GetStandardRange()));
+			Assert.InRange(_game.Run(() => ((Ships.Commands.AttackCommand)ship.Commands.CurDisplayedCommand!).FollowRadius!.Value), 0, reach);
+		}
+
+		[Fact]
 		public void TheTargetToolAimsTheSelectedWeaponsAtAPartAndHaltClearsTheTargets()
 		{
 			Reset();

@@ -344,13 +344,13 @@ namespace Garvetix.Ships.Commands
 				isStarted = true;
 			}
 
-			// The lower bound is the current edge-to-edge gap: centre distance minus the convex
-			// hull separation of the two ships.
+			// The lower bound is where the ships' hulls touch: centre distance minus the convex
+			// hull separation (the gap) of the two ships.
 			var minRadius = (Ship.DetWorldCenter.DistanceTo(Target.DetWorldCenter) - Ship.Parts.GetDetWorldConvexHullSeparation(Target.Parts));
 			// The upper bound is the farthest weapon reach from the ship's edge, capped by sensor
 			// sight so the ship never holds beyond what it can see.
 			var maxRadius = Mathx.Min(Ship.Parts.BoundingRadius + GetMaxWeaponRange(useIdealRange), Ship.Sensors.SightRadius);
-			// Keeps the range non-empty when the ships are already farther apart than the weapons
+			// Keeps the range non-empty when the ships' hulls touch farther apart than the weapons
 			// reach, so the loop still tests at least one radius.
 			maxRadius = Mathx.Max(minRadius, maxRadius);
 			var originalRot = Rotation;

@@ -959,9 +959,9 @@ namespace Garvetix.Ships.Parts
 		}
 
 		/// <summary>
-		/// How far the convex hulls of these parts and the other's reach towards each other along
-		/// the line between their deterministic centers; the distance between the centers less
-		/// this is the gap between the hulls (negative where they overlap).
+		/// The gap between the convex hulls of these parts and the other's along the line between
+		/// their deterministic centers (negative where they overlap); the distance between the
+		/// centers less this is where the hulls would touch.
 		/// </summary>
 		public float GetDetWorldConvexHullSeparation<TOtherPart>( CommonBasePartsManager<TOtherPart> other ) where TOtherPart : CommonBasePart
 		{
@@ -971,7 +971,7 @@ namespace Garvetix.Ships.Parts
 			axis = axis.IsZero ? Vector2.FromAngle( 0f ) : axis.Normalize();
 			var extents = GetDetWorldConvexHullExtents( axis );
 			var otherExtents = other.GetDetWorldConvexHullExtents( axis );
-			return ( extents.Max - center.ScalarProjectOnto( axis ) ) + ( otherCenter.ScalarProjectOnto( axis ) - otherExtents.Min );
+			return otherExtents.Min - extents.Max;
 		}
 
 		public Range<float> GetDetWorldConvexHullExtents( Direction worldAxis )
