@@ -171,6 +171,24 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AMoveOrderBringsAScoutWithOnlyRearThrustersToItsPointWhereItStops()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			Select(ship);
+			var point = _game.Run(() => ship.WorldCenter + ship.WorldFlightDirection.Vector * 40);
+			_game.Run(() => PickCommand("Hud/MoveTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(point)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand);
+			// It turns round to brake (it has no thrust ahead), and comes to rest within its size of the point.
+			bool Stopped() => ship.WorldCenter.DistanceTo(point) < ship.WorldBoundingRadius * 2 && ship.Physics.Body.LinearVelocity.Length() < 0.5f;
+			_game.WaitFor(Stopped, TimeSpan.FromSeconds(120));
+			var at = _game.Run(() => Root.Sim.LogicalTime);
+			_game.WaitFor(() => Root.Sim.LogicalTime > at + 5);
+			Assert.True(_game.Run(Stopped));
+		}
+
+		[Fact]
 		public void TheTargetToolAimsTheSelectedWeaponsAtAPartAndHaltClearsTheTargets()
 		{
 			Reset();

@@ -29,19 +29,24 @@ namespace Garvetix.Ships.Commands
 				(Ship.Thrusters.GetCurrentSRV().XY - ToShipRelative(targetVelocity)).Length <= Ship.Rules.AdjustRotationVelocity)
 				adjustingRotation = true;
 
-			// While travelling, the ship faces where it goes (its flight direction forward); once
+			// While travelling, the ship faces where it goes (its flight direction forward), or, one
+			// that cannot thrust backwards, where its thrust is needed (round, to brake); once
 			// adjusting rotation, it turns to the wanted rotation, or holds its own without one.
 			// In between, braking onto the spot, it holds its heading rather than swing round to
 			// face a spot it has overshot.
 			Direction? desiredRot;
+			bool turns = true;
 			if (adjustingRotation || center.DistanceSquaredTo(dest) <= reachedDist.Squared())
 				desiredRot = rotation;
 			else if (adjustingPosition)
 				desiredRot = null;
+			else if (!noMomentum && GetTurnRoundStoppingSpeed(center.DistanceTo(dest)) is float stoppingSpeed)
+				turns = TryGetForwardThrustRotation(dest - center, targetVelocity, stoppingSpeed, rotation, out desiredRot);
 			else
 				desiredRot = center.DirectionTo(dest) - (float)Ship.FlightDirection;
 
-			float rotationalSRA = GetDesiredRotationalSRA(desiredRot, out var smartRotOffset);
+			Angle smartRotOffset = Angle.Zero;
+			float rotationalSRA = turns ? GetDesiredRotationalSRA(desiredRot, out smartRotOffset) : 0;
 			Vector2 linearSRA = GetDesiredLinearSRA(dest - center, smartRotOffset, adjustingPosition, out _, targetVelocity,
 				velocityMagnitude, Vector2.Zero, noMomentum);
 
@@ -71,11 +76,11 @@ namespace Garvetix.Ships.Commands
 			// Braking pushes away from dest, so the speed it can still stop from comes from the
 			// thrust the other way.
 			float maxDecel = Ship.Thrusters.CalculateMaximumAcceleration(-shipDir.X, -shipDir.Y);
-			// A ship with no thrust that way brakes by turning round to its forward thrust.
-			if (maxDecel <= 0)
-				maxDecel = Ship.Thrusters.ForwardAcceleration;
 			if (noMomentum && !adjustingPosition)
 				desiredSpeed = float.PositiveInfinity;
+			// A ship with no thrust that way brakes by turning round to its forward thrust.
+			else if (maxDecel <= 0)
+				desiredSpeed = GetTurnRoundStoppingSpeed(dist) ?? Mathx.Sqrt(2f * Ship.Thrusters.ForwardAcceleration * dist);
 			else
 				desiredSpeed = Mathx.Sqrt(2f * maxDecel * dist);
 			if (velocityMagnitude > 0)
@@ -103,6 +108,52 @@ namespace Garvetix.Ships.Commands
 					shipAccel *= maxThatWay / accelLength;
 			}
 			return shipAccel;
+		}
+
+		/// <summary>
+		/// Where a ship without thrust against its flight direction turns its flight direction (its
+		/// only thrust) on the way to worldDestOffset (from its center), given the speed it can
+		/// still stop from there: while it closes on it (relative to targetVelocity) faster, it
+		/// turns its back to its travel to brake; otherwise it turns where its velocity must
+		/// change to close at that speed, so it also takes off its drift sideways. With little to
+		/// change, or too near to fly nearer, it turns to the wanted rotation, or without one does
+		/// not turn at all (false): every turn of such a ship thrusts it forward.
+		/// </summary>
+		private bool TryGetForwardThrustRotation(Vector2 worldDestOffset, Vector2 targetVelocity, float stoppingSpeed, Direction? wantedRotation, out Direction? rotation)
+		{
+			Vector2 dir = worldDestOffset.IsZero ? Vector2.Zero : worldDestOffset.Normalize();
+			Vector2 velocity = new Vector2(Ship.Physics.Body.LinearVelocity) - targetVelocity;
+			float closing = velocity.Dot(dir);
+			Vector2 change = closing > stoppingSpeed ? -velocity : dir * stoppingSpeed - velocity;
+			if (stoppingSpeed > 0 ? change.Length <= Ship.Rules.AdjustRotationVelocity : closing <= Ship.Rules.AdjustRotationVelocity)
+			{
+				rotation = wantedRotation;
+				return wantedRotation.HasValue;
+			}
+			rotation = change.Direction - (float)Ship.FlightDirection;
+			return true;
+		}
+
+		/// <summary>
+		/// For a ship without thrust against its flight direction, the speed from which it can
+		/// still stop within dist by turning round (half a turn at its angular acceleration) and
+		/// braking at its forward acceleration; nearer than it turns round in (its forward over
+		/// its angular acceleration) it can only brake. Null for a ship that has such thrust or
+		/// cannot thrust forward or turn.
+		/// </summary>
+		private float? GetTurnRoundStoppingSpeed(float dist)
+		{
+			Vector2 back = -Vector2.FromAngle(Ship.FlightDirection);
+			float forwardAccel = Ship.Thrusters.ForwardAcceleration;
+			float turnAccel = Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(0, 0, 1).MaxAcceleration;
+			if (forwardAccel <= 0 || turnAccel <= 0 || Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(back.X, back.Y).MaxAcceleration > 0)
+				return null;
+			if (dist <= forwardAccel / turnAccel)
+				return 0;
+			// The speed v at which the way covered while turning, v * turnTime, and braking,
+			// v * v / (2 * forwardAccel), is dist.
+			float turnTime = 2f * Mathx.Sqrt(Mathx.PI / turnAccel);
+			return forwardAccel * (Mathx.Sqrt(turnTime.Squared() + 2f * dist / forwardAccel) - turnTime);
 		}
 
 		/// <summary>

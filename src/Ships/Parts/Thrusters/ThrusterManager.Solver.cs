@@ -24,8 +24,8 @@ internal partial class ThrusterManager
     /// <summary>
     /// Sets each operational thruster's uncommitted level so that together they come as close as
     /// they can to the ship-relative force desiredSRF (X and Y the force, Z the torque about the
-    /// center of mass), and returns the force they give. Closeness is measured as acceleration,
-    /// the force over the mass and the torque over the inertia, so neither outweighs the other.
+    /// center of mass), and returns the force they give. Closeness weighs each of the three by
+    /// the ship rules' ThrusterSRFFactors.
     /// The levels stay within what each thruster can reach by the next fixed step, or within its
     /// whole range with useUnrampedActivationRanges. Nothing is committed.
     /// </summary>
@@ -35,10 +35,7 @@ internal partial class ThrusterManager
         if (count == 0)
             return Vector3.Zero;
 
-        var body = Ship.Physics.Body;
-        var linearWeight = body.Mass > 0 ? 1f / (body.Mass * body.Mass) : 1f;
-        var angularWeight = body.IntertiaAboutCentroid > 0 ? 1f / (body.IntertiaAboutCentroid * body.IntertiaAboutCentroid) : 1f;
-        var weights = new Vector3(linearWeight, linearWeight, angularWeight);
+        var weights = Ship.Rules.ThrusterSRFFactors;
 
         var data = ObjectPool<TempCalcData>.Alloc();
         try
@@ -65,7 +62,7 @@ internal partial class ThrusterManager
         {
             var thruster = _orderedThrusters[i];
             srfs[i] = GetSRFAtFullActivation(thruster);
-            // The weighted force, so the solver's dot products measure acceleration.
+            // The force weighted by the rules' factors, as the solver's dot products weigh it.
             fsrfs[i] = srfs[i] * weights;
             ranges[i] = useUnrampedActivationRanges
                 ? new Range<float>(thruster.MinActivation, thruster.MaxActivation)
