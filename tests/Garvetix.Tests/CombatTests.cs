@@ -139,9 +139,9 @@ namespace Garvetix.Tests
 		public void AnAttackOrderFiresTheWeaponsWhoseShellsDamageAndDestroyTheEnemysParts()
 		{
 			Reset();
-			// A Gunboat (four cannons ahead) below an enemy Scout.
-			var ship = PlaceShip("Gunboat", new Vector2(0, 20));
-			var enemy = PlaceScout(new Vector2(0, -20), 2);
+			// A Gunboat (four cannons ahead) below an enemy Scout, about as far apart as the cannons reach: the attack keeps it there.
+			var ship = PlaceShip("Gunboat", new Vector2(0, 37));
+			var enemy = PlaceScout(new Vector2(0, -37), 2);
 			int parts = _game.Run(() => enemy.Parts.Count);
 			int health = _game.Run(() => enemy.Parts.Sum(p => p.Health));
 			Select(ship);
