@@ -139,9 +139,9 @@ namespace Garvetix.Tests
 		public void AnAttackOrderFiresTheWeaponsWhoseShellsDamageAndDestroyTheEnemysParts()
 		{
 			Reset();
-			// A Gunboat (four cannons ahead) below an enemy Scout.
-			var ship = PlaceShip("Gunboat", new Vector2(0, 20));
-			var enemy = PlaceScout(new Vector2(0, -20), 2);
+			// A Gunboat (four cannons ahead) below an enemy Scout, about as far apart as the cannons reach: the attack keeps it there.
+			var ship = PlaceShip("Gunboat", new Vector2(0, 37));
+			var enemy = PlaceScout(new Vector2(0, -37), 2);
 			int parts = _game.Run(() => enemy.Parts.Count);
 			int health = _game.Run(() => enemy.Parts.Sum(p => p.Health));
 			Select(ship);
@@ -152,6 +152,40 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => Root.Sim.Bullets.Any(), TimeSpan.FromSeconds(60));
 			_game.WaitFor(() => enemy.Parts.Sum(p => p.Health) < health, TimeSpan.FromSeconds(60));
 			_game.WaitFor(() => enemy.Parts.Count < parts, TimeSpan.FromSeconds(60));
+		}
+
+		[Fact]
+		public void AnAttackOrderFromBeyondTheCannonsReachHoldsTheShipWithinIt()
+		{
+			Reset();
+			// A Gunboat and an enemy Scout farther apart than the cannons reach.
+			var ship = PlaceShip("Gunboat", new Vector2(-70, 0));
+			var enemy = PlaceScout(new Vector2(70, 0), 2);
+			Select(ship);
+			_game.Run(() => PickCommand("Hud/AttackTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(enemy.WorldCenter)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand a && a.Target == enemy);
+			// The distance it takes from the enemy (from center to center) lets its cannons reach from its hull.
+			float reach = _game.Run(() => ship.Parts.BoundingRadius + ship.Weapons.Max(w => w.GetStandardRange()));
+			Assert.InRange(_game.Run(() => ((Ships.Commands.AttackCommand)ship.Commands.CurDisplayedCommand!).FollowRadius!.Value), 0, reach);
+		}
+
+		[Fact]
+		public void AMoveOrderBringsAScoutWithOnlyRearThrustersToItsPointWhereItStops()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			Select(ship);
+			var point = _game.Run(() => ship.WorldCenter + ship.WorldFlightDirection.Vector * 40);
+			_game.Run(() => PickCommand("Hud/MoveTip"));
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(point)));
+			_game.WaitFor(() => ship.Commands.CurDisplayedCommand is Ships.Commands.MoveCommand);
+			// It turns round to brake (it has no thrust ahead), and comes to rest within its size of the point.
+			bool Stopped() => ship.WorldCenter.DistanceTo(point) < ship.WorldBoundingRadius * 2 && ship.Physics.Body.LinearVelocity.Length() < 0.5f;
+			_game.WaitFor(Stopped, TimeSpan.FromSeconds(120));
+			var at = _game.Run(() => Root.Sim.LogicalTime);
+			_game.WaitFor(() => Root.Sim.LogicalTime > at + 5);
+			Assert.True(_game.Run(Stopped));
 		}
 
 		[Fact]
