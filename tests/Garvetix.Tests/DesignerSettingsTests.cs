@@ -89,17 +89,6 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => !gui.HasOpenToolbox && Root.Sim.Rendering.ShowRoofs);
 		}
 
-		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
-		void SetFreeBuild(bool on)
-		{
-			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
-			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
-				return;
-			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
-			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
-			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
-		}
-
 		[Fact]
 		public void ToolboxesTurnTheViewWithTheShipAndBuildShowsItsInteriorUnlessTheDesignerTabTurnsThatOff()
 		{
@@ -131,7 +120,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void HeldCtrlQueuesAPartTheShipHasNoResourcesFor()
 		{
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			OpenBuild();
 			// With no metal at hand, the armor is refused; with Ctrl held, it is queued for the crew all the same.
 			ShipJobs.Place(_game, _ship, "Hull", "Parts/Armor", new IntVector2(2, 4));
@@ -146,7 +135,7 @@ namespace Garvetix.Tests
 			// Undone, for the other tests of the ship.
 			Press(ViKey.LeftControl, ViKey.Z);
 			_game.WaitFor(() => _ship.ConstructionManager.QueuedPartConstructions.Count == 0 && !ShipJobs.Parts(_ship).Contains("garvetix.armor@(2, 4)"));
-			SetFreeBuild(true);
+			ShipJobs.SetFreeBuild(_game, true);
 		}
 
 		[Fact]

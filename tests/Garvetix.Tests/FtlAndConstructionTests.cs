@@ -42,7 +42,7 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
 			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
 			_game.WaitFor(() => !Root.Sim.Ships.Any() && Root.Sim.Nuggets.Count == 0);
-			SetFreeBuild(true);
+			ShipJobs.SetFreeBuild(_game, true);
 			_game.Run(() => App.Input.Mouse.MoveTo(new IntVector2(800, 450)));
 			while (_game.Run(() => ShipJobs.ToScreen(new Vector2(1, 0)).X - ShipJobs.ToScreen(Vector2.Zero).X) < 3)
 			{
@@ -172,17 +172,6 @@ namespace Garvetix.Tests
 			Assert.Equal(fuel - cost, _game.Run(() => scout.Ftl.GetTotalFuel()));
 		}
 
-		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
-		void SetFreeBuild(bool on)
-		{
-			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
-			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
-				return;
-			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
-			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
-			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
-		}
-
 		/// <summary>Presses the keys together and lets them go, as a player does for a shortcut.</summary>
 		void PressKeys(params ViKey[] keys)
 		{
@@ -195,7 +184,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void WithoutFreeBuildAPartIsQueuedForTheCrewAndUndoRedoTakeItBackAndAgain()
 		{
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			var scout = PlaceScout(new Vector2(800, 300));
 			// Metal floating beside the ship is what its crew may build with.
 			PlaceMetalBeside(scout, new Vector2(-3, 1), new Vector2(-3, 3));
@@ -232,7 +221,7 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
 			ShipJobs.Place(_game, scout, "Systems", "Parts/Airlock", new IntVector2(2, -1));
 			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.airlock@(2, -1)"));
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			PlaceMetalBeside(scout, new Vector2(3, -3), new Vector2(4, -3));
 			int metal = _game.Run(() => LooseMetal());
 
@@ -263,7 +252,7 @@ namespace Garvetix.Tests
 			OpenBuildToolbox(false);
 			ShipJobs.Place(_game, scout, "Systems", "Parts/Airlock", new IntVector2(2, -1));
 			_game.WaitFor(() => ShipJobs.Parts(scout).Contains("garvetix.airlock@(2, -1)"));
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			PlaceMetalBeside(scout, new Vector2(4, -3), new Vector2(5, -3), new Vector2(6, -3));
 
 			// Armor beside the airlock and structure over it as blueprints: with their doors they cost 35 metal, 30 float by.
@@ -302,7 +291,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void TheNewShipButtonStartsAShipWhoseFirstPartTheCrewModeQueues()
 		{
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			var at = new Vector2(600, 500);
 			var ship = ShipJobs.NewShip(_game, at);
 			Assert.True(_game.Run(() => ShipJobs.ToScreen(ship.Location).DistanceTo(at)) < 2);
@@ -348,7 +337,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void WithoutFreeBuildTheEraserQueuesAPartToBeTakenApartByTheCrew()
 		{
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			var scout = PlaceScout(new Vector2(800, 300));
 			Select(scout);
 			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);

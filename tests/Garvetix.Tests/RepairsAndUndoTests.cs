@@ -68,17 +68,6 @@ namespace Garvetix.Tests
 			return ship;
 		}
 
-		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
-		void SetFreeBuild(bool on)
-		{
-			var mode = _game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
-			if (_game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
-				return;
-			var menu = _game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
-			_game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
-			_game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
-		}
-
 		/// <summary>A hit on the part, as weapons deal it, of this share of its full health.</summary>
 		void Hit(Ship ship, Part part, float share) => _game.Run(() => ship.Parts.DamagePartByFractionOfMaxHealth(part, share));
 
@@ -104,7 +93,7 @@ namespace Garvetix.Tests
 		public void WithoutFreeBuildTheRepairToolQueuesADamagedPartAndTheCrewRepairIt()
 		{
 			// The Scout has no airlock: the crew aboard walk to the parts they repair.
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			var ship = PlaceScout();
 			Assert.DoesNotContain(_game.Run(() => ShipJobs.Parts(ship)), p => p.StartsWith("garvetix.airlock"));
 			// The cockpit and the FTL drive, through doors from the crew quarters.
@@ -133,14 +122,14 @@ namespace Garvetix.Tests
 		public void WithoutFreeBuildArmorTheCrewCannotWalkOntoIsRepairedFromOutsideThroughAnAirlock()
 		{
 			// An airlock laid in free build lets the crew out to the armor.
-			SetFreeBuild(true);
+			ShipJobs.SetFreeBuild(_game, true);
 			var ship = PlaceScout();
 			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
 			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
 			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)"));
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
-			SetFreeBuild(false);
+			ShipJobs.SetFreeBuild(_game, false);
 			var armor = _game.Run(() => ship.Parts.First(p => p.Rules.ID.ToString() == "garvetix.armor"));
 			Hit(ship, armor, 0.5f);
 			_game.WaitFor(() => ShowsRepairIcon());
@@ -154,7 +143,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void InFreeBuildTheRepairToolRepairsTheWholeShipAtOnceWithItsDestroyedPartAndDoors()
 		{
-			SetFreeBuild(true);
+			ShipJobs.SetFreeBuild(_game, true);
 			var ship = PlaceScout();
 			string[] parts = _game.Run(() => ShipJobs.Parts(ship));
 			int doors = _game.Run(() => ship.Doors.Count());
@@ -189,7 +178,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void CtrlZAndCtrlYInTheResourcesToolboxUndoAndRedoAResourcesEdit()
 		{
-			SetFreeBuild(true);
+			ShipJobs.SetFreeBuild(_game, true);
 			var ship = PlaceScout();
 			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);

@@ -94,6 +94,17 @@ namespace Garvetix.Tests
 
 		public static void RightClick(GameFixture game, Vector2 at) => Click(game, at, MouseButton.Right);
 
+		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
+		public static void SetFreeBuild(GameFixture game, bool on)
+		{
+			var mode = game.Run(() => (Modes.Creative.CreativeGameModeManager)Root.Mode);
+			if (game.Run(() => mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on)
+				return;
+			var menu = game.Run(() => Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any()));
+			game.Run(() => { if (!menu.MenuBox.SelfActive) menu.PerformClick(); TestWidgets.FindButton(menu.MenuBox, "CreativeMode/FreeBuild").PerformClick(); });
+			game.WaitFor(() => (mode.ConstructionMode == Modes.ConstructionMode.InstantCredits) == on);
+		}
+
 		/// <summary>A click on the ship, with no tool in hand, selects it alone.</summary>
 		public static void Select(GameFixture game, Ship ship)
 		{
