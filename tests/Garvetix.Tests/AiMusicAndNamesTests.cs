@@ -118,13 +118,13 @@ namespace Garvetix.Tests
 		public void TheBattleHelpersGoGivesAFightThatEndsWithOneSideDestroyedOrDisabled()
 		{
 			InCreativeGame();
-			// A gunboat (four cannons ahead) and a scout, facing each other.
-			var helper = LineUp(25, "Gunboat", "Scout");
+			// A gunboat (four cannons ahead) and a scout, facing each other at the battle helper's default distance.
+			var helper = LineUp(1000, "Gunboat", "Scout");
 			ClickButton(helper, "Go");
 			_game.WaitFor(() => !Root.Sim.IsPaused.Displayed);
 			// Each ship's AI takes the other for its target, and their cannons fire until a side is out of the fight.
 			_game.WaitFor(() => Root.Sim.Ships.All(s => s.Commands.CurConfirmedCommand is Ships.Commands.AttackCommand a && a.Target.Metadata.PlayerIndex != s.Metadata.PlayerIndex));
-			_game.WaitFor(() => !SideStands(0) || !SideStands(1), TimeSpan.FromSeconds(120));
+			_game.WaitFor(() => !SideStands(0) || !SideStands(1), TimeSpan.FromSeconds(300));
 			_game.Run(() => helper.SelfActive = false);
 		}
 

@@ -139,7 +139,7 @@ namespace Garvetix.Tests
 		public void AnAttackOrderFiresTheWeaponsWhoseShellsDamageAndDestroyTheEnemysParts()
 		{
 			Reset();
-			// A Gunboat (four cannons ahead) below an enemy Scout, about as far apart as the cannons reach: the attack keeps it there.
+			// A Gunboat (four cannons ahead) below an enemy Scout, about as far apart as the cannons reach.
 			var ship = PlaceShip("Gunboat", new Vector2(0, 37));
 			var enemy = PlaceScout(new Vector2(0, -37), 2);
 			int parts = _game.Run(() => enemy.Parts.Count);
