@@ -219,21 +219,7 @@ namespace Garvetix.Tests
 			void AddShip(int side, string name)
 			{
 				ClickHelperButton(helper, "Add ship", side);
-				_game.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
-				_game.Run(() =>
-				{
-					var dialog = (ShipLibraryDialog)App.Director.PeekState()!;
-					dialog.RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).PerformClick();
-				});
-				_game.WaitFor(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.Text == name));
-				_game.Run(() =>
-				{
-					var dialog = (ShipLibraryDialog)App.Director.PeekState()!;
-					dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => i.Text == name).PerformClick();
-					TestWidgets.FindButton(dialog.RootWidget, "ShipLibrary/OkayLoad").PerformClick();
-				});
-				_game.WaitFor(() => App.Director.PeekState() is GameRoot);
-				_game.Frames(2);
+				ShipJobs.LoadBuiltInShip(_game, name);
 			}
 			AddShip(0, "Scout");
 			AddShip(1, "Gunboat");

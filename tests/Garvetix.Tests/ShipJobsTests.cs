@@ -94,6 +94,22 @@ namespace Garvetix.Tests
 
 		public static void RightClick(GameFixture game, Vector2 at) => Click(game, at, MouseButton.Right);
 
+		/// <summary>In the open ship library dialog, the built-in ship of this name, loaded.</summary>
+		public static void LoadBuiltInShip(GameFixture game, string name)
+		{
+			game.WaitFor(() => App.Director.PeekState() is ShipLibraryDialog);
+			game.Run(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).PerformClick());
+			game.WaitFor(() => ((ShipLibraryDialog)App.Director.PeekState()!).RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.Text == name));
+			game.Run(() =>
+			{
+				var dialog = (ShipLibraryDialog)App.Director.PeekState()!;
+				dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => i.Text == name).PerformClick();
+				TestWidgets.FindButton(dialog.RootWidget, "ShipLibrary/OkayLoad").PerformClick();
+			});
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+			game.Frames(2);
+		}
+
 		/// <summary>Sets the creative menu's free-build toggle, with a click if it is not as asked.</summary>
 		public static void SetFreeBuild(GameFixture game, bool on)
 		{
