@@ -124,8 +124,13 @@ namespace Garvetix.Tests
 
 			// Plot course, then a click on the node: it is the destination of every player.
 			ShowMap();
-			_game.Run(() => ShipJobs.ByTip<ImageListItem>("GalaxyMap/PlotCourseTip").IsSelected = true);
-			ShipJobs.Click(_game, _game.Run(() => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location)));
+			// The map's camera may still be settling when it opens: a click that missed the node is made again where the node is then.
+			for (int i = 0; i < 5 && _game.Run(() => Root.DestinationMapNode.Displayed != to); i++)
+			{
+				_game.Run(() => ShipJobs.ByTip<ImageListItem>("GalaxyMap/PlotCourseTip").IsSelected = true);
+				ShipJobs.Click(_game, _game.Run(() => Root.Map.Viewport.TransformScreenPointFromWorld(to.Location)));
+				_game.Frames(5);
+			}
 			_game.WaitFor(() => Root.DestinationMapNode.Confirmed == to && Root.ShowMap);
 			ShowSim();
 
