@@ -80,9 +80,7 @@ namespace Garvetix.Tests
 			client.Expect("heard host");
 
 			// Once the client is ready the host can start: both play the creative co-op game.
-			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
-			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
-			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			Launch<Modes.Creative.CreativeGameModeManager>(TimeSpan.FromSeconds(60));
 			client.Expect("in game CreativeGameModeManager");
 
 			// The host's abort takes both back to the setup screen; then the client quits.
@@ -269,9 +267,7 @@ namespace Garvetix.Tests
 			SelectMode("CreativeModeConfig/Name");
 			Assert.Equal("setup", client.Do("join"));
 			Assert.Equal("done", client.Do("ready"));
-			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
-			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
-			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+			Launch<Modes.Creative.CreativeGameModeManager>(TimeSpan.FromSeconds(60));
 			Assert.Equal("ingame CreativeGameModeManager", client.Do("ingame"));
 
 			// The game's chat box, opened with the chat key.
@@ -330,9 +326,7 @@ namespace Garvetix.Tests
 				client.Expect("ready for steps");
 				Assert.Equal("setup", client.Do("join"));
 				Assert.Equal("done", client.Do("ready"));
-				_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, TimeSpan.FromSeconds(60));
-				_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
-				_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
+				Launch<Modes.Creative.CreativeGameModeManager>(TimeSpan.FromSeconds(60));
 				Assert.Equal("ingame CreativeGameModeManager", client.Do("ingame"));
 				// The player's program ends without a word (it is killed).
 			}
@@ -486,9 +480,9 @@ namespace Garvetix.Tests
 			}
 		}
 
-		T Launch<T>() where T : Modes.GameModeManager
+		T Launch<T>(TimeSpan? readyTimeout = null) where T : Modes.GameModeManager
 		{
-			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive);
+			_host.WaitFor(() => Find("GameSetupScreen/Start").SelfInputActive, readyTimeout);
 			_host.Run(() => Find("GameSetupScreen/Start").PerformClick());
 			_host.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(120));
 			return _host.Run(() => Assert.IsType<T>(((GameRoot)App.Director.PeekState()!).Mode));
