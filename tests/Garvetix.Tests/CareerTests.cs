@@ -276,6 +276,42 @@ namespace Garvetix.Tests
 			Assert.Equal(money - armor.Cost, _game.Run(() => Root.LocalPlayerMoney));
 			Assert.False(_game.Run(() => CareerGame.Career.Techs.IsPartLocked(new ID<PartRules>("garvetix.armor"))));
 		}
+
+		[Fact]
+		public void AStationsDeliveryMissionIsPaidOnceItsQuantityIsSoldToTheStation()
+		{
+			// The station offers to buy fuel; the player accepts, and the career log lists the mission with its count.
+			var window = Hail("CommWindow/Missions");
+			var mission = _game.Run(() => Station.AI!.GetProvidedMissions(CareerGame.Player).Single(m => m.Objectives.Single() is ResourceDeliveryObjective));
+			var delivery = (ResourceDeliveryObjective)mission.Objectives.Single();
+			string title = _game.Run(() => mission.GetTitle().Text);
+			Assert.Equal($"Deliver {delivery.Quantity} FTL Fuel to {_game.Run(() => Station.Metadata.PlainShipName)}", title);
+			_game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
+				.ElementAt(Station.AI!.GetProvidedMissions(CareerGame.Player).ToList().IndexOf(mission)).PerformClick());
+			_game.WaitFor(() => CareerGame.Career.Missions.Contains(mission));
+			_game.Run(() => CareerTests.ByTip<ImageButton>(Root.Gui.MenuBar, "CareerLog/Title").PerformClick());
+			_game.WaitFor(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Any());
+			var log = _game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last());
+			var texts = _game.Run(() => log.Descendants.OfType<Label>().Select(l => l.Text).ToList());
+			Assert.Contains(title, texts);
+			Assert.Contains($"Deliver FTL Fuel to {_game.Run(() => Station.Metadata.PlainShipName)} (0/{delivery.Quantity})", texts);
+			_game.Run(() => log.CloseButton.PerformClick());
+
+			// The quantity sold at the trade tab pays its price and then the mission's reward: the quantity at the sell
+			// price times the rules' factor, to the nearest ten.
+			window = Hail("CommWindow/Trade");
+			int price = GameApp.Rules.GetResourceRules(delivery.ResourceType).BuyPrice;
+			int money = _game.Run(() => Root.LocalPlayerMoney);
+			for (int i = 0; i < delivery.Quantity; i++)
+			{
+				_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
+				_game.Frames(2);
+			}
+			_game.WaitFor(() => !CareerGame.Career.Missions.Contains(mission), TimeSpan.FromSeconds(120));
+			Assert.Equal(CompletionState.Completed, mission.Completion);
+			Assert.Equal((int)Math.Round(delivery.Quantity * price * GameApp.Rules.CareerMode.ResourceDeliveryMissions.RewardMoneyPerSellPrice / 10) * 10, mission.RewardMoney);
+			Assert.Equal(money + delivery.Quantity * price + mission.RewardMoney, _game.Run(() => Root.LocalPlayerMoney));
+		}
 	}
 
 	/// <summary>A career of its own, whose player takes a mission to the next node.</summary>
@@ -317,7 +353,7 @@ namespace Garvetix.Tests
 
 			// The station offers a visit to each node next to the start; the player accepts the one to the gate's node.
 			var window = CareerComms.Hail(game, "CommWindow/Missions");
-			var mission = game.Run(() => window.Callee.AI!.GetProvidedMissions(player).Single(m => m.Objectives.OfType<GotoNodeObjective>().Single().MapNodeID == to.UniqueID));
+			var mission = game.Run(() => window.Callee.AI!.GetProvidedMissions(player).Single(m => m.Objectives.OfType<GotoNodeObjective>().Any(o => o.MapNodeID == to.UniqueID)));
 			string title = game.Run(() => mission.GetTitle().Text);
 			Assert.Equal($"Visit {game.Run(() => to.Name)}", title);
 			game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })

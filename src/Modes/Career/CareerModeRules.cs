@@ -65,6 +65,11 @@ namespace Garvetix.Modes.Career
 		[Serialize, PortableHash] public SystemVisitMissionsRules SystemVisitMissions;
 
 		/// <summary>
+		/// The missions stations offer to deliver them resources they trade.
+		/// </summary>
+		[Serialize, PortableHash] public ResourceDeliveryMissionRules ResourceDeliveryMissions;
+
+		/// <summary>
 		/// Ships with any of these tags keep AI ships at AIStationAvoidanceDistance.
 		/// </summary>
 		[Serialize, PortableHash] public HashSet<ID<IAvoidableDoodad>> AIStationAvoidanceTags;

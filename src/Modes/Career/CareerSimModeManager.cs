@@ -17,6 +17,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation;
 using Halfling;
+using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 
@@ -90,6 +91,7 @@ namespace Garvetix.Modes.Career
 			Sim.Components.Add(TradeRoutes);
 			Rules.SimGenerator.Generate(Sim, Sim.Rand, true);
 			CreateSystemVisitMissions();
+			CreateResourceDeliveryMissions();
 		}
 
 		/// <summary>
@@ -114,6 +116,38 @@ namespace Garvetix.Modes.Career
 					mission.AddObjective(new GotoNodeObjective(node));
 					foreach (RewardSpawner reward in rules.Rewards)
 						reward.SpawnReward(mission, Sim.Rand);
+					provider.Missions.AddMission(mission);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Each operating station that provides missions offers SimultaneousMissionsPerStation
+		/// missions to sell it a quantity of a resource within the time limit, paid for at the
+		/// station's sell price times RewardMoneyPerSellPrice.
+		/// </summary>
+		void CreateResourceDeliveryMissions()
+		{
+			ResourceDeliveryMissionRules rules = Rules.ResourceDeliveryMissions;
+			var deliveryTypes = new FloatRouletteWheel<ResourceDeliveryMissionRules.DeliveryTypeRules>();
+			foreach (var deliveryType in rules.DeliveryTypes)
+				deliveryTypes.Add(deliveryType, deliveryType.RandomWeight);
+
+			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			{
+				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is not { } provider)
+					continue;
+
+				for (int i = 0; i < rules.SimultaneousMissionsPerStation; i++)
+				{
+					var deliveryType = deliveryTypes.PickRandom(Sim.Rand).Object;
+					int quantity = (int)Mathx.Round(Sim.Rand.Int32(deliveryType.Quantity) / (float)deliveryType.RoundQuantityToMultiple) * deliveryType.RoundQuantityToMultiple;
+					float reward = quantity * GetResourceSellRefund(deliveryType.ResourceType, station.PhysicalShip.Metadata.PlayerIndex) * rules.RewardMoneyPerSellPrice;
+
+					var mission = new Mission(Game, rules.Metatype, station.PhysicalShip.UniqueID);
+					mission.AddObjective(new ResourceDeliveryObjective(deliveryType.ResourceType, quantity,
+						new ObjectiveTargetShip(Game, Sim.MapNode.UniqueID, station.PhysicalShip.UniqueID), Sim.LogicalTime + rules.TimeLimit));
+					mission.RewardMoney = (int)Mathx.Round(reward / rules.RoundRewardMoneyToMultiple) * rules.RoundRewardMoneyToMultiple;
 					provider.Missions.AddMission(mission);
 				}
 			}
