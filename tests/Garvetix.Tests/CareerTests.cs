@@ -307,7 +307,7 @@ namespace Garvetix.Tests
 				_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
 				_game.Frames(2);
 			}
-			_game.WaitFor(() => !CareerGame.Career.Missions.Contains(mission), TimeSpan.FromSeconds(120));
+			_game.WaitFor(() => !CareerGame.Career.Missions.Contains(mission));
 			Assert.Equal(CompletionState.Completed, mission.Completion);
 			Assert.Equal((int)Math.Round(delivery.Quantity * price * GameApp.Rules.CareerMode.ResourceDeliveryMissions.RewardMoneyPerSellPrice / 10) * 10, mission.RewardMoney);
 			Assert.Equal(money + delivery.Quantity * price + mission.RewardMoney, _game.Run(() => Root.LocalPlayerMoney));

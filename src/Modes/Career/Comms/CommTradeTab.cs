@@ -6,6 +6,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Crew.Jobs;
 using Halfling.Gui;
 using Halfling.Network;
 using Halfling.Serialization;
@@ -69,7 +70,8 @@ namespace Garvetix.Modes.Career.Comms
 		/// <summary>
 		/// Moves Amount units of a resource from the callee to the caller for the buy price, or
 		/// with a negative Amount the other way for the sell price; only what both ships can give
-		/// and take is moved and paid for.
+		/// and take is moved and paid for. What is moved is reported as a trade delivery, by the
+		/// caller's first crew member, as crew carrying a trade report theirs.
 		/// </summary>
 		[ReflectiveSerialization(Explicit = true)]
 		[SerialDerivedType(TypeName = "TradeResource")]
@@ -106,6 +108,8 @@ namespace Garvetix.Modes.Career.Comms
 					if (taken < moved)
 						callee.AddResources(ResourceType, moved - taken);
 					player.Money -= taken * buyPrice;
+					if (taken > 0 && Caller.Crew.Assigned.Count > 0)
+						game.EventHub.OnResourceTradeDelivery(TradeType.Buy, ResourceType, taken, Caller.Crew.Assigned[0], Callee, Caller);
 				}
 				else
 				{
@@ -114,6 +118,8 @@ namespace Garvetix.Modes.Career.Comms
 					if (taken < moved)
 						caller.AddResources(ResourceType, moved - taken);
 					player.Money += taken * game.Sim.Mode.GetResourceSellRefund(ResourceType, Callee.Metadata.PlayerIndex);
+					if (taken > 0 && Caller.Crew.Assigned.Count > 0)
+						game.EventHub.OnResourceTradeDelivery(TradeType.Sell, ResourceType, taken, Caller.Crew.Assigned[0], Caller, Callee);
 				}
 			}
 		}
