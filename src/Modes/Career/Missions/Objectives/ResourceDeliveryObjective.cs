@@ -5,6 +5,7 @@ using Garvetix.GalaxyMap;
 using Garvetix.Localization;
 using Garvetix.Resources;
 using Garvetix.Ships.Crew.Jobs;
+using Garvetix.Simulation;
 using Halfling;
 using Halfling.Serialization;
 using Halfling.Timing;
@@ -124,11 +125,22 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 		protected override void RegisterEvents(GameRoot game, bool isLoading)
 		{
 			game.EventHub.ResourceTradeDelivery += OnResourceTradeDelivery;
+			game.EventHub.Tick += OnSimTick;
 		}
 
 		protected override void UnregisterEvents(GameRoot game)
 		{
 			game.EventHub.ResourceTradeDelivery -= OnResourceTradeDelivery;
+			game.EventHub.Tick -= OnSimTick;
+		}
+
+		/// <summary>
+		/// An accepted mission whose time runs out before the quantity is delivered fails.
+		/// </summary>
+		private void OnSimTick(object sender, SimRoot sim)
+		{
+			if (CheckExpired(Mission.Game))
+				Fail();
 		}
 
 		private void OnResourceTradeDelivery(object sender, ResourceTradeEventArgs e)
