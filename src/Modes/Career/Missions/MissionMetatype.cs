@@ -5,7 +5,6 @@ using Garvetix.Modes.Career.Missions.Objectives;
 using Garvetix.Modes.Career.Missions.Rewards;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Timing;
 
 namespace Garvetix.Modes.Career.Missions
 {
@@ -32,10 +31,5 @@ namespace Garvetix.Modes.Career.Missions
 		[Serialize, PortableHash] public List<ObjectiveSpawner> Objectives;
 
 		[Serialize(Optional = true), PortableHash] public List<RewardSpawner> Rewards = new List<RewardSpawner>();
-
-		/// <summary>
-		/// How long an offered mission can still be accepted; zero keeps it open.
-		/// </summary>
-		[Serialize(Optional = true), PortableHash] public Time OfferDuration;
 	}
 }
