@@ -370,5 +370,10 @@ namespace Garvetix.Modes.Career
 			tooltip = Strings.KeyStringFmt("CareerMode/PartLockedFmt", Rules.TechsByDoor[door.ID].NameKey);
 			return true;
 		}
+
+		public override bool IsToggleChoiceLocked(Ships.Parts.PartRules part, ID<PartToggleGuiRules> toggleID, int choice, Ship ship)
+		{
+			return Techs.IsToggleChoiceLocked(toggleID, choice);
+		}
 	}
 }
