@@ -129,8 +129,9 @@ namespace Garvetix.Tests
 		[Fact]
 		public void TheCareerLogShowsTheAcceptedMissionsAndTheReputationWithEachFaction()
 		{
-			_game.Run(() => ByTip<ImageButton>(CareerGame.Current!.Gui.MenuBar, "CareerLog/Title").PerformClick());
-			_game.Frames(2);
+			// The log's key (L) opens it, as its button in the menu bar does.
+			Hud.Press(_game, Halfling.Input.ViKey.L);
+			_game.WaitFor(() => CareerGame.Current!.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Any());
 			_game.Run(() =>
 			{
 				var window = CareerGame.Current!.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Last();

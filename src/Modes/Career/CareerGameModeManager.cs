@@ -7,6 +7,7 @@ using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.GalaxyMap;
+using Garvetix.Input;
 using Garvetix.Gui;
 using Garvetix.Localization;
 using Garvetix.Modes.Career.Comms;
@@ -201,6 +202,7 @@ namespace Garvetix.Modes.Career
 			_careerLogButton.CopySettingsFrom(WidgetRules.Instance.FlatButton);
 			_careerLogButton.Size = new Vector2(40, 40);
 			_careerLogButton.ToolTips.TextProvider = Strings.KeyString("CareerLog/Title");
+			_careerLogButton.Hotkey = Inputs.Game.MissionLog;
 			_careerLogButton.Clicked += (s, e) => Game.Gui.FloatingWindows.AddChild(new CareerLogWindow(Game));
 			Game.Gui.MenuBar.AddChild(_careerLogButton);
 		}
