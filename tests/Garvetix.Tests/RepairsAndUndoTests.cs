@@ -68,6 +68,15 @@ namespace Garvetix.Tests
 			return ship;
 		}
 
+		/// <summary>The resources toolbox of the selected ship opened, and the tool of the resource row of this name key picked.</summary>
+		void PickResourceTool(string nameKey)
+		{
+			_game.Run(() => Root.Gui.ShipGui.ResourcesButton.PerformClick());
+			_game.WaitFor(() => Root.Gui.ShipGui.ResourcesToolbox.Descendants.OfType<Label>().Any(l => (l.TextProvider as Localization.KeyString)?.Key == nameKey));
+			_game.Run(() => Root.Gui.ShipGui.ResourcesToolbox.Descendants.OfType<Label>().Single(l => (l.TextProvider as Localization.KeyString)?.Key == nameKey)
+				.ParentWidget!.Descendants.OfType<ListItem>().Single().PerformClick());
+		}
+
 		/// <summary>A hit on the part, as weapons deal it, of this share of its full health.</summary>
 		void Hit(Ship ship, Part part, float share) => _game.Run(() => ship.Parts.DamagePartByFractionOfMaxHealth(part, share));
 
@@ -187,22 +196,16 @@ namespace Garvetix.Tests
 			Assert.NotNull(hold);
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 
-			// The hold's first tile set to metal, as the build tools lay a part with its settings: the edit goes into the
+			// In the resources toolbox, the metal row's tool sets the hold's first tile to metal: the edit goes into the
 			// ship's resources history.
 			var metal = new Data.ID<Resources.ResourceRules>("garvetix.metal");
 			var cell = _game.Run(() => hold!.Location);
-			_game.Run(() =>
-			{
-				using var sui = ShipUpdateInfo.Alloc(ship);
-				var settings = new PartMetadata { FlexResourceGridTypes = new Dictionary<IntVector2, Data.ID<Resources.ResourceRules>> { [IntVector2.Zero] = metal } };
-				Root.NetManager.EnqueueInput(new Game.Multiplayer.MPInputs.MPUpdateShipInput(sui, Game.Multiplayer.MPInputs.UpdateShipFlags.Build,
-					new Dictionary<PartSaveData, PartMetadata> { [new PartSaveData(hold!)] = settings }));
-			});
+			PickResourceTool("Resources/Metal");
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, (Vector2)cell + new Vector2(0.5f, 0.5f)));
 			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == metal && ship.ResourcesHistory.HasUndo);
+			Assert.Null(_game.Run(() => ship.Metadata.GetFlexResourceGridType(cell + new IntVector2(1, 0))));
 
-			// In the resources toolbox, Ctrl+Z takes the edit back and Ctrl+Y makes it again.
-			_game.Run(() => Root.Gui.ShipGui.ResourcesButton.PerformClick());
-			_game.WaitFor(() => Root.Gui.ShipGui.ResourcesToolbox.SelfActive);
+			// Ctrl+Z takes the edit back and Ctrl+Y makes it again.
 			Hud.Press(_game, ViKey.LeftControl, ViKey.Z);
 			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == null);
 			Hud.Press(_game, ViKey.LeftControl, ViKey.Y);

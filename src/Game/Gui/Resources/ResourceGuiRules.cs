@@ -21,7 +21,8 @@ namespace Garvetix.Game.Gui.Resources
 		public ISprite ResourceLimitsIcon;
 
 		/// <summary>
-		/// Played when a resource type is switched on or off for a ship, or stock is restocked.
+		/// Played when a resource type is switched on or off for a ship or set for cargo tiles, or
+		/// stock is restocked.
 		/// </summary>
 		[Serialize]
 		public ISoundEffect SetResourceTypeSound;

@@ -2,16 +2,22 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Resources;
+using Garvetix.Ships.Resources;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Graphics.Text;
+using Halfling.Pooling;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 
@@ -19,14 +25,17 @@ namespace Garvetix.Game.Gui.Resources
 {
 	/// <summary>
 	/// Window of the resources of the selected ship: one row per resource type with what the ship
-	/// holds against its room for it, and a switch of whether its crew may take that type in. From
-	/// it the resource transfer window and the resource limits window are opened. It closes when
-	/// the selection changes or the ship can no longer be given crew commands.
+	/// holds against its room for it, and a switch of whether its crew may take that type in.
+	/// Picking a row takes up the tool that sets cargo hold tiles to that type; the clear tool
+	/// clears their type. From it the resource transfer window and the resource limits window are
+	/// opened. It closes when the selection changes or the ship can no longer be given crew
+	/// commands.
 	/// </summary>
 	internal class ResourcesToolbox : WindowBox, IShipToolbox
 	{
 		private readonly Dictionary<ID<ResourceRules>, ResourceRow> _rows = new Dictionary<ID<ResourceRules>, ResourceRow>();
 		private readonly ImageButton _transferBtn;
+		private readonly ImageListItem _clearToolItem;
 		private Ship _ship;
 
 		public GameRoot Game { get; }
@@ -85,6 +94,18 @@ namespace Garvetix.Game.Gui.Resources
 			limitsBtn.Clicked += (_, _) => ShowResourceLimitsWindow();
 			buttons.AddChild(limitsBtn);
 
+			_clearToolItem = new ImageListItem(Rules.ToolIcon);
+			_clearToolItem.TextProvider = Strings.KeyString("ResourcesBox/ClearTool");
+			_clearToolItem.ToolTips.TextProvider = Strings.KeyString("ResourcesBox/ClearToolTip");
+			_clearToolItem.AutoSize.AutoWidthMode = AutoSizeMode.Immediate;
+			_clearToolItem.AutoSize.WidthPadding = 20;
+			_clearToolItem.Hotkey = Inputs.Resources.ClearTool;
+			_clearToolItem.SelectionController.SelectionManager = gameGui.StateSelectionManager;
+			_clearToolItem.SelectionController.EnableDeselect = true;
+			_clearToolItem.SelectionController.DeselectWhenDeactivated = true;
+			buttons.AddChild(_clearToolItem);
+			gameGui.SelectionStates.Add(_clearToolItem, new SetResourceTypeState(this, null));
+
 			WidgetRules.AddDialogTweens(this);
 			WidgetRules.AddBlur(this);
 
@@ -112,9 +133,22 @@ namespace Garvetix.Game.Gui.Resources
 		private void OnSelfDeactivated(object sender, EventArgs e)
 		{
 			BeforeFrameInput -= OnUpdatingUIState;
+			_clearToolItem.IsSelected = false;
 			_ship = null;
+			foreach (ResourceRow row in _rows.Values)
+				RemoveRow(row);
 			Children.Clear();
 			_rows.Clear();
+		}
+
+		/// <summary>
+		/// Takes the row out of the toolbox; leaving the row leaves its tool.
+		/// </summary>
+		private void RemoveRow(ResourceRow row)
+		{
+			row.ToolItem.IsSelected = false;
+			Game.Gui.SelectionStates.Remove(row.ToolItem);
+			Children.Remove(row);
 		}
 
 		private void OnUpdatingUIState(object sender, EventArgs e)
@@ -131,6 +165,7 @@ namespace Garvetix.Game.Gui.Resources
 				_ship.ResourcesHistory.PerformRedo();
 
 			_transferBtn.SelfInputActive = ResourceTransferWindow.HasValidShips(Sim);
+			_clearToolItem.SelfInputActive = _ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 			foreach (ResourceRules resource in GameApp.Rules.Resources)
 			{
 				int stored = _ship.Resources.GetResourceTotal(resource.ID);
@@ -140,7 +175,7 @@ namespace Garvetix.Game.Gui.Resources
 				if (!show)
 				{
 					if (_rows.Remove(resource.ID, out ResourceRow old))
-						Children.Remove(old);
+						RemoveRow(old);
 					continue;
 				}
 				if (!_rows.TryGetValue(resource.ID, out ResourceRow row))
@@ -154,7 +189,8 @@ namespace Garvetix.Game.Gui.Resources
 		}
 
 		/// <summary>
-		/// One resource type: icon and counts, and the switch of whether it is taken in.
+		/// One resource type: icon and counts, and the switch of whether it is taken in. Picking the
+		/// row takes up the tool that sets tiles to its type.
 		/// </summary>
 		private class ResourceRow : SimpleBox
 		{
@@ -163,12 +199,23 @@ namespace Garvetix.Game.Gui.Resources
 			private readonly Label _countLbl;
 			private readonly ToggleButton _allowedToggle;
 
+			public ListItem ToolItem { get; }
+
 			public ResourceRow(ResourcesToolbox toolbox, ResourceRules resource)
 			{
 				_toolbox = toolbox;
 				_resource = resource;
 				Height = 32;
 				NineSlice.Flags = NineSliceFlags.None;
+
+				ToolItem = new ListItem();
+				ToolItem.PercentileRect = new Rect(0, 0, 100, 100);
+				ToolItem.ToolTips.TextProvider = Strings.KeyString("ResourcesBox/SetResourceTypeTip");
+				ToolItem.SelectionController.SelectionManager = toolbox.Game.Gui.StateSelectionManager;
+				ToolItem.SelectionController.EnableDeselect = true;
+				ToolItem.SelectionController.DeselectWhenDeactivated = true;
+				AddChild(ToolItem);
+				toolbox.Game.Gui.SelectionStates.Add(ToolItem, new SetResourceTypeState(toolbox, resource.ID));
 
 				var icon = new Image(resource.Icon);
 				icon.Rect = new Rect(0, 0, 32, 32);
@@ -202,6 +249,7 @@ namespace Garvetix.Game.Gui.Resources
 				_countLbl.Text = $"{stored:n0} / {capacity:n0}";
 				_allowedToggle.IsSelected = !_toolbox._ship.Metadata.IsResourceTypeBanned(_resource.ID);
 				_allowedToggle.SelfInputActive = _toolbox._ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
+				ToolItem.SelfInputActive = _toolbox._ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 			}
 
 			private void OnAllowedClicked(object sender, EventArgs e)
@@ -210,6 +258,108 @@ namespace Garvetix.Game.Gui.Resources
 				bool banned = !ship.Metadata.IsResourceTypeBanned(_resource.ID);
 				_toolbox.Game.NetManager.EnqueueInput(new MPSetResourceBannedInput(ship, _resource.ID, banned));
 				App.Audio.Play(_toolbox.Rules.SetResourceTypeSound, AudioGroups.Interface);
+			}
+		}
+
+		/// <summary>
+		/// Tool that sets the resource type of the cargo hold tiles of the toolbox's ship, or
+		/// clears it (the clear tool, or with the clear mode key held): a click sets the tile under
+		/// the cursor; with the set-all mode key held, every tile of its hold; with the set-all-same
+		/// mode key held, every tile of the ship's holds whose type is the clicked tile's. The edit
+		/// goes into the ship's resources history.
+		/// </summary>
+		private class SetResourceTypeState : BaseSelectionState
+		{
+			private readonly ResourcesToolbox _toolbox;
+			private readonly ID<ResourceRules>? _resourceType;
+
+			public override bool ClearOnRightClick => true;
+
+			public SetResourceTypeState(ResourcesToolbox toolbox, ID<ResourceRules>? resourceType) : base(toolbox.Game)
+			{
+				_toolbox = toolbox;
+				_resourceType = resourceType;
+			}
+
+			private ID<ResourceRules>? ResourceType => Inputs.Resources.ClearToolMode ? null : _resourceType;
+
+			public override void Input()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null || !Inputs.Game.UseTool.WasPressed)
+					return;
+				using TempList<FlexResourceGrid.ResourceTile> tiles = TempList<FlexResourceGrid.ResourceTile>.Alloc();
+				GetTilesUnderCursor(ship, tiles);
+				using (var rui = ResourcesUpdateInfo.Alloc(ship))
+				{
+					foreach (FlexResourceGrid.ResourceTile tile in tiles)
+						rui.SetTileType(tile, ResourceType);
+					if (!rui.HasModifications)
+						return;
+					Game.NetManager.EnqueueInput(new MPUpdateResourcesInput(rui));
+					ship.ResourcesHistory.RegisterUpdate(rui);
+					ship.Metadata.HasUnsavedChanges = true;
+				}
+				App.Audio.Play(_toolbox.Rules.SetResourceTypeSound, AudioGroups.Interface);
+			}
+
+			public override void DrawOverlay()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null)
+					return;
+				using TempList<FlexResourceGrid.ResourceTile> tiles = TempList<FlexResourceGrid.ResourceTile>.Alloc();
+				GetTilesUnderCursor(ship, tiles);
+				ID<ResourceRules>? type = ResourceType;
+				using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+				{
+					foreach (FlexResourceGrid.ResourceTile tile in tiles)
+					{
+						if (type == null)
+						{
+							DrawXRect(tile.Rect, Color.White, Color.Zero);
+							continue;
+						}
+						App.Graphics.SetToMaterial(type.Value.GetResourceRules().Icon);
+						App.Graphics.Draw(new Quad(tile.Rect, Color.White));
+					}
+				}
+			}
+
+			/// <summary>
+			/// The tiles a click sets, as the mode keys held say; none when the cursor is on no
+			/// tile of a hold of the ship.
+			/// </summary>
+			private void GetTilesUnderCursor(Ship ship, List<FlexResourceGrid.ResourceTile> tiles)
+			{
+				IntVector2 cell = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
+				Part part = ship.Parts[cell];
+				if (part == null)
+					return;
+				FlexResourceGrid.ResourceTile clicked = null;
+				foreach (FlexResourceGrid grid in FlexResourceGrid.GetAllOnPart(part))
+					clicked ??= grid.GetShipCellTile(cell);
+				if (clicked == null)
+					return;
+				if (Inputs.Resources.SetAllToolMode)
+				{
+					tiles.AddRange(clicked.Grid);
+					return;
+				}
+				if (Inputs.Resources.SetAllSameToolMode)
+				{
+					ID<ResourceRules>? same = clicked.PreferredResourceType.Displayed;
+					foreach (FlexResourceGrid grid in FlexResourceGrid.GetAllOnShip(ship))
+					{
+						foreach (FlexResourceGrid.ResourceTile tile in grid)
+						{
+							if (tile.PreferredResourceType.Displayed == same)
+								tiles.Add(tile);
+						}
+					}
+					return;
+				}
+				tiles.Add(clicked);
 			}
 		}
 	}
