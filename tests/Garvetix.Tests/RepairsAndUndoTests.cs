@@ -68,6 +68,27 @@ namespace Garvetix.Tests
 			return ship;
 		}
 
+		/// <summary>A cargo hold (2 by 2 tiles) built on the ship with the build toolbox, in free build; the toolbox closed again.</summary>
+		Part PlaceCargoHold(Ship ship)
+		{
+			ShipJobs.SetFreeBuild(_game, true);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/CargoHold", new IntVector2(-2, 0));
+			var hold = _game.Run(() => ship.Parts.SingleOrDefault(p => p.Rules.ID.ToString() == "garvetix.cargo_hold"));
+			Assert.NotNull(hold);
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			return hold!;
+		}
+
+		/// <summary>A click on the screen with the key held.</summary>
+		void ClickHolding(ViKey key, Vector2 at)
+		{
+			_game.Run(() => App.Keyboard.SetKeyDown(key, true));
+			ShipJobs.Click(_game, at);
+			_game.Run(() => App.Keyboard.SetKeyDown(key, false));
+		}
+
 		/// <summary>The resources toolbox of the selected ship opened, and the tool of the resource row of this name key picked.</summary>
 		void PickResourceTool(string nameKey)
 		{
@@ -187,14 +208,8 @@ namespace Garvetix.Tests
 		[Fact]
 		public void CtrlZAndCtrlYInTheResourcesToolboxUndoAndRedoAResourcesEdit()
 		{
-			ShipJobs.SetFreeBuild(_game, true);
 			var ship = PlaceScout();
-			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
-			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
-			ShipJobs.Place(_game, ship, "Systems", "Parts/CargoHold", new IntVector2(-2, 0));
-			var hold = _game.Run(() => ship.Parts.SingleOrDefault(p => p.Rules.ID.ToString() == "garvetix.cargo_hold"));
-			Assert.NotNull(hold);
-			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			var hold = PlaceCargoHold(ship);
 
 			// In the resources toolbox, the metal row's tool sets the hold's first tile to metal: the edit goes into the
 			// ship's resources history.
@@ -210,6 +225,26 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == null);
 			Hud.Press(_game, ViKey.LeftControl, ViKey.Y);
 			_game.WaitFor(() => ship.Metadata.GetFlexResourceGridType(cell) == metal);
+		}
+
+		[Fact]
+		public void TheResourceToolSetsAWholeHoldWithShiftAndTheClearToolClearsEveryTileOfATypeWithCtrl()
+		{
+			var ship = PlaceScout();
+			var hold = PlaceCargoHold(ship);
+			var metal = new Data.ID<Resources.ResourceRules>("garvetix.metal");
+			var cells = _game.Run(() => new[] { 0, 1 }.SelectMany(x => new[] { 0, 1 }.Select(y => hold.Location + new IntVector2(x, y))).ToArray());
+			var at = ShipJobs.AtCell(_game, ship, (Vector2)cells[0] + new Vector2(0.5f, 0.5f));
+
+			// Shift: every tile of the clicked hold.
+			PickResourceTool("Resources/Metal");
+			ClickHolding(ViKey.LeftShift, at);
+			_game.WaitFor(() => cells.All(c => ship.Metadata.GetFlexResourceGridType(c) == metal));
+
+			// R takes up the clear tool; Ctrl: every tile of the clicked tile's type.
+			Hud.Press(_game, ViKey.R);
+			ClickHolding(ViKey.LeftControl, at);
+			_game.WaitFor(() => cells.All(c => ship.Metadata.GetFlexResourceGridType(c) == null));
 		}
 	}
 }
