@@ -17,9 +17,9 @@ using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
-using Halfling.Pooling;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
+using Halfling.Pooling;
 
 namespace Garvetix.Game.Gui.Resources
 {
