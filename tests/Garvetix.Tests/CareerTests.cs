@@ -164,6 +164,11 @@ namespace Garvetix.Tests
 		public static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
 			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
 
+		/// <summary>In the missions tab of the window, the accept button of this mission, clicked.</summary>
+		public static void Accept(GameFixture game, CommWindow window, Mission mission) => game.Run(() => window.Descendants.OfType<Button>()
+			.Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
+			.ElementAt(window.Callee.AI!.GetProvidedMissions(CareerGame.Player).ToList().IndexOf(mission)).PerformClick());
+
 		/// <summary>
 		/// The player selects the ship, opens the comms tool and hails the station; its window opens on the tab of this
 		/// tooltip.
@@ -287,8 +292,7 @@ namespace Garvetix.Tests
 			var delivery = (ResourceDeliveryObjective)mission.Objectives.Single();
 			string title = _game.Run(() => mission.GetTitle().Text);
 			Assert.Equal($"Deliver {delivery.Quantity} FTL Fuel to {_game.Run(() => Station.Metadata.PlainShipName)}", title);
-			_game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
-				.ElementAt(Station.AI!.GetProvidedMissions(CareerGame.Player).ToList().IndexOf(mission)).PerformClick());
+			CareerComms.Accept(_game, window, mission);
 			_game.WaitFor(() => CareerGame.Career.Missions.Contains(mission));
 			_game.Run(() => CareerTests.ByTip<ImageButton>(Root.Gui.MenuBar, "CareerLog/Title").PerformClick());
 			_game.WaitFor(() => Root.Gui.FloatingWindows.Descendants.OfType<CareerLogWindow>().Any());
@@ -357,8 +361,7 @@ namespace Garvetix.Tests
 			var mission = game.Run(() => window.Callee.AI!.GetProvidedMissions(player).Single(m => m.Objectives.OfType<GotoNodeObjective>().Any(o => o.MapNodeID == to.UniqueID)));
 			string title = game.Run(() => mission.GetTitle().Text);
 			Assert.Equal($"Visit {game.Run(() => to.Name)}", title);
-			game.Run(() => window.Descendants.OfType<Button>().Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
-				.ElementAt(window.Callee.AI!.GetProvidedMissions(player).ToList().IndexOf(mission)).PerformClick());
+			CareerComms.Accept(game, window, mission);
 			Wait("accepted", () => CareerGame.Career.Missions.Contains(mission));
 			game.Run(() => window.CloseButton.PerformClick());
 
