@@ -118,6 +118,41 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheBuildToolboxOpensWithTheGrabToolThatMovesAPartLeavingCorridorsUnlessTheDesignerTabTurnsThatOff()
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, new Vector2(300, 300));
+			var grab = _game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/GrabTip"));
+			Assert.True(_game.Run(() => grab.IsSelected));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/CrewQuarters", new IntVector2(2, 0));
+			string[] structure = { "garvetix.structure@(2, 0)", "garvetix.structure@(2, 1)", "garvetix.structure@(3, 0)", "garvetix.structure@(3, 1)" };
+
+			// G takes the grab tool; a click picks the crew quarters up, leaving corridors, and the next lays them above.
+			Press(ViKey.G);
+			_game.WaitFor(() => grab.IsSelected);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(2.5f, 0.5f)));
+			_game.WaitFor(() => !ShipJobs.Parts(ship).Contains("garvetix.crew_quarters@(2, 0)"));
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(2.5f, -1.5f)));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.crew_quarters@(2, -2)"));
+			Assert.Equal(structure.Append("garvetix.cockpit@(0, 0)").Append("garvetix.crew_quarters@(2, -2)").OrderBy(s => s), _game.Run(() => ShipJobs.Parts(ship)));
+
+			// Without corridors, the part picked up leaves nothing behind.
+			FlipInDesignerTab("GrabLeavesCorridors");
+			ShipJobs.Select(_game, ship);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => grab.IsSelected);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(2.5f, -1.5f)));
+			_game.WaitFor(() => !ShipJobs.Parts(ship).Contains("garvetix.crew_quarters@(2, -2)"));
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(4.5f, 0.5f)));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.crew_quarters@(4, 0)"));
+			Assert.Equal(structure.Append("garvetix.cockpit@(0, 0)").Append("garvetix.crew_quarters@(4, 0)").OrderBy(s => s), _game.Run(() => ShipJobs.Parts(ship)));
+			FlipInDesignerTab("GrabLeavesCorridors");
+			// The fixture's ship is selected again, as the class's other tests leave it.
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
+		}
+
+		[Fact]
 		public void HeldCtrlQueuesAPartTheShipHasNoResourcesFor()
 		{
 			ShipJobs.SetFreeBuild(_game, false);

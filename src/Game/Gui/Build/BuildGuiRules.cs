@@ -26,6 +26,8 @@ namespace Garvetix.Game.Gui.Build
 
 		[Serialize]
 		public ISprite EraseToolIcon;
+		[Serialize]
+		public ISprite GrabToolIcon;
 		/// <summary>
 		/// Icon of the tool that lays a design loaded from a ship file.
 		/// </summary>

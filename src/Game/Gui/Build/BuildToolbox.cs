@@ -44,6 +44,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private readonly ScrollBox _partsBox;
 	private readonly LayoutBox _brushesBox;
 	private readonly ImageListItem _eraseBtn;
+	private readonly ImageListItem _grabItem;
 	private readonly ImageListItem _pasteItem;
 	private readonly PasteState _pasteState;
 	private readonly List<PartBrushState> _partStates = new List<PartBrushState>();
@@ -52,6 +53,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private EditorGroupRules? _paletteGroup;
 	private TileBrush? _brush;
 	private Ship? _ship;
+	private bool _defaultToolPending;
 
 	public GameRoot Game { get; }
 	public SimRoot Sim => Game.Sim;
@@ -104,6 +106,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_eraseBtn = CreateStateButton(Rules.EraseToolIcon, Strings.KeyString("BuildBox/EraseTip"), new EraseState(this));
 		_eraseBtn.Hotkey = Inputs.Design.EraseTool;
 		_contextButtons.AddChild(_eraseBtn);
+
+		_grabItem = CreateStateButton(Rules.GrabToolIcon, Strings.KeyString("BuildBox/GrabTip"), new GrabState(this));
+		_grabItem.Hotkey = Inputs.Design.GrabTool;
+		_contextButtons.AddChild(_grabItem);
 
 		_pasteState = new PasteState(this);
 		_pasteItem = CreateStateButton(Rules.PasteIcon, Strings.KeyString("BuildBox/PasteTip"), _pasteState);
@@ -255,6 +261,9 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_mirrorBtn.IsSelected = _ship?.Metadata.BuildMirrorEnabled ?? false;
 		if (_ship != null && _ship.Rules != _paletteRules)
 			BuildPalette(_ship.Rules);
+		// The default tool is taken once the toolbox's opening has cleared the other tools, unless
+		// another is taken first.
+		_defaultToolPending = Settings.DefaultBuildTool == DefaultBuildTool.Grab;
 		BeforeFrameInput += OnUpdatingUIState;
 	}
 
@@ -277,6 +286,12 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		{
 			SelfActive = false;
 			return;
+		}
+		if (_defaultToolPending)
+		{
+			_defaultToolPending = false;
+			if (_gameGui.StateSelectionManager.SelectedCount == 0)
+				_grabItem.IsSelected = true;
 		}
 		bool blueprintsForced = !_ship.IsConstructionLegal;
 		_blueprintsBtn.SelfInputActive = !blueprintsForced;
@@ -457,6 +472,81 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		{
 			IntVector2 cell = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
 			return ship.BlueprintParts[cell];
+		}
+	}
+
+	/// <summary>
+	/// Tool that picks up the part under the cursor to move it: a click takes the part off the
+	/// ship, leaving the parts its rules leave per tile when grabbed while the designer settings
+	/// say that grabbing leaves corridors, and the next click lays it where the cursor is, with
+	/// its settings.
+	/// </summary>
+	private class GrabState : BaseAddPartsState
+	{
+		private PartInfo? _held;
+		private PartMetadata? _heldMetadata;
+		private IntVector2 _grabOffset;
+		private IntVector2? _prevCell;
+
+		public GrabState(BuildToolbox toolbox) : base(toolbox.Game, toolbox) { }
+
+		protected override bool ExecuteOnPressOnly() => true;
+
+		protected override void InputImpl()
+		{
+			if (_held != null)
+				base.InputImpl();
+			else if (Inputs.Game.UseTool.WasPressed)
+				PickUp(BuildModeProvider.Ship!);
+		}
+
+		private void PickUp(Ship ship)
+		{
+			IntVector2 cell = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
+			BlueprintPart? part = ship.BlueprintParts[cell];
+			if (part == null)
+				return;
+			var metadata = new PartMetadata(ship, part, bp => bp == part);
+			using (ShipUpdateInfo sui = ShipUpdateInfo.Alloc(ship))
+			{
+				if (!sui.TryRemoveBlueprintPart(part, !IsEditingBlueprints, out InvalidReasons _, grabbed: Settings.GrabLeavesCorridors) ||
+					!base.TryApplyUpdate(sui, ship.TransformPointToWorld(((Rect)part.Rect).Center), null))
+				{
+					PlayErrorSound();
+					return;
+				}
+			}
+			_held = (PartInfo)part;
+			_heldMetadata = metadata.HasMetadata ? metadata : null;
+			_grabOffset = cell - part.Location;
+			_prevCell = null;
+		}
+
+		protected override bool UpdateAddedParts(Ship ship, Vector2 shipMouseLoc, HashSet<(PartInfo PartInfo, PartMetadata PartMetadata)> parts,
+			HashSet<DoorInfo> doors, bool force, out string? cursorText)
+		{
+			cursorText = null;
+			if (_held is not PartInfo held)
+			{
+				bool hadParts = parts.Count > 0;
+				parts.Clear();
+				return hadParts;
+			}
+			IntVector2 cell = Ship.GetCellFromShipLoc(shipMouseLoc);
+			if (!force && _prevCell == cell && parts.Count > 0)
+				return false;
+			_prevCell = cell;
+			parts.Clear();
+			parts.Add((new PartInfo(held.Rules, cell - _grabOffset, held.Rotation, held.FlipX), _heldMetadata!));
+			return true;
+		}
+
+		protected override bool TryApplyUpdate(ShipUpdateInfo sui, Vector2 worldLoc, Dictionary<PartSaveData, PartMetadata>? partMetadata)
+		{
+			if (!base.TryApplyUpdate(sui, worldLoc, partMetadata))
+				return false;
+			_held = null;
+			return true;
 		}
 	}
 
