@@ -492,6 +492,15 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 
 		protected override bool ExecuteOnPressOnly() => true;
 
+		/// <summary>
+		/// A part picked up and not laid is dropped once another tool is taken.
+		/// </summary>
+		public override void OnSelected()
+		{
+			base.OnSelected();
+			_held = null;
+		}
+
 		protected override void InputImpl()
 		{
 			if (_held != null)
