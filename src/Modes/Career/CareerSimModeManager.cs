@@ -95,17 +95,26 @@ namespace Garvetix.Modes.Career
 		}
 
 		/// <summary>
+		/// The operating stations of the simulation that provide missions, with their providers.
+		/// </summary>
+		IEnumerable<(MetaSpaceStation Station, AIMissionProviderModule Provider)> GetMissionProviders()
+		{
+			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			{
+				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is { } provider)
+					yield return (station, provider);
+			}
+		}
+
+		/// <summary>
 		/// Each operating station that provides missions offers one to visit each node next to
 		/// this one, when the player has the fame the node's lowest tier asks for.
 		/// </summary>
 		void CreateSystemVisitMissions()
 		{
 			SystemVisitMissionsRules rules = Rules.SystemVisitMissions;
-			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			foreach (var (station, provider) in GetMissionProviders())
 			{
-				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is not { } provider)
-					continue;
-
 				foreach (MapNode node in Sim.MapNode.Connections)
 				{
 					rules.FamePrereqPerLowTier.TryGetValue(GameMode.GetMapNodeData(node).TierRange?.Min ?? 0, out int fame);
@@ -133,11 +142,8 @@ namespace Garvetix.Modes.Career
 			foreach (var deliveryType in rules.DeliveryTypes)
 				deliveryTypes.Add(deliveryType, deliveryType.RandomWeight);
 
-			foreach (MetaSpaceStation station in SpaceStation.GetStations(Sim, true))
+			foreach (var (station, provider) in GetMissionProviders())
 			{
-				if (station.PhysicalShip?.AI?.CommsModules.OfType<AIMissionProviderModule>().FirstOrDefault() is not { } provider)
-					continue;
-
 				for (int i = 0; i < rules.SimultaneousMissionsPerStation; i++)
 				{
 					var deliveryType = deliveryTypes.PickRandom(Sim.Rand).Object;
