@@ -87,10 +87,16 @@ namespace Garvetix.Tests
 		/// <summary>True once Main has returned.</summary>
 		public bool HasExited => !_thread.IsAlive;
 
-		/// <summary>Waits (on the test's thread) until the condition, read on the game's thread, holds.</summary>
+		/// <summary>
+		/// Waits (on the test's thread) until the condition, read on the game's thread, holds. While a game runs, the
+		/// timeout counts in its simulation's time as well as in real time, since a busy machine runs the simulation
+		/// slower than real time; five times the timeout in real time ends the wait in any case.
+		/// </summary>
 		public void WaitFor(Func<bool> condition, TimeSpan? timeout = null)
 		{
-			var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+			double seconds = (timeout ?? TimeSpan.FromSeconds(30)).TotalSeconds, simSeconds = 0, lastSimTime = 0;
+			var start = DateTime.UtcNow;
+			object? lastSim = null;
 			while (true)
 			{
 				if (_crash != null)
@@ -99,7 +105,13 @@ namespace Garvetix.Tests
 					throw new Exception("The program has ended (its log tells why).");
 				if (App.Director != null && Run(condition))
 					return;
-				if (DateTime.UtcNow > end)
+				var (sim, simTime) = App.Director == null ? (null, 0)
+					: Run(() => App.Director.States.OfType<Game.GameRoot>().LastOrDefault()?.Sim is { } s ? ((object?)s, (double)s.LogicalTime) : (null, 0));
+				if (sim != null && sim == lastSim)
+					simSeconds += Math.Max(0, simTime - lastSimTime);
+				(lastSim, lastSimTime) = (sim, simTime);
+				double real = (DateTime.UtcNow - start).TotalSeconds;
+				if (real > seconds && (sim == null || simSeconds > seconds) || real > 5 * seconds)
 					throw new TimeoutException("The program did not reach the expected state in time.");
 				Thread.Sleep(50);
 			}
