@@ -97,16 +97,18 @@ namespace Garvetix.Tests
 			double seconds = (timeout ?? TimeSpan.FromSeconds(30)).TotalSeconds, simSeconds = 0, lastSimTime = 0;
 			var start = DateTime.UtcNow;
 			object? lastSim = null;
+			// The condition, and else the running game's simulation and its time, read in one visit to the game's thread.
+			(bool, object?, double) Poll() => condition() ? (true, null, 0)
+				: App.Director.States.OfType<Game.GameRoot>().LastOrDefault()?.Sim is { } s ? (false, s, (double)s.LogicalTime) : (false, null, 0);
 			while (true)
 			{
 				if (_crash != null)
 					throw new Exception("The program ended with an exception.", _crash);
 				if (HasExited)
 					throw new Exception("The program has ended (its log tells why).");
-				if (App.Director != null && Run(condition))
+				var (holds, sim, simTime) = App.Director == null ? (false, null, 0) : Run(Poll);
+				if (holds)
 					return;
-				var (sim, simTime) = App.Director == null ? (null, 0)
-					: Run(() => App.Director.States.OfType<Game.GameRoot>().LastOrDefault()?.Sim is { } s ? ((object?)s, (double)s.LogicalTime) : (null, 0));
 				if (sim != null && sim == lastSim)
 					simSeconds += Math.Max(0, simTime - lastSimTime);
 				(lastSim, lastSimTime) = (sim, simTime);
