@@ -436,6 +436,46 @@ namespace Garvetix.Tests
 			}
 		}
 
+		[Fact]
+		public void TheHostKeepsTheRulesAsANamedRulesetAndPicksItToRestoreThem()
+		{
+			SelectMode("ArenaModeConfig/Name");
+			// (Read on the game's thread.)
+			DropList<ListItem> Rulesets() => TestWidgets.Find<Label>(_setup.RootWidget, "GameSetupScreen/Ruleset").ParentWidget!.Descendants.OfType<DropList<ListItem>>().Single();
+			bool Fog() => _setup.RootWidget.Descendants.OfType<ToggleButton>().Single(t => t.TextProvider is Localization.KeyString { Key: "ArenaModeConfig/FogOfWar" }).IsSelected;
+			try
+			{
+				// Saved under a name with the settings; the list shows it as the rules' ruleset.
+				SetRule("ArenaModeConfig/FogOfWar", false);
+				_host.Run(() => Assert.True(Find("GameSetupScreen/SaveRuleset").PerformClick()));
+				_host.WaitFor(() => App.Director.PeekState() is TwoButtonTextEntryDialog);
+				_host.Run(() =>
+				{
+					var dialog = (TwoButtonTextEntryDialog)App.Director.PeekState()!;
+					dialog.TextEditField.Text = "No fog";
+					Assert.True(dialog.Option1Button.PerformClick());
+				});
+				_host.WaitFor(() => App.Director.PeekState() == _setup && Rulesets().Text == "No fog");
+				Assert.Equal("No fog", _host.Run(() => Settings.CustomRulesets["Arena"].Single().Name));
+
+				// Rules changed since match no ruleset, until it is picked from the list.
+				SetRule("ArenaModeConfig/FogOfWar", true);
+				Assert.Equal("None", _host.Run(() => Rulesets().Text));
+				_host.Run(() =>
+				{
+					Assert.True(Rulesets().PerformClick());
+					Assert.True(Rulesets().ListBox.Children.Single(i => i.Text == "No fog").PerformClick());
+				});
+				Assert.False(_host.Run(Fog));
+				Assert.Equal("No fog", _host.Run(() => Rulesets().Text));
+			}
+			finally
+			{
+				_host.Run(() => Settings.CustomRulesets.Clear());
+				SetRule("ArenaModeConfig/FogOfWar", true);
+			}
+		}
+
 		/// <summary>The players of the setup screen (read on the game's thread).</summary>
 		System.Collections.Generic.IEnumerable<Modes.MPModeConfigGui.IPlayerInfo> Players() => ((Modes.MPModeConfigGui.IGameInfo)_setup).Players;
 

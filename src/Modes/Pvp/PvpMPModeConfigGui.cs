@@ -5,7 +5,10 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Simulation;
 using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
 using Halfling.Gui.Components.Text;
+using Halfling.Gui.Dialogs;
 using static Garvetix.Modes.MPModeConfigGui;
 
 namespace Garvetix.Modes.Pvp
@@ -43,6 +46,12 @@ namespace Garvetix.Modes.Pvp
         /// preference.
         /// </summary>
         readonly string _rulesetGroup;
+
+        /// <summary>
+        /// The host's saved rulesets of this mode, one item each in the order saved: picking one sets
+        /// the options to it, and the first that the options match shows as picked.
+        /// </summary>
+        readonly DropList<ListItem>? _rulesets;
 
         protected abstract PvpModeRules GetPvpModeRules();
 
@@ -129,6 +138,60 @@ namespace Garvetix.Modes.Pvp
             if ((features & Features.AllowIllegalShips) != 0)
                 _allowIllegalShips = CreateSyncedToggleButton(Name("AllowIllegalShips"), Tip("AllowIllegalShips"), false, "AllowIllegalShips",
                     (s, e) => InvokeShipLegalityChanged(), 720, true);
+
+            if (gameInfo.IsHost)
+            {
+                var box = new SimpleBox { Height = 32, NineSlice = { Flags = NineSliceFlags.None } };
+                AddInSortedOrder(this, box, 0);
+                box.AddChild(new Label { TextProvider = Strings.KeyString("GameSetupScreen/Ruleset"), PercentileRect = new Rect(0, 0, 50, 100) });
+                _rulesets = new DropList<ListItem> { PercentileRect = new Rect(50, 0, 30, 100), TextProvider = Strings.KeyString("GameSetupScreen/NoRuleset") };
+                box.AddChild(_rulesets);
+                var saveBtn = new Button { PercentileRect = new Rect(80, 0, 20, 100), TextProvider = Strings.KeyString("GameSetupScreen/SaveRuleset"),
+                    ToolTips = { TextProvider = Strings.KeyString("GameSetupScreen/SaveRulesetTip") } };
+                saveBtn.Clicked += OnSaveRulesetClicked;
+                box.AddChild(saveBtn);
+                if (Settings.CustomRulesets.TryGetValue(_rulesetGroup, out var rulesets))
+                    rulesets.ForEach(AddRulesetItem);
+                OnRulesetOptionChanged();
+            }
+        }
+
+        void AddRulesetItem(CustomRuleset ruleset)
+        {
+            var item = new ListItem { Text = ruleset.Name };
+            item.Clicked += delegate { SetToRuleset(ruleset); };
+            _rulesets!.AddChild(item);
+        }
+
+        /// <summary>
+        /// Keeps the options under a name, as the last of this mode's saved rulesets.
+        /// </summary>
+        async void OnSaveRulesetClicked(object? sender, EventArgs e)
+        {
+            var dlg = new TwoButtonTextEntryDialog(Strings.GetText("GameSetupScreen/SaveRulesetMsg"), "");
+            dlg.TextEditField.MaxTextLength = 30;
+            await App.Director.PushState(dlg);
+            if (dlg.Response == TwoButtonTextEntryDialog.DialogResponse.Yes)
+            {
+                var ruleset = new CustomRuleset(dlg.Text);
+                SaveToRuleset(ruleset);
+                if (!Settings.CustomRulesets.TryGetValue(_rulesetGroup, out var rulesets))
+                    Settings.CustomRulesets[_rulesetGroup] = rulesets = new List<CustomRuleset>();
+                rulesets.Add(ruleset);
+                GameApp.Instance.SaveSettings();
+                AddRulesetItem(ruleset);
+                OnRulesetOptionChanged();
+            }
+        }
+
+        protected override void OnRulesetOptionChanged()
+        {
+            if (_rulesets == null || !Settings.CustomRulesets.TryGetValue(_rulesetGroup, out var rulesets))
+                return;
+            int index = rulesets.FindIndex(MatchesRuleset);
+            _rulesets.SelectedWidget = index >= 0 ? _rulesets.ListBox.Children[index] : null;
+            if (index < 0)
+                _rulesets.TextProvider = Strings.KeyString("GameSetupScreen/NoRuleset");
         }
 
         /// <summary>
