@@ -378,11 +378,10 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOver()
+		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOverAndConfirmsTheRespawn()
 		{
 			SelectMode("ArenaModeConfig/Name");
-			// Without ship changes between lives, a player's fleet comes back by itself once the respawn delay is over.
-			SetRule("ArenaModeConfig/AllowChangeShips", false);
+			SetRule("ArenaModeConfig/AllowChangeShips", true);
 			SelectOption("ArenaModeConfig/GameSpeed", "Hud/SpeedDouble");
 			AddAIPlayer();
 			GiveEveryPlayerAShip();
@@ -394,18 +393,21 @@ namespace Garvetix.Tests
 			_host.WaitFor(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local), TimeSpan.FromSeconds(60));
 			var first = _host.Run(() => mode.Sim.Ships.First(s => s.Metadata.PlayerIndex == local));
 
-			// The button counts the cooldown down, then respawns the player's fleet once confirmed.
+			// The button counts the cooldown down, then ends the player's fleet once confirmed.
 			Assert.False(_host.Run(() => Respawn().IsInputActive));
 			_host.WaitFor(() => Respawn().IsInputActive, TimeSpan.FromSeconds(120));
 			_host.Run(() => Assert.True(Respawn().PerformClick()));
 			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
 			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
-			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) != null);
+			// A player who may change ships between lives confirms the respawn: past the delay, the
+			// fleet waits for a click of the button, and comes back once the player has set it to.
+			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == Halfling.Timing.Time.Zero && Respawn().IsActive, TimeSpan.FromSeconds(60));
+			Assert.False(_host.Run(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first)));
+			_host.Run(() => Assert.True(Respawn().PerformClick()));
 			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == null && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first), TimeSpan.FromSeconds(60));
 			Assert.False(_host.Run(() => sim.CanLocalPlayerManualRespawn));
 
 			ForfeitAndReturnToSetup(mode);
-			SetRule("ArenaModeConfig/AllowChangeShips", true);
 		}
 
 		[Fact]

@@ -74,11 +74,13 @@ class ArenaGameModeManager : PointmatchGameModeManager
 
 		if (_respawnBtn is {})
 		{
-			// Hidden while an automatic respawn is pending or once the player is defeated.
-			_respawnBtn.SelfActive = !SimMode.LocalPlayerRespawnDelayRemaining.HasValue && !IsPlayerDefeated(Game.LocalPlayerIndex);
+			// Hidden while an automatic respawn is pending or once the player is defeated; a pending
+			// respawn that is not automatic waits for the player to confirm it here.
+			bool respawnPending = SimMode.LocalPlayerRespawnDelayRemaining.HasValue;
+			_respawnBtn.SelfActive = !(respawnPending && SimMode.GetPlayerAutoRespawn(Game.LocalPlayerIndex)) && !IsPlayerDefeated(Game.LocalPlayerIndex);
 			if (_respawnBtn.SelfActive)
 			{
-				_respawnBtn.SelfInputActive = SimMode.CanLocalPlayerManualRespawn;
+				_respawnBtn.SelfInputActive = respawnPending || SimMode.CanLocalPlayerManualRespawn;
 				if (_respawnBtn.SelfInputActive)
 				{
 					_respawnBtn.Text = Strings.GetText($"{GetKeyStringGroup()}/ManualRespawn");
@@ -154,7 +156,7 @@ class ArenaGameModeManager : PointmatchGameModeManager
 			return false;
 
 		return base.AllowMPInput(mpInput, sourcePlayerIndex, sourcePlayerID)
-			|| mpInput is MPManualRespawnInput;
+			|| mpInput is MPManualRespawnInput or MPSetAutoRespawnInput;
 	}
 
 	protected override PointmatchModeRules GetPointmatchModeRules() => Rules;
@@ -237,6 +239,12 @@ class ArenaGameModeManager : PointmatchGameModeManager
 
 	async void OnRespawnClicked(object? sender, System.EventArgs e)
 	{
+		// Confirming a pending respawn destroys nothing, so it asks nothing.
+		if (SimMode.LocalPlayerRespawnDelayRemaining.HasValue)
+		{
+			Game.NetManager.EnqueueInput(new MPSetAutoRespawnInput());
+			return;
+		}
 		// Confirmation can be skipped by the suppress-confirmation input.
 		bool confirmed = Inputs.General.SuppressConfirmation;
 		if (!confirmed)
@@ -263,6 +271,19 @@ class ArenaGameModeManager : PointmatchGameModeManager
 			var arena = (ArenaSimModeManager) game.Sim.Mode;
 			if (arena.CanPlayerManualRespawn(playerIndex))
 				arena.ManualRespawn(playerIndex);
+		}
+	}
+
+	/// <summary>
+	/// The player confirms their pending respawn: it then comes once the respawn delay is over.
+	/// </summary>
+	[ReflectiveSerialization(Explicit = true)]
+	[SerialDerivedType("SetAutoRespawn")]
+	class MPSetAutoRespawnInput : MPInput
+	{
+		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
+		{
+			((ArenaSimModeManager) game.Sim.Mode).SetPlayerAutoRespawn(playerIndex, true);
 		}
 	}
 }
