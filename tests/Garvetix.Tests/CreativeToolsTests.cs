@@ -37,18 +37,20 @@ namespace Garvetix.Tests
 			=> root.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
 
 		/// <summary>Presses a mouse button at a screen point, with keys held, and releases it at another, as a player does.</summary>
-		void Drag(Vector2 from, Vector2 to, MouseButton button = MouseButton.Left, params ViKey[] keys)
+		void Drag(Vector2 from, Vector2 to, MouseButton button = MouseButton.Left, params ViKey[] keys) => Drag(_game, from, to, button, keys);
+
+		internal static void Drag(GameFixture game, Vector2 from, Vector2 to, MouseButton button = MouseButton.Left, params ViKey[] keys)
 		{
-			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)from));
-			_game.Frames(2);
-			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); App.Input.Mouse.SetButtonDown(button, true); });
-			_game.Frames(2);
-			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)to));
-			_game.Frames(2);
-			_game.Run(() => App.Input.Mouse.SetButtonDown(button, false));
-			_game.Frames(2);
-			_game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
-			_game.Frames(2);
+			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)from));
+			game.Frames(2);
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, true); App.Input.Mouse.SetButtonDown(button, true); });
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.MoveTo((IntVector2)to));
+			game.Frames(2);
+			game.Run(() => App.Input.Mouse.SetButtonDown(button, false));
+			game.Frames(2);
+			game.Run(() => { foreach (var key in keys) App.Keyboard.SetKeyDown(key, false); });
+			game.Frames(2);
 		}
 
 		void ClickAt(Vector2 point, MouseButton button = MouseButton.Left, params ViKey[] keys) => Drag(point, point, button, keys);

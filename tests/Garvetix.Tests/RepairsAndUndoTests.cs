@@ -31,6 +31,18 @@ namespace Garvetix.Tests
 			Game.Frames(30);
 		}
 
+		/// <summary>No ship and no toolbox open, as each test of the fixture starts.</summary>
+		public void Clear()
+		{
+			Game.Run(() =>
+			{
+				ShipJobs.Root.Gui.StateSelectionManager.ClearSelected();
+				ShipJobs.Root.Gui.ShipGui.CloseOpenToolboxes();
+				ShipJobs.Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(ShipJobs.Root.Sim.Ships.ToList()));
+			});
+			Game.WaitFor(() => !ShipJobs.Root.Sim.Ships.Any());
+		}
+
 		public void Dispose() => Game.Dispose();
 	}
 
@@ -43,13 +55,7 @@ namespace Garvetix.Tests
 		public RepairsAndUndoTests(RepairsGameFixture fixture)
 		{
 			_game = fixture.Game;
-			_game.Run(() =>
-			{
-				Root.Gui.StateSelectionManager.ClearSelected();
-				Root.Gui.ShipGui.CloseOpenToolboxes();
-				Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(Root.Sim.Ships.ToList()));
-			});
-			_game.WaitFor(() => !Root.Sim.Ships.Any());
+			fixture.Clear();
 		}
 
 		static GameRoot Root => ShipJobs.Root;

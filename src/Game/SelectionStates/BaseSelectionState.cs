@@ -227,7 +227,7 @@ internal abstract partial class BaseSelectionState : ISelectionState
 	/// Picks the door location nearest to shipPoint, within a squared distance under 0.09 (a radius
 	/// of 0.3 cells). Returns null when no candidate qualifies.
 	/// </summary>
-	private static DoorLocation? GetClosestValidBlueprintDoorLoc(Ship ship, Vector2 shipPoint, params DoorLocation[] doors)
+	protected static DoorLocation? GetClosestValidBlueprintDoorLoc(Ship ship, Vector2 shipPoint, params DoorLocation[] doors)
 	{
 		DoorLocation? result = null;
 		float num = 0.09f;

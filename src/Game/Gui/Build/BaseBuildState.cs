@@ -157,6 +157,25 @@ internal abstract class BaseBuildState : BaseSelectionState
 	}
 
 	/// <summary>
+	/// Removes the parts and doors, their blueprints while editing blueprints and else the parts
+	/// and doors themselves, as an update sent as <see cref="TryApplyUpdate"/> sends it; parts
+	/// that may not be removed play the error sound.
+	/// </summary>
+	protected void Remove(Ship ship, List<BlueprintPart>? parts, List<BlueprintDoor>? doors, Vector2 worldLoc)
+	{
+		using ShipUpdateInfo sui = ShipUpdateInfo.Alloc(ship);
+		if (parts != null && !sui.TryRemoveBlueprintParts(parts, !IsEditingBlueprints, out InvalidReasons _))
+		{
+			PlayErrorSound();
+			return;
+		}
+		if (doors != null)
+			sui.RemoveBlueprintDoors(doors, !IsEditingBlueprints);
+		if (TryApplyUpdate(sui, worldLoc, null))
+			App.Audio.Play(Rules.RemovePartSound, AudioGroups.Interface);
+	}
+
+	/// <summary>
 	/// Draws, in ship space, the zones a part placed there keeps other parts out of.
 	/// </summary>
 	protected void DrawProhibitedZones(PartRules part, IntVector2 loc, int rot, bool flipX)

@@ -28,6 +28,8 @@ namespace Garvetix.Game.Gui.Build
 		public ISprite EraseToolIcon;
 		[Serialize]
 		public ISprite GrabToolIcon;
+		[Serialize]
+		public ISprite SelectToolIcon;
 		/// <summary>
 		/// Icon of the tool that lays a design loaded from a ship file.
 		/// </summary>

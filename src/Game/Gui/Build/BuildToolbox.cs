@@ -25,10 +25,11 @@ namespace Garvetix.Game.Gui.Build;
 
 /// <summary>
 /// The build toolbox, along the bottom of the screen while a ship is being built: the palette of
-/// the ship's parts by editor group (a part picked there is laid with the chosen brush), the
-/// brushes, the eraser, and the switches between editing blueprints and building, and of mirroring
-/// with its centre lines. In blueprint mode the blueprints can be built, or put back to the built
-/// ship. A ship file can be loaded to paste its design onto the ship.
+/// the ship's parts and doors by editor group (a part picked there is laid with the chosen brush),
+/// the brushes, the eraser, the grab and select tools, and the switches between editing blueprints
+/// and building, and of mirroring with its centre lines. In blueprint mode the blueprints can be
+/// built, or put back to the built ship. A ship file can be loaded, or selected parts copied, to
+/// paste the design onto the ship.
 /// </summary>
 internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 {
@@ -45,6 +46,8 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private readonly LayoutBox _brushesBox;
 	private readonly ImageListItem _eraseBtn;
 	private readonly ImageListItem _grabItem;
+	private readonly ImageListItem _selectItem;
+	private readonly SelectState _selectState;
 	private readonly ImageListItem _pasteItem;
 	private readonly PasteState _pasteState;
 	private readonly List<PartBrushState> _partStates = new List<PartBrushState>();
@@ -54,6 +57,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private TileBrush? _brush;
 	private Ship? _ship;
 	private bool _defaultToolPending;
+	private ImageListItem? _beforeErase;
 
 	public GameRoot Game { get; }
 	public SimRoot Sim => Game.Sim;
@@ -110,6 +114,11 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_grabItem = CreateStateButton(Rules.GrabToolIcon, Strings.KeyString("BuildBox/GrabTip"), new GrabState(this));
 		_grabItem.Hotkey = Inputs.Design.GrabTool;
 		_contextButtons.AddChild(_grabItem);
+
+		_selectState = new SelectState(this);
+		_selectItem = CreateStateButton(Rules.SelectToolIcon, Strings.KeyString("BuildBox/SelectTip"), _selectState);
+		_selectItem.Hotkey = Inputs.Design.SelectionTool;
+		_contextButtons.AddChild(_selectItem);
 
 		_pasteState = new PasteState(this);
 		_pasteItem = CreateStateButton(Rules.PasteIcon, Strings.KeyString("BuildBox/PasteTip"), _pasteState);
@@ -201,9 +210,19 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			Game.Gui.CreateFloatingText(Strings.GetText("BuildBox/WrongShipClass"), Sim.WorldMouseLoc, WidgetRules.Instance.BadTextColor);
 			return;
 		}
-		_pasteState.SetDesign(loaded);
+		_pasteState.SetDesign(loaded.BlueprintParts.Select(bp => (PartInfo)bp).ToList(), loaded.BlueprintDoors.Select(bd => (DoorInfo)bd).ToList(), loaded);
 		_pasteItem.SelfActive = true;
 		_pasteItem.IsSelected = true;
+	}
+
+	/// <summary>
+	/// Offers the paste tool, with copied parts and doors to lay about the cell under the cursor as
+	/// they lie about the cell (0, 0).
+	/// </summary>
+	public void SetPasteDesign(List<PartInfo> parts, List<DoorInfo> doors)
+	{
+		_pasteState.SetDesign(parts, doors, null);
+		_pasteItem.SelfActive = true;
 	}
 
 	private ImageListItem CreateStateButton(Halfling.Graphics.ISprite icon, ITextProvider toolTip, BaseBuildState state)
@@ -263,7 +282,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			BuildPalette(_ship.Rules);
 		// The default tool is taken once the toolbox's opening has cleared the other tools, unless
 		// another is taken first.
-		_defaultToolPending = Settings.DefaultBuildTool == DefaultBuildTool.Grab;
+		_defaultToolPending = true;
 		BeforeFrameInput += OnUpdatingUIState;
 	}
 
@@ -291,7 +310,25 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		{
 			_defaultToolPending = false;
 			if (_gameGui.StateSelectionManager.SelectedCount == 0)
-				_grabItem.IsSelected = true;
+				(Settings.DefaultBuildTool == DefaultBuildTool.Select ? _selectItem : _grabItem).IsSelected = true;
+		}
+		if (Inputs.Design.SelectAll.WasPressed)
+		{
+			_selectItem.IsSelected = true;
+			_selectState.SelectAll(_ship);
+		}
+		// Held, the erase cursor mode key takes up the eraser; the tool taken before comes back once
+		// it is let go.
+		if (Inputs.Design.EraseCursorMode.WasPressed && !_eraseBtn.IsSelected)
+		{
+			_beforeErase = _gameGui.StateSelectionManager.SelectedWidgets.FirstOrDefault() as ImageListItem ?? _eraseBtn;
+			_eraseBtn.IsSelected = true;
+		}
+		else if (!Inputs.Design.EraseCursorMode && _beforeErase != null)
+		{
+			if (_eraseBtn.IsSelected)
+				_beforeErase.IsSelected = _beforeErase != _eraseBtn;
+			_beforeErase = null;
 		}
 		bool blueprintsForced = !_ship.IsConstructionLegal;
 		_blueprintsBtn.SelfInputActive = !blueprintsForced;
@@ -310,11 +347,12 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 
 		foreach (ImageListItem item in _partsBox.Children.OfType<ImageListItem>())
 		{
+			ITextProvider? tooltip = null;
 			if (item.UserData is PartRules part)
-			{
-				item.SelfInputActive = !Game.Mode.IsPartLocked(part, false, false, out ITextProvider tooltip);
-				item.ToolTips.InputDisabledTextProvider = tooltip;
-			}
+				item.SelfInputActive = !Game.Mode.IsPartLocked(part, false, false, out tooltip);
+			else if (item.UserData is DoorRules door)
+				item.SelfInputActive = !Game.Mode.IsDoorLocked(door, false, false, out tooltip);
+			item.ToolTips.InputDisabledTextProvider = tooltip;
 		}
 	}
 
@@ -377,11 +415,22 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 				continue;
 			var state = new PartBrushState(Game, this, part, _brush);
 			_partStates.Add(state);
-			ImageListItem item = CreateStateButton(part.EditorIcon, part.NameKey, state);
-			item.UserData = part;
-			item.Hotkey = Inputs.GetPartHotkey(part);
-			_partsBox.AddChild(item);
+			AddPaletteItem(part.EditorIcon, part.NameKey, state, part, Inputs.GetPartHotkey(part));
 		}
+		// The group's doors, after its parts.
+		foreach (DoorRules door in _paletteRules.Doors)
+		{
+			if (door.EditorGroups != null && door.EditorGroups.Contains(group.ID))
+				AddPaletteItem(door.EditorIcon, door.NameKey, new DoorState(Game, this, door), door, Inputs.GetDoorHotkey(door));
+		}
+	}
+
+	private void AddPaletteItem(Halfling.Graphics.ISprite icon, ITextProvider name, BaseBuildState state, object rules, CustomInput hotkey)
+	{
+		ImageListItem item = CreateStateButton(icon, name, state);
+		item.UserData = rules;
+		item.Hotkey = hotkey;
+		_partsBox.AddChild(item);
 	}
 
 	private void OnConstructClicked(object sender, EventArgs e)
@@ -444,18 +493,8 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 				return;
 			Ship ship = BuildModeProvider.Ship!;
 			BlueprintPart? part = GetPartUnderCursor(ship);
-			if (part == null)
-				return;
-			using (ShipUpdateInfo sui = ShipUpdateInfo.Alloc(ship))
-			{
-				if (!sui.TryRemoveBlueprintPart(part, !IsEditingBlueprints, out InvalidReasons _))
-				{
-					PlayErrorSound();
-					return;
-				}
-				if (TryApplyUpdate(sui, ship.TransformPointToWorld(((Rect)part.Rect).Center), null))
-					App.Audio.Play(Rules.RemovePartSound, AudioGroups.Interface);
-			}
+			if (part != null)
+				Remove(ship, new List<BlueprintPart> { part }, null, ship.TransformPointToWorld(((Rect)part.Rect).Center));
 		}
 
 		protected override void DrawOverlayImpl()
@@ -560,13 +599,15 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	}
 
 	/// <summary>
-	/// Tool that lays a loaded design onto the ship, centred on the cursor. Once laid, the
-	/// design's paint, squads and names are taken as the settings ask.
+	/// Tool that lays a loaded or copied design onto the ship, centred on the cursor. Once laid, a
+	/// loaded design's paint, squads and names are taken as the settings ask.
 	/// </summary>
 	private class PasteState : BaseAddPartsState
 	{
 		private readonly BuildToolbox _toolbox;
 		private Ship? _design;
+		private List<PartInfo> _parts = new List<PartInfo>();
+		private List<DoorInfo> _doors = new List<DoorInfo>();
 		private IntVector2? _prevCell;
 
 		public PasteState(BuildToolbox toolbox) : base(toolbox.Game, toolbox)
@@ -574,8 +615,13 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			_toolbox = toolbox;
 		}
 
-		public void SetDesign(Ship design)
+		/// <summary>
+		/// The parts and doors to lay, about the cell (0, 0), and the loaded ship they are of, if any.
+		/// </summary>
+		public void SetDesign(List<PartInfo> parts, List<DoorInfo> doors, Ship? design)
 		{
+			_parts = parts;
+			_doors = doors;
 			_design = design;
 			_prevCell = null;
 		}
@@ -586,7 +632,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			HashSet<DoorInfo> doors, bool force, out string? cursorText)
 		{
 			cursorText = null;
-			if (_design == null)
+			if (_parts.Count == 0)
 			{
 				parts.Clear();
 				doors.Clear();
@@ -598,13 +644,10 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			_prevCell = cell;
 			parts.Clear();
 			doors.Clear();
-			foreach (BlueprintPart bp in _design.BlueprintParts)
-				parts.Add((new PartInfo(bp.Rules, bp.Location + cell, bp.Rotation, bp.FlipX), null!));
-			foreach (BlueprintDoor bd in _design.BlueprintDoors)
-			{
-				DoorInfo di = bd;
+			foreach (PartInfo pi in _parts)
+				parts.Add((new PartInfo(pi.Rules, pi.Location + cell, pi.Rotation, pi.FlipX), null!));
+			foreach (DoorInfo di in _doors)
 				doors.Add(new DoorInfo(di.Rules, di.Location with { Cell = di.Location.Cell + cell }));
-			}
 			return true;
 		}
 
@@ -633,6 +676,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			if (_design != null)
 				TakeDesignSettings(sui.Ship, _design);
 			_design = null;
+			_parts = new List<PartInfo>();
 			_toolbox._pasteItem.IsSelected = false;
 			_toolbox._pasteItem.SelfActive = false;
 			return true;
