@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
@@ -12,15 +13,19 @@ using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
+using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Components.Text;
 
 namespace Garvetix.Game.Gui.Paint
 {
 	/// <summary>
 	/// Window for painting the selected ship: the colour of its roof and of its three decal layers,
-	/// each set in a colour picker; the paint schemes saved in the settings, to apply one, save the
-	/// ship's own, or make it the default for new ships; and clearing the decals. Changes are sent as
-	/// paint updates. It closes when the selection changes.
+	/// each set in a colour picker; the roof's texture; the decal layers, one of them chosen for the
+	/// decal tools, each to clear, swap with the chosen one, or take the chosen one's place; the
+	/// decals of the roof decal groups, each a tool that lays it, with the eraser and the grab tool;
+	/// the paint schemes saved in the settings, to apply one, save the ship's own, or make it the
+	/// default for new ships; and clearing the decals. Changes are sent as paint updates and go
+	/// into the ship's paint history. It closes when the selection changes.
 	/// </summary>
 	internal class PaintToolbox : WindowBox, IShipToolbox
 	{
@@ -30,8 +35,18 @@ namespace Garvetix.Game.Gui.Paint
 		private readonly ColorSwatch _roofColorBtn;
 		private readonly ColorSwatch[] _decalColorBtns = new ColorSwatch[DECAL_LAYERS];
 		private readonly LayoutBox _schemesBox;
+		private readonly LayoutBox _texturesBox;
+		private readonly ListItem[] _layerItems = new ListItem[DECAL_LAYERS];
+		private readonly SelectionManager _layerSelection = new SelectionManager();
+		private readonly LayoutBox _groupsBox;
+		private readonly SelectionManager _groupSelection = new SelectionManager();
+		private readonly LayoutBox _decalsBox;
+		private readonly ImageListItem _grabItem;
 		private WindowBox _pickerWindow;
 		private Ship _ship;
+		private ShipRoofRules _paletteRoofs;
+		private int _layer;
+		private bool _defaultToolPending;
 		private int _shownSchemeCount = -1;
 
 		public GameRoot Game { get; }
@@ -50,7 +65,7 @@ namespace Garvetix.Game.Gui.Paint
 			AnchorRect = AnchorPresets.BottomLeft;
 			X = 10;
 			Width = 450;
-			Height = 300;
+			Height = 560;
 			Y = -129 - Height;
 			ResizeController.SelfActive = false;
 			DragController.SelfActive = false;
@@ -91,16 +106,27 @@ namespace Garvetix.Game.Gui.Paint
 			clearDecalsBtn.Clicked += (_, _) => SendPaint(pui => pui.ClearAllDecals());
 			colorsBox.AddChild(clearDecalsBtn);
 
-			var schemesLbl = new Label { TextProvider = Strings.KeyString("PaintBox/Schemes") };
-			schemesLbl.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
-			AddChild(schemesLbl);
+			AddLabel("PaintBox/RoofTextures");
+			_texturesBox = AddRow();
+			for (int i = 0; i < DECAL_LAYERS; i++)
+				AddLayerRow(i);
 
-			_schemesBox = new LayoutBox();
-			_schemesBox.NineSlice.Flags = NineSliceFlags.None;
-			_schemesBox.AutoSize.AutoHeightMode = AutoSizeMode.GrowAndShrink;
-			_schemesBox.Children.LayoutAlgorithm = LayoutAlgorithms.TileTopLeftHorizontal;
-			_schemesBox.Children.WidgetPadding = new Vector2(8);
-			AddChild(_schemesBox);
+			// The decal tools: the eraser and the grab tool, then the decals of the chosen group.
+			AddLabel("PaintBox/Decals");
+			LayoutBox toolsBox = AddRow();
+			ImageListItem eraseItem = CreateToolItem(game.Rules.GameGui.Build.EraseToolIcon, new DecalState(this, null));
+			eraseItem.ToolTips.TextProvider = Strings.KeyString("PaintBox/EraseTip");
+			eraseItem.Hotkey = Inputs.Design.EraseTool;
+			toolsBox.AddChild(eraseItem);
+			_grabItem = CreateToolItem(game.Rules.GameGui.Build.GrabToolIcon, new GrabDecalState(this));
+			_grabItem.ToolTips.TextProvider = Strings.KeyString("PaintBox/GrabTip");
+			_grabItem.Hotkey = Inputs.Design.GrabTool;
+			toolsBox.AddChild(_grabItem);
+			_groupsBox = AddRow();
+			_decalsBox = AddRow();
+
+			AddLabel("PaintBox/Schemes");
+			_schemesBox = AddRow();
 
 			var buttons = new LayoutBox();
 			buttons.NineSlice.Flags = NineSliceFlags.None;
@@ -143,7 +169,12 @@ namespace Garvetix.Game.Gui.Paint
 			// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
 			if (Settings.PaintAutoRotate && _ship != null)
 				Sim.Camera.ViewController.SetFrameOfRotation(_ship);
+			if (_ship != null && _ship.Rules.Roofs != _paletteRoofs)
+				BuildPalette(_ship.Rules.Roofs);
 			_shownSchemeCount = -1;
+			// The default decal tool is taken once the toolbox's opening has cleared the other tools,
+			// unless another is taken first; the select tool is not offered.
+			_defaultToolPending = Settings.DefaultDecalTool == DefaultDecalTool.Grab;
 			BeforeFrameInput += OnUpdatingUIState;
 		}
 
@@ -160,6 +191,12 @@ namespace Garvetix.Game.Gui.Paint
 			{
 				SelfActive = false;
 				return;
+			}
+			if (_defaultToolPending)
+			{
+				_defaultToolPending = false;
+				if (_gameGui.StateSelectionManager.SelectedCount == 0)
+					_grabItem.IsSelected = true;
 			}
 			if (Inputs.Design.Undo.WasPressed && _ship.PaintHistory.HasUndo)
 				_ship.PaintHistory.PerformUndo();
@@ -199,15 +236,29 @@ namespace Garvetix.Game.Gui.Paint
 			GameApp.Instance.SaveSettings();
 		}
 
-		private void SendPaint(Action<PaintUpdateInfo> change)
+		private void SendPaint(Action<PaintUpdateInfo> change) => TrySendPaint(pui =>
+		{
+			change(pui);
+			return true;
+		});
+
+		/// <summary>
+		/// Sends the edit that change makes, unless change refuses it (returns false, which plays the
+		/// error sound) or it changes nothing; returns whether it was sent.
+		/// </summary>
+		private bool TrySendPaint(Func<PaintUpdateInfo, bool> change)
 		{
 			if (_ship == null)
-				return;
+				return false;
 			using (var pui = PaintUpdateInfo.Alloc(_ship))
 			{
-				change(pui);
+				if (!change(pui))
+				{
+					Game.Gui.PlayErrorSound();
+					return false;
+				}
 				if (!pui.HasModifications)
-					return;
+					return false;
 				// As the paint history's undo and redo do: the edit can be undone, and the ship has
 				// unsaved changes (a ship that leaves the sim so is saved to the lost ships).
 				_ship.PaintHistory.RegisterUpdate(pui);
@@ -215,6 +266,118 @@ namespace Garvetix.Game.Gui.Paint
 				_ship.Metadata.HasUnsavedChanges = true;
 			}
 			App.Audio.Play(Rules.PaintSound, AudioGroups.Interface);
+			return true;
+		}
+
+		private void AddLabel(string key)
+		{
+			var label = new Label { TextProvider = Strings.KeyString(key) };
+			label.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
+			AddChild(label);
+		}
+
+		/// <summary>
+		/// Adds a box that lays its children out in rows, as high as they need.
+		/// </summary>
+		private LayoutBox AddRow()
+		{
+			var box = new LayoutBox();
+			box.NineSlice.Flags = NineSliceFlags.None;
+			box.AutoSize.AutoHeightMode = AutoSizeMode.GrowAndShrink;
+			box.Children.LayoutAlgorithm = LayoutAlgorithms.TileTopLeftHorizontal;
+			box.Children.WidgetPadding = new Vector2(8);
+			AddChild(box);
+			return box;
+		}
+
+		/// <summary>
+		/// The row of a decal layer: the item that chooses it for the decal tools, and its buttons to
+		/// clear it, to swap it with the chosen layer, and to move the chosen layer to it. The chosen
+		/// layer follows its decals when they are swapped or moved.
+		/// </summary>
+		private void AddLayerRow(int layer)
+		{
+			LayoutBox row = AddRow();
+			var item = new ListItem { TextProvider = Strings.KeyStringFmt("PaintBox/LayerFmt", layer + 1) };
+			item.ToolTips.TextProvider = Strings.KeyString("PaintBox/LayerTip");
+			item.AutoSize.AutoWidthMode = AutoSizeMode.Immediate;
+			item.AutoSize.WidthPadding = 20;
+			item.SelectionController.SelectionManager = _layerSelection;
+			item.Selected += (_, _) => _layer = layer;
+			item.IsSelected = layer == 0;
+			_layerItems[layer] = item;
+			row.AddChild(item);
+			AddLayerButton(row, "PaintBox/ClearLayer", layer, pui => pui.ClearDecals(layer), false);
+			AddLayerButton(row, "PaintBox/SwapLayer", layer, pui => pui.SwapLayers(_layer, layer, true), true);
+			AddLayerButton(row, "PaintBox/MoveLayer", layer, pui => pui.MoveLayer(_layer, layer, true), true);
+		}
+
+		private void AddLayerButton(LayoutBox row, string key, int layer, Action<PaintUpdateInfo> change, bool follow)
+		{
+			var btn = new Button { TextProvider = Strings.KeyString(key) };
+			btn.ToolTips.TextProvider = Strings.KeyStringFmt(key + "TipFmt", layer + 1);
+			btn.AutoSize.AutoWidthMode = AutoSizeMode.Immediate;
+			btn.AutoSize.WidthPadding = 20;
+			btn.Clicked += (_, _) =>
+			{
+				SendPaint(change);
+				if (follow)
+					_layerItems[layer].IsSelected = true;
+			};
+			row.AddChild(btn);
+		}
+
+		private ImageListItem CreateToolItem(ISprite icon, DecalState state)
+		{
+			var item = new ImageListItem(icon, ShipGui.SHIP_COMMAND_SELECTABLE);
+			item.SelectionController.SelectionManager = _gameGui.StateSelectionManager;
+			item.SelectionController.EnableDeselect = true;
+			item.SelectionController.DeselectWhenDeactivated = true;
+			_gameGui.SelectionStates.Add(item, state);
+			return item;
+		}
+
+		/// <summary>
+		/// Fills the roof textures and the decal groups with those of the roof rules.
+		/// </summary>
+		private void BuildPalette(ShipRoofRules roofs)
+		{
+			_paletteRoofs = roofs;
+			_texturesBox.Children.Clear();
+			foreach (Texture texture in roofs.RoofTextures.Values)
+			{
+				var btn = new ImageButton(texture, ShipGui.SHIP_COMMAND_BUTTON);
+				btn.ToolTips.TextProvider = Strings.KeyString("PaintBox/RoofTextureTip");
+				btn.Clicked += (_, _) => SendPaint(pui => pui.SetRoofBaseTexture(texture));
+				_texturesBox.AddChild(btn);
+			}
+			_groupsBox.Children.Clear();
+			foreach (DecalGroupRules group in roofs.RoofDecalGroups ?? Array.Empty<DecalGroupRules>())
+			{
+				var item = new ImageListItem(group.Icon, ShipGui.SHIP_COMMAND_SELECTABLE);
+				item.ToolTips.TextProvider = group.NameKey;
+				item.SelectionController.SelectionManager = _groupSelection;
+				item.SelectionController.EnableDeselect = false;
+				item.Selected += (_, _) => ShowDecalGroup(roofs, group);
+				_groupsBox.AddChild(item);
+			}
+			if (_groupsBox.Children.Count > 0)
+				((ListItem)_groupsBox.Children[0]).IsSelected = true;
+		}
+
+		private void ShowDecalGroup(ShipRoofRules roofs, DecalGroupRules group)
+		{
+			foreach (Widget child in _decalsBox.Children)
+				_gameGui.SelectionStates.Remove(child);
+			_decalsBox.Children.Clear();
+			foreach (string id in roofs.RoofDecalsByGroup[group])
+			{
+				RoofDecalInfo info = roofs.RoofDecals[id];
+				ImageListItem item = CreateToolItem(new Sprite(roofs.AtlasTextures[info.SubLayerIndex], Color.White, new Vector2(32f), info.UVRect),
+					new DecalState(this, id));
+				item.ToolTips.Text = id;
+				_decalsBox.AddChild(item);
+			}
 		}
 
 		private void OpenPicker(ColorSwatch swatch, ITextProvider title, Action<Color> commit)
@@ -245,6 +408,122 @@ namespace Garvetix.Game.Gui.Paint
 				return;
 			_pickerWindow.SelfActive = false;
 			_pickerWindow = null;
+		}
+
+		/// <summary>
+		/// Tool that edits the chosen decal layer of the toolbox's ship at the cell under the cursor:
+		/// with a decal, a click lays it there (over the decals it covers while the designer settings
+		/// allow painting over paint, else refused where it covers one); the eraser (no decal) takes
+		/// off the decal there. It marks what a click would lay and take off.
+		/// </summary>
+		private class DecalState : BaseSelectionState
+		{
+			private readonly string _decalID;
+
+			protected PaintToolbox Toolbox { get; }
+
+			public override bool ClearOnRightClick => true;
+
+			public DecalState(PaintToolbox toolbox, string decalID) : base(toolbox.Game)
+			{
+				Toolbox = toolbox;
+				_decalID = decalID;
+			}
+
+			public override void Input()
+			{
+				Ship ship = Toolbox._ship;
+				if (ship == null || !Inputs.Game.UseTool.WasPressed)
+					return;
+				IntVector2 cell = GetCursorCell(ship);
+				Decal? under = ship.DecalLayers[Toolbox._layer][cell];
+				if (Toolbox.TrySendPaint(pui => Edit(pui, cell)))
+					OnEdited(cell, under);
+			}
+
+			/// <summary>
+			/// Makes the edit of a click at the cell; false when it is refused.
+			/// </summary>
+			protected virtual bool Edit(PaintUpdateInfo pui, IntVector2 cell)
+			{
+				if (_decalID == null)
+				{
+					pui.TryRemoveDecal(Toolbox._layer, cell);
+					return true;
+				}
+				return Lay(pui, new Decal(_decalID, cell, 0, false));
+			}
+
+			protected bool Lay(PaintUpdateInfo pui, Decal decal) =>
+				pui.TryAddDecal(Toolbox._layer, decal, Settings.PaintAllowOverwrite, false);
+
+			/// <summary>
+			/// Told once the edit of a click at the cell is sent, with the decal that was there.
+			/// </summary>
+			protected virtual void OnEdited(IntVector2 cell, Decal? under)
+			{
+			}
+
+			public override void DrawOverlay()
+			{
+				Ship ship = Toolbox._ship;
+				if (ship == null)
+					return;
+				using PaintUpdateInfo pui = PaintUpdateInfo.Alloc(ship);
+				Edit(pui, GetCursorCell(ship));
+				using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+				{
+					foreach (DecalInfo di in pui.DecalsToAdd)
+						DrawRect((Rect)di.Decal.GetRect(ship.Rules), Color.White, Color.Zero);
+					// The decals that a laid decal takes off are marked as the designer settings ask;
+					// those that the tool itself takes off, always.
+					if (pui.DecalsToAdd.Count == 0 || Settings.ShowAutoRemovedDecals)
+					{
+						foreach (DecalInfo di in pui.DecalsToRemove)
+							DrawXRect((Rect)di.Decal.GetRect(ship.Rules), Color.White, Color.Zero);
+					}
+				}
+			}
+
+			private IntVector2 GetCursorCell(Ship ship) => Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
+		}
+
+		/// <summary>
+		/// Tool that moves a decal of the chosen layer: a click picks up the decal under the cursor,
+		/// taken off the ship, and the next click lays it where the cursor is. A decal picked up and
+		/// not laid is dropped once another tool is taken.
+		/// </summary>
+		private class GrabDecalState : DecalState
+		{
+			private Decal? _held;
+			private IntVector2 _grabOffset;
+
+			public GrabDecalState(PaintToolbox toolbox) : base(toolbox, null) { }
+
+			public override void OnSelected()
+			{
+				base.OnSelected();
+				_held = null;
+			}
+
+			protected override bool Edit(PaintUpdateInfo pui, IntVector2 cell)
+			{
+				if (_held is not Decal held)
+					return base.Edit(pui, cell);
+				held.Location = cell - _grabOffset;
+				return Lay(pui, held);
+			}
+
+			protected override void OnEdited(IntVector2 cell, Decal? under)
+			{
+				if (_held != null)
+				{
+					_held = null;
+					return;
+				}
+				_held = under;
+				_grabOffset = cell - under.Value.Location;
+			}
 		}
 
 		/// <summary>
