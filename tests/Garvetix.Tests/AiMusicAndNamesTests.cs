@@ -55,8 +55,8 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>
-		/// The creative menu's battle helper, with the data's AI chosen in its menu and the sides this far apart; each side
-		/// gets the built-in ship of this name from the library. The sim waits, paused, for Go.
+		/// The creative menu's battle helper, with the AI it opens with (the data's creative default) and the sides this far
+		/// apart; each side gets the built-in ship of this name from the library. The sim waits, paused, for Go.
 		/// </summary>
 		Modes.Creative.Gui.BattleHelper LineUp(float playerDistance, string ship0, string ship1)
 		{
@@ -81,9 +81,7 @@ namespace Garvetix.Tests
 				var ai = settings.MenuBox.Children.OfType<MenuSubCategory>().Single();
 				if (!ai.MenuBox.SelfActive)
 					ai.PerformClick();
-				var fighter = ai.MenuBox.Children.OfType<MenuToggleItem>().Single(i => i.Text == "Fighter");
-				if (!fighter.IsSelected)
-					Assert.True(fighter.PerformClick());
+				Assert.True(ai.MenuBox.Children.OfType<MenuToggleItem>().Single(i => i.Text == "Fighter").IsSelected);
 				// The first of the two distances: the players'.
 				settings.MenuBox.Descendants.OfType<TextEditField>().First().Text = playerDistance.ToString(CultureInfo.InvariantCulture);
 			});

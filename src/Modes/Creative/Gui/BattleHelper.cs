@@ -39,6 +39,8 @@ namespace Garvetix.Modes.Creative.Gui
             _player2Ships = new List<(string, string, Ship)>();
             _playerDist = 1000f;
             _shipDist = 50f;
+            // The AI the data marks as creative mode's default is chosen until another is picked.
+            _ai = GameApp.Rules.ShipAIs.Values.FirstOrDefault(ai => ai.IsCreativeModeDefault);
 
             TitleTextProvider = Strings.KeyString("CreativeMode/BattleHelper/Title");
             BoundsProvider = game.Gui.RootWidget;
