@@ -62,35 +62,39 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>Selects the ship alone with a click on it.</summary>
-		void Select(Ship ship)
+		void Select(Ship ship) => Select(_game, ship);
+
+		internal static void Select(GameFixture game, Ship ship)
 		{
-			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Sim.PlayerInput.ClearSelectedParts(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
-			Hud.Click(_game, _game.Run(() => Hud.ToScreen(ship.WorldCenter)));
-			_game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
+			game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Sim.PlayerInput.ClearSelectedParts(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			Hud.Click(game, game.Run(() => Hud.ToScreen(ship.WorldCenter)));
+			game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
 		}
 
+		Ship PlaceShip(string name, Vector2 offset, int player = 0) => PlaceShip(_game, name, _center + offset, player);
+
 		/// <summary>
-		/// Places a built-in ship with the creative ships toolbox at this offset (in world units) from the middle of the screen; one for another player gets that
+		/// Places a built-in ship with the creative ships toolbox at this point of space; one for another player gets that
 		/// player with the creative ship menu's allegiance.
 		/// </summary>
-		Ship PlaceShip(string name, Vector2 offset, int player = 0)
+		internal static Ship PlaceShip(GameFixture game, string name, Vector2 at, int player = 0)
 		{
-			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
-			_game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
-			_game.Frames(2);
-			_game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<ShipFolderItem>().First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true);
-			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == name));
-			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == name).IsSelected = true);
-			int before = _game.Run(() => Root.Sim.Ships.Count());
-			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_center + offset)));
-			_game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
-			var ship = _game.Run(() => Root.Sim.Ships.Last());
-			Assert.Equal(0, _game.Run(() => ship.Metadata.PlayerIndex));
+			game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			game.Run(() => Hud.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			game.Frames(2);
+			game.Run(() => Root.Gui.FloatingWindows.Descendants.OfType<ShipFolderItem>().First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true);
+			game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.UserData is ShipFile f && f.ShipName == name));
+			game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.UserData is ShipFile f && f.ShipName == name).IsSelected = true);
+			int before = game.Run(() => Root.Sim.Ships.Count());
+			Hud.Click(game, game.Run(() => Hud.ToScreen(at)));
+			game.WaitFor(() => Root.Sim.Ships.Count() == before + 1);
+			game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			var ship = game.Run(() => Root.Sim.Ships.Last());
+			Assert.Equal(0, game.Run(() => ship.Metadata.PlayerIndex));
 			if (player != 0)
 			{
-				Select(ship);
-				_game.Run(() =>
+				Select(game, ship);
+				game.Run(() =>
 				{
 					var menu = Root.Gui.ShipGui.ShipsCard.Menu;
 					if (!menu.MenuBox.SelfActive)
@@ -100,7 +104,7 @@ namespace Garvetix.Tests
 						sub.PerformClick();
 					Assert.True(sub.MenuBox.Children.OfType<MenuItem>().Single(i => i.Text == "Player " + (player + 1)).PerformClick());
 				});
-				_game.WaitFor(() => ship.Metadata.PlayerIndex == player);
+				game.WaitFor(() => ship.Metadata.PlayerIndex == player);
 			}
 			return ship;
 		}

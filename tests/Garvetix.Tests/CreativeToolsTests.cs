@@ -66,7 +66,7 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>The creative menu of the menu bar, opened.</summary>
-		static MenuCategory OpenMainMenu()
+		internal static MenuCategory OpenMainMenu()
 		{
 			var menu = Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any());
 			if (!menu.MenuBox.SelfActive)
@@ -75,7 +75,7 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>Opens a menu's sub-menu (found by its text key) and clicks its item with this text.</summary>
-		static void ClickSubMenuItem(MenuCategory menu, string subMenuKey, string itemText)
+		internal static void ClickSubMenuItem(MenuCategory menu, string subMenuKey, string itemText)
 		{
 			var sub = menu.MenuBox.Children.OfType<MenuSubCategory>().Single(c => c.TextProvider is Localization.KeyString k && k.Key == subMenuKey);
 			if (!sub.MenuBox.SelfActive)

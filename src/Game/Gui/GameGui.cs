@@ -752,7 +752,8 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
                                 }
                             }
                         }
-                        objectIndicator.ShowPing(true, flag4);
+                        // The ping is heard as the Audio tab allows for enemies and for the others.
+                        objectIndicator.ShowPing(source.IsEnemy ? Settings.PlayEnemyPings : Settings.PlayFriendlyPings, flag4);
                     }
                 }
             }

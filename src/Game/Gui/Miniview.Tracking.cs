@@ -14,8 +14,9 @@ namespace Garvetix.Game.Gui
 
 		/// <summary>
 		/// Shows a ship, or none. A newly tracked ship becomes the camera's focus and its frame of
-		/// reference and rotation, with the rotation zeroed, so the view starts unmodified; the
-		/// name label follows the tracked ship.
+		/// reference and rotation, with the rotation zeroed, so the view starts unmodified (its
+		/// rotation is left out while the Camera tab locks the miniview's rotation); the name
+		/// label follows the tracked ship.
 		/// </summary>
 		private void SetTrackedShip(Ship ship)
 		{
@@ -31,7 +32,7 @@ namespace Garvetix.Game.Gui
 				viewController.ClearFocus(clearFramesOfReferenceAndRotation: true);
 				return;
 			}
-			viewController.FocusOn(ship, false, false, false, true, true, true, false, false);
+			viewController.FocusOn(ship, false, false, false, true, !Settings.MiniviewLockRotation, true, false, Settings.MiniviewLockRotation);
 		}
 
 		private partial class MiniviewViewController

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Garvetix.Ships;
+using Garvetix.Simulation.Cameras;
+using Garvetix.Simulation.Doodads;
+using Halfling;
+using Halfling.Audio;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.Input;
+using Xunit;
+
+namespace Garvetix.Tests
+{
+	/// <summary>
+	/// The Settings dialog's settings that act on the game: each changed in the dialog, opened from the pause menu
+	/// of a play-tested Gunboat, and read back from the game's sound, colours, camera and the rest.
+	/// </summary>
+	public class SettingsEffectsTests : IClassFixture<CombatFixture>
+	{
+		readonly GameFixture _game;
+		readonly Ship _ship;
+
+		public SettingsEffectsTests(CombatFixture fixture)
+		{
+			_game = fixture.Game;
+			_ship = _game.Run(() => Root.Sim.Ships.First());
+			// The creative menu's Play As makes the game the first player's, whose enemies the others are.
+			if (_game.Run(() => Root.LocalPlayerIndex) != 0)
+				_game.Run(() => CreativeToolsTests.ClickSubMenuItem(CreativeToolsTests.OpenMainMenu(), "CreativeMode/PlayAs", "Player 1"));
+			_game.WaitFor(() => Root.LocalPlayerIndex == 0);
+		}
+
+		static GameRoot Root => Hud.Root;
+
+		static Widget Top => ((GuiRoot)App.Director.PeekState()!).RootWidget;
+
+		/// <summary>Esc, Settings, the tab: the change made there (on the game's thread), then Okay (keeping a new display) and Resume.</summary>
+		internal static void ChangeInGame(GameFixture game, string tab, Action change)
+		{
+			game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
+			// Esc closes a menu left open first.
+			for (int i = 0; i < 3 && !game.Run(() => App.Director.PeekState() is GameMenu); i++)
+				Hud.Press(game, ViKey.Escape);
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Settings").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is SettingsDialog);
+			game.Run(() => TestWidgets.FindButton(Top, $"Settings/{tab}/TabName").PerformClick());
+			game.Frames(1);
+			game.Run(change);
+			game.Run(() => TestWidgets.FindButton(Top, "Misc/Okay").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameMenu or DisplayRevertDialog);
+			game.Run(() => (App.Director.PeekState() as DisplayRevertDialog)?.RootWidget.Descendants.OfType<Button>().Single(b => b.Text == Localization.Strings.GetText("Settings/KeepDisplay")).PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameMenu);
+			game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Resume").PerformClick());
+			game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		void Change(string tab, Action change) => ChangeInGame(_game, tab, change);
+
+		/// <summary>Picks the item of the open tab's drop list with this tooltip: the one with the text key, or else the first.</summary>
+		internal static void Pick(string tip, string? item = null)
+		{
+			var list = Top.Descendants.OfType<DropList>().Single(d => d.ToolTips.TextProvider is Localization.KeyString k && k.Key == tip);
+			Assert.True(list.PerformClick());
+			Assert.True(list.ListBox.Children.OfType<ListItem>().First(i => item == null || i.TextProvider is Localization.KeyString k && k.Key == item).PerformClick());
+		}
+
+		static void Click(string key) => Assert.True(TestWidgets.FindButton(Top, key).PerformClick());
+
+		static void Slide(string key, float value) => TestWidgets.Find<Label>(Top, key).ParentWidget!.ChildWidgets.OfType<ScrollBar>().Single().Value = value;
+
+		/// <summary>Steps of the mouse wheel: in for more, out for fewer.</summary>
+		void Zoom(int steps)
+		{
+			for (int i = 0; i < Math.Abs(steps); i++)
+			{
+				_game.Run(() => App.Input.Mouse.Scroll(Math.Sign(steps)));
+				_game.Frames(1);
+			}
+			_game.Frames(30);
+		}
+
+		[Fact]
+		public void TheAudioTabsVolumesReachTheMusicAndTheSoundsAndItsSwitchSilencesTheEnemyPing()
+		{
+			// The sounds that play in each frame, with the volume each is heard at.
+			var heard = new List<(Sound Sound, float Volume)>();
+			EventHandler record = (_, _) => heard.AddRange(App.Audio.Playing.OfType<PlayingSoundInstance>().Select(i => (i.Sound, i.EffectiveVolume)));
+			_game.Run(() => App.Director.FrameEnded += record);
+			try
+			{
+				Change("Audio", () =>
+				{
+					Slide("Settings/Audio/MasterVol", 0.5f);
+					Slide("Settings/Audio/EffectsVol", 0.8f);
+					Slide("Settings/Audio/MusicVol", 0.4f);
+					Slide("Settings/Audio/InterfaceVol", 0.6f);
+				});
+				// The music stream plays at master x music; the sim's sounds at master x effects; a click on a ship is heard at master x interface.
+				Assert.Equal(0.2f, _game.Run(() => App.Audio.Playing.OfType<PlayingSoundInstance>().Single(i => i.Sound.CreateParams.Stream is Music.MusicStream).EffectiveVolume), 3);
+				Assert.Equal(0.4f, _game.Run(() => Root.Sim.DefaultAudioGroup.EffectiveVolume), 3);
+				_game.Run(() => Root.Sim.PlayerInput.ClearSelectedShips());
+				CombatTests.Select(_game, _ship);
+				var select = _game.Run(() => Root.Sim.Rules.SimGui.ShipSelectSound.Sounds[0]);
+				_game.WaitFor(() => heard.Any(h => h.Sound == select));
+				Assert.Equal(0.3f, heard.Last(h => h.Sound == select).Volume, 3);
+
+				// An enemy that comes into view pings (zoomed out, where it shows as a blip); with enemy pings off, silently.
+				Zoom(-10);
+				var ping = _game.Run(() => GameApp.Rules.Game.GameGui.ObjectIndicators.EnemyPingSound.Sounds[0]);
+				CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(0, -40)), 2);
+				_game.WaitFor(() => heard.Any(h => h.Sound == ping));
+				Change("Audio", () => Click("Settings/Audio/PlayEnemyPings"));
+				heard.Clear();
+				var enemy = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(40, -40)), 2);
+				_game.WaitFor(() => enemy.IndicatorSource.WasPingable);
+				_game.Frames(2);
+				Assert.DoesNotContain(heard, h => h.Sound == ping);
+			}
+			finally
+			{
+				_game.Run(() => App.Director.FrameEnded -= record);
+				Zoom(10);
+			}
+		}
+
+		[Fact]
+		public void TheAccessibilityTabsColourPresetColoursThePlayersAndTheEnemysShips()
+		{
+			var enemy = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(-40, -40)), 2);
+			string Colors() => _game.Run(() => Root.Mode.GetShipIndicatorColor(_ship).ToHex() + " " + Root.Mode.GetShipIndicatorColor(enemy).ToHex());
+			Assert.Equal("40C0FFFF FF4040FF", Colors());
+			Change("Accessibility", () => Pick("Settings/Accessibility/ColorPresetTip", "Settings/Accessibility/BlueOrange"));
+			Assert.Equal("40A0FFFF FF9020FF", Colors());
+			Change("Accessibility", () => Pick("Settings/Accessibility/ColorPresetTip", "Settings/Accessibility/DefaultColors"));
+			Assert.Equal("40C0FFFF FF4040FF", Colors());
+		}
+
+		[Fact]
+		public void TheCameraTabsLockedRotationKeepsTheMiniviewFromTurningWithTheShip()
+		{
+			var view = _game.Run(() => Root.Gui.Miniview.Camera.Node.Components.OfType<BaseViewController>().Single());
+			// The miniview shows the player's ship selected; it turns with the ship unless its rotation is locked.
+			void ShowShip(bool turns)
+			{
+				_game.Run(() => Root.Sim.PlayerInput.ClearSelectedShips());
+				_game.WaitFor(() => !Root.Gui.Miniview.SelfActive);
+				CombatTests.Select(_game, _ship);
+				_game.WaitFor(() => Root.Gui.Miniview.TrackedShip == _ship);
+				Assert.Equal(turns, _game.Run(() => view.FrameOfRotation == _ship));
+			}
+			Change("Camera", () => Pick("Settings/Camera/MiniviewNonCombatModeLblTip", "Settings/Camera/MiniviewNonCombatMode/ShowPlayer"));
+			ShowShip(true);
+			Change("Camera", () => Click("Settings/Camera/MiniviewLockRotation"));
+			ShowShip(false);
+			Change("Camera", () => { Click("Settings/Camera/MiniviewLockRotation"); Pick("Settings/Camera/MiniviewNonCombatModeLblTip", "Settings/Camera/MiniviewNonCombatMode/Auto"); });
+		}
+	}
+}
