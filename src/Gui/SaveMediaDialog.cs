@@ -23,12 +23,15 @@ namespace Garvetix.Gui
 			if (image == null)
 				throw new ArgumentNullException(nameof(image));
 
-			string? path = AskSavePath("png", "PNG image (*.png)|*.png");
+			// The image is saved in the format chosen in the Settings dialog's Misc tab.
+			ImageFileFormat format = Settings.DefaultScreenshotFormat;
+			string extension = format == ImageFileFormat.Jpeg ? "jpg" : format == ImageFileFormat.Bmp ? "bmp" : "png";
+			string? path = AskSavePath(extension, $"{extension.ToUpperInvariant()} image (*.{extension})|*.{extension}");
 			if (path == null)
 				return;
 			try
 			{
-				image.SaveTo(path, ImageFileFormat.Png);
+				image.SaveTo(path, format);
 			}
 			catch (Exception e)
 			{

@@ -466,7 +466,7 @@ namespace Garvetix.Tests
 	/// <summary>The start states of developer mode (Settings.InitState), each in a program of its own.</summary>
 	public class DevStartTests
 	{
-		static GameFixture Start(string settings, params string[] args)
+		internal static GameFixture Start(string settings, params string[] args)
 			=> new GameFixture(args, folder => File.WriteAllText(Path.Combine(folder, "settings.rules"), $"GameSettings = {{ {settings} }};"));
 
 		[Fact]

@@ -33,8 +33,10 @@ namespace Garvetix.Tests
 				string home = Directory.CreateDirectory(Path.Combine(folder, "home")).FullName;
 				var (code, output) = RunProcess("env", "HOME=" + home, "xvfb-run", "-a", "-s", "-screen 0 1280x1024x24", "mono", Self, "--nosteam", Switch, "media", folder);
 				Assert.True(code == 0, output);
-				foreach (var name in new[] { "exterior", "interior", "blueprints", "screen" })
+				foreach (var name in new[] { "exterior", "interior", "blueprints" })
 					Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(folder, name + ".png")).Take(4));
+				// The screenshot taken after JPEG was chosen in the Settings dialog is a JPEG.
+				Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, File.ReadAllBytes(Path.Combine(folder, "screen.jpg")).Take(3));
 				Assert.Equal("GIF89a", new string(File.ReadAllBytes(Path.Combine(folder, "capture.gif")).Take(6).Select(b => (char)b).ToArray()));
 			}
 			finally
@@ -162,7 +164,8 @@ namespace Garvetix.Tests
 
 		/// <summary>
 		/// A play-tested ship's exterior, interior and blueprint screenshots from the ship card's menu, the
-		/// screenshot hotkey and the GIF hotkey; each save dialog is answered with a file of the folder.
+		/// screenshot hotkey (with JPEG chosen as the screenshots' format in the Settings dialog's Misc tab) and the GIF
+		/// hotkey; each save dialog is answered with a file of the folder.
 		/// </summary>
 		static int Media(string folder)
 		{
@@ -171,7 +174,8 @@ namespace Garvetix.Tests
 			SaveAs(game, Path.Combine(folder, "exterior.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotExterior"));
 			SaveAs(game, Path.Combine(folder, "interior.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotInterior"));
 			SaveAs(game, Path.Combine(folder, "blueprints.png"), () => ClickScreenshotItem(game, "Hud/ScreenshotBlueprints"));
-			SaveAs(game, Path.Combine(folder, "screen.png"), () => Press(game, ViKey.Control, ViKey.Alt, ViKey.C));
+			SettingsEffectsTests.ChangeInGame(game, "Misc", () => SettingsEffectsTests.Pick("Settings/Misc/ScreenshotFormatTip", "Settings/Misc/Jpeg"));
+			SaveAs(game, Path.Combine(folder, "screen.jpg"), () => Press(game, ViKey.Control, ViKey.Alt, ViKey.C));
 			// With the recorder on (its setting), the last seconds are kept; the hotkey saves them.
 			game.Run(() => Settings.EnableGifRecorder = true);
 			game.Frames(30);

@@ -66,12 +66,12 @@ namespace Garvetix.Tests
 
 		void Change(string tab, Action change) => ChangeInGame(_game, tab, change);
 
-		/// <summary>Picks the item of the open tab's drop list with this tooltip: the one with the text key, or else the first.</summary>
-		internal static void Pick(string tip, string? item = null)
+		/// <summary>Picks the item of the open tab's drop list with this tooltip that has this text key, or this text.</summary>
+		internal static void Pick(string tip, string item)
 		{
 			var list = Top.Descendants.OfType<DropList>().Single(d => d.ToolTips.TextProvider is Localization.KeyString k && k.Key == tip);
 			Assert.True(list.PerformClick());
-			Assert.True(list.ListBox.Children.OfType<ListItem>().First(i => item == null || i.TextProvider is Localization.KeyString k && k.Key == item).PerformClick());
+			Assert.True(list.ListBox.Children.OfType<ListItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == item || i.Text == item).PerformClick());
 		}
 
 		static void Click(string key) => Assert.True(TestWidgets.FindButton(Top, key).PerformClick());
@@ -92,7 +92,7 @@ namespace Garvetix.Tests
 		[Fact]
 		public void TheAudioTabsVolumesReachTheMusicAndTheSoundsAndItsSwitchSilencesTheEnemyPing()
 		{
-			// The sounds that play in each frame, with the volume each is heard at.
+			// The sounds that play in each frame, with the volume each is heard at (kept on the game's thread).
 			var heard = new List<(Sound Sound, float Volume)>();
 			EventHandler record = (_, _) => heard.AddRange(App.Audio.Playing.OfType<PlayingSoundInstance>().Select(i => (i.Sound, i.EffectiveVolume)));
 			_game.Run(() => App.Director.FrameEnded += record);
@@ -112,7 +112,7 @@ namespace Garvetix.Tests
 				CombatTests.Select(_game, _ship);
 				var select = _game.Run(() => Root.Sim.Rules.SimGui.ShipSelectSound.Sounds[0]);
 				_game.WaitFor(() => heard.Any(h => h.Sound == select));
-				Assert.Equal(0.3f, heard.Last(h => h.Sound == select).Volume, 3);
+				Assert.Equal(0.3f, _game.Run(() => heard.Last(h => h.Sound == select).Volume), 3);
 
 				// An enemy that comes into view pings (zoomed out, where it shows as a blip); with enemy pings off, silently.
 				Zoom(-10);
@@ -120,11 +120,11 @@ namespace Garvetix.Tests
 				CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(0, -40)), 2);
 				_game.WaitFor(() => heard.Any(h => h.Sound == ping));
 				Change("Audio", () => Click("Settings/Audio/PlayEnemyPings"));
-				heard.Clear();
+				_game.Run(() => heard.Clear());
 				var enemy = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(40, -40)), 2);
 				_game.WaitFor(() => enemy.IndicatorSource.WasPingable);
 				_game.Frames(2);
-				Assert.DoesNotContain(heard, h => h.Sound == ping);
+				Assert.False(_game.Run(() => heard.Any(h => h.Sound == ping)));
 			}
 			finally
 			{
@@ -163,6 +163,70 @@ namespace Garvetix.Tests
 			Change("Camera", () => Click("Settings/Camera/MiniviewLockRotation"));
 			ShowShip(false);
 			Change("Camera", () => { Click("Settings/Camera/MiniviewLockRotation"); Pick("Settings/Camera/MiniviewNonCombatModeLblTip", "Settings/Camera/MiniviewNonCombatMode/Auto"); });
+		}
+
+		/// <summary>A planet placed with the doodads toolbox where the player clicks: the width of its texture, in pixels.</summary>
+		int PlanetTextureWidth(Vector2 at)
+		{
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+			_game.Run(() => Hud.ByTip<ImageListItem>("Doodads/Planet").IsSelected = true);
+			Hud.Click(_game, at);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return _game.Run(() =>
+			{
+				var renderer = typeof(PlanetDoodad).GetField("_renderer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Root.Sim.Doodads.OfType<PlanetDoodad>().Last())!;
+				return ((IntVector2)renderer.GetType().GetField("_textureSize", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(renderer)!).X;
+			});
+		}
+
+		[Fact]
+		public void TheSendRateTheDimmingBehindDialogsTheInterfaceScaleAndThePlanetsResolutionAreTakenUp()
+		{
+			// Misc: the send rate, in kilobytes a second, is the network messenger's, in bytes: once networking starts (as the
+			// title screen's Multiplayer starts it), and at once while it runs.
+			void SendRate(string rate) => Change("Misc", () => Top.Descendants.OfType<TextEditField>().Single(f => f.ToolTips.TextProvider is Localization.KeyString { Key: "Settings/Misc/MaxSendRateTip" }).Text = rate);
+			SendRate("250");
+			Assert.Equal(250_000, _game.Run(() => GameApp.InitializeNetworking().MaxSendRate));
+			SendRate("300");
+			Assert.Equal(300_000, _game.Run(() => GameApp.Messenger.MaxSendRate));
+
+			// Accessibility: the screen behind a dialog is not dimmed, then dimmed again.
+			Change("Accessibility", () => Click("Settings/Accessibility/DontDimDialogBackgrounds"));
+			Assert.Equal(Color.Zero, _game.Run(() => DialogBase.GlobalBackgroundColorScale));
+			Change("Accessibility", () => Click("Settings/Accessibility/DontDimDialogBackgrounds"));
+			Assert.Equal(Color.White, _game.Run(() => DialogBase.GlobalBackgroundColorScale));
+
+			// Textures are compressed, as uncompressed textures are not asked for (see SettingsAtStartTests).
+			Assert.Equal(CompressionFormat.Dxt5_Normal, _game.Run(() => App.Graphics.Textures.DefaultCompression));
+
+			// Graphics: a window large enough for a 150% interface takes it; planets placed at half resolution have half the pixels.
+			int width = PlanetTextureWidth(new Vector2(300, 300));
+			_game.Run(() => App.Window.Size = new IntVector2(1920, 1080));
+			try
+			{
+				Change("Graphics", () => { Pick("Settings/Graphics/DpiScalingTip", "Settings/Graphics/Dpi150"); Pick("Settings/Graphics/PlanetResolutionScaleTip", "50%"); });
+				Assert.Equal(1.5f, _game.Run(() => GuiRoot.GlobalUIScale));
+				Assert.Equal(width / 2, PlanetTextureWidth(new Vector2(1300, 300)));
+				Change("Graphics", () => { Pick("Settings/Graphics/DpiScalingTip", "Settings/Graphics/Dpi100"); Pick("Settings/Graphics/PlanetResolutionScaleTip", "100%"); });
+				Assert.Equal(1f, _game.Run(() => GuiRoot.GlobalUIScale));
+			}
+			finally
+			{
+				_game.Run(() => App.Window.Size = new IntVector2(1600, 900));
+			}
+		}
+	}
+
+	/// <summary>The settings the program takes up as it starts, from its settings file: each in a program of its own.</summary>
+	public class SettingsAtStartTests
+	{
+		[Fact]
+		public void TheFileNamedIsDeletedAndTexturesAreLeftUncompressed()
+		{
+			string file = Path.GetTempFileName();
+			using var game = DevStartTests.Start($"DeleteFileOnStartup = \"{file}\"; UncompressedTextures = true;");
+			game.WaitFor(() => !File.Exists(file) && Settings.DeleteFileOnStartup == null);
+			Assert.Equal(CompressionFormat.None, game.Run(() => App.Graphics.Textures.DefaultCompression));
 		}
 	}
 }

@@ -166,7 +166,7 @@ class PlanetDoodadRules : DoodadRules
         uint seed = rand.UInt32();
         float scale = rand.Single(ScaleRange) * scaleFactor;
         float distance = rand.Single(DistanceRange);
-        var planet = new PlanetDoodad(this, seed, loc, scale, distance, loadInstantly, id: id)
+        var planet = new PlanetDoodad(this, seed, loc, scale, distance, loadInstantly, textureScale: Settings.PlanetResolutionScale, id: id)
         {
             Rotation = rot,
         };

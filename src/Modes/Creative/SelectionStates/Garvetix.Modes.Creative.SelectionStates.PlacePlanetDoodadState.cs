@@ -96,7 +96,7 @@ internal class PlacePlanetDoodadState : BaseSelectionState
       MessengerID playerID,
       bool force = false)
     {
-      PlanetDoodad planetDoodad = new PlanetDoodad((PlanetDoodadRules) GameApp.Rules.GetDoodadRules(this.DoodadID), this.Seed, this.Location, this.Scale, this.Distance, false);
+      PlanetDoodad planetDoodad = new PlanetDoodad((PlanetDoodadRules) GameApp.Rules.GetDoodadRules(this.DoodadID), this.Seed, this.Location, this.Scale, this.Distance, false, textureScale: Settings.PlanetResolutionScale);
       game.Sim.Doodads.Add((Doodad) planetDoodad);
       // The planet is selected only on the machine that placed it, and only when append-selection
       // was not held.
