@@ -14,6 +14,7 @@ using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
+using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;
@@ -22,6 +23,7 @@ using Halfling.Timing;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text;
 
 namespace Garvetix.GalaxyMap;
 
@@ -205,14 +207,13 @@ internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeMan
 	}
 
 	/// <summary>
-	/// Draws the node's sprite (the unvisited one for a node with no saved simulation that is not
-	/// the current one), turning slowly from its random start, at a size that stays the same on
-	/// screen. While an FTL jump is being chosen, the nodes that can be jumped to pulse.
+	/// Draws the node's sprite (the unvisited one where the game mode shows the node unvisited),
+	/// turning slowly from its random start, at a size that stays the same on screen. While an FTL
+	/// jump is being chosen, the nodes that can be jumped to pulse.
 	/// </summary>
 	public void Draw(float scale, Direction camRot, Time? timeSinceJumpActivity)
 	{
-		bool visited = Game.CurrentMapNode == this || Game.SimArchive.ContainsSim(this);
-		ISprite sprite = visited || Rules.NodeUnvisitedSprite == null ? Rules.NodeSprite : Rules.NodeUnvisitedSprite;
+		ISprite sprite = !Game.Mode.ShowNodeUnvisited(this) || Rules.NodeUnvisitedSprite == null ? Rules.NodeSprite : Rules.NodeUnvisitedSprite;
 		Direction rot = new Direction(_rotOffset + (float)Rules.NodeSpriteRotSpeed * (float)App.Clock.Time);
 		DrawSprite(sprite, sprite.Size * scale, rot, Color.White);
 
@@ -227,8 +228,9 @@ internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeMan
 	}
 
 	/// <summary>
-	/// Draws the node's name beside it, under the orthographic projection the caller pushed: the
-	/// name sits at the node plus the world offset, moved by the pixel offset. It fades out across
+	/// Draws the node's text beside it (the game mode's text for the node: its name, and its
+	/// controlling faction), under the orthographic projection the caller pushed: the text sits at
+	/// the node plus the world offset, moved by the pixel offset. It fades out across
 	/// NodeNameFadeRange as the view zooms out, unless the mouse is over the node or a jump is
 	/// being chosen, and shows fully while the mouse is over it.
 	/// </summary>
@@ -244,7 +246,11 @@ internal class MapNode : IFocusTarget, IGenericContentDeserializable, MapNodeMan
 
 		Vector2 worldLoc = Location + Rules.NodeNameWorldOffset.RotateAroundOrigin(camRot) * scale;
 		Vector2 screenLoc = Map.Viewport.TransformScreenPointFromWorld(worldLoc) + Rules.NodeNamePixelOffset * GuiRoot.GlobalUIScale;
-		_tr.Text = Name.EscapeForXml();
+		using (TempStringBuilder.Alloc(out StringBuilder sb))
+		{
+			Game.Mode.GetMapNodeText(this, sb);
+			_tr.Text = sb.ToString();
+		}
 		Color color = WidgetRules.Instance.Label.TextRenderer.Color;
 		color.A *= alpha;
 		_tr.Color = color;

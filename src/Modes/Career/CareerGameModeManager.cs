@@ -231,6 +231,15 @@ namespace Garvetix.Modes.Career
 		}
 
 		/// <summary>
+		/// A node shows unvisited until the players have been there: while it is not the current node
+		/// and has no saved simulation.
+		/// </summary>
+		public override bool ShowNodeUnvisited(MapNode node)
+		{
+			return node != Game.CurrentMapNode && !Game.SimArchive.ContainsSim(node);
+		}
+
+		/// <summary>
 		/// Factions the player never dealt with stand at the starting reputation.
 		/// </summary>
 		public int GetFactionReputation(ID<FactionRules> faction)
