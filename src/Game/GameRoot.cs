@@ -9,6 +9,7 @@ using Garvetix.Modes.Career.Missions;
 using Garvetix.Multiplayer;
 using Garvetix.Simulation;
 using Garvetix.Ships;
+using Garvetix.Ships.Special;
 using Garvetix.Steamworks;
 using Halfling;
 using Halfling.Application;
@@ -610,6 +611,8 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 			{
 				MapNode fromNode = CurrentMapNode;
 				Direction jumpDir = fromNode.Location.DirectionTo(destination.Location);
+				// The node before the destination on the route: the ships come out of the destination's gate to it.
+				MapNode? lastNode = Map.Nodes.GetLastNodeInPathTo(destination, true);
 				if (ships != null && ships.Count > 0)
 				{
 					foreach (Ship ship in ships)
@@ -635,10 +638,12 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 				SimArchive.SaveSim(fromNode, Sim);
 				SimRoot newSim = SimArchive.ContainsSim(destination) ? SimArchive.LoadSim(destination, deleteSaved: true) : Mode.CreateSimRootForNode(destination);
 				SwitchSimulation(newSim, disposeCurrent: true);
+				Gui.ShowAreaName(destination.Name);
 				if (_shipsInJumpLimbo.Count > 0)
 				{
+					MetaFtlGate? gate = lastNode == null ? null : FtlGate.GetGates(Sim).Where(g => g.DestinationNode == lastNode).Cast<MetaFtlGate?>().FirstOrDefault();
 					Dictionary<Ship, Vector2> shipCenters = new Dictionary<Ship, Vector2>();
-					Sim.GetFtlJumpInLocations(_shipsInJumpLimbo, null, jumpDir, shipCenters);
+					Sim.GetFtlJumpInLocations(_shipsInJumpLimbo, gate, jumpDir, shipCenters);
 					foreach (Ship ship in _shipsInJumpLimbo)
 					{
 						ship.WorldLocation += shipCenters[ship] - ship.WorldCenter;

@@ -631,9 +631,10 @@ namespace Garvetix.Simulation
 
 		/// <summary>
 		/// Where ships (given by their bounding circles) arrive from an FTL jump: in a row across
-		/// the jump direction, centred on the gate they come through or on the middle of the sim,
-		/// each moved on along the jump direction until it overlaps neither a ship already in the
-		/// sim nor one placed before it. The centers are added in the order of the circles.
+		/// the jump direction, centred on the gate they come through or on the mode's place for a
+		/// jump without a gate, each moved on along the jump direction until it overlaps neither a
+		/// ship already in the sim nor one placed before it. The centers are added in the order of
+		/// the circles.
 		/// </summary>
 		public void GetFtlJumpInLocations(List<Circle> ships, MetaFtlGate? gate, Direction jumpInDir, List<Vector2> shipCenters)
 		{
@@ -641,7 +642,7 @@ namespace Garvetix.Simulation
 				throw new ArgumentNullException(nameof(ships));
 			if (shipCenters == null)
 				throw new ArgumentNullException(nameof(shipCenters));
-			Vector2 center = gate?.DetWorldCenter ?? Vector2.Zero;
+			Vector2 center = gate?.DetWorldCenter ?? Mode.GetNoGateFtlJumpInLocation();
 			Vector2 along = Vector2.FromAngle(jumpInDir);
 			Vector2 across = along.Rotate90();
 			float rowWidth = 0;

@@ -435,6 +435,23 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>A jump on a creative game's map, in a program of its own (the game leaves its start node).</summary>
+	public class NodeJumpHudTests
+	{
+		[Fact]
+		public void TheNameOfTheNodeJumpedToShowsAtTheTopOfTheScreen()
+		{
+			using var game = new GameFixture();
+			CreativeTests.StartNewGame(game);
+			GalaxyMapTests.ShowMap(game);
+			var node = game.Run(() => Hud.Root.CurrentMapNode.Connections.First());
+			// A click on the node takes the game there.
+			Hud.Click(game, game.Run(() => Hud.Root.Map.Viewport.TransformScreenPointFromWorld(node.Location)));
+			game.WaitFor(() => Hud.Root.CurrentMapNode == node && !Hud.Root.IsDoingNodeJump);
+			Assert.Contains(game.Run(() => Hud.Root.Gui.RootWidget.Children.OfType<Label>().Select(l => l.Text).ToList()), t => t == node.Name);
+		}
+	}
+
 	/// <summary>Orders through the minimap, in a program of its own (the ship flies off).</summary>
 	public class MinimapCommandTests
 	{
