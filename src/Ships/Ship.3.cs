@@ -211,7 +211,7 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 
 	public bool IsWithinSightOfFaction(FactionRules faction)
 	{
-		return this.IsWithinSightOfPlayer(faction.MilitaryPlayerIndex) || this.IsWithinSightOfPlayer(faction.MilitaryPlayerIndex);
+		return this.IsWithinSightOfPlayer(faction.MilitaryPlayerIndex) || this.IsWithinSightOfPlayer(faction.CivilianPlayerIndex);
 	}
 
 	public bool IsWithinRadarOfTeam(int team)
