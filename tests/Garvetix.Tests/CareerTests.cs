@@ -423,7 +423,7 @@ namespace Garvetix.Tests
 	public class CareerGameOverTests
 	{
 		/// <summary>The player selects the ship, abandons it through the ship card's menu, and confirms.</summary>
-		static void AbandonTheShip(GameFixture game)
+		internal static void AbandonTheShip(GameFixture game)
 		{
 			var ship = game.Run(() => CareerGame.Player);
 			game.Run(() => CareerGame.Current!.Sim.PlayerInput.SelectSingleShip(ship));

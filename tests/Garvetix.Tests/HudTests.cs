@@ -452,6 +452,30 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>A career whose player hits the station, in a program of its own (its factions hunt the player).</summary>
+	public class CareerHudTests
+	{
+		[Fact]
+		public void WhileThePlayerIsWantedABarShowsTheWantedTimeLeft()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var bar = game.Run(() => CareerGame.Current!.Gui.CurrenciesBox.Children.OfType<ProgressBar>().Single(b => (b.ToolTips.TextProvider as Localization.KeyString)?.Key == "Hud/WantedTip"));
+			Assert.False(game.Run(() => bar.SelfActive));
+			// A hit of the player's on the station: the factions that see it want the player, and the bar shows the whole time.
+			game.Run(() =>
+			{
+				var sim = CareerGame.Current!.Sim;
+				using (sim.PushCurrentActionSourcePlayer(CareerGame.Player.Metadata.PlayerIndex))
+					sim.Mode.OnPartDamaged(CareerComms.Station, CareerComms.Station.Parts.First(), 1);
+			});
+			game.WaitFor(() => bar.SelfActive && bar.Value == 1);
+			// Once no ship of the player's is in their sight, the time runs out.
+			CareerGameOverTests.AbandonTheShip(game);
+			game.WaitFor(() => bar.SelfActive && bar.Value < 1);
+		}
+	}
+
 	/// <summary>Orders through the minimap, in a program of its own (the ship flies off).</summary>
 	public class MinimapCommandTests
 	{

@@ -68,6 +68,7 @@ namespace Garvetix.Modes.Career
 		int _playerFame;
 
 		PlayerFameLabel _fameLabel;
+		ProgressBar _wantedBar;
 		ImageButton _careerLogButton;
 		GameOverGui _gameOverGui;
 
@@ -198,6 +199,11 @@ namespace Garvetix.Modes.Career
 			_fameLabel.AutoSize.AutoHeightMode = AutoSizeMode.OnlyGrow;
 			Game.Gui.CurrenciesBox.AddChild(_fameLabel);
 
+			// While the player is wanted: the part of the wanted time left, which runs out while no faction sees the player.
+			_wantedBar = new ProgressBar(WidgetRules.Instance.ThinProgressBarBad) { Size = new Vector2(100, 8), SelfActive = false };
+			_wantedBar.ToolTips.TextProvider = Strings.KeyString("Hud/WantedTip");
+			Game.Gui.CurrenciesBox.AddChild(_wantedBar);
+
 			_careerLogButton = new ImageButton(Rules.Gui.Missions.LogIcon);
 			_careerLogButton.CopySettingsFrom(WidgetRules.Instance.FlatButton);
 			_careerLogButton.Size = new Vector2(40, 40);
@@ -208,11 +214,14 @@ namespace Garvetix.Modes.Career
 		}
 
 		/// <summary>
-		/// The career is over once no human player has a ship left in the simulation.
+		/// The wanted bar follows the local player's wanted time. The career is over once no human
+		/// player has a ship left in the simulation.
 		/// </summary>
 		public override void Update()
 		{
 			base.Update();
+			_wantedBar.SelfActive = SimMode.Wanted.IsLocalPlayerWanted;
+			_wantedBar.Value = SimMode.Wanted.GetLocalPlayerWantedTimeFractionRemaining();
 			if (_gameOverGui == null && !Sim.Ships.HumanPlayerShips.Any())
 			{
 				_gameOverGui = new GameOverGui(Game);
