@@ -295,6 +295,8 @@ internal abstract partial class BaseSelectionState : ISelectionState
 			text = ((text.Length <= 0) ? extraText : (text + "\n" + extraText));
 		}
 		DrawTextUnderCursor(text, true);
+		// The money label shows the credits the cost would take (or give back) for the same frame.
+		Game.Gui.PlayerMoneyLabel.AddOneFrameAnticipated(-cost.Credits);
 	}
 
 	protected ShipCost GetCost(Ship ship, IEnumerable<PartInfo> parts, IEnumerable<DoorInfo> doors, bool returnFinalCost = true)

@@ -40,7 +40,11 @@ namespace Garvetix.Modes.Career.Comms
 			pageBox.AddChild(_infoLbl);
 
 			_hireBtn = new Button { TextProvider = Strings.KeyStringFmt("CommWindow/HireCrewFmt", HireCost.ToXmlCostString()), Height = 32 };
-			_hireBtn.Clicked += (s, e) => _game.NetManager.EnqueueInput(new MPHireCrewInput(_caller, _callee));
+			_hireBtn.Clicked += async (s, e) =>
+			{
+				if (await _game.Gui.ValidateRehireDebt(HireCost, _caller))
+					_game.NetManager.EnqueueInput(new MPHireCrewInput(_caller, _callee));
+			};
 			pageBox.AddChild(_hireBtn);
 
 			pageBox.BeforeFrameInput += OnUpdatingUIState;
