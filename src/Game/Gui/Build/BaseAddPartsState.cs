@@ -568,7 +568,7 @@ internal abstract partial class BaseAddPartsState : BaseBuildState
 	protected virtual bool CanEdit(Ship ship) => true;
 	protected virtual bool ForceAllowOverwrite() => false;
 	protected virtual bool SuppressExpensiveAlgorithms() => false;
-	protected virtual bool ShowCrewPaths() => true;
+	protected virtual bool ShowCrewPaths() => Settings.ShowCrewPaths;
 	protected virtual bool ShowBuffs() => true;
 	protected virtual bool PreventSameClickOverwrite() => true;
 	protected virtual bool AllowOverlappingMirrors() => false;

@@ -94,6 +94,7 @@ namespace Garvetix.Game.Gui.Crew
 			_removeSquadBtn = new ImageButton(Rules.RemoveSquadIcon, ShipGui.SHIP_COMMAND_BUTTON);
 			_removeSquadBtn.ToolTips.TextProvider = Strings.KeyString("CrewBox/RemoveSquadTip");
 			_removeSquadBtn.Clicked += OnRemoveSquadClicked;
+			_removeSquadBtn.Hotkey = Inputs.Crew.RemoveSelected;
 			buttons.AddChild(_removeSquadBtn);
 
 			_assignBtn = new ToggledImageButton(Rules.AssignSquadsIcon, ShipGui.SHIP_COMMAND_SWITCH);
@@ -101,6 +102,7 @@ namespace Garvetix.Game.Gui.Crew
 			_assignBtn.SelectionController.SelectionManager = gameGui.StateSelectionManager;
 			_assignBtn.SelectionController.EnableDeselect = true;
 			_assignBtn.SelectionController.DeselectWhenDeactivated = true;
+			_assignBtn.Hotkey = Inputs.Crew.TargetTool;
 			buttons.AddChild(_assignBtn);
 			gameGui.SelectionStates.Add(_assignBtn, new CrewAssignState(this));
 
@@ -150,6 +152,10 @@ namespace Garvetix.Game.Gui.Crew
 				SelfActive = false;
 				return;
 			}
+
+			// Select all, while crew are being picked, picks the whole crew of the ship.
+			if (Inputs.Crew.SelectAll.WasPressed && _selectCrewBtn.IsSelected)
+				_selectCrewState.SelectAll(_ship);
 
 			bool canCommand = _ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 			IReadOnlyList<CrewSource> sources = CrewSource.GetAllOnShip(_ship);
@@ -333,17 +339,37 @@ namespace Garvetix.Game.Gui.Crew
 
 			public override void DrawOverlay()
 			{
-				if (_source == null || _source.Ship != _toolbox._ship)
+				Ship ship = _toolbox._ship;
+				if (ship == null)
 					return;
-				Color color = _source.Role.Color.Displayed;
+				// The settings may show the other crew quarters' squads and targets too, fainter.
+				if (Settings.ShowUnselectedCrewAssignment)
+				{
+					foreach (CrewSource source in CrewSource.GetAllOnShip(ship))
+					{
+						if (source != _source)
+							DrawAssignment(source, 0.4f);
+					}
+				}
+				if (_source != null && _source.Ship == ship)
+					DrawAssignment(_source, 1f);
+			}
+
+			/// <summary>
+			/// The crew quarters in their squad's colour, and the parts their crew man.
+			/// </summary>
+			private static void DrawAssignment(CrewSource source, float alpha)
+			{
+				Color color = source.Role.Color.Displayed;
+				color = new Color(color.R, color.G, color.B, color.A * alpha);
 				Color fill = new Color(color.R, color.G, color.B, color.A * 0.25f);
-				Part sourcePart = _source.Part;
+				Part sourcePart = source.Part;
 				DrawRect(Rect.CenteredOn(sourcePart.WorldCenter, sourcePart.WorldSize), color, fill);
 				// A source that targets no part has no targets collection.
-				if (_source.TargetedParts == null)
+				if (source.TargetedParts == null)
 					return;
 				App.Graphics.SetToMaterial();
-				foreach (Part target in _source.TargetedParts)
+				foreach (Part target in source.TargetedParts)
 				{
 					DrawRect(Rect.CenteredOn(target.WorldCenter, target.WorldSize), color, Color.Zero);
 					App.Graphics.Draw(new Seg(sourcePart.WorldCenter, target.WorldCenter, color));

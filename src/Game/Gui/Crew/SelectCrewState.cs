@@ -12,8 +12,9 @@ namespace Garvetix.Game.Gui.Crew
 {
 	/// <summary>
 	/// State for picking crew members of the local player's ships by clicking them: a click picks
-	/// the crew member under the cursor instead of the ones picked before, or, with the append key
-	/// held, adds it to them or takes it out again. The picked crew are marked on their ships.
+	/// the crew member under the cursor instead of the ones picked before, or, with the crew's add
+	/// to selection key held, adds it to them or takes it out again. The picked crew are marked on
+	/// their ships.
 	/// </summary>
 	internal class SelectCrewState : BaseSelectionState
 	{
@@ -52,7 +53,7 @@ namespace Garvetix.Game.Gui.Crew
 			CrewSoul crew = GetCrewUnderCursor();
 			if (crew == null)
 				return;
-			if (Inputs.Game.AppendSelection)
+			if (Inputs.Crew.AddToSelection)
 			{
 				if (_selectedCrew.Remove(crew))
 					return;
@@ -63,6 +64,22 @@ namespace Garvetix.Game.Gui.Crew
 			}
 			_selectedCrew.Add(crew);
 			CrewSelected?.Invoke(this, crew);
+		}
+
+		/// <summary>
+		/// Picks every crew member of the ship that is aboard or out in space, instead of the ones
+		/// picked before.
+		/// </summary>
+		public void SelectAll(Ship ship)
+		{
+			_selectedCrew.Clear();
+			foreach (CrewSoul crew in ship.Crew.Assigned)
+			{
+				if (crew.Form == null)
+					continue;
+				_selectedCrew.Add(crew);
+				CrewSelected?.Invoke(this, crew);
+			}
 		}
 
 		public override void DrawOverlay()
