@@ -5,6 +5,9 @@ using Garvetix.Game.Gui.Crew;
 using Garvetix.Game.Gui.Resources;
 using Garvetix.Gui;
 using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Resources;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
@@ -231,10 +234,12 @@ namespace Garvetix.Tests
 			Wait("transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
 			Wait("transfer done", () => _ship2.Resources.GetResourceTotal(Metal) == held2 + 1 && _ship1.Resources.GetResourceTotal(Metal) == held1 - 1, 90);
 
-			// A move of five more, cancelled in the window before the crew are done.
+			// A move of five more, one click with Shift held, cancelled in the window before the crew are done.
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftShift, true));
 			_game.Frames(2);
-			for (int i = 0; i < 5; i++)
-				_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			_game.Run(() => metalRow.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftShift, false));
+			Assert.Equal(5, _game.Run(() => metalRow.Delta));
 			Assert.True(_game.Run(() => TestWidgets.FindButton(window, "ResourceTransfer/InitiateTransfer").PerformClick()));
 			Wait("second transfer begun", () => _ship1.Resources.GetTransferJobs(false, true).Any() || _ship2.Resources.GetTransferJobs(false, true).Any());
 			_game.Frames(2);
@@ -274,5 +279,114 @@ namespace Garvetix.Tests
 			Assert.True(_game.Run(() => Root.Sim.Nuggets.Count) > before);
 		}
 
+		/// <summary>The draw calls of the game's next frame.</summary>
+		long DrawsOfAFrame()
+		{
+			long before = _game.Run(() => App.Graphics.DrawCalls);
+			_game.Frames(1);
+			return _game.Run(() => App.Graphics.DrawCalls) - before;
+		}
+
+		[Fact]
+		public void TheCrewToolboxKeysTakeUpTheTargetToolRemoveTheChosenSquadAndPickTheWholeCrew()
+		{
+			OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
+			// T takes up the target tool: the crew quarters at (2, 0) clicked, then the cockpit, the part their crew are to man.
+			Hud.Press(_game, ViKey.T);
+			Assert.True(_game.Run(() => Root.Gui.ShipGui.CrewToolbox.IsInTargetMode));
+			var (quarters, cockpit) = _game.Run(() => (new PartSaveData(_ship2.Parts[new IntVector2(2, 0)]), new PartSaveData(_ship2.Parts[new IntVector2(0, 0)])));
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(3, 1), MouseButton.Left);
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(1, 1), MouseButton.Left);
+			Wait("cockpit targeted", () => _ship2.Metadata.CrewSourceTargets.Contains(quarters, cockpit));
+
+			// Delete removes the chosen squad.
+			int squads = _game.Run(() => _ship2.Roles.Count);
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
+			Wait("squad added", () => _ship2.Roles.Count == squads + 1);
+			_game.Frames(2);
+			_game.Run(() => Root.Gui.ShipGui.CrewToolbox.Descendants.OfType<ListItem>().Last().PerformClick());
+			Hud.Press(_game, ViKey.Delete);
+			Wait("squad removed", () => _ship2.Roles.Count == squads);
+
+			// Ctrl+A while picking crew picks the whole crew; Ctrl and a click on one of them takes it out again.
+			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("CrewBox/TransferCrewTip").PerformClick());
+			Hud.Press(_game, ViKey.LeftControl, ViKey.A);
+			var picking = _game.Run(() => (SelectCrewState)Root.Gui.GetSelectionState(false));
+			int crew = _game.Run(() => _ship2.Crew.Assigned.Count);
+			Assert.Equal(crew, _game.Run(() => picking.SelectedCrew.Count));
+			var cell = _game.Run(() => Ship.GetCellFromShipLoc(_ship2.TransformPointFromWorld(picking.SelectedCrew[0].Form!.WorldVisualLocation)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, true));
+			InGameDevToolsTests.PressOver(_game, _ship2, cell, MouseButton.Left);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, false));
+			Assert.Equal(crew - 1, _game.Run(() => picking.SelectedCrew.Count));
+			_game.Run(() => Root.Gui.FloatingWindows.Children.OfType<CrewTransferWindow>().Single().CloseButton.PerformClick());
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void TheMoveToolMovesFiveMetalToAnotherTileAndEjectsTheRestThroughTheAirlock()
+		{
+			CollectNugget(_ship1);
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.ResourcesButton);
+			var tiles = _game.Run(() => FlexResourceGrid.GetAllOnShip(_ship1).SelectMany(g => g).ToArray());
+			var full = _game.Run(() => tiles.OrderBy(t => t.Resources).Last());
+			var empty = _game.Run(() => tiles.First(t => !t.HasResources && t.PreferredResourceType.Confirmed == null));
+			// G takes up the move tool: a click picks the fullest tile up, and Shift and a click on an empty tile moves five there.
+			Hud.Press(_game, ViKey.G);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => empty.ShipCell), MouseButton.Left, ViKey.LeftShift);
+			Wait("five moved", () => empty.Resources == 5 && !_ship1.Resources.GetTransferJobs(false, true).Any(), 90);
+
+			// Picked up again, Delete has the rest carried out of the airlock.
+			int rest = _game.Run(() => full.Resources), total = _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)), nuggets = _game.Run(() => Root.Sim.Nuggets.Count);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
+			Hud.Press(_game, ViKey.Delete);
+			Wait("rest ejected", () => _ship1.Resources.GetResourceTotal(Metal) == total - rest && Root.Sim.Nuggets.Count > nuggets, 90);
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void TheSupplyToolSwitchesAFuelTanksSupplyOffAndCtrlZSwitchesItBackOn()
+		{
+			ShipJobs.Select(_game, _ship1);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, _ship1, "Systems", "Parts/FuelTank", new IntVector2(2, 2));
+			var tank = _game.Run(() => _ship1.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.fuel_tank").Components.OfType<BaseResourceStorage>().Single());
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.ResourcesButton);
+			// T takes up the supply tool; a click on the tank switches its supply off, into the ship's metadata.
+			Hud.Press(_game, ViKey.T);
+			InGameDevToolsTests.PressOver(_game, _ship1, new IntVector2(3, 3), MouseButton.Left);
+			Wait("supply off", () => !tank.SuppliesResources && _ship1.Metadata.ResourceSupplyToggles[(new PartSaveData(tank.Part), tank.Rules.ID)] == false);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Z);
+			Wait("supply on", () => tank.SuppliesResources);
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void TheInterfaceSettingsShowTheOtherQuartersSquadsAndTheResourceCounts()
+		{
+			try
+			{
+				// The target tool, with no quarters picked, draws the squads of the ship's quarters only while the setting asks.
+				OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
+				Hud.Press(_game, ViKey.T);
+				var on = Enumerable.Range(0, 8).Select(_ => DrawsOfAFrame()).ToArray();
+				_game.Run(() => Settings.ShowUnselectedCrewAssignment = false);
+				var off = Enumerable.Range(0, 8).Select(_ => DrawsOfAFrame()).ToArray();
+				Assert.Fail(string.Join(",", on) + " | " + string.Join(",", off));
+
+				// The resources toolbox's rows show their counts only while the setting asks.
+				OpenToolbox(_ship2, () => Root.Gui.ShipGui.ResourcesButton);
+				Func<bool> countsShown = () => Root.Gui.ShipGui.ResourcesToolbox.Descendants.OfType<Label>().Any(l => l.Text.Contains(" / ") && l.SelfActive);
+				Wait("counts shown", countsShown);
+				_game.Run(() => Settings.ShowResourceCounts = false);
+				Wait("counts hidden", () => !countsShown());
+			}
+			finally
+			{
+				_game.Run(() => Settings.ShowUnselectedCrewAssignment = Settings.ShowResourceCounts = true);
+				_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			}
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using Garvetix.Gui;
+using Garvetix.Input;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
@@ -9,9 +10,10 @@ namespace Garvetix.Game.Gui.Crew
 {
 	/// <summary>
 	/// One row of a transfer window: the amount of one thing (crew, a resource type) held by the
-	/// left and the right ship, and arrow buttons that set how much moves between them. A positive
-	/// Delta moves from the left ship to the right one, a negative Delta the other way. Update is
-	/// called every frame with the ships' figures and keeps Delta within what can be moved.
+	/// left and the right ship, and arrow buttons that set how much moves between them (five with the
+	/// transfer-five key held). A positive Delta moves from the left ship to the right one, a
+	/// negative Delta the other way. Update is called every frame with the ships' figures and keeps
+	/// Delta within what can be moved.
 	/// </summary>
 	internal class TransferWidget<T> : LayoutBox
 	{
@@ -117,7 +119,8 @@ namespace Garvetix.Game.Gui.Crew
 		private Button AddStepButton(string text, int change)
 		{
 			var btn = new Button(WidgetRules.Instance.SquareButton) { Width = 32, Text = text };
-			btn.Clicked += (_, _) => Delta = Math.Min(Math.Max(_delta + change, _minDelta), _maxDelta);
+			// With the transfer-five key held, a click moves five its way.
+			btn.Clicked += (_, _) => Delta = Math.Min(Math.Max(_delta + (Inputs.Resources.Transfer5 ? Math.Sign(change) * 5 : change), _minDelta), _maxDelta);
 			AddChild(btn);
 			return btn;
 		}

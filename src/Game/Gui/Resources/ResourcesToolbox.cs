@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
+using Garvetix.Modes.Creative.SelectionStates;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Garvetix.Simulation;
@@ -27,15 +31,16 @@ namespace Garvetix.Game.Gui.Resources
 	/// Window of the resources of the selected ship: one row per resource type with what the ship
 	/// holds against its room for it, and a switch of whether its crew may take that type in.
 	/// Picking a row takes up the tool that sets cargo hold tiles to that type; the clear tool
-	/// clears their type. From it the resource transfer window and the resource limits window are
-	/// opened. It closes when the selection changes or the ship can no longer be given crew
-	/// commands.
+	/// clears their type, the move tool has the crew move resources between tiles or eject them,
+	/// and the supply tool switches storages' supply. From it the resource transfer window and the
+	/// resource limits window are opened. It closes when the selection changes or the ship can no
+	/// longer be given crew commands.
 	/// </summary>
 	internal class ResourcesToolbox : WindowBox, IShipToolbox
 	{
 		private readonly Dictionary<ID<ResourceRules>, ResourceRow> _rows = new Dictionary<ID<ResourceRules>, ResourceRow>();
 		private readonly ImageButton _transferBtn;
-		private readonly ImageListItem _clearToolItem;
+		private readonly List<ImageListItem> _toolItems = new List<ImageListItem>();
 		private Ship _ship;
 
 		public GameRoot Game { get; }
@@ -94,23 +99,35 @@ namespace Garvetix.Game.Gui.Resources
 			limitsBtn.Clicked += (_, _) => ShowResourceLimitsWindow();
 			buttons.AddChild(limitsBtn);
 
-			_clearToolItem = new ImageListItem(Rules.ToolIcon);
-			_clearToolItem.TextProvider = Strings.KeyString("ResourcesBox/ClearTool");
-			_clearToolItem.ToolTips.TextProvider = Strings.KeyString("ResourcesBox/ClearToolTip");
-			_clearToolItem.AutoSize.AutoWidthMode = AutoSizeMode.Immediate;
-			_clearToolItem.AutoSize.WidthPadding = 20;
-			_clearToolItem.Hotkey = Inputs.Resources.ClearTool;
-			_clearToolItem.SelectionController.SelectionManager = gameGui.StateSelectionManager;
-			_clearToolItem.SelectionController.EnableDeselect = true;
-			_clearToolItem.SelectionController.DeselectWhenDeactivated = true;
-			buttons.AddChild(_clearToolItem);
-			gameGui.SelectionStates.Add(_clearToolItem, new SetResourceTypeState(this, null));
+			AddToolItem(buttons, gameGui, "ResourcesBox/ClearTool", Inputs.Resources.ClearTool, new SetResourceTypeState(this, null));
+			AddToolItem(buttons, gameGui, "ResourcesBox/GrabTool", Inputs.Resources.GrabTool, new GrabResourcesState(this));
+			AddToolItem(buttons, gameGui, "ResourcesBox/SupplyTool", Inputs.Resources.SupplyTool, new SupplyToolState(this));
 
 			WidgetRules.AddDialogTweens(this);
 			WidgetRules.AddBlur(this);
 
 			SelfActivated += OnSelfActivated;
 			SelfDeactivated += OnSelfDeactivated;
+		}
+
+		/// <summary>
+		/// Adds the button of a tool: its text under the string key, its tip under the key with Tip
+		/// after it, and its hotkey.
+		/// </summary>
+		private void AddToolItem(LayoutBox buttons, GameGui gameGui, string key, CustomInput hotkey, BaseSelectionState state)
+		{
+			var item = new ImageListItem(Rules.ToolIcon);
+			item.TextProvider = Strings.KeyString(key);
+			item.ToolTips.TextProvider = Strings.KeyString(key + "Tip");
+			item.AutoSize.AutoWidthMode = AutoSizeMode.Immediate;
+			item.AutoSize.WidthPadding = 20;
+			item.Hotkey = hotkey;
+			item.SelectionController.SelectionManager = gameGui.StateSelectionManager;
+			item.SelectionController.EnableDeselect = true;
+			item.SelectionController.DeselectWhenDeactivated = true;
+			buttons.AddChild(item);
+			gameGui.SelectionStates.Add(item, state);
+			_toolItems.Add(item);
 		}
 
 		/// <summary>
@@ -133,7 +150,8 @@ namespace Garvetix.Game.Gui.Resources
 		private void OnSelfDeactivated(object sender, EventArgs e)
 		{
 			BeforeFrameInput -= OnUpdatingUIState;
-			_clearToolItem.IsSelected = false;
+			foreach (ImageListItem item in _toolItems)
+				item.IsSelected = false;
 			_ship = null;
 			foreach (ResourceRow row in _rows.Values)
 				RemoveRow(row);
@@ -151,6 +169,33 @@ namespace Garvetix.Game.Gui.Resources
 			Children.Remove(row);
 		}
 
+		/// <summary>
+		/// Sends an edit of the ship's resources, registered in its resources history, with the
+		/// edit's sound.
+		/// </summary>
+		private void SendUpdate(ResourcesUpdateInfo rui)
+		{
+			Game.NetManager.EnqueueInput(new MPUpdateResourcesInput(rui));
+			_ship.ResourcesHistory.RegisterUpdate(rui);
+			_ship.Metadata.HasUnsavedChanges = true;
+			App.Audio.Play(Rules.SetResourceTypeSound, AudioGroups.Interface);
+		}
+
+		/// <summary>
+		/// The cargo hold tile of the ship under the cursor; null when the cursor is on none.
+		/// </summary>
+		private static FlexResourceGrid.ResourceTile GetTileUnderCursor(Ship ship, SimRoot sim)
+		{
+			IntVector2 cell = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(sim.WorldMouseLoc));
+			Part part = ship.Parts[cell];
+			if (part == null)
+				return null;
+			FlexResourceGrid.ResourceTile tile = null;
+			foreach (FlexResourceGrid grid in FlexResourceGrid.GetAllOnPart(part))
+				tile ??= grid.GetShipCellTile(cell);
+			return tile;
+		}
+
 		private void OnUpdatingUIState(object sender, EventArgs e)
 		{
 			if (Sim.PlayerInput.GetSingleSelectedShip() != _ship || _ship == null ||
@@ -165,7 +210,8 @@ namespace Garvetix.Game.Gui.Resources
 				_ship.ResourcesHistory.PerformRedo();
 
 			_transferBtn.SelfInputActive = ResourceTransferWindow.HasValidShips(Sim);
-			_clearToolItem.SelfInputActive = _ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
+			foreach (ImageListItem item in _toolItems)
+				item.SelfInputActive = _ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 			foreach (ResourceRules resource in GameApp.Rules.Resources)
 			{
 				int stored = _ship.Resources.GetResourceTotal(resource.ID);
@@ -247,6 +293,7 @@ namespace Garvetix.Game.Gui.Resources
 			public void Update(int stored, int capacity)
 			{
 				_countLbl.Text = $"{stored:n0} / {capacity:n0}";
+				_countLbl.SelfActive = Settings.ShowResourceCounts;
 				_allowedToggle.IsSelected = !_toolbox._ship.Metadata.IsResourceTypeBanned(_resource.ID);
 				_allowedToggle.SelfInputActive = _toolbox._ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 				ToolItem.SelfInputActive = _toolbox._ship.Commands.CanExecuteCrewCommandsFromLocalPlayer;
@@ -294,13 +341,9 @@ namespace Garvetix.Game.Gui.Resources
 				{
 					foreach (FlexResourceGrid.ResourceTile tile in tiles)
 						rui.SetTileType(tile, ResourceType);
-					if (!rui.HasModifications)
-						return;
-					Game.NetManager.EnqueueInput(new MPUpdateResourcesInput(rui));
-					ship.ResourcesHistory.RegisterUpdate(rui);
-					ship.Metadata.HasUnsavedChanges = true;
+					if (rui.HasModifications)
+						_toolbox.SendUpdate(rui);
 				}
-				App.Audio.Play(_toolbox.Rules.SetResourceTypeSound, AudioGroups.Interface);
 			}
 
 			public override void DrawOverlay()
@@ -332,13 +375,7 @@ namespace Garvetix.Game.Gui.Resources
 			/// </summary>
 			private void GetTilesUnderCursor(Ship ship, List<FlexResourceGrid.ResourceTile> tiles)
 			{
-				IntVector2 cell = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
-				Part part = ship.Parts[cell];
-				if (part == null)
-					return;
-				FlexResourceGrid.ResourceTile clicked = null;
-				foreach (FlexResourceGrid grid in FlexResourceGrid.GetAllOnPart(part))
-					clicked ??= grid.GetShipCellTile(cell);
+				FlexResourceGrid.ResourceTile clicked = GetTileUnderCursor(ship, Sim);
 				if (clicked == null)
 					return;
 				if (Inputs.Resources.SetAllToolMode)
@@ -361,6 +398,160 @@ namespace Garvetix.Game.Gui.Resources
 				}
 				tiles.Add(clicked);
 			}
+		}
+
+		/// <summary>
+		/// Tool that has the crew move resources about the toolbox's ship: a click picks up the
+		/// cargo hold tile under the cursor, and a click on another tile has the crew carry what it
+		/// holds there (one with the move-one key held, five with the move-five key); the eject key
+		/// instead has them carry it to the nearest airlock, which throws it out.
+		/// </summary>
+		private class GrabResourcesState : BaseSelectionState
+		{
+			private readonly ResourcesToolbox _toolbox;
+			private FlexResourceGrid.ResourceTile _grabbed;
+
+			public override bool ClearOnRightClick => true;
+
+			public GrabResourcesState(ResourcesToolbox toolbox) : base(toolbox.Game)
+			{
+				_toolbox = toolbox;
+			}
+
+			public override void OnDeselected()
+			{
+				_grabbed = null;
+			}
+
+			public override bool TryReset()
+			{
+				if (_grabbed == null)
+					return false;
+				_grabbed = null;
+				return true;
+			}
+
+			public override void Input()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null)
+					return;
+				if (_grabbed != null && Inputs.Resources.Eject.WasPressed)
+				{
+					MoveTo(Airlock.GetNearestContiguousWith(_grabbed.Part));
+					return;
+				}
+				if (!Inputs.Game.UseTool.WasPressed)
+					return;
+				FlexResourceGrid.ResourceTile tile = GetTileUnderCursor(ship, Sim);
+				if (_grabbed == null)
+				{
+					if (tile != null && tile.HasResources)
+						_grabbed = tile;
+					else
+						PlayErrorSound();
+				}
+				else if (tile != _grabbed)
+				{
+					MoveTo(tile);
+				}
+			}
+
+			/// <summary>
+			/// Has the crew carry what the picked-up tile holds to the sink, as the move keys held
+			/// say, and puts the tile down.
+			/// </summary>
+			private void MoveTo(IResourceSink sink)
+			{
+				FlexResourceGrid.ResourceTile source = _grabbed;
+				_grabbed = null;
+				if (sink == null || !source.HasResources)
+				{
+					PlayErrorSound();
+					return;
+				}
+				int amount = PlaceResourceDoodadState.GetResourceAmount(source.Resources);
+				CommandID jobID = MPMoveResourcesInput.GetJobOwner(source, sink, Game.LocalPlayerIndex).Jobs.AllocLocalJobID();
+				Game.NetManager.EnqueueInput(new MPMoveResourcesInput(source, sink, amount, jobID));
+				App.Audio.Play(_toolbox.Rules.PutDownResourcesSound, AudioGroups.Interface);
+			}
+
+			public override void DrawOverlay()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null)
+					return;
+				Color color = Settings.GetCurrentPlayerColor();
+				FlexResourceGrid.ResourceTile hovered = GetTileUnderCursor(ship, Sim);
+				using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+				{
+					if (_grabbed != null)
+						DrawRect(_grabbed.Rect, color, new Color(color.R, color.G, color.B, color.A * 0.25f));
+					if (hovered != null)
+						DrawRect(hovered.Rect, color, Color.Zero);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Tool that switches whether the storages of the toolbox's ship that have a supply switch
+		/// supply the ship: a click on such a storage's part switches it. The storages that supply
+		/// nothing are crossed out. The edit goes into the ship's resources history.
+		/// </summary>
+		private class SupplyToolState : BaseSelectionState
+		{
+			private readonly ResourcesToolbox _toolbox;
+
+			public override bool ClearOnRightClick => true;
+
+			public SupplyToolState(ResourcesToolbox toolbox) : base(toolbox.Game)
+			{
+				_toolbox = toolbox;
+			}
+
+			public override void Input()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null || !Inputs.Game.UseTool.WasPressed)
+					return;
+				Part part = ship.Parts[Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc))];
+				using (var rui = ResourcesUpdateInfo.Alloc(ship))
+				{
+					if (part != null)
+					{
+						foreach (BaseResourceStorage storage in GetSwitchedStorages(part))
+							rui.SetResourceSupplyEnabled(storage, !storage.IsSupplyEnabled.Displayed);
+					}
+					if (rui.HasModifications)
+						_toolbox.SendUpdate(rui);
+					else
+						PlayErrorSound();
+				}
+			}
+
+			public override void DrawOverlay()
+			{
+				Ship ship = _toolbox._ship;
+				if (ship == null)
+					return;
+				Color color = Settings.GetCurrentPlayerColor();
+				using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+				{
+					foreach (Part part in ship.Parts)
+					{
+						foreach (BaseResourceStorage storage in GetSwitchedStorages(part))
+						{
+							if (storage.IsSupplyEnabled.Displayed)
+								DrawRect(part.PhysicalRect, color, Color.Zero);
+							else
+								DrawXRect(part.PhysicalRect, color, Color.Zero);
+						}
+					}
+				}
+			}
+
+			private static IEnumerable<BaseResourceStorage> GetSwitchedStorages(Part part)
+				=> part.Components.OfType<BaseResourceStorage>().Where(s => s.Rules.HasSupplyToggle);
 		}
 	}
 }
