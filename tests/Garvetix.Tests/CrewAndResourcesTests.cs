@@ -314,11 +314,16 @@ namespace Garvetix.Tests
 			var picking = _game.Run(() => (SelectCrewState)Root.Gui.GetSelectionState(false));
 			int crew = _game.Run(() => _ship2.Crew.Assigned.Count);
 			Assert.Equal(crew, _game.Run(() => picking.SelectedCrew.Count));
+			// The game paused, so that the crew member stays in its cell.
+			_game.Run(() => ShipJobs.ByTip<Button>("Hud/PauseTip").PerformClick());
+			_game.WaitFor(() => Root.Sim.IsPaused.Confirmed);
 			var cell = _game.Run(() => Ship.GetCellFromShipLoc(_ship2.TransformPointFromWorld(picking.SelectedCrew[0].Form!.WorldVisualLocation)));
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, true));
 			InGameDevToolsTests.PressOver(_game, _ship2, cell, MouseButton.Left);
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, false));
 			Assert.Equal(crew - 1, _game.Run(() => picking.SelectedCrew.Count));
+			_game.Run(() => ShipJobs.ByTip<Button>("Hud/PauseTip").PerformClick());
+			_game.WaitFor(() => !Root.Sim.IsPaused.Confirmed);
 			_game.Run(() => Root.Gui.FloatingWindows.Children.OfType<CrewTransferWindow>().Single().CloseButton.PerformClick());
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
@@ -331,17 +336,16 @@ namespace Garvetix.Tests
 			var tiles = _game.Run(() => FlexResourceGrid.GetAllOnShip(_ship1).SelectMany(g => g).ToArray());
 			var full = _game.Run(() => tiles.OrderBy(t => t.Resources).Last());
 			var empty = _game.Run(() => tiles.First(t => !t.HasResources && t.PreferredResourceType.Confirmed == null));
+			int rest = _game.Run(() => full.Resources) - 5, total = _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)), nuggets = _game.Run(() => Root.Sim.Nuggets.Count);
 			// G takes up the move tool: a click picks the fullest tile up, and Shift and a click on an empty tile moves five there.
 			Hud.Press(_game, ViKey.G);
 			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
 			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => empty.ShipCell), MouseButton.Left, ViKey.LeftShift);
-			Wait("five moved", () => empty.Resources == 5 && !_ship1.Resources.GetTransferJobs(false, true).Any(), 90);
-
 			// Picked up again, Delete has the rest carried out of the airlock.
-			int rest = _game.Run(() => full.Resources), total = _game.Run(() => _ship1.Resources.GetResourceTotal(Metal)), nuggets = _game.Run(() => Root.Sim.Nuggets.Count);
 			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
 			Hud.Press(_game, ViKey.Delete);
-			Wait("rest ejected", () => _ship1.Resources.GetResourceTotal(Metal) == total - rest && Root.Sim.Nuggets.Count > nuggets, 90);
+			Wait("five moved and the rest ejected", () => empty.Resources == 5 && full.Resources == 0
+				&& _ship1.Resources.GetResourceTotal(Metal) == total - rest && Root.Sim.Nuggets.Count > nuggets, 90);
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 
@@ -370,10 +374,9 @@ namespace Garvetix.Tests
 				// The target tool, with no quarters picked, draws the squads of the ship's quarters only while the setting asks.
 				OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
 				Hud.Press(_game, ViKey.T);
-				var on = Enumerable.Range(0, 8).Select(_ => DrawsOfAFrame()).ToArray();
+				long shown = DrawsOfAFrame();
 				_game.Run(() => Settings.ShowUnselectedCrewAssignment = false);
-				var off = Enumerable.Range(0, 8).Select(_ => DrawsOfAFrame()).ToArray();
-				Assert.Fail(string.Join(",", on) + " | " + string.Join(",", off));
+				Assert.True(DrawsOfAFrame() < shown);
 
 				// The resources toolbox's rows show their counts only while the setting asks.
 				OpenToolbox(_ship2, () => Root.Gui.ShipGui.ResourcesButton);

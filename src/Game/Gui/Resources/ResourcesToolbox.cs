@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;
@@ -458,19 +459,20 @@ namespace Garvetix.Game.Gui.Resources
 			}
 
 			/// <summary>
-			/// Has the crew carry what the picked-up tile holds to the sink, as the move keys held
-			/// say, and puts the tile down.
+			/// Has the crew carry what the picked-up tile holds, less what crew are already to take
+			/// from it, to the sink, as the move keys held say, and puts the tile down.
 			/// </summary>
 			private void MoveTo(IResourceSink sink)
 			{
 				FlexResourceGrid.ResourceTile source = _grabbed;
 				_grabbed = null;
-				if (sink == null || !source.HasResources)
+				int held = source.Resources - _toolbox._ship.Resources.GetAnticipatedPickUp(source, MPValueType.Displayed);
+				if (sink == null || held <= 0)
 				{
 					PlayErrorSound();
 					return;
 				}
-				int amount = PlaceResourceDoodadState.GetResourceAmount(source.Resources);
+				int amount = PlaceResourceDoodadState.GetResourceAmount(held);
 				CommandID jobID = MPMoveResourcesInput.GetJobOwner(source, sink, Game.LocalPlayerIndex).Jobs.AllocLocalJobID();
 				Game.NetManager.EnqueueInput(new MPMoveResourcesInput(source, sink, amount, jobID));
 				App.Audio.Play(_toolbox.Rules.PutDownResourcesSound, AudioGroups.Interface);
