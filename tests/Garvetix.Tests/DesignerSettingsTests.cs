@@ -204,5 +204,28 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => paste.IsSelected);
 			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
 		}
+
+		[Fact]
+		public void TheConstructTipListsTheBillOfSaleOfTheBlueprints()
+		{
+			OpenBuild();
+			var blueprints = _game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip"));
+			_game.Run(() => blueprints.IsSelected = true);
+			ShipJobs.Place(_game, _ship, "Hull", "Parts/Armor", new IntVector2(-1, 0));
+			ShipJobs.Place(_game, _ship, "Hull", "Parts/Armor", new IntVector2(-1, 1));
+			var construct = _game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			_game.Frames(2);
+			// The tip lists each kind of part to build, how many and what they cost, and the total.
+			string tip = _game.Run(() => construct.ToolTips.CurrentTextProvider!.Text);
+			var armor = _game.Run(() => _ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.armor"));
+			Assert.StartsWith(_game.Run(() => Localization.Strings.FormatText("BuildBox/ConstructTip", "") + "\n\n" + Localization.Strings.GetText("BillOfSale/ConstructionExpenses")), tip);
+			string armorItem = _game.Run(() => Localization.Strings.FormatText("BillOfSale/ItemCostFmt", 2, armor.NameKey.Text, ""));
+			Assert.Contains(">" + 2 * armor.Cost + "<", tip.Split('\n').Single(line => line.StartsWith(armorItem)));
+			Assert.Contains(_game.Run(() => Localization.Strings.FormatText("BillOfSale/TotalCostFmt", "")), tip);
+
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
+			_game.WaitFor(() => ShipJobs.Blueprints(_ship).SequenceEqual(ShipJobs.Parts(_ship)));
+			_game.Run(() => blueprints.IsSelected = false);
+		}
 	}
 }

@@ -65,7 +65,8 @@ namespace Garvetix.Tests
 
 		/// <summary>The widget of the game's GUI whose tooltip has this key.</summary>
 		public static T ByTip<T>(string key) where T : Widget
-			=> Root.Gui.RootWidget.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key);
+			=> Root.Gui.RootWidget.Descendants.OfType<T>().First(w => w.ToolTips.TextProvider is Localization.KeyString k && k.Key == key
+				|| w.ToolTips.TextProvider is Localization.FormattedKeyString f && f.Key == key);
 
 		public static Vector2 ToScreen(Vector2 world) => Root.Sim.Viewport.TransformScreenPointFromWorld(world);
 

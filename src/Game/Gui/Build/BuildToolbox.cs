@@ -58,6 +58,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private Ship? _ship;
 	private bool _defaultToolPending;
 	private ImageListItem? _beforeErase;
+	private string _constructBill = "";
 
 	public GameRoot Game { get; }
 	public SimRoot Sim => Game.Sim;
@@ -146,7 +147,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_contextButtons.AddChild(_mirrorBtn);
 
 		_constructBtn = new ImageButton(Rules.ConstructIcon, ShipGui.SHIP_COMMAND_BUTTON);
-		_constructBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/ConstructTip");
+		_constructBtn.ToolTips.TextProvider = Strings.KeyStringFmt("BuildBox/ConstructTip", "");
 		_constructBtn.Hotkey = Inputs.Design.Construct;
 		_constructBtn.Clicked += OnConstructClicked;
 		_contextButtons.AddChild(_constructBtn);
@@ -452,13 +453,20 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	/// <summary>
 	/// What the local player lacks to build the blueprints, counted as the construction's own check
 	/// counts it (with crew construction, the resources aboard and floating by the ship); null when
-	/// nothing is lacking.
+	/// nothing is lacking. Construct's tip lists the bill of sale of building them.
 	/// </summary>
 	private string? GetConstructLackingText()
 	{
 		using ShipUpdateInfo sui = ShipUpdateInfo.Alloc(_ship!);
 		sui.MatchPhysicalToBlueprints();
-		using ShipCost cost = sui.GetTotalPhysicalCost(Garvetix.Game.Multiplayer.MPValueType.Displayed);
+		using BillOfSale bill = BillOfSale.Alloc();
+		using ShipCost cost = sui.GetTotalPhysicalCost(Garvetix.Game.Multiplayer.MPValueType.Displayed, bill);
+		string billText = bill.ToString();
+		if (billText != _constructBill)
+		{
+			_constructBill = billText;
+			_constructBtn.ToolTips.TextProvider = Strings.KeyStringFmt("BuildBox/ConstructTip", billText.Length > 0 ? "\n\n" + billText : "");
+		}
 		using TempList<ID<Garvetix.Resources.ResourceRules>> insufficientResources = TempList<ID<Garvetix.Resources.ResourceRules>>.Alloc();
 		if (cost.CanLocalPlayerAfford(_ship!, out bool insufficientCredits, insufficientResources, Garvetix.Game.Multiplayer.MPValueType.Displayed))
 			return null;
