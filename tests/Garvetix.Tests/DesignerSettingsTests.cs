@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
@@ -40,7 +42,14 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>Esc, Settings, the Designer tab: these toggles there are clicked, then Okay and Resume.</summary>
-		void FlipInDesignerTab(params string[] toggles)
+		void FlipInDesignerTab(params string[] toggles) => InDesignerTab(() =>
+		{
+			foreach (var toggle in toggles)
+				Assert.True(_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/" + toggle).PerformClick()));
+		});
+
+		/// <summary>Esc, Settings, the Designer tab: what is done there, then Okay and Resume.</summary>
+		void InDesignerTab(Action inTab)
 		{
 			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
 			_game.Frames(2);
@@ -50,8 +59,7 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => App.Director.PeekState() is SettingsDialog);
 			_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/TabName").PerformClick());
 			_game.Frames(1);
-			foreach (var toggle in toggles)
-				Assert.True(_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/" + toggle).PerformClick()));
+			inTab();
 			_game.Run(() => TestWidgets.FindButton(Top, "Misc/Okay").PerformClick());
 			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
 			_game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Resume").PerformClick());
@@ -203,6 +211,75 @@ namespace Garvetix.Tests
 			Press(ViKey.LeftControl, ViKey.V);
 			_game.WaitFor(() => paste.IsSelected);
 			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			// Esc closes the ship library.
+			Press(ViKey.Escape);
+		}
+
+		/// <summary>
+		/// A new ship is started with free build off, its cockpit queued for the crew (Ctrl held: no metal is at hand).
+		/// Its blueprints are edited: the game pauses, a blueprint joining nothing stays as an invalid one, and Cancel All
+		/// cancels the construction and discards the blueprints not built; or none of that, as the Designer tab asks.
+		/// </summary>
+		void EditBlueprintsAndCancelAll(bool on, Vector2 at)
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, at);
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, true));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, false));
+			_game.WaitFor(() => ship.ConstructionManager.QueuedPartConstructions.Count == 1);
+			var blueprints = _game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip"));
+			_game.Run(() => blueprints.IsSelected = true);
+			_game.Frames(2);
+			Assert.Equal(on, _game.Run(() => Root.Sim.IsPaused.Displayed));
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(-1, 0));
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(4, 0));
+			_game.WaitFor(() => ShipJobs.Blueprints(ship).Contains("garvetix.armor@(-1, 0)"));
+			_game.Frames(2);
+			Assert.Equal(on, _game.Run(() => ShipJobs.Blueprints(ship)).Contains("garvetix.armor@(4, 0)"));
+			Assert.Equal(on, !_game.Run(() => ship.AreBlueprintsValid));
+
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
+			_game.WaitFor(() => ship.ConstructionManager.QueuedPartConstructions.Count == 0);
+			_game.Frames(2);
+			Assert.Equal(!on, _game.Run(() => ShipJobs.Blueprints(ship)).Contains("garvetix.armor@(-1, 0)"));
+			_game.Run(() => blueprints.IsSelected = false);
+			_game.WaitFor(() => !Root.Sim.IsPaused.Displayed);
+		}
+
+		[Fact]
+		public void EditingBlueprintsPausesKeepsInvalidOnesAndCancelAllDiscardsTheUnbuiltOnesUnlessTheDesignerTabTurnsThatOff()
+		{
+			ShipJobs.SetFreeBuild(_game, false);
+			EditBlueprintsAndCancelAll(true, new Vector2(250, 750));
+			string[] toggles = { "BlueprintAutoPause", "ShowInvalidBlueprints", "DiscardWhenCanceling" };
+			FlipInDesignerTab(toggles);
+			EditBlueprintsAndCancelAll(false, new Vector2(1350, 750));
+			FlipInDesignerTab(toggles);
+			ShipJobs.SetFreeBuild(_game, true);
+			// The fixture's ship is selected again, as the class's other tests leave it.
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
+		}
+
+		/// <summary>The Designer tab's rows of parts set to this choice.</summary>
+		void SetRowsOfParts(string rows) => InDesignerTab(() => _game.Run(() =>
+		{
+			var list = Top.Descendants.OfType<DropList>().Single(d => (d.ToolTips.TextProvider as Localization.KeyString)?.Key == "Settings/Designer/RowsOfPartsTip");
+			Assert.True(list.PerformClick());
+			Assert.True(list.ListBox.Children.OfType<ListItem>().Single(i => i.Text == rows).PerformClick());
+		}));
+
+		[Fact]
+		public void TheBuildToolboxIsAsTallAsTheRowsOfPartsTheDesignerTabAsksFor()
+		{
+			OpenBuild();
+			float oneRow = _game.Run(() => Root.Gui.ShipGui.BuildToolbox.Height);
+			SetRowsOfParts("3");
+			Assert.Equal(3, Settings.RowsOfParts);
+			OpenBuild();
+			// Two more rows of the palette's 50-pixel parts, each with the 6 pixels between rows.
+			Assert.Equal(oneRow + 2 * 56, _game.Run(() => Root.Gui.ShipGui.BuildToolbox.Height));
+			SetRowsOfParts("1");
 		}
 
 		[Fact]
@@ -226,6 +303,37 @@ namespace Garvetix.Tests
 			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
 			_game.WaitFor(() => ShipJobs.Blueprints(_ship).SequenceEqual(ShipJobs.Parts(_ship)));
 			_game.Run(() => blueprints.IsSelected = false);
+		}
+
+		[Fact]
+		public void APastedDesignBringsItsFlightSettingsWhenTheSettingsAsk()
+		{
+			// A design in the player's library: the scout, flying to the right and attacking from 500.
+			string path = Path.Combine(Paths.SavedShipsFolder, "Fitted Scout.ship.png");
+			_game.Run(() =>
+			{
+				var design = Ship.Load(Path.Combine(TestApp.Root, "Data", "BuiltInShips", "Scout.ship.png"));
+				design.Metadata.FlightDirection = new Game.Multiplayer.MPValue<ShipFlightDirection>(ShipFlightDirection.Right);
+				design.Metadata.DefaultAttackRadius = new Game.Multiplayer.MPValue<float?>(500);
+				design.Metadata.PlainShipName = "Fitted Scout";
+				design.SaveDesignAs(path, false, out _);
+			});
+			_game.Run(() => Settings.LoadBlueprintsFlightInfo = true);
+
+			// Picked in the ship library while building a new ship, it is laid with a click.
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, new Vector2(1300, 200));
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Fitted Scout"));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Fitted Scout").IsSelected = true);
+			_game.WaitFor(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
+			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(ship.Location)));
+			_game.WaitFor(() => ship.Parts.Count == 33 && ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
+			Assert.Equal(500, _game.Run(() => ship.Metadata.DefaultAttackRadius.Confirmed));
+			Press(ViKey.Escape);
+			_game.Run(() => Settings.LoadBlueprintsFlightInfo = false);
+			File.Delete(path);
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 	}
 }

@@ -1,10 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
+using Garvetix.Data;
+using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Buffs;
 using Garvetix.Ships.Parts.Ftl;
+using Garvetix.Simulation.Overlays;
 using Halfling.Geometry;
 using Halfling.Pooling;
 
@@ -56,6 +60,7 @@ internal abstract partial class BaseAddPartsState
 		_sui?.Release();
 		_sui = null;
 		_buffProviders = null;
+		_crewPaths = null;
 		_valid = false;
 		_invalidReasons = InvalidReasons.None;
 
@@ -97,6 +102,8 @@ internal abstract partial class BaseAddPartsState
 			foreach (IntVector2 cell in pi.Rect)
 				_suiPartsByCell[cell] = pi;
 		}
+		if (_valid && Settings.BuildShowNearestPaths && !SuppressExpensiveAlgorithms())
+			_crewPaths = GetNearestPaths(ship, partList);
 		foreach (PartInfo pi in partList)
 		{
 			foreach (PartComponentRules component in pi.Rules.Components)
@@ -113,5 +120,31 @@ internal abstract partial class BaseAddPartsState
 			}
 		}
 		return true;
+	}
+
+	/// <summary>
+	/// The paths that crew would walk, over the blueprints as the update leaves them, from each
+	/// part to the nearest crew source that could serve it and to the nearest supplier of each
+	/// resource it takes.
+	/// </summary>
+	private Dictionary<PartInfo, List<(List<IntVector2> Path, CappedLine Line)>> GetNearestPaths(Ship ship, List<PartInfo> parts)
+	{
+		var pathfinder = new BlueprintPathfinder(ship, _sui);
+		var paths = new Dictionary<PartInfo, List<(List<IntVector2>, CappedLine)>>();
+		foreach (PartInfo pi in parts)
+		{
+			var partPaths = new List<(List<IntVector2>, CappedLine)>();
+			var path = new List<IntVector2>();
+			if (pi.Rules.CanBeCrewSourceTarget && !float.IsPositiveInfinity(pathfinder.GetPathToNearestCrewSource(pi, path)))
+				partPaths.Add((path, Sim.Rules.SimGui.SelectedShipCrewLine));
+			foreach (ID<ResourceRules> type in pi.Rules.CanBeResourceSupplierTargetForTypes ?? Enumerable.Empty<ID<ResourceRules>>())
+			{
+				path = new List<IntVector2>();
+				if (!float.IsPositiveInfinity(pathfinder.GetPathToNearestResourceSupplier(pi, type, (p, id) => GetToggleMode(ship, p, id), path)))
+					partPaths.Add((path, Sim.Rules.SimGui.SelectedShipCrewLine));
+			}
+			paths[pi] = partPaths;
+		}
+		return paths;
 	}
 }

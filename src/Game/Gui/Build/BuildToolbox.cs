@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game.Gui.Brushes;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Input;
@@ -58,6 +59,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private Ship? _ship;
 	private bool _defaultToolPending;
 	private ImageListItem? _beforeErase;
+	private bool _autoPaused;
 	private string _constructBill = "";
 
 	public GameRoot Game { get; }
@@ -134,6 +136,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_blueprintsBtn = new ToggledImageButton(Rules.BlueprintsToggleIcon, ShipGui.SHIP_COMMAND_SWITCH);
 		_blueprintsBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/BlueprintsTip");
 		_blueprintsBtn.Hotkey = Inputs.Design.ToggleBlueprints;
+		_blueprintsBtn.SelectionChanged += (_, _) => AutoPause(_blueprintsBtn.IsSelected);
 		_contextButtons.AddChild(_blueprintsBtn);
 
 		_mirrorBtn = new ToggledImageButton(Rules.MirrorToggleIcon, ShipGui.SHIP_COMMAND_SWITCH);
@@ -272,6 +275,9 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	private void OnSelfActivated(object sender, EventArgs e)
 	{
 		_ship = Sim.PlayerInput.GetSingleSelectedShip();
+		// Each row of parts that the Designer settings ask for beyond the first makes the panel a row taller.
+		Height = PANEL_HEIGHT + (Settings.RowsOfParts - 1) * (ShipGui.SHIP_COMMAND_SELECTABLE.Height + _partsBox.Children.WidgetPadding.Y);
+		Y = -Height;
 		// The view turns with the ship (while it is over the ship, as a ship's frame of rotation holds).
 		if (Settings.BuildAutoRotate && _ship != null)
 			Sim.Camera.ViewController.SetFrameOfRotation(_ship);
@@ -291,6 +297,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	{
 		BeforeFrameInput -= OnUpdatingUIState;
 		_gameGui.ShipGui.OverrideShowShipInteriors = null;
+		AutoPause(false);
 		// Leaving the toolbox leaves its tools.
 		if (Game.Gui.GetSelectionState(true) is BaseBuildState)
 			Game.Gui.StateSelectionManager.ClearSelected();
@@ -340,6 +347,14 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		_constructBtn.SelfInputActive = !blueprintsForced && _ship.AreBlueprintsValid && lacking == null;
 		_constructBtn.ToolTips.InputDisabledText = lacking;
 		_cancelAllBtn.SelfActive = IsEditingBlueprints;
+		// Blueprints that the edits leave invalid are removed while the Designer settings don't show them.
+		if (!Settings.ShowInvalidBlueprints && !_ship.AreBlueprintsValid)
+		{
+			using ShipUpdateInfo sui = ShipUpdateInfo.Alloc(_ship);
+			sui.RemoveInvalidBlueprints();
+			if (sui.HasModifications)
+				Game.NetManager.EnqueueInput(new MPUpdateShipInput(sui, UpdateShipFlags.Build));
+		}
 		UpdateCenterlines();
 		if (Inputs.Design.Undo.WasPressed && _ship.BuildHistory.HasUndo)
 			_ship.BuildHistory.PerformUndo();
@@ -354,6 +369,25 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			else if (item.UserData is DoorRules door)
 				item.SelfInputActive = !Game.Mode.IsDoorLocked(door, false, false, out tooltip);
 			item.ToolTips.InputDisabledTextProvider = tooltip;
+		}
+	}
+
+	/// <summary>
+	/// While blueprints are edited the game is paused, as the Designer settings ask where the game
+	/// may pause by itself; once they are left, it goes on if it was paused for them.
+	/// </summary>
+	private void AutoPause(bool editing)
+	{
+		if (editing && Settings.BlueprintAutoPause && Game.NetManager.AllowAutoPause && !Sim.IsPaused.Displayed)
+		{
+			Game.NetManager.EnqueueInput(new MPSetPausedInput(true));
+			_autoPaused = true;
+		}
+		else if (!editing && _autoPaused)
+		{
+			_autoPaused = false;
+			if (Sim.IsPaused.Displayed)
+				Game.NetManager.EnqueueInput(new MPSetPausedInput(false));
 		}
 	}
 
@@ -477,6 +511,13 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	{
 		if (_ship == null)
 			return;
+		// Construction under way is cancelled; the blueprints not built go with it as the Designer settings ask.
+		if (_ship.OptionalConstructionManager?.HasAnyQueued ?? false)
+		{
+			Game.NetManager.EnqueueInput(new MPClearConstructionsInput(_ship, Settings.DiscardBlueprintsWhenCanceling));
+			App.Audio.Play(Rules.RemovePartSound, AudioGroups.Interface);
+			return;
+		}
 		using (ShipUpdateInfo sui = ShipUpdateInfo.Alloc(_ship))
 		{
 			sui.MatchBlueprintsToPhysical(true);
@@ -608,7 +649,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 
 	/// <summary>
 	/// Tool that lays a loaded or copied design onto the ship, centred on the cursor. Once laid, a
-	/// loaded design's paint, squads and names are taken as the settings ask.
+	/// loaded design's paint, squads, flight settings and names are taken as the settings ask.
 	/// </summary>
 	private class PasteState : BaseAddPartsState
 	{
@@ -710,6 +751,12 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 					if (rui.HasModifications)
 						Game.NetManager.EnqueueInput(new MPUpdateRoleInput(rui));
 				}
+			}
+			if (Settings.LoadBlueprintsFlightInfo)
+			{
+				Game.NetManager.EnqueueInput(new MPSetFlightDirectionInput(ship, design.Metadata.FlightDirection.Confirmed));
+				Game.NetManager.EnqueueInput(new MPSetAttackDefaultsInput(ship, new Garvetix.Ships.Commands.AttackCommandDefaultInfo(design.Metadata.DefaultAttackRadius.Confirmed,
+					design.Metadata.DefaultAttackRotation.Confirmed, design.Metadata.DefaultAttackFollowAngle.Confirmed)));
 			}
 			if (Settings.LoadBlueprintTextInfo)
 			{
