@@ -417,6 +417,23 @@ namespace Garvetix.Tests
 				});
 			});
 		}
+
+		[Fact]
+		public void EachGateOfANodeLeadsToADifferentNeighbourAndTheNodeJumpedToHasAGateBack()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			string Gates() => game.Run(() => string.Join(" ", Ships.Special.FtlGate.GetGates(Root.Sim).Select(g => g.DestinationNode!.Name).OrderBy(n => n)));
+			string Neighbours() => game.Run(() => string.Join(" ", Root.CurrentMapNode.Connections.Select(n => n.Name).OrderBy(n => n)));
+			Assert.Equal(Neighbours(), Gates());
+
+			// The ship jumps to the neighbour of the first gate; there, a gate leads to each neighbour, one of them back.
+			var (from, to) = game.Run(() => (Root.CurrentMapNode, Ships.Special.FtlGate.GetGates(Root.Sim).First().DestinationNode!));
+			game.Run(() => Root.JumpToNode(to, false, new() { CareerGame.Player }));
+			game.WaitFor(() => Root.CurrentMapNode == to && !Root.IsDoingNodeJump);
+			Assert.Equal(Neighbours(), Gates());
+			Assert.Contains(from.Name, Gates());
+		}
 	}
 
 	/// <summary>A career whose player is left without ships.</summary>
