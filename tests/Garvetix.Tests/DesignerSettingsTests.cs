@@ -45,26 +45,11 @@ namespace Garvetix.Tests
 		void FlipInDesignerTab(params string[] toggles) => InDesignerTab(() =>
 		{
 			foreach (var toggle in toggles)
-				Assert.True(_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/" + toggle).PerformClick()));
+				Assert.True(TestWidgets.FindButton(Top, "Settings/Designer/" + toggle).PerformClick());
 		});
 
-		/// <summary>Esc, Settings, the Designer tab: what is done there, then Okay and Resume.</summary>
-		void InDesignerTab(Action inTab)
-		{
-			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); });
-			_game.Frames(2);
-			Press(ViKey.Escape);
-			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
-			_game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Settings").PerformClick());
-			_game.WaitFor(() => App.Director.PeekState() is SettingsDialog);
-			_game.Run(() => TestWidgets.FindButton(Top, "Settings/Designer/TabName").PerformClick());
-			_game.Frames(1);
-			inTab();
-			_game.Run(() => TestWidgets.FindButton(Top, "Misc/Okay").PerformClick());
-			_game.WaitFor(() => App.Director.PeekState() is GameMenu);
-			_game.Run(() => TestWidgets.FindButton(Top, "GameMenu/Resume").PerformClick());
-			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
-		}
+		/// <summary>Esc, Settings, the Designer tab: what is done there (on the game's thread), then Okay and Resume.</summary>
+		void InDesignerTab(Action inTab) => SettingsEffectsTests.ChangeInGame(_game, "Designer", inTab);
 
 		/// <summary>The ship selected alone and its build toolbox opened.</summary>
 		void OpenBuild()
@@ -262,12 +247,7 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>The Designer tab's rows of parts set to this choice.</summary>
-		void SetRowsOfParts(string rows) => InDesignerTab(() => _game.Run(() =>
-		{
-			var list = Top.Descendants.OfType<DropList>().Single(d => (d.ToolTips.TextProvider as Localization.KeyString)?.Key == "Settings/Designer/RowsOfPartsTip");
-			Assert.True(list.PerformClick());
-			Assert.True(list.ListBox.Children.OfType<ListItem>().Single(i => i.Text == rows).PerformClick());
-		}));
+		void SetRowsOfParts(string rows) => InDesignerTab(() => SettingsEffectsTests.Pick("Settings/Designer/RowsOfPartsTip", rows));
 
 		[Fact]
 		public void TheBuildToolboxIsAsTallAsTheRowsOfPartsTheDesignerTabAsksFor()
