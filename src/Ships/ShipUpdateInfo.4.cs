@@ -461,7 +461,7 @@ internal partial class ShipUpdateInfo {
                     var rect = part.Rules.GetPhysicalRect(part.Location, part.Rotation, part.FlipX);
 
                     if (Ship.BlueprintParts.HasPartAdjacentTo(rect, PartRectType.Physical,
-                            AdjacencyFlags.DoorNotAllowed)) {
+                            AdjacencyFlags.Sides)) {
                         foreach (var loc in GetHypotheticalBlueprintDoorLocations(part.Rules, part.Location, part.Rotation,
                                      part.FlipX, mirrorPhysical, x => true)) {
                             var old = Ship.BlueprintDoors[loc];

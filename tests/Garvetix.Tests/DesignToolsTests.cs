@@ -85,7 +85,10 @@ namespace Garvetix.Tests
 		{
 			var ship = ShipJobs.NewShip(_game, new Vector2(800, 450));
 			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			// Placed with ` held (Design.NoAutoDoors), the second room gets no door to the first.
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Grave, true));
 			ShipJobs.Place(_game, ship, "Systems", "Parts/CrewQuarters", new IntVector2(2, 0));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.Grave, false));
 			_game.WaitFor(() => ShipJobs.Parts(ship).Length == 2);
 			int doors = _game.Run(() => ship.Doors.Count()), valid = _game.Run(() => ship.BlueprintDoors.GetAllValidDoorLocations().Count());
 			Assert.True(valid > 0);
