@@ -314,9 +314,9 @@ namespace Garvetix.Tests
 			var picking = _game.Run(() => (SelectCrewState)Root.Gui.GetSelectionState(false));
 			int crew = _game.Run(() => _ship2.Crew.Assigned.Count);
 			Assert.Equal(crew, _game.Run(() => picking.SelectedCrew.Count));
-			// The game paused, so that the crew member stays in its cell.
+			// The game paused, and its clock run down to a stop, so that the crew member stays in its cell.
 			_game.Run(() => ShipJobs.ByTip<Button>("Hud/PauseTip").PerformClick());
-			_game.WaitFor(() => Root.Sim.IsPaused.Confirmed);
+			_game.WaitFor(() => Root.Sim.IsPaused.Confirmed && Root.Sim.Clock.Paused);
 			var cell = _game.Run(() => Ship.GetCellFromShipLoc(_ship2.TransformPointFromWorld(picking.SelectedCrew[0].Form!.WorldVisualLocation)));
 			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, true));
 			InGameDevToolsTests.PressOver(_game, _ship2, cell, MouseButton.Left);
