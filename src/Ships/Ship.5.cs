@@ -106,6 +106,12 @@ namespace Garvetix.Ships
 				ship.Metadata.DefaultAttackFollowAngle = new MPValue<Direction?>(GameApp.ObjectBitsSerializer.Read<Direction?>(node["DefaultAttackFollowAngle"]));
 			if (node.ContainsChild("FormationOrder"))
 				ship.Metadata.FormationOrder = GameApp.ObjectBitsSerializer.Read<int>(node["FormationOrder"]);
+			// The offset stays zero unless centerOnZero is set and parts exist. Part settings, doors
+			// and decals are moved by it too, so they line up with parts that were moved. For
+			// example, a saved center of (5,-3) gives an offset of (-5,3).
+			PartSaveData[]? partSaveDataArray = node.ContainsChild("Parts") ? GameApp.ObjectBitsSerializer.Read<PartSaveData[]>(node["Parts"]) : null;
+			IntVector2 partMoveOffset = centerOnZero && partSaveDataArray != null ? -PartSaveData.GetCenter(shipRules, partSaveDataArray) : IntVector2.Zero;
+			PartSaveData Moved(PartSaveData psd) => psd with { Location = psd.Location + partMoveOffset };
 			if (node.ContainsChild("PartUIToggleStates"))
 			{
 				Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int>>(node["PartUIToggleStates"]);
@@ -123,7 +129,7 @@ namespace Garvetix.Ships
 					// should be dropped. The whole key set is passed in, so the upgrade can take
 					// the other entries into account.
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartToggleGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartToggleGuiRules>)>) dictionary.Keys))
-						ship.Metadata.PartUIToggleStates.Add((item1, item2), val);
+						ship.Metadata.PartUIToggleStates.Add((Moved(item1), item2), val);
 				}
 			}
 			if (node.ContainsChild("PartUIColorValues"))
@@ -139,7 +145,7 @@ namespace Garvetix.Ships
 					ID<PartColorGuiRules> item2 = valueTuple1.Item2;
 					Color val = color;
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartColorGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartColorGuiRules>)>) dictionary.Keys))
-						ship.Metadata.PartUIColorValues.Add((item1, item2), val);
+						ship.Metadata.PartUIColorValues.Add((Moved(item1), item2), val);
 				}
 			}
 			if (node.ContainsChild("CrewSourceRoles"))
@@ -157,7 +163,7 @@ namespace Garvetix.Ships
 					if (ship.Roles.GetRoleByID(val) != null)
 					{
 						if (ship.Rules.TryUpgradePartSaveData(ref item, (ICollection<PartSaveData>) dictionary.Keys))
-							ship.Metadata.CrewSourceRoles.Add(item, val);
+							ship.Metadata.CrewSourceRoles.Add(Moved(item), val);
 					}
 				}
 			}
@@ -180,7 +186,7 @@ namespace Garvetix.Ships
 						{
 							PartSaveData partSaveData2 = item2;
 							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
-								ship.Metadata.CrewSourceTargets.Add(item1, partSaveData2);
+								ship.Metadata.CrewSourceTargets.Add(Moved(item1), Moved(partSaveData2));
 						}
 					}
 				}
@@ -201,7 +207,7 @@ namespace Garvetix.Ships
 						{
 							PartSaveData partSaveData2 = item2;
 							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
-								ship.Metadata.ResourceSupplierTargets.Add(item1, partSaveData2);
+								ship.Metadata.ResourceSupplierTargets.Add(Moved(item1), Moved(partSaveData2));
 						}
 					}
 				}
@@ -219,7 +225,7 @@ namespace Garvetix.Ships
 					ResourceRules resourceRules;
 					// Only resources that exist in the current rules and are stackable are kept.
 					if (GameApp.Rules.TryGetResourceRules(id1, out resourceRules) && resourceRules.IsStackable)
-						ship.Metadata.FlexResourceGridTypes.Add(key, id1);
+						ship.Metadata.FlexResourceGridTypes.Add(key + partMoveOffset, id1);
 				}
 			}
 			else if (node.ContainsChild("FlexResourceGridTypes"))
@@ -244,7 +250,7 @@ namespace Garvetix.Ships
 							keyValuePair2.Deconstruct(out key2, out id2);
 							ResourceRules resourceRules;
 							if (GameApp.Rules.TryGetResourceRules(id2, out resourceRules) && resourceRules.IsStackable)
-								ship.Metadata.FlexResourceGridTypes[key2] = id2;
+								ship.Metadata.FlexResourceGridTypes[key2 + partMoveOffset] = id2;
 						}
 					}
 				}
@@ -262,7 +268,7 @@ namespace Garvetix.Ships
 					ID<PartComponentRules> item2 = valueTuple1.Item2;
 					bool val = flag;
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.ResourceConsumptionToggles.Add((item1, item2), val);
+						ship.Metadata.ResourceConsumptionToggles.Add((Moved(item1), item2), val);
 				}
 			}
 			if (node.ContainsChild("ResourceSupplyToggles"))
@@ -278,7 +284,7 @@ namespace Garvetix.Ships
 					ID<PartComponentRules> item2 = valueTuple1.Item2;
 					bool val = flag;
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.ResourceSupplyToggles.Add((item1, item2), val);
+						ship.Metadata.ResourceSupplyToggles.Add((Moved(item1), item2), val);
 				}
 			}
 			if (node.ContainsChild("WeaponSelfTargets"))
@@ -299,7 +305,7 @@ namespace Garvetix.Ships
 						// The target part is upgraded without a key set, since it is not a key of
 						// this dictionary.
 						if (ship.Rules.TryUpgradePartSaveData(ref item3, (ICollection<PartSaveData>) null))
-							ship.Metadata.WeaponSelfTargets.Add((item1, item2), item3);
+							ship.Metadata.WeaponSelfTargets.Add((Moved(item1), item2), Moved(item3));
 					}
 				}
 			}
@@ -316,7 +322,7 @@ namespace Garvetix.Ships
 					ID<PartComponentRules> item2 = valueTuple1.Item2;
 					Vector2 val = vector2;
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.WeaponShipRelativeTargets.Add((item1, item2), val);
+						ship.Metadata.WeaponShipRelativeTargets.Add((Moved(item1), item2), val + (Vector2)partMoveOffset);
 				}
 			}
 			if (node.ContainsChild("WeaponDirectControlBindings"))
@@ -332,7 +338,7 @@ namespace Garvetix.Ships
 					ID<PartComponentRules> item2 = valueTuple1.Item2;
 					int? val = nullable;
 					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.WeaponDirectControlBindings.Add((item1, item2), val);
+						ship.Metadata.WeaponDirectControlBindings.Add((Moved(item1), item2), val);
 				}
 			}
 			if (node.ContainsChild("PartControlGroups"))
@@ -355,7 +361,7 @@ namespace Garvetix.Ships
 							// upgrade does not appear at all.
 							if (!ship.Metadata.PartControlGroups.TryGetValue(num, out partSaveDataSet2))
 								ship.Metadata.PartControlGroups.Add(num, partSaveDataSet2 = new HashSet<PartSaveData>());
-							partSaveDataSet2.Add(partSaveData);
+							partSaveDataSet2.Add(Moved(partSaveData));
 						}
 					}
 				}
@@ -364,20 +370,8 @@ namespace Garvetix.Ships
 				ship.Metadata.BannedResourceTypes = GameApp.ObjectBitsSerializer.ReadFromPath<HashSet<ID<ResourceRules>>>(node, "BannedResourceTypes");
 			if (node.ContainsChild("ResourceLimits"))
 				ship.Metadata.ResourceLimits = GameApp.ObjectBitsSerializer.ReadFromPath<Dictionary<ID<ResourceRules>, MPValue<int>>>(node, "ResourceLimits");
-			// The offset stays zero unless centerOnZero is set and parts exist. Doors and decals
-			// reuse it, so they line up with parts that were moved. For example, a saved center of
-			// (5,-3) gives an offset of (-5,3).
-			IntVector2 partMoveOffset = IntVector2.Zero;
-			if (node.ContainsChild("Parts"))
+			if (partSaveDataArray != null)
 			{
-				PartSaveData[] partSaveDataArray = GameApp.ObjectBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
-				if (centerOnZero)
-				{
-					IntVector2 center = PartSaveData.GetCenter(shipRules, partSaveDataArray);
-					// GetCenter runs before the sort, but the center does not depend on order. The
-					// offset is applied to every part, door and decal that loads after this.
-					partMoveOffset = -center;
-				}
 				// Parts are sorted by part type path before loading, so the load order does not
 				// depend on the order they were saved in. Keep this sort if load order matters for
 				// repeatable results, for example across multiplayer peers.
