@@ -6,6 +6,9 @@ using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Resources;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
@@ -285,33 +288,71 @@ namespace Garvetix.Tests
 			_game.Run(() => blueprints.IsSelected = false);
 		}
 
+		/// <summary>The built-in scout, changed as asked and saved in the player's library under this name; its file.</summary>
+		string SaveScoutAs(string name, Action<Ship> change) => _game.Run(() =>
+		{
+			string path = Path.Combine(Paths.SavedShipsFolder, name + ".ship.png");
+			var design = Ship.Load(Path.Combine(TestApp.Root, "Data", "BuiltInShips", "Scout.ship.png"));
+			change(design);
+			design.Metadata.PlainShipName = name;
+			design.SaveDesignAs(path, false, out _);
+			return path;
+		});
+
+		/// <summary>A new ship started there, and the design of this name picked in the ship library while building it and laid with a click.</summary>
+		Ship PasteOnNewShip(string name, Vector2 at)
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, at);
+			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == name));
+			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == name).IsSelected = true);
+			_game.WaitFor(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
+			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(ship.Location)));
+			_game.WaitFor(() => ship.Parts.Count == 33);
+			// Esc closes the ship library.
+			Press(ViKey.Escape);
+			return ship;
+		}
+
 		[Fact]
 		public void APastedDesignBringsItsFlightSettingsWhenTheSettingsAsk()
 		{
 			// A design in the player's library: the scout, flying to the right and attacking from 500.
-			string path = Path.Combine(Paths.SavedShipsFolder, "Fitted Scout.ship.png");
-			_game.Run(() =>
+			string path = SaveScoutAs("Fitted Scout", design =>
 			{
-				var design = Ship.Load(Path.Combine(TestApp.Root, "Data", "BuiltInShips", "Scout.ship.png"));
 				design.Metadata.FlightDirection = new Game.Multiplayer.MPValue<ShipFlightDirection>(ShipFlightDirection.Right);
 				design.Metadata.DefaultAttackRadius = new Game.Multiplayer.MPValue<float?>(500);
-				design.Metadata.PlainShipName = "Fitted Scout";
-				design.SaveDesignAs(path, false, out _);
 			});
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = true);
-
-			// Picked in the ship library while building a new ship, it is laid with a click.
-			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
-			var ship = ShipJobs.NewShip(_game, new Vector2(1300, 200));
-			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
-			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Fitted Scout"));
-			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Fitted Scout").IsSelected = true);
-			_game.WaitFor(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
-			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(ship.Location)));
-			_game.WaitFor(() => ship.Parts.Count == 33 && ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
+			var ship = PasteOnNewShip("Fitted Scout", new Vector2(1300, 200));
+			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
 			Assert.Equal(500, _game.Run(() => ship.Metadata.DefaultAttackRadius.Confirmed));
-			Press(ViKey.Escape);
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = false);
+			File.Delete(path);
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
+		}
+
+		[Fact]
+		public void APastedDesignBringsItsCrewAndResourceAssignmentsWhenTheSettingsAsk()
+		{
+			// A design in the player's library: the scout, the crew of its quarters to man its cockpit and its fuel tank's supply off.
+			string path = SaveScoutAs("Manned Scout", design =>
+			{
+				var tank = design.BlueprintParts[new IntVector2(2, 3)]!;
+				design.Metadata.CrewSourceTargets.Add(new PartSaveData(design.BlueprintParts[new IntVector2(0, 3)]!), new PartSaveData(design.BlueprintParts[new IntVector2(1, 0)]!));
+				design.Metadata.ResourceSupplyToggles.Add((new PartSaveData(tank), tank.Rules.GetComponentsRecursive().OfType<BaseResourceStorageRules>().Single().ID), false);
+			});
+			// Pasted with the crew assignments asked for and not the resource ones, then the other way round.
+			foreach (bool crew in new[] { true, false })
+			{
+				_game.Run(() => { Settings.LoadBlueprintCrew = crew; Settings.LoadBlueprintResources = !crew; });
+				var ship = PasteOnNewShip("Manned Scout", new Vector2(crew ? 1000 : 500, 150));
+				Part Of(string id) => ship.Parts.Single(p => p.Rules.ID.ToString() == id);
+				Assert.Equal(crew, _game.Run(() => ship.Metadata.CrewSourceTargets.Contains(new PartSaveData(Of("garvetix.crew_quarters")), new PartSaveData(Of("garvetix.cockpit")))));
+				Assert.Equal(crew, _game.Run(() => Of("garvetix.fuel_tank").Components.OfType<BaseResourceStorage>().Single().SuppliesResources));
+			}
+			_game.Run(() => Settings.LoadBlueprintCrew = Settings.LoadBlueprintResources = false);
 			File.Delete(path);
 			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}

@@ -648,8 +648,9 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 	}
 
 	/// <summary>
-	/// Tool that lays a loaded or copied design onto the ship, centred on the cursor. Once laid, a
-	/// loaded design's paint, squads, flight settings and names are taken as the settings ask.
+	/// Tool that lays a loaded or copied design onto the ship, centred on the cursor. A loaded
+	/// design's parts bring their settings, and their crew and resource assignments as the settings
+	/// ask; once laid, its paint, squads, flight settings and names are taken as the settings ask.
 	/// </summary>
 	private class PasteState : BaseAddPartsState
 	{
@@ -657,6 +658,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 		private Ship? _design;
 		private List<PartInfo> _parts = new List<PartInfo>();
 		private List<DoorInfo> _doors = new List<DoorInfo>();
+		private Dictionary<PartInfo, PartMetadata>? _metadata;
 		private IntVector2? _prevCell;
 
 		public PasteState(BuildToolbox toolbox) : base(toolbox.Game, toolbox)
@@ -672,6 +674,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			_parts = parts;
 			_doors = doors;
 			_design = design;
+			_metadata = design?.BlueprintParts.ToDictionary(bp => (PartInfo)bp, bp => new PartMetadata(design, bp, _ => true, Settings.LoadBlueprintCrew, Settings.LoadBlueprintResources));
 			_prevCell = null;
 		}
 
@@ -694,7 +697,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			parts.Clear();
 			doors.Clear();
 			foreach (PartInfo pi in _parts)
-				parts.Add((new PartInfo(pi.Rules, pi.Location + cell, pi.Rotation, pi.FlipX), null!));
+				parts.Add((new PartInfo(pi.Rules, pi.Location + cell, pi.Rotation, pi.FlipX), _metadata?.GetValueOrDefault(pi)!));
 			foreach (DoorInfo di in _doors)
 				doors.Add(new DoorInfo(di.Rules, di.Location with { Cell = di.Location.Cell + cell }));
 			return true;
