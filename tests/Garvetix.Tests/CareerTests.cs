@@ -164,6 +164,15 @@ namespace Garvetix.Tests
 		public static Button Btn(Widget root, string key) => root.Descendants.OfType<Button>().Single(b =>
 			b.TextProvider is Localization.KeyString k && k.Key == key || b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
 
+		/// <summary>In the trade tab, the button with this key in the row of this resource: its label, then its buy and sell buttons.</summary>
+		public static Button TradeBtn(CommWindow window, ID<Resources.ResourceRules> resource, string key)
+		{
+			var widgets = window.Descendants.ToList();
+			var label = widgets.Single(w => w is Label { TextProvider: Localization.FormattedKeyString { Key: "CommWindow/TradeResourceFmt" } f }
+				&& f.Args[0] == GameApp.Rules.GetResourceRules(resource).NameKey);
+			return widgets.Skip(widgets.IndexOf(label)).OfType<Button>().First(b => b.TextProvider is Localization.FormattedKeyString f && f.Key == key);
+		}
+
 		/// <summary>In the missions tab of the window, the accept button of this mission, clicked.</summary>
 		public static void Accept(GameFixture game, CommWindow window, Mission mission) => game.Run(() => window.Descendants.OfType<Button>()
 			.Where(b => b.TextProvider is Localization.KeyString { Key: "CommWindow/AcceptMission" })
@@ -240,12 +249,13 @@ namespace Garvetix.Tests
 			(int money, int fuel) before = _game.Run(() => (Root.LocalPlayerMoney, Fuel()));
 
 			// One unit sold to the station and bought back, each for the price on its button.
-			_game.Run(() => Assert.Equal(price.ToXmlCostString(), ((Localization.FormattedKeyString)Btn(window, "CommWindow/SellFmt").TextProvider!).Args[0]));
-			_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
+			Button Trade(string key) => CareerComms.TradeBtn(window, fuel, key);
+			_game.Run(() => Assert.Equal(price.ToXmlCostString(), ((Localization.FormattedKeyString)Trade("CommWindow/SellFmt").TextProvider!).Args[0]));
+			_game.Run(() => Trade("CommWindow/SellFmt").PerformClick());
 			_game.WaitFor(() => Root.LocalPlayerMoney == before.money + price);
 			Assert.Equal(before.fuel - 1, _game.Run(Fuel));
-			_game.WaitFor(() => Btn(window, "CommWindow/BuyFmt").SelfInputActive);
-			_game.Run(() => Btn(window, "CommWindow/BuyFmt").PerformClick());
+			_game.WaitFor(() => Trade("CommWindow/BuyFmt").SelfInputActive);
+			_game.Run(() => Trade("CommWindow/BuyFmt").PerformClick());
 			_game.WaitFor(() => Root.LocalPlayerMoney == before.money);
 			Assert.Equal(before.fuel, _game.Run(Fuel));
 		}
@@ -309,7 +319,7 @@ namespace Garvetix.Tests
 			int money = _game.Run(() => Root.LocalPlayerMoney);
 			for (int i = 0; i < delivery.Quantity; i++)
 			{
-				_game.Run(() => Btn(window, "CommWindow/SellFmt").PerformClick());
+				_game.Run(() => CareerComms.TradeBtn(window, delivery.ResourceType, "CommWindow/SellFmt").PerformClick());
 				_game.Frames(2);
 			}
 			_game.WaitFor(() => !CareerGame.Career.Missions.Contains(mission));
@@ -433,6 +443,70 @@ namespace Garvetix.Tests
 			game.WaitFor(() => Root.CurrentMapNode == to && !Root.IsDoingNodeJump);
 			Assert.Equal(Neighbours(), Gates());
 			Assert.Contains(from.Name, Gates());
+		}
+	}
+
+	/// <summary>A career of its own, whose player builds with metal bought from the station and hires for the new berths.</summary>
+	public class CareerBuildAndHireTests
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		[Fact]
+		public void MetalBoughtAtTheTradeTabBuildsCrewQuartersWhoseBerthsAreHired()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var player = game.Run(() => CareerGame.Player);
+			var metal = new ID<Resources.ResourceRules>("garvetix.metal");
+			int Metal() => player.Resources.GetResourceTotal(metal);
+			// A crew quarters and the two doors laid with it behind the hold.
+			const int bought = 40;
+			var at = new Halfling.Geometry.IntVector2(0, 6);
+
+			// At double speed, a freighter brings the station metal; the trade tab sells it into the ship's hold, a unit a click.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.WaitFor(() => CareerComms.Station.Resources.GetResourceTotal(metal) >= bought, TimeSpan.FromSeconds(120));
+			var window = CareerComms.Hail(game, "CommWindow/Trade");
+			int money = game.Run(() => Root.LocalPlayerMoney);
+			for (int i = 0; i < bought; i++)
+				game.Run(() => CareerComms.TradeBtn(window, metal, "CommWindow/BuyFmt").PerformClick());
+			game.WaitFor(() => Metal() == bought);
+			Assert.Equal(money - bought * GameApp.Rules.GetResourceRules(metal).BuyPrice, game.Run(() => Root.LocalPlayerMoney));
+			game.Run(() => window.CloseButton.PerformClick());
+
+			// Crew quarters laid as a blueprint behind the hold, zoomed in on the ship, and constructed; the game, paused while
+			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it.
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
+			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
+			game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
+			for (int i = 0; i < 40 && ShipJobs.AtCell(game, player, new Halfling.Geometry.Vector2(1, 0)).DistanceTo(ShipJobs.AtCell(game, player, default)) < 10; i++)
+			{
+				game.Run(() => App.Input.Mouse.Scroll(1));
+				game.Frames(2);
+			}
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
+			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
+			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
+			game.Run(() => construct.PerformClick());
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
+				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(120));
+			Assert.Equal(0, game.Run(Metal));
+
+			// The hire tab hires two for the new berths, each for the hire cost; then the ship is full.
+			window = CareerComms.Hail(game, "CommWindow/HireCrew");
+			(int money, int crew) before = game.Run(() => (Root.LocalPlayerMoney, player.Crew.Assigned.Count));
+			for (int i = 1; i <= 2; i++)
+			{
+				game.Run(() => CareerComms.Btn(window, "CommWindow/HireCrewFmt").PerformClick());
+				game.WaitFor(() => player.Crew.Assigned.Count == before.crew + i);
+			}
+			Assert.Equal(before.money - 2 * GameApp.Rules.CareerMode.CrewHireCost, game.Run(() => Root.LocalPlayerMoney));
+			game.Frames(2);
+			Assert.False(game.Run(() => CareerComms.Btn(window, "CommWindow/HireCrewFmt").SelfInputActive));
 		}
 	}
 

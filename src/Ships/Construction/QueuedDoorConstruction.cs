@@ -147,7 +147,9 @@ internal class QueuedDoorConstruction : ConstructionManager.IQueuedConstructionM
 
 		public Ship Ship => Owner.Ship;
 		public SimRoot Sim => Owner.Ship.Sim;
-		public Part? Part => Owner.Ship.Parts[Owner.Door.Location.Cell, PartRectType.Normal];
+		/// <summary>The part on a side of the door that stands built, where crew bring the door's resources.</summary>
+		public Part? Part => Owner.Ship.Parts[Owner.Door.Location.Cell, PartRectType.Normal] is { IsUnderConstruction: false } part ? part
+			: Owner.Ship.Parts[Owner.Door.Location.OppositeCell, PartRectType.Normal];
 		public IntRect? TileRect => new IntRect(Owner.Door.Location.Cell, IntVector2.One);
 		public Vector2 Center => Owner.Door.Location.Center;
 		public string? Name => Owner.Door.Rules.NameKey.Text;
@@ -168,7 +170,7 @@ internal class QueuedDoorConstruction : ConstructionManager.IQueuedConstructionM
 		}
 
 		public Destination GetDeliveryDestination(CrewSoul? crew, Destination? pickupDest)
-			=> new Destination(Owner.Ship, Owner.Door.Location.Center);
+			=> Part is { } part ? new Destination(part) : new Destination(Owner.Ship, Center);
 
 		public int? GetBaseRolePriority(Role role, ID<ResourceRules> resourceType)
 		{

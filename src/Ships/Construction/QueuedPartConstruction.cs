@@ -264,6 +264,8 @@ internal class QueuedPartConstruction : ConstructionManager.IQueuedConstructionM
 
 		public Ship Ship => Owner.Ship;
 		public SimRoot Sim => Owner.Ship.Sim;
+		/// <summary>The part while it stands under construction, where crew bring its resources; null before.</summary>
+		public Part? Part => Owner.GetTracker(out var part) != null ? part : null;
 		public IntRect? TileRect => Owner.Part.PhysicalRect;
 		public Vector2 Center => Owner.Part.LocalCenter;
 		public string? Name => Owner.Part.Rules.NameKey.Text;
@@ -284,7 +286,7 @@ internal class QueuedPartConstruction : ConstructionManager.IQueuedConstructionM
 		}
 
 		public Destination GetDeliveryDestination(CrewSoul? crew, Destination? pickupDest)
-			=> new Destination(Owner.Ship, Owner.Part.LocalCenter);
+			=> Part is { } part ? new Destination(part) : new Destination(Owner.Ship, Owner.Part.LocalCenter);
 
 		public int? GetBaseRolePriority(Role role, ID<ResourceRules> resourceType)
 		{
