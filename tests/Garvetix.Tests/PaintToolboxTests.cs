@@ -139,6 +139,47 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void UndoOfADecalThatAPastedDesignsPaintTookOffUndoesNothing()
+		{
+			// A new ship, the built-in scout laid as its design from the ship library, and a decal laid on it.
+			_game.Run(() => { Hud.Root.Gui.StateSelectionManager.ClearSelected(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); Hud.Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, new Vector2(1300, 200));
+			void PasteScout()
+			{
+				_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
+				_game.WaitFor(() => Hud.Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Scout"));
+				_game.Run(() => Hud.Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == "Scout").IsSelected = true);
+				_game.WaitFor(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
+				ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(0.5f, 0.5f)));
+				_game.WaitFor(() => !ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
+				Hud.Press(_game, ViKey.Escape);
+			}
+			try
+			{
+				PasteScout();
+				Open(_game);
+				TakeTool(_game, "blank2");
+				ClickCell(_game, ship, Cells(_game, ship)[0]);
+				_game.WaitFor(() => Decals(ship)[0].Length == 1);
+
+				// The scout laid again in its place with its paint, as the Designer tab asks, takes the decal off outside the paint history.
+				_game.Run(() => { Settings.LoadBlueprintPaint = Settings.LoadBlueprintReplaceInsteadOfAdd = true; Hud.Root.Gui.ShipGui.BuildButton.PerformClick(); });
+				PasteScout();
+				_game.WaitFor(() => Decals(ship)[0].Length == 0);
+				// Ctrl+Z in the paint toolbox: the decal's undo no longer fits the ship, and the game goes on.
+				_game.Run(() => Hud.Root.Gui.ShipGui.PaintButton.PerformClick());
+				_game.WaitFor(() => Hud.Root.Gui.ShipGui.PaintToolbox.SelfActive);
+				Hud.Press(_game, ViKey.LeftControl, ViKey.Z);
+				_game.Frames(5);
+				Assert.Empty(_game.Run(() => Decals(ship)[0]));
+			}
+			finally
+			{
+				_game.Run(() => { Settings.LoadBlueprintPaint = Settings.LoadBlueprintReplaceInsteadOfAdd = false; Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); Hud.Root.Sim.PlayerInput.SelectSingleShip(_ship); });
+			}
+		}
+
+		[Fact]
 		public void WithPaintOverPaintOffADecalLaidOverAnotherIsRefused()
 		{
 			Open(_game);

@@ -198,9 +198,11 @@ namespace Garvetix.Game.Gui.Paint
 				if (_gameGui.StateSelectionManager.SelectedCount == 0)
 					_grabItem.IsSelected = true;
 			}
-			if (Inputs.Design.Undo.WasPressed && _ship.PaintHistory.HasUndo)
+			// An edit that no longer fits the ship's decals (changed outside the history, as by a pasted
+			// design's paint or an edit the game mode refused) is neither undone nor redone.
+			if (Inputs.Design.Undo.WasPressed && _ship.PaintHistory.HasUndo && _ship.PaintHistory.LatestUndo.CanApply())
 				_ship.PaintHistory.PerformUndo();
-			else if (Inputs.Design.Redo.WasPressed && _ship.PaintHistory.HasRedo)
+			else if (Inputs.Design.Redo.WasPressed && _ship.PaintHistory.HasRedo && _ship.PaintHistory.LatestRedo.CanApply())
 				_ship.PaintHistory.PerformRedo();
 			PaintScheme scheme = _ship.Metadata.GetPaintScheme();
 			_roofColorBtn.Color = scheme.RoofBaseColor;
