@@ -139,6 +139,21 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheRotateAndFlipKeysTurnTheDecalLaid()
+		{
+			Open(_game);
+			var cell = Cells(_game, _ship)[0];
+			ChooseLayer(_game, 1);
+			TakeTool(_game, "blank");
+			// Period turns it a quarter to the right; Ctrl+Period mirrors it across a horizontal line, which keeps a quarter turn.
+			Hud.Press(_game, ViKey.Period);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.Period);
+			ClickCell(_game, _ship, cell);
+			_game.WaitFor(() => Decals(_ship)[0].Length == 1);
+			Assert.Equal((1, true), _game.Run(() => _ship.DecalLayers[0].Select(d => (d.Rotation, d.FlipX)).Single()));
+		}
+
+		[Fact]
 		public void UndoOfADecalThatAPastedDesignsPaintTookOffUndoesNothing()
 		{
 			// A new ship, the built-in scout laid as its design from the ship library, and a decal laid on it.

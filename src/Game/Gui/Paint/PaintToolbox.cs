@@ -415,12 +415,15 @@ namespace Garvetix.Game.Gui.Paint
 		/// <summary>
 		/// Tool that edits the chosen decal layer of the toolbox's ship at the cell under the cursor:
 		/// with a decal, a click lays it there (over the decals it covers while the designer settings
-		/// allow painting over paint, else refused where it covers one); the eraser (no decal) takes
-		/// off the decal there. It marks what a click would lay and take off.
+		/// allow painting over paint, else refused where it covers one), turned by the rotate keys and
+		/// mirrored by the flip keys; the eraser (no decal) takes off the decal there. It marks what a
+		/// click would lay and take off.
 		/// </summary>
 		private class DecalState : BaseSelectionState
 		{
 			private readonly string _decalID;
+			private int _rotation;
+			private bool _flipX;
 
 			protected PaintToolbox Toolbox { get; }
 
@@ -435,12 +438,31 @@ namespace Garvetix.Game.Gui.Paint
 			public override void Input()
 			{
 				Ship ship = Toolbox._ship;
+				if (ship != null && _decalID != null)
+					Turn(ship);
 				if (ship == null || !Inputs.Game.UseTool.WasPressed)
 					return;
 				IntVector2 cell = GetCursorCell(ship);
 				Decal? under = ship.DecalLayers[Toolbox._layer][cell];
 				if (Toolbox.TrySendPaint(pui => Edit(pui, cell)))
 					OnEdited(cell, under);
+			}
+
+			private void Turn(Ship ship)
+			{
+				if (Inputs.Design.RotateLeft.WasPressed)
+					_rotation = (_rotation + 3) % 4;
+				if (Inputs.Design.RotateRight.WasPressed)
+					_rotation = (_rotation + 1) % 4;
+				if (Inputs.Design.FlipX.WasPressed)
+					_flipX = !_flipX;
+				if (Inputs.Design.FlipY.WasPressed)
+				{
+					// Turned as a decal mirrored across a horizontal line is.
+					Decal flipped = new Decal(_decalID, IntVector2.Zero, _rotation, _flipX).MirrorY(ship.Rules, default);
+					_rotation = flipped.Rotation;
+					_flipX = flipped.FlipX;
+				}
 			}
 
 			/// <summary>
@@ -453,7 +475,7 @@ namespace Garvetix.Game.Gui.Paint
 					pui.TryRemoveDecal(Toolbox._layer, cell);
 					return true;
 				}
-				return Lay(pui, new Decal(_decalID, cell, 0, false));
+				return Lay(pui, new Decal(_decalID, cell, _rotation, _flipX));
 			}
 
 			protected bool Lay(PaintUpdateInfo pui, Decal decal) =>
