@@ -154,6 +154,41 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheSelectToolSelectsDecalsAndDeleteTakesThemOff()
+		{
+			// The toolbox opens with the select tool while the Designer tab's default paint tool is Select.
+			_game.Run(() => Settings.DefaultDecalTool = DefaultDecalTool.Select);
+			try
+			{
+				Open(_game);
+				Assert.True(_game.Run(() => Hud.ByTip<ImageListItem>("PaintBox/SelectTip").IsSelected));
+			}
+			finally
+			{
+				_game.Run(() => Settings.DefaultDecalTool = DefaultDecalTool.Grab);
+			}
+			var c = Cells(_game, _ship);
+			ChooseLayer(_game, 1);
+			TakeTool(_game, "blank");
+			ClickCell(_game, _ship, c[0]);
+			ClickCell(_game, _ship, c[1]);
+			TakeTool(_game, "blank2");
+			ClickCell(_game, _ship, c[2]);
+			_game.WaitFor(() => Decals(_ship)[0].Length == 3);
+
+			// T takes the select tool: a click with Ctrl held selects the decal and the layer's others of its kind, a click alone the decal.
+			Hud.Press(_game, ViKey.T);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, true));
+			ClickCell(_game, _ship, c[0]);
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftControl, false));
+			Hud.Press(_game, ViKey.Delete);
+			_game.WaitFor(() => Decals(_ship)[0].SequenceEqual(new[] { "blank2@" + c[2] }));
+			ClickCell(_game, _ship, c[2]);
+			Hud.Press(_game, ViKey.Delete);
+			_game.WaitFor(() => Decals(_ship)[0].Length == 0);
+		}
+
+		[Fact]
 		public void UndoOfADecalThatAPastedDesignsPaintTookOffUndoesNothing()
 		{
 			// A new ship, the built-in scout laid as its design from the ship library, and a decal laid on it.

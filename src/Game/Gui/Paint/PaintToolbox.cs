@@ -22,7 +22,8 @@ namespace Garvetix.Game.Gui.Paint
 	/// Window for painting the selected ship: the colour of its roof and of its three decal layers,
 	/// each set in a colour picker; the roof's texture; the decal layers, one of them chosen for the
 	/// decal tools, each to clear, swap with the chosen one, or take the chosen one's place; the
-	/// decals of the roof decal groups, each a tool that lays it, with the eraser and the grab tool;
+	/// decals of the roof decal groups, each a tool that lays it, with the eraser, the grab tool and
+	/// the select tool;
 	/// the paint schemes saved in the settings, to apply one, save the ship's own, or make it the
 	/// default for new ships; and clearing the decals. Changes are sent as paint updates and go
 	/// into the ship's paint history. It closes when the selection changes.
@@ -42,6 +43,7 @@ namespace Garvetix.Game.Gui.Paint
 		private readonly SelectionManager _groupSelection = new SelectionManager();
 		private readonly LayoutBox _decalsBox;
 		private readonly ImageListItem _grabItem;
+		private readonly ImageListItem _selectItem;
 		private WindowBox _pickerWindow;
 		private Ship _ship;
 		private ShipRoofRules _paletteRoofs;
@@ -111,7 +113,7 @@ namespace Garvetix.Game.Gui.Paint
 			for (int i = 0; i < DECAL_LAYERS; i++)
 				AddLayerRow(i);
 
-			// The decal tools: the eraser and the grab tool, then the decals of the chosen group.
+			// The decal tools: the eraser, the grab tool and the select tool, then the decals of the chosen group.
 			AddLabel("PaintBox/Decals");
 			LayoutBox toolsBox = AddRow();
 			ImageListItem eraseItem = CreateToolItem(game.Rules.GameGui.Build.EraseToolIcon, new DecalState(this, null));
@@ -122,6 +124,10 @@ namespace Garvetix.Game.Gui.Paint
 			_grabItem.ToolTips.TextProvider = Strings.KeyString("PaintBox/GrabTip");
 			_grabItem.Hotkey = Inputs.Design.GrabTool;
 			toolsBox.AddChild(_grabItem);
+			_selectItem = CreateToolItem(game.Rules.GameGui.Build.SelectToolIcon, new SelectDecalState(this));
+			_selectItem.ToolTips.TextProvider = Strings.KeyString("PaintBox/SelectTip");
+			_selectItem.Hotkey = Inputs.Design.SelectionTool;
+			toolsBox.AddChild(_selectItem);
 			_groupsBox = AddRow();
 			_decalsBox = AddRow();
 
@@ -173,8 +179,8 @@ namespace Garvetix.Game.Gui.Paint
 				BuildPalette(_ship.Rules.Roofs);
 			_shownSchemeCount = -1;
 			// The default decal tool is taken once the toolbox's opening has cleared the other tools,
-			// unless another is taken first; the select tool is not offered.
-			_defaultToolPending = Settings.DefaultDecalTool == DefaultDecalTool.Grab;
+			// unless another is taken first.
+			_defaultToolPending = true;
 			BeforeFrameInput += OnUpdatingUIState;
 		}
 
@@ -196,7 +202,7 @@ namespace Garvetix.Game.Gui.Paint
 			{
 				_defaultToolPending = false;
 				if (_gameGui.StateSelectionManager.SelectedCount == 0)
-					_grabItem.IsSelected = true;
+					(Settings.DefaultDecalTool == DefaultDecalTool.Select ? _selectItem : _grabItem).IsSelected = true;
 			}
 			// An edit that no longer fits the ship's decals (changed outside the history, as by a pasted
 			// design's paint or an edit the game mode refused) is neither undone nor redone.
@@ -509,7 +515,7 @@ namespace Garvetix.Game.Gui.Paint
 				}
 			}
 
-			private IntVector2 GetCursorCell(Ship ship) => Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
+			protected IntVector2 GetCursorCell(Ship ship) => Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc));
 		}
 
 		/// <summary>
@@ -547,6 +553,73 @@ namespace Garvetix.Game.Gui.Paint
 				}
 				_held = under;
 				_grabOffset = cell - under.Value.Location;
+			}
+		}
+
+		/// <summary>
+		/// Tool that selects decals of the chosen layer: a click selects the decal under the cursor, a
+		/// drag the decals its rectangle meets; with the contiguous selection key held, one decal so
+		/// selected brings the layer's decals of its kind, in any orientation. The delete key takes
+		/// the selected decals off.
+		/// </summary>
+		private class SelectDecalState : DecalState
+		{
+			private readonly HashSet<Decal> _selected = new HashSet<Decal>();
+			private Vector2? _dragStart;
+
+			public SelectDecalState(PaintToolbox toolbox) : base(toolbox, null) { }
+
+			// A right click drops the selection, or the tool when nothing is selected.
+			public override bool TryReset() => _selected.RemoveWhere(_ => true) > 0;
+
+			public override void OnDeselected()
+			{
+				TryReset();
+				_dragStart = null;
+			}
+
+			public override void Input()
+			{
+				Ship ship = Toolbox._ship;
+				if (ship == null)
+					return;
+				DecalsManager layer = ship.DecalLayers[Toolbox._layer];
+				// Decals no longer on the chosen layer leave the selection.
+				_selected.RemoveWhere(d => !layer.HasExactDecal(d));
+				Vector2 loc = ship.TransformPointFromWorld(Sim.WorldMouseLoc);
+				if (Inputs.Game.UseTool.WasPressed)
+					_dragStart = loc;
+				else if (_dragStart is Vector2 start && !Inputs.Game.UseTool)
+				{
+					_dragStart = null;
+					_selected.Clear();
+					_selected.UnionWith(layer.FindIntersectsWithLocalShape(Rect.BoundPoints(start, loc)));
+					if (_selected.Count == 1 && Inputs.Design.ContiguousSelectionMode)
+						_selected.UnionWith(layer.GetDecalsMatchingSelection(_selected.First(), true));
+				}
+				if (Inputs.Design.Delete.WasPressed && _selected.Count > 0)
+				{
+					Toolbox.SendPaint(pui =>
+					{
+						foreach (Decal d in _selected)
+							pui.TryRemoveDecal(Toolbox._layer, d);
+					});
+				}
+			}
+
+			public override void DrawOverlay()
+			{
+				Ship ship = Toolbox._ship;
+				if (ship == null)
+					return;
+				Color color = Settings.GetCurrentPlayerColor();
+				using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+				{
+					foreach (Decal d in _selected)
+						DrawRect((Rect)d.GetRect(ship.Rules), color, new Color(color.R, color.G, color.B, color.A * 0.25f));
+					if (_dragStart is Vector2 start)
+						DrawRect(Rect.BoundPoints(start, ship.TransformPointFromWorld(Sim.WorldMouseLoc)), color, Color.Zero);
+				}
 			}
 		}
 
