@@ -126,12 +126,19 @@ internal abstract class BaseBuildState : BaseSelectionState
 	/// Sends the update to be applied, as blueprints while editing blueprints and else to be
 	/// built. Building what the local player cannot afford is refused with the error sound, unless
 	/// the confirm partial build key is held where the mode lets construction start short of
-	/// resources. Built updates show their cost floating at <paramref name="worldLoc"/>.
+	/// resources. Removing parts that the mode refunds only in part is refused likewise while the
+	/// Designer settings ask for it to be confirmed, unless the confirm partial refund key is held.
+	/// Built updates show their cost floating at <paramref name="worldLoc"/>.
 	/// </summary>
 	protected virtual bool TryApplyUpdate(ShipUpdateInfo sui, Vector2 worldLoc, Dictionary<PartSaveData, PartMetadata>? partMetadata)
 	{
 		if (!sui.HasModifications)
 			return false;
+		if (Settings.RequirePartialRefundConfirmation && !Inputs.Design.ConfirmPartialRefund && sui.IsPartialDeconstructionRefund())
+		{
+			PlayErrorSound();
+			return false;
+		}
 		bool partial = false;
 		using (ShipCost cost = GetCost(sui, true))
 		{
