@@ -7,6 +7,7 @@ using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Resources;
 using Halfling;
@@ -299,8 +300,8 @@ namespace Garvetix.Tests
 			return path;
 		});
 
-		/// <summary>A new ship started there, and the design of this name picked in the ship library while building it and laid with a click.</summary>
-		Ship PasteOnNewShip(string name, Vector2 at)
+		/// <summary>A new ship started there, and the design of this name picked in the ship library while building it and laid with a click (on the cell given, else at the ship's place).</summary>
+		Ship PasteOnNewShip(string name, Vector2 at, IntVector2? cell = null)
 		{
 			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
 			var ship = ShipJobs.NewShip(_game, at);
@@ -308,7 +309,7 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == name));
 			_game.Run(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().First(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == name).IsSelected = true);
 			_game.WaitFor(() => ShipJobs.ByTip<ImageListItem>("BuildBox/PasteTip").IsSelected);
-			ShipJobs.Click(_game, _game.Run(() => ShipJobs.ToScreen(ship.Location)));
+			ShipJobs.Click(_game, cell is IntVector2 c ? ShipJobs.AtCell(_game, ship, (Vector2)c + new Vector2(0.5f, 0.5f)) : _game.Run(() => ShipJobs.ToScreen(ship.Location)));
 			_game.WaitFor(() => ship.Parts.Count == 33);
 			// Esc closes the ship library.
 			Press(ViKey.Escape);
@@ -329,6 +330,20 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
 			Assert.Equal(500, _game.Run(() => ship.Metadata.DefaultAttackRadius.Confirmed));
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = false);
+			File.Delete(path);
+			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
+		}
+
+		[Fact]
+		public void APastedDesignsDecalsLieOnItsPartsWhereverItIsLaid()
+		{
+			// A design in the player's library: the scout with a decal on its cockpit, laid three cells to the right of a new ship's centre.
+			string path = SaveScoutAs("Painted Scout", design => design.DecalLayers[1].AddDecal(new Decal("blank", design.BlueprintParts[new IntVector2(1, 0)]!.Location, 0, false)));
+			_game.Run(() => Settings.LoadBlueprintPaint = true);
+			var ship = PasteOnNewShip("Painted Scout", new Vector2(1300, 450), new IntVector2(3, 0));
+			_game.WaitFor(() => ship.DecalLayers[1].Count == 1);
+			Assert.Equal(_game.Run(() => ship.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cockpit").Location), _game.Run(() => ship.DecalLayers[1].Single().Location));
+			_game.Run(() => Settings.LoadBlueprintPaint = false);
 			File.Delete(path);
 			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}

@@ -726,7 +726,7 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			if (!base.TryApplyUpdate(sui, worldLoc, partMetadata))
 				return false;
 			if (_design != null)
-				TakeDesignSettings(sui.Ship, _design);
+				TakeDesignSettings(sui.Ship, _design, _prevCell ?? default);
 			_design = null;
 			_parts = new List<PartInfo>();
 			_toolbox._pasteItem.IsSelected = false;
@@ -734,14 +734,20 @@ internal class BuildToolbox : LayoutBox, IShipToolbox, IBuildModeProvider
 			return true;
 		}
 
-		private void TakeDesignSettings(Ship ship, Ship design)
+		private void TakeDesignSettings(Ship ship, Ship design, IntVector2 cell)
 		{
 			if (Settings.LoadBlueprintPaint)
 			{
 				using (var pui = PaintUpdateInfo.Alloc(ship))
 				{
 					pui.LoadPaintScheme(design.Metadata.GetPaintScheme());
-					pui.CopyDecalsFrom(design, true);
+					// The design's decals are laid where its parts were, replacing the ship's own
+					// decals only when the design replaces its blueprints.
+					if (Settings.LoadBlueprintReplaceInsteadOfAdd)
+						pui.ClearAllDecals();
+					for (int l = 0; l < design.DecalLayers.Length; l++)
+						foreach (Decal d in design.DecalLayers[l])
+							pui.TryAddDecal(l, new Decal(d.ID, d.Location + cell, d.Rotation, d.FlipX), true, true);
 					if (pui.HasModifications)
 						Game.NetManager.EnqueueInput(new MPUpdatePaintInput(pui));
 				}
