@@ -379,7 +379,8 @@ namespace Garvetix.Ships
 					continue;
 				}
 				int usableConstructionResourceTotal = contextShip.Resources.GetUsableConstructionResourceTotal(type2, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, valueType);
-				if (num2 * factor > usableConstructionResourceTotal)
+				// A resource that the mode locks for this player can't pay for construction or repair.
+				if (num2 * factor > usableConstructionResourceTotal || contextShip.Game.Mode.IsResourceLocked(type2.GetResourceRules(), playerIndex))
 				{
 					insufficientResources.Add(type2);
 				}
