@@ -62,10 +62,13 @@ namespace Garvetix.Modes.Career.Comms
 					((MetaShip)_callee).GetTotalTradeResources(_resources, _capacities);
 					_resources.TryGetValue(type, out int held);
 					label.TextProvider = Strings.KeyStringFmt("CommWindow/TradeResourceFmt", rules.NameKey, held);
-					buyBtn.SelfInputActive = held > 0 && _game.LocalPlayerMoney >= buyPrice;
+					buyBtn.SelfInputActive = held > 0 && (_game.LocalPlayerMoney >= buyPrice || IsFuelOnDebt(_game, type, _game.LocalPlayerIndex));
 				};
 			}
 		}
+
+		/// <summary>FTL fuel may be bought on debt where the mode allows it; other resources only with the money the player has.</summary>
+		static bool IsFuelOnDebt(GameRoot game, ID<ResourceRules> type, int playerIndex) => type == GameApp.Rules.FtlFuelResource && game.Sim.Mode.AllowBuyFuelDebt(playerIndex);
 
 		/// <summary>
 		/// Moves Amount units of a resource from the callee to the caller for the buy price, or
@@ -102,7 +105,7 @@ namespace Garvetix.Modes.Career.Comms
 
 				if (Amount > 0)
 				{
-					int affordable = buyPrice > 0 ? Math.Min(Amount, player.Money / buyPrice) : Amount;
+					int affordable = buyPrice > 0 && !IsFuelOnDebt(game, ResourceType, playerIndex) ? Math.Min(Amount, player.Money / buyPrice) : Amount;
 					int moved = callee.RemoveResources(ResourceType, affordable);
 					int taken = caller.AddResources(ResourceType, moved);
 					if (taken < moved)
