@@ -377,11 +377,13 @@ namespace Garvetix.Tests
 			AbortToSetup();
 		}
 
-		[Fact]
-		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOverAndConfirmsTheRespawn()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void InAnArenaGameTheHostRespawnsManuallyOnceTheCooldownIsOverAndConfirmsTheRespawnIfHeMayChangeShips(bool allowChangeShips)
 		{
 			SelectMode("ArenaModeConfig/Name");
-			SetRule("ArenaModeConfig/AllowChangeShips", true);
+			SetRule("ArenaModeConfig/AllowChangeShips", allowChangeShips);
 			SelectOption("ArenaModeConfig/GameSpeed", "Hud/SpeedDouble");
 			AddAIPlayer();
 			GiveEveryPlayerAShip();
@@ -399,15 +401,25 @@ namespace Garvetix.Tests
 			_host.Run(() => Assert.True(Respawn().PerformClick()));
 			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
 			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
-			// A player who may change ships between lives confirms the respawn: past the delay, the
-			// fleet waits for a click of the button, and comes back once the player has set it to.
-			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == Halfling.Timing.Time.Zero && Respawn().IsActive, TimeSpan.FromSeconds(60));
-			Assert.False(_host.Run(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first)));
-			_host.Run(() => Assert.True(Respawn().PerformClick()));
+			if (allowChangeShips)
+			{
+				// A player who may change ships between lives confirms the respawn: past the delay, the
+				// fleet waits for a click of the button, and comes back once the player has set it to.
+				_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == Halfling.Timing.Time.Zero && Respawn().IsActive, TimeSpan.FromSeconds(60));
+				Assert.False(_host.Run(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first)));
+				_host.Run(() => Assert.True(Respawn().PerformClick()));
+			}
+			else
+			{
+				// Without ship changes, the fleet comes back by itself once the delay is over; the
+				// button is hidden meanwhile.
+				_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) != null && !Respawn().IsActive);
+			}
 			_host.WaitFor(() => sim.GetPlayerRespawnDelayRemaining(local) == null && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local && s != first), TimeSpan.FromSeconds(60));
 			Assert.False(_host.Run(() => sim.CanLocalPlayerManualRespawn));
 
-			ForfeitAndReturnToSetup(mode);
+			AbortToSetup();
+			SetRule("ArenaModeConfig/AllowChangeShips", true);
 		}
 
 		[Fact]
