@@ -329,7 +329,7 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void TheMoveToolMovesFiveMetalToAnotherTileAndEjectsTheRestThroughTheAirlock()
+		public void TheMoveToolMovesFiveMetalToAnotherTileEjectsTheRestThroughTheAirlockAndMovesNoMoreThanATileHasRoomFor()
 		{
 			CollectNugget(_ship1);
 			OpenToolbox(_ship1, () => Root.Gui.ShipGui.ResourcesButton);
@@ -346,6 +346,27 @@ namespace Garvetix.Tests
 			Hud.Press(_game, ViKey.Delete);
 			Wait("five moved and the rest ejected", () => empty.Resources == 5 && full.Resources == 0
 				&& _ship1.Resources.GetResourceTotal(Metal) == total - rest && Root.Sim.Nuggets.Count > nuggets, 90);
+
+			// The hold set to metal with the metal row's tool (Shift: the whole hold) and filled up with Ctrl+Shift+V (the
+			// creative restock); one tile emptied out of the airlock, five of another moved there, and all of a third moved
+			// onto the tile with room for five: the crew carry five, and the rest stays where it was.
+			var third = _game.Run(() => tiles.First(t => t != full && t != empty));
+			_game.Run(() => Root.Gui.ShipGui.ResourcesToolbox.Descendants.OfType<Label>().Single(l => (l.TextProvider as Localization.KeyString)?.Key == "Resources/Metal")
+				.ParentWidget!.Descendants.OfType<ListItem>().Single().PerformClick());
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left, ViKey.LeftShift);
+			Hud.Press(_game, ViKey.LeftControl, ViKey.LeftShift, ViKey.V);
+			Wait("filled up", () => tiles.All(t => t.Resources == 20));
+			Hud.Press(_game, ViKey.G);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
+			Hud.Press(_game, ViKey.Delete);
+			Wait("emptied", () => full.Resources == 0 && !_ship1.Resources.GetTransferJobs(false, true).Any(), 60);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => empty.ShipCell), MouseButton.Left);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left, ViKey.LeftShift);
+			Wait("room for five", () => empty.Resources == 15 && full.Resources == 5 && !_ship1.Resources.GetTransferJobs(false, true).Any(), 60);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => third.ShipCell), MouseButton.Left);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => empty.ShipCell), MouseButton.Left);
+			Wait("five moved onto the tile with room for five", () => empty.Resources == 20 && third.Resources == 15
+				&& !_ship1.Resources.GetTransferJobs(false, true).Any() && _ship1.Crew.Assigned.All(c => c.CarriedResource.Quantity == 0), 60);
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 

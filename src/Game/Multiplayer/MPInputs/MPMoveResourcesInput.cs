@@ -212,7 +212,7 @@ class MPMoveResourcesInput : MPInput
 
         var jobOwner = GetJobOwner(Source, Sink, playerIndex);
         
-        jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, autoCancel: false, confirmed: true, manualID: ManualID);
+        jobOwner.Resources.ManualResourceTransfer(Source, Sink, amount, Sticky, TradeType, PricePerResource, autoCancel: false, confirmed: true, manualID: ManualID);
         
         return;
 
