@@ -253,6 +253,10 @@ namespace Garvetix.Ships
         {
             if (viewController.IsFocusedOnShipOrParts(this, true))
                 return false;
+            // Without sticky focus (Camera tab) the game's view leaves the ship as soon as it no longer
+            // focuses on it, as when the view is moved; with it, the view rides the ship while over it.
+            if (!StickyFocus && viewController is ViewController && viewController.FrameOfReference == this)
+                return true;
 
             // For ships out of sight, a tiny radius makes the frame cancel as soon as the view
             // leaves the exact center, so hidden hulls cannot be probed with the camera.

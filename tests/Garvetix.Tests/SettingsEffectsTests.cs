@@ -165,13 +165,86 @@ namespace Garvetix.Tests
 			Change("Camera", () => { Click("Settings/Camera/MiniviewLockRotation"); Pick("Settings/Camera/MiniviewNonCombatModeLblTip", "Settings/Camera/MiniviewNonCombatMode/Auto"); });
 		}
 
+		[Fact]
+		public void TheCameraTabsFocusAndZoomSettingsKeepTheViewOnAShipRestoreItsZoomAfterAToolboxAndZoomOutOnAJump()
+		{
+			var view = _game.Run(() => Root.Sim.Camera.ViewController);
+			// The Gunboat chosen, F and Ctrl+= take the view to it, zoomed in all the way.
+			void ViewGunboat()
+			{
+				_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship, false));
+				Hud.Press(_game, ViKey.F);
+				Hud.Press(_game, ViKey.Control, ViKey.Equal);
+				_game.WaitFor(() => view.FrameOfReference == _ship && view.Node.WorldLocation.DistanceTo(_ship.WorldCenter) < 0.5f);
+			}
+			void Switch() => Change("Camera", () => { Click("Settings/Camera/StickyFocus"); Click("Settings/Camera/RestoreZoomOnToolboxExit"); Click("Settings/Camera/ZoomOutOnFtl"); });
+			// A Scout of the player's beside the Gunboat, and an FTL gate for it to jump to with the settings on, then off.
+			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => _ship.WorldCenter + new Vector2(40, 0)));
+			var gates = new List<Ship>();
+			foreach (var x in new[] { -40, 70 })
+			{
+				PlaceDoodad("Doodads/FtlGate", _game.Run(() => Hud.ToScreen(_ship.WorldCenter + new Vector2(x, 0))));
+				gates.Add(_game.Run(() => Root.Sim.Ships.Last()));
+			}
+			// The game at double speed (Page Up), for the jumps.
+			Hud.Press(_game, ViKey.PageUp);
+			try
+			{
+				foreach (bool on in new[] { true, false })
+				{
+					ViewGunboat();
+					float zoom = _game.Run(() => view.FRTargetZoomScale);
+
+					// A short drag with the middle button moves the view off its focus: with sticky focus it goes on riding
+					// the ship it is over, without it leaves the ship.
+					var at = _game.Run(() => Hud.ToScreen(_ship.WorldCenter));
+					CreativeToolsTests.Drag(_game, at, at + new Vector2(10, 0), MouseButton.Middle);
+					Assert.Equal(on, _game.Run(() => view.FrameOfReference == _ship));
+
+					// Zoomed out all the way (Ctrl+-) in the build toolbox, the view goes back to its zoom as the toolbox closes.
+					_game.Run(() => Root.Gui.ShipGui.BuildButton.PerformClick());
+					_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+					Hud.Press(_game, ViKey.Control, ViKey.Minus);
+					_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+					Assert.Equal(on, _game.Run(() => view.FRTargetZoomScale == zoom));
+					Hud.Press(_game, ViKey.Control, ViKey.Equal);
+
+					// The Scout jumps to a gate: the view goes with it, and zooms out to take in where it jumped from.
+					CombatTests.Select(_game, scout);
+					_game.Run(() => Hud.ByTip<ImageListItem>("Hud/FtlJumpTip").IsSelected = true);
+					Hud.Click(_game, _game.Run(() => Hud.ToScreen(gates[on ? 0 : 1].WorldCenter)));
+					_game.WaitFor(() => !Root.Sim.Ships.Contains(scout));
+					Assert.Equal(on, _game.Run(() => view.FRTargetZoomScale) > zoom * 1.5f);
+					// Out of its jump, the Scout is chosen again.
+					_game.WaitFor(() => Root.Sim.Ships.Contains(scout) && scout.IsSelected);
+					if (on)
+						Switch();
+				}
+			}
+			finally
+			{
+				Hud.Press(_game, ViKey.PageDown);
+				if (!_game.Run(() => Settings.StickyFocus))
+					Switch();
+				ViewGunboat();
+			}
+		}
+
+		/// <summary>The doodads toolbox's item with this tooltip, placed where the player clicks.</summary>
+		void PlaceDoodad(string tip, Vector2 at)
+		{
+			_game.Run(() => Hud.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
+			var item = _game.Run(() => Hud.ByTip<ImageListItem>(tip));
+			_game.Run(() => item.IsSelected = true);
+			_game.WaitFor(() => !(Root.Gui.SelectionStates[item] is Modes.Creative.SelectionStates.PlaceShipState p) || p.ShipPrototype != null);
+			Hud.Click(_game, at);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+		}
+
 		/// <summary>A planet placed with the doodads toolbox where the player clicks: the width of its texture, in pixels.</summary>
 		int PlanetTextureWidth(Vector2 at)
 		{
-			_game.Run(() => Hud.ByTip<Button>("CreativeMode/DoodadsTip").PerformClick());
-			_game.Run(() => Hud.ByTip<ImageListItem>("Doodads/Planet").IsSelected = true);
-			Hud.Click(_game, at);
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			PlaceDoodad("Doodads/Planet", at);
 			return _game.Run(() =>
 			{
 				var renderer = typeof(PlanetDoodad).GetField("_renderer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Root.Sim.Doodads.OfType<PlanetDoodad>().Last())!;

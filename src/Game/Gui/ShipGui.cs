@@ -133,6 +133,11 @@ namespace Garvetix.Game.Gui
 		private readonly WidgetSingleSprite _repairSprite;
 		private readonly WidgetSingleSprite _constructionInProgressSprite;
 		private bool _isFlashingCancelBtn;
+		/// <summary>
+		/// The view's zoom as the last toolbox opened, which it goes back to as a toolbox closes while
+		/// RestoreZoomOnToolboxExit is on.
+		/// </summary>
+		private float _zoomBeforeToolbox;
 		public GameRoot Game { get; }
 		public SimRoot Sim => Game.Sim;
 		public GameGuiRules Rules => Game.Rules.GameGui;
@@ -678,12 +683,15 @@ namespace Garvetix.Game.Gui
 		{
 			// Opening a toolbox clears the game GUI's other state selection.
 			Game.Gui.StateSelectionManager.ClearSelected();
+			_zoomBeforeToolbox = Sim.Camera.ViewController.FRTargetZoomScale;
 
 			ToolboxOpened?.Invoke(this, EventArgs.Empty);
 		}
 
 		private void OnToolboxClosed(object sender, EventArgs e)
 		{
+			if (Settings.RestoreZoomOnToolboxExit)
+				Sim.Camera.ViewController.FRTargetZoomScale = _zoomBeforeToolbox;
 			ToolboxClosed?.Invoke(this, EventArgs.Empty);
 		}
 	}

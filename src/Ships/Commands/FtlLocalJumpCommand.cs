@@ -298,6 +298,10 @@ namespace Garvetix.Ships.Commands
                         // this focus point.
                         Vector2 focusLoc = GetJumpInLoc(destCircle, jumpOutLoc, sim, App.Rand);
                         sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(focusLoc), false);
+                        // Where it is closer, the view zooms out to show the jump from where it leaves, with the
+                        // FTL buffer around it.
+                        if (Settings.ZoomOutOnFtl)
+                            sim.Camera.ViewController.ZoomOutToFit(new Vector2(focusLoc.DistanceTo(jumpOutLoc) * 2 * sim.Camera.ViewController.Rules.FTLZoomOutBufferMult));
                     }
 
                     await sim.UntilLogicalTimeElapsed(this.Rules.ShipTransitDelay);
