@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Garvetix.Tests
 {
-	/// <summary>The build toolbox's select and door tools and its erase cursor mode, in a creative game.</summary>
+	/// <summary>The build toolbox's select and door tools, its erase cursor mode and what Cancel All leaves, in a creative game.</summary>
 	public class DesignToolsTests : IClassFixture<RepairsGameFixture>
 	{
 		readonly GameFixture _game;
@@ -117,6 +117,33 @@ namespace Garvetix.Tests
 			CreativeToolsTests.Drag(_game, At(ship, -1, 0), At(ship, -1, 0), MouseButton.Left, ViKey.LeftAlt);
 			_game.WaitFor(() => ShipJobs.Parts(ship).SequenceEqual(new[] { "garvetix.cockpit@(0, 0)" }));
 			Assert.True(_game.Run(() => IsSelectedTool("Parts/Armor") && !IsSelectedTool("BuildBox/EraseTip")));
+		}
+
+		[Fact]
+		public void CancelAllLeavesThePartBegunForTheRepairToolToFinish()
+		{
+			// With free build off, the cockpit is begun for the crew (Ctrl held: no metal is at hand).
+			ShipJobs.SetFreeBuild(_game, false);
+			var ship = ShipJobs.NewShip(_game, new Vector2(800, 450));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, true));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.LeftControl, false));
+			_game.WaitFor(() => ship.ConstructionManager.QueuedPartConstructions.Count == 1 && ship.Parts.Any(p => p.IsUnderConstruction));
+
+			// Cancel All stops the crew; the part begun stays, as a part to repair.
+			var blueprints = _game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip"));
+			_game.Run(() => blueprints.IsSelected = true);
+			_game.Frames(2);
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
+			_game.WaitFor(() => ship.ConstructionManager.QueuedPartConstructions.Count == 0);
+			_game.Run(() => blueprints.IsSelected = false);
+			Assert.True(_game.Run(() => ship.Parts.Single().IsUnderConstruction && ship.NeedsRepairs));
+
+			// The repair tool's click on it finishes it (at once, in free build).
+			ShipJobs.SetFreeBuild(_game, true);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/RepairTip").IsSelected = true);
+			ShipJobs.Click(_game, At(ship, 0, 0));
+			_game.WaitFor(() => !ship.Parts.Single().IsUnderConstruction);
 		}
 	}
 }

@@ -192,7 +192,7 @@ internal class QueuedPartConstruction : ConstructionManager.IQueuedConstructionM
 				if (Ship.Parts[cell, PartRectType.Normal] is { } underlying)
 					Ship.Parts.RemovePart(underlying, PartsManager.CrewAction.Eject, destroyed: false, removeDoors: false);
 			var part = Ship.Parts.CreatePart(Part.Rules, Part.Location, Part.Rotation, Part.FlipX,
-				spawnedFromDestroyed: IsRepair, builtByPlayer: Ship.IsHumanPlayerShip, underConstruction: true);
+				spawnedFromDestroyed: IsRepair, builtByPlayer: Ship.IsHumanPlayerShip, defaultToMinHealth: true, underConstruction: true);
 			if (isBatching)
 				Ship.ConstructionManager.EndBatchUpdate(part.Rect, part.GetProhibitedCells(), part.Rules.ProhibitedBy, part.Rules.IsUnderlying);
 		});

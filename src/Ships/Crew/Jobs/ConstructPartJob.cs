@@ -225,7 +225,7 @@ namespace Garvetix.Ships.Crew.Jobs
 						ship.Parts.RemovePart(part2, PartsManager.CrewAction.Eject, destroyed: false, removeDoors: false);
 					}
 				}
-				part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, false, ship.IsHumanPlayerShip, underConstruction: true);
+				part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, false, ship.IsHumanPlayerShip, defaultToMinHealth: true, underConstruction: true);
 				if (num2 > 0)
 				{
 					// Fraction of replaced cost left undamaged, scaled by the share of cost that
