@@ -40,6 +40,12 @@ namespace Garvetix.Crew
 		/// </summary>
 		private static readonly ConditionalWeakTable<SimRoot, HomelessJob> s_homelessJobs = new ConditionalWeakTable<SimRoot, HomelessJob>();
 
+		/// <summary>
+		/// Crew in space short of oxygen share one refill job per simulation, which comes before any
+		/// other job until they are aboard again.
+		/// </summary>
+		private static readonly ConditionalWeakTable<SimRoot, RefillO2Job> s_refillO2Jobs = new ConditionalWeakTable<SimRoot, RefillO2Job>();
+
 		[Serialize(Alias = "UniqueID", Optional = true)]
 		private ObjectID p_uniqueID;
 
@@ -219,6 +225,13 @@ namespace Garvetix.Crew
 		/// </summary>
 		public void Update()
 		{
+			if (Sim is { } sim && s_refillO2Jobs.GetValue(sim, s => new RefillO2Job(s)) is var refillO2
+				&& refillO2.IsValidFor(this) is var needsO2 && needsO2 != (Job == refillO2))
+			{
+				Job?.UnassignCrew(this);
+				if (needsO2)
+					refillO2.AssignCrew(this);
+			}
 			if (Job == null)
 			{
 				AssignFallbackJob();

@@ -465,7 +465,7 @@ namespace Garvetix.Tests
 
 			// At double speed, a freighter brings the station metal; the trade tab sells it into the ship's hold, a unit a click.
 			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
-			game.WaitFor(() => CareerComms.Station.Resources.GetResourceTotal(metal) >= bought, TimeSpan.FromSeconds(120));
+			game.WaitFor(() => CareerComms.Station.Resources.GetResourceTotal(metal) >= bought, TimeSpan.FromSeconds(300));
 			var window = CareerComms.Hail(game, "CommWindow/Trade");
 			int money = game.Run(() => Root.LocalPlayerMoney);
 			for (int i = 0; i < bought; i++)
@@ -475,7 +475,8 @@ namespace Garvetix.Tests
 			game.Run(() => window.CloseButton.PerformClick());
 
 			// Crew quarters laid as a blueprint behind the hold, zoomed in on the ship, and constructed; the game, paused while
-			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it.
+			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it,
+			// from outside through the airlock, coming back aboard for oxygen on the way.
 			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
 			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
 			game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
@@ -493,7 +494,7 @@ namespace Garvetix.Tests
 			game.Run(() => construct.PerformClick());
 			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
 			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
-				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(120));
+				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(300));
 			Assert.Equal(0, game.Run(Metal));
 
 			// The hire tab hires two for the new berths, each for the hire cost; then the ship is full.

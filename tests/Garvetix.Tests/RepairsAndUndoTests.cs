@@ -177,6 +177,34 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void ACrewMemberRepairingFarOutsideTurnsBackThroughTheAirlockBeforeItsOxygenRunsOut()
+		{
+			// A row of armor laid in free build reaches farther from the airlock than half a tank of oxygen flies.
+			ShipJobs.SetFreeBuild(_game, true);
+			var ship = PlaceScout();
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
+			for (int x = 5; x <= 20; x++)
+				ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(x, 0));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.armor@(20, 0)"));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			ShipJobs.SetFreeBuild(_game, false);
+			var armor = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(20, 0)));
+			Hit(ship, armor, 0.5f);
+			_game.WaitFor(() => ShowsRepairIcon());
+
+			// The crew fly out to repair it, at double speed, turn back at half a tank, and come aboard again alive.
+			_game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			TakeRepairTool();
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(armor)));
+			_game.WaitFor(() => ship.Crew.Assigned.Any(c => c.Job is Ships.Crew.Jobs.RefillO2Job), TimeSpan.FromSeconds(60));
+			var crew = _game.Run(() => ship.Crew.Assigned.First(c => c.Job is Ships.Crew.Jobs.RefillO2Job));
+			_game.WaitFor(() => crew.Form is Ships.Crew.ShipCrew);
+			Assert.Equal(0, _game.Run(() => ship.Crew.KilledCrew));
+		}
+
+		[Fact]
 		public void InFreeBuildTheRepairToolRepairsTheWholeShipAtOnceWithItsDestroyedPartAndDoors()
 		{
 			ShipJobs.SetFreeBuild(_game, true);
