@@ -344,7 +344,8 @@ namespace Garvetix.Crew
 				home.Crew.KilledCrew++;
 			}
 			Delete();
-			sim?.Mode.OnCrewKilled(this, worldLoc, onShip, home);
+			// A home ship already gone from the simulation (deleted while its crew were outside) is not the mode's to judge.
+			sim?.Mode.OnCrewKilled(this, worldLoc, onShip, home?.Sim == sim ? home : null);
 		}
 
 		public override string ToString() => Name ?? $"Crew {UniqueID}";

@@ -154,54 +154,55 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => !ShowsRepairIcon());
 		}
 
-		[Fact]
-		public void WithoutFreeBuildArmorTheCrewCannotWalkOntoIsRepairedFromOutsideThroughAnAirlock()
+		/// <summary>
+		/// The Scout with an airlock, and armor along its first row out to the cell (rowEnd, 0), laid in free build; without
+		/// free build, that armor, which the crew can reach only from outside through the airlock, hit and clicked with the
+		/// repair tool.
+		/// </summary>
+		(Ship ship, Part armor) RepairArmorOutside(int rowEnd)
 		{
-			// An airlock laid in free build lets the crew out to the armor.
 			ShipJobs.SetFreeBuild(_game, true);
 			var ship = PlaceScout();
 			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
 			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
-			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)"));
+			for (int x = 5; x <= rowEnd; x++)
+				ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(x, 0));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.airlock@(2, -1)") && ShipJobs.Parts(ship).Contains($"garvetix.armor@({rowEnd}, 0)"));
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 			ShipJobs.SetFreeBuild(_game, false);
-			var armor = _game.Run(() => ship.Parts.First(p => p.Rules.ID.ToString() == "garvetix.armor"));
+			var armor = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(rowEnd, 0)));
 			Hit(ship, armor, 0.5f);
 			_game.WaitFor(() => ShowsRepairIcon());
 
 			TakeRepairTool();
 			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(armor)));
+			return (ship, armor);
+		}
+
+		[Fact]
+		public void WithoutFreeBuildArmorTheCrewCannotWalkOntoIsRepairedFromOutsideThroughAnAirlock()
+		{
+			var (ship, armor) = RepairArmorOutside(4);
 			_game.WaitFor(() => ship.ConstructionManager.IsRepairQueued(armor));
 			_game.WaitFor(() => armor.Health == armor.Rules.MaxHealth && !ship.ConstructionManager.HasAnyQueued, TimeSpan.FromSeconds(120));
 		}
 
 		[Fact]
-		public void ACrewMemberRepairingFarOutsideTurnsBackThroughTheAirlockBeforeItsOxygenRunsOut()
+		public void ACrewMemberRepairingFarOutsideHeadsBackForTheAirlockWhenItsOxygenRunsLowAndDiesOutThereOnceItsShipIsDeleted()
 		{
-			// A row of armor laid in free build reaches farther from the airlock than half a tank of oxygen flies.
-			ShipJobs.SetFreeBuild(_game, true);
-			var ship = PlaceScout();
-			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
-			_game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
-			ShipJobs.Place(_game, ship, "Systems", "Parts/Airlock", new IntVector2(2, -1));
-			for (int x = 5; x <= 20; x++)
-				ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(x, 0));
-			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.armor@(20, 0)"));
-			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
-			ShipJobs.SetFreeBuild(_game, false);
-			var armor = _game.Run(() => ship.Parts.Single(p => p.Location == new IntVector2(20, 0)));
-			Hit(ship, armor, 0.5f);
-			_game.WaitFor(() => ShowsRepairIcon());
-
-			// The crew fly out to repair it, at double speed, turn back at half a tank, and come aboard again alive.
+			// The armor lies farther from the airlock than half a tank of oxygen flies. At double speed, the crew fly out to
+			// repair it and, at the warning level, leave it for the oxygen at the airlock.
+			var (ship, _) = RepairArmorOutside(20);
 			_game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
-			TakeRepairTool();
-			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, Middle(armor)));
 			_game.WaitFor(() => ship.Crew.Assigned.Any(c => c.Job is Ships.Crew.Jobs.RefillO2Job), TimeSpan.FromSeconds(60));
-			var crew = _game.Run(() => ship.Crew.Assigned.First(c => c.Job is Ships.Crew.Jobs.RefillO2Job));
-			_game.WaitFor(() => crew.Form is Ships.Crew.ShipCrew);
-			Assert.Equal(0, _game.Run(() => ship.Crew.KilledCrew));
+			Assert.True(_game.Run(() => ship.Crew.Assigned.Where(c => c.Job is Ships.Crew.Jobs.RefillO2Job).All(c =>
+				c.SpaceCrew!.Oxygen <= c.Rules.OxygenWarningLevel && c.Destination.Part is { } part && part.Ship == ship && part.Rules.ID.ToString() == "garvetix.airlock")));
+
+			// The ship deleted meanwhile, the crew outside run out of oxygen and die, and the game goes on.
+			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(new[] { ship })));
+			_game.WaitFor(() => !Root.Sim.Ships.Any());
+			_game.WaitFor(() => Root.Sim.Crew.InSpace.Count == 0);
 		}
 
 		[Fact]
