@@ -225,12 +225,17 @@ namespace Garvetix.Crew
 		/// </summary>
 		public void Update()
 		{
-			if (Sim is { } sim && s_refillO2Jobs.GetValue(sim, s => new RefillO2Job(s)) is var refillO2
-				&& refillO2.IsValidFor(this) is var needsO2 && needsO2 != (Job == refillO2))
+			// Only crew in space, or still holding the refill job, can need or let go of it.
+			if (Sim is { } sim && (SpaceCrew != null || Job is RefillO2Job))
 			{
-				Job?.UnassignCrew(this);
-				if (needsO2)
-					refillO2.AssignCrew(this);
+				var refillO2 = s_refillO2Jobs.GetValue(sim, s => new RefillO2Job(s));
+				bool needsO2 = refillO2.IsValidFor(this);
+				if (needsO2 != (Job == refillO2))
+				{
+					Job?.UnassignCrew(this);
+					if (needsO2)
+						refillO2.AssignCrew(this);
+				}
 			}
 			if (Job == null)
 			{
