@@ -214,6 +214,39 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void WithTheirAutoTargetOffTheCannonsFireOnlyAtTheirTargetPart()
+		{
+			Reset();
+			var ship = PlaceShip("Gunboat", new Vector2(0, 15));
+			var cannons = _game.Run(() => ship.Parts.Where(p => p.Rules.ID.ToString() == "garvetix.cannon").ToList());
+			var fired = new System.Collections.Generic.HashSet<Ships.Parts.Part>();
+			_game.Run(() => { foreach (var c in cannons) Ships.Parts.Weapons.Weapon.GetAllOnPart(c).Single().Triggered += (s, e) => fired.Add(c); });
+			// All its parts selected (Ctrl+Shift+A): the parts card's auto-target switch turns the four cannons' off.
+			Select(ship);
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.A);
+			_game.WaitFor(() => Root.Sim.PlayerInput.SelectedParts.Count == ship.Parts.Count);
+			_game.Run(() => Hud.ByTip<Button>("PartCommands/CannonAutoTargetOnTip").PerformClick());
+			_game.WaitFor(() => cannons.All(c => !c.GetComponent<Ships.Parts.IPartComponentToggle>(new Data.ID<Ships.Parts.PartComponentRules>("AutoTarget")).IsToggleOn));
+
+			// An enemy Scout ahead, in the cannons' line: with no target they hold fire.
+			var enemy = PlaceScout(new Vector2(0, -15), 2);
+			var at = _game.Run(() => Root.Sim.LogicalTime);
+			_game.WaitFor(() => Root.Sim.LogicalTime > at + 3);
+			Assert.Empty(_game.Run(() => fired.ToList()));
+
+			// Its FTL drive (two cells wide), set as their target with the target tool (T): they fire and hit it.
+			var drive = _game.Run(() => enemy.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.ftl_drive"));
+			int health = _game.Run(() => drive.Health);
+			Select(ship);
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.A);
+			Hud.Press(_game, ViKey.T);
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(drive.WorldCenter)));
+			_game.WaitFor(() => drive.Health < health, TimeSpan.FromSeconds(60));
+			// Only the two middle cannons, whose line meets the drive first; the outer two's meets the Scout's thrusters.
+			_game.Run(() => Assert.Equal(cannons.Where(c => Math.Abs(c.WorldCenter.X - drive.WorldCenter.X) < 1), cannons.Where(fired.Contains)));
+		}
+
+		[Fact]
 		public void RotateTurnsTheShipToFaceThePointClicked()
 		{
 			Reset();
