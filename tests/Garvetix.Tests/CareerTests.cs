@@ -446,7 +446,7 @@ namespace Garvetix.Tests
 		}
 	}
 
-	/// <summary>A career of its own, whose player builds with metal bought from the station and hires for the new berths.</summary>
+	/// <summary>A career of its own, whose player builds with metal bought from the station, hires its crew for the new berths and trades with it still.</summary>
 	public class CareerBuildAndHireTests
 	{
 		static GameRoot Root => CareerGame.Current!;
@@ -508,6 +508,14 @@ namespace Garvetix.Tests
 			Assert.Equal(before.money - 2 * GameApp.Rules.CareerMode.CrewHireCost, game.Run(() => Root.LocalPlayerMoney));
 			game.Frames(2);
 			Assert.False(game.Run(() => CareerComms.Btn(window, "CommWindow/HireCrewFmt").SelfInputActive));
+
+			// The station, its last crew hired, is still hailed with the comms tool, and its trade tab buys a unit of fuel.
+			Assert.Equal(0, game.Run(() => CareerComms.Station.Crew.Assigned.Count));
+			window = CareerComms.Hail(game, "CommWindow/Trade");
+			var fuel = new ID<Resources.ResourceRules>("garvetix.fuel");
+			money = game.Run(() => Root.LocalPlayerMoney);
+			game.Run(() => CareerComms.TradeBtn(window, fuel, "CommWindow/SellFmt").PerformClick());
+			game.WaitFor(() => Root.LocalPlayerMoney == money + GameApp.Rules.GetResourceRules(fuel).BuyPrice);
 		}
 	}
 

@@ -26,7 +26,7 @@ using SerializeAttribute = Halfling.Serialization.SerializeAttribute;
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 [SerialDerivedType(TypeName = "Station")]
-internal class SpaceStation : Landmark, IAvoidableDoodad
+internal class SpaceStation : Landmark, IAvoidableDoodad, ISpecialSignificanceProvider
 {
     private bool p_isOperating;
 
@@ -122,6 +122,11 @@ internal class SpaceStation : Landmark, IAvoidableDoodad
     {
         return tags.Overlaps(GameApp.Rules.CareerMode.AIStationAvoidanceTags);
     }
+
+    /// <summary>
+    /// A station stays significant, and so can be hailed, when the player has hired away its last crew.
+    /// </summary>
+    bool? ISpecialSignificanceProvider.IsSignificant => true;
 
     /// <summary>
     /// Keyed weakly by SimRoot so a discarded simulation drops its station list without explicit
@@ -239,6 +244,7 @@ internal class SpaceStation : Landmark, IAvoidableDoodad
         // Registration here must mirror the removals in OnComponentDeactivated2; a missing entry
         // there throws.
         base.Sim.Doodads.AddAvoidableDoodad(this);
+        base.Ship.SpecialSignificanceProvider = this;
     }
 
     protected sealed override void OnComponentDeactivated2()
@@ -252,6 +258,10 @@ internal class SpaceStation : Landmark, IAvoidableDoodad
             throw new InvalidOperationException("SpaceStation wasn't registered to a SimRoot.");
         }
         base.Sim.Doodads.RemoveAvoidableDoodad(this);
+        if (base.Ship.SpecialSignificanceProvider == this)
+        {
+            base.Ship.SpecialSignificanceProvider = null;
+        }
     }
 
     protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
