@@ -294,6 +294,23 @@ namespace Garvetix.Tests
 			_game.Run(() => Hud.Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
 
+		[Fact]
+		public void EachToolboxKeyOpensItsToolboxAndASecondPressClosesIt()
+		{
+			_game.Run(() => { Hud.Root.Sim.PlayerInput.ClearSelectedParts(); Hud.Root.Gui.ShipGui.CloseOpenToolboxes(); Hud.Root.Gui.StateSelectionManager.ClearSelected(); });
+			Hud.Click(_game, _game.Run(() => Hud.ToScreen(_ship.WorldCenter)));
+			_game.WaitFor(() => Hud.Root.Sim.PlayerInput.GetSingleSelectedShip() == _ship);
+			// The HUD button and the toolbox's close button share the key: the press that opens it doesn't close it too.
+			var gui = _game.Run(() => Hud.Root.Gui.ShipGui);
+			foreach (var (key, toolbox) in new (ViKey, Widget)[] { (ViKey.P, gui.PaintToolbox), (ViKey.C, gui.CrewToolbox), (ViKey.V, gui.ResourcesToolbox) })
+			{
+				Hud.Press(_game, key);
+				Assert.True(_game.Run(() => toolbox.SelfActive), key + " opens its toolbox");
+				Hud.Press(_game, key);
+				_game.WaitFor(() => !gui.HasOpenToolbox);
+			}
+		}
+
 		/// <summary>
 		/// A click on the minimap's corner: the mouse over its click catcher, the left button pressed there, and released the
 		/// next frame (the camera then goes to the corner's point).

@@ -102,8 +102,10 @@ public class Button : DynamicWidget
 
 	protected override void OnInput()
 	{
-		if (Hotkey != null && Hotkey.WasPressed)
-			PerformClick();
+		// One press clicks one button: the close button of a toolbox that its HUD button has just opened on the same
+		// key doesn't take it too.
+		if (Hotkey != null && Hotkey.WasPressed && !s_hotkeysTaken.Contains(Hotkey) && PerformClick())
+			s_hotkeysTaken.Add(Hotkey);
 	}
 
 	protected override void UpdateStateComponents()

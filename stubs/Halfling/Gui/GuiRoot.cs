@@ -290,6 +290,7 @@ public class GuiRoot<T> : AppStateEx, IAppState, IGuiRoot where T : Widget
 		PerformLayout();
 		BeforeFrameInput?.Invoke(this, EventArgs.Empty);
 		Widget.s_reacted = false;
+		Widget.s_hotkeysTaken.Clear();
 		_rootWidget?.ProcessInput();
 		_overlay.ProcessInput();
 		Reacted = Widget.s_reacted;

@@ -42,6 +42,8 @@ public partial class Widget : IRectProvider, IDesiredSizeProvider, IActiveStateT
 	/// <summary>Counts GUI frames; a widget runs its Input and Draw at most once in each.</summary>
 	internal static long s_frame;
 	internal static bool s_reacted;
+	/// <summary>The hotkeys that clicked a button in this input pass: a press clicks one button only.</summary>
+	internal static readonly HashSet<IInputButton> s_hotkeysTaken = new();
 
 	Rect _anchor;
 	float _left, _top, _right, _bottom;
