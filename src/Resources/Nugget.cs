@@ -55,6 +55,7 @@ internal class Nugget : SimObject, SimNuggetManager.INuggetMembers, IResourceSou
 	private Direction _prevDetRotation;
 	private int _index = -1;
 	private int _batchIndex = -1;
+	private IntVector2 _batchCell;
 	private int p_quantity;
 
 	#endregion
@@ -230,6 +231,12 @@ internal class Nugget : SimObject, SimNuggetManager.INuggetMembers, IResourceSou
 	{
 		get => _batchIndex;
 		set => _batchIndex = value;
+	}
+
+	IntVector2 SimNuggetManager.INuggetMembers.BatchCell
+	{
+		get => _batchCell;
+		set => _batchCell = value;
 	}
 
 	/// <summary>Shows the nugget between its last two fixed steps.</summary>

@@ -219,6 +219,7 @@ internal partial class SimNuggetManager :
 		}
 
 		batch.AddNugget(n);
+		((INuggetMembers)n).BatchCell = cell;
 	}
 
 	private void RemoveFromRenderBatch(Nugget n, IntVector2 cell)
@@ -298,10 +299,8 @@ internal partial class SimNuggetManager :
 		_visualNuggetTree.Remove(_visualNuggetTreeKeys[nugget]);
 		_visualNuggetTreeKeys.Remove(nugget);
 		
-		// The batch cell is recomputed from the current Location, so a nugget must not change cell
-		// between add and remove without being re-batched, or _batches[cell] throws or removes
-		// from the wrong batch.
-		RemoveFromRenderBatch(nugget, GetBatchCell(nugget.Location));
+		// The batch is the one of the cell where the nugget was added: a drifting nugget leaves it.
+		RemoveFromRenderBatch(nugget, ((INuggetMembers)nugget).BatchCell);
 		
 		_nuggetsByID.Remove(nugget.UniqueID);
 		
@@ -779,9 +778,7 @@ internal partial class SimNuggetManager :
 	}
 	void Nugget.ISimNuggetManagerMembers.OnQuantityChanged(Nugget nugget)
 	{
-		// Looks up the batch from the current Location, so this relies on the nugget still sitting
-		// in the cell it was added under.
-		var batch = _batches[GetBatchCell(nugget.Location)];
+		var batch = _batches[((INuggetMembers)nugget).BatchCell];
 		ref var quad = ref batch.GetQuad(nugget);
 		nugget.InitializeQuad(Sim, out quad);
 	}
@@ -792,6 +789,7 @@ internal partial class SimNuggetManager :
 	{
 		int Index { get; set; }
 		int BatchIndex { get; set; }
+		IntVector2 BatchCell { get; set; }
 
 		void UpdateDynamic(float t, float dt);
 		void FixedUpdateDynamic(float dt);

@@ -257,7 +257,7 @@ namespace Garvetix.Tests
 				var menu = Root.Gui.MenuBar.Children.OfType<MenuCategory>().Single(m => m.MenuBox.Children.OfType<Modes.Creative.Gui.PlayAsMenu>().Any());
 				menu.PerformClick();
 				Assert.True(menu.MenuBox.Children.OfType<MenuToggleItem>().Single(i => i.TextProvider is Localization.KeyString k && k.Key == "CreativeMode/DestructionDropsResources").PerformClick());
-				menu.MenuBox.SelfActive = false;
+				menu.CloseMenu();
 			});
 			Wait("drops", () => ((Modes.Creative.CreativeGameModeManager)Root.Mode).DestructionDropsResources);
 			// A fuel tank built onto the ship, then salvaged with the salvage tool.
@@ -368,6 +368,40 @@ namespace Garvetix.Tests
 			Wait("five moved onto the tile with room for five", () => empty.Resources == 20 && third.Resources == 15
 				&& !_ship1.Resources.GetTransferJobs(false, true).Any() && _ship1.Crew.Assigned.All(c => c.CarriedResource.Quantity == 0), 60);
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
+		public void AnEjectedNuggetThatDriftedIntoAnotherWorldCellIsPickedUpAgainForAConstruction()
+		{
+			CollectNugget(_ship1);
+			OpenToolbox(_ship1, () => Root.Gui.ShipGui.ResourcesButton);
+			var full = _game.Run(() => FlexResourceGrid.GetAllOnShip(_ship1).SelectMany(g => g).OrderBy(t => t.Resources).Last());
+			int nuggets = _game.Run(() => Root.Sim.Nuggets.Count);
+			// G picks the tile up, and Delete has its metal carried out of the airlock and thrown out.
+			Hud.Press(_game, ViKey.G);
+			InGameDevToolsTests.PressOver(_game, _ship1, _game.Run(() => full.ShipCell), MouseButton.Left);
+			Hud.Press(_game, ViKey.Delete);
+			Wait("ejected", () => Root.Sim.Nuggets.Count > nuggets, 90);
+			var nugget = _game.Run(() => Root.Sim.Nuggets.Last());
+			// Made at the ship's centre and thrown out of the airlock below it, it has left the world cell it was made in (y = 0 is a cells' edge).
+			Wait("drifted", () => nugget.IsStatic);
+			Assert.True(_game.Run(() => _ship1.WorldCenter.Y >= 0 && nugget.DetWorldLocation.Y < 0));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+			try
+			{
+				// Armor laid beside the airlock without free build: the crew fetch the metal floating by.
+				ShipJobs.SetFreeBuild(_game, false);
+				ShipJobs.Select(_game, _ship1);
+				_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+				ShipJobs.Place(_game, _ship1, "Hull", "Parts/Armor", new IntVector2(1, -1));
+				_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+				Wait("nugget picked up", () => nugget.Sim == null, 120);
+				Wait("armor built", () => _ship1.ConstructionManager.QueuedPartConstructions.Count == 0, 120);
+			}
+			finally
+			{
+				ShipJobs.SetFreeBuild(_game, true);
+			}
 		}
 
 		[Fact]
