@@ -196,6 +196,19 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void CrewManningCockpitsLeaveThemForTheNuggetThePlayerAsksFor()
+		{
+			// Two more cockpits on the second ship: each of its crew goes to man one.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, _ship2, "Systems", "Parts/Cockpit", new IntVector2(-2, 0));
+			ShipJobs.Place(_game, _ship2, "Systems", "Parts/Cockpit", new IntVector2(-2, 2));
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			Wait("all crew manning", () => _ship2.Crew.Assigned.All(c => c.Job is Ships.Crew.Jobs.PartCrewJob job && job.ArrivedCrew.Contains(c)), 60);
+			CollectNugget(_ship2);
+		}
+
+		[Fact]
 		public void TheResourcesToolboxBansAResourceTypeAndTheShipCardsMenuAllowsItAgain()
 		{
 			OpenToolbox(_ship2, () => Root.Gui.ShipGui.ResourcesButton);
@@ -280,12 +293,14 @@ namespace Garvetix.Tests
 		}
 
 		/// <summary>The draw calls of the game's next frame.</summary>
-		long DrawsOfAFrame()
+		internal static long DrawsOfAFrame(GameFixture game)
 		{
-			long before = _game.Run(() => App.Graphics.DrawCalls);
-			_game.Frames(1);
-			return _game.Run(() => App.Graphics.DrawCalls) - before;
+			long before = game.Run(() => App.Graphics.DrawCalls);
+			game.Frames(1);
+			return game.Run(() => App.Graphics.DrawCalls) - before;
 		}
+
+		long DrawsOfAFrame() => DrawsOfAFrame(_game);
 
 		[Fact]
 		public void TheCrewToolboxKeysTakeUpTheTargetToolRemoveTheChosenSquadAndPickTheWholeCrew()

@@ -184,6 +184,30 @@ namespace Garvetix.Tests
 			Assert.Equal(2, _game.Run(() => _ship.Parts.Single(p => p.Location == new IntVector2(4, 4)).Rotation));
 		}
 
+		/// <summary>The draw calls of a frame with a cockpit held, in the build toolbox, left of the ship's fuel tank.</summary>
+		long DrawsWithACockpitHeld()
+		{
+			OpenBuild();
+			_game.Run(() => Root.Gui.ShipGui.BuildToolbox.Descendants.OfType<ListItem>().First(l => (l.TextProvider as Localization.KeyString)?.Key == "EditorGroups/Systems").IsSelected = true);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Parts/Cockpit").IsSelected = true);
+			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)ShipJobs.ToScreen(_ship.TransformPointToWorld(new Vector2(-1, 3)))));
+			_game.Frames(2);
+			long draws = CrewAndResourcesTests.DrawsOfAFrame(_game);
+			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			return draws;
+		}
+
+		[Fact]
+		public void AHeldCockpitShowsThePathToTheNearestCrewQuartersUnlessTheDesignerTabTurnsThatOff()
+		{
+			long shown = DrawsWithACockpitHeld();
+			FlipInDesignerTab("BuildShowNearestPaths");
+			Assert.False(Settings.BuildShowNearestPaths);
+			long hidden = DrawsWithACockpitHeld();
+			FlipInDesignerTab("BuildShowNearestPaths");
+			Assert.True(shown > hidden);
+		}
+
 		[Fact]
 		public void CtrlVTakesUpAgainTheDesignLoadedToPaste()
 		{

@@ -218,6 +218,61 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AScoutsCrewManItsCockpitAndStayThere()
+		{
+			// A Scout placed with the creative ships toolbox: one of its crew goes to its cockpit and stands there.
+			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => ShipJobs.Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(1300, 750))));
+			var cockpit = _game.Run(() => scout.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cockpit").Components.OfType<Ships.Parts.Crew.PartCrew>().Single());
+			Func<bool> manned = () => cockpit.IsToggleOn && scout.Crew.Assigned.Any(c => c.Job?.Part == cockpit.Part && c.ShipCrew?.CurrentPart == cockpit.Part);
+			_game.WaitFor(manned);
+			_game.Frames(120);
+			Assert.True(_game.Run(manned));
+		}
+
+		[Fact]
+		public void ASquadsPriorityForTheCockpitChangesWhichCrewManIt()
+		{
+			// A Scout given more crew quarters above its cockpit, and its crew, with the creative ship menu; those quarters
+			// put in a squad of their own with the crew toolbox's target tool.
+			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => ShipJobs.Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(300, 750))));
+			ShipJobs.Select(_game, scout);
+			_game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, scout, "Systems", "Parts/CrewQuarters", new IntVector2(2, -2));
+			ShipJobs.Select(_game, scout);
+			_game.Run(() =>
+			{
+				var menu = ShipJobs.Root.Gui.ShipGui.ShipsCard.Menu;
+				menu.PerformClick();
+				TestWidgets.FindButton(menu.MenuBox, "CreativeMode/ResetCrew").PerformClick();
+			});
+			_game.WaitFor(() => scout.Crew.Assigned.Count == 4);
+			ShipJobs.Select(_game, scout);
+			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CrewButton.PerformClick());
+			_game.WaitFor(() => ShipJobs.Root.Gui.ShipGui.CrewToolbox.SelfActive);
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
+			_game.WaitFor(() => scout.Roles.Count == 2);
+			_game.Frames(2);
+			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CrewToolbox.Descendants.OfType<ListItem>().Last().PerformClick());
+			Hud.Press(_game, ViKey.T);
+			InGameDevToolsTests.PressOver(_game, scout, new IntVector2(2, -2), MouseButton.Left);
+			_game.WaitFor(() => Ships.Parts.Crew.CrewSource.GetOnPart(scout.Parts[new IntVector2(2, -2)])!.Role == scout.Roles[1]);
+			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CloseOpenToolboxes());
+
+			// The squad of the crew member at the cockpit set to priority 0 for the cockpit's job: the other squad's crew man it.
+			var cockpit = _game.Run(() => scout.Parts[new IntVector2(1, 0)].Components.OfType<Ships.Parts.Crew.PartCrew>().Single());
+			var job = _game.Run(() => cockpit.GetJobs().OfType<Ships.Crew.Jobs.PartCrewJob>().Single());
+			_game.WaitFor(() => job.ArrivedCrew.Count == 1);
+			var squad = _game.Run(() => job.ArrivedCrew[0].Role!);
+			_game.Run(() =>
+			{
+				using var rui = Ships.Roles.RoleUpdateInfo.Alloc(scout);
+				rui.SetPriority(squad, cockpit.Rules.PriorityKey, 0);
+				ShipJobs.Root.NetManager.EnqueueInput(new Game.Multiplayer.MPInputs.MPUpdateRoleInput(rui));
+			});
+			_game.WaitFor(() => job.ArrivedCrew.Count == 1 && job.ArrivedCrew[0].Role != squad, TimeSpan.FromSeconds(60));
+		}
+
+		[Fact]
 		public void AShipMovesToThePointClicked()
 		{
 			ShipJobs.Select(_game, _ship);

@@ -145,7 +145,8 @@ internal class PartCrew : OperationalPartComponent, IPartComponentToggle
 
     /// <summary>
     /// Moves each assigned crew member straight to the job's specific destination. Outside a
-    /// simulation the job is then removed again, undoing the add made in AssignInitialCrew.
+    /// simulation the job of a part not operational is then removed again, undoing the add made in
+    /// AssignInitialCrew; an operational part's job is its own, added in OnOperational.
     /// </summary>
     public void TeleportAssignedCrew()
     {
@@ -157,7 +158,7 @@ internal class PartCrew : OperationalPartComponent, IPartComponentToggle
             }
         }
 
-        if (Sim == null)
+        if (Sim == null && !IsOperational)
         {
             Ship.Jobs.RemoveJob(_crewJob, false);
         }
