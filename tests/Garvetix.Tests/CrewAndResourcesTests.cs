@@ -344,6 +344,37 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void TheTargetToolSetsAndTakesOffWhatTheQuartersCrewManDrawsItAndRefusesTheCargoHold()
+		{
+			OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
+			var (quarters, cockpit, hold) = _game.Run(() => (Ships.Parts.Crew.CrewSource.GetOnPart(_ship2.Parts[new IntVector2(2, 2)])!, _ship2.Parts[new IntVector2(0, 0)], _ship2.Parts[new IntVector2(0, 2)]));
+			// T, the crew quarters at (2, 2) picked, then the cockpit clicked: the quarters' crew are to man it, and that is drawn.
+			Hud.Press(_game, ViKey.T);
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(3, 3), MouseButton.Left);
+			long untargeted = DrawsOfAFrame();
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(1, 1), MouseButton.Left);
+			Wait("cockpit targeted", () => quarters.TargetedParts?.SequenceEqual(new[] { cockpit }) == true);
+			long targeted = DrawsOfAFrame();
+			Assert.True(targeted > untargeted);
+			// A second click on the cockpit takes it off again.
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(1, 1), MouseButton.Left);
+			Wait("cockpit taken off", () => quarters.TargetedParts == null);
+			Assert.True(DrawsOfAFrame() < targeted);
+
+			// The cargo hold, which crew do not man, is refused with the error sound.
+			var heard = new System.Collections.Generic.List<Halfling.Audio.Sound>();
+			EventHandler record = (_, _) => heard.AddRange(App.Audio.Playing.OfType<Halfling.Audio.PlayingSoundInstance>().Select(i => i.Sound));
+			_game.Run(() => App.Director.FrameEnded += record);
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(0, 2), MouseButton.Left);
+			_game.Frames(2);
+			_game.Run(() => App.Director.FrameEnded -= record);
+			Assert.Contains(_game.Run(() => GameApp.Rules.Game.GameGui.ErrorSound.Sounds[0]), _game.Run(() => heard.ToArray()));
+			Assert.False(_game.Run(() => _ship2.Metadata.CrewSourceTargets.Contains(new PartSaveData(quarters.Part), new PartSaveData(hold))));
+			Assert.Null(_game.Run(() => quarters.TargetedParts));
+			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
+		}
+
+		[Fact]
 		public void TheMoveToolMovesFiveMetalToAnotherTileEjectsTheRestThroughTheAirlockAndMovesNoMoreThanATileHasRoomFor()
 		{
 			CollectNugget(_ship1);

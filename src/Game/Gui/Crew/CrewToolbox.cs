@@ -26,9 +26,9 @@ namespace Garvetix.Game.Gui.Crew
 	/// name, which can be edited, and how many crew it has of how many places. Squads can be added
 	/// and removed. In squad assignment mode, clicking crew quarters picks them (and puts them in
 	/// the chosen squad), and clicking other parts makes the picked quarters' crew man them or stop
-	/// manning them. Crew members can also be picked and moved to another ship in the crew transfer
-	/// window. It closes when the selection changes or the ship can no longer be given crew
-	/// commands.
+	/// manning them (a part that crew cannot man is refused). Crew members can also be picked and
+	/// moved to another ship in the crew transfer window. It closes when the selection changes or
+	/// the ship can no longer be given crew commands.
 	/// </summary>
 	internal class CrewToolbox : WindowBox, IShipToolbox
 	{
@@ -325,7 +325,7 @@ namespace Garvetix.Game.Gui.Crew
 						_toolbox.SendRoleUpdate(rui => rui.SetCrewSourceRole(clickedSource, role));
 					return;
 				}
-				if (_source == null)
+				if (_source == null || !part.Rules.CanBeCrewSourceTarget)
 				{
 					PlayErrorSound();
 					return;
