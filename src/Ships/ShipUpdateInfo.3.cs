@@ -90,13 +90,11 @@ internal partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateI
 			}
 			// The bill adds the amounts into its own costs, so the scratch itemCost can be cleared
 			// and reused for the next item. An item that only gives back (removals) is a refund,
-			// which the bill keeps as positive amounts.
+			// which the bill keeps as negative amounts, as ShipCost does.
 			bool isRefund = itemCost.Credits <= 0 && itemCost.Resources.Values.All(count => count <= 0)
 				&& (itemCost.Credits < 0 || itemCost.Resources.Values.Any(count => count < 0));
 			if(isRefund) {
-				using var refund = ShipCost.Alloc();
-				refund.AddCosts(itemCost, -1);
-				billOfSale!.AddDeconstructionRefund(unlocalizedName, refund);
+				billOfSale!.AddDeconstructionRefund(unlocalizedName, itemCost);
 			}
 			else {
 				billOfSale!.AddConstructionCost(unlocalizedName, itemCost);

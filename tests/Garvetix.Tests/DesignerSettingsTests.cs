@@ -289,6 +289,41 @@ namespace Garvetix.Tests
 			_game.Run(() => blueprints.IsSelected = false);
 		}
 
+		[Fact]
+		public void TheConstructTipShowsBlueprintsTakenOffAsRefundsNetOfTheCosts()
+		{
+			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var ship = ShipJobs.NewShip(_game, new Vector2(550, 750));
+			// Laid with ` held (Design.NoAutoDoors), so that no door comes into the bill.
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.Grave, true));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Thruster", new IntVector2(0, 2));
+			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.thruster@(0, 2)"));
+			// An armor laid and the thruster erased, as blueprints.
+			var blueprints = _game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip"));
+			_game.Run(() => blueprints.IsSelected = true);
+			ShipJobs.Place(_game, ship, "Hull", "Parts/Armor", new IntVector2(-1, 0));
+			_game.Run(() => App.Input.Keyboard.SetKeyDown(ViKey.Grave, false));
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/EraseTip").IsSelected = true);
+			ShipJobs.Click(_game, ShipJobs.AtCell(_game, ship, new Vector2(0.5f, 3)));
+			_game.WaitFor(() => ShipJobs.Blueprints(ship).SequenceEqual(new[] { "garvetix.armor@(-1, 0)", "garvetix.cockpit@(0, 0)" }));
+			_game.Frames(2);
+
+			// The thruster's value is a refund, which the total takes the armor's cost from.
+			string tip = _game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip").ToolTips.CurrentTextProvider!.Text);
+			int armor = _game.Run(() => ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.armor").Cost);
+			int thruster = _game.Run(() => ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.thruster").Cost);
+			string Line(string key, int credits) => _game.Run(() => Localization.Strings.FormatText(key, credits.ToXmlCostString()));
+			Assert.Contains(Line("BillOfSale/ExpensesSubtotalFmt", armor), tip);
+			Assert.Contains(Line("BillOfSale/RefundsSubtotalFmt", -thruster), tip);
+			Assert.EndsWith(Line("BillOfSale/TotalRefundFmt", armor - thruster), tip);
+
+			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
+			_game.WaitFor(() => ShipJobs.Blueprints(ship).SequenceEqual(ShipJobs.Parts(ship)));
+			_game.Run(() => blueprints.IsSelected = false);
+			_game.WaitFor(() => !Root.Sim.IsPaused.Displayed);
+		}
+
 		/// <summary>The built-in scout, changed as asked and saved in the player's library under this name; its file.</summary>
 		string SaveScoutAs(string name, Action<Ship> change) => _game.Run(() =>
 		{
