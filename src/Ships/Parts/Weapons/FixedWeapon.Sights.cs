@@ -36,8 +36,9 @@ partial class FixedWeapon
     }
 
     /// <summary>
-    /// The first part of an enemy ship on the fire line that the weapon may fire at, and where the
-    /// line meets it. Structure counts only when the rules allow enemy structure to be
+    /// The first part of an enemy ship or of the ship the weapon targets (its confirmed target's
+    /// ship, else its ship's attack order's) on the fire line that the weapon may fire at, and
+    /// where the line meets it. Structure counts only when the rules allow enemy structure to be
     /// auto-targeted, and parts in fog only when they allow firing into fog. With onlyIfChained,
     /// only while the chain fire toggle is on.
     /// </summary>
@@ -57,7 +58,7 @@ partial class FixedWeapon
             out _,
             Category.Cat1,
             GetTargetingEmitter().GetEmittedRadius() ?? DEFAULT_RAYCAST_RADIUS,
-            (f, _) => f.Body?.UserData is Ship s && s != Ship && s.IsEnemiesWith(Ship)
+            (f, _) => f.Body?.UserData is Ship s && s != Ship && (s.IsEnemiesWith(Ship) || s == GetShipTarget(false, true))
         );
         if (fixture?.Body?.UserData is not Ship ship)
         {
