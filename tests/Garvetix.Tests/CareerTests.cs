@@ -511,6 +511,42 @@ namespace Garvetix.Tests
 		}
 	}
 
+	/// <summary>A career of its own, whose player attacks the station (its factions hunt the player).</summary>
+	public class CareerAttackTests
+	{
+		static GameRoot Root => CareerGame.Current!;
+
+		[Fact]
+		public void TheScoutOrderedToAttackTheNeutralStationFiresAndHitsItAndThePlayerIsWantedUntilTheTimeRunsDown()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var (player, station) = game.Run(() => (CareerGame.Player, CareerComms.Station));
+			int health = game.Run(() => station.Parts.Sum(p => p.Health));
+			var bar = game.Run(() => Root.Gui.CurrenciesBox.Children.OfType<ProgressBar>().Single(b => (b.ToolTips.TextProvider as Localization.KeyString)?.Key == "Hud/WantedTip"));
+
+			// At double speed, the Scout, selected, is ordered with the Attack tool onto the station, in view.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
+			game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
+			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(station));
+			game.Frames(2);
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("Hud/AttackTip").IsSelected = true);
+			ShipJobs.Click(game, game.Run(() => ShipJobs.ToScreen(station.WorldCenter)));
+			Assert.True(game.Run(() => player.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand a && a.Target == station));
+
+			// Its cannon fires on the station, which is no enemy, and a shell hits it: the player is wanted, and the bar
+			// shows the whole time.
+			game.WaitFor(() => Root.Sim.Bullets.Any(b => b.SourceShip == player), TimeSpan.FromSeconds(60));
+			game.WaitFor(() => station.Parts.Sum(p => p.Health) < health, TimeSpan.FromSeconds(120));
+			game.WaitFor(() => ((CareerSimModeManager)Root.Sim.Mode).Wanted.IsLocalPlayerWanted && bar.SelfActive && bar.Value == 1);
+
+			// Once no ship of the player's is in their sight, the time runs down.
+			CareerGameOverTests.AbandonTheShip(game);
+			game.WaitFor(() => bar.SelfActive && bar.Value < 1);
+		}
+	}
+
 	/// <summary>A career whose player is left without ships.</summary>
 	public class CareerGameOverTests
 	{

@@ -287,6 +287,7 @@ namespace Garvetix.Bullets.Hits
 				effectParams.SourcePart = this.Bullet.SourcePart;
 				effectParams.SourceShipRelativePoint = this.Bullet.SourceShipRelativePoint;
 				effectParams.SourceBullet = this.Bullet;
+				effectParams.CurrentActionSourcePlayer = this.Bullet.SourceShip?.Metadata.PlayerIndex;
 				effectParams.Target = this.Bullet.Target;
 				effectParams.TargetShip = this.Bullet.TargetShip;
 				effectParams.HitShip = ship;
