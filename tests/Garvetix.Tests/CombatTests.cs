@@ -328,6 +328,8 @@ namespace Garvetix.Tests
 			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, true));
 			_game.WaitFor(() => Root.Sim.Bullets.Any(b => b.SourceShip == ship));
 			_game.Run(() => App.Input.Mouse.SetButtonDown(MouseButton.Left, false));
+			// Its shells, which hit nothing in empty space, die once they have flown their range.
+			_game.WaitFor(() => !Root.Sim.Bullets.Any(b => b.SourceShip == ship));
 			// The button again ends it.
 			_game.Run(() => Root.Gui.ShipGui.ShipsCard.DirectControlBtn.PerformClick());
 			_game.WaitFor(() => !(ship.Commands.CurDisplayedCommand is Ships.Commands.DirectControlCommand));

@@ -44,4 +44,17 @@ class BulletDeathByDistanceTraveled : BaseBulletDeath
 		DistanceRemaining.GetIntegrityHash(iHash);
 		_lastBulletLoc.GetIntegrityHash(iHash);
 	}
+
+	protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
+	{
+		// Counts down by the distance moved since the last update. The bullet dies on the update
+		// where the remainder reaches 0 or less.
+		var loc = Bullet.Physics.Location;
+		DistanceRemaining -= loc.DistanceTo(_lastBulletLoc);
+		_lastBulletLoc = loc;
+		if (DistanceRemaining <= 0)
+		{
+			Die(default);
+		}
+	}
 }
