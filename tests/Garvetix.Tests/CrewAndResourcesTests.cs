@@ -346,19 +346,24 @@ namespace Garvetix.Tests
 		[Fact]
 		public void TheTargetToolSetsAndTakesOffWhatTheQuartersCrewManDrawsItAndRefusesTheCargoHold()
 		{
+			// A cannon built on the second ship, above its first crew quarters.
+			ShipJobs.Select(_game, _ship2);
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			ShipJobs.Place(_game, _ship2, "Weapons", "Parts/Cannon", new IntVector2(3, -2));
+			_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
 			OpenToolbox(_ship2, () => Root.Gui.ShipGui.CrewButton);
-			var (quarters, cockpit, hold) = _game.Run(() => (Ships.Parts.Crew.CrewSource.GetOnPart(_ship2.Parts[new IntVector2(2, 2)])!, _ship2.Parts[new IntVector2(0, 0)], _ship2.Parts[new IntVector2(0, 2)]));
-			// T, the crew quarters at (2, 2) picked, then the cockpit clicked: the quarters' crew are to man it, and that is drawn.
+			var (quarters, cannon, hold) = _game.Run(() => (Ships.Parts.Crew.CrewSource.GetOnPart(_ship2.Parts[new IntVector2(2, 2)])!, _ship2.Parts[new IntVector2(3, -2)], _ship2.Parts[new IntVector2(0, 2)]));
+			// T, the crew quarters at (2, 2) picked, then the cannon clicked: the quarters' crew are to man it, and that is drawn.
 			Hud.Press(_game, ViKey.T);
 			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(3, 3), MouseButton.Left);
 			long untargeted = DrawsOfAFrame();
-			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(1, 1), MouseButton.Left);
-			Wait("cockpit targeted", () => quarters.TargetedParts?.SequenceEqual(new[] { cockpit }) == true);
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(3, -1), MouseButton.Left);
+			Wait("cannon targeted", () => quarters.TargetedParts?.SequenceEqual(new[] { cannon }) == true);
 			long targeted = DrawsOfAFrame();
 			Assert.True(targeted > untargeted);
-			// A second click on the cockpit takes it off again.
-			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(1, 1), MouseButton.Left);
-			Wait("cockpit taken off", () => quarters.TargetedParts == null);
+			// A second click on the cannon takes it off again.
+			InGameDevToolsTests.PressOver(_game, _ship2, new IntVector2(3, -1), MouseButton.Left);
+			Wait("cannon taken off", () => quarters.TargetedParts == null);
 			Assert.True(DrawsOfAFrame() < targeted);
 
 			// The cargo hold, which crew do not man, is refused with the error sound.

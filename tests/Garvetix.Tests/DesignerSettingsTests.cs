@@ -184,26 +184,28 @@ namespace Garvetix.Tests
 			Assert.Equal(2, _game.Run(() => _ship.Parts.Single(p => p.Location == new IntVector2(4, 4)).Rotation));
 		}
 
-		/// <summary>The draw calls of a frame with a cockpit held, in the build toolbox, left of the ship's fuel tank.</summary>
-		long DrawsWithACockpitHeld()
+		/// <summary>The draw calls of a frame with a cannon held, in the build toolbox, left of the ship's fuel tank.</summary>
+		long DrawsWithACannonHeld()
 		{
 			OpenBuild();
-			_game.Run(() => Root.Gui.ShipGui.BuildToolbox.Descendants.OfType<ListItem>().First(l => (l.TextProvider as Localization.KeyString)?.Key == "EditorGroups/Systems").IsSelected = true);
-			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Parts/Cockpit").IsSelected = true);
-			_game.Run(() => App.Input.Mouse.MoveTo((IntVector2)ShipJobs.ToScreen(_ship.TransformPointToWorld(new Vector2(-1, 3)))));
+			_game.Run(() => Root.Gui.ShipGui.BuildToolbox.Descendants.OfType<ListItem>().First(l => (l.TextProvider as Localization.KeyString)?.Key == "EditorGroups/Weapons").IsSelected = true);
+			_game.Run(() => ShipJobs.ByTip<ImageListItem>("Parts/Cannon").IsSelected = true);
+			// The ship may be under way (earlier tests' clicks order it about): the mouse is kept over its cell each frame.
+			EventHandler follow = (_, _) => App.Input.Mouse.MoveTo((IntVector2)ShipJobs.ToScreen(_ship.TransformPointToWorld(new Vector2(-0.5f, 3))));
+			_game.Run(() => { follow(null, EventArgs.Empty); App.Director.FrameEnded += follow; });
 			_game.Frames(2);
 			long draws = CrewAndResourcesTests.DrawsOfAFrame(_game);
-			_game.Run(() => Root.Gui.StateSelectionManager.ClearSelected());
+			_game.Run(() => { App.Director.FrameEnded -= follow; Root.Gui.StateSelectionManager.ClearSelected(); });
 			return draws;
 		}
 
 		[Fact]
-		public void AHeldCockpitShowsThePathToTheNearestCrewQuartersUnlessTheDesignerTabTurnsThatOff()
+		public void AHeldCannonShowsThePathToTheNearestCrewQuartersUnlessTheDesignerTabTurnsThatOff()
 		{
-			long shown = DrawsWithACockpitHeld();
+			long shown = DrawsWithACannonHeld();
 			FlipInDesignerTab("BuildShowNearestPaths");
 			Assert.False(Settings.BuildShowNearestPaths);
-			long hidden = DrawsWithACockpitHeld();
+			long hidden = DrawsWithACannonHeld();
 			FlipInDesignerTab("BuildShowNearestPaths");
 			Assert.True(shown > hidden);
 		}

@@ -218,12 +218,13 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
-		public void AScoutsCrewManItsCockpitAndStayThere()
+		public void AScoutsCrewManItsCockpitAndCannonAndStayThere()
 		{
-			// A Scout placed with the creative ships toolbox: one of its crew goes to its cockpit and stands there.
+			// A Scout placed with the creative ships toolbox: its two crew go to its cockpit and its cannon and stand there.
 			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => ShipJobs.Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(1300, 750))));
-			var cockpit = _game.Run(() => scout.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cockpit").Components.OfType<Ships.Parts.Crew.PartCrew>().Single());
-			Func<bool> manned = () => cockpit.IsToggleOn && scout.Crew.Assigned.Any(c => c.Job?.Part == cockpit.Part && c.ShipCrew?.CurrentPart == cockpit.Part);
+			var posts = _game.Run(() => scout.Parts.Where(p => p.Rules.ID.ToString() is "garvetix.cockpit" or "garvetix.cannon").Select(p => p.Components.OfType<Ships.Parts.Crew.PartCrew>().Single()).ToArray());
+			Assert.Equal(2, posts.Length);
+			Func<bool> manned = () => posts.All(post => post.IsToggleOn && scout.Crew.Assigned.Any(c => c.Job?.Part == post.Part && c.ShipCrew?.CurrentPart == post.Part));
 			_game.WaitFor(manned);
 			_game.Frames(120);
 			Assert.True(_game.Run(manned));

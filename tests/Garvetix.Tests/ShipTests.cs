@@ -48,11 +48,11 @@ namespace Garvetix.Tests
 
 			// A new user's saved ships are the initial ships, each with its cost and crew.
 			SelectFolder(dialog, "ShipLibraries/Saved");
-			_game.WaitFor(() => Ships(dialog).Contains("Scout: 465, 2 crew"));
+			_game.WaitFor(() => Ships(dialog).Contains("Scout: 470, 2 crew"));
 
 			SelectFolder(dialog, "ShipLibraries/BuiltIn");
 			_game.WaitFor(() => Ships(dialog).Length == 2);
-			Assert.Equal(new[] { "Gunboat: 555, 2 crew", "Scout: 465, 2 crew" }, _game.Run(() => Ships(dialog)));
+			Assert.Equal(new[] { "Gunboat: 565, 2 crew", "Scout: 470, 2 crew" }, _game.Run(() => Ships(dialog)));
 
 			var ship = PlayTest(dialog, "Scout");
 			Assert.Equal("Scout", ship.Metadata.PlainShipName);
@@ -150,7 +150,7 @@ namespace Garvetix.Tests
 			}
 			// The library reads a picture's figures without building the ship.
 			var metrics = _game.Run(() => { Ship.LoadMetrics(picture, out var r, out int b, out int t, out _, out int c, out string a, out string d); return (r.ID.ToString(), b, t, c, a, d); });
-			Assert.Equal(("garvetix.ship", 445, 465, 2, "Garvetix", "A small ship with one cannon, an FTL drive and a crew of two."), metrics);
+			Assert.Equal(("garvetix.ship", 450, 470, 2, "Garvetix", "A small ship with one cannon, an FTL drive and a crew of two."), metrics);
 			// The name comes from a picture's file name, or else from the design.
 			Assert.Equal(("Scout", null), (Ship.GetNameFromFilename("Scout.ship.png"), Ship.GetNameFromFilename(raw)));
 			Assert.Equal("Scout", new ShipFile(new Halfling.IO.AbsolutePath(picture)).ShipName);
@@ -189,15 +189,15 @@ namespace Garvetix.Tests
 			_game.Run(() =>
 			{
 				var first = new ShipMetricsCache(folderPath);
-				Assert.Equal(465, Cost(first));
+				Assert.Equal(470, Cost(first));
 				first.SaveCacheFile();
 
 				// Another ship written with the same time is taken for the cached one; a new time is not.
 				File.Copy(Path.Combine(TestApp.Root, "Data", "BuiltInShips", "Gunboat.ship.png"), file, true);
 				File.SetLastWriteTime(file, time);
-				Assert.Equal(465, Cost(new ShipMetricsCache(folderPath)));
+				Assert.Equal(470, Cost(new ShipMetricsCache(folderPath)));
 				File.SetLastWriteTime(file, time.AddMinutes(1));
-				Assert.Equal(555, Cost(new ShipMetricsCache(folderPath)));
+				Assert.Equal(565, Cost(new ShipMetricsCache(folderPath)));
 			});
 		}
 
