@@ -446,10 +446,53 @@ namespace Garvetix.Tests
 		}
 	}
 
-	/// <summary>A career of its own, whose player builds with metal bought from the station, hires its crew for the new berths and trades with it still.</summary>
+	/// <summary>Careers of their own, whose player builds with metal bought from the station, hires its crew for the new berths and trades with it still, or has a part taken apart.</summary>
 	public class CareerBuildAndHireTests
 	{
 		static GameRoot Root => CareerGame.Current!;
+
+		/// <summary>The player's ship selected and zoomed in on, its build toolbox open on blueprints.</summary>
+		static void OpenTheBuildToolboxOnBlueprints(GameFixture game, Ships.Ship player)
+		{
+			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
+			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
+			game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
+			for (int i = 0; i < 40 && ShipJobs.AtCell(game, player, new Halfling.Geometry.Vector2(1, 0)).DistanceTo(ShipJobs.AtCell(game, player, default)) < 10; i++)
+			{
+				game.Run(() => App.Input.Mouse.Scroll(1));
+				game.Frames(2);
+			}
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
+			game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
+		}
+
+		[Fact]
+		public void AnArmorPlateErasedAndConstructedIsTakenApartByTheCrewFromOutsideAndItsMetalComesBack()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var player = game.Run(() => CareerGame.Player);
+			var metal = new ID<Resources.ResourceRules>("garvetix.metal");
+			int Metal() => player.Resources.GetResourceTotal(metal);
+			int before = game.Run(Metal);
+			// The armor at the top of the left side, which no crew can walk to.
+			var at = new Halfling.Geometry.IntVector2(-2, -3);
+
+			// At double speed, the armor is erased from the blueprints and the removal constructed.
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			OpenTheBuildToolboxOnBlueprints(game, player);
+			game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/EraseTip").IsSelected = true);
+			ShipJobs.Click(game, ShipJobs.AtCell(game, player, (Halfling.Geometry.Vector2)at + new Halfling.Geometry.Vector2(0.5f, 0.5f)));
+			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			game.WaitFor(() => !ShipJobs.Blueprints(player).Contains("garvetix.armor@" + at) && construct.SelfInputActive);
+			game.Run(() => construct.PerformClick());
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+
+			// A crew member goes out through the airlock and takes it apart; the metal it drops is carried into the hold.
+			game.WaitFor(() => !ShipJobs.Parts(player).Contains("garvetix.armor@" + at) && player.ConstructionManager.QueuedPartDeconstructions.Count == 0
+				&& Metal() > before, TimeSpan.FromSeconds(120));
+		}
 
 		[Fact]
 		public void MetalBoughtAtTheTradeTabBuildsCrewQuartersWhoseBerthsAreHired()
@@ -477,17 +520,7 @@ namespace Garvetix.Tests
 			// Crew quarters laid as a blueprint behind the hold, zoomed in on the ship, and constructed; the game, paused while
 			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it,
 			// from outside through the airlock, coming back aboard for oxygen on the way.
-			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
-			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
-			game.Run(() => App.Input.Mouse.MoveTo(new Halfling.Geometry.IntVector2(800, 450)));
-			for (int i = 0; i < 40 && ShipJobs.AtCell(game, player, new Halfling.Geometry.Vector2(1, 0)).DistanceTo(ShipJobs.AtCell(game, player, default)) < 10; i++)
-			{
-				game.Run(() => App.Input.Mouse.Scroll(1));
-				game.Frames(2);
-			}
-			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
-			game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
-			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
+			OpenTheBuildToolboxOnBlueprints(game, player);
 			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
 			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
 			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);

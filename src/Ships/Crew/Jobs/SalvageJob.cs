@@ -66,7 +66,7 @@ internal class SalvageJob : Job, ITarget, IGenericSerializable {
 
 	public override bool IsNonActive => !Enabled.Confirmed;
 
-	public override NonContiguousCrewSearchMode AllowNonContiguousCrewSearch => NonContiguousCrewSearchMode.EnabledRequireAirlock;
+	public override NonContiguousCrewSearchMode AllowNonContiguousCrewSearch => NonContiguousCrewSearchMode.EnabledWithoutAirlock;
 
 	/// <param name="isDeconstruction">The ship takes apart one of its own parts, under the
 	/// deconstruction priority rather than the salvage one.</param>
