@@ -174,6 +174,7 @@ namespace Garvetix.Tests
 		public void CrewMoveToAnotherShipThroughTheTransferWindow()
 		{
 			OpenToolbox(_ship1, () => Root.Gui.ShipGui.CrewButton);
+			var crew1 = _game.Run(() => _ship1.Crew.Assigned.ToArray());
 			// The transfer button of the crew toolbox opens the crew transfer window, from this ship to the nearest one.
 			_game.Run(() => ShipJobs.ByTip<ToggledImageButton>("CrewBox/TransferCrewTip").PerformClick());
 			var window = _game.Run(() => Root.Gui.FloatingWindows.Children.OfType<CrewTransferWindow>().Single());
@@ -181,8 +182,8 @@ namespace Garvetix.Tests
 			_game.Run(() => window.Descendants.OfType<Button>().Single(b => b.Text == ">").PerformClick());
 			_game.Run(() => TestWidgets.FindButton(window, "CrewTransfer/InitiateTransfer").PerformClick());
 			Wait("crew member moved", () => _ship2.Crew.Assigned.Count == 3 && _ship1.Crew.Assigned.Count == 1);
-			// The crew member goes out of its airlock and over to its new ship.
-			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2));
+			// The crew member goes out of its airlock and over to its new ship (whose own crew may be out helping a construction).
+			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => crew1.Contains(c) && (c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2)));
 			Wait("crew member aboard", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
 			_game.Run(() => window.CloseButton.PerformClick());
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
@@ -447,7 +448,8 @@ namespace Garvetix.Tests
 				ShipJobs.Place(_game, _ship1, "Hull", "Parts/Armor", new IntVector2(1, -1));
 				_game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
 				Wait("nugget picked up", () => nugget.Sim == null, 120);
-				Wait("armor built", () => _ship1.ConstructionManager.QueuedPartConstructions.Count == 0, 120);
+				// The armor and the doors laid with it to the airlock and the cockpit, so that no construction goes on into the next test.
+				Wait("armor built", () => !_ship1.ConstructionManager.HasAnyQueued, 120);
 			}
 			finally
 			{
