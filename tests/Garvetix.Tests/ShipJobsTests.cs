@@ -231,6 +231,33 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void ACannonCutOffFromAScoutBecomesAShipWithTheCrewMemberManningIt()
+		{
+			// A Scout whose crew member stands at its cannon; the cockpit, which joins the cannon to the rest, picked with
+			// Ctrl and destroyed with the creative part menu.
+			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => ShipJobs.Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(800, 750))));
+			var cannon = _game.Run(() => scout.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cannon"));
+			_game.WaitFor(() => cannon.CrewPresent?.Count == 1);
+			var crew = _game.Run(() => cannon.CrewPresent![0]);
+			ShipJobs.Select(_game, scout);
+			var at = ShipJobs.AtCell(_game, scout, new Vector2(2, 1));
+			CreativeToolsTests.Drag(_game, at, at, MouseButton.Left, ViKey.Control);
+			_game.Run(() =>
+			{
+				var menu = ShipJobs.Root.Gui.ShipGui.PartsCard.Menu;
+				menu.PerformClick();
+				TestWidgets.FindButton(menu.MenuBox, "CreativeMode/PartDestruct").PerformClick();
+			});
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+
+			// The cannon goes off as a ship of its own, with its crew member on board and standing on it, and the game runs on.
+			_game.WaitFor(() => cannon.Ship != scout);
+			_game.Frames(30);
+			Assert.True(_game.Run(() => crew.Ship == cannon.Ship && crew.CurrentPart == cannon && crew.Soul.HomeShip == cannon.Ship));
+		}
+
+		[Fact]
 		public void ASquadsPriorityForTheCockpitChangesWhichCrewManIt()
 		{
 			// A Scout given more crew quarters above its cockpit, and its crew, with the creative ship menu; those quarters

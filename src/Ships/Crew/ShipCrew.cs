@@ -169,7 +169,8 @@ namespace Garvetix.Ships.Crew
 
         /// <summary>
         /// Finds the part under the crew member again, after parts were added or removed there. A
-        /// crew member left standing on nothing floats off into space.
+        /// part removed from under it leaves it on no part and on its ship: whoever removed the part
+        /// deals with the crew (PartsManager.CrewAction), moves them with it or puts a part back.
         /// </summary>
         public void UpdateCurrentPart()
         {
@@ -182,10 +183,6 @@ namespace Garvetix.Ships.Crew
             {
                 SetCurrentPart(part);
                 ReleasePath();
-            }
-            if (part == null && ship.Sim != null)
-            {
-                ConvertToSpaceCrew();
             }
         }
 
