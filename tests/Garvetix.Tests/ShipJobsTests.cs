@@ -126,7 +126,8 @@ namespace Garvetix.Tests
 		public static void Select(GameFixture game, Ship ship)
 		{
 			game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
-			var at = game.Run(() => ToScreen(ship.Location));
+			// The middle of a part: the ship's location is a corner of its cells, which may be on its edge.
+			var at = game.Run(() => ToScreen(ship.TransformPointToWorld(((Rect)ship.Parts[0].PhysicalRect).Center)));
 			RightClick(game, at);
 			Click(game, at);
 			game.WaitFor(() => Root.Sim.PlayerInput.GetSingleSelectedShip() == ship);
@@ -260,40 +261,41 @@ namespace Garvetix.Tests
 		[Fact]
 		public void ASquadsPriorityForTheCockpitChangesWhichCrewManIt()
 		{
-			// A Scout given more crew quarters above its cockpit, and its crew, with the creative ship menu; those quarters
-			// put in a squad of their own with the crew toolbox's target tool.
-			var scout = CombatTests.PlaceShip(_game, "Scout", _game.Run(() => ShipJobs.Root.Sim.Viewport.TransformScreenPointToWorld(new Vector2(300, 750))));
-			ShipJobs.Select(_game, scout);
-			_game.Run(() => ShipJobs.Root.Gui.ShipGui.BuildButton.IsSelected = true);
-			ShipJobs.Place(_game, scout, "Systems", "Parts/CrewQuarters", new IntVector2(2, -2));
-			ShipJobs.Select(_game, scout);
+			// A ship built with the build toolbox, a cockpit and two crew quarters, given its crew with the creative ship menu
+			// (which puts them at random parts: a Scout's walled structure cells would shut some in); the second quarters put
+			// in a squad of their own with the crew toolbox's target tool.
+			var ship = ShipJobs.NewShip(_game, new Vector2(300, 750));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/Cockpit", new IntVector2(0, 0));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/CrewQuarters", new IntVector2(2, 0));
+			ShipJobs.Place(_game, ship, "Systems", "Parts/CrewQuarters", new IntVector2(0, 2));
+			ShipJobs.Select(_game, ship);
 			_game.Run(() =>
 			{
 				var menu = ShipJobs.Root.Gui.ShipGui.ShipsCard.Menu;
 				menu.PerformClick();
 				TestWidgets.FindButton(menu.MenuBox, "CreativeMode/ResetCrew").PerformClick();
 			});
-			_game.WaitFor(() => scout.Crew.Assigned.Count == 4);
-			ShipJobs.Select(_game, scout);
+			_game.WaitFor(() => ship.Crew.Assigned.Count > 0 && ship.Crew.RemainingCrewCapacity == 0);
+			ShipJobs.Select(_game, ship);
 			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CrewButton.PerformClick());
 			_game.WaitFor(() => ShipJobs.Root.Gui.ShipGui.CrewToolbox.SelfActive);
 			_game.Run(() => ShipJobs.ByTip<ImageButton>("CrewBox/AddSquadTip").PerformClick());
-			_game.WaitFor(() => scout.Roles.Count == 2);
+			_game.WaitFor(() => ship.Roles.Count == 2);
 			_game.Frames(2);
 			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CrewToolbox.Descendants.OfType<ListItem>().Last().PerformClick());
 			Hud.Press(_game, ViKey.T);
-			InGameDevToolsTests.PressOver(_game, scout, new IntVector2(2, -2), MouseButton.Left);
-			_game.WaitFor(() => Ships.Parts.Crew.CrewSource.GetOnPart(scout.Parts[new IntVector2(2, -2)])!.Role == scout.Roles[1]);
+			InGameDevToolsTests.PressOver(_game, ship, new IntVector2(0, 2), MouseButton.Left);
+			_game.WaitFor(() => Ships.Parts.Crew.CrewSource.GetOnPart(ship.Parts[new IntVector2(0, 2)])!.Role == ship.Roles[1]);
 			_game.Run(() => ShipJobs.Root.Gui.ShipGui.CloseOpenToolboxes());
 
 			// The squad of the crew member at the cockpit set to priority 0 for the cockpit's job: the other squad's crew man it.
-			var cockpit = _game.Run(() => scout.Parts[new IntVector2(1, 0)].Components.OfType<Ships.Parts.Crew.PartCrew>().Single());
+			var cockpit = _game.Run(() => ship.Parts[new IntVector2(0, 0)].Components.OfType<Ships.Parts.Crew.PartCrew>().Single());
 			var job = _game.Run(() => cockpit.GetJobs().OfType<Ships.Crew.Jobs.PartCrewJob>().Single());
 			_game.WaitFor(() => job.ArrivedCrew.Count == 1);
 			var squad = _game.Run(() => job.ArrivedCrew[0].Role!);
 			_game.Run(() =>
 			{
-				using var rui = Ships.Roles.RoleUpdateInfo.Alloc(scout);
+				using var rui = Ships.Roles.RoleUpdateInfo.Alloc(ship);
 				rui.SetPriority(squad, cockpit.Rules.PriorityKey, 0);
 				ShipJobs.Root.NetManager.EnqueueInput(new Game.Multiplayer.MPInputs.MPUpdateRoleInput(rui));
 			});
