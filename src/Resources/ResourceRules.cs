@@ -107,8 +107,8 @@ internal class ResourceRules
 	/// <summary>An amount of this resource in rich text: its icon and the amount.</summary>
 	public string GetXmlResourceString(int amount) => $"{TextIconXml}{amount:n0}";
 
-	/// <summary>A cost in this resource in rich text.</summary>
-	public string GetXmlResourceCostString(int cost) => GetXmlResourceString(cost);
+	/// <summary>A cost in this resource in rich text; a negative cost is a refund, shown without its sign after a "+".</summary>
+	public string GetXmlResourceCostString(int cost) => cost < 0 ? $"{TextIconXml}+{-cost:n0}" : GetXmlResourceString(cost);
 
 	/// <summary>
 	/// A cost in this resource in rich text, with the amount shown as bad when less than the cost
@@ -117,7 +117,7 @@ internal class ResourceRules
 	public string GetXmlResourceCostString(int cost, int available)
 	{
 		if (cost <= available)
-			return GetXmlResourceString(cost);
+			return GetXmlResourceCostString(cost);
 		return $"{TextIconXml}<bad>{cost:n0}</bad>";
 	}
 

@@ -344,6 +344,19 @@ namespace Garvetix.Tests
 			Assert.Contains(Line("BillOfSale/RefundsSubtotalFmt", -thruster), tip);
 			Assert.EndsWith(Line("BillOfSale/TotalRefundFmt", armor - thruster), tip);
 
+			// With free build off, the bill is in metal: the thruster's salvage, a refund, reads with a "+" as credits do.
+			ShipJobs.SetFreeBuild(_game, false);
+			_game.Frames(2);
+			tip = _game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip").ToolTips.CurrentTextProvider!.Text);
+			var metal = _game.Run(() => GameApp.Rules.Resources.Single(r => r.ID.ToString() == "garvetix.metal"));
+			int armorMetal = _game.Run(() => ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.armor").Resources.Single().amount);
+			int thrusterMetal = _game.Run(() => Root.Sim.Nuggets.GetExpectedResourceDrop(metal.ID, ship.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.thruster"), true));
+			string MetalLine(string key, string amount) => _game.Run(() => Localization.Strings.FormatText(key, metal.TextIconXml + amount));
+			Assert.Contains(MetalLine("BillOfSale/ExpensesSubtotalFmt", armorMetal.ToString()), tip);
+			Assert.Contains(MetalLine("BillOfSale/RefundsSubtotalFmt", "+" + thrusterMetal), tip);
+			Assert.EndsWith(MetalLine("BillOfSale/TotalRefundFmt", "+" + (thrusterMetal - armorMetal)), tip);
+			ShipJobs.SetFreeBuild(_game, true);
+
 			_game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/CancelAllTip").PerformClick());
 			_game.WaitFor(() => ShipJobs.Blueprints(ship).SequenceEqual(ShipJobs.Parts(ship)));
 			_game.Run(() => blueprints.IsSelected = false);
