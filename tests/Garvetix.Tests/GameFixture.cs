@@ -53,12 +53,15 @@ namespace Garvetix.Tests
 				folders.RemoveAt(folders.Count - 1);
 			strings.GetField("s_availableLanguages", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 			// The settings are static: a program started after another one here starts with their defaults (its
-			// settings file sets the rest), and with no key held, as in a process of its own.
+			// settings file sets the rest), as in a process of its own.
 			foreach (var field in typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Where(f => !f.IsLiteral && !f.IsInitOnly))
 				field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 			typeof(Settings).TypeInitializer!.Invoke(null, null);
-			foreach (Halfling.Input.ViKey key in Enum.GetValues(typeof(Halfling.Input.ViKey)))
-				App.Keyboard?.SetKeyDown(key, false);
+			// So is the engine's input, which the game's static input bindings are made with: a program started after
+			// another one here starts with no key or mouse button held and the mouse at the window's corner, as in a
+			// process of its own (the view takes no wheel while the mouse is out of the window).
+			App.Input.ClearAllInputs();
+			App.Mouse.MoveTo(Halfling.Geometry.IntVector2.Zero);
 			// The network messenger of an earlier program here was shut down when it ended: this one makes its own.
 			typeof(GameApp).GetField("s_messenger", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 			// The texts of an earlier program here (its parts' tooltips) would be asked again when this one
