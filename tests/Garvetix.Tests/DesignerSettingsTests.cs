@@ -31,6 +31,10 @@ namespace Garvetix.Tests
 		{
 			_game = fixture.Game;
 			_ship = fixture.Ship;
+			// Each test starts in free build, with no toolbox open and the fixture's ship selected alone, whatever a test that
+			// failed before it left (with another ship left selected, the view may be elsewhere and the fixture's ship off the screen).
+			_game.Run(() => { Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.SelectSingleShip(_ship); });
+			ShipJobs.SetFreeBuild(_game, true);
 		}
 
 		static GameRoot Root => ShipJobs.Root;
@@ -145,8 +149,6 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => ShipJobs.Parts(ship).Contains("garvetix.crew_quarters@(4, 0)"));
 			Assert.Equal(structure.Append("garvetix.cockpit@(0, 0)").Append("garvetix.crew_quarters@(4, 0)").OrderBy(s => s), _game.Run(() => ShipJobs.Parts(ship)));
 			FlipInDesignerTab("GrabLeavesCorridors");
-			// The fixture's ship is selected again, as the class's other tests leave it.
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 
 		[Fact]
@@ -167,7 +169,6 @@ namespace Garvetix.Tests
 			// Undone, for the other tests of the ship.
 			Press(ViKey.LeftControl, ViKey.Z);
 			_game.WaitFor(() => _ship.ConstructionManager.QueuedPartConstructions.Count == 0 && !ShipJobs.Parts(_ship).Contains("garvetix.armor@(2, 4)"));
-			ShipJobs.SetFreeBuild(_game, true);
 		}
 
 		[Fact]
@@ -271,9 +272,6 @@ namespace Garvetix.Tests
 			FlipInDesignerTab(toggles);
 			EditBlueprintsAndCancelAll(false, new Vector2(1350, 750));
 			FlipInDesignerTab(toggles);
-			ShipJobs.SetFreeBuild(_game, true);
-			// The fixture's ship is selected again, as the class's other tests leave it.
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 
 		/// <summary>The Designer tab's rows of parts set to this choice.</summary>
@@ -392,7 +390,6 @@ namespace Garvetix.Tests
 			Assert.Equal(500, _game.Run(() => ship.Metadata.DefaultAttackRadius.Confirmed));
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = false);
 			File.Delete(path);
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 
 		[Fact]
@@ -406,7 +403,6 @@ namespace Garvetix.Tests
 			Assert.Equal(_game.Run(() => ship.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cockpit").Location), _game.Run(() => ship.DecalLayers[1].Single().Location));
 			_game.Run(() => Settings.LoadBlueprintPaint = false);
 			File.Delete(path);
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 
 		[Fact]
@@ -430,7 +426,6 @@ namespace Garvetix.Tests
 			}
 			_game.Run(() => Settings.LoadBlueprintCrew = Settings.LoadBlueprintResources = false);
 			File.Delete(path);
-			_game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(_ship));
 		}
 	}
 }
