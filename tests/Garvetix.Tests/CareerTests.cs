@@ -446,12 +446,15 @@ namespace Garvetix.Tests
 		}
 	}
 
-	/// <summary>Careers of their own, whose player builds with metal bought from the station, hires its crew for the new berths and trades with it still, or has a part taken apart.</summary>
+	/// <summary>Careers of their own, whose player builds with metal bought from the station, hires its crew for the new berths and trades with it still, builds with metal floating off the ship, or has a part taken apart.</summary>
 	public class CareerBuildAndHireTests
 	{
 		static GameRoot Root => CareerGame.Current!;
 
-		/// <summary>The player's ship selected and zoomed in on, its build toolbox open on blueprints.</summary>
+		/// <summary>
+		/// The player's ship selected and zoomed in on, its build toolbox open on blueprints, which pauses the game, once no other
+		/// ship flies over it (the career's patrols pass by): a ship over the cells of a new part blocks its construction.
+		/// </summary>
 		static void OpenTheBuildToolboxOnBlueprints(GameFixture game, Ships.Ship player)
 		{
 			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
@@ -464,6 +467,7 @@ namespace Garvetix.Tests
 			}
 			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
+			game.WaitFor(() => Root.Sim.Ships.All(s => s == player || s.DetWorldBoundingCircle.DistanceTo(player.DetWorldBoundingCircle) > 5), TimeSpan.FromSeconds(60));
 			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
 		}
 
@@ -519,16 +523,19 @@ namespace Garvetix.Tests
 
 			// Crew quarters laid as a blueprint behind the hold, zoomed in on the ship, and constructed; the game, paused while
 			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it,
-			// from outside through the airlock, coming back aboard for oxygen on the way.
+			// from outside through the airlock.
 			OpenTheBuildToolboxOnBlueprints(game, player);
 			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
 			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
 			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
+			// Loose metal floating within the crew's reach (some may float about the station) goes into the build too.
+			int loose = game.Run(() => Root.Sim.Nuggets.Where(n => n.ResourceType == metal).Sum(n => n.Quantity));
 			game.Run(() => construct.PerformClick());
 			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
 			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
 				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(300));
-			Assert.Equal(0, game.Run(Metal));
+			// The hold's metal is spent on it, all but what loose metal gave.
+			Assert.InRange(game.Run(Metal), 0, loose);
 
 			// The hire tab hires two for the new berths, each for the hire cost; then the ship is full.
 			window = CareerComms.Hail(game, "CommWindow/HireCrew");
@@ -549,6 +556,35 @@ namespace Garvetix.Tests
 			money = game.Run(() => Root.LocalPlayerMoney);
 			game.Run(() => CareerComms.TradeBtn(window, fuel, "CommWindow/SellFmt").PerformClick());
 			game.WaitFor(() => Root.LocalPlayerMoney == money + GameApp.Rules.GetResourceRules(fuel).BuyPrice);
+		}
+
+		[Fact]
+		public void MetalFloatingFortyUnitsOffTheShipIsFetchedByTheCrewAndBuildsCrewQuarters()
+		{
+			using var career = new CareerGame();
+			GameFixture game = career.Game;
+			var player = game.Run(() => CareerGame.Player);
+			var metal = new ID<Resources.ResourceRules>("garvetix.metal");
+			var at = new Halfling.Geometry.IntVector2(0, 6);
+
+			// Four nuggets of 10 metal, what crew quarters and their two doors cost, float 40 units off the ship's bounds,
+			// on its far side from the station; the crew fly out for them and back within their oxygen.
+			game.Run(() =>
+			{
+				var bounds = player.DetWorldBoundingCircle;
+				var away = (bounds.Center - CareerComms.Station.DetWorldCenter).Normalize();
+				for (int i = 0; i < 4; i++)
+					Root.Sim.Nuggets.AddNugget(new Resources.Nugget(metal, 10, bounds.Center + away * (bounds.Radius + 40 + i), default));
+			});
+			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+			OpenTheBuildToolboxOnBlueprints(game, player);
+			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
+			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
+			game.Run(() => construct.PerformClick());
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
+				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(120));
 		}
 	}
 

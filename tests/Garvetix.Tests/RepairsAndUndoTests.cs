@@ -191,18 +191,31 @@ namespace Garvetix.Tests
 		[Fact]
 		public void ACrewMemberRepairingFarOutsideHeadsBackForTheAirlockWhenItsOxygenRunsLowAndDiesOutThereOnceItsShipIsDeleted()
 		{
-			// The armor lies farther from the airlock than half a tank of oxygen flies. At double speed, the crew fly out to
+			// A tank of a tenth of the rules' duration, so that the armor lies farther from the airlock than half a tank of
+			// oxygen flies (a full tank reaches farther than any job sends the crew). At double speed, the crew fly out to
 			// repair it and, at the warning level, leave it for the oxygen at the airlock.
-			var (ship, _) = RepairArmorOutside(20);
-			_game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
-			_game.WaitFor(() => ship.Crew.Assigned.Any(c => c.Job is Ships.Crew.Jobs.RefillO2Job), TimeSpan.FromSeconds(60));
-			Assert.True(_game.Run(() => ship.Crew.Assigned.Where(c => c.Job is Ships.Crew.Jobs.RefillO2Job).All(c =>
-				c.SpaceCrew!.Oxygen <= c.Rules.OxygenWarningLevel && c.Destination.Part is { } part && part.Ship == ship && part.Rules.ID.ToString() == "garvetix.airlock")));
+			var tank = _game.Run(() => GameApp.Rules.Crew.OxygenDuration);
+			_game.Run(() => GameApp.Rules.Crew.OxygenDuration = (float)tank / 10);
+			try
+			{
+				var (ship, _) = RepairArmorOutside(20);
+				_game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
+				_game.WaitFor(() => ship.Crew.Assigned.Any(c => c.Job is Ships.Crew.Jobs.RefillO2Job), TimeSpan.FromSeconds(60));
 
-			// The ship deleted meanwhile, the crew outside run out of oxygen and die, and the game goes on.
-			_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(new[] { ship })));
-			_game.WaitFor(() => !Root.Sim.Ships.Any());
-			_game.WaitFor(() => Root.Sim.Crew.InSpace.Count == 0);
+				// The ship deleted meanwhile, the crew outside run out of oxygen and die, and the game goes on.
+				Assert.True(_game.Run(() =>
+				{
+					Root.NetManager.EnqueueInput(new Modes.Creative.MPInputs.MPDeleteObjectsInput(new[] { ship }));
+					return ship.Crew.Assigned.Where(c => c.Job is Ships.Crew.Jobs.RefillO2Job).All(c =>
+						c.SpaceCrew!.Oxygen <= c.Rules.OxygenWarningLevel && c.Destination.Part is { } part && part.Ship == ship && part.Rules.ID.ToString() == "garvetix.airlock");
+				}));
+				_game.WaitFor(() => !Root.Sim.Ships.Any());
+				_game.WaitFor(() => Root.Sim.Crew.InSpace.Count == 0);
+			}
+			finally
+			{
+				_game.Run(() => GameApp.Rules.Crew.OxygenDuration = tank);
+			}
 		}
 
 		[Fact]
