@@ -471,6 +471,26 @@ namespace Garvetix.Tests
 			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
 		}
 
+		/// <summary>
+		/// Crew quarters laid as a blueprint at a cell of the player's ship, zoomed in on it, and constructed; the game, paused while
+		/// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it, from
+		/// outside through the airlock. Gives the metal that floated loose when Construct was clicked.
+		/// </summary>
+		static int BuildCrewQuarters(GameFixture game, Ships.Ship player, Halfling.Geometry.IntVector2 at, TimeSpan timeout)
+		{
+			var metal = new ID<Resources.ResourceRules>("garvetix.metal");
+			OpenTheBuildToolboxOnBlueprints(game, player);
+			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
+			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
+			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
+			int loose = game.Run(() => Root.Sim.Nuggets.Where(n => n.ResourceType == metal).Sum(n => n.Quantity));
+			game.Run(() => construct.PerformClick());
+			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
+			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
+				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, timeout);
+			return loose;
+		}
+
 		[Fact]
 		public void AnArmorPlateErasedAndConstructedIsTakenApartByTheCrewFromOutsideAndItsMetalComesBack()
 		{
@@ -521,20 +541,9 @@ namespace Garvetix.Tests
 			Assert.Equal(money - bought * GameApp.Rules.GetResourceRules(metal).BuyPrice, game.Run(() => Root.LocalPlayerMoney));
 			game.Run(() => window.CloseButton.PerformClick());
 
-			// Crew quarters laid as a blueprint behind the hold, zoomed in on the ship, and constructed; the game, paused while
-			// blueprints are laid, goes on once the build toolbox is closed, and the crew carry the metal there and build it,
-			// from outside through the airlock.
-			OpenTheBuildToolboxOnBlueprints(game, player);
-			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
-			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
-			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
-			// Loose metal floating within the crew's reach (some may float about the station) goes into the build too.
-			int loose = game.Run(() => Root.Sim.Nuggets.Where(n => n.ResourceType == metal).Sum(n => n.Quantity));
-			game.Run(() => construct.PerformClick());
-			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
-			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
-				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(300));
-			// The hold's metal is spent on it, all but what loose metal gave.
+			// Crew quarters built behind the hold; loose metal floating within the crew's reach (some may float about the
+			// station) goes into the build too, and the hold's metal is spent on it, all but what loose metal gave.
+			int loose = BuildCrewQuarters(game, player, at, TimeSpan.FromSeconds(300));
 			Assert.InRange(game.Run(Metal), 0, loose);
 
 			// The hire tab hires two for the new berths, each for the hire cost; then the ship is full.
@@ -577,14 +586,7 @@ namespace Garvetix.Tests
 					Root.Sim.Nuggets.AddNugget(new Resources.Nugget(metal, 10, bounds.Center + away * (bounds.Radius + 40 + i), default));
 			});
 			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
-			OpenTheBuildToolboxOnBlueprints(game, player);
-			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
-			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
-			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
-			game.Run(() => construct.PerformClick());
-			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = false);
-			game.WaitFor(() => player.Parts.Any(p => p.Rules.ID.ToString() == "garvetix.crew_quarters" && p.Location == at && !p.IsUnderConstruction)
-				&& player.ConstructionManager.QueuedPartConstructions.Count == 0, TimeSpan.FromSeconds(120));
+			BuildCrewQuarters(game, player, at, TimeSpan.FromSeconds(120));
 		}
 	}
 
