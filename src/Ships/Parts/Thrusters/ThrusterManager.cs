@@ -74,10 +74,11 @@ internal partial class ThrusterManager : PermanentShipComponent, IEnumerable<Thr
 
     public Vector3 CalculateDesiredWRF(Vector3 desiredWRF, bool useUnrampedActivationRanges = false)
     {
-        // Rotates from world frame into ship frame by the negated deterministic rotation. The
-        // second SinCos swaps its outputs, which turns the result back by the opposite angle.
+        // Rotates from world frame into ship frame by the negated deterministic rotation, and the
+        // result back by the opposite angle. Both SinCos calls swap their outputs, which the
+        // formulas below expect.
         var rot = -(float)Ship.DetRotation;
-        Mathx.SinCos(rot, out var sin, out var cos);
+        Mathx.SinCos(rot, out var cos, out var sin);
         var desiredWSF = new Vector3(desiredWRF.X * sin - desiredWRF.Y * cos,
             desiredWRF.X * cos + desiredWRF.Y * sin,
             desiredWRF.Z);
