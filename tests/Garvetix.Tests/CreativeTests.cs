@@ -123,6 +123,13 @@ namespace Garvetix.Tests
 			var ship = _game.Run(() => Root.Sim.Ships.Last());
 			Assert.Equal("Scout", ship.Metadata.PlainShipName);
 			Assert.True(_game.Run(() => ToScreen(ship.WorldCenter).DistanceTo(new Vector2(1000, 300))) < 20);
+			// Its bounding circle, under which the game finds it, holds every corner of its parts.
+			var circle = _game.Run(() => ship.DetWorldBoundingCircle.Inflate(0.001f));
+			foreach (var rect in _game.Run(() => ship.Parts.Select(p => (Rect)p.PhysicalRect).ToArray()))
+				foreach (var corner in new[] { rect.TopLeft, rect.TopRight, rect.BottomLeft, rect.BottomRight })
+					Assert.True(_game.Run(() => circle.Contains(ship.DetTransformPointToWorld(corner))), $"{corner} lies out of {circle}");
+			var leftmost = _game.Run(() => ship.DetTransformPointToWorld(ship.Parts.Select(p => ((Rect)p.PhysicalRect).Center).OrderBy(c => c.X).First()));
+			Assert.Same(ship, _game.Run(() => Root.Sim.Ships.DetFindUnderPoint(leftmost)));
 		}
 
 		[Fact]

@@ -1413,19 +1413,19 @@ namespace Garvetix.Ships.Parts
 		}
 
 		/// <summary>
-		/// Returns true when the cell is empty or the part there does not cover it with its
-		/// bounding rect, so "not in part" reads as occupied; the corner tests above add a corner
-		/// only when every neighbour cell is covered.
+		/// Returns true when a part covers the cell with its bounding rect, and false when the cell
+		/// is empty or not covered; the corner tests above add a corner only when none of its
+		/// outer neighbour cells is covered.
 		/// </summary>
 		private bool IsPointInPart( int x, int y )
 		{
 			if( this[x, y, PartRectType.Normal] is TPart part )
 			{
 				var rect = part.GetRect( part.Rules.BoundingRectType );
-				return !rect.Contains( new IntVector2( x, y ) );
+				return rect.Contains( new IntVector2( x, y ) );
 			}
 			else
-				return true;
+				return false;
 		}
 
 		protected void AddPart( TPart part, Action onAddedBeforeEvents = null )
