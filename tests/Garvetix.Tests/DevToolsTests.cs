@@ -230,6 +230,13 @@ namespace Garvetix.Tests
 				Directory.SetCurrentDirectory(s_copy);
 			});
 			CreativeTests.StartNewGame(Game);
+			// Zoomed in, so that a cell of a ship is some pixels wide and the debug keys' mouse lands in the cell it aims at.
+			for (int i = 0; i < 10; i++)
+			{
+				Game.Run(() => App.Input.Mouse.Scroll(1));
+				Game.Frames(1);
+			}
+			Game.Frames(30);
 		}
 
 		public static string DataFolder => Path.Combine(s_copy, "Data");
