@@ -106,12 +106,12 @@ namespace Garvetix.Tests
 			_game.WaitFor(() => !Root.ShowMap && Root.MapDisplayFactor == 0);
 		}
 
-		/// <summary>The Scout from the library and, 10 units ahead of it, an FTL gate.</summary>
+		/// <summary>The Scout from the library and, 12 units ahead of it, an FTL gate (a Scout too: their circles, of about 5.7, do not overlap).</summary>
 		(Ship scout, Ship gate) PlaceScoutBeforeGate(Vector2 at)
 		{
 			ShowSim();
 			var scout = PlaceScout(at);
-			var gate = PlaceDoodad("Doodads/FtlGate", _game.Run(() => ShipJobs.ToScreen(scout.WorldCenter + new Vector2(0, -10))));
+			var gate = PlaceDoodad("Doodads/FtlGate", _game.Run(() => ShipJobs.ToScreen(scout.WorldCenter + new Vector2(0, -12))));
 			return (scout, gate);
 		}
 
