@@ -184,8 +184,8 @@ namespace Garvetix.Tests
 			Unpause();
 			var ship = PlaceScout(new Vector2(700, 300));
 			int parts = _game.Run(() => ship.Parts.Count);
-			// A ctrl-click on one of its parts selects the part.
-			var part = _game.Run(() => ship.Parts.Where(p => p.Size == new IntVector2(2, 2)).OrderBy(p => p.WorldCenter.DistanceTo(ship.WorldCenter)).Last());
+			// A ctrl-click on one of its parts selects the part: its FTL drive, as without its cockpit the ship would be debris, which the auto-builder leaves.
+			var part = _game.Run(() => ship.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.ftl_drive"));
 			ClickAt(_game.Run(() => Root.Sim.Viewport.TransformScreenPointFromWorld(part.WorldCenter)), MouseButton.Left, ViKey.Control);
 			Assert.Equal(new object[] { part }, _game.Run(() => Root.Sim.PlayerInput.SelectedParts.Cast<object>().ToArray()));
 			_game.Run(() => TestWidgets.FindButton(OpenCardMenu(true).MenuBox, "CreativeMode/PartDestruct").PerformClick());
