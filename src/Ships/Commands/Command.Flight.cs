@@ -10,7 +10,9 @@ namespace Garvetix.Ships.Commands
 		/// Flies the ship towards dest and turns it to rotation there. origin is where the command
 		/// leads (dest may have been moved off it to steer round obstacles). Position adjusting
 		/// starts once the ship is within the target-reached distance of origin, and rotation
-		/// adjusting once it is also slow enough; until then the ship turns to face its travel.
+		/// adjusting once it is also slow enough; until then the ship turns to face its travel. A
+		/// ship that cannot thrust backwards and has no rotation to take is left to its braking
+		/// flight all the way, and comes to rest wherever that stops it.
 		/// </summary>
 		/// <param name="targetVelocity">World velocity to match at the destination (a moving target's).</param>
 		/// <param name="velocityMagnitude">Highest speed to fly at relative to targetVelocity; 0 for no limit.</param>
@@ -20,7 +22,10 @@ namespace Garvetix.Ships.Commands
 		{
 			Vector2 center = Ship.DetWorldCenter;
 			float reachedDist = Ship.WorldBoundingRadius * 2 * Ship.Rules.TargetReachedDistanceSizeRatio;
-			if (!adjustingPosition && center.DistanceSquaredTo(origin) <= reachedDist.Squared())
+			// Adjusting, such a ship would hold the heading it comes in with (a move order locks it)
+			// while it is still turning round to brake, and every turn back thrusts it off the spot.
+			bool brakesOnly = rotation == null && !noMomentum && GetTurnRoundStoppingSpeed(center.DistanceTo(dest)) != null;
+			if (!adjustingPosition && !brakesOnly && center.DistanceSquaredTo(origin) <= reachedDist.Squared())
 				adjustingPosition = true;
 			// A ship pushed or drifted far from the spot flies back to it as to a new one.
 			else if (adjustingPosition && center.DistanceSquaredTo(origin) > (Ship.WorldBoundingRadius * 2 * Ship.Rules.TargetResetDistanceSizeRatio).Squared())
@@ -36,7 +41,7 @@ namespace Garvetix.Ships.Commands
 			// face a spot it has overshot.
 			Direction? desiredRot;
 			bool turns = true;
-			if (adjustingRotation || center.DistanceSquaredTo(dest) <= reachedDist.Squared())
+			if (adjustingRotation || !brakesOnly && center.DistanceSquaredTo(dest) <= reachedDist.Squared())
 				desiredRot = rotation;
 			else if (adjustingPosition)
 				desiredRot = null;
