@@ -94,7 +94,10 @@ namespace Garvetix.Modes.Career.TradeRoutes
 					continue;
 				}
 
-				if (ship.DetWorldCenter.DistanceTo(dest.DetWorldCenter) <= Rules.DestinationReachedDistance
+				// At its stop, as AIHaltForCommsModule counts it: near where its follow order takes it,
+				// off the destination's center by both ships' bounding radii and more.
+				if (ship.Commands.CurConfirmedCommand is FollowCommand follow && follow.Target == dest
+					&& ship.DetWorldCenter.DistanceTo(follow.GetDestination().loc) <= Rules.DestinationReachedDistance
 					&& ship.Physics.Body.LinearVelocity.Length() <= Rules.DestinationReachedSpeed)
 				{
 					if (!info.HasTraded)
