@@ -24,7 +24,8 @@ namespace Garvetix.Ships.Commands
 			float reachedDist = Ship.WorldBoundingRadius * 2 * Ship.Rules.TargetReachedDistanceSizeRatio;
 			// Adjusting, such a ship would hold the heading it comes in with (a move order locks it)
 			// while it is still turning round to brake, and every turn back thrusts it off the spot.
-			bool brakesOnly = rotation == null && !noMomentum && GetTurnRoundStoppingSpeed(center.DistanceTo(dest)) != null;
+			float? turnRoundStoppingSpeed = noMomentum ? null : GetTurnRoundStoppingSpeed(center.DistanceTo(dest));
+			bool brakesOnly = rotation == null && turnRoundStoppingSpeed != null;
 			if (!adjustingPosition && !brakesOnly && center.DistanceSquaredTo(origin) <= reachedDist.Squared())
 				adjustingPosition = true;
 			// A ship pushed or drifted far from the spot flies back to it as to a new one.
@@ -45,7 +46,7 @@ namespace Garvetix.Ships.Commands
 				desiredRot = rotation;
 			else if (adjustingPosition)
 				desiredRot = null;
-			else if (!noMomentum && GetTurnRoundStoppingSpeed(center.DistanceTo(dest)) is float stoppingSpeed)
+			else if (turnRoundStoppingSpeed is float stoppingSpeed)
 				turns = TryGetForwardThrustRotation(dest - center, targetVelocity, stoppingSpeed, rotation, out desiredRot);
 			else
 				desiredRot = center.DirectionTo(dest) - (float)Ship.FlightDirection;
