@@ -57,6 +57,13 @@ namespace Garvetix.Tests
 
 		static Vector2 MapToScreen(Vector2 world) => Root.Map.Viewport.TransformScreenPointFromWorld(world);
 
+		/// <summary>Centres the galaxy map's view on a node, as the map's focus on a node does.</summary>
+		void CentreMapOn(GalaxyMap.MapNode node)
+		{
+			_game.Run(() => Root.Map.ViewController.FocusOn(node));
+			_game.WaitFor(() => MapToScreen(node.Location).DistanceTo(new Vector2(800, 450)) < 1);
+		}
+
 		/// <summary>Opens the galaxy map and selects the map tool whose button has this tooltip.</summary>
 		void OpenMapTool(string tip)
 		{
@@ -402,6 +409,8 @@ namespace Garvetix.Tests
 			int count = _game.Run(() => map.Nodes.NodeCount);
 			// A click on empty space makes a node there, named by the rules' generator and joined to the nodes near it.
 			var leftmost = _game.Run(() => map.Nodes.OrderBy(n => n.Location.X).First());
+			// The view is centred on it, so that the points beside it are on the screen wherever the map put it.
+			CentreMapOn(leftmost);
 			var at = leftmost.Location - new Vector2(250, 0);
 			ClickAt(_game.Run(() => MapToScreen(at)));
 			_game.WaitFor(() => map.Nodes.NodeCount == count + 1);
@@ -438,6 +447,7 @@ namespace Garvetix.Tests
 			ClickAt(_game.Run(() => MapToScreen(node.Location)), MouseButton.Right, ViKey.Control);
 			_game.WaitFor(() => map.Nodes.NodeCount == count);
 			Assert.False(_game.Run(() => map.Nodes.ContainsNode(node)));
+			CentreMapOn(_game.Run(() => Root.CurrentMapNode));
 			ClickAt(_game.Run(() => MapToScreen(Root.CurrentMapNode.Location)), MouseButton.Right, ViKey.Control);
 			_game.Frames(5);
 			Assert.Equal(count, _game.Run(() => map.Nodes.NodeCount));
