@@ -453,9 +453,10 @@ namespace Garvetix.Tests
 
 		/// <summary>
 		/// The player's ship selected and zoomed in on, its build toolbox open on blueprints, which pauses the game, once no other
-		/// ship flies over it (the career's patrols pass by): a ship over the cells of a new part blocks its construction.
+		/// ship flies over the cells to be built or taken apart (the career's patrols pass by): a ship over them blocks the work, as
+		/// the construction tests it.
 		/// </summary>
-		static void OpenTheBuildToolboxOnBlueprints(GameFixture game, Ships.Ship player)
+		static void OpenTheBuildToolboxOnBlueprints(GameFixture game, Ships.Ship player, Halfling.Geometry.IntRect cells)
 		{
 			game.Run(() => Root.Sim.PlayerInput.SelectSingleShip(player));
 			game.Run(() => Root.Sim.Camera.ViewController.FocusOn(player));
@@ -467,7 +468,7 @@ namespace Garvetix.Tests
 			}
 			game.Run(() => Root.Gui.ShipGui.BuildButton.IsSelected = true);
 			game.WaitFor(() => Root.Gui.ShipGui.BuildToolbox.SelfActive);
-			game.WaitFor(() => Root.Sim.Ships.All(s => s == player || s.DetWorldBoundingCircle.DistanceTo(player.DetWorldBoundingCircle) > 5), TimeSpan.FromSeconds(60));
+			game.WaitFor(() => !Ships.ShipUpdateInfo.TestBlockage(player, cells, true), TimeSpan.FromSeconds(60));
 			game.Run(() => ShipJobs.ByTip<ToggledImageButton>("BuildBox/BlueprintsTip").IsSelected = true);
 		}
 
@@ -479,7 +480,7 @@ namespace Garvetix.Tests
 		static int BuildCrewQuarters(GameFixture game, Ships.Ship player, Halfling.Geometry.IntVector2 at, TimeSpan timeout)
 		{
 			var metal = new ID<Resources.ResourceRules>("garvetix.metal");
-			OpenTheBuildToolboxOnBlueprints(game, player);
+			OpenTheBuildToolboxOnBlueprints(game, player, new Halfling.Geometry.IntRect(at, new Halfling.Geometry.IntVector2(2, 2)));
 			ShipJobs.Place(game, player, "Systems", "Parts/CrewQuarters", at);
 			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
 			game.WaitFor(() => ShipJobs.Blueprints(player).Contains("garvetix.crew_quarters@" + at) && construct.SelfInputActive);
@@ -505,7 +506,7 @@ namespace Garvetix.Tests
 
 			// At double speed, the armor is erased from the blueprints and the removal constructed.
 			game.Run(() => ShipJobs.ByTip<Button>("Hud/IncreaseSpeedTip").PerformClick());
-			OpenTheBuildToolboxOnBlueprints(game, player);
+			OpenTheBuildToolboxOnBlueprints(game, player, new Halfling.Geometry.IntRect(at, Halfling.Geometry.IntVector2.One));
 			game.Run(() => ShipJobs.ByTip<ImageListItem>("BuildBox/EraseTip").IsSelected = true);
 			ShipJobs.Click(game, ShipJobs.AtCell(game, player, (Halfling.Geometry.Vector2)at + new Halfling.Geometry.Vector2(0.5f, 0.5f)));
 			var construct = game.Run(() => ShipJobs.ByTip<ImageButton>("BuildBox/ConstructTip"));
