@@ -164,7 +164,8 @@ namespace Garvetix.Modes.Career
 
 		/// <summary>
 		/// A new career gives the player the starting money and reputation and puts the starter
-		/// ship, filled up with its fuel and crew, at the start node's spawn point.
+		/// ship, filled up with its fuel and crew, at the start node's spawn point, or as near it as
+		/// it overlaps no ship already there (the node's gates are spread around that point).
 		/// </summary>
 		public override void OnGameStarting(bool loaded)
 		{
@@ -177,7 +178,7 @@ namespace Garvetix.Modes.Career
 					_factionReputations[faction.ID] = Rules.StartingReputation;
 
 				Ship starter = Ship.Load(Init.StarterShipData, Init.StarterShipName, playerIndex: 0, centerOnZero: true, initializeToMax: true);
-				starter.WorldLocation = GetMapNodeData(Game.CurrentMapNode).SpawnPoint;
+				starter.WorldCenter = Generators.Simulation.ShipSpawner.GetSpawnLocation(Sim, GetMapNodeData(Game.CurrentMapNode).SpawnPoint, starter.WorldBoundingRadius, Sim.Rand);
 				Sim.Ships.Add(starter, giveDefaultCommand: true);
 			}
 		}
