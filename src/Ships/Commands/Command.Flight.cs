@@ -36,18 +36,19 @@ namespace Garvetix.Ships.Commands
 				adjustingRotation = true;
 
 			// While travelling, the ship faces where it goes (its flight direction forward), or, one
-			// that cannot thrust backwards, where its thrust is needed (round, to brake); once
+			// that cannot thrust backwards, where its thrust is needed (round, to brake) until it has
+			// slowed on the spot, since turning to a rotation at speed would drift it off; once
 			// adjusting rotation, it turns to the wanted rotation, or holds its own without one.
 			// In between, braking onto the spot, it holds its heading rather than swing round to
 			// face a spot it has overshot.
 			Direction? desiredRot;
 			bool turns = true;
-			if (adjustingRotation || !brakesOnly && center.DistanceSquaredTo(dest) <= reachedDist.Squared())
+			if (adjustingRotation || turnRoundStoppingSpeed == null && center.DistanceSquaredTo(dest) <= reachedDist.Squared())
 				desiredRot = rotation;
-			else if (adjustingPosition)
-				desiredRot = null;
 			else if (turnRoundStoppingSpeed is float stoppingSpeed)
 				turns = TryGetForwardThrustRotation(dest - center, targetVelocity, stoppingSpeed, rotation, out desiredRot);
+			else if (adjustingPosition)
+				desiredRot = null;
 			else
 				desiredRot = center.DirectionTo(dest) - (float)Ship.FlightDirection;
 
