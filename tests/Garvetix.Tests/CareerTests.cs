@@ -616,10 +616,10 @@ namespace Garvetix.Tests
 			Assert.True(game.Run(() => player.Commands.CurDisplayedCommand is Ships.Commands.AttackCommand a && a.Target == station));
 
 			// Its cannon fires on the station, which is no enemy, and a shell hits it: the player is wanted, and the bar
-			// shows the whole time.
+			// shows the whole time. (Another faction's patrol may hit the station first, which makes no one wanted.)
 			game.WaitFor(() => Root.Sim.Bullets.Any(b => b.SourceShip == player), TimeSpan.FromSeconds(60));
-			game.WaitFor(() => station.Parts.Sum(p => p.Health) < health, TimeSpan.FromSeconds(120));
-			game.WaitFor(() => ((CareerSimModeManager)Root.Sim.Mode).Wanted.IsLocalPlayerWanted && bar.SelfActive && bar.Value == 1);
+			game.WaitFor(() => ((CareerSimModeManager)Root.Sim.Mode).Wanted.IsLocalPlayerWanted && bar.SelfActive && bar.Value == 1, TimeSpan.FromSeconds(120));
+			Assert.True(game.Run(() => station.Parts.Sum(p => p.Health) < health));
 
 			// Once no ship of the player's is in their sight, the time runs down.
 			CareerGameOverTests.AbandonTheShip(game);
