@@ -39,8 +39,8 @@ namespace Garvetix.Ships.Commands
 			// that cannot thrust backwards, where its thrust is needed (round, to brake) until it has
 			// slowed on the spot, since turning to a rotation at speed would drift it off; once
 			// adjusting rotation, it turns to the wanted rotation, or holds its own without one.
-			// In between, braking onto the spot, it holds its heading rather than swing round to
-			// face a spot it has overshot.
+			// In between, braking onto the spot, a ship that can thrust backwards holds its heading
+			// rather than swing round to face a spot it has overshot.
 			Direction? desiredRot;
 			bool turns = true;
 			if (adjustingRotation || turnRoundStoppingSpeed == null && center.DistanceSquaredTo(dest) <= reachedDist.Squared())
