@@ -193,6 +193,27 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void QueuedMoveOrdersTakeAScoutThroughEachPointToTheLast()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			Select(ship);
+			var start = _game.Run(() => ship.WorldCenter);
+			var ahead = _game.Run(() => ship.WorldFlightDirection.Vector);
+			var points = new[] { start + ahead * 30, start + ahead * 30 + ahead.RotateAroundOrigin(Mathx.PI / 2) * 25, start };
+			// The move tool, and a click at each point with Shift held, which queues each after the last.
+			_game.Run(() => PickCommand("Hud/MoveTip"));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftShift, true));
+			foreach (var point in points)
+				Hud.Click(_game, _game.Run(() => Hud.ToScreen(point)));
+			_game.Run(() => App.Keyboard.SetKeyDown(ViKey.LeftShift, false));
+			_game.WaitFor(() => ship.Commands.ConfirmedCount == 3);
+			// Each order ends as the ship reaches its point, and it comes to rest at the last.
+			_game.WaitFor(() => ship.Commands.ConfirmedCount == 1, TimeSpan.FromSeconds(150));
+			_game.WaitFor(() => ship.WorldCenter.DistanceTo(start) < ship.WorldBoundingRadius && ship.Physics.Body.LinearVelocity.Length() < 0.5f, TimeSpan.FromSeconds(150));
+		}
+
+		[Fact]
 		public void TheTargetToolAimsTheSelectedWeaponsAtAPartAndHaltClearsTheTargets()
 		{
 			Reset();

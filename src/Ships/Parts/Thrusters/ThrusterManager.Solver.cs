@@ -10,12 +10,6 @@ namespace Garvetix.Ships.Parts.Thrusters;
 internal partial class ThrusterManager
 {
     /// <summary>
-    /// The number of passes over the thrusters that the solver makes; each pass moves every
-    /// thruster to its best level given the others.
-    /// </summary>
-    private const int SolverPasses = 16;
-
-    /// <summary>
     /// The push asked for when measuring the most the thrusters can give in one direction: far
     /// more than any ship reaches, so every useful thruster ends at its limit.
     /// </summary>
@@ -75,8 +69,9 @@ internal partial class ThrusterManager
 
         // Coordinate descent on the bounded least-squares problem: each thruster in turn takes the
         // level that best closes what is left, given the others. The order is the thrusters'
-        // fixed order, so every peer gets the same levels.
-        for (var pass = 0; pass < SolverPasses; pass++)
+        // fixed order, so every peer gets the same levels. The ship rules' ThrusterSolverIterations
+        // passes are made at most; each moves every thruster to its best level given the others.
+        for (var pass = 0; pass < Ship.Rules.ThrusterSolverIterations; pass++)
         {
             var changed = false;
             for (var i = 0; i < count; i++)
