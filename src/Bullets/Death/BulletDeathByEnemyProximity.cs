@@ -118,7 +118,7 @@ class BulletDeathByEnemyProximity : BaseBulletDeath, IBulletComponentFactor
 	bool DetectBullets(Circle searchArea)
 	{
 		using var tempList = TempList<Geo<BulletTargetable, Vector2>>.Alloc();
-		Sim.Bullets.TargetableBullets.FindIntersectsWith(searchArea, uint.MaxValue, null);
+		Sim.Bullets.TargetableBullets.FindIntersectsWith(searchArea, tempList, uint.MaxValue);
 
 		for (var i = 0; i < tempList.Count; i++)
 		{
