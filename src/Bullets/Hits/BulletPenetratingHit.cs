@@ -366,7 +366,7 @@ namespace Garvetix.Bullets.Hits
 			float prevPenRemaining = _penetrationRemaining;
 
 			DoHitEffect(null, null, null, null, null, sc,
-				_rules.HitCrew, worldPoint, penetrates: _rules.PenetratesBullets, prevPenRemaining, out bounce
+				_rules.HitCrew, worldPoint, penetrates: _rules.PenetratesCrew, prevPenRemaining, out bounce
 			);
 
 			if (!bounce && !_rules.PenetratesCrew)
