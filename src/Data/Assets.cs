@@ -137,7 +137,10 @@ class Assets : GuiRoot
 		// _loaded is volatile and set as the loader thread's last step, so once it reads true,
 		// Rules and the mod sets are fully assigned.
 		if (_loaded)
+		{
+			_loaded = false;
 			OnFinishedLoading();
+		}
 	}
 
 	private async void OnFinishedLoading()
