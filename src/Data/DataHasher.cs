@@ -103,7 +103,7 @@ internal static class DataHasher
             }
 
             // Recursively hash all subdirectories
-            foreach (string subdir in Directory.GetDirectories(path))
+            foreach (string subdir in Directory.GetDirectories(path).OrderBy(p => p, StringComparer.Ordinal))
             {
                 HashPath(subdir, md5);
             }
