@@ -194,7 +194,7 @@ namespace Garvetix.Data {
 			PropertyInfo valueProperty = keyValuePairType.GetProperty("Value")!;
 
 			var enumerable = (IEnumerable)obj;
-			int count = (int)type.GetProperty("Count")!.GetValue(obj, null)!;
+			int count = (int)(type.GetProperty("Count") ?? typeof(ICollection<>).MakeGenericType(keyValuePairType).GetProperty("Count"))!.GetValue(obj, null)!;
 
 			using var _ = progressTracker?.BeginSubOperation(count);
 			foreach (object keyValuePair in enumerable) {
