@@ -88,12 +88,19 @@ internal class ParticleEffectEditor : GuiRoot<LayoutBox>
       {
         if (File.Exists(filepath))
         {
-          var oFile = new OTFile(filepath);
-          var effect = App.ObjectTextSerializer.Read<ParticleEffectRules>(oFile);
-          _layers.Add(new Layer(effect, _effectNode, _layers.Count) {
-            Name = oFile.FilePath.FilenameWithoutExtension,
-            Filepath = oFile.FilePath
-          });
+          try
+          {
+            var oFile = new OTFile(filepath);
+            var effect = App.ObjectTextSerializer.Read<ParticleEffectRules>(oFile);
+            _layers.Add(new Layer(effect, _effectNode, _layers.Count) {
+              Name = oFile.FilePath.FilenameWithoutExtension,
+              Filepath = oFile.FilePath
+            });
+          }
+          catch (Exception ex)
+          {
+            Halfling.Logging.Logger.Log(ex.ToString());
+          }
         }
       }
     }
