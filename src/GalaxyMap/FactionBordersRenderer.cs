@@ -51,10 +51,10 @@ internal partial class FactionBordersRenderer : SceneComponent, IDisposable
 		RefreshQuads();
 		App.Graphics.Clear(null, null, 0);
 		StencilBufferMode oldStencilMode = App.Graphics.StencilBufferMode;
-		// Drawing with stencil Equal/Replace against reference 1 after clearing means overlapping
+		// Drawing with stencil NotEqual/Replace against reference 1 after clearing means overlapping
 		// quads draw each pixel only once, which stops shaded regions from getting darker where
 		// they overlap. The previous mode is restored afterwards.
-		App.Graphics.StencilBufferMode = new StencilBufferMode(1, 1, 1, StencilComparison.Equal, StencilModification.Replace);
+		App.Graphics.StencilBufferMode = new StencilBufferMode(1, 1, 1, StencilComparison.NotEqual, StencilModification.Replace);
 		App.Graphics.SetToMaterial(Rules.FactionBorderSprite);
 		_quads.Draw(App.Graphics);
 		App.Graphics.StencilBufferMode = oldStencilMode;
