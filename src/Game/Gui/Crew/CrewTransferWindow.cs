@@ -383,11 +383,11 @@ namespace Garvetix.Game.Gui.Crew
 			}
 			// Unselected crew are pulled in only when the amount is more than the selection; for
 			// example 5 with 3 selected takes 2 more.
-			bool allowDrastic = amount > (_selectCrewState?.SelectedCrew.Count ?? 0);
+			bool allowDrastic = amount > (_selectCrewState?.SelectedCrew.Count(c => c.HomeShip == fromShip) ?? 0);
 			var crewToTransfer = new List<CrewSoul>();
 			if (_selectCrewState != null)
 			{
-				var crew = new List<CrewSoul>(_selectCrewState.SelectedCrew.Where(CanReachAirlock));
+				var crew = new List<CrewSoul>(_selectCrewState.SelectedCrew.Where(c => c.HomeShip == fromShip && CanReachAirlock(c)));
 				crew.Sort(_CompareCrew);
 				for (; amount > 0 && crew.Count > 0; --amount)
 				{
