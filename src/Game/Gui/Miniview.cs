@@ -178,7 +178,7 @@ namespace Garvetix.Game.Gui
 			return result;
 		}
 		
-		Vector2 IViewControllerScene.WorldMouseLoc => Sim.WorldMouseLoc;
+		Vector2 IViewControllerScene.WorldMouseLoc => _viewport.TransformScreenPointToWorld(App.Mouse.Location);
 		SceneViewport IViewControllerScene.Viewport => _viewport;
 		/// <summary>
 		/// The zoom sound fades as the map display factor rises and is silent at 1.
@@ -216,11 +216,8 @@ namespace Garvetix.Game.Gui
 				// miniview never shows an unseen enemy.
 				if (attackTarget != null && !attackTarget.IsWithinSightOfLocalPlayer) attackTarget = null;
 
-				// The timer is cleared on every combat frame, so HideUnlessSticky inside this
-				// switch always hides at once. The 2-second value set below only matters after
-				// combat ends, when the non-combat path keeps showing the last enemy until it runs
-				// out.
-				_stickyTimeRemaining = 0;
+				// The 2-second value set below keeps showing the last enemy until it runs out, both
+				// in combat and after combat ends.
 				switch (Settings.MiniviewInCombatMode)
 				{
 					case MiniviewCombatMode.DontShow:
