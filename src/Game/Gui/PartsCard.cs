@@ -500,6 +500,7 @@ namespace Garvetix.Game.Gui {
 		void SetAutoThrust(bool autoThrust) {
 			Dictionary<Ship, HashSet<Part>> selectedThrusters = new();
 			foreach(Part part in Sim.PlayerInput.SelectedParts) {
+				if(!part.Ship.Commands.CanExecuteCommandsFromLocalPlayer) { continue; }
 				foreach(Thruster thruster in Thruster.GetAllOnPart(part)) {
 					if(!selectedThrusters.TryGetValue(thruster.Ship, out var set)) {
 						selectedThrusters.Add(thruster.Ship, set = new());
