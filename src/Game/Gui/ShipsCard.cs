@@ -1217,7 +1217,7 @@ namespace Garvetix.Game.Gui
             if (confirm)
             {
                 var input = new MPSelfDestructShipsInput(Sim.Mode.AllowUnlimitedSelfDestruct()
-                    ? Sim.PlayerInput.SelectedShips
+                    ? Sim.PlayerInput.SelectedCommandableShips
                     : Sim.PlayerInput.SelectedCommandExecutableShips);
                 Game.NetManager.EnqueueInput(input);
             }
