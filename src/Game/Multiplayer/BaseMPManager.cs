@@ -713,7 +713,7 @@ namespace Garvetix.Game.Multiplayer
                     (int signalTick, MPSignals signal) = _replaySignals.Peek();
                     if(signalTick != tick)
                         break;
-                    if(_localReplaySignals!.Contains(signal))
+                    if(_localReplaySignals!.Remove(signal))
                     {
                         _playerInfos[LocalPlayerID].Signals.Add(signal);
                         _replaySignals.Dequeue();
