@@ -159,14 +159,14 @@ class MPHostManager : BaseMPManager
 		// example, 60 s at scale 2 shows as 30 s.
 		_lobbyGameInfo.TimeRemaining = Sim.Mode.TimeRemaining is { } timeRemaining ? (TimeSpan)(timeRemaining / Sim.ClockScale.Confirmed) : null;
 
-		_lobbyProvider.Enable(LobbySubscriptions.None, null, _lobbyGameInfo);
+		_lobbyProvider?.Enable(LobbySubscriptions.None, null, _lobbyGameInfo);
 		LobbyInfoRefreshLoop();
 	}
 
 	protected override void OnGamePopped(object? sender, EventArgs? e)
 	{
 		// Setting _lobbyGameInfo to null is what ends LobbyInfoRefreshLoop on its next pass.
-		_lobbyProvider.DisableAndClear(true);
+		_lobbyProvider?.DisableAndClear(true);
 		_lobbyGameInfo = null;
 		base.OnGamePopped(sender, e);
 	}
@@ -204,7 +204,7 @@ class MPHostManager : BaseMPManager
 
 			if (needsUpdateInLobby)
 			{
-				_lobbyProvider.SetLocalLobbyGameInfo(_lobbyGameInfo);
+				_lobbyProvider?.SetLocalLobbyGameInfo(_lobbyGameInfo);
 			}
 
 			await App.Clock.UntilElapsed(10);
