@@ -67,8 +67,8 @@ class MPMoveResourcesInput : MPInput
     public override void ExecuteLocalImmediate(GameRoot game)
     {
         // Locally the job goes to the sink ship if the local player commands it, else to the
-        // source ship. Execute uses the same rule via GetJobOwner with the sender's index.
-        var jobOwner = Sink.Ship.Commands.IsCommandableByLocalPlayer ? Sink.Ship : Source.Ship;
+        // source ship if there is one. Execute uses the same rule via GetJobOwner with the sender's index.
+        var jobOwner = Sink.Ship.Commands.IsCommandableByLocalPlayer || Source.Ship == null ? Sink.Ship : Source.Ship;
         
         _localJob = jobOwner.Resources.ManualResourceTransfer(Source, Sink, Amount, Sticky, TradeType, PricePerResource, autoCancel: false, confirmed: false, manualID: ManualID);
         _localJob.PlayerTimeIssued = App.Clock.Time;
@@ -231,6 +231,6 @@ class MPMoveResourcesInput : MPInput
 
     public static Ship GetJobOwner(IResourceSource source, IResourceSink sink, int playerIndex)
     {
-        return sink.Ship.Commands.IsCommandableBy(playerIndex) ? sink.Ship : source.Ship;
+        return sink.Ship.Commands.IsCommandableBy(playerIndex) || source.Ship == null ? sink.Ship : source.Ship;
     }
 }
