@@ -48,8 +48,10 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			for (int i = 0; i < Parts.Count; ++i)
 			{
 				var p = Parts[i];
+				if (p == null)
+					continue;
 
-				// With force, null parts and parts without a ship are not skipped.
+				// With force, parts without a ship are not skipped.
 				if (!force)
 				{
 					if (p?.Ship == null)
