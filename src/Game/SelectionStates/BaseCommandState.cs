@@ -176,6 +176,7 @@ namespace Garvetix.Game.SelectionStates
                 Game.Cursor = cursor;
             // Without input focus no preview is kept.
             Sim.PlayerInput.PendingCommands.Clear();
+            _screenMouseLocOnPress = null;
         }
 
         public override void DrawUnderlay()
