@@ -45,6 +45,8 @@ namespace Garvetix.Generators.Ships.Stages
 			var modules = new FloatRouletteWheel<StructureModule>();
 			foreach (var module in Modules.Where(m => m != null))
 				modules.Add(module, module.RandomWeight);
+			if (!Modules.Any(m => m != null))
+				yield break;
 
 			var buildPoints = new OrderedSet<BuildPoint>
 			{
