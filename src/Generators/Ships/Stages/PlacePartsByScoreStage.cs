@@ -48,13 +48,13 @@ namespace Garvetix.Generators.Ships.Stages
             List<ScoredPart>? availableParts = new List<ScoredPart>(this.Parts);
             // Budget is drawn between MinScore and MaxScore; a budget of zero places nothing.
             int totalScore = rand.SafeRange(this.MinScore, this.MaxScore);
-            // Stops once no remaining candidate fits the budget, e.g. budget 3 with scores 4 and 5
-            // ends the loop.
-            while (totalScore > 0 && availableParts.Any(p => p.Score <= totalScore))
+            // Stops once no remaining candidate with weight fits the budget, e.g. budget 3 with
+            // scores 4 and 5 ends the loop.
+            while (totalScore > 0 && availableParts.Any(p => p.Score <= totalScore && p.Weight > 0))
             {
-                // PickPart draws from all Parts, not availableParts, so a part that already failed
-                // to fit can be picked again and the loop only narrows the exit test.
-                ScoredPart? sp = this.PickPart(totalScore, rand);
+                // PickPart draws from availableParts, so a part that already failed to fit is not
+                // picked again.
+                ScoredPart? sp = this.PickPart(availableParts, totalScore, rand);
                 (int, bool)[]? rotations = this.GetAllowedRotationFlipsInPreferenceOrder(currentShip, rand);
                 LocationComparison? comp = this.GetLocationComparison(currentShip, rand);
                 PartRules? part = currentShip.Rules.PartsByID[sp.Part];
@@ -92,10 +92,10 @@ namespace Garvetix.Generators.Ships.Stages
         /// Only parts whose score fits the remaining budget enter the wheel, so each pick can be
         /// paid for.
         /// </summary>
-        private ScoredPart PickPart(int remainingScore, Rand rand)
+        private ScoredPart PickPart(IEnumerable<ScoredPart> candidates, int remainingScore, Rand rand)
         {
             FloatRouletteWheel<ScoredPart> wheel = new FloatRouletteWheel<ScoredPart>();
-            foreach (ScoredPart? p in this.Parts.Where(p => p.Score <= remainingScore))
+            foreach (ScoredPart? p in candidates.Where(p => p.Score <= remainingScore))
             {
                 wheel.Add(p, p.Weight);
             }
