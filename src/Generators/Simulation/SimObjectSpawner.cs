@@ -364,12 +364,13 @@ internal abstract partial class SimObjectSpawner : SimSpawner
 					{
 						if(RootLocationFarthestFromTag is { } avoidTag)
 						{
-							// If nothing holds the avoid tag, Min over an empty list throws.
+							// If nothing holds the avoid tag, every tagged location counts as
+							// unbounded distance away.
 							if(!spawnedObjects.TryGetValue(avoidTag, out List<SpawnedObject> objs))
 								objs = new();
 							// Picks the tagged location whose nearest avoid-tagged object is
 							// farthest away.
-							Vector2 pick = allTags.MaxBy(loc => objs.Min(s => s.Location.Distance(loc)));
+							Vector2 pick = allTags.MaxBy(loc => objs.Count > 0 ? objs.Min(s => s.Location.Distance(loc)) : float.PositiveInfinity);
 							returnValue.Add(pick);
 							allTags.Remove(pick);
 						}
