@@ -2,6 +2,7 @@ using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Serialization;
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -56,15 +57,22 @@ namespace Garvetix.Generators.Textures
 						CancellationToken = cancellationToken
 					};
 
-					// With a cancelled token, Parallel.For throws OperationCanceledException
-					// instead of returning null.
-					Parallel.For(0, size.Y, po, y =>
+					// With a cancelled token, Parallel.For throws OperationCanceledException,
+					// which is turned into a null result here.
+					try
 					{
-						for (int x = 0; x < size.X; x++)
+						Parallel.For(0, size.Y, po, y =>
 						{
-							ret[x, y] = BaseValue;
-						}
-					});
+							for (int x = 0; x < size.X; x++)
+							{
+								ret[x, y] = BaseValue;
+							}
+						});
+					}
+					catch (OperationCanceledException)
+					{
+						return null;
+					}
 				}
 				else
 				{
