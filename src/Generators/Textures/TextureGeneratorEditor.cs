@@ -47,11 +47,16 @@ namespace Garvetix.Generators.Textures {
 			_ef = new();
 
 			// The path is reloaded only if the file still exists. A file that exists but fails to
-			// parse throws from the constructor.
+			// parse falls back to empty rules.
 			App.Preferences.TryGet("TextureGeneratorEditorDefaultPath", out _defaultSavePath);
-			if (_defaultSavePath != null && File.Exists(_defaultSavePath))
-				_gen = App.ObjectTextSerializer.Read<TextureGenerator>(new OTFile(_defaultSavePath));
-			else
+			if (_defaultSavePath != null && File.Exists(_defaultSavePath)) {
+				try {
+					_gen = App.ObjectTextSerializer.Read<TextureGenerator>(new OTFile(_defaultSavePath));
+				} catch (Exception) {
+					_gen = new();
+					_defaultSavePath = null;
+				}
+			} else
 				_gen = new();
 		}
 
@@ -79,8 +84,8 @@ namespace Garvetix.Generators.Textures {
 		/// <summary>
 		/// Regenerates continuously while the state is pushed, so edits, seed changes and size
 		/// changes appear without a refresh action. Each pass waits for the previous one to finish,
-		/// so at most one generation runs at a time. An exception thrown from generation escapes
-		/// this async void method.
+		/// so at most one generation runs at a time. A pass whose generation throws keeps the
+		/// previous texture.
 		/// </summary>
 		private async void GenerateLoop() {
 			// The flag is checked only between passes, so one generation may still finish after
@@ -92,10 +97,15 @@ namespace Garvetix.Generators.Textures {
 				// The generator runs on a copy that was serialized and read back above, not on
 				// _gen itself. That way the UI thread can keep editing _gen while a generation is
 				// in flight, and a new rule set is picked up on the next pass.
-				var newTex = await Task.Run(() => {
-					var gen = App.ObjectTextSerializer.Read<TextureGenerator>(f);
-					return gen.Generate(_size, _seed);
-				});
+				Halfling.Graphics.Texture newTex;
+				try {
+					newTex = await Task.Run(() => {
+						var gen = App.ObjectTextSerializer.Read<TextureGenerator>(f);
+						return gen.Generate(_size, _seed);
+					});
+				} catch (Exception) {
+					continue;
+				}
 				// The previous texture is disposed only once its replacement is ready, so the
 				// image never shows a freed texture.
 				_tex?.Dispose();
