@@ -112,6 +112,20 @@ class TextureLayerGroup : TextureLayer
           if (cancellationToken.IsCancellationRequested) return;
         }
       }
+
+      // With importing, the sub-layers' mask writes reach the parent. Mask writes only raise a
+      // value, so the larger value is kept, which also keeps what this group wrote while blending.
+      if (ImportClippingMask)
+      {
+        for (int y = 0; y < clippingMask.Height; y++)
+        {
+          for (int x = 0; x < clippingMask.Width; x++)
+          {
+            if (clipping2[x, y] > clippingMask[x, y])
+              clippingMask[x, y] = clipping2[x, y];
+          }
+        }
+      }
     }
   }
 }
