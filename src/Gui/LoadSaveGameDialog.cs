@@ -271,10 +271,9 @@ internal partial class LoadSaveGameDialog : DialogBase, IDisposable
             {
                 try
                 {
-                    // Deletes the file named by Filename, which follows the name field rather than
-                    // the right-clicked item. The file goes to the recycle bin, so a deletion can
-                    // be undone outside the game.
-                    FileSystem.DeleteFile(Filename, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                    // Deletes the file of the selected item, the one named in the confirmation.
+                    // The file goes to the recycle bin, so a deletion can be undone outside the game.
+                    FileSystem.DeleteFile((string)(_library.Folder / (text + ".savedgame")), UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
                 }
                 catch (Exception e)
                 {
