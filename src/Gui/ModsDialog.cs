@@ -575,14 +575,19 @@ namespace Garvetix.Gui
 									ZeroButtonDialog zbd = new ZeroButtonDialog(Strings.GetText("Mods/UninstallingMod"));
 									App.Director.PushState(zbd);
 
-									await Task.Run(()=>
+									// If Delete throws, the catch returns before the settings
+									// change and the list refresh.
+									try
 									{
-										Directory.Delete(modInfo.Folder, true);
-									});
-
-									// If Delete throws, this pop is skipped and the catch returns
-									// before the settings change and the list refresh.
-									App.Director.PopState(zbd);
+										await Task.Run(()=>
+										{
+											Directory.Delete(modInfo.Folder, true);
+										});
+									}
+									finally
+									{
+										App.Director.PopState(zbd);
+									}
 								}
 								catch (Exception ex)
 								{
@@ -875,12 +880,17 @@ namespace Garvetix.Gui
 					ZeroButtonDialog zbd = new ZeroButtonDialog(Strings.GetText("Mods/InstallingMod"));
 					App.Director.PushState(zbd);
 
-					await Task.Run(()=>
+					try
 					{
-						ZipFile.ExtractToDirectory(sourceFile, destFolder);
-					});
-
-					App.Director.PopState(zbd);
+						await Task.Run(()=>
+						{
+							ZipFile.ExtractToDirectory(sourceFile, destFolder);
+						});
+					}
+					finally
+					{
+						App.Director.PopState(zbd);
+					}
 
 					List<(string, string)> errors = new List<(string, string)>();
 					// If the extracted folder doesn't load as a mod, it is deleted again so a
