@@ -139,8 +139,8 @@ namespace Garvetix.Gui.Multiplayer
                 AnchorRect = AnchorPresets.Fill,
                 ScrollBarController =
                 {
-                    ShowHorizontal = ScrollBarShowMode.WhenNeeded,
-                    ShowVertical = ScrollBarShowMode.Never
+                    ShowHorizontal = ScrollBarShowMode.Never,
+                    ShowVertical = ScrollBarShowMode.WhenNeeded
                 },
                 Children =
                 {
