@@ -301,7 +301,8 @@ namespace Garvetix.Gui.Multiplayer
                     Ping = ping;
                     // Ping feeds both the ping filter and PingComparison, so the item has to be
                     // re-filtered and re-positioned once the ping is known.
-                    gameListBox.UpdateVisibilityAndPosition(this);
+                    if (gameListBox._gameItems.Contains(this))
+                        gameListBox.UpdateVisibilityAndPosition(this);
                 }
             }
             
