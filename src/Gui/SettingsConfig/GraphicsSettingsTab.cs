@@ -306,11 +306,14 @@ namespace Garvetix.Gui.SettingsConfig
 				_monitorIndex = monitor.ListBox.Children.IndexOf(monitor.SelectedWidget);
 				resolutions.Clear();
 				resolutions.AddRange(GetMonitorScreenModes(_monitorIndex).Select(sm => sm.Resolution).Distinct());
-				// FirstOrDefault is used because the new monitor may offer no modes at all; the
-				// stored resolution is then left unchanged.
-				fullscreenResolution.SelectedWidget = fullscreenResolutionBinding.HasWidgetForData(_fullscreenMode.Resolution)
-					? fullscreenResolutionBinding.GetWidgetForData(_fullscreenMode.Resolution)
-					: fullscreenResolutionBinding.GetWidgetForData(resolutions.FirstOrDefault());
+				// The new monitor may offer no modes at all; nothing is selected then, and the
+				// stored resolution is left unchanged.
+				if (resolutions.Count > 0)
+				{
+					fullscreenResolution.SelectedWidget = fullscreenResolutionBinding.HasWidgetForData(_fullscreenMode.Resolution)
+						? fullscreenResolutionBinding.GetWidgetForData(_fullscreenMode.Resolution)
+						: fullscreenResolutionBinding.GetWidgetForData(resolutions.FirstOrDefault());
+				}
 			};
 
 			// Fullscreen refresh rate dropdown
