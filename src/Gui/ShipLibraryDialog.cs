@@ -798,9 +798,9 @@ namespace Garvetix.Gui
 				// cost lies within the min and max range. Buy mode also shows that cost on the
 				// button.
 				var ss = _curLibrary?.FirstOrDefault(ss2 => (string)ss2.FilePath == ShipFilename);
-				if (ss != null)
+				if (ss != null && _shipStats.TryGetValue(ss, out var stats))
 				{
-					int cost = _shipStats[ss].Cost;
+					int cost = stats.Cost;
 					_okayBtn.SelfInputActive = _shipName.Text.Length > 0 && cost >= _minCost && cost <= _maxCost;
 					if (_mode == ShipDialogMode.Buy)
 					{
@@ -981,8 +981,8 @@ namespace Garvetix.Gui
 			foreach (var ili in _shipsBox.Children)
 			{
 				var ss = (ShipFile) ili.UserData;
-				// GetOrCreateValue yields an empty string for ships whose author was never
-				// recorded, so the filter match below never sees a null author.
+				// Every listed ship had its author recorded before it was inserted; a ship without
+				// an author has null here, which the filter match below treats as no match.
 				ili.SelfActive = ShipMatchesFilter(ss.ShipName, s_authors.GetOrCreateValue(ss));
 			}
 		}
@@ -993,7 +993,7 @@ namespace Garvetix.Gui
 			// ship name or the author, ignoring case.
 			return _filter.Text == "" ||
 			       shipName.IndexOf(_filter.Text, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-			       author.IndexOf(_filter.Text, StringComparison.CurrentCultureIgnoreCase) >= 0;
+			       author?.IndexOf(_filter.Text, StringComparison.CurrentCultureIgnoreCase) >= 0;
 		}
 
 		private void OnSmallIconsClicked(object sender, EventArgs e)
