@@ -603,7 +603,6 @@ namespace Garvetix.Gui
             AddDialogTweens(ThreeButtonDialog.Default);
             AddDialogTweens(OneButtonTextEntryDialog.Default);
             AddDialogTweens(TwoButtonTextEntryDialog.Default);
-            AddDialogTweens(ThreeButtonDialog.Default);
             AddDialogTweens(ExceptionDialog.Default);
 
             // Blur is added to each copy made from a template, not to the template itself. The
@@ -614,7 +613,6 @@ namespace Garvetix.Gui
             ThreeButtonDialog.Default.OuterBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
             OneButtonTextEntryDialog.Default.OuterBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
             TwoButtonTextEntryDialog.Default.OuterBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
-            ThreeButtonDialog.Default.OuterBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
             ExceptionDialog.Default.OuterBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
             ToolTipLabel.Default.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
             MenuCategory.Default.MenuBox.SettingsCopied += (sender, args) => AddBlur((StaticWidget)args.DestWidget);
