@@ -299,8 +299,8 @@ namespace Garvetix.Localization
                           //when the file is opened for reading or writing. In this case we have to wait a bit longer.
                             Thread.Sleep(500);
                             var success = false;
-                            // Retries without any delay or limit until Reload succeeds, so a file
-                            // that never parses keeps this thread spinning.
+                            // Retries with a delay while the file is still locked for writing; any
+                            // other failure is logged and ends the attempt until the next change.
                             while (!success)
                             {
                                 try
@@ -308,7 +308,16 @@ namespace Garvetix.Localization
                                     Reload();
                                     success = true;
                                 }
-                                catch { } //This will only be true if the file is still being written to. Wait a little longer.
+                                catch (IOException e) when (e is not FileNotFoundException && e is not DirectoryNotFoundException)
+                                {
+                                    //The file is still being written to. Wait a little longer.
+                                    Thread.Sleep(500);
+                                }
+                                catch (Exception e)
+                                {
+                                    Logger.Log("Failed to reload strings: " + e.Message);
+                                    break;
+                                }
                             }
                         };
                         watcher.EnableRaisingEvents = true;
