@@ -235,6 +235,7 @@ namespace Garvetix.Modes.Career.Comms
 				|| !SimMode.WillShipAnswerCall(Caller, Callee))
 			{
 				SelfActive = false;
+				return;
 			}
 
 			// Keeps re-sending the open-comms input until the sim records this caller against the
