@@ -283,6 +283,8 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 
 		private void OnDestShipKilled(object sender, EventArgs e)
 		{
+			if (Completion == CompletionState.Inactive && DestinationShip.TargetShip != null)
+				Mission.Game.EventHub.Tick -= OnSimTick;
 			Fail();
 		}
 
