@@ -303,9 +303,12 @@ internal partial class WantedManager : CareerSimComponent
 			{
 				Vector2 nearLoc = Rand.SelectElement(source).LastKnownLocation;
 				ObjectID item4 = SpawnPoliceShipNear(id, nearLoc);
-				// A physical spawn returns default(ObjectID). It still fills a slot, and the real
-				// ID is added later by SpawnPhysicalAfterPreload.
-				value.Add(item4);
+				// A physical spawn returns default(ObjectID). It is counted through _asyncPoliceSpawns,
+				// and the real ID is added later by SpawnPhysicalAfterPreload.
+				if (!object.Equals(item4, default(ObjectID)))
+				{
+					value.Add(item4);
+				}
 			}
 		}
 	}
