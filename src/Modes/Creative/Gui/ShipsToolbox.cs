@@ -237,6 +237,7 @@ internal class ShipsToolbox : WindowBox, IDisposable
 
 		// Authors are kept per ShipFile so the filter can be re-run later; a weak table lets
 		// entries go once the ShipFile is collected.
+		author ??= "";
 		s_authors.AddOrUpdate(ss, author);
 
 		ili.UserData = ss;
