@@ -36,9 +36,12 @@ namespace Garvetix.Modes.Creative.MPInputs
 				return;
 
 			// If this is a multi-player game, ask the players to vote on whether to jump.
-			if(game.NetManager is BaseMPManager mpMgr && game.HumanPlayerCount > 1 &&
-				game.Gui.OngoingVotes.Count == 0)
+			if(game.NetManager is BaseMPManager mpMgr && game.HumanPlayerCount > 1)
 			{
+				// Only one vote may run at a time; without a vote there is no jump.
+				if(game.Gui.OngoingVotes.Count != 0)
+					return;
+
 				string name;
 				if(mpMgr.TryGetPlayer(playerID, out MPPlayer? player))
 					name = player.Name;
