@@ -741,44 +741,49 @@ namespace Garvetix.Modes.Pvp.Domination
 			if (filename != null)
 			{
 				// The buttons are locked while loading so that a second change cannot start at the
-				// same time. Every exit path below must unlock them again.
+				// same time. The finally below unlocks them again on every exit path.
 				_shipButtons.SelfInputActive = false;
-				// Loading and encoding run off the GUI thread, because reading a design file can
-				// be slow.
-				using (var ship = await Task.Run(() => Ship.TryLoad(filename, true, 0, true, false, true, false, false, null, default)))
+				try
 				{
-					if (ship != null)
+					// Loading and encoding run off the GUI thread, because reading a design file can
+					// be slow.
+					using (var ship = await Task.Run(() => Ship.TryLoad(filename, true, 0, true, false, true, false, false, null, default)))
 					{
-						if (!IsShipLegal(Game.LocalPlayerIndex, shipIndex, ship))
+						if (ship != null)
 						{
-							OneButtonDialog.Show(Strings.GetText("GameSetupScreen/InvalidShip"));
-							_shipButtons.SelfInputActive = true;
-							return;
-						}
-						byte[] shipData = null;
-						byte[] iconData = null;
-						await Task.Run(() =>
-						{
-							using (var stream = new MemoryStream())
+							if (!IsShipLegal(Game.LocalPlayerIndex, shipIndex, ship))
 							{
-								ship.SaveDesign(stream);
-								shipData = stream.ToArray();
-								using (var textureData = TextureData.LoadFrom(filename))
-								using (var iconStream = new MemoryStream())
-								{
-									// Icons are sent as 64 by 64 PNGs, cropped, which keeps the
-									// network input small.
-									textureData.Resize(64, 64, ResizeMode.Crop);
-									textureData.SaveTo(iconStream, ImageFileFormat.PNG, 0);
-									iconData = iconStream.ToArray();
-								}
+								OneButtonDialog.Show(Strings.GetText("GameSetupScreen/InvalidShip"));
+								return;
 							}
-						});
-						// The slot changes only when this input executes on every client. The
-						// buttons update through RefreshShipButtons, not here.
-						Game.NetManager.EnqueueInput(new MPSetShipInput(shipIndex, shipData, ship.Metadata.PlainShipName, iconData));
-						_shipButtons.SelfInputActive = true;
+							byte[] shipData = null;
+							byte[] iconData = null;
+							await Task.Run(() =>
+							{
+								using (var stream = new MemoryStream())
+								{
+									ship.SaveDesign(stream);
+									shipData = stream.ToArray();
+									using (var textureData = TextureData.LoadFrom(filename))
+									using (var iconStream = new MemoryStream())
+									{
+										// Icons are sent as 64 by 64 PNGs, cropped, which keeps the
+										// network input small.
+										textureData.Resize(64, 64, ResizeMode.Crop);
+										textureData.SaveTo(iconStream, ImageFileFormat.PNG, 0);
+										iconData = iconStream.ToArray();
+									}
+								}
+							});
+							// The slot changes only when this input executes on every client. The
+							// buttons update through RefreshShipButtons, not here.
+							Game.NetManager.EnqueueInput(new MPSetShipInput(shipIndex, shipData, ship.Metadata.PlainShipName, iconData));
+						}
 					}
+				}
+				finally
+				{
+					_shipButtons.SelfInputActive = true;
 				}
 			}
 		}
