@@ -203,7 +203,7 @@ namespace Garvetix.Modes.Pvp.Domination
             var area = teams * rules.SpawnPointType.AreaExpand;
             for (int i = 0; i < cpCounts.Length; i++)
             {
-                area += rules.CapturePointTypes[i].AreaExpand;
+                area += rules.CapturePointTypes[i].AreaExpand * cpCounts[i];
             }
             float radius = Mathx.Sqrt(area / Single.Pi);
 
