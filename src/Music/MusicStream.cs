@@ -10,6 +10,7 @@ public sealed class MusicStream : SoundStream
 {
    MusicTrack _rootTrack;
    long _position;
+   readonly object _lock = new object ();
 
 
    // Theoretically the stream is infinite
@@ -47,7 +48,7 @@ public sealed class MusicStream : SoundStream
    {
       int bytesRead;
       // Locks with Reload, which swaps the root track on another thread.
-      lock (_rootTrack) {
+      lock (_lock) {
          var floats = MemoryMarshal.Cast<byte, float> (buffer);
          // Clears first because layer tracks add into the buffer instead of overwriting it.
          floats.Clear ();
@@ -81,7 +82,7 @@ public sealed class MusicStream : SoundStream
 
       // The old track is disposed first, and its channel count and frequency are still read
       // afterwards to build the new one.
-      lock (_rootTrack) {
+      lock (_lock) {
          _rootTrack.Dispose ();
          _rootTrack = rootTrack.CreateMusicTrack (Parameters, _rootTrack.ChannelCount, _rootTrack.Frequency);
       }
