@@ -86,6 +86,7 @@ internal class ShipAI : ShipComponent, ICloneable<ShipAI>, ICloneable, IDisposab
     {
         if (copyFrom == null) throw new ArgumentNullException(nameof(copyFrom));
         Rules = copyFrom.Rules;
+        Parameters = copyFrom.Parameters;
         FixedUpdateBucket = -17;
 
         foreach (AIStrategyModule module in copyFrom._strategyModules)
