@@ -287,7 +287,7 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 					}
 					else
 					{
-						FollowAngle = worldCenter.DirectionTo(worldMouseLoc) - (float)Target.WorldCenter.DirectionTo(base.Ship.WorldCenter) + (float)base.Ship.FlightDirection;
+						FollowAngle = worldCenter.DirectionTo(worldMouseLoc) - (float)Target.WorldCenter.DirectionTo(base.Ship.WorldCenter) + (float)Target.FlightDirection;
 					}
 					UseWorldRelativeFollowAngle = false;
 				}
@@ -417,8 +417,8 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 		case FollowRotationMode.TargetRotationRelative:
 			if (HasRotationTarget())
 			{
-				// Rotation.Value is ignored here, unlike the visual variant.
-				return base.Ship.DetRotation + RotationTarget.DetWorldRotation;
+				// Rotation.Value is added to the rotation target's rotation, as in the visual variant.
+				return Rotation.Value + RotationTarget.DetWorldRotation;
 			}
 			return Rotation.Value + (overrideTargetRot ?? GetTargetIntendedRotation());
 		default:
