@@ -548,7 +548,7 @@ namespace Garvetix.Ships.Commands
 				newNearPoint = arc2NearPoint;
 				newFarPoint = arc1FarPoint;
 				newNearRadius = arc2NearRadius;
-				newFarRadius = arc2FarRadius;
+				newFarRadius = arc1FarRadius;
 				return;
 			}
 			Arc selection1 = Arc.FromEdges(arc1.NearEdge, arc2.FarEdge);
@@ -598,7 +598,7 @@ namespace Garvetix.Ships.Commands
 			{
 				// Once the estimate reaches vel, the divisor becomes zero and the time is
 				// infinite, so the last finite estimate is kept.
-				float time = dist / Mathx.Max(vel - decel, 0);
+				float time = dist * Mathx.Sign(vel) / Mathx.Max(Mathx.Sign(vel) * (vel - decel), 0);
 				if (float.IsInfinity(time))
 					break;
 
