@@ -353,12 +353,12 @@ partial class CommandManager : PermanentShipComponent,
     float cameraScale, float pixelToWorldScale, bool widgetMode, bool appendMode, bool reacted) {
     using (var origins = Halfling.Pooling.TempList<Vector2>.Alloc()) {
       origins.Add(Ship.WorldCenter);
-      // Origins chain from the ship centre through every command, hidden or invalid ones included,
-      // so origins[i] lines up with _commands[i]; drawing and NextDisplayedCommandOrigin skip
-      // those, so the chains can differ.
+      // Origins chain from the ship centre through displayed, valid commands only, as drawing and
+      // NextDisplayedCommandOrigin do, and origins[i] still lines up with _commands[i].
       for (int i = 1; i < _commands.Count; i++) {
         var origin = origins[i - 1];
-        origins.Add(_commands[i - 1].GetNextCommandOrigin(origin));
+        var prev = _commands[i - 1];
+        origins.Add(prev.IsDisplayed && prev.IsValid() ? prev.GetNextCommandOrigin(origin) : origin);
       }
 
       // Walk from last to first so the command drawn on top gets the first chance to react, and
