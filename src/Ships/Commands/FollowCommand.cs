@@ -28,7 +28,7 @@ namespace Garvetix.Ships.Commands
 	[SerialDerivedType("Follow")]
 	class FollowCommand : BaseFollowCommand
 	{
-		private static Vector2 s_locationBeforeSplit;
+		private Vector2 _locationBeforeSplit;
 
 
 		[Serialize(Optional = true)]
@@ -324,7 +324,7 @@ namespace Garvetix.Ships.Commands
 		/// </summary>
 		void OnTargetShipSplitting(Ship oldShip, Ship newShip)
 		{
-			GetDestination(out s_locationBeforeSplit, out _);
+			GetDestination(out _locationBeforeSplit, out _);
 		}
 
 		/// <summary>
@@ -353,10 +353,10 @@ namespace Garvetix.Ships.Commands
 				}
 			}
 
-			FollowRadius = s_locationBeforeSplit.DistanceTo(Target.DetWorldCenter);
+			FollowRadius = _locationBeforeSplit.DistanceTo(Target.DetWorldCenter);
 			if (FollowAngle != null)
 			{
-				FollowAngle = Target.DetWorldCenter.DirectionTo(s_locationBeforeSplit);
+				FollowAngle = Target.DetWorldCenter.DirectionTo(_locationBeforeSplit);
 				if (!UseWorldRelativeFollowAngle)
 				{
 					FollowAngle -= (float)Target.DetRotation;
