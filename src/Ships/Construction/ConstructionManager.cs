@@ -910,6 +910,7 @@ namespace Garvetix.Ships.Construction
 			if (reader.HasValueAt("DeconstructionNuggets"))
 			{
 				reader.ReadContentFromPath("DeconstructionNuggets", _deconstructionNuggets);
+				RefreshFixedUpdatingEnabled();
 			}
 		}
 
