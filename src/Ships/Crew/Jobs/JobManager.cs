@@ -468,6 +468,13 @@ namespace Garvetix.Ships.Crew.Jobs
 			for (int i = 0; i < _foundCrewCount; i++)
 			{
 				(Job thisJob, TempList<CrewSoul> thisCrew, TempHashSet<CrewSoul> thisCrewSet) = _foundCrews[i];
+				// Jobs removed from the ship since the search ran are dropped without being re-queued.
+				if (thisJob.Ship != Ship)
+				{
+					thisCrew?.Dispose();
+					thisCrewSet?.Dispose();
+					continue;
+				}
 				// A null list means the job has static crew assignments and was skipped by the
 				// search; it only goes back to its queue.
 				if (thisCrew != null)
