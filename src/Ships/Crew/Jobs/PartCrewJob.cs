@@ -331,10 +331,11 @@ internal class PartCrewJob : Job
 			{
 				if (GetPriority(crew) is not { } priority) continue;
 
-				int curHighest = highestPriorityByDestination[destinationIndex];
+				int wrappedIndex = destinationIndex % destinationCount;
+				int curHighest = highestPriorityByDestination[wrappedIndex];
 				if (priority > curHighest)
 				{
-					highestPriorityByDestination[destinationIndex] = priority;
+					highestPriorityByDestination[wrappedIndex] = priority;
 				}
 			}
 
