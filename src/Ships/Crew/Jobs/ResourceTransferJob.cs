@@ -397,7 +397,7 @@ namespace Garvetix.Ships.Crew.Jobs
 						if (
 							CrewSource.GetPartTargeters(sinkPart)
 							          .Any((cs) =>
-								            !cs.Part.HasPathTo(sourcePart, false)
+								            !cs.Part.HasPathTo(sinkPart, false)
 							               )
 						)
 							// Same as above but for the Sink/Destination
