@@ -54,7 +54,7 @@ internal class ContiguousPathSet : IEnumerable<(Part, IntRect)>, PathContiguityM
 
         _subParts.Add((part, subRect));
 
-        var ourBounds = Bounds;
+        var ourBounds = _subParts.Count == 1 ? subRect : Bounds;
         // Bounds starts as the first sub-rect, so growing it here only widens the union; no
         // sub-rect can lie outside it.
         Bounds = IntRect.BoundRects(ref ourBounds, ref subRect);
