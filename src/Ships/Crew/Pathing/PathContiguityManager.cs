@@ -136,7 +136,7 @@ namespace Garvetix.Ships.Crew.Pathing
         {
             var origPart = Ship.Parts[searchOrigin, PartRectType.Normal];
             return origPart != null
-                       ? SearchCrewFrom(origPart)
+                       ? SearchCrewFrom(origPart, new IntRect(ref searchOrigin, ref IntVector2.One))
                        : Enumerable.Empty<(ShipCrew crewer, int iteration)>();
         }
 
@@ -183,7 +183,7 @@ namespace Garvetix.Ships.Crew.Pathing
         {
             var origPart = Ship.Parts[searchOrigin, PartRectType.Normal];
             return origPart != null
-                       ? SearchPartsFrom(origPart)
+                       ? SearchPartsFrom(origPart, new IntRect(ref searchOrigin, ref IntVector2.One))
                        : Enumerable.Empty<(Part part, int iteration)>();
         }
 
@@ -299,8 +299,11 @@ namespace Garvetix.Ships.Crew.Pathing
                 }
                 // Origins are marked visited when queued, so a set listed twice, or reached again
                 // from another origin, is yielded only once, at its lowest step count.
-                visitedSets.Add(set);
-                setQueue.Enqueue((set, 0));
+                if (!visitedSets.Contains(set))
+                {
+                    visitedSets.Add(set);
+                    setQueue.Enqueue((set, 0));
+                }
             }
             while (setQueue.Count > 0)
             {
