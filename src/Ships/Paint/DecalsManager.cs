@@ -113,13 +113,17 @@ namespace Garvetix.Ships.Paint
 
 		public void AddDecal(Decal decal, bool replaceExisting = false)
 		{
-			DecalAdding?.Invoke(decal);
-			DecalsChanging?.Invoke(this, EventArgs.Empty);
-
 			// The footprint comes from the decal's ID and rotation, so the same lookup must be
 			// repeated in RemoveDecal to clear exactly the cells marked here.
 			var roofDecalInfo = Rules.RoofDecals[decal.ID];
 			var rect = new IntRect(decal.Location, roofDecalInfo.GetSize(decal.Rotation));
+
+			if (!replaceExisting && HasDecalAt(rect))
+				throw new ArgumentException("A decal already covers part of this decal's footprint.", nameof(decal));
+
+			DecalAdding?.Invoke(decal);
+			DecalsChanging?.Invoke(this, EventArgs.Empty);
+
 			var state = new DecalState(decal);
 
 			// Create the decal's primitive if it has one
@@ -134,8 +138,8 @@ namespace Garvetix.Ships.Paint
 				{
 					var loc = new IntVector2(col, row);
 					// With replaceExisting, any decal overlapping this cell is removed first.
-					// Without it, an occupied cell makes Add throw partway through, after earlier
-					// cells have already been marked and the Adding/Changing events have fired.
+					// Without it, an occupied footprint was already rejected above, before any
+					// change or event.
 					if (replaceExisting)
 						RemoveDecal(loc);
 
