@@ -253,7 +253,7 @@ internal class PaintUpdateInfo : ReferenceCounted, ICloneable<PaintUpdateInfo>
 		ShipRoofRules rules = Ship.Rules.Roofs;
 		// Decal alpha is forced to fully opaque or fully clear. For example, 0.3 becomes 1.
 		float alpha = color.A > 0f ? 1 : 0;
-		color = color.Clamp(rules.DecalsSRange, rules.DecalsSRange, alpha);
+		color = color.Clamp(rules.DecalsSRange, rules.DecalsVRange, alpha);
 		if (!color.Equals(Ship.Metadata.RoofDecalColors[layer]))
 			RoofDecalColorsToSet.Add((layer, new ColorChange(Ship.Metadata.RoofDecalColors[layer], color)));
 	}
