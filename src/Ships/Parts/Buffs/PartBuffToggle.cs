@@ -55,9 +55,8 @@ internal class PartBuffToggle : PartComponent, IPartComponentToggle
         part.BuffAdded += OnBuffsUpdated;
         part.BuffUpdated += OnBuffsUpdated;
         part.BuffRemoved += OnBuffsUpdated;
-        // A null type never equals Rules.BuffType, so this call leaves the toggle off until a
-        // matching buff event arrives.
-        OnBuffsUpdated(null, 0);
+        // Evaluate the initial toggle state against the part's current buffs.
+        OnBuffsUpdated(Rules.BuffType, 0);
     }
 
     protected override void OnRemovedFromPart(Part part)
