@@ -110,8 +110,11 @@ namespace Garvetix.Ships.Parts.Buffs
 
         private Circle GetBuffCircle(PartInfo provider)
         {
-            // BuffCenter, when set, is used as given and is not offset by the provider's position.
-            return new Circle(BuffCenter ?? ((Rect)provider.Rect).Center, BuffRadius);
+            // BuffCenter, when set, is in the part's rules space and is mapped to ship space.
+            Vector2 center = BuffCenter.HasValue
+                ? provider.Rules.GetShipRelativePoint(BuffCenter.Value, provider.Location, provider.Rotation, provider.FlipX)
+                : ((Rect)provider.Rect).Center;
+            return new Circle(center, BuffRadius);
         }
     }
 }
