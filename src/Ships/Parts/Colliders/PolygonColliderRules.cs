@@ -29,9 +29,10 @@ internal class PolygonColliderRules : BaseColliderRules
             sumYX += current.Y * next.X;
         }
 
-        // Signed area: counterclockwise order gives a positive value, clockwise a negative one. A
-        // unit square (0,0),(1,0),(1,1),(0,1) gives 1.
+        // The shoelace sum is signed: counterclockwise order gives a positive value, clockwise a negative one,
+        // so its magnitude is used. A unit square (0,0),(1,0),(1,1),(0,1) gives 1.
         var area = (sumXY - sumYX) / 2f;
+        if (area < 0) area = -area;
         var density = Density ?? PartRules.Density;
         return area * density;
     }
