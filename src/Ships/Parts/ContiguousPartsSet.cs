@@ -33,8 +33,8 @@ namespace Garvetix.Ships.Parts
         public ContiguousPartsSet(int contiguityNum, TPart firstPart)
         {
             ContiguityNumber = contiguityNum;
-            // Bounds is seeded from the first part before AddPart runs, so the union inside
-            // AddPart starts from a real rectangle and not from an empty default.
+            // Bounds is seeded from the first part before AddPart runs, so it never holds an
+            // empty default.
             Bounds = firstPart.PhysicalRect;
             ((CommonBaseContiguityManager<TPart>.IContiguousPartsSetMembers)this).AddPart(firstPart);
         }
@@ -52,7 +52,7 @@ namespace Garvetix.Ships.Parts
         {
             if (part == null) throw new ArgumentNullException(nameof(part));
             _parts.Add(part);
-            Bounds = IntRect.BoundRects(Bounds, part.PhysicalRect);
+            Bounds = _parts.Count == 1 ? part.PhysicalRect : IntRect.BoundRects(Bounds, part.PhysicalRect);
             // Keeps the highest priority among all member parts. ClearParts resets it to zero, so
             // this assumes part priorities are not negative.
             ContiguityOriginPriority = Mathx.Max(ContiguityOriginPriority, part.Rules.ContiguityOriginPriority);
@@ -63,7 +63,7 @@ namespace Garvetix.Ships.Parts
         void CommonBaseContiguityManager<TPart>.IContiguousPartsSetMembers.ClearParts()
         {
             // Bounds is left unchanged here, so after a clear it still covers the parts that were
-            // removed.
+            // removed until the next part is added.
             _parts.Clear();
             ContiguityOriginPriority = 0;
             TotalArea = 0;
