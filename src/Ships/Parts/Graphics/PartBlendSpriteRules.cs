@@ -108,12 +108,12 @@ namespace Garvetix.Ships.Parts.Graphics
 
 		bool CanBlendWith(Ship ship, Part self, IntVector2 cell, AdjacencyFlags checkWalls)
 		{
-			// Returns false on an empty cell, and true when the cell belongs to the same part
-			// without checking walls or categories.
+			// Returns false on an empty cell, and true when the cell belongs to the same part (or,
+			// with AlwaysBlendWithSelf, a part of the same type) without checking walls or categories.
 			Part? other = ship.Parts[cell, BlendCheckRectType];
 			if (other == null)
 				return false;
-			if (other == self)
+			if (other == self || (AlwaysBlendWithSelf && other.Rules == self.Rules))
 				return true;
 			if (RequireExternalWallsToBlend)
 			{
