@@ -254,7 +254,7 @@ namespace Garvetix.Ships.Parts.Graphics
             /// The damage fraction at which the last level is shown (rightmost on the health bar).
             /// </summary>
             [Serialize(Optional = true, DefaultValue = 1f)]
-            public float MaxDamageFraction;
+            public float MaxDamageFraction = 1;
 
             /// <summary>
             /// Returns null when there are no levels or the damage is above MaxDamageFraction, so
