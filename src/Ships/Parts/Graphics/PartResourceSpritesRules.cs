@@ -73,9 +73,13 @@ internal class PartResourceSpritesRules : ChainablePartComponentRules
 		if (Modulus != 0)
 		{
 			// Both counts are wrapped, so the ratio is taken within the current cycle; a max that
-			// wraps to 0 makes the division produce infinity or NaN.
+			// wraps to 0 stands for a full cycle of Modulus.
 			resources %= Modulus;
 			maxResources %= Modulus;
+			if (maxResources == 0)
+			{
+				maxResources = Modulus;
+			}
 		}
 
 		// With no range set, the ratio is resources over max. Otherwise it is measured against
