@@ -122,8 +122,8 @@ namespace Garvetix.Ships.Parts.Logic
                 {
                     // Example: a 60 degree arc with 4 components gives start -30 and step 20, so
                     // the offsets are -30, -10, 10 and 30.
-                    Angle startArc = (Angle)(-(float)arcSize / 2f);
-                    Angle delta = (Angle)((float)arcSize / (_fanComponents.Length - 1));
+                    Angle startArc = _fanComponents.Length > 1 ? (Angle)(-(float)arcSize / 2f) : Angle.Zero;
+                    Angle delta = _fanComponents.Length > 1 ? (Angle)((float)arcSize / (_fanComponents.Length - 1)) : Angle.Zero;
                     for (int i = 0; i < _fanComponents.Length; i++)
                     {
                         _rotOffsets[_fanComponents[i]] = (Angle)((float)startArc + i * (float)delta);
@@ -138,8 +138,8 @@ namespace Garvetix.Ships.Parts.Logic
                 Angle arcSize = Rules.DefaultArc.GetValue(Part);
                 if(arcSize != _prevArc)
                 {
-                    Angle startArc = (Angle)(-(float)arcSize / 2f);
-                    Angle delta = (Angle)((float)arcSize / (_fanComponents.Length - 1));
+                    Angle startArc = _fanComponents.Length > 1 ? (Angle)(-(float)arcSize / 2f) : Angle.Zero;
+                    Angle delta = _fanComponents.Length > 1 ? (Angle)((float)arcSize / (_fanComponents.Length - 1)) : Angle.Zero;
                     for (int i = 0; i < _fanComponents.Length; i++)
                     {
                         _rotOffsets[_fanComponents[i]] = (Angle)((float)startArc + i * (float)delta);
