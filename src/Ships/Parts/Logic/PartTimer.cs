@@ -191,8 +191,8 @@ class PartTimer : OperationalPartComponent, IPartComponentTrigger, IPartComponen
 					}
 					else
 					{
-						_triggerTime -= Sim.LogicalTime;
 						manager.RemoveQueuedTimer(this);
+						_triggerTime -= Sim.LogicalTime;
 					}
 				}
 			}
@@ -405,17 +405,18 @@ class PartTimer : OperationalPartComponent, IPartComponentTrigger, IPartComponen
 
 		// The reset value is relative; if running it is made absolute and the timer requeued,
 		// keeping the queue ordering valid.
+		if (IsOperational && IsRunning)
+			GetManager().RemoveQueuedTimer(this);
 		_triggerTime = Rules.DurationAfterResetTrigger?.GetValue(Part) ?? Rules.Duration.GetValue(Part);
 		if (IsOperational && IsRunning)
 		{
-			GetManager().RemoveQueuedTimer(this);
 			_triggerTime += Sim.LogicalTime;
 			GetManager().EnqueueTimer(this);
 		}
 
-		// After a reset the time left is positive, so the toggle can only have changed if it was
-		// on before.
-		if (wasToggleOn)
+		// Listeners are told only if the toggle state actually changed.
+		var isToggleOn = ((IPartComponentToggle)this).IsToggleOn;
+		if (wasToggleOn != isToggleOn)
 			e_toggleChanged?.Invoke(this, EventArgs.Empty);
 	}
 
