@@ -650,6 +650,7 @@ namespace Garvetix.Ships.Parts
 			var relToRotatedPsd = new PartSaveData(relativeToRotated);
 			var intCenter = shipBounds.IntCenter;
 			var partCenter = ((Rect)relativeToUnrotated.Rect).Center;
+			var rotatedPartCenter = ((Rect)relativeToRotated.Rect).Center;
 
 			// Each stored target is taken to ship space around the old part, rotated about the
 			// ship centre, then re-expressed against the rotated part, so targets stay attached to
@@ -675,11 +676,10 @@ namespace Garvetix.Ships.Parts
 			(Vector2 point) =>
 			{
 				var shipRelativePoint = relativeToUnrotated.Rules.GetShipRelativePoint(point, relativeToUnrotated.Location, relativeToUnrotated.Rotation, relativeToUnrotated.FlipX);
-				// Points are rotated about the part's own centre and mapped back against the
-				// unrotated part, unlike cells and part targets, which use the ship centre and the
-				// rotated part.
-				shipRelativePoint = shipRelativePoint.Rotate90Around(ref partCenter, rotations);
-				return relativeToUnrotated.Rules.GetRulesRelativePoint(shipRelativePoint, relativeToUnrotated.Location, relativeToUnrotated.Rotation, relativeToUnrotated.FlipX);
+				// Points are rotated about the part's own centre, carried along with the part to its
+				// rotated centre, and mapped back against the rotated part.
+				shipRelativePoint = shipRelativePoint.Rotate90Around(ref partCenter, rotations) + (rotatedPartCenter - partCenter);
+				return relativeToRotated.Rules.GetRulesRelativePoint(shipRelativePoint, relativeToRotated.Location, relativeToRotated.Rotation, relativeToRotated.FlipX);
 			});
 		}
 
