@@ -77,7 +77,7 @@ abstract class EmitterRules : OperationalChainablePartComponentRules
             ResourceUsage.Add(new()
             {
                 ResourceStorage = reader.ReadFromPath<ID<PartComponentRules>>("ResourceStorage"),
-                ResourcesUsed = reader.ReadFromPath<BuffableInt>("ResourcesUsed"),
+                ResourcesUsed = reader.ReadOptionalFromPath<BuffableInt>("ResourcesUsed", 1),
                 MinResourcesUsed = reader.ReadOptionalFromPath<BuffableInt?>("MinResourcesUsed", null),
             });
         }
