@@ -81,10 +81,10 @@ partial class FixedWeapon(FixedWeaponRules rules) : Weapon(rules)
         }
 
         Part? partInSights = GetEnemyPartInSights(out _, true, onlyIfChained);
-        // The part in sights must belong to the confirmed target's ship or to any enemy ship. When
-        // the confirmed target is itself a part, that exact part must also be in sights.
+        // The part in sights must belong to the confirmed target's ship. When the confirmed target
+        // is itself a part, that exact part must also be in sights.
         return partInSights != null
-            && (partInSights.Ship == confirmedTarget.Ship || partInSights.Ship.IsEnemiesWith(Ship))
+            && partInSights.Ship == confirmedTarget.Ship
             && (confirmedTarget is not Part confirmedAsPart || HasSpecificPartInSights(confirmedAsPart));
     }
 
