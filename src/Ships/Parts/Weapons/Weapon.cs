@@ -408,6 +408,8 @@ abstract class Weapon : OperationalChainablePartComponent, IPartComponentTrigger
 
 		var targetCmd = Ship.Commands.CurConfirmedCommand as IAttackCommand;
 		bestTarget = targetCmd?.Target;
+		if(bestTarget != null && !bestTarget.ExistsInSim(Sim, true, false))
+			return null;
 
 		if(bestTarget != null && bestTarget.ExistsInSim(Sim, true, false))
 		{
