@@ -31,6 +31,7 @@ internal class DestroyedDoor : CommonBaseDoor, IGeometryRefreshable {
 	/// location and ship scale.
 	/// </summary>
 	void IGeometryRefreshable.RefreshGeometry(Ship callingShip) {
+		this.OnDetaching();
 		this.OnAttached();
 	}
 
