@@ -729,12 +729,9 @@ namespace Garvetix.Ships.Resources
 
             foreach (BaseResourceStorage storage in BaseResourceStorage.GetAllSuppliersOnShip(Ship))
             {
-                if (storage is TypedResourceGrid grid)
+                if (storage is TypedResourceGrid)
                 {
-                    foreach (TypedResourceGrid.ResourceTile tile in grid)
-                    {
-                        _TryAddSinkWithDistance(tile);
-                    }
+                    continue;
                 }
                 else
                 {
