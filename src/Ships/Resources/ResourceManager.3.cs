@@ -450,7 +450,7 @@ namespace Garvetix.Ships.Resources
           {
             // Only manual transfer jobs that send requested resources or sell resources hold
             // refundable reservations.
-            if (transferJob.TradeType is TradeType.SendRequestedResources or TradeType.SellResources)
+            if (transferJob.TradeType is TradeType.SendRequestedResources or TradeType.SellResources && transferJob.ResourceType == resourceType)
             {
               MPValue<int> resourcesRequested = transferJob.ResourcesRequested;
               // Cancelling always reads the confirmed request amount, whatever value type the
