@@ -275,6 +275,8 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 					for(int i = 0; i < sorted.Count; i++)
 					{
 						SourceInfo source = sorted[i].sourceInfo;
+						if(io.sink.SourceType != ResourceRules.Stackable && source.Source.ResourceType != io.sink.SourceType)
+							continue;
 						if(addedSources.Add(source) && CheckSource(source, ref io))
 						{
 							if(io.sink.SourceType == ResourceRules.Stackable)
