@@ -496,7 +496,7 @@ namespace Garvetix.Ships
 
     [GenericConstructor]
     private Ship(GenericSerialReader reader)
-      : this(LoadRules(reader), "", 0, 0, reader.ReadOptionalFromPath<ObjectID>("UniqueID"))
+      : this(LoadRules(reader), "", 0, 0, createDefaultRole: false, reader.ReadOptionalFromPath<ObjectID>("UniqueID"))
     {
       if (reader == null) throw new ArgumentNullException(nameof(reader));
       // While this operation is open, references in the file that point back to this ship resolve
