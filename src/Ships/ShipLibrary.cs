@@ -169,6 +169,7 @@ internal class ShipLibrary : IDisposable, IDataSource<ShipFile>
 		{
 			_ships.Add(new(filePath));
 		}
+		_ships.Sort();
 
 		_fsw = new(Folder!);
 		// The watcher tracks only file name and last-write changes, and only for files that match
