@@ -33,7 +33,7 @@ class ShipRelativeTarget : ITarget, IEquatable<ShipRelativeTarget> {
 	/// Drag counts only while the ship has no thrust; otherwise it is reported as 0.
 	/// </summary>
 	float ITarget.LinearDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.LinearDamping : 0;
-	float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularVelocity : 0;
+	float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularDamping : 0;
 
 	SimRoot ITarget.Sim => Ship?.Sim;
 	Ship ITarget.Ship => null as Ship;
