@@ -110,8 +110,8 @@ namespace Garvetix.Ships
 		{
 			if (RoofTexturesFolders != null)
 			{
-				// Backwards because the item at index 0 should take priority, and we need to insert it last.
-				for (int i = RoofTexturesFolders.Length - 1; i >= 0; i--)
+				// Forwards because the item at index 0 should take priority, and the first insert of a name is kept.
+				for (int i = 0; i < RoofTexturesFolders.Length; i++)
 				{
 					var folder = RoofTexturesFolders[i];
 					// Only .png files are taken; the file name without extension becomes the
@@ -119,7 +119,7 @@ namespace Garvetix.Ships
 					foreach (var file in System.IO.Directory.GetFiles(folder, "*.png"))
 					{
 						var name = System.IO.Path.GetFileNameWithoutExtension(file);
-						// A name already added by a later-listed folder is skipped here, so
+						// A name already added by an earlier-listed folder is skipped here, so
 						// reprocessing loops add each id once.
 						if (!RoofTextures.ContainsKey(name))
 						{
