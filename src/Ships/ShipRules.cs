@@ -429,6 +429,7 @@ namespace Garvetix.Ships {
 								// That is why the finished task can be removed by index. Progress
 								// rises once per task, in whatever order they finish.
 								int finishedTaskIndex = Task.WaitAny(list.ToArray());
+								list[finishedTaskIndex].Wait();
 								list.RemoveAt(finishedTaskIndex);
 								pt.IncreaseProgress();
 							}
