@@ -114,9 +114,9 @@ internal partial class ShipUpdateInfo {
         } else if (totalCrewCapacityChange < 0 &&
                    Ship.Sim.Mode.AllowRemoveCrew(Ship, true, out var remove) && remove &&
                    mode != ConstructionMode.InstantFree) {
-            // totalCrewCapacityChange is negative here, so subtracting it adds credits. For
-            // example, a change of -2 takes credits up by 2 * CostPerCrew.
-            result.Credits -= totalCrewCapacityChange * GameApp.Rules.Crew.CostPerCrew;
+            // totalCrewCapacityChange is negative here, so adding it refunds credits. For
+            // example, a change of -2 takes the cost down by 2 * CostPerCrew.
+            result.Credits += totalCrewCapacityChange * GameApp.Rules.Crew.CostPerCrew;
         }
 
         return result;
@@ -503,7 +503,7 @@ internal partial class ShipUpdateInfo {
                     var maxCrewFromConstructionCredits = Ship.Sim.Mode.GetConstructionMode(Ship)
                                                          == ConstructionMode.InstantFree
                         ? int.MaxValue
-                        : spendableMoney / GameApp.Rules.Crew.CostPerCrew;
+                        : Mathx.Max(0, spendableMoney) / GameApp.Rules.Crew.CostPerCrew;
                     var crewToHireFromConstruction = Mathx.Min(maxCrewFromConstructionCredits,
                         Mathx.Min(newRemainingCapacity, additionalCrewCapacity));
                     CrewToHireOrFire = crewToHireFromConstruction;
