@@ -79,9 +79,9 @@ partial class ShipUpdateInfo
       var door = new DoorInfo(doorA.Rules, doorA.Location);
       // Check if we already have a BP door on the given location
       var existingDoorBP = Ship.BlueprintDoors.GetExactDoor(door.Rules, door.Location);
-      // The method returns at the first door whose exact match is already in the blueprint, so
-      // later doors in the list are not queued.
-      if (existingDoorBP is not null) return true;
+      // A door whose exact match is already in the blueprint is skipped, and later doors in the
+      // list are still queued.
+      if (existingDoorBP is not null) continue;
       if (allowOverwrite && Ship.BlueprintDoors.HasDoorAt(door.Location))
       {
         // Remove the existing one
