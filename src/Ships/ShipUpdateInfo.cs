@@ -385,6 +385,8 @@ partial class ShipUpdateInfo : ReferenceCounted, ICloneable<ShipUpdateInfo>
             }
             if (!_AllowsDoor(d.Location))
                 return false;
+            if (Ship.Game.Mode.IsDoorLocked(d.Rules, false, repairOnly, out _))
+                return false;
         }
         foreach (PartInfo p in PartsToRepair)
         {
