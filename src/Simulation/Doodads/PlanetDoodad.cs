@@ -427,7 +427,7 @@ namespace Garvetix.Simulation.Doodads
                 float radius = _rules.RaycastDamageRadius!.Value * _doodad._originScale / 2;
                 var proxRing = _rules.RaycastDamageMinimapCircle!;
                 float orgThickness = proxRing.Thickness;
-                var orgUV = _rules.RaycastDamageCircle?.UVRect ?? Rect.Zero;
+                var orgUV = proxRing.UVRect;
                 proxRing.Thickness *= pixelScale;
                 proxRing.InnerRadius = radius - proxRing.Thickness;
 
