@@ -87,14 +87,14 @@ namespace Garvetix.Simulation.HitEffects
 
             int numReceived = sink.ReceiveResources(n.ResourceType, amount, sticky, playSound: true);
             int numRemaining = n.SubtractResources(numReceived);
-            // Takes off the full requested amount, not just what was received; the shortfall is
-            // queued again below.
+            // Takes off the full requested amount, not just what was received; what the nugget
+            // held but the sink refused is queued again below.
             SubtractRequestedResources(n, sink, requestedTransfer);
 
             // Whatever the sink refused goes to other sinks on the same ship.
-            if (numReceived < requestedTransfer && sink.Ship != null)
+            if (numReceived < amount && sink.Ship != null)
             {
-                RequeueRemainingResources(n, sink.Ship, requestedTransfer - numReceived, sticky, autoCancel);
+                RequeueRemainingResources(n, sink.Ship, amount - numReceived, sticky, autoCancel);
             }
         }
 
