@@ -32,9 +32,9 @@ namespace Garvetix.Simulation.HitEffects {
         public override void DoEffect (HitEffectParams effectParams)
         {
             if (effectParams == null) throw new ArgumentNullException ("effectParams");
-            // UseEffectDirection pushes along the normalized world velocity; otherwise the push
-            // follows the world direction angle.
-            Vector2 impulseDir = UseEffectDirection ? effectParams.WorldVelocity.Normalize() : Vector2.FromAngle (effectParams.WorldDirection);
+            // UseEffectDirection pushes along the world direction angle; otherwise the push
+            // follows the normalized world velocity.
+            Vector2 impulseDir = UseEffectDirection ? Vector2.FromAngle (effectParams.WorldDirection) : effectParams.WorldVelocity.Normalize();
             if (effectParams.HitShield != null)
             {
                 if (Filter.ValidateHitShield (effectParams.HitShield, effectParams.SourceShip, effectParams.SourcePlayerIndex, effectParams.TargetShip))
