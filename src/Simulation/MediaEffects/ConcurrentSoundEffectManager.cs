@@ -55,17 +55,19 @@ internal class ConcurrentSoundEffectManager
         {
             var key = Key();
             List<SharedSoundEffect> effectList;
-            // The outer lock only guards finding or creating the list. The list has its own lock
-            // so that different keys do not block each other.
+            // The outer lock guards finding or creating the list and taking the list's lock. The
+            // list has its own lock so that different keys do not block each other while it is used.
             lock (_loopingEffects)
             {
                 if (!_loopingEffects.TryGetValue(key, out effectList))
                 {
                     _loopingEffects.Add(key, effectList = []);
                 }
+
+                Monitor.Enter(effectList);
             }
 
-            lock (effectList)
+            try
             {
                 // Below the cap a real looping sound is started and tracked until it stops.
                 if (effectList.Count < effect.MaxConcurrent)
@@ -103,6 +105,10 @@ internal class ConcurrentSoundEffectManager
                     // MaxConcurrent, which is at least 1, so minSse is set.
                     return minSse!.AddVirtualInstance(volume, speed, filterFactor);
                 }
+            }
+            finally
+            {
+                Monitor.Exit(effectList);
             }
         }
         else
