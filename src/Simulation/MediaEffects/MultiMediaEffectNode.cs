@@ -226,6 +226,7 @@ internal partial class MultiMediaEffectNode : SceneNode
 
             if (_playingEffects.Count == 0)
             {
+                var finished = Finished;
                 Reset();
                 if (_cache is null)
                 {
@@ -241,9 +242,8 @@ internal partial class MultiMediaEffectNode : SceneNode
                     _cache.Recycle(this);
                 }
 
-                // Raised after Reset, which cleared Finished, so only handlers added since the
-                // reset are invoked here.
-                Finished?.Invoke(this, EventArgs.Empty);
+                // Raised after Reset, using the handlers captured before Reset cleared Finished.
+                finished?.Invoke(this, EventArgs.Empty);
             }
         }), false);
     }
