@@ -76,8 +76,12 @@ namespace Garvetix.Simulation.MediaEffects
 			}
 			// This throttles emission as the system fills up, e.g. 300 of 400 particles gives a
 			// factor of 0.25. Once the count reaches the cap the factor is zero or negative. This
-			// reads _sps, which is only assigned by an earlier unshared play or by PlayContinuous.
-			if (Rules.MaxParticleCount < int.MaxValue) emissionScale *= 1 - ((float) _sps.ParticleCount / Rules.MaxParticleCount);
+			// reads the shared system, or for an unshared shot the last system made, if any.
+			if (Rules.MaxParticleCount < int.MaxValue)
+			{
+				SimParticleSystem capSps = Rules.Sharing == ParticleEffectSharing.Global ? Sim.SharedParticleSystems.Get(Rules.Def, Rules.GetBucket(Parameters), Rules.UseRealTime, Rules.CaptureBackBuffer) : _sps;
+				if (capSps != null) emissionScale *= 1 - ((float) capSps.ParticleCount / Rules.MaxParticleCount);
+			}
 
 			using (DataStack.PushStackFrame())
 			{
@@ -253,6 +257,8 @@ namespace Garvetix.Simulation.MediaEffects
 			if (_pe == null && _sps.ParticleCount == 0)
 			{
 				_sps.AfterUpdate -= OnAfterUpdateParticles;
+				SimParticleSystem finished = _sps;
+				Sim.EnqueueNonDeterministic(() => finished.Dispose(), false);
 				_sps = null;
 
 				// Switching updating off is queued instead of done directly, since this handler
