@@ -33,9 +33,9 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 				// A zero velocity has no direction, so the angle for such a particle depends on
 				// what Normalize returns.
 				var v = velocities![i].Normalize();
-				// Adds the heading to the stored angle instead of replacing it, so a rotation set
-				// earlier becomes an offset from the direction of travel.
-				rots![i] += Mathx.Atan2(v.Y, v.X);
+				// Replaces the stored angle with the heading, so the rotation follows the
+				// direction of travel.
+				rots![i] = Mathx.Atan2(v.Y, v.X);
 			}
 		}
 	}
