@@ -123,9 +123,12 @@ class MPJumpToNodeInput : MPInput
 
 		// Run a unanimous vote to confirm before jumping to a node
 		if (game.NetManager is BaseMPManager mpManager &&
-			game.HumanPlayerCount > 1 &&
-			game.Gui.OngoingVotes.Count == 0)
+			game.HumanPlayerCount > 1)
 		{
+			// Only one vote may run at a time; without a vote there is no jump.
+			if (game.Gui.OngoingVotes.Count != 0)
+				return;
+
 			string? playerName = mpManager.TryGetPlayer(playerID, out var player) ? player.Name : Strings.GetText("Misc/Unknown");
 			var commandID = mpManager.AllocGlobalVoteID(true);
 			string appendedMessage = Strings.FormatText("CreativeMode/GotoNodeVoteFmt", playerName, Destination.Name);
