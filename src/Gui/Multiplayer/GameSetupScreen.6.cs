@@ -251,26 +251,32 @@ namespace Garvetix.Gui.Multiplayer
 					byte[] shipData = null;
 					byte[] iconData = null;
 					_gss._shipLoadsInProgress++;
-					await Task.Run(delegate
+					try
 					{
-						using (MemoryStream memoryStream = new MemoryStream())
+						await Task.Run(delegate
 						{
-							ship.SaveDesign(memoryStream);
-							shipData = memoryStream.ToArray();
-							// The icon is read from the same file the design came from and fitted
-							// to 64x64, the button's size.
-							using (TextureData iconTexture = TextureData.LoadFrom(fileName))
+							using (MemoryStream memoryStream = new MemoryStream())
 							{
-								using (MemoryStream iconStream = new MemoryStream())
+								ship.SaveDesign(memoryStream);
+								shipData = memoryStream.ToArray();
+								// The icon is read from the same file the design came from and fitted
+								// to 64x64, the button's size.
+								using (TextureData iconTexture = TextureData.LoadFrom(fileName))
 								{
-									iconTexture.Resize(64, 64, ResizeMode.Fit);
-									iconTexture.SaveTo(iconStream, ImageFileFormat.Png, 0);
-									iconData = iconStream.ToArray();
+									using (MemoryStream iconStream = new MemoryStream())
+									{
+										iconTexture.Resize(64, 64, ResizeMode.Fit);
+										iconTexture.SaveTo(iconStream, ImageFileFormat.Png, 0);
+										iconData = iconStream.ToArray();
+									}
 								}
 							}
-						}
-					});
-					_gss._shipLoadsInProgress--;
+						});
+					}
+					finally
+					{
+						_gss._shipLoadsInProgress--;
+					}
 					// Only a request goes to the host; this button is not changed here.
 					_gss._requestAddShipRpc.Invoke(_pw.PlayerID, shipToReplaceKey, shipData, iconData, ship.Metadata.PlainShipName, RpcReceivers.Server);
 				}
