@@ -97,6 +97,16 @@ namespace Garvetix.Tests
 			game.WaitFor(() => ((CreativeGameModeManager)Root.Mode).FogOfWar);
 			var saved = game.Run(Snapshot);
 			Assert.True(saved.Planets > 0 && saved.Ships > 0);
+			// A ship's first squad renamed, as the crew toolbox does it: the save keeps the ship's squads as they are.
+			var ship = game.Run(() => Root.Sim.Ships.First(s => s.Commands.IsCommandableByLocalPlayer));
+			game.Run(() =>
+			{
+				using var rui = Ships.Roles.RoleUpdateInfo.Alloc(ship);
+				rui.SetRoleName(ship.Roles[0], "Watch");
+				Root.NetManager.EnqueueInput(new Game.Multiplayer.MPInputs.MPUpdateRoleInput(rui));
+			});
+			game.WaitFor(() => ship.Roles[0].Name == "Watch");
+			var squads = game.Run(() => ship.Roles.Select(r => r.Name).ToArray());
 
 			// Menu, Save: the dialog takes a name; Save writes the file and returns to the menu.
 			OpenGameMenu(game);
@@ -128,6 +138,7 @@ namespace Garvetix.Tests
 			game.WaitFor(() => App.Director.PeekState() is GameRoot, TimeSpan.FromSeconds(60));
 			game.Frames(5);
 			Assert.Equal(saved, game.Run(Snapshot));
+			Assert.Equal(squads, game.Run(() => Root.Sim.Ships.Single(s => s.UniqueID.Equals(ship.UniqueID)).Roles.Select(r => r.Name).ToArray()));
 			Assert.Equal(file, game.Run(() => (string)Root.LastSaveFile));
 		}
 
