@@ -151,6 +151,42 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void ASavesMenuDeletesThatSaveWhateverTheNameFieldHolds()
+		{
+			// Two saves whose names differ in case only, "Alpha" the newer.
+			string folder = _game.Run(() => (string)Paths.SavedGamesFolder);
+			Directory.CreateDirectory(folder);
+			string alpha = Path.Combine(folder, "Alpha.savedgame"), other = Path.Combine(folder, "alpha.savedgame");
+			File.WriteAllText(other, "");
+			File.SetLastWriteTime(other, DateTime.Now.AddDays(-1));
+			File.WriteAllText(alpha, "");
+			Hud.Press(_game, ViKey.Control, ViKey.Shift, ViKey.S);
+			_game.WaitFor(() => App.Director.PeekState() is LoadSaveGameDialog d
+				&& d.RootWidget.Descendants.OfType<ImageListItem>().Count(i => ((string)i.UserData).ToLower() == "alpha") == 2);
+			var dialog = _game.Run(() => (LoadSaveGameDialog)App.Director.PeekState()!);
+			// "Alpha" picked, then its name retyped as "alpha": the field names the other save, while the list keeps
+			// "Alpha" picked (the first save of that name in any case). Its menu's Delete, confirmed, deletes "Alpha".
+			_game.Run(() =>
+			{
+				var alphaItem = dialog.RootWidget.Descendants.OfType<ImageListItem>().Single(i => (string)i.UserData == "Alpha");
+				alphaItem.IsSelected = true;
+				dialog.RootWidget.Descendants.OfType<TextEditField>().Single().Text = "alpha";
+				Assert.True(alphaItem.PerformAltClick());
+				dialog.DropTargets.OfType<ContextMenu>().Single(m => m.IsShown).Descendants.OfType<MenuItem>()
+					.Single(i => i.TextProvider is Localization.KeyString { Key: "LoadSaveGame/Delete" }).PerformClick();
+			});
+			_game.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_game.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option1Button.PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() == dialog
+				&& dialog.RootWidget.Descendants.OfType<ImageListItem>().Count(i => ((string)i.UserData).ToLower() == "alpha") == 1);
+			Assert.False(File.Exists(alpha));
+			Assert.True(File.Exists(other));
+			File.Delete(other);
+			_game.Run(() => TestWidgets.FindButton(dialog.RootWidget, "Misc/Cancel").PerformClick());
+			_game.WaitFor(() => App.Director.PeekState() is GameRoot);
+		}
+
+		[Fact]
 		public void ThePauseMenusLoadAsksFirstThenLoadsTheGamePicked()
 		{
 			string name = QuickSave();
