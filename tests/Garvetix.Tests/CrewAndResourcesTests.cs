@@ -185,6 +185,23 @@ namespace Garvetix.Tests
 			// The crew member goes out of its airlock and over to its new ship (whose own crew may be out helping a construction).
 			var moved = _game.Run(() => _ship2.Crew.Assigned.Single(c => crew1.Contains(c) && (c.Form is not Ships.Crew.ShipCrew s || s.Ship != _ship2)));
 			Wait("crew member aboard", () => moved.Form is Ships.Crew.ShipCrew s && s.Ship == _ship2, 90);
+
+			// With the crew member left on this ship picked (Ctrl+A), two clicks of "<" turn the move the other way: one of
+			// the other ship's crew comes over, and the picked one stays where it is.
+			Hud.Press(_game, ViKey.LeftControl, ViKey.A);
+			var picked = _game.Run(() => _ship1.Crew.Assigned.Single());
+			var transfer = _game.Run(() => window.Descendants.OfType<TransferWidget<object>>().Single());
+			Assert.Equal(1, _game.Run(() => transfer.Delta));
+			for (int i = 0; i < 2; i++)
+			{
+				_game.Run(() => transfer.Descendants.OfType<Button>().Single(b => b.Text == "<").PerformClick());
+				_game.Frames(1);
+			}
+			Assert.Equal(-1, _game.Run(() => transfer.Delta));
+			_game.Run(() => TestWidgets.FindButton(window, "CrewTransfer/InitiateTransfer").PerformClick());
+			Wait("crew member moved back", () => _ship1.Crew.Assigned.Count == 2 && _ship2.Crew.Assigned.Count == 2);
+			var back = _game.Run(() => _ship1.Crew.Assigned.Single(c => c != picked));
+			Wait("crew member back aboard", () => back.Form is Ships.Crew.ShipCrew s && s.Ship == _ship1, 90);
 			_game.Run(() => window.CloseButton.PerformClick());
 			_game.Run(() => Root.Gui.ShipGui.CloseOpenToolboxes());
 		}
