@@ -26,9 +26,8 @@ public class ParticleRandomRotationByIndex : BaseParticleDataUpdater
 		// One random base angle is used for the whole batch, so each batch is rotated as a group.
 		var startingPoint = (float) rand.Angle();
 
-		// Despite the name, this is the slice of the circle for each particle (360° / count). With
-		// 4 particles it is 90°.
-		var thirdOfCircle = (float) Angle.ThreeSixty / count;
+		// The slice of the circle for each particle (360° / count). With 4 particles it is 90°.
+		var sliceOfCircle = (float) Angle.ThreeSixty / count;
 
 		// A single particle just takes the random base angle, and no margin is applied.
 		if (count == 1)
@@ -42,8 +41,8 @@ public class ParticleRandomRotationByIndex : BaseParticleDataUpdater
 			// Each particle lands at a random angle inside its own slice, inset by SafetyMargin /
 			// count on both sides so that neighbours stay apart. If count is 0, the loop does
 			// nothing.
-			rotationInOut[i] = (float)rand.Angle((Angle)((float)SafetyMargin / count), (Angle)(thirdOfCircle - (float)SafetyMargin / count)) +
-			                                     (thirdOfCircle * i) + startingPoint;
+			rotationInOut[i] = (float)rand.Angle((Angle)((float)SafetyMargin / count), (Angle)(sliceOfCircle - (float)SafetyMargin / count)) +
+			                                     (sliceOfCircle * i) + startingPoint;
 		}
 	}
 }
