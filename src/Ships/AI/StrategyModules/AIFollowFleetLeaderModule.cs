@@ -48,7 +48,7 @@ namespace Garvetix.Ships.AI.StrategyModules
             // instead.
             if (sim.Stasis[leaderId] is {} leaderSS)
             {
-                if (!_HasValidFollowCommand2())
+                if (!_HasValidMoveCommand())
                 {
                     ship.Commands.EnqueueCommand( new MoveCommand(
                         ship,
@@ -69,7 +69,7 @@ namespace Garvetix.Ships.AI.StrategyModules
                 return ( ship.Commands.CurConfirmedCommand as FollowCommand )?.Target == leaderShip;
             }
 
-            bool _HasValidFollowCommand2()
+            bool _HasValidMoveCommand()
             {
                 // Compares the raw location, so a move command whose raw location equals the
                 // stasis location is not re-enqueued every update.
