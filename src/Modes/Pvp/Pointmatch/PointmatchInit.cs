@@ -55,7 +55,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
             int teamFunds,
             bool shareTeamFunds,
             bool allowChangeShips,
-            int maxShipPerPlayer,
+            int maxShipsPerPlayer,
             int maxShipValue,
             bool allowIllegalShips,
             int goalPoints)
@@ -78,8 +78,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
             TeamFunds = teamFunds;
             ShareTeamFunds = shareTeamFunds;
             AllowChangeShips = allowChangeShips;
-            // The parameter is named maxShipPerPlayer but fills MaxShipsPerPlayer.
-            MaxShipsPerPlayer = maxShipPerPlayer;
+            MaxShipsPerPlayer = maxShipsPerPlayer;
             MaxShipValue = maxShipValue;
             AllowIllegalShips = allowIllegalShips;
             GoalPoints = goalPoints;

@@ -19,11 +19,11 @@ class ArenaInit : PointmatchInit
 	public ArenaInit(List<MPPlayerInit> mpPlayers, ulong randSeed, int teams, float gameSpeed, GameSpeedControl gameSpeedControl,
 		Time timeLimit, int asteroidDensityIndex, float perimeterDistance, bool shrinkingPerimeter, bool fogOfWar,
 		float fleetDistance, bool friendlyFire, bool shipConstruction, bool resourceDrops,
-		int teamFunds, bool shareTeamFunds, bool allowChangeShips, int maxShipPerPlayer, int maxShipValue, bool allowIllegalShips,
+		int teamFunds, bool shareTeamFunds, bool allowChangeShips, int maxShipsPerPlayer, int maxShipValue, bool allowIllegalShips,
 		int goalPoints) :
 		base(mpPlayers, randSeed, teams, gameSpeed, gameSpeedControl, timeLimit, asteroidDensityIndex, perimeterDistance,
 			shrinkingPerimeter, fogOfWar, fleetDistance, friendlyFire,
-			shipConstruction, resourceDrops, teamFunds, shareTeamFunds, allowChangeShips, maxShipPerPlayer,
+			shipConstruction, resourceDrops, teamFunds, shareTeamFunds, allowChangeShips, maxShipsPerPlayer,
 			maxShipValue, allowIllegalShips, goalPoints)
 	{}
 
