@@ -25,7 +25,7 @@ namespace Garvetix.Input
         #region Serialization (reading and writing)
 
         /// <summary>
-        /// Reads all previously-serialized inputs from the given Sbon (settings) file.
+        /// Reads all previously-serialized inputs from the given ObjectText (settings) file.
         /// </summary>
         public static void ReadFrom(GenericSerialReader reader)
         {
@@ -302,7 +302,7 @@ namespace Garvetix.Input
         }
 
         /// <summary>
-        /// Writes all custom inputs to the given Sbon (settings) file.
+        /// Writes all custom inputs to the given ObjectText (settings) file.
         /// </summary>
         public static void WriteTo(GenericSerialWriter writer)
         {
