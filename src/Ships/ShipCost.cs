@@ -44,9 +44,9 @@ namespace Garvetix.Ships
 			get
 			{
 				int credits = Credits;
-				foreach ((ID<ResourceRules> type, int num) in Resources)
+				foreach ((ID<ResourceRules> type, int count) in Resources)
 				{
-					credits += type.GetResourceRules().BuyPrice * num;
+					credits += type.GetResourceRules().BuyPrice * count;
 				}
 				return credits;
 			}
@@ -65,9 +65,9 @@ namespace Garvetix.Ships
 
 		public static ShipCost Alloc(int credits = 0)
 		{
-			ShipCost obj = ObjectPool<ShipCost>.Alloc();
-			obj.Credits = credits;
-			return obj;
+			ShipCost cost = ObjectPool<ShipCost>.Alloc();
+			cost.Credits = credits;
+			return cost;
 		}
 
 		/// <summary>
@@ -111,13 +111,13 @@ namespace Garvetix.Ships
 				throw new ArgumentNullException("other");
 			}
 			Credits += other.Credits * factor;
-			foreach (var (id, num2) in other.Resources)
+			foreach (var (type, count) in other.Resources)
 			{
-				Resources.AddCount(id, num2 * factor);
+				Resources.AddCount(type, count * factor);
 			}
-			foreach (var (id2, num3) in other.BoughtResources)
+			foreach (var (type, count) in other.BoughtResources)
 			{
-				BoughtResources.AddCount(id2, num3 * factor);
+				BoughtResources.AddCount(type, count * factor);
 			}
 		}
 
@@ -134,18 +134,18 @@ namespace Garvetix.Ships
 			{
 				Credits += other.Credits;
 			}
-			foreach (var (id, num2) in other.Resources)
+			foreach (var (type, count) in other.Resources)
 			{
-				if (num2 > 0)
+				if (count > 0)
 				{
-					Resources.AddCount(id, num2);
+					Resources.AddCount(type, count);
 				}
 			}
-			foreach (var (id2, num3) in other.BoughtResources)
+			foreach (var (type, count) in other.BoughtResources)
 			{
-				if (num3 > 0)
+				if (count > 0)
 				{
-					BoughtResources.AddCount(id2, num3);
+					BoughtResources.AddCount(type, count);
 				}
 			}
 		}
@@ -163,18 +163,18 @@ namespace Garvetix.Ships
 			{
 				Credits += other.Credits;
 			}
-			foreach (var (id, num2) in other.Resources)
+			foreach (var (type, count) in other.Resources)
 			{
-				if (num2 < 0)
+				if (count < 0)
 				{
-					Resources.AddCount(id, num2);
+					Resources.AddCount(type, count);
 				}
 			}
-			foreach (var (id2, num3) in other.BoughtResources)
+			foreach (var (type, count) in other.BoughtResources)
 			{
-				if (num3 < 0)
+				if (count < 0)
 				{
-					BoughtResources.AddCount(id2, num3);
+					BoughtResources.AddCount(type, count);
 				}
 			}
 		}
@@ -195,30 +195,30 @@ namespace Garvetix.Ships
 			}
 			// Checks in both directions, since a missing key and a zero count compare equal
 			// through GetCount.
-			foreach (var (id, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
-				if (other.Resources.GetCount(id) != num2)
+				if (other.Resources.GetCount(type) != count)
 				{
 					return false;
 				}
 			}
-			foreach (var (id2, num3) in other.Resources)
+			foreach (var (type, count) in other.Resources)
 			{
-				if (Resources.GetCount(id2) != num3)
+				if (Resources.GetCount(type) != count)
 				{
 					return false;
 				}
 			}
-			foreach (var (id3, num4) in BoughtResources)
+			foreach (var (type, count) in BoughtResources)
 			{
-				if (other.BoughtResources.GetCount(id3) != num4)
+				if (other.BoughtResources.GetCount(type) != count)
 				{
 					return false;
 				}
 			}
-			foreach (var (id4, num5) in other.BoughtResources)
+			foreach (var (type, count) in other.BoughtResources)
 			{
-				if (BoughtResources.GetCount(id4) != num5)
+				if (BoughtResources.GetCount(type) != count)
 				{
 					return false;
 				}
@@ -241,20 +241,20 @@ namespace Garvetix.Ships
 			hashCode.Add(Credits);
 			// Zero entries are skipped so the hash agrees with Equals, which treats a zero entry
 			// like a missing key.
-			foreach (var (id, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
-				if (num2 != 0)
+				if (count != 0)
 				{
-					hashCode.Add(id);
-					hashCode.Add(num2);
+					hashCode.Add(type);
+					hashCode.Add(count);
 				}
 			}
-			foreach (var (id2, num3) in BoughtResources)
+			foreach (var (type, count) in BoughtResources)
 			{
-				if (num3 != 0)
+				if (count != 0)
 				{
-					hashCode.Add(id2);
-					hashCode.Add(num3);
+					hashCode.Add(type);
+					hashCode.Add(count);
 				}
 			}
 			return hashCode.ToHashCode();
@@ -291,11 +291,11 @@ namespace Garvetix.Ships
 						sb.Append(", ");
 					}
 					int count = Resources.GetCount(item);
-					int count2 = BoughtResources.GetCount(item);
-					if (count2 != 0)
+					int boughtCount = BoughtResources.GetCount(item);
+					if (boughtCount != 0)
 					{
 						// Shown as "held+bought" when part of the amount is bought.
-						sb.Append($"{item}:{count}+{count2}");
+						sb.Append($"{item}:{count}+{boughtCount}");
 					}
 					else
 					{
@@ -322,7 +322,7 @@ namespace Garvetix.Ships
 					sb.AppendLine();
 				}
 			}
-			foreach (var (type2, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
 				// No separator right after a line break, so resourcesOnOwnLine starts the resource
 				// list cleanly.
@@ -330,8 +330,8 @@ namespace Garvetix.Ships
 				{
 					sb.Append(", ");
 				}
-				ResourceRules resourceRules = type2.GetResourceRules();
-				sb.Append(showInsufficientResources ? resourceRules.GetXmlResourceCostString(num2 * factor, contextShip.Resources.GetUsableConstructionResourceTotal(type2, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, MPValueType.Displayed)) : resourceRules.GetXmlResourceCostString(num2 * factor));
+				ResourceRules resourceRules = type.GetResourceRules();
+				sb.Append(showInsufficientResources ? resourceRules.GetXmlResourceCostString(count * factor, contextShip.Resources.GetUsableConstructionResourceTotal(type, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, MPValueType.Displayed)) : resourceRules.GetXmlResourceCostString(count * factor));
 			}
 			return sb.ToString().Trim();
 		}
@@ -347,14 +347,14 @@ namespace Garvetix.Ships
 					sb.AppendLine();
 				}
 			}
-			foreach (var (type2, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
 				if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
 				{
 					sb.Append(", ");
 				}
-				ResourceRules resourceRules = type2.GetResourceRules();
-				sb.Append(resourceRules.GetXmlResourceCostString(num2 * factor));
+				ResourceRules resourceRules = type.GetResourceRules();
+				sb.Append(resourceRules.GetXmlResourceCostString(count * factor));
 			}
 			return sb.ToString().Trim();
 		}
@@ -371,18 +371,18 @@ namespace Garvetix.Ships
 			}
 			// Only a positive credit cost can fail. allowCreditDebt turns the check off entirely.
 			insufficientCredits = !allowCreditDebt && Credits * factor > 0 && Credits * factor > contextShip.Game.Mode.GetSpendableMoney(playerIndex);
-			foreach (var (type2, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
 				// Zero or refunded resource amounts never make a cost unaffordable.
-				if (num2 * factor <= 0)
+				if (count * factor <= 0)
 				{
 					continue;
 				}
-				int usableConstructionResourceTotal = contextShip.Resources.GetUsableConstructionResourceTotal(type2, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, valueType);
+				int usableConstructionResourceTotal = contextShip.Resources.GetUsableConstructionResourceTotal(type, contextShip.Sim.Mode.GetConstructionMode(contextShip) == ConstructionMode.CrewResources, valueType);
 				// A resource that the mode locks for this player can't pay for construction or repair.
-				if (num2 * factor > usableConstructionResourceTotal || contextShip.Game.Mode.IsResourceLocked(type2.GetResourceRules(), playerIndex))
+				if (count * factor > usableConstructionResourceTotal || contextShip.Game.Mode.IsResourceLocked(type.GetResourceRules(), playerIndex))
 				{
-					insufficientResources.Add(type2);
+					insufficientResources.Add(type);
 				}
 			}
 			// insufficientResources is only appended to, so the caller must pass it empty or the
@@ -449,37 +449,37 @@ namespace Garvetix.Ships
 			}
 			ShipCost shipCost = Alloc();
 			shipCost.Credits += baseCost.Credits;
-			foreach (var (type2, num2) in baseCost.Resources)
+			foreach (var (type, count) in baseCost.Resources)
 			{
-				if (num2 > 0)
+				if (count > 0)
 				{
 					// Only the shortfall beyond what is on hand is bought, capped by what sellers
-					// offer. Example: need 10, have 4, 3 buyable gives val=6, num4=3, so Resources
+					// offer. Example: need 10, have 4, 3 buyable gives shortfall=6, boughtCount=3, so Resources
 					// gets 7 and BoughtResources gets 3.
-					buyableResources.TryGetValue(type2, out var value);
-					int num3 = Mathx.Max(availableResources.GetCount(type2), 0);
-					int totalBuyableCount = GetTotalBuyableCount(value);
-					int val = Mathx.Max(num2 - num3, 0);
-					int num4 = Mathx.Min(val, totalBuyableCount);
-					shipCost.Resources.AddCount(type2, num2 - num4);
-					shipCost.BoughtResources.AddCount(type2, num4);
+					buyableResources.TryGetValue(type, out var offers);
+					int available = Mathx.Max(availableResources.GetCount(type), 0);
+					int totalBuyableCount = GetTotalBuyableCount(offers);
+					int shortfall = Mathx.Max(count - available, 0);
+					int boughtCount = Mathx.Min(shortfall, totalBuyableCount);
+					shipCost.Resources.AddCount(type, count - boughtCount);
+					shipCost.BoughtResources.AddCount(type, boughtCount);
 					// With addNeededResourceCosts the whole shortfall is priced, not just the
 					// buyable part; GetTotalBuyCost prices any excess at the mode's base buy cost.
-					int totalBuyCost = GetTotalBuyCost(sim, value, type2, addNeededResourceCosts ? val : num4, billOfSale);
+					int totalBuyCost = GetTotalBuyCost(sim, offers, type, addNeededResourceCosts ? shortfall : boughtCount, billOfSale);
 					shipCost.Credits += totalBuyCost;
 				}
-				else if (num2 < 0)
+				else if (count < 0)
 				{
 					// A negative entry is a refund. refundableResources is not null-checked, so a
 					// null map throws here on the first negative resource.
-					refundableResources.TryGetValue(type2, out var value2);
-					int totalRefundableCount = GetTotalRefundableCount(value2);
+					refundableResources.TryGetValue(type, out var refunds);
+					int totalRefundableCount = GetTotalRefundableCount(refunds);
 					// Refunded units move from Resources to BoughtResources as a negative count,
 					// and their credit value is subtracted from Credits.
-					int num5 = Mathx.Min(-num2, totalRefundableCount);
-					shipCost.Resources.AddCount(type2, num2 + num5);
-					shipCost.BoughtResources.AddCount(type2, -num5);
-					shipCost.Credits -= GetTotalRefund(sim, refundableResources, type2, num5);
+					int refundedCount = Mathx.Min(-count, totalRefundableCount);
+					shipCost.Resources.AddCount(type, count + refundedCount);
+					shipCost.BoughtResources.AddCount(type, -refundedCount);
+					shipCost.Credits -= GetTotalRefund(sim, refundableResources, type, refundedCount);
 				}
 			}
 			return shipCost;
@@ -491,12 +491,12 @@ namespace Garvetix.Ships
 			{
 				return 0;
 			}
-			int num = 0;
+			int total = 0;
 			for (int i = 0; i < list.Count; i++)
 			{
-				num += list[i].count;
+				total += list[i].count;
 			}
-			return num;
+			return total;
 		}
 
 		public static int GetTotalBuyableCount(Dictionary<ID<ResourceRules>, TempList<(int count, int costPerResource)>> buyableResources, ID<ResourceRules> resourceType)
@@ -507,7 +507,7 @@ namespace Garvetix.Ships
 
 		public static int GetTotalBuyCost(SimRoot sim, List<(int count, int costPerResource)> list, ID<ResourceRules> resourceType, int amount, BillOfSale billOfSale = null)
 		{
-			int num = 0;
+			int totalCost = 0;
 			if (list != null)
 			{
 				// Consumes offers in list order, so the caller's ordering decides which prices are
@@ -515,17 +515,17 @@ namespace Garvetix.Ships
 				// 34.
 				for (int i = 0; amount > 0 && i < list.Count; i++)
 				{
-					var (val, num2) = list[i];
-					int num3 = Mathx.Min(amount, val);
-					num += num3 * num2;
-					amount -= num3;
+					var (count, costPerResource) = list[i];
+					int bought = Mathx.Min(amount, count);
+					totalCost += bought * costPerResource;
+					amount -= bought;
 					// Each offer used is recorded as its own purchase line, at that offer's unit
 					// price and count.
 					if (billOfSale != null)
 					{
 						using ShipCost shipCost = Alloc();
-						shipCost.Credits = num2;
-						billOfSale.AddResourcePurchase(resourceType, shipCost, num3);
+						shipCost.Credits = costPerResource;
+						billOfSale.AddResourcePurchase(resourceType, shipCost, bought);
 					}
 				}
 			}
@@ -533,9 +533,9 @@ namespace Garvetix.Ships
 			// to billOfSale.
 			if (amount > 0)
 			{
-				num += amount * sim.Mode.GetResourceBuyCost(resourceType, null);
+				totalCost += amount * sim.Mode.GetResourceBuyCost(resourceType, null);
 			}
-			return num;
+			return totalCost;
 		}
 
 		public static int GetTotalBuyCost(SimRoot sim, Dictionary<ID<ResourceRules>, TempList<(int count, int costPerResource)>> buyableResources, ID<ResourceRules> resourceType, int amount, BillOfSale billOfSale = null)
@@ -550,12 +550,12 @@ namespace Garvetix.Ships
 			{
 				return 0;
 			}
-			int num = 0;
+			int total = 0;
 			for (int i = 0; i < list.Count; i++)
 			{
-				num += list[i].count;
+				total += list[i].count;
 			}
-			return num;
+			return total;
 		}
 
 		public static int GetTotalRefundableCount(Dictionary<ID<ResourceRules>, TempList<(int count, int refund)>> refundableResources, ID<ResourceRules> resourceType)
@@ -566,16 +566,16 @@ namespace Garvetix.Ships
 
 		public static int GetTotalRefund(SimRoot sim, List<(int count, int refund)> list, int amount)
 		{
-			int num = 0;
+			int totalRefund = 0;
 			if (list != null)
 			{
 				// Walks the list from the end, so the entries added last are refunded first.
-				for (int num2 = list.Count - 1; amount > 0 && num2 >= 0; num2--)
+				for (int i = list.Count - 1; amount > 0 && i >= 0; i--)
 				{
-					var (val, num3) = list[num2];
-					int num4 = Mathx.Min(amount, val);
-					num += num4 * num3;
-					amount -= num4;
+					var (count, refund) = list[i];
+					int refunded = Mathx.Min(amount, count);
+					totalRefund += refunded * refund;
+					amount -= refunded;
 				}
 			}
 			// Unlike buying, a refund has no fallback price, so asking for more than the list
@@ -584,7 +584,7 @@ namespace Garvetix.Ships
 			{
 				throw new InvalidOperationException("Amount refunded exceeded total amount available for refund.");
 			}
-			return num;
+			return totalRefund;
 		}
 
 		public static int GetTotalRefund(SimRoot sim, Dictionary<ID<ResourceRules>, TempList<(int count, int refund)>> refundableResources, ID<ResourceRules> resourceType, int amount)
@@ -596,14 +596,14 @@ namespace Garvetix.Ships
 		public static string GetCostEquation((ID<ResourceRules> type, int count)[] resources, int cost)
 		{
 			using TempStringBuilder tempStringBuilder = TempStringBuilder.Alloc(out StringBuilder sb);
-			for (int num = 0; num < resources.Length; num++)
+			for (int i = 0; i < resources.Length; i++)
 			{
-				var (type, num2) = resources[num];
-				if (num > 0)
+				var (type, count) = resources[i];
+				if (i > 0)
 				{
 					sb.Append(" + ");
 				}
-				sb.Append($"<good>{type.GetResourceRules().GetXmlResourceString(num2)}</good>");
+				sb.Append($"<good>{type.GetResourceRules().GetXmlResourceString(count)}</good>");
 			}
 			sb.Append($" = {cost.ToXmlCostString()}");
 			return sb.ToString();
@@ -611,26 +611,26 @@ namespace Garvetix.Ships
 
 		private void GetAllResourceTypes(List<ID<ResourceRules>> resourceTypes)
 		{
-			foreach (var (id, num2) in Resources)
+			foreach (var (type, count) in Resources)
 			{
-				if (num2 != 0)
+				if (count != 0)
 				{
-					resourceTypes.Add(id);
+					resourceTypes.Add(type);
 				}
 			}
-			foreach (var (id2, num3) in BoughtResources)
+			foreach (var (type, count) in BoughtResources)
 			{
-				if (num3 != 0 && !resourceTypes.Contains(id2))
+				if (count != 0 && !resourceTypes.Contains(type))
 				{
-					resourceTypes.Add(id2);
+					resourceTypes.Add(type);
 				}
 			}
 			// Sorts by the position of each resource in the game rules, not by ID order.
 			resourceTypes.Sort(delegate(ID<ResourceRules> type1, ID<ResourceRules> type2)
 			{
-				int num = Algorithms.IndexOf((IList<ResourceRules>)GameApp.Rules.Resources, type1.GetResourceRules());
-				int value = Algorithms.IndexOf((IList<ResourceRules>)GameApp.Rules.Resources, type2.GetResourceRules());
-				return num.CompareTo(value);
+				int index1 = Algorithms.IndexOf(GameApp.Rules.Resources, type1.GetResourceRules());
+				int index2 = Algorithms.IndexOf(GameApp.Rules.Resources, type2.GetResourceRules());
+				return index1.CompareTo(index2);
 			});
 		}
 	}
