@@ -117,19 +117,13 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int>>(node["PartUIToggleStates"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartToggleGuiRules>>, int> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartToggleGuiRules>> tuple;
-					int num;
-					keyValuePair.Deconstruct(out tuple, out num);
-					ValueTuple<PartSaveData, ID<PartToggleGuiRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartToggleGuiRules> item2 = valueTuple1.Item2;
-					int val = num;
+					var ((part, toggleID), state) = keyValuePair;
 					// Each saved part key may refer to an outdated part type.
 					// TryUpgradePartSaveData rewrites it in place and returns false when the entry
 					// should be dropped. The whole key set is passed in, so the upgrade can take
 					// the other entries into account.
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartToggleGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartToggleGuiRules>)>) dictionary.Keys))
-						ship.Metadata.PartUIToggleStates.Add((Moved(item1), item2), val);
+					if (ship.Rules.TryUpgradePartSaveData(ref part, toggleID, dictionary.Keys))
+						ship.Metadata.PartUIToggleStates.Add((Moved(part), toggleID), state);
 				}
 			}
 			if (node.ContainsChild("PartUIColorValues"))
@@ -137,15 +131,9 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color>>(node["PartUIColorValues"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartColorGuiRules>>, Color> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartColorGuiRules>> tuple;
-					Color color;
-					keyValuePair.Deconstruct(out tuple, out color);
-					ValueTuple<PartSaveData, ID<PartColorGuiRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartColorGuiRules> item2 = valueTuple1.Item2;
-					Color val = color;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartColorGuiRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartColorGuiRules>)>) dictionary.Keys))
-						ship.Metadata.PartUIColorValues.Add((Moved(item1), item2), val);
+					var ((part, colorID), color) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, colorID, dictionary.Keys))
+						ship.Metadata.PartUIColorValues.Add((Moved(part), colorID), color);
 				}
 			}
 			if (node.ContainsChild("CrewSourceRoles"))
@@ -153,17 +141,13 @@ namespace Garvetix.Ships
 				Dictionary<PartSaveData, int> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, int>>(node["CrewSourceRoles"]);
 				foreach (KeyValuePair<PartSaveData, int> keyValuePair in dictionary)
 				{
-					PartSaveData key;
-					int num;
-					keyValuePair.Deconstruct(out key, out num);
-					PartSaveData item = key;
-					int val = num;
+					var (part, roleID) = keyValuePair;
 					// Entries whose role ID is not among the ship's loaded roles are dropped
 					// before any upgrade is tried. This is why Roles must be read first.
-					if (ship.Roles.GetRoleByID(val) != null)
+					if (ship.Roles.GetRoleByID(roleID) != null)
 					{
-						if (ship.Rules.TryUpgradePartSaveData(ref item, (ICollection<PartSaveData>) dictionary.Keys))
-							ship.Metadata.CrewSourceRoles.Add(Moved(item), val);
+						if (ship.Rules.TryUpgradePartSaveData(ref part, dictionary.Keys))
+							ship.Metadata.CrewSourceRoles.Add(Moved(part), roleID);
 					}
 				}
 			}
@@ -172,21 +156,17 @@ namespace Garvetix.Ships
 				Dictionary<PartSaveData, List<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["CrewSourceTargets"]);
 				foreach (KeyValuePair<PartSaveData, List<PartSaveData>> keyValuePair in dictionary)
 				{
-					PartSaveData key;
-					List<PartSaveData> list;
-					keyValuePair.Deconstruct(out key, out list);
-					PartSaveData item1 = key;
-					List<PartSaveData> partSaveDataList = list;
+					var (source, targets) = keyValuePair;
 					// The source and each of its targets are upgraded separately. If the source
 					// fails, its whole list is skipped. If only a target fails, just that one pair
 					// is dropped. Each target is checked against its own list.
-					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					if (ship.Rules.TryUpgradePartSaveData(ref source, dictionary.Keys))
 					{
-						foreach (PartSaveData item2 in partSaveDataList)
+						foreach (PartSaveData savedTarget in targets)
 						{
-							PartSaveData partSaveData2 = item2;
-							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
-								ship.Metadata.CrewSourceTargets.Add(Moved(item1), Moved(partSaveData2));
+							PartSaveData target = savedTarget;
+							if (ship.Rules.TryUpgradePartSaveData(ref target, targets))
+								ship.Metadata.CrewSourceTargets.Add(Moved(source), Moved(target));
 						}
 					}
 				}
@@ -196,18 +176,14 @@ namespace Garvetix.Ships
 				Dictionary<PartSaveData, List<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["ResourceSupplierTargets"]);
 				foreach (KeyValuePair<PartSaveData, List<PartSaveData>> keyValuePair in dictionary)
 				{
-					PartSaveData key;
-					List<PartSaveData> list;
-					keyValuePair.Deconstruct(out key, out list);
-					PartSaveData item1 = key;
-					List<PartSaveData> partSaveDataList = list;
-					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					var (source, targets) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref source, dictionary.Keys))
 					{
-						foreach (PartSaveData item2 in partSaveDataList)
+						foreach (PartSaveData savedTarget in targets)
 						{
-							PartSaveData partSaveData2 = item2;
-							if (ship.Rules.TryUpgradePartSaveData(ref partSaveData2, (ICollection<PartSaveData>) partSaveDataList))
-								ship.Metadata.ResourceSupplierTargets.Add(Moved(item1), Moved(partSaveData2));
+							PartSaveData target = savedTarget;
+							if (ship.Rules.TryUpgradePartSaveData(ref target, targets))
+								ship.Metadata.ResourceSupplierTargets.Add(Moved(source), Moved(target));
 						}
 					}
 				}
@@ -219,13 +195,11 @@ namespace Garvetix.Ships
 				Dictionary<IntVector2, ID<ResourceRules>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<IntVector2, ID<ResourceRules>>>(node["NewFlexResourceGridTypes"]);
 				foreach (KeyValuePair<IntVector2, ID<ResourceRules>> keyValuePair in dictionary)
 				{
-					IntVector2 key;
-					ID<ResourceRules> id1;
-					keyValuePair.Deconstruct(out key, out id1);
+					var (cell, resourceType) = keyValuePair;
 					ResourceRules resourceRules;
 					// Only resources that exist in the current rules and are stackable are kept.
-					if (GameApp.Rules.TryGetResourceRules(id1, out resourceRules) && resourceRules.IsStackable)
-						ship.Metadata.FlexResourceGridTypes.Add(key + partMoveOffset, id1);
+					if (GameApp.Rules.TryGetResourceRules(resourceType, out resourceRules) && resourceRules.IsStackable)
+						ship.Metadata.FlexResourceGridTypes.Add(cell + partMoveOffset, resourceType);
 				}
 			}
 			else if (node.ContainsChild("FlexResourceGridTypes"))
@@ -234,23 +208,17 @@ namespace Garvetix.Ships
 				// map. If a cell repeats, the last value wins because of the indexer, and the part
 				// key is used only to decide whether its group is kept.
 				Dictionary<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>>>(node["FlexResourceGridTypes"]);
-				foreach (KeyValuePair<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>> keyValuePair1 in dictionary)
+				foreach (KeyValuePair<PartSaveData, Dictionary<IntVector2, ID<ResourceRules>>> partEntry in dictionary)
 				{
-					PartSaveData key1;
-					Dictionary<IntVector2, ID<ResourceRules>> dictionary1;
-					keyValuePair1.Deconstruct(out key1, out dictionary1);
-					PartSaveData item1 = key1;
-					Dictionary<IntVector2, ID<ResourceRules>> dictionary2 = dictionary1;
-					if (ship.Rules.TryUpgradePartSaveData(ref item1, (ICollection<PartSaveData>) dictionary.Keys))
+					var (part, cellTypes) = partEntry;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, dictionary.Keys))
 					{
-						foreach (KeyValuePair<IntVector2, ID<ResourceRules>> keyValuePair2 in dictionary2)
+						foreach (KeyValuePair<IntVector2, ID<ResourceRules>> cellEntry in cellTypes)
 						{
-							IntVector2 key2;
-							ID<ResourceRules> id2;
-							keyValuePair2.Deconstruct(out key2, out id2);
+							var (cell, resourceType) = cellEntry;
 							ResourceRules resourceRules;
-							if (GameApp.Rules.TryGetResourceRules(id2, out resourceRules) && resourceRules.IsStackable)
-								ship.Metadata.FlexResourceGridTypes[key2 + partMoveOffset] = id2;
+							if (GameApp.Rules.TryGetResourceRules(resourceType, out resourceRules) && resourceRules.IsStackable)
+								ship.Metadata.FlexResourceGridTypes[cell + partMoveOffset] = resourceType;
 						}
 					}
 				}
@@ -260,15 +228,9 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool>>(node["ResourceConsumptionToggles"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
-					bool flag;
-					keyValuePair.Deconstruct(out tuple, out flag);
-					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartComponentRules> item2 = valueTuple1.Item2;
-					bool val = flag;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.ResourceConsumptionToggles.Add((Moved(item1), item2), val);
+					var ((part, componentID), enabled) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, componentID, dictionary.Keys))
+						ship.Metadata.ResourceConsumptionToggles.Add((Moved(part), componentID), enabled);
 				}
 			}
 			if (node.ContainsChild("ResourceSupplyToggles"))
@@ -276,15 +238,9 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool>>(node["ResourceSupplyToggles"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, bool> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
-					bool flag;
-					keyValuePair.Deconstruct(out tuple, out flag);
-					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartComponentRules> item2 = valueTuple1.Item2;
-					bool val = flag;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.ResourceSupplyToggles.Add((Moved(item1), item2), val);
+					var ((part, componentID), enabled) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, componentID, dictionary.Keys))
+						ship.Metadata.ResourceSupplyToggles.Add((Moved(part), componentID), enabled);
 				}
 			}
 			if (node.ContainsChild("WeaponSelfTargets"))
@@ -292,20 +248,13 @@ namespace Garvetix.Ships
 				ReversibleDictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData> reversibleDictionary = GameApp.ObjectBitsSerializer.Read<ReversibleDictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData>>(node["WeaponSelfTargets"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, PartSaveData> keyValuePair in reversibleDictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
-					PartSaveData partSaveData1;
-					keyValuePair.Deconstruct(out tuple, out partSaveData1);
-					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartComponentRules> item2 = valueTuple1.Item2;
-					PartSaveData partSaveData2 = partSaveData1;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) reversibleDictionary.Keys))
+					var ((part, componentID), target) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, componentID, reversibleDictionary.Keys))
 					{
-						PartSaveData item3 = partSaveData2;
 						// The target part is upgraded without a key set, since it is not a key of
 						// this dictionary.
-						if (ship.Rules.TryUpgradePartSaveData(ref item3, (ICollection<PartSaveData>) null))
-							ship.Metadata.WeaponSelfTargets.Add((Moved(item1), item2), Moved(item3));
+						if (ship.Rules.TryUpgradePartSaveData(ref target, (ICollection<PartSaveData>) null))
+							ship.Metadata.WeaponSelfTargets.Add((Moved(part), componentID), Moved(target));
 					}
 				}
 			}
@@ -314,15 +263,9 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2>>(node["WeaponShipRelativeTargets"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, Vector2> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
-					Vector2 vector2;
-					keyValuePair.Deconstruct(out tuple, out vector2);
-					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartComponentRules> item2 = valueTuple1.Item2;
-					Vector2 val = vector2;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.WeaponShipRelativeTargets.Add((Moved(item1), item2), val + (Vector2)partMoveOffset);
+					var ((part, componentID), target) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, componentID, dictionary.Keys))
+						ship.Metadata.WeaponShipRelativeTargets.Add((Moved(part), componentID), target + partMoveOffset);
 				}
 			}
 			if (node.ContainsChild("WeaponDirectControlBindings"))
@@ -330,15 +273,9 @@ namespace Garvetix.Ships
 				Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?>>(node["WeaponDirectControlBindings"]);
 				foreach (KeyValuePair<ValueTuple<PartSaveData, ID<PartComponentRules>>, int?> keyValuePair in dictionary)
 				{
-					ValueTuple<PartSaveData, ID<PartComponentRules>> tuple;
-					int? nullable;
-					keyValuePair.Deconstruct(out tuple, out nullable);
-					ValueTuple<PartSaveData, ID<PartComponentRules>> valueTuple1 = tuple;
-					PartSaveData item1 = valueTuple1.Item1;
-					ID<PartComponentRules> item2 = valueTuple1.Item2;
-					int? val = nullable;
-					if (ship.Rules.TryUpgradePartSaveData<ID<PartComponentRules>>(ref item1, item2, (ICollection<(PartSaveData, ID<PartComponentRules>)>) dictionary.Keys))
-						ship.Metadata.WeaponDirectControlBindings.Add((Moved(item1), item2), val);
+					var ((part, componentID), binding) = keyValuePair;
+					if (ship.Rules.TryUpgradePartSaveData(ref part, componentID, dictionary.Keys))
+						ship.Metadata.WeaponDirectControlBindings.Add((Moved(part), componentID), binding);
 				}
 			}
 			if (node.ContainsChild("PartControlGroups"))
@@ -346,22 +283,18 @@ namespace Garvetix.Ships
 				Dictionary<int, HashSet<PartSaveData>> dictionary = GameApp.ObjectBitsSerializer.Read<Dictionary<int, HashSet<PartSaveData>>>(node["PartControlGroups"]);
 				foreach (KeyValuePair<int, HashSet<PartSaveData>> keyValuePair in dictionary)
 				{
-					int key;
-					HashSet<PartSaveData> partSaveDataSet;
-					keyValuePair.Deconstruct(out key, out partSaveDataSet);
-					int num = key;
-					HashSet<PartSaveData> partSaveDataSet1 = partSaveDataSet;
-					foreach (PartSaveData item in partSaveDataSet1)
+					var (group, parts) = keyValuePair;
+					foreach (PartSaveData savedPart in parts)
 					{
-						PartSaveData partSaveData = item;
-						if (ship.Rules.TryUpgradePartSaveData(ref partSaveData, (ICollection<PartSaveData>) partSaveDataSet1))
+						PartSaveData part = savedPart;
+						if (ship.Rules.TryUpgradePartSaveData(ref part, parts))
 						{
-							HashSet<PartSaveData> partSaveDataSet2;
+							HashSet<PartSaveData> groupParts;
 							// Groups are created lazily, so a saved group whose parts all fail to
 							// upgrade does not appear at all.
-							if (!ship.Metadata.PartControlGroups.TryGetValue(num, out partSaveDataSet2))
-								ship.Metadata.PartControlGroups.Add(num, partSaveDataSet2 = new HashSet<PartSaveData>());
-							partSaveDataSet2.Add(Moved(partSaveData));
+							if (!ship.Metadata.PartControlGroups.TryGetValue(group, out groupParts))
+								ship.Metadata.PartControlGroups.Add(group, groupParts = new HashSet<PartSaveData>());
+							groupParts.Add(Moved(part));
 						}
 					}
 				}
@@ -381,12 +314,12 @@ namespace Garvetix.Ships
 				// actually loaded.
 				ship.Metadata.CullPartMetadata();
 			}
-			DoorSaveData[] array;
+			DoorSaveData[] doors;
 			if (node.ContainsChild("Doors"))
 			{
-				array = GameApp.ObjectBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
-				Array.Sort<DoorSaveData>(array, (a, b) => Nullable.Compare(a.ID, b.ID));
-				ship.BlueprintDoors.LoadSaveData(array, partMoveOffset);
+				doors = GameApp.ObjectBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				Array.Sort<DoorSaveData>(doors, (a, b) => Nullable.Compare(a.ID, b.ID));
+				ship.BlueprintDoors.LoadSaveData(doors, partMoveOffset);
 			}
 			// Doors must be loaded before this call, because the physical ship is built from both
 			// blueprint parts and blueprint doors.
