@@ -99,18 +99,18 @@ namespace Garvetix.Ships.Resources
         throw new ArgumentNullException(nameof (nugget));
       // A whole pickup needs room for the units no one else has claimed yet, but never less than
       // 1. Example: quantity 10 with 7 anticipated needs 3; with 12 anticipated it still needs 1.
-      int num = allowPartial ? 1 : Mathx.Max(nugget.Quantity - GetAnticipatedPickUp(nugget, valueType), 1);
-      return this.GetRemainingCapacity(nugget.ResourceType, true, true, true, false, true, false, applyResourceLimit, null, valueType) >= num;
+      int needed = allowPartial ? 1 : Mathx.Max(nugget.Quantity - GetAnticipatedPickUp(nugget, valueType), 1);
+      return this.GetRemainingCapacity(nugget.ResourceType, true, true, true, false, true, false, applyResourceLimit, null, valueType) >= needed;
     }
 
     public int GetUsableConstructionResourceTotal(Data.ID<ResourceRules> resourceType, bool includeAnticipated, MPValueType valueType = MPValueType.Confirmed)
     {
-      int val2 = 0;
+      int total = 0;
       if (includeAnticipated)
       {
         ConstructionManager constructionManager = Ship.OptionalConstructionManager;
         if (constructionManager != null)
-          val2 += constructionManager.GetAnticipatedResourceDelta(resourceType);
+          total += constructionManager.GetAnticipatedResourceDelta(resourceType);
       }
       // Floating nuggets count only within the ship's bounding circle grown by the crew's
       // lose-home-ship warning distance.
@@ -119,27 +119,27 @@ namespace Garvetix.Ships.Resources
       {
         // Some modes exclude player-owned nuggets, which then count as 0. With anticipation, the
         // units already claimed for pickup are subtracted.
-        val2 = !includeAnticipated ? val2 + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => (n.Flags & NuggetFlags.BelongsToPlayer) == NuggetFlags.None ? n.Quantity : 0)) : val2 + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => (n.Flags & NuggetFlags.BelongsToPlayer) == NuggetFlags.None ? n.Quantity - GetAnticipatedPickUp(n, valueType) : 0));
+        total = !includeAnticipated ? total + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => (n.Flags & NuggetFlags.BelongsToPlayer) == NuggetFlags.None ? n.Quantity : 0)) : total + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => (n.Flags & NuggetFlags.BelongsToPlayer) == NuggetFlags.None ? n.Quantity - GetAnticipatedPickUp(n, valueType) : 0));
       }
       else
       {
-        val2 = !includeAnticipated ? val2 + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (Func<Nugget, int>) null) : val2 + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => n.Quantity - GetAnticipatedPickUp(n, valueType)));
+        total = !includeAnticipated ? total + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (Func<Nugget, int>) null) : total + Sim.Nuggets.DetCountIntersectingWith(resourceType, circle, (n => n.Quantity - GetAnticipatedPickUp(n, valueType)));
       }
       using (TempList<Ship> shipData = TempList<Ship>.Alloc())
       {
         GetUsableConstructionResourceShips(shipData);
-        foreach (Ship ship in (List<Ship>) shipData)
-          val2 += ship.Resources.GetResourceTotal(resourceType, true, false, false, includeAnticipated, includeAnticipated, valueType);
+        foreach (Ship ship in shipData)
+          total += ship.Resources.GetResourceTotal(resourceType, true, false, false, includeAnticipated, includeAnticipated, valueType);
         // Carried crew resources are counted only without anticipation.
         if (!includeAnticipated)
         {
           using (TempList<CrewSoul> temp = TempList<CrewSoul>.Alloc())
           {
-            GetUsableConstructionResourceCrew(resourceType, (List<CrewSoul>) temp, (List<Ship>) shipData, false);
-            foreach (CrewSoul soul in (List<CrewSoul>) temp)
+            GetUsableConstructionResourceCrew(resourceType, temp, shipData, false);
+            foreach (CrewSoul soul in temp)
             {
               var carried = soul.CarriedResource.QuantityOfType(resourceType);
-              val2 += carried;
+              total += carried;
             }
           }
         }
@@ -149,19 +149,19 @@ namespace Garvetix.Ships.Resources
         {
           using (TempList<Ship> buyShipData = TempList<Ship>.Alloc())
           {
-            GetBuyableConstructionResourceShips((List<Ship>) buyShipData);
-            foreach (Ship ship in (List<Ship>) buyShipData)
+            GetBuyableConstructionResourceShips(buyShipData);
+            foreach (Ship ship in buyShipData)
             {
               Dictionary<Data.ID<ResourceRules>, List<(int, int)>> dictionary;
               List<(int, int)> valueTupleList;
               if (ship.Resources._prePurchasedResources.TryGetValue(Ship, out dictionary) && dictionary.TryGetValue(resourceType, out valueTupleList))
               {
-                val2 += GetTotalResourceListAmount(valueTupleList);
+                total += GetTotalResourceListAmount(valueTupleList);
               }
             }
           }
         }
-        return val2;
+        return total;
       }
     }
 
@@ -179,13 +179,13 @@ namespace Garvetix.Ships.Resources
 
     public int GetBuyableConstructionResourcesTotal(Data.ID<ResourceRules> resourceType, MPValueType valueType = MPValueType.Confirmed)
     {
-      int val2 = 0;
+      int total = 0;
       using (TempList<Ship> buyableConstructionResourceShips = TempList<Ship>.Alloc())
       {
-        this.GetBuyableConstructionResourceShips((List<Ship>) buyableConstructionResourceShips, resourceType);
-        foreach (Ship ship in (List<Ship>) buyableConstructionResourceShips)
-          val2 += ship.Resources.GetBuyableConstructionResources(resourceType, valueType);
-        return val2;
+        this.GetBuyableConstructionResourceShips(buyableConstructionResourceShips, resourceType);
+        foreach (Ship ship in buyableConstructionResourceShips)
+          total += ship.Resources.GetBuyableConstructionResources(resourceType, valueType);
+        return total;
       }
     }
 
@@ -396,27 +396,27 @@ namespace Garvetix.Ships.Resources
       }
       using (TempList<Ship> buyableConstructionResourceShips = TempList<Ship>.Alloc())
       {
-        this.GetBuyableConstructionResourceShips((List<Ship>) buyableConstructionResourceShips, resourceType);
-        int num1 = 0;
+        this.GetBuyableConstructionResourceShips(buyableConstructionResourceShips, resourceType);
+        int totalBought = 0;
         totalCost = 0;
-        foreach (Ship buyableConstructionResourceShip in (List<Ship>) buyableConstructionResourceShips)
+        foreach (Ship buyableConstructionResourceShip in buyableConstructionResourceShips)
         {
           int buyableConstructionResources = buyableConstructionResourceShip.Resources.GetBuyableConstructionResources(resourceType);
           // Each ship gives at most what it has left to sell. A ship with nothing buyable adds a
           // zero-amount reservation, which AddPrePurchaseResources ignores.
-          int num2 = Mathx.Min(amount, buyableConstructionResources);
+          int bought = Mathx.Min(amount, buyableConstructionResources);
           int resourceBuyCost = Sim.Mode.GetResourceBuyCost(resourceType, new int?(buyableConstructionResourceShip.Metadata.PlayerIndex));
-          buyableConstructionResourceShip.Resources.AddPrePurchaseResources(Ship, resourceType, num2, resourceBuyCost);
+          buyableConstructionResourceShip.Resources.AddPrePurchaseResources(Ship, resourceType, bought, resourceBuyCost);
           // Example: 10 units at 4 from the first ship and 5 at 6 from the next give a total cost
           // of 10*4 + 5*6 = 70. The returned count can fall short of the amount asked for when the
           // ships run out.
-          totalCost += num2 * resourceBuyCost;
-          num1 += num2;
-          amount -= num2;
+          totalCost += bought * resourceBuyCost;
+          totalBought += bought;
+          amount -= bought;
           if (amount <= 0)
             break;
         }
-        return num1;
+        return totalBought;
       }
     }
 
@@ -434,8 +434,8 @@ namespace Garvetix.Ships.Resources
       {
         using (TempList<Ship> buyableConstructionResourceShips = TempList<Ship>.Alloc())
         {
-          this.GetBuyableConstructionResourceShips((List<Ship>) buyableConstructionResourceShips, resourceType);
-          foreach (Ship buyableConstructionResourceShip in (List<Ship>) buyableConstructionResourceShips)
+          this.GetBuyableConstructionResourceShips(buyableConstructionResourceShips, resourceType);
+          foreach (Ship buyableConstructionResourceShip in buyableConstructionResourceShips)
           {
             Dictionary<Data.ID<ResourceRules>, List<(int, int)>> boughtByShip;
             List<(int, int)> valueTupleList;
@@ -443,7 +443,7 @@ namespace Garvetix.Ships.Resources
                 boughtByShip.TryGetValue(resourceType, out valueTupleList))
             {
               foreach ((int res, int price) in valueTupleList)
-                ((List<(object, int, int)>) list).Add((buyableConstructionResourceShip, res, price));
+                list.Add((buyableConstructionResourceShip, res, price));
             }
           }
           foreach (ResourceTransferJob transferJob in this._manualTransferJobs)
@@ -456,31 +456,30 @@ namespace Garvetix.Ships.Resources
               // Cancelling always reads the confirmed request amount, whatever value type the
               // caller uses elsewhere.
               if (resourcesRequested.GetValue(MPValueType.Confirmed) > 0)
-                ((List<(object, int, int)>) list).Add((transferJob, transferJob.ResourcesRequested.Confirmed, transferJob.PricePerResource));
+                list.Add((transferJob, transferJob.ResourcesRequested.Confirmed, transferJob.PricePerResource));
             }
           }
           instantRefundMoney = 0;
-          int num = 0;
+          int removedTotal = 0;
           // Entries are taken highest price first, so the most expensive reservations are
           // cancelled before cheaper ones. Example: entries priced 5, 3 and 8 cancelling 4 units
           // when each holds 2: take 2 at 8, then 2 at 5.
-          foreach ((object thingo, int res, int price) in ((IEnumerable<(object, int, int)>) list).OrderBy<(object, int, int), int>((Func<(object, int, int), int>) (c => -c.Item3)))
+          foreach ((object shipOrTransfer, int res, int price) in list.OrderBy(c => -c.price))
           {
-            int num2 = Mathx.Min(amount, res);
+            int toRemove = Mathx.Min(amount, res);
             int refundMoney;
             // A ship entry undoes a pre-purchase on the seller's ship, while a transfer-job entry
             // cancels that job's requested amount. Any other type in the list throws. The count
             // actually removed is subtracted from amount, not the count asked for, so a short
             // removal leaves the rest to later entries.
-            int num3 = thingo is Ship ? ((Ship) thingo).Resources.RemovePrePurchasedResources(Ship, resourceType, num2, out refundMoney) : (thingo is ResourceTransferJob ? ((ResourceTransferJob) thingo).Cancel(num2, false, out refundMoney) : throw new ArgumentOutOfRangeException());
-            int val1 = num3;
-            amount -= val1;
-            num += val1;
+            int removed = shipOrTransfer is Ship ? ((Ship) shipOrTransfer).Resources.RemovePrePurchasedResources(Ship, resourceType, toRemove, out refundMoney) : (shipOrTransfer is ResourceTransferJob ? ((ResourceTransferJob) shipOrTransfer).Cancel(toRemove, false, out refundMoney) : throw new ArgumentOutOfRangeException());
+            amount -= removed;
+            removedTotal += removed;
             instantRefundMoney += refundMoney;
             if (amount <= 0)
               break;
           }
-          cancelled = num;
+          cancelled = removedTotal;
         }
       }
       return cancelled;
