@@ -49,23 +49,23 @@ internal partial class WantedManager : CareerSimComponent
 	public void GetIntegrityHash(IntegrityHash iHash)
 	{
 		_wantedShips.Count.GetIntegrityHash(iHash);
-		foreach (var (iD, list) in _wantedShips)
+		foreach (var (faction, list) in _wantedShips)
 		{
-			iD.GetIntegrityHash(iHash);
+			faction.GetIntegrityHash(iHash);
 			list.Count.GetIntegrityHash(iHash);
-			foreach (WantedInfo item in list)
+			foreach (WantedInfo wantedInfo in list)
 			{
-				item.GetIntegrityHash(iHash);
+				wantedInfo.GetIntegrityHash(iHash);
 			}
 		}
 		_policeShips.Count.GetIntegrityHash(iHash);
-		foreach (var (key, source) in _policeShips)
+		foreach (var (faction, policeShips) in _policeShips)
 		{
-			key.GetIntegrityHash(iHash);
-			source.Count.GetIntegrityHash(iHash);
-			foreach (ObjectID item2 in source)
+			faction.GetIntegrityHash(iHash);
+			policeShips.Count.GetIntegrityHash(iHash);
+			foreach (ObjectID policeShip in policeShips)
 			{
-				item2.GetIntegrityHash(iHash);
+				policeShip.GetIntegrityHash(iHash);
 			}
 		}
 	}
@@ -83,8 +83,8 @@ internal partial class WantedManager : CareerSimComponent
 		{
 			return;
 		}
-		int valueOrDefault = sourcePlayer.GetValueOrDefault();
-		if (hitShip.IsEnemiesWith(valueOrDefault))
+		int sourcePlayerIndex = sourcePlayer.GetValueOrDefault();
+		if (hitShip.IsEnemiesWith(sourcePlayerIndex))
 		{
 			return;
 		}
@@ -92,7 +92,7 @@ internal partial class WantedManager : CareerSimComponent
 		{
 			return;
 		}
-		if (!GameMode.IsHumanPlayerIndex(valueOrDefault))
+		if (!GameMode.IsHumanPlayerIndex(sourcePlayerIndex))
 		{
 			return;
 		}
@@ -109,24 +109,24 @@ internal partial class WantedManager : CareerSimComponent
 			}
 			return;
 		}
-		if (FactionRules.GetFaction(hitShip.Metadata.PlayerIndex) is FactionRules faction2)
+		if (FactionRules.GetFaction(hitShip.Metadata.PlayerIndex) is FactionRules hitFaction)
 		{
 			// Hitting a civilian ship makes every faction that can see it hunt the player, not
 			// only the owner.
-			if (hitShip.Metadata.PlayerIndex == faction2.CivilianPlayerIndex)
+			if (hitShip.Metadata.PlayerIndex == hitFaction.CivilianPlayerIndex)
 			{
-				foreach (FactionRules faction3 in GameApp.Rules.Factions)
+				foreach (FactionRules faction in GameApp.Rules.Factions)
 				{
-					if (hitShip.IsWithinSightOfFaction(faction3) && !_wantedShips.ContainsKey(faction3.ID))
+					if (hitShip.IsWithinSightOfFaction(faction) && !_wantedShips.ContainsKey(faction.ID))
 					{
-						_wantedShips.Add(faction3.ID, new List<WantedInfo>());
+						_wantedShips.Add(faction.ID, new List<WantedInfo>());
 					}
 				}
 				return;
 			}
-			if (!_wantedShips.ContainsKey(faction2.ID))
+			if (!_wantedShips.ContainsKey(hitFaction.ID))
 			{
-				_wantedShips.Add(faction2.ID, new List<WantedInfo>());
+				_wantedShips.Add(hitFaction.ID, new List<WantedInfo>());
 			}
 		}
 	}
@@ -142,33 +142,33 @@ internal partial class WantedManager : CareerSimComponent
 
 	public float GetLocalPlayerWantedTimeFractionRemaining()
 	{
-		Time a = Time.Zero;
-		Time time = Time.Zero;
-		foreach (var (item2, list) in _wantedShips)
+		Time longestRemaining = Time.Zero;
+		Time longestDuration = Time.Zero;
+		foreach (var (faction, list) in _wantedShips)
 		{
-			foreach (WantedInfo item in list)
+			foreach (WantedInfo wantedInfo in list)
 			{
-				Time? lastSeenTime = item.LastSeenTime;
+				Time? lastSeenTime = wantedInfo.LastSeenTime;
 				if (!lastSeenTime.HasValue)
 				{
 					// A ship still in sight has no LastSeenTime, so the timer reads as full.
 					return 1f;
 				}
-				Time wantedDuration = GetWantedDuration(item2);
-				Time value = lastSeenTime.GetValueOrDefault();
+				Time wantedDuration = GetWantedDuration(faction);
+				Time lastSeen = lastSeenTime.GetValueOrDefault();
 				// Remaining time is last seen plus duration minus now. With duration 60 and a ship
 				// last seen 15 ago, 45 remain, giving a fraction of 0.75.
-				Time time2 = value + wantedDuration - base.Sim.LogicalTime;
-				if (time2 > a)
+				Time remaining = lastSeen + wantedDuration - base.Sim.LogicalTime;
+				if (remaining > longestRemaining)
 				{
-					a = time2;
-					time = wantedDuration;
+					longestRemaining = remaining;
+					longestDuration = wantedDuration;
 				}
 			}
 		}
-		if (a > Time.Zero)
+		if (longestRemaining > Time.Zero)
 		{
-			return a / time;
+			return longestRemaining / longestDuration;
 		}
 		return 0f;
 	}
@@ -195,18 +195,18 @@ internal partial class WantedManager : CareerSimComponent
 		FactionRules factionRules = GameApp.Rules.GetFactionRules(wantedBy);
 		ReputationTitleRules rep = GameMode.GetCurrentReputationTitle(factionRules.ID);
 		WantedInfo wantedInfo = null;
-		if (_wantedShips.TryGetValue(wantedBy, out var value))
+		if (_wantedShips.TryGetValue(wantedBy, out var wantedInfos))
 		{
 			// Only entries within AggroRadius can match. Starting at that squared radius makes it
 			// both the cutoff and the first best distance.
-			float num2 = Rules.Wanted.AggroRadius.Squared();
-			foreach (WantedInfo item in value)
+			float bestDistanceSquared = Rules.Wanted.AggroRadius.Squared();
+			foreach (WantedInfo candidate in wantedInfos)
 			{
-				float num3 = item.LastKnownLocation.DistanceSquaredTo(loc);
-				if (num3 < num2)
+				float distanceSquared = candidate.LastKnownLocation.DistanceSquaredTo(loc);
+				if (distanceSquared < bestDistanceSquared)
 				{
-					wantedInfo = item;
-					num2 = num3;
+					wantedInfo = candidate;
+					bestDistanceSquared = distanceSquared;
 				}
 			}
 		}
@@ -230,15 +230,15 @@ internal partial class WantedManager : CareerSimComponent
 
 	protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
 	{
-		using (TempList<Ship> tempList = TempList<Ship>.Alloc(base.Sim.Ships.HumanPlayerShips))
+		using (TempList<Ship> humanShips = TempList<Ship>.Alloc(base.Sim.Ships.HumanPlayerShips))
 		{
-			using TempList<ID<FactionRules>> tempList2 = TempList<ID<FactionRules>>.Alloc();
-			foreach (var (iD, list) in _wantedShips)
+			using TempList<ID<FactionRules>> emptyFactions = TempList<ID<FactionRules>>.Alloc();
+			foreach (var (faction, list) in _wantedShips)
 			{
 				// Walk backwards so RemoveAt does not skip the next element.
-				for (int num = list.Count - 1; num >= 0; num--)
+				for (int i = list.Count - 1; i >= 0; i--)
 				{
-					WantedInfo wantedInfo = list[num];
+					WantedInfo wantedInfo = list[i];
 					// A destroyed ship, or one no longer owned by a human, starts its expiry
 					// clock. ??= keeps an earlier last-seen time.
 					if (!wantedInfo.Ship.ExistsInSim(base.Sim, true, false) || !wantedInfo.Ship.IsHumanPlayerShip)
@@ -247,67 +247,67 @@ internal partial class WantedManager : CareerSimComponent
 					}
 					// Null LastSeenTime makes the comparison false, so visible ships are never
 					// removed.
-					if (base.Sim.LogicalTime > wantedInfo.LastSeenTime + GetWantedDuration(iD))
+					if (base.Sim.LogicalTime > wantedInfo.LastSeenTime + GetWantedDuration(faction))
 					{
-						list.RemoveAt(num);
+						list.RemoveAt(i);
 					}
 				}
 				// This runs after expiry, so a ship seen again this tick gets a fresh entry.
-				foreach (Ship item in tempList)
+				foreach (Ship ship in humanShips)
 				{
-					CreateOrUpdateWantedInfo(iD, item);
+					CreateOrUpdateWantedInfo(faction, ship);
 				}
 				if (list.Count == 0)
 				{
 					// Removal is deferred because the dictionary cannot change while it is being
 					// enumerated.
-					tempList2.Add(iD);
+					emptyFactions.Add(faction);
 				}
 			}
-			foreach (ID<FactionRules> item2 in tempList2)
+			foreach (ID<FactionRules> faction in emptyFactions)
 			{
-				_wantedShips.Remove(item2);
+				_wantedShips.Remove(faction);
 			}
 		}
 		if (_policeShips.Count > 0)
 		{
-			using TempList<ID<FactionRules>> tempList3 = TempList<ID<FactionRules>>.Alloc();
+			using TempList<ID<FactionRules>> droppedFactions = TempList<ID<FactionRules>>.Alloc();
 			foreach (ID<FactionRules> key in _policeShips.Keys)
 			{
 				// Police lists for factions that no longer want the player are dropped. The ships
 				// themselves stay in the sim.
 				if (!_wantedShips.ContainsKey(key))
 				{
-					tempList3.Add(key);
+					droppedFactions.Add(key);
 				}
 			}
-			foreach (ID<FactionRules> item3 in tempList3)
+			foreach (ID<FactionRules> faction in droppedFactions)
 			{
-				_policeShips.Remove(item3);
+				_policeShips.Remove(faction);
 			}
 		}
-		foreach (var (id, source) in _wantedShips)
+		foreach (var (faction, wantedInfos) in _wantedShips)
 		{
-			if (source.Count == 0)
+			if (wantedInfos.Count == 0)
 			{
 				continue;
 			}
-			if (!_policeShips.TryGetValue(id, out List<ObjectID> value))
+			if (!_policeShips.TryGetValue(faction, out List<ObjectID> policeShips))
 			{
-				_policeShips.Add(id, value = new List<ObjectID>());
+				_policeShips.Add(faction, policeShips = new List<ObjectID>());
 			}
-			ReputationTitleRules currentReputationTitle = GameMode.GetCurrentReputationTitle(id);
+			ReputationTitleRules currentReputationTitle = GameMode.GetCurrentReputationTitle(faction);
 			// _asyncPoliceSpawns is shared by all factions, so pending spawns for one faction also
 			// cut the count spawned for others.
-			while (value.Count + _asyncPoliceSpawns < currentReputationTitle.WantedPoliceCount)
+			while (policeShips.Count + _asyncPoliceSpawns < currentReputationTitle.WantedPoliceCount)
 			{
-				Vector2 nearLoc = Rand.SelectElement(source).LastKnownLocation;
-				ObjectID item4 = SpawnPoliceShipNear(id, nearLoc);
+				Vector2 nearLoc = Rand.SelectElement(wantedInfos).LastKnownLocation;
+				ObjectID policeShipID = SpawnPoliceShipNear(faction, nearLoc);
 				// A physical spawn returns default(ObjectID). It is counted through _asyncPoliceSpawns,
 				// and the real ID is added later by SpawnPhysicalAfterPreload.
-				if (!object.Equals(item4, default(ObjectID)))
+				if (!object.Equals(policeShipID, default(ObjectID)))
 				{
-					value.Add(item4);
+					policeShips.Add(policeShipID);
 				}
 			}
 		}
@@ -317,9 +317,9 @@ internal partial class WantedManager : CareerSimComponent
 	{
 		BuiltinShipRules builtinShipRules = GameApp.Rules.BuiltinShips.GetRandomMatchingShip(Rand, new[] { faction }, GameMode.GetCurrentFameTitle().WantedPoliceTier, null, Rules.Wanted.PoliceShipTags) ?? throw new InvalidOperationException("No police ships matching spawn criteria found.");
 		FactionRules factionRules = GameApp.Rules.GetFactionRules(faction);
-		Vector2 vector = GetPoliceSpawnLoc(nearLoc);
-		Direction direction = vector.DirectionTo(nearLoc);
-		StasisShipSpawner sss = new StasisShipSpawner(base.Sim, builtinShipRules.ID, vector, SpawnedShipFeatures.None, Rand.UInt64())
+		Vector2 spawnLoc = GetPoliceSpawnLoc(nearLoc);
+		Direction direction = spawnLoc.DirectionTo(nearLoc);
+		StasisShipSpawner sss = new StasisShipSpawner(base.Sim, builtinShipRules.ID, spawnLoc, SpawnedShipFeatures.None, Rand.UInt64())
 		{
 			AI = Rules.Wanted.PoliceAIType,
 			Direction = direction,
@@ -327,7 +327,7 @@ internal partial class WantedManager : CareerSimComponent
 		};
 		// Spawns far from activity go into stasis, where an ID is reserved at once. Otherwise the
 		// ship preloads and appears after a delay.
-		if (base.Sim.Stasis.ShouldSpawnIntoStasis(vector))
+		if (base.Sim.Stasis.ShouldSpawnIntoStasis(spawnLoc))
 		{
 			base.Sim.Stasis.AddStasisSpawner(sss);
 			return sss.ReservedObjectID;
@@ -349,11 +349,11 @@ internal partial class WantedManager : CareerSimComponent
 		}
 		_asyncPoliceSpawns--;
 		sss.Spawn(base.Sim);
-		if (!_policeShips.TryGetValue(faction, out var value))
+		if (!_policeShips.TryGetValue(faction, out var policeShips))
 		{
-			_policeShips.Add(faction, value = new List<ObjectID>());
+			_policeShips.Add(faction, policeShips = new List<ObjectID>());
 		}
-		value.Add(sss.ReservedObjectID);
+		policeShips.Add(sss.ReservedObjectID);
 		Ship ship = base.Sim.Ships[sss.ReservedObjectID];
 		ship.Renderer.AnimateFtlJumpIn(ship.WorldFlightDirection);
 	}
@@ -361,13 +361,13 @@ internal partial class WantedManager : CareerSimComponent
 	private void CreateOrUpdateWantedInfo(ID<FactionRules> wantedBy, Ship ship)
 	{
 		WantedInfo wantedInfo = null;
-		if (_wantedShips.TryGetValue(wantedBy, out var value))
+		if (_wantedShips.TryGetValue(wantedBy, out var wantedInfos))
 		{
-			foreach (WantedInfo item in value)
+			foreach (WantedInfo candidate in wantedInfos)
 			{
-				if (item.Ship == ship)
+				if (candidate.Ship == ship)
 				{
-					wantedInfo = item;
+					wantedInfo = candidate;
 					break;
 				}
 			}
@@ -380,11 +380,11 @@ internal partial class WantedManager : CareerSimComponent
 			if (wantedInfo == null)
 			{
 				wantedInfo = new WantedInfo(ship);
-				if (value == null)
+				if (wantedInfos == null)
 				{
-					_wantedShips.Add(factionRules.ID, value = new List<WantedInfo>());
+					_wantedShips.Add(factionRules.ID, wantedInfos = new List<WantedInfo>());
 				}
-				value.Add(wantedInfo);
+				wantedInfos.Add(wantedInfo);
 			}
 			wantedInfo.LastKnownLocation = ship.DetWorldCenter;
 			// Clearing LastSeenTime marks the ship as in sight and pauses expiry.
