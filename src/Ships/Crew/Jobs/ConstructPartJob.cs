@@ -49,13 +49,13 @@ namespace Garvetix.Ships.Crew.Jobs
 				if (exactPart != null)
 				{
 					PartConstructionTracker constructionTracker = PartConstructionTracker.GetConstructionTracker(exactPart);
-					float num = constructionTracker.MaxProgress - constructionTracker.Progress;
-					if (num > 0.0f)
+					float progressLeft = constructionTracker.MaxProgress - constructionTracker.Progress;
+					if (progressLeft > 0.0f)
 					{
 						int area = GetConstructionGridRect().Area;
 						// Ceiling keeps any leftover fraction of work asking for at least one crew
 						// member.
-						return (int)Mathx.Ceiling(num * (float)area);
+						return (int)Mathx.Ceiling(progressLeft * (float)area);
 					}
 					return 0;
 				}
@@ -93,11 +93,11 @@ namespace Garvetix.Ships.Crew.Jobs
 				{
 					return false;
 				}
-				Vector2 b = Ship.DetTransformPointToWorld(PartToConstruct.LocalCenter);
+				Vector2 partWorldCenter = Ship.DetTransformPointToWorld(PartToConstruct.LocalCenter);
 				Circle boundingCircle = ship.DetWorldBoundingCircle;
 				// Keeps crew from walking so far from their home ship that they would trigger the
 				// lost-ship warning.
-				if (b.DistanceTo(in boundingCircle) > GameApp.Rules.Crew.LoseHomeShipWarningDistance)
+				if (partWorldCenter.DistanceTo(in boundingCircle) > GameApp.Rules.Crew.LoseHomeShipWarningDistance)
 				{
 					return false;
 				}
@@ -189,79 +189,71 @@ namespace Garvetix.Ships.Crew.Jobs
 				// Batch update stays open across all removals and the creation, so the
 				// construction manager sees one combined change, closed by EndBatchUpdate.
 				ship.ConstructionManager.BeginBatchUpdate();
-				float num = 0.0f;
-				int num2 = 0;
-				using TempDictionary<ID<ResourceRules>, int> tempDictionary = TempDictionary<ID<ResourceRules>, int>.Alloc();
-				bool flag = false;
+				float damagedCost = 0.0f;
+				int replacedCost = 0;
+				using TempDictionary<ID<ResourceRules>, int> tempPartResources = TempDictionary<ID<ResourceRules>, int>.Alloc();
+				bool replacedTempParts = false;
 				partInfo = PartToConstruct;
 				using (IEnumerator<IntVector2> enumerator = partInfo.PhysicalRect.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
 						IntVector2 current = enumerator.Current;
-						Part part2 = ship.Parts[current];
-						if (part2 == null)
+						Part replacedPart = ship.Parts[current];
+						if (replacedPart == null)
 						{
 							continue;
 						}
 						// Temporary per-tile construction parts are not charged as damage; their
 						// expected resource drops are collected instead and fed into the new part.
-						if (part2.Rules.ID == PartToConstruct.Rules.TempConstructionPartPerTile)
+						if (replacedPart.Rules.ID == PartToConstruct.Rules.TempConstructionPartPerTile)
 						{
-							flag = true;
-							foreach ((ID<ResourceRules> item, int _) in part2.Rules.Resources)
+							replacedTempParts = true;
+							foreach ((ID<ResourceRules> resourceType, int _) in replacedPart.Rules.Resources)
 							{
-								int expectedResourceDrop = ship.Sim.Nuggets.GetExpectedResourceDrop(item, part2, true);
-								tempDictionary.AddCount(item, expectedResourceDrop);
+								int expectedResourceDrop = ship.Sim.Nuggets.GetExpectedResourceDrop(resourceType, replacedPart, true);
+								tempPartResources.AddCount(resourceType, expectedResourceDrop);
 							}
 						}
 						else
 						{
 							// Cost-weighted damage of the replaced parts, used below to carry
 							// their condition over to the new part.
-							num += part2.DamageFraction * (float)part2.Rules.Cost;
-							num2 += part2.Rules.Cost;
+							damagedCost += replacedPart.DamageFraction * (float)replacedPart.Rules.Cost;
+							replacedCost += replacedPart.Rules.Cost;
 						}
-						ship.Parts.RemovePart(part2, PartsManager.CrewAction.Eject, destroyed: false, removeDoors: false);
+						ship.Parts.RemovePart(replacedPart, PartsManager.CrewAction.Eject, destroyed: false, removeDoors: false);
 					}
 				}
 				part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, false, ship.IsHumanPlayerShip, defaultToMinHealth: true, underConstruction: true);
-				if (num2 > 0)
+				if (replacedCost > 0)
 				{
 					// Fraction of replaced cost left undamaged, scaled by the share of cost that
 					// is not underlying; e.g. 0.5 undamaged with cost 100 and 40 underlying gives
 					// 0.5*0.6 = 0.3 of max health. Health never drops below 1.
-					float value = 1f - num / (float)num2;
-					float num3 = value * (1f - (float)part.Rules.CostMinusUnderlying / (float)part.Rules.Cost);
-					part.Health = Mathx.Max((int)Mathx.Ceiling(num3 * (float)part.Rules.MaxHealth), 1);
+					float undamagedFraction = 1f - damagedCost / (float)replacedCost;
+					float healthFraction = undamagedFraction * (1f - (float)part.Rules.CostMinusUnderlying / (float)part.Rules.Cost);
+					part.Health = Mathx.Max((int)Mathx.Ceiling(healthFraction * (float)part.Rules.MaxHealth), 1);
 				}
-				int count = tempDictionary.Count;
-				if (count > 0)
+				if (tempPartResources.Count > 0)
 				{
 					PartConstructionTracker constructionTracker = PartConstructionTracker.GetConstructionTracker(part);
-					foreach (KeyValuePair<ID<ResourceRules>, int> item2 in tempDictionary)
+					foreach (var (resourceType, amount) in tempPartResources)
 					{
-						item2.Deconstruct(out ID<ResourceRules> key, out int value2);
-						ID<ResourceRules> id = key;
-						int num4 = value2;
-						int num5 = constructionTracker.ReceiveResources(id, num4, isFromSimNetwork: false);
-						int num6 = num4 - num5;
+						int received = constructionTracker.ReceiveResources(resourceType, amount, isFromSimNetwork: false);
+						int leftover = amount - received;
 						// Resources the new part cannot take are dropped as nuggets inside its
 						// rect, shrunk by a quarter tile on each side.
-						if (num6 > 0)
+						if (leftover > 0)
 						{
-							ship.Sim.Nuggets.DropNuggets(id, num6, ship.DetTransformShapeToWorld((RotRect)part.PhysicalRect).Inflate(-0.25f, -0.25f), default(Vector2), addBoost: false, ship.IsHumanPlayerShip);
+							ship.Sim.Nuggets.DropNuggets(resourceType, leftover, ship.DetTransformShapeToWorld((RotRect)part.PhysicalRect).Inflate(-0.25f, -0.25f), default(Vector2), addBoost: false, ship.IsHumanPlayerShip);
 						}
 					}
 				}
-				ConstructionManager constructionManager = ship.ConstructionManager;
-				IntRect rect = part.Rect;
-				IEnumerable<(ID<ProhibitCategory>, IntVector2)> prohibitedCells = part.GetProhibitedCells();
-				HashSet<ID<ProhibitCategory>> prohibitedBy = part.Rules.ProhibitedBy;
 				// Underlying placement is allowed if temp construction parts were replaced or the
 				// part itself is underlying.
-				bool allowedUnderlying = flag || part.Rules.IsUnderlying;
-				constructionManager.EndBatchUpdate(rect, prohibitedCells, prohibitedBy, allowedUnderlying);
+				bool allowedUnderlying = replacedTempParts || part.Rules.IsUnderlying;
+				ship.ConstructionManager.EndBatchUpdate(part.Rect, part.GetProhibitedCells(), part.Rules.ProhibitedBy, allowedUnderlying);
 			}
 			return part;
 		}
@@ -301,23 +293,23 @@ namespace Garvetix.Ships.Crew.Jobs
 			{
 				return;
 			}
-			using TempList<IntVector2> tempList = TempList<IntVector2>.Alloc();
+			using TempList<IntVector2> freeCells = TempList<IntVector2>.Alloc();
 			IntRect constructionGridRect = GetConstructionGridRect();
 			for (int i = constructionGridRect.Top; i < constructionGridRect.Bottom; i++)
 			{
 				for (int j = constructionGridRect.Left; j < constructionGridRect.Right; j++)
 				{
-					IntVector2 item = new IntVector2(j, i);
-					if (!_crewConstructionDests.ContainsValue(item))
+					IntVector2 cell = new IntVector2(j, i);
+					if (!_crewConstructionDests.ContainsValue(cell))
 					{
-						tempList.Add(item);
+						freeCells.Add(cell);
 					}
 				}
 			}
 			// Picks a random free cell from the ship's random source. Assumes at least one grid
 			// cell is unclaimed.
-			IntVector2 value = Ship.Rand.SelectElement((IReadOnlyList<IntVector2>)tempList);
-			_crewConstructionDests.Add(crew, value);
+			IntVector2 dest = Ship.Rand.SelectElement((IReadOnlyList<IntVector2>)freeCells);
+			_crewConstructionDests.Add(crew, dest);
 		}
 
 		protected sealed override void OnCrewUnassigned(CrewSoul crew)
