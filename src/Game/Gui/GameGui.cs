@@ -695,28 +695,27 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
 
     public void UpdateIndicators()
     {
-        using TempHashSet<ObjectIndicatorSource> tempHashSet = TempHashSet<ObjectIndicatorSource>.Alloc((IEnumerable<ObjectIndicatorSource>) this.
-            _indicators.Keys);
-        Rect screenRect1 = this._indicatorsBox.ScreenRect;
+        using TempHashSet<ObjectIndicatorSource> unseenSources = TempHashSet<ObjectIndicatorSource>.Alloc(this._indicators.Keys);
+        Rect screenRect = this._indicatorsBox.ScreenRect;
         RotRect worldViewRect = this.Sim.WorldViewRect;
-        bool flag1 = this.GetSelectionState()?.AllowIndicatorInteractions != IndicatorInteractionsMode.None;
+        bool allowInteractions = this.GetSelectionState()?.AllowIndicatorInteractions != IndicatorInteractionsMode.None;
         foreach (ObjectIndicatorSource source in ObjectIndicatorSource.GetAllInScene(this.Sim))
         {
-            Vector2 vector2 = this.TransformToUI(this.Sim.Viewport.TransformScreenPointFromWorld(source.WorldLocation));
+            Vector2 uiLoc = this.TransformToUI(this.Sim.Viewport.TransformScreenPointFromWorld(source.WorldLocation));
             // When off-screen blips are turned off, every source is treated as on screen, so
             // off-screen pinging never applies.
-            bool flag2 = !Settings.ShowOffScreenBlips || screenRect1.Contains(ref vector2);
+            bool isCenterOnScreen = !Settings.ShowOffScreenBlips || screenRect.Contains(ref uiLoc);
             bool isPingable = source.IsPingable;
             bool showPing;
-            if (source.ShouldShow(flag2, out showPing))
+            if (source.ShouldShow(isCenterOnScreen, out showPing))
             {
                 float uiSize = source.UISize;
                 Vector2 size = new Vector2(uiSize, uiSize);
-                Rect screenRect2 = Rect.CenteredOn(ref vector2, ref size);
+                Rect indicatorRect = Rect.CenteredOn(ref uiLoc, ref size);
                 // An off-screen source that wants a ping is kept even if its square does not touch
                 // the screen rect.
-                bool flag3 = !flag2 & showPing;
-                if (screenRect2.IntersectsWith(ref screenRect1) | flag3)
+                bool offScreen = !isCenterOnScreen & showPing;
+                if (indicatorRect.IntersectsWith(ref screenRect) | offScreen)
                 {
                     ObjectIndicator objectIndicator;
                     if (!this._indicators.TryGetValue(source, out objectIndicator))
@@ -726,9 +725,9 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
                         this._indicatorsBox.AddChild(objectIndicator);
                     }
                     else
-                        tempHashSet.Remove(source);
-                    objectIndicator.Update(vector2, uiSize, screenRect1, worldViewRect, flag3,
-                        flag1);
+                        unseenSources.Remove(source);
+                    objectIndicator.Update(uiLoc, uiSize, screenRect, worldViewRect, offScreen,
+                        allowInteractions);
                     // The ping fires only on the frame a source becomes pingable, using
                     // WasPingable from the previous frame, which is updated below for every
                     // source, shown or not.
@@ -737,29 +736,29 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
                         // Auto-slow is asked for only for enemies in modes that allow it, and it
                         // is vetoed if any other indicator in this sim has suppressed future
                         // auto-slow.
-                        bool flag4 = false;
+                        bool autoSlow = false;
                         if (source.IsEnemy && this.Game.Mode.AllowAutoSlow())
                         {
-                            flag4 = true;
-                            foreach (ObjectIndicator objectIndicator2 in this._indicators.Values)
+                            autoSlow = true;
+                            foreach (ObjectIndicator otherIndicator in this._indicators.Values)
                             {
-                                if (objectIndicator2 != objectIndicator
-                                    && objectIndicator2.Source.Sim == this.Sim
-                                    && objectIndicator2.Source.SuppressFutureAutoSlow)
+                                if (otherIndicator != objectIndicator
+                                    && otherIndicator.Source.Sim == this.Sim
+                                    && otherIndicator.Source.SuppressFutureAutoSlow)
                                 {
-                                    flag4 = false;
+                                    autoSlow = false;
                                     break;
                                 }
                             }
                         }
                         // The ping is heard as the Audio tab allows for enemies and for the others.
-                        objectIndicator.ShowPing(source.IsEnemy ? Settings.PlayEnemyPings : Settings.PlayFriendlyPings, flag4);
+                        objectIndicator.ShowPing(source.IsEnemy ? Settings.PlayEnemyPings : Settings.PlayFriendlyPings, autoSlow);
                     }
                 }
             }
             source.WasPingable = isPingable;
         }
-        foreach (ObjectIndicatorSource key in tempHashSet)
+        foreach (ObjectIndicatorSource key in unseenSources)
         {
             ObjectIndicator indicator = this._indicators[key];
             this._indicators.Remove(key);
