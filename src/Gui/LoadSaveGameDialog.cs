@@ -401,45 +401,44 @@ internal partial class LoadSaveGameDialog : DialogBase, IDisposable
 
         void Update(string date = " ", GameRoot.SaveHeaderInfo gameSaveData = null)
         {
-            string text = " ";
+            string modeName = " ";
             if (gameSaveData != null && gameSaveData.Mode != null)
             {
                 // Mode names are looked up as "<mode>Config/Name"; a mode with no string shows as
                 // unknown instead of failing.
-                if (!Strings.TryGetText(gameSaveData.Mode + "Config/Name", out var text2))
+                if (!Strings.TryGetText(gameSaveData.Mode + "Config/Name", out modeName))
                 {
-                    text2 = Strings.GetText("Misc/Unknown");
+                    modeName = Strings.GetText("Misc/Unknown");
                 }
-                text = text2;
             }
-            string text3;
+            string itemText;
             if (gameSaveData != null)
             {
-                text3 = $"<s20>{name}</s20><s6>\n\n</s6><s14><good>{text}</good>";
+                itemText = $"<s20>{name}</s20><s6>\n\n</s6><s14><good>{modeName}</good>";
                 if (gameSaveData.Tier.HasValue)
                 {
-                    text3 = text3 + "  " + gameSaveData.Tier.Value.ToXmlTierString();
+                    itemText = itemText + "  " + gameSaveData.Tier.Value.ToXmlTierString();
                 }
                 if (gameSaveData.Credits.HasValue)
                 {
-                    text3 = text3 + "  " + gameSaveData.Credits.Value.ToXmlCostString();
+                    itemText = itemText + "  " + gameSaveData.Credits.Value.ToXmlCostString();
                 }
                 if (gameSaveData.Fame.HasValue)
                 {
-                    text3 = text3 + "  " + gameSaveData.Fame.Value.ToXmlFameStringWithColor();
+                    itemText = itemText + "  " + gameSaveData.Fame.Value.ToXmlFameStringWithColor();
                 }
                 // Null or empty mod lists add no tag; any mod at all shows the warning.
                 if (gameSaveData.Mods?.Count > 0)
                 {
-                    text3 = text3 + "  <bad>" + Strings.GetText("LoadSaveGame/UsesMods") + "</bad>";
+                    itemText = itemText + "  <bad>" + Strings.GetText("LoadSaveGame/UsesMods") + "</bad>";
                 }
             }
             else
             {
-                text3 = $"<s20>{name}</s20><s6>\n\n</s6><s14><good>{text}</good>";
+                itemText = $"<s20>{name}</s20><s6>\n\n</s6><s14><good>{modeName}</good>";
             }
-            text3 = text3 + "\n<color r='255' g='255' b='255' a='127'>" + date + "</color></s14>";
-            li.Text = text3;
+            itemText = itemText + "\n<color r='255' g='255' b='255' a='127'>" + date + "</color></s14>";
+            li.Text = itemText;
         }
     }
 
