@@ -103,22 +103,22 @@ internal class FtlJumpGui : WindowBox
 			{
 				return;
 			}
-			int num = 0;
-			int num2 = 0;
+			int fuelCost = 0;
+			int availableFuel = 0;
 			// Without a confirmed destination both numbers stay 0, so the cost label keeps its old
 			// text and the status never reads as needing fuel.
 			if (_game.DestinationMapNode.Confirmed != null)
 			{
 				if (_ship.Ftl.HasFtlDrives)
 				{
-					using TempList<MapNode> tempList = TempList<MapNode>.Alloc();
-					_game.Map.Nodes.FindPathTo(_game.DestinationMapNode.Confirmed, tempList);
+					using TempList<MapNode> path = TempList<MapNode>.Alloc();
+					_game.Map.Nodes.FindPathTo(_game.DestinationMapNode.Confirmed, path);
 					// A path shorter than two nodes has no hop to pay for, so the cost is 0
 					// instead of asking the ship for a fuel cost.
-					num = ((((List<MapNode>)tempList).Count >= 2) ? _ship.Ftl.GetTotalFtlMapJumpFuelCost(tempList) : 0);
-					num2 = _ship.Ftl.GetTotalFuel();
+					fuelCost = ((path.Count >= 2) ? _ship.Ftl.GetTotalFtlMapJumpFuelCost(path) : 0);
+					availableFuel = _ship.Ftl.GetTotalFuel();
 					_costLbl.SelfActive = true;
-					_costLbl.Text = num.ToXmlFuelCostAndAvailableString(num2);
+					_costLbl.Text = fuelCost.ToXmlFuelCostAndAvailableString(availableFuel);
 				}
 				else
 				{
@@ -131,7 +131,7 @@ internal class FtlJumpGui : WindowBox
 			{
 				_statusLbl.Text = Strings.GetText("Hud/FtlStatusNoFtl");
 			}
-			else if (num > num2)
+			else if (fuelCost > availableFuel)
 			{
 				_statusLbl.Text = Strings.GetText("Hud/FtlStatusNeedFuel");
 			}
@@ -327,66 +327,66 @@ internal class FtlJumpGui : WindowBox
 		_waitingLbl.SelfActive = Game.HumanPlayerCount > 1;
 		if (_waitingLbl.SelfActive)
 		{
-			// With two humans and only the local player not ready, num is 1 and the label
+			// With two humans and only the local player not ready, the count is 1 and the label
 			// addresses the local player instead of showing a count.
-			int num = Game.HumanPlayersByID.Keys.Count((MessengerID id) => !Game.PlayersReadyToJump.Contains(id));
-			if (num == 1 && !Game.PlayersReadyToJump.Contains(Game.NetManager.LocalPlayerID))
+			int notReadyCount = Game.HumanPlayersByID.Keys.Count((MessengerID id) => !Game.PlayersReadyToJump.Contains(id));
+			if (notReadyCount == 1 && !Game.PlayersReadyToJump.Contains(Game.NetManager.LocalPlayerID))
 			{
 				_waitingLbl.Text = Strings.GetText("Hud/FtlWaitingYou");
 			}
 			else
 			{
-				_waitingLbl.Text = Strings.FormatText("Hud/FtlWaitingCountFmt", num);
+				_waitingLbl.Text = Strings.FormatText("Hud/FtlWaitingCountFmt", notReadyCount);
 			}
 		}
 		// When not rendering, every tile is dropped, so reopening the panel rebuilds them from the
 		// current ships.
 		if (!base.IsRenderingActive)
 		{
-			foreach (ShipStatus value3 in _ships.Values)
+			foreach (ShipStatus status in _ships.Values)
 			{
-				base.Children.Remove(value3);
+				base.Children.Remove(status);
 			}
 			_ships.Clear();
 			return;
 		}
-		using TempHashSet<Ship> tempHashSet = TempHashSet<Ship>.Alloc();
+		using TempHashSet<Ship> significantShips = TempHashSet<Ship>.Alloc();
 		foreach (Ship humanPlayerSignificantShip in Sim.Ships.HumanPlayerSignificantShips)
 		{
-			((HashSet<Ship>)(object)tempHashSet).Add(humanPlayerSignificantShip);
+			significantShips.Add(humanPlayerSignificantShip);
 		}
-		using TempList<Ship> tempList = TempList<Ship>.Alloc();
+		using TempList<Ship> staleShips = TempList<Ship>.Alloc();
 		// Stale keys are collected first and removed afterwards, because removing from _ships
 		// while enumerating its keys would throw.
 		foreach (Ship key in _ships.Keys)
 		{
-			if (!((HashSet<Ship>)(object)tempHashSet).Contains(key))
+			if (!significantShips.Contains(key))
 			{
-				((List<Ship>)(object)tempList).Add(key);
+				staleShips.Add(key);
 			}
 		}
-		foreach (Ship item in (List<Ship>)(object)tempList)
+		foreach (Ship ship in staleShips)
 		{
-			base.Children.Remove(_ships[item]);
-			_ships.Remove(item);
+			base.Children.Remove(_ships[ship]);
+			_ships.Remove(ship);
 		}
-		foreach (Ship item2 in (HashSet<Ship>)(object)tempHashSet)
+		foreach (Ship ship in significantShips)
 		{
-			if (!_ships.ContainsKey(item2))
+			if (!_ships.ContainsKey(ship))
 			{
-				ShipStatus shipStatus = new ShipStatus(Game, item2);
+				ShipStatus shipStatus = new ShipStatus(Game, ship);
 				base.Children.Add(shipStatus);
-				_ships.Add(item2, shipStatus);
+				_ships.Add(ship, shipStatus);
 			}
 		}
-		bool flag = AreAllShipsReadyToJump(onlyWithCommands: true);
+		bool allReady = AreAllShipsReadyToJump(onlyWithCommands: true);
 		// The sound also requires an enabled jump button, so it does not play for a player who has
 		// already readied or who cannot jump.
-		if (flag && !Game.IsDoingNodeJump && _jumpBtn.SelfInputActive && !_wereAllShipsReadyToJump)
+		if (allReady && !Game.IsDoingNodeJump && _jumpBtn.SelfInputActive && !_wereAllShipsReadyToJump)
 		{
 			App.Audio.Play(Sim.Rules.SimGui.FtlReadySound, AudioGroups.Interface);
 		}
-		_wereAllShipsReadyToJump = flag;
+		_wereAllShipsReadyToJump = allReady;
 	}
 
 	private async void OnJumpClicked(object sender, EventArgs e)
