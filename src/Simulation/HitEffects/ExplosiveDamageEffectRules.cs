@@ -189,8 +189,8 @@ internal partial class ExplosiveDamageEffectRules : BaseExplosiveEffectRules<Exp
 	/// </summary>
 	protected override int GetTotalAmount(HitEffectParams effectParams)
 	{
-		float num = ((effectParams.HitShip != null) ? effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitShip) : ((effectParams.HitBullet != null) ? effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitBullet) : ((effectParams.HitCrew == null) ? 1f : effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitCrew))));
-		return (int)((float)TotalDamage.GetValue(effectParams) * num);
+		float damageFactor = ((effectParams.HitShip != null) ? effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitShip) : ((effectParams.HitBullet != null) ? effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitBullet) : ((effectParams.HitCrew == null) ? 1f : effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, effectParams.HitCrew))));
+		return (int)((float)TotalDamage.GetValue(effectParams) * damageFactor);
 	}
 
 	protected override HitInfo GetHitInfo(HitEffectParams effectParams)
@@ -233,14 +233,14 @@ internal partial class ExplosiveDamageEffectRules : BaseExplosiveEffectRules<Exp
 	private void FindDamageableParts(List<Proxy> objects, SimRoot sim, EffectInfo effectInfo, Ship sourceShip, int? sourcePlayerIndex, Ship targetShip, HitEffectFlags flags, float maxRadius)
 	{
 		Circle circle = new Circle(effectInfo.WorldLoc, maxRadius);
-		using TempList<Ship> tempList = TempList<Ship>.Alloc();
+		using TempList<Ship> ships = TempList<Ship>.Alloc();
 		// The ship query is broad; per-part range checks happen in FindDamageablePartsOnShip.
-		sim.Ships.DetFindIntersectingWith(circle, tempList);
-		foreach (Ship item in tempList)
+		sim.Ships.DetFindIntersectingWith(circle, ships);
+		foreach (Ship ship in ships)
 		{
-			if (Filter.ValidateHitShip(item, sourceShip, sourcePlayerIndex, targetShip))
+			if (Filter.ValidateHitShip(ship, sourceShip, sourcePlayerIndex, targetShip))
 			{
-				FindDamageablePartsOnShip(objects, item, sourceShip, sourcePlayerIndex, targetShip, flags, effectInfo, maxRadius);
+				FindDamageablePartsOnShip(objects, ship, sourceShip, sourcePlayerIndex, targetShip, flags, effectInfo, maxRadius);
 			}
 		}
 	}
@@ -251,49 +251,46 @@ internal partial class ExplosiveDamageEffectRules : BaseExplosiveEffectRules<Exp
 		// The physics query takes a box, so Test must reject fixtures in the box corners outside
 		// the circle.
 		Rect boundingRect = new Circle(effectInfo.WorldLoc, maxRadius).BoundingRect;
-		AABB value = boundingRect;
+		AABB queryBox = boundingRect;
 		// Only fixtures in Category.Cat9 are visited.
-		sim.PhysicsWorld.QueryAABB((Fixture fixture) => Test(fixture, objects, sim, effectInfo, maxRadius, sqrMaxRadius, sourceShip, sourcePlayerIndex, targetShip), ref value, Category.Cat9);
+		sim.PhysicsWorld.QueryAABB((Fixture fixture) => Test(fixture, objects, sim, effectInfo, maxRadius, sqrMaxRadius, sourceShip, sourcePlayerIndex, targetShip), ref queryBox, Category.Cat9);
 	}
 
 	private void FindDamageableBullets(List<Proxy> objects, SimRoot sim, EffectInfo effectInfo, Ship sourceShip, float maxRadius)
 	{
 		Circle circle = new Circle(effectInfo.WorldLoc, maxRadius);
-		using TempList<Geo<BulletTargetable, Vector2>> tempList = TempList<Geo<BulletTargetable, Vector2>>.Alloc();
-		sim.Bullets.TargetableBullets.FindIntersectsWith(circle, tempList, uint.MaxValue);
-		float num = maxRadius.Squared();
-		foreach (var (bulletTargetable, vector2) in tempList)
+		using TempList<Geo<BulletTargetable, Vector2>> bullets = TempList<Geo<BulletTargetable, Vector2>>.Alloc();
+		sim.Bullets.TargetableBullets.FindIntersectsWith(circle, bullets, uint.MaxValue);
+		float sqrMaxRadius = maxRadius.Squared();
+		foreach (var (bulletTargetable, bulletLoc) in bullets)
 		{
-			float num2 = vector2.DistanceSquaredTo(effectInfo.WorldLoc);
+			float distanceSquared = bulletLoc.DistanceSquaredTo(effectInfo.WorldLoc);
 			// The spatial query can return bullets outside the circle, so the exact squared
 			// distance is rechecked; a bullet exactly on the radius is excluded.
-			if (!(num2 < num) || !Filter.ValidateHitBullet(bulletTargetable, sourceShip))
+			if (!(distanceSquared < sqrMaxRadius) || !Filter.ValidateHitBullet(bulletTargetable, sourceShip))
 			{
 				continue;
 			}
-			BulletTargetable bulletTargetable2 = bulletTargetable;
-			float distance = effectInfo.WorldLoc.DistanceTo(vector2);
-			Range<int> sliceRange = GetSliceRange(vector2, effectInfo);
-			Proxy item = new Proxy(bulletTargetable2, distance, sliceRange, default(IntVector2), default(Vector2));
-			objects.Add(item);
+			float distance = effectInfo.WorldLoc.DistanceTo(bulletLoc);
+			Range<int> sliceRange = GetSliceRange(bulletLoc, effectInfo);
+			objects.Add(new Proxy(bulletTargetable, distance, sliceRange, default(IntVector2), default(Vector2)));
 		}
 	}
 
 	private void FindDamageableCrew(List<Proxy> objects, SimRoot sim, EffectInfo effectInfo, Ship sourceShip, int? sourcePlayerIndex, Ship targetShip, float maxRadius)
 	{
 		Circle circle = new Circle(effectInfo.WorldLoc, maxRadius);
-		using TempList<SpaceCrew> tempList = TempList<SpaceCrew>.Alloc();
-		sim.Crew.DetFindSpaceCrewIntersectingWith(circle, tempList);
-		float num = maxRadius.Squared();
-		foreach (SpaceCrew item in tempList)
+		using TempList<SpaceCrew> spaceCrew = TempList<SpaceCrew>.Alloc();
+		sim.Crew.DetFindSpaceCrewIntersectingWith(circle, spaceCrew);
+		float sqrMaxRadius = maxRadius.Squared();
+		foreach (SpaceCrew crew in spaceCrew)
 		{
-			Vector2 detWorldLocation = item.DetWorldLocation;
-			float num2 = detWorldLocation.DistanceSquaredTo(effectInfo.WorldLoc);
+			Vector2 detWorldLocation = crew.DetWorldLocation;
+			float distanceSquared = detWorldLocation.DistanceSquaredTo(effectInfo.WorldLoc);
 			// Same strict in-range test as bullets.
-			if (num2 < num && Filter.ValidateHitCrew(item, sourceShip, sourcePlayerIndex, targetShip))
+			if (distanceSquared < sqrMaxRadius && Filter.ValidateHitCrew(crew, sourceShip, sourcePlayerIndex, targetShip))
 			{
-				Proxy item2 = new Proxy(item, effectInfo.WorldLoc.DistanceTo(detWorldLocation), GetSliceRange(detWorldLocation, effectInfo));
-				objects.Add(item2);
+				objects.Add(new Proxy(crew, effectInfo.WorldLoc.DistanceTo(detWorldLocation), GetSliceRange(detWorldLocation, effectInfo)));
 			}
 		}
 	}
