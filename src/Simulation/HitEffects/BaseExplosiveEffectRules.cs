@@ -163,9 +163,9 @@ namespace Garvetix.Simulation.HitEffects
             // 3 gives 3, 3, 4, and the sum always equals the total.
             for (int sliceIdx = numSlices; sliceIdx > 0; sliceIdx--)
             {
-                int value = remainder / sliceIdx;
-                slices.Add((value, value));
-                remainder -= value;
+                int sliceAmount = remainder / sliceIdx;
+                slices.Add((sliceAmount, sliceAmount));
+                remainder -= sliceAmount;
             }
         }
 
@@ -191,15 +191,15 @@ namespace Garvetix.Simulation.HitEffects
             // slices.
             tempList.Sort((obj1, obj2) => obj1.Distance.CompareTo(obj2.Distance));
 
-            Ship an = null;
+            Ship nearestAnchor = null;
             for (int objIdx = 0; objIdx < tempList.Count && absAmount > 0; objIdx++)
             {
                 TProxy obj = tempList[objIdx];
                 // Set from the nearest object in the list, whether or not it takes any points.
-                if (an == null)
+                if (nearestAnchor == null)
                 {
                     // the closest object's ship becomes the new anchor
-                    an = obj.AnchorShip;
+                    nearestAnchor = obj.AnchorShip;
                 }
                 //split damage up on all affected components.
                 // closest components will get hit first
@@ -236,8 +236,8 @@ namespace Garvetix.Simulation.HitEffects
                     }
                 }
             }
-            if (an != null)
-                anchorShip = an;
+            if (nearestAnchor != null)
+                anchorShip = nearestAnchor;
         }
 
         /// <summary>
