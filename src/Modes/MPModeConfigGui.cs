@@ -339,7 +339,7 @@ abstract class MPModeConfigGui :
 			return null;
 		}
 
-		TValue value1 = defaultValue;
+		TValue initialValue = defaultValue;
 		string prefKey = "Multiplayer." + syncName;
 
 		// Only the host restores remembered choices. Stored preferences win over the default
@@ -351,13 +351,13 @@ abstract class MPModeConfigGui :
 			{
 				int index = App.Preferences.Get<int>(prefKey);
 				if (index >= 0 && index < values.Count)
-					value1 = values[index];
+					initialValue = values[index];
 			}
 			else if (GetDefaultRuleset() is {} ruleset &&
-				ruleset.Options.TryGetValue(syncName, out int val))
+				ruleset.Options.TryGetValue(syncName, out int rulesetIndex))
 			{
-				if (val >= 0 && val < values.Count)
-					value1 = values[val];
+				if (rulesetIndex >= 0 && rulesetIndex < values.Count)
+					initialValue = values[rulesetIndex];
 			}
 		}
 		
@@ -378,19 +378,19 @@ abstract class MPModeConfigGui :
 		dropList.StateDisabledTextRenderer.SelfActive = false;
 		dropList.SelfInputActive = _gameInfo.IsHost;
 		box.AddChild(dropList);
-		var binder = dropList.ListBox.Children.BindToData(values, value2 =>
+		var binder = dropList.ListBox.Children.BindToData(values, option =>
 		{
-			var button = new ListItem { TextProvider = getValueName(value2) };
-			if (getValueTip != null) button.ToolTips.TextProvider = getValueTip(value2);
+			var button = new ListItem { TextProvider = getValueName(option) };
+			if (getValueTip != null) button.ToolTips.TextProvider = getValueTip(option);
 			return button;
 		});
 
 		// Selection happens before the RPC is registered so the host's initial broadcast below can
 		// read SelectedWidget.
-		if (value1 != null!)
-			binder.GetWidgetForData(value1).IsSelected = true;
+		if (initialValue != null!)
+			binder.GetWidgetForData(initialValue).IsSelected = true;
 		
-		var ret = new Wrapper<TValue>(value1);
+		var ret = new Wrapper<TValue>(initialValue);
 		
 		// Registered under syncName on every peer, so the host and clients must create the same
 		// widgets with the same sync names. The RPC carries the list index, which assumes every
