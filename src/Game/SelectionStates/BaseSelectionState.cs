@@ -335,21 +335,21 @@ internal abstract partial class BaseSelectionState : ISelectionState
 		case ConstructionMode.CrewResources:
 			if (parts != null)
 			{
-				foreach (PartInfo item in parts)
+				foreach (PartInfo part in parts)
 				{
-					foreach (var (name2, value2) in item.Rules.Resources)
+					foreach (var (resourceType, amount) in part.Rules.Resources)
 					{
-						shipCost.Resources.AddCount(name2, value2);
+						shipCost.Resources.AddCount(resourceType, amount);
 					}
 				}
 			}
 			if (doors != null)
 			{
-				foreach (DoorInfo door2 in doors)
+				foreach (DoorInfo door in doors)
 				{
-					foreach (var (name4, value4) in door2.Rules.Resources)
+					foreach (var (resourceType, amount) in door.Rules.Resources)
 					{
-						shipCost.Resources.AddCount(name4, value4);
+						shipCost.Resources.AddCount(resourceType, amount);
 					}
 				}
 			}
@@ -391,9 +391,9 @@ internal abstract partial class BaseSelectionState : ISelectionState
 			throw new ArgumentOutOfRangeException();
 		case ConstructionMode.InstantResources:
 		case ConstructionMode.CrewResources:
-			foreach (var (name2, value2) in part.Resources)
+			foreach (var (resourceType, amount) in part.Resources)
 			{
-				shipCost.Resources.AddCount(name2, value2 * count);
+				shipCost.Resources.AddCount(resourceType, amount * count);
 			}
 			break;
 		case ConstructionMode.InstantFree:
@@ -429,9 +429,9 @@ internal abstract partial class BaseSelectionState : ISelectionState
 			throw new ArgumentOutOfRangeException();
 		case ConstructionMode.InstantResources:
 		case ConstructionMode.CrewResources:
-			foreach (var (name2, value2) in door.Resources)
+			foreach (var (resourceType, amount) in door.Resources)
 			{
-				shipCost.Resources.AddCount(name2, value2 * count);
+				shipCost.Resources.AddCount(resourceType, amount * count);
 			}
 			break;
 		case ConstructionMode.InstantFree:
