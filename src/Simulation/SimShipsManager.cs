@@ -150,22 +150,22 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		{
 			return;
 		}
-		using TempHashSet<int> tempHashSet = TempHashSet<int>.Alloc(from t in Game.DetPlayerStates.Select((PlayerState ps) => ps.Team)
+		using TempHashSet<int> teams = TempHashSet<int>.Alloc(from t in Game.DetPlayerStates.Select((PlayerState ps) => ps.Team)
 			where t != -5
 			select t);
-		Extensions.GetIntegrityHash(((HashSet<int>)tempHashSet).Count, iHash);
+		Extensions.GetIntegrityHash(teams.Count, iHash);
 		// Teams are de-duplicated, exclude -5 and are sorted, so every machine hashes them in the
 		// same order.
-		foreach (int item in ((IEnumerable<int>)tempHashSet).OrderBy<int, int>((int t) => t))
+		foreach (int team in teams.OrderBy((int t) => t))
 		{
-			Extensions.GetIntegrityHash(item, iHash);
-			ReadOnlyCollection<SightCircle> sightCirclesForTeam = GetSightCirclesForTeam(item, deterministic: true);
+			Extensions.GetIntegrityHash(team, iHash);
+			ReadOnlyCollection<SightCircle> sightCirclesForTeam = GetSightCirclesForTeam(team, deterministic: true);
 			Extensions.GetIntegrityHash(sightCirclesForTeam.Count, iHash);
 			for (int i = 0; i < sightCirclesForTeam.Count; i++)
 			{
 				// Circles with no ship hash the default ObjectID.
-				ObjectID item2 = sightCirclesForTeam[i].Ship?.UniqueID ?? default(ObjectID);
-				item2.GetIntegrityHash(iHash);
+				ObjectID shipID = sightCirclesForTeam[i].Ship?.UniqueID ?? default(ObjectID);
+				shipID.GetIntegrityHash(iHash);
 				Extensions.GetIntegrityHash(sightCirclesForTeam[i].Circle, iHash);
 			}
 		}
@@ -218,17 +218,17 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		_ships.Add(ship);
 		ship.Parent = Sim;
 		Vector2 localCenter = ship.LocalCenter;
-		Vector2 val = ship.DetTransformPointToWorld(localCenter);
-		Circle val2 = new Circle(ref val, ship.WorldBoundingRadius);
+		Vector2 worldCenter = ship.DetTransformPointToWorld(localCenter);
+		Circle boundingCircle = new Circle(ref worldCenter, ship.WorldBoundingRadius);
 		int shipsTreeLayer = GetShipsTreeLayer(ship);
 		// The tree key is kept in _geoInfos so that Remove can find the tree entry.
-		int num = _shipsTree.AddGetKey(ship, val2, shipsTreeLayer);
-		_geoInfos.Add(ship, (num, ship.DetLocation, ship.DetRotation, localCenter, shipsTreeLayer));
-		if (!_shipsByPlayer.TryGetValue(ship.Metadata.PlayerIndex, out var value))
+		int treeKey = _shipsTree.AddGetKey(ship, boundingCircle, shipsTreeLayer);
+		_geoInfos.Add(ship, (treeKey, ship.DetLocation, ship.DetRotation, localCenter, shipsTreeLayer));
+		if (!_shipsByPlayer.TryGetValue(ship.Metadata.PlayerIndex, out var playerShips))
 		{
-			_shipsByPlayer.Add(ship.Metadata.PlayerIndex, value = new List<Ship>());
+			_shipsByPlayer.Add(ship.Metadata.PlayerIndex, playerShips = new List<Ship>());
 		}
-		value.Add(ship);
+		playerShips.Add(ship);
 		// Keeps _shipsByPlayer in step when the ship changes owner. Remove unsubscribes.
 		ship.Metadata.PlayerIndexChanged += OnShipPlayerIndexChanged;
 		// Reseeding draws one value from the sim's generator.
@@ -474,14 +474,14 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 
 	public (Ship Ship, float Distance) GetClosest(Vector2 worldPoint, Predicate<Ship> condition = null)
 	{
-		foreach (var item2 in Sim.BoundedRenderables.FindClosest(worldPoint, 2u))
+		foreach (var closest in Sim.BoundedRenderables.FindClosest(worldPoint, 2u))
 		{
-			if (item2.Item1.Object is ShipRenderer shipRenderer)
+			if (closest.Item1.Object is ShipRenderer shipRenderer)
 			{
 				Ship ship = shipRenderer.Ship;
 				if (ship != null && (condition == null || condition(ship)))
 				{
-					return (ship, item2.Item2);
+					return (ship, closest.Item2);
 				}
 			}
 		}
