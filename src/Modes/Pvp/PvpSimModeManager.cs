@@ -2,6 +2,7 @@ using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Generators.Simulation;
+using Garvetix.Multiplayer;
 using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;
@@ -84,36 +85,36 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         // Ships are positioned while still outside the sim and added only afterwards, so placement
         // sees the full fleet before any ship is live.
         PositionStartingShips(ships);
-        foreach (Ship item in ships)
+        foreach (Ship ship in ships)
         {
-            Sim.Ships.Add(item, giveDefaultCommand: true);
+            Sim.Ships.Add(ship, giveDefaultCommand: true);
         }
         if (Init.PerimeterDistance > 0f)
         {
-            float num = 0f;
+            float perimeterRadius = 0f;
             foreach (Circle perimeterDistanceObject in GetPerimeterDistanceObjects())
             {
                 Circle circle = perimeterDistanceObject;
                 // Tracks the farthest edge of any starting object from the origin; the perimeter
                 // is centred on the origin, so this radius encloses them all.
-                num = Mathx.Max(circle.Center.DistanceTo(in Circle.Zero) + circle.Radius, num);
+                perimeterRadius = Mathx.Max(circle.Center.DistanceTo(in Circle.Zero) + circle.Radius, perimeterRadius);
             }
             // Example: the farthest ship edge at 800 with a distance of 500 gives a perimeter
             // radius of 1300.
-            num += Init.PerimeterDistance;
-            InitialPerimeter = new Circle(in Vector2.Zero, num);
+            perimeterRadius += Init.PerimeterDistance;
+            InitialPerimeter = new Circle(in Vector2.Zero, perimeterRadius);
         }
         // Player ship circles are passed to asteroid generation under the "player" tag, together
         // with any extra tags a subclass adds.
-        Dictionary<ID<SimObjectSpawner>, List<Circle>> dictionary = new Dictionary<ID<SimObjectSpawner>, List<Circle>>();
-        List<Circle> list = new List<Circle>();
-        dictionary.Add(new ID<SimObjectSpawner>("player"), list);
-        foreach (Ship item2 in ships)
+        Dictionary<ID<SimObjectSpawner>, List<Circle>> tagLocs = new Dictionary<ID<SimObjectSpawner>, List<Circle>>();
+        List<Circle> playerCircles = new List<Circle>();
+        tagLocs.Add(new ID<SimObjectSpawner>("player"), playerCircles);
+        foreach (Ship ship in ships)
         {
-            list.Add(item2.DetWorldBoundingCircle);
+            playerCircles.Add(ship.DetWorldBoundingCircle);
         }
-        GetExtraTagLocs(dictionary);
-        Rules.AsteroidDensities[Init.AsteroidDensityIndex].Generator.Generate(Sim, Sim.Rand, loadInstantly: true, default(Vector2), InitialPerimeter?.Radius ?? 0f, dictionary);
+        GetExtraTagLocs(tagLocs);
+        Rules.AsteroidDensities[Init.AsteroidDensityIndex].Generator.Generate(Sim, Sim.Rand, loadInstantly: true, default(Vector2), InitialPerimeter?.Radius ?? 0f, tagLocs);
     }
 
     public override void OnSimStarting(bool loaded)
@@ -159,7 +160,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
     {
         // Sight is unlimited without fog of war, after the battle ends, or for team -5, which the
         // camera code treats as watching all ships.
-        return !Init.FogOfWar || GameMode.IsBattleEnded || team == -5;
+        return !Init.FogOfWar || GameMode.IsBattleEnded || team == MPConfig.ObserverTeam;
     }
 
     public override bool TeamHasUnlimitedRadar(int team)
@@ -347,7 +348,7 @@ internal abstract partial class PvpSimModeManager : SimModeManager
     {
         base.OnPlayerLeft(playerIndex, playerID);
         // Players on team -5 own no fleet, so leaving is not a forfeit.
-        if (Game.GetPlayerState(playerIndex, true).Team != -5)
+        if (Game.GetPlayerState(playerIndex, true).Team != MPConfig.ObserverTeam)
         {
             OnPlayerForfeited(playerIndex);
         }
@@ -366,16 +367,16 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         Rect? rect = null;
         // On team -5 the camera frames every ship without selecting; otherwise it selects and
         // frames the local player's ships, and each select call replaces the prior selection.
-        bool flag = Game.LocalPlayerState.Team == -5;
-        IEnumerable<Ship> enumerable = (flag ? Sim.Ships : Sim.Ships.LocalPlayerShips);
-        foreach (Ship item in enumerable)
+        bool isObserver = Game.LocalPlayerState.Team == MPConfig.ObserverTeam;
+        IEnumerable<Ship> framedShips = (isObserver ? Sim.Ships : Sim.Ships.LocalPlayerShips);
+        foreach (Ship ship in framedShips)
         {
-            if (!flag)
+            if (!isObserver)
             {
-                Sim.PlayerInput.SelectShip(item);
+                Sim.PlayerInput.SelectShip(ship);
             }
-            Rect rect2 = item.WorldBoundingCircle.BoundingRect;
-            rect = ((!rect.HasValue) ? rect2 : Rect.BoundRects(rect.Value, rect2));
+            Rect shipRect = ship.WorldBoundingCircle.BoundingRect;
+            rect = ((!rect.HasValue) ? shipRect : Rect.BoundRects(rect.Value, shipRect));
         }
         // With no ships to frame the camera is left unchanged.
         if (rect.HasValue)
@@ -472,16 +473,16 @@ internal abstract partial class PvpSimModeManager : SimModeManager
     protected Ship GetClosestShip(Vector2 loc, Predicate<Ship> condition = null)
     {
         Ship result = null;
-        float num = float.MaxValue;
+        float closestDistance = float.MaxValue;
         foreach (Ship ship in Sim.Ships)
         {
             if (condition == null || condition(ship))
             {
-                float num2 = ship.DetWorldBoundingCircle.DistanceTo(in loc);
-                if (num2 < num)
+                float distance = ship.DetWorldBoundingCircle.DistanceTo(in loc);
+                if (distance < closestDistance)
                 {
                     result = ship;
-                    num = num2;
+                    closestDistance = distance;
                 }
             }
         }
