@@ -1,6 +1,7 @@
 using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Multiplayer;
 using Garvetix.Simulation.MediaEffects;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
@@ -151,7 +152,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 			return;
 		}
 		using TempHashSet<int> teams = TempHashSet<int>.Alloc(from t in Game.DetPlayerStates.Select((PlayerState ps) => ps.Team)
-			where t != -5
+			where t != MPConfig.ObserverTeam
 			select t);
 		Extensions.GetIntegrityHash(teams.Count, iHash);
 		// Teams are de-duplicated, exclude -5 and are sorted, so every machine hashes them in the
