@@ -164,18 +164,18 @@ namespace Garvetix.Game.SelectionStates {
         /// <inheritdoc />
         public override void DrawOverlay() {
             if (Settings.DirectControlEnableWeapons) {
-                var part1 = Sim.PlayerInput.GetPartUnderCursor();
-                if (part1 != null) {
-                    Sim.Overlays.DrawStatusBarsFor(part1);
+                var partUnderCursor = Sim.PlayerInput.GetPartUnderCursor();
+                if (partUnderCursor != null) {
+                    Sim.Overlays.DrawStatusBarsFor(partUnderCursor);
                     if (Settings.PartToolTips)
-                        Game.Gui.SetGameObjectForToolTip(part1);
+                        Game.Gui.SetGameObjectForToolTip(partUnderCursor);
                 }
             }
             else {
                 Sim.Overlays.DrawWeaponTargetOverlays(Sim.Camera.WorldUniformScale);
-                var part2 = (Sim.PlayerInput.GetCommandContext() as CommandContext.PartContext)?.Part;
-                if (part2 != null)
-                    Sim.Overlays.DrawWeaponTargetContextOverlay(part2, false, true, true);
+                var contextPart = (Sim.PlayerInput.GetCommandContext() as CommandContext.PartContext)?.Part;
+                if (contextPart != null)
+                    Sim.Overlays.DrawWeaponTargetContextOverlay(contextPart, false, true, true);
             }
         }
         private void OnCameraFocusChanged(object? sender, EventArgs e) {
