@@ -118,9 +118,9 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
 			throw new ArgumentNullException("door");
 		}
 		RemoveDoor(door, null);
-		if (_doorRemoveHandlers.TryGetValue(door.Location, out var value))
+		if (_doorRemoveHandlers.TryGetValue(door.Location, out var removeHandler))
 		{
-			value(door);
+			removeHandler(door);
 		}
 		// A destroyed door leaves a destroyed-door record only if the cells on both sides still
 		// hold a part, live or destroyed.
@@ -128,21 +128,21 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
 		{
 			return;
 		}
-		bool flag = Ship.Parts.HasPartAt(door.Location.Cell);
-		if (!flag)
+		bool partAtCell = Ship.Parts.HasPartAt(door.Location.Cell);
+		if (!partAtCell)
 		{
-			flag = Ship.DestroyedParts.HasPartAt(door.Location.Cell);
+			partAtCell = Ship.DestroyedParts.HasPartAt(door.Location.Cell);
 		}
-		if (!flag)
+		if (!partAtCell)
 		{
 			return;
 		}
-		bool flag2 = Ship.Parts.HasPartAt(door.Location.OppositeCell);
-		if (!flag2)
+		bool partAtOppositeCell = Ship.Parts.HasPartAt(door.Location.OppositeCell);
+		if (!partAtOppositeCell)
 		{
-			flag2 = Ship.DestroyedParts.HasPartAt(door.Location.OppositeCell);
+			partAtOppositeCell = Ship.DestroyedParts.HasPartAt(door.Location.OppositeCell);
 		}
-		if (flag2)
+		if (partAtOppositeCell)
 		{
 			Ship.DestroyedDoors.CreateDestroyedDoor(door.Rules, door.Location);
 		}

@@ -39,21 +39,21 @@ namespace Garvetix.Ships.Crew.Jobs
 					DoorConstructionTracker constructionTracker = DoorConstructionTracker.GetConstructionTracker(Door);
 					return constructionTracker.GetRemainingDeconstructionPickups();
 				}
-				int num = 0;
+				int pickups = 0;
 				(ID<ResourceRules>, int)[] resources = Door.Rules.Resources;
 				for (int i = 0; i < resources.Length; i++)
 				{
-					(ID<ResourceRules> item, int num2) = resources[i];
-					if (num2 > 0)
+					(ID<ResourceRules> resourceType, int amount) = resources[i];
+					if (amount > 0)
 					{
-						ResourceRules resourceRules = item.GetResourceRules();
+						ResourceRules resourceRules = resourceType.GetResourceRules();
 						// Ceiling division into nugget-sized loads; e.g. 25 units with 10 per
 						// nugget gives 3 pickups.
-						int num3 = (num2 + resourceRules.MaxPerNugget - 1) / resourceRules.MaxPerNugget;
-						num += num3;
+						int resourcePickups = (amount + resourceRules.MaxPerNugget - 1) / resourceRules.MaxPerNugget;
+						pickups += resourcePickups;
 					}
 				}
-				return num;
+				return pickups;
 			}
 		}
 
