@@ -401,8 +401,8 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 				SwitchGalaxyMap(mapRoot, newCurrentNode, disposeCurrent: false);
 				if (reader.HasValueAt("DestinationMapNode"))
 				{
-					MapNode value2 = reader.ReadFromPath<MapNode>("DestinationMapNode");
-					DestinationMapNode = new MPValue<MapNode>(value2);
+					MapNode destination = reader.ReadFromPath<MapNode>("DestinationMapNode");
+					DestinationMapNode = new MPValue<MapNode>(destination);
 				}
 				else
 				{
@@ -1151,14 +1151,14 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		}
 		if (maxSize.HasValue)
 		{
-			float num = (float)ret.PixelSize.X / (float)ret.PixelSize.Y;
+			float aspect = (float)ret.PixelSize.X / (float)ret.PixelSize.Y;
 			// The comparison uses THUMBNAIL_SIZE's ratio, not maxSize's, so any other maxSize is
 			// fitted against a 16:9 test.
-			float num2 = (float)THUMBNAIL_SIZE.X / (float)THUMBNAIL_SIZE.Y;
+			float thumbnailAspect = (float)THUMBNAIL_SIZE.X / (float)THUMBNAIL_SIZE.Y;
 			// Keeps the aspect ratio and fits one side to maxSize. A 1920x1080 capture (ratio
 			// 1.78, which is at least 160/90) becomes 160 by 90. A 1280x1024 capture (ratio 1.25)
 			// becomes 112 by 90, because the height is fixed at 90 and the width is 90*1.25.
-			IntVector2 size = ((!(num >= num2)) ? new IntVector2((int)((float)maxSize.Value.Y * num), maxSize.Value.Y) : new IntVector2(maxSize.Value.X, (int)((float)maxSize.Value.X / num)));
+			IntVector2 size = ((!(aspect >= thumbnailAspect)) ? new IntVector2((int)((float)maxSize.Value.Y * aspect), maxSize.Value.Y) : new IntVector2(maxSize.Value.X, (int)((float)maxSize.Value.X / aspect)));
 			ret.Resize(size, ResizeMode.Crop);
 		}
 		return ret;
