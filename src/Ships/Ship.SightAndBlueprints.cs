@@ -151,16 +151,14 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 	/// </summary>
 	public async void ShowSaveDialog(bool renameShip)
 	{
-		string text = await ShipLibraryDialog.Show(ShipDialogMode.Save, this.Metadata.PlainShipName, 0, int.MaxValue, false);
-		string text2;
-		string filepath = text2 = text;
-		if (text2 != null)
+		string filepath = await ShipLibraryDialog.Show(ShipDialogMode.Save, this.Metadata.PlainShipName, 0, int.MaxValue, false);
+		if (filepath != null)
 		{
-			bool temp;
-			this.SaveDesignAs(filepath, true, out temp);
+			bool error;
+			this.SaveDesignAs(filepath, true, out error);
 			// The ship is renamed only if the save succeeded. The name comes from the chosen
 			// filename, not from the existing ship name.
-			if (renameShip && !temp)
+			if (renameShip && !error)
 			{
 				string nameFromFilename = Ship.GetNameFromFilename(filepath);
 				// In a game, the rename goes through the network input queue so every peer applies
