@@ -45,25 +45,21 @@ namespace Garvetix.Ships
                             // The header is a format version, then the rules hash. A mismatch in
                             // either discards the whole file, because the cached costs depend on
                             // the current rules.
-                            int num = reader.ReadInt32();
-                            int num2 = reader.ReadInt32();
-                            if ((num == 2) && (num2 == GameApp.Rules.RulesHash))
+                            int version = reader.ReadInt32();
+                            int rulesHash = reader.ReadInt32();
+                            if ((version == 2) && (rulesHash == GameApp.Rules.RulesHash))
                             {
                                 OBNode inputNode = new OBNode(reader, false);
                                 foreach (KeyValuePair<string, CachedMetrics> pair in App.ObjectBitsSerializer.Read<Dictionary<string, CachedMetrics>>(inputNode, ReadFlags.None, null, null))
                                 {
-                                    string key;
-                                    CachedMetrics value;
-                                    pair.Deconstruct(out key, out value);
-                                    string item = key;
-                                    CachedMetrics metrics = value;
-                                    AbsolutePath path = Folder / item;
+                                    var (filename, metrics) = pair;
+                                    AbsolutePath path = Folder / filename;
                                     if (File.Exists(path))
                                     {
                                         var writeTime = File.GetLastWriteTime(path);
                                         if (writeTime == metrics.Date)
                                         {
-                                            if (!this._cache.TryAdd(item, metrics))
+                                            if (!this._cache.TryAdd(filename, metrics))
                                             {
                                                 throw new Exception("Couldn't add ship to cache.");
                                             }
@@ -105,17 +101,13 @@ namespace Garvetix.Ships
                 Dictionary<string, CachedMetrics> dictionary = new Dictionary<string, CachedMetrics>();
                 foreach (KeyValuePair<string, CachedMetrics> pair in this._cache)
                 {
-                    string key;
-                    CachedMetrics value;
-                    pair.Deconstruct(out key, out value);
-                    string item = key;
-                    CachedMetrics metrics = value;
-                    AbsolutePath path = Folder / item;
+                    var (filename, metrics) = pair;
+                    AbsolutePath path = Folder / filename;
                     // Re-checks each entry against its file so that ships changed or deleted after
                     // caching are left out.
                     if (File.Exists(path) && (File.GetLastWriteTime(path) == metrics.Date))
                     {
-                        dictionary.Add(item, metrics);
+                        dictionary.Add(filename, metrics);
                     }
                 }
                 string cachePath = GetCachePath();
