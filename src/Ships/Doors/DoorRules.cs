@@ -117,8 +117,8 @@ internal class DoorRules
 		reader.ReflectiveRead(this);
 		// The ID needs a '.' with at least one character before and after the first one. "a.b"
 		// passes, while ".b" and "a." throw.
-		int num = ID.ToString().IndexOf('.');
-		if (num < 1 || num >= ID.ToString().Length - 1)
+		int dotIndex = ID.ToString().IndexOf('.');
+		if (dotIndex < 1 || dotIndex >= ID.ToString().Length - 1)
 		{
 			throw new Exception($"Door ID '{ID}' must be in the form of 'author_name.part_name'.");
 		}
@@ -127,8 +127,8 @@ internal class DoorRules
 		// 40.
 		for (int i = 0; i < resources.Length; i++)
 		{
-			var (iD, num2) = resources[i];
-			Cost += iD.GetResourceRules().BuyPrice * num2;
+			var (resourceType, amount) = resources[i];
+			Cost += resourceType.GetResourceRules().BuyPrice * amount;
 		}
 		// EditorGroups has no Serialize attribute, so it is read here. The plural key wins over
 		// the singular one, and with neither present the field stays null.
