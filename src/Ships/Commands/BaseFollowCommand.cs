@@ -260,13 +260,13 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 		{
 			Vector2 worldCenter = Target.WorldCenter;
 			FollowRadius = worldMouseLoc.DistanceTo(worldCenter);
-			float num = worldCenter.DirectionTo(worldMouseLoc).AngularDistanceTo(worldCenter.DirectionTo(base.Ship.WorldCenter));
+			float swingAngle = worldCenter.DirectionTo(worldMouseLoc).AngularDistanceTo(worldCenter.DirectionTo(base.Ship.WorldCenter));
 			// Converts a pixel threshold into an angle: the threshold over the radius, scaled by
 			// the camera. Nearer drags therefore need a larger swing before they set an angle.
-			float? num2 = ((float)Rules.RightClickSetsAngleThreshold / FollowRadius) * Sim.Camera.UniformScale;
+			float? angleThreshold = ((float)Rules.RightClickSetsAngleThreshold / FollowRadius) * Sim.Camera.UniformScale;
 			// Small swings, or a missing radius, clear the angle so the ship keeps its current
 			// bearing.
-			if (!(num >= num2) || !num2.HasValue)
+			if (!(swingAngle >= angleThreshold) || !angleThreshold.HasValue)
 			{
 				FollowAngle = null;
 			}
