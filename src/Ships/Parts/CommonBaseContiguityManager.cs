@@ -183,15 +183,15 @@ internal abstract class CommonBaseContiguityManager<TPart> : PermanentShipCompon
             // Starts at int.MinValue so that the first group that passes the priority filter is
             // always taken, even with zero area.
             int maxPartCount = int.MinValue;
-            foreach (var (num2, (partCount, maxPriority)) in amountOfParts) {
+            foreach (var (contiguityNum, (partCount, maxPriority)) in amountOfParts) {
                 if (maxPriority < totalMaxPriority)
                     continue;
                 // Only groups that hold a set with the highest origin priority anywhere on the
                 // ship can win. Among those, the group with the largest total area wins, and a tie
                 // goes to the lower contiguity number. For example, groups 0 and 1 with areas 12
                 // and 30 at equal top priority give origin number 1.
-                if (partCount > maxPartCount || (partCount == maxPartCount && num2 < contiguityNumWithMostParts)) {
-                    contiguityNumWithMostParts = num2;
+                if (partCount > maxPartCount || (partCount == maxPartCount && contiguityNum < contiguityNumWithMostParts)) {
+                    contiguityNumWithMostParts = contiguityNum;
                     maxPartCount = partCount;
                 }
             }
