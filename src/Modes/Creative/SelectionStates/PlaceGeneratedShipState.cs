@@ -84,16 +84,16 @@ internal class PlaceGeneratedShipState : PlaceShipState
   /// </summary>
   private void Randomize()
   {
-    Ship ship1 = new Ship(this._generator.ShipRules, Strings.GetText("Misc/DefaultShipName"), 0);
+    Ship generatedShip = new Ship(this._generator.ShipRules, Strings.GetText("Misc/DefaultShipName"), 0);
     try
     {
-      this._generator.GenerateShipInstantly(ship1, App.Rand, false, false, false);
-      Ship ship2 = Ship.CloneFromBlueprints(ship1, 0);
-      this.SetShipPrototype(ship2, true);
+      this._generator.GenerateShipInstantly(generatedShip, App.Rand, false, false, false);
+      Ship prototype = Ship.CloneFromBlueprints(generatedShip, 0);
+      this.SetShipPrototype(prototype, true);
     }
     finally
     {
-      ((IDisposable) ship1)?.Dispose();
+      generatedShip.Dispose();
     }
   }
 
