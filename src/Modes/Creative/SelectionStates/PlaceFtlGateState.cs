@@ -86,9 +86,9 @@ internal class PlaceFtlGateState : PlaceSavedShipState
     MapNode connectionNode = this.GetConnectionNode();
     if (connectionNode == null)
       return new Direction?();
-    Vector2 location = (this.Game.CurrentMapNode).Location;
-    Vector2 vector2 = connectionNode.Location;
-    Direction direction = location.DirectionTo(ref vector2);
+    Vector2 currentLoc = (this.Game.CurrentMapNode).Location;
+    Vector2 connectionLoc = connectionNode.Location;
+    Direction direction = currentLoc.DirectionTo(ref connectionLoc);
     return new Direction?(direction - (float) this.ShipPrototype.FlightDirection);
   }
 
