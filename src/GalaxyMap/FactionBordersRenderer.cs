@@ -162,16 +162,16 @@ internal partial class FactionBordersRenderer : SceneComponent, IDisposable
 		{
 			for (int x = key.X - 1; x <= key.X + 1; x++)
 			{
-				if (!unifierMap.TryGetValue(new IntVector2(x, y), out var list2))
+				if (!unifierMap.TryGetValue(new IntVector2(x, y), out var cellPoints))
 				{
 					continue;
 				}
-				foreach (var (srcLoc, newLoc2) in list2)
+				foreach (var (srcLoc, snappedLoc) in cellPoints)
 				{
 					float dist = srcLoc.DistanceSquaredTo(point);
 					if (dist < found)
 					{
-						retPoint = newLoc2;
+						retPoint = snappedLoc;
 						found = dist;
 					}
 				}
