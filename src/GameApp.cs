@@ -1513,14 +1513,14 @@ internal partial class GameApp : GenericAppWithSettings
 		}
 
 		// Each hint is prepended, so the mods hint ends up above the GPU hint.
-		if (ex.Message.Contains("DXGI_ERROR_DEVICE_REMOVED") && Strings.TryGetText("Errors/GpuCrash", out string text))
+		if (ex.Message.Contains("DXGI_ERROR_DEVICE_REMOVED") && Strings.TryGetText("Errors/GpuCrash", out string gpuCrashHint))
 		{
-			details = text + "\n\n" + details;
+			details = gpuCrashHint + "\n\n" + details;
 		}
 
-		if ((s_assets?.HasMods ?? false) && Strings.TryGetText("Errors/HasMods", out string text2))
+		if ((s_assets?.HasMods ?? false) && Strings.TryGetText("Errors/HasMods", out string hasModsHint))
 		{
-			details = text2 + "\n\n" + details;
+			details = hasModsHint + "\n\n" + details;
 		}
 	}
 
