@@ -274,12 +274,12 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 			// The value runs 0 to 1 over MapTransitionDuration from the start time and is inverted
 			// when hiding. So 1 means the map is fully shown and 0 means the battle is fully
 			// shown.
-			float num = Mathx.InverseLerp((float)_mapTransitionStartTime, (float)(_mapTransitionStartTime + Rules.MapTransitionDuration), (float)App.Clock.Time);
+			float progress = Mathx.InverseLerp((float)_mapTransitionStartTime, (float)(_mapTransitionStartTime + Rules.MapTransitionDuration), (float)App.Clock.Time);
 			if (!ShowMap)
 			{
-				num = 1f - num;
+				progress = 1f - progress;
 			}
-			return Mathx.EaseInOut(0f, 1f, num);
+			return Mathx.EaseInOut(0f, 1f, progress);
 		}
 	}
 
@@ -676,10 +676,10 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 	{
 		// _humanPlayersIndexes stays sorted and has no duplicates. Several IDs may share one
 		// index.
-		int num = _humanPlayersIndexes.BinarySearch(playerIndex);
-		if (num < 0)
+		int searchIndex = _humanPlayersIndexes.BinarySearch(playerIndex);
+		if (searchIndex < 0)
 		{
-			_humanPlayersIndexes.Insert(~num, playerIndex);
+			_humanPlayersIndexes.Insert(~searchIndex, playerIndex);
 		}
 		_humanPlayersByID[playerID] = playerIndex;
 		if (playerID == NetManager.LocalPlayerID)
@@ -691,18 +691,18 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 
 	public void RemoveHumanPlayerIndex(MessengerID playerID, bool disconnected)
 	{
-		_humanPlayersByID.Remove(playerID, out var value);
-		// The index is only dropped once no remaining ID maps to it. If the ID is unknown, value
-		// is 0 and index 0 may be removed or recorded.
-		if (!_humanPlayersByID.ContainsValue(value))
+		_humanPlayersByID.Remove(playerID, out var playerIndex);
+		// The index is only dropped once no remaining ID maps to it. If the ID is unknown,
+		// playerIndex is 0 and index 0 may be removed or recorded.
+		if (!_humanPlayersByID.ContainsValue(playerIndex))
 		{
-			_humanPlayersIndexes.Remove(value);
+			_humanPlayersIndexes.Remove(playerIndex);
 		}
 		if (disconnected)
 		{
 			// Disconnected players keep their index, so lookups by ID still resolve after they
 			// leave.
-			_disconnectedPlayersByID[playerID] = value;
+			_disconnectedPlayersByID[playerID] = playerIndex;
 		}
 	}
 
@@ -1461,9 +1461,9 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 
 	protected override void Draw(Action? drawParent)
 	{
-		float num = MapDisplayFactor;
-		float factor = num.Squared();
-		if (num < 1f)
+		float mapDisplayFactor = MapDisplayFactor;
+		float factor = mapDisplayFactor.Squared();
+		if (mapDisplayFactor < 1f)
 		{
 			// The zoom eases from normal toward MapTransitionSimZoomFactor as the map fades in,
 			// using the squared factor.
@@ -1474,11 +1474,11 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		{
 			Sim.Camera.ViewController.UpdateZoomSound();
 		}
-		if (num >= 1f)
+		if (mapDisplayFactor >= 1f)
 		{
 			Map.Draw(!Gui.Reacted);
 		}
-		else if (num > 0f)
+		else if (mapDisplayFactor > 0f)
 		{
 			RenderTarget renderTarget = RenderTargetCache.AllocFullViewport();
 			using (App.Graphics.PushRenderTarget(renderTarget))
@@ -1490,7 +1490,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 			using (App.Graphics.PushTransform(Matrix.Scaling(1f, -1f, 1f)))
 			{
 				App.Graphics.SetToMaterial(renderTarget);
-				Quad quad = new Quad(new Rect(-1f, -1f, 2f, 2f), new Color(1f, 1f, 1f, num));
+				Quad quad = new Quad(new Rect(-1f, -1f, 2f, 2f), new Color(1f, 1f, 1f, mapDisplayFactor));
 				App.Graphics.Draw(ref quad);
 			}
 			RenderTargetCache.Release(renderTarget);
