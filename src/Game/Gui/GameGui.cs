@@ -874,20 +874,20 @@ internal class GameGui : GuiRoot<LayoutBox>, IDisposable
 
     private bool CloseOpenWindows()
     {
-        bool flag = false;
-        using (TempList<WindowBox> tempList = TempList<WindowBox>.Alloc(this.FloatingWindows.Children))
+        bool closedAny = false;
+        using (TempList<WindowBox> windows = TempList<WindowBox>.Alloc(this.FloatingWindows.Children))
         {
             // The loop runs over a copy because clicking close can take windows out of
             // FloatingWindows.
-            foreach (WindowBox windowBox in (List<WindowBox>) tempList)
+            foreach (WindowBox windowBox in windows)
             {
                 if (windowBox.IsActive && windowBox.CloseButton.IsActive)
                 {
                     windowBox.CloseButton.ClickController.InvokeClicked();
-                    flag = true;
+                    closedAny = true;
                 }
             }
-            return flag;
+            return closedAny;
         }
     }
 
