@@ -463,12 +463,12 @@ internal partial class LoadSaveGameDialog : DialogBase, IDisposable
         }
         // Only saving over an existing file needs confirmation; loading and saving to a new name
         // pass straight away.
-        bool flag = _mode != LoadSaveGameDialogMode.Save || !File.Exists(Filename);
-        if (!flag)
+        bool confirmed = _mode != LoadSaveGameDialogMode.Save || !File.Exists(Filename);
+        if (!confirmed)
         {
-            flag = (await TwoButtonDialog.Show(Strings.GetText("LoadSaveGame/ConfirmOverwrite")) == TwoButtonDialog.DialogResponse.Yes);
+            confirmed = (await TwoButtonDialog.Show(Strings.GetText("LoadSaveGame/ConfirmOverwrite")) == TwoButtonDialog.DialogResponse.Yes);
         }
-        if (flag)
+        if (confirmed)
         {
             Response = DialogResponse.Confirmed;
             App.Director.PopState(this);
