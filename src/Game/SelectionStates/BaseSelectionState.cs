@@ -230,36 +230,36 @@ internal abstract partial class BaseSelectionState : ISelectionState
 	protected static DoorLocation? GetClosestValidBlueprintDoorLoc(Ship ship, Vector2 shipPoint, params DoorLocation[] doors)
 	{
 		DoorLocation? result = null;
-		float num = 0.09f;
+		float closestDistanceSquared = 0.09f;
 		for (int i = 0; i < doors.Length; i++)
 		{
 			DoorLocation doorLoc = doors[i];
-			BlueprintPart blueprintPart = ship.BlueprintParts[doorLoc.Cell];
-			BlueprintPart blueprintPart2 = ship.BlueprintParts[doorLoc.OppositeCell];
-			if (blueprintPart == null && blueprintPart2 == null)
+			BlueprintPart partAtCell = ship.BlueprintParts[doorLoc.Cell];
+			BlueprintPart partAtOppositeCell = ship.BlueprintParts[doorLoc.OppositeCell];
+			if (partAtCell == null && partAtOppositeCell == null)
 			{
 				continue;
 			}
 			// A door between two cells of the same part would lead nowhere, so it is skipped. This
 			// also covers both sides being empty, which the check above already handles.
-			if (blueprintPart == blueprintPart2)
+			if (partAtCell == partAtOppositeCell)
 			{
 				continue;
 			}
 			// Kept only if a wall is on at least one side, or if one side is external and the
 			// other is not. Empty cells count as external, so an unwalled interior part next to
 			// empty space still qualifies.
-			if ((blueprintPart == null || !blueprintPart.Rules.IsWalled) && (blueprintPart2 == null || !blueprintPart2.Rules.IsWalled) && (blueprintPart?.Rules.IsExternal ?? true) == (blueprintPart2?.Rules.IsExternal ?? true))
+			if ((partAtCell == null || !partAtCell.Rules.IsWalled) && (partAtOppositeCell == null || !partAtOppositeCell.Rules.IsWalled) && (partAtCell?.Rules.IsExternal ?? true) == (partAtOppositeCell?.Rules.IsExternal ?? true))
 			{
 				continue;
 			}
 			// Squared distances are compared against a squared limit, so no square root is taken.
 			// Each closer hit tightens the limit, so the nearest one wins.
-			float distance = shipPoint.DistanceSquaredTo(doorLoc.Center);
-			if (distance < num)
+			float distanceSquared = shipPoint.DistanceSquaredTo(doorLoc.Center);
+			if (distanceSquared < closestDistanceSquared)
 			{
 				result = doorLoc;
-				num = distance;
+				closestDistanceSquared = distanceSquared;
 			}
 		}
 		return result;
@@ -272,10 +272,10 @@ internal abstract partial class BaseSelectionState : ISelectionState
 		{
 			builder.AppendLine(cost.Credits.ToXmlCostString());
 		}
-		foreach (var (name2, value) in cost.Resources)
+		foreach (var (resourceType, amount) in cost.Resources)
 		{
-			ResourceRules resourceRules = name2.GetResourceRules();
-			builder.AppendLine(resourceRules.GetXmlResourceCostString(value));
+			ResourceRules resourceRules = resourceType.GetResourceRules();
+			builder.AppendLine(resourceRules.GetXmlResourceCostString(amount));
 		}
 		if (builder.Length > 0)
 		{
