@@ -323,14 +323,14 @@ namespace Garvetix.Game.SelectionStates {
             // yield no fire bits.
             if (Game.Gui.Reacted || !Settings.DirectControlEnableWeapons)
                 return 0;
-            var num = 0;
+            var fireFlags = 0;
             // Each fire input maps to one bit by its index, e.g. inputs 0 and 2 held give 0b101 =
             // 5; this assumes no more than 32 fire inputs.
             for (int index = 0; index < Inputs.Game.DirectControlFireWeapons.Length; ++index) {
                 if (Inputs.Game.DirectControlFireWeapons[index])
-                    num |= 1 << index;
+                    fireFlags |= 1 << index;
             }
-            return num;
+            return fireFlags;
         }
         private HashSet<IntVector2>? GetFireOnlyWeapons(Ship ship) {
             // Null means no part selection, so every weapon may fire; an empty set is returned
