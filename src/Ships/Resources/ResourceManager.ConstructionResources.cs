@@ -23,25 +23,25 @@ namespace Garvetix.Ships.Resources
     {
       if (source == null)
         throw new ArgumentNullException(nameof (source));
-      using (TempList<IResourceSink> list = TempList<IResourceSink>.Alloc())
+      using (TempList<IResourceSink> sinks = TempList<IResourceSink>.Alloc())
       {
-        Ship.ConstructionManager.GetAllConstructionSinks(source.ResourceType, (List<IResourceSink>) list);
-        IResourceSink resourceSink1 = (IResourceSink) null;
+        Ship.ConstructionManager.GetAllConstructionSinks(source.ResourceType, sinks);
+        IResourceSink bestSink = null;
         bestCapacity = 0;
-        foreach (IResourceSink resourceSink2 in (List<IResourceSink>) list)
+        foreach (IResourceSink sink in sinks)
         {
-          int remainingCapacity = Ship.Resources.GetAnticipatedDelivery(resourceSink2, valueType);
+          int anticipatedDelivery = Ship.Resources.GetAnticipatedDelivery(sink, valueType);
           // Capacity already promised to pending deliveries is taken off first, so two carriers do
           // not pick the same slot. A sink left with zero or less is skipped.
-          int num = resourceSink2.GetRemainingCapacity(source.ResourceType, false) - remainingCapacity;
+          int remainingCapacity = sink.GetRemainingCapacity(source.ResourceType, false) - anticipatedDelivery;
           // The comparison's last argument is true when the source sits on another ship.
-          if (num > 0 && source.IsSinkReachable(resourceSink2, true, true) && (resourceSink1 == null || ComparesSinksForReceiving((resourceSink2, num), (resourceSink1, bestCapacity), quantity, source.Ship != Ship) < 0))
+          if (remainingCapacity > 0 && source.IsSinkReachable(sink, true, true) && (bestSink == null || ComparesSinksForReceiving((sink, remainingCapacity), (bestSink, bestCapacity), quantity, source.Ship != Ship) < 0))
           {
-            resourceSink1 = resourceSink2;
-            bestCapacity = num;
+            bestSink = sink;
+            bestCapacity = remainingCapacity;
           }
         }
-        return resourceSink1;
+        return bestSink;
       }
     }
 
@@ -514,9 +514,8 @@ namespace Garvetix.Ships.Resources
         {
           if (transferJob.TradeType is TradeType.SendRequestedResources or TradeType.SellResources)
           {
-            int num;
-            int resourcesRequested = (num = transferJob.ResourcesRequested.GetValue(valueType));
-            if (num > 0)
+            int resourcesRequested = transferJob.ResourcesRequested.GetValue(valueType);
+            if (resourcesRequested > 0)
             {
               if (!resources.TryGetValue(transferJob.ResourceType, out TempList<(int, int)> tempList))
                 resources.Add(transferJob.ResourceType, tempList = TempList<(int, int)>.Alloc());
