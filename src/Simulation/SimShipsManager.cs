@@ -278,8 +278,7 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 		// Unsubscribing happens before the owner's list is looked up, so no owner change can move
 		// the ship between the lookup and the removal.
 		ship.Metadata.PlayerIndexChanged -= OnShipPlayerIndexChanged;
-		List<Ship> list = _shipsByPlayer[ship.Metadata.PlayerIndex];
-		bool flag = list.Remove(ship);
+		_shipsByPlayer[ship.Metadata.PlayerIndex].Remove(ship);
 		_ships.Remove(ship);
 		_shipsTree.Remove(_geoInfos[ship].Item1);
 		_geoInfos.Remove(ship);
@@ -907,13 +906,12 @@ internal partial class SimShipsManager : SimComponent, IReadOnlyCollection<Ship>
 	private void OnShipPlayerIndexChanged(object sender, ValueChangedEventArgs<int> e)
 	{
 		Ship ship = ((ShipMetadata)sender).Ship;
-		List<Ship> list = _shipsByPlayer[e.OldValue];
-		bool flag = list.Remove(ship);
-		if (!_shipsByPlayer.TryGetValue(e.NewValue, out var value))
+		_shipsByPlayer[e.OldValue].Remove(ship);
+		if (!_shipsByPlayer.TryGetValue(e.NewValue, out var newOwnerShips))
 		{
-			_shipsByPlayer.Add(e.NewValue, value = new List<Ship>());
+			_shipsByPlayer.Add(e.NewValue, newOwnerShips = new List<Ship>());
 		}
-		value.Add(ship);
+		newOwnerShips.Add(ship);
 	}
 
 	/// <summary>
