@@ -215,20 +215,20 @@ internal abstract partial class PvpSimModeManager : SimModeManager
             return;
         }
         Circle curPerimeter = GetPerimeterCircle(deterministic: true);
-        foreach (Ship item in Sim.Ships)
+        foreach (Ship ship in Sim.Ships)
         {
-            if (!item.Rules.ImmuneToEnvDamage && !curPerimeter.Contains(item.DetWorldBoundingCircle))
+            if (!ship.Rules.ImmuneToEnvDamage && !curPerimeter.Contains(ship.DetWorldBoundingCircle))
             {
                 // Damage grows with the centre's distance beyond the perimeter, added to a flat
                 // per-tick fraction.
-                float num = item.DetWorldCenter.DistanceTo(in curPerimeter);
-                float fractionPerTick = Rules.PerimeterDamageFractionPerTick + Rules.PerimeterDamageFractionPerTickPerDistance * num;
+                float distanceOutside = ship.DetWorldCenter.DistanceTo(in curPerimeter);
+                float fractionPerTick = Rules.PerimeterDamageFractionPerTick + Rules.PerimeterDamageFractionPerTickPerDistance * distanceOutside;
                 // Damage is attributed to the ship's own player while it is applied.
-                using (Sim.PushCurrentActionSourcePlayer(item.Metadata.PlayerIndex))
+                using (Sim.PushCurrentActionSourcePlayer(ship.Metadata.PlayerIndex))
                 {
                     // Only parts whose physical centre lies outside the current circle can be hit,
                     // so a ship straddling the edge loses only its outer parts.
-                    item.ApplyContinuousDamage(Rules.PerimeterDamageChancePerTick, fractionPerTick, Rules.PerimeterDamageMediaEffects, (Part part) => !curPerimeter.Contains(part.Ship.DetTransformShapeToWorld(part.LocalPhysicalCenter)));
+                    ship.ApplyContinuousDamage(Rules.PerimeterDamageChancePerTick, fractionPerTick, Rules.PerimeterDamageMediaEffects, (Part part) => !curPerimeter.Contains(part.Ship.DetTransformShapeToWorld(part.LocalPhysicalCenter)));
                 }
             }
         }
@@ -249,11 +249,11 @@ internal abstract partial class PvpSimModeManager : SimModeManager
         if (InitialPerimeter.HasValue)
         {
             Circle perimeterCircle = GetPerimeterCircle(deterministic: true);
-            float num = ship?.WorldBoundingRadius ?? 0f;
+            float shipRadius = ship?.WorldBoundingRadius ?? 0f;
             // Shrinks the circle by twice the ship's bounding radius, clamped at zero, so AI
             // destinations keep the whole ship well inside the edge. A 50-radius ship in a
             // 1000-radius circle is held within 900.
-            perimeterCircle.Radius = Mathx.Max(perimeterCircle.Radius - num * 2f, 0f);
+            perimeterCircle.Radius = Mathx.Max(perimeterCircle.Radius - shipRadius * 2f, 0f);
             avoidanceLoc = perimeterCircle.ClampPoint(in avoidanceLoc);
         }
     }
@@ -306,31 +306,31 @@ internal abstract partial class PvpSimModeManager : SimModeManager
 
     public int CalculateTeamValue(int team)
     {
-        int num = 0;
-        foreach (Ship allShip in Sim.Ships.AllShips)
+        int totalValue = 0;
+        foreach (Ship ship in Sim.Ships.AllShips)
         {
-            int team2 = Game.GetPlayerState(allShip.Metadata.PlayerIndex, false).Team;
+            int shipTeam = Game.GetPlayerState(ship.Metadata.PlayerIndex, false).Team;
             // Ships not in a sim are counted even if not significant; ships in a sim count only if
             // significant.
-            if (team2 == team && (allShip.Sim == null || allShip.IsSignificant))
+            if (shipTeam == team && (ship.Sim == null || ship.IsSignificant))
             {
-                num += allShip.TotalPhysicalValue;
+                totalValue += ship.TotalPhysicalValue;
             }
         }
-        return num;
+        return totalValue;
     }
 
     public int CalculatePlayerValue(int playerIndex)
     {
-        int num = 0;
-        foreach (Ship allShip in Sim.Ships.AllShips)
+        int totalValue = 0;
+        foreach (Ship ship in Sim.Ships.AllShips)
         {
-            if (allShip.Metadata.PlayerIndex == playerIndex && (allShip.Sim == null || allShip.IsSignificant))
+            if (ship.Metadata.PlayerIndex == playerIndex && (ship.Sim == null || ship.IsSignificant))
             {
-                num += allShip.TotalPhysicalValue;
+                totalValue += ship.TotalPhysicalValue;
             }
         }
-        return num;
+        return totalValue;
     }
 
     public virtual void OnPlayerForfeited(int playerIndex)
