@@ -493,9 +493,9 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 		bool result;
 		if (constructionEqualsRebuild == null)
 		{
-			bool flag = _ConstructionEqualsRebuild();
-			this._constructionEqualsRebuild = new bool?(flag);
-			result = flag;
+			bool equalsRebuild = _ConstructionEqualsRebuild();
+			this._constructionEqualsRebuild = new bool?(equalsRebuild);
+			result = equalsRebuild;
 		}
 		else
 		{
@@ -565,13 +565,13 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 	public void InitializeToMax(bool fillResources = true, bool teleportCrew = true)
 	{
 		this.PathContiguity.UpdateContiguity();
-		using (TempList<ResourceStorage> tempList = TempList<ResourceStorage>.Alloc())
+		using (TempList<ResourceStorage> storages = TempList<ResourceStorage>.Alloc())
 		{
-			using (TempList<TypedResourceGrid> tempList2 = TempList<TypedResourceGrid>.Alloc())
+			using (TempList<TypedResourceGrid> typedGrids = TempList<TypedResourceGrid>.Alloc())
 			{
-				using (TempList<FlexResourceGrid> tempList3 = TempList<FlexResourceGrid>.Alloc())
+				using (TempList<FlexResourceGrid> flexGrids = TempList<FlexResourceGrid>.Alloc())
 				{
-					using (TempList<PartCrew> tempList4 = TempList<PartCrew>.Alloc())
+					using (TempList<PartCrew> partCrews = TempList<PartCrew>.Alloc())
 					{
 						foreach (Part part in this.Parts)
 						{
@@ -580,28 +580,28 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 								ResourceStorage? resourceStorage = partComponent as ResourceStorage;
 								if (resourceStorage != null)
 								{
-									tempList.Add(resourceStorage);
+									storages.Add(resourceStorage);
 								}
 								else
 								{
 									TypedResourceGrid? typedResourceGrid = partComponent as TypedResourceGrid;
 									if (typedResourceGrid != null)
 									{
-										tempList2.Add(typedResourceGrid);
+										typedGrids.Add(typedResourceGrid);
 									}
 									else
 									{
 										FlexResourceGrid? flexResourceGrid = partComponent as FlexResourceGrid;
 										if (flexResourceGrid != null)
 										{
-											tempList3.Add(flexResourceGrid);
+											flexGrids.Add(flexResourceGrid);
 										}
 										else
 										{
 											PartCrew? partCrew = partComponent as PartCrew;
 											if (partCrew != null)
 											{
-												tempList4.Add(partCrew);
+												partCrews.Add(partCrew);
 											}
 										}
 									}
@@ -610,49 +610,49 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 						}
 						if (fillResources)
 						{
-							foreach (ResourceStorage resourceStorage2 in tempList)
+							foreach (ResourceStorage storage in storages)
 							{
 								// Components are filtered to this ship because a part's component
 								// may report a different Ship.
-								if (resourceStorage2.Ship == this)
+								if (storage.Ship == this)
 								{
-									resourceStorage2.InitializeToMax();
+									storage.InitializeToMax();
 								}
 							}
-							foreach (TypedResourceGrid typedResourceGrid2 in tempList2)
+							foreach (TypedResourceGrid typedGrid in typedGrids)
 							{
-								if (typedResourceGrid2.Ship == this)
+								if (typedGrid.Ship == this)
 								{
-									typedResourceGrid2.InitializeToMax();
+									typedGrid.InitializeToMax();
 								}
 							}
-							foreach (FlexResourceGrid flexResourceGrid2 in tempList3)
+							foreach (FlexResourceGrid flexGrid in flexGrids)
 							{
-								if (flexResourceGrid2.Ship == this)
+								if (flexGrid.Ship == this)
 								{
-									flexResourceGrid2.InitializeToMax();
+									flexGrid.InitializeToMax();
 								}
 							}
 						}
 						if (teleportCrew)
 						{
-							tempList4.RemoveAll((PartCrew pc) => pc.Ship != this || !pc.IsPrerequisiteBeforeCrewingMet);
-							bool flag;
+							partCrews.RemoveAll((PartCrew pc) => pc.Ship != this || !pc.IsPrerequisiteBeforeCrewingMet);
+							bool assignedAny;
 							// Crew assignment repeats until a full pass assigns nobody, since one
 							// part's assignment can make another's possible. Teleporting happens
 							// only after all assignment is done.
 							do
 							{
-								flag = false;
-								foreach (PartCrew partCrew2 in tempList4)
+								assignedAny = false;
+								foreach (PartCrew partCrew in partCrews)
 								{
-									flag = (partCrew2.AssignInitialCrew() || flag);
+									assignedAny = (partCrew.AssignInitialCrew() || assignedAny);
 								}
 							}
-							while (flag);
-							foreach (PartCrew partCrew3 in tempList4)
+							while (assignedAny);
+							foreach (PartCrew partCrew in partCrews)
 							{
-								partCrew3.TeleportAssignedCrew();
+								partCrew.TeleportAssignedCrew();
 							}
 						}
 					}
