@@ -189,10 +189,10 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 		{
 			return true;
 		}
-		bool? flag = this.SpecialSightProvider?.IsWithinSightOf(team);
-		if (flag != null)
+		bool? specialSight = this.SpecialSightProvider?.IsWithinSightOf(team);
+		if (specialSight != null)
 		{
-			return flag.GetValueOrDefault();
+			return specialSight.GetValueOrDefault();
 		}
 		// A team sees the ship if the ship gives it sight and the mode says the ship has sight, or
 		// if the team's sight circles overlap the ship's bounding circle.
@@ -214,10 +214,10 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 
 	public bool IsWithinRadarOfTeam(int team)
 	{
-		bool? flag = this.SpecialSightProvider?.IsWithinRadarOf(team);
-		if (flag != null)
+		bool? specialRadar = this.SpecialSightProvider?.IsWithinRadarOf(team);
+		if (specialRadar != null)
 		{
-			return flag.GetValueOrDefault();
+			return specialRadar.GetValueOrDefault();
 		}
 		// Same shape as the sight check, but using radar circles. There is no -5 shortcut here.
 		return (this.GivesSightFor(team) && this.Sim.Mode.DoesShipHaveSight(this)) || this.Sim.Ships.TeamRadarCirclesIntersectWith<Circle>(team, this.DetWorldBoundingCircle, true);
@@ -550,9 +550,9 @@ internal partial class Ship : SimObject, ITarget, IFocusTarget, IFrameOfReferenc
 		}
 		this.IsSelfDestructing = true;
 		// Iterates over a copy, since self-destructing a part may change Parts during the loop.
-		using (TempList<Part> tempList = TempList<Part>.Alloc(this.Parts))
+		using (TempList<Part> partsCopy = TempList<Part>.Alloc(this.Parts))
 		{
-			foreach (Part part in tempList)
+			foreach (Part part in partsCopy)
 			{
 				if (forceAllParts || part.Rules.IsSelfDestructible)
 				{
