@@ -281,25 +281,25 @@ namespace Garvetix.Ships
 			{
 				sb.Append($"{"Credits"}:{Credits}");
 			}
-			using (TempList<ID<ResourceRules>> tempList = TempList<ID<ResourceRules>>.Alloc())
+			using (TempList<ID<ResourceRules>> resourceTypes = TempList<ID<ResourceRules>>.Alloc())
 			{
-				GetAllResourceTypes(tempList);
-				foreach (ID<ResourceRules> item in tempList)
+				GetAllResourceTypes(resourceTypes);
+				foreach (ID<ResourceRules> type in resourceTypes)
 				{
 					if (sb.Length > 0)
 					{
 						sb.Append(", ");
 					}
-					int count = Resources.GetCount(item);
-					int boughtCount = BoughtResources.GetCount(item);
+					int count = Resources.GetCount(type);
+					int boughtCount = BoughtResources.GetCount(type);
 					if (boughtCount != 0)
 					{
 						// Shown as "held+bought" when part of the amount is bought.
-						sb.Append($"{item}:{count}+{boughtCount}");
+						sb.Append($"{type}:{count}+{boughtCount}");
 					}
 					else
 					{
-						sb.Append($"{item}:{count}");
+						sb.Append($"{type}:{count}");
 					}
 				}
 				return sb.ToString();
