@@ -104,7 +104,7 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public override void OnCrewArrived(CrewSoul crew, Time dt, out Destination newDest)
 		{
-			bool flag = false;
+			bool converted = false;
 			// The first arrival swaps the door for an under-construction copy so its materials can
 			// be taken in pieces; the flag marks the removal as a conversion.
 			if (!Door.IsUnderConstruction)
@@ -115,10 +115,10 @@ namespace Garvetix.Ships.Crew.Jobs
 				// Door now points at the replacement, so later trips use the new door and its
 				// tracker.
 				Door = ship.Doors.CreateDoor(Door.Rules, Door.Location, (Door.Flags & DoorFlags.BuiltByPlayer) != 0, underConstruction: true);
-				flag = true;
+				converted = true;
 			}
 			DoorConstructionTracker constructionTracker = DoorConstructionTracker.GetConstructionTracker(Door);
-			if (flag)
+			if (converted)
 			{
 				// Deconstruction state is set up only on the fresh door, never again on later
 				// visits.
