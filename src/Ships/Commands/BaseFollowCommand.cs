@@ -80,15 +80,15 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 		{
 			if (value.HasValue)
 			{
-				float valueOrDefault = value.GetValueOrDefault();
+				float radius = value.GetValueOrDefault();
 				// The stored gap is capped at the larger radius times MaxFollowRadiusFactor.
 				// Example: radii 10 and 30 with factor 5 cap the gap at 150, so setting 300 stores
 				// min(300-40, 150) = 150.
-				float num = Mathx.Max(base.Ship.WorldBoundingRadius, TargetRadius) * Rules.MaxFollowRadiusFactor;
+				float maxGap = Mathx.Max(base.Ship.WorldBoundingRadius, TargetRadius) * Rules.MaxFollowRadiusFactor;
 				// No lower bound is applied, so a radius smaller than both ships combined stores a
 				// negative gap.
-				valueOrDefault -= base.Ship.WorldBoundingRadius + TargetRadius;
-				EdgeToEdgeFollowRadius = Mathx.Min(valueOrDefault, num);
+				radius -= base.Ship.WorldBoundingRadius + TargetRadius;
+				EdgeToEdgeFollowRadius = Mathx.Min(radius, maxGap);
 			}
 			else
 			{
