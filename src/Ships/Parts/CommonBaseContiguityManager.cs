@@ -129,7 +129,7 @@ internal abstract class CommonBaseContiguityManager<TPart> : PermanentShipCompon
         foreach (var set in _contiguitySets)
             setsLeft.Enqueue(set);
 
-        int num = 0;
+        int nextContiguityNum = 0;
         // Breadth-first flood over set adjacency that gives every connected group of sets its own
         // contiguity number, counting up from 0 in the order of the first unseen set in the list.
         // Any group after the first means the ship is split.
@@ -144,7 +144,7 @@ internal abstract class CommonBaseContiguityManager<TPart> : PermanentShipCompon
                 break;
 
             nextSets.Enqueue(set);
-            if (num > 0)
+            if (nextContiguityNum > 0)
                 IsContiguous = false;
 
             while (nextSets.Count > 0) {
@@ -152,7 +152,7 @@ internal abstract class CommonBaseContiguityManager<TPart> : PermanentShipCompon
                 // A set can be queued more than once before it is visited, so numbering happens
                 // only on its first dequeue.
                 if (seenSets.Add(nextSet)) {
-                    ((IContiguousPartsSetMembers)nextSet).SetContiguityNumber(num);
+                    ((IContiguousPartsSetMembers)nextSet).SetContiguityNumber(nextContiguityNum);
                     foreach (var adjacentSet in nextSet.AdjacentSets) {
                         if (seenSets.Contains(adjacentSet)) continue;
                         nextSets.Enqueue(adjacentSet);
@@ -160,7 +160,7 @@ internal abstract class CommonBaseContiguityManager<TPart> : PermanentShipCompon
                 }
             }
 
-            num = num + 1;
+            nextContiguityNum = nextContiguityNum + 1;
         }
 
         // With a single group, every set carries number 0, so that group is the origin without
