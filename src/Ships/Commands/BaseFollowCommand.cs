@@ -73,8 +73,7 @@ internal abstract partial class BaseFollowCommand : Command, ICrewWaitableComman
 		get
 		{
 			// Null while EdgeToEdgeFollowRadius is null, since lifted addition propagates null.
-			float? num = EdgeToEdgeFollowRadius + base.Ship.WorldBoundingRadius + TargetRadius;
-			return num;
+			return EdgeToEdgeFollowRadius + base.Ship.WorldBoundingRadius + TargetRadius;
 		}
 		set
 		{
