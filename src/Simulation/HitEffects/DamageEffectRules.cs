@@ -123,11 +123,11 @@ internal class DamageEffectRules : HitEffectRules
 				{
 					// Pool damage is capped at remaining health so a weak part doesn't drain the
 					// whole pool.
-					int num = Mathx.Min(hitPart.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
-					hitPart.OnHit(num, DamageType, hitCollider, spawnsUnderlying);
+					int damage = Mathx.Min(hitPart.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
+					hitPart.OnHit(damage, DamageType, hitCollider, spawnsUnderlying);
 					// The pool is charged in unscaled units: with scale 2 and 30 dealt, 15 is
 					// removed; rounding up means the pool never pays less than was dealt.
-					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)num / effectScale);
+					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)damage / effectScale);
 				}
 			}
 		}
@@ -163,9 +163,9 @@ internal class DamageEffectRules : HitEffectRules
 				{
 					// Unlike parts, bullets and crew, shield pool damage ignores effectScale both
 					// in the amount and in what the pool is charged.
-					int num = Mathx.Min(hitShield.EffectiveHealth, bulletDamagePool.DamageRemaining);
-					hitShield.OnHit(effectParams.WorldPoint, num, DamageType);
-					bulletDamagePool.DamageRemaining -= num;
+					int damage = Mathx.Min(hitShield.EffectiveHealth, bulletDamagePool.DamageRemaining);
+					hitShield.OnHit(effectParams.WorldPoint, damage, DamageType);
+					bulletDamagePool.DamageRemaining -= damage;
 				}
 			}
 		}
@@ -200,9 +200,9 @@ internal class DamageEffectRules : HitEffectRules
 				BulletDamagePool bulletDamagePool = (BulletDamagePool)effectParams.SourceBullet.ComponentsByID[DamagePool.Value];
 				if (bulletDamagePool.DamageRemaining > 0)
 				{
-					int num = Mathx.Min(hitBullet.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
-					hitBullet.OnHit(num, DamageType);
-					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)num / effectScale);
+					int damage = Mathx.Min(hitBullet.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
+					hitBullet.OnHit(damage, DamageType);
+					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)damage / effectScale);
 				}
 			}
 		}
@@ -235,9 +235,9 @@ internal class DamageEffectRules : HitEffectRules
 				BulletDamagePool bulletDamagePool = (BulletDamagePool)effectParams.SourceBullet.ComponentsByID[DamagePool.Value];
 				if (bulletDamagePool.DamageRemaining > 0)
 				{
-					int num = Mathx.Min(hitCrew.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
-					hitCrew.OnHit(num);
-					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)num / effectScale);
+					int damage = Mathx.Min(hitCrew.Health, (int)((float)bulletDamagePool.DamageRemaining * effectScale));
+					hitCrew.OnHit(damage);
+					bulletDamagePool.DamageRemaining -= (int)Mathx.Ceiling((float)damage / effectScale);
 				}
 			}
 		}
