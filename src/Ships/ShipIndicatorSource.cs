@@ -255,23 +255,23 @@ namespace Garvetix.Ships
 					return false;
 				}
 			}
-			bool flag = Game.Gui.GetSelectionState() is LocalFtlJumpState && IsValidFtlDestination();
-			allowOffScreen = flag || (specialShipIndicator?.AllowOffScreen ?? Ship.IsWithinRadarOfLocalPlayer);
+			bool isFtlDestination = Game.Gui.GetSelectionState() is LocalFtlJumpState && IsValidFtlDestination();
+			allowOffScreen = isFtlDestination || (specialShipIndicator?.AllowOffScreen ?? Ship.IsWithinRadarOfLocalPlayer);
 			if (isCenterOnScreen && Ship.IsWithinSightOfLocalPlayer)
 			{
 				// The ship's on-screen size is its world radius divided by the camera scale. Alpha
 				// fades from 1 to 0 across the threshold range, so larger on-screen ships get a
 				// fainter blip.
-				float num = (specialShipIndicator?.ShipRadius).GetValueOrDefault(Ship.WorldBoundingRadius);
-				float value = num / Sim.Camera.UniformScale;
-				_alpha = 1f - Mathx.InverseLerp(Game.Gui.Rules.ObjectIndicators.ShipSizeThresholdRange, value);
-				if (!flag && !Settings.ShowZoomedOutBlips)
+				float shipRadius = (specialShipIndicator?.ShipRadius).GetValueOrDefault(Ship.WorldBoundingRadius);
+				float screenRadius = shipRadius / Sim.Camera.UniformScale;
+				_alpha = 1f - Mathx.InverseLerp(Game.Gui.Rules.ObjectIndicators.ShipSizeThresholdRange, screenRadius);
+				if (!isFtlDestination && !Settings.ShowZoomedOutBlips)
 				{
 					return false;
 				}
 				// Once the ship is drawn bigger than the threshold maximum, the hull itself is
 				// visible and the blip is hidden.
-				if (value > Game.Gui.Rules.ObjectIndicators.ShipSizeThresholdRange.Max || Game.Gui.ShipGui.HasOpenToolbox)
+				if (screenRadius > Game.Gui.Rules.ObjectIndicators.ShipSizeThresholdRange.Max || Game.Gui.ShipGui.HasOpenToolbox)
 				{
 					return false;
 				}
@@ -374,12 +374,12 @@ namespace Garvetix.Ships
 			{
 				return false;
 			}
-			bool flag = Ship.IsUsableFtlPointForLocalPlayer;
-			if (flag)
+			bool isValid = Ship.IsUsableFtlPointForLocalPlayer;
+			if (isValid)
 			{
-				flag = Sim.PlayerInput.SelectedCommandExecutableShips.Any(IsFarEnoughForLocalJump);
+				isValid = Sim.PlayerInput.SelectedCommandExecutableShips.Any(IsFarEnoughForLocalJump);
 			}
-			return flag;
+			return isValid;
 		}
 
 		private bool IsFarEnoughForLocalJump(Ship s)
