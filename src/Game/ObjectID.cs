@@ -76,14 +76,14 @@ internal readonly struct ObjectID : IEquatable<ObjectID>, IComparable<ObjectID>
 		{
 			throw new ArgumentNullException("rand");
 		}
-		uint num;
+		uint id;
 		// Retries until the value is nonzero, so a random ID never equals default(ObjectID).
 		do
 		{
-			num = rand.UInt32();
+			id = rand.UInt32();
 		}
-		while (num == 0);
-		return new ObjectID(num);
+		while (id == 0);
+		return new ObjectID(id);
 	}
 
 	public static bool operator ==(ObjectID left, ObjectID right)

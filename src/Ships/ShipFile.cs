@@ -93,9 +93,9 @@ namespace Garvetix.Ships
 		int IPortableHashable.GetPortableHash(PortableHasher hasher, System.Reflection.MemberInfo member)
 		{
 			FileInfo fileInfo = new FileInfo(FilePath);
-			int num = 17;
-			num = num * 23 + hasher.GetPortableHash(fileInfo.Name);
-			return num * 23 + hasher.GetPortableHash(fileInfo.Length);
+			int hash = 17;
+			hash = hash * 23 + hasher.GetPortableHash(fileInfo.Name);
+			return hash * 23 + hasher.GetPortableHash(fileInfo.Length);
 		}
 	}
 }

@@ -77,12 +77,12 @@ internal record struct DoorLocation(IntVector2 Cell, DoorOrientation Orientation
 	/// </summary>
 	public readonly int CompareTo(DoorLocation other)
 	{
-		int num = Cell.CompareTo(in other.Cell);
-		if (num == 0)
+		int cellOrder = Cell.CompareTo(in other.Cell);
+		if (cellOrder == 0)
 		{
 			return Orientation.CompareTo(other.Orientation);
 		}
-		return num;
+		return cellOrder;
 	}
 
 	/// <summary>

@@ -135,10 +135,10 @@ internal record struct Decal : IEquatable<Decal>
 		{
 			throw new ArgumentNullException("shipRules");
 		}
-		int num = GetSize(shipRules).Y;
+		int height = GetSize(shipRules).Y;
 		// Swaps axes: the new X comes from the old Y and height, the new Y from the old X and
 		// width.
-		return new Decal(ID, new IntVector2(x: shipBounds.Min + (shipBounds.Max - Location.Y) - num, y: shipBounds.Min + (shipBounds.Max - Location.X) - GetSize(shipRules).X), Rotation switch
+		return new Decal(ID, new IntVector2(x: shipBounds.Min + (shipBounds.Max - Location.Y) - height, y: shipBounds.Min + (shipBounds.Max - Location.X) - GetSize(shipRules).X), Rotation switch
 		{
 			0 => 1, 
 			1 => 0, 

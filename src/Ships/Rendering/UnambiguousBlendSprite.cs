@@ -21,17 +21,17 @@ internal class UnambiguousBlendSprite
 		{
 			return null;
 		}
-		AtlasSprite[] array = RandomDamageLevelSprites[randomIndex];
-		if (array.Length == 0)
+		AtlasSprite[] damageLevelSprites = RandomDamageLevelSprites[randomIndex];
+		if (damageLevelSprites.Length == 0)
 		{
 			return null;
 		}
 		// Remaps damage to 0..1 and buckets it: Min 0.2, Max 1.0, damage 0.6 gives 0.5, which is
 		// index 2 of 4.
 		damageFraction = Mathx.InverseLerp(MinDamageFraction, MaxDamageFraction, damageFraction);
-		int num = (int)(damageFraction * (float)array.Length);
+		int index = (int)(damageFraction * (float)damageLevelSprites.Length);
 		// Damage exactly at Max would give index Length, so it is clamped to the last sprite.
-		num = Mathx.Min(array.Length - 1, num);
-		return array[num];
+		index = Mathx.Min(damageLevelSprites.Length - 1, index);
+		return damageLevelSprites[index];
 	}
 }
