@@ -283,9 +283,9 @@ abstract class Weapon : OperationalChainablePartComponent, IPartComponentTrigger
 		{
 			// Each binding is one bit in FireFlags, so binding 3 checks bit 8. Only call this when
 			// IsUnderDirectControl is true, because the binding and input are assumed non-null.
-			int flag = 1 << DirectControlBinding!.Value;
+			int bindingBit = 1 << DirectControlBinding!.Value;
 			var dcInput = Ship.Weapons.DirectControlInput!.Value;
-			return (dcInput.FireFlags & flag) != 0
+			return (dcInput.FireFlags & bindingBit) != 0
 				&& (dcInput.FireOnlyWeapons == null || dcInput.FireOnlyWeapons.Contains(Part.Location));
 		}
 	}
