@@ -54,9 +54,9 @@ public sealed class MusicStream : SoundStream
          floats.Clear ();
          int samplesRead = 0;
          while (!floats.IsEmpty) {
-            var num = _rootTrack.ReadSamples (floats, Parameters, out _);
-            samplesRead += num;
-            floats = floats[num..];
+            var count = _rootTrack.ReadSamples (floats, Parameters, out _);
+            samplesRead += count;
+            floats = floats[count..];
             // When the root track runs out it is reset and reading goes on, so the stream never
             // ends.
             if (!floats.IsEmpty)
