@@ -108,12 +108,12 @@ public class GameScriptAccess
 				// "HighestReputation >= X" fails.
 				return int.MinValue;
 			}
-			int num = int.MinValue;
+			int highest = int.MinValue;
 			foreach (var faction in GameApp.Rules.Factions)
 			{
-				num = Mathx.Max(num, careerGameModeManager.GetFactionReputation(faction.ID));
+				highest = Mathx.Max(highest, careerGameModeManager.GetFactionReputation(faction.ID));
 			}
-			return num;
+			return highest;
 		}
 	}
 
@@ -128,12 +128,12 @@ public class GameScriptAccess
 				// "LowestReputation <= X" fails.
 				return int.MaxValue;
 			}
-			int num = int.MaxValue;
+			int lowest = int.MaxValue;
 			foreach (var faction in GameApp.Rules.Factions)
 			{
-				num = Mathx.Min(num, careerGameModeManager.GetFactionReputation(faction.ID));
+				lowest = Mathx.Min(lowest, careerGameModeManager.GetFactionReputation(faction.ID));
 			}
-			return num;
+			return lowest;
 		}
 	}
 
@@ -164,8 +164,8 @@ public class GameScriptAccess
 	public bool HasPartCategoryInHand(string category)
 	{
 		// Only a part-brush selection counts. Any other selection, or none, gives false.
-		PartBrushState obj = _game.Gui.GetSelectionState(false) as PartBrushState;
-		return obj != null && obj.Part.TypeCategories.Contains(new ID<PartCategory>(category));
+		PartBrushState partBrush = _game.Gui.GetSelectionState(false) as PartBrushState;
+		return partBrush != null && partBrush.Part.TypeCategories.Contains(new ID<PartCategory>(category));
 	}
 
 	public bool HasActiveMissionOfMetatype(string metatypeID)
