@@ -693,14 +693,14 @@ namespace Garvetix.Modes.Creative
 
             void OnUpdateShipMenu(object a, EventArgs b)
             {
-                int num = Sim.PlayerInput.SelectedShips.Count;
-                allegianceMenu.SelfActive = num > 0;
-                aiMenu.SelfActive = num > 0;
-                invulnerableBtn.SelfActive = num > 0;
+                int selectedCount = Sim.PlayerInput.SelectedShips.Count;
+                allegianceMenu.SelfActive = selectedCount > 0;
+                aiMenu.SelfActive = selectedCount > 0;
+                invulnerableBtn.SelfActive = selectedCount > 0;
                 // The checkbox shows as checked when at least one selected ship is invulnerable,
                 // which matches the toggle rule in OnInvulnerableToggled.
                 invulnerableBtn.IsSelected = Sim.PlayerInput.SelectedShips.Any(s => s.SelfInvulnerable);
-                removeBtn.SelfActive = num > 0;
+                removeBtn.SelfActive = selectedCount > 0;
             }
         }
 
