@@ -98,11 +98,11 @@ internal static class ShaderConstantIDs
 		// The array length fixes how many decal color parameters exist. Changing it adds or drops
 		// the numbered names built below.
 		RoofDecalColors = new ShaderConstantID[3];
-		for (int num = 0; num < RoofDecalColors.Length; num++)
+		for (int i = 0; i < RoofDecalColors.Length; i++)
 		{
 			// The suffix is one-based: indices 0, 1 and 2 give "_roofDecalColor1",
 			// "_roofDecalColor2" and "_roofDecalColor3".
-			RoofDecalColors[num] = ShaderConstantID.Allocate($"_roofDecalColor{num + 1}", ShaderConstantType.Color);
+			RoofDecalColors[i] = ShaderConstantID.Allocate($"_roofDecalColor{i + 1}", ShaderConstantType.Color);
 		}
 	}
 }

@@ -22,9 +22,9 @@ internal abstract class ClickableSOSWidget<TObj> : SOSWidget<TObj> where TObj : 
   {
     // The state before the base call is needed to detect the change from pressed to released.
     bool isMouseDown = this._isMouseDown;
-    bool flag = base.Input(pixelToWorldScale, worldMouseLoc, alreadyReacted);
+    bool takesMouse = base.Input(pixelToWorldScale, worldMouseLoc, alreadyReacted);
     if (isMouseDown && !this._isMouseDown && this._isMouseOver)
       this.OnClicked();
-    return flag;
+    return takesMouse;
   }
 }
