@@ -66,19 +66,19 @@ internal class PlaceResourceDoodadState : BaseSelectionState
         case ResourceStorage _:
           if (byTypeOnPart.RemainingCapacity <= 0)
             break;
-          int resourceAmount1 = PlaceResourceDoodadState.GetResourceAmount(byTypeOnPart.RemainingCapacity);
-          this.Game.NetManager.EnqueueInput((MPInput) new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, resourceAmount1, (IResourceSink) byTypeOnPart));
+          int storageAmount = PlaceResourceDoodadState.GetResourceAmount(byTypeOnPart.RemainingCapacity);
+          this.Game.NetManager.EnqueueInput(new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, storageAmount, (IResourceSink) byTypeOnPart));
           return true;
         case TypedResourceGrid typedResourceGrid:
-          for (int index1 = 0; index1 < typedResourceGrid.GridHeight; ++index1)
+          for (int y = 0; y < typedResourceGrid.GridHeight; ++y)
           {
-            for (int index2 = 0; index2 < typedResourceGrid.GridWidth; ++index2)
+            for (int x = 0; x < typedResourceGrid.GridWidth; ++x)
             {
-              TypedResourceGrid.ResourceTile resourceTile = typedResourceGrid[index2, index1];
+              TypedResourceGrid.ResourceTile resourceTile = typedResourceGrid[x, y];
               if (resourceTile.Rect.Contains(ref point) && (double) resourceTile.Resources < (double) resourceTile.MaxResources)
               {
-                int resourceAmount2 = PlaceResourceDoodadState.GetResourceAmount(resourceTile.MaxResources - resourceTile.Resources);
-                this.Game.NetManager.EnqueueInput((MPInput) new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, resourceAmount2, (IResourceSink) resourceTile));
+                int tileAmount = PlaceResourceDoodadState.GetResourceAmount(resourceTile.MaxResources - resourceTile.Resources);
+                this.Game.NetManager.EnqueueInput(new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, tileAmount, (IResourceSink) resourceTile));
                 return true;
               }
             }
@@ -88,19 +88,19 @@ internal class PlaceResourceDoodadState : BaseSelectionState
     }
     foreach (FlexResourceGrid flexResourceGrid in FlexResourceGrid.GetAllOnPart(underWorldPoint))
     {
-      for (int index3 = 0; index3 < flexResourceGrid.GridHeight; ++index3)
+      for (int y = 0; y < flexResourceGrid.GridHeight; ++y)
       {
-        for (int index4 = 0; index4 < flexResourceGrid.GridWidth; ++index4)
+        for (int x = 0; x < flexResourceGrid.GridWidth; ++x)
         {
-          FlexResourceGrid.ResourceTile resourceTile = flexResourceGrid[index4, index3];
+          FlexResourceGrid.ResourceTile resourceTile = flexResourceGrid[x, y];
           // A flex tile takes the resource when it is empty, or when it already holds this type
           // and is below the max stack size.
           if (resourceTile.Rect.Contains(ref point) && (!resourceTile.ResourceType.HasValue || !(resourceTile.ResourceType.Value != (ID<ResourceRules>) this.Rules.ResourceType) && resourceTile.Resources < resourceTile.ResourceTypeRules.MaxStackSize))
           {
             // The space left comes from this doodad's own stack size, which matches the tile's
             // whenever the tile already holds this type.
-            int resourceAmount3 = PlaceResourceDoodadState.GetResourceAmount(this.Rules.ResourceTypeRules.MaxStackSize - resourceTile.Resources);
-            this.Game.NetManager.EnqueueInput((MPInput) new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, resourceAmount3, (IResourceSink) resourceTile));
+            int tileAmount = PlaceResourceDoodadState.GetResourceAmount(this.Rules.ResourceTypeRules.MaxStackSize - resourceTile.Resources);
+            this.Game.NetManager.EnqueueInput(new PlaceResourceDoodadState.MPAddResourcesToSinkInput(this.Rules.ResourceType, tileAmount, (IResourceSink) resourceTile));
             return true;
           }
         }
