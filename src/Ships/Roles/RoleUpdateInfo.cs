@@ -220,69 +220,69 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 	/// </summary>
 	public bool CanApply()
 	{
-		using TempList<Role> tempList = TempList<Role>.Alloc((IEnumerable<Role>)Ship.Roles);
-		using TempDictionary<int, Role> tempDictionary = TempDictionary<int, Role>.Alloc();
-		tempDictionary.AddRange(Ship.Roles.Select((Role r) => new KeyValuePair<int, Role>(r.ID, r)));
+		using TempList<Role> roles = TempList<Role>.Alloc(Ship.Roles);
+		using TempDictionary<int, Role> rolesByID = TempDictionary<int, Role>.Alloc();
+		rolesByID.AddRange(Ship.Roles.Select((Role r) => new KeyValuePair<int, Role>(r.ID, r)));
 		foreach (RoleMove move in RolesToMove)
 		{
-			if (!tempDictionary.TryGetValue(move.RoleID, out var movedRole))
+			if (!rolesByID.TryGetValue(move.RoleID, out var movedRole))
 			{
 				return false;
 			}
 			// FromIndex must still hold the moved role in the scratch list; a stale move from
 			// another client, or one recorded against a different order, fails the whole batch.
-			if (move.FromIndex < 0 || move.FromIndex > tempList.Count - 1 || tempList[move.FromIndex].ID != move.RoleID)
+			if (move.FromIndex < 0 || move.FromIndex > roles.Count - 1 || roles[move.FromIndex].ID != move.RoleID)
 			{
 				return false;
 			}
-			if (move.ToIndex < 0 || move.ToIndex > tempList.Count - 1)
+			if (move.ToIndex < 0 || move.ToIndex > roles.Count - 1)
 			{
 				return false;
 			}
-			tempList.RemoveAt(move.FromIndex);
-			tempList.Insert(move.ToIndex, movedRole);
+			roles.RemoveAt(move.FromIndex);
+			roles.Insert(move.ToIndex, movedRole);
 		}
 		foreach (RoleInfo removal in RolesToRemove)
 		{
 			// Counts the pending additions too, so removals may empty the old list only when at
 			// least one role will be added. With one role left and nothing added, the removal is
 			// refused.
-			if (tempList.Count + RolesToAdd.Count <= 1)
+			if (roles.Count + RolesToAdd.Count <= 1)
 			{
 				return false;
 			}
-			if (removal.Index < 0 || removal.Index >= tempList.Count)
+			if (removal.Index < 0 || removal.Index >= roles.Count)
 			{
 				return false;
 			}
-			Role role = tempList[removal.Index];
+			Role role = roles[removal.Index];
 			if (!role.RoleEquals(removal.Role))
 			{
 				return false;
 			}
-			tempList.RemoveAt(removal.Index);
-			tempDictionary.Remove(removal.Role.ID);
+			roles.RemoveAt(removal.Index);
+			rolesByID.Remove(removal.Role.ID);
 		}
 		foreach (RoleInfo addition in RolesToAdd)
 		{
 			// The list may never grow past 50 roles; with 49 present, one addition passes and a
 			// second fails.
-			if (tempList.Count >= 50)
+			if (roles.Count >= 50)
 			{
 				return false;
 			}
 			// Index may equal Count, which appends. A duplicate ID, whether already on the ship or
 			// added earlier in this batch, fails.
-			if (addition.Index < 0 || addition.Index > tempList.Count || tempDictionary.ContainsKey(addition.Role.ID))
+			if (addition.Index < 0 || addition.Index > roles.Count || rolesByID.ContainsKey(addition.Role.ID))
 			{
 				return false;
 			}
-			tempList.Insert(addition.Index, addition.Role);
-			tempDictionary.Add(addition.Role.ID, addition.Role);
+			roles.Insert(addition.Index, addition.Role);
+			rolesByID.Add(addition.Role.ID, addition.Role);
 		}
 		foreach (SourceRoleChange sourceRoleChange in SourceRoleChanges)
 		{
-			if (!tempDictionary.ContainsKey(sourceRoleChange.ToRoleID))
+			if (!rolesByID.ContainsKey(sourceRoleChange.ToRoleID))
 			{
 				return false;
 			}
@@ -313,7 +313,7 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		}
 		foreach (RolePriorityChange priorityChange in PriorityChanges)
 		{
-			if (!tempDictionary.TryGetValue(priorityChange.RoleID, out var priorityRole))
+			if (!rolesByID.TryGetValue(priorityChange.RoleID, out var priorityRole))
 			{
 				return false;
 			}
@@ -330,7 +330,7 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		}
 		foreach (RoleAssignmentPriorityChange assignmentPriorityChange in AssignmentPriorityChanges)
 		{
-			if (!tempDictionary.TryGetValue(assignmentPriorityChange.RoleID, out var assignmentRole))
+			if (!rolesByID.TryGetValue(assignmentPriorityChange.RoleID, out var assignmentRole))
 			{
 				return false;
 			}
@@ -341,7 +341,7 @@ internal partial class RoleUpdateInfo : ReferenceCounted, Halfling.ICloneable<Ro
 		}
 		foreach (RoleToggleChange autoFillChange in AutoFillChanges)
 		{
-			if (!tempDictionary.TryGetValue(autoFillChange.RoleID, out var autoFillRole))
+			if (!rolesByID.TryGetValue(autoFillChange.RoleID, out var autoFillRole))
 			{
 				return false;
 			}
