@@ -372,10 +372,16 @@ namespace Garvetix.Tests
 			return path;
 		});
 
-		/// <summary>A new ship started there, and the design of this name picked in the ship library while building it and laid with a click (on the cell given, else at the ship's place).</summary>
-		Ship PasteOnNewShip(string name, Vector2 at, IntVector2? cell = null)
+		/// <summary>
+		/// A new ship started in space clear of the ships that earlier tests left (the view follows the ships and turns as
+		/// they move, so a fixed point of the screen may fall on one), and the design of this name picked in the ship
+		/// library while building it and laid with a click (on the cell given, else at the ship's place).
+		/// </summary>
+		Ship PasteOnNewShip(string name, IntVector2? cell = null)
 		{
 			_game.Run(() => { Root.Gui.StateSelectionManager.ClearSelected(); Root.Gui.ShipGui.CloseOpenToolboxes(); Root.Sim.PlayerInput.ClearSelectedShips(); });
+			var at = _game.Run(() => (from x in new[] { 300, 550, 800, 1050, 1300 } from y in new[] { 150, 450, 750 } select new Vector2(x, y))
+				.OrderByDescending(p => Root.Sim.Ships.Min(s => s.Location.DistanceTo(Root.Sim.Viewport.TransformScreenPointToWorld(p)))).First());
 			var ship = ShipJobs.NewShip(_game, at);
 			_game.Run(() => ShipJobs.ByTip<Button>("CreativeMode/ShipLibraryTip").PerformClick());
 			_game.WaitFor(() => Root.Gui.RootWidget.Descendants.OfType<ImageListItem>().Any(i => i.IsActive && i.UserData is ShipFile f && f.ShipName == name));
@@ -398,7 +404,7 @@ namespace Garvetix.Tests
 				design.Metadata.DefaultAttackRadius = new Game.Multiplayer.MPValue<float?>(500);
 			});
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = true);
-			var ship = PasteOnNewShip("Fitted Scout", new Vector2(1300, 200));
+			var ship = PasteOnNewShip("Fitted Scout");
 			_game.WaitFor(() => ship.Metadata.FlightDirection.Confirmed == ShipFlightDirection.Right);
 			Assert.Equal(500, _game.Run(() => ship.Metadata.DefaultAttackRadius.Confirmed));
 			_game.Run(() => Settings.LoadBlueprintsFlightInfo = false);
@@ -411,7 +417,7 @@ namespace Garvetix.Tests
 			// A design in the player's library: the scout with a decal on its cockpit, laid three cells to the right of a new ship's centre.
 			string path = SaveScoutAs("Painted Scout", design => design.DecalLayers[1].AddDecal(new Decal("blank", design.BlueprintParts[new IntVector2(1, 0)]!.Location, 0, false)));
 			_game.Run(() => Settings.LoadBlueprintPaint = true);
-			var ship = PasteOnNewShip("Painted Scout", new Vector2(1300, 450), new IntVector2(3, 0));
+			var ship = PasteOnNewShip("Painted Scout", new IntVector2(3, 0));
 			_game.WaitFor(() => ship.DecalLayers[1].Count == 1);
 			Assert.Equal(_game.Run(() => ship.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.cockpit").Location), _game.Run(() => ship.DecalLayers[1].Single().Location));
 			_game.Run(() => Settings.LoadBlueprintPaint = false);
@@ -432,7 +438,7 @@ namespace Garvetix.Tests
 			foreach (bool crew in new[] { true, false })
 			{
 				_game.Run(() => { Settings.LoadBlueprintCrew = crew; Settings.LoadBlueprintResources = !crew; });
-				var ship = PasteOnNewShip("Manned Scout", new Vector2(crew ? 1000 : 500, 150));
+				var ship = PasteOnNewShip("Manned Scout");
 				Part Of(string id) => ship.Parts.Single(p => p.Rules.ID.ToString() == id);
 				Assert.Equal(crew, _game.Run(() => ship.Metadata.CrewSourceTargets.Contains(new PartSaveData(Of("garvetix.crew_quarters")), new PartSaveData(Of("garvetix.cockpit")))));
 				Assert.Equal(crew, _game.Run(() => Of("garvetix.fuel_tank").Components.OfType<BaseResourceStorage>().Single().SuppliesResources));
