@@ -33,4 +33,12 @@ public class ParticleGetHitNormal : BaseParticleDataUpdater
 			}
 		}
 	}
+
+	/// <summary>
+	/// Reads from the DataStack, so it stays on the calling thread.
+	/// </summary>
+	protected override bool AllowMultithreading()
+	{
+		return false;
+	}
 }
