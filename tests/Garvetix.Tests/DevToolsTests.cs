@@ -132,6 +132,22 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void APlanetBuiltOnSeveralThreadsWhoseBuildIsCancelledIsEmpty()
+		{
+			_game.Run(() =>
+			{
+				// A style with a heightmap, as the planet generator lets one add.
+				var style = new Generators.Planets.PlanetStyleRules { HeightMaps = { new HeightMapGenerator() } };
+				using var cancel = new System.Threading.CancellationTokenSource();
+				cancel.Cancel();
+				long draws = App.Graphics.DrawCalls;
+				using (var planet = new Generators.Planets.Planet(style, new IntVector2(16, 16), 1, cancel.Token))
+					planet.Draw(new RotRect(Vector2.Zero, new Vector2(16, 16), Direction.Zero), new Vector3(-1, -1, 1), App.Clock.Time);
+				Assert.Equal(draws, App.Graphics.DrawCalls);
+			});
+		}
+
+		[Fact]
 		public void TheParticleEffectEditorEmitsAndExits()
 		{
 			_game.Run(() => ClickMenu(App.Dev.MenuBar, "Editors", "Particle Effect"));

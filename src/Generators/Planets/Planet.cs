@@ -57,12 +57,20 @@ namespace Garvetix.Generators.Planets
 				if (multiThreaded)
 				{
 					var options = new ParallelOptions { CancellationToken = cancellationToken };
-					Parallel.For(0, style.HeightMaps.Count, options, generateHeightmap); // precompute heightmaps
-					// Layers read the heightmaps by name, so all heightmaps must finish before any
-					// layer starts.
-					if (cancellationToken.IsCancellationRequested)
-						return;
-					Parallel.For(0, style.Layers.Count, options, generateLayer); // create layers
+					// A cancel makes Parallel.For throw OperationCanceledException; it is caught so
+					// the check below disposes the layers already built and leaves the planet empty.
+					try
+					{
+						Parallel.For(0, style.HeightMaps.Count, options, generateHeightmap); // precompute heightmaps
+						// Layers read the heightmaps by name, so all heightmaps must finish before any
+						// layer starts.
+						if (cancellationToken.IsCancellationRequested)
+							return;
+						Parallel.For(0, style.Layers.Count, options, generateLayer); // create layers
+					}
+					catch (OperationCanceledException)
+					{
+					}
 				}
 				else
 				{
