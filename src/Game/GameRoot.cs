@@ -1499,7 +1499,7 @@ internal partial class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 		{
 			Map.ViewController.UpdateZoomSound();
 		}
-		App.Graphics.Clear();
+		App.Graphics.Clear(null, 1f, 0);
 		Gui.Draw();
 		Mode.Draw();
 	}

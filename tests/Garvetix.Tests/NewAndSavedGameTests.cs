@@ -190,5 +190,26 @@ namespace Garvetix.Tests
 			Assert.Equal(saved, game.Run(Snapshot));
 			Assert.StartsWith(game.Run(() => (string)Paths.QuickSavesFolder), game.Run(() => (string)Root.LastSaveFile));
 		}
+
+		[Fact]
+		public void ASavedGamesThumbnailShowsTheBattle()
+		{
+			using var game = new GameFixture();
+			CreativeTests.StartNewGame(game);
+			// The battle's background in one colour, as the background editor sets a style's base colour, drawn at
+			// the screen's own resolution (the resolution scale of 100%).
+			var red = new Halfling.Graphics.Color(1f, 0f, 0f, 1f);
+			game.Run(() => { Root.Sim.Rendering.Background.Rules.BaseColor = red; Settings.ResolutionScale = 1f; });
+			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.Control, true); App.Input.Keyboard.SetKeyDown(ViKey.S, true); });
+			game.Frames(2);
+			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.S, false); App.Input.Keyboard.SetKeyDown(ViKey.Control, false); });
+			// The file is there before its header is written: the header is read once it is whole.
+			byte[]? data = null;
+			game.WaitFor(() => Directory.Exists(Paths.QuickSavesFolder) && Directory.GetFiles(Paths.QuickSavesFolder, "*.savedgame").Length == 1
+				&& (data = GameRoot.GetHeaderInfo(Directory.GetFiles(Paths.QuickSavesFolder, "*.savedgame")[0]).ThumbnailData) != null, TimeSpan.FromSeconds(60));
+			using var thumbnail = Halfling.Graphics.TextureData.LoadFrom(new MemoryStream(data!));
+			// Its middle shows the battle's background under the HUD.
+			Assert.Equal((Halfling.Graphics.IntColor)red, thumbnail[thumbnail.Width / 2, thumbnail.Height / 2]);
+		}
 	}
 }
