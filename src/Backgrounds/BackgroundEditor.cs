@@ -10,6 +10,7 @@ using Halfling.Gui.Components.Children;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.Components;
 using Halfling.Input;
+using Halfling.ObjectText;
 using Halfling.Scene2D;
 using System;
 using System.Threading.Tasks;
@@ -133,8 +134,13 @@ namespace Garvetix.Backgrounds
 		{
 			while (!_stopLoop)
 			{
-				// Captures _style and _seed as they are when the pass starts.
-				var renderer = await Task.Run(() => new BackgroundRenderer(this, _style, _seed, bucket: 0));
+				// Captures _style and _seed as they are when the pass starts: the style is written out
+				// here, on the UI thread, and the pool thread builds from the copy read back from it,
+				// so edits made in the editor meanwhile never reach a renderer half-done.
+				OTFile f = new();
+				App.ObjectTextSerializer.Write(f, _style);
+				uint seed = _seed;
+				var renderer = await Task.Run(() => new BackgroundRenderer(this, App.ObjectTextSerializer.Read<BackgroundStyleRules>(f), seed, bucket: 0));
 				
 				if (_bgRenderer != null)
 				{
