@@ -173,6 +173,26 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void InAnArenaGameAShipsPointsAddToTheAIsWishToAttackIt()
+		{
+			SelectMode("ArenaModeConfig/Name");
+			AddAIPlayer();
+			GiveEveryPlayerAShip();
+			var mode = Launch<Modes.Pvp.Pointmatch.Arena.ArenaGameModeManager>();
+			int local = _host.Run(() => mode.Game.LocalPlayerIndex);
+			_host.WaitFor(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local) && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex != local), TimeSpan.FromSeconds(60));
+			_host.Run(() =>
+			{
+				var ship = mode.Sim.Ships.First(s => s.Metadata.PlayerIndex == local);
+				// An unarmed ship (firepower 0) is worth its points to the AI.
+				float value = 0;
+				mode.SimMode.ModifyAIAttackValue(mode.Sim.Ships.First(s => s.Metadata.PlayerIndex != local), ship, ref value);
+				Assert.Equal(mode.SimMode.GetShipPoints(ship), value);
+			});
+			AbortToSetup();
+		}
+
+		[Fact]
 		public void ADominationMapHasSpawnAndCapturePointsAndPaysIncome()
 		{
 			SelectMode("DominationModeConfig/Name");

@@ -275,7 +275,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
         public override void ModifyAIAttackValue(Ship sourceShip, Ship targetShip, ref float value)
         {
             var points = GetShipPoints(targetShip);
-            value = points / value;
+            value += points;
         }
 
         public void ManualRespawn(int playerIndex)
