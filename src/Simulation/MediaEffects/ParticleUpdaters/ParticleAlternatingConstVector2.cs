@@ -27,10 +27,6 @@ internal class ParticleAlternatingConstVector2 : BaseParticleDataUpdater
 
 	private static readonly ConditionalWeakTable<object, Wrapper<bool>> s_alternators = new();
 
-	/// <summary>
-	/// Not thread-safe against the shared flag if batches run in parallel, since the flag is read
-	/// and then written back.
-	/// </summary>
 	protected override unsafe void UpdateParticles(ParticleSystemState state, in ParticleDeltaTime dt, int startIndex, int count, Rand rand)
 	{
 		var dataOut = (Vector2*)state.GetParticleData(DataOut, ParticleDataType.Vector2) + startIndex;
@@ -55,5 +51,13 @@ internal class ParticleAlternatingConstVector2 : BaseParticleDataUpdater
 		// The flag after the last particle is stored back, so an odd count shifts which vector the
 		// next batch starts with.
 		alternator.Value = value;
+	}
+
+	/// <summary>
+	/// Reads from the DataStack, so it stays on the calling thread.
+	/// </summary>
+	protected override bool AllowMultithreading()
+	{
+		return false;
 	}
 }

@@ -68,5 +68,13 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 				scalePtr[i] = scale;
 			}
 		}
+
+		/// <summary>
+		/// Reads from the DataStack, so it stays on the calling thread.
+		/// </summary>
+		protected override bool AllowMultithreading()
+		{
+			return false;
+		}
 	}
 }
