@@ -16,12 +16,12 @@ internal class Sensor : OperationalPartComponent
     }
 
     /// <summary>
-    /// Subscribes only when the sight radius can be buffed. Removal checks the same condition, so
-    /// handlers stay balanced.
+    /// Subscribes only when the sight or radar radius can be buffed. Removal checks the same
+    /// condition, so handlers stay balanced.
     /// </summary>
     protected override void OnAddedToPart2(Part part)
     {
-        if (Rules.SightRadius.IsBuffable)
+        if (Rules.SightRadius.IsBuffable || Rules.RadarRadius.IsBuffable)
         {
             part.BuffAdded += OnBuffsChanged;
             part.BuffUpdated += OnBuffsChanged;
@@ -31,7 +31,7 @@ internal class Sensor : OperationalPartComponent
 
     protected override void OnRemovedFromPart2(Part part)
     {
-        if (Rules.SightRadius.IsBuffable)
+        if (Rules.SightRadius.IsBuffable || Rules.RadarRadius.IsBuffable)
         {
             part.BuffAdded -= OnBuffsChanged;
             part.BuffUpdated -= OnBuffsChanged;
@@ -40,12 +40,12 @@ internal class Sensor : OperationalPartComponent
     }
     
     /// <summary>
-    /// Only sight-radius buffs clear caches. A non-operational sensor is not in the manager, so its
-    /// buffs do not matter.
+    /// Only sight- and radar-radius buffs clear caches. A non-operational sensor is not in the
+    /// manager, so its buffs do not matter.
     /// </summary>
     private void OnBuffsChanged(BuffType buffType, float buffValue)
     {
-        if (buffType == Rules.SightRadius.BuffType && IsOperational)
+        if ((buffType == Rules.SightRadius.BuffType || buffType == Rules.RadarRadius.BuffType) && IsOperational)
         {
             Ship.Sensors.ClearCaches();
         }
