@@ -119,6 +119,16 @@ class PartMultiValue : PartComponent, IPartComponentValue
 		}
 	}
 
+	protected sealed override void OnPartAttached()
+	{
+		_viaBuffs?.OnPartAttached(Part);
+	}
+
+	protected sealed override void OnPartDetaching()
+	{
+		_viaBuffs?.OnPartDetaching(Part);
+	}
+
 	private void OnValueChanged(object? sender, EventArgs? e)
 	{
 		float value;
