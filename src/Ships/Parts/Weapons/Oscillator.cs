@@ -23,9 +23,8 @@ class Oscillator(OscillatorRules rules) : OperationalChainablePartComponent(rule
 
 		if (this.Rules.ResetWhenOperational)
 		{
-			// The start is moved back by a quarter Interval, so the wave resumes from that phase
-			// instead of phase zero.
-			_startTime = GetTime() - (this.Rules.Interval / 4);
+			// The start is now, so the wave restarts from phase zero.
+			_startTime = GetTime();
 			InvalidateRotation();
 		}
 		else
