@@ -10,6 +10,8 @@ namespace Garvetix.Ships.Parts.Logic;
 [ReflectivePortableHashing(Explicit = true)]
 class PartStaticModeRules : PartComponentRules
 {
+	public override PartComponent CreateComponent() => new PartStaticMode(this);
+
 	[Serialize]
 	public int Mode;
 }
