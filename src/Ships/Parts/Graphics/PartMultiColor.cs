@@ -99,6 +99,16 @@ namespace Garvetix.Ships.Parts.Graphics
             }
         }
 
+        protected sealed override void OnPartAttached()
+        {
+            this._viaBuffs?.OnPartAttached(this.Part);
+        }
+
+        protected sealed override void OnPartDetaching()
+        {
+            this._viaBuffs?.OnPartDetaching(this.Part);
+        }
+
         /// <summary>
         /// Folds every source's RGB into initColor: fixed sources first, then buff-proxied ones.
         /// For an order-dependent combine, that order matters.
