@@ -81,9 +81,8 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 							if (_stasisModules == null)
 								_stasisModules = new(ai.StasisModules.Count);
 							for (int i = 0; i < ai.StasisModules.Count; i++) {
-								// Modules are built from the AIParameters set at this point. The
-								// constructor assigns AI before AIParameters, so modules built
-								// there see the earlier AIParameters value.
+								// Modules are built from the AIParameters set at this point, so
+								// AIParameters must be assigned before AI for modules to see it.
 								var module = ai.StasisModules[i].CreateModule(AIParameters);
 								_stasisModules.Add(module);
 							}
@@ -132,8 +131,8 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 				career.GetShipFameInfo(ship, out _shipFame, out _shipMaxFame);
 
 			if (ship.AI is not null) {
-				AI = ship.AI.Rules.ID;
 				AIParameters = ship.AI.Parameters;
+				AI = ship.AI.Rules.ID;
 			}
 
 			if (_stasisModules != null) {
