@@ -374,6 +374,28 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void ACrewDoodadWhoseRulesSetItsLooksComesWithThem()
+		{
+			ShowSim();
+			var rules = _game.Run(() => (Simulation.Doodads.CrewDoodadRules)GameApp.Rules.GetDoodadRules(new Data.ID<Simulation.Doodads.DoodadRules>("garvetix.castaway")));
+			_game.Run(() => { rules.BodyTypeIndex = 1; rules.SkinColorIndex = 2; rules.HairColorIndex = 3; });
+			// Crew in space outlive the creative menu's clearing, so the new one is told from those already there.
+			var before = _game.Run(() => Root.Sim.Crew.InSpace.ToList());
+			try
+			{
+				_game.Run(() => Root.NetManager.EnqueueInput(new Modes.Creative.SelectionStates.PlaceCrewDoodadState.MPPlaceCrewDoodadInput(rules.ID, Vector2.Zero, Direction.Zero)));
+				_game.WaitFor(() => Root.Sim.Crew.InSpace.Count == before.Count + 1);
+				var soul = _game.Run(() => Root.Sim.Crew.InSpace.Except(before).Single().Soul);
+				_game.Run(() => soul.Delete());
+				Assert.Equal((1u, 2u, 3u), (soul.BodyTypeIndex, soul.SkinColorIndex, soul.HairColorIndex));
+			}
+			finally
+			{
+				_game.Run(() => { rules.BodyTypeIndex = null; rules.SkinColorIndex = null; rules.HairColorIndex = null; });
+			}
+		}
+
+		[Fact]
 		public void AShipAddressDroppedOnTheGameIsPlacedWhereThePlayerClicks()
 		{
 			_game.Run(ClearSim);

@@ -58,6 +58,13 @@ namespace Garvetix.Simulation.Doodads {
 
             // Allegiance -1 is used when none is set.
             CrewSoul soul = new CrewSoul (Name, appearanceSeed, 0, Allegiance ?? -1);
+            // Indices the rules set replace the soul's defaults; the seeds are drawn either way.
+            if (BodyTypeIndex != null)
+                soul.BodyTypeIndex = (uint) BodyTypeIndex.Value;
+            if (SkinColorIndex != null)
+                soul.SkinColorIndex = (uint) SkinColorIndex.Value;
+            if (HairColorIndex != null)
+                soul.HairColorIndex = (uint) HairColorIndex.Value;
             SpaceCrew crew = new SpaceCrew (soul, loc, rot, id);
             // The soul and its space form reference each other; the link is set before the crew is
             // added to the simulation.
