@@ -486,5 +486,27 @@ namespace Garvetix.Tests
 			ClickMenu("Hud/ResetDefaults");
 			_game.WaitFor(() => ship.Metadata.DefaultAttackRadius.Confirmed == null);
 		}
+
+		[Fact]
+		public void AForcedDefaultAttackRadiusOrRotationForAShipThatIsGoneDoesNothing()
+		{
+			Reset();
+			var ship = PlaceScout(new Vector2(0, 20));
+			// Written as a multiplayer game sends them; the ship is removed before they are read back.
+			var serializer = _game.Run(() => (Halfling.Serialization.Binary.BinarySerializer)typeof(Game.Multiplayer.NetManager)
+				.GetMethod("CreateSerializer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Root.NetManager, null)!);
+			var sent = _game.Run(() => new Game.Multiplayer.MPInput[] { new Game.Multiplayer.MPInputs.MPSetDefaultAttackRadiusInput(ship, 100), new Game.Multiplayer.MPInputs.MPSetDefaultAttackRotationInput(ship, null) }
+				.Select(input => { var stream = new System.IO.MemoryStream(); serializer.Write(new System.IO.BinaryWriter(stream), input, typeof(Game.Multiplayer.MPInput)); return stream.ToArray(); }).ToArray());
+			Reset();
+			_game.Run(() =>
+			{
+				foreach (var bytes in sent)
+				{
+					using var input = serializer.Read<Game.Multiplayer.MPInput>(new System.IO.BinaryReader(new System.IO.MemoryStream(bytes)));
+					Assert.Null(input.GetType().GetProperty("Ship")!.GetValue(input));
+					input.Execute(Root, Root.LocalPlayerIndex, Root.NetManager.LocalPlayerID, force: true);
+				}
+			});
+		}
 	}
 }

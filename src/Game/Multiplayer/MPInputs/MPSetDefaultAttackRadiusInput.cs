@@ -41,8 +41,8 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			// Force bypasses the command and existence checks; otherwise only a player who may
 			// command the ship can change it.
-			if(force
-				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false)))
+			if(Ship is not null && (force
+				|| (Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false))))
 			{
 				Ship.Metadata.DefaultAttackRadius = new MPValue<float?>(DefaultAttackRadius);
 			}

@@ -42,8 +42,8 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			// Unless forced, the sender must be able to command the ship and it must still exist,
 			// possibly dying.
-			if(force
-				|| (Ship is not null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false)))
+			if(Ship is not null && (force
+				|| (Ship.Commands.IsCommandableBy(playerIndex) && Ship.ExistsInSim(game.Sim, falseIfNoParts: false))))
 			{
 				Ship.Metadata.DefaultAttackRotation = new MPValue<Direction?>(DefaultAttackRotation);
 			}
