@@ -146,6 +146,25 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void InAHostedGameAPaintCommandTellsItsSenderOnceItIsApplied()
+		{
+			SelectMode("CreativeModeConfig/Name");
+			Launch<Modes.Creative.CreativeGameModeManager>();
+			var ship = CombatTests.PlaceShip(_host, "Scout", _host.Run(() => CurrentGame.Sim.Viewport.TransformScreenPointToWorld(new Halfling.Geometry.Vector2(800, 450))));
+			bool painted = false;
+			_host.Run(() =>
+			{
+				using var paint = Ships.Paint.PaintUpdateInfo.Alloc(ship);
+				paint.SetRoofDecalColor(0, ship.Metadata.RoofDecalColors[0].A > 0 ? Halfling.Graphics.Color.Zero : Halfling.Graphics.Color.White);
+				var input = new Game.Multiplayer.MPInputs.MPUpdatePaintInput(paint);
+				input.PaintUpdated += (_, _) => painted = true;
+				CurrentGame.NetManager.EnqueueInput(input);
+			});
+			_host.WaitFor(() => painted);
+			AbortToSetup();
+		}
+
+		[Fact]
 		public void AnEliminationGameWithAnAIPlayerEndsWhenTheHostForfeits()
 		{
 			SelectMode("EliminationModeConfig/Name");

@@ -99,5 +99,19 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		{
 			UpdateInfo.Release();
 		}
+
+		/// <summary>
+		/// Carries the event handlers over to the instance that runs, since events are not
+		/// serialized.
+		/// </summary>
+		public override object GetLocalData()
+		{
+			return this.PaintUpdated;
+		}
+
+		public override void SetLocalData(object obj)
+		{
+			this.PaintUpdated = (EventHandler<EventArgs>)obj;
+		}
 	}
 }
