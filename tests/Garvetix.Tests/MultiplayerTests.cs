@@ -146,6 +146,21 @@ namespace Garvetix.Tests
 		}
 
 		[Fact]
+		public void AfterTheHostDeclinesToReplayARecordingOfAnotherVersionTheGameStillStarts()
+		{
+			SelectMode("CreativeModeConfig/Name");
+			var recording = new MemoryStream();
+			new BinaryWriter(recording).Write("0.25.1");
+			var replay = typeof(GameSetupScreen).GetField("_startReplayRpc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+			_host.Run(() => ((Halfling.Network.Rpc.RpcActionInvoker<byte[]>)replay.GetValue(_setup)!).Invoke(recording.ToArray()));
+			_host.WaitFor(() => App.Director.PeekState() is TwoButtonDialog);
+			_host.Run(() => ((TwoButtonDialog)App.Director.PeekState()!).Option2Button.PerformClick());
+			_host.WaitFor(() => App.Director.PeekState() == _setup);
+			Launch<Modes.Creative.CreativeGameModeManager>();
+			AbortToSetup();
+		}
+
+		[Fact]
 		public void InAHostedGameAPaintCommandTellsItsSenderOnceItIsApplied()
 		{
 			SelectMode("CreativeModeConfig/Name");

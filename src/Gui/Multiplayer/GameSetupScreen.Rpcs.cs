@@ -41,7 +41,7 @@ namespace Garvetix.Gui.Multiplayer
             }
 
             // Set before the first await so that lobby request RPCs arriving during the dialogs
-            // and launch flow are ignored. It is never reset on the early returns below.
+            // and launch flow are ignored. Each early return below resets it.
             _startingGame = true;
 
             // The reader is read strictly in order: version string, mod set, GameInit, then the
@@ -55,6 +55,7 @@ namespace Garvetix.Gui.Multiplayer
                 var result = await TwoButtonDialog.Show("That recording was made for a different game version (" + version + "). Really replay it?");
                 if (result != TwoButtonDialog.DialogResponse.Positive)
                 {
+                    _startingGame = false;
                     return;
                 }
             }
@@ -67,6 +68,7 @@ namespace Garvetix.Gui.Multiplayer
                 await App.Director.PushState(dlg);
                 if (!dlg.Continue)
                 {
+                    _startingGame = false;
                     return;
                 }
             }
@@ -127,6 +129,7 @@ namespace Garvetix.Gui.Multiplayer
                     game = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, recordInputs: false);
                     if (game == null)
                     {
+                        _startingGame = false;
                         return;
                     }
                 }
@@ -135,6 +138,7 @@ namespace Garvetix.Gui.Multiplayer
                     game = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, recordInputs: false);
                     if (game == null)
                     {
+                        _startingGame = false;
                         return;
                     }
                 }
