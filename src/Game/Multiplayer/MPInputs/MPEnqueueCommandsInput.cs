@@ -98,9 +98,9 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			for (int i = 0; i < Commands.Count; i++)
 			{
 				var command = Commands[i];
-				if (force || (command.HasShip
-					&& command.Ship.Commands.CanExecuteCommandsFrom(playerIndex)
-					&& command.Ship.ExistsInSim(game.Sim)))
+				if (command.HasShip && (force
+					|| (command.Ship.Commands.CanExecuteCommandsFrom(playerIndex)
+					&& command.Ship.ExistsInSim(game.Sim))))
 				{
 					// Without Append the confirmed queue is cleared before matching, so a
 					// replacement command takes its place.
