@@ -530,9 +530,10 @@ namespace Garvetix.Gui.Multiplayer
 
 					gameRoot = await GameLaunchFlow.StartHostLaunchFlow(_connections, _lobbyProvider, rpcChannel, streamChannel, gameInit, this, recordInputs: true);
 					// A null root means the launch flow did not produce a game, and this screen
-					// stays as it is.
+					// stays as it is, ready to start again.
 					if (gameRoot == null)
 					{
+						_startingGame = false;
 						return;
 					}
 				}
@@ -541,6 +542,7 @@ namespace Garvetix.Gui.Multiplayer
 					gameRoot = await GameLaunchFlow.StartClientLaunchFlow(_connections, rpcChannel, streamChannel, this, recordInputs: true);
 					if (gameRoot == null)
 					{
+						_startingGame = false;
 						return;
 					}
 				}
