@@ -203,27 +203,18 @@ namespace Garvetix.Tests
 			// Each team's points are shown, none scored yet.
 			Assert.Equal(2, _host.Run(() => mode.Teams.Count));
 
-			ForfeitAndReturnToSetup(mode);
-		}
-
-		[Fact]
-		public void InAnArenaGameAShipsPointsAddToTheAIsWishToAttackIt()
-		{
-			SelectMode("ArenaModeConfig/Name");
-			AddAIPlayer();
-			GiveEveryPlayerAShip();
-			var mode = Launch<Modes.Pvp.Pointmatch.Arena.ArenaGameModeManager>();
+			// An unarmed ship (firepower 0) is worth its points to the AI.
 			int local = _host.Run(() => mode.Game.LocalPlayerIndex);
 			_host.WaitFor(() => mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex == local) && mode.Sim.Ships.Any(s => s.Metadata.PlayerIndex != local), TimeSpan.FromSeconds(60));
 			_host.Run(() =>
 			{
 				var ship = mode.Sim.Ships.First(s => s.Metadata.PlayerIndex == local);
-				// An unarmed ship (firepower 0) is worth its points to the AI.
 				float value = 0;
 				mode.SimMode.ModifyAIAttackValue(mode.Sim.Ships.First(s => s.Metadata.PlayerIndex != local), ship, ref value);
 				Assert.Equal(mode.SimMode.GetShipPoints(ship), value);
 			});
-			AbortToSetup();
+
+			ForfeitAndReturnToSetup(mode);
 		}
 
 		[Fact]
