@@ -164,6 +164,14 @@ namespace Garvetix.Tests
 			Assert.DoesNotContain(game.Run(() => App.Director.States.ToList()), s => s is GameRoot);
 		}
 
+		/// <summary>Ctrl+S, which saves the running game to the quick saves.</summary>
+		static void PressCtrlS(GameFixture game)
+		{
+			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.Control, true); App.Input.Keyboard.SetKeyDown(ViKey.S, true); });
+			game.Frames(2);
+			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.S, false); App.Input.Keyboard.SetKeyDown(ViKey.Control, false); });
+		}
+
 		[Fact]
 		public void AQuickSaveIsWhatContinueLoads()
 		{
@@ -177,9 +185,7 @@ namespace Garvetix.Tests
 			CreativeTests.StartNewGame(game);
 			var saved = game.Run(Snapshot);
 			// Ctrl+S saves to the quick saves.
-			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.Control, true); App.Input.Keyboard.SetKeyDown(ViKey.S, true); });
-			game.Frames(2);
-			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.S, false); App.Input.Keyboard.SetKeyDown(ViKey.Control, false); });
+			PressCtrlS(game);
 			game.WaitFor(() => Directory.Exists(Paths.QuickSavesFolder) && Directory.GetFiles(Paths.QuickSavesFolder, "*.savedgame").Length == 1
 				&& App.Director.PeekState() is GameRoot && !Root.IsGameSavingBlocked, TimeSpan.FromSeconds(60));
 
@@ -200,9 +206,7 @@ namespace Garvetix.Tests
 			// the screen's own resolution (the resolution scale of 100%).
 			var red = new Halfling.Graphics.Color(1f, 0f, 0f, 1f);
 			game.Run(() => { Root.Sim.Rendering.Background.Rules.BaseColor = red; Settings.ResolutionScale = 1f; });
-			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.Control, true); App.Input.Keyboard.SetKeyDown(ViKey.S, true); });
-			game.Frames(2);
-			game.Run(() => { App.Input.Keyboard.SetKeyDown(ViKey.S, false); App.Input.Keyboard.SetKeyDown(ViKey.Control, false); });
+			PressCtrlS(game);
 			// The file is there before its header is written: the header is read once it is whole.
 			byte[]? data = null;
 			game.WaitFor(() => Directory.Exists(Paths.QuickSavesFolder) && Directory.GetFiles(Paths.QuickSavesFolder, "*.savedgame").Length == 1
